@@ -1,0 +1,14 @@
+namespace AndroidImportService
+{
+    public partial class eInvoicing
+    {
+        /// <summary>
+        /// Always returns an empty string; tipo, numero and ano are unused.
+        /// </summary>
+        private string getDescricaoLinhaDocSemIva_Impselo(string tipo, string numero, string ano)
+        {
+            string variable = "";
+            return variable;
+        }
+    }
+}
