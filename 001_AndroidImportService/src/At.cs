@@ -47,7 +47,15 @@ namespace AndroidImportService
         /// <summary>
         /// Trusted Publishers system certificate store.
         /// </summary>
-        certTrustedPublisher
+        certTrustedPublisher,
+        /// <summary>
+        /// Personal (My) store of the local machine (the service installs its own certificates there).
+        /// </summary>
+        Local_Machine,
+        /// <summary>
+        /// Store of the tax authority's public key: Trusted People, where Update_Certificado's callers keep it.
+        /// </summary>
+        Other
 
     }
 
@@ -495,6 +503,10 @@ namespace AndroidImportService
                     store = new X509Store(StoreName.TrustedPeople, StoreLocation.CurrentUser);
                 else if (storeType == CertStore.certTrustedPublisher)
                     store = new X509Store(StoreName.TrustedPublisher, StoreLocation.CurrentUser);
+                else if (storeType == CertStore.Local_Machine)
+                    store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+                else if (storeType == CertStore.Other)
+                    store = new X509Store(StoreName.TrustedPeople, StoreLocation.CurrentUser);
 
                 store.Open(OpenFlags.ReadWrite | OpenFlags.IncludeArchived);
             }

@@ -15,7 +15,7 @@ using System.Security.Cryptography.X509Certificates;
 
 namespace AndroidImportService
 {
-    public partial class CWelraNor
+    public partial class FenraTroGest
     {
 
         #region EDI - Formato CP VENDAS

@@ -9,7 +9,7 @@ using System.Linq;
 
 namespace AndroidImportService
 {
-    public partial class CWelraNor
+    public partial class FenraTroGest
     {
         List<ass> listaAss = new List<ass>();
 

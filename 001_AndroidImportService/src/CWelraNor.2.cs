@@ -6,13 +6,10 @@ using System.ServiceModel.Configuration;
 using System.Web;
 using System.Web.Services;
 using System.Windows.Forms;
-using AndroidImportService.Classes;
-using AndroidImportService.Code;
-using AndroidImportService.Utils;
 
 namespace AndroidImportService
 {
-    public partial class CWelraNor
+    public partial class FenraTroGest
     {
         /// <summary>
         /// 

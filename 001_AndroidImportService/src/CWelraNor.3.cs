@@ -10,7 +10,7 @@ using System.Web.UI;
 
 namespace AndroidImportService
 {
-    public partial class CWelraNor
+    public partial class FenraTroGest
     {
         #region Deleguesd
         /// <summary>

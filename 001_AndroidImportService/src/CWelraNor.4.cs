@@ -6,7 +6,7 @@ using System.Text;
 
 namespace AndroidImportService
 {
-    public partial class CWelraNor
+    public partial class FenraTroGest
     {
 
         /// <summary>

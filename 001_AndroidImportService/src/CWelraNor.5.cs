@@ -7,7 +7,7 @@ using System.Windows.Forms;
 
 namespace AndroidImportService
 {
-    public partial class CWelraNor
+    public partial class FenraTroGest
     {
         /// <summary>
         /// Records one line of material or service on a job (obra). Returns an empty string on

@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Text;
 using System.Web;
-using ElsifWsClientLib;
 using System.Windows.Forms;
 
 namespace AndroidImportService
@@ -12,7 +11,7 @@ namespace AndroidImportService
     /// <summary>
     /// Classe a substituir código base no AndroidImportService para uma melhor manutenção
     /// </summary>
-    public partial class CWelraNor
+    public partial class FenraTroGest
     {
         /// <summary>
         /// DETERMINAR DESCONTOS A APLICAR (DESCONTOS POR PRODUTO/QUANTIDADE)
@@ -400,6 +399,8 @@ namespace AndroidImportService
             return blnVerProduto;
         }
 
+        // Repeat of TextoSql: the copy in FenraTroGest.10.cs is built.
+#if ORIGINAL_DUPLICATE
         /// <summary>
         /// Escapa um valor de texto para ser incluído entre plicas numa instrução SQL
         /// </summary>
@@ -409,6 +410,7 @@ namespace AndroidImportService
             // O''Neil. A null value becomes an empty string.
             return Convert.ToString(valor).Replace("'", "''");
         }
+#endif
 
         /// <summary>
         /// MOSTRA VALORES DA FATURA

@@ -7,13 +7,12 @@ using HtmlAgilityPack;
 using System.Data.SqlClient;
 using System.Web;
 using System.Web.Services;
-using ElsifWsClientLib;
 
 
 
 namespace AndroidImportService
 {
-    public partial class CWelraNor
+    public partial class FenraTroGest
     {
         public decimal CalculoValObra(SqlConnection conn, string strObra, string strTipoPreco, string strProduto, decimal curQuant, decimal curDesc, decimal curCusto, decimal curIva, string strGDataIni, string strGDataFim, string strVendedor, decimal curImpostosSemIVA, decimal curIvaImpostos, string strAuto)
         {

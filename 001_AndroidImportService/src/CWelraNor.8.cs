@@ -5,7 +5,7 @@ using System.Text;
 
 namespace AndroidImportService
 {
-    public partial class CWelraNor
+    public partial class FenraTroGest
     {
         public Val_Msg_RET TipoEntidade_TipoMov(SqlConnection conn, string CliFor, string Entidade, string Tipo)
         {

@@ -8,7 +8,7 @@ using System.Windows.Forms;
 
 namespace AndroidImportService
 {
-    public partial class CWelraNor
+    public partial class FenraTroGest
     {
         /// <summary>
         /// Picks one bonus record for the warehouse, customer and product, then works out the bonus
@@ -483,7 +483,7 @@ namespace AndroidImportService
             return rst;
         }
         // Custos
-        public bool GetPMCusto_DevClientes(CWelraNor egest, SqlConnection connRead, SqlCommand cmdTrans, string strProduto, string strAfectaStk, ref decimal curPMCusto, bool blnActualizaFicha, decimal curQuantGravada)
+        public bool GetPMCusto_DevClientes(FenraTroGest egest, SqlConnection connRead, SqlCommand cmdTrans, string strProduto, string strAfectaStk, ref decimal curPMCusto, bool blnActualizaFicha, decimal curQuantGravada)
         {
             bool rst = false;
             decimal Stock = 0;

@@ -15,7 +15,7 @@ using Org.BouncyCastle.Crypto.Signers;
 
 namespace AndroidImportService
 {
-    public partial class CWelraNor
+    public partial class FenraTroGest
     {
          /// <summary>
          /// Inserts one stock movement line through the MeteNoMovPro procedure, using the

@@ -10,7 +10,6 @@ using System.IO.Compression;
 using System.Xml.XPath;
 using System.Timers;
 
-using ElsifWsClientLib;
 
 
 

@@ -5,24 +5,10 @@ using System.Windows.Forms;
 using System.Data.SqlClient;
 using SQLite = System.Data.SQLite;
 using System.ServiceModel;
-using AndroidImportService.EuroGest;
 using System.Data.SQLite;
 using System.Security.Cryptography;
 using System.Web;
 using System.Net.Http;
-using O2S.Components.PDF4NET.Graphics.Shapes.Charts.Wizard;
-using O2S.Components.PDF4NET.Graphics;
-using O2S.Components.PDF4NET.Graphics.Shapes.Charts;
-using O2S.Components.PDF4NET.Graphics.Shapes.Charts.Lines;
-using O2S.Components.PDF4NET.Graphics.Shapes.Charts.Bars;
-using O2S.Components.PDF4NET.Graphics.ShapeElements;
-using O2S.Components.PDF4NET.Graphics.Shapes.Charts.Pies;
-using O2S.Components.PDF4NET.Graphics.Fonts;
-using O2S.Components.PDF4NET.PDFFile;
-using O2S.Components.PDF4NET;
-using O2S.Components.PDF4NET.IO;
-using O2S.Components.PDF4NET.Graphics.Shapes.TableElements;
-using O2S.Components.PDF4NET.Graphics.Shapes;
 
 namespace AndroidImportService
 {

@@ -590,7 +590,7 @@ namespace AndroidImportService
 
                 //preencher hash de registo
                 string strRegisto = "";
-                this.GeraHash_REGISTO_CA(MainMod.assembly, Tipo, Numero, Ano, gstrVersaoAPP, gstrContribuinteEmpresa, out strRegisto);
+                GeraHash_REGISTO_CA(MainMod.assembly, Tipo, Numero, Ano, gstrVersaoAPP, gstrContribuinteEmpresa, out strRegisto);
 
                 // The command object is reused for the UPDATE and for the calls below. Clearing
                 // the parameters is needed because the insert's parameters would otherwise still

@@ -389,7 +389,10 @@ namespace AndroidImportService
             return retorno;
         }
 
+        // Repeat of the RSA part p: the copy in CWelraNor.11.cs is built.
+#if ORIGINAL_DUPLICATE
         public static string p;
+#endif
         
         internal static string efun_EncryptNovo(string toEnc, string p)
         {

@@ -6,7 +6,6 @@ using System.Data.SQLite;
 using System.Text;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
-using EuroLic;
 
 namespace AndroidImportService
 {

@@ -13,12 +13,15 @@ namespace AndroidImportService
     /// transaction) the caller supplies, except SaldoProduto_STR_PRC, which can open its own
     /// connection.
     /// </summary>
-    public class FenraTroGest
+    public partial class FenraTroGest
     {
+        // Repeat of m_connstrDB: the copy in CWelraNor.11.cs is built.
+#if ORIGINAL_DUPLICATE
         /// <summary>
         /// Used only by SaldoProduto_STR_PRC, and only when it is given no connection.
         /// </summary>
         private string m_connstrDB;
+#endif
 
         /// <summary>
         /// Inserts one MVO_Movimentos row for a verified product. It returns 1 when both statements

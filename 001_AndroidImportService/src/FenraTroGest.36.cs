@@ -18,8 +18,6 @@ using System.Windows.Forms;
 using System.Xml.Linq;
 using EncDec;
 using HtmlAgilityPack;
-using iText.Kernel.Pdf;
-using O2S.Components.PDF4NET;
 
 namespace AndroidImportService
 {

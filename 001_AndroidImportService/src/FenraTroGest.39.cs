@@ -6,7 +6,6 @@ using System.Data;
 using System.Windows.Forms;
 using System.Web;
 using System.Security.Cryptography;
-using ElsifWsClientLib;
 using System.Web.Configuration;
 using System.Xml.Serialization;
 

@@ -1,5 +1,3 @@
-using AesCryptography;
-using ElsifWsClientLib.WebRefDynamicsNAV;
 using HtmlAgilityPack;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
@@ -138,7 +136,7 @@ namespace AndroidImportService
             public string InverseQ = "";
             public string D = "";
         }
-        class TabDescontosArray
+        public class TabDescontosArray
         {
             public int zero;
             public int um;

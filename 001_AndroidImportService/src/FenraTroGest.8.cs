@@ -428,7 +428,7 @@ namespace AndroidImportService
             nvProdDesc1 = 0;
             nvProdDesc2 = 0;
             nvProdDesc3 = 0;
-            if (DescontosProQuant(connRead, cliente, produto, quantidade, out nvProdDesc1, out nvProdDesc2, out nvProdDesc3))
+            if (GET_DescontosProQuant(connRead, cliente, produto, quantidade, out nvProdDesc1, out nvProdDesc2, out nvProdDesc3, out _))
             {
                 Desc1Tab = nvProdDesc1;
                 Desc2Tab = nvProdDesc2;

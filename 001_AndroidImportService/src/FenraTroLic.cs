@@ -20,17 +20,17 @@ namespace AndroidImportService
         private System.Data.SqlClient.SqlConnection m_connTemp;
         private System.Data.SqlClient.SqlConnection m_connAPP;
 
-        private LicencasMan.Licenca_File m_Licenca;
+        protected LicencasMan.Licenca_File m_Licenca;
 
         private int mPropoeActLic = 0;
 
-        private string m_APPSQLServer = "";
-        private string m_APPSQLLogin = "";
-        private string m_APPSQLPassword = "";
+        protected string m_APPSQLServer = "";
+        protected string m_APPSQLLogin = "";
+        protected string m_APPSQLPassword = "";
         private string m_APPExeName = "";
         private bool m_APPSQLWinAuth = false;
 
-        private string m_AppID = "";
+        protected string m_AppID = "";
         private int m_mvNum = 0;
 
         private System.Timers.Timer tmrLicAlive;
@@ -52,6 +52,18 @@ namespace AndroidImportService
             tmrLicAlive = new System.Timers.Timer();
             tmrLicAlive.Elapsed += new System.Timers.ElapsedEventHandler(tmrLicAlive_Elapsed);
             tmrLicAlive.Interval = 30000;
+        }
+
+        // Database that holds the Licenca and LogAcesso tables, and the connection to it: EuroUpdates on the
+        // licence server here; CVerbaLic reads the Verba database instead.
+        protected virtual string LicencaDB()
+        {
+            return "EuroUpdates";
+        }
+
+        protected virtual string LicencaConnStr()
+        {
+            return ModTordaRexLic.get_connEuroUpdates();
         }
 
         public int Versao()
@@ -143,7 +155,7 @@ namespace AndroidImportService
         {
             bool resp = true;
             SqlConnection conn = new SqlConnection();
-            conn.ConnectionString = ModTordaRexLic.get_connEuroUpdates();
+            conn.ConnectionString = LicencaConnStr();
             try
             {
                 conn.Open();
@@ -175,7 +187,7 @@ namespace AndroidImportService
         {
             bool resp = true;
             SqlConnection conn = new SqlConnection();
-            conn.ConnectionString = ModTordaRexLic.get_connEuroUpdates();
+            conn.ConnectionString = LicencaConnStr();
             try
             {
                 conn.Open();
@@ -631,12 +643,12 @@ namespace AndroidImportService
             GC.Collect();
         }
 
-        private bool ReadLicenca()
+        protected bool ReadLicenca()
         {
             bool resp = false;
             try
             {
-                SqlConnection conn = new SqlConnection(ModTordaRexLic.get_connEuroUpdates());
+                SqlConnection conn = new SqlConnection(LicencaConnStr());
                 conn.Open();
                 SqlCommand cmd = new SqlCommand("Select Licenca from Licenca with (nolock) ", conn);
 
@@ -1100,7 +1112,7 @@ namespace AndroidImportService
             SqlCommand cmd = new SqlCommand();
             try
             {
-                conn.ConnectionString = ModTordaRexLic.get_connManual("euroupdates", serverL, loginL, passwordL, false);
+                conn.ConnectionString = ModTordaRexLic.get_connManual(LicencaDB(), serverL, loginL, passwordL, false);
                 conn.Open();
                 SqlCommand cmdLAI = new SqlCommand();
                 cmdLAI.Connection = conn;

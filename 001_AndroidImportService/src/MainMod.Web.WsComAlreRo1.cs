@@ -7,7 +7,7 @@ using System.Windows.Forms;
 
 namespace AndroidImportService
 {
-    public partial class CWelraNor
+    public partial class FenraTroGest
     {
       /// <summary>
       /// Returns the average unit cost of Produto up to Data, Armazem and NumRegisto when these are

@@ -4,7 +4,6 @@ using System.Text;
 using System.Data;
 using System.Data.SqlClient;
 using System.ServiceModel;
-using Interop.EncDec;
 using System.Data.SQLite;
 using HtmlAgilityPack;
 

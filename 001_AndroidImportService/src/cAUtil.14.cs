@@ -6,8 +6,6 @@ using System.Data.SqlClient;
 using System.Data.SQLite;
 using System.IO;
 using Ionic.Zip;
-using JalridorWeb;
-using AndroidImportService.CCS;
 
 namespace AndroidImportService
 {

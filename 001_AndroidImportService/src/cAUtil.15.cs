@@ -6,7 +6,7 @@ namespace AndroidImportService
     using System.Data.SQLite;
     using System;
 
-    public class cAUtil
+    public partial class cAUtil
     {
         /// <summary>
         /// Copies the stock of one product per warehouse, lot and variant from the ERP database

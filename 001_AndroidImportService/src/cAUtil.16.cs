@@ -1,11 +1,6 @@
 using System;
 using System.Windows.Forms;
 using System.Security.Cryptography;
-using O2S.Components.PDF4NET;
-using O2S.Components.PDF4NET.Graphics.Shapes;
-using O2S.Components.PDF4NET.Graphics;
-using O2S.Components.PDFRender4NET;
-using O2S.Components.PDF4NET.Graphics.Fonts;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Http;
 
@@ -323,6 +318,8 @@ namespace AndroidImportService
             return System.IO.Path.GetFileName(fn) + "|" + MainMod.GetFileLength(fn);
         }
 
+        // Repeat: the built IsInsideFolder is the one in cAUtil.21.cs (same test, also catches unresolvable paths).
+#if ORIGINAL_DUPLICATE
         /// <summary>
         /// True only when path resolves strictly below folder. The comparison ignores case, and the
         /// folder itself does not count.
@@ -341,6 +338,7 @@ namespace AndroidImportService
             // The length check excludes the folder itself, since its full path equals root.
             return full.Length > root.Length && full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
+#endif
 
         /// <summary>
         /// Creates the local database for stock counts with a single ProdutosRecolhaCF table. The

@@ -7,7 +7,6 @@ using System.Data.SQLite;
 using System.IO;
 using System.Xml.Serialization;
 using System.Security.Cryptography;
-using JasminWSService3;
 using System.Windows.Forms;
 
 

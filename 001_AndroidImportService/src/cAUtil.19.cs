@@ -659,6 +659,8 @@ namespace AndroidImportService
             return ret;
         }
 
+        // Repeat: the built FicheiroDentroDaPasta is the one in cAUtil.28.cs (it also takes a base path without a trailing separator).
+#if ORIGINAL_DUPLICATE
         private static bool FicheiroDentroDaPasta(string pasta, string ficheiro)
         {
             try
@@ -675,5 +677,6 @@ namespace AndroidImportService
                 return false;
             }
         }
+#endif
     }
 }

@@ -1,4 +1,3 @@
-using DocumentEncDec;
 using LicencasMan;
 using System;
 using System.Collections.Generic;
@@ -13,7 +12,10 @@ namespace AndroidImportService
 {
     public partial class cAUtil
     {
+        // Repeat: the built declaration of bgwLoadDB is in cAUtil.cs.
+#if ORIGINAL_DUPLICATE
         private BackgroundWorker bgwLoadDB;
+#endif
 
         public string AUtil_Transferencias(int pp, string Data, string Utilizador, string AssemblyKeyp, string s, string db, string u, string p, string db_filename, byte[] db_data, string sl, string ul, string pl, int ctrlexist)
         {

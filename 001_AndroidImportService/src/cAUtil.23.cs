@@ -14,8 +14,6 @@ using System.Data.Sql;
 using System.Data.SqlClient;
 using System.Data.SQLite;
 using Ionic.Zip;
-using ElsifWsClientLib;
-using O2S.Components.PDFRender4NET;
 
 namespace AndroidImportService
 {

@@ -6,7 +6,6 @@ using System.Data.SqlClient;
 using System.Data.SQLite;
 using System.Data;
 using System.IO;
-using ClientFuncLib;
 
 namespace AndroidImportService
 {

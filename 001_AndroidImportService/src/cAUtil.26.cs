@@ -1,4 +1,3 @@
-using EuroWS;
 using System;
 using System.Data;
 using System.Data.SQLite;
@@ -38,7 +37,7 @@ namespace AndroidImportService
 
                 // On success stmp is the SQLite connection string for the new file and filename is
                 // its path. On failure stmp starts with "exp_".
-                stmp = CriaDBAutil_OL_Tables(sqlconn, "recolhadoccli_ins_1_composicao", dbName, uid, out filename);
+                stmp = CriaDBAutil_OL_Tables(sqlconn, "recolhadoccli_ins_1_composicao", dbName, uid, ref filename);
                 if (stmp.StartsWith("exp_"))
                 {
                     if (stmp.ToLower() == "exp_exists")
@@ -103,7 +102,7 @@ namespace AndroidImportService
                 DataAcerto = "";
                 // DtHoraInicioCont is the start time of the customer's open document. It chooses
                 // which composition versions are valid below.
-                CWEG.GetDataHoraDocAberto(sqlconn, cliente, tipo, utilizador, out DtHoraInicioCont, out DataAcerto);
+                CWEG.GetDataHoraDocAberto(sqlconn, cliente, tipo, utilizador, ref DtHoraInicioCont, ref DataAcerto);
 
                 StringBuilder sb = new StringBuilder();
                 StringBuilder sb2 = new StringBuilder();
@@ -314,8 +313,8 @@ namespace AndroidImportService
 
                                     foreach (DataRow dblinha3 in DBT3.Rows)
                                     {
-                                        SQL2 = CWEG.VerLocalizacao(dblinha2["Codigo"].ToString(), wi, "", false, true, sqlconn);
-                                        tmpSaldo = CWEG.SaldoProduto_STR_PRC(dblinha2["Codigo"].ToString(), wi, SQL2, dblinha3["Lote"].ToString(), "", "", "", "", "", "", "", "", "", "");
+                                        SQL2 = CWEG.VerLocalizacao(dblinha2["Codigo"].ToString(), wi, "", false, true, sqlconn, "");
+                                        tmpSaldo = CWEG.SaldoProduto_STR_PRC(dblinha2["Codigo"].ToString(), wi, SQL2, dblinha3["Lote"].ToString(), "", "", "", "", "", "", "", "", "", "", false);
 
                                         // Batches with no stock, or with a blank batch code, are
                                         // skipped and take nothing.
@@ -352,7 +351,7 @@ namespace AndroidImportService
 
                                             sqlitecmd.Parameters["@CtrlLote"].Value = "Sim";
 
-                                            tmpSaldo = CWEG.SaldoProduto_STR_PRC(dblinha2["Codigo"].ToString(), wi, SQL2, dblinha3["Lote"].ToString(), "", "", "", "", "", "", "", "", "", "");
+                                            tmpSaldo = CWEG.SaldoProduto_STR_PRC(dblinha2["Codigo"].ToString(), wi, SQL2, dblinha3["Lote"].ToString(), "", "", "", "", "", "", "", "", "", "", false);
                                             sqlitecmd.Parameters["@Existencia"].Value = tmpSaldo;
 
                                             sqlitecmd.Parameters["@DataFabrico"].Value = dblinha3["DataFabrico"];
@@ -417,7 +416,7 @@ namespace AndroidImportService
                                     string st5;
                                     // The location is looked up for the kit product, and the stock
                                     // below is read at that location for the component.
-                                    st5 = CWEG.VerLocalizacao(produto, wi, "", false, true, sqlconn);
+                                    st5 = CWEG.VerLocalizacao(produto, wi, "", false, true, sqlconn, "");
                                     sqlitecmd.Parameters["@Localizacao"].Value = st5;
 
 
@@ -429,7 +428,7 @@ namespace AndroidImportService
 
 
 
-                                    tmpSaldo = CWEG.SaldoProduto_STR_PRC(dblinhatect["ProdutoComp"].ToString(), wi, st5, "", "", "", "", "", "", "", "", "", "", "");
+                                    tmpSaldo = CWEG.SaldoProduto_STR_PRC(dblinhatect["ProdutoComp"].ToString(), wi, st5, "", "", "", "", "", "", "", "", "", "", "", false);
                                     sqlitecmd.Parameters["@Existencia"].Value = tmpSaldo;
 
                                     sqlitecmd.Parameters["@DataFabrico"].Value = "";
@@ -530,7 +529,7 @@ namespace AndroidImportService
                 stmp = "";
 
                 // This retries on "exp_exists" in the same way as the method above.
-                stmp = CriaDBAutil_OL_Tables(sqlconn, "recolhadoccli_editar", dbName, uid, out filename);
+                stmp = CriaDBAutil_OL_Tables(sqlconn, "recolhadoccli_editar", dbName, uid, ref filename);
                 if (stmp.StartsWith("exp_"))
                 {
                     if (stmp.ToLower() == "exp_exists")

@@ -1,4 +1,3 @@
-using CSDBVersion;
 using System;
 using System.Linq;
 using System.Windows.Forms;
@@ -8,7 +7,6 @@ using System.Data.SqlClient;
 using System.Web.Configuration;
 using System.Data.SQLite;
 using System.Data;
-using ElsifWsClientLib;
 
 namespace AndroidImportService
 {

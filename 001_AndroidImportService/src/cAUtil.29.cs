@@ -8,7 +8,7 @@ using System.Data.SqlClient;
 
 namespace AndroidImportService
 {
-    public class cAUtil
+    public partial class cAUtil
     {
         /// <summary>
         /// Resolves both paths to absolute form before comparing, so relative segments and mixed
@@ -63,7 +63,7 @@ namespace AndroidImportService
             // content is what gets read.
             MainMod.LimpaPlicasInSQLiteDB(db_file, "", "");
 
-            CWelraNor objgest = new CWelraNor { };
+            FenraTroGest objgest = new FenraTroGest { };
             objgest.Init(s, db, u, p, utilizador, "");
 
             SQLiteConnection objSQLites = new SQLiteConnection(MainMod.ConnStrDB(db_file));

@@ -8,16 +8,16 @@ using System.Text;
 
 namespace AndroidImportService
 {
-    public class cAUtil
+    public partial class cAUtil
     {
         #region Produtos inventario
 
-        public string ProdutosInventario_InsertRegistos(SqlConnection connSQL, SQLiteConnection connSQLite, CWelraNor alrero, string listaarmazens, string localizacao, string grupo, string familia, string subfamilia, string produto)
+        public string ProdutosInventario_InsertRegistos(SqlConnection connSQL, SQLiteConnection connSQLite, FenraTroGest alrero, string listaarmazens, string localizacao, string grupo, string familia, string subfamilia, string produto)
         {
             return ProdutosInventario_InsertRegistos(connSQL, connSQLite, alrero, listaarmazens, localizacao, grupo, familia, subfamilia, produto, "", "");
         }
 
-        public string ProdutosInventario_InsertRegistos(SqlConnection connSQL, SQLiteConnection connSQLite, CWelraNor alrero, string listaarmazens, string localizacao, string grupo, string familia, string subfamilia, string produto, string innerprod, string whereprod)
+        public string ProdutosInventario_InsertRegistos(SqlConnection connSQL, SQLiteConnection connSQLite, FenraTroGest alrero, string listaarmazens, string localizacao, string grupo, string familia, string subfamilia, string produto, string innerprod, string whereprod)
         {
             ProdutosInventario_UpdateDB(connSQL);
 

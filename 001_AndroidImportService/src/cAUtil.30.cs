@@ -8,14 +8,6 @@ using System.IO;
 using System.Text;
 using System.ServiceModel;
 
-using GlobalSettings;
-using CommonGeral;
-using Loja;
-using Produto;
-using Documentos;
-using Seguranca;
-using Compras;
-using Ficheiros;
 using LicencasMan;
 
 #endregion

@@ -57,7 +57,7 @@ namespace AndroidImportService
                 //########################################################################################
                 if (args.listatab.Contains(";movconferencia_config;")) 
                 {
-                    CSQLSQLite.SQLiteBulkInsert(cn, cnLite, "Select * from MovConferencia_Config", "MovConferencia_Config");
+                    CSQLSQLite.SQLiteBulkInsert(cn, cnLite, "Select * from MovConferencia_Config", "MovConferencia_Config", "", "");
                 }
                 //#########################################################################################
                 //##
@@ -72,7 +72,7 @@ namespace AndroidImportService
 
                     String sql = String.Format("Select movconferencia.* from movconferencia {0}\r\n{1}", strWI, strW);
 
-                    CSQLSQLite.SQLiteBulkInsert(cn, cnLite, sql, "MovConferencia");
+                    CSQLSQLite.SQLiteBulkInsert(cn, cnLite, sql, "MovConferencia", "", "");
 
                 }
 
@@ -98,7 +98,7 @@ namespace AndroidImportService
                     sbsql.Append(strWI);
                     sbsql.Append(strW);
 
-                    CSQLSQLite.SQLiteBulkInsert(cn, cnLite, sbsql.ToString(), "Clientes");
+                    CSQLSQLite.SQLiteBulkInsert(cn, cnLite, sbsql.ToString(), "Clientes", "", "");
 
                     sbsql = new StringBuilder();
 
@@ -111,7 +111,7 @@ namespace AndroidImportService
                         sbsql.AppendLine("Where TabGrupoCli.Codigo = TabGrupoCli.Codigo");
                     sbsql.AppendLine(strW);
 
-                    CSQLSQLite.SQLiteBulkInsert(cn, cnLite, sbsql.ToString(), "TabGrupoCli");
+                    CSQLSQLite.SQLiteBulkInsert(cn, cnLite, sbsql.ToString(), "TabGrupoCli", "", "");
 
                     sbsql = new StringBuilder();
 
@@ -124,7 +124,7 @@ namespace AndroidImportService
                         sbsql.AppendLine("Where TabFamCli.Codigo = TabFamCli.Codigo");
                     sbsql.AppendLine(strW);
 
-                    CSQLSQLite.SQLiteBulkInsert(cn, cnLite, sbsql.ToString(), "TabFamCli");
+                    CSQLSQLite.SQLiteBulkInsert(cn, cnLite, sbsql.ToString(), "TabFamCli", "", "");
 
                     sbsql = new StringBuilder();
 
@@ -137,7 +137,7 @@ namespace AndroidImportService
                         sbsql.AppendLine("Where TabSubFamCli.Codigo = TabSubFamCli.Codigo");
                     sbsql.AppendLine(strW);
 
-                    CSQLSQLite.SQLiteBulkInsert(cn, cnLite, sbsql.ToString(), "TabSubFamCli");
+                    CSQLSQLite.SQLiteBulkInsert(cn, cnLite, sbsql.ToString(), "TabSubFamCli", "", "");
 
                     //#######
                     //## Criar as Moradas dos Clientes
@@ -151,7 +151,7 @@ namespace AndroidImportService
                     sbsql.Append(strWI);
                     sbsql.Append(strW);
 
-                    CSQLSQLite.SQLiteBulkInsert(cn, cnLite, sbsql.ToString(), "ClientesMoradas");
+                    CSQLSQLite.SQLiteBulkInsert(cn, cnLite, sbsql.ToString(), "ClientesMoradas", "", "");
 
 
                 }
@@ -176,7 +176,7 @@ namespace AndroidImportService
                     sbsql.Append(strWI);
                     sbsql.Append(strW);
 
-                    CSQLSQLite.SQLiteBulkInsert(cn, cnLite, sbsql.ToString(), "MovCliente");
+                    CSQLSQLite.SQLiteBulkInsert(cn, cnLite, sbsql.ToString(), "MovCliente", "", "");
 
                 }
 
@@ -193,7 +193,7 @@ namespace AndroidImportService
                     sbsql.AppendLine("Select Codigo, Login ");
                     sbsql.AppendLine("From Utilizador ");
 
-                    CSQLSQLite.SQLiteBulkInsert(cn, cnLite, sbsql.ToString(), "Utilizador");
+                    CSQLSQLite.SQLiteBulkInsert(cn, cnLite, sbsql.ToString(), "Utilizador", "", "");
                 }
 
                 //#########################################################################################
@@ -220,7 +220,7 @@ namespace AndroidImportService
                     sbsql.Append(strWI);
                     sbsql.Append(strW);
 
-                    CSQLSQLite.SQLiteBulkInsert(cn, cnLite, sbsql.ToString(), "MovProduto");
+                    CSQLSQLite.SQLiteBulkInsert(cn, cnLite, sbsql.ToString(), "MovProduto", "", "");
 
 
                     strW = getWhereInnersFromPars(listawhere, "movprodutooutrosdados");
@@ -233,7 +233,7 @@ namespace AndroidImportService
                     sbsql.Append(strWI);
                     sbsql.Append(strW);
 
-                    CSQLSQLite.SQLiteBulkInsert(cn, cnLite, sbsql.ToString(), "MovProdutoOutrosDados");
+                    CSQLSQLite.SQLiteBulkInsert(cn, cnLite, sbsql.ToString(), "MovProdutoOutrosDados", "", "");
                     
                 }
                 //#########################################################################################
@@ -269,7 +269,7 @@ namespace AndroidImportService
                     sbsql.Append(strWI);
                     sbsql.Append(strW);
 
-                    CSQLSQLite.SQLiteBulkInsert(cn, cnLite, sbsql.ToString(), "ProdutosCodigosBarras");
+                    CSQLSQLite.SQLiteBulkInsert(cn, cnLite, sbsql.ToString(), "ProdutosCodigosBarras", "", "");
                 }
                 //#########################################################################################
                 //##
@@ -485,7 +485,7 @@ namespace AndroidImportService
                     sbsql.AppendLine(strWI);
                     sbsql.AppendLine(strW);
 
-                   CSQLSQLite.SQLiteBulkInsert(cn, cnLite, sbsql.ToString(), "Obras");
+                   CSQLSQLite.SQLiteBulkInsert(cn, cnLite, sbsql.ToString(), "Obras", "", "");
 
                 }
 

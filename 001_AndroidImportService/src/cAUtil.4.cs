@@ -4,15 +4,11 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Windows.Forms;
 using System.Data.SQLite;
-using Eurogest_Comms;
-using EuroLib.Comms;
-using Eurogest_dotnet;
-using Eurogest_dotnet.ElsifCloud;
 using System.Drawing.Imaging;
 
 namespace AndroidImportService
 {
-    public class cAUtil
+    public partial class cAUtil
     {
         /// <summary>
         /// Copies stock-count lines from the SQL Server stock tables into the SQLite

@@ -7,7 +7,6 @@ using System.Web.Script.Serialization;
 using System.Security.Cryptography;
 using System.Data.SqlClient;
 using System.Windows.Forms;
-using ElsifWsClientLib;
 using System.Text;
 using System.IO.Compression;
 

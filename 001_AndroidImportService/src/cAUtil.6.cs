@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Text;
-using GlobalPowerShell;
 using System.Data.SqlClient;
 using System.Data.SQLite;
 using System.Data;

@@ -8,7 +8,7 @@ using System.Text;
 
 namespace AndroidImportService
 {
-    public class cAUtil
+    public partial class cAUtil
     {
         /// <summary>
         /// Builds a new SQLite file for one device session and creates only the tables that the

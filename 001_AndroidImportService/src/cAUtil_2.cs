@@ -14,8 +14,11 @@ using System.Web;
 namespace AndroidImportService {
   public partial class cAUtil {
 
+    // Repeat: the built declarations of bgwLoadDB and tmrCheck_AUTIL_LockUser are in cAUtil.cs.
+#if ORIGINAL_DUPLICATE
     private System.ComponentModel.BackgroundWorker bgwLoadDB;
     private System.Timers.Timer tmrCheck_AUTIL_LockUser;
+#endif
 
     public string SQLToSQLite_AUtilTempTransf(string i_pp, string i_ser, string i_db, string i_l, string i_p, string envelope) {
       if (i_pp != "142536") return ("exp_" + "invalid");

@@ -3,7 +3,6 @@ using System.Data.SqlClient;
 using System.Data;
 using System.Text;
 using System;
-using PDFPrinting;
 
 namespace AndroidImportService
 {

@@ -1,4 +1,3 @@
-using AndroidImportService.DataSetAndroidTableAdapters;
 using System;
 using System.Linq;
 using System.Text;

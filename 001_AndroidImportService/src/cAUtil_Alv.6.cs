@@ -49,7 +49,7 @@ namespace AndroidImportService
             bool ClientProductMovimented = MainMod.MovimentaProdutoCliente(connRead, cliente, produto);
             connRead.Close();
             #region Verifica se o produto é multi INP
-            string cpFam = "", cpSubFam = "", cpGama = "", cpRoupagem = "", cpComp = "", cpCor = "", cpTam = "", strMsg = "";
+            string cpFam = "", cpSubFam = "", cpGama = "", cpRoupagem = "", cpComp = "", cpCor = "", cpTam = "", strMsg = "", cpForn = "";
             bool usarGuardarCodigoLeitor = false;
             int qtyCodigoLeitor = 0;
             decimal lngMultFactor = 0;
@@ -57,7 +57,7 @@ namespace AndroidImportService
             // code, so this step must stay ahead of all reads on produto.
             if (produto.Trim().Length > 0)
             {
-                produto = FenraTroGest.ConverteCodigoProduto654321(sqlServer, dbName, uid, pwd, produto, ref cpFam, ref cpSubFam, ref cpGama, ref cpRoupagem, ref cpComp, ref cpCor, ref cpTam, ref strMsg, ref usarGuardarCodigoLeitor, ref qtyCodigoLeitor, ref lngMultFactor);
+                produto = FenraTroGest.ConverteCodigoProduto654321(sqlServer, dbName, uid, pwd, produto, ref cpFam, ref cpSubFam, ref cpGama, ref cpRoupagem, ref cpComp, ref cpCor, ref cpTam, ref strMsg, ref cpForn, ref usarGuardarCodigoLeitor, ref qtyCodigoLeitor, ref lngMultFactor);
             }
 
             #endregion

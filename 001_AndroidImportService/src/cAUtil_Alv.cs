@@ -7,7 +7,7 @@ using SqlDataAdapter = System.Data.SqlClient.SqlDataAdapter;
 
 namespace AndroidImportService
 {
-    class cAUtil_Alv
+    partial class cAUtil_Alv
     {
 
         //-----Devolucoes Web-------

@@ -9,7 +9,6 @@ using System.Data.SQLite;
 using System.IO;
 
 
-using SBSXBRLFilesParser;
 using System.ComponentModel;
 
 namespace AndroidImportService

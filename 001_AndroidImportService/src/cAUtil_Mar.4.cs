@@ -111,7 +111,7 @@ namespace AndroidImportService
                 List<int> NumRegistos = new List<int>();
                 List<string> Identifica = new List<string>();
 
-                CWelraNor GetData = new CWelraNor();
+                FenraTroGest GetData = new FenraTroGest();
                 GetData.Init(i_ser, i_db, i_l, i_p, util, "");
                 // The server date is used both for the posted remainder lines and as DataAUtil.
                 string ThisData = GetData.GetServerData(Conn, false);

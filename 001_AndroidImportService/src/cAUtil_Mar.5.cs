@@ -19,9 +19,12 @@ using SQLite = System.Data.SQLite;
 
 namespace AndroidImportService
 {
-    public class cAUtil_Mar
+    public partial class cAUtil_Mar
     {
+        // Repeat: the built declaration of tmrCheck_AUTIL_LockProcesso is in cAUtil_Mar.cs.
+#if ORIGINAL_DUPLICATE
         System.Timers.Timer tmrCheck_AUTIL_LockProcesso;
+#endif
 
         public string AUtil_OL_LockProcesso(string sqlServer, string dbName, string uid, string pwd
             , string opcao, string chaveProcesso)
@@ -304,13 +307,13 @@ namespace AndroidImportService
 
             if (listatab.Contains(";transferenciasabertas;"))
             {
-                comd.CommandText = CSQLSQLite.SQLTable_To_SQLiteCreateScript(connSQL, "TransferenciasAbertas");
+                comd.CommandText = CSQLSQLite.SQLTable_To_SQLiteCreateScript(connSQL, "TransferenciasAbertas", "", "");
                 comd.ExecuteNonQuery();
             }
 
             if (listatab.Contains(";formovenc;"))
             {
-                comd.CommandText = CSQLSQLite.SQLTable_To_SQLiteCreateScript(connSQL, "ForMovEnc", ", ContaRecsPendentes integer null");
+                comd.CommandText = CSQLSQLite.SQLTable_To_SQLiteCreateScript(connSQL, "ForMovEnc", ", ContaRecsPendentes integer null", "");
                 comd.ExecuteNonQuery();
             }
             
@@ -321,13 +324,13 @@ namespace AndroidImportService
             
             if (listatab.Contains(";forlinenc;"))
             {
-                comd.CommandText = CSQLSQLite.SQLTable_To_SQLiteCreateScript(connSQL, "ForLinEnc");
+                comd.CommandText = CSQLSQLite.SQLTable_To_SQLiteCreateScript(connSQL, "ForLinEnc", "", "");
                 comd.ExecuteNonQuery();
             }
 
             if (listatab.Contains(";configenc;"))
             {
-                comd.CommandText = CSQLSQLite.SQLTable_To_SQLiteCreateScript(connSQL, "ConfigEnc");
+                comd.CommandText = CSQLSQLite.SQLTable_To_SQLiteCreateScript(connSQL, "ConfigEnc", "", "");
                 comd.ExecuteNonQuery();
             }
             
@@ -352,7 +355,7 @@ namespace AndroidImportService
                 sSQL.AppendLine(whereinner);
                 sSQL.AppendLine(wherewhere);
 
-                CSQLSQLite.SQLiteBulkInsert(connSQL, connSQLite, sSQL.ToString(), "TransferenciasAbertas");
+                CSQLSQLite.SQLiteBulkInsert(connSQL, connSQLite, sSQL.ToString(), "TransferenciasAbertas", "", "");
             }
 
             if (pars.listatab.Contains(";formovenc;"))
@@ -366,7 +369,7 @@ namespace AndroidImportService
                 sSQL.AppendLine(whereinner);
                 sSQL.AppendLine(wherewhere);
 
-                CSQLSQLite.SQLiteBulkInsert(connSQL, connSQLite, sSQL.ToString(), "ForMovEnc");
+                CSQLSQLite.SQLiteBulkInsert(connSQL, connSQLite, sSQL.ToString(), "ForMovEnc", "", "");
             }
 
             if (pars.listatab.Contains(";fornece;"))
@@ -387,7 +390,7 @@ namespace AndroidImportService
                 sSQL.AppendLine(whereinner);
                 sSQL.AppendLine(wherewhere);
 
-                CSQLSQLite.SQLiteBulkInsert(connSQL, connSQLite, sSQL.ToString(), "forlinenc");
+                CSQLSQLite.SQLiteBulkInsert(connSQL, connSQLite, sSQL.ToString(), "forlinenc", "", "");
             }
 
             if (pars.listatab.Contains(";configenc;"))
@@ -401,7 +404,7 @@ namespace AndroidImportService
                 sSQL.AppendLine(whereinner);
                 sSQL.AppendLine(wherewhere);
 
-                CSQLSQLite.SQLiteBulkInsert(connSQL, connSQLite, sSQL.ToString(), "configenc");
+                CSQLSQLite.SQLiteBulkInsert(connSQL, connSQLite, sSQL.ToString(), "configenc", "", "");
             }
         }
 
@@ -601,7 +604,7 @@ namespace AndroidImportService
                             if(TR_RegistaMVO==1)
                             {
                                 int pc = MainMod.drint(MainMod.GetFieldValue(ssql_cmd, String.Format("Select ControloMVO from Produtos Where Codigo='{0}'", sdr["Produto"].ToString().Replace("'", "''"))));
-                                CWelraNor welranor = new CWelraNor();
+                                FenraTroGest welranor = new FenraTroGest();
                                 welranor.Init(i_ser, i_db, i_l, i_p, util, "");
                                 if (welranor.MVO_ProdutoComControlo(ssql_conn, ssql_trans, sdr["Produto"].ToString(), "", "", "", pc, "", "", ""))
                                 {

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Data.SqlTypes;
 using System.Data.SqlClient;
-using EncryptDecryptPlugin;
 using System.IO;
 using System.Data.SQLite;
 using System.Text;
@@ -19,7 +18,7 @@ namespace AndroidImportService
     /// base64; on any failure the returned text starts with "exp_" followed by the error message
     /// instead.
     /// </summary>
-    public class cAUtil_Mar
+    public partial class cAUtil_Mar
     {
 
         /// <summary>
@@ -268,7 +267,7 @@ namespace AndroidImportService
 
                 try
                 {
-                    CWelraNor objDALTorderia = new CWelraNor();
+                    FenraTroGest objDALTorderia = new FenraTroGest();
                     objDALTorderia.Init(sqlServer, dbName, uid, pwd, utilizador, "");
 
                     SqlDataReader sqlReader = sqlQuery.ExecuteReader();

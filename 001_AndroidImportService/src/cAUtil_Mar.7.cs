@@ -4,16 +4,14 @@ using System.IO;
 using System.Text;
 using System.Data.SqlClient;
 using System.Data;
-using AndroidImportService.cArmazemWs;
 using System.Data.SQLite;
-using ElsifWsClientLib;
 namespace AndroidImportService
 {
     /// <summary>
     /// Copies company settings, user defaults, warehouses, locations and selected document types
     /// from SQL Server into a new SQLite file, which is sent back as Base64.
     /// </summary>
-    public class cAUtil_Mar
+    public partial class cAUtil_Mar
     {
         
         /// <summary>

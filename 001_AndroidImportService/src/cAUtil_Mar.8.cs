@@ -1,8 +1,5 @@
 using AndroidImportService;
-using Obritia.EuroTools;
 using HtmlAgilityPack;
-using Interop.EncDec;
-using O2S.Components.PDF4NET;
 using System;
 using System.Data;
 using System.Data.SqlClient;
@@ -14,7 +11,6 @@ using System.Net.Security;
 using System.ServiceModel;
 using System.Text;
 using System.Windows.Forms;
-using O2S.Components.PDFRender4NET;
 using System.Diagnostics.Eventing.Reader;
 
 namespace AndroidImportService

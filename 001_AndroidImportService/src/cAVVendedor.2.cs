@@ -217,7 +217,7 @@ namespace AndroidImportService
                 string nwDataAltIva = CVerba.GetDataAltIva(cmd);
                 // The extra columns stamp the local copy with the export date, the export time and
                 // the VAT change date.
-                CSQLSQLite.SQLiteBulkInsert(cnss, cn, string.Format("Select * from ConfiguraExportVendedores with (nolock) Where Vendedor='{0}'", SqlLiteral(vendedor)), "ConfiguraExportVendedores", _Aux: ",DataUltExport,HoraUltExport,DataAltIva", _Aux2: string.Format(",'{0}', '{1}', '{2}'", timeNow, hourNow, nwDataAltIva));
+                CSQLSQLite.SQLiteBulkInsert(cnss, cn, string.Format("Select * from ConfiguraExportVendedores with (nolock) Where Vendedor='{0}'", SqlLiteral(vendedor)), "ConfiguraExportVendedores", addfields_sql: ",DataUltExport,HoraUltExport,DataAltIva", addfieldsdefvalues_sql: string.Format(",'{0}', '{1}', '{2}'", timeNow, hourNow, nwDataAltIva));
                 cmdLite.CommandText = string.Format("Select * from ConfiguraExportVendedores Where Vendedor=@vendedor", vendedor);
                 cmdLite.Parameters.Clear();
                 cmdLite.Parameters.Add("@vendedor", DbType.String).Value = vendedor;
@@ -399,7 +399,7 @@ namespace AndroidImportService
             try
             {
                 // RegistoServer 1 marks rows that came from the server.
-                CSQLSQLite.SQLiteBulkInsert(cnss, cn, string.Format("Select Clientes.* from Clientes with (nolock) inner join  {0} as FiltroCli on  FiltroCli.Codigo = Clientes.Codigo ", querySmall), "Clientes", _Aux: ",RegistoServer", _Aux2: ",1");
+                CSQLSQLite.SQLiteBulkInsert(cnss, cn, string.Format("Select Clientes.* from Clientes with (nolock) inner join  {0} as FiltroCli on  FiltroCli.Codigo = Clientes.Codigo ", querySmall), "Clientes", addfields_sql: ",RegistoServer", addfieldsdefvalues_sql: ",1");
             }
             catch (Exception ex)
             {
@@ -534,9 +534,9 @@ namespace AndroidImportService
                 strSQL.Append("Select * ");
                 strSQL.Append("From Produtos with (nolock) ");
                 strSQL.Append("Where NumRegisto>0 ");
-                // Photos are copied as blobs. The named argument onNullRaiseErr false is passed
-                // for this table.
-                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "Produtos", _BlobFld: "foto;", onNullRaiseErr: false);
+                // Photos are copied as blobs: the destination column's BLOB type sets the
+                // parameter type, and a NULL photo is written as NULL.
+                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "Produtos", "", "");
             }
             catch (Exception ex)
             {
@@ -653,7 +653,7 @@ namespace AndroidImportService
                 strSQL.Append(" from TabPostal");
                 strSQL.Append(" Inner Join ClientesMoradas on ClientesMoradas.CodPost = TabPostal.Codigo ");
                 strSQL.Append(" Order by Codigo");
-                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "TabPostal", _Aux: ", RegistoServer", _Aux2: ",1 ");
+                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "TabPostal", addfields_sql: ", RegistoServer", addfieldsdefvalues_sql: ",1 ");
             }
             catch (Exception ex)
             {
@@ -990,7 +990,7 @@ namespace AndroidImportService
             strSQL.AppendFormat(" and MovCliente.Tipo <> '{0}' ", SqlLiteral(LastGuiaTipo));
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "MovCliente", _Aux: ", RegistoServer, SoParaAtrib", _Aux2: ", 1, 0");
+                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "MovCliente", addfields_sql: ", RegistoServer, SoParaAtrib", addfieldsdefvalues_sql: ", 1, 0");
             }
             catch (Exception ex)
             {
@@ -1016,7 +1016,7 @@ namespace AndroidImportService
             strSQL.Append(" and Afecta <> 'NA' and Left(Afecta,1) <> 'S' ");
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "MovCliente", _Aux: ", RegistoServer, SoParaAtrib", _Aux2: ", 1, 1");
+                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "MovCliente", addfields_sql: ", RegistoServer, SoParaAtrib", addfieldsdefvalues_sql: ", 1, 1");
             }
             catch (Exception ex)
             {
@@ -1385,7 +1385,7 @@ namespace AndroidImportService
             strSQL.AppendFormat(" and MovProduto.Numero <> '' ");
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "MovProduto", _Aux: ", RegistoServer", _Aux2: ", 1");
+                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "MovProduto", addfields_sql: ", RegistoServer", addfieldsdefvalues_sql: ", 1");
             }
             catch (Exception ex)
             {
@@ -2408,7 +2408,7 @@ namespace AndroidImportService
             strSQL.AppendFormat(" Where MovProduto.Aplic='FC' and MovProduto.Data >='{0}' and MovProduto.Tipo <> '{1}'", dtXi, SqlLiteral(LastGuiaTipo));
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "MovProdutoOutrosDados", _Aux: ", RegistoServer", _Aux2: ", 1");
+                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "MovProdutoOutrosDados", addfields_sql: ", RegistoServer", addfieldsdefvalues_sql: ", 1");
             }
             catch (Exception ex)
             {
@@ -2473,7 +2473,7 @@ namespace AndroidImportService
             strSQL.AppendFormat(" Where MovCliente.Tipo='{0}' and MovCliente.Numero='{1}' and MovCliente.Ano = '{2}'", SqlLiteral(LastGuiaTipo), SqlLiteral(LastGuiaNum), SqlLiteral(LastGuiaAno));
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "MovCliente", _Aux: ", RegistoServer, SoParaAtrib", _Aux2: ", 1, 0");
+                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "MovCliente", addfields_sql: ", RegistoServer, SoParaAtrib", addfieldsdefvalues_sql: ", 1, 0");
             }
             catch (Exception ex)
             {
@@ -2498,7 +2498,7 @@ namespace AndroidImportService
             strSQL.AppendFormat(" Where MovProduto.Aplic='FC' and MovProduto.Tipo='{0}' and MovProduto.Numero='{1}' and MovProduto.Ano = '{2}'", SqlLiteral(LastGuiaTipo), SqlLiteral(LastGuiaNum), SqlLiteral(LastGuiaAno));
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "MovProduto", _Aux: ", RegistoServer", _Aux2: ", 1");
+                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "MovProduto", addfields_sql: ", RegistoServer", addfieldsdefvalues_sql: ", 1");
             }
             catch (Exception ex)
             {
@@ -2525,7 +2525,7 @@ namespace AndroidImportService
             strSQL.AppendFormat(" Where DadosTransporte.Tipo='{0}' and DadosTransporte.Numero='{1}' and DadosTransporte.Ano = '{2}'", SqlLiteral(LastGuiaTipo), SqlLiteral(LastGuiaNum), SqlLiteral(LastGuiaAno));
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "DadosTransporte", _Aux: ", RegistoServer", _Aux2: ", 1");
+                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "DadosTransporte", addfields_sql: ", RegistoServer", addfieldsdefvalues_sql: ", 1");
             }
             catch (Exception ex)
             {
@@ -2546,7 +2546,7 @@ namespace AndroidImportService
             strSQL.AppendFormat(" Where MovProduto.Aplic='FC' and MovProduto.Tipo='{0}' and MovProduto.Numero='{1}' and MovProduto.Ano = '{2}'", SqlLiteral(LastGuiaTipo), SqlLiteral(LastGuiaNum), SqlLiteral(LastGuiaAno));
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "MovProdutoOutrosDados", _Aux: ", RegistoServer", _Aux2: ", 1");
+                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "MovProdutoOutrosDados", addfields_sql: ", RegistoServer", addfieldsdefvalues_sql: ", 1");
             }
             catch (Exception ex)
             {
@@ -2566,7 +2566,7 @@ namespace AndroidImportService
             strSQL.AppendFormat(" Where  ImpostosMovProduto.Tipo='{0}' and ImpostosMovProduto.Numero='{1}' and ImpostosMovProduto.Ano = '{2}'", SqlLiteral(LastGuiaTipo), SqlLiteral(LastGuiaNum), SqlLiteral(LastGuiaAno));
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "ImpostosMovProduto", _Aux: ", RegistoServer", _Aux2: ", 1");
+                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "ImpostosMovProduto", addfields_sql: ", RegistoServer", addfieldsdefvalues_sql: ", 1");
             }
             catch (Exception ex)
             {
@@ -2586,7 +2586,7 @@ namespace AndroidImportService
             strSQL.AppendFormat(" Where ImpostosMovTerceiro.Tipo='{0}' and ImpostosMovTerceiro.Numero='{1}' and ImpostosMovTerceiro.Ano = '{2}'", SqlLiteral(LastGuiaTipo), SqlLiteral(LastGuiaNum), SqlLiteral(LastGuiaAno));
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "ImpostosMovTerceiro", _Aux: ", RegistoServer", _Aux2: ", 1");
+                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "ImpostosMovTerceiro", addfields_sql: ", RegistoServer", addfieldsdefvalues_sql: ", 1");
             }
             catch (Exception ex)
             {

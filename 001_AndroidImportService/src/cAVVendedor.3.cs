@@ -6,7 +6,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Data.SQLite;
 using System.Windows.Forms;
-using VendasDLL;
 
 namespace AndroidImportService
 {

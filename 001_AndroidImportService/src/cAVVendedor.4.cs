@@ -9,7 +9,7 @@ using System.Web;
 
 namespace AndroidImportService
 {
-    public class cAVVendedor
+    public partial class cAVVendedor
     {
         /// <summary>
         /// Runs in two passes, first over MovCliente and then over MovEnc. A local record is

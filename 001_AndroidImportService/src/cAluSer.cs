@@ -1,13 +1,10 @@
 using System;
-using ClassFuncoesSincronizacao;
-using EuroObjects;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.ComponentModel;
 using System.Text;
 using System.IO;
-using ClassLojaWeb;
 using System.Data.SQLite;
 
 namespace AndroidImportService

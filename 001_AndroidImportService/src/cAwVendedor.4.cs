@@ -8,7 +8,7 @@ using System.Text;
 
 namespace AndroidImportService
 {
-    public class cAwVendedor
+    public partial class cAwVendedor
     {
         /// <summary>
         /// Builds a new SQLite file for one device and returns its connection text, or a message

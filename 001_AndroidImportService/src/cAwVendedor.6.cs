@@ -10,7 +10,7 @@ using System.Data.SqlClient;
 
 namespace AndroidImportService
 {
-    public class cAwVendedor
+    public partial class cAwVendedor
     {
         /// <summary>
         /// Builds the device's export database for one salesperson (utilizador). It copies
@@ -24,7 +24,7 @@ namespace AndroidImportService
             string lRetVal = "";
             // Init has to run before AWVendedor_GeraGTR, GetDataAltIva and SaldoProduto_STR_PRC
             // are called on this instance further down.
-            CWelraNor welraNor = new CWelraNor();
+            FenraTroGest welraNor = new FenraTroGest();
             welraNor.Init(i_ser, i_db, i_l, i_p, utilizador, "");
             // A non-blank result here later replaces the last-guide fields written to
             // ConfiguraExportVendedores, with any "exp_" prefix removed.
@@ -431,7 +431,7 @@ namespace AndroidImportService
                 // SQLiteBulkInsert copies the rows of the given SELECT into the named SQLite
                 // table. The optional extra arguments append column names, constant values and a
                 // list of columns, as each call shows.
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "Actualiza");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "Actualiza", "", "");
             } 
             catch (Exception ex)
             {
@@ -447,7 +447,7 @@ namespace AndroidImportService
             //ParamGeral
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, string.Format("Select * from ParamGeral with (nolock) "), "ParamGeral");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, string.Format("Select * from ParamGeral with (nolock) "), "ParamGeral", "", "");
                 // These ParamGeral values are read back from the copy just written to SQLite. If
                 // ParamGeral is empty, the four values stay "", which affects AnoCalculo and the
                 // balance types below.
@@ -477,7 +477,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, string.Format("Select * from ParamGeral_OutrosDados with (nolock) "), "ParamGeral_OutrosDados");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, string.Format("Select * from ParamGeral_OutrosDados with (nolock) "), "ParamGeral_OutrosDados", "", "");
             }
             catch (Exception ex)
             {
@@ -511,7 +511,7 @@ namespace AndroidImportService
             //Exporta ClientesMoradas
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, string.Format("Select ClientesMoradas.* from ClientesMoradas with (nolock) inner join  {0} as FiltroCli on  FiltroCli.Codigo = ClientesMoradas.Cliente ", tt_AWClientes), "ClientesMoradas");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, string.Format("Select ClientesMoradas.* from ClientesMoradas with (nolock) inner join  {0} as FiltroCli on  FiltroCli.Codigo = ClientesMoradas.Cliente ", tt_AWClientes), "ClientesMoradas", "", "");
             }
             catch (Exception ex)
             {
@@ -526,7 +526,7 @@ namespace AndroidImportService
             //Exporta SubClientes
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, string.Format("Select SubClientes.* from SubClientes with (nolock) inner join  {0} as FiltroCli on  FiltroCli.Codigo = SubClientes.Cliente", tt_AWClientes), "SubClientes");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, string.Format("Select SubClientes.* from SubClientes with (nolock) inner join  {0} as FiltroCli on  FiltroCli.Codigo = SubClientes.Cliente", tt_AWClientes), "SubClientes", "", "");
             }
             catch (Exception ex)
             {
@@ -551,7 +551,7 @@ namespace AndroidImportService
                 // Only the FC, EC and CL modules are sent, and copy-of-original types are left
                 // out.
                 sb.Append(" Where (TabTipoMov.Modulo='FC' or TabTipoMov.Modulo='EC' or TabTipoMov.Modulo='CL') and TabTipoMov.CopiaDocumentoOriginal=0  ");
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabTipoMov");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabTipoMov", "", "");
 
                 SQLiteCommand liteCommBulk = new SQLiteCommand();
                 liteCommBulk.Connection = liteCon;
@@ -651,7 +651,7 @@ namespace AndroidImportService
                 sb = new StringBuilder();
                 sb.Append("Select * ");
                 sb.Append(" From TabTipoMovSeriesAT with (nolock) ");
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabTipoMovSeriesAT");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabTipoMovSeriesAT", "", "");
             }
             catch (Exception ex)
             {
@@ -670,7 +670,7 @@ namespace AndroidImportService
                 sb = new StringBuilder();
                 sb.Append("Select * ");
                 sb.Append(" From TabCobradores with (nolock) ");
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabCobradores");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabCobradores", "", "");
             }
             catch (Exception ex)
             {
@@ -690,7 +690,7 @@ namespace AndroidImportService
                 sb = new StringBuilder();
                 sb.Append("Select * ");
                 sb.Append(" From TabGrupoCli with (nolock) ");
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabGrupoCli");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabGrupoCli", "", "");
             }
             catch (Exception ex)
             {
@@ -710,7 +710,7 @@ namespace AndroidImportService
                 sb = new StringBuilder();
                 sb.Append("Select * ");
                 sb.Append(" From TabFamCli with (nolock) ");
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabFamCli");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabFamCli", "", "");
             }
             catch (Exception ex)
             {
@@ -730,7 +730,7 @@ namespace AndroidImportService
                 sb = new StringBuilder();
                 sb.Append("Select * ");
                 sb.Append(" From TabSubFamCli with (nolock) ");
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabSubFamCli");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabSubFamCli", "", "");
             }
             catch (Exception ex)
             {
@@ -791,7 +791,7 @@ namespace AndroidImportService
                 sb = new StringBuilder();
                 sb.Append("Select * ");
                 sb.Append(" From TabGrupoPro with (nolock) ");
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabGrupoPro");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabGrupoPro", "", "");
             }
             catch (Exception ex)
             {
@@ -809,7 +809,7 @@ namespace AndroidImportService
                 sb = new StringBuilder();
                 sb.Append("Select * ");
                 sb.Append(" From TabFamPro with (nolock) ");
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabFamPro");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabFamPro", "", "");
             }
             catch (Exception ex)
             {
@@ -827,7 +827,7 @@ namespace AndroidImportService
                 sb = new StringBuilder();
                 sb.Append("Select * ");
                 sb.Append(" From TabSubFamPro with (nolock) ");
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabSubFamPro");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabSubFamPro", "", "");
             }
             catch (Exception ex)
             {
@@ -845,7 +845,7 @@ namespace AndroidImportService
                 sb = new StringBuilder();
                 sb.Append("Select * ");
                 sb.Append(" From TabIva with (nolock) ");
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabIva");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabIva", "", "");
             }
             catch (Exception ex)
             {
@@ -888,7 +888,7 @@ namespace AndroidImportService
                 sb = new StringBuilder();
                 sb.Append("Select * ");
                 sb.Append(" From TabVendedor with (nolock) ");
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabVendedor");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabVendedor", "", "");
             }
             catch (Exception ex)
             {
@@ -908,7 +908,7 @@ namespace AndroidImportService
                 sb = new StringBuilder();
                 sb.Append("Select * ");
                 sb.Append(" From TabUnidades with (nolock) ");
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabUnidades");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabUnidades", "", "");
             }
             catch (Exception ex)
             {
@@ -927,7 +927,7 @@ namespace AndroidImportService
                 sb = new StringBuilder();
                 sb.Append("Select * ");
                 sb.Append(" From Cambios with (nolock) ");
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "Cambios");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "Cambios", "", "");
             }
             catch (Exception ex)
             {
@@ -946,7 +946,7 @@ namespace AndroidImportService
                 sb = new StringBuilder();
                 sb.Append("Select * ");
                 sb.Append(" From HistoricoObs with (nolock) ");
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "HistoricoObs");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "HistoricoObs", "", "");
             }
             catch (Exception ex)
             {
@@ -969,7 +969,7 @@ namespace AndroidImportService
                 sb.Append(" From UtilConfGeral with (nolock) ");
                 // Single quotes are doubled because the code is concatenated into the SQL text.
                 sb.AppendFormat(" Where Utilizador='{0}'", lUtilizador.Replace("'", "''"));
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "UtilConfGeral");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "UtilConfGeral", "", "");
             }
             catch (Exception ex)
             {
@@ -988,7 +988,7 @@ namespace AndroidImportService
                 sb = new StringBuilder();
                 sb.Append("Select * ");
                 sb.Append(" From ImpostosConfig with (nolock) ");
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "ImpostosConfig");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "ImpostosConfig", "", "");
             }
             catch (Exception ex)
             {
@@ -1007,7 +1007,7 @@ namespace AndroidImportService
                 sb = new StringBuilder();
                 sb.Append("Select * ");
                 sb.Append(" From TabMotivosIseIva with (nolock) ");
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabMotivosIseIva");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabMotivosIseIva", "", "");
             }
             catch (Exception ex)
             {
@@ -1025,7 +1025,7 @@ namespace AndroidImportService
                 sb = new StringBuilder();
                 sb.Append("Select * ");
                 sb.Append(" From ClientesTabIVA with (nolock) ");
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "ClientesTabIVA");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "ClientesTabIVA", "", "");
             }
             catch (Exception ex)
             {
@@ -1044,7 +1044,7 @@ namespace AndroidImportService
                 sb = new StringBuilder();
                 sb.Append("Select * ");
                 sb.Append(" From Composicao with (nolock) ");
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "Composicao");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "Composicao", "", "");
             }
             catch (Exception ex)
             {
@@ -1063,7 +1063,7 @@ namespace AndroidImportService
                 sb = new StringBuilder();
                 sb.Append("Select * ");
                 sb.Append(" From ConfigEnc with (nolock) ");
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "ConfigEnc");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "ConfigEnc", "", "");
             }
             catch (Exception ex)
             {
@@ -1082,7 +1082,7 @@ namespace AndroidImportService
                 sb = new StringBuilder();
                 sb.Append("Select * ");
                 sb.Append(" From ConfigSIBS with (nolock) ");
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "ConfigSIBS");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "ConfigSIBS", "", "");
             }
             catch (Exception ex)
             {
@@ -1101,7 +1101,7 @@ namespace AndroidImportService
                 sb = new StringBuilder();
                 sb.Append("Select * ");
                 sb.Append(" From Localizacao with (nolock) ");
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "Localizacao");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "Localizacao", "", "");
             }
             catch (Exception ex)
             {
@@ -1624,7 +1624,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "OutUnidades");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "OutUnidades", "", "");
             }
             catch (Exception ex)
             {
@@ -1644,7 +1644,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "OutUnidadesConverte");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "OutUnidadesConverte", "", "");
             }
             catch (Exception ex)
             {
@@ -1664,7 +1664,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "PagaComo");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "PagaComo", "", "");
             }
             catch (Exception ex)
             {
@@ -1684,7 +1684,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "ParamGeral_IvaCaixa");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "ParamGeral_IvaCaixa", "", "");
             }
             catch (Exception ex)
             {
@@ -1704,7 +1704,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "ProdutosCodigosBarras");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "ProdutosCodigosBarras", "", "");
             }
             catch (Exception ex)
             {
@@ -1724,7 +1724,7 @@ namespace AndroidImportService
                 sb.Append("Select * ");
                 sb.Append(" From ProdutosEquivalentes with (nolock) ");
 
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "ProdutosEquivalentes");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "ProdutosEquivalentes", "", "");
             }
             catch (Exception ex)
             {
@@ -1744,7 +1744,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "ProdutosImpostos");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "ProdutosImpostos", "", "");
             }
             catch (Exception ex)
             {
@@ -1764,7 +1764,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabDescontos");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabDescontos", "", "");
             }
             catch (Exception ex)
             {
@@ -1784,7 +1784,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabDescontosTabelados");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabDescontosTabelados", "", "");
             }
             catch (Exception ex)
             {
@@ -1804,7 +1804,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabExpedicoes");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabExpedicoes", "", "");
             }
             catch (Exception ex)
             {
@@ -1824,7 +1824,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabIva_Alteracoes");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabIva_Alteracoes", "", "");
             }
             catch (Exception ex)
             {
@@ -1844,7 +1844,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabPais");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabPais", "", "");
             }
             catch (Exception ex)
             {
@@ -1864,7 +1864,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabSituacao");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabSituacao", "", "");
             }
             catch (Exception ex)
             {
@@ -1884,7 +1884,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabTipBanConta");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabTipBanConta", "", "");
             }
             catch (Exception ex)
             {
@@ -1904,7 +1904,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabVendedorProduto");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabVendedorProduto", "", "");
             }
             catch (Exception ex)
             {
@@ -1924,7 +1924,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabVendedorTipos");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabVendedorTipos", "", "");
             }
             catch (Exception ex)
             {
@@ -1944,7 +1944,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "Utilizador");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "Utilizador", "", "");
             }
             catch (Exception ex)
             {
@@ -1964,7 +1964,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "ImpDocImpostosMovProduto");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "ImpDocImpostosMovProduto", "", "");
             }
             catch (Exception ex)
             {
@@ -2075,7 +2075,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabLotes");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabLotes", "", "");
             }
             catch (Exception ex)
             {
@@ -2095,7 +2095,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "Armazens");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "Armazens", "", "");
             }
             catch (Exception ex)
             {
@@ -2430,7 +2430,7 @@ namespace AndroidImportService
             sb.Append("order by movproduto.Codigo ");
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "ProdutosLocalizacoes");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "ProdutosLocalizacoes", "", "");
             }
             catch (Exception ex)
             {
@@ -2450,7 +2450,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabProdutoLotePreco");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabProdutoLotePreco", "", "");
             }
             catch (Exception ex)
             {
@@ -2470,7 +2470,7 @@ namespace AndroidImportService
            
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabMedidas");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabMedidas", "", "");
             }
             catch (Exception ex)
             {
@@ -2491,7 +2491,7 @@ namespace AndroidImportService
             
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabBonus");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabBonus", "", "");
             }
             catch (Exception ex)
             {
@@ -2511,7 +2511,7 @@ namespace AndroidImportService
             
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabBonusPatamares");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabBonusPatamares", "", "");
             }
             catch (Exception ex)
             {
@@ -2531,7 +2531,7 @@ namespace AndroidImportService
             
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabDescontosCliMax");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabDescontosCliMax", "", "");
             }
             catch (Exception ex)
             {
@@ -2972,7 +2972,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "ProdutosCliente");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "ProdutosCliente", "", "");
             }
             catch (Exception ex)
             {
@@ -3150,7 +3150,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "Tbc_Config");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "Tbc_Config", "", "");
             }
             catch (Exception ex)
             {
@@ -3170,7 +3170,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "Tbc_TabTipoMov");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "Tbc_TabTipoMov", "", "");
             }
             catch (Exception ex)
             {
@@ -3190,7 +3190,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "Tbc_EventType");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "Tbc_EventType", "", "");
             }
             catch (Exception ex)
             {
@@ -3210,7 +3210,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "Tbc_RegistosEO");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "Tbc_RegistosEO", "", "");
             }
             catch (Exception ex)
             {
@@ -3230,7 +3230,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "Tbc_RegistosInst");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "Tbc_RegistosInst", "", "");
             }
             catch (Exception ex)
             {
@@ -3250,7 +3250,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabCAE");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabCAE", "", "");
             }
             catch (Exception ex)
             {
@@ -3270,7 +3270,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabDescProQuant");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabDescProQuant", "", "");
             }
             catch (Exception ex)
             {
@@ -3290,7 +3290,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "ECU4_EPagamentos_Configura");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "ECU4_EPagamentos_Configura", "", "");
             }
             catch (Exception ex)
             {
@@ -3381,7 +3381,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "ConfigObras");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "ConfigObras", "", "");
             }
             catch (Exception ex)
             {
@@ -3406,7 +3406,7 @@ namespace AndroidImportService
 
                 try
                 {
-                    CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "AndroidImportIDCtrl");
+                    CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "AndroidImportIDCtrl", "", "");
                 }
                 catch (Exception ex)
                 {
@@ -3426,7 +3426,7 @@ namespace AndroidImportService
 
                 try
                 {
-                    CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabAcoes");
+                    CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabAcoes", "", "");
                 }
                 catch (Exception ex)
                 {
@@ -3446,7 +3446,7 @@ namespace AndroidImportService
 
                 try
                 {
-                    CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabZonas");
+                    CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "TabZonas", "", "");
                 }
                 catch (Exception ex)
                 {
@@ -4025,7 +4025,7 @@ namespace AndroidImportService
 
                 try
                 {
-                    CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "Obras");
+                    CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "Obras", "", "");
                 }
                 catch (Exception ex)
                 {
@@ -4151,7 +4151,7 @@ namespace AndroidImportService
 
                 try
                 {
-                    CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "ParamGeral_LimRetFonte");
+                    CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "ParamGeral_LimRetFonte", "", "");
                 }
                 catch (Exception ex)
                 {

@@ -16,7 +16,7 @@ namespace AndroidImportService
     /// Prepares the handheld's local SQLite file for a stock top-up. It reads the salesperson's
     /// settings and warehouse stock from SQL Server and writes them into that file.
     /// </summary>
-    public class cAwVendedor
+    public partial class cAwVendedor
     {
 
         /// <summary>

@@ -1011,7 +1011,7 @@ namespace AndroidImportService
                             DataTable td = new DataTable();
                             SqlDataAdapter sdata = new SqlDataAdapter(c0);
                             sdata.Fill(td);
-                            List<TotaisIva> vTotaisIva = new List<TotaisIva>();
+                            List<FenraTroGest.TotaisIva> vTotaisIva = new List<FenraTroGest.TotaisIva>();
 
                             String v_Cli_TabTipoRetencao = "";
                             String v_Cli_MotivoRetencao = "";
@@ -1051,14 +1051,14 @@ namespace AndroidImportService
 
                             foreach (DataRow r in td.Rows)
                             {
-                                TotaisIva _ti = new TotaisIva();
+                                FenraTroGest.TotaisIva _ti = new FenraTroGest.TotaisIva();
                                 _ti.Tabela = r["IvaTab"].ToString();
                                 _ti.Taxa = MainMod.drdecimal(r["IvaTaxa"]);
                                 _ti.MotivoIse = r["MotivoIseIva"].ToString();
 
                                 // VAT entries are deduplicated by table code. The first row seen
                                 // for each table wins, and rows arrive ordered by rate.
-                                TotaisIva _x = vTotaisIva.Find(t => t.Tabela == _ti.Tabela);
+                                FenraTroGest.TotaisIva _x = vTotaisIva.Find(t => t.Tabela == _ti.Tabela);
 
                                 if (_x == null)
                                 {
@@ -1082,7 +1082,7 @@ namespace AndroidImportService
                                 Int32 ifalta = 6 - vTotaisIva.Count;
                                 for (Int32 fal = 1; fal <= ifalta; fal++)
                                 {
-                                    vTotaisIva.Add(new TotaisIva());
+                                    vTotaisIva.Add(new FenraTroGest.TotaisIva());
                                 }
 
                             }
@@ -1274,6 +1274,8 @@ namespace AndroidImportService
             return vRetorno;
         }
 
+        // Repeat: the built FicheiroDentroDaPasta is the one in cAwVendedor.2.cs.
+#if ORIGINAL_DUPLICATE
         /// <summary>
         /// Tells whether filePath resolves to a file strictly inside basePath. Both paths go
         /// through Path.GetFullPath first, so ".." segments and relative parts are resolved before
@@ -1300,6 +1302,7 @@ namespace AndroidImportService
                 return false;
             }
         }
+#endif
 
         
 

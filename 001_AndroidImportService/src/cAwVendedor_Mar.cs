@@ -81,7 +81,7 @@ namespace AndroidImportService
             sb.AppendLine("from ConfigEventos ");
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "ConfigEventos");
+                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "ConfigEventos", "", "");
             }
             catch (Exception exp)
             {
@@ -104,7 +104,7 @@ namespace AndroidImportService
             sb.AppendFormat("and (TabEventos.UtilizadorAviso='' or Charindex('{0}', TabEventos.UtilizadorAviso +';') > 0) ", (utilizador ?? "").Replace("'", "''"));
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "TabEventos");
+                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "TabEventos", "", "");
             }
             catch (Exception exp)
             {
@@ -123,7 +123,7 @@ namespace AndroidImportService
             sb.AppendLine("Select * from TabSituacao ");
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "TabSituacao");
+                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "TabSituacao", "", "");
             }
             catch (Exception exp)
             {
@@ -142,7 +142,7 @@ namespace AndroidImportService
             sb.AppendLine("Select Codigo, Descricao, Contribuinte, Grupo, Familia, SubFamilia, Telefone, Telemovel, Fax, Email, Situacao  from Clientes ");
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "Clientes");
+                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "Clientes", "", "");
             }
             catch (Exception exp)
             {
@@ -161,7 +161,7 @@ namespace AndroidImportService
             sb.AppendLine("Select Codigo, Descricao from TabGrupoCli ");
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "TabGrupoCli");
+                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "TabGrupoCli", "", "");
             }
             catch (Exception exp)
             {
@@ -180,7 +180,7 @@ namespace AndroidImportService
             sb.AppendLine("Select Codigo, Descricao from TabFamCli ");
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "TabFamCli");
+                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "TabFamCli", "", "");
             }
             catch (Exception exp)
             {
@@ -199,7 +199,7 @@ namespace AndroidImportService
             sb.AppendLine("Select Codigo, Descricao from TabSubFamCli ");
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "TabSubFamCli");
+                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "TabSubFamCli", "", "");
             }
             catch (Exception exp)
             {
@@ -219,7 +219,7 @@ namespace AndroidImportService
             sb.AppendLine("Select Codigo, Descricao, Contribuinte, Grupo, Familia, SubFamilia, Telefone, Telemovel, Fax, Email, Situacao from Fornece ");
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "Fornece");
+                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "Fornece", "", "");
             }
             catch (Exception exp)
             {
@@ -238,7 +238,7 @@ namespace AndroidImportService
             sb.AppendLine("Select Codigo, Descricao from TabGrupoFor ");
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "TabGrupoFor");
+                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "TabGrupoFor", "", "");
             }
             catch (Exception exp)
             {
@@ -257,7 +257,7 @@ namespace AndroidImportService
             sb.AppendLine("Select Codigo, Descricao from TabFamFor ");
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "TabFamFor");
+                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "TabFamFor", "", "");
             }
             catch (Exception exp)
             {
@@ -276,7 +276,7 @@ namespace AndroidImportService
             sb.AppendLine("Select Codigo, Descricao from TabSubFamFor ");
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "TabSubFamFor");
+                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "TabSubFamFor", "", "");
             }
             catch (Exception exp)
             {
@@ -296,7 +296,7 @@ namespace AndroidImportService
             sb.AppendLine("from Obras ");
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "Obras");
+                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "Obras", "", "");
             }
             catch (Exception exp)
             {
@@ -317,7 +317,7 @@ namespace AndroidImportService
             sb.AppendLine("from Produtos ");
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "Produtos");
+                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "Produtos", "", "");
             }
             catch (Exception exp)
             {
@@ -336,7 +336,7 @@ namespace AndroidImportService
             sb.AppendLine("Select Codigo, Descricao from TabGrupoPro ");
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "TabGrupoPro");
+                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "TabGrupoPro", "", "");
             }
             catch (Exception exp)
             {
@@ -355,7 +355,7 @@ namespace AndroidImportService
             sb.AppendLine("Select Codigo, Descricao from TabFamPro ");
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "TabFamPro");
+                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "TabFamPro", "", "");
             }
             catch (Exception exp)
             {
@@ -374,7 +374,7 @@ namespace AndroidImportService
             sb.AppendLine("Select Codigo, Descricao from TabSubFamPro ");
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "TabSubFamPro");
+                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "TabSubFamPro", "", "");
             }
             catch (Exception exp)
             {
@@ -393,7 +393,7 @@ namespace AndroidImportService
             sb.AppendLine("Select Codigo, Login from Utilizador ");
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "Utilizador");
+                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "Utilizador", "", "");
             }
             catch (Exception exp)
             {
@@ -479,7 +479,7 @@ namespace AndroidImportService
             try
             {
                 sqlConn.Open();
-                string sql = CSQLSQLite.SQLTable_To_SQLiteCreateScript(sqlConn, "ConfigEventos");
+                string sql = CSQLSQLite.SQLTable_To_SQLiteCreateScript(sqlConn, "ConfigEventos", "", "");
                 sqlConn.Close();
                 cmd.CommandText = sql;
                 cmd.ExecuteNonQuery();
@@ -496,7 +496,7 @@ namespace AndroidImportService
             try
             {
                 sqlConn.Open();
-                string sql = CSQLSQLite.SQLTable_To_SQLiteCreateScript(sqlConn, "TabEventos", ", Avisou int null, NumRegOri int null");
+                string sql = CSQLSQLite.SQLTable_To_SQLiteCreateScript(sqlConn, "TabEventos", ", Avisou int null, NumRegOri int null", "");
                 sqlConn.Close();
                 cmd.CommandText = sql;
                 cmd.ExecuteNonQuery();
@@ -513,7 +513,7 @@ namespace AndroidImportService
             try
             {
                 sqlConn.Open();
-                string sql = CSQLSQLite.SQLTable_To_SQLiteCreateScript(sqlConn, "TabSituacao");
+                string sql = CSQLSQLite.SQLTable_To_SQLiteCreateScript(sqlConn, "TabSituacao", "", "");
                 sqlConn.Close();
                 cmd.CommandText = sql;
                 cmd.ExecuteNonQuery();
@@ -1425,7 +1425,7 @@ namespace AndroidImportService
             sb.AppendLine("Order By MovObra.NumObra, MovObra.NumRegisto ");
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "HistMaquina");
+                CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "HistMaquina", "", "");
             }
             catch (Exception exp)
             {

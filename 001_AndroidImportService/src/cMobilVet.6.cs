@@ -8,29 +8,18 @@ using System.Windows.Forms;
 
 using HtmlAgilityPack;
 
-using O2S.Components.PDF4NET;
-using O2S.Components.PDFRender4NET;
 
-using mobilvet.pdf;
-using mobilvet.point.of.sale;
-using mobilvet.gestao_eletronica_de_documentos_endpoint;
 using System.ServiceModel;
 using System.ServiceModel.Description;
 
-using AESCryptography;
 using System.Data.SqlTypes;
 using System.Data.Common;
 
-using mobilvet.obreria.endpoint;
 
 using System.Xml.Serialization;
 
-using ObreRia.Portugal;
-using ObreRia.Portugal.Model;
 
-using List_ELSIF2.eDefesaPortugal.ListClientLib.Endpoint;
 using System.Net.Http;
-using mobilvet.ine;
 using System.ServiceModel.Channels;
 using AndroidImportService;
 

@@ -2,17 +2,16 @@ using System.Data.SqlClient;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using System;
-using AndroidImportService.controller;
-using AndroidImportService.dao;
-using AndroidImportService.license;
-using AndroidImportService.Model;
 using System.ComponentModel;
 
 namespace AndroidImportService
 {
     public partial class cMobilVet
     {
+        // Repeat: the built declaration of bgwLoadDB is in cMobilVet.cs.
+#if ORIGINAL_DUPLICATE
         private BackgroundWorker bgwLoadDB;
+#endif
 
         public string SQLToDevice_new(string pp, string Vendedor, string cecnVend, string s, string db, string u, string p, string appversion, string androidversion, string ls, string ll, string lp, string did)
         {

@@ -1,4 +1,3 @@
-using Lorririo.Docs;
 using System;
 using System.Data.SqlClient;
 using System.Diagnostics;

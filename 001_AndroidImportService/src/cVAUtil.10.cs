@@ -9,7 +9,10 @@ namespace AndroidImportService
 
     public partial class cVAUtil
     {
+        // Repeat: the built declaration of tmrCheck_VAUTIL_LockUser is in cVAUtil.cs.
+#if ORIGINAL_DUPLICATE
         private Timer tmrCheck_VAUTIL_LockUser;
+#endif
 
         private string Etiquetas_InsertValues(ref SqlConnection connSQL, ref SQLiteConnection connSQLite, string localizacao, string grupo, string familia, string subfamilia, string produto, string clientearred, bool importaProdutosInventario)
         {

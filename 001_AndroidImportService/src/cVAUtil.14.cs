@@ -461,8 +461,8 @@ namespace AndroidImportService
             /*--> Preços Produto Diversos */
             if (productodiversos == 1)
             {
-                precocompra = verbacls.GetPrecoProduto(sqlconn, CVerba.proLocalPreco.proMOVPRO, CVerba.proPrecos.proUltPCOMPRA, produto, "", "", "", false);
-                precocusto = verbacls.GetPrecoProduto(sqlconn, CVerba.proLocalPreco.proMOVPRO, CVerba.proPrecos.proUltPCUSTO, produto, "", "", "", false);
+                precocompra = verbacls.GetPrecoProduto(sqlconn, FenraTroGest.proLocalPreco.proMOVPRO, FenraTroGest.proPrecos.proUltPCOMPRA, produto, "", "", "", false);
+                precocusto = verbacls.GetPrecoProduto(sqlconn, FenraTroGest.proLocalPreco.proMOVPRO, FenraTroGest.proPrecos.proUltPCUSTO, produto, "", "", "", false);
             }
             /*<-- Preços Produto Diversos */
 

@@ -11,7 +11,6 @@ using HtmlAgilityPack;
 using System.Drawing.Printing;
 using System.Xml.XPath;
 using System.Data.OleDb;
-using ElsifEDIvalidator;
 
 namespace AndroidImportService
 {
@@ -497,7 +496,7 @@ namespace AndroidImportService
 
 				MainMod.LimpaPlicasInSQLiteDB(SQLiteDBFilename, "", "");
 
-				CWelraNor lib_doc = new CWelraNor();
+				FenraTroGest lib_doc = new FenraTroGest();
 				lib_doc.Init(s, db, u, p, utilizador, "");
 				
 				SQLiteConnection Ligacao = new SQLiteConnection();

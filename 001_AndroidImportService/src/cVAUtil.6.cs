@@ -7,13 +7,12 @@ using System.Data;
 using System.Data.SQLite;
 using System.Data.SqlClient;
 using System.Security.Cryptography;
-using VerbaDLL.VerbaSrv;
 using System.Data.Odbc;
 using System.Web.UI.WebControls;
 
 namespace AndroidImportService
 {
-    public class cVAUtil
+    public partial class cVAUtil
     {
         /// <summary>
         /// Checks that a path resolves to a file strictly inside baseDir. The trailing separator

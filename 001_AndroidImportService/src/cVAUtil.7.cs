@@ -8,17 +8,10 @@ using System.Data.SqlClient;
 using System.Data.SQLite;
 using System.Security.Cryptography;
 using System.ComponentModel;
-using ElsifWsLibNew;
-using Priritro;
 using System.ServiceModel;
-using Emp;
-using Emp.Update;
-using Client;
 using System.Drawing.Imaging;
 using System.Drawing.Printing;
 using System.IO.Compression;
-using Selnobex.Models;
-using O2S.Components.PDFRender4NET;
 using System.Xml.Serialization;
 using System.Web.Script.Serialization;
 using System.Data.Common;
@@ -30,7 +23,10 @@ namespace AndroidImportService
     public partial class cVAUtil
     {
         //******************************
+        // Repeat: the built declaration of bgwLoadDB is in cVAUtil.cs.
+#if ORIGINAL_DUPLICATE
         private BackgroundWorker bgwLoadDB;
+#endif
         //******************************
 
         private static string CaminhoDBLocal(string db_filename)

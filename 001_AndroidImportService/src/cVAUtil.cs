@@ -1,6 +1,5 @@
 using System.Windows.Forms;
 using System.ServiceModel;
-using Elsif.WCF.Services;
 using System.Data.SQLite;
 using System.Runtime.ExceptionServices;
 using System.Security;

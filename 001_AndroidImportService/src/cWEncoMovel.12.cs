@@ -8,7 +8,7 @@ using System.Text;
 
 namespace AndroidImportService
 {
-    public class cWEncoMovel
+    public partial class cWEncoMovel
     {
         /// <summary>
         /// Wraps a SQL Server identifier in brackets and doubles any closing bracket inside it. For

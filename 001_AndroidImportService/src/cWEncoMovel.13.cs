@@ -22,9 +22,7 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.ServiceModel;
 
-using AndroidImportService.ElsifWS;
 
-using DocClassLib;
 
 
 namespace AndroidImportService {

@@ -11,9 +11,7 @@ using System.Security.Cryptography;
 using System.Net.NetworkInformation;
 using System.Runtime;
 using System.Net.Mime;
-using Interop.EncDec;
 
-using VndPanm2003;
 
 namespace AndroidImportService
 {
@@ -198,11 +196,11 @@ namespace AndroidImportService
                 return "exp_Este Vendedor está a utilizar o serviço de transferência.\r\nNão pode Importar";
             }
 
-            string file;
+            string file = "";
 
             // The local file is created before the central connection for data is opened, so every
             // later exit point has a file path to work with.
-            string connstring = CriaDatabase_img(Vendedor,s, db, out file);
+            string connstring = CriaDatabase_img(Vendedor,s, db, ref file);
 
             SqlConnection connMaster=new SqlConnection(MainMod.ConnStrManual(s,db, u, p));
             SQLiteConnection connDevice=new SQLiteConnection(connstring);

@@ -4,7 +4,6 @@ using System.Text;
 using System.Windows.Forms;
 using System.Data.SqlClient;
 using System.Data.SQLite;
-using O2S.Components.PDF4NET;
 
 
 namespace AndroidImportService

@@ -8,7 +8,7 @@ using System.Windows;
 
 namespace AndroidImportService
 {
-    public class cWEncoMovel
+    public partial class cWEncoMovel
     {
         /// <summary>
         /// Marks local records as sent when the server holds the same key with an identical hash,

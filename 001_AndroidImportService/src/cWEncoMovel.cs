@@ -31,7 +31,7 @@ namespace AndroidImportService
             while (true)
             {
                 db_filename = "";
-                connstrLite = CriaDatabaseInventario(Vendedor, i_ser, i_db, ref db_filename);
+                connstrLite = CriaDatabaseInventario(Vendedor, i_ser, i_db, out db_filename);
                 if (connstrLite.StartsWith("exp_"))
                 {
                     if (connstrLite.ToLower() == "exp_exists")
@@ -355,7 +355,7 @@ namespace AndroidImportService
                 cmd5.ExecuteNonQuery();
 
 
-                CWelraNor cwegProdutos = new CWelraNor();
+                FenraTroGest cwegProdutos = new FenraTroGest();
                 cwegProdutos.Init(i_ser, i_db, i_l, i_p, "", "");
 
                 SqlDataReader rdr = cmd0.ExecuteReader();

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.Data.SqlClient;
 using System.Security.Principal;
-using O2S.Components.PDFRender4NET;
 using System.Drawing.Printing;
 
 
@@ -39,7 +38,7 @@ namespace AndroidImportService
                         // The code and the encrypted part are joined with no separator, and only
                         // the trailing ';' splits entries, so a reader must know where each code
                         // ends.
-                        returnServers.AppendFormat("{0}{1};", server.Key, EncDec.EncryptData(keyReference, keyReference));
+                        returnServers.AppendFormat("{0}{1};", server.Key, MainMod.EncryptData(keyReference, keyReference));
                         MainMod.keysRefers.Add(server.Key, keyReference);
                     }
                     result = returnServers.ToString();

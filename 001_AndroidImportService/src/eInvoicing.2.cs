@@ -2,8 +2,6 @@ using System.Data.Odbc;
 using System.Security.Cryptography;
 using System.Net.NetworkInformation;
 using System.Web;
-using Mvp.Xml;
-using Mvp.Xml.XInclude;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
 using System;
@@ -17,18 +15,11 @@ using System.Management;
 using System.IO.Compression;
 using Ionic.Zlib;
 using Ionic.Zip;
-using Elsif.Efatura.Ws.ComunicacaoAT;
-using Elsif.Efatura.Ws.ComunicacaoAT.ConsultaDocumentoWSDL;
-using Elsif.Efatura.Ws.ComunicacaoAT.SeriesWSDL;
-using NfePTService;
-using NfeAutenticacao;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using Org.BouncyCastle.Crypto;
 using System.ServiceModel.Description;
 using HtmlAgilityPack;
-using O2S.Components.PDF4NET;
-using O2S.Components.PDF4NET.Graphics;
 using System.Drawing.Printing;
 
 namespace AndroidImportService

@@ -71,8 +71,10 @@ namespace EAndroidTransfer
             var cert_pwd_pubKey = "";
             var cert_file_PubKey = "ChaveCifraPublicaAT2025.cer";
 
-            var certStore = JalridorComUtils.CertStore.Local_Machine;
+            var certStore = AndroidImportService.CertStore.Local_Machine;
 
+            // No system folder (Mono on Linux gives ""): no certificate to install, as with a missing file.
+            if (!System.IO.Directory.Exists(Environment.SystemDirectory)) return;
             System.IO.DirectoryInfo dir = new System.IO.DirectoryInfo(Environment.SystemDirectory);
 
             if (System.IO.Directory.Exists(dir.FullName.ToLower().Replace("system32","syswow64")))
@@ -83,7 +85,7 @@ namespace EAndroidTransfer
             string filePathTest = String.Format("{0}\\{1}", dir, cert_file_Test);
 
             if (System.IO.File.Exists(filePathTest)) {
-                JalridorComUtils.CAt m_CAT = new JalridorComUtils.CAt();
+                AndroidImportService.CAt m_CAT = new AndroidImportService.CAt();
 
 
                 try
@@ -101,7 +103,7 @@ namespace EAndroidTransfer
 
             if (System.IO.File.Exists(filePathProd))
             {
-                JalridorComUtils.CAt m_CAT = new JalridorComUtils.CAt();
+                AndroidImportService.CAt m_CAT = new AndroidImportService.CAt();
 
 
                 try
@@ -115,13 +117,13 @@ namespace EAndroidTransfer
                 }
             }
 
-            certStore = JalridorComUtils.CertStore.Other;
+            certStore = AndroidImportService.CertStore.Other;
 
             string filePathPubKey = String.Format("{0}\\{1}", dir, cert_file_PubKey);
 
             if (System.IO.File.Exists(filePathPubKey))
             {
-                JalridorComUtils.CAt m_CAT = new JalridorComUtils.CAt();
+                AndroidImportService.CAt m_CAT = new AndroidImportService.CAt();
 
 
                 try

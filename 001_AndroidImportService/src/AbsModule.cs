@@ -1,0 +1,14 @@
+namespace AndroidImportService
+{
+    /// <summary>
+    /// Rounding modes passed as the third argument of MainMod.ArredondaVal.
+    /// </summary>
+    public static class AbsModule
+    {
+        public enum TipoArredondamento
+        {
+            // Always round: the mode CWelraNor passes as 1 in the same price computation (CWelraNor.2.cs).
+            SEMPRE_ARRED = 1
+        }
+    }
+}
