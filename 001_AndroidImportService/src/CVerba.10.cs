@@ -10,6 +10,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using HtmlAgilityPack;
 using Ionic.Zip;
+using static AndroidImportService.FenraTroGest;
 
 namespace AndroidImportService
 {

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Text;
-using static AndroidImportService.LogFile;
 using static AndroidImportService.MainMod;
 
 namespace AndroidImportService

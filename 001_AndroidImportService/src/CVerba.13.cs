@@ -6,6 +6,7 @@ using System.Data;
 using System;
 using System.Web.Services;
 using System.Web;
+using static AndroidImportService.FenraTroGest;
 
 namespace AndroidImportService
 {

@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using System.Linq;
 using System;
 using System.Collections.Generic;
+using static AndroidImportService.FenraTroGest;
 
 namespace AndroidImportService
 {

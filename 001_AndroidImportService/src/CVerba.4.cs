@@ -343,9 +343,9 @@ namespace AndroidImportService
             }
 
             decimal vIliquido = curQuantidade * precosiva;
-            vIliquido = Arredonda_Valores(conn,"C", cliente,vIliquido, CabecDoc.TipoArredondamento.ValorProdutos_Iliquido);
+            vIliquido = Arredonda_Valores(conn,"C", cliente,vIliquido, FenraTroGest.TipoArredondamento.ValorProdutos_Iliquido);
             decimal ValorIva = vIliquido * (taxaiva / 100);
-            ValorIva = Arredonda_Valores(conn,"C", cliente, ValorIva, CabecDoc.TipoArredondamento.ValorProdutos_IVA);
+            ValorIva = Arredonda_Valores(conn,"C", cliente, ValorIva, FenraTroGest.TipoArredondamento.ValorProdutos_IVA);
             decimal pTotLin = vIliquido + ValorIva;
 
             //Percentagem de desconto             
@@ -365,11 +365,11 @@ namespace AndroidImportService
 
             decimal pBase = (curQuantidade * curPrecoAplicado) - (curQuantidade * descontopromocaovalor);
             pTotLin = 0;
-            pTotLin = vIliquido - Arredonda_Valores(conn, "C", cliente, vIliquido * (descperc / 100), CabecDoc.TipoArredondamento.ValorProdutos_Desconto);
-            pTotLin = pTotLin + Arredonda_Valores(conn, "C", cliente, pTotLin * (taxaiva / 100), CabecDoc.TipoArredondamento.ValorProdutos_IVA);
+            pTotLin = vIliquido - Arredonda_Valores(conn, "C", cliente, vIliquido * (descperc / 100), FenraTroGest.TipoArredondamento.ValorProdutos_Desconto);
+            pTotLin = pTotLin + Arredonda_Valores(conn, "C", cliente, pTotLin * (taxaiva / 100), FenraTroGest.TipoArredondamento.ValorProdutos_IVA);
 
             decimal diferenca = pBase - pTotLin;
-            evalDesc = Arredonda_Valores(conn, "C", cliente, vIliquido * (descperc / 100), CabecDoc.TipoArredondamento.ValorProdutos_Desconto);
+            evalDesc = Arredonda_Valores(conn, "C", cliente, vIliquido * (descperc / 100), FenraTroGest.TipoArredondamento.ValorProdutos_Desconto);
 
             // If applying the percentage still misses the target total, the difference is added to
             // or taken from the discount amount so the totals match to the cent.

@@ -4,6 +4,7 @@ using System.Text;
 using System.Data.SqlClient;
 using System.Data;
 using System.Windows.Forms;
+using static AndroidImportService.FenraTroGest;
 
 namespace AndroidImportService
 {
@@ -90,7 +91,7 @@ namespace AndroidImportService
             string strData = "";
             // Fills strHora and strData by reference. strData is used later for the period check
             // and, through Substring(0, 4), as the year. It needs at least four characters.
-            GetDataHoraDocAberto(conn, cliente, tipomov, utilizador, ref strHora, ref strData);
+            GetDataHoraDocAberto(conn, cliente, tipomov, utilizador, ref strData, ref strHora);
 
 
             if (ControlaUnidades(conn, unidadevenda, quantidade, produto, "", "", true) == false)

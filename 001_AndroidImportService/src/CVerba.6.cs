@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.SQLite;
 using System.Data.SqlClient;
 using System.Text;
+using static AndroidImportService.FenraTroGest;
 
 namespace AndroidImportService
 {

@@ -11,6 +11,7 @@ using System.ServiceModel;
 using System.Data.SQLite;
 using System.Security.Cryptography.X509Certificates;
 using ElsifWsClientLib;
+using static AndroidImportService.FenraTroGest;
 
 
 
@@ -764,7 +765,7 @@ namespace AndroidImportService
                       // The hash is computed inside the transaction from the number, date and
                       // effective total. Any change to these values after this call would break
                       // the hash.
-                      GeraHash(connVerbaTrans, myTrans, MainMod.assembly, Doc_Tipo, Doc_Numero, ServerDate, DadosServidor, TotalEfetivo, TotalTaxasIRS, "C", "", "", out GenText, out GenOrdem, out GenChar, AnoInicioAT);
+                      GeraHash(connVerbaTrans, myTrans, MainMod.assembly, Doc_Tipo, Doc_Numero, ServerDate, DadosServidor, TotalEfetivo, "C", "", "", out GenText, out GenOrdem, out GenChar, AnoInicioAT, TotalTaxasIRS);
                    
 
 

@@ -619,11 +619,14 @@ namespace AndroidImportService
         }
 
         /// <summary>
-        /// The time of a date as stored, "HH:mm:ss" with seconds or "HH:mm" without.
+        /// The time of a date (a DateTime or a date text that drDateTime reads) as stored,
+        /// "HH:mm:ss" with seconds or "HH:mm" without. A blank or unreadable date gives "".
         /// </summary>
-        public static string PHora(DateTime value, bool seconds)
+        public static string PHora(object value, bool seconds)
         {
-            return value.ToString(seconds ? "HH:mm:ss" : "HH:mm");
+            DateTime d = drDateTime(value);
+            if (d == DateTime.MinValue) return "";
+            return d.ToString(seconds ? "HH:mm:ss" : "HH:mm");
         }
 
         /// <summary>

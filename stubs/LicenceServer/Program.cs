@@ -4,6 +4,8 @@
 //
 //   LicenceServer.exe <port> <dataDir>
 //     SOAP service: http://127.0.0.1:<port>/wsLicencas.asmx
+// The UpdateServer stand-in hosts this same service beside Actualizacoes.asmx, as the code reaches both
+// under one web-service address (the JalridorURL setting).
 using System;
 using System.Data;
 using System.IO;
@@ -91,6 +93,18 @@ namespace Stubs.LicenceServer
 
     public static class Program
     {
+        /// <summary>Hosts the refusing licence service at url (also used by the UpdateServer stand-in).</summary>
+        public static ServiceHost Open(string url, string dataDir)
+        {
+            ServiceHost host = new ServiceHost(new Licencas(dataDir), new Uri(url));
+            host.AddServiceEndpoint(typeof(IwsLicencasSoap), new BasicHttpBinding { MaxReceivedMessageSize = int.MaxValue, HostNameComparisonMode = HostNameComparisonMode.Exact }, "");
+            ServiceMetadataBehavior smb = new ServiceMetadataBehavior();
+            smb.HttpGetEnabled = true;
+            host.Description.Behaviors.Add(smb);
+            host.Open();
+            return host;
+        }
+
         public static int Main(string[] args)
         {
             if (args.Length < 2)
@@ -101,13 +115,7 @@ namespace Stubs.LicenceServer
             int port = int.Parse(args[0]);
             string dataDir = Path.GetFullPath(args[1]);
             string url = string.Format("http://127.0.0.1:{0}/wsLicencas.asmx", port);
-
-            ServiceHost host = new ServiceHost(new Licencas(dataDir), new Uri(url));
-            host.AddServiceEndpoint(typeof(IwsLicencasSoap), new BasicHttpBinding { MaxReceivedMessageSize = int.MaxValue, HostNameComparisonMode = HostNameComparisonMode.Exact }, "");
-            ServiceMetadataBehavior smb = new ServiceMetadataBehavior();
-            smb.HttpGetEnabled = true;
-            host.Description.Behaviors.Add(smb);
-            host.Open();
+            ServiceHost host = Open(url, dataDir);
 
             Console.WriteLine("LicenceServer: {0}, log {1}", url, Path.Combine(dataDir, "requests.log"));
             ManualResetEvent stop = new ManualResetEvent(false);

@@ -2,9 +2,14 @@
 // GetFileDateTime) and for the web folder the updates are downloaded from. It answers from the
 // packages, services and files held in its data folder.
 //
-//   UpdateServer.exe <port> <dataDir>
-//     SOAP service: http://127.0.0.1:<port>/Actualizacoes.asmx
+//   UpdateServer.exe <port> <dataDir> [basePath]
+//     SOAP service: http://127.0.0.1:<port>/<basePath>Actualizacoes.asmx
+//     licences:     http://127.0.0.1:<port>/<basePath>wsLicencas.asmx  (the LicenceServer stand-in: always
+//                   refuses; log in <dataDir>/licences/requests.log), as both pages sit under one address
 //     files:        http://127.0.0.1:<port>/<path>  ->  <dataDir>/www/<path>
+//   With the JalridorURL setting http://127.0.0.1:<port>/pda/Android/ and basePath pda/Android/, the
+//   service's update file is www/pda/Android/AndroidImportService/<file> and an app's package is
+//   www/pda/Android/<app>.apk.
 //
 //   <dataDir>/services/<ServiceName>.txt   ServiceVersion=<version>
 //   <dataDir>/packages/<PackageName>.txt   PackageVersion=, Parent=, ParentVersion=, MinSrvVersion=
@@ -169,31 +174,35 @@ namespace Stubs.UpdateServer
         {
             if (args.Length < 2)
             {
-                Console.Error.WriteLine("usage: UpdateServer.exe <port> <dataDir>");
+                Console.Error.WriteLine("usage: UpdateServer.exe <port> <dataDir> [basePath]");
                 return 2;
             }
             int port = int.Parse(args[0]);
             string dataDir = Path.GetFullPath(args[1]);
+            string basePath = args.Length > 2 ? args[2].Trim('/') : "";
             string baseUrl = string.Format("http://127.0.0.1:{0}/", port);
+            string pagesUrl = baseUrl + (basePath.Length > 0 ? basePath + "/" : "");
 
             Actualizacoes service = new Actualizacoes(dataDir);
-            ServiceHost host = new ServiceHost(service, new Uri(baseUrl + "Actualizacoes.asmx"));
+            ServiceHost host = new ServiceHost(service, new Uri(pagesUrl + "Actualizacoes.asmx"));
             host.AddServiceEndpoint(typeof(IActualizacoesSoap), new BasicHttpBinding { MaxReceivedMessageSize = int.MaxValue, HostNameComparisonMode = HostNameComparisonMode.Exact }, "");
             ServiceMetadataBehavior smb = new ServiceMetadataBehavior();
             smb.HttpGetEnabled = true;
             host.Description.Behaviors.Add(smb);
             host.Open();
+            ServiceHost licences = Stubs.LicenceServer.Program.Open(pagesUrl + "wsLicencas.asmx", Path.Combine(dataDir, "licences"));
 
             HttpListener files = new HttpListener();
             files.Prefixes.Add(baseUrl);
             files.Start();
             new Thread(() => ServeFiles(files, service)) { IsBackground = true }.Start();
 
-            Console.WriteLine("UpdateServer: {0}Actualizacoes.asmx, files from {1}", baseUrl, service.WwwDir);
+            Console.WriteLine("UpdateServer: {0}Actualizacoes.asmx, {0}wsLicencas.asmx, files from {1}", pagesUrl, service.WwwDir);
             ManualResetEvent stop = new ManualResetEvent(false);
             Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
             stop.WaitOne();
             files.Stop();
+            licences.Close();
             host.Close();
             return 0;
         }
