@@ -340,8 +340,7 @@ namespace AndroidImportService
 
         /// <summary>
         /// Converts a field value to decimal. Null, DBNull, empty or unreadable values give 0.
-        /// Text is read with the current culture and then with the invariant one, so both "1,5"
-        /// and "1.5" read as 1.5 in a culture whose decimal separator is a comma.
+        /// Text may use a comma or a dot as decimal separator: both "1,5" and "1.5" read as 1.5.
         /// </summary>
         public static decimal drdecimal(object value)
         {
@@ -351,13 +350,25 @@ namespace AndroidImportService
                 if (value is bool) return ((bool)value) ? 1 : 0;
                 if (value is string)
                 {
-                    string s = ((string)value).Trim();
+                    string s = ((string)value).Trim().Replace(" ", "").Replace("\u00A0", "");
                     if (s.Length == 0) return 0;
+                    // The last of "." and "," is the decimal separator and the other one groups
+                    // thousands, so "1.234,5", "1,234.5", "1,5" and "1.5" read the same way in any
+                    // culture.
+                    int lastDot = s.LastIndexOf('.');
+                    int lastComma = s.LastIndexOf(',');
+                    if (lastComma > lastDot)
+                    {
+                        s = s.Replace(".", "").Replace(',', '.');
+                    }
+                    else if (lastDot > lastComma && lastComma >= 0)
+                    {
+                        s = s.Replace(",", "");
+                    }
                     decimal r;
-                    if (decimal.TryParse(s, NumberStyles.Any, CultureInfo.CurrentCulture, out r)) return r;
-                    if (decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out r)) return r;
+                    if (decimal.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out r)) return r;
                     double dd;
-                    if (double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out dd)) return (decimal)dd;
+                    if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out dd) && !double.IsInfinity(dd) && Math.Abs(dd) < (double)decimal.MaxValue) return (decimal)dd;
                     return 0;
                 }
                 if (value is double || value is float)

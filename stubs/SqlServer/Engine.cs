@@ -66,8 +66,10 @@ namespace SqlServerStandIn
             Exec("ATTACH DATABASE ':memory:' AS \"tempdb\"");
             attached["tempdb"] = "tempdb";
             Attach("master"); Attach("msdb"); Attach("model");
-            Exec("CREATE TABLE IF NOT EXISTS \"msdb\".\"sysjobs\" (\"job_id\" varchar(36) COLLATE SQLSRV, \"name\" nvarchar(128) COLLATE SQLSRV, \"enabled\" tinyint DEFAULT 1)");
-            Exec("CREATE TABLE IF NOT EXISTS \"msdb\".\"sysjobsteps\" (\"job_id\" varchar(36) COLLATE SQLSRV, \"step_id\" int, \"step_name\" nvarchar(128), \"subsystem\" nvarchar(40) DEFAULT 'TSQL', \"command\" nvarchar(4000), \"database_name\" nvarchar(128))");
+            // Every database is attached up front: SQLite cannot attach inside the savepoint a statement runs in.
+            foreach (var f in Directory.GetFiles(Folder, "*.mdf.sqlite")) { var n = DbNameOf(f); if (!attached.ContainsKey(n)) Attach(n); }
+            Exec("CREATE TABLE IF NOT EXISTS \"db_msdb\".\"sysjobs\" (\"job_id\" varchar(36) COLLATE SQLSRV, \"name\" nvarchar(128) COLLATE SQLSRV, \"enabled\" tinyint DEFAULT 1)");
+            Exec("CREATE TABLE IF NOT EXISTS \"db_msdb\".\"sysjobsteps\" (\"job_id\" varchar(36) COLLATE SQLSRV, \"step_id\" int, \"step_name\" nvarchar(128), \"subsystem\" nvarchar(40) DEFAULT 'TSQL', \"command\" nvarchar(4000), \"database_name\" nvarchar(128))");
         }
 
         public void Dispose() { lock (Lock) db.Dispose(); }

@@ -32,7 +32,8 @@ namespace SqlServerStandIn
         void Statement(TSqlStatement st, Action<StmtResult> sink)
         {
             int mark = S.Undo.Count;
-            bool sp = !(st is SelectStatement) && !(st is IfStatement) && !(st is BeginEndBlockStatement) && !(st is ExecuteStatement);
+            bool sp = !(st is SelectStatement) && !(st is IfStatement) && !(st is BeginEndBlockStatement) && !(st is ExecuteStatement)
+                && !(st is CreateDatabaseStatement) && !(st is UseStatement);
             if (sp) E.Exec("SAVEPOINT stmt");
             try
             {

@@ -254,12 +254,12 @@ namespace SqlServerStandIn
             U8(token); U16(status | (rows >= 0 ? 0x10 : 0)); U16(curcmd); I64(Math.Max(rows, 0));
         }
 
-        public void ColMetadata(IList<(string Name, SqlType Type)> cols)
+        public void ColMetadata(IList<Col> cols)
         {
             U8(0x81); U16(cols.Count);
             foreach (var c in cols)
             {
-                I32(0); U16(0x09); // nullable, updateable unknown
+                I32(0); U16(c.Identity ? 0x10 : 0x09); // identity, or nullable + updateable unknown
                 TypeInfo(c.Type);
                 if (c.Type.IsLob) { U8(1); UsVarChar("t"); }
                 BVarChar(c.Name);

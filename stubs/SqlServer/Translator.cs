@@ -141,7 +141,7 @@ namespace SqlServerStandIn
         static string Paren(TableReference r, string sql) => r is JoinTableReference ? "(" + sql + ")" : sql;
 
         // ---------------------------------------------------------------- queries
-        public string Query(QueryExpression q, Scope parent, out List<Col> cols, bool inCompound = false)
+        internal string Query(QueryExpression q, Scope parent, out List<Col> cols, bool inCompound = false)
         {
             switch (q)
             {
@@ -271,7 +271,7 @@ namespace SqlServerStandIn
             throw new SqlError(207, $"Invalid column name '{name}'.");
         }
 
-        public string Expr(ScalarExpression e, Scope s, out SqlType t)
+        internal string Expr(ScalarExpression e, Scope s, out SqlType t)
         {
             t = null;
             switch (e)
@@ -473,7 +473,7 @@ namespace SqlServerStandIn
             return $"({l} {op} {r})";
         }
 
-        public string Bool(BooleanExpression b, Scope s)
+        internal string Bool(BooleanExpression b, Scope s)
         {
             switch (b)
             {
