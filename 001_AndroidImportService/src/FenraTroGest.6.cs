@@ -780,7 +780,7 @@ namespace AndroidImportService
                     curValor_Arredondado = MainMod.ArredondaVal(curValor_a_Arredondar, nDecArredonda, 1);
                 }
                 else
-                    curValor_Arredondado = MainMod.ArredondaVal(curValor_a_Arredondar, nDecArredonda, MainMod.drint(intvalarredondanumcasasdecimaistipoarredondamento));
+                    curValor_Arredondado = MainMod.ArredondaVal(curValor_a_Arredondar, nDecArredonda, intvalarredondanumcasasdecimaistipoarredondamento);
             }
             rsCliFor.Close();
             rsCliFor.Dispose();

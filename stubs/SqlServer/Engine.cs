@@ -65,6 +65,8 @@ namespace SqlServerStandIn
             Functions.Register(db, this);
             Exec("ATTACH DATABASE ':memory:' AS \"tempdb\"");
             attached["tempdb"] = "tempdb";
+            Exec("CREATE TABLE \"tempdb\".\"__identity\" (tbl TEXT COLLATE NOCASE PRIMARY KEY, col TEXT, type TEXT)");
+            Exec("CREATE TABLE \"tempdb\".\"__viewcols\" (vw TEXT COLLATE NOCASE, ord INT, col TEXT, type TEXT)");
             Attach("master"); Attach("msdb"); Attach("model");
             // Every database is attached up front: SQLite cannot attach inside the savepoint a statement runs in.
             foreach (var f in Directory.GetFiles(Folder, "*.mdf.sqlite")) { var n = DbNameOf(f); if (!attached.ContainsKey(n)) Attach(n); }
@@ -150,7 +152,7 @@ namespace SqlServerStandIn
         public static SqlError Translate(SQLiteException e)
         {
             string m = e.Message;
-            int i = m.IndexOf("\r\n", StringComparison.Ordinal); if (i >= 0) m = m.Substring(i + 2).Trim();
+            int i = m.IndexOf('\n'); if (i >= 0) m = m.Substring(i + 1).Trim();
             if (m.StartsWith("no such table:")) return new SqlError(208, $"Invalid object name '{Tail(m)}'.");
             if (m.StartsWith("no such column:")) return new SqlError(207, $"Invalid column name '{Tail(m)}'.");
             if (m.StartsWith("NOT NULL constraint failed:"))

@@ -65,6 +65,11 @@ namespace SqlServerStandIn
         public static object ToClr(object v, SqlType t, SqlType from = null)
         {
             if (v == null || v is DBNull) return DBNull.Value;
+            // System.Data.SQLite already reads some declared types as CLR values.
+            if (v is DateTime dtv) { if (t.IsDate) return dtv; v = dtv.ToString(DateFormat, Inv); }
+            if (v is decimal dec) v = decimal.Truncate(dec) == dec && Math.Abs(dec) < long.MaxValue ? (object)(long)dec : (double)dec;
+            if (v is bool bv) v = bv ? 1L : 0L;
+            if (v is short || v is byte || v is int || v is float) v = ToStorage(v);
             try
             {
                 switch (t.Name)

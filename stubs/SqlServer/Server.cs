@@ -360,7 +360,7 @@ namespace SqlServerStandIn
                         var ps = new List<System.Data.SQLite.SQLiteParameter>();
                         for (int i = 0; i < cols.Count; i++)
                         {
-                            var v = r.Value(cols[i].Item2, Ansi);
+                            var v = r.Value(cols[i].Item2, Ansi, true);
                             object clr = Values.ToClr(Values.ToStorage(v), targets[i].Type);
                             if (targets[i].Type.IsString && !targets[i].Type.IsLob && targets[i].Type.Length > 0 && clr is string str && str.TrimEnd(' ').Length > targets[i].Type.Length)
                                 throw new SqlError(4815, $"Received an invalid column length from the bcp client for colid {i + 1}.", 16, 1);

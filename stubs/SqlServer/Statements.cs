@@ -89,7 +89,10 @@ namespace SqlServerStandIn
                     {
                         string db = cv.SchemaObjectName.DatabaseIdentifier?.Value ?? S.Database, name = cv.SchemaObjectName.BaseIdentifier.Value;
                         if (E.Table(db, name) != null) throw new SqlError(2714, $"There is already an object named '{name}' in the database.");
-                        string sql = Query(cv.SelectStatement.QueryExpression, null, out var cols);
+                        ViewSchema = E.Schema(db);
+                        string sql;
+                        List<Col> cols;
+                        try { sql = Query(cv.SelectStatement.QueryExpression, null, out cols); } finally { ViewSchema = null; }
                         if (cv.Columns != null) for (int i = 0; i < cv.Columns.Count && i < cols.Count; i++) cols[i].Name = cv.Columns[i].Value;
                         for (int i = 0; i < cols.Count; i++) if (cols[i].Name == "") cols[i].Name = "c" + i;
                         string schema = E.Schema(db);

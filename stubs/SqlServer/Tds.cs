@@ -157,7 +157,7 @@ namespace SqlServerStandIn
         }
 
         /// <summary>Reads one value of the given type as the client sent it; returns DBNull for NULL.</summary>
-        public object Value(SqlType t, Encoding ansi)
+        public object Value(SqlType t, Encoding ansi, bool row = false)
         {
             switch (t.Name)
             {
@@ -191,8 +191,9 @@ namespace SqlServerStandIn
                     }
                 case "text": case "ntext": case "image":
                     {
-                        int pl = U8(); if (pl == 0) return DBNull.Value;
-                        Pos += pl + 8; int len = I32(); byte[] b = Bytes(len);
+                        // In a row (bulk load) a text pointer and timestamp come first; as an RPC parameter only the length.
+                        if (row) { int pl = U8(); if (pl == 0) return DBNull.Value; Pos += pl + 8; }
+                        int len = I32(); if (len == -1) return DBNull.Value; byte[] b = Bytes(len);
                         return t.Name == "image" ? (object)b : t.Name == "ntext" ? Encoding.Unicode.GetString(b) : ansi.GetString(b);
                     }
                 default:

@@ -36,6 +36,7 @@ namespace SqlServerStandIn
             if (ps != null) foreach (var p in ps) P[p.Name.StartsWith("@") ? p.Name : "@" + p.Name] = p;
         }
         public IEnumerable<Param> Params => P.Values;
+        string ViewSchema; // a view's body names the tables of its own database without the schema, as SQLite asks
 
         List<SQLiteParameter> Bound() =>
             P.Values.Select((p, i) => new SQLiteParameter(PName(p.Name), Values.ToStorage(p.Value))).ToList();
@@ -105,7 +106,7 @@ namespace SqlServerStandIn
                         var src = new Source { Alias = n.Alias?.Value, TableName = n.SchemaObject.BaseIdentifier.Value, Cols = t.Cols, Table = t };
                         src.Emit = s.RenameTarget != null && src.Named(s.RenameTarget) ? "__u" : src.Alias ?? (t.Schema == "tempdb" || t.IsCatalog ? src.TableName : t.Name);
                         s.Sources.Add(src);
-                        return $"{t.Sql} AS {Q(src.Emit)}";
+                        return $"{(t.Schema == ViewSchema ? Q(t.Name) : t.Sql)} AS {Q(src.Emit)}";
                     }
                 case QualifiedJoin j:
                     {
@@ -410,6 +411,7 @@ namespace SqlServerStandIn
             for (int i = 0; i < f.Parameters.Count; i++)
             {
                 if (i == 0 && datePart && f.Parameters[0] is ColumnReferenceExpression dp) { a.Add(Lit(dp.MultiPartIdentifier.Identifiers.Last().Value)); at.Add(null); continue; }
+                if (i == 0 && datePart && f.Parameters[0] is IdentifierLiteral idl) { a.Add(Lit(idl.Value)); at.Add(null); continue; }
                 a.Add(Expr(f.Parameters[i], s, out var pt)); at.Add(pt);
             }
             string A(int i) => i < a.Count ? a[i] : "NULL";
