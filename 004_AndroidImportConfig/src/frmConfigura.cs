@@ -244,14 +244,24 @@ namespace AndroidImportConfig {
 
             // This must match the installed service name. Every Start, Stop and status query on
             // srvCont goes through it.
-            srvCont.ServiceName = "EAndroidTransfer";
-            srvCont.Refresh();
+            ServiceControllerStatus srvStatus = 0;
+            try
+                {
+                srvCont.ServiceName = "EAndroidTransfer";
+                srvCont.Refresh();
+                srvStatus = srvCont.Status;
+                }
+            catch
+                {
+                // No service manager to ask (Mono on Linux has none) or the service is not
+                // installed: the status stays unknown (0), neither Stopped nor Running.
+                }
             bool
                 optEnabledStop=false,
                 optEnabledStart=false;
 
             // States other than Stopped and Running, such as StartPending, leave both flags false.
-            if(srvCont.Status == ServiceControllerStatus.Stopped)
+            if(srvStatus == ServiceControllerStatus.Stopped)
                 {
                 // Setting Checked raises CheckedChanged. The guard keeps a button that is already
                 // in the right state from re-issuing Start or Stop every second.
@@ -260,7 +270,7 @@ namespace AndroidImportConfig {
                 optEnabledStop=true;
                 }
             else
-                if(srvCont.Status == ServiceControllerStatus.Running)
+                if(srvStatus == ServiceControllerStatus.Running)
                     {
                     if(!optServiceStart.Checked)
                         optServiceStart.Checked=true;
@@ -269,7 +279,7 @@ namespace AndroidImportConfig {
             if(optServiceStart.Enabled != optEnabledStop)
                 optServiceStart.Enabled = optEnabledStop;
 
-            if (optServiceStart.Enabled != optEnabledStart)
+            if (optServiceStop.Enabled != optEnabledStart)
                 optServiceStop.Enabled = optEnabledStart;
 
             tmrRefreshService.Start();
@@ -590,6 +600,7 @@ namespace AndroidImportConfig {
 
         private void cmbLang_SelectedIndexChanged(object sender, System.EventArgs e)
             {
+            lang = cmbLang.Text;
             SetInterfaceLanguage();
             }
 

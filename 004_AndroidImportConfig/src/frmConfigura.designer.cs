@@ -40,6 +40,7 @@ namespace AndroidImportConfig
         private System.Windows.Forms.ListView lvwUpdServers;
         private System.Windows.Forms.Label label1;
         private System.Windows.Forms.Timer tmrCheckAct;
+        private System.Windows.Forms.ComboBox cmbLang;
         private System.ComponentModel.IContainer components = null;
 
         /// <summary>
@@ -84,6 +85,7 @@ namespace AndroidImportConfig
             this.lvwUpdServers = new System.Windows.Forms.ListView();
             this.label1 = new System.Windows.Forms.Label();
             this.tmrCheckAct = new System.Windows.Forms.Timer(this.components);
+            this.cmbLang = new System.Windows.Forms.ComboBox();
             this.SuspendLayout();
             // 
             // lblHost
@@ -330,6 +332,19 @@ namespace AndroidImportConfig
             this.tmrCheckAct.Interval = 10000;
             this.tmrCheckAct.Tick += new System.EventHandler(this.tmrCheckAct_Tick);
             // 
+            // cmbLang
+            // 
+            this.cmbLang.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
+            this.cmbLang.Items.AddRange(new object[] {
+            "PT",
+            "EN"});
+            this.cmbLang.Location = new System.Drawing.Point(162, 370);
+            this.cmbLang.Name = "cmbLang";
+            this.cmbLang.Size = new System.Drawing.Size(56, 21);
+            this.cmbLang.TabIndex = 23;
+            this.cmbLang.SelectedIndex = 0;
+            this.cmbLang.SelectedIndexChanged += new System.EventHandler(this.cmbLang_SelectedIndexChanged);
+            // 
             // frmConfigura
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
@@ -358,6 +373,7 @@ namespace AndroidImportConfig
             this.Controls.Add(this.lblHost);
             this.Controls.Add(this.butGravar);
             this.Controls.Add(this.butFechar);
+            this.Controls.Add(this.cmbLang);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedSingle;
             this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
             this.MaximizeBox = false;

@@ -363,6 +363,7 @@ namespace SqlServerStandIn
         {
             var s = Current;
             if (replaying || s == null || s.TxId == 0) return;
+            if ((string)a[0] == "+") { var last = s.Undo[s.Undo.Count - 1]; last.Values = last.Values.Concat(a.Skip(3)).ToArray(); return; }
             s.Undo.Add(new UndoEntry { Op = (string)a[0], Table = (string)a[1], RowId = Convert.ToInt64(a[2]), Values = a.Skip(3).ToArray() });
         }
         /// <summary>Makes writes to a table go to the undo log of the writing connection's transaction.</summary>
@@ -371,7 +372,9 @@ namespace SqlServerStandIn
             if (t == null || t.IsView || t.IsCatalog || undoTables.Contains(t.Sql)) return;
             var cols = Query($"PRAGMA {TableInfo.Q(t.Schema)}.table_info({TableInfo.Q(t.Name)})").Select(r => (string)r[1]).ToArray();
             string key = t.Sql, n = "undo_" + Math.Abs(key.GetHashCode()).ToString(CultureInfo.InvariantCulture) + "_", k = Lit(key);
-            string old = string.Join("", cols.Select(c => ", OLD." + TableInfo.Q(c)));
+            // SQLite takes at most 127 arguments: wide rows go in pieces of 100 columns.
+            string old = string.Join("); SELECT tsql_undo('+', " + k + ", OLD.rowid", Enumerable.Range(0, (cols.Length + 99) / 100)
+                .Select(i => string.Join("", cols.Skip(i * 100).Take(100).Select(c => ", OLD." + TableInfo.Q(c)))));
             foreach (var tr in new[] { "i", "d", "u" }) Exec($"DROP TRIGGER IF EXISTS temp.{TableInfo.Q(n + tr)}");
             Exec($"CREATE TEMP TRIGGER {TableInfo.Q(n + "i")} AFTER INSERT ON {key} BEGIN SELECT tsql_undo('I', {k}, NEW.rowid); END");
             Exec($"CREATE TEMP TRIGGER {TableInfo.Q(n + "d")} AFTER DELETE ON {key} BEGIN SELECT tsql_undo('D', {k}, OLD.rowid{old}); END");

@@ -186,6 +186,9 @@ namespace SqlServerStandIn
                         var c = cols.FirstOrDefault(x => Q(x.Name) == e);
                         if (c != null && IsStr(c.Type)) e += " COLLATE SQLSRV";
                     }
+                    else if (o.Expression is ColumnReferenceExpression oc && oc.MultiPartIdentifier.Identifiers.Count == 1
+                        && cols.FirstOrDefault(x => string.Equals(x.Name, oc.MultiPartIdentifier.Identifiers[0].Value, StringComparison.OrdinalIgnoreCase)) is Col sc)
+                        e = Q(sc.Name) + (IsStr(sc.Type) ? " COLLATE SQLSRV" : ""); // ORDER BY names a select-list column first
                     else { e = Expr(o.Expression, s, out var t); if (IsStr(t) && !(o.Expression is ColumnReferenceExpression)) e += " COLLATE SQLSRV"; }
                     return e + (o.SortOrder == SortOrder.Descending ? " DESC" : "");
                 }));
