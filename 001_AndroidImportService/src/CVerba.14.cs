@@ -57,6 +57,9 @@ namespace AndroidImportService
         public static string inverseQ;
         public static string d;
 
+        // FenraTroGest's members that need no settings of their own are used through this instance.
+        FenraTroGest m_gest = new FenraTroGest();
+
         /// <summary>
         /// Cascaded discount amount of the three percentages, with the base rounded to this
         /// instance's m_gintCasaDec and the sum to lngArrCasaDec (as FenraTroGest.Desconto_Calcular_cur).

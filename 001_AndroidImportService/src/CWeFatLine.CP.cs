@@ -293,9 +293,9 @@ namespace AndroidImportService
                         Func<string, decimal> num = c => dt.Columns.Contains(c) ? MainMod.drdecimal(r[c]) : 0;
                         vp.Quantidade = num("Quantidade");
                         vp.Preco = num("PrecoVenda");
-                        vp.D1 = num("Desconto1");
-                        vp.D2 = num("Desconto2");
-                        vp.D3 = num("Desconto3");
+                        vp.D1 = num("Desc1");
+                        vp.D2 = num("Desc2");
+                        vp.D3 = num("Desc3");
                         vp.ObsLinha = txt("ObsLinha");
                         vp.Vendedor = txt("Vendedor");
                         vp.enc_alt_precofixo = MainMod.drint(num("PrecoFixo"));

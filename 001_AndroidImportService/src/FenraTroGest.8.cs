@@ -16,7 +16,7 @@ namespace AndroidImportService
          , string tipolancamento, string produto, string lote, string estacao, string sexo, string referencia, string modelo, string cor, string tamanho
          , string comprimento, string fornecedor, decimal quantidade, string fase, string auto, string seccao, string observacoes, string utilizador, string vendedor
          , string outunicod, decimal outuniquant, decimal UPCompra, decimal UPCusto, decimal PReqPVenda, int atualizacustospdiversos, int produtodiversos, int produtoreq, string recid
-         , string identifica, string saft_serialnumber, string extra
+         , string identifica, string saft_serialnumber, string extra, SqlTransaction transExterna = null, string numnotaservico = ""
          )
         {
             string stringReturn = "";
@@ -88,12 +88,14 @@ namespace AndroidImportService
             // The transaction starts only after the work and the product have been confirmed, so
             // those two refusals need no rollback. Every later refusal must roll back before
             // returning.
-            SqlTransaction sqlTransaction = conn.BeginTransaction();
+            // With a caller's transaction (transExterna, GravaLinhaObras_Ext_Trans) the writes join it
+            // and the caller commits or rolls back; no transaction of its own is opened here.
+            SqlTransaction sqlTransaction = (transExterna == null) ? conn.BeginTransaction() : null;
 
             SqlCommand sqlCommand = new SqlCommand();
 
             sqlCommand.Connection = conn;
-            sqlCommand.Transaction = sqlTransaction;
+            sqlCommand.Transaction = transExterna ?? sqlTransaction;
 
             // When an identifier is given, the earlier line is deleted inside the same
             // transaction. A refusal further down therefore also undoes that deletion.
@@ -835,7 +837,7 @@ namespace AndroidImportService
                           false, "", "", false, ""
                           ))
                 {
-                    sqlTransaction.Rollback();
+                    if (sqlTransaction != null) sqlTransaction.Rollback();
 
                     stringReturn = "exp_Não Foi Possivel Lançar este lançamento (Verifique a Existência) !";
                     return stringReturn;
@@ -996,7 +998,7 @@ namespace AndroidImportService
                 sqlCommand.Parameters.Add("@Armazem_PMCusto", SqlDbType.Money).Value = UltimoPrecoPorArmazem_cur(connRead, produto, armazem, "", false, false, true, false);
                 sqlCommand.Parameters.Add("@GuiaRef", SqlDbType.VarChar, 20).Value = "";
                 sqlCommand.Parameters.Add("@ObservaFC", SqlDbType.Text).Value = "";
-                sqlCommand.Parameters.Add("@NumNotaServico", SqlDbType.VarChar, 10).Value = "";
+                sqlCommand.Parameters.Add("@NumNotaServico", SqlDbType.VarChar, 10).Value = numnotaservico;
                 sqlCommand.Parameters.Add("@Extra", SqlDbType.VarChar, 50).Value = extra;
                 sqlCommand.Parameters.Add("@ValorIliq", SqlDbType.Money).Value = sTotal;
                 sqlCommand.Parameters.Add("@PrecoAplicado", SqlDbType.Money).Value = UPTab;
@@ -1011,16 +1013,16 @@ namespace AndroidImportService
 
                 // The stock movement, the number update, the work line and the taxes are committed
                 // together.
-                sqlTransaction.Commit();
+                if (sqlTransaction != null) sqlTransaction.Commit();
             }
             catch (SqlException er)
             {
-                sqlTransaction.Rollback();
+                if (sqlTransaction != null) sqlTransaction.Rollback();
 
                 throw;
             }
 
-            sqlTransaction.Dispose();
+            if (sqlTransaction != null) sqlTransaction.Dispose();
 
             return stringReturn;
         }

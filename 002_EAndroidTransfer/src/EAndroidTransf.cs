@@ -149,6 +149,12 @@ namespace EAndroidTransfer
                 return;
             }
 
+            // The service's settings, for the calls that read them through MainMod (web-service URL, servers, folders).
+            AndroidImportService.MainMod.settingsdir = mSettingsDir;
+            AndroidImportService.MainMod.FilePath = mFilePath;
+            AndroidImportService.MainMod.JalridorURL = mJalridorUrl;
+            AndroidImportService.MainMod.welranorservers = wegServers;
+
             string address;
             address = String.Format("http://{0}:{1}/AndroidImportService", mHostName, mPortNumber);
 
@@ -201,6 +207,7 @@ namespace EAndroidTransfer
             }
 
             host.Open();
+            OmitSchemasWithoutNamespace(host);
 
             if (mJalridorUrl.Trim().Length > 0)
             {
@@ -645,6 +652,42 @@ namespace EAndroidTransfer
                 ev.WriteEntry("CanUpdate = false", EventLogEntryType.Information);
             }
             tmrUpdate.Start();
+        }
+
+        /// <summary>
+        /// Mono's ?wsdl page throws on a schema that has no target namespace, and its exporter puts the DataSet
+        /// element (referred to by no operation) in one: leave that schema, and the imports of it, out of the metadata.
+        /// </summary>
+        static void OmitSchemasWithoutNamespace(System.ServiceModel.ServiceHost host)
+        {
+            ServiceMetadataExtension mex = host.Extensions.Find<ServiceMetadataExtension>();
+            if (mex == null)
+            {
+                return;
+            }
+            foreach (MetadataSection section in new System.Collections.Generic.List<MetadataSection>(mex.Metadata.MetadataSections))
+            {
+                System.Xml.Schema.XmlSchema xs = section.Metadata as System.Xml.Schema.XmlSchema;
+                if (xs != null && xs.TargetNamespace == null)
+                {
+                    mex.Metadata.MetadataSections.Remove(section);
+                }
+                System.Web.Services.Description.ServiceDescription wsdl = section.Metadata as System.Web.Services.Description.ServiceDescription;
+                if (wsdl != null)
+                {
+                    foreach (System.Xml.Schema.XmlSchema types in wsdl.Types.Schemas)
+                    {
+                        for (int i = types.Includes.Count - 1; i >= 0; i--)
+                        {
+                            System.Xml.Schema.XmlSchemaImport imp = types.Includes[i] as System.Xml.Schema.XmlSchemaImport;
+                            if (imp != null && imp.Namespace == null)
+                            {
+                                types.Includes.RemoveAt(i);
+                            }
+                        }
+                    }
+                }
+            }
         }
 
         void host_Faulted(object sender, EventArgs e)

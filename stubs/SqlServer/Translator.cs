@@ -200,10 +200,13 @@ namespace SqlServerStandIn
             return r;
         }
 
-        string Spec(QuerySpecification q, Scope parent, out List<Col> cols, bool inCompound)
+        string Spec(QuerySpecification q, Scope parent, out List<Col> cols, bool inCompound, Func<Scope, string> fromSql = null, Func<Scope, string> extraWhere = null)
         {
+            if (fromSql == null && q.FromClause?.TableReferences.Count == 1 && q.FromClause.TableReferences[0] is QualifiedJoin fj
+                && fj.QualifiedJoinType == QualifiedJoinType.FullOuter && q.GroupByClause == null)
+                return FullJoin(q, fj, parent, out cols, inCompound);
             var s = new Scope { Parent = parent };
-            string from = q.FromClause != null ? string.Join(", ", q.FromClause.TableReferences.Select(t => TableRef(t, s))) : null;
+            string from = fromSql != null ? fromSql(s) : q.FromClause != null ? string.Join(", ", q.FromClause.TableReferences.Select(t => TableRef(t, s))) : null;
             cols = new List<Col>();
             var items = new List<string>();
             int n = 0;
@@ -236,7 +239,9 @@ namespace SqlServerStandIn
             s.SelectCols = cols;
             string sql = "SELECT " + (q.UniqueRowFilter == UniqueRowFilter.Distinct ? "DISTINCT " : "") + string.Join(", ", items);
             if (from != null) sql += " FROM " + from;
-            if (q.WhereClause != null) sql += " WHERE " + Bool(q.WhereClause.SearchCondition, s);
+            string where = q.WhereClause != null ? Bool(q.WhereClause.SearchCondition, s) : null, more = extraWhere?.Invoke(s);
+            if (where != null || more != null) sql += " WHERE " + string.Join(" AND ", new[] { where, more }.Where(x => x != null));
+            if (fromSql != null) return sql;
             if (q.GroupByClause != null)
                 sql += " GROUP BY " + string.Join(", ", q.GroupByClause.GroupingSpecifications.Select(g =>
                     g is ExpressionGroupingSpecification eg ? Expr(eg.Expression, s, out _) : throw new SqlError(40000, "GROUP BY form not supported.")));
@@ -244,6 +249,27 @@ namespace SqlServerStandIn
             string ol = OrderLimit(q, s, cols, q.TopRowFilter);
             sql += ol;
             return inCompound && ol.Length > 0 ? $"SELECT * FROM ({sql})" : sql;
+        }
+
+        /// <summary>A FULL OUTER JOIN (SQLite has none): the LEFT JOIN rows, then the right side's rows that matched
+        /// nothing, null-extended on the left.</summary>
+        string FullJoin(QuerySpecification q, QualifiedJoin fj, Scope parent, out List<Col> cols, bool inCompound)
+        {
+            string a = Spec(q, parent, out cols, false, s =>
+                $"{Paren(fj.FirstTableReference, TableRef(fj.FirstTableReference, s))} LEFT JOIN {Paren(fj.SecondTableReference, TableRef(fj.SecondTableReference, s))} ON {Bool(fj.SearchCondition, s)}");
+            string unmatched = null;
+            string b = Spec(q, parent, out _, false, s =>
+            {
+                string right = TableRef(fj.SecondTableReference, s); int k = s.Sources.Count;
+                string left = TableRef(fj.FirstTableReference, s);
+                var leftSources = s.Sources.Skip(k).ToList();
+                s.Sources.RemoveRange(k, leftSources.Count); s.Sources.InsertRange(0, leftSources); // keep the column order of *
+                var inner = new Scope { Parent = s };
+                unmatched = $"NOT EXISTS (SELECT 1 FROM {TableRef(fj.FirstTableReference, inner)} WHERE {Bool(fj.SearchCondition, inner)})";
+                return $"{Paren(fj.SecondTableReference, right)} LEFT JOIN {Paren(fj.FirstTableReference, left)} ON 0";
+            }, s => unmatched);
+            string sql = $"SELECT * FROM ({a} UNION ALL {b})" + OrderLimit(q, null, cols, q.TopRowFilter);
+            return inCompound ? $"SELECT * FROM ({sql})" : sql;
         }
 
         // ---------------------------------------------------------------- expressions

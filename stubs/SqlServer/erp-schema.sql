@@ -54,7 +54,7 @@ CREATE TABLE [AndroidImportIDCtrl] (
 )
 CREATE TABLE [AplicacoesIcons] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
-  [AppID] nchar(6) NULL,
+  [AppID] char(6) NULL,
   [icon] image NULL
 )
 CREATE TABLE [AppVer] (
@@ -100,7 +100,13 @@ CREATE TABLE [AtribuiIvaCaixa] (
   [TabIva] varchar(2) NULL,
   [Tipo1] varchar(3) NULL,
   [Num1] varchar(8) NULL,
-  [Ano1] varchar(4) NULL
+  [Ano1] varchar(4) NULL,
+  [Incidencia] money NULL,
+  [Montante] money NULL,
+  [ValorIRS] money NULL,
+  [Tipo0] varchar(3) NULL,
+  [Num0] varchar(8) NULL,
+  [Ano0] varchar(4) NULL
 )
 CREATE TABLE [AutorizaMov] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -218,7 +224,38 @@ CREATE TABLE [Clientes] (
   [TemplateDescricao] varchar(50) NULL,
   [DescMaxPP1] money NULL,
   [ArreMerLin] varchar(50) NULL,
-  [DecValor] varchar(50) NULL
+  [DecValor] varchar(50) NULL,
+  [DocVencNumMaxGuias] varchar(50) NULL,
+  [DataCriacao] varchar(10) NULL,
+  [DescMaxPP2] money NULL,
+  [ArreDescLin] varchar(50) NULL,
+  [DecDesc] varchar(50) NULL,
+  [DocVencBloqueiaDevolucoes] varchar(50) NULL,
+  [Expedicao_Morada] varchar(50) NULL,
+  [DescMaxPP3] money NULL,
+  [ArreMerGeral] varchar(50) NULL,
+  [DecIva] varchar(50) NULL,
+  [DocVencVPronto_NA] varchar(50) NULL,
+  [Expedicao_Local] varchar(50) NULL,
+  [ActivaCtrlDescMax] varchar(50) NULL,
+  [ArreDescGeral] varchar(50) NULL,
+  [DecMerLin] varchar(50) NULL,
+  [QuantIni] money NULL,
+  [DocVencRecebimentos] varchar(50) NULL,
+  [Expedicao_CodPost] varchar(50) NULL,
+  [ArreTotalGeral] varchar(50) NULL,
+  [DecDescLin] varchar(50) NULL,
+  [DocVencBloqueiaObras] varchar(50) NULL,
+  [Expedicao_Rua] varchar(50) NULL,
+  [DecMerGeral] varchar(50) NULL,
+  [DocVencDocs_NA] varchar(50) NULL,
+  [Expedicao_Policia] varchar(50) NULL,
+  [DecDescGeral] varchar(50) NULL,
+  [Expedicao_Distrito] varchar(50) NULL,
+  [DecTotalGeral] varchar(50) NULL,
+  [Expedicao_Pais] varchar(50) NULL,
+  [NumSercla] varchar(8) NULL,
+  [Contacto] varchar(50) NULL
 )
 CREATE TABLE [Clientes_Leituras] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -362,10 +399,6 @@ CREATE TABLE [Climovenc] (
   [DataSys] datetime NULL,
   [ConfPassa] smallint NULL
 )
-CREATE TABLE [COLUMNS] (
-  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
-  [TABLE_NAME] varchar(50) NULL
-)
 CREATE TABLE [Composicao] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
   [Produto] varchar(15) NULL,
@@ -378,7 +411,9 @@ CREATE TABLE [Composicao] (
   [QtyCtrl] money NULL
 )
 CREATE TABLE [Comprimentos] (
-  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL
+  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
+  [Codigo] varchar(15) NULL,
+  [Descricao] varchar(50) NULL
 )
 CREATE TABLE [Concelhos] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL
@@ -470,7 +505,9 @@ CREATE TABLE [ControloLic] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL
 )
 CREATE TABLE [Cores] (
-  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL
+  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
+  [Codigo] varchar(15) NULL,
+  [Descricao] varchar(50) NULL
 )
 CREATE TABLE [DadosTransporte] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -763,7 +800,9 @@ CREATE TABLE [Fornece] (
   [Local] varchar(50) NULL,
   [Telemovel] varchar(50) NULL,
   [CodPost] varchar(20) NULL,
-  [Fax] varchar(50) NULL
+  [Fax] varchar(50) NULL,
+  [Pais] varchar(5) NULL,
+  [Email] varchar(50) NULL
 )
 CREATE TABLE [Freguesias] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL
@@ -789,7 +828,13 @@ CREATE TABLE [HistoricoGuias] (
   [QuantNormal] money NULL,
   [Aplic] varchar(2) NULL,
   [Lote] varchar(20) NULL,
-  [Estacao] varchar(1) NULL
+  [Estacao] varchar(1) NULL,
+  [Sexo] varchar(1) NULL,
+  [Referencia] varchar(20) NULL,
+  [Modelo] varchar(10) NULL,
+  [Cor] varchar(10) NULL,
+  [Tamanho] varchar(5) NULL,
+  [Comprimento] varchar(5) NULL
 )
 CREATE TABLE [HistoricoObs] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL
@@ -933,7 +978,10 @@ CREATE TABLE [LinRec] (
   [Local] varchar(50) NULL,
   [Processado] varchar(1) NULL,
   [Utilizador] varchar(2) NULL,
-  [NomeTerceiro] varchar(50) NULL
+  [NomeTerceiro] varchar(50) NULL,
+  [CodPostal] varchar(10) NULL,
+  [Contribuinte] varchar(15) NULL,
+  [Pais] varchar(5) NULL
 )
 CREATE TABLE [Localizacao] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -974,7 +1022,17 @@ CREATE TABLE [LOG_MovCliente] (
   [DataPrint] varchar(10) NULL,
   [TabIva3] varchar(2) NULL,
   [TotalDocPrint] money NULL,
-  [TabIva4] varchar(2) NULL
+  [TabIva4] varchar(2) NULL,
+  [HashControl] smallint NULL,
+  [TabIva5] varchar(2) NULL,
+  [TabIva6] varchar(2) NULL,
+  [TaxIva1] money NULL,
+  [TaxIva2] money NULL,
+  [TaxIva3] money NULL,
+  [TaxIva4] money NULL,
+  [TaxIva5] money NULL,
+  [TaxIva6] money NULL,
+  [TabIva1MotivoIse] varchar(60) NULL
 )
 CREATE TABLE [Log_MovEnc] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -985,7 +1043,10 @@ CREATE TABLE [Log_MovFornece] (
   [Hash_Elsif] text NULL,
   [Tipo] varchar(10) NULL,
   [Numero] varchar(10) NULL,
-  [Ano] varchar(4) NULL
+  [Ano] varchar(4) NULL,
+  [TotalDoc] money NULL,
+  [ValorIRS] money NULL,
+  [DataPrint] varchar(10) NULL
 )
 CREATE TABLE [Log_MovProduto] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -996,7 +1057,9 @@ CREATE TABLE [Log_MovProduto] (
   [Ano] varchar(4) NULL
 )
 CREATE TABLE [Modelos] (
-  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL
+  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
+  [Codigo] varchar(15) NULL,
+  [Descricao] varchar(50) NULL
 )
 CREATE TABLE [MovAluguerProdutos] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -1285,7 +1348,13 @@ CREATE TABLE [MovCliente] (
   [SoParaAtrib] varchar(50) NULL,
   [ComissaoPer] money NULL,
   [ArredondaCli] varchar(50) NULL,
-  [Integrou] varchar(1) NULL
+  [Integrou] varchar(1) NULL,
+  [OutrosArm] varchar(50) NULL,
+  [NumeroTransfAuto] varchar(8) NULL,
+  [DocPublicidade] varchar(50) NULL,
+  [DocAssinatura] varchar(50) NULL,
+  [NumDocPsico] varchar(8) NULL,
+  [ConfPassa] smallint NULL
 )
 CREATE TABLE [MovClienteGuias] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -1324,8 +1393,14 @@ CREATE TABLE [MovEmbalagens] (
   [Embalagem] varchar(50) NULL,
   [PesoLiquido] money NULL,
   [Produto] varchar(15) NULL,
-  [Tara] varchar(50) NULL,
-  [Lote] varchar(20) NULL
+  [Tara] money NULL,
+  [Lote] varchar(20) NULL,
+  [OutUniCod] varchar(3) NULL,
+  [Variedade] varchar(50) NULL,
+  [Calibre] varchar(50) NULL,
+  [Categoria] varchar(50) NULL,
+  [OutUniQuant] money NULL,
+  [Observa] text NULL
 )
 CREATE TABLE [MovEnc] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -1341,7 +1416,7 @@ CREATE TABLE [MovEnc] (
 )
 CREATE TABLE [MovEncLin] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
-  [FIdentifica] nvarchar(50) NULL,
+  [FIdentifica] varchar(50) NULL,
   [Tipo] varchar(3) NULL,
   [Numero] varchar(8) NULL,
   [Ano] varchar(4) NULL,
@@ -1355,7 +1430,12 @@ CREATE TABLE [MovFornece] (
   [Numero] varchar(8) NULL,
   [NumeroFOR] varchar(10) NULL,
   [DataFor] varchar(10) NULL,
-  [Data] varchar(10) NULL
+  [Data] varchar(10) NULL,
+  [Ano] varchar(4) NULL,
+  [Hash] text NULL,
+  [NumDocAT] varchar(30) NULL,
+  [DataPrint] varchar(10) NULL,
+  [DataSys] datetime NULL
 )
 CREATE TABLE [MovForneceGuias] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -1547,7 +1627,11 @@ CREATE TABLE [MovOcorrencias] (
   [Responsavel] varchar(4) NULL,
   [DataSaidaTecPolo] varchar(10) NULL,
   [HoraSaidaTecPolo] varchar(8) NULL,
-  [DataChegadaTecCli] varchar(10) NULL
+  [DataChegadaTecCli] varchar(10) NULL,
+  [HoraChegadaTecCli] varchar(8) NULL,
+  [DataSaidaTecCli] varchar(10) NULL,
+  [HoraSaidaTecCli] varchar(8) NULL,
+  [HoraConclusao] varchar(8) NULL
 )
 CREATE TABLE [MovOcorrenciasGTR] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -2277,7 +2361,10 @@ CREATE TABLE [ParamGeral] (
   [Saft_WebTimeOut] varchar(50) NULL,
   [FS_LimiteBens] varchar(50) NULL,
   [AnoAntPass] varchar(50) NULL,
-  [EstabelecimentoEmpresa] varchar(50) NULL
+  [EstabelecimentoEmpresa] varchar(50) NULL,
+  [FS_LimitesComIVA] varchar(50) NULL,
+  [FS_LimiteBensServicosComIVA] varchar(50) NULL,
+  [FS_NaoPermirirFecharComIvaIsento] varchar(50) NULL
 )
 CREATE TABLE [ParamGeral_IvaCaixa] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL
@@ -2312,11 +2399,11 @@ CREATE TABLE [PCampos] (
   [fieldID] varchar(50) NULL,
   [SepMil] varchar(50) NULL,
   [Command] varchar(50) NULL,
-  [Enabled] varchar(50) NULL,
+  [Enabled] money NULL,
   [Tipo] varchar(3) NULL,
   [FName] varchar(50) NULL,
   [Align] varchar(50) NULL,
-  [FSize] varchar(50) NULL
+  [FSize] money NULL
 )
 CREATE TABLE [PDA_ArmazensExistencia] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -2367,7 +2454,7 @@ CREATE TABLE [PDA_Concorrencia] (
 CREATE TABLE [PDA_Config] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
   [Utilizador] varchar(2) NULL,
-  [Vendedor] nchar(2) NULL,
+  [Vendedor] char(2) NULL,
   [Armazem] varchar(3) NULL,
   [AcessoFichaCliente] varchar(50) NULL,
   [Vet_GTranspTipo] varchar(50) NULL,
@@ -2627,12 +2714,12 @@ CREATE TABLE [PDA_Vet_MovProduto] (
 CREATE TABLE [PDA_Vet_TabAnimais] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
   [Vendedor] varchar(2) NULL,
-  [NumSanitario] nvarchar(20) NULL
+  [NumSanitario] varchar(20) NULL
 )
 CREATE TABLE [PDA_Vet_TabSemen] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
   [Vendedor] varchar(2) NULL,
-  [NumSanitario] nvarchar(20) NULL
+  [NumSanitario] varchar(20) NULL
 )
 CREATE TABLE [PDA_Vet_TabTipoMov] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -2641,7 +2728,10 @@ CREATE TABLE [PDA_Vet_TabTipoMov] (
   [Descricao] varchar(50) NULL,
   [UltNumero] varchar(8) NULL,
   [UltData] varchar(10) NULL,
-  [UltHash] varchar(50) NULL
+  [UltHash] varchar(50) NULL,
+  [AfectaCli] varchar(2) NULL,
+  [AfectaCaixa] varchar(50) NULL,
+  [AfectaStk] varchar(2) NULL
 )
 CREATE TABLE [PDA_Vet_Vendedores] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -2665,11 +2755,11 @@ CREATE TABLE [PDocumentos] (
 )
 CREATE TABLE [PontosCreditos] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
-  [Identifica] nvarchar(50) NULL
+  [Identifica] varchar(50) NULL
 )
 CREATE TABLE [PontosHistorico] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
-  [Identifica] nvarchar(50) NULL
+  [Identifica] varchar(50) NULL
 )
 CREATE TABLE [Precos] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL
@@ -2875,7 +2965,9 @@ CREATE TABLE [RecolhaQR] (
   [Integrou] smallint NULL
 )
 CREATE TABLE [Referencias] (
-  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL
+  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
+  [Codigo] varchar(15) NULL,
+  [Descricao] varchar(50) NULL
 )
 CREATE TABLE [Rendeiros] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL
@@ -2890,28 +2982,6 @@ CREATE TABLE [SubClientes] (
 )
 CREATE TABLE [SubGrupos] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL
-)
-CREATE TABLE [syscolumns] (
-  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
-  [colid] varchar(50) NULL,
-  [colorder] varchar(50) NULL,
-  [ID] varchar(50) NULL,
-  [length] varchar(50) NULL,
-  [Name] varchar(256) NULL,
-  [prec] money NULL,
-  [scale] varchar(50) NULL,
-  [xtype] varchar(50) NULL
-)
-CREATE TABLE [Sysobjects] (
-  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
-  [Name] varchar(256) NULL,
-  [ID] varchar(50) NULL,
-  [xtype] varchar(50) NULL
-)
-CREATE TABLE [systypes] (
-  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
-  [Name] varchar(256) NULL,
-  [xtype] varchar(50) NULL
 )
 CREATE TABLE [TabAcoes] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL
@@ -2969,7 +3039,13 @@ CREATE TABLE [TabDescontos] (
   [PrecoPro] money NULL,
   [Desc1Digit] money NULL,
   [HoraIni] varchar(5) NULL,
-  [Desc2Digit] money NULL
+  [Desc2Digit] money NULL,
+  [HoraFim] varchar(5) NULL,
+  [Desc3Digit] money NULL,
+  [DescCli] money NULL,
+  [DescPro] money NULL,
+  [Modelo] varchar(10) NULL,
+  [DescontoValor] money NULL
 )
 CREATE TABLE [TabDescontosCliMax] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -2978,7 +3054,9 @@ CREATE TABLE [TabDescontosCliMax] (
   [DescMax1] money NULL,
   [DescMax2] money NULL,
   [DescMax3] money NULL,
-  [DescMaxPP1] money NULL
+  [DescMaxPP1] money NULL,
+  [DescMaxPP2] money NULL,
+  [DescMaxPP3] money NULL
 )
 CREATE TABLE [TabDescontosFinanceiros] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -2991,7 +3069,10 @@ CREATE TABLE [TabDescontosFinanceirosPatamares] (
   [GrupoCli] varchar(50) NULL,
   [FamiliaCli] varchar(50) NULL,
   [SubFamiliaCli] varchar(50) NULL,
-  [GrupoPro] varchar(50) NULL
+  [GrupoPro] varchar(50) NULL,
+  [FamiliaPro] varchar(50) NULL,
+  [SubFamiliaPro] varchar(50) NULL,
+  [DescontoFinanceiro] money NULL
 )
 CREATE TABLE [TabDescontosTabelados] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL
@@ -3001,14 +3082,21 @@ CREATE TABLE [TabDescProQuant] (
   [Agrup] varchar(50) NULL,
   [ChaveDescricao] varchar(50) NULL,
   [PerDesc1] varchar(50) NULL,
-  [PerDesc2] varchar(50) NULL
+  [PerDesc2] varchar(50) NULL,
+  [PerDesc3] varchar(50) NULL,
+  [TipoReg] varchar(50) NULL,
+  [Produto] varchar(15) NULL,
+  [QuantIni] money NULL
 )
 CREATE TABLE [TabEmbalagens] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
-  [Codigo] varchar(15) NULL
+  [Codigo] varchar(15) NULL,
+  [Descricao] varchar(50) NULL
 )
 CREATE TABLE [TabEstacao] (
-  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL
+  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
+  [Codigo] varchar(15) NULL,
+  [Descricao] varchar(50) NULL
 )
 CREATE TABLE [TabEstadosObras] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -3097,7 +3185,10 @@ CREATE TABLE [TabIva] (
   [IvaServicos] money NULL,
   [TaxaInerente] money NULL,
   [CompraVenda] varchar(50) NULL,
-  [Descricao] varchar(50) NULL
+  [Descricao] varchar(50) NULL,
+  [Saft_TaxType] varchar(50) NULL,
+  [Saft_TaxCode] varchar(50) NULL,
+  [QRCode_EnquadraIvaNaoSuj] varchar(50) NULL
 )
 CREATE TABLE [Tabiva_Alteracoes] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -3106,7 +3197,8 @@ CREATE TABLE [Tabiva_Alteracoes] (
 )
 CREATE TABLE [Tabiva_AlteracoesProdutos] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
-  [DataExecucao] varchar(10) NULL
+  [DataExecucao] varchar(10) NULL,
+  [JaExecutado] varchar(50) NULL
 )
 CREATE TABLE [TabJobs] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -3230,12 +3322,15 @@ CREATE TABLE [TabSeccoesObra] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL
 )
 CREATE TABLE [TabSexo] (
-  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL
+  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
+  [Codigo] varchar(15) NULL,
+  [Descricao] varchar(50) NULL
 )
 CREATE TABLE [TabSituacao] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
   [Codigo] varchar(15) NULL,
-  [Movimenta] varchar(50) NULL
+  [Movimenta] varchar(50) NULL,
+  [Descricao] varchar(50) NULL
 )
 CREATE TABLE [tabSubFamCli] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -3338,7 +3433,9 @@ CREATE TABLE [TabZonas] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL
 )
 CREATE TABLE [Tamanhos] (
-  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL
+  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
+  [Codigo] varchar(15) NULL,
+  [Descricao] varchar(50) NULL
 )
 CREATE TABLE [Tbc_Config] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL
@@ -3422,7 +3519,8 @@ CREATE TABLE [UserManagement] (
   [LoginName] varchar(128) NULL,
   [Pin] text NULL,
   [Password] varchar(50) NULL,
-  [Ctrl] varchar(50) NULL
+  [Ctrl] varchar(50) NULL,
+  [CtrlCap] varchar(50) NULL
 )
 CREATE TABLE [UtilConfGeral] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -3452,7 +3550,7 @@ CREATE TABLE [UtilConfGeral] (
   [ClientesDiv] varchar(20) NULL,
   [DesvioHorario] varchar(50) NULL,
   [Precario] money NULL,
-  [PVP] nvarchar(1) NULL,
+  [PVP] varchar(1) NULL,
   [AltArmazem] varchar(50) NULL,
   [Armazem] varchar(3) NULL,
   [ArmazemVendedor] varchar(20) NULL,
@@ -3487,7 +3585,8 @@ CREATE TABLE [UtilConfGeral] (
   [NaoPermiteLanRefExpiradaMeses] varchar(50) NULL,
   [AWvendedor_GTranspTipo] varchar(50) NULL,
   [LimitDesc2] varchar(50) NULL,
-  [LimitDesc3] varchar(50) NULL
+  [LimitDesc3] varchar(50) NULL,
+  [LimitDescFinanc] varchar(50) NULL
 )
 CREATE TABLE [UtilConfig_Div] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -3505,6 +3604,10 @@ CREATE TABLE [Utilizador] (
   [ExcluiPesq] varchar(50) NULL,
   [Password] varchar(50) NULL
 )
+CREATE TABLE [v_ProdutosCtrlExistencia] (
+  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
+  [Codigo] varchar(15) NULL
+)
 CREATE TABLE [v_ProdutosRefExistencia] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
   [Codigo] varchar(15) NULL,
@@ -3521,25 +3624,25 @@ CREATE TABLE [V_TabPostal] (
 )
 CREATE TABLE [Vet_movcliente] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
-  [Tipo] nvarchar(3) NULL,
-  [Numero] nvarchar(8) NULL,
-  [Ano] nvarchar(4) NULL,
-  [Data] nvarchar(10) NULL,
-  [Cliente] nvarchar(10) NULL,
-  [ClienteDescricao] nvarchar(50) NULL,
-  [Contribuinte] nvarchar(30) NULL,
-  [Deferencia] nvarchar(20) NULL,
-  [Morada] nvarchar(50) NULL,
-  [Localidade] nvarchar(50) NULL,
-  [CodigoPostal] nvarchar(10) NULL,
-  [Vendedor] nvarchar(2) NULL,
-  [Armazem] nvarchar(3) NULL,
-  [TabIva1] nvarchar(2) NULL,
-  [TabIva2] nvarchar(2) NULL,
-  [TabIva3] nvarchar(2) NULL,
-  [TabIva4] nvarchar(2) NULL,
-  [TabIva5] nvarchar(2) NULL,
-  [TabIva6] nvarchar(2) NULL,
+  [Tipo] varchar(3) NULL,
+  [Numero] varchar(8) NULL,
+  [Ano] varchar(4) NULL,
+  [Data] varchar(10) NULL,
+  [Cliente] varchar(10) NULL,
+  [ClienteDescricao] varchar(50) NULL,
+  [Contribuinte] varchar(30) NULL,
+  [Deferencia] varchar(20) NULL,
+  [Morada] varchar(50) NULL,
+  [Localidade] varchar(50) NULL,
+  [CodigoPostal] varchar(10) NULL,
+  [Vendedor] varchar(2) NULL,
+  [Armazem] varchar(3) NULL,
+  [TabIva1] varchar(2) NULL,
+  [TabIva2] varchar(2) NULL,
+  [TabIva3] varchar(2) NULL,
+  [TabIva4] varchar(2) NULL,
+  [TabIva5] varchar(2) NULL,
+  [TabIva6] varchar(2) NULL,
   [TaxaIva1] money NULL,
   [TaxaIva2] money NULL,
   [TaxaIva3] money NULL,
@@ -3564,45 +3667,45 @@ CREATE TABLE [Vet_movcliente] (
   [Iva4] money NULL,
   [Iva5] money NULL,
   [Iva6] money NULL,
-  [TabIva1MotivoIse] nvarchar(3) NULL,
-  [TabIva2MotivoIse] nvarchar(3) NULL,
-  [TabIva3MotivoIse] nvarchar(3) NULL,
-  [TabIva4MotivoIse] nvarchar(3) NULL,
-  [TabIva5MotivoIse] nvarchar(3) NULL,
-  [TabIva6MotivoIse] nvarchar(3) NULL,
+  [TabIva1MotivoIse] varchar(3) NULL,
+  [TabIva2MotivoIse] varchar(3) NULL,
+  [TabIva3MotivoIse] varchar(3) NULL,
+  [TabIva4MotivoIse] varchar(3) NULL,
+  [TabIva5MotivoIse] varchar(3) NULL,
+  [TabIva6MotivoIse] varchar(3) NULL,
   [TotalIliquido] money NULL,
   [TotalDesconto] money NULL,
   [TotalIVA] money NULL,
   [TotalGeral] money NULL,
-  [Hash] ntext NULL,
+  [Hash] text NULL,
   [HashControl] smallint NULL,
-  [NotaCertificacao] nvarchar(100) NULL,
-  [Integrado] nvarchar(1) NULL,
-  [Utilizador] nvarchar(2) NULL,
+  [NotaCertificacao] varchar(100) NULL,
+  [Integrado] varchar(1) NULL,
+  [Utilizador] varchar(2) NULL,
   [DataSys] datetime NULL,
   [CondPag] smallint NULL,
-  [PagaComo] nvarchar(1) NULL,
+  [PagaComo] varchar(1) NULL,
   [NumDocAT] varchar(30) NULL,
   [QRCode] text NULL,
   [ATCUD] text NULL
 )
 CREATE TABLE [Vet_movproduto] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
-  [Tipo] nvarchar(3) NULL,
-  [Numero] nvarchar(8) NULL,
-  [Ano] nvarchar(4) NULL,
-  [Data] nvarchar(10) NULL,
-  [Cliente] nvarchar(10) NULL,
-  [Vendedor] nvarchar(2) NULL,
-  [Armazem] nvarchar(3) NULL,
-  [Movimento] nvarchar(3) NULL,
-  [NumSanitario_ANIMAl] nvarchar(20) NULL,
-  [NumSanitario_SEMEN] nvarchar(20) NULL,
-  [Patologia] nvarchar(50) NULL,
-  [Produto] nvarchar(15) NULL,
-  [ProdutoDescricao] nvarchar(50) NULL,
+  [Tipo] varchar(3) NULL,
+  [Numero] varchar(8) NULL,
+  [Ano] varchar(4) NULL,
+  [Data] varchar(10) NULL,
+  [Cliente] varchar(10) NULL,
+  [Vendedor] varchar(2) NULL,
+  [Armazem] varchar(3) NULL,
+  [Movimento] varchar(3) NULL,
+  [NumSanitario_ANIMAl] varchar(20) NULL,
+  [NumSanitario_SEMEN] varchar(20) NULL,
+  [Patologia] varchar(50) NULL,
+  [Produto] varchar(15) NULL,
+  [ProdutoDescricao] varchar(50) NULL,
   [Quantidade] money NULL,
-  [PVP] nvarchar(1) NULL,
+  [PVP] varchar(1) NULL,
   [Preco] money NULL,
   [DescontoPer1] money NULL,
   [DescontoPer2] money NULL,
@@ -3610,32 +3713,32 @@ CREATE TABLE [Vet_movproduto] (
   [DescontoVal1] money NULL,
   [DescontoVal2] money NULL,
   [DescontoVal3] money NULL,
-  [IvaTabela] nvarchar(2) NULL,
+  [IvaTabela] varchar(2) NULL,
   [IvaTaxa] money NULL,
   [Iliquido] money NULL,
   [Desconto] money NULL,
   [Iva] money NULL,
   [Total] money NULL,
-  [ObsLinha] ntext NULL,
-  [Integrado] nvarchar(1) NULL,
-  [Utilizador] nvarchar(2) NULL,
+  [ObsLinha] text NULL,
+  [Integrado] varchar(1) NULL,
+  [Utilizador] varchar(2) NULL,
   [DataSys] datetime NULL,
-  [Unidade] nvarchar(3) NULL,
-  [GuiaRef] nvarchar(20) NULL,
-  [Lote] nvarchar(20) NULL,
-  [DataValidade] nvarchar(10) NULL,
-  [DataFabrico] nvarchar(10) NULL,
-  [Localizacao] nvarchar(5) NULL,
+  [Unidade] varchar(3) NULL,
+  [GuiaRef] varchar(20) NULL,
+  [Lote] varchar(20) NULL,
+  [DataValidade] varchar(10) NULL,
+  [DataFabrico] varchar(10) NULL,
+  [Localizacao] varchar(5) NULL,
   [PrecoAplicado] money NULL
 )
 CREATE TABLE [Vet_TabAnimais] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
-  [NumSanitario] nvarchar(20) NULL,
-  [Descricao] nvarchar(50) NULL,
-  [Tipo] nvarchar(50) NULL,
-  [Raca] nvarchar(50) NULL,
-  [Activo] nvarchar(3) NULL,
-  [ProprietarioActual] nvarchar(10) NULL,
+  [NumSanitario] varchar(20) NULL,
+  [Descricao] varchar(50) NULL,
+  [Tipo] varchar(50) NULL,
+  [Raca] varchar(50) NULL,
+  [Activo] varchar(3) NULL,
+  [ProprietarioActual] varchar(10) NULL,
   [DiasQuebraParto] smallint NULL,
   [DiasGestacao] smallint NULL,
   [Utilizador] varchar(2) NULL,
@@ -3643,13 +3746,13 @@ CREATE TABLE [Vet_TabAnimais] (
 )
 CREATE TABLE [Vet_TabSemen] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
-  [NumSanitario] nvarchar(20) NULL,
-  [Descricao] nvarchar(50) NULL,
-  [Tipo] nvarchar(50) NULL,
-  [Raca] nvarchar(50) NULL,
-  [Activo] nvarchar(3) NULL,
-  [Fornecedor] nvarchar(10) NULL,
-  [Produto] nvarchar(15) NULL,
+  [NumSanitario] varchar(20) NULL,
+  [Descricao] varchar(50) NULL,
+  [Tipo] varchar(50) NULL,
+  [Raca] varchar(50) NULL,
+  [Activo] varchar(3) NULL,
+  [Fornecedor] varchar(10) NULL,
+  [Produto] varchar(15) NULL,
   [Utilizador] varchar(2) NULL,
   [DataSys] datetime NULL
 )
