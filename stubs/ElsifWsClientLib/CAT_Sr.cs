@@ -79,6 +79,27 @@ namespace ElsifWsClientLib
             return ret;
         }
 
+        private readonly List<double[]> m_ivas = new List<double[]>();
+
+        /// <summary>Adds one VAT rate (rate, taxable base, VAT) to the invoice sent by the next RegisterDoc_2022.</summary>
+        public void DocFatura_AppendIva(double TaxaIva, double Incidencia, double ValorIva)
+        {
+            m_ivas.Add(new double[] { TaxaIva, Incidencia, ValorIva });
+        }
+
+        public CAtReturn_Sr RegisterDoc_2022(bool UsoDiferidoIvaMadeira, string PasswordHeader, string UtilizadorHeader, string CodigoSoftware,
+            string Contribuinte, string Utilizador, string Password, string VersaoSaft, string Estabelecimento, string NumDocAT, string ATCUD,
+            string DataEmissao, string TipoDoc, int AutoFacturacao, string ContribuinteAdquirente, string PaisAdquirente,
+            string Estado, string DataEstado, string Hash, int IvaCaixa, double TotalSemIva, double TotalIva, double TotalDoc)
+        {
+            CAtReturn_Sr ret = new CAtReturn_Sr();
+            ret.Code = CodigoSemLigacao;
+            ret.Description = SemLigacao("documento " + NumDocAT + " (" + m_ivas.Count + " taxas de IVA)");
+            // The VAT lines belong to this document; the next one starts empty.
+            m_ivas.Clear();
+            return ret;
+        }
+
         private string SemLigacao(string doc)
         {
             return String.Format("Serviço da AT não acessível: {0} não comunicado (tempo limite {1} s).", doc, m_timeoutSegs);

@@ -106,7 +106,7 @@ namespace SqlServerStandIn
         public void CreateDatabase(string name)
         {
             if (DatabaseExists(name)) throw new SqlError(1801, $"Database '{name}' already exists. Choose a different database name.");
-            Attach(name);
+            Attach(name); Invalidate();
         }
         public static string Lit(string s) => "'" + s.Replace("'", "''") + "'";
 
@@ -169,7 +169,8 @@ namespace SqlServerStandIn
         static string Tail(string m) { var s = m.Substring(m.IndexOf(':') + 1).Trim(); int d = s.LastIndexOf('.'); return d >= 0 && s.StartsWith("db_") ? s.Substring(d + 1) : s; }
 
         // ---------------------------------------------------------------- tables and catalog
-        public void Invalidate() => tableCache.Clear();
+        public void Invalidate() { tableCache.Clear(); catalogBuilt.Clear(); }
+        readonly Dictionary<string, TableInfo> catalogBuilt = new Dictionary<string, TableInfo>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>A table or view by SQL Server name in a database; null when there is none.</summary>
         public TableInfo Table(string dbName, string name)
@@ -246,6 +247,8 @@ namespace SqlServerStandIn
         {
             var cols = catalogCols[view];
             string tname = "cat_" + view.Replace('.', '_') + "_" + dbName.ToLowerInvariant();
+            // Built again only after DDL (or a #table coming or going) changed what it shows.
+            if (catalogBuilt.TryGetValue(tname, out var built)) return built;
             Exec($"DROP TABLE IF EXISTS temp.{TableInfo.Q(tname)}");
             Exec($"CREATE TEMP TABLE {TableInfo.Q(tname)} ({string.Join(", ", cols.Select(c => TableInfo.Q(c.Name) + " " + c.Type + (c.Type.IsString ? " COLLATE SQLSRV" : "")))})");
             var rows = new List<object[]>();
@@ -299,8 +302,12 @@ namespace SqlServerStandIn
             }
             if (dbName.Equals("tempdb", StringComparison.OrdinalIgnoreCase) && (view == "sysobjects" || view == "sys.objects" || view == "sys.tables")) { }
             string ins = $"INSERT INTO temp.{TableInfo.Q(tname)} VALUES ({string.Join(",", cols.Select((c, i) => "@p" + i))})";
+            Exec("SAVEPOINT cat");
             foreach (var r in rows) Exec(ins, r.Select((v, i) => new SQLiteParameter("@p" + i, v ?? DBNull.Value)));
-            return new TableInfo { Db = dbName, Schema = "temp", Name = tname, Cols = cols.ToList(), IsCatalog = true };
+            Exec("RELEASE cat");
+            string key = cols.Any(c => c.Name == "id") ? "id" : cols.Any(c => c.Name == "object_id") ? "object_id" : null;
+            if (key != null) Exec($"CREATE INDEX temp.{TableInfo.Q(tname + "_ix")} ON {TableInfo.Q(tname)} ({TableInfo.Q(key)})");
+            return catalogBuilt[tname] = new TableInfo { Db = dbName, Schema = "temp", Name = tname, Cols = cols.ToList(), IsCatalog = true };
         }
 
         // ---------------------------------------------------------------- temp tables
