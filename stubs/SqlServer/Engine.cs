@@ -300,7 +300,6 @@ namespace SqlServerStandIn
                     }
                     break;
             }
-            if (dbName.Equals("tempdb", StringComparison.OrdinalIgnoreCase) && (view == "sysobjects" || view == "sys.objects" || view == "sys.tables")) { }
             string ins = $"INSERT INTO temp.{TableInfo.Q(tname)} VALUES ({string.Join(",", cols.Select((c, i) => "@p" + i))})";
             Exec("SAVEPOINT cat");
             foreach (var r in rows) Exec(ins, r.Select((v, i) => new SQLiteParameter("@p" + i, v ?? DBNull.Value)));
@@ -319,6 +318,7 @@ namespace SqlServerStandIn
         }
         public void DropTempTables(Session s, bool globalToo)
         {
+            if (s.LocalTemps.Count == 0 && (!globalToo || !GlobalTempOwners.ContainsValue(s))) return;
             foreach (var t in s.LocalTemps.Values.ToList()) { try { Exec($"DROP TABLE IF EXISTS \"tempdb\".{TableInfo.Q(t)}"); } catch { } }
             s.LocalTemps.Clear();
             if (globalToo)

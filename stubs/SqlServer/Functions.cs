@@ -363,7 +363,6 @@ namespace SqlServerStandIn
             Bind(c, "tsql_like", 3, a => N(a[0]) || N(a[1]) ? null : (object)(Values.Like(Values.Str(a[0]), Values.Str(a[1]), a[2] as string) ? 1L : 0L));
             Bind(c, "tsql_num", 1, a => N(a[0]) ? null : a[0] is string s ? Values.ToStorage(Values.ToClr(s, SqlType.Float)) : a[0]);
             Bind(c, "tsql_undo", -1, a => { e.RecordUndo(a); return null; });
-            Bind(c, "tsql_error", 2, a => throw new SqlError(Convert.ToInt32(a[0]), (string)a[1]));
         }
         static string Left(string s, int n) => n < 0 ? throw new SqlError(537, "Invalid length parameter passed to the LEFT or SUBSTRING function.") : n >= s.Length ? s : s.Substring(0, n);
     }

@@ -279,7 +279,6 @@ namespace SqlServerStandIn
                 foreach (var row in set.Rows) { w.U8(0xD1); for (int i = 0; i < row.Length; i++) w.Value(set.Cols[i].Type, row[i]); }
                 if (r.CurCmd != 0xC1 || set != r.Sets.Last()) w.Done(rpc ? 0xFF : 0xFD, 0x01, set.Rows.Count, 0xC1);
             }
-            if (r.ReturnStatus != null && !rpc) { }
             w.Done(rpc ? 0xFF : 0xFD, 0x01, r.Count, r.CurCmd);
         }
 

@@ -214,7 +214,7 @@ namespace SqlServerStandIn
                 var dt = i < decl.Length ? SqlType.Parse(decl[i]) : null;
                 var v = rows.Select(r => r[i]).FirstOrDefault(x => !(x is DBNull));
                 cols[i].Type = dt ?? (v is long l ? (l > int.MaxValue || l < int.MinValue ? SqlType.BigInt : SqlType.Int) : v is double ? SqlType.Float
-                    : v is byte[] ? SqlType.VarBinary : rows.Any(r => r[i] is string str && str.Length > 8000) ? new SqlType("text") : SqlType.VarChar.Length > 0 && v == null ? SqlType.Int : SqlType.VarChar);
+                    : v is byte[] ? SqlType.VarBinary : rows.Any(r => r[i] is string str && str.Length > 8000) ? new SqlType("text") : v == null ? SqlType.Int : SqlType.VarChar);
             }
             foreach (var r in rows)
             {

@@ -46,7 +46,7 @@ namespace SqlServerStandIn
         {
             var parser = new TSql150Parser(true);
             var frag = parser.Parse(new StringReader(sql), out IList<ParseError> errs);
-            if (errs.Count > 0) throw new SqlError(102, errs[0].Message.Replace("Incorrect syntax near", "Incorrect syntax near").TrimEnd(), 15, 1);
+            if (errs.Count > 0) throw new SqlError(102, errs[0].Message.TrimEnd(), 15, 1);
             return ((TSqlScript)frag).Batches.SelectMany(b => b.Statements).ToList();
         }
 
