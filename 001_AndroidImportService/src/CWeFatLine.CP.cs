@@ -161,16 +161,40 @@ namespace AndroidImportService
         }
 
         /// <summary>
-        /// Fills a VerProduto for the line screen: description, unit, stock (general and in the
+        /// Fills a VerProduto for the line screen: the code read (barcode, supplier code or "654321"
+        /// code, with the references it carries, by ConverteCodigoProduto654321), description, stock (general and in the
         /// warehouse), the customer's VAT table and rate, the seven sale prices, the customer's
         /// price (GetPrecosProdutos), tabled discounts, fixed customer values, promotions of
         /// TabDescontos (with the promotion code) and the composition price.
         /// </summary>
-        private static VerProduto PreencheVerProduto(SqlConnection conn, FenraTroGest eg, string utilizador, string produto, string armazem, string cliente,
-            string tipo, string data, string codpromocao, ref string erro)
+        private static VerProduto PreencheVerProduto(SqlConnection conn, FenraTroGest eg, string s, string db, string u, string p, string utilizador, string produto,
+            string armazem, string cliente, string tipo, string data, string codpromocao, ref string erro)
         {
             VerProduto vp = new VerProduto();
-            string cod = produto;
+            string cbLote = "", cbEstacao = "", cbSexo = "", cbReferencia = "", cbModelo = "", cbTamanho = "", cbComprimento = "", cbCor = "", cbFornece = "";
+            bool encontrouCB = false;
+            int cbActivaQuant = 0, cbInteratividade = 0, cbPrecario = 0;
+            decimal cbQuant = 0, cbPreco = 0;
+            string cod = FenraTroGest.ConverteCodigoProduto654321(s, db, u, p, produto, ref cbLote, ref cbEstacao, ref cbSexo, ref cbReferencia, ref cbModelo, ref cbTamanho,
+                ref cbComprimento, ref cbCor, ref cbFornece, ref encontrouCB, ref cbActivaQuant, ref cbQuant, ref cbInteratividade, ref cbPrecario, ref cbPreco);
+            if (cod.Trim().Length == 0)
+            {
+                cod = produto;
+            }
+            vp.CB_Ref_Lot_654321 = encontrouCB ? 1 : 0;
+            vp.CB_Lote = cbLote;
+            vp.CB_Estacao = cbEstacao;
+            vp.CB_Sexo = cbSexo;
+            vp.CB_Referencia = cbReferencia;
+            vp.CB_Modelo = cbModelo;
+            vp.CB_Tamanho = cbTamanho;
+            vp.CB_Comprimento = cbComprimento;
+            vp.CB_Cor = cbCor;
+            vp.CB_Fornece = cbFornece;
+            vp.CB_CodBarasQuant = cbActivaQuant == 1 ? cbQuant : 0;
+            vp.CB_Interatividade = cbInteratividade;
+            vp.CB_Precario = cbPrecario;
+            vp.CB_Preco = cbPreco;
             DataTable dtPro = LeTabela(conn, null, SQL_PRODUTO, Par("@codigo", SqlDbType.VarChar, 15, cod));
             if (dtPro.Rows.Count == 0)
             {
@@ -261,7 +285,7 @@ namespace AndroidImportService
             {
                 FenraTroGest eg = IniciaGest(s, db, u, p, utilizador);
                 string erro = "";
-                VerProduto vp = PreencheVerProduto(conn, eg, utilizador, produto, armazem, cliente, tipo, data, codpromocao, ref erro);
+                VerProduto vp = PreencheVerProduto(conn, eg, s, db, u, p, utilizador, produto, armazem, cliente, tipo, data, codpromocao, ref erro);
                 return erro.Length > 0 ? erro : ParaJson(vp);
             });
         }
@@ -277,7 +301,7 @@ namespace AndroidImportService
             {
                 FenraTroGest eg = IniciaGest(s, db, u, p, utilizador);
                 string erro = "";
-                VerProduto vp = PreencheVerProduto(conn, eg, utilizador, produto, armazem, cliente, "", data, "", ref erro);
+                VerProduto vp = PreencheVerProduto(conn, eg, s, db, u, p, utilizador, produto, armazem, cliente, "", data, "", ref erro);
                 if (erro.Length > 0)
                 {
                     return erro;

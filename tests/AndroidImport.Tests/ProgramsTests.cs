@@ -76,6 +76,7 @@ namespace AndroidImport.Tests
             {
                 using (frmConfigura f = new frmConfigura())
                 {
+                    f.Show(); // a list's selection needs its window
                     ListView upd = Field<ListView>(f, "lvwUpdServers");
                     ListView weg = Field<ListView>(f, "lvwWEGEmpresas");
 
