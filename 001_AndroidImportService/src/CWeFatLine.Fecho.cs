@@ -9,7 +9,7 @@ namespace AndroidImportService
     /// <summary>
     /// Closing of the customer invoice (FaturaCli1_Fecho_Ini, FaturaCli1_FechoDoc) and its
     /// e-invoice data. The document is closed the way the business class closes the seller's
-    /// transport notes (FenraTroGest.12): totals by VAT table rounded by the customer's rules,
+    /// transport notes: totals by VAT table rounded by the customer's rules,
     /// number, hash (GeraHash), lines numbered and closed, header written by MeteNoMovCli,
     /// transport data, series counter.
     /// </summary>
@@ -116,7 +116,7 @@ namespace AndroidImportService
         /// <summary>
         /// Numbers and closes the given lines and writes the document header: hash (GeraHash),
         /// MovProduto/MovProdutoOutrosDados/ImpostosMovProduto numbering, MeteNoMovCli, the
-        /// control string (GeraHashElsif_AntesWeFatLine) and the series counter. Totals come in
+        /// control string of the business class and the series counter. Totals come in
         /// six VAT slots. Returns the total of the document.
         /// </summary>
         private static decimal FechaDocumento(SqlConnection conn, SqlTransaction trans, FenraTroGest eg, string utilizador, DadosCabecalho cab,

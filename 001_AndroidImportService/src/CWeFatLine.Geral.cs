@@ -18,7 +18,7 @@ namespace AndroidImportService
         /// <summary>
         /// Checks the user and password against Utilizador (the stored password is decrypted the
         /// way the business class does it), then holds the user's lock and licence seat through
-        /// CLock (FenraTroLic.Init_ConfigManual with APP_ID). A device that already holds a seat is
+        /// CLock (Init_ConfigManual of the licence class, with APP_ID). A device that already holds a seat is
         /// refreshed. Answers the JSON of the user, or "exp_"/"ex1_" refusals.
         /// </summary>
         public string WeFatLine_Login(string pp, string s, string db, string u, string p, string login, string password, string pre_chave_locks,
@@ -367,7 +367,7 @@ namespace AndroidImportService
                     if (nrTemplate != null && nrTemplate != DBNull.Value)
                     {
                         SqlCommand cmdDup = Comando(conn, trans, "");
-                        numReg = CWelraNorDuplicate(cmdDup, Convert.ToInt64(nrTemplate));
+                        numReg = DuplicaCliente(cmdDup, Convert.ToInt64(nrTemplate));
                         cmdDup.Dispose();
                     }
                 }
@@ -416,7 +416,7 @@ namespace AndroidImportService
             }
         }
 
-        private static int CWelraNorDuplicate(SqlCommand cmd, long numRegisto)
+        private static int DuplicaCliente(SqlCommand cmd, long numRegisto)
         {
             return FenraTroGest.DuplicateRecord(cmd, numRegisto, "Clientes", "");
         }

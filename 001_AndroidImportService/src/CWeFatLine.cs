@@ -10,15 +10,15 @@ namespace AndroidImportService
     /// <summary>
     /// Mobile invoicing module behind the WEFATLINE operations of AndroidImport. Every operation
     /// works on the ERP database given by the caller (the wrapper has already decrypted the
-    /// passwords) through the business class FenraTroGest, and answers text: "exp_..." for a
+    /// passwords) through the business class, and answers text: "exp_..." for a
     /// refusal or an error, otherwise the operation's data (JSON of the DTO it fills, or
     /// "iERRO>sERRO~cabecalho¿linhas" for the lookups).
     /// </summary>
     public partial class CWeFatLine
     {
         /// <summary>
-        /// Licence application id of the module. CLock passes it to FenraTroLic.Init_ConfigManual
-        /// and LogAcesso; FenraTroLic.RegistaPosto names the seat of this id by the terminal id
+        /// Licence application id of the module. CLock passes it to the licence class's Init_ConfigManual
+        /// and LogAcesso; its RegistaPosto names the seat of this id by the terminal id
         /// ("UTIL_" + user) that CLock sends.
         /// </summary>
         public static string APP_ID = "WEF963";
