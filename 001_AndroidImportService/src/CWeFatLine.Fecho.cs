@@ -186,7 +186,7 @@ namespace AndroidImportService
             string motivoRet = dtCli.Rows.Count > 0 ? dtCli.Rows[0]["MotivoRetencao"].ToString() : "";
             string ivaIseRegiao = Convert.ToString(LeValor(conn, trans, "Select Top 1 SAFT_IvaIseRegiao from ParamGeral with (nolock)"));
             string dataVenc = MainMod.PData(MainMod.drDateTime(cab.Data).AddDays(cab.CondPag));
-            decimal saldo = cab.Afecta.Equals("NA") ? 0 : totDoc - cab.DescFinVal;
+            decimal saldo = cab.Afecta.Equals("NA") ? 0 : totDoc;
 
             eg.MeteNoMovCli(conn, trans,
                 cab.Cliente, cab.Nome, cab.Morada, cab.Local, cab.CodPostal, cab.Defere, cab.Contribuinte, cab.Data, cab.Tipo, cab.Numero, cab.Ano, cab.Vendedor, cab.CondPag, dataVenc,

@@ -21,7 +21,7 @@ namespace AndroidImportService
         /// and LogAcesso; its RegistaPosto names the seat of this id by the terminal id
         /// ("UTIL_" + user) that CLock sends.
         /// </summary>
-        public static string APP_ID = "WEF963";
+        public static readonly string APP_ID = "WEF963";
 
         /// <summary>Pass-phrase of the operations that read (the export code of the service).</summary>
         private const string PP_LEITURA = "142536";

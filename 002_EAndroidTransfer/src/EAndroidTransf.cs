@@ -661,10 +661,6 @@ namespace EAndroidTransfer
         static void OmitSchemasWithoutNamespace(System.ServiceModel.ServiceHost host)
         {
             ServiceMetadataExtension mex = host.Extensions.Find<ServiceMetadataExtension>();
-            if (mex == null)
-            {
-                return;
-            }
             foreach (MetadataSection section in new System.Collections.Generic.List<MetadataSection>(mex.Metadata.MetadataSections))
             {
                 System.Xml.Schema.XmlSchema xs = section.Metadata as System.Xml.Schema.XmlSchema;

@@ -218,6 +218,7 @@ namespace SqlServerStandIn
             ["systypes"] = Cols("name sysname", "xtype tinyint", "status tinyint", "xusertype smallint", "length smallint", "xprec tinyint", "xscale tinyint", "usertype smallint", "variable bit", "allownulls bit", "type tinyint", "prec smallint", "scale tinyint"),
             ["sys.columns"] = Cols("object_id int", "name sysname", "column_id int", "system_type_id tinyint", "user_type_id int", "max_length smallint",
                 "precision tinyint", "scale tinyint", "is_nullable bit", "is_identity bit", "is_computed bit"),
+            ["sys.indexes"] = Cols("object_id int", "name sysname", "index_id int", "type tinyint", "type_desc nvarchar(60)", "is_unique bit", "is_primary_key bit"),
             ["sys.tables"] = Cols("name sysname", "object_id int", "schema_id int", "type char(2)", "create_date datetime"),
             ["sys.objects"] = Cols("name sysname", "object_id int", "schema_id int", "type char(2)", "type_desc nvarchar(60)", "create_date datetime"),
             ["sysdatabases"] = Cols("name sysname", "dbid smallint", "sid varbinary(85)", "mode smallint", "status int", "crdate datetime", "filename nvarchar(260)"),
@@ -286,6 +287,18 @@ namespace SqlServerStandIn
                     break;
                 case "systypes":
                     foreach (var y in SysTypes) rows.Add(new object[] { y.Name, y.XType, 0, y.XUser, y.Len, y.Prec, y.Scale, 0, y.Var ? 1 : 0, 1, 0, y.Prec, y.Scale });
+                    break;
+                case "sys.indexes":
+                    // The named indexes and unique constraints of each table (kept in SQLite as "table.name").
+                    foreach (var o in objs.Where(x => !x.View))
+                    {
+                        int k = 1;
+                        foreach (var ix in Query($"SELECT name, sql FROM {TableInfo.Q(Schema(dbName))}.sqlite_master WHERE type = 'index' AND tbl_name = {Lit(o.Name)} AND name LIKE {Lit(o.Name + ".%")} ORDER BY rowid"))
+                        {
+                            bool unique = Convert.ToString(ix[1]).StartsWith("CREATE UNIQUE", StringComparison.OrdinalIgnoreCase);
+                            rows.Add(new object[] { o.Id, ((string)ix[0]).Substring(o.Name.Length + 1), ++k, 2, "NONCLUSTERED", unique ? 1 : 0, 0 });
+                        }
+                    }
                     break;
                 case "information_schema.tables":
                     foreach (var o in objs) rows.Add(new object[] { dbName, "dbo", o.Name, o.View ? "VIEW" : "BASE TABLE" });

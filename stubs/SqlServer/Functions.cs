@@ -94,7 +94,9 @@ namespace SqlServerStandIn
                             decimal d;
                             if (v is string s)
                             {
-                                if (!decimal.TryParse(s.Trim(), NumberStyles.Float, Inv, out d)) throw ConvErr(v, from, t);
+                                // An empty string is 0 as money, an error as decimal.
+                                if (s.Trim() == "" && t.Name.EndsWith("money")) d = 0;
+                                else if (!decimal.TryParse(s.Trim(), NumberStyles.Float, Inv, out d)) throw ConvErr(v, from, t);
                             }
                             else if (v is double dbl) d = (decimal)dbl;
                             else d = Convert.ToDecimal(v);
@@ -102,11 +104,15 @@ namespace SqlServerStandIn
                             return Math.Round(d, scale, MidpointRounding.AwayFromZero);
                         }
                     case "float": case "real":
-                        if (v is string fs) return double.TryParse(fs.Trim(), NumberStyles.Float, Inv, out double fd) ? fd : throw ConvErr(v, from, t);
+                        if (v is string fs) return fs.Trim() == "" ? 0.0 : double.TryParse(fs.Trim(), NumberStyles.Float, Inv, out double fd) ? fd : throw ConvErr(v, from, t);
                         return Convert.ToDouble(v);
                     case "datetime": case "smalldatetime": case "date":
                         {
-                            if (v is string s) { if (TryDate(s, out DateTime d)) return t.Name == "date" ? d.Date : d; throw ConvErr(v, from, t); }
+                            if (v is string s)
+                            {
+                                if (s.Trim() == "") return new DateTime(1900, 1, 1); // '' is 1900-01-01
+                                if (TryDate(s, out DateTime d)) return t.Name == "date" ? d.Date : d; throw ConvErr(v, from, t);
+                            }
                             if (v is double || v is long) return new DateTime(1900, 1, 1).AddDays(Convert.ToDouble(v));
                             throw ConvErr(v, from, t);
                         }
@@ -170,7 +176,7 @@ namespace SqlServerStandIn
                 }
                 return s;
             }
-            if (to.IsDate && v is string str)
+            if (to.IsDate && v is string str && str.Trim() != "")
             {
                 if (TryDate(str, out DateTime d, style)) return d.ToString(Values.DateFormat, Inv);
                 throw ConvErr(v, from, to);

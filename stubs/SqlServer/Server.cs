@@ -275,8 +275,11 @@ namespace SqlServerStandIn
             }
             foreach (var set in r.Sets)
             {
+                // An identity column read through an outer join may hold NULL: then it goes out as nullable.
+                for (int i = 0; i < set.Cols.Count; i++)
+                    if (set.Cols[i].Identity && set.Rows.Any(x => x[i] == null || x[i] is DBNull)) set.Cols[i] = new Col(set.Cols[i].Name, set.Cols[i].Type);
                 w.ColMetadata(set.Cols);
-                foreach (var row in set.Rows) { w.U8(0xD1); for (int i = 0; i < row.Length; i++) w.Value(set.Cols[i].Type, row[i]); }
+                foreach (var row in set.Rows) { w.U8(0xD1); for (int i = 0; i < row.Length; i++) w.Value(set.Cols[i], row[i]); }
                 if (r.CurCmd != 0xC1 || set != r.Sets.Last()) w.Done(rpc ? 0xFF : 0xFD, 0x01, set.Rows.Count, 0xC1);
             }
             w.Done(rpc ? 0xFF : 0xFD, 0x01, r.Count, r.CurCmd);

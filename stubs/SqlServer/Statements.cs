@@ -126,6 +126,7 @@ namespace SqlServerStandIn
                         foreach (var c in ci.Columns) if (t.Find(c.Column.MultiPartIdentifier.Identifiers.Last().Value) == null)
                                 throw new SqlError(1911, $"Column name '{c.Column.MultiPartIdentifier.Identifiers.Last().Value}' does not exist in the target table or view.");
                         E.Exec($"CREATE {(ci.Unique ? "UNIQUE " : "")}INDEX {Q(t.Schema)}.{Q(iname)} ON {Q(t.Name)} ({string.Join(", ", ci.Columns.Select(c => Q(c.Column.MultiPartIdentifier.Identifiers.Last().Value) + (c.SortOrder == SortOrder.Descending ? " DESC" : "")))})");
+                        E.Invalidate();
                         return Done(0xC6);
                     }
                 case CreateDatabaseStatement cd: E.CreateDatabase(cd.DatabaseName.Value); return Done(0xC6);

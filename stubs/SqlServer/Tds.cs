@@ -261,10 +261,20 @@ namespace SqlServerStandIn
             foreach (var c in cols)
             {
                 I32(0); U16(c.Identity ? 0x10 : 0x09); // identity, or nullable + updateable unknown
-                TypeInfo(c.Type);
+                // A column that is not nullable is read by the client in its fixed-length form (INT4, not INTN).
+                if (Fixed(c)) U8(c.Type.Name switch { "tinyint" => 0x30, "smallint" => 0x34, "int" => 0x38, _ => 0x7F });
+                else TypeInfo(c.Type);
                 if (c.Type.IsLob) { U8(1); UsVarChar("t"); }
                 BVarChar(c.Name);
             }
+        }
+        public static bool Fixed(Col c) => c.Identity && c.Type.IsInteger && c.Type.Name != "bit";
+        /// <summary>A row's value of a column: fixed-length types without their length byte.</summary>
+        public void Value(Col c, object v)
+        {
+            if (!Fixed(c) || v == null || v is DBNull) { Value(c.Type, v); return; }
+            long l = Convert.ToInt64(v); int n = c.Type.ByteLength;
+            if (n == 1) U8((byte)l); else if (n == 2) U16((int)l); else if (n == 4) I32((int)l); else I64(l);
         }
         public void TypeInfo(SqlType t)
         {

@@ -4,6 +4,7 @@ using System.Data.SQLite;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 
 namespace SqlServerStandIn
@@ -155,6 +156,9 @@ namespace SqlServerStandIn
                     }
                 case BinaryQueryExpression b:
                     {
+                        // ORDER BY belongs to the whole UNION: SQL Server refuses it on an operand that is not in parentheses.
+                        if (b.FirstQueryExpression is QuerySpecification fq && fq.OrderByClause != null)
+                            throw new SqlError(156, $"Incorrect syntax near the keyword '{(b.BinaryQueryExpressionType == BinaryQueryExpressionType.Union ? "UNION" : b.BinaryQueryExpressionType.ToString().ToUpperInvariant())}'.", 15, 1);
                         string l = Query(b.FirstQueryExpression, parent, out cols, true);
                         string r = Query(b.SecondQueryExpression, parent, out var rc, true);
                         for (int i = 0; i < cols.Count && i < rc.Count; i++) if (cols[i].Type == null) cols[i].Type = rc[i].Type;
@@ -488,8 +492,60 @@ namespace SqlServerStandIn
                         return name == "avg" && t.IsInteger ? $"CAST(avg({d}{A(0)}) AS INTEGER)" : $"{name}({d}{A(0)})";
                     }
                 case "min": case "max": t = T(0); return $"{name}({A(0)})";
+                case "object_id":
+                    {
+                        Need(1, 2); t = SqlType.Int; NeedConst(f);
+                        string ty = a.Count > 1 ? Values.Str(Scalar(f.Parameters[1], null))?.Trim().ToUpperInvariant() : null;
+                        var o = ObjectOf(Values.Str(Scalar(f.Parameters[0], null)));
+                        return o == null || (ty != null && ty != (o.Value.View ? "V" : "U")) ? "NULL" : o.Value.Id.ToString(Inv);
+                    }
+                case "columnproperty":
+                    {
+                        Need(3, 3); t = SqlType.Int; NeedConst(f);
+                        var id = Scalar(f.Parameters[0], null); string col = Values.Str(Scalar(f.Parameters[1], null)), prop = Values.Str(Scalar(f.Parameters[2], null));
+                        if (!string.Equals(prop, "ColumnId", StringComparison.OrdinalIgnoreCase))
+                            throw new SqlError(40000, $"COLUMNPROPERTY '{prop}' is not supported by this SQL Server stand-in.");
+                        if (id is DBNull || col == null) return "NULL";
+                        foreach (var db in new[] { S.Database, "tempdb" })
+                            foreach (var o in E.Objects(db).Where(x => x.Id == Convert.ToInt64(id)))
+                            {
+                                int i = E.Table(db, o.Name).Cols.FindIndex(c => string.Equals(c.Name, col, StringComparison.OrdinalIgnoreCase));
+                                return i < 0 ? "NULL" : (i + 1).ToString(Inv);
+                            }
+                        return "NULL";
+                    }
                 default: throw new SqlError(195, $"'{f.FunctionName.Value}' is not a recognized built-in function name.", 15, 10);
             }
+        }
+
+        /// <summary>OBJECT_ID's object: a table or view named as 'name', 'dbo.name', 'db..name', '[name]' or '#name';
+        /// null when there is none (or the database does not exist).</summary>
+        (int Id, string Name, bool View)? ObjectOf(string name)
+        {
+            if (string.IsNullOrWhiteSpace(name)) return null;
+            var son = new SchemaObjectName();
+            foreach (Match m in Regex.Matches(name.Trim(), @"\[((?:[^\]]|\]\])*)\]|([^.\[\]]*)(?=\.|$)"))
+                if (m.Length > 0 || son.Identifiers.Count > 0) son.Identifiers.Add(new Identifier { Value = m.Groups[1].Success ? m.Groups[1].Value.Replace("]]", "]") : m.Groups[2].Value.Trim() });
+            while (son.Identifiers.Count > 3) son.Identifiers.RemoveAt(0);
+            try
+            {
+                var t = Resolve(son, false);
+                if (t == null || t.IsCatalog) return null;
+                return E.Objects(t.Schema == "tempdb" ? "tempdb" : t.Db).FirstOrDefault(o => o.Name == t.Name);
+            }
+            catch (SqlError) { return null; }
+        }
+        /// <summary>The catalog functions are taken with constant arguments (literals, parameters, variables), as the code sends them.</summary>
+        static void NeedConst(FunctionCall f)
+        {
+            var v = new ColumnFinder(); foreach (var p in f.Parameters) p.Accept(v);
+            if (v.Found) throw new SqlError(40000, $"{f.FunctionName.Value} of a column is not supported by this SQL Server stand-in.");
+        }
+        class ColumnFinder : TSqlFragmentVisitor
+        {
+            public bool Found;
+            public override void Visit(ColumnReferenceExpression node) => Found = true;
+            public override void Visit(ScalarSubquery node) => Found = true;
         }
 
         /// <summary>A comparison with SQL Server's rules: strings case-insensitive with trailing spaces ignored, a string
