@@ -106,7 +106,7 @@ namespace AndroidImportService
             finally
             {
                 ConnServ.Close();
-                ConnLite.Clone();
+                ConnLite.Close();
 
                 ConnServ.Dispose();
                 ConnLite.Dispose();

@@ -364,6 +364,8 @@ namespace AndroidImportService
                 {
                     return msg;
                 }
+                // the business class reads on a connection of its own: conn holds the transaction
+                SqlConnection connRead = AbreLigacao(s, db, u, p);
                 SqlTransaction trans = conn.BeginTransaction();
                 try
                 {
@@ -371,7 +373,7 @@ namespace AndroidImportService
                     pars.Add(Par("@novo", SqlDbType.VarChar, 10, newcliente));
                     ExecutaSQL(conn, trans, "Update MovProduto Set Terceiro=@novo Where " + WHERE_DOC_ABERTO, pars.ToArray());
                     SqlCommand cmd = Comando(conn, trans, "");
-                    eg.LancLogGeral(conn, cmd, "FC", "A", tipo, "", ano, "", newcliente, string.Format("Mudança de cliente {0} -> {1}", cliente, newcliente),
+                    eg.LancLogGeral(connRead, cmd, "FC", "A", tipo, "", ano, "", newcliente, string.Format("Mudança de cliente {0} -> {1}", cliente, newcliente),
                         (formcaption ?? "").Trim().Length > 0 ? formcaption : FORM_CAPTION, 0, "");
                     cmd.Dispose();
                     trans.Commit();
@@ -380,6 +382,10 @@ namespace AndroidImportService
                 {
                     try { trans.Rollback(); } catch { }
                     throw;
+                }
+                finally
+                {
+                    FechaLigacao(connRead);
                 }
                 return "";
             });

@@ -123,12 +123,14 @@ namespace AndroidImportService
                 }
                 else
                 {
+                    // the business class reads on a connection of its own: conn holds the transaction
+                    SqlConnection connRead = AbreLigacao(s, db, u, p);
                     SqlTransaction trans = conn.BeginTransaction();
                     try
                     {
                         ExecutaSQL(conn, trans, "Update MovProduto Set QuantNormal=@quant Where NumRegisto=@nr", Par("@quant", SqlDbType.Money, quant), Par("@nr", SqlDbType.Int, nr));
                         SqlCommand cmd = Comando(conn, trans, "");
-                        eg.ActualizaValoresMovproduto(nr, quant, "C", "", cmd, conn);
+                        eg.ActualizaValoresMovproduto(nr, quant, "C", "", cmd, connRead);
                         cmd.Dispose();
                         trans.Commit();
                     }
@@ -136,6 +138,10 @@ namespace AndroidImportService
                     {
                         try { trans.Rollback(); } catch { }
                         throw;
+                    }
+                    finally
+                    {
+                        FechaLigacao(connRead);
                     }
                 }
                 return DocAbertoDS(conn, eg, tipo, cliente, utilizador);

@@ -266,7 +266,8 @@ namespace AndroidImportService
                 DataSet ds = new DataSet("WeFatLine");
                 SqlCommand cmd = Comando(conn, null, arg.sql_cmds);
                 SqlDataAdapter da = new SqlDataAdapter(cmd);
-                da.Fill(ds);
+                // SQLite refuses a table named Table (a keyword): the result tables are Tabela, Tabela1, ...
+                da.Fill(ds, "Tabela");
                 da.Dispose();
                 cmd.Dispose();
 

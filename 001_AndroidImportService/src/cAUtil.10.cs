@@ -36,6 +36,15 @@ namespace AndroidImportService
             {
                 return "exp_" + ex.Message;
             }
+            return AUTIL_Obras_OL_Del_AposLicenca(s, db, u, p, pp, numobra, utilizador);
+        }
+
+        /// <summary>
+        /// The work of AUTIL_Obras_OL_Del once the licence has passed.
+        /// </summary>
+        public string AUTIL_Obras_OL_Del_AposLicenca(string s, string db, string u, string p, int pp, string numobra, string utilizador)
+        {
+            string sRet = "";
         
             if (pp != 451263)
             {

@@ -585,6 +585,15 @@ namespace AndroidImportService
              * Licenciamento - Fim
              * 
              */
+            return AUTIL_Obras_Adicionar_OL_Gravar_AposLicenca(s, db, u, p, modo, numobra, descricao, datainicio, horainicio, dataprevista, horaprevista, vendedor, tipoobra, maquina, maquinaano, observacoes, cliente, desccliente, utilizador, numrequisicao, aguardarrequisicao, estadoobra, responsavel);
+        }
+
+        /// <summary>
+        /// The work of AUTIL_Obras_Adicionar_OL_Gravar once the licence has passed.
+        /// </summary>
+        public string AUTIL_Obras_Adicionar_OL_Gravar_AposLicenca(string s, string db, string u, string p, string modo, string numobra, string descricao, string datainicio, string horainicio, string dataprevista, string horaprevista, string vendedor, string tipoobra, string maquina, string maquinaano, string observacoes, string cliente, string desccliente, string utilizador, string numrequisicao, int aguardarrequisicao, string estadoobra, string responsavel)
+        {
+            string st = "";
 
             if (cliente.Trim().Length == 0)
             {

@@ -556,6 +556,15 @@ namespace AndroidImportService
 
                 return "exp_" + exc.Message;
             }
+            return AUTIL_Obras_Mov_DelLin_OL_AposLicenca(s, db, u, p, numobra, utilizador, id, pp);
+        }
+
+        /// <summary>
+        /// The work of AUTIL_Obras_Mov_DelLin_OL once the licence has passed.
+        /// </summary>
+        public string AUTIL_Obras_Mov_DelLin_OL_AposLicenca(string s, string db, string u, string p, string numobra, string utilizador, string id, int pp)
+        {
+            string erro = "";
 
             //PF Macro apenas
             if (pp != 451263)

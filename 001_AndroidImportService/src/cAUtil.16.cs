@@ -56,12 +56,14 @@ namespace AndroidImportService
             sql.Append(", Cliente text null COLLATE NOCASE");            
             sql.Append(", DesCliente text null COLLATE NOCASE");
             sql.Append(", DataInicio text null COLLATE NOCASE");            
+            sql.Append(", HoraInicio text null COLLATE NOCASE");
             sql.Append(", Vendedor text null COLLATE NOCASE");            
             sql.Append(", TipoObra text null COLLATE NOCASE");            
             sql.Append(", Maquina text null COLLATE NOCASE");            
             sql.Append(", MaquinaAno text null COLLATE NOCASE");            
             sql.Append(", Observacoes text null COLLATE NOCASE");            
             sql.Append(", DataPrevista text null COLLATE NOCASE");            
+            sql.Append(", HoraPrevista text null COLLATE NOCASE");
             sql.Append(", NumRequisicao text null COLLATE NOCASE");            
             sql.Append(", AguardarRequisicao integer null");            
             sql.Append(", SyncStatus text null COLLATE NOCASE");           
@@ -443,6 +445,15 @@ namespace AndroidImportService
             {
                 return "exp_" + ex.Message;
             }
+            return GetAUtilDadosProduto_AposLicenca(sqlServer, dbName, uid, pwd, Produto);
+        }
+
+        /// <summary>
+        /// The work of GetAUtilDadosProduto once the licence has passed.
+        /// </summary>
+        public string GetAUtilDadosProduto_AposLicenca(string sqlServer, string dbName, string uid, string pwd, string Produto)
+        {
+            string res = "";
 
             System.Data.SqlClient.SqlConnection con = new System.Data.SqlClient.SqlConnection(MainMod.ConnStrManual(sqlServer, dbName, uid, pwd));
             try

@@ -50,6 +50,15 @@ namespace AndroidImportService
             {
                 return string.Format("exp_{0}", ex.Message);
             }
+            return GetAUtilListaProdutos_AposLicenca(sqlServer, dbName, uid, pwd, Codigo, Descricao, utilizador, codexacto, lstarm);
+        }
+
+        /// <summary>
+        /// The work of GetAUtilListaProdutos once the licence has passed.
+        /// </summary>
+        public string GetAUtilListaProdutos_AposLicenca(string sqlServer, string dbName, string uid, string pwd, string Codigo, string Descricao, string utilizador, bool codexacto, string lstarm)
+        {
+            string retval = "";
 
             SqlConnection connSQL;
             connSQL = new SqlConnection(MainMod.ConnStrManual(sqlServer, dbName, uid, pwd));

@@ -103,7 +103,7 @@ namespace AndroidImportService
                     result = string.Format("exp_{0}", exp.Message);
                     break;
                 }
-                sqliteCmdexec.CommandText = "Insert into TabelaResult (Codigo,Descricao,DescricaoWelmenia,Observa, TipoCli,TipoFor, Diversos,Contribuinte,Movimenta,IvaCaixa,Grupo,Familia,Subfamilia) Values (@Codigo,@Descricao,@DescricaoWelmenia, @Observa, @TipoCli,@TipoFor, @Diversos,@Contribuinte,@Movimenta,@IvaCaixa,@Grupo,@Familia,@Subfamilia)";
+                sqliteCmdexec.CommandText = "Insert into TabelaResult (Codigo,Descricao,DescricaoAgeMar,Observa, TipoCli,TipoFor, Diversos,Contribuinte,Movimenta,IvaCaixa,Grupo,Familia,Subfamilia) Values (@Codigo,@Descricao,@DescricaoWelmenia, @Observa, @TipoCli,@TipoFor, @Diversos,@Contribuinte,@Movimenta,@IvaCaixa,@Grupo,@Familia,@Subfamilia)";
                 sqliteCmdexec.Parameters.Add("@Codigo", DbType.String);
                 sqliteCmdexec.Parameters.Add("@Descricao", DbType.String);
                 // The name differs in case from "@DescricaoWelmenia" in the insert text. Lookups
@@ -235,7 +235,7 @@ namespace AndroidImportService
                             if (desc.Trim().Length > 0)
                             {
                                 if (tabela.ToLower().Trim().Equals("produtos"))
-                                    sb.Append(" and (Descricao Like @Descricao OR DescricaoWelmeNia Like @Descricao )");
+                                    sb.Append(" and (Descricao Like @Descricao OR DescricaoAgeMar Like @Descricao )");
                                 else
                                     sb.Append(" and Descricao Like @Descricao ");
                                 sqlCmdObjs.Parameters.Add("@Descricao", System.Data.SqlDbType.VarChar).Value = string.Format("%{0}%", desc);
@@ -298,7 +298,7 @@ namespace AndroidImportService
                     sqliteCmdexec.Parameters["@Descricao"].Value = reader["Descricao"];
                     if (tabela.Trim().ToLower().Equals("produtos"))
                     {
-                        sqliteCmdexec.Parameters["@DescricaoWelmeNia"].Value = reader["DescricaoWelmeNia"];
+                        sqliteCmdexec.Parameters["@DescricaoWelmeNia"].Value = reader["DescricaoAgeMar"];
                     }
                     if (tabela.ToUpper().Equals("CLIENTES"))
                     {

@@ -132,7 +132,7 @@ namespace AndroidImportService {
     private static bool IsInsideBasePath(string basePath, string path) {
       try {
         string root = Path.GetFullPath(basePath + "\\");
-        if (!root.EndsWith("\\")) {
+        if (!root.EndsWith("\\") && !root.EndsWith("/")) {
           root += "\\";
         }
         string full = Path.GetFullPath(path);
@@ -562,6 +562,14 @@ namespace AndroidImportService {
       }
 
       #endregion
+      return Autil_ContagemExistencias2SQL_AposLicenca(pp, s, db, u, p, did, db_filename, utilizador);
+    }
+
+    /// <summary>
+    /// The work of Autil_ContagemExistencias2SQL once the licence has passed.
+    /// </summary>
+    public string Autil_ContagemExistencias2SQL_AposLicenca(int pp, string s, string db, string u, string p, string did, string db_filename, string utilizador) {
+      string ret = "ok";
 
       string str;
       str = MainMod.GetServerBasePath() + "\\" + db_filename;

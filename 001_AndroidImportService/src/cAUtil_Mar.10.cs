@@ -245,8 +245,15 @@ namespace AndroidImportService
                 return String.Format("exp_{0}", exx.Message);
 
             }
+            return AUtil_OL_DevGuiasFor_DelDoc0(sqlServer, dbName, uid, pwd, utilizador, fornece, tipo);
+        }
 
-
+        /// <summary>
+        /// What AUtil_OL_DevGuiasFor_DelDoc does once the licence check above lets it through.
+        /// </summary>
+        private String AUtil_OL_DevGuiasFor_DelDoc0(String sqlServer, String dbName, String uid, String pwd, String utilizador, String fornece, String tipo)
+        {
+            String res = "";
 
             Exception ex;
 

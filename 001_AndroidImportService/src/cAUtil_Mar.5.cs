@@ -447,7 +447,15 @@ namespace AndroidImportService
             {
                 return String.Format("exp_{0}", exc.Message);
             }
-            
+            return AUtil_ConfTransfArm_FechaProcesso0(i_ser, i_db, i_l, i_p, util, agrup, armori, db_filename, db_data);
+        }
+
+        /// <summary>
+        /// What AUtil_ConfTransfArm_FechaProcesso does once the licence check above lets it through.
+        /// </summary>
+        private string AUtil_ConfTransfArm_FechaProcesso0(string i_ser, string i_db, string i_l, string i_p, string util, string agrup, string armori, string db_filename, byte[] db_data)
+        {
+            string semerro = "";
 
             string pb_db = MainMod.ConnStrManual(i_ser, i_db, i_l, i_p);
 

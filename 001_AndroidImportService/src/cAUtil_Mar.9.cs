@@ -62,6 +62,19 @@ namespace AndroidImportService {
                 return String.Format("exp_{0}", e1.Message);
             }
             #endregion
+            return AUtil_OL_RecolhaDevGuiasFor_Ins_GravaLinha0(sqlServer, dbName, uid, pwd, identifica, tipomov, fornece, produto, armazem, quantidade, localizacao, lote, loteDataValidade, loteDataFabrico, estacao, sexo, referencia, modelo, cor, tamanho, comprimento, ref_fornecedor, utilizador, outunicod, outuniquant, saft_serialnumber, udi, codbarras_tipo, codbarras_produto, codbarras_numserie, codbarras_datavalidade, codbarras_numeronacional);
+        }
+
+        /// <summary>
+        /// What AUtil_OL_RecolhaDevGuiasFor_Ins_GravaLinha does once the licence check above lets it through.
+        /// </summary>
+        private string AUtil_OL_RecolhaDevGuiasFor_Ins_GravaLinha0(string sqlServer, string dbName, string uid, string pwd, string identifica, string tipomov, string fornece,
+                    string produto, string armazem, decimal quantidade, string localizacao, string lote, string loteDataValidade, string loteDataFabrico,
+                    string estacao, string sexo, string referencia, string modelo, string cor, string tamanho, string comprimento, string ref_fornecedor, string utilizador,
+                    string outunicod, decimal outuniquant, string saft_serialnumber, string udi, string codbarras_tipo,
+                    string codbarras_produto, string codbarras_numserie, string codbarras_datavalidade, string codbarras_numeronacional) {
+            string msgRetorno = "";
+            decimal thisQuantidade = 0;
 
             //Valida dados obrigatórios
             if (armazem.Trim().Length == 0) {
@@ -514,6 +527,15 @@ namespace AndroidImportService {
                 return String.Format("exp_{0}", e1.Message);
             }
             #endregion
+            return AUtil_OL_DevGuiasFor_DelLin0(sqlServer, dbName, uid, pwd, utilizador, identifica);
+        }
+
+        /// <summary>
+        /// What AUtil_OL_DevGuiasFor_DelLin does once the licence check above lets it through.
+        /// </summary>
+        private string AUtil_OL_DevGuiasFor_DelLin0(string sqlServer, string dbName, string uid, string pwd, string utilizador, string identifica) {
+            String msgRetorno = "";
+            Int32 numReg = 0;
             try {
                 SqlConnection sqlconn1 = new SqlConnection(MainMod.ConnStrManual(sqlServer, dbName, uid, pwd));
                 sqlconn1.Open();

@@ -98,6 +98,15 @@ namespace AndroidImportService
                 // member, is reported as "exp_" plus the exception text. No import is attempted.
                 return string.Format("exp_{0}", exLic.Message);
             }
+            return DeviceToSQL0(pp, assembly, s, db, u, p, ls, lu, lp, did, db_filename, utilizador, transferepda2sql);
+        }
+
+        /// <summary>
+        /// What DeviceToSQL does once the licence check above lets it through.
+        /// </summary>
+        private string DeviceToSQL0(int pp, string assembly, string s, string db, string u, string p, string ls, string lu, string lp, string did, string db_filename, string utilizador, int transferepda2sql)
+        {
+            string ret = "ok";
 
             string servidBasePath = MainMod.GetServerBasePath();
             // db_filename comes from the caller, so the combined path is checked next. This keeps

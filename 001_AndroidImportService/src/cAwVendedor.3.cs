@@ -62,6 +62,16 @@ namespace AndroidImportService
                     // the exception message, and no database is started.
                     return String.Format("exp_{0}", ex.Message);
                 }
+                return SQLToSQLite0(i_pp, i_ser, i_db, i_l, i_p, utilizador, deviceid, ls, lu, lp, img, imgSize, fontSize, servicos);
+            }
+        }
+
+        /// <summary>
+        /// What SQLToSQLite does once the licence check above lets it through.
+        /// </summary>
+        private string SQLToSQLite0(string i_pp, string i_ser, string i_db, string i_l, string i_p, string utilizador, string deviceid, string ls, string lu, string lp, int img, int imgSize, int fontSize, int servicos)
+        {
+            {
 
                 DateTime timeStart = DateTime.Now;
 

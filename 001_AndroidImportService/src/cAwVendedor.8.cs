@@ -71,6 +71,17 @@ namespace AndroidImportService
                 return String.Format("exp_{0}", __ex.Message);
 
             }
+            return ServicosToSQL0(pp, s, db, u, p, db_filename, utilizador, ultnumobra);
+        }
+
+        /// <summary>
+        /// What ServicosToSQL does once the licence check above lets it through.
+        /// </summary>
+        private string ServicosToSQL0(int pp, string s, string db, string u, string p, string db_filename, string utilizador, string ultnumobra)
+        {
+            StringBuilder sb = new StringBuilder();
+            StringBuilder sbecra = new StringBuilder();
+            String vRetorno = "ok";
 
             string vBasePath = MainMod.GetServerBasePath();
             string vOrigemSQLITE = string.Format(@"{0}\{1}", vBasePath, db_filename);

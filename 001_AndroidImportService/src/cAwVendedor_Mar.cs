@@ -852,6 +852,14 @@ namespace AndroidImportService
             {
                 return string.Format("exp_{0}", e.Message);
             }
+            return SQLToSQLite_AWVendedor_Ev0(i_ser, i_db, i_l, i_p, i_pp, utilizador, deviceid, img, imgSize, fontSize);
+        }
+
+        /// <summary>
+        /// What SQLToSQLite_AWVendedor_Ev does once the licence check above lets it through.
+        /// </summary>
+        private string SQLToSQLite_AWVendedor_Ev0(string i_ser, string i_db, string i_l, string i_p, string i_pp, string utilizador, string deviceid, int img, int imgSize, int fontSize)
+        {
 
             DateTime dt = DateTime.Now;
             string connstrLite = "";
@@ -931,6 +939,15 @@ namespace AndroidImportService
             {
                 return string.Format("exp_{0}", e.Message);
             }
+            return DeviceToSQL_Ev0(pp, s, db, u, p, db_filename, ShowMsgContinua, Importa);
+        }
+
+        /// <summary>
+        /// What DeviceToSQL_Ev does once the licence check above lets it through.
+        /// </summary>
+        private string DeviceToSQL_Ev0(int pp, string s, string db, string u, string p, string db_filename, bool ShowMsgContinua, Boolean Importa)
+        {
+            string xRes = "ok";
             string serverBasePath = MainMod.GetServerBasePath();
             string fileName = string.Format("{0}\\{1}", serverBasePath, db_filename);
             if (!CaminhoDentroDe(serverBasePath, fileName))
@@ -1246,8 +1263,8 @@ namespace AndroidImportService
             try
             {
                 string baseFull = System.IO.Path.GetFullPath((basePath ?? "") + "\\");
-                if (!baseFull.EndsWith("\\"))
-                    baseFull += "\\";
+                if (!baseFull.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
+                    baseFull += System.IO.Path.DirectorySeparatorChar;
                 string fileFull = System.IO.Path.GetFullPath(filePath);
                 return fileFull.Length > baseFull.Length
                     && fileFull.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase);

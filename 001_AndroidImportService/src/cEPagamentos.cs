@@ -2314,6 +2314,7 @@ namespace AndroidImportService
                 {
                     retorno = 0;
                     m_WebS_Exceptions.Add(new Exception($"Documento Inexistente ({tipo_ori}{ano_ori}/{numero_ori})"));
+                    drt.Close();
                     return retorno;
                 }
                 drt.Close();

@@ -54,6 +54,15 @@ namespace AndroidImportService
                 // from a normal result by the prefix alone.
                 return "exp_" + err.Message;
             }
+            return DeviceToSQL0(pp, Vendedor, s, db, u, p, db_filename, db_data);
+        }
+
+        /// <summary>
+        /// What DeviceToSQL does once the licence check above lets it through.
+        /// </summary>
+        private string DeviceToSQL0(Int32 pp, string Vendedor, string s, string db, string u, string p, string db_filename, byte[] db_data)
+        {
+            string DocCriados = "0";
             var dbStream = db_data;
             var pastaServidor = MainMod.GetServerBasePath();
             var fich = string.Format("{0}\\{1}", pastaServidor, db_filename);
@@ -607,7 +616,7 @@ namespace AndroidImportService
                 // name merely starts with the same text, such as "Base2" beside "Base", does not
                 // pass the prefix test.
                 var pastaCompleta = Path.GetFullPath(pasta + "\\");
-                if (!pastaCompleta.EndsWith("\\")) pastaCompleta += "\\";
+                if (!pastaCompleta.EndsWith(Path.DirectorySeparatorChar.ToString())) pastaCompleta += Path.DirectorySeparatorChar;
                 var ficheiroCompleto = Path.GetFullPath(ficheiro);
                 // Path.GetFullPath collapses ".." and "." segments first, so a filename like
                 // "..\x.db" resolves outside the folder and is rejected here. The length test

@@ -640,7 +640,7 @@ namespace AndroidImportService
                     
                     // One insert shape serves all tables. Columns that do not apply get defaults
                     // in the read loop below.
-                    sqlCmdSQLite.CommandText = "Insert into TabelaResult (Codigo,Descricao,DescricaoWelmenia,TipoCli,Diversos,Contribuinte,Movimenta) Values (@Codigo,@Descricao,@DescricaoWelmeNia,@TipoCli,@Diversos,@Contribuinte,@Movimenta)";
+                    sqlCmdSQLite.CommandText = "Insert into TabelaResult (Codigo,Descricao,DescricaoAgeMar,TipoCli,Diversos,Contribuinte,Movimenta) Values (@Codigo,@Descricao,@DescricaoWelmeNia,@TipoCli,@Diversos,@Contribuinte,@Movimenta)";
                     sqlCmdSQLite.Parameters.Add("@Codigo", System.Data.DbType.String);
                     sqlCmdSQLite.Parameters.Add("@Descricao", System.Data.DbType.String);
                     sqlCmdSQLite.Parameters.Add("@DescricaoWelmeNia", System.Data.DbType.String);
@@ -735,7 +735,7 @@ namespace AndroidImportService
                         // The extra description is copied only for products.
                         if (tabela.Trim().ToLower().Equals("produtos"))
                         {
-                            sqlCmdSQLite.Parameters["@DescricaoWelmeNia"].Value = sqlReaderSQL["DescricaoWelmeNia"];
+                            sqlCmdSQLite.Parameters["@DescricaoWelmeNia"].Value = sqlReaderSQL["DescricaoAgeMar"];
                         }
 
                         // Only customer rows carry TipoCli, Diversos, Contribuinte and Movimenta

@@ -88,6 +88,20 @@ namespace AndroidImportService
 			{
 				return string.Format("exp_{0}\r\n{1}", excep.Message, lb_erro);
 			}
+			return VAUtil_OL_RecolhaDocCli_Ins_GravaLinha0(sqlServer, dbName, uid, pwd, identifica, tipomov, cliente, produto, quantidade, preco, d1, d2, d3, observacoes, localizacao, ref0, ref1, refdtvalidade, utilizador, vendedor, tabiva, taxaiva, ivaincluido, unidadevenda, produtoservicos, produtodiversos, clienteirs, clienteirstaxa, outunicod, outuniquant, strPvp, produtoempromocao, pcusto, pcompra, atualizacustospdiversos, descontopromocaovalor, saft_serialnumber, cliproval_fixapreco, cliproval_fixadesc);
+		}
+
+		/// <summary>
+		/// What VAUtil_OL_RecolhaDocCli_Ins_GravaLinha does once the licence check above lets it through.
+		/// </summary>
+		private string VAUtil_OL_RecolhaDocCli_Ins_GravaLinha0(string sqlServer, string dbName, string uid, string pwd,
+		  string identifica, string tipomov, string cliente, string produto, decimal quantidade, decimal preco, decimal d1, decimal d2, decimal d3, string observacoes, string localizacao, string ref0, string ref1, string refdtvalidade,
+			string utilizador, string vendedor, string tabiva, decimal taxaiva, int ivaincluido, string unidadevenda,
+			int produtoservicos, int produtodiversos, int clienteirs, decimal clienteirstaxa, string outunicod, decimal outuniquant,
+			string strPvp, string produtoempromocao, decimal pcusto, decimal pcompra, int atualizacustospdiversos, decimal descontopromocaovalor,
+			string saft_serialnumber, bool cliproval_fixapreco, bool cliproval_fixadesc)
+		{
+			string resultado = "";
 
 			if (localizacao.Trim().Length == 0)
 			{
@@ -178,6 +192,16 @@ namespace AndroidImportService
 			{
 				return string.Format("exp_{0}\r\n{1}", excep.Message, lb_erro);
 			}
+			return VAUtil_OL_RecolhaDocCli_DelLin0(sqlServer, dbName, uid, pwd, utilizador, identifica);
+		}
+
+		/// <summary>
+		/// What VAUtil_OL_RecolhaDocCli_DelLin does once the licence check above lets it through.
+		/// </summary>
+		private string VAUtil_OL_RecolhaDocCli_DelLin0(string sqlServer, string dbName, string uid, string pwd, string utilizador, string identifica)
+		{
+			string resultado = "";
+			int numreg = 0;
 
 			try
 			{
@@ -248,8 +272,17 @@ namespace AndroidImportService
 			}
 			catch (System.Exception excep)
 			{
-				return string.Format("exp_{0}\r\n", excep.Message, lb_erro);
+				return string.Format("exp_{0}\r\n{1}", excep.Message, lb_erro);
 			}
+			return VAUtil_OL_RecolhaDocCli_DelDoc0(sqlServer, dbName, uid, pwd, utilizador, cliente, tipo);
+		}
+
+		/// <summary>
+		/// What VAUtil_OL_RecolhaDocCli_DelDoc does once the licence check above lets it through.
+		/// </summary>
+		private string VAUtil_OL_RecolhaDocCli_DelDoc0(string sqlServer, string dbName, string uid, string pwd, string utilizador, string cliente, string tipo)
+		{
+			string resultado = "";
 
 			try
 			{

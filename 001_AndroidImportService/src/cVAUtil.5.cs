@@ -50,6 +50,16 @@ namespace AndroidImportService
                 // instead of being thrown.
                 return string.Format("exp_{0}", ex.Message);
             }
+            return GetVAUtilDadosProduto0(sqlServer, dbName, uid, pwd, Produto);
+        }
+
+        /// <summary>
+        /// What GetVAUtilDadosProduto does once the licence check above lets it through.
+        /// </summary>
+        private string GetVAUtilDadosProduto0(string sqlServer, string dbName, string uid, string pwd, string Produto)
+        {
+            String value = "";
+            CVerba verba = new CVerba();
             //
             SqlConnection cnnSQL = new SqlConnection(MainMod.ConnStrManual(sqlServer, dbName, uid, pwd));
             try { cnnSQL.Open(); }
@@ -302,6 +312,16 @@ namespace AndroidImportService
                 // ErrorMessage carries any text LicInfo set before the exception.
                 return string.Format("exp_{0}\r\n{1}", ex.Message,ErrorMessage);
             }
+            return GetVAUtilListaProdutos0(sqlServer, dbName, uid, pwd, Codigo, Descricao, utilizador);
+        }
+
+        /// <summary>
+        /// What GetVAUtilListaProdutos does once the licence check above lets it through.
+        /// </summary>
+        private string GetVAUtilListaProdutos0(string sqlServer, string dbName, string uid, string pwd, string Codigo, string Descricao, string utilizador)
+        {
+            String value = "";
+            CVerba verba = new CVerba();
             //
             SqlConnection cnnSQL = new SqlConnection(MainMod.ConnStrManual(sqlServer, dbName, uid, pwd));
             try { cnnSQL.Open(); }

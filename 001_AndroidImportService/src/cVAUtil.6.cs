@@ -200,6 +200,16 @@ namespace AndroidImportService
                 // contacted.
                 return String.Format("exp_{0}\r\n{1}", exc.Message, SevUrl);
             }
+            return VAUtil_RecolhasDocFor0(Data, AssemblyKeyp, s, db, u, p, db_filename, db_data);
+        }
+
+        /// <summary>
+        /// What VAUtil_RecolhasDocFor does once the licence check above lets it through.
+        /// </summary>
+        private string VAUtil_RecolhasDocFor0(string Data, string AssemblyKeyp, string s, string db, string u, string p, string db_filename, byte[] db_data)
+        {
+            string ret = "";
+            CVerba VerbaUtil = new CVerba();
 
             string sDBlite = String.Format("{0}\\{1}", MainMod.GetServerBasePath(), db_filename);
             // db_filename comes from the client, so the combined path is checked to make sure it
@@ -556,6 +566,16 @@ namespace AndroidImportService
                 return String.Format("exp_{0}\r\n{1}", exc.Message, SevUrl);
 
             }
+            return VAUtil_RecolhasDocCli0(Data, AssemblyKeyp, s, db, u, p, db_filename, db_data);
+        }
+
+        /// <summary>
+        /// What VAUtil_RecolhasDocCli does once the licence check above lets it through.
+        /// </summary>
+        private string VAUtil_RecolhasDocCli0(string Data, string AssemblyKeyp, string s, string db, string u, string p, string db_filename, byte[] db_data)
+        {
+            string ret = "";
+            CVerba VerbaUtil = new CVerba();
 
             string sDBlite = String.Format("{0}\\{1}", MainMod.GetServerBasePath(), db_filename);
             // The client-supplied file name must resolve inside the server base folder before it

@@ -38,9 +38,9 @@ namespace AndroidImportService
                 // GetFullPath throws on illegal characters or malformed names; the catch turns
                 // that into the same null result as an escaping path.
                 string baseFull = Path.GetFullPath(basePath);
-                if (!baseFull.EndsWith("\\"))
+                if (!baseFull.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
-                    baseFull += "\\";
+                    baseFull += Path.DirectorySeparatorChar;
                 }
                 string full = Path.GetFullPath(dbLocal);
                 // The joined path must sit strictly inside the base folder; "..\" segments or a
@@ -94,6 +94,16 @@ namespace AndroidImportService
             {
                 return string.Format("exp_{0}\r\n{1}", ex.Message, licinfo);
             }
+            return VAUtil_RecolhasInventario0(Utilizador, Vendedor, AssemblyKeyp, s, db, u, p, db_filename, db_data);
+        }
+
+        /// <summary>
+        /// What VAUtil_RecolhasInventario does once the licence check above lets it through.
+        /// </summary>
+        private string VAUtil_RecolhasInventario0(string Utilizador, string Vendedor, string AssemblyKeyp, string s, string db, string u, string p, string db_filename, byte[] db_data)
+        {
+            string msg = "";
+            CVerba CVBas = new CVerba();
             //*************************************************************
 
 
@@ -310,6 +320,15 @@ namespace AndroidImportService
             {
                 return string.Format("exp_{0}\r\n{1}", ex.Message, licinfo);
             }
+            return VAUtil_Transferencias0(Data, Utilizador, AssemblyKeyp, s, db, u, p, db_filename, db_data);
+        }
+
+        /// <summary>
+        /// What VAUtil_Transferencias does once the licence check above lets it through.
+        /// </summary>
+        private string VAUtil_Transferencias0(string Data, string Utilizador, string AssemblyKeyp, string s, string db, string u, string p, string db_filename, byte[] db_data)
+        {
+            string msg = "";
             //*************************************************************
 
             //Cria SQLite

@@ -235,6 +235,7 @@ namespace SqlServerStandIn
                     body(b);
                     if (rpc)
                     {
+                        w.U8(0x79); w.I32(0); // RETURNSTATUS, then the output parameters, then DONEPROC
                         int ord = 0;
                         foreach (var p in ps ?? new List<Param>())
                         {
@@ -245,7 +246,7 @@ namespace SqlServerStandIn
                             if (p.Type.IsLob) w.UsVarChar("");
                             w.Value(p.Type, Values.ToClr(Values.ToStorage(bp.Value), p.Type));
                         }
-                        w.U8(0x79); w.I32(0); w.Done(0xFE, 0, -1, 0xE0);
+                        w.Done(0xFE, 0, -1, 0xE0);
                     }
                     else w.Done(0xFD, 0, -1, 0xC1);
                 }

@@ -453,7 +453,7 @@ namespace SqlServerStandIn
                         }
                         r.Sets.Add(rs); return r;
                     }
-                case "sp_start_job":
+                case "sp_start_job" when string.Equals(db ?? S.Database, "msdb", StringComparison.OrdinalIgnoreCase): // it lives in msdb only
                     {
                         string job = Convert.ToString(Arg("@job_name", 0));
                         var rows = E.Query("SELECT job_id FROM \"db_msdb\".\"sysjobs\" WHERE name = @n COLLATE SQLSRV", new[] { new SQLiteParameter("@n", job) }, out _);

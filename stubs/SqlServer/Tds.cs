@@ -286,16 +286,16 @@ namespace SqlServerStandIn
                 case "money": U8(0x6E); U8(8); break; case "smallmoney": U8(0x6E); U8(4); break;
                 case "float": U8(0x6D); U8(8); break; case "real": U8(0x6D); U8(4); break;
                 case "datetime": case "date": U8(0x6F); U8(8); break; case "smalldatetime": U8(0x6F); U8(4); break;
-                case "decimal": case "numeric": U8(t.Name == "decimal" ? 0x6A : 0x6C); U8(t.ByteLength); U8(t.Precision); U8(t.Scale); break;
+                case "decimal": case "numeric": U8(t.Name == "decimal" ? 0x6A : 0x6C); U8(17); U8(t.Precision); U8(t.Scale); break; // SQL Server gives the longest length
                 case "text": U8(0x23); I32(int.MaxValue); Raw(Collation); break;
                 case "ntext": U8(0x63); I32(int.MaxValue - 1); Raw(Collation); break;
                 case "image": U8(0x22); I32(int.MaxValue); break;
                 case "varbinary": case "binary": case "timestamp": case "uniqueidentifier":
-                    U8(t.Name == "binary" ? 0xAD : 0xA5); U16(t.Length < 0 ? 8000 : Math.Min(Math.Max(t.ByteLength, 1), 8000)); break;
+                    U8(t.Name == "binary" ? 0xAD : 0xA5); U16(t.Length < 0 ? 0xFFFF : Math.Min(Math.Max(t.ByteLength, 1), 8000)); break;
                 default:
                     {
                         byte code = t.Name switch { "char" => 0xAF, "nvarchar" => 0xE7, "nchar" => 0xEF, _ => 0xA7 };
-                        int len = t.IsUnicode ? (t.Length < 0 || t.Length > 4000 ? 8000 : t.Length * 2) : (t.Length < 0 || t.Length > 8000 ? 8000 : t.Length);
+                        int len = t.Length < 0 ? 0xFFFF : t.IsUnicode ? (t.Length > 4000 ? 8000 : t.Length * 2) : (t.Length > 8000 ? 8000 : t.Length);
                         U8(code); U16(Math.Max(len, 1)); Raw(Collation); break;
                     }
             }
@@ -347,9 +347,10 @@ namespace SqlServerStandIn
                     }
                 default:
                     {
-                        if (nul) { U16(0xFFFF); return; }
+                        if (nul) { if (t.Length < 0) I64(-1); else U16(0xFFFF); return; }
                         byte[] b = v is byte[] bb ? bb : t.IsUnicode ? Encoding.Unicode.GetBytes(v.ToString()) : ansi.GetBytes(v.ToString());
-                        int max = t.IsUnicode ? 8000 : 8000; if (b.Length > max) Array.Resize(ref b, max);
+                        if (t.Length < 0) { I64(b.Length); if (b.Length > 0) { I32(b.Length); Raw(b); } I32(0); return; } // (max): PLP, one chunk
+                        if (b.Length > 8000) Array.Resize(ref b, 8000);
                         U16(b.Length); Raw(b); return;
                     }
             }

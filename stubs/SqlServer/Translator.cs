@@ -524,8 +524,8 @@ namespace SqlServerStandIn
         {
             if (string.IsNullOrWhiteSpace(name)) return null;
             var son = new SchemaObjectName();
-            foreach (Match m in Regex.Matches(name.Trim(), @"\[((?:[^\]]|\]\])*)\]|([^.\[\]]*)(?=\.|$)"))
-                if (m.Length > 0 || son.Identifiers.Count > 0) son.Identifiers.Add(new Identifier { Value = m.Groups[1].Success ? m.Groups[1].Value.Replace("]]", "]") : m.Groups[2].Value.Trim() });
+            foreach (Match m in Regex.Matches(name.Trim(), @"(?:\[((?:[^\]]|\]\])*)\]|([^.\[\]]*))(?:\.|$)"))
+                if (m.Length > 0) son.Identifiers.Add(new Identifier { Value = m.Groups[1].Success ? m.Groups[1].Value.Replace("]]", "]") : m.Groups[2].Value.Trim() });
             while (son.Identifiers.Count > 3) son.Identifiers.RemoveAt(0);
             try
             {

@@ -1,6 +1,9 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
+using System.Data.SQLite;
+using System.IO;
+using System.Reflection;
 using AndroidImport.Tests.Support;
 using AndroidImportService;
 using Xunit;
@@ -15,11 +18,22 @@ namespace AndroidImport.Tests.Jobs
         protected readonly string Db;
         protected readonly Service svc = new Service();
 
-        protected AUtilMarJobBase(SqlServerFixture sql)
+        static readonly System.Collections.Generic.Dictionary<SqlServerFixture, string> dbs = new System.Collections.Generic.Dictionary<SqlServerFixture, string>();
+
+        /// <summary>One database per class (the stand-in attaches at most 10); each test's constructor clears the tables it fills.</summary>
+        protected AUtilMarJobBase(SqlServerFixture sql, params string[] clear)
         {
             this.sql = sql;
-            Db = "AUM" + Guid.NewGuid().ToString("N").Substring(0, 12);
-            sql.CreateDatabase(Db);
+            lock (dbs)
+            {
+                if (!dbs.TryGetValue(sql, out Db))
+                {
+                    Db = "AUM" + Guid.NewGuid().ToString("N").Substring(0, 12);
+                    sql.CreateDatabase(Db);
+                    dbs[sql] = Db;
+                }
+            }
+            foreach (string t in clear) Exec("delete from " + t);
         }
 
         protected void Exec(string q) => sql.Execute(Db, q);
@@ -34,6 +48,51 @@ namespace AndroidImport.Tests.Jobs
         }
 
         protected int Count(string q, string db = null) => Convert.ToInt32(Scalar(q, db));
+
+        /// <summary>Rows of a table of the SQLite file a read job returns as base64.</summary>
+        protected static DataTable Lite(string base64, string query)
+        {
+            Assert.False(base64.StartsWith("exp_"), base64);
+            string f = Path.Combine(Path.GetTempPath(), "autilmar_" + Guid.NewGuid().ToString("N") + ".db3");
+            File.WriteAllBytes(f, Convert.FromBase64String(base64));
+            try
+            {
+                using (var c = new SQLiteConnection("Data Source=" + f))
+                {
+                    var t = new DataTable();
+                    new SQLiteDataAdapter(query, c).Fill(t);
+                    return t;
+                }
+            }
+            finally { SQLiteConnection.ClearAllPools(); File.Delete(f); }
+        }
+
+        /// <summary>Runs the part of a cAUtil_Mar job that stands behind its licence check (that check always refuses here).</summary>
+        protected static string Behind(string method, params object[] args)
+        {
+            MethodInfo m = typeof(cAUtil_Mar).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance);
+            try { return (string)m.Invoke(new cAUtil_Mar(), args); }
+            catch (TargetInvocationException e) { throw e.InnerException; }
+        }
+    }
+
+    /// <summary>Jobs that build SQLite files in the service's base folder (MainMod.FilePath, shared by the classes of this collection).</summary>
+    public abstract class AUtilMarFileJobBase : AUtilMarJobBase, IDisposable
+    {
+        protected readonly string basePath;
+
+        protected AUtilMarFileJobBase(SqlServerFixture sql, params string[] clear) : base(sql, clear)
+        {
+            basePath = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "autilmar_" + Db)).FullName;
+            MainMod.FilePath = basePath;
+        }
+
+        public void Dispose()
+        {
+            MainMod.FilePath = null;
+            SQLiteConnection.ClearAllPools();
+            try { Directory.Delete(basePath, true); } catch (IOException) { }
+        }
     }
 
     /// <summary>Region "AUtil Mar New": process locks held through a session temp table.</summary>
@@ -80,7 +139,7 @@ namespace AndroidImport.Tests.Jobs
     /// <summary>Region "AUtil - Pendentes": agenda events.</summary>
     public class AUtilMarEventosTests : AUtilMarJobBase
     {
-        public AUtilMarEventosTests(SqlServerFixture sql) : base(sql) { }
+        public AUtilMarEventosTests(SqlServerFixture sql) : base(sql, "TabEventos") { }
 
         string Grava(int numRegisto, string assunto, string hora, string utilaviso, bool check) =>
             svc.AUTIL_GravaEvento(142536, sql.Server, Db, "sa", "sa", "AB", numRegisto, assunto, "desc", "C001", "", "P1", "", "2026-12-01",
@@ -109,6 +168,7 @@ namespace AndroidImport.Tests.Jobs
             Assert.Equal("2026-12-02 09:30:00.000", svc.AUTIL_CheckEventos(0, sql.Server, Db, "sa", "sa", "AB", ""));
             Assert.Equal("2026-12-03 10:00:00.000", svc.AUTIL_CheckEventos(0, sql.Server, Db, "sa", "sa", "CD", "0001-01-01 00:00:00.000"));
             Assert.Equal("", svc.AUTIL_CheckEventos(0, sql.Server, Db, "sa", "sa", "AB", "2026-12-02 09:30:00.000"));
+            Exec("update TabEventos set UtilizadorAviso='X;' where Codigo='4'");
             Assert.Equal("", svc.AUTIL_CheckEventos(0, sql.Server, Db, "sa", "sa", "A", ""));
         }
 
@@ -119,6 +179,281 @@ namespace AndroidImport.Tests.Jobs
             int nr = Count("select NumRegisto from TabEventos where Codigo='1'");
             Assert.Equal("", svc.AUTIL_DeleteEvento(142536, sql.Server, Db, "sa", "sa", "AB", nr));
             Assert.Equal("2", Scalar("select Codigo from TabEventos"));
+        }
+    }
+
+    /// <summary>Region "AUtil OL": returning goods to a supplier against the supplier's delivery notes (guias).</summary>
+    [Collection("Settings file")]
+    public class AUtilOLDevGuiasForTests : AUtilMarFileJobBase
+    {
+        public AUtilOLDevGuiasForTests(SqlServerFixture sql)
+            : base(sql, "Fornece", "Armazens", "Localizacao", "TabSituacao", "Produtos", "TabTipoMov", "UtilConfGeral", "ParamGeral", "HistoricoGuias", "MovProduto", "MovProdutoOutrosDados")
+        {
+            try { Exec("alter table MovProduto add TipoEncomenda varchar(3) null, RegiEncomenda numeric(18,0) null"); } catch (SqlException) { } // TEMP until sql_gaps FIXED
+            try { Exec("alter table Fornece add decvalor smallint null,arrevalor smallint null,decdesc smallint null,arredesc smallint null,deciva smallint null,arreiva smallint null,decmerlin smallint null,arremerlin smallint null,decdesclin smallint null,arredesclin smallint null,decmergeral smallint null,arremergeral smallint null,decdescgeral smallint null,arredescgeral smallint null,dectotalgeral smallint null,arretotalgeral smallint null"); } catch (SqlException) { } // TEMP until sql_gaps FIXED
+            Exec("insert into Fornece (Codigo, Descricao) values ('F01', 'Fornecedor Um');" +
+                 "insert into Armazens (Codigo, Descricao) values ('A1', 'Armazem 1');" +
+                 "insert into Localizacao (Codigo, Descricao) values ('L1', 'Loc 1');" +
+                 "insert into TabSituacao (Codigo, Movimenta) values ('A', 1);" +
+                 "insert into Produtos (Codigo, Descricao, Lote, Referencia, Situacao, IvaTabCompra, IvaTaxaCompra, CtrlExistencia) values ('P1', 'Produto Um', 0, 0, 'A', '1', 23, 0);" +
+                 "insert into TabTipoMov (Codigo, Descricao, Modulo, AfectaCli, AfectaFor, AfectaStk, AfectaCaixa, GuiaTransp, CopiaDocumentoOriginal, Situacao, ControloHash) values " +
+                 "('GRF', 'Guia Remessa Forn', 'FF', 'NA', 'NA', 'E+', 'NA', 1, 0, 'A', 0), ('DVF', 'Devolucao Forn', 'FF', 'NA', 'NA', 'E-', 'NA', 0, 0, 'A', 0);" +
+                 "insert into UtilConfGeral (Utilizador, Armazem, QuantDef, AltArmazem, ParaQuant, ParaPreco, ParaDesc1, ParaDesc2, ParaDesc3, ParaObsLin) values ('U1', 'A1', 1, 1, 1, 0, 0, 0, 0, 0);" +
+                 "insert into ParamGeral (NomeEmpresa, CasaDec, CasaDecPreco, CasaDecQuant) values ('Empresa', 2, 3, 2);" +
+                 "insert into HistoricoGuias (Tipo, Numero, Ano, Data, Codigo, NumOrdemGuias, Aplic, AfectaStk, Terceiro, QuantNormal, Lote, Estacao, Sexo, Referencia, Modelo, Cor, Tamanho, Comprimento, Fornece) values " +
+                 "('GRF', '7', '2026', '2026-11-02', 'P1', '1', 'FF', 'E+', 'F01', 10, '', '', '', '', '', '', '', '', '');" +
+                 "insert into MovProduto (Tipo, Numero, Ano, Data, Hora, Codigo, Descricao, NumOrdemGuias, Aplic, AfectaCli, AfectaFor, AfectaStk, Caixa, Terceiro, CliFor, QuantNormal, Preco, IvaTabela, IvaTaxa, " +
+                 "Armazem, Localizacao, Lote, Estacao, Sexo, Referencia, Modelo, Cor, Tamanho, Comprimento, Fornece, Identifica, Fechado, Utilizador, Sinal, TipoGuia, NumGuia, DataGuia, NumEncomenda, DataSys) values " +
+                 "('GRF', '7', '2026', '2026-11-02', '10:00', 'P1', 'Produto Um', '1', 'FF', 'NA', 'NA', 'E+', 'NA', 'F01', 'F', 10, 2, '1', 23, " +
+                 "'A1', 'L1', '', '', '', '', '', '', '', '', '', 'GUIA-LINE-1', 'S', 'U0', 1, '', '', '', '', '2026-11-02')");
+        }
+
+        string Grava(decimal quant, string identifica = "") => Behind("AUtil_OL_RecolhaDevGuiasFor_Ins_GravaLinha0", sql.Server, Db, "sa", "sa", identifica, "DVF", "F01", "P1", "A1", quant, "L1",
+            "", "", "", "", "", "", "", "", "", "", "", "U1", "", 0m, "", "", "", "", "", "", "");
+
+        [Fact]
+        public void AUtil_OL_RecolhaDevGuiasFor_Ins_GravaLinha_posts_a_return_line_against_the_guia()
+        {
+            Assert.Equal("", Grava(4));
+            var t = new DataTable();
+            using (var c = new SqlConnection(sql.ConnectionString(Db)))
+                new SqlDataAdapter("select * from MovProduto where Tipo='DVF'", c).Fill(t);
+            Assert.Equal(1, t.Rows.Count);
+            var r = t.Rows[0];
+            Assert.Equal("", r["Numero"]);
+            Assert.Equal("N", r["Fechado"]);
+            Assert.Equal("U1", r["Utilizador"]);
+            Assert.Equal("GRF", r["TipoGuia"]);
+            Assert.Equal("7", r["NumGuia"]);
+            Assert.Equal("E-", r["AfectaStk"]);
+            Assert.Equal(4m, Convert.ToDecimal(r["QuantNormal"]));
+            Assert.NotEqual("GUIA-LINE-1", r["Identifica"]);
+        }
+
+        [Fact]
+        public void AUtil_OL_RecolhaDevGuiasFor_0_lists_the_open_return_documents()
+        {
+            Assert.Equal("", Grava(4));
+            string b64 = svc.AUtil_OL_RecolhaDevGuiasFor_0(sql.Server, Db, "sa", "sa", "U1");
+            var docs = Lite(b64, "select * from DocAbertos");
+            Assert.Equal(1, docs.Rows.Count);
+            Assert.Equal("DVF", docs.Rows[0]["Tipo"]);
+            Assert.Equal("F01", docs.Rows[0]["Fornece"]);
+            Assert.Equal("Fornecedor Um", docs.Rows[0]["Descricao"]);
+            Assert.Equal(8m, Convert.ToDecimal(docs.Rows[0]["TotalMerc"]));
+            Assert.Equal("DVF", Lite(b64, "select Codigo from TabTipoMov").Rows[0][0]);
+            Assert.Equal(0, Lite(svc.AUtil_OL_RecolhaDevGuiasFor_0(sql.Server, Db, "sa", "sa", "U2"), "select * from DocAbertos").Rows.Count);
+        }
+
+        [Fact]
+        public void AUtil_OL_RecolhaDevGuiasFor_Ins_0_gives_the_entry_context()
+        {
+            string b64 = svc.AUtil_OL_RecolhaDevGuiasFor_Ins_0(sql.Server, Db, "sa", "sa", "U1");
+            Assert.Equal("Empresa", Lite(b64, "select NomeEmpresa from ParamGeral").Rows[0][0]);
+            Assert.Equal("A1", Lite(b64, "select Codigo from Armazens").Rows[0][0]);
+            Assert.Equal("L1", Lite(b64, "select Codigo from Localizacao").Rows[0][0]);
+            Assert.Equal("DVF", Lite(b64, "select Codigo from TabTipoMov").Rows[0][0]);
+            Assert.Equal("exp_Utilizador sem configurações definidas!", svc.AUtil_OL_RecolhaDevGuiasFor_Ins_0(sql.Server, Db, "sa", "sa", "U9"));
+        }
+
+        [Fact]
+        public void AUtil_OL_RecolhaDevGuiasFor_Ins_1_gives_the_pending_quantity_of_the_product()
+        {
+            string b64 = svc.AUtil_OL_RecolhaDevGuiasFor_Ins_1(sql.Server, Db, "sa", "sa", "DVF", "F01", "P1", "A1", "L1", "U1", "");
+            Assert.Equal("Produto Um", Lite(b64, "select Descricao from Produto").Rows[0][0]);
+            Exec("update HistoricoGuias set QuantNormal=0");
+            Assert.Equal("exp_Não existe quantidade pendente para o produto selecionado",
+                svc.AUtil_OL_RecolhaDevGuiasFor_Ins_1(sql.Server, Db, "sa", "sa", "DVF", "F01", "P1", "A1", "L1", "U1", ""));
+        }
+
+        [Fact]
+        public void AUtil_OL_DevGuiasFor_Editar_returns_the_lines()
+        {
+            Assert.Equal("", Grava(3));
+            var lines = Lite(svc.AUtil_OL_DevGuiasFor_Editar(sql.Server, Db, "sa", "sa", "DVF", "F01", "U1"), "select * from Linhas");
+            Assert.Equal(1, lines.Rows.Count);
+            Assert.Equal("P1", lines.Rows[0]["Codigo"]);
+            Assert.Equal(3m, Convert.ToDecimal(lines.Rows[0]["Quantidade"]));
+            Assert.Equal(Scalar("select Identifica from MovProduto where Tipo='DVF'"), lines.Rows[0]["Identifica"]);
+            Assert.Equal(0, Lite(svc.AUtil_OL_DevGuiasFor_Editar(sql.Server, Db, "sa", "sa", "DVF", "F01", "U2"), "select * from Linhas").Rows.Count);
+        }
+
+        // Deleting a line goes through FenraTroGest.EliminaLinhaMovPro, which logs the deletion with the ERP's stored
+        // procedure MeteNoLogGeral. Its body is not in this repository: the stand-in answers error 2812 and these two
+        // jobs return it as exp_, leaving the MovProduto line in place (by design here).
+        [Fact]
+        public void AUtil_OL_DevGuiasFor_DelLin_refuses_a_line_of_another_user_and_returns_the_ERP_procedure_error()
+        {
+            Assert.Equal("", Grava(3));
+            string id = (string)Scalar("select Identifica from MovProduto where Tipo='DVF'");
+            Assert.Equal("exp_A T E N Ç Ã O !\nEsta lançamento já não existe ou pertence a outro utilizador.",
+                Behind("AUtil_OL_DevGuiasFor_DelLin0", sql.Server, Db, "sa", "sa", "U2", id));
+            Assert.StartsWith("exp_Could not find stored procedure 'MeteNoLogGeral'.", Behind("AUtil_OL_DevGuiasFor_DelLin0", sql.Server, Db, "sa", "sa", "U1", id));
+            Assert.Equal(1, Count("select count(*) from MovProduto where Tipo='DVF'"));
+        }
+
+        [Fact]
+        public void AUtil_OL_DevGuiasFor_DelDoc_refuses_a_missing_document_and_returns_the_ERP_procedure_error()
+        {
+            Assert.Equal("exp_A T E N Ç Ã O !\nEsta lançamento já não existe ou pertence a outro utilizador.",
+                Behind("AUtil_OL_DevGuiasFor_DelDoc0", sql.Server, Db, "sa", "sa", "U1", "F01", "DVF"));
+            Assert.Equal("", Grava(3));
+            Assert.StartsWith("exp_Could not find stored procedure 'MeteNoLogGeral'.", Behind("AUtil_OL_DevGuiasFor_DelDoc0", sql.Server, Db, "sa", "sa", "U1", "F01", "DVF"));
+            Assert.Equal(1, Count("select count(*) from MovProduto where Tipo='DVF'"));
+        }
+    }
+
+    /// <summary>Region "AUtil OL": incremental product sync (a background export).</summary>
+    [Collection("Settings file")]
+    public class AUtilOLSyncTests : AUtilMarFileJobBase
+    {
+        public AUtilOLSyncTests(SqlServerFixture sql) : base(sql, "Produtos", "TabLotes", "ProdutosCodigosBarras", "MovProduto") { }
+
+        [Fact]
+        public void AUtil_SincronizaDadosPro_exports_the_products_changed_since_the_last_sync()
+        {
+            Exec("insert into Produtos (Codigo, Descricao, DataSys) values ('P1', 'Novo', '2026-12-01 10:00:00'), ('P2', 'Antigo', '2026-10-01 10:00:00');" +
+                 "insert into TabLotes (Produto, Codigo, DataSys) values ('P2', 'L9', null)");
+            string path = svc.AUtil_SincronizaDadosPro(142536, sql.Server, Db, "sa", "sa", "2026-11-30 00:00:00", "A1", "DEV1");
+            Assert.False(path.StartsWith("ex"), path);
+            var end = DateTime.Now.AddSeconds(60);
+            string r;
+            while ((r = svc.CheckFile_New(0, path)) == "0" && DateTime.Now < end) System.Threading.Thread.Sleep(200);
+            Assert.StartsWith(Path.GetFileName(path) + "|", r);
+            using (var c = new SQLiteConnection("Data Source=" + path))
+            {
+                c.Open();
+                Assert.Equal("P1", new SQLiteCommand("select group_concat(Codigo) from Produtos", c).ExecuteScalar());
+                Assert.Equal("L9", new SQLiteCommand("select group_concat(Codigo) from TabLotes", c).ExecuteScalar());
+            }
+            // the lot without a DataSys is stamped, so the next sync finds nothing new
+            Assert.Equal(0, Count("select count(*) from TabLotes where DataSys is null"));
+            Assert.Equal("exi_Nada para sincronizar", svc.AUtil_SincronizaDadosPro(142536, sql.Server, Db, "sa", "sa", "2099-01-01 00:00:00", "A1", "DEV1"));
+        }
+    }
+
+    /// <summary>Region "AUtil Mar New": checking a warehouse transfer and the picking zone of a pre-invoice.</summary>
+    [Collection("Settings file")]
+    public class AUtilMarConferenciaTests : AUtilMarFileJobBase
+    {
+        public AUtilMarConferenciaTests(SqlServerFixture sql) : base(sql, "TransferenciasAbertas", "MovConferencia", "MovCliente") { }
+
+        /// <summary>The device's file: its TransferenciasAbertas rows, Conferido 0 = a server line it counted, 1 = a line it added.</summary>
+        static byte[] DeviceFile(params string[] rows)
+        {
+            string f = Path.Combine(Path.GetTempPath(), "autilmar_dev_" + Guid.NewGuid().ToString("N") + ".db3");
+            using (var c = new SQLiteConnection("Data Source=" + f))
+            {
+                c.Open();
+                new SQLiteCommand("create table TransferenciasAbertas (NumRegisto integer primary key, Tipo text, Ano text, Utilizador text, ArmazemOrigem text, ArmazemDestino text, " +
+                    "Produto text, Descricao text, Quantidade numeric, Preco numeric, LocalizacaoOrigem text, LocalizacaoDestino text, Lote text, Estacao text, Sexo text, Referencia text, " +
+                    "Modelo text, Cor text, Tamanho text, Comprimento text, Fornece text, OutUniCod text, OutUniQuant numeric, Identifica text, Agrupamento text, ObservaGeral text, " +
+                    "AUtil_Memo text, AUtil_IdentificaDescontou text, RegistaMVO integer, Saft_SerialNumber text, UDI text, Conferido integer)", c).ExecuteNonQuery();
+                foreach (string r in rows)
+                    new SQLiteCommand("insert into TransferenciasAbertas (Tipo, Ano, Utilizador, ArmazemOrigem, ArmazemDestino, Produto, Quantidade, Identifica, Agrupamento, AUtil_Memo, RegistaMVO, Conferido) values (" + r + ")", c).ExecuteNonQuery();
+            }
+            SQLiteConnection.ClearAllPools();
+            byte[] b = File.ReadAllBytes(f);
+            File.Delete(f);
+            return b;
+        }
+
+        [Fact]
+        public void AUtil_ConfTransfArm_FechaProcesso_posts_the_counted_transfer()
+        {
+            Exec("insert into TransferenciasAbertas (Tipo, Ano, ArmazemOrigem, ArmazemDestino, Produto, Quantidade, Identifica, Agrupamento, AUtil_Memo) values " +
+                 "('TRA', '2026', 'A1', 'A2', 'P1', 5, 'T1', 'G1', ''), ('TRA', '2026', 'A1', 'A2', 'P2', 3, 'T2', 'G1', '')");
+            byte[] dev = DeviceFile("'TRA', '2026', 'U1', 'A1', 'A2', 'P1', 4, 'T1', 'G1', 'faltou 1', 0, 0",
+                                    "'TRA', '2026', 'U1', 'A1', 'A2', 'P2', 0, 'T2', 'G1', '', 0, 0",
+                                    "'TRA', '2026', 'U1', 'A1', 'A2', 'P3', 2, 'T3', 'G1', '', 0, 1");
+            Assert.Equal("0", Behind("AUtil_ConfTransfArm_FechaProcesso0", sql.Server, Db, "sa", "sa", "U1", "G1", "A1", "transf.db3", dev));
+            Assert.Equal(4m, Convert.ToDecimal(Scalar("select Quantidade from TransferenciasAbertas where Identifica='T1'")));
+            Assert.Equal("faltou 1", Scalar("select convert(varchar(100), AUtil_Memo) from TransferenciasAbertas where Identifica='T1'"));
+            Assert.Equal(0, Count("select count(*) from TransferenciasAbertas where Identifica='T2'"));
+            Assert.Equal(2m, Convert.ToDecimal(Scalar("select Quantidade from TransferenciasAbertas where Identifica='T3'")));
+            Assert.Equal(0, Count("select count(*) from TransferenciasAbertas where isnull(AUtil_Utilizador,'')<>'U1'"));
+            Assert.True(File.Exists(Path.Combine(basePath, "transf.db3")));
+        }
+
+        [Fact]
+        public void AUtil_ConfTransfArm_FechaProcesso_refuses_a_file_name_outside_the_base_folder()
+        {
+            Exec("insert into TransferenciasAbertas (Identifica, Quantidade, ArmazemOrigem, Agrupamento) values ('T1', 5, 'A1', 'G1')");
+            byte[] dev = DeviceFile("'TRA', '2026', 'U1', 'A1', 'A2', 'P1', 4, 'T1', 'G1', '', 0, 0");
+            string r = Behind("AUtil_ConfTransfArm_FechaProcesso0", sql.Server, Db, "sa", "sa", "U1", "G1", "A1", "../escape.db3", dev);
+            Assert.StartsWith("exp_System.ArgumentException: Nome de ficheiro inválido", r);
+            Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(basePath), "escape.db3")));
+            Assert.Equal(5m, Convert.ToDecimal(Scalar("select Quantidade from TransferenciasAbertas where Identifica='T1'")));
+        }
+
+        [Fact]
+        public void AUtil_ConfDocCli_SetZonaSep_assigns_a_free_zone_only()
+        {
+            Exec("insert into MovCliente (Tipo, Numero, Ano, Codigo) values ('PF', '1', '2026', 'C1'), ('PF', '2', '2026', 'C2'), ('PF', '3', '2026', 'C1');" +
+                 "insert into MovConferencia (PreFac_Tipo, PreFac_Numero, PreFac_Ano, Estado, ZonaSeparacao) values ('PF', '1', '2026', 'A', ''), ('PF', '2', '2026', 'A', 'Z2'), ('PF', '3', '2026', 'F', 'Z3')");
+            Assert.Equal("", svc.AUtil_ConfDocCli_SetZonaSep("142536", sql.Server, Db, "sa", "sa", "PF", "1", "2026", "Z1"));
+            Assert.Equal("Z1", Scalar("select ZonaSeparacao from MovConferencia where PreFac_Numero='1'"));
+            Assert.Equal("exp_A zona de separação indicada encontra-se atribuída a outros documentos pendentes!",
+                svc.AUtil_ConfDocCli_SetZonaSep("142536", sql.Server, Db, "sa", "sa", "PF", "1", "2026", "Z2"));
+            Assert.Equal("exp_A zona de separação já se encontra encerrada!", svc.AUtil_ConfDocCli_SetZonaSep("142536", sql.Server, Db, "sa", "sa", "PF", "1", "2026", "Z3"));
+            Assert.Equal("Z1", Scalar("select ZonaSeparacao from MovConferencia where PreFac_Numero='1'"));
+        }
+    }
+
+    /// <summary>Region "AUtil Mar New": checking (picking) a pre-invoice line by line; the checked quantity goes to a
+    /// positive document (Pos) and leaves a negative one (Neg), both named in MovConferencia.</summary>
+    public class AUtilMarConfDocCliTests : AUtilMarJobBase
+    {
+        public AUtilMarConfDocCliTests(SqlServerFixture sql)
+            : base(sql, "ParamGeral", "Clientes", "Produtos", "TabIva", "MovCliente", "MovConferencia", "MovProduto", "MovProdutoOutrosDados", "ImpostosMovProduto", "TabTipoMov")
+        {
+            Exec("insert into ParamGeral (NomeEmpresa, ProdDiversos, ProdDiversos2, CasaDec, CasaDecPreco, CasaDecQuant) values ('Empresa', 'D', 'DIV2', 2, 3, 2);" +
+                 "insert into Clientes (Codigo, Descricao, ClienteIRS) values ('C1', 'Cliente Um', 0);" +
+                 "insert into Produtos (Codigo, Descricao, Lote, Referencia, Servico, DispositivoMedic, DispositivoMedicRepeteSerie) values ('P1', 'Produto Um', 0, 0, 0, 0, 0);" +
+                 "insert into TabIva (Codigo, Taxa, Incluido) values ('1', 23, 0);" +
+                 "insert into TabTipoMov (Codigo, Descricao, Modulo, AfectaCli, AfectaFor, AfectaStk, AfectaCaixa) values ('PF', 'Pre-fatura', 'FC', 'NA', 'NA', 'NA', 'NA'), " +
+                 "('SP', 'Separado +', 'FC', 'NA', 'NA', 'S+', 'NA'), ('SN', 'Separado -', 'FC', 'NA', 'NA', 'S-', 'NA');" +
+                 "insert into MovCliente (Tipo, Numero, Ano, Codigo) values ('PF', '1', '2026', 'C1');" +
+                 "insert into MovConferencia (PreFac_Tipo, PreFac_Numero, PreFac_Ano, Estado, Neg_Tipo, Neg_Numero, Neg_Ano, Pos_Tipo, Pos_Numero, Pos_Ano) values ('PF', '1', '2026', 'P', 'SN', '1', '2026', 'SP', '1', '2026');" +
+                 "insert into MovProduto (Tipo, Numero, Ano, Data, Codigo, Descricao, QuantNormal, Preco, PrecoAplicado, IvaTabela, IvaTaxa, Terceiro, CliFor, Armazem, Localizacao, Lote, " +
+                 "Estacao, Sexo, Referencia, Modelo, Cor, Tamanho, Comprimento, Fornece, Identifica, Unidade, Vendedor, Fechado, Utilizador) values " +
+                 "('PF', '1', '2026', '2026-12-01', 'P1', 'Produto Um', 5, 2, 2, '1', 23, 'C1', 'C', 'A1', 'L1', '', '', '', '', '', '', '', '', '', 'PF-L1', 'UN', '01', 'S', 'U0')");
+        }
+
+        string Regista(decimal quant, decimal mult = 0) => svc.AUtil_ConfDocCli_RegistaLinha("142536", sql.Server, Db, "sa", "sa", "U1", "PF", "1", "2026", "A1", "L1", "P1", quant,
+            "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", mult);
+
+        [Fact]
+        public void AUtil_ConfDocCli_RegistaLinha_posts_the_checked_quantity()
+        {
+            string r = Regista(3);
+            Assert.Matches("^[0-9]+:[-0-9a-fA-F]+\r\n$", r);
+            string id = r.Substring(r.IndexOf(':') + 1).Trim();
+            Assert.Equal(3m, Convert.ToDecimal(Scalar("select QuantNormal from MovProduto where Tipo='SP' and Identifica='" + id + "'")));
+            Assert.Equal("PF-L1", Scalar("select IdentificaRelacionado from MovProduto where Identifica='" + id + "'"));
+            Assert.Equal(id, Scalar("select IdentificaRelacionado from MovProduto where Tipo='SN'"));
+            Assert.Equal("U", Scalar("select Estado from MovConferencia"));
+            Assert.Equal("U1", Scalar("select UtilizadorAutil from MovConferencia"));
+        }
+
+        [Fact]
+        public void AUtil_ConfDocCli_EliminaLinha_undoes_a_checked_line()
+        {
+            string r = Regista(3);
+            string id = r.Substring(r.IndexOf(':') + 1).Trim();
+            string neg = (string)Scalar("select Identifica from MovProduto where Tipo='SN'");
+            Assert.Equal("identificaneg:" + neg, svc.AUtil_ConfDocCli_EliminaLinha("142536", sql.Server, Db, "sa", "sa", "U1", "PF", "1", "2026", id));
+            Assert.Equal(0, Count("select count(*) from MovProduto where Tipo in ('SP', 'SN')"));
+            Assert.Equal("P", Scalar("select Estado from MovConferencia"));
+        }
+
+        [Fact]
+        public void AUtil_ConfDocCli_FechaProcesso_closes_the_check()
+        {
+            Assert.EndsWith("\r\n", Regista(5));
+            string r = svc.AUtil_ConfDocCli_FechaProcesso("ACCESS_CODE_PLACEHOLDER", sql.Server, Db, "sa", "sa", "U1", "PF", "1", "2026", "T");
+            Assert.False(r.StartsWith("exp_"), r);
+            Assert.Equal("T", Scalar("select Estado from MovConferencia"));
         }
     }
 }

@@ -1,0 +1,144 @@
+using System;
+using System.Data.SQLite;
+using System.IO;
+using System.Reflection;
+using AndroidImport.Tests.Support;
+using AndroidImportService;
+using Xunit;
+using Service = AndroidImportService.AndroidImport;
+
+namespace AndroidImport.Tests.Jobs
+{
+    /// <summary>Region "AW Novo": the salesperson's device (cAwVendedor, cAwVendedor_Mar).</summary>
+    public class AwVendedorTests : IClassFixture<SqlServerFixture>
+    {
+        readonly SqlServerFixture sql;
+        readonly string db;
+        readonly Service svc = new Service();
+        string S => sql.Server;
+
+        public AwVendedorTests(SqlServerFixture sql)
+        {
+            this.sql = sql;
+            db = VerbaLite.Db(sql, "AwVend", "INSERT INTO ParamGeral (NomeEmpresa, CasaDec, CasaDecPreco, CasaDecQuant) VALUES ('Empresa AW', 2, 2, 2)");
+        }
+
+        /// <summary>Calls what an AW operation does behind its licence check (that check always refuses here).</summary>
+        static string Behind(object target, string method, params object[] args)
+        {
+            MethodInfo m = target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance);
+            try { return (string)m.Invoke(target, args); }
+            catch (TargetInvocationException e) { throw e.InnerException; }
+        }
+
+        /// <summary>A device database as the service's own creator builds it, filled by the statements given; its name in the base folder.</summary>
+        string Device(object owner, string creator, string rows)
+        {
+            object[] args = { db, "sa", "", S, db, "sa", "sa" };
+            owner.GetType().GetMethod(creator, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(owner, args);
+            string file = (string)args[2];
+            string name = "aw_" + Guid.NewGuid().ToString("N").Substring(0, 10) + ".db3";
+            File.Move(file, Path.Combine(MainMod.GetServerBasePath(), name));
+            using (var c = new SQLiteConnection("Data Source=" + Path.Combine(MainMod.GetServerBasePath(), name)))
+            {
+                c.Open();
+                if (rows.Length > 0) new SQLiteCommand(rows, c).ExecuteNonQuery();
+            }
+            SQLiteConnection.ClearAllPools();
+            return name;
+        }
+
+        [Fact]
+        public void PodeImportarChecksTheUserAndTheDevice()
+        {
+            sql.Execute(db, "INSERT INTO UtilConfGeral (Utilizador, VendDef, ArmazemVendedor, Armazem, AWvendedor_Deviceid) VALUES ('W1', 'U', 'A01', 'A01', 'DEV1'), ('W2', 'L', 'A01', 'A01', '')");
+            Assert.Equal("0", svc.AWVendedor_PodeImportar(S, db, "sa", "sa", "W1", "DEV1"));
+            Assert.StartsWith("ex1_", svc.AWVendedor_PodeImportar(S, db, "sa", "sa", "W1", "DEV9"));
+            Assert.StartsWith("ex0_", svc.AWVendedor_PodeImportar(S, db, "sa", "sa", "W2", "DEV1"));
+        }
+
+        [Fact]
+        public void GetHistoricoMaquinaBuildsTheMachinesWorkHistory()
+        {
+            sql.Execute(db, "INSERT INTO TabMaquinas (Codigo, Descricao, Motor) VALUES ('M1', 'Trator', 'X');" +
+                            "INSERT INTO Obras (NumObra, Descricao, DataInicio, Maquina) VALUES ('OB1', 'Revisao', '2026-01-01', 'M1');" +
+                            "INSERT INTO MovObra (NumObra, Data, Produto, DescProduto, Quantidade) VALUES ('OB1', '2026-01-02', 'P1', 'Filtro', 2)");
+            string fn = svc.GetHistoricoMaquina("142536", S, db, "sa", "sa", "D1", null, null, null, "M1");
+            Assert.Contains("|", VerbaLite.Poll(fn));
+            Assert.Equal("Filtro", VerbaLite.Scalar(fn, "select DescProduto from HistMaquina where NumObra='OB1'"));
+            File.Delete(fn);
+        }
+
+        [Fact]
+        public void LicenceRefusesTheSalespersonsExportsAndImports()
+        {
+            Assert.Equal("exp_invalid", svc.SQLToSQLite_AWVendedor("1", S, db, "sa", "sa", "W1", "D1", S, "sa", "sa", 0, 0, 0, "1", "10"));
+            Assert.StartsWith("exp_", svc.SQLToSQLite_AWVendedor("142536", S, db, "sa", "sa", "W1", "D1", S, "sa", "sa", 0, 0, 0, "1", "10"));
+            Assert.StartsWith("exp_", svc.SQLToSQLite_AWVendedor_Ev("142536", S, db, "sa", "sa", "W1", "D1", S, "sa", "sa", 0, 0, 0, "1", "10"));
+            Assert.Equal("exp_Não Autorizado", svc.AWVendedor_DeviceToSQL(0, "", S, db, "sa", "sa", S, "sa", "sa", "D1", "x.db3", "W1", 0));
+            Assert.StartsWith("exp_", svc.AWVendedor_DeviceToSQL(451263, "", S, db, "sa", "sa", S, "sa", "sa", "D1", "x.db3", "W1", 0));
+            Assert.StartsWith("exp_", svc.AWVendedor_ServicosToSQL(451263, "", S, db, "sa", "sa", S, "sa", "sa", "D1", "x.db3", "W1", ""));
+            Assert.StartsWith("exp_", svc.AWVendedor_DeviceToSQL_Ev(451263, "", S, db, "sa", "sa", S, "sa", "sa", "D1", "x.db3", false, true));
+        }
+
+        [Fact]
+        public void SQLToSQLiteBuildsTheSalespersonsDatabaseInTheBackground()
+        {
+            sql.Execute(db, "INSERT INTO UtilConfGeral (Utilizador, VendDef, ArmazemVendedor, Armazem) VALUES ('W3', 'U', 'A03', 'A03');" +
+                            "INSERT INTO Clientes (Codigo, Descricao, Vendedor) VALUES ('CW3', 'Cliente AW', 'W3');" +
+                            "INSERT INTO Produtos (Codigo, Descricao, ControloRef, OutUnidades) VALUES ('PW3', 'Produto AW', '0', '0')");
+            string fn = Behind(new cAwVendedor(), "SQLToSQLite0", "142536", S, db, "sa", "sa", "W3", "D1", null, null, null, 0, 0, 0, 0);
+            Assert.Contains("|", VerbaLite.Poll(fn));
+            Assert.Equal("Produto AW", VerbaLite.Scalar(fn, "select Descricao from Produtos where Codigo='PW3'"));
+            File.Delete(fn);
+        }
+
+        [Fact]
+        public void ReforcoBuildsTheStockTopUpAndConsumesTheSalesDatabase()
+        {
+            sql.Execute(db, "INSERT INTO UtilConfGeral (Utilizador, VendDef, ArmazemVendedor, Armazem) VALUES ('W4', 'U', 'A04', 'A04')");
+            string vendas = Device(new cAwVendedor(), "CriaDBAWVendedor", "");
+            string fn = svc.SQLToSQLite_AWVendedor_Reforco("142536", S, db, "sa", "sa", "W4", "D1", vendas, null, null, null);
+            Assert.Contains("|", VerbaLite.Poll(fn));
+            Assert.False(File.Exists(Path.Combine(MainMod.GetServerBasePath(), vendas)));
+            File.Delete(fn);
+        }
+
+        [Fact]
+        public void EventsExportBuildsTheAgendaDatabaseInTheBackground()
+        {
+            sql.Execute(db, "INSERT INTO TabEventos (Codigo, Assunto, DataEvento, Utilizador) VALUES ('0000000077', 'Visita', '2026-02-01', 'W5')");
+            string fn = Behind(new cAwVendedor_Mar(), "SQLToSQLite_AWVendedor_Ev0", S, db, "sa", "sa", "142536", "W5", "D1", 0, 0, 0);
+            Assert.Contains("|", VerbaLite.Poll(fn));
+            Assert.Equal("Visita", VerbaLite.Scalar(fn, "select Assunto from TabEventos where Codigo='0000000077'"));
+            File.Delete(fn);
+        }
+
+        [Fact]
+        public void EventsImportAddsNewEventsAndUpdatesKnownOnes()
+        {
+            sql.Execute(db, "INSERT INTO TabEventos (Codigo, Assunto, DataEvento, Utilizador) VALUES ('0000000088', 'Antes', '2026-02-01', 'W6')");
+            string name = Device(new cAwVendedor_Mar(), "CriaDBAWVendedor_Ev",
+                "Insert into TabEventos (Codigo, Assunto, DataEvento, HoraEvento, Utilizador) Values ('', 'Nova visita', '2026-03-01', '10:00', 'W6'), ('0000000088', 'Depois', '2026-02-01', '09:00', 'W6')");
+            Assert.Equal("ok", Behind(new cAwVendedor_Mar(), "DeviceToSQL_Ev0", 451263, S, db, "sa", "sa", name, false, true));
+            Assert.Equal("Depois", VerbaLite.SqlScalar(sql, db, "select Assunto from TabEventos where Codigo='0000000088'"));
+            Assert.Equal(1L, Convert.ToInt64(VerbaLite.SqlScalar(sql, db, "select count(*) from TabEventos where Assunto='Nova visita' and Utilizador='W6'")));
+        }
+
+        [Fact]
+        public void DeviceToSQLImportsTheSalespersonsDay()
+        {
+            string name = Device(new cAwVendedor(), "CriaDBAWVendedor", "");
+            string r = Behind(new cAwVendedor(), "DeviceToSQL0", 451263, "", S, db, "sa", "sa", null, null, null, "D1", name, "W7", 0);
+            Assert.Equal("ok", r);
+        }
+
+        [Fact]
+        public void ServicosToSQLImportsTheWorkOrders()
+        {
+            string name = Device(new cAwVendedor(), "CriaDBAWVendedor", "");
+            string r = Behind(new cAwVendedor(), "ServicosToSQL0", 451263, S, db, "sa", "sa", name, "W8", "");
+            Assert.Equal("ok", r);
+        }
+    }
+}

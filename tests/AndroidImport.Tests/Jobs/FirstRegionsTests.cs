@@ -1,0 +1,616 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using System.Data.SQLite;
+using System.IO;
+using System.Linq;
+using System.Text;
+using AndroidImport.Tests.Support;
+using AndroidImportService;
+using Xunit;
+using Svc = AndroidImportService.AndroidImport;
+
+namespace AndroidImport.Tests.Jobs
+{
+    /// <summary>
+    /// What the job tests of regions "AUTIL - REAPRO CONTOLADA", "AV - VENDEDORES", "ALUGUER SERVICOS",
+    /// "TORDAREX VENDEDORES", "AW" and "AGLeitura" share: one database of the SQL Server stand-in per class and
+    /// the service's file folder (MainMod.FilePath, a temporary folder per class; the classes share MainMod's
+    /// settings, so they run in the "Settings file" collection).
+    /// </summary>
+    public abstract class FirstRegionsBase : IDisposable
+    {
+        protected readonly SqlServerFixture fx;
+        protected readonly string db;
+        protected readonly string basePath;
+        protected const string U = SqlServerFixture.Login, P = SqlServerFixture.Password;
+
+        protected FirstRegionsBase(SqlServerFixture fx, string dbName)
+        {
+            this.fx = fx;
+            db = dbName;
+            basePath = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "first_" + dbName + "_" + Guid.NewGuid().ToString("N"))).FullName;
+            MainMod.FilePath = basePath;
+            lock (created) { if (created.Add(fx.Server + "/" + db)) fx.CreateDatabase(db); }
+        }
+
+        static readonly System.Collections.Generic.HashSet<string> created = new System.Collections.Generic.HashSet<string>();
+
+        public virtual void Dispose()
+        {
+            MainMod.FilePath = null;
+            SQLiteConnection.ClearAllPools();
+            try { Directory.Delete(basePath, true); } catch (IOException) { }
+        }
+
+        protected string S => fx.Server;
+
+        protected void Sql(string sql) => fx.Execute(db, sql);
+
+        protected object Scalar(string sql, string database = null)
+        {
+            using (var c = new SqlConnection(fx.ConnectionString(database ?? db)))
+            {
+                c.Open();
+                return new SqlCommand(sql, c).ExecuteScalar();
+            }
+        }
+
+        /// <summary>Rows of a SQLite file for a query.</summary>
+        protected static DataTable Lite(string file, string sql)
+        {
+            using (var c = new SQLiteConnection("Data Source=" + file))
+            {
+                c.Open();
+                var t = new DataTable();
+                new SQLiteDataAdapter(sql, c).Fill(t);
+                return t;
+            }
+        }
+
+        /// <summary>Rows of the SQLite file a job returned as base64.</summary>
+        protected static DataTable Lite64(string b64, string sql)
+        {
+            Assert.False(b64.StartsWith("exp_"), b64);
+            string f = Path.GetTempFileName();
+            File.WriteAllBytes(f, Convert.FromBase64String(b64));
+            try { return Lite(f, sql); } finally { SQLiteConnection.ClearAllPools(); File.Delete(f); }
+        }
+
+        /// <summary>A device file in the service's folder, made by the given SQLite statements.</summary>
+        protected string DeviceFile(string name, string sql)
+        {
+            string f = Path.Combine(basePath, name);
+            using (var c = new SQLiteConnection("Data Source=" + f))
+            {
+                c.Open();
+                new SQLiteCommand(sql, c).ExecuteNonQuery();
+            }
+            SQLiteConnection.ClearAllPools();
+            return f;
+        }
+
+        /// <summary>Waits for an async export: the device's poll CheckFile_New answers "name|size" or the error.</summary>
+        protected static string WaitExport(string path, int seconds = 60)
+        {
+            var svc = new Svc();
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (DateTime.Now < end)
+            {
+                string r = svc.CheckFile_New(0, path);
+                if (r != "0") return r;
+                System.Threading.Thread.Sleep(200);
+            }
+            return "timeout";
+        }
+    }
+
+    // ==================================================================== AUTIL - REAPRO CONTOLADA (CQRecPoc)
+
+    /// <summary>QR collection to a workstation: a desktop session holds the global temp table ##WEP&lt;posto&gt;.</summary>
+    [Collection("Settings file")]
+    public class QRecPocTests : FirstRegionsBase, IClassFixture<SqlServerFixture>
+    {
+        public QRecPocTests(SqlServerFixture fx) : base(fx, "EuroPocConfig") { }
+
+        /// <summary>A workstation session: keeps ##WEP&lt;posto&gt; while it is open, drops it on Dispose.</summary>
+        private sealed class Posto : IDisposable
+        {
+            public readonly SqlConnection Conn;
+            readonly string table;
+
+            public Posto(SqlServerFixture fx, string posto, string extra = "")
+            {
+                table = "[##WEP" + posto + "]";
+                Conn = new SqlConnection(fx.ConnectionString("tempdb"));
+                Conn.Open();
+                new SqlCommand("create table " + table + " (QRCode varchar(1700)" + extra + ")", Conn).ExecuteNonQuery();
+            }
+
+            public void Dispose()
+            {
+                new SqlCommand("drop table " + table, Conn).ExecuteNonQuery();
+                Conn.Dispose();
+            }
+        }
+
+        private static string B64(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s));
+
+        [Fact]
+        public void GetPostosOnline_QRecPoc_ListsTheLoggedWorkstations()
+        {
+            using (new Posto(fx, "01"))
+            using (new Posto(fx, "2"))
+            {
+                string r = new Svc().GetPostosOnline_QRecPoc(S, U, P);
+                Assert.Equal("##WEP01;##WEP2", Encoding.UTF8.GetString(Convert.FromBase64String(r)));
+            }
+            Assert.StartsWith("exp_Não existem postos", new Svc().GetPostosOnline_QRecPoc(S, U, P));
+        }
+
+        [Fact]
+        public void CheckPostoOnline_QRecPoc_AnswersEmptyOnlyForALoggedWorkstation()
+        {
+            using (new Posto(fx, "07"))
+            {
+                Assert.Equal("", new Svc().CheckPostoOnline_QRecPoc(S, U, P, "07"));
+                Assert.Equal("exp_O posto (08) não se encontra ligado!", new Svc().CheckPostoOnline_QRecPoc(S, U, P, "08"));
+            }
+        }
+
+        [Fact]
+        public void RegistaRecolha_QRecPoc_WritesTheCodeOnlyIntoAnEmptyTable()
+        {
+            using (var w = new Posto(fx, "05"))
+            {
+                Assert.Equal("", new Svc().RegistaRecolha_QRecPoc(S, U, P, "05", B64("A:1*B:2*€")));
+                Assert.Equal("", new Svc().RegistaRecolha_QRecPoc(S, U, P, "05", B64("second")));
+                var t = new DataTable();
+                new SqlDataAdapter("select QRCode from [##WEP05]", w.Conn).Fill(t);
+                Assert.Single(t.Rows);
+                Assert.Equal("A:1*B:2*€", t.Rows[0][0]);
+            }
+        }
+
+        [Fact]
+        public void IntegraRecolhasOffline_QRecPoc_CopiesTheDeviceRowsAsNotIntegrated()
+        {
+            DeviceFile("qr1.db3",
+                "create table RecolhaQR (NumRegisto integer, NIFEmpresa text, QRCode text, NifEmitente text, NifAdquirente text, PaisAdquirente text, TipoDoc text, IDDoc text, DataDoc text);" +
+                "insert into RecolhaQR values (2, '500', 'QR-B', '501', '999', 'PT', 'FT', 'FT A/2', '2026-12-02');" +
+                "insert into RecolhaQR values (1, '500', 'QR-A', '501', '999', 'PT', 'FS', 'FS A/1', '2026-12-01');");
+            Assert.Equal("", new Svc().IntegraRecolhasOffline_QRecPoc("qr1.db3", S, U, P));
+            var t = new DataTable();
+            new SqlDataAdapter("select IDDoc, Integrou, DataDoc from RecolhaQR where NIFEmpresa='500' order by NumRegisto", fx.ConnectionString(db)).Fill(t);
+            Assert.Equal(2, t.Rows.Count);
+            Assert.Equal("FS A/1", t.Rows[0]["IDDoc"]);
+            Assert.Equal(0, Convert.ToInt32(t.Rows[1]["Integrou"]));
+        }
+    }
+
+    // ==================================================================== ALUGUER SERVICOS (cAluSer)
+
+    /// <summary>Rental technicians: requests (MovOcorrencias) of one technician, their visit times and products.</summary>
+    [Collection("Settings file")]
+    public class AluSerTests : FirstRegionsBase, IClassFixture<SqlServerFixture>
+    {
+        public AluSerTests(SqlServerFixture fx) : base(fx, "aluser") { }
+
+        /// <summary>A request of technician tec on contract CT1 (2 hours to intervene), customer, site and occurrence.</summary>
+        private void Pedido(string proc, string tec, string data, string concl = "", string lastEquip = "")
+        {
+            Sql("IF NOT EXISTS (SELECT 1 FROM TabContratos WHERE NumContrato='CT1') " +
+                "INSERT INTO TabContratos (NumContrato, TempoMaxIntervencao, TipoTempoIntervencao) VALUES ('CT1', '2', 'Horas'); " +
+                "IF NOT EXISTS (SELECT 1 FROM Clientes WHERE Codigo='CL1') INSERT INTO Clientes (Codigo, Descricao) VALUES ('CL1', 'Ana'); " +
+                "IF NOT EXISTS (SELECT 1 FROM TabPolos WHERE Codigo='PL1') INSERT INTO TabPolos (Codigo, Descricao, Morada) VALUES ('PL1', 'Site 1', 'Rua 1'); " +
+                "IF NOT EXISTS (SELECT 1 FROM TabOcorrencias WHERE Codigo='OC1') INSERT INTO TabOcorrencias (Codigo, Descricao) VALUES ('OC1', 'Broken'); " +
+                "INSERT INTO MovOcorrencias (NumProcesso, Tecnico, Cliente, Polo, Ocorrencia, NumContrato, DataRegisto, HoraRegisto, DataConclusao, LastEquipamento) " +
+                $"VALUES ('{proc}', '{tec}', 'CL1', 'PL1', 'OC1', 'CT1', '{data}', '10:30', '{concl}', '{lastEquip}')");
+        }
+
+        private long NumRegisto(string proc) => Convert.ToInt64(Scalar($"select NumRegisto from MovOcorrencias where NumProcesso='{proc}'"));
+
+        private static object Call(object target, string method, params object[] args) =>
+            target.GetType().GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(target, args);
+
+        /// <summary>Runs InsertTablesMovimentos, the work behind the ALU123 licence check, into a device file.</summary>
+        private DataTable Movimentos(string file, string tec, string idequip, bool transfer, int dias)
+        {
+            using (var sql = new SqlConnection(fx.ConnectionString(db)))
+            using (var lite = new SQLiteConnection("Data Source=" + file))
+            {
+                sql.Open();
+                lite.Open();
+                Assert.Equal("1", Call(new cAluSer(), "InsertTablesMovimentos", sql, lite, tec, idequip, transfer, dias, U));
+            }
+            return Lite(file, "select NumProcesso, DtLimIntervencao, ClienteDesc, PoloDesc from Pedidos order by NumProcesso");
+        }
+
+        [Fact]
+        public void AluSer_PrepareDB_BehindTheLicence_ExportsTheRequestsOfTheHistoryDays()
+        {
+            Sql("INSERT INTO TabIntervencoes (Codigo, Descricao) VALUES ('I1', 'Repair')");
+            Pedido("PR-NEW", "T1", DateTime.Now.AddDays(-3).ToString("yyyy-MM-dd"), concl: "2026-01-01");
+            Pedido("PR-OLD", "T1", DateTime.Now.AddDays(-40).ToString("yyyy-MM-dd"));
+            Pedido("PR-OTH", "T2", DateTime.Now.ToString("yyyy-MM-dd"));
+            object[] args = { db, "T1", "" };
+            Assert.True((bool)Call(new cAluSer(), "CreateDB", args));
+            string file = (string)args[2];
+            DataTable t = Movimentos(file, "T1", "", false, 30);
+            Assert.Single(t.Rows);
+            Assert.Equal("PR-NEW", t.Rows[0]["NumProcesso"]);
+            Assert.Equal(DateTime.Now.AddDays(-3).ToString("yyyy-MM-dd") + "T12:30:00", t.Rows[0]["DtLimIntervencao"]);
+            Assert.Equal("Site 1", t.Rows[0]["PoloDesc"]);
+            Assert.Equal("Repair", Lite(file, "select Descricao from Intervencoes where Codigo='I1'").Rows[0][0]);
+        }
+
+        [Fact]
+        public void AluSer_CheckPedidos_BehindTheLicence_GivesOnlyOpenRequestsNotYetOnTheDevice()
+        {
+            string today = DateTime.Now.ToString("yyyy-MM-dd");
+            Pedido("CK-OPEN", "T3", today);
+            Pedido("CK-READ", "T3", today, lastEquip: "DEV1");
+            Pedido("CK-DONE", "T3", today, concl: today);
+            object[] args = { db, U, "T3", "" };
+            string conn = (string)Call(new cAluSer(), "CreateDBTransf", args);
+            Assert.StartsWith("Data Source=", conn);
+            DataTable t = Movimentos((string)args[3], "T3", "DEV1", true, 0);
+            Assert.Single(t.Rows);
+            Assert.Equal("CK-OPEN", t.Rows[0]["NumProcesso"]);
+        }
+
+        [Fact]
+        public void AluSer_SetPedidoRead_MarksTheRequestAsOnTheDevice()
+        {
+            Pedido("RD-1", "T4", "2026-12-01");
+            Assert.Equal("0", new Svc().AluSer_SetPedidoRead("451263", S, db, U, P, "T4", "DEV9", NumRegisto("RD-1").ToString()));
+            Assert.Equal("DEV9", Scalar("select LastEquipamento from MovOcorrencias where NumProcesso='RD-1'"));
+        }
+
+        [Fact]
+        public void AluSer_SetDatasPedido_ConclusionStampsTheRequestAndReleasesItsProducts()
+        {
+            Pedido("DT-1", "T5", "2026-12-01");
+            Sql("INSERT INTO MovAluguerProdutos (NumProcesso, Produto, Movimento, Estado) VALUES ('DT-1', 'P1', 'S+', 'P'), ('DT-1', 'P2', 'S+', 'F')");
+            string r = new Svc().AluSer_SetDatasPedido("451263", S, db, U, P, "Conclusao", NumRegisto("DT-1").ToString(), "2026-12-13", "17:45", "I1");
+            Assert.Equal("D:2026-12-13H:17:45", r);
+            Assert.Equal("2026-12-13|17:45|I1", Scalar("select DataConclusao + '|' + HoraConclusao + '|' + Intervencao from MovOcorrencias where NumProcesso='DT-1'"));
+            Assert.Equal("", Scalar("select Estado from MovAluguerProdutos where Produto='P1'"));
+            Assert.Equal("F", Scalar("select Estado from MovAluguerProdutos where Produto='P2'"));
+        }
+
+        [Fact]
+        public void AluSer_GeraGTR_IsNotSupported()
+        {
+            Assert.Equal("exp_Não suportado!", new Svc().AluSer_GeraGTR("451263", S, db, U, P, "GT", "0", "1", "", ""));
+        }
+
+        [Fact]
+        public void AluSer_UpdateGPSPolo_StoresTheSitePosition()
+        {
+            Sql("INSERT INTO TabPolos (Codigo, Descricao) VALUES ('GP1', 'Yard')");
+            Assert.Equal("OK", new Svc().AluSer_UpdateGPSPolo("451263", S, db, U, P, "GP1", "41.15", "-8.61"));
+            Assert.Equal("41.15;-8.61", Scalar("select Latitude + ';' + Longitude from TabPolos where Codigo='GP1'"));
+        }
+
+        [Fact]
+        public void AluSer_CheckPedidoEliminado_CountsAndFreesAReassignedRequest()
+        {
+            Pedido("EL-1", "T6", "2026-12-01", lastEquip: "DEV2");
+            string n = NumRegisto("EL-1").ToString();
+            Assert.Equal("1", new Svc().AluSer_CheckPedidoEliminado("451263", S, db, U, P, n, "T6"));
+            Assert.Equal("DEV2", Scalar("select LastEquipamento from MovOcorrencias where NumProcesso='EL-1'"));
+            Assert.Equal("0", new Svc().AluSer_CheckPedidoEliminado("451263", S, db, U, P, n, "T7"));
+            Assert.Equal("", Scalar("select LastEquipamento from MovOcorrencias where NumProcesso='EL-1'"));
+        }
+    }
+
+    // ==================================================================== AGLeitura (CAGLeitura)
+
+    /// <summary>Meter reading: counters of customers (Clientes_Leituras), their readings and the readers' routes.</summary>
+    [Collection("Settings file")]
+    public class AGLeituraTests : FirstRegionsBase, IClassFixture<SqlServerFixture>
+    {
+        public AGLeituraTests(SqlServerFixture fx) : base(fx, "agleitura") { }
+
+        private static object Call(object target, string method, params object[] args) =>
+            target.GetType().GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(target, args);
+
+        [Fact]
+        public void SQLToSQLite_AGLeitura_BehindTheLicence_ExportsCountersHistoryAndRoutes()
+        {
+            string old = DateTime.Now.AddDays(-20).ToString("yyyy-MM-dd"), recent = DateTime.Now.AddDays(-2).ToString("yyyy-MM-dd");
+            Sql("INSERT INTO ParamGeral (NomeEmpresa, ContribuinteEmpresa, CasaDecQuant) VALUES ('Water Co', '500', 3); " +
+                "INSERT INTO Clientes (Codigo, Descricao, Morada, Local) VALUES ('C1', 'Ana', 'Rua A', 'Porto'); " +
+                "INSERT INTO ClientesMoradas (Cliente, Codigo, Morada, Local) VALUES ('C1', '001', 'Farm road', 'Braga'); " +
+                "INSERT INTO Produtos (Codigo, Descricao) VALUES ('AG', 'Water'); " +
+                "INSERT INTO Clientes_Leituras (Cliente, Produto, Identificador, MoradaContador, ProdutoRecolha) VALUES ('C1', 'AG', 'CNT1', '001', 'Sim'), ('C1', 'AG', 'CNT2', '000', 'Não'); " +
+                $"INSERT INTO MovLeituras (Identificador, Data, Quantidade, Diferenca, ProdutoRecolha, InicioContagem) VALUES ('CNT1', '{old}', 100, 10, 'Sim', 0), ('CNT1', '{recent}', 130, 30, 'Sim', 0); " +
+                "INSERT INTO Utilizador (Codigo, Login) VALUES ('U1', 'rui'); INSERT INTO ItinerarioLeituras (Utilizador, Identificador, Ordem) VALUES ('U1', 'CNT1', 1)");
+            string file, conn;
+            using (var c = new SqlConnection(fx.ConnectionString(db)))
+            {
+                c.Open();
+                object[] a = { c, db, U, "" };
+                conn = (string)Call(new CAGLeitura(), "CriaDBAGLeitura", a);
+                file = (string)a[3];
+            }
+            Assert.Equal("", Call(new CAGLeitura(), "SQLToSQLite_AGLeitura0", "<SERVICE_ACCESS_CODE>", S, db, U, P, conn, file, 7, "U1"));
+            string final = file.Substring(0, file.Length - 3);
+            Assert.False(File.Exists(file));
+            DataTable t = Lite(final, "select Identificador, Morada, Localidade, UltLeitura, UltData, Minimo, Maximo, NumContagens from MovLeituras");
+            Assert.Single(t.Rows);
+            Assert.Equal("Farm road|Braga", t.Rows[0]["Morada"] + "|" + t.Rows[0]["Localidade"]);
+            Assert.Equal(130.0, Convert.ToDouble(t.Rows[0]["UltLeitura"]));
+            Assert.Equal(recent, t.Rows[0]["UltData"]);
+            Assert.Equal("10|30|2", Convert.ToDouble(t.Rows[0]["Minimo"]) + "|" + Convert.ToDouble(t.Rows[0]["Maximo"]) + "|" + t.Rows[0]["NumContagens"]);
+            Assert.Equal(recent, Lite(final, "select group_concat(Data) from MovLeiturasHist").Rows[0][0]);
+            Assert.Equal("rui", Lite(final, "select UtilizadorNome from ItinerarioLeituras where Identificador='CNT1'").Rows[0][0]);
+            Assert.Equal("Water Co", Lite(final, "select NomeEmpresa from ParamGeral").Rows[0][0]);
+        }
+    }
+
+    // ==================================================================== AW (CAWGestPesa)
+
+    /// <summary>Weighing station: packages (MovEmbalagens) put on pallets (MovPaletes).</summary>
+    [Collection("Settings file")]
+    public class AWGestPesaTests : FirstRegionsBase, IClassFixture<SqlServerFixture>
+    {
+        public AWGestPesaTests(SqlServerFixture fx) : base(fx, "awgestpesa") { }
+
+        /// <summary>Package nemb of 10 kg gross / 8 net / 2 tare on pallet npal ('' = none).</summary>
+        private void Embalagem(string nemb, string npal, decimal bruto = 10)
+        {
+            Sql("IF NOT EXISTS (SELECT 1 FROM TabEmbalagens WHERE Codigo='CX') INSERT INTO TabEmbalagens (Codigo, Descricao) VALUES ('CX', 'Box'); " +
+                "IF NOT EXISTS (SELECT 1 FROM Produtos WHERE Codigo='PERA') INSERT INTO Produtos (Codigo, Descricao) VALUES ('PERA', 'Pear'); " +
+                "INSERT INTO MovEmbalagens (NumEmbalagem, NumPalete, Embalagem, Produto, Lote, PesoBruto, Tara, PesoLiquido, OutUniQuant) " +
+                $"VALUES ('{nemb}', '{npal}', 'CX', 'PERA', 'L1', {bruto}, 2, {bruto - 2}, 1)");
+        }
+
+        [Fact]
+        public void SQLToSQLite_AWGestPesa_ExportsTheStationSettings()
+        {
+            Sql("INSERT INTO ParamGeral (NomeEmpresa, CasaDecQuant) VALUES ('Fruit Co', 2); INSERT INTO PDA_Servico (Comando) VALUES ('tare-on'); " +
+                "INSERT INTO Utilizador (Codigo, Login, Password) VALUES ('W1', 'wes', 'x'); INSERT INTO UtilConfGeral (Utilizador, Armazem, ArmazemVendedor) VALUES ('W1', 'A2', 'A1'); " +
+                "INSERT INTO UtilConfig_Div (Utilizador, NomeForm, Chave) VALUES ('W1', 'SituacoesPesquisa', 'S1')");
+            string path = new Svc().SQLToSQLite_AWGestPesa("PASSCODE_PLACEHOLDER", S, db, U, P);
+            Assert.EndsWith(".db3", path);
+            Assert.StartsWith(Path.GetFileName(path) + "|", WaitExport(path));
+            Assert.Equal("Fruit Co|tare-on", Lite(path, "select NomeEmpresa || '|' || Comando from ParamGeral").Rows[0][0]);
+            Assert.Equal("wes|A1|A2", Lite(path, "select Login || '|' || ArmazemOrigem || '|' || ArmazemDestino from UtilConfGeral").Rows[0][0]);
+            Assert.Equal("S1", Lite(path, "select Situacao from UtilConfig_Div where Utilizador='W1'").Rows[0][0]);
+        }
+
+        [Fact]
+        public void DadosEmbalagens_AWGestPesa_GivesThePackageWithItsPalletCustomer()
+        {
+            Sql("INSERT INTO Clientes (Codigo, Descricao) VALUES ('CLP', 'Market'); INSERT INTO MovPaletes (NumPalete, Cliente, Estado) VALUES ('PD1', 'CLP', 'Pendente')");
+            Embalagem("ED1", "PD1", 12);
+            DataTable t = Lite64(new Svc().DadosEmbalagens_AWGestPesa("", S, db, U, P, "ED1"), "select * from DadosEmbalagens");
+            Assert.Equal("PD1|Market|Box|Pear", t.Rows[0]["Palete"] + "|" + t.Rows[0]["PaleteDescricao"] + "|" + t.Rows[0]["TipoEmbalagemDescricao"] + "|" + t.Rows[0]["ProdutoDescricao"]);
+            Assert.Equal(10.0, Convert.ToDouble(t.Rows[0]["PesoLiquido"]));
+        }
+
+        [Fact]
+        public void PaletesDisponiveis_AWGestPesa_ListsThePendingPallets()
+        {
+            Sql("INSERT INTO MovPaletes (NumPalete, Cliente, Estado) VALUES ('PA1', '', 'Pendente'), ('PA2', '', 'Fechada')");
+            DataTable t = Lite64(new Svc().PaletesDisponiveis_AWGestPesa("", S, db, U, P), "select NumPalete from PaletesDisponiveis");
+            Assert.Contains(t.Rows.Cast<DataRow>(), r => (string)r[0] == "PA1");
+            Assert.DoesNotContain(t.Rows.Cast<DataRow>(), r => (string)r[0] == "PA2");
+        }
+
+        [Fact]
+        public void MontaPalete_AWGestPesa_PutsThePackageOnThePalletAndGivesItsTotals()
+        {
+            Embalagem("EM1", "PM1", 20);
+            Embalagem("EM2", "");
+            DataTable t = Lite64(new Svc().MontaPalete_AWGestPesa("", S, db, U, P, "PM1", "EM2"), "select * from ContagensPalete");
+            Assert.Equal("PM1", Scalar("select NumPalete from MovEmbalagens where NumEmbalagem='EM2'"));
+            Assert.Equal(2L, Convert.ToInt64(t.Rows[0]["NumEmbalagens"]));
+            Assert.Equal(30.0, Convert.ToDouble(t.Rows[0]["PesoBruto"]));
+        }
+
+        [Fact]
+        public void QuantidadesPalete_AWGestPesa_SumsThePalletPackages()
+        {
+            Embalagem("EQ1", "PQ1", 10);
+            Embalagem("EQ2", "PQ1", 15);
+            Embalagem("EQ3", "PQ2", 99);
+            DataTable t = Lite64(new Svc().QuantidadesPalete_AWGestPesa("", S, db, U, P, "PQ1"), "select * from ContagensPalete");
+            Assert.Equal("2|25|21|4|2", t.Rows[0]["NumEmbalagens"] + "|" + Convert.ToDouble(t.Rows[0]["PesoBruto"]) + "|" + Convert.ToDouble(t.Rows[0]["PesoLiquido"]) + "|" + Convert.ToDouble(t.Rows[0]["Tara"]) + "|" + Convert.ToDouble(t.Rows[0]["OutUniQuant"]));
+        }
+
+        [Fact]
+        public void MontaPalete_AWGestPesa_RefusesAnUnknownPackageOrOneAlreadyOnAPallet()
+        {
+            Embalagem("ER1", "PR1");
+            Assert.Equal("exp_Embalagem Inexistente!", new Svc().MontaPalete_AWGestPesa("", S, db, U, P, "PR2", "ER404"));
+            Assert.Equal("ex1_Embalagem já associada à palete nº PR1!", new Svc().MontaPalete_AWGestPesa("", S, db, U, P, "PR2", "ER1"));
+            Assert.Equal("PR1", Scalar("select NumPalete from MovEmbalagens where NumEmbalagem='ER1'"));
+            Assert.Equal("exp_invalid", new Svc().SQLToSQLite_AWGestPesa("142536", S, db, U, P));
+            Assert.Empty(Directory.GetFiles(basePath));
+        }
+    }
+
+    // ==================================================================== TORDAREX VENDEDORES (cWEncoMovel)
+
+    /// <summary>
+    /// Order-taking sellers: the exports wait for the ERP's "Export to PDA" job of the seller (a SQL Agent job in
+    /// msdb, or its steps run directly when TabJobs names the seller) to write the seller's pda_config row, then
+    /// copy the PDA_ staging tables into the device file.
+    /// </summary>
+    [Collection("Settings file")]
+    public class WEncoMovelTests : FirstRegionsBase, IClassFixture<SqlServerFixture>
+    {
+        public WEncoMovelTests(SqlServerFixture fx) : base(fx, "wencomovel")
+        {
+            // The sellers' company database keeps no cancel state on its tax lines: the device file adds
+            // RegistoServer and the Estado columns to them itself (CriaDatabase).
+            lock (adapted)
+                if (adapted.Add(fx.Server))
+                    Sql("DROP TABLE ImpostosMovProduto; DROP TABLE ImpostosMovTerceiro; " +
+                        "CREATE TABLE ImpostosMovProduto (NumRegisto numeric(18, 0) IDENTITY (1, 1) NOT NULL, Tipo varchar(3) NULL, Numero varchar(8) NULL, Ano varchar(4) NULL, Produto varchar(15) NULL, Imposto money NULL); " +
+                        "CREATE TABLE ImpostosMovTerceiro (NumRegisto numeric(18, 0) IDENTITY (1, 1) NOT NULL, Tipo varchar(3) NULL, Numero varchar(8) NULL, Ano varchar(4) NULL, ValorIva money NULL)");
+        }
+
+        static readonly System.Collections.Generic.HashSet<string> adapted = new System.Collections.Generic.HashSet<string>();
+
+        /// <summary>The seller's export job: one T-SQL step that writes the seller's configuration row.</summary>
+        private void ExportJob(string v, bool viaTabJobs = false)
+        {
+            string id = Guid.NewGuid().ToString();
+            fx.Execute("msdb", $"INSERT INTO sysjobs (job_id, name) VALUES ('{id}', '{db} - Export to PDA - (Vendedor {v})'); " +
+                $"INSERT INTO sysjobsteps (job_id, step_id, step_name, command, database_name) VALUES ('{id}', 1, 'config', " +
+                $"'INSERT INTO PDA_Config (Vendedor, NomeEmpresa, VendedorDescricao, DecimaisPreco) VALUES (''{v}'', ''Shop {v}'', ''Seller {v}'', 2)', '{db}')");
+            if (viaTabJobs) Sql($"INSERT INTO TabJobs (Vendedor) VALUES ('{v}')");
+        }
+
+        private void Inventario(string v)
+        {
+            Sql($"INSERT INTO PDA_ProdutosInventario (Vendedor, Produto, ProdutoDescricao, Armazem, Lote) VALUES ('{v}', 'PI{v}', 'Item {v}', 'A1', 'L9'); " +
+                $"INSERT INTO PDA_ProdutosInventarioTabelas (Vendedor, Tabela, Codigo, Descricao) VALUES ('{v}', 'Cor', 'AZ', 'Blue')");
+        }
+
+        private void Imagem(string v)
+        {
+            using (var c = new SqlConnection(fx.ConnectionString(db)))
+            {
+                c.Open();
+                var cmd = new SqlCommand("INSERT INTO PDA_Produtos (Vendedor, Codigo, Imagem) VALUES (@v, @c, @i)", c);
+                cmd.Parameters.AddWithValue("@v", v);
+                cmd.Parameters.AddWithValue("@c", "IMG" + v);
+                cmd.Parameters.Add("@i", SqlDbType.Image).Value = new byte[] { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 };
+                cmd.ExecuteNonQuery();
+            }
+        }
+
+        [Fact]
+        public void SQLToDevice_CopiesTheSellerConfigAndCustomersAfterTheAgentJob()
+        {
+            ExportJob("D1");
+            Sql("INSERT INTO PDA_Clientes (Vendedor, Codigo, Descricao, Localidade, Saldo) VALUES ('D1', 'CD1', 'Ana', 'Porto', 12.5), ('D9', 'CD9', 'Other', '', 0)");
+            string r = new Svc().SQLToDevice("", "D1", "", S, db, U, P);
+            Assert.Equal("Shop D1|Seller D1", Lite64(r, "select NomeEmpresa || '|' || VendedorNome from Config").Rows[0][0]);
+            DataTable t = Lite64(r, "select * from Clientes");
+            Assert.Single(t.Rows);
+            Assert.Equal("Ana", t.Rows[0]["Descricao"]);
+            Assert.Empty(Directory.GetFiles(basePath));
+        }
+
+        [Fact]
+        public void SQLToDeviceInv_CopiesTheInventoryListsAfterTheTabJobsSteps()
+        {
+            ExportJob("N1", viaTabJobs: true);
+            Inventario("N1");
+            string r = new Svc().SQLToDeviceInv("", "N1", "", S, db, U, P);
+            Assert.Equal("Item N1|A1|L9", Lite64(r, "select ProdutoDescricao || '|' || Armazem || '|' || Lote from ProdutosInventario where Produto='PIN1'").Rows[0][0]);
+            Assert.Equal("Blue", Lite64(r, "select Descricao from ProdutosInventarioTabelas where Codigo='AZ'").Rows[0][0]);
+        }
+
+        [Fact]
+        public void SQLToDeviceImg_CopiesTheProductImages()
+        {
+            ExportJob("G1");
+            Imagem("G1");
+            DataTable t = Lite64(new Svc().SQLToDeviceImg("", "G1", "", S, db, U, P), "select * from ImagensProdutos");
+            Assert.Single(t.Rows);
+            Assert.Contains("IMGG1", t.Rows[0].ItemArray.Select(x => x.ToString()));
+        }
+
+        [Fact]
+        public void SQLToSQLite_WEncoMovelInv_BuildsTheInventoryFileInTheBackground()
+        {
+            ExportJob("N2");
+            Inventario("N2");
+            string path = new Svc().SQLToSQLite_WEncoMovelInv("142536", "N2", "", S, db, U, P);
+            Assert.StartsWith(path.Substring(basePath.Length + 1) + "|", WaitExport(path));
+            Assert.Equal("Item N2", Lite(path, "select ProdutoDescricao from ProdutosInventario where Produto='PIN2'").Rows[0][0]);
+        }
+
+        [Fact]
+        public void SQLToSQLite_WEncoMovelImg_BuildsTheImagesFileInTheBackground()
+        {
+            ExportJob("G2");
+            Imagem("G2");
+            string path = new Svc().SQLToSQLite_WEncoMovelImg("142536", "G2", "", S, db, U, P);
+            Assert.StartsWith(path.Substring(basePath.Length + 1) + "|", WaitExport(path));
+            Assert.Equal(1L, Lite(path, "select count(*) from ImagensProdutos").Rows[0][0]);
+        }
+            [Fact]
+        public void TemRecibosPorProcessar_CountsTheSellersReceiptsAndTheExchangeFiles()
+        {
+            Sql("INSERT INTO PDA_Recibos (Vendedor, Processado, enviadoECN) VALUES ('R1', '', ''), ('R1', NULL, 'N'), ('R1', 'S', ''), ('R1', '', 'S'), ('R2', '', '')");
+            Assert.Equal(2, new Svc().TemRecibosPorProcessar(S, U, P, db, "R1", "", ""));
+            fx.CreateDatabase("elsifcomnet");
+            fx.Execute("elsifcomnet", "CREATE TABLE FicheirosRecebe (NumRegisto int IDENTITY(1,1), Tipo varchar(10), Processada varchar(1), Emissor varchar(20), Receptor varchar(20)); " +
+                "INSERT INTO FicheirosRecebe (Tipo, Processada, Emissor, Receptor) VALUES ('5015', 'N', 'ECN-R1', 'ECN-F'), ('5015', 'S', 'ECN-R1', 'ECN-F'), ('5015', 'N', 'ECN-R9', 'ECN-F')");
+            Sql($"INSERT INTO elsifcomnet_config (Servidor, Login, Password) VALUES ('{S}', '{U}', '{MainMod.EncryptData(P, MainMod.P)}')");
+            Assert.Equal(3, new Svc().TemRecibosPorProcessar(S, U, P, db, "R1", "ECN-R1", "ECN-F"));
+        }
+    }
+
+    /// <summary>
+    /// The Verba app asks this service for a supplier's data: the suppliers are the WelraNor servers of the
+    /// settings (MainMod.welranorservers), each a company database "AlreRo"/"EuroGest" + CodEmpresa.
+    /// </summary>
+    [Collection("Settings file")]
+    public class WEncoMovelVerbaTests : FirstRegionsBase, IClassFixture<SqlServerFixture>
+    {
+        public WEncoMovelVerbaTests(SqlServerFixture fx) : base(fx, "AlreRo01")
+        {
+            lock (made)
+                if (made.Add(fx.Server))
+                {
+                    fx.CreateDatabase("EuroGest01");
+                    fx.Execute("EuroGest01", "DROP TABLE ImpostosMovProduto; DROP TABLE ImpostosMovTerceiro; " +
+                        "CREATE TABLE ImpostosMovProduto (NumRegisto numeric(18, 0) IDENTITY (1, 1) NOT NULL, Tipo varchar(3) NULL, Numero varchar(8) NULL, Ano varchar(4) NULL); " +
+                        "CREATE TABLE ImpostosMovTerceiro (NumRegisto numeric(18, 0) IDENTITY (1, 1) NOT NULL, Tipo varchar(3) NULL, Numero varchar(8) NULL, Ano varchar(4) NULL)");
+                    Sql("INSERT INTO ParamGeral (NomeEmpresa, ContribuinteEmpresa) VALUES ('Supplier One', '501')");
+                }
+            MainMod.welranorservers = new System.Collections.Generic.Dictionary<string, WelraNorServer>
+            {
+                ["SUP1"] = new WelraNorServer { ID = "SUP1", Server = S, Login = U, Pwd = MainMod.EncryptData(P, MainMod.P), CodEmpresa = "01", Vendedor = "V7" },
+            };
+        }
+
+        static readonly System.Collections.Generic.HashSet<string> made = new System.Collections.Generic.HashSet<string>();
+
+        public override void Dispose()
+        {
+            MainMod.welranorservers = null;
+            base.Dispose();
+        }
+
+        [Fact]
+        public void EmpresasWelraNorToVerba_ListsTheSuppliersCompanies()
+        {
+            ListaEmpresas ok = Assert.Single(new Svc().EmpresasWelraNorToVerba());
+            Assert.Equal("SUP1|Supplier One|501", ok.ID + "|" + ok.NomeEmpresa + "|" + ok.Contribuinte);
+        }
+
+        [Fact]
+        public void DadosEmpresaToVerba_GivesTaxNumberNameAndSeller()
+        {
+            Assert.Equal("501<@>Supplier One<@>V7", new Svc().DadosEmpresaToVerba("", "", "SUP1"));
+            Assert.StartsWith("exp_O Fornecedor Indicado não se encontra disponível", new Svc().DadosEmpresaToVerba("", "", "NOPE"));
+        }
+
+        [Fact]
+        public void SQLToVerba_BuildsTheCustomersFileOfTheSellersUser()
+        {
+            fx.Execute("EuroGest01",
+                "INSERT INTO UtilConfig_Div (Utilizador, NomeForm, Chave, Conteudo, TipoConteudo) VALUES ('V7', 'frmPDA_JOBS', 'Utilizador', 'U7', 'String'); " +
+                "INSERT INTO UtilConfGeral (Utilizador, Armazem) VALUES ('U7', 'A1'); INSERT INTO Armazens (Codigo, Descricao, Linha1) VALUES ('A1', 'Main', 'Line one'); " +
+                "INSERT INTO TabVendedor (Codigo, Descricao) VALUES ('V7', 'Seller Seven'); INSERT INTO ParamGeral (NomeEmpresa, ContribuinteEmpresa, CasaDecPreco) VALUES ('Supplier One', '501', 2); " +
+                "INSERT INTO TabSituacao (Codigo, Movimenta) VALUES ('A', '1'); INSERT INTO TabGrupoCli (Codigo, Descricao) VALUES ('G', 'Grp'); " +
+                "INSERT INTO TabFamCli (Codigo, Descricao) VALUES ('F', 'Fam'); INSERT INTO TabSubFamCli (Codigo, Descricao) VALUES ('S', 'Sub'); " +
+                "INSERT INTO Clientes (Codigo, Descricao, Contribuinte, Situacao, Grupo, Familia, SubFamilia, LimiteCredito) VALUES ('C1', 'Shop', '123', 'A', 'G', 'F', 'S', 0), ('C2', 'Other', '999', 'A', 'G', 'F', 'S', 0)");
+            string r = new Svc().SQLToVerba("", "123", "SUP1");
+            Assert.Equal("Supplier One|A1|Seller Seven|Line one", Lite64(r, "select NomeEmpresa || '|' || Armazem || '|' || VendedorNome || '|' || EmpresaCab1 from Config").Rows[0][0]);
+            DataTable t = Lite64(r, "select Codigo, Descricao from Clientes");
+            Assert.Single(t.Rows);
+            Assert.Equal("Shop", t.Rows[0]["Descricao"]);
+        }
+    }
+}

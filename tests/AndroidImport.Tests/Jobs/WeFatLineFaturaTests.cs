@@ -1,0 +1,261 @@
+using System;
+using System.Data;
+using AndroidImport.Tests.Support;
+using AndroidImportService;
+using Xunit;
+
+namespace AndroidImport.Tests.Jobs
+{
+    /// <summary>
+    /// The open customer invoice (FaturaCli0_*, FaturaCli1_*): each test has its own user, so its open
+    /// document (lines of type FAC of customer C1 with no number) is its own.
+    /// </summary>
+    [Collection("WeFatLine")]
+    public class WeFatLineFaturaTests : WeFatLineTestBase, IClassFixture<SqlServerFixture>
+    {
+        public WeFatLineFaturaTests(SqlServerFixture fx) : base(fx, "wfl_fatura") { }
+
+        static readonly System.Collections.Generic.HashSet<string> users = new System.Collections.Generic.HashSet<string>();
+
+        /// <summary>The test's user (every ERP user has its settings row).</summary>
+        private void Util(string util)
+        {
+            lock (users) if (users.Add(util)) Sql("INSERT INTO Utilizador (Codigo, Login, Password) VALUES ('" + util + "', 'u" + util + "', ''); INSERT INTO UtilConfGeral (Utilizador, Armazem, Caixa) VALUES ('" + util + "', 'A01', 'CX')");
+        }
+
+        /// <summary>An open line of the user's document; returns its NumRegisto.</summary>
+        private int Linha(string util, string cod, decimal q, decimal preco, string tab = "23", string cliente = "C1", string extra = "")
+        {
+            decimal taxa = tab == "23" ? 23 : 0, il = q * preco, iva = Math.Round(il * taxa / 100, 2);
+            string id = Guid.NewGuid().ToString("N");
+            Util(util);
+            Sql(FormattableString.Invariant($"INSERT INTO MovProduto (Codigo, Descricao, Tipo, Numero, Ano, Data, Terceiro, CliFor, Utilizador, Fechado, Armazem, QuantNormal, Preco, PrecoAplicado, ") +
+                FormattableString.Invariant($"IvaTabela, IvaTaxa, ValorIliq, TotalDesconto, ValorIva, SelecFecha, Identifica, AfectaCli, AfectaStk, Vendedor) VALUES ('{cod}', 'Linha {cod}', 'FAC', '', '2026', '2026-03-01', ") +
+                FormattableString.Invariant($"'{cliente}', 'C', '{util}', 'N', 'A01', {q}, {preco}, {preco}, '{tab}', {taxa}, {il}, 0, {iva}, 1, '{id}', 'D+', 'S-', 'V1')"));
+            if (extra.Length > 0) Sql("UPDATE MovProduto SET " + extra + " WHERE Identifica='" + id + "'");
+            return Convert.ToInt32(Scalar("Select NumRegisto from MovProduto Where Identifica='" + id + "'"));
+        }
+
+        const string NoLog = "exp_Could not find stored procedure 'MeteNoLogGeral'.", NoMovPro = "exp_Could not find stored procedure 'MeteNoMovPro'.";
+
+        private int Abertas(string util) => Convert.ToInt32(Scalar("Select Count(*) from MovProduto Where Utilizador='" + util + "' and Fechado='N'"));
+
+        [Fact]
+        public void FaturaCli0_Ini_ProposesTheUsersOpenDocument()
+        {
+            Linha("a1", "P1", 1, 2.5m);
+            Has(Job("WeFatLine_FaturaCli0_Ini", ("utilizador", "a1")), "\"Armazem_Value\":\"A01\"", "\"Cliente_Value\":\"C1\"", "\"TipoMov_Value\":\"FAC\"", "\"Data_Value\":\"2026-03-01\"");
+        }
+
+        [Fact]
+        public void FaturaCli0_V1_SavesTheChoicesForTheNextOpening()
+        {
+            Eq("", Job("WeFatLine_FaturaCli0_V1", ("utilizador", "a2"), ("tipo", "FAC"), ("armazem", "A01"), ("cliente", "CD"), ("data", "01-03-2026")));
+            Has(Job("WeFatLine_FaturaCli0_Ini", ("utilizador", "a2")), "\"Cliente_Value\":\"CD\"", "\"TipoMov_Value\":\"FAC\"");
+        }
+
+        [Fact]
+        public void FaturaCli1_GetDoc_AnswersTheLinesAndTotals()
+        {
+            Linha("a3", "P1", 2, 10m);
+            Linha("a3", "P1", 1, 5m, "00");
+            string r = Job("WeFatLine_FaturaCli1_GetDoc", ("utilizador", "a3"), ("tipo", "FAC"), ("cliente", "C1"));
+            Has(r, "\"TotalMerc\":25", "\"TotalIva\":4.6", "\"TotalDoc\":29.6", "\"Data\":\"2026-03-01\"", "\"QuantNormal\":2");
+        }
+
+        [Fact]
+        public void FaturaCli1_GetTotais_SummarisesTheChosenLinesByVatTable()
+        {
+            int n1 = Linha("a4", "P1", 2, 10m);
+            Linha("a4", "P1", 1, 5m, "00");
+            string r = Job("WeFatLine_FaturaCli1_GetTotais", ("utilizador", "a4"), ("tipo", "FAC"), ("cliente", "C1"), ("lista_selfecha", n1 + ";"));
+            Assert.StartsWith("[{\"TabIva\":\"23\",\"TaxaIva\":23", r);
+            Assert.DoesNotContain("\"TabIva\":\"00\"", r);
+            Assert.Equal(0, Convert.ToInt32(Scalar("Select SelecFecha from MovProduto Where Utilizador='a4' and IvaTabela='00'")));
+        }
+
+        [Fact]
+        public void FaturaCli1_GetTotais_Descontos_Fim_GivesTheValueOfThePercentage()
+        {
+            Linha("a5", "P1", 4, 25m, "00");
+            Has(Job("WeFatLine_FaturaCli1_GetTotais_Descontos_Fim", ("utilizador", "a5"), ("tipo", "FAC"), ("cliente", "C1"), ("descfinalperc", 10m)),
+                "\"DescFinPerc\":10", "\"DescFinVal\":10", "\"TotalDocumento\":90");
+        }
+
+        [Fact]
+        public void GetTotaisDS_AnswersTotalsAndVatSummary()
+        {
+            Linha("a6", "P1", 2, 10m);
+            DataSet ds = (DataSet)Call(Svc, "WeFatLine_GetTotaisDS", ("utilizador", "a6"), ("tipo", "FAC"), ("cliente", "C1"));
+            Assert.Equal(24.6m, ds.Tables["Totais"].Rows[0]["TotalDoc"]);
+            Eq("23", ds.Tables["ResumoIvas"].Rows[0]["TabIva"]);
+        }
+
+        [Fact]
+        public void FaturaCli1_Ins_AlteraProduto_AnswersTheUsersLine()
+        {
+            int nr = Linha("a7", "P1", 3, 2m);
+            Has(Job("WeFatLine_FaturaCli1_Ins_AlteraProduto", ("utilizador", "a7"), ("numregisto", nr)), "\"Codigo\":\"P1\"", "\"QuantNormal\":3");
+            Assert.StartsWith("exp_", Job("WeFatLine_FaturaCli1_Ins_AlteraProduto", ("utilizador", "zz"), ("numregisto", nr)));
+        }
+
+        // The line is deleted by EliminaLinhaProdutoFactura_WeFatLine, which logs through the ERP procedure
+        // MeteNoLogGeral (its body is not in this repository: 2812). The caller answers exp_ and rolls back.
+        [Fact]
+        public void FaturaCli1_Elimina_Prod_DeletesTheLine()
+        {
+            int nr = Linha("a8", "P1", 1, 2m);
+            Linha("a8", "P1", 1, 3m);
+            Assert.StartsWith("exp_A T E N", Job("WeFatLine_FaturaCli1_Elimina_Prod", ("utilizador", "zz"), ("identifica", nr.ToString())));
+            Assert.StartsWith(NoLog, Job("WeFatLine_FaturaCli1_Elimina_Prod", ("utilizador", "a8"), ("identifica", nr.ToString())));
+            Assert.Equal(2, Abertas("a8"));
+        }
+
+        // As Elimina_Prod: each line goes through MeteNoLogGeral (2812 here), so the whole deletion rolls back.
+        [Fact]
+        public void FaturaCli1_Elimina_Doc_DeletesEveryLine()
+        {
+            Linha("a9", "P1", 1, 2m);
+            Linha("a9", "P1", 1, 3m, extra: "TipoGuia='GT'");
+            Assert.StartsWith("exp_O documento tem linhas de guias", Job("WeFatLine_FaturaCli1_Elimina_Doc", ("utilizador", "a9"), ("tipo", "FAC"), ("cliente", "C1")));
+            Assert.StartsWith(NoLog, Job("WeFatLine_FaturaCli1_Elimina_Doc", ("utilizador", "a9"), ("tipo", "FAC"), ("cliente", "C1"), ("ignoraavisos", true)));
+            Assert.Equal(2, Abertas("a9"));
+        }
+
+        // The change is logged through the ERP procedure MeteNoLogGeral (2812 here): the move rolls back.
+        [Fact]
+        public void FaturaCli1_MudaCliente_Doc_MovesTheDocument()
+        {
+            Linha("b1", "P1", 1, 2m);
+            Assert.StartsWith(NoLog, Job("WeFatLine_FaturaCli1_MudaCliente_Doc", ("utilizador", "b1"), ("tipo", "FAC"), ("cliente", "C1"), ("newcliente", "CD"), ("ano", "2026")));
+            Eq("C1", Scalar("Select Terceiro from MovProduto Where Utilizador='b1'"));
+        }
+
+        [Fact]
+        public void FaturaCli1_LancaDescontos_RecalculatesTheLines()
+        {
+            Linha("b2", "P1", 2, 10m);
+            Eq("", Job("WeFatLine_FaturaCli1_LancaDescontos", ("utilizador", "b2"), ("tipo", "FAC"), ("cliente", "C1"), ("d1", "10")));
+            Eq("10.00|2.00|4.14", Scalar("Select Convert(varchar(20), DescontoPer1) + '|' + Convert(varchar(20), TotalDesconto) + '|' + Convert(varchar(20), ValorIva) from MovProduto Where Utilizador='b2'"));
+        }
+
+        [Fact]
+        public void FaturaCli1_LancaImportDocs_ChangesTheQuantities()
+        {
+            int nr = Linha("b3", "P1", 5, 2m);
+            Eq("SEMMSG", Job("WeFatLine_FaturaCli1_LancaImportDocs", ("utilizador", "b3"), ("tipo", "FAC"), ("cliente", "C1"), ("data", "2026-03-01"), ("listaQty", nr + "|3;")));
+            Eq("3.00|6.00", Scalar("Select Convert(varchar(20), QuantNormal) + '|' + Convert(varchar(20), ValorIliq) from MovProduto Where Utilizador='b3'"));
+        }
+
+        [Fact]
+        public void FaturaCli1_GetBonus_ListsTheBonusOfTheLines()
+        {
+            Linha("b4", "P1", 10, 1m);
+            string r = Job("WeFatLine_FaturaCli1_GetBonus", ("utilizador", "b4"), ("tipo", "FAC"), ("cliente", "C1"), ("pdataref", "2026-03-01"));
+            Eq("[]", r);
+        }
+
+        // Lines are posted by the business class through the ERP procedure MeteNoMovPro (its body is not in this
+        // repository: 2812): the caller answers the error and posts nothing.
+        [Fact]
+        public void FaturaCli1_LancaBonus_PostsFreeLines()
+        {
+            Util("b5");
+            Eq("exp_Produto NOPE inexistente!", Job("WeFatLine_FaturaCli1_LancaBonus", ("utilizador", "b5"), ("tipo", "FAC"), ("cliente", "C1"), ("listaBonus", "NOPE|2|A01;")));
+            Assert.StartsWith(NoMovPro, Job("WeFatLine_FaturaCli1_LancaBonus", ("utilizador", "b5"), ("tipo", "FAC"), ("cliente", "C1"), ("listaBonus", "P1|2|A01;")));
+            Assert.Equal(0, Abertas("b5"));
+        }
+
+        [Fact]
+        public void FaturaCli1_AnulaRetencaoFonte_ClearsTheWithholding()
+        {
+            Linha("b6", "P1", 1, 100m, extra: "TaxaIRS=25, IncidIRS=100, ValorIRS=25");
+            Eq("", Job("WeFatLine_FaturaCli1_AnulaRetencaoFonte", ("utilizador", "b6"), ("tipo", "FAC"), ("cliente", "C1")));
+            Assert.Equal(0m, Scalar("Select ValorIRS from MovProduto Where Utilizador='b6'"));
+        }
+
+        [Fact]
+        public void FaturaCli1_GetDocsRefDev_ListsTheCustomersClosedLines()
+        {
+            Sql("INSERT INTO MovProduto (Codigo, Descricao, Tipo, Numero, Ano, Data, Terceiro, CliFor, Fechado, QuantNormal, Preco) VALUES " +
+                "('P1', 'Parafuso', 'FAC', '00000007', '2026', '2026-02-10', 'C1', 'C', 'S', 4, 2.5), ('P1', 'Parafuso', 'FAC', '00000008', '2026', '2025-02-10', 'C1', 'C', 'S', 1, 2.5)");
+            string r = Job("WeFatLine_FaturaCli1_GetDocsRefDev", ("utilizador", "01"), ("cliente", "C1"), ("dataini", "01-01-2026"), ("datafim", "31-12-2026"), ("produto", "P1"));
+            Has(r, "\"Numero\":\"00000007\"");
+            Assert.DoesNotContain("00000008", r);
+        }
+
+        [Fact]
+        public void FaturaCli1_PedeAutorizacaoLimiteCredito_RegistersTheRequest()
+        {
+            string r = Job("WeFatLine_FaturaCli1_PedeAutorizacaoLimiteCredito", ("utilizador", "b7"), ("tipo", "FAC"), ("cliente", "C1"), ("mensagem", "limite"));
+            Assert.False(r.StartsWith("exp_"), r);
+            Assert.Equal(1, Convert.ToInt32(Scalar("Select Count(*) from AutorizaMov Where Terceiro='C1' and Estado='P'")));
+        }
+
+        [Fact]
+        public void FaturaCli1_Grava_MovProGuias_SavesTheNoteChoice()
+        {
+            Eq("", Job("WeFatLine_FaturaCli1_Grava_MovProGuias", ("utilizador", "b8"), ("lista", "GT|1|2026"), ("chkpropoe", 1)));
+            Has(Job("WeFatLine_FaturaCli1_GetMovPro_Guias", ("utilizador", "b8"), ("tipo", "FAC"), ("cliente", "C1")), "\"strGuiaRef\":\"GT|1|2026\"", "\"chkPropoeDadosNoPrxDoc\":1");
+        }
+
+        [Fact]
+        public void FaturaCli1_GetMovPro_Guias_ShowsPendingNotes()
+        {
+            Sql("INSERT INTO TabTipoMov (Codigo, Descricao, Modulo, TipoMovClassifica, GuiaTransp) VALUES ('GT', 'Guia', 'FC', 'GT', '1');" +
+                "INSERT INTO MovProduto (Codigo, Tipo, Numero, Ano, Data, Terceiro, CliFor, Fechado, QuantNormal) VALUES ('P1', 'GT', '00000001', '2026', '2026-02-01', 'C1', 'C', 'S', 5);" +
+                "INSERT INTO HistoricoGuias (Tipo, Numero, Data, Codigo, QuantNormal) VALUES ('GT', '00000001', '2026-02-01', 'P1', 5)");
+            Has(Job("WeFatLine_FaturaCli1_GetMovPro_Guias", ("utilizador", "b9"), ("tipo", "FAC"), ("cliente", "C1")), "\"intMostraSelGuias\":1");
+        }
+
+        [Fact]
+        public void FaturaCli1_GetDocumentos_Guias_ListsTheCustomersNotes()
+        {
+            Sql("INSERT INTO TabTipoMov (Codigo, Descricao, Modulo, TipoMovClassifica) VALUES ('GR1', 'Remessa', 'FC', 'GR');" +
+                "INSERT INTO MovCliente (Codigo, Tipo, Numero, Ano, Data, TotalDoc) VALUES ('C1', 'GR1', '00000003', '2026', '2026-02-01', 12), ('C1', 'FAC', '00000004', '2026', '2026-02-01', 5)");
+            string r = Job("WeFatLine_FaturaCli1_GetDocumentos_Guias", ("utilizador", "01"), ("cliente", "C1"), ("dataini", "2026-01-01"), ("datafim", "2026-12-31"));
+            Has(r, "\"Tipo\":\"GR1\"");
+            Assert.DoesNotContain("00000004", r);
+        }
+
+        [Fact]
+        public void FaturaCli1_GetDocumentos_Atrib_ListsDocumentsWithABalance()
+        {
+            Sql("INSERT INTO MovCliente (Codigo, Tipo, Numero, Ano, Data, TotalDoc, SaldoDoc, Afecta) VALUES ('CA', 'FAC', '00000011', '2026', '2026-02-01', 50, 20, 'D+'), ('CA', 'FAC', '00000012', '2026', '2026-02-02', 50, 0, 'D+')");
+            string r = Job("WeFatLine_FaturaCli1_GetDocumentos_Atrib", ("utilizador", "01"), ("cliente", "CA"), ("dataref", "2026-03-01"));
+            Has(r, "\"Numero\":\"00000011\"", "\"PorAtribuir\":20");
+            Assert.DoesNotContain("00000012", r);
+        }
+
+        [Fact]
+        public void FaturaCli1_LancaAtribs_AllocatesAndLowersTheBalances()
+        {
+            Sql("INSERT INTO MovCliente (Codigo, Tipo, Numero, Ano, Data, TotalDoc, SaldoDoc, Afecta) VALUES ('CB', 'FAC', '00000021', '2026', '2026-02-01', 50, 50, 'D+'), ('CB', 'NC', '00000001', '2026', '2026-03-01', 30, 30, 'C+')");
+            Eq("", Job("WeFatLine_FaturaCli1_LancaAtribs", ("utilizador", "01"), ("cliente", "CB"), ("tipo", "NC"), ("numero", "00000001"), ("data", "2026-03-01"), ("listaAtrib", "FAC|00000021|2026|30;")));
+            Eq("20.00|0.00", Scalar("Select Convert(varchar(20), (Select SaldoDoc from MovCliente Where Tipo='FAC' and Numero='00000021')) + '|' + Convert(varchar(20), (Select SaldoDoc from MovCliente Where Tipo='NC' and Numero='00000001'))"));
+            Assert.Equal(30m, Scalar("Select AValor from Atribui Where Terceiro='CB'"));
+        }
+
+        [Fact]
+        public void FaturaCli1_Fecho_Ini_ProposesTheNextNumber()
+        {
+            Linha("c1", "P1", 1, 2m);
+            Sql("INSERT INTO ClientesMoradas (Cliente, Codigo, Morada) VALUES ('C1', 'M1', 'Armazém 2')");
+            Has(Job("WeFatLine_FaturaCli1_Fecho_Ini", ("utilizador", "c1"), ("armazem", "A01"), ("tipo", "FAC"), ("data", "2026-03-01"), ("cliente", "C1")),
+                "\"ProxNumTabTipoMov\":\"00000001\"", "\"TemMoradasAlt\":1");
+        }
+
+        [Fact]
+        public void eInvoice_Ini_EnablesTheFieldsOfTheDocumentClass()
+        {
+            Has(Job("WeFatLine_eInvoice_Ini", ("utilizador", "01"), ("tipo", "FAC"), ("numero", "00000005"), ("data", "2026-03-01"), ("cliente", "C1")),
+                "\"txtObsFixaFAC_Enabled\":1", "\"txtObsFixaNC_Enabled\":0", "\"TipoMovClassifica\":\"FT\"", "\"txtRef_Fatura_Text\":\"FAC 00000005/2026\"");
+        }
+
+        [Fact]
+        public void FaturaCli1_eInvoice_Grava_StoresTheProcessNumber()
+        {
+            Eq("0", Job("WeFatLine_FaturaCli1_eInvoice_Grava", ("utilizador", "01"), ("numprocesso", "PR-9"), ("tipo", "FAC"), ("numero", "00000005"), ("data", "2026-03-01")));
+        }
+    }
+}

@@ -1,0 +1,82 @@
+using AndroidImport.Tests.Support;
+using AndroidImportService;
+using Xunit;
+
+namespace AndroidImport.Tests.Jobs
+{
+    /// <summary>Product lookups of the line screens, the till and the lot price; the stock procedures of the ERP are not in the repository, so stock reads 0.</summary>
+    [Collection("WeFatLine")]
+    public class WeFatLineProdutosTests : WeFatLineTestBase, IClassFixture<SqlServerFixture>
+    {
+        public WeFatLineProdutosTests(SqlServerFixture fx) : base(fx, "wfl_prod") { }
+
+        [Fact]
+        public void CP_DadosProduto_AnswersTheProductAndItsWarehouses()
+        {
+            string r = Job("WeFatLine_CP_DadosProduto", ("utilizador", "01"), ("codigo", "P1"));
+            Assert.StartsWith("0>~{\"Codigo\":\"P1\",\"Descricao\":\"Parafuso\"", r);
+            Assert.Contains("¿[{\"Armazem\":\"A01\",\"Descricao\":\"Central\",\"Existencia\":0}]", r);
+            Assert.StartsWith("1>Produto inexistente!~", Job("WeFatLine_CP_DadosProduto", ("utilizador", "01"), ("codigo", "NOPE")));
+        }
+
+        [Fact]
+        public void CP_ListaProdutos_FiltersByDescriptionAndFamily()
+        {
+            Sql("INSERT INTO Produtos (Codigo, Descricao, Familia) VALUES ('P2', 'Parafuso grande', 'F2'), ('P3', 'Porca', 'F1')");
+            string r = Job("WeFatLine_CP_ListaProdutos", ("utilizador", "01"), ("descricao", "parafuso"), ("familia", "F1"));
+            Assert.StartsWith("0>~{\"Total\":1}¿[{\"Codigo\":\"P1\"", r);
+        }
+
+        [Fact]
+        public void FaturaCli1_Ins_VerProduto_FillsTheLineScreen()
+        {
+            string r = Job("WeFatLine_FaturaCli1_Ins_VerProduto", ("utilizador", "01"), ("produto", "P1"), ("armazem", "A01"), ("cliente", "C1"), ("tipo", "FAC"), ("data", "2026-03-01"));
+            Has(r, "\"Produto\":\"P1\"", "\"IvaVendas\":\"23\",\"IvaVendasTaxa\":23", "\"PVP1\":2.5");
+        }
+
+        [Fact]
+        public void EncCli1_Ins_VerProduto_BringsTheOrderLineBeingChanged()
+        {
+            Sql("INSERT INTO CliLinEnc (NumEnc, CodProduto, Quantidade, PrecoVenda, Desc1, TipoMov) VALUES ('E1', 'P1', 4, 2.1, 5, 'P')");
+            object nr = Scalar("Select NumRegisto from CliLinEnc Where NumEnc='E1'");
+            string r = Job("WeFatLine_EncCli1_Ins_VerProduto", ("utilizador", "01"), ("produto", "P1"), ("armazem", "A01"), ("cliente", "C1"), ("data", "2026-03-01"),
+                ("numenc", "E1"), ("numregisto", System.Convert.ToInt32(nr)));
+            Has(r, "\"Quantidade\":4", "\"Preco\":2.1", "\"D1\":5");
+        }
+
+        [Fact]
+        public void FaturaCli1_Ins_PrecoLote_ReadsTheLotPrice()
+        {
+            Sql("INSERT INTO TabProdutoLotePreco (Produto, Lote, Armazem, PrecoVenda) VALUES ('P1', 'L1', '', 3.75)");
+            Eq("{\"Encontrou\":1,\"Preco\":3.7500}", Job("WeFatLine_FaturaCli1_Ins_PrecoLote", ("utilizador", "01"), ("produto", "P1"), ("lote", "L1")));
+        }
+
+        [Fact]
+        public void EncCli1_Ins_GetExistArmProduto_AnswersTheStockAsText()
+        {
+            Eq("0", Job("WeFatLine_EncCli1_Ins_GetExistArmProduto", ("utilizador", "01"), ("pro", "P1"), ("arm", "A01")));
+        }
+
+        [Fact]
+        public void FtTouch_GetDadosProdutos_ListsTheGroupsProducts()
+        {
+            string r = Job("WeFatLine_FtTouch_GetDadosProdutos", ("utilizador", "01"), ("cliente", "C1"), ("tabpatamar", "Grupo"), ("tabpatamarsel", "G1"), ("armazem", "A01"), ("tipo", "FAC"));
+            Assert.StartsWith("0>~{\"Total\":1}¿[{\"Codigo\":\"P1\"", r);
+        }
+
+        [Fact]
+        public void FaturaCli1_TotaisLinha_CalculatesTheLine()
+        {
+            string r = Job("WeFatLine_FaturaCli1_TotaisLinha", ("utilizador", "01"), ("tipo", "FAC"), ("cliente", "C1"), ("produto", "P1"),
+                ("quant", "2"), ("preco", "10"), ("d1", "10"), ("tabiva", "23"));
+            Has(r, "\"TotIliq\":20", "\"TotDesc\":2", "\"TotIva\":4.14", "\"Total\":22.14");
+        }
+
+        [Fact]
+        public void FaturaCli1_Calcula_Valor_Combustiveis_GivesTheQuantityTheAmountBuys()
+        {
+            Eq("{\"Quantidade\":4.065,\"Preco\":1}", Job("WeFatLine_FaturaCli1_Calcula_Valor_Combustiveis", ("utilizador", "01"), ("cliente", "C1"), ("produto", "P1"),
+                ("tabiva", "23"), ("preco", 1m), ("totaldigitado", 5m)));
+        }
+    }
+}

@@ -1,0 +1,290 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using System.Data.SQLite;
+using System.IO;
+using System.Reflection;
+using AndroidImport.Tests.Support;
+using AndroidImportService;
+using Xunit;
+using Svc = AndroidImportService.AndroidImport;
+
+namespace AndroidImport.Tests.Jobs
+{
+    /// <summary>The WeFatLine classes share MainMod.assembly and MainMod.dic_locks: they run one after another.</summary>
+    [CollectionDefinition("WeFatLine")]
+    public class WeFatLineCollection { }
+
+    /// <summary>
+    /// What the WeFatLine job tests share: a database of the stand-in with one company (user 01, warehouse A1,
+    /// VAT tables 23 and 00, invoice type FAC, customers C1 and CD, product P1), the devices' key in
+    /// MainMod.assembly and the SQL password encrypted with it, as a device sends it.
+    /// </summary>
+    public abstract class WeFatLineTestBase
+    {
+        protected const string Key = "wefatline-test-key";
+        protected const string PP = "142536";
+        protected const int PPW = 451263;
+        protected const string U = SqlServerFixture.Login;
+        protected readonly SqlServerFixture fx;
+        protected readonly string db;
+        protected readonly string P;
+        protected readonly string basePath;
+
+        static readonly System.Collections.Generic.HashSet<string> created = new System.Collections.Generic.HashSet<string>();
+
+        protected WeFatLineTestBase(SqlServerFixture fx, string dbName)
+        {
+            this.fx = fx;
+            db = dbName;
+            MainMod.assembly = Key;
+            P = MainMod.BlowfishEncrypt(SqlServerFixture.Password, Key);
+            basePath = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "wefatline_" + dbName)).FullName;
+            MainMod.FilePath = basePath;
+            lock (created)
+            {
+                if (!created.Add(fx.Server + "/" + db)) return;
+                fx.CreateDatabase(db);
+                Sql("INSERT INTO ParamGeral (NomeEmpresa, CasaDec, CasaDecPreco, CasaDecQuant, CliDiversos, Ano) VALUES ('Loja WFL', 2, 4, 3, 'CD', '2026');" +
+                    "INSERT INTO Utilizador (Codigo, Login, Password) VALUES ('01', 'ana', '');" +
+                    "INSERT INTO UtilConfGeral (Utilizador, Armazem, Caixa) VALUES ('01', 'A01', 'CX');" +
+                    "INSERT INTO Armazens (Codigo, Descricao) VALUES ('A01', 'Central');" +
+                    "INSERT INTO TabIva (Codigo, Taxa, Incluido, MotivoIseIva, Descricao) VALUES ('23', 23, '0', '', 'Normal'), ('00', 0, '0', 'M07', 'Isento');" +
+                    "INSERT INTO TabTipoMov (Codigo, Descricao, Modulo, TipoMovClassifica, AfectaCli, AfectaStk, UltNumero, Situacao) VALUES ('FAC', 'Fatura', 'FC', 'FT', 'D+', 'S-', '00000000', 'A');" +
+                    "INSERT INTO Clientes (Codigo, Descricao, Contribuinte, Pais, Morada, Local, CodPost, CondPag, PagaComo) VALUES " +
+                    "('C1', 'Cliente Um', '', 'PT', 'Rua 1', 'Lisboa', '1000-001', 30, 'N'), ('CD', 'Consumidor Final', '', 'PT', '', '', '', 0, 'N');" +
+                    "UPDATE Clientes SET DecValor=2, DecDesc=2, DecIva=2, DecMerLin=2, DecDescLin=2, DecIvaLin=2, DecMerGeral=2, DecDescGeral=2, DecIvaGeral=2, DecTotalGeral=2;" +
+                    "INSERT INTO Produtos (Codigo, Descricao, Grupo, Familia, SubFamilia, UnidadeVenda, IvaTabVenda, PrecoVenda1) VALUES ('P1', 'Parafuso', 'G1', 'F1', 'S1', 'UN', '23', 2.5);");
+            }
+        }
+
+        protected string S => fx.Server;
+        protected static Svc Svc => new Svc();
+
+        protected void Sql(string sql) => fx.Execute(db, sql);
+
+        protected object Scalar(string sql)
+        {
+            using (var c = new SqlConnection(fx.ConnectionString(db)))
+            {
+                c.Open();
+                return new SqlCommand(sql, c).ExecuteScalar();
+            }
+        }
+
+        /// <summary>
+        /// Calls a method by name with the named arguments given; the others take "", 0 or false, and the
+        /// credentials (pp, s/db/u/p or sqlServer/dbName/uid/pwd) those of this class's database.
+        /// </summary>
+        protected object Call(object target, string method, params (string, object)[] args)
+        {
+            MethodInfo m = target.GetType().GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+            ParameterInfo[] ps = m.GetParameters();
+            object[] vals = new object[ps.Length];
+            var cred = new System.Collections.Generic.Dictionary<string, object> {
+                { "s", S }, { "db", db }, { "u", U }, { "p", target is Svc ? P : SqlServerFixture.Password },
+                { "sqlServer", S }, { "dbName", db }, { "uid", U }, { "pwd", target is Svc ? P : SqlServerFixture.Password } };
+            for (int i = 0; i < ps.Length; i++)
+            {
+                Type t = ps[i].ParameterType;
+                if (ps[i].Name == "pp") vals[i] = t == typeof(int) ? (object)PPW : PP;
+                else if (cred.ContainsKey(ps[i].Name)) vals[i] = cred[ps[i].Name];
+                else vals[i] = t == typeof(string) ? "" : Activator.CreateInstance(t);
+            }
+            foreach (var (name, value) in args)
+            {
+                int i = Array.FindIndex(ps, x => x.Name == name);
+                Assert.True(i >= 0, method + " has no parameter " + name);
+                vals[i] = value;
+            }
+            try { return m.Invoke(target, vals); }
+            catch (TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
+        }
+
+        /// <summary>Calls a service operation (see Call).</summary>
+        protected string Job(string method, params (string, object)[] args) => (string)Call(Svc, method, args);
+
+        /// <summary>Assert.Equal for text answers, with the whole answer in the message.</summary>
+        protected static void Eq(string expected, object actual)
+        {
+            Assert.True(expected == Convert.ToString(actual), "expected: " + expected + "\n  actual: " + actual);
+        }
+
+        /// <summary>Asserts that the answer holds every part (the whole answer shows when one is missing).</summary>
+        protected static void Has(string r, params string[] parts)
+        {
+            foreach (string part in parts) Assert.True(r.Contains(part), "missing " + part + " in: " + r);
+        }
+
+        /// <summary>The text of s between the first start and the next end.</summary>
+        protected static string Between(string s, string start, string end)
+        {
+            int i = s.IndexOf(start);
+            Assert.True(i >= 0, s);
+            i += start.Length;
+            int j = s.IndexOf(end, i);
+            return j < 0 ? s.Substring(i) : s.Substring(i, j - i);
+        }
+
+        /// <summary>Rows of a SQLite file for a query.</summary>
+        protected static DataTable Lite(string file, string sql)
+        {
+            using (var c = new SQLiteConnection("Data Source=" + file))
+            {
+                c.Open();
+                var t = new DataTable();
+                new SQLiteDataAdapter(sql, c).Fill(t);
+                return t;
+            }
+        }
+    }
+
+    /// <summary>Login, locks and licence seat, the device's own SQL, master data, server information.</summary>
+    [Collection("WeFatLine")]
+    public class WeFatLineSessaoTests : WeFatLineTestBase, IClassFixture<SqlServerFixture>
+    {
+        public WeFatLineSessaoTests(SqlServerFixture fx) : base(fx, "wfl_sessao") { }
+
+        [Fact]
+        public void Get_SQL_Data_XML_AnswersTheTablesOfTheBatch()
+        {
+            DataSet ds = Svc.Get_SQL_Data_XML(PP, S, db, U, P, "Select Codigo, Descricao from Clientes Order By Codigo; Select Codigo from Produtos");
+            Assert.Equal(2, ds.Tables.Count);
+            Eq("Consumidor Final", ds.Tables[0].Rows[1]["Descricao"]);
+            Eq("P1", ds.Tables[1].Rows[0]["Codigo"]);
+        }
+
+        [Fact]
+        public void Get_SQL_Data_DB3_WritesTheResultIntoASQLiteFile()
+        {
+            string r = Svc.Get_SQL_Data_DB3(PP, S, db, U, P, "dev1", "Select Codigo, PrecoVenda1 from Produtos");
+            Assert.StartsWith(basePath, r);
+            DateTime limite = DateTime.Now.AddSeconds(60);
+            while (!File.Exists(r) && !MainMod.preparedb_erros.ContainsKey(r) && DateTime.Now < limite) System.Threading.Thread.Sleep(100);
+            Assert.True(File.Exists(r), MainMod.preparedb_erros.ContainsKey(r) ? MainMod.preparedb_erros[r] : "timeout");
+            DataTable t = Lite(r, "Select * from Tabela");
+            Eq("P1", t.Rows[0]["Codigo"]);
+        }
+
+        [Fact]
+        public void GetStringFieldValue_AnswersTheFirstField()
+        {
+            Eq("Loja WFL", Svc.WeFatLine_GetStringFieldValue(PP, S, db, U, P, "Select NomeEmpresa from ParamGeral"));
+        }
+
+        [Fact]
+        public void GetDecimalFieldValue_FormatsWithADot()
+        {
+            Eq("2.50", Svc.WeFatLine_GetDecimalFieldValue(PP, S, db, U, P, "Select PrecoVenda1 from Produtos Where Codigo='P1'", 2));
+        }
+
+        [Fact]
+        public void GetIntFieldlValue_AnswersTheRoundedValue()
+        {
+            Assert.Equal(3m, Svc.WeFatLine_GetIntFieldlValue(PP, S, db, U, P, "Select PrecoVenda1 from Produtos Where Codigo='P1'"));
+        }
+
+        [Fact]
+        public void CriaCodPostal_AnswersTheCheckedCode()
+        {
+            DataSet ds = Svc.WeFatLine_CriaCodPostal(PP, S, db, U, P, "01", "1000001", "Lisboa", "Rua A", "Lisboa");
+            Eq("1000-001", ds.Tables["CodPostal"].Rows[0]["Codigo"]);
+        }
+
+        [Fact]
+        public void Utilizador_IsAlive_AnswersBlank()
+        {
+            Eq("", Svc.WeFatLine_Utilizador_IsAlive("01"));
+        }
+
+        [Fact]
+        public void Lock_Create_HoldsTheKeyTableForTheDevice()
+        {
+            Eq("", Svc.WeFatLine_Lock_Create(S, db, U, P, "WFL_LOCK_A", "01", "DEV-A"));
+            try
+            {
+                Eq("DEV-A", MainMod.dic_locks["WFL_LOCK_A"].Device_ID);
+                Eq("01", MainMod.dic_locks["WFL_LOCK_A"].Utilizador);
+            }
+            finally { Svc.WeFatLine_Lock_Delete("WFL_LOCK_A", "DEV-A"); }
+        }
+
+        [Fact]
+        public void Lock_Delete_ReleasesTheKeyOfItsOwnDeviceOnly()
+        {
+            Eq("", Svc.WeFatLine_Lock_Create(S, db, U, P, "WFL_LOCK_B", "01", "DEV-B"));
+            Eq("", Svc.WeFatLine_Lock_Delete("WFL_LOCK_B", "OTHER"));
+            Assert.True(MainMod.dic_locks.ContainsKey("WFL_LOCK_B"));
+            Eq("", Svc.WeFatLine_Lock_Delete("WFL_LOCK_B", "DEV-B"));
+            Assert.False(MainMod.dic_locks.ContainsKey("WFL_LOCK_B"));
+            // the key is free again
+            Eq("", Svc.WeFatLine_Lock_Create(S, db, U, P, "WFL_LOCK_B", "01", "DEV-C"));
+            Svc.WeFatLine_Lock_Delete("WFL_LOCK_B", "DEV-C");
+        }
+
+        [Fact]
+        public void Lock_KeepAlive_RefreshesTheDevicesLock()
+        {
+            Eq("", Svc.WeFatLine_Lock_Create(S, db, U, P, "WFL_LOCK_K", "01", "DEV-K"));
+            try
+            {
+                MainMod.dic_locks["WFL_LOCK_K"].ultimo_Checkin = DateTime.Now.AddHours(-1);
+                Eq("ok", Svc.WeFatLine_Lock_KeepAlive(S, U, P, db, S, U, P, "01", "dev-k", "1.0", "13", "ana", "#WFLK"));
+                Assert.True(MainMod.dic_locks["WFL_LOCK_K"].ultimo_Checkin > DateTime.Now.AddMinutes(-1));
+            }
+            finally { Svc.WeFatLine_Lock_Delete("WFL_LOCK_K", "DEV-K"); }
+        }
+
+        [Fact]
+        public void Login_ChecksTheUserBeforeTheLicenceSeat()
+        {
+            string pw = MainMod.BlowfishEncrypt("x", Key);
+            Eq("exp_Utilizador ou palavra-passe inválidos!", Job("WeFatLine_Login", ("login", "ana"), ("password", pw), ("pre_chave_locks", "#WFL01"),
+                ("s_l", S), ("u_l", U), ("p_l", P), ("device_id", "DEV-L")));
+            Eq("exp_Utilizador ou palavra-passe inválidos!", Job("WeFatLine_Login", ("login", "zz"), ("pre_chave_locks", "#WFL01"), ("device_id", "DEV-L")));
+            // the right user reaches the licence seat, which the licence refuses
+            Assert.StartsWith("ex1_", Job("WeFatLine_Login", ("login", "01"), ("pre_chave_locks", "#WFL01"), ("s_l", S), ("u_l", U), ("p_l", P), ("device_id", "DEV-L")));
+            Assert.DoesNotContain(MainMod.dic_locks.Values, l => l.Device_ID == "DEV-L");
+        }
+
+        [Fact]
+        public void Validacoes_RunsTheChecksAsked()
+        {
+            Eq("1", Between(Job("WeFatLine_Validacoes", ("titulo", "T"), ("utilizador", "01"),
+                ("tipo", "FAC"), ("cliente", "C1"), ("numero", "12"), ("opcoes_a_validar", "TIPOMOV;NUMERO")), "\"Continua\":", ","));
+            string r = Job("WeFatLine_Validacoes", ("utilizador", "01"), ("tipo", "FAC"), ("numero", "1-2"), ("opcoes_a_validar", "NUMERO"));
+            Eq("0", Between(r, "\"Continua\":", ","));
+            Assert.Contains("apenas pode conter algarismos", r);
+        }
+
+        [Fact]
+        public void CriaCli_CreatesTheCustomerTheDeviceSent()
+        {
+            string f = Path.Combine(basePath, "novo_cli.db3");
+            using (var c = new SQLiteConnection("Data Source=" + f))
+            {
+                c.Open();
+                new SQLiteCommand("CREATE TABLE Clientes (Descricao TEXT, Contribuinte TEXT, Local TEXT, NaoExiste TEXT); " +
+                    "INSERT INTO Clientes VALUES ('Novo Cliente', '501964843', 'Porto', 'x')", c).ExecuteNonQuery();
+            }
+            SQLiteConnection.ClearAllPools();
+            string cod = Job("WeFatLine_CriaCli", ("utilizador", "01"), ("filename", "novo_cli.db3"), ("codigo", "full"), ("modo", "BL"), ("cliTemplate", "C1"));
+            Assert.False(cod.StartsWith("exp_"), cod);
+            Eq("Novo Cliente|Porto|30", Scalar("Select Descricao + '|' + Local + '|' + Convert(varchar(5), CondPag) from Clientes Where Codigo='" + cod + "'"));
+        }
+
+        [Fact]
+        public void GetEstadoCliDiv_CountsTheUsersOpenLines()
+        {
+            Sql("INSERT INTO MovProduto (Codigo, Tipo, Terceiro, CliFor, Utilizador, Fechado) VALUES ('P1', 'FAC', 'CD', 'C', '01', 'N'), ('P1', 'FAC', 'CD', 'C', '02', 'N')");
+            string r = Job("WeFatLine_GetEstadoCliDiv", ("utilizador", "01"));
+            Eq("{\"Codigo\":\"CD\",\"Descricao\":\"Consumidor Final\",\"LinhasAbertas\":1}", r);
+        }
+
+        [Fact]
+        public void CheckSrv_GetNomeEmpresa_ReadsWithTheDevicePassword()
+        {
+            Eq("Loja WFL", Svc.WeFatLine_CheckSrv_GetNomeEmpresa(S, db, U, P));
+        }
+    }
+}
