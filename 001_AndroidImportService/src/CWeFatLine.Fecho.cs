@@ -117,9 +117,10 @@ namespace AndroidImportService
         /// Numbers and closes the given lines and writes the document header: hash (GeraHash),
         /// MovProduto/MovProdutoOutrosDados/ImpostosMovProduto numbering, MeteNoMovCli, the
         /// control string of the business class and the series counter. Totals come in
-        /// six VAT slots. Returns the total of the document.
+        /// six VAT slots. Returns the total of the document. The business class reads on connRead
+        /// (conn holds the transaction).
         /// </summary>
-        private static decimal FechaDocumento(SqlConnection conn, SqlTransaction trans, FenraTroGest eg, string utilizador, DadosCabecalho cab,
+        private static decimal FechaDocumento(SqlConnection conn, SqlTransaction trans, SqlConnection connRead, FenraTroGest eg, string utilizador, DadosCabecalho cab,
             List<FenraTroGest.TotaisIva> totais, decimal incidIRS, decimal valorIRS, string listaNumReg, string listaIdent)
         {
             if (totais.Count > 6)
@@ -134,9 +135,9 @@ namespace AndroidImportService
             for (int i = 0; i < 6; i++)
             {
                 FenraTroGest.TotaisIva t = totais[i];
-                t.Incidencia = eg.Arredonda_Valores(conn, "C", cab.Cliente, t.Incidencia, FenraTroGest.TipoArredondamento.Valor_Iliquido);
-                t.Desconto = eg.Arredonda_Valores(conn, "C", cab.Cliente, t.Desconto, FenraTroGest.TipoArredondamento.Valor_Desconto);
-                t.Valor = eg.Arredonda_Valores(conn, "C", cab.Cliente, t.Valor, FenraTroGest.TipoArredondamento.Valor_IVA);
+                t.Incidencia = eg.Arredonda_Valores(connRead, "C", cab.Cliente, t.Incidencia, FenraTroGest.TipoArredondamento.Valor_Iliquido);
+                t.Desconto = eg.Arredonda_Valores(connRead, "C", cab.Cliente, t.Desconto, FenraTroGest.TipoArredondamento.Valor_Desconto);
+                t.Valor = eg.Arredonda_Valores(connRead, "C", cab.Cliente, t.Valor, FenraTroGest.TipoArredondamento.Valor_IVA);
                 if (t.Tabela.Length > 0 && t.Taxa == 0 && cab.MotivosIse[i].Trim().Length > 0)
                 {
                     t.MotivoIse = cab.MotivosIse[i];
@@ -149,12 +150,12 @@ namespace AndroidImportService
                 totDesc += t.Desconto;
                 totIva += t.Valor;
             }
-            totIncid = eg.Arredonda_Valores(conn, "C", cab.Cliente, totIncid, FenraTroGest.TipoArredondamento.Total_Iliquido);
-            totDesc = eg.Arredonda_Valores(conn, "C", cab.Cliente, totDesc, FenraTroGest.TipoArredondamento.Total_Desconto);
-            totIva = eg.Arredonda_Valores(conn, "C", cab.Cliente, totIva, FenraTroGest.TipoArredondamento.Total_IVA);
-            decimal totDoc = eg.Arredonda_Valores(conn, "C", cab.Cliente, totIncid - totDesc + totIva - valorIRS, FenraTroGest.TipoArredondamento.Total_Total);
+            totIncid = eg.Arredonda_Valores(connRead, "C", cab.Cliente, totIncid, FenraTroGest.TipoArredondamento.Total_Iliquido);
+            totDesc = eg.Arredonda_Valores(connRead, "C", cab.Cliente, totDesc, FenraTroGest.TipoArredondamento.Total_Desconto);
+            totIva = eg.Arredonda_Valores(connRead, "C", cab.Cliente, totIva, FenraTroGest.TipoArredondamento.Total_IVA);
+            decimal totDoc = eg.Arredonda_Valores(connRead, "C", cab.Cliente, totIncid - totDesc + totIva - valorIRS, FenraTroGest.TipoArredondamento.Total_Total);
 
-            string dataSys = eg.GetServerData(conn, true);
+            string dataSys = eg.GetServerData(connRead, true);
             string qrAno = Convert.ToString(LeValor(conn, trans, "Select QRCode_AnoIniValidaSeries from ParamGeral_OutrosDados with (nolock)"));
             string classifica = Convert.ToString(LeValor(conn, trans, "Select TipoMovClassifica from TabTipoMov with (nolock) Where Codigo=@codigo", Par("@codigo", SqlDbType.VarChar, 3, cab.Tipo)));
             string modulo = Convert.ToString(LeValor(conn, trans, "Select Modulo from TabTipoMov with (nolock) Where Codigo=@codigo", Par("@codigo", SqlDbType.VarChar, 3, cab.Tipo)));
@@ -245,6 +246,27 @@ namespace AndroidImportService
             {
                 return lic;
             }
+            return WeFatLine_FaturaCli1_FechoDoc_Licenciado(pp, s, db, u, p, lic_s, lic_u, lic_p, db3_prefix, utilizador, tipo, data, numero, pagacomo, condpag, cae, contribuinte, cliente, defere, nome, morada, local, codpostal, pais, rgpd, sujeitopassivo, data_inicio, hora_inicio, data_fim, hora_fim, data_recepcao, data_entrega, descfinalperc, descfinalval, totaldocumento, entregou, troco, obsextrato, obsgeral, carga_armazem, carga_armazemdescricao, carga_localizacao, carga_codpostal, carga_rua, carga_policia, carga_morada, carga_localidade, carga_distrito, carga_pais, carga_expedicao, carga_matricula, descarga_armazem, descarga_armazemdescricao, descarga_localizacao, descarga_codpostal, descarga_rua, descarga_policia, descarga_morada, descarga_localidade, descarga_distrito, descarga_pais, descarga_entregaID, tipo_FS_Venda, tipo_FS_Recibo, chave_motivo_ise_1, chave_motivo_ise_2, chave_motivo_ise_3, chave_motivo_ise_4, chave_motivo_ise_5, chave_motivo_ise_6, codigo_morada, tipo_desconto_final, banco, conta_banco, tipo_banco, pagacomo_banco, aordem_banco, emissao_banco, obsgerais_banco, textolivre1_edi, textolivre2_edi, textolivre3_edi, textolivre4_edi, textolivre5_edi, referencia1_edi, referencia2_edi, referencia3_edi, referencia4_edi, referencia5_edi, refnumeroencomenda_edi, refnumerofactura_edi, departamento_edi, numeroavisoexpedicao_edi, codigolocalentrega_edi, codigopais_edi, formapagamento_edi, tipodesconto_edi, tipopercentagem_edi, cargalocal_edi, cargadata_edi, descargalocal_edi, descargadata_edi, codigofornecedor_edi, ean_facturar_edi, atribs_autofac);
+        }
+
+        /// <summary>The invoice closing behind the licence check: the pass-phrase and the licence were checked by the caller.</summary>
+        private string WeFatLine_FaturaCli1_FechoDoc_Licenciado(string pp, string s, string db, string u, string p, string lic_s, string lic_u, string lic_p, string db3_prefix,
+            string utilizador, string tipo, string data, string numero, string pagacomo, int condpag, string cae, string contribuinte, string cliente, string defere,
+            string nome, string morada, string local, string codpostal, string pais, string rgpd, string sujeitopassivo, string data_inicio, string hora_inicio,
+            string data_fim, string hora_fim, string data_recepcao, string data_entrega, decimal descfinalperc, decimal descfinalval, decimal totaldocumento,
+            decimal entregou, decimal troco, string obsextrato, string obsgeral, string carga_armazem, string carga_armazemdescricao, string carga_localizacao,
+            string carga_codpostal, string carga_rua, string carga_policia, string carga_morada, string carga_localidade, string carga_distrito, string carga_pais,
+            string carga_expedicao, string carga_matricula, string descarga_armazem, string descarga_armazemdescricao, string descarga_localizacao,
+            string descarga_codpostal, string descarga_rua, string descarga_policia, string descarga_morada, string descarga_localidade, string descarga_distrito,
+            string descarga_pais, string descarga_entregaID, string tipo_FS_Venda, string tipo_FS_Recibo, string chave_motivo_ise_1, string chave_motivo_ise_2,
+            string chave_motivo_ise_3, string chave_motivo_ise_4, string chave_motivo_ise_5, string chave_motivo_ise_6, string codigo_morada,
+            string tipo_desconto_final, string banco, string conta_banco, string tipo_banco, string pagacomo_banco, string aordem_banco, string emissao_banco,
+            string obsgerais_banco, string textolivre1_edi, string textolivre2_edi, string textolivre3_edi, string textolivre4_edi, string textolivre5_edi,
+            string referencia1_edi, string referencia2_edi, string referencia3_edi, string referencia4_edi, string referencia5_edi, string refnumeroencomenda_edi,
+            string refnumerofactura_edi, string departamento_edi, string numeroavisoexpedicao_edi, string codigolocalentrega_edi, string codigopais_edi,
+            string formapagamento_edi, string tipodesconto_edi, string tipopercentagem_edi, string cargalocal_edi, string cargadata_edi, string descargalocal_edi,
+            string descargadata_edi, string codigofornecedor_edi, string ean_facturar_edi, string atribs_autofac)
+        {
 
             SqlConnection conn = null;
             SqlConnection connRead = null;
@@ -348,7 +370,7 @@ namespace AndroidImportService
                     t.Valor += MainMod.drdecimal(dr["ValorIva"]);
                 }
 
-                FechaDocumento(conn, trans, eg, utilizador, cab, totais, incidIRS, valorIRS, listaNumReg.ToString(), listaIdent.ToString());
+                FechaDocumento(conn, trans, connRead, eg, utilizador, cab, totais, incidIRS, valorIRS, listaNumReg.ToString(), listaIdent.ToString());
 
                 GravaDadosTransporte(conn, trans, cab.Tipo, cab.Numero, cab.Ano, data_inicio, hora_inicio, data_fim, hora_fim, data_recepcao, data_entrega,
                     carga_armazem, carga_armazemdescricao, carga_localizacao, carga_codpostal, carga_rua, carga_policia, carga_morada, carga_localidade, carga_distrito, carga_pais,

@@ -74,7 +74,31 @@ namespace AndroidImportService
             string paletes, string pecas, string tipodev, string numerodev, string anodev, int marcapreco, int marcadesconto, int act_precos_lote,
             string listacomposicao, string fitofarmaceutico_aplicador, string medida, decimal _factor, string Saft_Reason)
         {
-            string r = WeFatLine_FaturaCli1_Ins_GravaLinha(pp, sqlServer, dbName, uid, pwd, sl, ul, pl, numregisto, tipomov, cliente, produto, descricaoproduto, armazem,
+            if (!PassaPP(pp))
+            {
+                return DataSetErro("exp_invalid");
+            }
+            string lic = VerificaLicenca(sl, ul, pl);
+            if (lic.Length > 0)
+            {
+                return DataSetErro(lic);
+            }
+            return WeFatLine_FtTouch_GravaLinha_Licenciado(pp, sqlServer, dbName, uid, pwd, sl, ul, pl, numregisto, tipomov, cliente, produto, descricaoproduto, armazem, quantidade, preco, d1, d2, d3, cub1, cub2, cub3, quantcub, quantconvert, observacoes, localizacao, lote, loteDataValidade, loteDataFabrico, estacao, sexo, referencia, modelo, cor, tamanho, comprimento, fornecedor, utilizador, vendedor, tabiva, taxaiva, ivaincluido, unidadevenda, produtoservicos, produtodiversos, clienteirs, clienteirstaxa, outunicod, outuniquant, strPvp, produtoempromocao, pcusto, pcompra, atualizacustospdiversos, promocaoprecovalor, saft_serialnumber, udi, codbarras_tipo, codbarras_produto, codbarras_numserie, codbarras_datavalidade, codbarras_numeronacional, paletes, pecas, tipodev, numerodev, anodev, marcapreco, marcadesconto, act_precos_lote, listacomposicao, fitofarmaceutico_aplicador, medida, _factor, Saft_Reason);
+        }
+
+        /// <summary>The till line behind the licence check: the pass-phrase and the licence were checked by the caller.</summary>
+        private DataSet WeFatLine_FtTouch_GravaLinha_Licenciado(int pp, string sqlServer, string dbName, string uid, string pwd, string sl, string ul, string pl,
+            int numregisto, string tipomov, string cliente, string produto, string descricaoproduto, string armazem, string quantidade, string preco,
+            string d1, string d2, string d3, string cub1, string cub2, string cub3, string quantcub, string quantconvert, string observacoes, string localizacao,
+            string lote, string loteDataValidade, string loteDataFabrico, string estacao, string sexo, string referencia, string modelo, string cor, string tamanho,
+            string comprimento, string fornecedor, string utilizador, string vendedor, string tabiva, string taxaiva, int ivaincluido, string unidadevenda,
+            int produtoservicos, int produtodiversos, int clienteirs, string clienteirstaxa, string outunicod, string outuniquant, string strPvp,
+            string produtoempromocao, string pcusto, string pcompra, int atualizacustospdiversos, string promocaoprecovalor, string saft_serialnumber, string udi,
+            string codbarras_tipo, string codbarras_produto, string codbarras_numserie, string codbarras_datavalidade, string codbarras_numeronacional,
+            string paletes, string pecas, string tipodev, string numerodev, string anodev, int marcapreco, int marcadesconto, int act_precos_lote,
+            string listacomposicao, string fitofarmaceutico_aplicador, string medida, decimal _factor, string Saft_Reason)
+        {
+            string r = WeFatLine_FaturaCli1_Ins_GravaLinha_Licenciado(pp, sqlServer, dbName, uid, pwd, sl, ul, pl, numregisto, tipomov, cliente, produto, descricaoproduto, armazem,
                 MainMod.drdecimal(quantidade), MainMod.drdecimal(preco), MainMod.drdecimal(d1), MainMod.drdecimal(d2), MainMod.drdecimal(d3),
                 MainMod.drdecimal(cub1), MainMod.drdecimal(cub2), MainMod.drdecimal(cub3), MainMod.drdecimal(quantcub), MainMod.drdecimal(quantconvert),
                 observacoes, localizacao, lote, loteDataValidade, loteDataFabrico, estacao, sexo, referencia, modelo, cor, tamanho, comprimento, fornecedor, utilizador,
@@ -220,6 +244,18 @@ namespace AndroidImportService
             {
                 return "exp_invalid";
             }
+            string lic = VerificaLicenca(sl, ul, pl);
+            if (lic.Length > 0)
+            {
+                return lic;
+            }
+            return WeFatLine_FtTouch_GeraTalao_Licenciado(pp, s, db, u, p, sl, ul, pl, utilizador, cliente, tipoft, tipogerar);
+        }
+
+        /// <summary>The till receipt behind the licence check: the pass-phrase and the licence were checked by the caller.</summary>
+        private string WeFatLine_FtTouch_GeraTalao_Licenciado(string pp, string s, string db, string u, string p, string sl, string ul, string pl, string utilizador, string cliente,
+            string tipoft, string tipogerar)
+        {
             DataRow cli;
             string data;
             SqlConnection conn = null;
@@ -244,7 +280,7 @@ namespace AndroidImportService
                 FechaLigacao(conn);
             }
             Func<string, string> c = col => cli.Table.Columns.Contains(col) ? cli[col].ToString() : "";
-            return WeFatLine_FaturaCli1_FechoDoc(pp, s, db, u, p, sl, ul, pl, "", utilizador, tipoft, data, "", c("PagaComo"), MainMod.drint(c("CondPag")), "",
+            return WeFatLine_FaturaCli1_FechoDoc_Licenciado(pp, s, db, u, p, sl, ul, pl, "", utilizador, tipoft, data, "", c("PagaComo"), MainMod.drint(c("CondPag")), "",
                 c("Contribuinte"), cliente, c("Deferencia"), c("Descricao"), c("Morada"), c("Local"), c("CodPost"), c("Pais"), "", c("SujeitoPassivo"),
                 "", "", "", "", "", "", 0, 0, 0, 0, 0, "", "",
                 "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "",

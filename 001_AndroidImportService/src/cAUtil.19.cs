@@ -62,6 +62,15 @@ namespace AndroidImportService
                 return string.Format("exp_{0}", ex.Message);
             }
             //tordaRexLicencing-end
+            return AUtil_RecolhasDocFor_AposLicenca(s, db, u, p, db_filename, db_data);
+        }
+
+        /// <summary>
+        /// The work of AUtil_RecolhasDocFor once the pass-phrase and the licence have passed.
+        /// </summary>
+        public string AUtil_RecolhasDocFor_AposLicenca(string s, string db, string u, string p, string db_filename, byte[] db_data)
+        {
+            string ret = "";
 
             string serverBasePath = MainMod.GetServerBasePath();
             string mtmFile = string.Format(@"{0}\{1}", serverBasePath, db_filename);

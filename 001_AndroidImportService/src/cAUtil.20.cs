@@ -83,6 +83,15 @@ namespace AndroidImportService
                 // messages, and no file is written.
                 return "exp_" + e.Message;
             }
+            return AUtil_RecolhasDocCli_AposLicenca(s, db, u, p, db_filename, db_data);
+        }
+
+        /// <summary>
+        /// The work of AUtil_RecolhasDocCli once the pass-phrase and the licence have passed.
+        /// </summary>
+        public string AUtil_RecolhasDocCli_AposLicenca(string s, string db, string u, string p, string db_filename, byte[] db_data)
+        {
+            string res = "";
 
             string basepath = MainMod.GetServerBasePath();
             // This check runs before anything touches the disk, so an unsafe name never reaches
@@ -488,6 +497,15 @@ namespace AndroidImportService
             {
                 return "exp_" + e.Message;
             }
+            return AUtil_RecolhasInventario_AposLicenca(Utilizador, Vendedor, s, db, u, p, db_filename, db_data);
+        }
+
+        /// <summary>
+        /// The work of AUtil_RecolhasInventario once the pass-phrase and the licence have passed.
+        /// </summary>
+        public string AUtil_RecolhasInventario_AposLicenca(string Utilizador, string Vendedor, string s, string db, string u, string p, string db_filename, byte[] db_data)
+        {
+            string res = "";
 
             string basepath = MainMod.GetServerBasePath();
             if (!AUtil_FicheiroNaPastaBase(basepath, db_filename))

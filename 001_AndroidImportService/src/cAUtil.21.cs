@@ -45,6 +45,15 @@ namespace AndroidImportService
             {
                 return string.Format("exp_{0}", ex.Message);
             }
+            return AUtil_Transferencias_AposLicenca(Data, Utilizador, AssemblyKeyp, s, db, u, p, db_filename, db_data, ctrlexist);
+        }
+
+        /// <summary>
+        /// The work of AUtil_Transferencias once the pass-phrase and the licence have passed.
+        /// </summary>
+        public string AUtil_Transferencias_AposLicenca(string Data, string Utilizador, string AssemblyKeyp, string s, string db, string u, string p, string db_filename, byte[] db_data, int ctrlexist)
+        {
+            string res = "";
 
             string basePath = MainMod.GetServerBasePath();
             string dbPath = string.Format("{0}\\{1}", basePath, db_filename);

@@ -64,6 +64,19 @@ namespace AndroidImportService
                     retorno = "exp_" + ex.Message;
                     return retorno;
                 }
+                retorno = SQLToSQLite_AUtil_Etiquetas_OL_AposLicenca(i_ser, i_db, i_l, i_p, armazem, localizacao, grupo, familia, subfamilia, produto, clientearred);
+            }
+            return retorno;
+        }
+
+        /// <summary>
+        /// The work of SQLToSQLite_AUtil_Etiquetas_OL once the pass-phrase and the licence have passed.
+        /// </summary>
+        public string SQLToSQLite_AUtil_Etiquetas_OL_AposLicenca(string i_ser, string i_db, string i_l, string i_p, string armazem, string localizacao, string grupo, string familia, string subfamilia, string produto, string clientearred)
+        {
+            string retorno = "";
+            {
+                FenraTroGest eGest = null;
 
                 string f = "";
 

@@ -466,6 +466,15 @@ namespace AndroidImportService
                 exApp = ex;
                 return "exp_" + exApp.Message;
             }
+            return SQLToSQLite_AUtil_OL_GetTabelasLista_AposLicenca(i_pp, i_ser, i_db, i_l, i_p, listatab, listatabwhere, listatabinner, listaarm, opname, zip);
+        }
+
+        /// <summary>
+        /// The work of SQLToSQLite_AUtil_OL_GetTabelasLista once the pass-phrase and the licence have passed.
+        /// </summary>
+        public string SQLToSQLite_AUtil_OL_GetTabelasLista_AposLicenca(String i_pp, String i_ser, String i_db, String i_l, String i_p, String listatab, String listatabwhere, String listatabinner, String listaarm, String opname, String zip)
+        {
+            Exception exApp;
 
             string db3file = "";
             SqlConnection connSQL = new SqlConnection(MainMod.ConnStrManual(i_ser, i_db, i_l, i_p));

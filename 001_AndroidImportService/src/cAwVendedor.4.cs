@@ -757,7 +757,9 @@ namespace AndroidImportService
                 Cnn.Open();
                 // Both tax movement tables get RegistoServer plus the Estado group of columns, the
                 // same group used in MovEnc and MovEncLin.
-                sql = CSQLSQLite.SQLTable_To_SQLiteCreateScript(Cnn, "ImpostosMovProduto", ",RegistoServer integer null, Estado text null, Estado_DataSys datetime null,Estado_Motivo text null, Estado_Utilizador text null  ", "");
+                // A server that already has the Estado group keeps it out of the copied columns, so
+                // it is not declared twice.
+                sql = CSQLSQLite.SQLTable_To_SQLiteCreateScript(Cnn, "ImpostosMovProduto", ",RegistoServer integer null, Estado text null, Estado_DataSys datetime null,Estado_Motivo text null, Estado_Utilizador text null  ", "Estado,Estado_DataSys,Estado_Motivo,Estado_Utilizador,");
                 Cnn.Close();
                 CmdSQLite.CommandText = sql;
                 CmdSQLite.ExecuteNonQuery();
@@ -775,7 +777,7 @@ namespace AndroidImportService
             try
             {
                 Cnn.Open();
-                sql = CSQLSQLite.SQLTable_To_SQLiteCreateScript(Cnn, "ImpostosMovTerceiro", ",RegistoServer integer null, Estado text null, Estado_DataSys datetime null,Estado_Motivo text null, Estado_Utilizador text null ", "");
+                sql = CSQLSQLite.SQLTable_To_SQLiteCreateScript(Cnn, "ImpostosMovTerceiro", ",RegistoServer integer null, Estado text null, Estado_DataSys datetime null,Estado_Motivo text null, Estado_Utilizador text null ", "Estado,Estado_DataSys,Estado_Motivo,Estado_Utilizador,");
                 Cnn.Close();
                 CmdSQLite.CommandText = sql;
                 CmdSQLite.ExecuteNonQuery();

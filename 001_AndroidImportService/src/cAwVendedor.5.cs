@@ -250,13 +250,14 @@ namespace AndroidImportService
                 // The tax tables get the Estado, Estado_DataSys, Estado_Motivo and
                 // Estado_Utilizador columns in addition to the server columns, for status tracking
                 // in the local copy.
+                // A server that already has them keeps its copies out (exclude list).
                 v_sql2 = new StringBuilder(CSQLSQLite.SQLTable_To_SQLiteCreateScript(sqlconn, "ImpostosMovProduto",
                             ",RegistoServer integer null" +
                             ", Estado text null" +
                             ", Estado_DataSys datetime null" +
                             ",Estado_Motivo text null" +
                             ", Estado_Utilizador text null  "
-                            , ""));
+                            , "Estado,Estado_DataSys,Estado_Motivo,Estado_Utilizador,"));
                 sqlconn.Close();
                 sql_cmd.CommandText = v_sql2.ToString();
                 sql_cmd.ExecuteNonQuery();
@@ -273,7 +274,7 @@ namespace AndroidImportService
             {
                 sqlconn.Open();
                 v_sql2 = new StringBuilder(CSQLSQLite.SQLTable_To_SQLiteCreateScript(sqlconn, "ImpostosMovTerceiro", ",RegistoServer integer null" + ", Estado text null, Estado_DataSys datetime null,Estado_Motivo text null, Estado_Utilizador text null "
-                                                                                      , ""));
+                                                                                      , "Estado,Estado_DataSys,Estado_Motivo,Estado_Utilizador,"));
                 sqlconn.Close();
                 sql_cmd.CommandText = v_sql2.ToString();
                 sql_cmd.ExecuteNonQuery();

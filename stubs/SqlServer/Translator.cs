@@ -34,20 +34,22 @@ namespace SqlServerStandIn
         public Batch(Engine e, Session s, IEnumerable<Param> ps)
         {
             E = e; S = s;
-            if (ps != null) foreach (var p in ps) P[p.Name.StartsWith("@") ? p.Name : "@" + p.Name] = p;
+            // Names compare as sysname does: trailing spaces are ignored.
+            if (ps != null) foreach (var p in ps) P[(p.Name.StartsWith("@") ? p.Name : "@" + p.Name).TrimEnd(' ')] = p;
         }
         public IEnumerable<Param> Params => P.Values;
         string ViewSchema; // a view's body names the tables of its own database without the schema, as SQLite asks
 
         List<SQLiteParameter> Bound() =>
-            P.Values.Select((p, i) => new SQLiteParameter(PName(p.Name), Values.ToStorage(p.Value))).ToList();
-        string PName(string n) => "@p_" + P.Keys.ToList().FindIndex(k => string.Equals(k, n, StringComparison.OrdinalIgnoreCase));
+            P.Values.Select((p, i) => new SQLiteParameter("@p_" + i, Values.ToStorage(p.Value))).ToList();
+        string PName(string n) => "@p_" + P.Keys.ToList().FindIndex(k => string.Equals(k, n.TrimEnd(' '), StringComparison.OrdinalIgnoreCase));
 
         public static IList<TSqlStatement> Parse(string sql)
         {
             var parser = new TSql150Parser(true);
             var frag = parser.Parse(new StringReader(sql), out IList<ParseError> errs);
             if (errs.Count > 0) throw new SqlError(102, errs[0].Message.TrimEnd(), 15, 1);
+            frag.Accept(new UnionOrderCheck()); // a parse error on SQL Server, so before anything runs
             return ((TSqlScript)frag).Batches.SelectMany(b => b.Statements).ToList();
         }
 
@@ -156,9 +158,6 @@ namespace SqlServerStandIn
                     }
                 case BinaryQueryExpression b:
                     {
-                        // ORDER BY belongs to the whole UNION: SQL Server refuses it on an operand that is not in parentheses.
-                        if (b.FirstQueryExpression is QuerySpecification fq && fq.OrderByClause != null)
-                            throw new SqlError(156, $"Incorrect syntax near the keyword '{(b.BinaryQueryExpressionType == BinaryQueryExpressionType.Union ? "UNION" : b.BinaryQueryExpressionType.ToString().ToUpperInvariant())}'.", 15, 1);
                         string l = Query(b.FirstQueryExpression, parent, out cols, true);
                         string r = Query(b.SecondQueryExpression, parent, out var rc, true);
                         for (int i = 0; i < cols.Count && i < rc.Count; i++) if (cols[i].Type == null) cols[i].Type = rc[i].Type;
@@ -540,6 +539,15 @@ namespace SqlServerStandIn
         {
             var v = new ColumnFinder(); foreach (var p in f.Parameters) p.Accept(v);
             if (v.Found) throw new SqlError(40000, $"{f.FunctionName.Value} of a column is not supported by this SQL Server stand-in.");
+        }
+        /// <summary>ORDER BY belongs to the whole UNION: SQL Server refuses it on an operand that is not in parentheses.</summary>
+        class UnionOrderCheck : TSqlFragmentVisitor
+        {
+            public override void Visit(BinaryQueryExpression b)
+            {
+                if (b.FirstQueryExpression is QuerySpecification fq && fq.OrderByClause != null)
+                    throw new SqlError(156, $"Incorrect syntax near the keyword '{(b.BinaryQueryExpressionType == BinaryQueryExpressionType.Union ? "UNION" : b.BinaryQueryExpressionType.ToString().ToUpperInvariant())}'.", 15, 1);
+            }
         }
         class ColumnFinder : TSqlFragmentVisitor
         {

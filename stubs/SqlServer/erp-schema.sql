@@ -130,6 +130,12 @@ CREATE TABLE [AtribuiIvaCaixa] (
   [Num0] varchar(8) NULL,
   [Ano0] varchar(4) NULL
 )
+CREATE TABLE [AtribuiPP] (
+  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
+  [Rec_Tipo] varchar(3) NULL,
+  [Rec_Num] varchar(8) NULL,
+  [Rec_Ano] varchar(4) NULL
+)
 CREATE TABLE [AutorizaMov] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
   [Estado] varchar(1) NULL,
@@ -263,7 +269,6 @@ CREATE TABLE [Clientes] (
   [ActivaCtrlDescMax] varchar(50) NULL,
   [ArreDescGeral] varchar(50) NULL,
   [DecMerLin] varchar(50) NULL,
-  [QuantIni] money NULL,
   [DocVencRecebimentos] varchar(50) NULL,
   [Expedicao_CodPost] varchar(50) NULL,
   [ArreTotalGeral] varchar(50) NULL,
@@ -534,7 +539,7 @@ CREATE TABLE [ConfigObras] (
   [ControlaDevol] smallint NULL,
   [TipoResult] varchar(10) NULL,
   [Percentagem] money NULL,
-  [Precario] varchar(10) NULL,
+  [Precario] varchar(50) NULL,
   [PrecoDescontoOrcamento] int NULL,
   [TipoControlo] int NULL,
   [ControlaValExecucao] int NULL,
@@ -661,6 +666,9 @@ CREATE TABLE [DadosTransporte] (
   [SAFT_Afecta] varchar(1) NULL,
   [Carga_Armazem] varchar(3) NULL,
   [Descarga_Armazem] varchar(3) NULL
+)
+CREATE TABLE [DocTranspATRet] (
+  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL
 )
 CREATE TABLE [ECU4_EPagamentos_CallbackNotifications] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -1037,7 +1045,7 @@ CREATE TABLE [HistoricoGuias] (
   [DataGuia] varchar(10) NULL,
   [ObsLinha] text NULL,
   [Fechado] varchar(1) NULL,
-  [ProdDiversos] varchar(1) NULL,
+  [ProdDiversos] varchar(15) NULL,
   [Localizacao] varchar(5) NULL,
   [Cambio] varchar(1) NULL,
   [ValCambio] money NULL,
@@ -1423,7 +1431,6 @@ CREATE TABLE [LOG_MovCliente] (
   [ModeloFact] varchar(50) NULL,
   [ModeloFactDocID] varchar(50) NULL,
   [SAFT_MovementComments] varchar(50) NULL,
-  [SoParaAtrib] varchar(50) NULL,
   [ComissaoPer] money NULL,
   [ArredondaCli] varchar(50) NULL,
   [Integrou] varchar(1) NULL,
@@ -1578,7 +1585,6 @@ CREATE TABLE [Log_MovFornece] (
   [ModeloFact] varchar(50) NULL,
   [ModeloFactDocID] varchar(50) NULL,
   [SAFT_MovementComments] varchar(50) NULL,
-  [SoParaAtrib] varchar(50) NULL,
   [ComissaoPer] money NULL,
   [ArredondaCli] varchar(50) NULL,
   [Integrou] varchar(1) NULL,
@@ -1635,7 +1641,7 @@ CREATE TABLE [Log_MovProduto] (
   [DataGuia] varchar(10) NULL,
   [ObsLinha] text NULL,
   [Fechado] varchar(1) NULL,
-  [ProdDiversos] varchar(1) NULL,
+  [ProdDiversos] varchar(15) NULL,
   [Localizacao] varchar(5) NULL,
   [Cambio] varchar(1) NULL,
   [ValCambio] money NULL,
@@ -2014,7 +2020,6 @@ CREATE TABLE [MovCliente] (
   [ModeloFact] varchar(50) NULL,
   [ModeloFactDocID] varchar(50) NULL,
   [SAFT_MovementComments] varchar(50) NULL,
-  [SoParaAtrib] varchar(50) NULL,
   [ComissaoPer] money NULL,
   [ArredondaCli] varchar(50) NULL,
   [Integrou] varchar(1) NULL,
@@ -2233,7 +2238,6 @@ CREATE TABLE [MovFornece] (
   [ModeloFact] varchar(50) NULL,
   [ModeloFactDocID] varchar(50) NULL,
   [SAFT_MovementComments] varchar(50) NULL,
-  [SoParaAtrib] varchar(50) NULL,
   [ComissaoPer] money NULL,
   [ArredondaCli] varchar(50) NULL,
   [Integrou] varchar(1) NULL,
@@ -2289,7 +2293,7 @@ CREATE TABLE [MovForneceGuias] (
   [Aplic] varchar(2) NULL,
   [ObsLinha] text NULL,
   [Fechado] varchar(1) NULL,
-  [ProdDiversos] varchar(1) NULL,
+  [ProdDiversos] varchar(15) NULL,
   [Localizacao] varchar(5) NULL,
   [Cambio] varchar(1) NULL,
   [ValCambio] money NULL,
@@ -2787,7 +2791,7 @@ CREATE TABLE [MovProduto] (
   [DataGuia] varchar(10) NULL,
   [ObsLinha] text NULL,
   [Fechado] varchar(1) NULL,
-  [ProdDiversos] varchar(1) NULL,
+  [ProdDiversos] varchar(15) NULL,
   [Localizacao] varchar(5) NULL,
   [Cambio] varchar(1) NULL,
   [ValCambio] money NULL,
@@ -3128,7 +3132,7 @@ CREATE TABLE [Nomenclatura] (
   [DescProdutoAcabado] varchar(50) NULL,
   [Fixa] smallint NULL,
   [ConfPassa] smallint NULL,
-  [Precario] varchar(10) NULL,
+  [Precario] varchar(50) NULL,
   [Preco] money NULL,
   [FactorFormula] varchar(50) NULL,
   [Factor] int NULL,
@@ -3250,7 +3254,7 @@ CREATE TABLE [ParamGeral] (
   [NomeEmpresa] varchar(100) NULL,
   [PaisEmpresa] varchar(50) NULL,
   [PoliciaEmpresa] varchar(50) NULL,
-  [ProdDiversos] varchar(1) NULL,
+  [ProdDiversos] varchar(15) NULL,
   [ProdDiversos2] varchar(50) NULL,
   [ProdDiversos3] varchar(50) NULL,
   [ProdDiversos4] varchar(50) NULL,
@@ -4301,7 +4305,8 @@ CREATE TABLE [TabDescProQuant] (
   [PerDesc3] varchar(50) NULL,
   [TipoReg] varchar(50) NULL,
   [Produto] varchar(15) NULL,
-  [QuantIni] money NULL
+  [QuantIni] money NULL,
+  [QuantFim] money NULL
 )
 CREATE TABLE [TabEmbalagens] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -4704,7 +4709,7 @@ CREATE TABLE [TabTipoObra] (
   [Descricao] varchar(50) NULL,
   [TipoDev] varchar(3) NULL,
   [TipoSaida] varchar(3) NULL,
-  [Precario] varchar(10) NULL,
+  [Precario] varchar(50) NULL,
   [TipoPrevisto] varchar(3) NULL
 )
 CREATE TABLE [TabUnidades] (
@@ -4738,6 +4743,16 @@ CREATE TABLE [Tbc_Config] (
 )
 CREATE TABLE [Tbc_EventType] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL
+)
+CREATE TABLE [Tbc_Movimentos] (
+  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
+  [Tipo] varchar(3) NULL,
+  [Numero] varchar(8) NULL,
+  [Ano] varchar(4) NULL,
+  [Evento] varchar(50) NULL,
+  [Code] varchar(50) NULL,
+  [NumSerie] varchar(50) NULL,
+  [Palete] varchar(50) NULL
 )
 CREATE TABLE [Tbc_RegistosEO] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL

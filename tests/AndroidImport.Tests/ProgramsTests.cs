@@ -31,6 +31,7 @@ namespace AndroidImport.Tests
 
         public ProgramsTests()
         {
+            ForgetMainModSettings();
             ReadSettings(out m_dir, out _, out _);
             m_file = m_dir + "\\AndroidImportConfig.xml"; // the name ServiceConfig reads and writes
             m_saved = File.Exists(m_file) ? File.ReadAllBytes(m_file) : null;
@@ -39,7 +40,12 @@ namespace AndroidImport.Tests
         public void Dispose()
         {
             if (m_saved != null) File.WriteAllBytes(m_file, m_saved); else File.Delete(m_file);
-            // The service hands its settings to MainMod: let MainMod read the file again when next asked.
+            ForgetMainModSettings();
+        }
+
+        /// <summary>The service hands its settings to MainMod, and job tests set them: let MainMod read the file again when next asked.</summary>
+        private static void ForgetMainModSettings()
+        {
             MainMod.settingsdir = null;
             MainMod.FilePath = null;
             MainMod.JalridorURL = null;

@@ -4,6 +4,7 @@ using System.Data.SqlClient;
 using System.Data.SQLite;
 using System.IO;
 using System.Reflection;
+using System.Text;
 using AndroidImport.Tests.Support;
 using AndroidImportService;
 using Xunit;
@@ -189,8 +190,6 @@ namespace AndroidImport.Tests.Jobs
         public AUtilOLDevGuiasForTests(SqlServerFixture sql)
             : base(sql, "Fornece", "Armazens", "Localizacao", "TabSituacao", "Produtos", "TabTipoMov", "UtilConfGeral", "ParamGeral", "HistoricoGuias", "MovProduto", "MovProdutoOutrosDados")
         {
-            try { Exec("alter table MovProduto add TipoEncomenda varchar(3) null, RegiEncomenda numeric(18,0) null"); } catch (SqlException) { } // TEMP until sql_gaps FIXED
-            try { Exec("alter table Fornece add decvalor smallint null,arrevalor smallint null,decdesc smallint null,arredesc smallint null,deciva smallint null,arreiva smallint null,decmerlin smallint null,arremerlin smallint null,decdesclin smallint null,arredesclin smallint null,decmergeral smallint null,arremergeral smallint null,decdescgeral smallint null,arredescgeral smallint null,dectotalgeral smallint null,arretotalgeral smallint null"); } catch (SqlException) { } // TEMP until sql_gaps FIXED
             Exec("insert into Fornece (Codigo, Descricao) values ('F01', 'Fornecedor Um');" +
                  "insert into Armazens (Codigo, Descricao) values ('A1', 'Armazem 1');" +
                  "insert into Localizacao (Codigo, Descricao) values ('L1', 'Loc 1');" +
@@ -417,43 +416,249 @@ namespace AndroidImport.Tests.Jobs
                  "insert into MovConferencia (PreFac_Tipo, PreFac_Numero, PreFac_Ano, Estado, Neg_Tipo, Neg_Numero, Neg_Ano, Pos_Tipo, Pos_Numero, Pos_Ano) values ('PF', '1', '2026', 'P', 'SN', '1', '2026', 'SP', '1', '2026');" +
                  "insert into MovProduto (Tipo, Numero, Ano, Data, Codigo, Descricao, QuantNormal, Preco, PrecoAplicado, IvaTabela, IvaTaxa, Terceiro, CliFor, Armazem, Localizacao, Lote, " +
                  "Estacao, Sexo, Referencia, Modelo, Cor, Tamanho, Comprimento, Fornece, Identifica, Unidade, Vendedor, Fechado, Utilizador) values " +
-                 "('PF', '1', '2026', '2026-12-01', 'P1', 'Produto Um', 5, 2, 2, '1', 23, 'C1', 'C', 'A1', 'L1', '', '', '', '', '', '', '', '', '', 'PF-L1', 'UN', '01', 'S', 'U0')");
+                 "('PF', '1', '2026', '2026-12-01', 'P1', 'Produto Um', 5, 2, 2, '1', 23, 'C1', 'C', 'A01', 'L1', '', '', '', '', '', '', '', '', '', 'PF-L1', 'UN', '01', 'S', 'U0')");
         }
 
-        string Regista(decimal quant, decimal mult = 0) => svc.AUtil_ConfDocCli_RegistaLinha("142536", sql.Server, Db, "sa", "sa", "U1", "PF", "1", "2026", "A1", "L1", "P1", quant,
+        string Regista(decimal quant, decimal mult = 0) => svc.AUtil_ConfDocCli_RegistaLinha("142536", sql.Server, Db, "sa", "sa", "U1", "PF", "1", "2026", "A01", "L1", "P1", quant,
             "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", mult);
 
-        [Fact]
-        public void AUtil_ConfDocCli_RegistaLinha_posts_the_checked_quantity()
-        {
-            string r = Regista(3);
-            Assert.Matches("^[0-9]+:[-0-9a-fA-F]+\r\n$", r);
-            string id = r.Substring(r.IndexOf(':') + 1).Trim();
-            Assert.Equal(3m, Convert.ToDecimal(Scalar("select QuantNormal from MovProduto where Tipo='SP' and Identifica='" + id + "'")));
-            Assert.Equal("PF-L1", Scalar("select IdentificaRelacionado from MovProduto where Identifica='" + id + "'"));
-            Assert.Equal(id, Scalar("select IdentificaRelacionado from MovProduto where Tipo='SN'"));
-            Assert.Equal("U", Scalar("select Estado from MovConferencia"));
-            Assert.Equal("U1", Scalar("select UtilizadorAutil from MovConferencia"));
-        }
+        /// <summary>A checked line as RegistaLinha leaves it: the Pos line tied to the pre-invoice line, the Neg line tied to the Pos line.</summary>
+        void Checked(string id, decimal quant) =>
+            Exec("insert into MovProduto (Tipo, Numero, Ano, Data, Codigo, Descricao, QuantNormal, Preco, PrecoAplicado, IvaTabela, IvaTaxa, Terceiro, CliFor, Armazem, Localizacao, Lote, " +
+                 "Estacao, Sexo, Referencia, Modelo, Cor, Tamanho, Comprimento, Fornece, Identifica, IdentificaRelacionado, Unidade, Vendedor, Fechado, Utilizador, DescontoPer1, DescontoPer2, DescontoPer3, OutUniCod, TaxaIRS, ObsLinha) values " +
+                 "('SP', '1', '2026', '2026-12-01', 'P1', 'Produto Um', " + quant + ", 2, 2, '1', 23, 'C1', 'C', 'A01', 'L1', '', '', '', '', '', '', '', '', '', '" + id + "', 'PF-L1', 'UN', '01', 'N', 'U1', 0, 0, 0, '', 0, ''), " +
+                 "('SN', '1', '2026', '2026-12-01', 'P1', 'Produto Um', " + quant + ", 2, 2, '1', 23, 'C1', 'C', 'A01', 'L1', '', '', '', '', '', '', '', '', '', 'N-" + id + "', '" + id + "', 'UN', '01', 'N', 'U1', 0, 0, 0, '', 0, '');" +
+                 "update MovConferencia set Estado='U', UtilizadorAutil='U1'");
 
+        // RegistaLinha posts both lines through FenraTroGest.LancaLinhaMovProComCalc, which inserts MovProduto with the
+        // ERP's stored procedure MeteNoMovPro. Its body is not in this repository: the stand-in answers error 2812, so
+        // here the job shows its own handling of that answer: it returns the error as exp_ and leaves no line behind.
         [Fact]
-        public void AUtil_ConfDocCli_EliminaLinha_undoes_a_checked_line()
+        public void AUtil_ConfDocCli_RegistaLinha_returns_the_ERP_procedure_error_and_posts_nothing()
         {
-            string r = Regista(3);
-            string id = r.Substring(r.IndexOf(':') + 1).Trim();
-            string neg = (string)Scalar("select Identifica from MovProduto where Tipo='SN'");
-            Assert.Equal("identificaneg:" + neg, svc.AUtil_ConfDocCli_EliminaLinha("142536", sql.Server, Db, "sa", "sa", "U1", "PF", "1", "2026", id));
+            Assert.StartsWith("exp_Could not find stored procedure 'MeteNoMovPro'.", Regista(3));
             Assert.Equal(0, Count("select count(*) from MovProduto where Tipo in ('SP', 'SN')"));
             Assert.Equal("P", Scalar("select Estado from MovConferencia"));
         }
 
         [Fact]
-        public void AUtil_ConfDocCli_FechaProcesso_closes_the_check()
+        public void AUtil_ConfDocCli_RegistaLinha_refuses_more_than_is_left_to_check()
         {
-            Assert.EndsWith("\r\n", Regista(5));
-            string r = svc.AUtil_ConfDocCli_FechaProcesso("ACCESS_CODE_PLACEHOLDER", sql.Server, Db, "sa", "sa", "U1", "PF", "1", "2026", "T");
-            Assert.False(r.StartsWith("exp_"), r);
-            Assert.Equal("T", Scalar("select Estado from MovConferencia"));
+            Checked("ID-1", 4);
+            Assert.Equal("exp_A quantidade recolhida excede a quantidade a conferir.\nTem " + 1.0000m + " unidades para recolher!", Regista(2));
+            Checked("ID-2", 1);
+            Assert.Equal("exp_A quantidade recolhida excede a quantidade a conferir.\nNão tem mais unidades para recolher!", Regista(1));
+            Assert.Equal("exp_O Produto não foi encontrado na pré-fatura!", svc.AUtil_ConfDocCli_RegistaLinha("142536", sql.Server, Db, "sa", "sa", "U1", "PF", "1", "2026", "A01", "L1", "P9", 1,
+                "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", 0));
+            Assert.Equal("exp_Documento de Pré-Fatura não encontrado!", svc.AUtil_ConfDocCli_RegistaLinha("142536", sql.Server, Db, "sa", "sa", "U1", "PF", "2", "2026", "A01", "L1", "P1", 1,
+                "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", 0));
+        }
+
+        [Fact]
+        public void AUtil_ConfDocCli_EliminaLinha_undoes_a_checked_line()
+        {
+            Checked("ID-1", 3);
+            Assert.Equal("identificaneg:N-ID-1", svc.AUtil_ConfDocCli_EliminaLinha("142536", sql.Server, Db, "sa", "sa", "U1", "PF", "1", "2026", "ID-1"));
+            Assert.Equal(0, Count("select count(*) from MovProduto where Tipo in ('SP', 'SN')"));
+            Assert.Equal("P", Scalar("select Estado from MovConferencia"));
+        }
+
+        [Fact]
+        public void AUtil_ConfDocCli_FechaProcesso_closes_the_check_and_the_zone_when_nothing_else_is_pending()
+        {
+            Checked("ID-1", 5);
+            Exec("update MovConferencia set ZonaSeparacao='Z1';" +
+                 "insert into MovCliente (Tipo, Numero, Ano, Codigo) values ('PF', '2', '2026', 'C1');" +
+                 "insert into MovConferencia (PreFac_Tipo, PreFac_Numero, PreFac_Ano, Estado, ZonaSeparacao) values ('PF', '2', '2026', 'U', 'Z1')");
+            Assert.Equal("inf_A zona não foi encerrada por ainda existirem processos pendentes",
+                svc.AUtil_ConfDocCli_FechaProcesso("ACCESS_CODE_PLACEHOLDER", sql.Server, Db, "sa", "sa", "U1", "PF", "1", "2026", "F"));
+            Assert.Equal("Z", Scalar("select Estado from MovConferencia where PreFac_Numero='1'"));
+            Assert.Equal("U1", Scalar("select UtilizadorAutil from MovConferencia where PreFac_Numero='1'"));
+            Exec("update MovConferencia set Estado='T' where PreFac_Numero='2'");
+            Assert.Equal("", svc.AUtil_ConfDocCli_FechaProcesso("ACCESS_CODE_PLACEHOLDER", sql.Server, Db, "sa", "sa", "U1", "PF", "1", "2026", "F"));
+            Assert.Equal("F", Scalar("select Estado from MovConferencia where PreFac_Numero='1'"));
+        }
+    }
+
+    /// <summary>Region "AUtil Alv New": returns to suppliers and exchanges (pharmacy).</summary>
+    [Collection("Settings file")]
+    public class AUtilAlvDevolucoesTests : AUtilMarFileJobBase
+    {
+        public AUtilAlvDevolucoesTests(SqlServerFixture sql)
+            : base(sql, "ParamGeral", "Clientes", "Fornece", "Produtos", "TabIva", "TabLotes", "ConfigTrocas", "MovProduto", "MovFornece", "MovTrocas", "MovProdutoOutrosDados", "MVO_Movimentos", "MVO_Config")
+        {
+            Exec("insert into ParamGeral (NomeEmpresa, CasaDec, CasaDecPreco, CasaDecQuant) values ('Farmacia', 2, 2, 2);" +
+                 "insert into Clientes (Codigo, Descricao) values ('C1', 'Cliente Um'), ('CC', 'Cliente Casa');" +
+                 "insert into ConfigTrocas (Cliente) values ('CC');" +
+                 "insert into Fornece (Codigo, Descricao) values ('F01', 'Fornecedor Um');" +
+                 "insert into TabIva (Codigo, Taxa, Incluido) values ('1', 23, 0), ('2', 6, 0);" +
+                 "insert into Produtos (Codigo, Descricao, Lote, Referencia, IvaTabVenda, IvaTaxaVenda, IvaTabCompra, IvaTaxaCompra, PrecoVenda1, ForneceExterno, UnidadeVenda) values ('P1', 'Medicamento', 1, 0, '2', 6, '2', 6, 10, 'F01', 'UN');" +
+                 "insert into TabLotes (Codigo, Produto, DataValidade, DataFabrico, Bloqueado) values ('L1', 'P1', '2027-12-31', '2025-01-01', 0);" +
+                 "insert into MovProduto (Tipo, Numero, Ano, Data, Codigo, Terceiro, CliFor, AfectaStk, Aplic, Lote, QuantNormal, Preco, Identifica) values " +
+                 "('VFA', '10', '2026', '2026-03-01', 'P1', 'F01', 'F', 'E+', 'FF', 'L1', 5, 4, 'E1'), ('VFA', '12', '2026', '2026-05-01', 'P1', 'F01', 'F', 'E+', 'FF', 'L1', 5, 4.5, 'E2');" +
+                 "insert into MovFornece (Tipo, Numero, Data, NumeroFor, DataFor) values ('VFA', '10', '2026-03-01', 'FT 100', '2026-02-28'), ('VFA', '12', '2026-05-01', 'FT 120', '2026-04-30')");
+        }
+
+        [Fact]
+        public void AUtil_OL_DevolucoesFornecedores_UltObs_quotes_the_last_supplier_invoice()
+        {
+            string r = Encoding.Default.GetString(Convert.FromBase64String(svc.AUtil_OL_DevolucoesFornecedores_UltObs(sql.Server, Db, "sa", "sa", "P1", "F01", "L1", "U1")));
+            Assert.Equal("De acordo com a V/ Factura  Nr. FT 120 de " + MainMod.GData("2026-04-30"), r);
+            Assert.Equal("VAZIO", Encoding.Default.GetString(Convert.FromBase64String(svc.AUtil_OL_DevolucoesFornecedores_UltObs(sql.Server, Db, "sa", "sa", "P1", "F02", "", "U1"))));
+        }
+
+        [Fact]
+        public void AUtil_OL_DevolucoesFornecedores_CalcularPreco_gives_the_price_with_a_dot()
+        {
+            Assert.Equal("12.50", svc.AUtil_OL_DevolucoesFornecedores_CalcularPreco(sql.Server, Db, "sa", "sa", "P1", "2", 12.5m, "U1"));
+        }
+
+        [Fact]
+        public void AUtil_OL_DevolucoesFornecedores_1_gives_the_return_context()
+        {
+            string b64 = svc.AUtil_OL_DevolucoesFornecedores_1(sql.Server, Db, "sa", "sa", "C1", "P1", "A01", "U1", "PDA1");
+            Assert.Equal("Medicamento", Lite(b64, "select Descricao from Produtos where Codigo='P1'").Rows[0][0]);
+            Assert.Equal("F01", Lite(b64, "select Codigo from Fornecedores").Rows[0][0]);
+            Assert.Equal("L1", Lite(b64, "select Codigo from TabLotes").Rows[0][0]);
+            var last = Lite(b64, "select Terceiro, AfectaStk, Preco from MovProduto");
+            Assert.Equal(1, last.Rows.Count);
+            Assert.Equal("F01", last.Rows[0]["Terceiro"]);
+            Assert.Equal(4.5m, Convert.ToDecimal(last.Rows[0]["Preco"]));
+        }
+
+        // With MVO pre-verification on and no MVO service configured (MVO_Config.ServidorPedidos), the job queues the
+        // pack in MVO_Movimentos and reports that the service can't be reached; with it off, nothing needs checking.
+        [Fact]
+        public void AUtil_OL_DevolucoesVerificaMVO_queues_the_pack_and_reports_the_service_answer()
+        {
+            Exec("insert into MVO_Config (PreVerificacao, ServidorPedidos, ServidorPedidosPorta) values (0, '', 0);" +
+                 "update ParamGeral set AplicaControloMVO=1, AplicaControloMVOTodosMov=1; update ConfigTrocas set RecolhaAfectaSTK='S'; update Produtos set ControloMVO=1");
+            Assert.Equal(" ", svc.AUtil_OL_DevolucoesVerificaMVO(sql.Server, Db, "sa", "sa", "CC", "F01", "P1", "L1", "", "", 0, "GS1", "05601234567890", "SN123", "271231", "", "U1"));
+            Assert.Equal(0, Count("select count(*) from MVO_Movimentos"));
+            Exec("update MVO_Config set PreVerificacao=1");
+            Assert.Equal("exi_MVO - Verificação\nNão tem as credenciais para comunicação com o serviço MVO!",
+                svc.AUtil_OL_DevolucoesVerificaMVO(sql.Server, Db, "sa", "sa", "CC", "F01", "P1", "L1", "", "", 0, "GS1", "05601234567890", "SN123", "271231", "", "U1"));
+            Assert.Equal(1, Count("select count(*) from MVO_Movimentos where Web_Estado=1 and ProdutoWelraNor='P1' and Lote='L1' and NumeroSerie='SN123' and IdentificaGrupo like 'v%'"));
+        }
+
+        string Save(string cliente, decimal quant, string numserie) => svc.AUtil_OL_DevolucoesFornecedores_Save(sql.Server, Db, "sa", "sa", cliente, "F01", "P1", "A01", "", "L1", "", "",
+            quant, 0, 0m, 0m, 0m, 10m, 12m, 4.5m, 0m, 0m, 0m, "2", "obs", "",
+            0m, 0m, 0m, 0m, 0m, 0m, 0m, 0m, 0m, "", 0m, 0m, 0m, 0m, 0m, 0m, 0m, 0m, 0m, 0m, 0m, 0m, "", 0m, 0m, 0m,
+            "GS1", "05601234567890", numserie, "271231", "", "", "U1", "PDA1", 0m, 0, 0);
+
+        [Fact]
+        public void AUtil_OL_DevolucoesFornecedores_Save_records_the_exchange()
+        {
+            var open = Lite(Save("C1", 2, ""), "select * from MovTrocas");
+            Assert.Equal(1, open.Rows.Count);
+            Assert.Equal("P1", open.Rows[0]["Codigo"]);
+            Assert.Equal(2m, Convert.ToDecimal(open.Rows[0]["QuantNormal"]));
+            Assert.Equal("L1", open.Rows[0]["Lote"]);
+            Assert.Equal("2027-12-31", open.Rows[0]["DataValidade"]);
+            Assert.Equal(1, Count("select count(*) from MovTrocas where Codigo='P1' and Fechado='N' and Fornece='F01' and Lote='L1'"));
+            Assert.Equal(2, Count("select count(*) from MovProduto"));
+        }
+
+        // When the return moves stock (ConfigTrocas.RecolhaAfectaSTK='S') its lines are posted by FenraTroGest.LancLinhasMovPro,
+        // which reads the balance and inserts MovProduto with the ERP's stored procedures (SaldoProduto_ProArm, MeteNoMovPro).
+        // Their bodies are not in this repository (error 2812 here): the job answers exp_ and its transaction leaves nothing behind.
+        [Fact]
+        public void AUtil_OL_DevolucoesFornecedores_Save_moving_stock_returns_the_ERP_procedure_error_and_saves_nothing()
+        {
+            Exec("update ConfigTrocas set RecolhaAfectaSTK='S', TipoSTKDev='DVF'");
+            string r = Save("CC", 1, "");
+            Assert.Equal("exp_Não foi possível lançar a entrada do Produto! (P1)", r);
+            Assert.Equal(0, Count("select count(*) from MovTrocas"));
+            Assert.Equal(2, Count("select count(*) from MovProduto"));
+        }
+
+        [Fact]
+        public void AUtil_OL_DevolucoesFornecedores_Save_refuses_a_serial_already_open_and_a_product_without_stock()
+        {
+            Exec("insert into MovTrocas (Codigo, Fechado, IdentificaMP) values ('P1', 'N', 'G1');" +
+                 "insert into MVO_Movimentos (IdentificaGrupo, NumeroSerie) values ('G1', 'SN1'), ('v2', 'SN2')");
+            Assert.Equal("ex1_Este número de série já existe nos processos em aberto!", Save("C1", 1, "SN1"));
+            Exec("update Produtos set CtrlExistencia=1");
+            Assert.Equal("ex1_Produto sem existência!", Save("CC", 1, "SN2"));
+            Assert.Equal(1, Count("select count(*) from MovTrocas"));
+        }
+
+        [Fact]
+        public void AUtil_OL_DevolucoesFornecedores_DelTrocas_deletes_the_exchange_and_its_stock_lines()
+        {
+            Exec("update ParamGeral set AplicaControloMVO=1;" +
+                 "insert into MovTrocas (Tipo, Numero, Ano, Data, Codigo, IdentificaMp, CLI_AfectaStk, Fechado) values ('DVF', '5', '2026', '2026-12-01', 'P1', 'MP1', '', 'N');" +
+                 "insert into MovProduto (Tipo, Numero, Ano, Data, Codigo, Identifica, QuantNormal, CliFor, Terceiro, AfectaStk) values ('DVF', '5', '2026', '2026-12-01', 'P1', 'MP1', 1, 'F', 'F01', 'E-');" +
+                 "insert into MovProdutoOutrosDados (IdentificaMP, Tipo, Numero) values ('MP1', 'DVF', '5');" +
+                 "insert into MVO_Movimentos (Tipo, Numero, IdentificaGrupo) values ('DVF', '5', 'MP1')");
+            int nr = Count("select NumRegisto from MovTrocas");
+            Assert.Equal("", svc.AUtil_OL_DevolucoesFornecedores_DelTrocas(sql.Server, Db, "sa", "sa", nr, "U1", "PDA1", 1));
+            Assert.Equal(0, Count("select count(*) from MovTrocas"));
+            Assert.Equal(0, Count("select count(*) from MovProduto where Identifica='MP1'"));
+            Assert.Equal(0, Count("select count(*) from MovProdutoOutrosDados"));
+            Assert.Equal(0, Count("select count(*) from MVO_Movimentos"));
+            Assert.Equal(2, Count("select count(*) from MovProduto"));
+        }
+    }
+
+    /// <summary>The gates of this area: the licence check (GES123 on the licence server sl/ul/pl, always refused here)
+    /// and the pass-phrases, which refuse before anything is read or written.</summary>
+    public class AUtilMarGateTests : AUtilMarJobBase
+    {
+        public AUtilMarGateTests(SqlServerFixture sql) : base(sql, "MovProduto", "TransferenciasAbertas", "TabEventos", "MovConferencia")
+        {
+            try
+            {
+                sql.Execute("master", "CREATE DATABASE EuroUpdates");
+                // The licence as the licence server keeps it: the encrypted document only the maker's component opens.
+                sql.Execute("EuroUpdates", "CREATE TABLE Licenca (NumRegisto int IDENTITY(1,1) NOT NULL, Licenca text NULL) " +
+                    "INSERT INTO Licenca (Licenca) VALUES ('<Licenca><id>A1</id><ver>8</ver><data>c2VhbGVk</data></Licenca>')");
+            }
+            catch (SqlException) { }
+            Exec("insert into MovProduto (Tipo, Numero, Terceiro, CliFor, Fechado, Utilizador, Identifica, Codigo) values ('DVF', '', 'F01', 'F', 'N', 'U1', 'ID1', 'P1');" +
+                 "insert into TransferenciasAbertas (Identifica, Quantidade, ArmazemOrigem, Agrupamento) values ('T1', 5, 'A01', 'G1');" +
+                 "insert into TabEventos (Codigo, Assunto) values ('1', 'a')");
+        }
+
+        void NothingChanged()
+        {
+            Assert.Equal(1, Count("select count(*) from MovProduto"));
+            Assert.Equal(5m, Convert.ToDecimal(Scalar("select Quantidade from TransferenciasAbertas")));
+            Assert.Equal(1, Count("select count(*) from TabEventos"));
+        }
+
+        [Fact]
+        public void The_licence_check_refuses_the_gated_jobs_before_they_touch_anything()
+        {
+            string S = sql.Server;
+            Assert.StartsWith("exp_", svc.AUtil_OL_RecolhaDevGuiasFor_Ins_GravaLinha(451263, S, Db, "sa", "sa", S, "sa", "sa", "", "DVF", "F01", "P1", "A01", 1m, "L1",
+                "", "", "", "", "", "", "", "", "", "", "", "U1", "", 0m, "", "", "", "", "", "", ""));
+            Assert.StartsWith("exp_", svc.AUtil_OL_DevGuiasFor_DelLin(451263, S, Db, "sa", "sa", S, "sa", "sa", "U1", "ID1"));
+            Assert.StartsWith("exp_", svc.AUtil_OL_DevGuiasFor_DelDoc(451263, S, Db, "sa", "sa", S, "sa", "sa", "U1", "F01", "DVF"));
+            Assert.StartsWith("exp_", svc.AUtil_ConfTransfArm_FechaProcesso("142536", S, Db, "sa", "sa", S, "sa", "sa", "U1", "G1", "A01", "gate.db3", new byte[] { 1 }));
+            NothingChanged();
+        }
+
+        [Fact]
+        public void A_wrong_pass_phrase_is_refused_before_anything_is_read_or_written()
+        {
+            string S = sql.Server;
+            Assert.Equal("exp_invalid", svc.AUtil_ConfDocCli_RegistaLinha("1", S, Db, "sa", "sa", "U1", "PF", "1", "2026", "A01", "L1", "P1", 1m,
+                "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", 0m));
+            Assert.Equal("exp_invalid", svc.AUtil_ConfDocCli_EliminaLinha("1", S, Db, "sa", "sa", "U1", "PF", "1", "2026", "ID1"));
+            Assert.Equal("exp_invalid", svc.AUtil_ConfDocCli_SetZonaSep("1", S, Db, "sa", "sa", "PF", "1", "2026", "Z1"));
+            // FechaProcesso's pass-phrase is the literal written in its code, not its siblings' 142536.
+            Assert.Equal("exp_invalid", svc.AUtil_ConfDocCli_FechaProcesso("142536", S, Db, "sa", "sa", "U1", "PF", "1", "2026", "F"));
+            Assert.Equal("exp_Aplicação não suportada", svc.AUtil_ConfTransfArm_FechaProcesso("1", S, Db, "sa", "sa", S, "sa", "sa", "U1", "G1", "A01", "gate.db3", new byte[] { 1 }));
+            // These three answer as if they had succeeded.
+            Assert.Equal("", svc.AUtil_OL_RecolhaDevGuiasFor_Ins_GravaLinha(1, S, Db, "sa", "sa", S, "sa", "sa", "", "DVF", "F01", "P1", "A01", 1m, "L1",
+                "", "", "", "", "", "", "", "", "", "", "", "U1", "", 0m, "", "", "", "", "", "", ""));
+            Assert.Equal("", svc.AUtil_OL_DevGuiasFor_DelLin(1, S, Db, "sa", "sa", S, "sa", "sa", "U1", "ID1"));
+            Assert.Equal("", svc.AUtil_OL_DevGuiasFor_DelDoc(1, S, Db, "sa", "sa", S, "sa", "sa", "U1", "F01", "DVF"));
+            Assert.Equal("exp_Aplicação não suportada", svc.AUtil_SincronizaDadosPro(1, S, Db, "sa", "sa", "2026-01-01 00:00:00", "A01", "D1"));
+            Assert.Equal("exp_Aplicação não suportada", svc.AUTIL_GravaEvento(1, S, Db, "sa", "sa", "U1", 0, "a", "", "", "", "", "", "", "", "", "", "", "N", "N", "", "", 0m, false));
+            Assert.Equal("exp_Aplicação não suportada", svc.AUTIL_DeleteEvento(1, S, Db, "sa", "sa", "U1", 1));
+            NothingChanged();
         }
     }
 }

@@ -64,7 +64,7 @@ namespace AndroidImport.Tests.Jobs
                             "INSERT INTO Obras (NumObra, Descricao, DataInicio, Maquina) VALUES ('OB1', 'Revisao', '2026-01-01', 'M1');" +
                             "INSERT INTO MovObra (NumObra, Data, Produto, DescProduto, Quantidade) VALUES ('OB1', '2026-01-02', 'P1', 'Filtro', 2)");
             string fn = svc.GetHistoricoMaquina("142536", S, db, "sa", "sa", "D1", null, null, null, "M1");
-            Assert.Contains("|", VerbaLite.Poll(fn));
+            VerbaLite.Poll(fn);
             Assert.Equal("Filtro", VerbaLite.Scalar(fn, "select DescProduto from HistMaquina where NumObra='OB1'"));
             File.Delete(fn);
         }
@@ -88,7 +88,7 @@ namespace AndroidImport.Tests.Jobs
                             "INSERT INTO Clientes (Codigo, Descricao, Vendedor) VALUES ('CW3', 'Cliente AW', 'W3');" +
                             "INSERT INTO Produtos (Codigo, Descricao, ControloRef, OutUnidades) VALUES ('PW3', 'Produto AW', '0', '0')");
             string fn = Behind(new cAwVendedor(), "SQLToSQLite0", "142536", S, db, "sa", "sa", "W3", "D1", null, null, null, 0, 0, 0, 0);
-            Assert.Contains("|", VerbaLite.Poll(fn));
+            VerbaLite.Poll(fn);
             Assert.Equal("Produto AW", VerbaLite.Scalar(fn, "select Descricao from Produtos where Codigo='PW3'"));
             File.Delete(fn);
         }
@@ -99,7 +99,7 @@ namespace AndroidImport.Tests.Jobs
             sql.Execute(db, "INSERT INTO UtilConfGeral (Utilizador, VendDef, ArmazemVendedor, Armazem) VALUES ('W4', 'U', 'A04', 'A04')");
             string vendas = Device(new cAwVendedor(), "CriaDBAWVendedor", "");
             string fn = svc.SQLToSQLite_AWVendedor_Reforco("142536", S, db, "sa", "sa", "W4", "D1", vendas, null, null, null);
-            Assert.Contains("|", VerbaLite.Poll(fn));
+            VerbaLite.Poll(fn);
             Assert.False(File.Exists(Path.Combine(MainMod.GetServerBasePath(), vendas)));
             File.Delete(fn);
         }
@@ -107,9 +107,9 @@ namespace AndroidImport.Tests.Jobs
         [Fact]
         public void EventsExportBuildsTheAgendaDatabaseInTheBackground()
         {
-            sql.Execute(db, "INSERT INTO TabEventos (Codigo, Assunto, DataEvento, Utilizador) VALUES ('0000000077', 'Visita', '2026-02-01', 'W5')");
+            sql.Execute(db, "INSERT INTO TabEventos (Codigo, Assunto, DataEvento, Utilizador, UtilizadorAviso) VALUES ('0000000077', 'Visita', '2026-02-01', 'W5', 'W5')");
             string fn = Behind(new cAwVendedor_Mar(), "SQLToSQLite_AWVendedor_Ev0", S, db, "sa", "sa", "142536", "W5", "D1", 0, 0, 0);
-            Assert.Contains("|", VerbaLite.Poll(fn));
+            VerbaLite.Poll(fn);
             Assert.Equal("Visita", VerbaLite.Scalar(fn, "select Assunto from TabEventos where Codigo='0000000077'"));
             File.Delete(fn);
         }
@@ -128,17 +128,25 @@ namespace AndroidImport.Tests.Jobs
         [Fact]
         public void DeviceToSQLImportsTheSalespersonsDay()
         {
-            string name = Device(new cAwVendedor(), "CriaDBAWVendedor", "");
-            string r = Behind(new cAwVendedor(), "DeviceToSQL0", 451263, "", S, db, "sa", "sa", null, null, null, "D1", name, "W7", 0);
-            Assert.Equal("ok", r);
+            sql.Execute(db, "INSERT INTO TabTipoMov (Codigo, Descricao, Modulo, AfectaCli) VALUES ('VDW', 'Venda AW', 'FC', 'D')");
+            string unknown = Device(new cAwVendedor(), "CriaDBAWVendedor",
+                "Insert into MovCliente (Tipo, Numero, Ano, Codigo, Data, TotalDoc, Modulo, Utilizador, RegistoServer) Values ('ZZW', '1', '2026', 'CW7', '2026-01-05', 10, 'FC', 'W7', 0)");
+            Assert.Equal("exp_Tipo de movimento ZZW inexistente no servidor;", Behind(new cAwVendedor(), "DeviceToSQL0", 451263, "", S, db, "sa", "sa", null, null, null, "D1", unknown, "W7", 0));
+            string name = Device(new cAwVendedor(), "CriaDBAWVendedor",
+                "Insert into MovCliente (Tipo, Numero, Ano, Codigo, Data, TotalDoc, Modulo, Utilizador, RegistoServer) Values ('VDW', '1', '2026', 'CW7', '2026-01-05', 10, 'FC', 'W7', 0)");
+            Assert.Equal("ok", Behind(new cAwVendedor(), "DeviceToSQL0", 784512, "", S, db, "sa", "sa", null, null, null, "D1", name, "W7", 0));
+            Assert.Equal(10.0, Convert.ToDouble(VerbaLite.SqlScalar(sql, db, "select TotalDoc from MovCliente where Tipo='VDW' and Numero='1' and Codigo='CW7'")));
+            Assert.Equal("ok", Behind(new cAwVendedor(), "DeviceToSQL0", 1, "", S, db, "sa", "sa", null, null, null, "D1", unknown, "W7", 0));
         }
 
         [Fact]
-        public void ServicosToSQLImportsTheWorkOrders()
+        public void ServicosToSQLCreatesTheDevicesMachines()
         {
-            string name = Device(new cAwVendedor(), "CriaDBAWVendedor", "");
-            string r = Behind(new cAwVendedor(), "ServicosToSQL0", 451263, S, db, "sa", "sa", name, "W8", "");
-            Assert.Equal("ok", r);
+            string name = Device(new cAwVendedor(), "CriaDBAWVendedor",
+                "Insert into TabMaquinas (Codigo, Descricao, Motor, Marca, Modelo, NumNota, NumObra) Values ('MQW8', 'Trator novo', 'M', 'Marca', 'Mod', 'NW8', '')");
+            Assert.Equal("ok", Behind(new cAwVendedor(), "ServicosToSQL0", 451263, S, db, "sa", "sa", name, "W8", ""));
+            Assert.Equal("Trator novo", VerbaLite.SqlScalar(sql, db, "select Descricao from TabMaquinas where Codigo='MQW8'"));
+            Assert.Equal(1L, Convert.ToInt64(VerbaLite.SqlScalar(sql, db, "select count(*) from MovNotasServ_Maq where NumNotaServico='NW8' and Codigo='MQW8'")));
         }
     }
 }

@@ -119,12 +119,12 @@ namespace AndroidImport.Tests.Jobs
             public readonly SqlConnection Conn;
             readonly string table;
 
-            public Posto(SqlServerFixture fx, string posto, string extra = "")
+            public Posto(SqlServerFixture fx, string posto)
             {
                 table = "[##WEP" + posto + "]";
                 Conn = new SqlConnection(fx.ConnectionString("tempdb"));
                 Conn.Open();
-                new SqlCommand("create table " + table + " (QRCode varchar(1700)" + extra + ")", Conn).ExecuteNonQuery();
+                new SqlCommand("create table " + table + " (QRCode varchar(1700))", Conn).ExecuteNonQuery();
             }
 
             public void Dispose()
@@ -185,6 +185,21 @@ namespace AndroidImport.Tests.Jobs
             Assert.Equal(2, t.Rows.Count);
             Assert.Equal("FS A/1", t.Rows[0]["IDDoc"]);
             Assert.Equal(0, Convert.ToInt32(t.Rows[1]["Integrou"]));
+        }
+
+        // ---------------------------------------------------------------- rules and error paths
+
+        [Fact]
+        public void IntegraRecolhasOffline_QRecPoc_SkipsRowsAlreadyIntegrated()
+        {
+            // A file sent again: its rows already integrated are skipped, the new one goes in.
+            Sql("CREATE UNIQUE INDEX UQ_RecolhaQR ON RecolhaQR (NIFEmpresa, IDDoc)");
+            const string table = "create table RecolhaQR (NumRegisto integer, NIFEmpresa text, QRCode text, NifEmitente text, NifAdquirente text, PaisAdquirente text, TipoDoc text, IDDoc text, DataDoc text);";
+            DeviceFile("dup1.db3", table + "insert into RecolhaQR values (1, '600', 'Q1', '', '', 'PT', 'FT', 'FT 1', '2026-12-01');");
+            DeviceFile("dup2.db3", table + "insert into RecolhaQR values (1, '600', 'Q1', '', '', 'PT', 'FT', 'FT 1', '2026-12-01'); insert into RecolhaQR values (2, '600', 'Q2', '', '', 'PT', 'FT', 'FT 2', '2026-12-02');");
+            Assert.Equal("", new Svc().IntegraRecolhasOffline_QRecPoc("dup1.db3", S, U, P));
+            Assert.Equal("", new Svc().IntegraRecolhasOffline_QRecPoc("dup2.db3", S, U, P));
+            Assert.Equal(2, Convert.ToInt32(Scalar("select count(*) from RecolhaQR where NIFEmpresa='600'")));
         }
     }
 
@@ -302,6 +317,21 @@ namespace AndroidImport.Tests.Jobs
             Assert.Equal("DEV2", Scalar("select LastEquipamento from MovOcorrencias where NumProcesso='EL-1'"));
             Assert.Equal("0", new Svc().AluSer_CheckPedidoEliminado("451263", S, db, U, P, n, "T7"));
             Assert.Equal("", Scalar("select LastEquipamento from MovOcorrencias where NumProcesso='EL-1'"));
+        }
+
+        // ---------------------------------------------------------------- rules and error paths
+
+        [Fact]
+        public void AluSer_SetDatasPedido_RefusesAnEmptyDateOrTimeAndAnUnknownStep()
+        {
+            Pedido("DE-1", "T8", "2026-12-01");
+            string n = NumRegisto("DE-1").ToString();
+            var svc = new Svc();
+            Assert.Equal("exp_EmptyDate", svc.AluSer_SetDatasPedido("451263", S, db, U, P, "saidatecpolo", n, "", "10:00", "I1"));
+            Assert.Equal("exp_EmptyTime", svc.AluSer_SetDatasPedido("451263", S, db, U, P, "saidatecpolo", n, "2026-12-13", "", "I1"));
+            Assert.StartsWith("exp_", svc.AluSer_SetDatasPedido("451263", S, db, U, P, "lunch", n, "2026-12-13", "10:00", "I1"));
+            Assert.Equal("D:2026-12-13H:08:15", svc.AluSer_SetDatasPedido("451263", S, db, U, P, "ChegadaTecCli", n, "2026-12-13", "08:15", "I2"));
+            Assert.Equal("||2026-12-13|08:15|I2", Scalar("select IsNull(DataSaidaTecPolo,'') + '|' + IsNull(HoraSaidaTecPolo,'') + '|' + DataChegadaTecCli + '|' + HoraChegadaTecCli + '|' + Intervencao from MovOcorrencias where NumProcesso='DE-1'"));
         }
     }
 
@@ -548,6 +578,27 @@ namespace AndroidImport.Tests.Jobs
             Sql($"INSERT INTO elsifcomnet_config (Servidor, Login, Password) VALUES ('{S}', '{U}', '{MainMod.EncryptData(P, MainMod.P)}')");
             Assert.Equal(3, new Svc().TemRecibosPorProcessar(S, U, P, db, "R1", "ECN-R1", "ECN-F"));
         }
+
+        // ---------------------------------------------------------------- rules and error paths
+
+        [Fact]
+        public void TheSellerLockRefusesASecondTransferAndIsFreedAfterAFailedJobStart()
+        {
+            using (var held = new SqlConnection(fx.ConnectionString(db)))
+            {
+                held.Open();
+                Assert.True(MainMod.LockVendedor(held, db, "L1", false));
+                Assert.Equal("exp_Este Vendedor está a utilizar o serviço de transferência.\r\nNão pode Importar", new Svc().SQLToDeviceInv("", "L1", "", S, db, U, P));
+                MainMod.LockVendedor(held, db, "L1", true);
+            }
+            // No export job for the seller: SQL Agent's answer comes back and the lock is released.
+            string r = new Svc().SQLToDeviceInv("", "L1", "", S, db, U, P);
+            Assert.StartsWith("exp_Ocorreu um erro!", r);
+            Assert.Contains("does not exist", r);
+            ExportJob("L1");
+            Inventario("L1");
+            Assert.Equal("Item L1", Lite64(new Svc().SQLToDeviceInv("", "L1", "", S, db, U, P), "select ProdutoDescricao from ProdutosInventario").Rows[0][0]);
+        }
     }
 
     /// <summary>
@@ -611,6 +662,123 @@ namespace AndroidImport.Tests.Jobs
             DataTable t = Lite64(r, "select Codigo, Descricao from Clientes");
             Assert.Single(t.Rows);
             Assert.Equal("Shop", t.Rows[0]["Descricao"]);
+        }
+    }
+
+    // ==================================================================== AV - VENDEDORES (cAVVendedor)
+
+    /// <summary>
+    /// Van sellers of the Verba app. The exports and the import sit behind the Verba licence (CVerbaLic), which
+    /// refuses here: their tests are in LicenceGateTests.
+    /// </summary>
+    [Collection("Settings file")]
+    public class AVVendedorTests : FirstRegionsBase, IClassFixture<SqlServerFixture>
+    {
+        public AVVendedorTests(SqlServerFixture fx) : base(fx, "avvendedor") { }
+
+        [Fact]
+        public void AVVendedor_PodeImportar_AcceptsTheSellersLastDeviceOrAFirstOne()
+        {
+            Sql("INSERT INTO TabVendedor (Codigo, Descricao) VALUES ('A1', 'Ana'), ('A2', 'Rui'); " +
+                "INSERT INTO ConfiguraExportVendedores (Vendedor, ChaveEquipamento) VALUES ('A1', 'DEV-1'), ('A2', '')");
+            Assert.Equal("0", new Svc().AVVendedor_PodeImportar(S, db, U, P, "A1", "DEV-1"));
+            Assert.Equal("0", new Svc().AVVendedor_PodeImportar(S, db, U, P, "A2", "DEV-9"));
+        }
+
+        [Fact]
+        public void AVVendedor_PodeImportar_RefusesUnknownOrUnconfiguredSellersAndAnotherDevice()
+        {
+            Sql("INSERT INTO TabVendedor (Codigo, Descricao) VALUES ('B1', 'Eva'), ('B2', 'Sem config'); " +
+                "INSERT INTO ConfiguraExportVendedores (Vendedor, ChaveEquipamento) VALUES ('B1', 'DEV-1')");
+            Assert.StartsWith("ex1_", new Svc().AVVendedor_PodeImportar(S, db, U, P, "B1", "DEV-2"));
+            Assert.StartsWith("ex0_O vendedor configurado", new Svc().AVVendedor_PodeImportar(S, db, U, P, "ZZ", "DEV-1"));
+            Assert.Equal("ex0_O vendedor (B2) não está configurado na empresa para utilização deste aplicativo ! ", new Svc().AVVendedor_PodeImportar(S, db, U, P, "B2", "DEV-1"));
+        }
+    }
+
+    // ==================================================================== licence and pass-phrase gates
+
+    /// <summary>
+    /// The licence gates of the six regions: the licence is read (EuroUpdates..Licenca for FenraTroLic, the
+    /// company's own Licenca table for CVerbaLic) and refused, since nothing here can decode it. Each gated job
+    /// answers its error the way its caller expects (a returned "exp_" text, or the error the device's CheckFile_New
+    /// poll hands over) and writes nothing.
+    /// </summary>
+    [Collection("Settings file")]
+    public class LicenceGateTests : FirstRegionsBase, IClassFixture<SqlServerFixture>
+    {
+        public LicenceGateTests(SqlServerFixture fx) : base(fx, "gates")
+        {
+            lock (made)
+                if (made.Add(fx.Server))
+                {
+                    const string lic = "CREATE TABLE Licenca (Licenca text); INSERT INTO Licenca (Licenca) VALUES ('<Licenca><id>1</id><ver>3</ver><data>AAAA</data></Licenca>')";
+                    fx.Execute("master", "CREATE DATABASE EuroUpdates");
+                    fx.Execute("EuroUpdates", lic);
+                    Sql(lic);
+                }
+        }
+
+        static readonly System.Collections.Generic.HashSet<string> made = new System.Collections.Generic.HashSet<string>();
+
+        private string Device(string name) => DeviceFile(name, "create table MovLeituras (NumRegisto integer, Identificador text, Cliente text, Data text, Leitura real); " +
+            "insert into MovLeituras values (1, 'CNT1', 'C1', '2026-12-01', 10); create table produtosinventario (produto text, quantidade real)");
+
+        [Fact]
+        public void LicenceRefusedJobsAnswerTheirErrorAndWriteNothing()
+        {
+            var svc = new Svc();
+            // ALUGUER SERVICOS (ALU123): the export's worker files the error for the device's poll.
+            string alu = svc.AluSer_PrepareDB("451263", S, db, U, P, "T1", null, null, null);
+            Assert.StartsWith("exp_", WaitExport(alu));
+            Assert.False(File.Exists(alu));
+            Assert.StartsWith("exp_", svc.AluSer_CheckPedidos("451263", S, db, U, P, "T1", "DEV", S, U, P));
+
+            // AGLeitura (GEI123)
+            Assert.StartsWith("exp_", svc.SQLToSQLite_AGLeitura("<SERVICE_ACCESS_CODE>", S, db, U, P, S, U, P, 7, "U1"));
+            string ag = Device("ag.db3");
+            Assert.StartsWith("exp_", svc.DeviceTOSQL_AGLeitura("", S, db, U, P, "ag.db3", File.ReadAllBytes(ag), "U1", S, U, P));
+            Assert.Equal(0, Convert.ToInt32(Scalar("select count(*) from MovLeiturasREC")));
+
+            // TORDAREX VENDEDORES (WEC543 / ENC123): imports refused before the file is read or deleted.
+            string inv = Device("inv.db3");
+            Assert.StartsWith("exp_", svc.WEncoMovelInv_DeviceToSQL(451263, "V1", S, db, U, P, "inv.db3", S, U, P));
+            Assert.StartsWith("exp_", svc.DeviceToSQLInv(451263, "V1", S, db, U, P, "inv2.db3", File.ReadAllBytes(inv), S, U, P));
+            Assert.StartsWith("exp_", svc.WEncoMovel_DeviceToSQL(451263, "V1", S, db, U, P, 30, "inv.db3", S, U, P, ""));
+            Assert.StartsWith("exp_", svc.DeviceToSQL(784512, "V1", S, db, U, P, 30, "inv2.db3", File.ReadAllBytes(inv), S, U, P));
+            Assert.True(File.Exists(inv));
+            Assert.False(File.Exists(Path.Combine(basePath, "inv2.db3")));
+            Assert.Equal(0, Convert.ToInt32(Scalar("select count(*) from PDA_ProdutosInventarioRecolha")));
+            // The seller export reads the licence before it locks the seller or starts the job.
+            string wec = svc.SQLToSQLite_WEncoMovel("142536", "V1", "", S, db, U, P, "DEV", S, U, P, "1", "14");
+            Assert.StartsWith("exp_", WaitExport(wec));
+
+            // AV - VENDEDORES (Verba licence)
+            string av = svc.SQLToSQLite_AVVendedor("142536", S, db, U, P, "A1", "DEV", 0, 0, 0, "1", "14");
+            Assert.StartsWith("exp_", WaitExport(av));
+            Assert.False(File.Exists(av));
+            string reforco = svc.SQLToSQLite_AVVendedor_Reforco("142536", S, db, U, P, "A1", "DEV", "ag.db3");
+            Assert.StartsWith("exp_", WaitExport(reforco));
+            Assert.StartsWith("exp_", svc.AVVendedor_DeviceToSQL(451263, "", S, db, U, P, "ag.db3", "A1", "DEV"));
+            Assert.True(File.Exists(ag));
+        }
+
+        [Fact]
+        public void WrongPassPhrasesAndEscapingNamesAreRefusedBeforeAnyWork()
+        {
+            var svc = new Svc();
+            Assert.Equal("exp_invalid", svc.SQLToSQLite_AVVendedor("451263", S, db, U, P, "A1", "DEV", 0, 0, 0, "", ""));
+            Assert.Equal("exp_invalid", svc.SQLToSQLite_AVVendedor_Reforco("1", S, db, U, P, "A1", "DEV", "x.db3"));
+            Assert.Equal("exp_Não Autorizado", svc.AVVendedor_DeviceToSQL(0, "", S, db, U, P, "x.db3", "A1", "DEV"));
+            Assert.Equal("exp_Aplicação não suportada", svc.AluSer_PrepareDB("142536", S, db, U, P, "T1", null, null, null));
+            Assert.Equal("exp_invalid", svc.SQLToSQLite_AGLeitura("142536", S, db, U, P, S, U, P, 7, "U1"));
+            Assert.Equal("exp_invalid", svc.SQLToSQLite_WEncoMovel("451263", "V1", "", S, db, U, P, "", S, U, P, "", ""));
+            Assert.Equal("exp_invalid", svc.SQLToSQLite_WEncoMovelInv("", "V1", "", S, db, U, P));
+            Assert.Equal("exp_invalid", svc.SQLToSQLite_WEncoMovelImg("", "V1", "", S, db, U, P));
+            string outside = "..\\" + Path.GetFileName(basePath) + "_out.db3";
+            Assert.StartsWith("exp_Nome de ficheiro inválido", svc.SQLToSQLite_AVVendedor_Reforco("142536", S, db, U, P, "A1", "DEV", outside));
+            Assert.StartsWith("exp_", svc.IntegraRecolhasOffline_QRecPoc(outside, S, U, P));
+            Assert.Empty(Directory.GetFiles(basePath));
         }
     }
 }

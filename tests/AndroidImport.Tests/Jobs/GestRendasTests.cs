@@ -11,7 +11,7 @@ namespace AndroidImport.Tests.Jobs
     public sealed class GestRendasServer : IDisposable
     {
         public const string Db = "TR_GestRendas";
-        public readonly Support.SqlServerFixture Sql = TordaRexServer.NewSqlServer();
+        public readonly Support.SqlServerFixture Sql = new Support.SqlServerFixture();
 
         public GestRendasServer()
         {

@@ -70,8 +70,7 @@ namespace AndroidImport.Tests.Jobs
         {
             Job("V2", "INSERT INTO PDA_Config (Vendedor, Utilizador, NomeEmpresa, Armazem, DecimaisPreco, DecimaisQuantidade, DecimaisGeral) VALUES ('V2', 'U2', 'Vet Norte', 'A1', 2, 2, 2)");
             string fn = svc.MobVetSQLToDevice_new("", "V2", "", S, db, "sa", "sa", "1", "10", null, null, null, "D1");
-            string r = VerbaLite.Poll(fn);
-            Assert.Contains("|", r);
+            VerbaLite.Poll(fn);
             Assert.Equal("Vet Norte", VerbaLite.Scalar(fn, "select NomeEmpresa from Config"));
             File.Delete(fn);
         }

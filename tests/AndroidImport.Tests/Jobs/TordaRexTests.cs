@@ -17,26 +17,10 @@ namespace AndroidImport.Tests.Jobs
     public sealed class TordaRexServer : IDisposable
     {
         public const string Erp = "TR_ERP";
-        public readonly SqlServerFixture Sql;
-
-        /// <summary>
-        /// The SQL Server stand-in, started once System.Data.SQLite finds its native library: xunit shadow-copies the
-        /// assemblies, and Mono looks for SQLite.Interop.dll beside the copy, so it is put there too.
-        /// </summary>
-        public static SqlServerFixture NewSqlServer()
-        {
-            string copy = Path.GetDirectoryName(typeof(System.Data.SQLite.SQLiteConnection).Assembly.Location);
-            string native = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SQLite.Interop.dll");
-            if (File.Exists(native) && !File.Exists(Path.Combine(copy, "SQLite.Interop.dll")))
-            {
-                try { File.Copy(native, Path.Combine(copy, "SQLite.Interop.dll")); } catch (IOException) { }
-            }
-            return new SqlServerFixture();
-        }
+        public readonly SqlServerFixture Sql = new SqlServerFixture();
 
         public TordaRexServer()
         {
-            Sql = NewSqlServer();
             Sql.CreateDatabase(Erp);
             // The licence as the licence server keeps it: the encrypted document that only the maker's component opens.
             const string licence = "CREATE TABLE Licenca (NumRegisto int IDENTITY(1,1) NOT NULL, Licenca text NULL, PropoeActLic int NULL, LastCheckUpdate datetime NULL) "
@@ -93,9 +77,9 @@ namespace AndroidImport.Tests.Jobs
                 ModTordaRexLic.m_SQLServer = Server; // the licence server WELIC_Init relies on
                 ModTordaRexLic.m_SQLLogin = "sa";
                 ModTordaRexLic.m_SQLPassword = "sa";
-                Assert.True(svc.WELIC_Init(Server, TordaRexServer.Erp, "sa", "sa", 1, "", "TR-G1") <= 0);
-                Assert.True(svc.WELIC_Init_App("app.exe", "GES123", Server, "sa", "sa", Server, "sa", "sa", 1, "", "TR-G2") <= 0);
-                Assert.True(svc.VLIC_Init(Server, TordaRexServer.Erp, "sa", "sa", 1, "", "TR-G3") <= 0);
+                Assert.Equal(0, svc.WELIC_Init(Server, TordaRexServer.Erp, "sa", "sa", 1, "", "TR-G1"));
+                Assert.Equal(0, svc.WELIC_Init_App("app.exe", "GES123", Server, "sa", "sa", Server, "sa", "sa", 1, "", "TR-G2"));
+                Assert.Equal(0, svc.VLIC_Init(Server, TordaRexServer.Erp, "sa", "sa", 1, "", "TR-G3"));
                 Assert.DoesNotContain(MainMod.m_listaLics, x => x.id.StartsWith("TR-G"));
                 Assert.DoesNotContain(MainMod.m_listaLics_Verba, x => x.id.StartsWith("TR-G"));
 

@@ -52,6 +52,7 @@ namespace AndroidImport.Tests.Jobs
             DateTime end = DateTime.Now.AddSeconds(60);
             string r;
             while ((r = svc.CheckFile_New(0, fullname)) == "0" && DateTime.Now < end) System.Threading.Thread.Sleep(200);
+            Assert.True(r.Contains("|"), r);
             return r;
         }
 
@@ -232,11 +233,12 @@ namespace AndroidImport.Tests.Jobs
         {
             Assert.Equal("", svc.VAUtil_OL_Composicao2Srv(1, S, db, "sa", "sa", "k.db3", new byte[0], "KC", "V1", "FAC", "CKC", 1, "A1", 0));
             Assert.Equal("exp_Nome de ficheiro inválido!", svc.VAUtil_OL_Composicao2Srv(451263, S, db, "sa", "sa", "../k.db3", new byte[0], "KC", "V1", "FAC", "CKC", 1, "A1", 0));
-            sql.Execute(db, "INSERT INTO Produtos (Codigo, Descricao, IvaTabVenda, UnidadeVenda) VALUES ('KCP', 'Componente', 'N', 'UN')");
-            byte[] dev = VerbaLite.Device("Create Table Composicao (NumRegisto integer primary key autoincrement, ProdutoComp text, Quantidade real, PrecoValor real, Armazem text, Observa text);" +
-                "Insert into Composicao (ProdutoComp, Quantidade, PrecoValor, Armazem, Observa) Values ('KCP', 2, 1.5, '', '')");
+            sql.Execute(db, "INSERT INTO Produtos (Codigo, Descricao, IvaTabVenda, UnidadeVenda) VALUES ('KCP', 'Componente', 'N', 'UN');" +
+                            "INSERT INTO TabTipoMov (Codigo, Descricao, AfectaStk, AfectaCli, Modulo) VALUES ('FKC', 'Factura kit', 'S-', 'D', 'FC')");
+            byte[] dev = VerbaLite.Device("Create Table Composicao (NumRegisto integer primary key autoincrement, NumRegistoMP integer, Codigo text, Descricao text, Quantidade real, Preco real, Localizacao text, Existencia real);" +
+                "Insert into Composicao (NumRegistoMP, Codigo, Descricao, Quantidade, Preco, Localizacao, Existencia) Values (1, 'KCP', 'Componente', 6, 1.5, 'L1', 0)");
             string name = "verba_" + Guid.NewGuid().ToString("N").Substring(0, 10) + ".db3";
-            string r = svc.VAUtil_OL_Composicao2Srv(451263, S, db, "sa", "sa", name, dev, "KC", "V1", "FAC", "CKC", 3, "A1", 0);
+            string r = svc.VAUtil_OL_Composicao2Srv(451263, S, db, "sa", "sa", name, dev, "KC", "V1", "FKC", "CKC", 3, "A01", 0);
             Assert.StartsWith("exp_Could not find stored procedure 'MeteNoMovPro'.", r);
             Assert.True(File.Exists(Path.Combine(MainMod.GetServerBasePath(), name)));
             Assert.Equal(0L, Convert.ToInt64(VerbaLite.SqlScalar(sql, db, "select count(*) from MovProduto where Terceiro='CKC'")));
@@ -390,6 +392,18 @@ namespace AndroidImport.Tests.Jobs
         }
 
         [Fact]
+        public void UploadNamesThatLeaveTheBaseFolderAreRefused()
+        {
+            byte[] dev = VerbaLite.Device("Create Table DocCli (NumRegisto integer primary key autoincrement, Identifica text)");
+            string outside = "../verba_out_" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".db3";
+            Assert.Equal("exp_Nome de ficheiro inválido", VerbaLite.Behind("VAUtil_RecolhasDocCli0", "2026-01-01", "", S, db, "sa", "sa", outside, dev));
+            Assert.Equal("exp_Nome de ficheiro inválido", VerbaLite.Behind("VAUtil_RecolhasDocFor0", "2026-01-01", "", S, db, "sa", "sa", outside, dev));
+            Assert.Equal("exp_Nome de ficheiro inválido: " + outside, VerbaLite.Behind("VAUtil_RecolhasInventario0", "U1", "V1", "", S, db, "sa", "sa", outside, dev));
+            Assert.Equal("exp_Nome de ficheiro inválido: " + outside, VerbaLite.Behind("VAUtil_Transferencias0", "2026-01-01", "U1", "", S, db, "sa", "sa", outside, dev));
+            Assert.False(File.Exists(Path.Combine(MainMod.GetServerBasePath(), outside)));
+        }
+
+        [Fact]
         public void TempTransfCreatesTheEmptyTransferDatabase()
         {
             Assert.Equal("exp_invalid", svc.SQLToSQLite_VAUtilTempTransf("1", S, db, "sa", "sa"));
@@ -422,8 +436,7 @@ namespace AndroidImport.Tests.Jobs
                             "INSERT INTO Clientes (Codigo, Descricao, Situacao) VALUES ('COF', 'Cliente off', 'O')");
             Assert.Equal("exp_invalid", svc.SQLToSQLite_VAUtil("0", S, db, "sa", "sa", 1, 1, 1, 1, 1, 1, 0, "", 0, "1", "10", null, null, null, "V1", "D1"));
             string fn = svc.SQLToSQLite_VAUtil("142536", S, db, "sa", "sa", 1, 1, 1, 1, 1, 1, 0, "", 0, "1", "10", null, null, null, "V1", "D1");
-            string r = VerbaLite.Poll(fn);
-            Assert.Contains("|", r);
+            VerbaLite.Poll(fn);
             Assert.Equal("Offline", VerbaLite.Scalar(fn, "select Descricao from Produtos where Codigo='POF'"));
             Assert.Equal("Cliente off", VerbaLite.Scalar(fn, "select Descricao from Clientes where Codigo='COF'"));
             File.Delete(fn);

@@ -24,13 +24,13 @@ namespace AndroidImport.Tests.Jobs
         }
 
         /// <summary>An open line of the user's document; returns its NumRegisto.</summary>
-        private int Linha(string util, string cod, decimal q, decimal preco, string tab = "23", string cliente = "C1", string extra = "")
+        private int Linha(string util, string cod, decimal q, decimal preco, string tab = "23", string cliente = "C1", string extra = "", string tipo = "FAC")
         {
             decimal taxa = tab == "23" ? 23 : 0, il = q * preco, iva = Math.Round(il * taxa / 100, 2);
             string id = Guid.NewGuid().ToString("N");
             Util(util);
             Sql(FormattableString.Invariant($"INSERT INTO MovProduto (Codigo, Descricao, Tipo, Numero, Ano, Data, Terceiro, CliFor, Utilizador, Fechado, Armazem, QuantNormal, Preco, PrecoAplicado, ") +
-                FormattableString.Invariant($"IvaTabela, IvaTaxa, ValorIliq, TotalDesconto, ValorIva, SelecFecha, Identifica, AfectaCli, AfectaStk, Vendedor) VALUES ('{cod}', 'Linha {cod}', 'FAC', '', '2026', '2026-03-01', ") +
+                FormattableString.Invariant($"IvaTabela, IvaTaxa, ValorIliq, TotalDesconto, ValorIva, SelecFecha, Identifica, AfectaCli, AfectaStk, Vendedor) VALUES ('{cod}', 'Linha {cod}', '{tipo}', '', '2026', '2026-03-01', ") +
                 FormattableString.Invariant($"'{cliente}', 'C', '{util}', 'N', 'A01', {q}, {preco}, {preco}, '{tab}', {taxa}, {il}, 0, {iva}, 1, '{id}', 'D+', 'S-', 'V1')"));
             if (extra.Length > 0) Sql("UPDATE MovProduto SET " + extra + " WHERE Identifica='" + id + "'");
             return Convert.ToInt32(Scalar("Select NumRegisto from MovProduto Where Identifica='" + id + "'"));
@@ -187,7 +187,8 @@ namespace AndroidImport.Tests.Jobs
         [Fact]
         public void FaturaCli1_PedeAutorizacaoLimiteCredito_RegistersTheRequest()
         {
-            string r = Job("WeFatLine_FaturaCli1_PedeAutorizacaoLimiteCredito", ("utilizador", "b7"), ("tipo", "FAC"), ("cliente", "C1"), ("mensagem", "limite"));
+            Sql("INSERT INTO TabTipoMov (Codigo, Descricao, Modulo, TipoMovClassifica, Autorizacao) VALUES ('FAU', 'Fatura autorizada', 'FC', 'FT', '1')");
+            string r = Job("WeFatLine_FaturaCli1_PedeAutorizacaoLimiteCredito", ("utilizador", "b7"), ("tipo", "FAU"), ("cliente", "C1"), ("mensagem", "limite"));
             Assert.False(r.StartsWith("exp_"), r);
             Assert.Equal(1, Convert.ToInt32(Scalar("Select Count(*) from AutorizaMov Where Terceiro='C1' and Estado='P'")));
         }
@@ -250,6 +251,34 @@ namespace AndroidImport.Tests.Jobs
         {
             Has(Job("WeFatLine_eInvoice_Ini", ("utilizador", "01"), ("tipo", "FAC"), ("numero", "00000005"), ("data", "2026-03-01"), ("cliente", "C1")),
                 "\"txtObsFixaFAC_Enabled\":1", "\"txtObsFixaNC_Enabled\":0", "\"TipoMovClassifica\":\"FT\"", "\"txtRef_Fatura_Text\":\"FAC 00000005/2026\"");
+        }
+
+        // Behind the licence check. The line is posted by the business class through the ERP procedure
+        // MeteNoMovPro (its body is not in this repository: 2812): the answer is that error and no line stays.
+        [Fact]
+        public void FaturaCli1_Ins_GravaLinha_PostsTheLine()
+        {
+            Util("c3");
+            string r = Behind("WeFatLine_FaturaCli1_Ins_GravaLinha", ("utilizador", "c3"), ("tipomov", "FAC"), ("cliente", "C1"), ("produto", "P1"), ("armazem", "A01"),
+                ("quantidade", 2m), ("preco", 2.5m), ("tabiva", "23"), ("taxaiva", 23m), ("unidadevenda", "UN"));
+            Assert.StartsWith(NoMovPro, r);
+            Assert.Equal(0, Abertas("c3"));
+        }
+
+        // Behind the licence check: the lines are numbered and closed and the header goes to MeteNoMovCli, which
+        // signs its registry hash with the maker's hidden keys (the encryption stand-in refuses them): the closing
+        // answers that refusal and rolls back, so the document stays open.
+        [Fact]
+        public void FaturaCli1_FechoDoc_ClosesTheDocument()
+        {
+            Sql("INSERT INTO TabTipoMov (Codigo, Descricao, Modulo, TipoMovClassifica, AfectaCli, AfectaStk, UltNumero) VALUES ('FT2', 'Fatura 2', 'FC', 'FT', 'D+', 'S-', '00000000')");
+            Linha("c4", "P1", 2, 10m, tipo: "FT2");
+            Assert.StartsWith("exp_Documento sem linhas", Behind("WeFatLine_FaturaCli1_FechoDoc", ("utilizador", "c4"), ("tipo", "FT2"), ("data", "2026-03-01"), ("cliente", "CD")));
+            string r = Behind("WeFatLine_FaturaCli1_FechoDoc", ("utilizador", "c4"), ("tipo", "FT2"), ("data", "2026-03-01"), ("cliente", "C1"), ("nome", "Cliente Um"),
+                ("morada", "Rua 1"), ("local", "Lisboa"), ("codpostal", "1000-001"), ("pais", "PT"), ("condpag", 30), ("pagacomo", "N"));
+            Assert.StartsWith("exp_EncDec:", r);
+            Eq("N|", Scalar("Select Fechado + '|' + Numero from MovProduto Where Utilizador='c4'"));
+            Assert.Equal(0, Convert.ToInt32(Scalar("Select Count(*) from MovCliente Where Tipo='FT2'")));
         }
 
         [Fact]

@@ -101,6 +101,12 @@ namespace AndroidImport.Tests.Jobs
             catch (TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
         }
 
+        /// <summary>
+        /// Runs the part of a licensed operation of the module that stands behind its licence check (the
+        /// licence always refuses here): CWeFatLine's method of that name + "_Licenciado" (see Call).
+        /// </summary>
+        protected string Behind(string method, params (string, object)[] args) => Convert.ToString(Call(new CWeFatLine(), method + "_Licenciado", args));
+
         /// <summary>Calls a service operation (see Call).</summary>
         protected string Job(string method, params (string, object)[] args) => (string)Call(Svc, method, args);
 
@@ -261,6 +267,7 @@ namespace AndroidImport.Tests.Jobs
         public void CriaCli_CreatesTheCustomerTheDeviceSent()
         {
             string f = Path.Combine(basePath, "novo_cli.db3");
+            File.Delete(f);
             using (var c = new SQLiteConnection("Data Source=" + f))
             {
                 c.Open();
@@ -279,6 +286,55 @@ namespace AndroidImport.Tests.Jobs
             Sql("INSERT INTO MovProduto (Codigo, Tipo, Terceiro, CliFor, Utilizador, Fechado) VALUES ('P1', 'FAC', 'CD', 'C', '01', 'N'), ('P1', 'FAC', 'CD', 'C', '02', 'N')");
             string r = Job("WeFatLine_GetEstadoCliDiv", ("utilizador", "01"));
             Eq("{\"Codigo\":\"CD\",\"Descricao\":\"Consumidor Final\",\"LinhasAbertas\":1}", r);
+        }
+
+        [Fact]
+        public void GetListaActualizacoes_ComparesWithTheServersVersion()
+        {
+            Sql("DELETE FROM Actualiza; INSERT INTO Actualiza (Versao) VALUES ('202600020003')");
+            string data = Directory.CreateDirectory(Path.Combine(basePath, "upd", "packages")).Parent.FullName;
+            File.WriteAllText(Path.Combine(data, "packages", "pt.wfl.app.txt"), "PackageVersion=2.0\nParent=WelraNor\nParentVersion=2026.1.1\nMinSrvVersion=1\n");
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            string exe = Path.Combine(Path.GetDirectoryName(typeof(SqlServerFixture).Assembly.Location), "..", "..", "..", "..", "..", "stubs", "UpdateServer", "bin", "Debug", "net48", "UpdateServer.exe");
+            using (var upd = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", string.Format("\"{0}\" {1} \"{2}\" pda/Android/", exe, port, data))
+                { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                string saved = MainMod.JalridorURL;
+                try
+                {
+                    Assert.StartsWith("UpdateServer:", upd.StandardOutput.ReadLine() ?? "(exited)");
+                    MainMod.JalridorURL = string.Format("http://127.0.0.1:{0}/pda/Android/", port);
+                    Assert.StartsWith("1<@>pt.wfl.app<@>2.0<@>WelraNor<@>2026.1.1<@>2026.2.3<@>1<@>", Svc.WeFatLine_GetListaActualizacoes(S, db, U, P, "PT.WFL.App", "1.0"));
+                }
+                finally { MainMod.JalridorURL = saved; upd.Kill(); }
+            }
+        }
+
+        /// <summary>
+        /// The licence always refuses here: logging in and keeping a new device alive get no seat, and every
+        /// operation that checks the licence credentials (posting lines, closing documents, the till) refuses
+        /// before touching the database.
+        /// </summary>
+        [Fact]
+        public void LicenceGates_Refuse()
+        {
+            Assert.StartsWith("ex1_", Svc.WeFatLine_Lock_KeepAlive(S, U, P, db, S, U, P, "01", "DEV-NEW", "1.0", "13", "ana", "#WFLNEW"));
+            Assert.DoesNotContain(MainMod.dic_locks.Values, l => l.Device_ID == "DEV-NEW");
+            var lic = new (string, object)[] { ("lic_s", S), ("lic_u", U), ("lic_p", P), ("sl", S), ("ul", U), ("pl", P), ("ls", S), ("lu", U), ("lp", P) };
+            foreach (string op in new[] { "WeFatLine_FaturaCli1_Ins_GravaLinha", "WeFatLine_EncCli1_Ins_GravaLinha", "WeFatLine_FaturaCli1_FechoDoc",
+                "WeFatLine_EncCli1_FechoDoc", "WeFatLine_Recibos_FechoDoc", "WeFatLine_FtTouch_GeraTalao" })
+            {
+                var args = new System.Collections.Generic.List<(string, object)>(Array.FindAll(lic, a => Array.Exists(typeof(Svc).GetMethod(op).GetParameters(), x => x.Name == a.Item1)));
+                args.AddRange(new (string, object)[] { ("utilizador", "01"), ("cliente", "C1"), ("produto", "P1"), ("tipo", "FAC"), ("tipomov", "FAC"), ("tipoft", "FAC"), ("quantidade", "1"), ("totaldocumento", "5"), ("numeroencomenda", "E1"), ("numenc", "E1") });
+                args.RemoveAll(a => !Array.Exists(typeof(Svc).GetMethod(op).GetParameters(), x => x.Name == a.Item1));
+                Assert.StartsWith("exp_", Job(op, args.ToArray()));
+            }
+            DataSet ds = (DataSet)Call(Svc, "WeFatLine_FtTouch_GravaLinha", ("sl", S), ("ul", U), ("pl", P), ("utilizador", "01"), ("tipomov", "FAC"), ("cliente", "C1"), ("produto", "P1"), ("quantidade", "1"));
+            Assert.StartsWith("exp_", (string)ds.Tables["Erro"].Rows[0]["Msg"]);
+            Assert.Equal(0, Convert.ToInt32(Scalar("Select (Select Count(*) from MovProduto Where Terceiro='C1') + (Select Count(*) from CliLinEnc Where NumEnc='E1') + (Select Count(*) from MovCliente Where Codigo='C1')")));
         }
 
         [Fact]
