@@ -3763,7 +3763,7 @@ bool directprinter
 				result = MainMod.drdecimal(new CWeFatLine().WeFatLine_GetFieldValue(pp, s, db, u, p, SQL));
 
 				strresult = MainMod.FDNum1(result, decimais);
-				strresult = System.Text.RegularExpressions.Regex.Replace(strresult, "[^0-9]", ".");
+				strresult = System.Text.RegularExpressions.Regex.Replace(strresult, "[^0-9-]", ".");
 			}
 			catch (Exception ex)
 			{

@@ -69,7 +69,7 @@ namespace AndroidImportService
                 FenraTroGest eg = IniciaGest(s, db, u, p, utilizador);
                 string msg = MsgVal(eg.Ver_TipoMovimento(conn, tipo));
                 if (msg.Length == 0) msg = MsgVal(eg.TipoMov_Utilizador(conn, tipo, utilizador, true));
-                if (msg.Length == 0) msg = MsgVal(eg.ValidaTipoCliente(conn, tipo, cliente, true, false));
+                if (msg.Length == 0) msg = MsgVal(eg.ValidaTipoCliente(conn, tipo, cliente, false, false));
                 if (msg.Length == 0 && armazem.Trim().Length > 0) msg = MsgVal(eg.Valida_Armazem_Cliente(conn, tipo, cliente, armazem));
                 if (msg.Length == 0 && data.Trim().Length > 0)
                 {
@@ -359,7 +359,7 @@ namespace AndroidImportService
             return Executa(pp, s, db, u, p, conn =>
             {
                 FenraTroGest eg = IniciaGest(s, db, u, p, utilizador);
-                string msg = MsgVal(eg.ValidaTipoCliente(conn, tipo, newcliente, true, false));
+                string msg = MsgVal(eg.ValidaTipoCliente(conn, tipo, newcliente, false, false));
                 if (msg.Length > 0)
                 {
                     return msg;

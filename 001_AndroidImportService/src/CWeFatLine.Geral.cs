@@ -121,7 +121,7 @@ namespace AndroidImportService
                 string msg = "";
                 if (msg.Length == 0 && tipo.Trim().Length > 0 && corre("TIPOMOV")) msg = MsgVal(eg.Ver_TipoMovimento(conn, tipo));
                 if (msg.Length == 0 && tipo.Trim().Length > 0 && corre("UTILIZADOR")) msg = MsgVal(eg.TipoMov_Utilizador(conn, tipo, utilizador, true));
-                if (msg.Length == 0 && tipo.Trim().Length > 0 && cliente.Trim().Length > 0 && corre("CLIENTE")) msg = MsgVal(eg.ValidaTipoCliente(conn, tipo, cliente, true, false));
+                if (msg.Length == 0 && tipo.Trim().Length > 0 && cliente.Trim().Length > 0 && corre("CLIENTE")) msg = MsgVal(eg.ValidaTipoCliente(conn, tipo, cliente, false, false));
                 if (msg.Length == 0 && armazem.Trim().Length > 0 && cliente.Trim().Length > 0 && corre("ARMAZEM")) msg = MsgVal(eg.Valida_Armazem_Cliente(conn, tipo, cliente, armazem));
                 if (msg.Length == 0 && data.Trim().Length > 0 && corre("DATA"))
                 {

@@ -206,7 +206,14 @@ namespace EAndroidTransfer
             {
             }
 
-            host.Open();
+            // Under Mono, opening the host leaves an ambient transaction on the opening thread (the contract has
+            // TransactionScopeRequired operations), which breaks the SQL of the update check that follows: open it on a
+            // thread of its own.
+            Exception openError = null;
+            System.Threading.Thread opener = new System.Threading.Thread(() => { try { host.Open(); } catch (Exception ex) { openError = ex; } });
+            opener.Start();
+            opener.Join();
+            if (openError != null) throw openError;
             OmitSchemasWithoutNamespace(host);
 
             if (mJalridorUrl.Trim().Length > 0)

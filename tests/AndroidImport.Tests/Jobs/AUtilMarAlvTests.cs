@@ -12,7 +12,7 @@ using Service = AndroidImportService.AndroidImport;
 
 namespace AndroidImport.Tests.Jobs
 {
-    /// <summary>Each test gets its own ERP database on the class's SQL Server stand-in.</summary>
+    /// <summary>What the job tests of these regions share: one ERP database per class on the SQL Server stand-in, SQLite reading, reflection behind a licence check.</summary>
     public abstract class AUtilMarJobBase : IClassFixture<SqlServerFixture>
     {
         protected readonly SqlServerFixture sql;
@@ -140,7 +140,7 @@ namespace AndroidImport.Tests.Jobs
     /// <summary>Region "AUtil - Pendentes": agenda events.</summary>
     public class AUtilMarEventosTests : AUtilMarJobBase
     {
-        public AUtilMarEventosTests(SqlServerFixture sql) : base(sql, "TabEventos") { }
+        public AUtilMarEventosTests(SqlServerFixture sql) : base(sql, "TabEventos", "ConfigEventos") { }
 
         string Grava(int numRegisto, string assunto, string hora, string utilaviso, bool check) =>
             svc.AUTIL_GravaEvento(142536, sql.Server, Db, "sa", "sa", "AB", numRegisto, assunto, "desc", "C001", "", "P1", "", "2026-12-01",
@@ -158,6 +158,19 @@ namespace AndroidImport.Tests.Jobs
             Assert.Equal("", Grava(nr, "Visita2", "11:00", "AB;", false));
             Assert.Equal("11:00", Scalar("select HoraEvento from TabEventos where NumRegisto=" + nr));
             Assert.Equal(2, Count("select count(*) from TabEventos"));
+        }
+
+        [Fact]
+        public void GravaEvento_with_agenda_control_refuses_an_overlap_for_the_same_user_unless_told_not_to_check()
+        {
+            Exec("insert into ConfigEventos (ControloAgenda) values ('1')");
+            Assert.Equal("", Grava(0, "Visita", "10:00", "AB;", true));
+            Assert.StartsWith("exm_O evento \"Reuniao\" (10:30-11:30) coincide com o evento 0000000001 \"Visita\"", Grava(0, "Reuniao", "10:30", "AB;", true));
+            Assert.Equal("", Grava(0, "Outro", "10:30", "CD;", true));
+            int nr = Count("select NumRegisto from TabEventos where Assunto='Visita'");
+            Assert.Equal("", Grava(nr, "Visita", "10:15", "AB;", true));
+            Assert.Equal("", Grava(0, "Reuniao", "10:30", "AB;", false));
+            Assert.Equal(3, Count("select count(*) from TabEventos"));
         }
 
         [Fact]
@@ -227,6 +240,24 @@ namespace AndroidImport.Tests.Jobs
             Assert.Equal("E-", r["AfectaStk"]);
             Assert.Equal(4m, Convert.ToDecimal(r["QuantNormal"]));
             Assert.NotEqual("GUIA-LINE-1", r["Identifica"]);
+        }
+
+        [Fact]
+        public void GravaLinha_spreads_the_quantity_over_the_oldest_guias_and_rolls_back_what_it_cannot_place()
+        {
+            Exec("update HistoricoGuias set QuantNormal=3;" +
+                 "insert into HistoricoGuias (Tipo, Numero, Ano, Data, Codigo, NumOrdemGuias, Aplic, AfectaStk, Terceiro, QuantNormal, Lote, Estacao, Sexo, Referencia, Modelo, Cor, Tamanho, Comprimento, Fornece) values " +
+                 "('GRF', '8', '2026', '2026-11-05', 'P1', '1', 'FF', 'E+', 'F01', 10, '', '', '', '', '', '', '', '', '');" +
+                 "insert into MovProduto (Tipo, Numero, Ano, Data, Hora, Codigo, Descricao, NumOrdemGuias, Aplic, AfectaCli, AfectaFor, AfectaStk, Caixa, Terceiro, CliFor, QuantNormal, Preco, IvaTabela, IvaTaxa, " +
+                 "Armazem, Localizacao, Lote, Estacao, Sexo, Referencia, Modelo, Cor, Tamanho, Comprimento, Fornece, Identifica, Fechado, Utilizador, Sinal, TipoGuia, NumGuia, DataGuia, NumEncomenda, DataSys) " +
+                 "select Tipo, '8', Ano, '2026-11-05', Hora, Codigo, Descricao, NumOrdemGuias, Aplic, AfectaCli, AfectaFor, AfectaStk, Caixa, Terceiro, CliFor, 10, Preco, IvaTabela, IvaTaxa, " +
+                 "Armazem, Localizacao, Lote, Estacao, Sexo, Referencia, Modelo, Cor, Tamanho, Comprimento, Fornece, 'GUIA-LINE-2', Fechado, Utilizador, Sinal, TipoGuia, NumGuia, DataGuia, NumEncomenda, DataSys from MovProduto where Identifica='GUIA-LINE-1'");
+            Assert.Equal("", Grava(5));
+            Assert.Equal(3m, Convert.ToDecimal(Scalar("select QuantNormal from MovProduto where Tipo='DVF' and NumGuia='7'")));
+            Assert.Equal(2m, Convert.ToDecimal(Scalar("select QuantNormal from MovProduto where Tipo='DVF' and NumGuia='8'")));
+            // 9 are left on the guias: 10 can't be placed, and the lines posted on the way are rolled back
+            Assert.Equal("exp_Não foi possível enquadrar o produto em nenhuma guia de remessa!", Grava(10));
+            Assert.Equal(2, Count("select count(*) from MovProduto where Tipo='DVF'"));
         }
 
         [Fact]

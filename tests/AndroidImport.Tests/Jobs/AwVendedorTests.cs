@@ -134,7 +134,8 @@ namespace AndroidImport.Tests.Jobs
             Assert.Equal("exp_Tipo de movimento ZZW inexistente no servidor;", Behind(new cAwVendedor(), "DeviceToSQL0", 451263, "", S, db, "sa", "sa", null, null, null, "D1", unknown, "W7", 0));
             string name = Device(new cAwVendedor(), "CriaDBAWVendedor",
                 "Insert into MovCliente (Tipo, Numero, Ano, Codigo, Data, TotalDoc, Modulo, Utilizador, RegistoServer) Values ('VDW', '1', '2026', 'CW7', '2026-01-05', 10, 'FC', 'W7', 0)");
-            Assert.Equal("ok", Behind(new cAwVendedor(), "DeviceToSQL0", 784512, "", S, db, "sa", "sa", null, null, null, "D1", name, "W7", 0));
+            string r = Behind(new cAwVendedor(), "DeviceToSQL0", 784512, "", S, db, "sa", "sa", null, null, null, "D1", name, "W7", 0);
+            Assert.True(r == "ok", r);
             Assert.Equal(10.0, Convert.ToDouble(VerbaLite.SqlScalar(sql, db, "select TotalDoc from MovCliente where Tipo='VDW' and Numero='1' and Codigo='CW7'")));
             Assert.Equal("ok", Behind(new cAwVendedor(), "DeviceToSQL0", 1, "", S, db, "sa", "sa", null, null, null, "D1", unknown, "W7", 0));
         }
@@ -143,8 +144,11 @@ namespace AndroidImport.Tests.Jobs
         public void ServicosToSQLCreatesTheDevicesMachines()
         {
             string name = Device(new cAwVendedor(), "CriaDBAWVendedor",
+                "Alter Table TabMaquinas Add NumNota text; Alter Table TabMaquinas Add NumObra text;" +
+                "Create Table MovObrasFotos (NumRegisto integer primary key, id text); Create Table MovAcoes (NumRegisto integer primary key, id text, Acao text); Create Table MovNotas (NumRegisto integer primary key, NumNota text, Tipo text, Data text, Numero text, NumObra text);" +
                 "Insert into TabMaquinas (Codigo, Descricao, Motor, Marca, Modelo, NumNota, NumObra) Values ('MQW8', 'Trator novo', 'M', 'Marca', 'Mod', 'NW8', '')");
-            Assert.Equal("ok", Behind(new cAwVendedor(), "ServicosToSQL0", 451263, S, db, "sa", "sa", name, "W8", ""));
+            string r = Behind(new cAwVendedor(), "ServicosToSQL0", 451263, S, db, "sa", "sa", name, "W8", "");
+            Assert.True(r == "ok", r);
             Assert.Equal("Trator novo", VerbaLite.SqlScalar(sql, db, "select Descricao from TabMaquinas where Codigo='MQW8'"));
             Assert.Equal(1L, Convert.ToInt64(VerbaLite.SqlScalar(sql, db, "select count(*) from MovNotasServ_Maq where NumNotaServico='NW8' and Codigo='MQW8'")));
         }

@@ -281,6 +281,35 @@ namespace AndroidImport.Tests.Jobs
             Assert.Equal(0, Convert.ToInt32(Scalar("Select Count(*) from MovCliente Where Tipo='FT2'")));
         }
 
+        // ---------------------------------------------------------------- rules the jobs rest on
+
+        [Fact]
+        public void FaturaCli0_V1_RefusesASelfBillingTypeOfAnotherCustomer()
+        {
+            Sql("INSERT INTO TabTipoMov (Codigo, Descricao, Modulo, TipoMovClassifica, Autofacturacao, AutoFacturacaoCliente) VALUES ('FAA', 'Autofaturação', 'FC', 'FT', '1', 'CD')");
+            Assert.StartsWith("exp_O Tipo de movimento FAA destina-se a autofaturação para o cliente CD", Job("WeFatLine_FaturaCli0_V1", ("utilizador", "d1"), ("tipo", "FAA"), ("cliente", "C1")));
+            Eq("", Job("WeFatLine_FaturaCli0_V1", ("utilizador", "d1"), ("tipo", "FAA"), ("cliente", "CD")));
+        }
+
+        [Fact]
+        public void FaturaCli1_LancaAtribs_RefusesMoreThanTheBalance()
+        {
+            Sql("INSERT INTO MovCliente (Codigo, Tipo, Numero, Ano, Data, TotalDoc, SaldoDoc, Afecta) VALUES ('CE', 'FAC', '00000071', '2026', '2026-02-01', 50, 50, 'D+'), ('CE', 'NC', '00000007', '2026', '2026-03-01', 80, 80, 'C+')");
+            Assert.StartsWith("exp_Documento FAC 2026/00000071 sem saldo suficiente", Job("WeFatLine_FaturaCli1_LancaAtribs", ("utilizador", "01"), ("cliente", "CE"), ("tipo", "NC"), ("numero", "00000007"),
+                ("data", "2026-03-01"), ("listaAtrib", "FAC|00000071|2026|60;")));
+            Eq("50.00|0", Scalar("Select Convert(varchar(20), SaldoDoc) + '|' + Convert(varchar(5), (Select Count(*) from Atribui Where Terceiro='CE')) from MovCliente Where Numero='00000071'"));
+        }
+
+        // Behind the licence check: a 0% VAT table needs an exemption reason (its own or one sent) before numbering.
+        [Fact]
+        public void FaturaCli1_FechoDoc_RefusesAnExemptTableWithoutReason()
+        {
+            Sql("INSERT INTO TabIva (Codigo, Taxa, Incluido, MotivoIseIva) VALUES ('01', 0, '0', '')");
+            Linha("d2", "P1", 1, 10m, "01");
+            Eq("exp_Motivo de isenção não definido para a tabela de Iva 01!", Behind("WeFatLine_FaturaCli1_FechoDoc", ("utilizador", "d2"), ("tipo", "FAC"), ("data", "2026-03-01"), ("cliente", "C1")));
+            Eq("N|", Scalar("Select Fechado + '|' + Numero from MovProduto Where Utilizador='d2'"));
+        }
+
         [Fact]
         public void FaturaCli1_eInvoice_Grava_StoresTheProcessNumber()
         {

@@ -337,6 +337,72 @@ namespace AndroidImport.Tests.Jobs
             Assert.Equal(0, Convert.ToInt32(Scalar("Select (Select Count(*) from MovProduto Where Terceiro='C1') + (Select Count(*) from CliLinEnc Where NumEnc='E1') + (Select Count(*) from MovCliente Where Codigo='C1')")));
         }
 
+        // ---------------------------------------------------------------- rules the jobs rest on
+
+        [Fact]
+        public void Lock_Create_RefusesAKeyHeldByAnotherDevice()
+        {
+            foreach (string key in new[] { "#WFLHELD", "WFL_HELD" })
+            {
+                Eq("", Svc.WeFatLine_Lock_Create(S, db, U, P, key, "01", "DEV-H1"));
+                try
+                {
+                    Eq("exp_Não foi possível criar exclusividade!", Svc.WeFatLine_Lock_Create(S, db, U, P, key, "02", "DEV-H2"));
+                    Eq("DEV-H1", MainMod.dic_locks[key].Device_ID);
+                }
+                finally { Svc.WeFatLine_Lock_Delete(key, "DEV-H1"); Svc.WeFatLine_Lock_Delete(key, "DEV-H2"); }
+            }
+        }
+
+        [Fact]
+        public void CriaCli_RefusesFilesOutsideTheFolderAndTakenTaxNumbers()
+        {
+            string fora = Path.Combine(Path.GetTempPath(), "wfl_fora.db3");
+            File.Delete(fora);
+            using (var c = new SQLiteConnection("Data Source=" + fora))
+            {
+                c.Open();
+                new SQLiteCommand("CREATE TABLE Clientes (Descricao TEXT); INSERT INTO Clientes VALUES ('Fora')", c).ExecuteNonQuery();
+            }
+            Eq("exp_Ficheiro inexistente!", Job("WeFatLine_CriaCli", ("utilizador", "01"), ("filename", "../wfl_fora.db3"), ("codigo", "full"), ("modo", "BP")));
+            Sql("INSERT INTO Clientes (Codigo, Descricao, Contribuinte) VALUES ('NIF1', 'Já existe', '999999990')");
+            string f = Path.Combine(basePath, "dup_cli.db3");
+            File.Delete(f);
+            using (var c = new SQLiteConnection("Data Source=" + f))
+            {
+                c.Open();
+                new SQLiteCommand("CREATE TABLE Clientes (Descricao TEXT, Contribuinte TEXT); INSERT INTO Clientes VALUES ('Outro', '999999990')", c).ExecuteNonQuery();
+            }
+            SQLiteConnection.ClearAllPools();
+            Eq("exp_Já existe o cliente NIF1 com o contribuinte 999999990!", Job("WeFatLine_CriaCli", ("utilizador", "01"), ("filename", "dup_cli.db3"), ("codigo", "full"), ("modo", "BL")));
+            Assert.False(Job("WeFatLine_CriaCli", ("utilizador", "01"), ("filename", "dup_cli.db3"), ("codigo", "full"), ("modo", "BP")).StartsWith("exp_"));
+        }
+
+        [Fact]
+        public void Get_SQL_Data_DB3_KeepsTheErrorOfAFailingBatch()
+        {
+            string r = Svc.Get_SQL_Data_DB3(PP, S, db, U, P, "dev2", "Select Nada from NaoExiste");
+            DateTime limite = DateTime.Now.AddSeconds(60);
+            while (!MainMod.preparedb_erros.ContainsKey(r) && DateTime.Now < limite) System.Threading.Thread.Sleep(100);
+            Assert.StartsWith("exp_Invalid object name 'NaoExiste'", MainMod.preparedb_erros[r]);
+            Assert.False(File.Exists(r));
+        }
+
+        [Fact]
+        public void GetDecimalFieldValue_KeepsTheSign()
+        {
+            Eq("-1234.50", Svc.WeFatLine_GetDecimalFieldValue(PP, S, db, U, P, "Select -1234.5", 2));
+        }
+
+        [Fact]
+        public void WrongPassPhrase_IsRefused()
+        {
+            Eq("", Svc.WeFatLine_GetStringFieldValue("1", S, db, U, P, "Select 1"));
+            Eq("exp_invalid", Job("WeFatLine_FaturaCli0_Ini", ("pp", "1"), ("utilizador", "01")));
+            Eq("exp_invalid", Job("WeFatLine_CriaCli", ("pp", 142536), ("filename", "x.db3")));
+            Eq("exp_invalid", (string)((DataSet)Call(Svc, "WeFatLine_GetTotaisDS", ("pp", "451263"))).Tables["Erro"].Rows[0]["Msg"]);
+        }
+
         [Fact]
         public void CheckSrv_GetNomeEmpresa_ReadsWithTheDevicePassword()
         {
