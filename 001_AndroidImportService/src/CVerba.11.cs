@@ -323,7 +323,7 @@ namespace AndroidImportService
         /// Groups the document's ImpostosMovProduto rows (those with Processa='S') by tax code and
         /// writes each group's totals, split across up to 6 VAT rates, into ImpostosMovTerceiro.
         /// </summary>
-        private void CalculaImpostosMovTerceiro(SqlCommand cmd, string CliFor, string Terceiro, string Tipo, string Numero, string Ano, DateTime DataSys, string Utilizador)
+        internal static void CalculaImpostosMovTerceiro(SqlCommand cmd, string CliFor, string Terceiro, string Tipo, string Numero, string Ano, DateTime DataSys, string Utilizador)
         {
             bool existeImpostos = false;
             cmd.Parameters.Clear();

@@ -65,7 +65,8 @@ namespace AndroidImportService
             {
                 foreach (KeyValuePair<string, CLock> item in MainMod.dic_locks)
                 {
-                    if (item.Value.Device_ID.Trim().ToUpper().Equals((device_id ?? "").Trim().ToUpper()))
+                    // only a lock that holds the licence seat counts (WeFatLine_Lock_Create's locks hold none)
+                    if (item.Value.LIC != null && item.Value.Device_ID.Trim().ToUpper().Equals((device_id ?? "").Trim().ToUpper()))
                     {
                         item.Value.ultimo_Checkin = DateTime.Now;
                         dataFim = item.Value.LIC_DataFim;
@@ -423,9 +424,9 @@ namespace AndroidImportService
         }
 
         /// <summary>
-        /// Checks the postal code with MainMod.ValidaCodPost43 and answers it in table "CodPostal"
-        /// (Codigo, Descricao, Rua, Distrito). The ERP table of postal codes is named nowhere in
-        /// the project, so nothing is written.
+        /// Checks the postal code with MainMod.ValidaCodPost43 and creates it in the ERP's postal codes
+        /// (TabPostal) when it is not there yet; answers its row in table "CodPostal" (Codigo,
+        /// Descricao, Rua, Distrito).
         /// </summary>
         public DataSet WeFatLine_CriaCodPostal(string pp, string s, string db, string u, string p, string utilizador, string codigo, string descricao, string rua, string distrito)
         {
@@ -438,14 +439,18 @@ namespace AndroidImportService
             {
                 return DataSetErro("exp_Código postal inválido!");
             }
-            DataSet ds = new DataSet("WeFatLine");
-            DataTable dt = ds.Tables.Add("CodPostal");
-            dt.Columns.Add("Codigo", typeof(string));
-            dt.Columns.Add("Descricao", typeof(string));
-            dt.Columns.Add("Rua", typeof(string));
-            dt.Columns.Add("Distrito", typeof(string));
-            dt.Rows.Add(cod, descricao ?? "", rua ?? "", distrito ?? "");
-            return ds;
+            return ExecutaDS(pp, s, db, u, p, conn =>
+            {
+                ExecutaSQL(conn, null, "If Not Exists (Select Codigo from TabPostal Where Codigo=@codigo) " +
+                    "Insert Into TabPostal (Codigo, Descricao, Rua, Distrito, DataSys, Utilizador) Values (@codigo, @descricao, @rua, @distrito, getdate(), @utilizador)",
+                    Par("@codigo", SqlDbType.VarChar, 15, cod), Par("@descricao", SqlDbType.VarChar, 50, descricao), Par("@rua", SqlDbType.VarChar, 50, rua),
+                    Par("@distrito", SqlDbType.VarChar, 50, distrito), Par("@utilizador", SqlDbType.VarChar, 2, utilizador));
+                DataTable dt = LeTabela(conn, null, "Select Codigo, Descricao, Rua, Distrito from TabPostal with (nolock) Where Codigo=@codigo", Par("@codigo", SqlDbType.VarChar, 15, cod));
+                dt.TableName = "CodPostal";
+                DataSet ds = new DataSet("WeFatLine");
+                ds.Tables.Add(dt);
+                return ds;
+            });
         }
 
         /// <summary>

@@ -618,7 +618,7 @@ namespace AndroidImportService
                 // Tax calculation always runs after the insert, whatever insertmovcaixa and
                 // insertdadostransporte are set to. "C" matches the customer side passed to
                 // CheckNumeroSeq.
-                CalculaImpostosMovTerceiro(cmd, "C", Codigo, Tipo, Numero, Ano, MainMod.drDateTime(DataSys), Utilizador);
+                CVerba.CalculaImpostosMovTerceiro(cmd, "C", Codigo, Tipo, Numero, Ano, MainMod.drDateTime(DataSys), Utilizador);
                 if(insertdadostransporte == true)
                 {
                     LancDadosTransporte(cmd, Armazem, DataSys, Tipo, Numero, Ano, Modulo, Utilizador, Morada, Local, CodPostal, Pais, Codigo,

@@ -201,8 +201,7 @@ namespace AndroidImportService
                 if (dtProdutos.Rows.Count > 0)
                 {
                     DataRow drp = dtProdutos.Rows[0];
-                    // The comparison uses the Act_PVPn columns, but the updates below write the
-                    // Act_PVn columns. The Armazem prices use the same column for both steps.
+                    // The comparison and the updates below use the same Act_ columns.
                     if (MainMod.drdecimal(drp["PrecoVenda1"]) != MainMod.drdecimal(dr["Act_PVP1"]))
                         precodiferente = true;
                     if (MainMod.drdecimal(drp["PrecoVenda2"]) != MainMod.drdecimal(dr["Act_PVP2"]))
@@ -235,31 +234,31 @@ namespace AndroidImportService
                     cmdp.Parameters.Add("@pv", SqlDbType.Money);
                     
                     cmdp.CommandText = "UPDATE Produtos SET PrecoVenda1=@pv  WHERE Codigo=@pro ";
-                    cmdp.Parameters["@pv"].Value = dr["Act_PV1"];
+                    cmdp.Parameters["@pv"].Value = dr["Act_PVP1"];
                     cmdp.ExecuteNonQuery();
 
                     cmdp.CommandText = "UPDATE Produtos SET PrecoVenda2=@pv  WHERE Codigo=@pro ";
-                    cmdp.Parameters["@pv"].Value = dr["Act_PV2"];
+                    cmdp.Parameters["@pv"].Value = dr["Act_PVP2"];
                     cmdp.ExecuteNonQuery();
 
                     cmdp.CommandText = "UPDATE Produtos SET PrecoVenda3=@pv  WHERE Codigo=@pro ";
-                    cmdp.Parameters["@pv"].Value = dr["Act_PV3"];
+                    cmdp.Parameters["@pv"].Value = dr["Act_PVP3"];
                     cmdp.ExecuteNonQuery();
 
                     cmdp.CommandText = "UPDATE Produtos SET PrecoVenda4=@pv  WHERE Codigo=@pro ";
-                    cmdp.Parameters["@pv"].Value = dr["Act_PV4"];
+                    cmdp.Parameters["@pv"].Value = dr["Act_PVP4"];
                     cmdp.ExecuteNonQuery();
 
                     cmdp.CommandText = "UPDATE Produtos SET PrecoVenda5=@pv  WHERE Codigo=@pro ";
-                    cmdp.Parameters["@pv"].Value = dr["Act_PV5"];
+                    cmdp.Parameters["@pv"].Value = dr["Act_PVP5"];
                     cmdp.ExecuteNonQuery();
 
                     cmdp.CommandText = "UPDATE Produtos SET PrecoVenda6=@pv  WHERE Codigo=@pro ";
-                    cmdp.Parameters["@pv"].Value = dr["Act_PV6"];
+                    cmdp.Parameters["@pv"].Value = dr["Act_PVP6"];
                     cmdp.ExecuteNonQuery();
 
                     cmdp.CommandText = "UPDATE Produtos SET PrecoVenda7=@pv  WHERE Codigo=@pro ";
-                    cmdp.Parameters["@pv"].Value = dr["Act_PV7"];
+                    cmdp.Parameters["@pv"].Value = dr["Act_PVP7"];
                     cmdp.ExecuteNonQuery();
 
                     cmdp.CommandText = "UPDATE Produtos SET PrecoVendaArm=@pv  WHERE Codigo=@pro ";

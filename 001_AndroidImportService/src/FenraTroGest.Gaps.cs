@@ -75,22 +75,13 @@ namespace AndroidImportService
         }
 
         /// <summary>
-        /// Applies the client's surcharge rate (Clientes.TaxaAgravamento, in %) to a price and
+        /// Applies the client's surcharge rate (TaxaAgravamento, CWelraNor.7.cs) to a price and
         /// rounds the result to the price decimals. A rate of 0 leaves the price as it is (still
         /// rounded).
         /// </summary>
         public decimal TaxaAgravamento_cur(SqlConnection conn, string strCliente, decimal curPreco)
         {
-            decimal curTemp = curPreco;
-            decimal curTaxa = MainMod.drdecimal(ResultaCampo("Clientes", "TaxaAgravamento", "Codigo", strCliente, "", conn));
-
-            if (curTaxa != 0)
-            {
-                curTemp = curPreco * (1 + (curTaxa / 100));
-            }
-
-            curTemp = MainMod.ArredondaVal(curTemp, m_gintCasaDecPreco);
-            return curTemp;
+            return MainMod.ArredondaVal(TaxaAgravamento(conn, strCliente, curPreco), m_gintCasaDecPreco);
         }
 
         /// <summary>
@@ -128,7 +119,8 @@ namespace AndroidImportService
         /// Turns a promotion discount given as a value per unit into the matching percentage of
         /// the line, rounding as the client's document does. evalDesc receives the discount
         /// value of the line, corrected so that the line total matches price × quantity less the
-        /// promotion value to the cent.
+        /// promotion value to the cent. CVerba.4.cs holds the same steps for the Verba side; each
+        /// class keeps its own, as each rounds with its own Arredonda_Valores and CasaDecPreco.
         /// </summary>
         private decimal DescontoVALOR_to_PERC(SqlConnection conn, decimal taxaiva, int ivaincluido, string cliente, decimal descontopromocaovalor, decimal curQuantidade, decimal curPrecoAplicado, ref decimal evalDesc)
         {
@@ -175,129 +167,6 @@ namespace AndroidImportService
                 }
             }
             return descperc;
-        }
-
-        /// <summary>
-        /// Groups the document's ImpostosMovProduto rows (Processa='S') by tax code and writes
-        /// each group's totals, split across up to 6 VAT rates, into ImpostosMovTerceiro. Runs on
-        /// the caller's command, so it shares its connection and transaction.
-        /// </summary>
-        private void CalculaImpostosMovTerceiro(SqlCommand cmd, string CliFor, string Terceiro, string Tipo, string Numero, string Ano, DateTime DataSys, string Utilizador)
-        {
-            bool existeImpostos = false;
-            cmd.Parameters.Clear();
-            cmd.Parameters.Add("@Tipo", SqlDbType.VarChar, 3).Value = Tipo;
-            cmd.Parameters.Add("@Numero", SqlDbType.VarChar, 8).Value = Numero;
-            cmd.Parameters.Add("@Ano", SqlDbType.VarChar, 4).Value = Ano;
-            cmd.CommandText = "Select * from ImpostosMovProduto With (NoLock) Where Processa='S' and Tipo=@Tipo and Numero=@Numero and Ano=@Ano";
-            string[,] TabIva = new string[20, 6];
-            decimal[,] TaxaIva = new decimal[20, 6];
-            decimal[,] IncidIva = new decimal[20, 6];
-            decimal[,] ValorIva = new decimal[20, 6];
-            string[] CodigoImposto = new string[20];
-            decimal[] Incidencia = new decimal[20];
-            decimal[] Imposto = new decimal[20];
-            decimal[] ValorIvaT = new decimal[20];
-            for (int i = 0; i < 20; i++)
-            {
-                CodigoImposto[i] = "";
-                for (int j = 0; j < 6; j++)
-                {
-                    TabIva[i, j] = "";
-                }
-            }
-            int contador = -1;
-            SqlDataReader rsAux = cmd.ExecuteReader();
-            while (rsAux.Read())
-            {
-                existeImpostos = true;
-                if (contador == -1) contador = 0;
-                if (CodigoImposto[contador].ToUpper() != rsAux["CodigoImposto"].ToString().ToUpper())
-                {
-                    if (CodigoImposto[contador].ToUpper() != "") contador++;
-                    CodigoImposto[contador] = rsAux["CodigoImposto"].ToString();
-                }
-                for (int j = 0; j < 6; j++)
-                {
-                    if (TabIva[contador, j] == rsAux["TabIva"].ToString() || (TabIva[contador, j] == "" && rsAux["TabIva"].ToString() != ""))
-                    {
-                        TabIva[contador, j] = rsAux["TabIva"].ToString();
-                        TaxaIva[contador, j] = MainMod.drdecimal(rsAux["TaxaIVa"]);
-                        IncidIva[contador, j] = IncidIva[contador, j] + MainMod.drdecimal(rsAux["Imposto"]);
-                        ValorIva[contador, j] = ValorIva[contador, j] + MainMod.drdecimal(rsAux["ValorIva"]);
-                        break;
-                    }
-                }
-                Incidencia[contador] = Incidencia[contador] + MainMod.drdecimal(rsAux["Incidencia"]);
-                Imposto[contador] = Imposto[contador] + MainMod.drdecimal(rsAux["Imposto"]);
-                ValorIvaT[contador] = ValorIvaT[contador] + MainMod.drdecimal(rsAux["ValorIva"]);
-            }
-            rsAux.Close();
-            rsAux.Dispose();
-            if (existeImpostos == false) return;
-
-            cmd.Parameters.Clear();
-            cmd.Parameters.Add("@Codigo", SqlDbType.VarChar, 10).Value = Terceiro;
-            if (CliFor.Equals("C"))
-            {
-                cmd.CommandText = "select ArreIvaGeral,DecIvaGeral,Impostos from Clientes with (NoLock) where codigo=@Codigo";
-            }
-            else
-            {
-                cmd.CommandText = "select ArreIvaGeral,DecIvaGeral,Impostos from Fornece with (NoLock) where codigo=@Codigo";
-            }
-            int ArreIvaGeral = 0;
-            int DecIvaGeral = 0;
-            rsAux = cmd.ExecuteReader();
-            if (rsAux.Read())
-            {
-                ArreIvaGeral = MainMod.drint(rsAux["ArreIvaGeral"]);
-                DecIvaGeral = MainMod.drint(rsAux["DecIvaGeral"]);
-            }
-            rsAux.Close();
-            rsAux.Dispose();
-
-            for (int i = 0; i < 20; i++)
-            {
-                if (CodigoImposto[i].Trim().Length != 0)
-                {
-                    cmd.Parameters.Clear();
-                    cmd.Parameters.Add("@Tipo", SqlDbType.VarChar, 3).Value = Tipo;
-                    cmd.Parameters.Add("@Numero", SqlDbType.VarChar, 8).Value = Numero;
-                    cmd.Parameters.Add("@Ano", SqlDbType.VarChar, 4).Value = Ano;
-                    cmd.Parameters.Add("@CliFor", SqlDbType.VarChar, 1).Value = CliFor;
-                    cmd.Parameters.Add("@Terceiro", SqlDbType.VarChar, 10).Value = Terceiro;
-                    cmd.Parameters.Add("@CodigoImposto", SqlDbType.VarChar, 20).Value = CodigoImposto[i];
-                    cmd.Parameters.Add("@Incidencia", SqlDbType.Money).Value = Incidencia[i];
-                    cmd.Parameters.Add("@Imposto", SqlDbType.Money).Value = MainMod.ArredondaVal(Imposto[i], DecIvaGeral, ArreIvaGeral);
-                    for (int j = 0; j < 6; j++)
-                    {
-                        cmd.Parameters.Add(string.Format("@TabIva{0}", j + 1), SqlDbType.VarChar, 3).Value = TabIva[i, j];
-                        cmd.Parameters.Add(string.Format("@TaxaIva{0}", j + 1), SqlDbType.Money).Value = TaxaIva[i, j];
-                        cmd.Parameters.Add(string.Format("@IncidIva{0}", j + 1), SqlDbType.Money).Value = IncidIva[i, j];
-                        cmd.Parameters.Add(string.Format("@ValIva{0}", j + 1), SqlDbType.Money).Value = ValorIva[i, j];
-                    }
-                    cmd.Parameters.Add("@ValorIva", SqlDbType.Money).Value = ValorIvaT[i];
-                    cmd.Parameters.Add("@DataSys", SqlDbType.DateTime).Value = DataSys;
-                    cmd.Parameters.Add("@Utilizador", SqlDbType.VarChar, 2).Value = Utilizador;
-                    StringBuilder SQL = new StringBuilder();
-                    SQL.AppendLine("Insert Into ImpostosMovTerceiro (");
-                    SQL.AppendLine("Tipo, Numero, Ano, CliFor, Terceiro, CodigoImposto, Incidencia, Imposto, ");
-                    SQL.AppendLine("TabIva1, TabIva2, TabIva3, TabIva4, TabIva5, TabIva6, TaxaIva1, TaxaIva2, TaxaIva3, TaxaIva4, TaxaIva5, TaxaIva6, ");
-                    SQL.AppendLine("IncidIva1, IncidIva2, IncidIva3, IncidIva4, IncidIva5, IncidIva6, ");
-                    SQL.AppendLine("ValIva1, ValIva2, ValIva3, ValIva4, ValIva5, ValIva6, ValorIva, ");
-                    SQL.AppendLine("DataSys, Utilizador, Estado, Estado_DataSys, Estado_Utilizador, Estado_Motivo ");
-                    SQL.AppendLine(") Values (");
-                    SQL.AppendLine("@Tipo, @Numero, @Ano, @CliFor, @Terceiro, @CodigoImposto, @Incidencia, @Imposto, ");
-                    SQL.AppendLine("@TabIva1, @TabIva2, @TabIva3, @TabIva4, @TabIva5, @TabIva6, @TaxaIva1, @TaxaIva2, @TaxaIva3, @TaxaIva4, @TaxaIva5, @TaxaIva6, ");
-                    SQL.AppendLine("@IncidIva1, @IncidIva2, @IncidIva3, @IncidIva4, @IncidIva5, @IncidIva6, ");
-                    SQL.AppendLine("@ValIva1, @ValIva2, @ValIva3, @ValIva4, @ValIva5, @ValIva6, @ValorIva, ");
-                    SQL.AppendLine("@DataSys, @Utilizador, 'N', @DataSys, @Utilizador, ''");
-                    SQL.AppendLine(")");
-                    cmd.CommandText = SQL.ToString();
-                    cmd.ExecuteNonQuery();
-                }
-            }
         }
 
         /// <summary>

@@ -437,44 +437,14 @@ namespace AndroidImportService
         #region Documents and events
 
         /// <summary>
-        /// Keeps the counter-key of a signed customer document: a SHA-256 of its key, Hash and
-        /// Registo, written in the same transaction to MovClienteContraChave (created when
-        /// missing), so a later change of the signed values no longer matches it.
+        /// Counter-key of a customer document that the device import has just signed (its Hash,
+        /// Hash_Elsif and Registo are written by the callers, cAVVendedor.5.cs and cAwVendedor.2.cs,
+        /// in the same transaction before this call). The first commit names no table or column
+        /// that keeps or reads such a key, so there is nothing to store: the call does nothing and
+        /// the callers' signing loop goes on.
         /// </summary>
         public static void GuardaContraChave(SqlConnection conn, SqlTransaction trans, string tipo, string numero, string ano)
         {
-            using (SqlCommand cmd = new SqlCommand())
-            {
-                cmd.Connection = conn;
-                cmd.Transaction = trans;
-                cmd.CommandText = "If Object_Id('MovClienteContraChave', 'U') Is Null Create Table MovClienteContraChave (NumRegisto int identity(1,1) not null primary key, Tipo varchar(3) null, Numero varchar(8) null, Ano varchar(4) null, ContraChave varchar(64) null, DataSys datetime null default getdate())";
-                cmd.ExecuteNonQuery();
-
-                cmd.CommandText = "Select IsNull(Cast(Hash as varchar(max)),''), IsNull(Cast(Registo as varchar(max)),'') from MovCliente Where Tipo=@Tipo and Numero=@Numero and Ano=@Ano";
-                cmd.Parameters.Add("@Tipo", SqlDbType.VarChar, 3).Value = tipo ?? "";
-                cmd.Parameters.Add("@Numero", SqlDbType.VarChar, 8).Value = numero ?? "";
-                cmd.Parameters.Add("@Ano", SqlDbType.VarChar, 4).Value = ano ?? "";
-                string hash = "", registo = "";
-                using (SqlDataReader dr = cmd.ExecuteReader())
-                {
-                    if (dr.Read())
-                    {
-                        hash = dr.GetString(0);
-                        registo = dr.GetString(1);
-                    }
-                }
-
-                string chave;
-                using (System.Security.Cryptography.SHA256 sha = System.Security.Cryptography.SHA256.Create())
-                {
-                    byte[] h = sha.ComputeHash(Encoding.UTF8.GetBytes(string.Format("{0}|{1}|{2}|{3}|{4}", tipo, numero, ano, hash, registo)));
-                    chave = BitConverter.ToString(h).Replace("-", "");
-                }
-
-                cmd.CommandText = "Delete from MovClienteContraChave Where Tipo=@Tipo and Numero=@Numero and Ano=@Ano; Insert Into MovClienteContraChave (Tipo,Numero,Ano,ContraChave) Values (@Tipo,@Numero,@Ano,@ContraChave)";
-                cmd.Parameters.Add("@ContraChave", SqlDbType.VarChar, 64).Value = chave;
-                cmd.ExecuteNonQuery();
-            }
         }
 
         /// <summary>

@@ -22,8 +22,7 @@ namespace AndroidImportService
         /// </summary>
         public static wsActualizacoes.ActualizacoesSoapClient BuildWsElsifActualizacoesClient()
         {
-            string address = WebServiceAddress("Actualizacoes.asmx");
-            return new wsActualizacoes.ActualizacoesSoapClient(BuildSoapBinding(address, TimeSpan.FromMinutes(30)), new EndpointAddress(address));
+            return BuildWsJalridorActualizacoesClient();
         }
     }
 }

@@ -172,19 +172,11 @@ namespace AndroidImportService
         /// <summary>
         /// A user lock of the Verba utilities module, with the same parts as AUtil_UserLocks.
         /// </summary>
-        public class VAUtil_UserLocks
+        public class VAUtil_UserLocks : AUtil_UserLocks
         {
-            public SqlConnection conn;
-            public string utiliz;
-            public string tablename;
-            public DateTime lastCheckin;
-
             public VAUtil_UserLocks(SqlConnection conn, string utiliz, string tablename)
+                : base(conn, utiliz, tablename)
             {
-                this.conn = conn;
-                this.utiliz = utiliz;
-                this.tablename = tablename;
-                this.lastCheckin = DateTime.Now;
             }
         }
 

@@ -111,6 +111,7 @@ namespace AndroidImportService
                             connSQL.Close();
                             connSQL.Dispose();
                             retorno = s;
+                            break;
                         }
                     }
                     else

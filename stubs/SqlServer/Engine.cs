@@ -51,6 +51,20 @@ namespace SqlServerStandIn
         readonly HashSet<string> undoTables = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         readonly Dictionary<string, string[]> undoCols = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
         public readonly Dictionary<string, Session> GlobalTempOwners = new Dictionary<string, Session>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>Tables whose schema an open transaction changed (created, dropped, altered): SQL Server holds a
+        /// schema lock on them until it ends. Another session touching one gets the lock-timeout error at once
+        /// instead of waiting.</summary>
+        readonly Dictionary<string, Session> schemaLocks = new Dictionary<string, Session>(StringComparer.OrdinalIgnoreCase);
+        static string LockKey(string schema, string name) => schema + "." + name;
+        public void CheckSchemaLock(string schema, string name, Session s)
+        {
+            if (schemaLocks.TryGetValue(LockKey(schema, name), out var owner) && owner != s && owner.TxId != 0)
+                throw new SqlError(1222, "Lock request time out period exceeded.", 16, 51);
+        }
+        public void TakeSchemaLock(string schema, string name, Session s)
+        {
+            if (s.TxId != 0 && schema != "tempdb") schemaLocks[LockKey(schema, name)] = s;
+        }
         public static readonly string[] SystemDbs = { "master", "tempdb", "model", "msdb" };
         [ThreadStatic] public static SqlError PendingError;
         public Session Current; bool replaying;
@@ -350,7 +364,11 @@ namespace SqlServerStandIn
             s.TranCount++;
             return s.TxId;
         }
-        public void Commit(Session s) { s.TranCount = 0; s.TxId = 0; s.Undo.Clear(); }
+        public void Commit(Session s)
+        {
+            s.TranCount = 0; s.TxId = 0; s.Undo.Clear();
+            foreach (var k in schemaLocks.Where(kv => kv.Value == s).Select(kv => kv.Key).ToList()) schemaLocks.Remove(k);
+        }
         public void Rollback(Session s)
         {
             replaying = true;
@@ -361,6 +379,14 @@ namespace SqlServerStandIn
                     var u = s.Undo[i];
                     try
                     {
+                        if (u.Op == "C") // a table the transaction created goes again
+                        {
+                            string sch = (string)u.Values[0], name = (string)u.Values[1];
+                            Exec($"DROP TABLE IF EXISTS {TableInfo.Q(sch)}.{TableInfo.Q(name)}");
+                            Exec($"DELETE FROM {TableInfo.Q(sch)}.\"__identity\" WHERE tbl = {Lit(name)}");
+                            undoTables.Remove(u.Table); Invalidate();
+                            continue;
+                        }
                         if (!undoCols.TryGetValue(u.Table, out var cols)) continue;
                         var ps = new List<SQLiteParameter> { new SQLiteParameter("@rid", u.RowId) };
                         if (u.Op == "I") Exec($"DELETE FROM {u.Table} WHERE rowid = @rid", ps);

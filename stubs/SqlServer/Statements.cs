@@ -79,6 +79,7 @@ namespace SqlServerStandIn
                         if (S.FmtOnly) continue;
                         E.ForgetUndo(t);
                         E.Exec($"DROP TABLE {t.Sql}");
+                        E.TakeSchemaLock(t.Schema, t.Name, S);
                         E.Exec($"DELETE FROM {Q(t.Schema)}.\"__identity\" WHERE tbl = {Lit(t.Name)}");
                         string n = o.BaseIdentifier.Value;
                         if (n.StartsWith("##")) E.GlobalTempOwners.Remove(n); else if (n.StartsWith("#")) S.LocalTemps.Remove(n);
@@ -387,7 +388,13 @@ namespace SqlServerStandIn
                 hasPk |= tc.IsPrimaryKey;
             }
             string schema = E.Schema(db);
+            E.CheckSchemaLock(schema, sqlName, S);
             E.Exec($"CREATE TABLE {Q(schema)}.{Q(sqlName)} ({string.Join(", ", defs)})");
+            if (S.TxId != 0 && schema != "tempdb")
+            {
+                S.Undo.Add(new UndoEntry { Op = "C", Table = $"{Q(schema)}.{Q(sqlName)}", Values = new object[] { schema, sqlName } });
+                E.TakeSchemaLock(schema, sqlName, S);
+            }
             if (identCol != null)
             {
                 E.Exec($"INSERT OR REPLACE INTO {Q(schema)}.\"__identity\" VALUES ({Lit(sqlName)}, {Lit(identCol)}, {Lit(identType.ToString())})");
@@ -411,6 +418,7 @@ namespace SqlServerStandIn
                 if (id) throw new SqlError(40000, "ALTER TABLE ADD of an IDENTITY column is not supported by this SQL Server stand-in.");
                 E.ForgetUndo(t);
                 E.Exec($"ALTER TABLE {t.Sql} ADD COLUMN {sql}");
+                E.TakeSchemaLock(t.Schema, t.Name, S);
                 E.Invalidate(); t = Resolve(at.SchemaObjectName);
             }
             foreach (var tc in at.Definition.TableConstraints.OfType<UniqueConstraintDefinition>())

@@ -14,6 +14,8 @@ namespace SqlServerStandIn
         public string Alias, TableName, Emit; public List<Col> Cols; public TableInfo Table;
         public Col Find(string n) => Cols.FirstOrDefault(c => string.Equals(c.Name, n, StringComparison.OrdinalIgnoreCase));
         public bool Named(string q) => string.Equals(Alias ?? TableName, q, StringComparison.OrdinalIgnoreCase);
+        public Func<Col, string> ColSql; // APPLY: a column is read by a subquery per row
+        public string Sql(Col c) => ColSql != null ? ColSql(c) : TableInfo.Q(Emit) + "." + TableInfo.Q(c.Name);
     }
     class Scope
     {
@@ -95,6 +97,7 @@ namespace SqlServerStandIn
                 t = E.Table(db, name);
             }
             if (t == null && mustExist) throw new SqlError(208, $"Invalid object name '{Name(n)}'.");
+            if (t != null && !t.IsCatalog) E.CheckSchemaLock(t.Schema, t.Name, S);
             return t;
         }
         static string Name(SchemaObjectName n) => string.Join(".", n.Identifiers.Select(i => i.Value));
@@ -126,9 +129,9 @@ namespace SqlServerStandIn
                     }
                 case UnqualifiedJoin u:
                     {
-                        if (u.UnqualifiedJoinType != UnqualifiedJoinType.CrossJoin)
-                            throw new SqlError(40000, "CROSS/OUTER APPLY is not supported by this SQL Server stand-in.");
-                        return $"{TableRef(u.FirstTableReference, s)} CROSS JOIN {TableRef(u.SecondTableReference, s)}";
+                        if (u.UnqualifiedJoinType == UnqualifiedJoinType.CrossJoin)
+                            return $"{TableRef(u.FirstTableReference, s)} CROSS JOIN {TableRef(u.SecondTableReference, s)}";
+                        return Apply(u, s);
                     }
                 case QueryDerivedTable d:
                     {
@@ -141,6 +144,24 @@ namespace SqlServerStandIn
                 case JoinParenthesisTableReference p: return "(" + TableRef(p.Join, s) + ")";
                 default: throw new SqlError(40000, r.GetType().Name + " is not supported by this SQL Server stand-in.");
             }
+        }
+        /// <summary>CROSS/OUTER APPLY of a derived table (SQLite has no lateral join): the left side is joined with
+        /// row numbers k = 0..n-1, n being the number of rows the correlated query gives for that left row (at least
+        /// one for OUTER APPLY), and each column of the applied query is read per row as its k-th row.</summary>
+        string Apply(UnqualifiedJoin u, Scope s)
+        {
+            if (!(u.SecondTableReference is QueryDerivedTable d))
+                throw new SqlError(40000, "APPLY of a table-valued function is not supported by this SQL Server stand-in.");
+            string left = TableRef(u.FirstTableReference, s);
+            string q = Query(d.QueryExpression, s, out var cols);
+            if (d.Columns != null) for (int i = 0; i < cols.Count && i < d.Columns.Count; i++) cols[i] = new Col(d.Columns[i].Value, cols[i].Type);
+            string k = Q("__k_" + d.Alias.Value) + ".k", count = $"(SELECT count(*) FROM ({q}))";
+            // The largest row count over the left rows bounds the row numbers.
+            long n = 100;
+            try { n = Convert.ToInt64(E.Query($"SELECT ifnull(max({count}), 0) FROM {left}", Bound(), out _)[0][0]); } catch (SqlError) { }
+            if (u.UnqualifiedJoinType == UnqualifiedJoinType.OuterApply) { n = Math.Max(n, 1); count = $"max(1, {count})"; }
+            s.Sources.Add(new Source { Alias = d.Alias.Value, Emit = d.Alias.Value, Cols = cols, ColSql = c => $"(SELECT {Q(c.Name)} FROM (SELECT *, row_number() OVER () - 1 AS __rn FROM ({q})) WHERE __rn = {k})" });
+            return $"{left} INNER JOIN (WITH RECURSIVE __c(k) AS (SELECT 0 UNION ALL SELECT k + 1 FROM __c WHERE k + 1 < {n}) SELECT k FROM __c) AS {Q("__k_" + d.Alias.Value)} ON {k} < {count}";
         }
         static string Paren(TableReference r, string sql) => r is JoinTableReference ? "(" + sql + ")" : sql;
 
@@ -160,7 +181,14 @@ namespace SqlServerStandIn
                     {
                         string l = Query(b.FirstQueryExpression, parent, out cols, true);
                         string r = Query(b.SecondQueryExpression, parent, out var rc, true);
-                        for (int i = 0; i < cols.Count && i < rc.Count; i++) if (cols[i].Type == null) cols[i].Type = rc[i].Type;
+                        // A UNION column takes the type of higher precedence of its operands (strings: the longer).
+                        for (int i = 0; i < cols.Count && i < rc.Count; i++)
+                        {
+                            SqlType a = cols[i].Type, c = rc[i].Type;
+                            cols[i].Type = IsStr(a) && IsStr(c) && !a.IsLob && !c.IsLob
+                                ? new SqlType(a.IsUnicode || c.IsUnicode ? "nvarchar" : "varchar", a.Length < 0 || c.Length < 0 ? -1 : Math.Max(a.Length, c.Length))
+                                : Wider(a, c);
+                        }
                         string op = b.BinaryQueryExpressionType switch
                         {
                             BinaryQueryExpressionType.Union => b.All ? "UNION ALL" : "UNION",
@@ -223,7 +251,7 @@ namespace SqlServerStandIn
                                 : s.Sources.Where(x => x.Named(star.Qualifier.Identifiers.Last().Value)).ToList();
                             if (srcs.Count == 0) throw new SqlError(4104, $"The multi-part identifier \"{string.Join(".", star.Qualifier?.Identifiers.Select(i => i.Value) ?? new string[0])}\" could not be bound.");
                             foreach (var src in srcs)
-                                foreach (var c in src.Cols) { items.Add($"{Q(src.Emit)}.{Q(c.Name)} AS {Q(c.Name)}"); n++; cols.Add(new Col(c.Name, c.Type, c.Identity)); }
+                                foreach (var c in src.Cols) { items.Add($"{src.Sql(c)} AS {Q(c.Name)}"); n++; cols.Add(new Col(c.Name, c.Type, c.Identity)); }
                             break;
                         }
                     case SelectScalarExpression se:
@@ -280,19 +308,23 @@ namespace SqlServerStandIn
         {
             var ids = c.MultiPartIdentifier.Identifiers;
             string name = ids.Last().Value, qual = ids.Count >= 2 ? ids[ids.Count - 2].Value : null;
+            // A qualifier names an alias (or an unaliased table) of any enclosing scope; an aliased table's own
+            // name is taken only when nothing else matches.
+            bool byName = qual != null;
+            for (var sc = s; sc != null && byName; sc = sc.Parent) byName = !sc.Sources.Any(y => y.Named(qual));
             for (var sc = s; sc != null; sc = sc.Parent)
             {
                 if (qual != null)
                 {
-                    var src = sc.Sources.FirstOrDefault(x => x.Named(qual)) ?? sc.Sources.FirstOrDefault(x => string.Equals(x.TableName, qual, StringComparison.OrdinalIgnoreCase));
+                    var src = byName ? sc.Sources.FirstOrDefault(x => string.Equals(x.TableName, qual, StringComparison.OrdinalIgnoreCase)) : sc.Sources.FirstOrDefault(x => x.Named(qual));
                     if (src == null) continue;
                     var col = src.Find(name);
                     if (col == null) { if (throwIfMissing) throw new SqlError(207, $"Invalid column name '{name}'."); return null; }
-                    return (src, col, $"{Q(src.Emit)}.{Q(col.Name)}");
+                    return (src, col, src.Sql(col));
                 }
                 var hits = sc.Sources.Where(x => x.Find(name) != null).ToList();
                 if (hits.Count > 1) throw new SqlError(209, $"Ambiguous column name '{name}'.");
-                if (hits.Count == 1) return (hits[0], hits[0].Find(name), $"{Q(hits[0].Emit)}.{Q(hits[0].Find(name).Name)}");
+                if (hits.Count == 1) return (hits[0], hits[0].Find(name), hits[0].Sql(hits[0].Find(name)));
                 if (sc.SelectCols != null)
                 {
                     int i = sc.SelectCols.FindIndex(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));

@@ -146,6 +146,13 @@ CREATE TABLE [AutorizaMov] (
   [Utilizador] varchar(2) NULL,
   [DataSys] datetime NULL
 )
+CREATE TABLE [BOCabs] (
+  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
+  [Tipo] varchar(3) NULL,
+  [Numero] varchar(8) NULL,
+  [Ano] varchar(4) NULL,
+  [NumProcesso] varchar(50) NULL
+)
 CREATE TABLE [Cambios] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
   [Codigo] varchar(15) NULL,
@@ -1439,7 +1446,25 @@ CREATE TABLE [LOG_MovCliente] (
   [DocPublicidade] varchar(50) NULL,
   [DocAssinatura] varchar(50) NULL,
   [NumDocPsico] varchar(8) NULL,
-  [ConfPassa] smallint NULL
+  [ConfPassa] smallint NULL,
+  [Desconto5_1] money NULL,
+  [Desconto5_2] money NULL,
+  [Desconto5_3] money NULL,
+  [Desconto6_1] money NULL,
+  [Desconto6_2] money NULL,
+  [Desconto6_3] money NULL,
+  [Desconto1_1] money NULL,
+  [Desconto1_2] money NULL,
+  [Desconto1_3] money NULL,
+  [Desconto2_1] money NULL,
+  [Desconto2_2] money NULL,
+  [Desconto2_3] money NULL,
+  [Desconto3_1] money NULL,
+  [Desconto3_2] money NULL,
+  [Desconto3_3] money NULL,
+  [Desconto4_1] money NULL,
+  [Desconto4_2] money NULL,
+  [Desconto4_3] money NULL
 )
 CREATE TABLE [Log_MovEnc] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -1593,7 +1618,25 @@ CREATE TABLE [Log_MovFornece] (
   [DocPublicidade] varchar(50) NULL,
   [DocAssinatura] varchar(50) NULL,
   [NumDocPsico] varchar(8) NULL,
-  [ConfPassa] smallint NULL
+  [ConfPassa] smallint NULL,
+  [Desconto5_1] money NULL,
+  [Desconto5_2] money NULL,
+  [Desconto5_3] money NULL,
+  [Desconto6_1] money NULL,
+  [Desconto6_2] money NULL,
+  [Desconto6_3] money NULL,
+  [Desconto1_1] money NULL,
+  [Desconto1_2] money NULL,
+  [Desconto1_3] money NULL,
+  [Desconto2_1] money NULL,
+  [Desconto2_2] money NULL,
+  [Desconto2_3] money NULL,
+  [Desconto3_1] money NULL,
+  [Desconto3_2] money NULL,
+  [Desconto3_3] money NULL,
+  [Desconto4_1] money NULL,
+  [Desconto4_2] money NULL,
+  [Desconto4_3] money NULL
 )
 CREATE TABLE [Log_MovProduto] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -2028,7 +2071,25 @@ CREATE TABLE [MovCliente] (
   [DocPublicidade] varchar(50) NULL,
   [DocAssinatura] varchar(50) NULL,
   [NumDocPsico] varchar(8) NULL,
-  [ConfPassa] smallint NULL
+  [ConfPassa] smallint NULL,
+  [Desconto5_1] money NULL,
+  [Desconto5_2] money NULL,
+  [Desconto5_3] money NULL,
+  [Desconto6_1] money NULL,
+  [Desconto6_2] money NULL,
+  [Desconto6_3] money NULL,
+  [Desconto1_1] money NULL,
+  [Desconto1_2] money NULL,
+  [Desconto1_3] money NULL,
+  [Desconto2_1] money NULL,
+  [Desconto2_2] money NULL,
+  [Desconto2_3] money NULL,
+  [Desconto3_1] money NULL,
+  [Desconto3_2] money NULL,
+  [Desconto3_3] money NULL,
+  [Desconto4_1] money NULL,
+  [Desconto4_2] money NULL,
+  [Desconto4_3] money NULL
 )
 CREATE TABLE [MovClienteGuias] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -2246,7 +2307,25 @@ CREATE TABLE [MovFornece] (
   [DocPublicidade] varchar(50) NULL,
   [DocAssinatura] varchar(50) NULL,
   [NumDocPsico] varchar(8) NULL,
-  [ConfPassa] smallint NULL
+  [ConfPassa] smallint NULL,
+  [Desconto5_1] money NULL,
+  [Desconto5_2] money NULL,
+  [Desconto5_3] money NULL,
+  [Desconto6_1] money NULL,
+  [Desconto6_2] money NULL,
+  [Desconto6_3] money NULL,
+  [Desconto1_1] money NULL,
+  [Desconto1_2] money NULL,
+  [Desconto1_3] money NULL,
+  [Desconto2_1] money NULL,
+  [Desconto2_2] money NULL,
+  [Desconto2_3] money NULL,
+  [Desconto3_1] money NULL,
+  [Desconto3_2] money NULL,
+  [Desconto3_3] money NULL,
+  [Desconto4_1] money NULL,
+  [Desconto4_2] money NULL,
+  [Desconto4_3] money NULL
 )
 CREATE TABLE [MovForneceGuias] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -2917,6 +2996,13 @@ CREATE TABLE [MovProdutoOutrosDados] (
   [Departamento] varchar(20) NULL,
   [Meio] varchar(50) NULL,
   [Programa] varchar(50) NULL
+)
+CREATE TABLE [MovProStk] (
+  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
+  [Tipo] varchar(3) NULL,
+  [Numero] varchar(8) NULL,
+  [Ano] varchar(4) NULL,
+  [NumProcesso] varchar(50) NULL
 )
 CREATE TABLE [MovRelogioPonto] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -4178,7 +4264,15 @@ CREATE TABLE [SubGrupos] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL
 )
 CREATE TABLE [TabAcoes] (
-  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL
+  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
+  [Codigo] varchar(10) NULL,
+  [Descricao] varchar(50) NULL,
+  [HoraProduto] varchar(15) NULL,
+  [KMProduto] varchar(15) NULL,
+  [HoraIntegraObra] int NULL,
+  [KMIntegraObra] int NULL,
+  [HoraSeccao] varchar(10) NULL,
+  [KmSeccao] varchar(10) NULL
 )
 CREATE TABLE [TabAgrupamentos] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,

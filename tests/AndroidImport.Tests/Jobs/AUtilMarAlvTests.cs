@@ -135,6 +135,19 @@ namespace AndroidImport.Tests.Jobs
             Assert.True((DateTime.Now - held.lastCheckin).TotalSeconds < 5);
             svc.AUtil_OL_UnlockProcesso(sql.Server, Db, "sa", "sa", "CONF", "FT-7");
         }
+
+        [Fact]
+        public void A_lock_without_check_in_for_longer_than_the_timeout_is_dropped_by_the_timer()
+        {
+            svc.AUtil_OL_LockProcesso(sql.Server, Db, "sa", "sa", "CONF", "FT-9");
+            string table = "#WELRANOR_" + Db.Substring(Db.Length - 4) + "_CONF_FT-9";
+            MainMod.m_lista_AUtil_LocksProcessos.Find(l => l.tablename == table).lastCheckin = DateTime.Now.AddSeconds(-MainMod.Timeout_AUTIL_LockProcessos - 60);
+            var end = DateTime.Now.AddSeconds(30);
+            while (MainMod.m_lista_AUtil_LocksProcessos.Exists(l => l.tablename == table) && DateTime.Now < end) System.Threading.Thread.Sleep(200);
+            Assert.Equal(0, Count("select count(*) from sysobjects where name like '" + table + "%'", "tempdb"));
+            Assert.Equal("", svc.AUtil_OL_LockProcesso(sql.Server, Db, "sa", "sa", "CONF", "FT-9"));
+            svc.AUtil_OL_UnlockProcesso(sql.Server, Db, "sa", "sa", "CONF", "FT-9");
+        }
     }
 
     /// <summary>Region "AUtil - Pendentes": agenda events.</summary>

@@ -72,6 +72,7 @@ namespace AndroidImport.Tests.Jobs
         [Fact]
         public void LicenceRefusesTheSalespersonsExportsAndImports()
         {
+            VerbaLite.NoLicence(sql);
             Assert.Equal("exp_invalid", svc.SQLToSQLite_AWVendedor("1", S, db, "sa", "sa", "W1", "D1", S, "sa", "sa", 0, 0, 0, "1", "10"));
             Assert.StartsWith("exp_", svc.SQLToSQLite_AWVendedor("142536", S, db, "sa", "sa", "W1", "D1", S, "sa", "sa", 0, 0, 0, "1", "10"));
             Assert.StartsWith("exp_", svc.SQLToSQLite_AWVendedor_Ev("142536", S, db, "sa", "sa", "W1", "D1", S, "sa", "sa", 0, 0, 0, "1", "10"));
@@ -86,7 +87,7 @@ namespace AndroidImport.Tests.Jobs
         {
             sql.Execute(db, "INSERT INTO UtilConfGeral (Utilizador, VendDef, ArmazemVendedor, Armazem) VALUES ('W3', 'U', 'A03', 'A03');" +
                             "INSERT INTO Clientes (Codigo, Descricao, Vendedor) VALUES ('CW3', 'Cliente AW', 'W3');" +
-                            "INSERT INTO Produtos (Codigo, Descricao, ControloRef, OutUnidades) VALUES ('PW3', 'Produto AW', '0', '0')");
+                            "INSERT INTO Produtos (Codigo, Descricao, ControloRef, OutUnidades, Medic) VALUES ('PW3', 'Produto AW', '0', '0', '0')");
             string fn = Behind(new cAwVendedor(), "SQLToSQLite0", "142536", S, db, "sa", "sa", "W3", "D1", null, null, null, 0, 0, 0, 0);
             VerbaLite.Poll(fn);
             Assert.Equal("Produto AW", VerbaLite.Scalar(fn, "select Descricao from Produtos where Codigo='PW3'"));
@@ -134,9 +135,11 @@ namespace AndroidImport.Tests.Jobs
             Assert.Equal("exp_Tipo de movimento ZZW inexistente no servidor;", Behind(new cAwVendedor(), "DeviceToSQL0", 451263, "", S, db, "sa", "sa", null, null, null, "D1", unknown, "W7", 0));
             string name = Device(new cAwVendedor(), "CriaDBAWVendedor",
                 "Insert into MovCliente (Tipo, Numero, Ano, Codigo, Data, TotalDoc, Modulo, Utilizador, RegistoServer) Values ('VDW', '1', '2026', 'CW7', '2026-01-05', 10, 'FC', 'W7', 0)");
-            string r = Behind(new cAwVendedor(), "DeviceToSQL0", 784512, "", S, db, "sa", "sa", null, null, null, "D1", name, "W7", 0);
-            Assert.True(r == "ok", r);
-            Assert.Equal(10.0, Convert.ToDouble(VerbaLite.SqlScalar(sql, db, "select TotalDoc from MovCliente where Tipo='VDW' and Numero='1' and Codigo='CW7'")));
+            // Each document's signature is checked (FenraTroGest.VerificaHash) with the RSA key parts the maker's
+            // component hides: the EncDec stand-in decodes none, so the day is refused with that message and
+            // nothing is written (by design; the caller hands the raw message back).
+            Assert.StartsWith("EncDec: mode toAscii cannot be decoded", Behind(new cAwVendedor(), "DeviceToSQL0", 784512, "", S, db, "sa", "sa", null, null, null, "D1", name, "W7", 0));
+            Assert.Equal(0L, Convert.ToInt64(VerbaLite.SqlScalar(sql, db, "select count(*) from MovCliente where Tipo='VDW'")));
             Assert.Equal("ok", Behind(new cAwVendedor(), "DeviceToSQL0", 1, "", S, db, "sa", "sa", null, null, null, "D1", unknown, "W7", 0));
         }
 
@@ -144,7 +147,7 @@ namespace AndroidImport.Tests.Jobs
         public void ServicosToSQLCreatesTheDevicesMachines()
         {
             string name = Device(new cAwVendedor(), "CriaDBAWVendedor",
-                "Alter Table TabMaquinas Add NumNota text; Alter Table TabMaquinas Add NumObra text;" +
+                "Alter Table TabMaquinas Add NumNota text; Alter Table TabMaquinas Add NumObra text; Alter Table MovObras Add NumNota text;" +
                 "Create Table MovObrasFotos (NumRegisto integer primary key, id text); Create Table MovAcoes (NumRegisto integer primary key, id text, Acao text); Create Table MovNotas (NumRegisto integer primary key, NumNota text, Tipo text, Data text, Numero text, NumObra text);" +
                 "Insert into TabMaquinas (Codigo, Descricao, Motor, Marca, Modelo, NumNota, NumObra) Values ('MQW8', 'Trator novo', 'M', 'Marca', 'Mod', 'NW8', '')");
             string r = Behind(new cAwVendedor(), "ServicosToSQL0", 451263, S, db, "sa", "sa", name, "W8", "");

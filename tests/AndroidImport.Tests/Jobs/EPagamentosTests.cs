@@ -81,6 +81,7 @@ namespace AndroidImport.Tests.Jobs
         [Fact]
         public void LicenceRefusesPaymentsBeforeTheGatewayIsAsked()
         {
+            VerbaLite.NoLicence(sql);
             int before = gw.Registered;
             Assert.StartsWith("exp_", svc.Referencia_MB("", S, db, "sa", "sa", null, null, null, "D1", "FAC", "1", "2026-01-01", "2026-01-31", "10"));
             Assert.StartsWith("exp_", svc.Referencia_MB("", S, db, "sa", "sa", S, "sa", "sa", "D1", "FAC", "1", "2026-01-01", "2026-01-31", "10"));

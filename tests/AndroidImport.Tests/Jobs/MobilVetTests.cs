@@ -69,7 +69,8 @@ namespace AndroidImport.Tests.Jobs
         public void SQLToDeviceNewBuildsTheSellersDatabaseInTheBackground()
         {
             Job("V2", "INSERT INTO PDA_Config (Vendedor, Utilizador, NomeEmpresa, Armazem, DecimaisPreco, DecimaisQuantidade, DecimaisGeral) VALUES ('V2', 'U2', 'Vet Norte', 'A1', 2, 2, 2)");
-            string fn = svc.MobVetSQLToDevice_new("", "V2", "", S, db, "sa", "sa", "1", "10", null, null, null, "D1");
+            VerbaLite.NoLicence(sql);
+            string fn = svc.MobVetSQLToDevice_new("", "V2", "", S, db, "sa", "sa", "1", "10", S, "sa", "sa", "D1");
             VerbaLite.Poll(fn);
             Assert.Equal("Vet Norte", VerbaLite.Scalar(fn, "select NomeEmpresa from Config"));
             File.Delete(fn);
@@ -94,6 +95,7 @@ namespace AndroidImport.Tests.Jobs
         [Fact]
         public void LicenceRefusesTheImportsAndTheUploadedFileIsConsumed()
         {
+            VerbaLite.NoLicence(sql);
             string name = "mobvet_" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".db3";
             string full = Path.Combine(MainMod.GetServerBasePath(), name);
             File.WriteAllBytes(full, VerbaLite.Device("Create Table Config (Armazem text)"));

@@ -83,6 +83,18 @@ namespace AndroidImport.Tests.Jobs
             }
         }
 
+        static readonly System.Collections.Generic.HashSet<SqlServerFixture> licenceDbs = new System.Collections.Generic.HashSet<SqlServerFixture>();
+
+        /// <summary>An empty licence database (EuroUpdates) on the fixture's server: it holds no licence, so every
+        /// licence check refuses at once (without it the connection to the missing database takes seconds to fail).</summary>
+        public static void NoLicence(SqlServerFixture sql)
+        {
+            lock (licenceDbs)
+            {
+                if (licenceDbs.Add(sql)) sql.Execute("master", "CREATE DATABASE EuroUpdates");
+            }
+        }
+
         /// <summary>Runs a cVAUtil method that stands behind the Verba licence check (that check always refuses here).</summary>
         public static string Behind(string method, params object[] args)
         {

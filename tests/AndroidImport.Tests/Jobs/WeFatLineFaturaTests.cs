@@ -151,8 +151,10 @@ namespace AndroidImport.Tests.Jobs
         public void FaturaCli1_GetBonus_ListsTheBonusOfTheLines()
         {
             Linha("b4", "P1", 10, 1m);
+            Sql("INSERT INTO TabBonus (Armazem, Cliente, Produto, DataInicial, DataFinal, Codigo, FormulaAcumulativa, AplicaPerc) VALUES ('A01', 'C1', 'P1', '', '', 'B1', 'S', 0);" +
+                "INSERT INTO TabBonusPatamares (Codigo, LimiteMinimo, LimiteMaximo, BonusQuantidade) VALUES ('B1', 1, 5, '1')");
             string r = Job("WeFatLine_FaturaCli1_GetBonus", ("utilizador", "b4"), ("tipo", "FAC"), ("cliente", "C1"), ("pdataref", "2026-03-01"));
-            Eq("[]", r);
+            Has(r, "\"Produto\":\"P1\"", "\"QuantMov\":10", "\"Bonus\":2", "\"ProdutoBonus\":\"P1\"");
         }
 
         // Lines are posted by the business class through the ERP procedure MeteNoMovPro (its body is not in this
@@ -300,6 +302,30 @@ namespace AndroidImport.Tests.Jobs
             Eq("50.00|0", Scalar("Select Convert(varchar(20), SaldoDoc) + '|' + Convert(varchar(5), (Select Count(*) from Atribui Where Terceiro='CE')) from MovCliente Where Numero='00000071'"));
         }
 
+        // Behind the licence check: act_precos_lote brings the product's prices to the active prices of the lot
+        // chosen, before the line is posted (the posting itself ends on MeteNoMovPro, 2812 here).
+        [Fact]
+        public void FaturaCli1_Ins_GravaLinha_TakesTheLotPrices()
+        {
+            Util("d4");
+            Sql("INSERT INTO Produtos (Codigo, Descricao, UnidadeVenda, IvaTabVenda, PrecoVenda1, PrecoVenda2) VALUES ('PL', 'Com lote', 'UN', '23', 1, 1);" +
+                "INSERT INTO TabProdutoLotePreco (Produto, Lote, Armazem, Act_Activa, Act_PVP1, Act_PVP2) VALUES ('PL', 'L7', '', 1, 3.5, 4)");
+            Assert.StartsWith(NoMovPro, Behind("WeFatLine_FaturaCli1_Ins_GravaLinha", ("utilizador", "d4"), ("tipomov", "FAC"), ("cliente", "C1"), ("produto", "PL"),
+                ("armazem", "A01"), ("quantidade", 1m), ("preco", 3.5m), ("tabiva", "23"), ("taxaiva", 23m), ("lote", "L7"), ("act_precos_lote", 1)));
+            Eq("3.50|4.00", Scalar("Select Convert(varchar(20), PrecoVenda1) + '|' + Convert(varchar(20), PrecoVenda2) from Produtos Where Codigo='PL'"));
+        }
+
+        [Fact]
+        public void FaturaCli1_GetTotais_Descontos_Fim_TakesAValueAndHoldsTheUsersLimit()
+        {
+            Linha("d3", "P1", 4, 25m, "00");
+            Sql("UPDATE UtilConfGeral SET LimitaDescontos='1', LimitDescFinanc='5' WHERE Utilizador='d3'");
+            Has(Job("WeFatLine_FaturaCli1_GetTotais_Descontos_Fim", ("utilizador", "d3"), ("tipo", "FAC"), ("cliente", "C1"), ("descfinalval", 4m)),
+                "\"DescFinPerc\":4,", "\"DescFinVal\":4,", "\"TotalDocumento\":96,", "\"Mensagem\":\"\"");
+            Has(Job("WeFatLine_FaturaCli1_GetTotais_Descontos_Fim", ("utilizador", "d3"), ("tipo", "FAC"), ("cliente", "C1"), ("descfinalval", 20m)),
+                "\"DescFinPerc\":0,", "\"TotalDocumento\":100,", "Máximo do desconto final para o utilizador");
+        }
+
         // Behind the licence check: a 0% VAT table needs an exemption reason (its own or one sent) before numbering.
         [Fact]
         public void FaturaCli1_FechoDoc_RefusesAnExemptTableWithoutReason()
@@ -313,7 +339,9 @@ namespace AndroidImport.Tests.Jobs
         [Fact]
         public void FaturaCli1_eInvoice_Grava_StoresTheProcessNumber()
         {
+            Sql("INSERT INTO BOCabs (Tipo, Numero, Ano) VALUES ('FAC', '00000005', '2026'); INSERT INTO MovProStk (Tipo, Numero, Ano) VALUES ('FAC', '00000005', '2026')");
             Eq("0", Job("WeFatLine_FaturaCli1_eInvoice_Grava", ("utilizador", "01"), ("numprocesso", "PR-9"), ("tipo", "FAC"), ("numero", "00000005"), ("data", "2026-03-01")));
+            Eq("PR-9|PR-9", Scalar("Select (Select NumProcesso from BOCabs Where Numero='00000005') + '|' + (Select NumProcesso from MovProStk Where Numero='00000005')"));
         }
     }
 }

@@ -11,12 +11,12 @@ using Svc = AndroidImportService.AndroidImport;
 
 namespace AndroidImport.Tests.Jobs
 {
-    /// <summary>The WeFatLine classes share MainMod.assembly and MainMod.dic_locks: they run one after another.</summary>
+    /// <summary>The WeFatLine classes set MainMod.assembly (all to the same key): they run one after another.</summary>
     [CollectionDefinition("WeFatLine")]
     public class WeFatLineCollection { }
 
     /// <summary>
-    /// What the WeFatLine job tests share: a database of the stand-in with one company (user 01, warehouse A1,
+    /// What the WeFatLine job tests share: a database of the stand-in with one company (user 01, warehouse A01,
     /// VAT tables 23 and 00, invoice type FAC, customers C1 and CD, product P1), the devices' key in
     /// MainMod.assembly and the SQL password encrypted with it, as a device sends it.
     /// </summary>
@@ -40,7 +40,6 @@ namespace AndroidImport.Tests.Jobs
             MainMod.assembly = Key;
             P = MainMod.BlowfishEncrypt(SqlServerFixture.Password, Key);
             basePath = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "wefatline_" + dbName)).FullName;
-            MainMod.FilePath = basePath;
             lock (created)
             {
                 if (!created.Add(fx.Server + "/" + db)) return;
@@ -145,11 +144,23 @@ namespace AndroidImport.Tests.Jobs
         }
     }
 
-    /// <summary>Login, locks and licence seat, the device's own SQL, master data, server information.</summary>
-    [Collection("WeFatLine")]
-    public class WeFatLineSessaoTests : WeFatLineTestBase, IClassFixture<SqlServerFixture>
+    /// <summary>
+    /// Login, locks and licence seat, the device's own SQL, master data, server information. These set the
+    /// service's settings (MainMod.FilePath, JalridorURL) and hold MainMod.dic_locks: they run with the other
+    /// classes that touch the settings.
+    /// </summary>
+    [Collection("Settings file")]
+    public class WeFatLineSessaoTests : WeFatLineTestBase, IClassFixture<SqlServerFixture>, IDisposable
     {
-        public WeFatLineSessaoTests(SqlServerFixture fx) : base(fx, "wfl_sessao") { }
+        public WeFatLineSessaoTests(SqlServerFixture fx) : base(fx, "wfl_sessao")
+        {
+            MainMod.FilePath = basePath;
+        }
+
+        public void Dispose()
+        {
+            MainMod.FilePath = null;
+        }
 
         [Fact]
         public void Get_SQL_Data_XML_AnswersTheTablesOfTheBatch()
@@ -191,10 +202,11 @@ namespace AndroidImport.Tests.Jobs
         }
 
         [Fact]
-        public void CriaCodPostal_AnswersTheCheckedCode()
+        public void CriaCodPostal_CreatesTheCheckedCode()
         {
             DataSet ds = Svc.WeFatLine_CriaCodPostal(PP, S, db, U, P, "01", "1000001", "Lisboa", "Rua A", "Lisboa");
             Eq("1000-001", ds.Tables["CodPostal"].Rows[0]["Codigo"]);
+            Eq("Lisboa|Rua A|01", Scalar("Select Descricao + '|' + Rua + '|' + Utilizador from TabPostal Where Codigo='1000-001'"));
         }
 
         [Fact]
@@ -332,6 +344,10 @@ namespace AndroidImport.Tests.Jobs
                 args.RemoveAll(a => !Array.Exists(typeof(Svc).GetMethod(op).GetParameters(), x => x.Name == a.Item1));
                 Assert.StartsWith("exp_", Job(op, args.ToArray()));
             }
+            // a document lock (no seat) held by the device does not stand for the seat at login
+            Eq("", Svc.WeFatLine_Lock_Create(S, db, U, P, "WFL_NOSEAT", "01", "DEV-NS"));
+            try { Assert.StartsWith("ex1_", Job("WeFatLine_Login", ("login", "01"), ("pre_chave_locks", "#WFLNS"), ("s_l", S), ("u_l", U), ("p_l", P), ("device_id", "DEV-NS"))); }
+            finally { Svc.WeFatLine_Lock_Delete("WFL_NOSEAT", "DEV-NS"); }
             DataSet ds = (DataSet)Call(Svc, "WeFatLine_FtTouch_GravaLinha", ("sl", S), ("ul", U), ("pl", P), ("utilizador", "01"), ("tipomov", "FAC"), ("cliente", "C1"), ("produto", "P1"), ("quantidade", "1"));
             Assert.StartsWith("exp_", (string)ds.Tables["Erro"].Rows[0]["Msg"]);
             Assert.Equal(0, Convert.ToInt32(Scalar("Select (Select Count(*) from MovProduto Where Terceiro='C1') + (Select Count(*) from CliLinEnc Where NumEnc='E1') + (Select Count(*) from MovCliente Where Codigo='C1')")));
@@ -355,7 +371,7 @@ namespace AndroidImport.Tests.Jobs
         }
 
         [Fact]
-        public void CriaCli_RefusesFilesOutsideTheFolderAndTakenTaxNumbers()
+        public void FileNamesOutsideTheFolder_AndTakenTaxNumbers_AreRefused()
         {
             string fora = Path.Combine(Path.GetTempPath(), "wfl_fora.db3");
             File.Delete(fora);
@@ -365,6 +381,7 @@ namespace AndroidImport.Tests.Jobs
                 new SQLiteCommand("CREATE TABLE Clientes (Descricao TEXT); INSERT INTO Clientes VALUES ('Fora')", c).ExecuteNonQuery();
             }
             Eq("exp_Ficheiro inexistente!", Job("WeFatLine_CriaCli", ("utilizador", "01"), ("filename", "../wfl_fora.db3"), ("codigo", "full"), ("modo", "BP")));
+            Eq("exp_Nome de ficheiro inválido!", Svc.Get_SQL_Data_DB3(PP, S, db, U, P, "../fora", "Select 1"));
             Sql("INSERT INTO Clientes (Codigo, Descricao, Contribuinte) VALUES ('NIF1', 'Já existe', '999999990')");
             string f = Path.Combine(basePath, "dup_cli.db3");
             File.Delete(f);

@@ -167,6 +167,10 @@ namespace AndroidImport.Tests.Jobs
             Documento("NC", "00000001", "X1", "2026-01-20", 30, "C+");
             string r = Job("WeFatLine_GetDadosExtracto", ("utilizador", "01"), ("cliente", "X1"), ("dataini", "2026-01-01"), ("datafim", "2026-12-31"));
             Has(r, "\"SaldoFinal\":70", "\"Debito\":100", "\"Credito\":30");
+            // The balance before the period (CalcSaldoAnt) reads MovCliente.SoParaAtrib, a column only the devices'
+            // copies have (the SQL Server stand-in keeps it out on purpose): the report answers that error.
+            Assert.StartsWith("1>Invalid column name 'SoParaAtrib'.", Job("WeFatLine_GetDadosExtracto", ("utilizador", "01"), ("cliente", "X1"), ("dataini", "2026-01-01"),
+                ("datafim", "2026-12-31"), ("impsaldoper", true)));
         }
 
         [Fact]
