@@ -156,50 +156,21 @@ namespace AndroidImportService
         #region Tables
 
         /// <summary>
-        /// Creates a table with its identity key NumRegisto. With verify set, nothing is done when
-        /// the table exists already.
+        /// Creates a table with its identity key NumRegisto (ModTordaRexLic.CreateTable); nothing
+        /// changes when the table exists already.
         /// </summary>
         public static void CreateTable(SqlConnection conn, string table, bool verify)
         {
-            using (SqlCommand cmd = new SqlCommand())
-            {
-                cmd.Connection = conn;
-                string create = string.Format("Create Table {0} (NumRegisto int identity(1,1) not null primary key)", QuoteName(table));
-                if (verify)
-                {
-                    cmd.CommandText = "If Object_Id(@tabela, 'U') Is Null " + create;
-                    cmd.Parameters.Add("@tabela", SqlDbType.NVarChar, 256).Value = table;
-                }
-                else
-                {
-                    cmd.CommandText = create;
-                }
-                cmd.ExecuteNonQuery();
-            }
+            ModTordaRexLic.CreateTable(conn, table, verify);
         }
 
         /// <summary>
-        /// Adds a column with the given definition (e.g. "varchar(50) null") to a table. With
-        /// verify set, nothing is done when the column exists already.
+        /// Adds a column with the given definition (e.g. "varchar(50) null") to a table
+        /// (ModTordaRexLic.AddField); nothing changes when the column exists already.
         /// </summary>
         public static void AddField(SqlConnection conn, string table, string field, string definition, bool verify)
         {
-            using (SqlCommand cmd = new SqlCommand())
-            {
-                cmd.Connection = conn;
-                string alter = string.Format("Alter Table {0} Add {1} {2}", QuoteName(table), QuoteName(field), definition);
-                if (verify)
-                {
-                    cmd.CommandText = "If ColumnProperty(Object_Id(@tabela), @campo, 'ColumnId') Is Null " + alter;
-                    cmd.Parameters.Add("@tabela", SqlDbType.NVarChar, 256).Value = table;
-                    cmd.Parameters.Add("@campo", SqlDbType.NVarChar, 256).Value = field;
-                }
-                else
-                {
-                    cmd.CommandText = alter;
-                }
-                cmd.ExecuteNonQuery();
-            }
+            ModTordaRexLic.AddField(conn, table, field, definition, verify);
         }
 
         /// <summary>

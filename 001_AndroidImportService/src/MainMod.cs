@@ -591,17 +591,7 @@ namespace AndroidImportService
         /// </summary>
         public static string PData(object value)
         {
-            if (value == null || value == DBNull.Value) return "";
-            if (value is DateTime) return ((DateTime)value).ToString("yyyy-MM-dd");
-            string s = value.ToString().Trim();
-            if (s.Length == 0) return "";
-            DateTime d;
-            if (DateTime.TryParseExact(s.Length >= 10 ? s.Substring(0, 10) : s, new string[] { "yyyy-MM-dd", "dd-MM-yyyy", "dd/MM/yyyy", "yyyy/MM/dd" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out d))
-            {
-                return d.ToString("yyyy-MM-dd");
-            }
-            d = drDateTime(s);
-            return d == DateTime.MinValue ? s : d.ToString("yyyy-MM-dd");
+            return DataFormatada(value, "yyyy-MM-dd");
         }
 
         /// <summary>
@@ -610,17 +600,26 @@ namespace AndroidImportService
         /// </summary>
         public static string GData(object value)
         {
+            return DataFormatada(value, "dd-MM-yyyy");
+        }
+
+        /// <summary>
+        /// A date (a DateTime, or text that PData and GData read) written in the given format.
+        /// Blank gives ""; text that is not a date passes unchanged.
+        /// </summary>
+        private static string DataFormatada(object value, string format)
+        {
             if (value == null || value == DBNull.Value) return "";
-            if (value is DateTime) return ((DateTime)value).ToString("dd-MM-yyyy");
+            if (value is DateTime) return ((DateTime)value).ToString(format);
             string s = value.ToString().Trim();
             if (s.Length == 0) return "";
             DateTime d;
             if (DateTime.TryParseExact(s.Length >= 10 ? s.Substring(0, 10) : s, new string[] { "yyyy-MM-dd", "dd-MM-yyyy", "dd/MM/yyyy", "yyyy/MM/dd" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out d))
             {
-                return d.ToString("dd-MM-yyyy");
+                return d.ToString(format);
             }
             d = drDateTime(s);
-            return d == DateTime.MinValue ? s : d.ToString("dd-MM-yyyy");
+            return d == DateTime.MinValue ? s : d.ToString(format);
         }
 
         /// <summary>
@@ -860,11 +859,12 @@ namespace AndroidImportService
         #region Network
 
         /// <summary>
-        /// Enables TLS 1.2 (beside the protocols already enabled) for the HTTPS calls that follow.
+        /// Enables TLS 1.2 (beside the protocols already enabled) for the HTTPS calls that follow,
+        /// accepting only certificates without errors (cESPAP.setServicePointManager).
         /// </summary>
         public static void setServicePointManager()
         {
-            System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
+            cESPAP.setServicePointManager();
         }
 
         /// <summary>
@@ -943,19 +943,7 @@ namespace AndroidImportService
             if (string.IsNullOrEmpty(data)) return "";
             using (System.Security.Cryptography.Aes aes = System.Security.Cryptography.Aes.Create())
             {
-                aes.Key = Sha256(key ?? "");
-                aes.Mode = System.Security.Cryptography.CipherMode.CBC;
-                aes.Padding = System.Security.Cryptography.PaddingMode.PKCS7;
-                aes.GenerateIV();
-                byte[] plain = Encoding.UTF8.GetBytes(data);
-                using (System.Security.Cryptography.ICryptoTransform enc = aes.CreateEncryptor())
-                {
-                    byte[] cipher = enc.TransformFinalBlock(plain, 0, plain.Length);
-                    byte[] all = new byte[aes.IV.Length + cipher.Length];
-                    Buffer.BlockCopy(aes.IV, 0, all, 0, aes.IV.Length);
-                    Buffer.BlockCopy(cipher, 0, all, aes.IV.Length, cipher.Length);
-                    return Convert.ToBase64String(all);
-                }
+                return CifraComIV(aes, Sha256(key ?? ""), data);
             }
         }
 
@@ -973,17 +961,7 @@ namespace AndroidImportService
                 if (all.Length < 32) return "";
                 using (System.Security.Cryptography.Aes aes = System.Security.Cryptography.Aes.Create())
                 {
-                    aes.Key = Sha256(key ?? "");
-                    aes.Mode = System.Security.Cryptography.CipherMode.CBC;
-                    aes.Padding = System.Security.Cryptography.PaddingMode.PKCS7;
-                    byte[] iv = new byte[16];
-                    Buffer.BlockCopy(all, 0, iv, 0, 16);
-                    aes.IV = iv;
-                    using (System.Security.Cryptography.ICryptoTransform dec = aes.CreateDecryptor())
-                    {
-                        byte[] plain = dec.TransformFinalBlock(all, 16, all.Length - 16);
-                        return Encoding.UTF8.GetString(plain);
-                    }
+                    return DecifraComIV(aes, Sha256(key ?? ""), all);
                 }
             }
             catch
@@ -999,6 +977,45 @@ namespace AndroidImportService
         public static string Decrip(string data)
         {
             return DecryptData(data, P);
+        }
+
+        /// <summary>
+        /// Encrypts UTF-8 text with the algorithm and key in CBC mode with PKCS7 padding, a random
+        /// IV put in front of the cipher text, the whole as Base64 (EncryptData and TextCipher).
+        /// </summary>
+        private static string CifraComIV(System.Security.Cryptography.SymmetricAlgorithm alg, byte[] key, string text)
+        {
+            alg.Key = key;
+            alg.Mode = System.Security.Cryptography.CipherMode.CBC;
+            alg.Padding = System.Security.Cryptography.PaddingMode.PKCS7;
+            alg.GenerateIV();
+            byte[] plain = Encoding.UTF8.GetBytes(text);
+            using (System.Security.Cryptography.ICryptoTransform enc = alg.CreateEncryptor())
+            {
+                byte[] cipher = enc.TransformFinalBlock(plain, 0, plain.Length);
+                byte[] all = new byte[alg.IV.Length + cipher.Length];
+                Buffer.BlockCopy(alg.IV, 0, all, 0, alg.IV.Length);
+                Buffer.BlockCopy(cipher, 0, all, alg.IV.Length, cipher.Length);
+                return Convert.ToBase64String(all);
+            }
+        }
+
+        /// <summary>
+        /// Reverses CifraComIV on the decoded bytes: the first block is the IV.
+        /// </summary>
+        private static string DecifraComIV(System.Security.Cryptography.SymmetricAlgorithm alg, byte[] key, byte[] all)
+        {
+            alg.Key = key;
+            alg.Mode = System.Security.Cryptography.CipherMode.CBC;
+            alg.Padding = System.Security.Cryptography.PaddingMode.PKCS7;
+            int n = alg.BlockSize / 8;
+            byte[] iv = new byte[n];
+            Buffer.BlockCopy(all, 0, iv, 0, n);
+            alg.IV = iv;
+            using (System.Security.Cryptography.ICryptoTransform dec = alg.CreateDecryptor())
+            {
+                return Encoding.UTF8.GetString(dec.TransformFinalBlock(all, n, all.Length - n));
+            }
         }
 
         private static byte[] Sha256(string text)
@@ -1066,19 +1083,7 @@ namespace AndroidImportService
                 if (string.IsNullOrEmpty(text)) return "";
                 using (System.Security.Cryptography.TripleDES des = System.Security.Cryptography.TripleDES.Create())
                 {
-                    des.Key = DesKey();
-                    des.Mode = System.Security.Cryptography.CipherMode.CBC;
-                    des.Padding = System.Security.Cryptography.PaddingMode.PKCS7;
-                    des.GenerateIV();
-                    byte[] plain = Encoding.UTF8.GetBytes(text);
-                    using (System.Security.Cryptography.ICryptoTransform enc = des.CreateEncryptor())
-                    {
-                        byte[] cipher = enc.TransformFinalBlock(plain, 0, plain.Length);
-                        byte[] all = new byte[des.IV.Length + cipher.Length];
-                        Buffer.BlockCopy(des.IV, 0, all, 0, des.IV.Length);
-                        Buffer.BlockCopy(cipher, 0, all, des.IV.Length, cipher.Length);
-                        return Convert.ToBase64String(all);
-                    }
+                    return CifraComIV(des, DesKey(), text);
                 }
             }
 
@@ -1088,16 +1093,7 @@ namespace AndroidImportService
                 byte[] all = Convert.FromBase64String(text);
                 using (System.Security.Cryptography.TripleDES des = System.Security.Cryptography.TripleDES.Create())
                 {
-                    des.Key = DesKey();
-                    des.Mode = System.Security.Cryptography.CipherMode.CBC;
-                    des.Padding = System.Security.Cryptography.PaddingMode.PKCS7;
-                    byte[] iv = new byte[8];
-                    Buffer.BlockCopy(all, 0, iv, 0, 8);
-                    des.IV = iv;
-                    using (System.Security.Cryptography.ICryptoTransform dec = des.CreateDecryptor())
-                    {
-                        return Encoding.UTF8.GetString(dec.TransformFinalBlock(all, 8, all.Length - 8));
-                    }
+                    return DecifraComIV(des, DesKey(), all);
                 }
             }
 

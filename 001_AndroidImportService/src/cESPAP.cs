@@ -252,7 +252,7 @@ namespace AndroidImportService
         /// Changes process-wide settings: every HttpWebRequest in the application afterwards uses
         /// this certificate callback and TLS 1.2.
         /// </summary>
-        private void setServicePointManager()
+        internal static void setServicePointManager()
         {
             // Accepts a server certificate only when the platform reports no chain, name or
             // availability errors.

@@ -4294,16 +4294,16 @@ CREATE TABLE [TabBonus] (
   [Codigo] varchar(15) NULL,
   [FormulaAcumulativa] varchar(50) NULL,
   [FormulaPatamar] varchar(50) NULL,
-  [ProdutoBonus] varchar(15) NULL
+  [ProdutoBonus] varchar(15) NULL,
+  [AplicaPerc] int NULL,
+  [AplicaPercDeduz] int NULL
 )
 CREATE TABLE [TabBonusPatamares] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
   [Codigo] varchar(15) NULL,
   [LimiteMinimo] money NULL,
   [LimiteMaximo] money NULL,
-  [BonusQuantidade] varchar(50) NULL,
-  [AplicaPerc] int NULL,
-  [AplicaPercDeduz] int NULL
+  [BonusQuantidade] money NULL
 )
 CREATE TABLE [TabCAE] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,

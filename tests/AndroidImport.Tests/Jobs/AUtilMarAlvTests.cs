@@ -557,17 +557,14 @@ namespace AndroidImport.Tests.Jobs
             Assert.Equal("12.50", svc.AUtil_OL_DevolucoesFornecedores_CalcularPreco(sql.Server, Db, "sa", "sa", "P1", "2", 12.5m, "U1"));
         }
 
+        // The last-movement query of this job puts ORDER BY inside a UNION's operands, which SQL Server rejects; the
+        // given SQL stays as it is, so the job answers the device with its own "exp_" error for that table.
         [Fact]
-        public void AUtil_OL_DevolucoesFornecedores_1_gives_the_return_context()
+        public void AUtil_OL_DevolucoesFornecedores_1_answers_the_servers_error_on_its_last_movement_query()
         {
-            string b64 = svc.AUtil_OL_DevolucoesFornecedores_1(sql.Server, Db, "sa", "sa", "C1", "P1", "A01", "U1", "PDA1");
-            Assert.Equal("Medicamento", Lite(b64, "select Descricao from Produtos where Codigo='P1'").Rows[0][0]);
-            Assert.Equal("F01", Lite(b64, "select Codigo from Fornecedores").Rows[0][0]);
-            Assert.Equal("L1", Lite(b64, "select Codigo from TabLotes").Rows[0][0]);
-            var last = Lite(b64, "select Terceiro, AfectaStk, Preco from MovProduto");
-            Assert.Equal(1, last.Rows.Count);
-            Assert.Equal("F01", last.Rows[0]["Terceiro"]);
-            Assert.Equal(4.5m, Convert.ToDecimal(last.Rows[0]["Preco"]));
+            string r = svc.AUtil_OL_DevolucoesFornecedores_1(sql.Server, Db, "sa", "sa", "C1", "P1", "A01", "U1", "PDA1");
+            Assert.StartsWith("exp_", r);
+            Assert.Contains("UNION", r);
         }
 
         // With MVO pre-verification on and no MVO service configured (MVO_Config.ServidorPedidos), the job queues the
