@@ -14,8 +14,7 @@ namespace SqlServerStandIn
         public string Alias, TableName, Emit; public List<Col> Cols; public TableInfo Table;
         public Col Find(string n) => Cols.FirstOrDefault(c => string.Equals(c.Name, n, StringComparison.OrdinalIgnoreCase));
         public bool Named(string q) => string.Equals(Alias ?? TableName, q, StringComparison.OrdinalIgnoreCase);
-        public Func<Col, string> ColSql; // APPLY: a column is read by a subquery per row
-        public string Sql(Col c) => ColSql != null ? ColSql(c) : TableInfo.Q(Emit) + "." + TableInfo.Q(c.Name);
+        public string Sql(Col c) => TableInfo.Q(Emit) + "." + TableInfo.Q(c.Name);
     }
     class Scope
     {
@@ -129,9 +128,9 @@ namespace SqlServerStandIn
                     }
                 case UnqualifiedJoin u:
                     {
-                        if (u.UnqualifiedJoinType == UnqualifiedJoinType.CrossJoin)
-                            return $"{TableRef(u.FirstTableReference, s)} CROSS JOIN {TableRef(u.SecondTableReference, s)}";
-                        return Apply(u, s);
+                        if (u.UnqualifiedJoinType != UnqualifiedJoinType.CrossJoin)
+                            throw new SqlError(40000, "CROSS/OUTER APPLY is not supported by this SQL Server stand-in.");
+                        return $"{TableRef(u.FirstTableReference, s)} CROSS JOIN {TableRef(u.SecondTableReference, s)}";
                     }
                 case QueryDerivedTable d:
                     {
@@ -144,24 +143,6 @@ namespace SqlServerStandIn
                 case JoinParenthesisTableReference p: return "(" + TableRef(p.Join, s) + ")";
                 default: throw new SqlError(40000, r.GetType().Name + " is not supported by this SQL Server stand-in.");
             }
-        }
-        /// <summary>CROSS/OUTER APPLY of a derived table (SQLite has no lateral join): the left side is joined with
-        /// row numbers k = 0..n-1, n being the number of rows the correlated query gives for that left row (at least
-        /// one for OUTER APPLY), and each column of the applied query is read per row as its k-th row.</summary>
-        string Apply(UnqualifiedJoin u, Scope s)
-        {
-            if (!(u.SecondTableReference is QueryDerivedTable d))
-                throw new SqlError(40000, "APPLY of a table-valued function is not supported by this SQL Server stand-in.");
-            string left = TableRef(u.FirstTableReference, s);
-            string q = Query(d.QueryExpression, s, out var cols);
-            if (d.Columns != null) for (int i = 0; i < cols.Count && i < d.Columns.Count; i++) cols[i] = new Col(d.Columns[i].Value, cols[i].Type);
-            string k = Q("__k_" + d.Alias.Value) + ".k", count = $"(SELECT count(*) FROM ({q}))";
-            // The largest row count over the left rows bounds the row numbers.
-            long n = 100;
-            try { n = Convert.ToInt64(E.Query($"SELECT ifnull(max({count}), 0) FROM {left}", Bound(), out _)[0][0]); } catch (SqlError) { }
-            if (u.UnqualifiedJoinType == UnqualifiedJoinType.OuterApply) { n = Math.Max(n, 1); count = $"max(1, {count})"; }
-            s.Sources.Add(new Source { Alias = d.Alias.Value, Emit = d.Alias.Value, Cols = cols, ColSql = c => $"(SELECT {Q(c.Name)} FROM (SELECT *, row_number() OVER () - 1 AS __rn FROM ({q})) WHERE __rn = {k})" });
-            return $"{left} INNER JOIN (WITH RECURSIVE __c(k) AS (SELECT 0 UNION ALL SELECT k + 1 FROM __c WHERE k + 1 < {n}) SELECT k FROM __c) AS {Q("__k_" + d.Alias.Value)} ON {k} < {count}";
         }
         static string Paren(TableReference r, string sql) => r is JoinTableReference ? "(" + sql + ")" : sql;
 
@@ -529,21 +510,6 @@ namespace SqlServerStandIn
                         string ty = a.Count > 1 ? Values.Str(Scalar(f.Parameters[1], null))?.Trim().ToUpperInvariant() : null;
                         var o = ObjectOf(Values.Str(Scalar(f.Parameters[0], null)));
                         return o == null || (ty != null && ty != (o.Value.View ? "V" : "U")) ? "NULL" : o.Value.Id.ToString(Inv);
-                    }
-                case "columnproperty":
-                    {
-                        Need(3, 3); t = SqlType.Int; NeedConst(f);
-                        var id = Scalar(f.Parameters[0], null); string col = Values.Str(Scalar(f.Parameters[1], null)), prop = Values.Str(Scalar(f.Parameters[2], null));
-                        if (!string.Equals(prop, "ColumnId", StringComparison.OrdinalIgnoreCase))
-                            throw new SqlError(40000, $"COLUMNPROPERTY '{prop}' is not supported by this SQL Server stand-in.");
-                        if (id is DBNull || col == null) return "NULL";
-                        foreach (var db in new[] { S.Database, "tempdb" })
-                            foreach (var o in E.Objects(db).Where(x => x.Id == Convert.ToInt64(id)))
-                            {
-                                int i = E.Table(db, o.Name).Cols.FindIndex(c => string.Equals(c.Name, col, StringComparison.OrdinalIgnoreCase));
-                                return i < 0 ? "NULL" : (i + 1).ToString(Inv);
-                            }
-                        return "NULL";
                     }
                 default: throw new SqlError(195, $"'{f.FunctionName.Value}' is not a recognized built-in function name.", 15, 10);
             }

@@ -4954,7 +4954,7 @@ CREATE TABLE [UtilConfGeral] (
   [Carga_IniTransp_AddMinutos] varchar(50) NULL,
   [ClientesDiv] varchar(20) NULL,
   [DesvioHorario] varchar(50) NULL,
-  [Precario] money NULL,
+  [Precario] varchar(10) NULL,
   [PVP] varchar(1) NULL,
   [AltArmazem] varchar(50) NULL,
   [Armazem] varchar(3) NULL,

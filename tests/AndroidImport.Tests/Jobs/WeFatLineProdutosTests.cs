@@ -34,6 +34,17 @@ namespace AndroidImport.Tests.Jobs
             Has(r, "\"Produto\":\"P1\"", "\"IvaVendas\":\"23\",\"IvaVendasTaxa\":23", "\"PVP1\":2.5");
         }
 
+        // ---------------------------------------------------------------- rules the jobs rest on
+
+        [Fact]
+        public void FaturaCli1_Ins_VerProduto_PricesByTheCustomersPriceList()
+        {
+            Sql("INSERT INTO Utilizador (Codigo, Login, Password) VALUES ('p1', 'up1', ''); INSERT INTO UtilConfGeral (Utilizador, Armazem, Precario, PVP) VALUES ('p1', 'A01', 'C', 1);" +
+                "INSERT INTO Clientes (Codigo, Descricao, PrecoStock) VALUES ('CP', 'Cliente preço 3', 3); UPDATE Produtos SET PrecoVenda3=2.75 WHERE Codigo='P1'");
+            Has(Job("WeFatLine_FaturaCli1_Ins_VerProduto", ("utilizador", "p1"), ("produto", "P1"), ("armazem", "A01"), ("cliente", "CP"), ("tipo", "FAC"), ("data", "2026-03-01")),
+                "\"Preco\":2.75", "\"Precario\":3");
+        }
+
         [Fact]
         public void EncCli1_Ins_VerProduto_BringsTheOrderLineBeingChanged()
         {
