@@ -1281,8 +1281,9 @@ namespace AndroidImportService
             {
                 connSQL.Open();
                 // ImpostosMovProduto gains RegistoServer and the Estado group of columns, matching
-                // the same columns on MovEnc and MovEncLin.
-                res = CSQLSQLite.SQLTable_To_SQLiteCreateScript(connSQL, "ImpostosMovProduto", ",RegistoServer integer null, Estado text null, Estado_DataSys datetime null,Estado_Motivo text null, Estado_Utilizador text null  ", ""); 
+                // the same columns on MovEnc and MovEncLin; a server that already has the Estado group
+                // keeps it out of the copied columns, so it is not declared twice.
+                res = CSQLSQLite.SQLTable_To_SQLiteCreateScript(connSQL, "ImpostosMovProduto", ",RegistoServer integer null, Estado text null, Estado_DataSys datetime null,Estado_Motivo text null, Estado_Utilizador text null  ", "Estado,Estado_DataSys,Estado_Motivo,Estado_Utilizador,"); 
                 connSQL.Close();
                 cmdsqlite.CommandText = res;
                 cmdsqlite.ExecuteNonQuery();
@@ -1301,7 +1302,7 @@ namespace AndroidImportService
             {
                 connSQL.Open();
                 // Same extra columns as ImpostosMovProduto.
-                res = CSQLSQLite.SQLTable_To_SQLiteCreateScript(connSQL, "ImpostosMovTerceiro", ",RegistoServer integer null, Estado text null, Estado_DataSys datetime null,Estado_Motivo text null, Estado_Utilizador text null ", "");
+                res = CSQLSQLite.SQLTable_To_SQLiteCreateScript(connSQL, "ImpostosMovTerceiro", ",RegistoServer integer null, Estado text null, Estado_DataSys datetime null,Estado_Motivo text null, Estado_Utilizador text null ", "Estado,Estado_DataSys,Estado_Motivo,Estado_Utilizador,");
                 connSQL.Close();
                 cmdsqlite.CommandText = res;
                 cmdsqlite.ExecuteNonQuery();

@@ -475,16 +475,7 @@ namespace AndroidImport.Tests.Jobs
     {
         public WEncoMovelTests(SqlServerFixture fx) : base(fx, "wencomovel")
         {
-            // The sellers' company database keeps no cancel state on its tax lines: the device file adds
-            // RegistoServer and the Estado columns to them itself (CriaDatabase).
-            lock (adapted)
-                if (adapted.Add(fx.Server))
-                    Sql("DROP TABLE ImpostosMovProduto; DROP TABLE ImpostosMovTerceiro; " +
-                        "CREATE TABLE ImpostosMovProduto (NumRegisto numeric(18, 0) IDENTITY (1, 1) NOT NULL, Tipo varchar(3) NULL, Numero varchar(8) NULL, Ano varchar(4) NULL, Produto varchar(15) NULL, Imposto money NULL); " +
-                        "CREATE TABLE ImpostosMovTerceiro (NumRegisto numeric(18, 0) IDENTITY (1, 1) NOT NULL, Tipo varchar(3) NULL, Numero varchar(8) NULL, Ano varchar(4) NULL, ValorIva money NULL)");
         }
-
-        static readonly System.Collections.Generic.HashSet<string> adapted = new System.Collections.Generic.HashSet<string>();
 
         /// <summary>The seller's export job: one T-SQL step that writes the seller's configuration row.</summary>
         private void ExportJob(string v, bool viaTabJobs = false)
@@ -614,9 +605,6 @@ namespace AndroidImport.Tests.Jobs
                 if (made.Add(fx.Server))
                 {
                     fx.CreateDatabase("EuroGest01");
-                    fx.Execute("EuroGest01", "DROP TABLE ImpostosMovProduto; DROP TABLE ImpostosMovTerceiro; " +
-                        "CREATE TABLE ImpostosMovProduto (NumRegisto numeric(18, 0) IDENTITY (1, 1) NOT NULL, Tipo varchar(3) NULL, Numero varchar(8) NULL, Ano varchar(4) NULL); " +
-                        "CREATE TABLE ImpostosMovTerceiro (NumRegisto numeric(18, 0) IDENTITY (1, 1) NOT NULL, Tipo varchar(3) NULL, Numero varchar(8) NULL, Ano varchar(4) NULL)");
                     Sql("INSERT INTO ParamGeral (NomeEmpresa, ContribuinteEmpresa) VALUES ('Supplier One', '501')");
                 }
             MainMod.welranorservers = new System.Collections.Generic.Dictionary<string, WelraNorServer>
