@@ -22,15 +22,8 @@ namespace AndroidImportService
         /// </summary>
         public string WeFatLine_CP_DadosProduto(string pp, string s, string db, string u, string p, string db3_prefix, string utilizador, string codigo)
         {
-            if (!PassaPP(pp))
+            return ExecutaLista(pp, s, db, u, p, utilizador, (conn, eg) =>
             {
-                return RespostaErro("exp_invalid");
-            }
-            SqlConnection conn = null;
-            try
-            {
-                conn = AbreLigacao(s, db, u, p);
-                FenraTroGest eg = IniciaGest(s, db, u, p, utilizador);
                 string cod = FenraTroGest.ConverteCodigoProduto654321(s, db, u, p, codigo);
                 if (cod.Trim().Length == 0)
                 {
@@ -42,15 +35,7 @@ namespace AndroidImportService
                     return RespostaErro("Produto inexistente!");
                 }
                 return RespostaLista(0, "", ParaDicionario(dtPro.Rows[0]), ExistenciasArmazens(conn, eg, cod, ""));
-            }
-            catch (Exception ex)
-            {
-                return RespostaErro(ex.Message);
-            }
-            finally
-            {
-                FechaLigacao(conn);
-            }
+            });
         }
 
         /// <summary>
@@ -62,51 +47,27 @@ namespace AndroidImportService
         public string WeFatLine_CP_ListaProdutos(string pp, string s, string db, string u, string p, string db3_prefix, string utilizador,
             string produto, string descricao, string listaarmazens, int codigoexato, string grupo, string familia, string subfamilia)
         {
-            if (!PassaPP(pp))
+            return ExecutaLista(pp, s, db, u, p, utilizador, (conn, eg) =>
             {
-                return RespostaErro("exp_invalid");
-            }
-            SqlConnection conn = null;
-            try
-            {
-                conn = AbreLigacao(s, db, u, p);
-                FenraTroGest eg = IniciaGest(s, db, u, p, utilizador);
-
-                SqlCommand cmd = Comando(conn, null, "");
                 StringBuilder sb = new StringBuilder();
+                List<SqlParameter> pars = new List<SqlParameter>();
                 sb.AppendLine("Select Top 500 Codigo, Descricao, Grupo, Familia, SubFamilia, UnidadeVenda, IvaTabVenda, PrecoVenda1 from Produtos with (nolock) Where 1=1 ");
-                if ((produto ?? "").Trim().Length > 0)
+                // a filter given adds its condition and its parameter
+                Action<string, string, int, string> filtro = (condicao, nome, tamanho, valor) =>
                 {
-                    sb.AppendLine(codigoexato == 1 ? "and Codigo=@produto " : "and Codigo like '%' + @produto + '%' ");
-                    cmd.Parameters.Add("@produto", SqlDbType.VarChar, 15).Value = produto.Trim();
-                }
-                if ((descricao ?? "").Trim().Length > 0)
-                {
-                    sb.AppendLine("and Descricao like '%' + @descricao + '%' ");
-                    cmd.Parameters.Add("@descricao", SqlDbType.VarChar, 50).Value = descricao.Trim();
-                }
-                if ((grupo ?? "").Trim().Length > 0)
-                {
-                    sb.AppendLine("and Grupo=@grupo ");
-                    cmd.Parameters.Add("@grupo", SqlDbType.VarChar, 3).Value = grupo.Trim();
-                }
-                if ((familia ?? "").Trim().Length > 0)
-                {
-                    sb.AppendLine("and Familia=@familia ");
-                    cmd.Parameters.Add("@familia", SqlDbType.VarChar, 3).Value = familia.Trim();
-                }
-                if ((subfamilia ?? "").Trim().Length > 0)
-                {
-                    sb.AppendLine("and SubFamilia=@subfamilia ");
-                    cmd.Parameters.Add("@subfamilia", SqlDbType.VarChar, 3).Value = subfamilia.Trim();
-                }
+                    if ((valor ?? "").Trim().Length > 0)
+                    {
+                        sb.AppendLine(condicao);
+                        pars.Add(Par(nome, SqlDbType.VarChar, tamanho, valor.Trim()));
+                    }
+                };
+                filtro(codigoexato == 1 ? "and Codigo=@produto " : "and Codigo like '%' + @produto + '%' ", "@produto", 15, produto);
+                filtro("and Descricao like '%' + @descricao + '%' ", "@descricao", 50, descricao);
+                filtro("and Grupo=@grupo ", "@grupo", 3, grupo);
+                filtro("and Familia=@familia ", "@familia", 3, familia);
+                filtro("and SubFamilia=@subfamilia ", "@subfamilia", 3, subfamilia);
                 sb.AppendLine("Order By Codigo");
-                cmd.CommandText = sb.ToString();
-                DataTable dt = new DataTable("Produtos");
-                SqlDataAdapter da = new SqlDataAdapter(cmd);
-                da.Fill(dt);
-                da.Dispose();
-                cmd.Dispose();
+                DataTable dt = LeTabela(conn, null, sb.ToString(), pars.ToArray());
 
                 List<string> armazens = new List<string>();
                 foreach (string a in (listaarmazens ?? "").Split(new char[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries))
@@ -135,15 +96,7 @@ namespace AndroidImportService
                 Dictionary<string, object> cab = new Dictionary<string, object>();
                 cab["Total"] = dt.Rows.Count;
                 return RespostaLista(0, "", cab, dt);
-            }
-            catch (Exception ex)
-            {
-                return RespostaErro(ex.Message);
-            }
-            finally
-            {
-                FechaLigacao(conn);
-            }
+            });
         }
 
         /// <summary>Stock of a product in each warehouse (or in one when armazem is given).</summary>
@@ -281,9 +234,8 @@ namespace AndroidImportService
         public string WeFatLine_FaturaCli1_Ins_VerProduto(string pp, string s, string db, string u, string p, string db3_prefix, string utilizador,
             string produto, string armazem, string cliente, string tipo, string data, string codpromocao)
         {
-            return Executa(pp, s, db, u, p, conn =>
+            return Executa(pp, s, db, u, p, utilizador, (conn, eg) =>
             {
-                FenraTroGest eg = IniciaGest(s, db, u, p, utilizador);
                 string erro = "";
                 VerProduto vp = PreencheVerProduto(conn, eg, s, db, u, p, utilizador, produto, armazem, cliente, tipo, data, codpromocao, ref erro);
                 return erro.Length > 0 ? erro : ParaJson(vp);
@@ -297,9 +249,8 @@ namespace AndroidImportService
         public string WeFatLine_EncCli1_Ins_VerProduto(string pp, string s, string db, string u, string p, string db3_prefix, string utilizador,
             string produto, string armazem, string cliente, string data, string numenc, int numregisto)
         {
-            return Executa(pp, s, db, u, p, conn =>
+            return Executa(pp, s, db, u, p, utilizador, (conn, eg) =>
             {
-                FenraTroGest eg = IniciaGest(s, db, u, p, utilizador);
                 string erro = "";
                 VerProduto vp = PreencheVerProduto(conn, eg, s, db, u, p, utilizador, produto, armazem, cliente, "", data, "", ref erro);
                 if (erro.Length > 0)
@@ -350,9 +301,8 @@ namespace AndroidImportService
         /// <summary>Sale price of a product's lot (TabProdutoLotePreco); answers JSON {Encontrou, Preco}.</summary>
         public string WeFatLine_FaturaCli1_Ins_PrecoLote(string pp, string s, string db, string u, string p, string utilizador, string produto, string lote)
         {
-            return Executa(pp, s, db, u, p, conn =>
+            return Executa(pp, s, db, u, p, utilizador, (conn, eg) =>
             {
-                FenraTroGest eg = IniciaGest(s, db, u, p, utilizador);
                 decimal preco = 0;
                 bool encontrou = eg.ProdutoLotePreco(conn, "", produto, lote, ref preco);
                 Dictionary<string, object> res = new Dictionary<string, object>();
@@ -365,9 +315,8 @@ namespace AndroidImportService
         /// <summary>Stock of a product in one warehouse, as text with "." decimals.</summary>
         public string WeFatLine_EncCli1_Ins_GetExistArmProduto(string sqlServer, string dbName, string uid, string pwd, string utilizador, string pro, string arm)
         {
-            return Executa(PP_LEITURA, sqlServer, dbName, uid, pwd, conn =>
+            return Executa(PP_LEITURA, sqlServer, dbName, uid, pwd, utilizador, (conn, eg) =>
             {
-                FenraTroGest eg = IniciaGest(sqlServer, dbName, uid, pwd, utilizador);
                 decimal exist = eg.SaldoProduto_STR_PRC(pro, arm, "", "", "", "", "", "", "", "", "", "", "", "", false, conn);
                 return exist.ToString(System.Globalization.CultureInfo.InvariantCulture);
             });

@@ -17,12 +17,15 @@ namespace AndroidImportService
 
         private const string WHERE_DOC_ABERTO = "MovProduto.Tipo=@tipo and MovProduto.Terceiro=@cliente and MovProduto.CliFor='C' and MovProduto.Utilizador=@util and IsNull(MovProduto.Numero,'')='' and MovProduto.Fechado<>'S'";
 
-        private static SqlParameter[] ParsDoc(string tipo, string cliente, string utilizador)
+        /// <summary>The parameters of WHERE_DOC_ABERTO, and after them mais.</summary>
+        private static SqlParameter[] ParsDoc(string tipo, string cliente, string utilizador, params SqlParameter[] mais)
         {
-            return new SqlParameter[] {
+            List<SqlParameter> pars = new List<SqlParameter> {
                 Par("@tipo", SqlDbType.VarChar, 3, tipo),
                 Par("@cliente", SqlDbType.VarChar, 10, cliente),
                 Par("@util", SqlDbType.VarChar, 2, utilizador) };
+            pars.AddRange(mais);
+            return pars.ToArray();
         }
 
         /// <summary>
@@ -32,9 +35,8 @@ namespace AndroidImportService
         /// </summary>
         public string WeFatLine_FaturaCli0_Ini(string pp, string s, string db, string u, string p, string db3_prefix, string utilizador)
         {
-            return Executa(pp, s, db, u, p, conn =>
+            return Executa(pp, s, db, u, p, utilizador, (conn, eg) =>
             {
-                FenraTroGest eg = IniciaGest(s, db, u, p, utilizador);
                 FaturaCli0_Ini ini = new FaturaCli0_Ini();
 
                 DataTable dt = LeTabela(conn, null, "Select Top 1 Tipo, Terceiro, Armazem, Data from MovProduto with (nolock) Where CliFor='C' and Utilizador=@util and IsNull(Numero,'')='' and Fechado<>'S' Order By NumRegisto Desc",
@@ -64,9 +66,8 @@ namespace AndroidImportService
         /// </summary>
         public string WeFatLine_FaturaCli0_V1(string pp, string s, string db, string u, string p, string utilizador, string tipo, string armazem, string cliente, string data)
         {
-            return Executa(pp, s, db, u, p, conn =>
+            return Executa(pp, s, db, u, p, utilizador, (conn, eg) =>
             {
-                FenraTroGest eg = IniciaGest(s, db, u, p, utilizador);
                 string msg = MsgVal(eg.Ver_TipoMovimento(conn, tipo));
                 if (msg.Length == 0) msg = MsgVal(eg.TipoMov_Utilizador(conn, tipo, utilizador, true));
                 if (msg.Length == 0) msg = MsgVal(eg.ValidaTipoCliente(conn, tipo, cliente, false, false));
@@ -93,25 +94,10 @@ namespace AndroidImportService
         /// </summary>
         public string WeFatLine_FaturaCli1_GetDoc(string pp, string s, string db, string u, string p, string db3_prefix, string utilizador, string tipo, string cliente, string armazem, string data)
         {
-            if (!PassaPP(pp))
+            return ExecutaLista(pp, s, db, u, p, utilizador, (conn, eg) =>
             {
-                return RespostaErro("exp_invalid");
-            }
-            SqlConnection conn = null;
-            try
-            {
-                conn = AbreLigacao(s, db, u, p);
-                FenraTroGest eg = IniciaGest(s, db, u, p, utilizador);
                 return RespostaLista(0, "", CabecalhoDoc(conn, eg, tipo, cliente, utilizador, data), LinhasDoc(conn, tipo, cliente, utilizador));
-            }
-            catch (Exception ex)
-            {
-                return RespostaErro(ex.Message);
-            }
-            finally
-            {
-                FechaLigacao(conn);
-            }
+            });
         }
 
         private static Dictionary<string, object> CabecalhoDoc(SqlConnection conn, FenraTroGest eg, string tipo, string cliente, string utilizador, string data)
@@ -206,9 +192,7 @@ namespace AndroidImportService
                 {
                     continue;
                 }
-                List<SqlParameter> pars = new List<SqlParameter>(ParsDoc(tipo, cliente, utilizador));
-                pars.Add(Par("@nr", SqlDbType.Int, nr));
-                ExecutaSQL(conn, null, "Update MovProduto Set SelecFecha=1 Where NumRegisto=@nr and " + WHERE_DOC_ABERTO, pars.ToArray());
+                ExecutaSQL(conn, null, "Update MovProduto Set SelecFecha=1 Where NumRegisto=@nr and " + WHERE_DOC_ABERTO, ParsDoc(tipo, cliente, utilizador, Par("@nr", SqlDbType.Int, nr)));
             }
         }
 
@@ -216,9 +200,8 @@ namespace AndroidImportService
         public string WeFatLine_FaturaCli1_GetTotais(string pp, string s, string db, string u, string p, string db3_prefix, string utilizador,
             string tipo, string cliente, string armazem, string data, string lista_selfecha)
         {
-            return Executa(pp, s, db, u, p, conn =>
+            return Executa(pp, s, db, u, p, utilizador, (conn, eg) =>
             {
-                FenraTroGest eg = IniciaGest(s, db, u, p, utilizador);
                 AplicaSelFecha(conn, tipo, cliente, utilizador, lista_selfecha);
                 return ParaJson(ResumoDoc(conn, eg, tipo, cliente, utilizador));
             });
@@ -233,9 +216,8 @@ namespace AndroidImportService
         public string WeFatLine_FaturaCli1_GetTotais_Descontos_Fim(string pp, string s, string db, string u, string p, string db3_prefix, string utilizador,
             string tipo, string cliente, string armazem, string data, string lista_selfecha, decimal descfinalperc, decimal descfinalval, decimal totaldocumento)
         {
-            return Executa(pp, s, db, u, p, conn =>
+            return Executa(pp, s, db, u, p, utilizador, (conn, eg) =>
             {
-                FenraTroGest eg = IniciaGest(s, db, u, p, utilizador);
                 AplicaSelFecha(conn, tipo, cliente, utilizador, lista_selfecha);
                 decimal total = totaldocumento;
                 if (total == 0)
@@ -269,9 +251,8 @@ namespace AndroidImportService
         /// <summary>Totals of the open document as a DataSet: table "Totais" and table "ResumoIvas".</summary>
         public DataSet WeFatLine_GetTotaisDS(string pp, string s, string db, string u, string p, string utilizador, string tipo, string cliente, string data, string armazem)
         {
-            return ExecutaDS(pp, s, db, u, p, conn =>
+            return ExecutaDS(pp, s, db, u, p, utilizador, (conn, eg) =>
             {
-                FenraTroGest eg = IniciaGest(s, db, u, p, utilizador);
                 DataSet ds = new DataSet("WeFatLine");
                 DataTable tot = ds.Tables.Add("Totais");
                 tot.Columns.Add("Data", typeof(string));
@@ -305,9 +286,8 @@ namespace AndroidImportService
         public string WeFatLine_FaturaCli1_TotaisLinha(string pp, string s, string db, string u, string p, string utilizador, string tipo, string cliente, string produto,
             decimal quant, decimal preco, decimal d1, decimal d2, decimal d3, string tabiva)
         {
-            return Executa(pp, s, db, u, p, conn =>
+            return Executa(pp, s, db, u, p, utilizador, (conn, eg) =>
             {
-                FenraTroGest eg = IniciaGest(s, db, u, p, utilizador);
                 decimal rPreco = 0, rPrecoAplic = 0, rIliq = 0, rD1 = 0, rD2 = 0, rD3 = 0, rTotDesc = 0, rIva = 0, descGeralPer = 0, descGeral = 0;
                 eg.Calcula_LinhaProduto(conn, "C", cliente, quant, preco, preco, d1, d2, d3, tabiva, ref rPreco, ref rPrecoAplic, ref rIliq, ref rD1, ref rD2, ref rD3,
                     ref rTotDesc, ref rIva, ref descGeralPer, ref descGeral);
@@ -333,9 +313,8 @@ namespace AndroidImportService
         public string WeFatLine_FaturaCli1_Calcula_Valor_Combustiveis(string pp, string s, string db, string u, string p, string db3_prefix, string utilizador,
             string cliente, string produto, string tabiva, decimal preco, decimal totaldigitado, string promocao_preco_valor)
         {
-            return Executa(pp, s, db, u, p, conn =>
+            return Executa(pp, s, db, u, p, utilizador, (conn, eg) =>
             {
-                FenraTroGest eg = IniciaGest(s, db, u, p, utilizador);
                 decimal precoUsar = MainMod.drdecimal(promocao_preco_valor) != 0 ? MainMod.drdecimal(promocao_preco_valor) : preco;
                 DataTable dtIva = LeTabela(conn, null, "Select Taxa, Incluido from TabIva with (nolock) Where Codigo=@codigo", Par("@codigo", SqlDbType.VarChar, 3, tabiva));
                 decimal taxa = dtIva.Rows.Count > 0 ? MainMod.drdecimal(dtIva.Rows[0]["Taxa"]) : 0;
@@ -356,38 +335,23 @@ namespace AndroidImportService
         /// </summary>
         public string WeFatLine_FaturaCli1_MudaCliente_Doc(string pp, string s, string db, string u, string p, string utilizador, string tipo, string cliente, string newcliente, string ano, string formcaption)
         {
-            return Executa(pp, s, db, u, p, conn =>
+            return Executa(pp, s, db, u, p, utilizador, (conn, eg) =>
             {
-                FenraTroGest eg = IniciaGest(s, db, u, p, utilizador);
                 string msg = MsgVal(eg.ValidaTipoCliente(conn, tipo, newcliente, false, false));
                 if (msg.Length > 0)
                 {
                     return msg;
                 }
-                // the business class reads on a connection of its own: conn holds the transaction
-                SqlConnection connRead = AbreLigacao(s, db, u, p);
-                SqlTransaction trans = conn.BeginTransaction();
-                try
+                return EmTransacao(conn, s, db, u, p, (trans, connRead) =>
                 {
-                    List<SqlParameter> pars = new List<SqlParameter>(ParsDoc(tipo, cliente, utilizador));
-                    pars.Add(Par("@novo", SqlDbType.VarChar, 10, newcliente));
-                    ExecutaSQL(conn, trans, "Update MovProduto Set Terceiro=@novo Where " + WHERE_DOC_ABERTO, pars.ToArray());
+                    ExecutaSQL(conn, trans, "Update MovProduto Set Terceiro=@novo Where " + WHERE_DOC_ABERTO, ParsDoc(tipo, cliente, utilizador, Par("@novo", SqlDbType.VarChar, 10, newcliente)));
                     SqlCommand cmd = Comando(conn, trans, "");
                     eg.LancLogGeral(connRead, cmd, "FC", "A", tipo, "", ano, "", newcliente, string.Format("Mudança de cliente {0} -> {1}", cliente, newcliente),
                         (formcaption ?? "").Trim().Length > 0 ? formcaption : FORM_CAPTION, 0, "");
                     cmd.Dispose();
                     trans.Commit();
-                }
-                catch
-                {
-                    try { trans.Rollback(); } catch { }
-                    throw;
-                }
-                finally
-                {
-                    FechaLigacao(connRead);
-                }
-                return "";
+                    return "";
+                });
             });
         }
 
@@ -398,9 +362,8 @@ namespace AndroidImportService
         /// </summary>
         public string WeFatLine_FaturaCli1_Elimina_Doc(string pp, string s, string db, string u, string p, string utilizador, string tipo, string cliente, bool ignoraavisos)
         {
-            return Executa(pp, s, db, u, p, conn =>
+            return Executa(pp, s, db, u, p, utilizador, (conn, eg) =>
             {
-                FenraTroGest eg = IniciaGest(s, db, u, p, utilizador);
                 DataTable dt = LeTabela(conn, null, "Select NumRegisto, IsNull(TipoGuia,'') as TipoGuia from MovProduto with (nolock) Where " + WHERE_DOC_ABERTO, ParsDoc(tipo, cliente, utilizador));
                 if (!ignoraavisos)
                 {
@@ -419,26 +382,19 @@ namespace AndroidImportService
         /// <summary>Deletes the lines (column NumRegisto) in one transaction.</summary>
         private static string EliminaLinhas(SqlConnection conn, FenraTroGest eg, DataTable linhas)
         {
-            SqlTransaction trans = conn.BeginTransaction();
-            try
+            return EmTransacao(conn, trans =>
             {
                 foreach (DataRow dr in linhas.Rows)
                 {
                     string r = eg.EliminaLinhaProdutoFactura_WeFatLine(trans, conn, MainMod.drint(dr["NumRegisto"]), false);
                     if ((r ?? "").Trim().Length > 0)
                     {
-                        trans.Rollback();
                         return r.StartsWith("exp_") ? r : "exp_" + r;
                     }
                 }
                 trans.Commit();
-            }
-            catch
-            {
-                try { trans.Rollback(); } catch { }
-                throw;
-            }
-            return "";
+                return "";
+            });
         }
     }
 }

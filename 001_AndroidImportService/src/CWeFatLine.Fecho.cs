@@ -24,9 +24,8 @@ namespace AndroidImportService
         public string WeFatLine_FaturaCli1_Fecho_Ini(string pp, string s, string db, string u, string p, string db3_prefix, string utilizador,
             string armazem, string tipo, string data, string cliente, string lstParamsControlaLimitsFS)
         {
-            return Executa(pp, s, db, u, p, conn =>
+            return Executa(pp, s, db, u, p, utilizador, (conn, eg) =>
             {
-                FenraTroGest eg = IniciaGest(s, db, u, p, utilizador);
                 FaturaCli1_Fecho_Ini ini = new FaturaCli1_Fecho_Ini();
                 string prox = eg.ProximoNumTabTipoMov(conn, null, tipo, MainMod.PData(data));
                 if (prox.Trim().Length > 0)
@@ -114,13 +113,41 @@ namespace AndroidImportService
         }
 
         /// <summary>
+        /// Header of a new document of the customer: its address data, date, type, year and number
+        /// (the one sent, or the next of the type).
+        /// </summary>
+        private static DadosCabecalho NovoCabecalho(SqlConnection conn, SqlTransaction trans, FenraTroGest eg, string tipo, string numero, string pdata,
+            string cliente, string nome, string morada, string local, string codpostal, string defere, string contribuinte, string pais, string codigomorada)
+        {
+            DadosCabecalho cab = new DadosCabecalho();
+            cab.Cliente = cliente;
+            cab.Nome = nome;
+            cab.Morada = morada;
+            cab.Local = local;
+            cab.CodPostal = codpostal;
+            cab.Defere = defere;
+            cab.Contribuinte = contribuinte;
+            cab.Pais = pais;
+            cab.CodigoMorada = codigomorada;
+            cab.Data = pdata;
+            cab.Tipo = tipo;
+            cab.Ano = AnoDe(pdata);
+            cab.Numero = (numero ?? "").Trim().Length > 0 ? MainMod.Zerar(numero.Trim(), 8, "0") : eg.ProximoNumTabTipoMov(conn, trans, tipo, pdata);
+            if (cab.Numero.Trim().Length == 0)
+            {
+                throw new Exception(string.Format("Tipo de movimento {0} sem numeração!", tipo));
+            }
+            return cab;
+        }
+
+        /// <summary>
         /// Numbers and closes the given lines and writes the document header: hash (GeraHash),
         /// MovProduto/MovProdutoOutrosDados/ImpostosMovProduto numbering, MeteNoMovCli, the
         /// control string of the business class and the series counter. Totals come in
-        /// six VAT slots. Returns the total of the document. The business class reads on connRead
-        /// (conn holds the transaction).
+        /// six VAT slots. Returns the document number as the tax authority shows it
+        /// (Wellenor_GetNumDocAT_). The business class reads on connRead (conn holds the transaction).
         /// </summary>
-        private static decimal FechaDocumento(SqlConnection conn, SqlTransaction trans, SqlConnection connRead, FenraTroGest eg, string utilizador, DadosCabecalho cab,
+        private static string FechaDocumento(SqlConnection conn, SqlTransaction trans, SqlConnection connRead, FenraTroGest eg, string utilizador, DadosCabecalho cab,
             List<FenraTroGest.TotaisIva> totais, decimal incidIRS, decimal valorIRS, string listaNumReg, string listaIdent)
         {
             if (totais.Count > 6)
@@ -168,13 +195,12 @@ namespace AndroidImportService
             int hashCtrl;
             FenraTroGest.GeraHash(conn, trans, MainMod.assembly, cab.Tipo, cab.Numero, cab.Data, dataSys, totDoc, "C", "", "", out hash, out hashCtrl, out nota, qrAno, valorIRS);
 
+            // one set of parameters serves the three updates (each command frees them when done)
             SqlParameter[] parsNum = new SqlParameter[] {
                 Par("@Tipo", SqlDbType.VarChar, 3, cab.Tipo), Par("@Numero", SqlDbType.VarChar, 8, cab.Numero), Par("@Ano", SqlDbType.VarChar, 4, cab.Ano),
                 Par("@Data", SqlDbType.VarChar, 10, cab.Data), Par("@ListaNumReg", SqlDbType.VarChar, 8000, listaNumReg), Par("@ListaIdentifica", SqlDbType.VarChar, 8000, listaIdent) };
             ExecutaSQL(conn, trans, "Update MovProduto Set Fechado='S', Numero=@Numero, Ano=@Ano, Data=@Data, SelecFecha=0 Where Charindex('N:' + Convert(varchar(15), NumRegisto) + ';', @ListaNumReg) > 0", parsNum);
-            parsNum = new SqlParameter[] { Par("@Tipo", SqlDbType.VarChar, 3, cab.Tipo), Par("@Numero", SqlDbType.VarChar, 8, cab.Numero), Par("@Ano", SqlDbType.VarChar, 4, cab.Ano), Par("@ListaIdentifica", SqlDbType.VarChar, 8000, listaIdent) };
             ExecutaSQL(conn, trans, "Update MovProdutoOutrosDados Set Numero=@Numero, Ano=@Ano Where CharIndex('I:' + IdentificaMp + ';', @ListaIdentifica) > 0", parsNum);
-            parsNum = new SqlParameter[] { Par("@Tipo", SqlDbType.VarChar, 3, cab.Tipo), Par("@Numero", SqlDbType.VarChar, 8, cab.Numero), Par("@Ano", SqlDbType.VarChar, 4, cab.Ano), Par("@ListaIdentifica", SqlDbType.VarChar, 8000, listaIdent) };
             ExecutaSQL(conn, trans, "Update ImpostosMovProduto Set Numero=@Numero Where Numero='' and Tipo=@Tipo and CharIndex('I:' + Identifica + ';', @ListaIdentifica) > 0", parsNum);
 
             string carga = "", descarga = "";
@@ -209,7 +235,7 @@ namespace AndroidImportService
 
             ExecutaSQL(conn, trans, "Update TabTipoMov Set UltNumero=@numero Where Codigo=@codigo and UltNumero<@numero",
                 Par("@numero", SqlDbType.VarChar, 8, cab.Numero), Par("@codigo", SqlDbType.VarChar, 3, cab.Tipo));
-            return totDoc;
+            return FenraTroGest.Wellenor_GetNumDocAT_(classifica, cab.Tipo, cab.Numero, cab.Ano);
         }
 
         /// <summary>
@@ -237,16 +263,7 @@ namespace AndroidImportService
             string formapagamento_edi, string tipodesconto_edi, string tipopercentagem_edi, string cargalocal_edi, string cargadata_edi, string descargalocal_edi,
             string descargadata_edi, string codigofornecedor_edi, string ean_facturar_edi, string atribs_autofac)
         {
-            if (!PassaPP(pp))
-            {
-                return "exp_invalid";
-            }
-            string lic = VerificaLicenca(lic_s, lic_u, lic_p);
-            if (lic.Length > 0)
-            {
-                return lic;
-            }
-            return WeFatLine_FaturaCli1_FechoDoc_Licenciado(pp, s, db, u, p, lic_s, lic_u, lic_p, db3_prefix, utilizador, tipo, data, numero, pagacomo, condpag, cae, contribuinte, cliente, defere, nome, morada, local, codpostal, pais, rgpd, sujeitopassivo, data_inicio, hora_inicio, data_fim, hora_fim, data_recepcao, data_entrega, descfinalperc, descfinalval, totaldocumento, entregou, troco, obsextrato, obsgeral, carga_armazem, carga_armazemdescricao, carga_localizacao, carga_codpostal, carga_rua, carga_policia, carga_morada, carga_localidade, carga_distrito, carga_pais, carga_expedicao, carga_matricula, descarga_armazem, descarga_armazemdescricao, descarga_localizacao, descarga_codpostal, descarga_rua, descarga_policia, descarga_morada, descarga_localidade, descarga_distrito, descarga_pais, descarga_entregaID, tipo_FS_Venda, tipo_FS_Recibo, chave_motivo_ise_1, chave_motivo_ise_2, chave_motivo_ise_3, chave_motivo_ise_4, chave_motivo_ise_5, chave_motivo_ise_6, codigo_morada, tipo_desconto_final, banco, conta_banco, tipo_banco, pagacomo_banco, aordem_banco, emissao_banco, obsgerais_banco, textolivre1_edi, textolivre2_edi, textolivre3_edi, textolivre4_edi, textolivre5_edi, referencia1_edi, referencia2_edi, referencia3_edi, referencia4_edi, referencia5_edi, refnumeroencomenda_edi, refnumerofactura_edi, departamento_edi, numeroavisoexpedicao_edi, codigolocalentrega_edi, codigopais_edi, formapagamento_edi, tipodesconto_edi, tipopercentagem_edi, cargalocal_edi, cargadata_edi, descargalocal_edi, descargadata_edi, codigofornecedor_edi, ean_facturar_edi, atribs_autofac);
+            return ComLicenca(PassaPP(pp), lic_s, lic_u, lic_p, msg => msg, () => WeFatLine_FaturaCli1_FechoDoc_Licenciado(pp, s, db, u, p, lic_s, lic_u, lic_p, db3_prefix, utilizador, tipo, data, numero, pagacomo, condpag, cae, contribuinte, cliente, defere, nome, morada, local, codpostal, pais, rgpd, sujeitopassivo, data_inicio, hora_inicio, data_fim, hora_fim, data_recepcao, data_entrega, descfinalperc, descfinalval, totaldocumento, entregou, troco, obsextrato, obsgeral, carga_armazem, carga_armazemdescricao, carga_localizacao, carga_codpostal, carga_rua, carga_policia, carga_morada, carga_localidade, carga_distrito, carga_pais, carga_expedicao, carga_matricula, descarga_armazem, descarga_armazemdescricao, descarga_localizacao, descarga_codpostal, descarga_rua, descarga_policia, descarga_morada, descarga_localidade, descarga_distrito, descarga_pais, descarga_entregaID, tipo_FS_Venda, tipo_FS_Recibo, chave_motivo_ise_1, chave_motivo_ise_2, chave_motivo_ise_3, chave_motivo_ise_4, chave_motivo_ise_5, chave_motivo_ise_6, codigo_morada, tipo_desconto_final, banco, conta_banco, tipo_banco, pagacomo_banco, aordem_banco, emissao_banco, obsgerais_banco, textolivre1_edi, textolivre2_edi, textolivre3_edi, textolivre4_edi, textolivre5_edi, referencia1_edi, referencia2_edi, referencia3_edi, referencia4_edi, referencia5_edi, refnumeroencomenda_edi, refnumerofactura_edi, departamento_edi, numeroavisoexpedicao_edi, codigolocalentrega_edi, codigopais_edi, formapagamento_edi, tipodesconto_edi, tipopercentagem_edi, cargalocal_edi, cargadata_edi, descargalocal_edi, descargadata_edi, codigofornecedor_edi, ean_facturar_edi, atribs_autofac));
         }
 
         /// <summary>The invoice closing behind the licence check: the pass-phrase and the licence were checked by the caller.</summary>
@@ -267,35 +284,23 @@ namespace AndroidImportService
             string formapagamento_edi, string tipodesconto_edi, string tipopercentagem_edi, string cargalocal_edi, string cargadata_edi, string descargalocal_edi,
             string descargadata_edi, string codigofornecedor_edi, string ean_facturar_edi, string atribs_autofac)
         {
-
-            SqlConnection conn = null;
-            SqlConnection connRead = null;
-            SqlTransaction trans = null;
-            try
+            return ExecutaTransacao(s, db, u, p, utilizador, (eg, conn, trans, connRead) =>
             {
-                FenraTroGest eg = IniciaGest(s, db, u, p, utilizador);
-                conn = AbreLigacao(s, db, u, p);
-                connRead = AbreLigacao(s, db, u, p);
-
                 string msg = "";
-                if ((contribuinte ?? "").Trim().Length > 0) msg = MsgVal(eg.ValidaContribuinte(conn, pais, contribuinte, "C", cliente));
-                if (msg.Length == 0 && (cae ?? "").Trim().Length > 0) msg = MsgVal(eg.ValidaCAE(conn, cae));
+                if ((contribuinte ?? "").Trim().Length > 0) msg = MsgVal(eg.ValidaContribuinte(connRead, pais, contribuinte, "C", cliente));
+                if (msg.Length == 0 && (cae ?? "").Trim().Length > 0) msg = MsgVal(eg.ValidaCAE(connRead, cae));
                 if (msg.Length > 0)
                 {
                     return msg;
                 }
 
                 string pdata = MainMod.PData(data);
-                trans = conn.BeginTransaction();
-
                 if (descfinalperc != 0 || descfinalval != 0)
                 {
                     decimal dPer = descfinalperc, dVal = descfinalval, dTot = totaldocumento;
                     msg = MsgVal(eg.DescontoGeralDocAberto(trans, conn, connRead, tipo, "", "", cliente, utilizador, ref dPer, ref dVal, ref dTot, totaldocumento));
                     if (msg.Length > 0)
                     {
-                        trans.Rollback();
-                        trans = null;
                         return msg;
                     }
                 }
@@ -305,29 +310,10 @@ namespace AndroidImportService
                     ParsDoc(tipo, cliente, utilizador));
                 if (linhas.Rows.Count == 0)
                 {
-                    trans.Rollback();
-                    trans = null;
                     return "exp_Documento sem linhas para fechar!";
                 }
 
-                DadosCabecalho cab = new DadosCabecalho();
-                cab.Cliente = cliente;
-                cab.Nome = nome;
-                cab.Morada = morada;
-                cab.Local = local;
-                cab.CodPostal = codpostal;
-                cab.Defere = defere;
-                cab.Contribuinte = contribuinte;
-                cab.Pais = pais;
-                cab.CodigoMorada = codigo_morada;
-                cab.Data = pdata;
-                cab.Tipo = tipo;
-                cab.Ano = AnoDe(pdata);
-                cab.Numero = (numero ?? "").Trim().Length > 0 ? MainMod.Zerar(numero.Trim(), 8, "0") : eg.ProximoNumTabTipoMov(conn, trans, tipo, pdata);
-                if (cab.Numero.Trim().Length == 0)
-                {
-                    throw new Exception(string.Format("Tipo de movimento {0} sem numeração!", tipo));
-                }
+                DadosCabecalho cab = NovoCabecalho(conn, trans, eg, tipo, numero, pdata, cliente, nome, morada, local, codpostal, defere, contribuinte, pais, codigo_morada);
                 cab.Vendedor = linhas.Rows[0]["Vendedor"].ToString();
                 cab.CondPag = condpag;
                 cab.PagaComo = pagacomo;
@@ -370,7 +356,7 @@ namespace AndroidImportService
                     t.Valor += MainMod.drdecimal(dr["ValorIva"]);
                 }
 
-                FechaDocumento(conn, trans, connRead, eg, utilizador, cab, totais, incidIRS, valorIRS, listaNumReg.ToString(), listaIdent.ToString());
+                string numDocAT = FechaDocumento(conn, trans, connRead, eg, utilizador, cab, totais, incidIRS, valorIRS, listaNumReg.ToString(), listaIdent.ToString());
 
                 GravaDadosTransporte(conn, trans, cab.Tipo, cab.Numero, cab.Ano, data_inicio, hora_inicio, data_fim, hora_fim, data_recepcao, data_entrega,
                     carga_armazem, carga_armazemdescricao, carga_localizacao, carga_codpostal, carga_rua, carga_policia, carga_morada, carga_localidade, carga_distrito, carga_pais,
@@ -383,24 +369,8 @@ namespace AndroidImportService
                 }
 
                 trans.Commit();
-                trans = null;
-
-                string classifica = Convert.ToString(LeValor(conn, null, "Select TipoMovClassifica from TabTipoMov with (nolock) Where Codigo=@codigo", Par("@codigo", SqlDbType.VarChar, 3, tipo)));
-                return FenraTroGest.Wellenor_GetNumDocAT_(classifica, cab.Tipo, cab.Numero, cab.Ano);
-            }
-            catch (Exception ex)
-            {
-                if (trans != null)
-                {
-                    try { trans.Rollback(); } catch { }
-                }
-                return string.Format("exp_{0}", ex.Message);
-            }
-            finally
-            {
-                FechaLigacao(connRead);
-                FechaLigacao(conn);
-            }
+                return numDocAT;
+            });
         }
 
         /// <summary>
@@ -475,9 +445,8 @@ namespace AndroidImportService
         public string WeFatLine_eInvoice_Ini(string pp, string s, string db, string u, string p, string db3_prefix, string utilizador, string tipo, string numero,
             string data, string cliente, decimal totaldoc)
         {
-            return Executa(pp, s, db, u, p, conn =>
+            return Executa(pp, s, db, u, p, utilizador, (conn, eg) =>
             {
-                FenraTroGest eg = IniciaGest(s, db, u, p, utilizador);
                 eInvoice_Ini ini = new eInvoice_Ini();
                 string classifica = Convert.ToString(LeValor(conn, null, "Select TipoMovClassifica from TabTipoMov with (nolock) Where Codigo=@codigo", Par("@codigo", SqlDbType.VarChar, 3, tipo)));
                 ini.TipoMovClassifica = classifica;
@@ -504,8 +473,7 @@ namespace AndroidImportService
             return Executa(pp, s, db, u, p, conn =>
             {
                 string ano = AnoDe(data);
-                SqlTransaction trans = conn.BeginTransaction();
-                try
+                return EmTransacao(conn, trans =>
                 {
                     foreach (string tabela in new string[] { "BOCabs", "MovProStk" })
                     {
@@ -514,13 +482,8 @@ namespace AndroidImportService
                             Par("@numero", SqlDbType.VarChar, 8, numero), Par("@ano", SqlDbType.VarChar, 4, ano));
                     }
                     trans.Commit();
-                }
-                catch
-                {
-                    try { trans.Rollback(); } catch { }
-                    throw;
-                }
-                return "0";
+                    return "0";
+                });
             });
         }
     }

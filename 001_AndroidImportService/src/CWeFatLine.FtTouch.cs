@@ -74,16 +74,7 @@ namespace AndroidImportService
             string paletes, string pecas, string tipodev, string numerodev, string anodev, int marcapreco, int marcadesconto, int act_precos_lote,
             string listacomposicao, string fitofarmaceutico_aplicador, string medida, decimal _factor, string Saft_Reason)
         {
-            if (!PassaPP(pp))
-            {
-                return DataSetErro("exp_invalid");
-            }
-            string lic = VerificaLicenca(sl, ul, pl);
-            if (lic.Length > 0)
-            {
-                return DataSetErro(lic);
-            }
-            return WeFatLine_FtTouch_GravaLinha_Licenciado(pp, sqlServer, dbName, uid, pwd, sl, ul, pl, numregisto, tipomov, cliente, produto, descricaoproduto, armazem, quantidade, preco, d1, d2, d3, cub1, cub2, cub3, quantcub, quantconvert, observacoes, localizacao, lote, loteDataValidade, loteDataFabrico, estacao, sexo, referencia, modelo, cor, tamanho, comprimento, fornecedor, utilizador, vendedor, tabiva, taxaiva, ivaincluido, unidadevenda, produtoservicos, produtodiversos, clienteirs, clienteirstaxa, outunicod, outuniquant, strPvp, produtoempromocao, pcusto, pcompra, atualizacustospdiversos, promocaoprecovalor, saft_serialnumber, udi, codbarras_tipo, codbarras_produto, codbarras_numserie, codbarras_datavalidade, codbarras_numeronacional, paletes, pecas, tipodev, numerodev, anodev, marcapreco, marcadesconto, act_precos_lote, listacomposicao, fitofarmaceutico_aplicador, medida, _factor, Saft_Reason);
+            return ComLicenca(PassaPP(pp), sl, ul, pl, DataSetErro, () => WeFatLine_FtTouch_GravaLinha_Licenciado(pp, sqlServer, dbName, uid, pwd, sl, ul, pl, numregisto, tipomov, cliente, produto, descricaoproduto, armazem, quantidade, preco, d1, d2, d3, cub1, cub2, cub3, quantcub, quantconvert, observacoes, localizacao, lote, loteDataValidade, loteDataFabrico, estacao, sexo, referencia, modelo, cor, tamanho, comprimento, fornecedor, utilizador, vendedor, tabiva, taxaiva, ivaincluido, unidadevenda, produtoservicos, produtodiversos, clienteirs, clienteirstaxa, outunicod, outuniquant, strPvp, produtoempromocao, pcusto, pcompra, atualizacustospdiversos, promocaoprecovalor, saft_serialnumber, udi, codbarras_tipo, codbarras_produto, codbarras_numserie, codbarras_datavalidade, codbarras_numeronacional, paletes, pecas, tipodev, numerodev, anodev, marcapreco, marcadesconto, act_precos_lote, listacomposicao, fitofarmaceutico_aplicador, medida, _factor, Saft_Reason));
         }
 
         /// <summary>The till line behind the licence check: the pass-phrase and the licence were checked by the caller.</summary>
@@ -111,7 +102,7 @@ namespace AndroidImportService
             {
                 return DataSetErro(r);
             }
-            return ExecutaDS(PP_LEITURA, sqlServer, dbName, uid, pwd, conn => DocAbertoDS(conn, IniciaGest(sqlServer, dbName, uid, pwd, utilizador), tipomov, cliente, utilizador));
+            return ExecutaDS(PP_LEITURA, sqlServer, dbName, uid, pwd, utilizador, (conn, eg) => DocAbertoDS(conn, eg, tipomov, cliente, utilizador));
         }
 
         /// <summary>The till's open document as text (as FaturaCli1_GetDoc).</summary>
@@ -127,13 +118,12 @@ namespace AndroidImportService
         /// </summary>
         public DataSet We_FatLine_FtTouch_IncrementaQuant(string pp, string s, string db, string u, string p, string utilizador, string tipo, string cliente, string identifica, int quant_inc)
         {
-            return ExecutaDS(pp, s, db, u, p, conn =>
+            return ExecutaDS(pp, s, db, u, p, utilizador, (conn, eg) =>
             {
-                FenraTroGest eg = IniciaGest(s, db, u, p, utilizador);
                 DataTable dt = LinhaPorIdentifica(conn, identifica, utilizador);
                 if (dt.Rows.Count == 0)
                 {
-                    return DataSetErro("exp_A T E N Ç Ã O !\nEsta lançamento já não existe ou pertence a outro utilizador.");
+                    return DataSetErro(MSG_LINHA_INEXISTENTE);
                 }
                 int nr = MainMod.drint(dt.Rows[0]["NumRegisto"]);
                 decimal quant = MainMod.drdecimal(dt.Rows[0]["QuantNormal"]) + quant_inc;
@@ -147,26 +137,15 @@ namespace AndroidImportService
                 }
                 else
                 {
-                    // the business class reads on a connection of its own: conn holds the transaction
-                    SqlConnection connRead = AbreLigacao(s, db, u, p);
-                    SqlTransaction trans = conn.BeginTransaction();
-                    try
+                    EmTransacao(conn, s, db, u, p, (trans, connRead) =>
                     {
                         ExecutaSQL(conn, trans, "Update MovProduto Set QuantNormal=@quant Where NumRegisto=@nr", Par("@quant", SqlDbType.Money, quant), Par("@nr", SqlDbType.Int, nr));
                         SqlCommand cmd = Comando(conn, trans, "");
                         eg.ActualizaValoresMovproduto(nr, quant, "C", "", cmd, connRead);
                         cmd.Dispose();
                         trans.Commit();
-                    }
-                    catch
-                    {
-                        try { trans.Rollback(); } catch { }
-                        throw;
-                    }
-                    finally
-                    {
-                        FechaLigacao(connRead);
-                    }
+                        return "";
+                    });
                 }
                 return DocAbertoDS(conn, eg, tipo, cliente, utilizador);
             });
@@ -175,13 +154,12 @@ namespace AndroidImportService
         /// <summary>Deletes a till line and answers the open document it belonged to.</summary>
         public DataSet WeFatLine_FtTouch_EliminaLinha(string pp, string s, string db, string u, string p, string identifica, string utilizador, bool ignoraavisos)
         {
-            return ExecutaDS(pp, s, db, u, p, conn =>
+            return ExecutaDS(pp, s, db, u, p, utilizador, (conn, eg) =>
             {
-                FenraTroGest eg = IniciaGest(s, db, u, p, utilizador);
                 DataTable dt = LinhaPorIdentifica(conn, identifica, utilizador);
                 if (dt.Rows.Count == 0)
                 {
-                    return DataSetErro("exp_A T E N Ç Ã O !\nEsta lançamento já não existe ou pertence a outro utilizador.");
+                    return DataSetErro(MSG_LINHA_INEXISTENTE);
                 }
                 string tipo = dt.Rows[0]["Tipo"].ToString();
                 string cliente = dt.Rows[0]["Terceiro"].ToString();
@@ -220,13 +198,10 @@ namespace AndroidImportService
         /// </summary>
         public DataSet We_FatLine_FtTouch_SelecFecha(string pp, string s, string db, string u, string p, string utilizador, string tipo, string cliente, int nrSelFecha, int selFecha)
         {
-            return ExecutaDS(pp, s, db, u, p, conn =>
+            return ExecutaDS(pp, s, db, u, p, utilizador, (conn, eg) =>
             {
-                FenraTroGest eg = IniciaGest(s, db, u, p, utilizador);
-                List<SqlParameter> pars = new List<SqlParameter>(ParsDoc(tipo, cliente, utilizador));
-                pars.Add(Par("@sel", SqlDbType.SmallInt, selFecha == 1 ? 1 : 0));
-                pars.Add(Par("@nr", SqlDbType.Int, nrSelFecha));
-                ExecutaSQL(conn, null, "Update MovProduto Set SelecFecha=@sel Where (@nr=0 or NumRegisto=@nr) and " + WHERE_DOC_ABERTO, pars.ToArray());
+                ExecutaSQL(conn, null, "Update MovProduto Set SelecFecha=@sel Where (@nr=0 or NumRegisto=@nr) and " + WHERE_DOC_ABERTO,
+                    ParsDoc(tipo, cliente, utilizador, Par("@sel", SqlDbType.SmallInt, selFecha == 1 ? 1 : 0), Par("@nr", SqlDbType.Int, nrSelFecha)));
                 return DocAbertoDS(conn, eg, tipo, cliente, utilizador);
             });
         }
@@ -240,29 +215,17 @@ namespace AndroidImportService
         public string WeFatLine_FtTouch_GeraTalao(string pp, string s, string db, string u, string p, string sl, string ul, string pl, string utilizador, string cliente,
             string tipoft, string tipogerar)
         {
-            if (!PassaPP(pp))
-            {
-                return "exp_invalid";
-            }
-            string lic = VerificaLicenca(sl, ul, pl);
-            if (lic.Length > 0)
-            {
-                return lic;
-            }
-            return WeFatLine_FtTouch_GeraTalao_Licenciado(pp, s, db, u, p, sl, ul, pl, utilizador, cliente, tipoft, tipogerar);
+            return ComLicenca(PassaPP(pp), sl, ul, pl, msg => msg, () => WeFatLine_FtTouch_GeraTalao_Licenciado(pp, s, db, u, p, sl, ul, pl, utilizador, cliente, tipoft, tipogerar));
         }
 
         /// <summary>The till receipt behind the licence check: the pass-phrase and the licence were checked by the caller.</summary>
         private string WeFatLine_FtTouch_GeraTalao_Licenciado(string pp, string s, string db, string u, string p, string sl, string ul, string pl, string utilizador, string cliente,
             string tipoft, string tipogerar)
         {
-            DataRow cli;
-            string data;
-            SqlConnection conn = null;
-            try
+            DataRow cli = null;
+            string data = "";
+            string erro = Executa(PP_LEITURA, s, db, u, p, utilizador, (conn, eg) =>
             {
-                conn = AbreLigacao(s, db, u, p);
-                FenraTroGest eg = IniciaGest(s, db, u, p, utilizador);
                 DataTable dt = LeTabela(conn, null, "Select * from Clientes with (nolock) Where Codigo=@cliente", Par("@cliente", SqlDbType.VarChar, 10, cliente));
                 if (dt.Rows.Count == 0)
                 {
@@ -270,14 +233,11 @@ namespace AndroidImportService
                 }
                 cli = dt.Rows[0];
                 data = eg.GetServerData(conn, false);
-            }
-            catch (Exception ex)
+                return "";
+            });
+            if (erro.Length > 0)
             {
-                return string.Format("exp_{0}", ex.Message);
-            }
-            finally
-            {
-                FechaLigacao(conn);
+                return erro;
             }
             Func<string, string> c = col => cli.Table.Columns.Contains(col) ? cli[col].ToString() : "";
             return WeFatLine_FaturaCli1_FechoDoc_Licenciado(pp, s, db, u, p, sl, ul, pl, "", utilizador, tipoft, data, "", c("PagaComo"), MainMod.drint(c("CondPag")), "",
@@ -304,9 +264,8 @@ namespace AndroidImportService
         /// </summary>
         public string WeFatLine_GetDadosTouchBase(string pp, string s, string db, string u, string p, string db3_prefix, string utilizador)
         {
-            return Executa(pp, s, db, u, p, conn =>
+            return Executa(pp, s, db, u, p, utilizador, (conn, eg) =>
             {
-                FenraTroGest eg = IniciaGest(s, db, u, p, utilizador);
                 Dictionary<string, object> res = new Dictionary<string, object>();
                 res["Armazem"] = eg.gstrUtilizArmazem;
                 res["Caixa"] = eg.gstrUtilizCaixa;
@@ -332,15 +291,8 @@ namespace AndroidImportService
         public string WeFatLine_FtTouch_GetDadosProdutos(string pp, string s, string db, string u, string p, string db3_prefix, string utilizador, string cliente,
             string tabpatamar, string tabpatamarsel, string tabsubpatamar, string tabsubpatamarsel, string ziplistaprodimg, string armazem, string tipo)
         {
-            if (!PassaPP(pp))
+            return ExecutaLista(pp, s, db, u, p, utilizador, (conn, eg) =>
             {
-                return RespostaErro("exp_invalid");
-            }
-            SqlConnection conn = null;
-            try
-            {
-                conn = AbreLigacao(s, db, u, p);
-                FenraTroGest eg = IniciaGest(s, db, u, p, utilizador);
                 List<string> niveis = new List<string>(new string[] { "grupo", "familia", "subfamilia" });
                 StringBuilder sb = new StringBuilder("Select Top 500 Codigo, Descricao, Grupo, Familia, SubFamilia, UnidadeVenda, IvaTabVenda from Produtos with (nolock) Where 1=1 ");
                 if (niveis.Contains((tabpatamar ?? "").Trim().ToLower()) && (tabpatamarsel ?? "").Trim().Length > 0)
@@ -364,15 +316,7 @@ namespace AndroidImportService
                 Dictionary<string, object> cab = new Dictionary<string, object>();
                 cab["Total"] = dt.Rows.Count;
                 return RespostaLista(0, "", cab, dt);
-            }
-            catch (Exception ex)
-            {
-                return RespostaErro(ex.Message);
-            }
-            finally
-            {
-                FechaLigacao(conn);
-            }
+            });
         }
     }
 }

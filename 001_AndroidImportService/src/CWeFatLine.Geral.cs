@@ -24,17 +24,10 @@ namespace AndroidImportService
         public string WeFatLine_Login(string pp, string s, string db, string u, string p, string login, string password, string pre_chave_locks,
             string s_l, string u_l, string p_l, string serviceVersion, string device_id, string appversion, string androidversion)
         {
-            if (!PassaPP(pp))
-            {
-                return "exp_invalid";
-            }
-
             string codigo = "";
             string nome = "";
-            SqlConnection conn = null;
-            try
+            string erro = Executa(pp, s, db, u, p, conn =>
             {
-                conn = AbreLigacao(s, db, u, p);
                 DataTable dt = LeTabela(conn, null, "Select Codigo, Login, Password from Utilizador with (nolock) Where Codigo=@login or Login=@login Order By Case When Codigo=@login Then 0 Else 1 End",
                     Par("@login", SqlDbType.VarChar, 128, login));
                 if (dt.Rows.Count == 0)
@@ -49,14 +42,11 @@ namespace AndroidImportService
                 }
                 codigo = dt.Rows[0]["Codigo"].ToString();
                 nome = dt.Rows[0]["Login"].ToString();
-            }
-            catch (Exception ex)
+                return "";
+            });
+            if (erro.Length > 0)
             {
-                return string.Format("exp_{0}", ex.Message);
-            }
-            finally
-            {
-                FechaLigacao(conn);
+                return erro;
             }
 
             string dataFim = "";
@@ -112,9 +102,8 @@ namespace AndroidImportService
             string motise1, string motise2, string motise3, string motise4, string motise5, string motise6, string fs_tipofatura, string fs_tiporecibo,
             int numregisto, string estacao, string sexo, string referencia, string modelo, string cor, string tamanho, string comprimento, string fornece, string numenc)
         {
-            return Executa(pp, s, db, u, p, conn =>
+            return Executa(pp, s, db, u, p, utilizador, (conn, eg) =>
             {
-                FenraTroGest eg = IniciaGest(s, db, u, p, utilizador);
                 string opcoes = string.Format(";{0};", (opcoes_a_validar ?? "").ToUpper().Replace(" ", ""));
                 bool todas = (opcoes_a_validar ?? "").Trim().Length == 0;
                 Func<string, bool> corre = nome => todas || opcoes.Contains(";" + nome + ";");
@@ -178,40 +167,17 @@ namespace AndroidImportService
         /// <summary>First column of the first row of the device's SQL, or null.</summary>
         public object WeFatLine_GetFieldValue(string pp, string s, string db, string u, string p, string SQL)
         {
-            if (!PassaPP(pp))
+            return ExecutaCom<object>(pp, s, db, u, p, conn =>
             {
-                return null;
-            }
-            SqlConnection conn = null;
-            try
-            {
-                conn = AbreLigacao(s, db, u, p);
                 object o = LeValor(conn, null, SQL);
                 return o == DBNull.Value ? null : o;
-            }
-            catch (Exception ex)
-            {
-                return string.Format("exp_{0}", ex.Message);
-            }
-            finally
-            {
-                FechaLigacao(conn);
-            }
+            }, msg => null, ex => string.Format("exp_{0}", ex.Message));
         }
 
         /// <summary>The result tables of the device's SQL batch, or a DataSet with table "Erro".</summary>
         public DataSet Get_SQL_Data_XML(string pp, string s, string db, string u, string p, string sql_cmds)
         {
-            return ExecutaDS(pp, s, db, u, p, conn =>
-            {
-                DataSet ds = new DataSet("WeFatLine");
-                SqlCommand cmd = Comando(conn, null, sql_cmds);
-                SqlDataAdapter da = new SqlDataAdapter(cmd);
-                da.Fill(ds);
-                da.Dispose();
-                cmd.Dispose();
-                return ds;
-            });
+            return ExecutaDS(pp, s, db, u, p, conn => LeDataSet(conn, sql_cmds, "Table"));
         }
 
         /// <summary>
@@ -244,11 +210,6 @@ namespace AndroidImportService
             args.db3_filename = ficheiro;
             args.sql_cmds = sql_cmds;
 
-            if (MainMod.preparedb_erros == null)
-            {
-                MainMod.preparedb_erros = new Dictionary<string, string>();
-            }
-
             BackgroundWorker bgw = new BackgroundWorker();
             bgw.DoWork += new DoWorkEventHandler(this.bgwLoadDB_DoWork_WeFatLine_SQL);
             bgw.RunWorkerAsync(args);
@@ -260,29 +221,18 @@ namespace AndroidImportService
         {
             bgwArgs_WeFatLine_CriaDB arg = (bgwArgs_WeFatLine_CriaDB)e.Argument;
             string finalName = arg.db3_filename.Substring(0, arg.db3_filename.Length - 3);
-            SqlConnection conn = null;
-            try
+            string erro = Executa(PP_LEITURA, arg.s, arg.db, arg.u, arg.p, conn =>
             {
-                conn = AbreLigacao(arg.s, arg.db, arg.u, arg.p);
-                DataSet ds = new DataSet("WeFatLine");
-                SqlCommand cmd = Comando(conn, null, arg.sql_cmds);
-                SqlDataAdapter da = new SqlDataAdapter(cmd);
                 // SQLite refuses a table named Table (a keyword): the result tables are Tabela, Tabela1, ...
-                da.Fill(ds, "Tabela");
-                da.Dispose();
-                cmd.Dispose();
-
+                DataSet ds = LeDataSet(conn, arg.sql_cmds, "Tabela");
                 SQLiteConnection.CreateFile(arg.db3_filename);
                 CSQLSQLite.ConvertDataSetToSQLite(ds, arg.db3_filename);
                 File.Move(arg.db3_filename, finalName);
-            }
-            catch (Exception ex)
+                return "";
+            });
+            if (erro.Length > 0)
             {
-                MainMod.preparedb_erros[finalName] = string.Format("exp_{0}", ex.Message);
-            }
-            finally
-            {
-                FechaLigacao(conn);
+                MainMod.AddPrepDbError(finalName, erro);
             }
         }
 
@@ -333,13 +283,8 @@ namespace AndroidImportService
             }
             DataRow rDev = dtDev.Rows[0];
 
-            SqlConnection conn = null;
-            SqlTransaction trans = null;
-            try
+            return Executa(PP_LEITURA, sqlServer, dbName, uid, pwd, utilizador, (conn, eg) =>
             {
-                FenraTroGest eg = IniciaGest(sqlServer, dbName, uid, pwd, utilizador);
-                conn = AbreLigacao(sqlServer, dbName, uid, pwd);
-
                 string contribuinte = dtDev.Columns.Contains("Contribuinte") ? rDev["Contribuinte"].ToString().Trim() : "";
                 bool consumidorFinal = (codigo ?? "").Trim().ToUpper().Equals("CF");
                 if (!consumidorFinal && contribuinte.Length > 0 && (modo ?? "").Trim().ToUpper().Equals("BL"))
@@ -359,68 +304,52 @@ namespace AndroidImportService
                     colunas.Add(rc[0].ToString().ToLower());
                 }
 
-                trans = conn.BeginTransaction();
-                string novo = eg.GetProximoCodigo(conn, "Clientes", "Codigo", "", trans);
-
-                int numReg = -1;
-                if ((cliTemplate ?? "").Trim().Length > 0)
+                return EmTransacao(conn, trans =>
                 {
-                    object nrTemplate = LeValor(conn, trans, "Select NumRegisto from Clientes Where Codigo=@codigo", Par("@codigo", SqlDbType.VarChar, 10, cliTemplate));
-                    if (nrTemplate != null && nrTemplate != DBNull.Value)
+                    string novo = eg.GetProximoCodigo(conn, "Clientes", "Codigo", "", trans);
+
+                    int numReg = -1;
+                    if ((cliTemplate ?? "").Trim().Length > 0)
                     {
-                        SqlCommand cmdDup = Comando(conn, trans, "");
-                        numReg = DuplicaCliente(cmdDup, Convert.ToInt64(nrTemplate));
-                        cmdDup.Dispose();
+                        object nrTemplate = LeValor(conn, trans, "Select NumRegisto from Clientes Where Codigo=@codigo", Par("@codigo", SqlDbType.VarChar, 10, cliTemplate));
+                        if (nrTemplate != null && nrTemplate != DBNull.Value)
+                        {
+                            SqlCommand cmdDup = Comando(conn, trans, "");
+                            numReg = FenraTroGest.DuplicateRecord(cmdDup, Convert.ToInt64(nrTemplate), "Clientes", "");
+                            cmdDup.Dispose();
+                        }
                     }
-                }
-                if (numReg <= 0)
-                {
-                    object nr = LeValor(conn, trans, "Insert Into Clientes (Codigo) Output Inserted.NumRegisto Values (@codigo)", Par("@codigo", SqlDbType.VarChar, 10, novo));
-                    numReg = MainMod.drint(nr);
-                }
-
-                SqlCommand cmd = Comando(conn, trans, "");
-                List<string> sets = new List<string>();
-                sets.Add("[Codigo]=@p_codigo");
-                cmd.Parameters.Add("@p_codigo", SqlDbType.VarChar, 10).Value = novo;
-                int i = 0;
-                foreach (DataColumn dc in dtDev.Columns)
-                {
-                    string nomeCol = dc.ColumnName;
-                    if (nomeCol.ToLower().Equals("codigo") || nomeCol.ToLower().Equals("numregisto") || !colunas.Contains(nomeCol.ToLower()))
+                    if (numReg <= 0)
                     {
-                        continue;
+                        object nr = LeValor(conn, trans, "Insert Into Clientes (Codigo) Output Inserted.NumRegisto Values (@codigo)", Par("@codigo", SqlDbType.VarChar, 10, novo));
+                        numReg = MainMod.drint(nr);
                     }
-                    string par = string.Format("@p{0}", i++);
-                    sets.Add(string.Format("[{0}]={1}", nomeCol.Replace("]", "]]"), par));
-                    cmd.Parameters.AddWithValue(par, rDev[dc] ?? DBNull.Value);
-                }
-                cmd.CommandText = string.Format("Update Clientes Set {0} Where NumRegisto=@p_numreg", string.Join(", ", sets.ToArray()));
-                cmd.Parameters.Add("@p_numreg", SqlDbType.Int).Value = numReg;
-                cmd.ExecuteNonQuery();
-                cmd.Dispose();
 
-                trans.Commit();
-                trans = null;
-                return novo;
-            }
-            catch (Exception ex)
-            {
-                if (trans != null)
-                {
-                    try { trans.Rollback(); } catch { }
-                }
-                return string.Format("exp_{0}", ex.Message);
-            }
-            finally
-            {
-                FechaLigacao(conn);
-            }
-        }
+                    SqlCommand cmd = Comando(conn, trans, "");
+                    List<string> sets = new List<string>();
+                    sets.Add("[Codigo]=@p_codigo");
+                    cmd.Parameters.Add("@p_codigo", SqlDbType.VarChar, 10).Value = novo;
+                    int i = 0;
+                    foreach (DataColumn dc in dtDev.Columns)
+                    {
+                        string nomeCol = dc.ColumnName;
+                        if (nomeCol.ToLower().Equals("codigo") || nomeCol.ToLower().Equals("numregisto") || !colunas.Contains(nomeCol.ToLower()))
+                        {
+                            continue;
+                        }
+                        string par = string.Format("@p{0}", i++);
+                        sets.Add(string.Format("[{0}]={1}", nomeCol.Replace("]", "]]"), par));
+                        cmd.Parameters.AddWithValue(par, rDev[dc] ?? DBNull.Value);
+                    }
+                    cmd.CommandText = string.Format("Update Clientes Set {0} Where NumRegisto=@p_numreg", string.Join(", ", sets.ToArray()));
+                    cmd.Parameters.Add("@p_numreg", SqlDbType.Int).Value = numReg;
+                    cmd.ExecuteNonQuery();
+                    cmd.Dispose();
 
-        private static int DuplicaCliente(SqlCommand cmd, long numRegisto)
-        {
-            return FenraTroGest.DuplicateRecord(cmd, numRegisto, "Clientes", "");
+                    trans.Commit();
+                    return novo;
+                });
+            });
         }
 
         /// <summary>

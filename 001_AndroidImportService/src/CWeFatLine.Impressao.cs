@@ -104,27 +104,12 @@ namespace AndroidImportService
         /// <summary>Runs a report query and answers it as a list with its header.</summary>
         private static string Relatorio(string pp, string s, string db, string u, string p, string utilizador, Func<SqlConnection, FenraTroGest, Dictionary<string, object>, DataTable> trabalho)
         {
-            if (!PassaPP(pp))
+            return ExecutaLista(pp, s, db, u, p, utilizador, (conn, eg) =>
             {
-                return RespostaErro("exp_invalid");
-            }
-            SqlConnection conn = null;
-            try
-            {
-                conn = AbreLigacao(s, db, u, p);
-                FenraTroGest eg = IniciaGest(s, db, u, p, utilizador);
                 Dictionary<string, object> cab = new Dictionary<string, object>();
                 DataTable linhas = trabalho(conn, eg, cab);
                 return RespostaLista(0, "", cab, linhas);
-            }
-            catch (Exception ex)
-            {
-                return RespostaErro(ex.Message);
-            }
-            finally
-            {
-                FechaLigacao(conn);
-            }
+            });
         }
 
         /// <summary>

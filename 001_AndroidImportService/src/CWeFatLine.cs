@@ -88,9 +88,48 @@ namespace AndroidImportService
         /// </summary>
         private static string Executa(string pp, string s, string db, string u, string p, Func<SqlConnection, string> trabalho)
         {
+            return ExecutaCom(pp, s, db, u, p, trabalho, msg => msg, ex => string.Format("exp_{0}", ex.Message));
+        }
+
+        /// <summary>Same as Executa for the operations that answer a DataSet.</summary>
+        private static DataSet ExecutaDS(string pp, string s, string db, string u, string p, Func<SqlConnection, DataSet> trabalho)
+        {
+            return ExecutaCom(pp, s, db, u, p, trabalho, DataSetErro, ex => DataSetErro(string.Format("exp_{0}", ex.Message)));
+        }
+
+        /// <summary>Same as Executa for the lookups (RespostaLista): a refusal or an error answers RespostaErro.</summary>
+        private static string ExecutaLista(string pp, string s, string db, string u, string p, Func<SqlConnection, string> trabalho)
+        {
+            return ExecutaCom(pp, s, db, u, p, trabalho, RespostaErro, ex => RespostaErro(ex.Message));
+        }
+
+        /// <summary>Executa with the business class opened for the user (IniciaGest) before trabalho.</summary>
+        private static string Executa(string pp, string s, string db, string u, string p, string utilizador, Func<SqlConnection, FenraTroGest, string> trabalho)
+        {
+            return Executa(pp, s, db, u, p, conn => trabalho(conn, IniciaGest(s, db, u, p, utilizador)));
+        }
+
+        /// <summary>ExecutaDS with the business class opened for the user (IniciaGest) before trabalho.</summary>
+        private static DataSet ExecutaDS(string pp, string s, string db, string u, string p, string utilizador, Func<SqlConnection, FenraTroGest, DataSet> trabalho)
+        {
+            return ExecutaDS(pp, s, db, u, p, conn => trabalho(conn, IniciaGest(s, db, u, p, utilizador)));
+        }
+
+        /// <summary>ExecutaLista with the business class opened for the user (IniciaGest) before trabalho.</summary>
+        private static string ExecutaLista(string pp, string s, string db, string u, string p, string utilizador, Func<SqlConnection, FenraTroGest, string> trabalho)
+        {
+            return ExecutaLista(pp, s, db, u, p, conn => trabalho(conn, IniciaGest(s, db, u, p, utilizador)));
+        }
+
+        /// <summary>
+        /// What Executa, ExecutaDS and ExecutaLista share: the pass-phrase (invalido answers
+        /// "exp_invalid"), the connection, and erro to answer an error.
+        /// </summary>
+        private static T ExecutaCom<T>(string pp, string s, string db, string u, string p, Func<SqlConnection, T> trabalho, Func<string, T> invalido, Func<Exception, T> erro)
+        {
             if (!PassaPP(pp))
             {
-                return "exp_invalid";
+                return invalido("exp_invalid");
             }
             SqlConnection conn = null;
             try
@@ -100,7 +139,7 @@ namespace AndroidImportService
             }
             catch (Exception ex)
             {
-                return string.Format("exp_{0}", ex.Message);
+                return erro(ex);
             }
             finally
             {
@@ -108,27 +147,66 @@ namespace AndroidImportService
             }
         }
 
-        /// <summary>Same as Executa for the operations that answer a DataSet.</summary>
-        private static DataSet ExecutaDS(string pp, string s, string db, string u, string p, Func<SqlConnection, DataSet> trabalho)
+        /// <summary>
+        /// Runs trabalho in a transaction on conn. trabalho commits what it keeps; what it leaves
+        /// uncommitted is rolled back, and so is all on an error (which goes on to the caller).
+        /// </summary>
+        private static T EmTransacao<T>(SqlConnection conn, Func<SqlTransaction, T> trabalho)
         {
-            if (!PassaPP(pp))
-            {
-                return DataSetErro("exp_invalid");
-            }
-            SqlConnection conn = null;
+            SqlTransaction trans = conn.BeginTransaction();
             try
             {
-                conn = AbreLigacao(s, db, u, p);
-                return trabalho(conn);
-            }
-            catch (Exception ex)
-            {
-                return DataSetErro(string.Format("exp_{0}", ex.Message));
+                return trabalho(trans);
             }
             finally
             {
-                FechaLigacao(conn);
+                // a committed or rolled back transaction has no connection any more
+                if (trans.Connection != null)
+                {
+                    try { trans.Rollback(); } catch { }
+                }
             }
+        }
+
+        /// <summary>
+        /// EmTransacao with a connection of its own for the business class's reads (connRead):
+        /// conn holds the transaction.
+        /// </summary>
+        private static T EmTransacao<T>(SqlConnection conn, string s, string db, string u, string p, Func<SqlTransaction, SqlConnection, T> trabalho)
+        {
+            SqlConnection connRead = AbreLigacao(s, db, u, p);
+            try
+            {
+                return EmTransacao(conn, trans => trabalho(trans, connRead));
+            }
+            finally
+            {
+                FechaLigacao(connRead);
+            }
+        }
+
+        /// <summary>
+        /// Runs one write operation whose pass-phrase was checked: the business class, the
+        /// connection and EmTransacao with the reading connection; an error answers "exp_".
+        /// </summary>
+        private static string ExecutaTransacao(string s, string db, string u, string p, string utilizador, Func<FenraTroGest, SqlConnection, SqlTransaction, SqlConnection, string> trabalho)
+        {
+            return Executa(PP_LEITURA, s, db, u, p, utilizador, (conn, eg) => EmTransacao(conn, s, db, u, p, (trans, connRead) => trabalho(eg, conn, trans, connRead)));
+        }
+
+        /// <summary>
+        /// The checks in front of a licensed operation: the pass-phrase, then the licence of the
+        /// credentials sent (VerificaLicenca). trabalho, the part behind them (the method's
+        /// "_Licenciado"), runs only when both pass; erro makes the answer of a refusal.
+        /// </summary>
+        private static T ComLicenca<T>(bool passaPP, string ls, string lu, string lp, Func<string, T> erro, Func<T> trabalho)
+        {
+            if (!passaPP)
+            {
+                return erro("exp_invalid");
+            }
+            string lic = VerificaLicenca(ls, lu, lp);
+            return lic.Length > 0 ? erro(lic) : trabalho();
         }
 
         /// <summary>A DataSet with one table "Erro" holding the message in column "Msg".</summary>
@@ -141,7 +219,7 @@ namespace AndroidImportService
             return ds;
         }
 
-        private static SqlCommand Comando(SqlConnection conn, SqlTransaction trans, string sql)
+        private static SqlCommand Comando(SqlConnection conn, SqlTransaction trans, string sql, params SqlParameter[] pars)
         {
             SqlCommand cmd = new SqlCommand(sql, conn);
             cmd.CommandTimeout = MainMod.cmdTimeout;
@@ -149,49 +227,56 @@ namespace AndroidImportService
             {
                 cmd.Transaction = trans;
             }
+            if (pars != null)
+            {
+                cmd.Parameters.AddRange(pars);
+            }
             return cmd;
+        }
+
+        /// <summary>Runs corre on a command of the SQL and its parameters, then frees the command.</summary>
+        private static T Corre<T>(SqlConnection conn, SqlTransaction trans, string sql, SqlParameter[] pars, Func<SqlCommand, T> corre)
+        {
+            SqlCommand cmd = Comando(conn, trans, sql, pars);
+            T r = corre(cmd);
+            cmd.Parameters.Clear();
+            cmd.Dispose();
+            return r;
         }
 
         private static DataTable LeTabela(SqlConnection conn, SqlTransaction trans, string sql, params SqlParameter[] pars)
         {
-            SqlCommand cmd = Comando(conn, trans, sql);
-            if (pars != null)
+            return Corre(conn, trans, sql, pars, cmd =>
             {
-                cmd.Parameters.AddRange(pars);
-            }
-            DataTable dt = new DataTable("Tabela");
-            SqlDataAdapter da = new SqlDataAdapter(cmd);
-            da.Fill(dt);
-            da.Dispose();
-            cmd.Parameters.Clear();
-            cmd.Dispose();
-            return dt;
+                DataTable dt = new DataTable("Tabela");
+                SqlDataAdapter da = new SqlDataAdapter(cmd);
+                da.Fill(dt);
+                da.Dispose();
+                return dt;
+            });
+        }
+
+        /// <summary>The result tables of a SQL batch, named tabela, tabela1, ...</summary>
+        private static DataSet LeDataSet(SqlConnection conn, string sql, string tabela)
+        {
+            return Corre(conn, null, sql, null, cmd =>
+            {
+                DataSet ds = new DataSet("WeFatLine");
+                SqlDataAdapter da = new SqlDataAdapter(cmd);
+                da.Fill(ds, tabela);
+                da.Dispose();
+                return ds;
+            });
         }
 
         private static object LeValor(SqlConnection conn, SqlTransaction trans, string sql, params SqlParameter[] pars)
         {
-            SqlCommand cmd = Comando(conn, trans, sql);
-            if (pars != null)
-            {
-                cmd.Parameters.AddRange(pars);
-            }
-            object o = cmd.ExecuteScalar();
-            cmd.Parameters.Clear();
-            cmd.Dispose();
-            return o;
+            return Corre(conn, trans, sql, pars, cmd => cmd.ExecuteScalar());
         }
 
         private static int ExecutaSQL(SqlConnection conn, SqlTransaction trans, string sql, params SqlParameter[] pars)
         {
-            SqlCommand cmd = Comando(conn, trans, sql);
-            if (pars != null)
-            {
-                cmd.Parameters.AddRange(pars);
-            }
-            int n = cmd.ExecuteNonQuery();
-            cmd.Parameters.Clear();
-            cmd.Dispose();
-            return n;
+            return Corre(conn, trans, sql, pars, cmd => cmd.ExecuteNonQuery());
         }
 
         private static SqlParameter Par(string nome, SqlDbType tipo, object valor)
