@@ -8,52 +8,27 @@ namespace AndroidImportService
     /// </summary>
     class BackParameters
     {
-        private string mSQLServer = "";
-        private string mDBName = "";
-        private string mLogin = "";
-        private string mPwd = "";
-        private string mTec = "";
-        private string mSqLiteDB = "";
-
         public BackParameters(string sqlServer, string dbName, string login, string pwd, string tec, string sqliteDb)
         {
-            mSQLServer = sqlServer;
-            mDBName = dbName;
-            mLogin = login;
-            mPwd = pwd;
-            mTec = tec;
-            mSqLiteDB = sqliteDb;
+            SQLServer = sqlServer;
+            DBName = dbName;
+            Login = login;
+            Pwd = pwd;
+            Tec = tec;
+            SqLiteDB = sqliteDb;
         }
 
-        public string SQLServer
-        {
-            get { return mSQLServer; }
-        }
+        public string SQLServer { get; }
 
-        public string DBName
-        {
-            get { return mDBName; }
-        }
+        public string DBName { get; }
 
-        public string Login
-        {
-            get { return mLogin; }
-        }
+        public string Login { get; }
 
-        public string Pwd
-        {
-            get { return mPwd; }
-        }
+        public string Pwd { get; }
 
-        public string Tec
-        {
-            get { return mTec; }
-        }
+        public string Tec { get; }
 
-        public string SqLiteDB
-        {
-            get { return mSqLiteDB; }
-        }
+        public string SqLiteDB { get; }
 
         public string LicSrv { get; set; } = "";
 

@@ -86,16 +86,7 @@ namespace AndroidImportService
                 ret = "Data Vazia!";
                 return ret;
             }
-            DateTime Data;
-            try
-            {
-                Data = MainMod.drDateTime(strData);
-            }
-            catch (Exception)
-            {
-                ret = "Data Inválida!";
-                return ret;
-            }
+            DateTime Data = MainMod.drDateTime(strData);
             string ano = Data.Year.ToString();
             string mes = MainMod.Zerar(Data.Month.ToString(), 2, "0");
             if (MainMod.drint(ano) < MainMod.drint(m_gstrAnoCalculo)) { ret = "Ano diferente do Ano da Criação da Empresa\nAno de Abertura = " + m_gstrAnoCalculo; return ret; }

@@ -117,7 +117,7 @@ namespace AndroidImportService
                 }
                 if (strNumero.Trim().Length > 0)
                 {
-                    sbSql.Append("and MovProduto.Numero=@numero");
+                    sbSql.Append("and MovProduto.Numero=@numero ");
                     cmdSql.Parameters.Add("@numero", SqlDbType.VarChar).Value = strNumero;
                 }
                 else

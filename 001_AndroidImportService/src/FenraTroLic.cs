@@ -643,7 +643,7 @@ namespace AndroidImportService
             GC.Collect();
         }
 
-        protected bool ReadLicenca()
+        private bool ReadLicenca()
         {
             bool resp = false;
             try

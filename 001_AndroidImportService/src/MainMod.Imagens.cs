@@ -102,8 +102,6 @@ namespace AndroidImportService
         /// </summary>
         public static Image DrawButton(int width, int height, Font font, string text, Color background, Color foreground, Color border)
         {
-            if (width <= 0) width = 1;
-            if (height <= 0) height = 1;
             Bitmap bmp = new Bitmap(width, height);
             using (Graphics g = Graphics.FromImage(bmp))
             {

@@ -134,17 +134,6 @@ namespace AndroidImportService
             }
         }
 
-        /// <summary>
-        /// GetFieldValue on a new connection made from a connection string.
-        /// </summary>
-        public static object GetFieldValue(string connectionString, string sql)
-        {
-            using (SqlConnection conn = new SqlConnection(connectionString))
-            {
-                return GetFieldValue(conn, sql);
-            }
-        }
-
         private static object FieldResult(object value)
         {
             if (value == null || value == DBNull.Value) return "";

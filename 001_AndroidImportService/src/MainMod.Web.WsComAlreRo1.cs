@@ -67,7 +67,7 @@ namespace AndroidImportService
                     if (Data.Trim().Length != 0)
                     {
                         command.Parameters.Add("@Data", SqlDbType.VarChar, 10).Value = Data;
-                        sqlProd.Append(" and Data <=@Data");
+                        sqlProd.Append(" and Data <=@Data ");
                     }
                     // Descending date with Top 1 picks the latest cost change on or before Data.
                     // It stays empty when Data is blank or no change exists.

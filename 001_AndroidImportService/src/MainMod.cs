@@ -971,8 +971,8 @@ namespace AndroidImportService
         }
 
         /// <summary>
-        /// Decrypts a password stored in a configuration table, which the product stores with
-        /// EncryptData and the key P.
+        /// Decrypts a password read from a configuration table with DecryptData and the key P; a
+        /// password not made by EncryptData with P gives "".
         /// </summary>
         public static string Decrip(string data)
         {

@@ -42,7 +42,7 @@ namespace AndroidImportService
         /// <summary>
         /// The work of AUTIL_Obras_OL_Del once the licence has passed.
         /// </summary>
-        public string AUTIL_Obras_OL_Del_AposLicenca(string s, string db, string u, string p, int pp, string numobra, string utilizador)
+        internal string AUTIL_Obras_OL_Del_AposLicenca(string s, string db, string u, string p, int pp, string numobra, string utilizador)
         {
             string sRet = "";
         

@@ -591,7 +591,7 @@ namespace AndroidImportService
         /// <summary>
         /// The work of AUTIL_Obras_Adicionar_OL_Gravar once the licence has passed.
         /// </summary>
-        public string AUTIL_Obras_Adicionar_OL_Gravar_AposLicenca(string s, string db, string u, string p, string modo, string numobra, string descricao, string datainicio, string horainicio, string dataprevista, string horaprevista, string vendedor, string tipoobra, string maquina, string maquinaano, string observacoes, string cliente, string desccliente, string utilizador, string numrequisicao, int aguardarrequisicao, string estadoobra, string responsavel)
+        internal string AUTIL_Obras_Adicionar_OL_Gravar_AposLicenca(string s, string db, string u, string p, string modo, string numobra, string descricao, string datainicio, string horainicio, string dataprevista, string horaprevista, string vendedor, string tipoobra, string maquina, string maquinaano, string observacoes, string cliente, string desccliente, string utilizador, string numrequisicao, int aguardarrequisicao, string estadoobra, string responsavel)
         {
             string st = "";
 

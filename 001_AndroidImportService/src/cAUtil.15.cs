@@ -562,7 +562,7 @@ namespace AndroidImportService
         /// <summary>
         /// The work of AUTIL_Obras_Mov_DelLin_OL once the licence has passed.
         /// </summary>
-        public string AUTIL_Obras_Mov_DelLin_OL_AposLicenca(string s, string db, string u, string p, string numobra, string utilizador, string id, int pp)
+        internal string AUTIL_Obras_Mov_DelLin_OL_AposLicenca(string s, string db, string u, string p, string numobra, string utilizador, string id, int pp)
         {
             string erro = "";
 

@@ -451,7 +451,7 @@ namespace AndroidImportService
         /// <summary>
         /// The work of GetAUtilDadosProduto once the licence has passed.
         /// </summary>
-        public string GetAUtilDadosProduto_AposLicenca(string sqlServer, string dbName, string uid, string pwd, string Produto)
+        internal string GetAUtilDadosProduto_AposLicenca(string sqlServer, string dbName, string uid, string pwd, string Produto)
         {
             string res = "";
 

@@ -56,7 +56,7 @@ namespace AndroidImportService
         /// <summary>
         /// The work of GetAUtilListaProdutos once the licence has passed.
         /// </summary>
-        public string GetAUtilListaProdutos_AposLicenca(string sqlServer, string dbName, string uid, string pwd, string Codigo, string Descricao, string utilizador, bool codexacto, string lstarm)
+        internal string GetAUtilListaProdutos_AposLicenca(string sqlServer, string dbName, string uid, string pwd, string Codigo, string Descricao, string utilizador, bool codexacto, string lstarm)
         {
             string retval = "";
 

@@ -68,7 +68,7 @@ namespace AndroidImportService
         /// <summary>
         /// The work of AUtil_RecolhasDocFor once the pass-phrase and the licence have passed.
         /// </summary>
-        public string AUtil_RecolhasDocFor_AposLicenca(string s, string db, string u, string p, string db_filename, byte[] db_data)
+        internal string AUtil_RecolhasDocFor_AposLicenca(string s, string db, string u, string p, string db_filename, byte[] db_data)
         {
             string ret = "";
 

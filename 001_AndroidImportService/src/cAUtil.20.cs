@@ -89,7 +89,7 @@ namespace AndroidImportService
         /// <summary>
         /// The work of AUtil_RecolhasDocCli once the pass-phrase and the licence have passed.
         /// </summary>
-        public string AUtil_RecolhasDocCli_AposLicenca(string s, string db, string u, string p, string db_filename, byte[] db_data)
+        internal string AUtil_RecolhasDocCli_AposLicenca(string s, string db, string u, string p, string db_filename, byte[] db_data)
         {
             string res = "";
 
@@ -503,7 +503,7 @@ namespace AndroidImportService
         /// <summary>
         /// The work of AUtil_RecolhasInventario once the pass-phrase and the licence have passed.
         /// </summary>
-        public string AUtil_RecolhasInventario_AposLicenca(string Utilizador, string Vendedor, string s, string db, string u, string p, string db_filename, byte[] db_data)
+        internal string AUtil_RecolhasInventario_AposLicenca(string Utilizador, string Vendedor, string s, string db, string u, string p, string db_filename, byte[] db_data)
         {
             string res = "";
 

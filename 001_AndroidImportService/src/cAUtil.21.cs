@@ -51,7 +51,7 @@ namespace AndroidImportService
         /// <summary>
         /// The work of AUtil_Transferencias once the pass-phrase and the licence have passed.
         /// </summary>
-        public string AUtil_Transferencias_AposLicenca(string Data, string Utilizador, string AssemblyKeyp, string s, string db, string u, string p, string db_filename, byte[] db_data, int ctrlexist)
+        internal string AUtil_Transferencias_AposLicenca(string Data, string Utilizador, string AssemblyKeyp, string s, string db, string u, string p, string db_filename, byte[] db_data, int ctrlexist)
         {
             string res = "";
 

@@ -41,7 +41,7 @@ namespace AndroidImportService
         /// <summary>
         /// The work of AUtil_OL_RecolhaDocCli_Ins_GravaLinha once the pass-phrase and the licence have passed.
         /// </summary>
-        public string AUtil_OL_RecolhaDocCli_Ins_GravaLinha_AposLicenca(string sqlServer, string dbName, string uid, string pwd, string identifica, string tipomov, string cliente, string produto, string armazem, decimal quantidade, decimal preco, decimal d1, decimal d2, decimal d3, string observacoes, string localizacao, string lote, string loteDataValidade, string loteDataFabrico, string estacao, string sexo, string referencia, string modelo, string cor, string tamanho, string comprimento, string fornecedor, string utilizador, string vendedor, string tabiva, decimal taxaiva, int ivaincluido, string unidadevenda, int produtoservicos, int produtodiversos, int clienteirs, decimal clienteirstaxa, string outunicod, decimal outuniquant, string strPvp, string produtoempromocao, decimal pcusto, decimal pcompra, int atualizacustospdiversos, decimal descontopromocaovalor, string saft_serialnumber, string udi, decimal mc_arm_perc, decimal mc_arm_valor, decimal mc_farm_perc, decimal mc_farm_valor, decimal mc_farm_fee, decimal mc_farm_inf, decimal mc_port1041, decimal mc_precobase, decimal mc_valormargem, string mc_escalao, decimal mc_pvp, string codbarras_tipo, string codbarras_produto, string codbarras_numserie, string codbarras_datavalidade, string codbarras_numeronacional, bool cliproval_fixapreco, bool cliproval_fixadesc)
+        internal string AUtil_OL_RecolhaDocCli_Ins_GravaLinha_AposLicenca(string sqlServer, string dbName, string uid, string pwd, string identifica, string tipomov, string cliente, string produto, string armazem, decimal quantidade, decimal preco, decimal d1, decimal d2, decimal d3, string observacoes, string localizacao, string lote, string loteDataValidade, string loteDataFabrico, string estacao, string sexo, string referencia, string modelo, string cor, string tamanho, string comprimento, string fornecedor, string utilizador, string vendedor, string tabiva, decimal taxaiva, int ivaincluido, string unidadevenda, int produtoservicos, int produtodiversos, int clienteirs, decimal clienteirstaxa, string outunicod, decimal outuniquant, string strPvp, string produtoempromocao, decimal pcusto, decimal pcompra, int atualizacustospdiversos, decimal descontopromocaovalor, string saft_serialnumber, string udi, decimal mc_arm_perc, decimal mc_arm_valor, decimal mc_farm_perc, decimal mc_farm_valor, decimal mc_farm_fee, decimal mc_farm_inf, decimal mc_port1041, decimal mc_precobase, decimal mc_valormargem, string mc_escalao, decimal mc_pvp, string codbarras_tipo, string codbarras_produto, string codbarras_numserie, string codbarras_datavalidade, string codbarras_numeronacional, bool cliproval_fixapreco, bool cliproval_fixadesc)
         {
             string RetVal = "";
 
@@ -122,7 +122,7 @@ namespace AndroidImportService
         /// <summary>
         /// The work of AUtil_OL_RecolhaDocCli_DelLin once the pass-phrase and the licence have passed.
         /// </summary>
-        public string AUtil_OL_RecolhaDocCli_DelLin_AposLicenca(string sqlServer, string dbName, string uid, string pwd, string utilizador, string identifica)
+        internal string AUtil_OL_RecolhaDocCli_DelLin_AposLicenca(string sqlServer, string dbName, string uid, string pwd, string utilizador, string identifica)
         {
             string RetVal = "";
             int a_lin = 0;
@@ -205,7 +205,7 @@ namespace AndroidImportService
         /// <summary>
         /// The work of AUtil_OL_RecolhaDocCli_DelDoc once the pass-phrase and the licence have passed.
         /// </summary>
-        public string AUtil_OL_RecolhaDocCli_DelDoc_AposLicenca(string sqlServer, string dbName, string uid, string pwd, string utilizador, string cliente, string tipo)
+        internal string AUtil_OL_RecolhaDocCli_DelDoc_AposLicenca(string sqlServer, string dbName, string uid, string pwd, string utilizador, string cliente, string tipo)
         {
             string RetVal = "";
 

@@ -72,7 +72,7 @@ namespace AndroidImportService
         /// <summary>
         /// The work of SQLToSQLite_AUtil_Etiquetas_OL once the pass-phrase and the licence have passed.
         /// </summary>
-        public string SQLToSQLite_AUtil_Etiquetas_OL_AposLicenca(string i_ser, string i_db, string i_l, string i_p, string armazem, string localizacao, string grupo, string familia, string subfamilia, string produto, string clientearred)
+        internal string SQLToSQLite_AUtil_Etiquetas_OL_AposLicenca(string i_ser, string i_db, string i_l, string i_p, string armazem, string localizacao, string grupo, string familia, string subfamilia, string produto, string clientearred)
         {
             string retorno = "";
             {

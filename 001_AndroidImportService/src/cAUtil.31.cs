@@ -472,7 +472,7 @@ namespace AndroidImportService
         /// <summary>
         /// The work of SQLToSQLite_AUtil_OL_GetTabelasLista once the pass-phrase and the licence have passed.
         /// </summary>
-        public string SQLToSQLite_AUtil_OL_GetTabelasLista_AposLicenca(String i_pp, String i_ser, String i_db, String i_l, String i_p, String listatab, String listatabwhere, String listatabinner, String listaarm, String opname, String zip)
+        internal string SQLToSQLite_AUtil_OL_GetTabelasLista_AposLicenca(String i_pp, String i_ser, String i_db, String i_l, String i_p, String listatab, String listatabwhere, String listatabinner, String listaarm, String opname, String zip)
         {
             Exception exApp;
 

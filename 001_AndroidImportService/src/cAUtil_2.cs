@@ -568,7 +568,7 @@ namespace AndroidImportService {
     /// <summary>
     /// The work of Autil_ContagemExistencias2SQL once the licence has passed.
     /// </summary>
-    public string Autil_ContagemExistencias2SQL_AposLicenca(int pp, string s, string db, string u, string p, string did, string db_filename, string utilizador) {
+    internal string Autil_ContagemExistencias2SQL_AposLicenca(int pp, string s, string db, string u, string p, string did, string db_filename, string utilizador) {
       string ret = "ok";
 
       string str;

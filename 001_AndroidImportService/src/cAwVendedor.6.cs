@@ -429,7 +429,7 @@ namespace AndroidImportService
             try 
             {
                 // SQLiteBulkInsert copies the rows of the given SELECT into the named SQLite
-                // table. The optional extra arguments append column names, constant values and a
+                // table. The extra arguments (blank when unused) append column names, constant values and a
                 // list of columns, as each call shows.
                 CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "Actualiza", "", "");
             } 

@@ -16,12 +16,6 @@ namespace AndroidImportService
         {
             public int Index;
             public ColumnType colType;
-
-            public eListViewColumn(int index, ColumnType type)
-            {
-                Index = index;
-                colType = type;
-            }
         }
 
         private Dictionary<string, eListViewColumn> mColumns = new Dictionary<string, eListViewColumn>();

@@ -4,7 +4,6 @@
 // does and answers as the client answers when the service is not reachable (a failure code and message, no
 // document id, empty envelopes), so the callers' own handling of an unsent document runs.
 using System;
-using System.Collections.Generic;
 
 namespace ElsifWsClientLib
 {
@@ -30,25 +29,20 @@ namespace ElsifWsClientLib
     public class CAT_Sr
     {
         /// <summary>Code the client gives when the service does not answer.</summary>
-        public const int CodigoSemLigacao = -1;
+        private const int CodigoSemLigacao = -1;
 
         private int m_timeoutSegs = 0;
-        private readonly List<string[]> m_linhas = new List<string[]>();
-
-        public CAT_Sr()
-        {
-        }
+        private int m_linhas = 0;
 
         public void SetRequestTimeOut(int Timeout)
         {
             m_timeoutSegs = Timeout;
         }
 
-        /// <summary>Adds one line to the transport document sent by the next RegistaDocTransp2023.</summary>
+        /// <summary>Counts one line of the transport document sent by the next RegistaDocTransp2023.</summary>
         public void DocTransp_AppendLine(string Descricao, double Quantidade, string Unidade, double Preco, string GuiaRef)
         {
-            m_linhas.Add(new string[] { Descricao, Quantidade.ToString(System.Globalization.CultureInfo.InvariantCulture), Unidade,
-                Preco.ToString(System.Globalization.CultureInfo.InvariantCulture), GuiaRef });
+            m_linhas++;
         }
 
         public cDadosTransp_Ret RegistaDocTransp2023(bool ModoTeste, string CertificadoCliente, string ChavePublicaAT, string SubUtilizador, string Password,
@@ -61,10 +55,10 @@ namespace ElsifWsClientLib
         {
             cDadosTransp_Ret ret = new cDadosTransp_Ret();
             ret.ReturnCode = CodigoSemLigacao;
-            ret.ReturnMessage = SemLigacao("documento de transporte " + NumDoc + " (" + m_linhas.Count + " linhas)");
+            ret.ReturnMessage = SemLigacao("documento de transporte " + NumDoc + " (" + m_linhas + " linhas)");
             ret.AtDocCodeID = "";
             // The lines belong to this document; the next one starts empty.
-            m_linhas.Clear();
+            m_linhas = 0;
             return ret;
         }
 
@@ -79,12 +73,12 @@ namespace ElsifWsClientLib
             return ret;
         }
 
-        private readonly List<double[]> m_ivas = new List<double[]>();
+        private int m_ivas = 0;
 
-        /// <summary>Adds one VAT rate (rate, taxable base, VAT) to the invoice sent by the next RegisterDoc_2022.</summary>
+        /// <summary>Counts one VAT rate of the invoice sent by the next RegisterDoc_2022.</summary>
         public void DocFatura_AppendIva(double TaxaIva, double Incidencia, double ValorIva)
         {
-            m_ivas.Add(new double[] { TaxaIva, Incidencia, ValorIva });
+            m_ivas++;
         }
 
         public CAtReturn_Sr RegisterDoc_2022(bool UsoDiferidoIvaMadeira, string PasswordHeader, string UtilizadorHeader, string CodigoSoftware,
@@ -94,9 +88,9 @@ namespace ElsifWsClientLib
         {
             CAtReturn_Sr ret = new CAtReturn_Sr();
             ret.Code = CodigoSemLigacao;
-            ret.Description = SemLigacao("documento " + NumDocAT + " (" + m_ivas.Count + " taxas de IVA)");
+            ret.Description = SemLigacao("documento " + NumDocAT + " (" + m_ivas + " taxas de IVA)");
             // The VAT lines belong to this document; the next one starts empty.
-            m_ivas.Clear();
+            m_ivas = 0;
             return ret;
         }
 

@@ -3,7 +3,7 @@
 // (the licence file, the document-signing RSA key parts, stored passwords, the sealed document hashes), so
 // this stand-in has no decoder: Desencripta always throws, which every caller already handles (catch, or an
 // error passed up), and every licence stays refused. Encripta does the standard transforms for real: SHA1
-// (document hash; key and seed play no part), Base64, and TripleDES for the modes that only seal a value
+// (document hash; key and seed play no part) and TripleDES for the modes that only seal a value
 // (TripleDES, Encriptar); the sealed form is this stand-in's own, and nothing here can open it again.
 using System;
 using System.Runtime.InteropServices;
@@ -64,8 +64,6 @@ namespace EncDec
                     {
                         return Convert.ToBase64String(sha.ComputeHash(Encoding.GetEncoding(1252).GetBytes(text)));
                     }
-                case TipoEnc.Base64:
-                    return Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
                 case TipoEnc.TripleDES:
                 case TipoEnc.Encriptar:
                     using (MD5 md5 = new MD5CryptoServiceProvider())

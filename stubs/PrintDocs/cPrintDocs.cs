@@ -18,10 +18,6 @@ namespace GARRITIX_PrintDocs
 {
     public class cPrintDocs
     {
-        public cPrintDocs()
-        {
-        }
-
         public void ImpDoc(string Sistema, string Extensao, string Parceiro, string Tipo, string DataIni, string DataFim,
             string PapvalbeNia, string PapelCartao, string Repasse, string URLHomo, string URLProd, string Consolida, string TipoOpe,
             string NaoDataProcessamento, string NaoCnab, string GerarLan, bool Bool, string TaxaForcada, bool BoolX)
@@ -83,8 +79,8 @@ namespace GARRITIX_PrintDocs
                 Consolida, UsaHomo, BoolY);
         }
 
-        /// <summary>Writes the method and its fields, one "name=value" a line, to a new file; returns its path.</summary>
-        private static string Grava(MethodBase metodo, params object[] valores)
+        /// <summary>Writes the method and its fields, one "name=value" a line, to a new file.</summary>
+        private static void Grava(MethodBase metodo, params object[] valores)
         {
             ParameterInfo[] pars = metodo.GetParameters();
             StringBuilder sb = new StringBuilder();
@@ -98,7 +94,6 @@ namespace GARRITIX_PrintDocs
             string fich = Path.Combine(pasta, String.Format("{0}_{1:yyyyMMdd_HHmmss_fff}_{2}.txt", metodo.Name, DateTime.Now,
                 Guid.NewGuid().ToString("N").Substring(0, 8)));
             File.WriteAllText(fich, sb.ToString(), Encoding.UTF8);
-            return fich;
         }
 
         private static string Definicao(string variavel, string chave, string omissao)

@@ -10,14 +10,23 @@ using Xunit;
 namespace AndroidImport.Tests
 {
     /// <summary>003: one Base64 argument, split on &lt;@§£&gt;, runs one job of the document library (its stand-in writes a file per job).</summary>
-    public class LaunchPrintDocsTests
+    public class LaunchPrintDocsTests : IDisposable
     {
         private const string Sep = "<@§£>";
 
-        /// <summary>Runs LaunchPrintDocs.Program.Main (internal, private Main) with the fields; returns the files written and the console text.</summary>
-        private static string[] Run(out string console, params string[] fields)
+        private readonly string m_out = Path.Combine(Path.GetTempPath(), "printdocs_" + Path.GetRandomFileName());
+
+        /// <summary>The settings the runs read from the environment are unset again, their files removed.</summary>
+        public void Dispose()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "printdocs_" + Path.GetRandomFileName());
+            foreach (string v in new[] { "PRINTDOCS_OUTDIR", "PRINTDOCS_SMTPHOST", "PRINTDOCS_SMTPPORT" }) Environment.SetEnvironmentVariable(v, null);
+            if (Directory.Exists(m_out)) Directory.Delete(m_out, true);
+        }
+
+        /// <summary>Runs LaunchPrintDocs.Program.Main (internal, private Main) with the fields; returns the files written and the console text.</summary>
+        private string[] Run(out string console, params string[] fields)
+        {
+            string dir = Path.Combine(m_out, Path.GetRandomFileName());
             Environment.SetEnvironmentVariable("PRINTDOCS_OUTDIR", dir);
             string arg = Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Join(Sep, fields)));
             TextWriter old = Console.Out;
@@ -34,7 +43,7 @@ namespace AndroidImport.Tests
             return Directory.Exists(dir) ? Directory.GetFiles(dir) : new string[0];
         }
 
-        private static string RunOne(string method, params string[] fields)
+        private string RunOne(string method, params string[] fields)
         {
             string[] files = Run(out string console, fields);
             Assert.Equal("", console);

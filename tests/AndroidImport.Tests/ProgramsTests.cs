@@ -11,6 +11,7 @@ using System.Threading;
 using System.Windows.Forms;
 using AndroidImportConfig;
 using AndroidImportService;
+using AndroidImport.Tests.Support;
 using EAndroidTransfer;
 using Xunit;
 
@@ -41,6 +42,17 @@ namespace AndroidImport.Tests
         {
             if (m_saved != null) File.WriteAllBytes(m_file, m_saved); else File.Delete(m_file);
             ForgetMainModSettings();
+            foreach (string d in m_temp) try { Directory.Delete(d, true); } catch (IOException) { }
+        }
+
+        /// <summary>The temporary folders the test made (FilePath folders, the update server's data).</summary>
+        private readonly List<string> m_temp = new List<string>();
+
+        private string TempDir(string prefix)
+        {
+            string d = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), prefix + Path.GetRandomFileName())).FullName;
+            m_temp.Add(d);
+            return d;
         }
 
         /// <summary>The service hands its settings to MainMod, and job tests set them: let MainMod read the file again when next asked.</summary>
@@ -118,7 +130,7 @@ namespace AndroidImport.Tests
         public void ConfigScreenSavesTheFileTheServiceReads()
         {
             WriteSettings(8123, "", "SRV1");
-            string files = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "aic_" + Path.GetRandomFileName())).FullName;
+            string files = TempDir("aic_");
             OnUiThread(() =>
             {
                 using (frmConfigura f = new frmConfigura())
@@ -188,7 +200,7 @@ namespace AndroidImport.Tests
         [Fact]
         public void ServiceOpensTheHostWithItsWsdl()
         {
-            int port = FreePort();
+            int port = StandIn.FreePort();
             WriteSettings(port, "", "SRV1");
             EAndroidTransf svc = new EAndroidTransf();
             Call(svc, "OnStart", new object[] { new string[0] });
@@ -210,7 +222,7 @@ namespace AndroidImport.Tests
         [Fact]
         public void ServiceUpdateCheckFetchesANewerPackage()
         {
-            string data = Path.Combine(Path.GetTempPath(), "upd_" + Path.GetRandomFileName());
+            string data = TempDir("upd_");
             string www = Directory.CreateDirectory(Path.Combine(data, "www", "pda", "Android", "AndroidImportService")).FullName;
             Directory.CreateDirectory(Path.Combine(data, "services"));
             Directory.CreateDirectory(Path.Combine(data, "packages"));
@@ -220,12 +232,11 @@ namespace AndroidImport.Tests
             string setup = m_dir + "\\ServiceUpdate\\SetupAndroidImportService-Silent.exe"; // where the service puts it
             File.Delete(setup);
 
-            int updPort = FreePort();
-            Process updateServer = StartUpdateServer(updPort, data);
+            Process updateServer = StandIn.UpdateServer(data, out string url);
             try
             {
                 // The update servers' SQL server answers nowhere: the check stops there, after the download.
-                WriteSettings(FreePort(), "http://127.0.0.1:" + updPort + "/pda/Android/", "127.0.0.1," + FreePort());
+                WriteSettings(StandIn.FreePort(), url, "127.0.0.1," + StandIn.FreePort());
                 EAndroidTransf svc = new EAndroidTransf();
                 Call(svc, "OnStart", new object[] { new string[0] }); // the first check runs inside OnStart
                 Call(svc, "OnStop", null);
@@ -236,6 +247,7 @@ namespace AndroidImport.Tests
             }
 
             Assert.Equal("setup package", File.ReadAllText(setup));
+            File.Delete(setup);
             Assert.True(ServiceConfig.ReadConfig(out _, out _, out _, out _, out _, out _, out _, out string updWEGVersion, out _, out _));
             Assert.Equal("2026.1.1", updWEGVersion);
         }
@@ -251,7 +263,7 @@ namespace AndroidImport.Tests
         /// stored as the settings screen stores it. Returns the (new) FilePath folder.</summary>
         private string WriteSettings(int port, string url, string sqlServer)
         {
-            string files = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "aic_" + Path.GetRandomFileName())).FullName;
+            string files = TempDir("aic_");
             string pwd = Convert.ToBase64String(Encoding.UTF8.GetBytes(MainMod.EncryptData("pw1", MainMod.P.ToString())));
             File.WriteAllText(m_file, "<?xml version=\"1.0\" encoding=\"utf-8\"?><Config><HostName>127.0.0.1</HostName><portnumber>" + port
                 + "</portnumber><FilePath>" + files + "</FilePath><JalridorURL>" + url + "</JalridorURL>"
@@ -318,31 +330,6 @@ namespace AndroidImport.Tests
             t.Start();
             t.Join();
             if (error != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
-        }
-
-        private static int FreePort()
-        {
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
-        /// <summary>Starts the update server stand-in (stubs/UpdateServer, built with the solution) and waits for it.</summary>
-        private static Process StartUpdateServer(int port, string dataDir)
-        {
-            DirectoryInfo root = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(root.FullName, "AndroidImport.slnx"))) root = root.Parent;
-            string exe = Path.Combine(root.FullName, "stubs", "UpdateServer", "bin", "Debug", "net48", "UpdateServer.exe");
-            Process p = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" {1} \"{2}\" pda/Android/", exe, port, dataDir))
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            });
-            string line = p.StandardOutput.ReadLine(); // "UpdateServer: ..." once it listens
-            Assert.StartsWith("UpdateServer:", line ?? "(exited)");
-            return p;
         }
     }
 }

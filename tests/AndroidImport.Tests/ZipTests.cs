@@ -1,36 +1,25 @@
 using System.IO;
+using AndroidImport.Tests.Support;
 using AndroidImportService;
 using Xunit;
 
 namespace AndroidImport.Tests
 {
-    /// <summary>The device databases leave the service zipped (cAUtil.32) and come back to be unzipped.</summary>
-    public class ZipTests
+    /// <summary>An export the device asks zipped (GetTabelasLista's zip, cAUtil.32) leaves the service as the zip of its database.</summary>
+    [Collection("AUtil")]
+    public class ZipTests : JobTestBase
     {
+        public ZipTests(SqlServerFixture fx) : base(fx, "autil_zip") { }
+
         [Fact]
-        public void ZipThenUnzipGivesBackTheDatabaseFile()
+        public void AZippedExportUnzipsToTheDeviceDatabase()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "ziptest_" + Path.GetRandomFileName());
-            Directory.CreateDirectory(dir);
-            string db3 = Path.Combine(dir, "device.db3");
-            File.WriteAllText(db3, "SQLite format 3 and some rows");
-
-            JalridorZip zip = new JalridorZip();
-            zip.ZipFile = db3 + ".zip";
-            zip.ItemList = db3;
-            zip.ActionDZ = JalridorZip.def_DZ_ZIP;
-            Assert.True(File.Exists(db3 + ".zip"));
-
-            string outDir = Path.Combine(dir, "out");
-            Directory.CreateDirectory(outDir);
-            JalridorUnzip unzip = new JalridorUnzip();
-            unzip.ZipFile = db3 + ".zip";
-            unzip.Destination = outDir;
-            unzip.FileSpec = "*";
-            unzip.OverwriteFlag = true;
-            unzip.ActionDZ = JalridorUnzip.def_DZ_UNZIP;
-
-            Assert.Equal("SQLite format 3 and some rows", File.ReadAllText(Path.Combine(outDir, "device.db3")));
+            Sql("INSERT INTO TabSituacao (Codigo, Movimenta) VALUES ('B', '1'); INSERT INTO Clientes (Codigo, Descricao, Situacao) VALUES ('Z1', 'Zoe', 'B')");
+            string path = (string)Invoke(new cAUtil(), "SQLToSQLite_AUtil_OL_GetTabelasLista_AposLicenca", "<ACCESS_CODE>", S, db, U, P, ";clientes;", "", "", "", "op1", "1");
+            Assert.Contains("|", WaitExport(path));
+            string outDir = Directory.CreateDirectory(Path.Combine(basePath, "out")).FullName;
+            new JalridorUnzip { ZipFile = path, Destination = outDir, FileSpec = "*", OverwriteFlag = true, ActionDZ = JalridorUnzip.def_DZ_UNZIP };
+            Assert.Equal("Zoe", One(Assert.Single(Directory.GetFiles(outDir, "*", SearchOption.AllDirectories)), "Select Descricao from Clientes where Codigo='Z1'"));
         }
     }
 }

@@ -96,21 +96,6 @@ namespace AndroidImportService.IFTP_MbWay {
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
     public partial class IfthenPayMBWSoapClient : System.ServiceModel.ClientBase<IfthenPayMBWSoap>, IfthenPayMBWSoap {
         
-        public IfthenPayMBWSoapClient() {
-        }
-        
-        public IfthenPayMBWSoapClient(string endpointConfigurationName) : 
-                base(endpointConfigurationName) {
-        }
-        
-        public IfthenPayMBWSoapClient(string endpointConfigurationName, string remoteAddress) : 
-                base(endpointConfigurationName, remoteAddress) {
-        }
-        
-        public IfthenPayMBWSoapClient(string endpointConfigurationName, System.ServiceModel.EndpointAddress remoteAddress) : 
-                base(endpointConfigurationName, remoteAddress) {
-        }
-        
         public IfthenPayMBWSoapClient(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) : 
                 base(binding, remoteAddress) {
         }

@@ -2,9 +2,9 @@ namespace AndroidImportService.Properties {
     
     /// <summary>
     ///   Settings of the service library. The address of the JalridorService web service (web reference
-    ///   Jalridor.pt.JalridorService) comes from the service's own settings file (ServiceConfig,
-    ///   AndroidImportConfig.xml): the JalridorService.asmx page under the configured JalridorURL.
-    ///   With no JalridorURL set the address is empty and the web-service call fails (its callers catch it).
+    ///   Jalridor.pt.JalridorService) is the JalridorService.asmx page under the JalridorURL setting that
+    ///   MainMod holds, as for the other web-service clients. With no JalridorURL set the address is empty
+    ///   and the web-service call fails (its callers catch it).
     /// </summary>
     internal sealed partial class Settings {
         
@@ -18,19 +18,9 @@ namespace AndroidImportService.Properties {
         
         public string AndroidImport_Jalridor_pt_JalridorService_JalridorService {
             get {
-                string settingsDir, hostName, filePath, jalridorURL, updWEGVersion, updPOCVersion, updVRBVersion;
-                int portNumber;
-                System.Collections.Generic.Dictionary<string, global::AndroidImportService.WelraNorServer> configServers;
-                System.Collections.Generic.Dictionary<string, global::AndroidImportService.UpdateSQLServer> updateServers;
-                
-                if (!global::AndroidImportService.ServiceConfig.ReadConfig(out settingsDir, out hostName, out portNumber, out filePath, out jalridorURL, out configServers, out updateServers, out updWEGVersion, out updPOCVersion, out updVRBVersion)) {
-                    return "";
-                }
-                if (jalridorURL.Trim().Length == 0) {
-                    return "";
-                }
-                // ReadConfig ends a non-empty JalridorURL with "/".
-                return jalridorURL + "JalridorService.asmx";
+                // The setting ends in "/" when it is set (ServiceConfig.ReadConfig).
+                string jalridorURL = global::AndroidImportService.MainMod.JalridorURL;
+                return jalridorURL.Trim().Length == 0 ? "" : jalridorURL + "JalridorService.asmx";
             }
         }
     }

@@ -1,99 +1,42 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
-using System.Data.SQLite;
 using System.IO;
-using System.Reflection;
 using System.Text;
 using AndroidImport.Tests.Support;
 using AndroidImportService;
 using Xunit;
-using Service = AndroidImportService.AndroidImport;
 
 namespace AndroidImport.Tests.Jobs
 {
-    /// <summary>What the job tests of these regions share: one ERP database per class on the SQL Server stand-in, SQLite reading, reflection behind a licence check.</summary>
-    public abstract class AUtilMarJobBase : IClassFixture<SqlServerFixture>
+    /// <summary>The job tests of these regions: one database per fixture whose tables each test clears, and the work behind a licence check of cAUtil_Mar.</summary>
+    public abstract class AUtilMarJobBase : JobTestBase
     {
-        protected readonly SqlServerFixture sql;
-        protected readonly string Db;
-        protected readonly Service svc = new Service();
-
         static readonly System.Collections.Generic.Dictionary<SqlServerFixture, string> dbs = new System.Collections.Generic.Dictionary<SqlServerFixture, string>();
 
-        /// <summary>One database per class (the stand-in attaches at most 10); each test's constructor clears the tables it fills.</summary>
-        protected AUtilMarJobBase(SqlServerFixture sql, params string[] clear)
+        static string NameFor(SqlServerFixture sql)
         {
-            this.sql = sql;
             lock (dbs)
             {
-                if (!dbs.TryGetValue(sql, out Db))
-                {
-                    Db = "AUM" + Guid.NewGuid().ToString("N").Substring(0, 12);
-                    sql.CreateDatabase(Db);
-                    dbs[sql] = Db;
-                }
+                if (!dbs.TryGetValue(sql, out string name)) dbs[sql] = name = "AUM" + Guid.NewGuid().ToString("N").Substring(0, 12);
+                return name;
             }
+        }
+
+        protected AUtilMarJobBase(SqlServerFixture sql, params string[] clear) : base(sql, NameFor(sql))
+        {
             foreach (string t in clear) Exec("delete from " + t);
         }
 
-        protected void Exec(string q) => sql.Execute(Db, q);
+        protected SqlServerFixture sql => fx;
+        protected string Db => db;
 
-        protected object Scalar(string q, string db = null)
-        {
-            using (var conn = new SqlConnection(sql.ConnectionString(db ?? Db)))
-            {
-                conn.Open();
-                return new SqlCommand(q, conn).ExecuteScalar();
-            }
-        }
+        protected void Exec(string q) => Sql(q);
 
         protected int Count(string q, string db = null) => Convert.ToInt32(Scalar(q, db));
 
-        /// <summary>Rows of a table of the SQLite file a read job returns as base64.</summary>
-        protected static DataTable Lite(string base64, string query)
-        {
-            Assert.False(base64.StartsWith("exp_"), base64);
-            string f = Path.Combine(Path.GetTempPath(), "autilmar_" + Guid.NewGuid().ToString("N") + ".db3");
-            File.WriteAllBytes(f, Convert.FromBase64String(base64));
-            try
-            {
-                using (var c = new SQLiteConnection("Data Source=" + f))
-                {
-                    var t = new DataTable();
-                    new SQLiteDataAdapter(query, c).Fill(t);
-                    return t;
-                }
-            }
-            finally { SQLiteConnection.ClearAllPools(); File.Delete(f); }
-        }
-
         /// <summary>Runs the part of a cAUtil_Mar job that stands behind its licence check (that check always refuses here).</summary>
-        protected static string Behind(string method, params object[] args)
-        {
-            MethodInfo m = typeof(cAUtil_Mar).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance);
-            try { return (string)m.Invoke(new cAUtil_Mar(), args); }
-            catch (TargetInvocationException e) { throw e.InnerException; }
-        }
-    }
-
-    /// <summary>Jobs that build SQLite files in the service's base folder (MainMod.FilePath, shared by the classes of this collection).</summary>
-    public abstract class AUtilMarFileJobBase : AUtilMarJobBase, IDisposable
-    {
-        protected readonly string basePath;
-
-        protected AUtilMarFileJobBase(SqlServerFixture sql, params string[] clear) : base(sql, clear)
-        {
-            basePath = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "autilmar_" + Db)).FullName;
-            MainMod.FilePath = basePath;
-        }
-
-        public void Dispose()
-        {
-            MainMod.FilePath = null;
-            SQLiteConnection.ClearAllPools();
-            try { Directory.Delete(basePath, true); } catch (IOException) { }
-        }
+        protected static string Behind(string method, params object[] args) => (string)Invoke(new cAUtil_Mar(), method, args);
     }
 
     /// <summary>Region "AUtil Mar New": process locks held through a session temp table.</summary>
@@ -211,7 +154,7 @@ namespace AndroidImport.Tests.Jobs
 
     /// <summary>Region "AUtil OL": returning goods to a supplier against the supplier's delivery notes (guias).</summary>
     [Collection("Settings file")]
-    public class AUtilOLDevGuiasForTests : AUtilMarFileJobBase
+    public class AUtilOLDevGuiasForTests : AUtilMarJobBase
     {
         public AUtilOLDevGuiasForTests(SqlServerFixture sql)
             : base(sql, "Fornece", "Armazens", "Localizacao", "TabSituacao", "Produtos", "TabTipoMov", "UtilConfGeral", "ParamGeral", "HistoricoGuias", "MovProduto", "MovProdutoOutrosDados")
@@ -278,24 +221,24 @@ namespace AndroidImport.Tests.Jobs
         {
             Assert.Equal("", Grava(4));
             string b64 = svc.AUtil_OL_RecolhaDevGuiasFor_0(sql.Server, Db, "sa", "sa", "U1");
-            var docs = Lite(b64, "select * from DocAbertos");
+            var docs = Lite64(b64, "select * from DocAbertos");
             Assert.Equal(1, docs.Rows.Count);
             Assert.Equal("DVF", docs.Rows[0]["Tipo"]);
             Assert.Equal("F01", docs.Rows[0]["Fornece"]);
             Assert.Equal("Fornecedor Um", docs.Rows[0]["Descricao"]);
             Assert.Equal(8m, Convert.ToDecimal(docs.Rows[0]["TotalMerc"]));
-            Assert.Equal("DVF", Lite(b64, "select Codigo from TabTipoMov").Rows[0][0]);
-            Assert.Equal(0, Lite(svc.AUtil_OL_RecolhaDevGuiasFor_0(sql.Server, Db, "sa", "sa", "U2"), "select * from DocAbertos").Rows.Count);
+            Assert.Equal("DVF", Lite64(b64, "select Codigo from TabTipoMov").Rows[0][0]);
+            Assert.Equal(0, Lite64(svc.AUtil_OL_RecolhaDevGuiasFor_0(sql.Server, Db, "sa", "sa", "U2"), "select * from DocAbertos").Rows.Count);
         }
 
         [Fact]
         public void AUtil_OL_RecolhaDevGuiasFor_Ins_0_gives_the_entry_context()
         {
             string b64 = svc.AUtil_OL_RecolhaDevGuiasFor_Ins_0(sql.Server, Db, "sa", "sa", "U1");
-            Assert.Equal("Empresa", Lite(b64, "select NomeEmpresa from ParamGeral").Rows[0][0]);
-            Assert.Equal("A1", Lite(b64, "select Codigo from Armazens").Rows[0][0]);
-            Assert.Equal("L1", Lite(b64, "select Codigo from Localizacao").Rows[0][0]);
-            Assert.Equal("DVF", Lite(b64, "select Codigo from TabTipoMov").Rows[0][0]);
+            Assert.Equal("Empresa", Lite64(b64, "select NomeEmpresa from ParamGeral").Rows[0][0]);
+            Assert.Equal("A1", Lite64(b64, "select Codigo from Armazens").Rows[0][0]);
+            Assert.Equal("L1", Lite64(b64, "select Codigo from Localizacao").Rows[0][0]);
+            Assert.Equal("DVF", Lite64(b64, "select Codigo from TabTipoMov").Rows[0][0]);
             Assert.Equal("exp_Utilizador sem configurações definidas!", svc.AUtil_OL_RecolhaDevGuiasFor_Ins_0(sql.Server, Db, "sa", "sa", "U9"));
         }
 
@@ -303,7 +246,7 @@ namespace AndroidImport.Tests.Jobs
         public void AUtil_OL_RecolhaDevGuiasFor_Ins_1_gives_the_pending_quantity_of_the_product()
         {
             string b64 = svc.AUtil_OL_RecolhaDevGuiasFor_Ins_1(sql.Server, Db, "sa", "sa", "DVF", "F01", "P1", "A1", "L1", "U1", "");
-            Assert.Equal("Produto Um", Lite(b64, "select Descricao from Produto").Rows[0][0]);
+            Assert.Equal("Produto Um", Lite64(b64, "select Descricao from Produto").Rows[0][0]);
             Exec("update HistoricoGuias set QuantNormal=0");
             Assert.Equal("exp_Não existe quantidade pendente para o produto selecionado",
                 svc.AUtil_OL_RecolhaDevGuiasFor_Ins_1(sql.Server, Db, "sa", "sa", "DVF", "F01", "P1", "A1", "L1", "U1", ""));
@@ -313,12 +256,12 @@ namespace AndroidImport.Tests.Jobs
         public void AUtil_OL_DevGuiasFor_Editar_returns_the_lines()
         {
             Assert.Equal("", Grava(3));
-            var lines = Lite(svc.AUtil_OL_DevGuiasFor_Editar(sql.Server, Db, "sa", "sa", "DVF", "F01", "U1"), "select * from Linhas");
+            var lines = Lite64(svc.AUtil_OL_DevGuiasFor_Editar(sql.Server, Db, "sa", "sa", "DVF", "F01", "U1"), "select * from Linhas");
             Assert.Equal(1, lines.Rows.Count);
             Assert.Equal("P1", lines.Rows[0]["Codigo"]);
             Assert.Equal(3m, Convert.ToDecimal(lines.Rows[0]["Quantidade"]));
             Assert.Equal(Scalar("select Identifica from MovProduto where Tipo='DVF'"), lines.Rows[0]["Identifica"]);
-            Assert.Equal(0, Lite(svc.AUtil_OL_DevGuiasFor_Editar(sql.Server, Db, "sa", "sa", "DVF", "F01", "U2"), "select * from Linhas").Rows.Count);
+            Assert.Equal(0, Lite64(svc.AUtil_OL_DevGuiasFor_Editar(sql.Server, Db, "sa", "sa", "DVF", "F01", "U2"), "select * from Linhas").Rows.Count);
         }
 
         // Deleting a line goes through FenraTroGest.EliminaLinhaMovPro, which logs the deletion with the ERP's stored
@@ -348,7 +291,7 @@ namespace AndroidImport.Tests.Jobs
 
     /// <summary>Region "AUtil OL": incremental product sync (a background export).</summary>
     [Collection("Settings file")]
-    public class AUtilOLSyncTests : AUtilMarFileJobBase
+    public class AUtilOLSyncTests : AUtilMarJobBase
     {
         public AUtilOLSyncTests(SqlServerFixture sql) : base(sql, "Produtos", "TabLotes", "ProdutosCodigosBarras", "MovProduto") { }
 
@@ -358,17 +301,9 @@ namespace AndroidImport.Tests.Jobs
             Exec("insert into Produtos (Codigo, Descricao, DataSys) values ('P1', 'Novo', '2026-12-01 10:00:00'), ('P2', 'Antigo', '2026-10-01 10:00:00');" +
                  "insert into TabLotes (Produto, Codigo, DataSys) values ('P2', 'L9', null)");
             string path = svc.AUtil_SincronizaDadosPro(142536, sql.Server, Db, "sa", "sa", "2026-11-30 00:00:00", "A1", "DEV1");
-            Assert.False(path.StartsWith("ex"), path);
-            var end = DateTime.Now.AddSeconds(60);
-            string r;
-            while ((r = svc.CheckFile_New(0, path)) == "0" && DateTime.Now < end) System.Threading.Thread.Sleep(200);
-            Assert.StartsWith(Path.GetFileName(path) + "|", r);
-            using (var c = new SQLiteConnection("Data Source=" + path))
-            {
-                c.Open();
-                Assert.Equal("P1", new SQLiteCommand("select group_concat(Codigo) from Produtos", c).ExecuteScalar());
-                Assert.Equal("L9", new SQLiteCommand("select group_concat(Codigo) from TabLotes", c).ExecuteScalar());
-            }
+            Assert.StartsWith(Path.GetFileName(path) + "|", WaitExport(path));
+            Assert.Equal("P1", One(path, "select group_concat(Codigo) from Produtos"));
+            Assert.Equal("L9", One(path, "select group_concat(Codigo) from TabLotes"));
             // the lot without a DataSys is stamped, so the next sync finds nothing new
             Assert.Equal(0, Count("select count(*) from TabLotes where DataSys is null"));
             Assert.Equal("exi_Nada para sincronizar", svc.AUtil_SincronizaDadosPro(142536, sql.Server, Db, "sa", "sa", "2099-01-01 00:00:00", "A1", "DEV1"));
@@ -377,29 +312,16 @@ namespace AndroidImport.Tests.Jobs
 
     /// <summary>Region "AUtil Mar New": checking a warehouse transfer and the picking zone of a pre-invoice.</summary>
     [Collection("Settings file")]
-    public class AUtilMarConferenciaTests : AUtilMarFileJobBase
+    public class AUtilMarConferenciaTests : AUtilMarJobBase
     {
         public AUtilMarConferenciaTests(SqlServerFixture sql) : base(sql, "TransferenciasAbertas", "MovConferencia", "MovCliente") { }
 
         /// <summary>The device's file: its TransferenciasAbertas rows, Conferido 0 = a server line it counted, 1 = a line it added.</summary>
-        static byte[] DeviceFile(params string[] rows)
-        {
-            string f = Path.Combine(Path.GetTempPath(), "autilmar_dev_" + Guid.NewGuid().ToString("N") + ".db3");
-            using (var c = new SQLiteConnection("Data Source=" + f))
-            {
-                c.Open();
-                new SQLiteCommand("create table TransferenciasAbertas (NumRegisto integer primary key, Tipo text, Ano text, Utilizador text, ArmazemOrigem text, ArmazemDestino text, " +
-                    "Produto text, Descricao text, Quantidade numeric, Preco numeric, LocalizacaoOrigem text, LocalizacaoDestino text, Lote text, Estacao text, Sexo text, Referencia text, " +
-                    "Modelo text, Cor text, Tamanho text, Comprimento text, Fornece text, OutUniCod text, OutUniQuant numeric, Identifica text, Agrupamento text, ObservaGeral text, " +
-                    "AUtil_Memo text, AUtil_IdentificaDescontou text, RegistaMVO integer, Saft_SerialNumber text, UDI text, Conferido integer)", c).ExecuteNonQuery();
-                foreach (string r in rows)
-                    new SQLiteCommand("insert into TransferenciasAbertas (Tipo, Ano, Utilizador, ArmazemOrigem, ArmazemDestino, Produto, Quantidade, Identifica, Agrupamento, AUtil_Memo, RegistaMVO, Conferido) values (" + r + ")", c).ExecuteNonQuery();
-            }
-            SQLiteConnection.ClearAllPools();
-            byte[] b = File.ReadAllBytes(f);
-            File.Delete(f);
-            return b;
-        }
+        static byte[] DeviceFile(params string[] rows) => Device("create table TransferenciasAbertas (NumRegisto integer primary key, Tipo text, Ano text, Utilizador text, ArmazemOrigem text, ArmazemDestino text, " +
+            "Produto text, Descricao text, Quantidade numeric, Preco numeric, LocalizacaoOrigem text, LocalizacaoDestino text, Lote text, Estacao text, Sexo text, Referencia text, " +
+            "Modelo text, Cor text, Tamanho text, Comprimento text, Fornece text, OutUniCod text, OutUniQuant numeric, Identifica text, Agrupamento text, ObservaGeral text, " +
+            "AUtil_Memo text, AUtil_IdentificaDescontou text, RegistaMVO integer, Saft_SerialNumber text, UDI text, Conferido integer);" + string.Concat(Array.ConvertAll(rows, r =>
+            "insert into TransferenciasAbertas (Tipo, Ano, Utilizador, ArmazemOrigem, ArmazemDestino, Produto, Quantidade, Identifica, Agrupamento, AUtil_Memo, RegistaMVO, Conferido) values (" + r + ");")));
 
         [Fact]
         public void AUtil_ConfTransfArm_FechaProcesso_posts_the_counted_transfer()
@@ -526,7 +448,7 @@ namespace AndroidImport.Tests.Jobs
 
     /// <summary>Region "AUtil Alv New": returns to suppliers and exchanges (pharmacy).</summary>
     [Collection("Settings file")]
-    public class AUtilAlvDevolucoesTests : AUtilMarFileJobBase
+    public class AUtilAlvDevolucoesTests : AUtilMarJobBase
     {
         public AUtilAlvDevolucoesTests(SqlServerFixture sql)
             : base(sql, "ParamGeral", "Clientes", "Fornece", "Produtos", "TabIva", "TabLotes", "ConfigTrocas", "MovProduto", "MovFornece", "MovTrocas", "MovProdutoOutrosDados", "MVO_Movimentos", "MVO_Config")
@@ -590,7 +512,7 @@ namespace AndroidImport.Tests.Jobs
         [Fact]
         public void AUtil_OL_DevolucoesFornecedores_Save_records_the_exchange()
         {
-            var open = Lite(Save("C1", 2, ""), "select * from MovTrocas");
+            var open = Lite64(Save("C1", 2, ""), "select * from MovTrocas");
             Assert.Equal(1, open.Rows.Count);
             Assert.Equal("P1", open.Rows[0]["Codigo"]);
             Assert.Equal(2m, Convert.ToDecimal(open.Rows[0]["QuantNormal"]));
@@ -648,14 +570,7 @@ namespace AndroidImport.Tests.Jobs
     {
         public AUtilMarGateTests(SqlServerFixture sql) : base(sql, "MovProduto", "TransferenciasAbertas", "TabEventos", "MovConferencia")
         {
-            try
-            {
-                sql.Execute("master", "CREATE DATABASE EuroUpdates");
-                // The licence as the licence server keeps it: the encrypted document only the maker's component opens.
-                sql.Execute("EuroUpdates", "CREATE TABLE Licenca (NumRegisto int IDENTITY(1,1) NOT NULL, Licenca text NULL) " +
-                    "INSERT INTO Licenca (Licenca) VALUES ('<Licenca><id>A1</id><ver>8</ver><data>c2VhbGVk</data></Licenca>')");
-            }
-            catch (SqlException) { }
+            LicenceServer();
             Exec("insert into MovProduto (Tipo, Numero, Terceiro, CliFor, Fechado, Utilizador, Identifica, Codigo) values ('DVF', '', 'F01', 'F', 'N', 'U1', 'ID1', 'P1');" +
                  "insert into TransferenciasAbertas (Identifica, Quantidade, ArmazemOrigem, Agrupamento) values ('T1', 5, 'A01', 'G1');" +
                  "insert into TabEventos (Codigo, Assunto) values ('1', 'a')");

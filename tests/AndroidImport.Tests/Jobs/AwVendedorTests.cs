@@ -1,57 +1,35 @@
 using System;
-using System.Data.SQLite;
 using System.IO;
-using System.Reflection;
 using AndroidImport.Tests.Support;
 using AndroidImportService;
 using Xunit;
-using Service = AndroidImportService.AndroidImport;
 
 namespace AndroidImport.Tests.Jobs
 {
     /// <summary>Region "AW Novo": the salesperson's device (cAwVendedor, cAwVendedor_Mar).</summary>
-    public class AwVendedorTests : IClassFixture<SqlServerFixture>
+    public class AwVendedorTests : JobTestBase
     {
-        readonly SqlServerFixture sql;
-        readonly string db;
-        readonly Service svc = new Service();
-        string S => sql.Server;
-
-        public AwVendedorTests(SqlServerFixture sql)
-        {
-            this.sql = sql;
-            db = VerbaLite.Db(sql, "AwVend", "INSERT INTO ParamGeral (NomeEmpresa, CasaDec, CasaDecPreco, CasaDecQuant) VALUES ('Empresa AW', 2, 2, 2)");
-        }
+        public AwVendedorTests(SqlServerFixture sql) : base(sql, "AwVend", "INSERT INTO ParamGeral (NomeEmpresa, CasaDec, CasaDecPreco, CasaDecQuant) VALUES ('Empresa AW', 2, 2, 2)") { }
 
         /// <summary>Calls what an AW operation does behind its licence check (that check always refuses here).</summary>
-        static string Behind(object target, string method, params object[] args)
-        {
-            MethodInfo m = target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance);
-            try { return (string)m.Invoke(target, args); }
-            catch (TargetInvocationException e) { throw e.InnerException; }
-        }
+        static string Behind(object target, string method, params object[] args) => (string)Invoke(target, method, args);
 
         /// <summary>A device database as the service's own creator builds it, filled by the statements given; its name in the base folder.</summary>
         string Device(object owner, string creator, string rows)
         {
             object[] args = { db, "sa", "", S, db, "sa", "sa" };
-            owner.GetType().GetMethod(creator, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(owner, args);
+            Invoke(owner, creator, args);
             string file = (string)args[2];
             string name = "aw_" + Guid.NewGuid().ToString("N").Substring(0, 10) + ".db3";
-            File.Move(file, Path.Combine(MainMod.GetServerBasePath(), name));
-            using (var c = new SQLiteConnection("Data Source=" + Path.Combine(MainMod.GetServerBasePath(), name)))
-            {
-                c.Open();
-                if (rows.Length > 0) new SQLiteCommand(rows, c).ExecuteNonQuery();
-            }
-            SQLiteConnection.ClearAllPools();
+            File.Move(file, Path.Combine(basePath, name));
+            if (rows.Length > 0) LiteExec(Path.Combine(basePath, name), rows);
             return name;
         }
 
         [Fact]
         public void PodeImportarChecksTheUserAndTheDevice()
         {
-            sql.Execute(db, "INSERT INTO UtilConfGeral (Utilizador, VendDef, ArmazemVendedor, Armazem, AWvendedor_Deviceid) VALUES ('W1', 'U', 'A01', 'A01', 'DEV1'), ('W2', 'L', 'A01', 'A01', '')");
+            Sql("INSERT INTO UtilConfGeral (Utilizador, VendDef, ArmazemVendedor, Armazem, AWvendedor_Deviceid) VALUES ('W1', 'U', 'A01', 'A01', 'DEV1'), ('W2', 'L', 'A01', 'A01', '')");
             Assert.Equal("0", svc.AWVendedor_PodeImportar(S, db, "sa", "sa", "W1", "DEV1"));
             Assert.StartsWith("ex1_", svc.AWVendedor_PodeImportar(S, db, "sa", "sa", "W1", "DEV9"));
             Assert.StartsWith("ex0_", svc.AWVendedor_PodeImportar(S, db, "sa", "sa", "W2", "DEV1"));
@@ -60,19 +38,18 @@ namespace AndroidImport.Tests.Jobs
         [Fact]
         public void GetHistoricoMaquinaBuildsTheMachinesWorkHistory()
         {
-            sql.Execute(db, "INSERT INTO TabMaquinas (Codigo, Descricao, Motor) VALUES ('M1', 'Trator', 'X');" +
-                            "INSERT INTO Obras (NumObra, Descricao, DataInicio, Maquina) VALUES ('OB1', 'Revisao', '2026-01-01', 'M1');" +
-                            "INSERT INTO MovObra (NumObra, Data, Produto, DescProduto, Quantidade) VALUES ('OB1', '2026-01-02', 'P1', 'Filtro', 2)");
+            Sql("INSERT INTO TabMaquinas (Codigo, Descricao, Motor) VALUES ('M1', 'Trator', 'X');" +
+                "INSERT INTO Obras (NumObra, Descricao, DataInicio, Maquina) VALUES ('OB1', 'Revisao', '2026-01-01', 'M1');" +
+                "INSERT INTO MovObra (NumObra, Data, Produto, DescProduto, Quantidade) VALUES ('OB1', '2026-01-02', 'P1', 'Filtro', 2)");
             string fn = svc.GetHistoricoMaquina("142536", S, db, "sa", "sa", "D1", null, null, null, "M1");
-            VerbaLite.Poll(fn);
-            Assert.Equal("Filtro", VerbaLite.Scalar(fn, "select DescProduto from HistMaquina where NumObra='OB1'"));
-            File.Delete(fn);
+            Assert.Contains("|", WaitExport(fn));
+            Assert.Equal("Filtro", One(fn, "select DescProduto from HistMaquina where NumObra='OB1'"));
         }
 
         [Fact]
         public void LicenceRefusesTheSalespersonsExportsAndImports()
         {
-            VerbaLite.NoLicence(sql);
+            LicenceServer(empty: true);
             Assert.Equal("exp_invalid", svc.SQLToSQLite_AWVendedor("1", S, db, "sa", "sa", "W1", "D1", S, "sa", "sa", 0, 0, 0, "1", "10"));
             Assert.StartsWith("exp_", svc.SQLToSQLite_AWVendedor("142536", S, db, "sa", "sa", "W1", "D1", S, "sa", "sa", 0, 0, 0, "1", "10"));
             Assert.StartsWith("exp_", svc.SQLToSQLite_AWVendedor_Ev("142536", S, db, "sa", "sa", "W1", "D1", S, "sa", "sa", 0, 0, 0, "1", "10"));
@@ -85,51 +62,48 @@ namespace AndroidImport.Tests.Jobs
         [Fact]
         public void SQLToSQLiteBuildsTheSalespersonsDatabaseInTheBackground()
         {
-            sql.Execute(db, "INSERT INTO UtilConfGeral (Utilizador, VendDef, ArmazemVendedor, Armazem) VALUES ('W3', 'U', 'A03', 'A03');" +
-                            "INSERT INTO Clientes (Codigo, Descricao, Vendedor) VALUES ('CW3', 'Cliente AW', 'W3');" +
-                            "INSERT INTO Produtos (Codigo, Descricao, ControloRef, OutUnidades, Medic) VALUES ('PW3', 'Produto AW', '0', '0', '0')");
+            Sql("INSERT INTO UtilConfGeral (Utilizador, VendDef, ArmazemVendedor, Armazem) VALUES ('W3', 'U', 'A03', 'A03');" +
+                "INSERT INTO Clientes (Codigo, Descricao, Vendedor) VALUES ('CW3', 'Cliente AW', 'W3');" +
+                "INSERT INTO Produtos (Codigo, Descricao, ControloRef, OutUnidades, Medic) VALUES ('PW3', 'Produto AW', '0', '0', '0')");
             string fn = Behind(new cAwVendedor(), "SQLToSQLite0", "142536", S, db, "sa", "sa", "W3", "D1", null, null, null, 0, 0, 0, 0);
-            VerbaLite.Poll(fn);
-            Assert.Equal("Produto AW", VerbaLite.Scalar(fn, "select Descricao from Produtos where Codigo='PW3'"));
-            File.Delete(fn);
+            Assert.Contains("|", WaitExport(fn));
+            Assert.Equal("Produto AW", One(fn, "select Descricao from Produtos where Codigo='PW3'"));
         }
 
         [Fact]
         public void ReforcoBuildsTheStockTopUpAndConsumesTheSalesDatabase()
         {
-            sql.Execute(db, "INSERT INTO UtilConfGeral (Utilizador, VendDef, ArmazemVendedor, Armazem) VALUES ('W4', 'U', 'A04', 'A04')");
+            Sql("INSERT INTO UtilConfGeral (Utilizador, VendDef, ArmazemVendedor, Armazem) VALUES ('W4', 'U', 'A04', 'A04')");
             string vendas = Device(new cAwVendedor(), "CriaDBAWVendedor", "");
             string fn = svc.SQLToSQLite_AWVendedor_Reforco("142536", S, db, "sa", "sa", "W4", "D1", vendas, null, null, null);
-            VerbaLite.Poll(fn);
-            Assert.False(File.Exists(Path.Combine(MainMod.GetServerBasePath(), vendas)));
-            File.Delete(fn);
+            Assert.Contains("|", WaitExport(fn));
+            Assert.False(File.Exists(Path.Combine(basePath, vendas)));
         }
 
         [Fact]
         public void EventsExportBuildsTheAgendaDatabaseInTheBackground()
         {
-            sql.Execute(db, "INSERT INTO TabEventos (Codigo, Assunto, DataEvento, Utilizador, UtilizadorAviso) VALUES ('0000000077', 'Visita', '2026-02-01', 'W5', 'W5')");
+            Sql("INSERT INTO TabEventos (Codigo, Assunto, DataEvento, Utilizador, UtilizadorAviso) VALUES ('0000000077', 'Visita', '2026-02-01', 'W5', 'W5')");
             string fn = Behind(new cAwVendedor_Mar(), "SQLToSQLite_AWVendedor_Ev0", S, db, "sa", "sa", "142536", "W5", "D1", 0, 0, 0);
-            VerbaLite.Poll(fn);
-            Assert.Equal("Visita", VerbaLite.Scalar(fn, "select Assunto from TabEventos where Codigo='0000000077'"));
-            File.Delete(fn);
+            Assert.Contains("|", WaitExport(fn));
+            Assert.Equal("Visita", One(fn, "select Assunto from TabEventos where Codigo='0000000077'"));
         }
 
         [Fact]
         public void EventsImportAddsNewEventsAndUpdatesKnownOnes()
         {
-            sql.Execute(db, "INSERT INTO TabEventos (Codigo, Assunto, DataEvento, Utilizador) VALUES ('0000000088', 'Antes', '2026-02-01', 'W6')");
+            Sql("INSERT INTO TabEventos (Codigo, Assunto, DataEvento, Utilizador) VALUES ('0000000088', 'Antes', '2026-02-01', 'W6')");
             string name = Device(new cAwVendedor_Mar(), "CriaDBAWVendedor_Ev",
                 "Insert into TabEventos (Codigo, Assunto, DataEvento, HoraEvento, Utilizador) Values ('', 'Nova visita', '2026-03-01', '10:00', 'W6'), ('0000000088', 'Depois', '2026-02-01', '09:00', 'W6')");
             Assert.Equal("ok", Behind(new cAwVendedor_Mar(), "DeviceToSQL_Ev0", 451263, S, db, "sa", "sa", name, false, true));
-            Assert.Equal("Depois", VerbaLite.SqlScalar(sql, db, "select Assunto from TabEventos where Codigo='0000000088'"));
-            Assert.Equal(1L, Convert.ToInt64(VerbaLite.SqlScalar(sql, db, "select count(*) from TabEventos where Assunto='Nova visita' and Utilizador='W6'")));
+            Assert.Equal("Depois", Scalar("select Assunto from TabEventos where Codigo='0000000088'"));
+            Assert.Equal(1L, Convert.ToInt64(Scalar("select count(*) from TabEventos where Assunto='Nova visita' and Utilizador='W6'")));
         }
 
         [Fact]
         public void DeviceToSQLImportsTheSalespersonsDay()
         {
-            sql.Execute(db, "INSERT INTO TabTipoMov (Codigo, Descricao, Modulo, AfectaCli) VALUES ('VDW', 'Venda AW', 'FC', 'D')");
+            Sql("INSERT INTO TabTipoMov (Codigo, Descricao, Modulo, AfectaCli) VALUES ('VDW', 'Venda AW', 'FC', 'D')");
             string unknown = Device(new cAwVendedor(), "CriaDBAWVendedor",
                 "Insert into MovCliente (Tipo, Numero, Ano, Codigo, Data, TotalDoc, Modulo, Utilizador, RegistoServer) Values ('ZZW', '1', '2026', 'CW7', '2026-01-05', 10, 'FC', 'W7', 0)");
             Assert.Equal("exp_Tipo de movimento ZZW inexistente no servidor;", Behind(new cAwVendedor(), "DeviceToSQL0", 451263, "", S, db, "sa", "sa", null, null, null, "D1", unknown, "W7", 0));
@@ -139,7 +113,7 @@ namespace AndroidImport.Tests.Jobs
             // component hides: the EncDec stand-in decodes none, so the day is refused with that message and
             // nothing is written (by design; the caller hands the raw message back).
             Assert.StartsWith("EncDec: mode toAscii cannot be decoded", Behind(new cAwVendedor(), "DeviceToSQL0", 784512, "", S, db, "sa", "sa", null, null, null, "D1", name, "W7", 0));
-            Assert.Equal(0L, Convert.ToInt64(VerbaLite.SqlScalar(sql, db, "select count(*) from MovCliente where Tipo='VDW'")));
+            Assert.Equal(0L, Convert.ToInt64(Scalar("select count(*) from MovCliente where Tipo='VDW'")));
             Assert.Equal("ok", Behind(new cAwVendedor(), "DeviceToSQL0", 1, "", S, db, "sa", "sa", null, null, null, "D1", unknown, "W7", 0));
         }
 
@@ -152,8 +126,8 @@ namespace AndroidImport.Tests.Jobs
                 "Insert into TabMaquinas (Codigo, Descricao, Motor, Marca, Modelo, NumNota, NumObra) Values ('MQW8', 'Trator novo', 'M', 'Marca', 'Mod', 'NW8', '')");
             string r = Behind(new cAwVendedor(), "ServicosToSQL0", 451263, S, db, "sa", "sa", name, "W8", "");
             Assert.True(r == "ok", r);
-            Assert.Equal("Trator novo", VerbaLite.SqlScalar(sql, db, "select Descricao from TabMaquinas where Codigo='MQW8'"));
-            Assert.Equal(1L, Convert.ToInt64(VerbaLite.SqlScalar(sql, db, "select count(*) from MovNotasServ_Maq where NumNotaServico='NW8' and Codigo='MQW8'")));
+            Assert.Equal("Trator novo", Scalar("select Descricao from TabMaquinas where Codigo='MQW8'"));
+            Assert.Equal(1L, Convert.ToInt64(Scalar("select count(*) from MovNotasServ_Maq where NumNotaServico='NW8' and Codigo='MQW8'")));
         }
     }
 }

@@ -1,33 +1,23 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using AndroidImport.Tests.Support;
 using AndroidImportService;
 using Xunit;
-using Service = AndroidImportService.AndroidImport;
 
 namespace AndroidImport.Tests.Jobs
 {
     /// <summary>The payment-gateway stand-in (stubs/PaymentGateway) as a process, with its own data folder.</summary>
     public sealed class PaymentGatewayProcess : IDisposable
     {
-        public readonly int Port;
-        public readonly string DataDir = Path.Combine(Path.GetTempPath(), "paygw_" + Guid.NewGuid().ToString("N"));
+        public readonly string Url, DataDir = Path.Combine(Path.GetTempPath(), "paygw_" + Guid.NewGuid().ToString("N"));
         readonly Process process;
 
         public PaymentGatewayProcess()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            Port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            DirectoryInfo root = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(root.FullName, "AndroidImport.slnx"))) root = root.Parent;
-            string exe = Path.Combine(root.FullName, "stubs", "PaymentGateway", "bin", "Debug", "net48", "PaymentGateway.exe");
-            process = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" {1} \"{2}\"", exe, Port, DataDir)) { UseShellExecute = false, RedirectStandardOutput = true });
-            Assert.StartsWith("PaymentGateway:", process.StandardOutput.ReadLine() ?? "(exited)");
+            int port = StandIn.FreePort();
+            Url = "http://127.0.0.1:" + port;
+            process = StandIn.Start("PaymentGateway", port + " \"" + DataDir + "\"");
         }
 
         /// <summary>What a test may do to the billing stand-in: settle every MB WAY request to a phone.</summary>
@@ -43,22 +33,15 @@ namespace AndroidImport.Tests.Jobs
     }
 
     /// <summary>Region "EPAGAMENTOS": Multibanco references, MB WAY payments and refunds through IfThenPay (cEPagamentos).</summary>
-    public class EPagamentosTests : IClassFixture<SqlServerFixture>, IClassFixture<PaymentGatewayProcess>
+    public class EPagamentosTests : JobTestBase, IClassFixture<PaymentGatewayProcess>
     {
-        readonly SqlServerFixture sql;
         readonly PaymentGatewayProcess gw;
-        readonly string db;
-        readonly Service svc = new Service();
-        string S => sql.Server;
 
-        public EPagamentosTests(SqlServerFixture sql, PaymentGatewayProcess gw)
-        {
-            this.sql = sql;
-            this.gw = gw;
-            string u = "http://127.0.0.1:" + gw.Port;
-            db = VerbaLite.Db(sql, "EPag",
+        public EPagamentosTests(SqlServerFixture sql, PaymentGatewayProcess gw) : base(sql, "EPag",
                 "INSERT INTO ECU4_EPagamentos_Configura (Chave, Provider, EndpointREF_IFTP, EndpointMBWAY_IFTP, EndpointCON_IFTP, EndpointDEV_IFTP, MBKey_IFTP, MBWAYKey_IFTP, BACKOFFICEKey_IFTP, Payment_Timeout_Secs_IFTP) " +
-                $"VALUES ('', 2, '{u}/api/multibanco/reference/init', '{u}/ifthenpaymbw.asmx', '{u}/ifmbws/ifmbws.asmx', '{u}/api/endpoint/payments/refund', 'MBK-1', 'MBW-1', 'BOK-1', 3)");
+                $"VALUES ('', 2, '{gw.Url}/api/multibanco/reference/init', '{gw.Url}/ifthenpaymbw.asmx', '{gw.Url}/ifmbws/ifmbws.asmx', '{gw.Url}/api/endpoint/payments/refund', 'MBK-1', 'MBW-1', 'BOK-1', 3)")
+        {
+            this.gw = gw;
         }
 
         /// <summary>cEPagamentos as the operations set it up behind their licence check.</summary>
@@ -72,16 +55,16 @@ namespace AndroidImport.Tests.Jobs
         [Fact]
         public void FinalPagamentoMBWAYAttachesTheDocumentToTheTransaction()
         {
-            sql.Execute(db, "INSERT INTO ECU4_EPagamentos_Transactions (TransactionID, Valor) VALUES ('TFINAL', 3)");
+            Sql("INSERT INTO ECU4_EPagamentos_Transactions (TransactionID, Valor) VALUES ('TFINAL', 3)");
             Assert.Equal("exp_invalid", svc.Final_Pagamento_MBWAY("1", S, db, "sa", "sa", null, null, null, "D1", "FAC", "12", "2026", "TFINAL"));
             Assert.Equal("", svc.Final_Pagamento_MBWAY("142536", S, db, "sa", "sa", null, null, null, "D1", "FAC", "12", "2026", "TFINAL"));
-            Assert.Equal("FAC|12|2026", VerbaLite.SqlScalar(sql, db, "select Tipo + '|' + Numero + '|' + Ano from ECU4_EPagamentos_Transactions where TransactionID='TFINAL'"));
+            Assert.Equal("FAC|12|2026", Scalar("select Tipo + '|' + Numero + '|' + Ano from ECU4_EPagamentos_Transactions where TransactionID='TFINAL'"));
         }
 
         [Fact]
         public void LicenceRefusesPaymentsBeforeTheGatewayIsAsked()
         {
-            VerbaLite.NoLicence(sql);
+            LicenceServer(empty: true);
             int before = gw.Registered;
             Assert.StartsWith("exp_", svc.Referencia_MB("", S, db, "sa", "sa", null, null, null, "D1", "FAC", "1", "2026-01-01", "2026-01-31", "10"));
             Assert.StartsWith("exp_", svc.Referencia_MB("", S, db, "sa", "sa", S, "sa", "sa", "D1", "FAC", "1", "2026-01-01", "2026-01-31", "10"));
@@ -97,7 +80,7 @@ namespace AndroidImport.Tests.Jobs
             Assert.Equal(1, Gateway().Referencia_MB_WebS("FAC", "21", "2026-03-01", 24.6, "2026-03-11", ref ent, ref reference, ref tid));
             Assert.Equal("99999", ent);
             Assert.True(File.Exists(Path.Combine(gw.DataDir, "transactions", tid + ".txt")));
-            Assert.Equal(reference, VerbaLite.SqlScalar(sql, db, $"select Referencia_MB from ECU4_EPagamentos_Transactions where TransactionID='{tid}' and Tipo='FAC' and Numero='21'"));
+            Assert.Equal(reference, Scalar($"select Referencia_MB from ECU4_EPagamentos_Transactions where TransactionID='{tid}' and Tipo='FAC' and Numero='21'"));
         }
 
         [Fact]
@@ -110,7 +93,7 @@ namespace AndroidImport.Tests.Jobs
             Assert.Equal("", svc.Final_Pagamento_MBWAY("142536", S, db, "sa", "sa", null, null, null, "D1", "FMW", "5", "2026", id));
             string refund = "";
             Assert.Equal(1, Gateway().Devolucao_WebS(10.5, "FMW", "5", "2026", ref refund));
-            Assert.NotEqual("", refund);
+            Assert.NotEqual(0, Convert.ToInt32(Scalar($"select count(*) from ECU4_EPagamentos_Transactions where TransactionID='{id}' and Devolvido='1'")));
         }
 
         [Fact]

@@ -8,108 +8,14 @@ using System.Text;
 using AndroidImport.Tests.Support;
 using AndroidImportService;
 using Xunit;
-using Svc = AndroidImportService.AndroidImport;
 
 namespace AndroidImport.Tests.Jobs
 {
-    /// <summary>
-    /// What the job tests of regions "AUTIL - REAPRO CONTOLADA", "AV - VENDEDORES", "ALUGUER SERVICOS",
-    /// "TORDAREX VENDEDORES", "AW" and "AGLeitura" share: one database of the SQL Server stand-in per class and
-    /// the service's file folder (MainMod.FilePath, a temporary folder per class; the classes share MainMod's
-    /// settings, so they run in the "Settings file" collection).
-    /// </summary>
-    public abstract class FirstRegionsBase : IDisposable
-    {
-        protected readonly SqlServerFixture fx;
-        protected readonly string db;
-        protected readonly string basePath;
-        protected const string U = SqlServerFixture.Login, P = SqlServerFixture.Password;
-
-        protected FirstRegionsBase(SqlServerFixture fx, string dbName)
-        {
-            this.fx = fx;
-            db = dbName;
-            basePath = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "first_" + dbName + "_" + Guid.NewGuid().ToString("N"))).FullName;
-            MainMod.FilePath = basePath;
-            lock (created) { if (created.Add(fx.Server + "/" + db)) fx.CreateDatabase(db); }
-        }
-
-        static readonly System.Collections.Generic.HashSet<string> created = new System.Collections.Generic.HashSet<string>();
-
-        public virtual void Dispose()
-        {
-            MainMod.FilePath = null;
-            SQLiteConnection.ClearAllPools();
-            try { Directory.Delete(basePath, true); } catch (IOException) { }
-        }
-
-        protected string S => fx.Server;
-
-        protected void Sql(string sql) => fx.Execute(db, sql);
-
-        protected object Scalar(string sql, string database = null)
-        {
-            using (var c = new SqlConnection(fx.ConnectionString(database ?? db)))
-            {
-                c.Open();
-                return new SqlCommand(sql, c).ExecuteScalar();
-            }
-        }
-
-        /// <summary>Rows of a SQLite file for a query.</summary>
-        protected static DataTable Lite(string file, string sql)
-        {
-            using (var c = new SQLiteConnection("Data Source=" + file))
-            {
-                c.Open();
-                var t = new DataTable();
-                new SQLiteDataAdapter(sql, c).Fill(t);
-                return t;
-            }
-        }
-
-        /// <summary>Rows of the SQLite file a job returned as base64.</summary>
-        protected static DataTable Lite64(string b64, string sql)
-        {
-            Assert.False(b64.StartsWith("exp_"), b64);
-            string f = Path.GetTempFileName();
-            File.WriteAllBytes(f, Convert.FromBase64String(b64));
-            try { return Lite(f, sql); } finally { SQLiteConnection.ClearAllPools(); File.Delete(f); }
-        }
-
-        /// <summary>A device file in the service's folder, made by the given SQLite statements.</summary>
-        protected string DeviceFile(string name, string sql)
-        {
-            string f = Path.Combine(basePath, name);
-            using (var c = new SQLiteConnection("Data Source=" + f))
-            {
-                c.Open();
-                new SQLiteCommand(sql, c).ExecuteNonQuery();
-            }
-            SQLiteConnection.ClearAllPools();
-            return f;
-        }
-
-        /// <summary>Waits for an async export: the device's poll CheckFile_New answers "name|size" or the error.</summary>
-        protected static string WaitExport(string path, int seconds = 60)
-        {
-            var svc = new Svc();
-            DateTime end = DateTime.Now.AddSeconds(seconds);
-            while (DateTime.Now < end)
-            {
-                string r = svc.CheckFile_New(0, path);
-                if (r != "0") return r;
-                System.Threading.Thread.Sleep(200);
-            }
-            return "timeout";
-        }
-    }
-
     // ==================================================================== AUTIL - REAPRO CONTOLADA (CQRecPoc)
 
     /// <summary>QR collection to a workstation: a desktop session holds the global temp table ##WEP&lt;posto&gt;.</summary>
     [Collection("Settings file")]
-    public class QRecPocTests : FirstRegionsBase, IClassFixture<SqlServerFixture>
+    public class QRecPocTests : JobTestBase
     {
         public QRecPocTests(SqlServerFixture fx) : base(fx, "EuroPocConfig") { }
 
@@ -142,10 +48,10 @@ namespace AndroidImport.Tests.Jobs
             using (new Posto(fx, "01"))
             using (new Posto(fx, "2"))
             {
-                string r = new Svc().GetPostosOnline_QRecPoc(S, U, P);
+                string r = svc.GetPostosOnline_QRecPoc(S, U, P);
                 Assert.Equal("##WEP01;##WEP2", Encoding.UTF8.GetString(Convert.FromBase64String(r)));
             }
-            Assert.StartsWith("exp_Não existem postos", new Svc().GetPostosOnline_QRecPoc(S, U, P));
+            Assert.StartsWith("exp_Não existem postos", svc.GetPostosOnline_QRecPoc(S, U, P));
         }
 
         [Fact]
@@ -153,8 +59,8 @@ namespace AndroidImport.Tests.Jobs
         {
             using (new Posto(fx, "07"))
             {
-                Assert.Equal("", new Svc().CheckPostoOnline_QRecPoc(S, U, P, "07"));
-                Assert.Equal("exp_O posto (08) não se encontra ligado!", new Svc().CheckPostoOnline_QRecPoc(S, U, P, "08"));
+                Assert.Equal("", svc.CheckPostoOnline_QRecPoc(S, U, P, "07"));
+                Assert.Equal("exp_O posto (08) não se encontra ligado!", svc.CheckPostoOnline_QRecPoc(S, U, P, "08"));
             }
         }
 
@@ -163,8 +69,8 @@ namespace AndroidImport.Tests.Jobs
         {
             using (var w = new Posto(fx, "05"))
             {
-                Assert.Equal("", new Svc().RegistaRecolha_QRecPoc(S, U, P, "05", B64("A:1*B:2*€")));
-                Assert.Equal("", new Svc().RegistaRecolha_QRecPoc(S, U, P, "05", B64("second")));
+                Assert.Equal("", svc.RegistaRecolha_QRecPoc(S, U, P, "05", B64("A:1*B:2*€")));
+                Assert.Equal("", svc.RegistaRecolha_QRecPoc(S, U, P, "05", B64("second")));
                 var t = new DataTable();
                 new SqlDataAdapter("select QRCode from [##WEP05]", w.Conn).Fill(t);
                 Assert.Single(t.Rows);
@@ -179,7 +85,7 @@ namespace AndroidImport.Tests.Jobs
                 "create table RecolhaQR (NumRegisto integer, NIFEmpresa text, QRCode text, NifEmitente text, NifAdquirente text, PaisAdquirente text, TipoDoc text, IDDoc text, DataDoc text);" +
                 "insert into RecolhaQR values (2, '500', 'QR-B', '501', '999', 'PT', 'FT', 'FT A/2', '2026-12-02');" +
                 "insert into RecolhaQR values (1, '500', 'QR-A', '501', '999', 'PT', 'FS', 'FS A/1', '2026-12-01');");
-            Assert.Equal("", new Svc().IntegraRecolhasOffline_QRecPoc("qr1.db3", S, U, P));
+            Assert.Equal("", svc.IntegraRecolhasOffline_QRecPoc("qr1.db3", S, U, P));
             var t = new DataTable();
             new SqlDataAdapter("select IDDoc, Integrou, DataDoc from RecolhaQR where NIFEmpresa='500' order by NumRegisto", fx.ConnectionString(db)).Fill(t);
             Assert.Equal(2, t.Rows.Count);
@@ -197,8 +103,8 @@ namespace AndroidImport.Tests.Jobs
             const string table = "create table RecolhaQR (NumRegisto integer, NIFEmpresa text, QRCode text, NifEmitente text, NifAdquirente text, PaisAdquirente text, TipoDoc text, IDDoc text, DataDoc text);";
             DeviceFile("dup1.db3", table + "insert into RecolhaQR values (1, '600', 'Q1', '', '', 'PT', 'FT', 'FT 1', '2026-12-01');");
             DeviceFile("dup2.db3", table + "insert into RecolhaQR values (1, '600', 'Q1', '', '', 'PT', 'FT', 'FT 1', '2026-12-01'); insert into RecolhaQR values (2, '600', 'Q2', '', '', 'PT', 'FT', 'FT 2', '2026-12-02');");
-            Assert.Equal("", new Svc().IntegraRecolhasOffline_QRecPoc("dup1.db3", S, U, P));
-            Assert.Equal("", new Svc().IntegraRecolhasOffline_QRecPoc("dup2.db3", S, U, P));
+            Assert.Equal("", svc.IntegraRecolhasOffline_QRecPoc("dup1.db3", S, U, P));
+            Assert.Equal("", svc.IntegraRecolhasOffline_QRecPoc("dup2.db3", S, U, P));
             Assert.Equal(2, Convert.ToInt32(Scalar("select count(*) from RecolhaQR where NIFEmpresa='600'")));
         }
     }
@@ -207,7 +113,7 @@ namespace AndroidImport.Tests.Jobs
 
     /// <summary>Rental technicians: requests (MovOcorrencias) of one technician, their visit times and products.</summary>
     [Collection("Settings file")]
-    public class AluSerTests : FirstRegionsBase, IClassFixture<SqlServerFixture>
+    public class AluSerTests : JobTestBase
     {
         public AluSerTests(SqlServerFixture fx) : base(fx, "aluser") { }
 
@@ -225,9 +131,6 @@ namespace AndroidImport.Tests.Jobs
 
         private long NumRegisto(string proc) => Convert.ToInt64(Scalar($"select NumRegisto from MovOcorrencias where NumProcesso='{proc}'"));
 
-        private static object Call(object target, string method, params object[] args) =>
-            target.GetType().GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(target, args);
-
         /// <summary>Runs InsertTablesMovimentos, the work behind the ALU123 licence check, into a device file.</summary>
         private DataTable Movimentos(string file, string tec, string idequip, bool transfer, int dias)
         {
@@ -236,7 +139,7 @@ namespace AndroidImport.Tests.Jobs
             {
                 sql.Open();
                 lite.Open();
-                Assert.Equal("1", Call(new cAluSer(), "InsertTablesMovimentos", sql, lite, tec, idequip, transfer, dias, U));
+                Assert.Equal("1", Invoke(new cAluSer(), "InsertTablesMovimentos", sql, lite, tec, idequip, transfer, dias, U));
             }
             return Lite(file, "select NumProcesso, DtLimIntervencao, ClienteDesc, PoloDesc from Pedidos order by NumProcesso");
         }
@@ -249,7 +152,7 @@ namespace AndroidImport.Tests.Jobs
             Pedido("PR-OLD", "T1", DateTime.Now.AddDays(-40).ToString("yyyy-MM-dd"));
             Pedido("PR-OTH", "T2", DateTime.Now.ToString("yyyy-MM-dd"));
             object[] args = { db, "T1", "" };
-            Assert.True((bool)Call(new cAluSer(), "CreateDB", args));
+            Assert.True((bool)Invoke(new cAluSer(), "CreateDB", args));
             string file = (string)args[2];
             DataTable t = Movimentos(file, "T1", "", false, 30);
             Assert.Single(t.Rows);
@@ -267,7 +170,7 @@ namespace AndroidImport.Tests.Jobs
             Pedido("CK-READ", "T3", today, lastEquip: "DEV1");
             Pedido("CK-DONE", "T3", today, concl: today);
             object[] args = { db, U, "T3", "" };
-            string conn = (string)Call(new cAluSer(), "CreateDBTransf", args);
+            string conn = (string)Invoke(new cAluSer(), "CreateDBTransf", args);
             Assert.StartsWith("Data Source=", conn);
             DataTable t = Movimentos((string)args[3], "T3", "DEV1", true, 0);
             Assert.Single(t.Rows);
@@ -278,7 +181,7 @@ namespace AndroidImport.Tests.Jobs
         public void AluSer_SetPedidoRead_MarksTheRequestAsOnTheDevice()
         {
             Pedido("RD-1", "T4", "2026-12-01");
-            Assert.Equal("0", new Svc().AluSer_SetPedidoRead("451263", S, db, U, P, "T4", "DEV9", NumRegisto("RD-1").ToString()));
+            Assert.Equal("0", svc.AluSer_SetPedidoRead("451263", S, db, U, P, "T4", "DEV9", NumRegisto("RD-1").ToString()));
             Assert.Equal("DEV9", Scalar("select LastEquipamento from MovOcorrencias where NumProcesso='RD-1'"));
         }
 
@@ -287,7 +190,7 @@ namespace AndroidImport.Tests.Jobs
         {
             Pedido("DT-1", "T5", "2026-12-01");
             Sql("INSERT INTO MovAluguerProdutos (NumProcesso, Produto, Movimento, Estado) VALUES ('DT-1', 'P1', 'S+', 'P'), ('DT-1', 'P2', 'S+', 'F')");
-            string r = new Svc().AluSer_SetDatasPedido("451263", S, db, U, P, "Conclusao", NumRegisto("DT-1").ToString(), "2026-12-13", "17:45", "I1");
+            string r = svc.AluSer_SetDatasPedido("451263", S, db, U, P, "Conclusao", NumRegisto("DT-1").ToString(), "2026-12-13", "17:45", "I1");
             Assert.Equal("D:2026-12-13H:17:45", r);
             Assert.Equal("2026-12-13|17:45|I1", Scalar("select DataConclusao + '|' + HoraConclusao + '|' + Intervencao from MovOcorrencias where NumProcesso='DT-1'"));
             Assert.Equal("", Scalar("select Estado from MovAluguerProdutos where Produto='P1'"));
@@ -297,14 +200,14 @@ namespace AndroidImport.Tests.Jobs
         [Fact]
         public void AluSer_GeraGTR_IsNotSupported()
         {
-            Assert.Equal("exp_Não suportado!", new Svc().AluSer_GeraGTR("451263", S, db, U, P, "GT", "0", "1", "", ""));
+            Assert.Equal("exp_Não suportado!", svc.AluSer_GeraGTR("451263", S, db, U, P, "GT", "0", "1", "", ""));
         }
 
         [Fact]
         public void AluSer_UpdateGPSPolo_StoresTheSitePosition()
         {
             Sql("INSERT INTO TabPolos (Codigo, Descricao) VALUES ('GP1', 'Yard')");
-            Assert.Equal("OK", new Svc().AluSer_UpdateGPSPolo("451263", S, db, U, P, "GP1", "41.15", "-8.61"));
+            Assert.Equal("OK", svc.AluSer_UpdateGPSPolo("451263", S, db, U, P, "GP1", "41.15", "-8.61"));
             Assert.Equal("41.15;-8.61", Scalar("select Latitude + ';' + Longitude from TabPolos where Codigo='GP1'"));
         }
 
@@ -313,9 +216,9 @@ namespace AndroidImport.Tests.Jobs
         {
             Pedido("EL-1", "T6", "2026-12-01", lastEquip: "DEV2");
             string n = NumRegisto("EL-1").ToString();
-            Assert.Equal("1", new Svc().AluSer_CheckPedidoEliminado("451263", S, db, U, P, n, "T6"));
+            Assert.Equal("1", svc.AluSer_CheckPedidoEliminado("451263", S, db, U, P, n, "T6"));
             Assert.Equal("DEV2", Scalar("select LastEquipamento from MovOcorrencias where NumProcesso='EL-1'"));
-            Assert.Equal("0", new Svc().AluSer_CheckPedidoEliminado("451263", S, db, U, P, n, "T7"));
+            Assert.Equal("0", svc.AluSer_CheckPedidoEliminado("451263", S, db, U, P, n, "T7"));
             Assert.Equal("", Scalar("select LastEquipamento from MovOcorrencias where NumProcesso='EL-1'"));
         }
 
@@ -326,7 +229,6 @@ namespace AndroidImport.Tests.Jobs
         {
             Pedido("DE-1", "T8", "2026-12-01");
             string n = NumRegisto("DE-1").ToString();
-            var svc = new Svc();
             Assert.Equal("exp_EmptyDate", svc.AluSer_SetDatasPedido("451263", S, db, U, P, "saidatecpolo", n, "", "10:00", "I1"));
             Assert.Equal("exp_EmptyTime", svc.AluSer_SetDatasPedido("451263", S, db, U, P, "saidatecpolo", n, "2026-12-13", "", "I1"));
             Assert.StartsWith("exp_", svc.AluSer_SetDatasPedido("451263", S, db, U, P, "lunch", n, "2026-12-13", "10:00", "I1"));
@@ -339,12 +241,9 @@ namespace AndroidImport.Tests.Jobs
 
     /// <summary>Meter reading: counters of customers (Clientes_Leituras), their readings and the readers' routes.</summary>
     [Collection("Settings file")]
-    public class AGLeituraTests : FirstRegionsBase, IClassFixture<SqlServerFixture>
+    public class AGLeituraTests : JobTestBase
     {
         public AGLeituraTests(SqlServerFixture fx) : base(fx, "agleitura") { }
-
-        private static object Call(object target, string method, params object[] args) =>
-            target.GetType().GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(target, args);
 
         [Fact]
         public void SQLToSQLite_AGLeitura_BehindTheLicence_ExportsCountersHistoryAndRoutes()
@@ -362,10 +261,10 @@ namespace AndroidImport.Tests.Jobs
             {
                 c.Open();
                 object[] a = { c, db, U, "" };
-                conn = (string)Call(new CAGLeitura(), "CriaDBAGLeitura", a);
+                conn = (string)Invoke(new CAGLeitura(), "CriaDBAGLeitura", a);
                 file = (string)a[3];
             }
-            Assert.Equal("", Call(new CAGLeitura(), "SQLToSQLite_AGLeitura0", "<SERVICE_ACCESS_CODE>", S, db, U, P, conn, file, 7, "U1"));
+            Assert.Equal("", Invoke(new CAGLeitura(), "SQLToSQLite_AGLeitura0", "<SERVICE_ACCESS_CODE>", S, db, U, P, conn, file, 7, "U1"));
             string final = file.Substring(0, file.Length - 3);
             Assert.False(File.Exists(file));
             DataTable t = Lite(final, "select Identificador, Morada, Localidade, UltLeitura, UltData, Minimo, Maximo, NumContagens from MovLeituras");
@@ -384,7 +283,7 @@ namespace AndroidImport.Tests.Jobs
 
     /// <summary>Weighing station: packages (MovEmbalagens) put on pallets (MovPaletes).</summary>
     [Collection("Settings file")]
-    public class AWGestPesaTests : FirstRegionsBase, IClassFixture<SqlServerFixture>
+    public class AWGestPesaTests : JobTestBase
     {
         public AWGestPesaTests(SqlServerFixture fx) : base(fx, "awgestpesa") { }
 
@@ -403,7 +302,7 @@ namespace AndroidImport.Tests.Jobs
             Sql("INSERT INTO ParamGeral (NomeEmpresa, CasaDecQuant) VALUES ('Fruit Co', 2); INSERT INTO PDA_Servico (Comando) VALUES ('tare-on'); " +
                 "INSERT INTO Utilizador (Codigo, Login, Password) VALUES ('W1', 'wes', 'x'); INSERT INTO UtilConfGeral (Utilizador, Armazem, ArmazemVendedor) VALUES ('W1', 'A2', 'A1'); " +
                 "INSERT INTO UtilConfig_Div (Utilizador, NomeForm, Chave) VALUES ('W1', 'SituacoesPesquisa', 'S1')");
-            string path = new Svc().SQLToSQLite_AWGestPesa("PASSCODE_PLACEHOLDER", S, db, U, P);
+            string path = svc.SQLToSQLite_AWGestPesa("PASSCODE_PLACEHOLDER", S, db, U, P);
             Assert.EndsWith(".db3", path);
             Assert.StartsWith(Path.GetFileName(path) + "|", WaitExport(path));
             Assert.Equal("Fruit Co|tare-on", Lite(path, "select NomeEmpresa || '|' || Comando from ParamGeral").Rows[0][0]);
@@ -416,7 +315,7 @@ namespace AndroidImport.Tests.Jobs
         {
             Sql("INSERT INTO Clientes (Codigo, Descricao) VALUES ('CLP', 'Market'); INSERT INTO MovPaletes (NumPalete, Cliente, Estado) VALUES ('PD1', 'CLP', 'Pendente')");
             Embalagem("ED1", "PD1", 12);
-            DataTable t = Lite64(new Svc().DadosEmbalagens_AWGestPesa("", S, db, U, P, "ED1"), "select * from DadosEmbalagens");
+            DataTable t = Lite64(svc.DadosEmbalagens_AWGestPesa("", S, db, U, P, "ED1"), "select * from DadosEmbalagens");
             Assert.Equal("PD1|Market|Box|Pear", t.Rows[0]["Palete"] + "|" + t.Rows[0]["PaleteDescricao"] + "|" + t.Rows[0]["TipoEmbalagemDescricao"] + "|" + t.Rows[0]["ProdutoDescricao"]);
             Assert.Equal(10.0, Convert.ToDouble(t.Rows[0]["PesoLiquido"]));
         }
@@ -425,7 +324,7 @@ namespace AndroidImport.Tests.Jobs
         public void PaletesDisponiveis_AWGestPesa_ListsThePendingPallets()
         {
             Sql("INSERT INTO MovPaletes (NumPalete, Cliente, Estado) VALUES ('PA1', '', 'Pendente'), ('PA2', '', 'Fechada')");
-            DataTable t = Lite64(new Svc().PaletesDisponiveis_AWGestPesa("", S, db, U, P), "select NumPalete from PaletesDisponiveis");
+            DataTable t = Lite64(svc.PaletesDisponiveis_AWGestPesa("", S, db, U, P), "select NumPalete from PaletesDisponiveis");
             Assert.Contains(t.Rows.Cast<DataRow>(), r => (string)r[0] == "PA1");
             Assert.DoesNotContain(t.Rows.Cast<DataRow>(), r => (string)r[0] == "PA2");
         }
@@ -435,7 +334,7 @@ namespace AndroidImport.Tests.Jobs
         {
             Embalagem("EM1", "PM1", 20);
             Embalagem("EM2", "");
-            DataTable t = Lite64(new Svc().MontaPalete_AWGestPesa("", S, db, U, P, "PM1", "EM2"), "select * from ContagensPalete");
+            DataTable t = Lite64(svc.MontaPalete_AWGestPesa("", S, db, U, P, "PM1", "EM2"), "select * from ContagensPalete");
             Assert.Equal("PM1", Scalar("select NumPalete from MovEmbalagens where NumEmbalagem='EM2'"));
             Assert.Equal(2L, Convert.ToInt64(t.Rows[0]["NumEmbalagens"]));
             Assert.Equal(30.0, Convert.ToDouble(t.Rows[0]["PesoBruto"]));
@@ -447,7 +346,7 @@ namespace AndroidImport.Tests.Jobs
             Embalagem("EQ1", "PQ1", 10);
             Embalagem("EQ2", "PQ1", 15);
             Embalagem("EQ3", "PQ2", 99);
-            DataTable t = Lite64(new Svc().QuantidadesPalete_AWGestPesa("", S, db, U, P, "PQ1"), "select * from ContagensPalete");
+            DataTable t = Lite64(svc.QuantidadesPalete_AWGestPesa("", S, db, U, P, "PQ1"), "select * from ContagensPalete");
             Assert.Equal("2|25|21|4|2", t.Rows[0]["NumEmbalagens"] + "|" + Convert.ToDouble(t.Rows[0]["PesoBruto"]) + "|" + Convert.ToDouble(t.Rows[0]["PesoLiquido"]) + "|" + Convert.ToDouble(t.Rows[0]["Tara"]) + "|" + Convert.ToDouble(t.Rows[0]["OutUniQuant"]));
         }
 
@@ -455,10 +354,10 @@ namespace AndroidImport.Tests.Jobs
         public void MontaPalete_AWGestPesa_RefusesAnUnknownPackageOrOneAlreadyOnAPallet()
         {
             Embalagem("ER1", "PR1");
-            Assert.Equal("exp_Embalagem Inexistente!", new Svc().MontaPalete_AWGestPesa("", S, db, U, P, "PR2", "ER404"));
-            Assert.Equal("ex1_Embalagem já associada à palete nº PR1!", new Svc().MontaPalete_AWGestPesa("", S, db, U, P, "PR2", "ER1"));
+            Assert.Equal("exp_Embalagem Inexistente!", svc.MontaPalete_AWGestPesa("", S, db, U, P, "PR2", "ER404"));
+            Assert.Equal("ex1_Embalagem já associada à palete nº PR1!", svc.MontaPalete_AWGestPesa("", S, db, U, P, "PR2", "ER1"));
             Assert.Equal("PR1", Scalar("select NumPalete from MovEmbalagens where NumEmbalagem='ER1'"));
-            Assert.Equal("exp_invalid", new Svc().SQLToSQLite_AWGestPesa("142536", S, db, U, P));
+            Assert.Equal("exp_invalid", svc.SQLToSQLite_AWGestPesa("142536", S, db, U, P));
             Assert.Empty(Directory.GetFiles(basePath));
         }
     }
@@ -471,19 +370,14 @@ namespace AndroidImport.Tests.Jobs
     /// copy the PDA_ staging tables into the device file.
     /// </summary>
     [Collection("Settings file")]
-    public class WEncoMovelTests : FirstRegionsBase, IClassFixture<SqlServerFixture>
+    public class WEncoMovelTests : JobTestBase
     {
-        public WEncoMovelTests(SqlServerFixture fx) : base(fx, "wencomovel")
-        {
-        }
+        public WEncoMovelTests(SqlServerFixture fx) : base(fx, "wencomovel") { }
 
         /// <summary>The seller's export job: one T-SQL step that writes the seller's configuration row.</summary>
-        private void ExportJob(string v, bool viaTabJobs = false)
+        private void ConfigJob(string v, bool viaTabJobs = false)
         {
-            string id = Guid.NewGuid().ToString();
-            fx.Execute("msdb", $"INSERT INTO sysjobs (job_id, name) VALUES ('{id}', '{db} - Export to PDA - (Vendedor {v})'); " +
-                $"INSERT INTO sysjobsteps (job_id, step_id, step_name, command, database_name) VALUES ('{id}', 1, 'config', " +
-                $"'INSERT INTO PDA_Config (Vendedor, NomeEmpresa, VendedorDescricao, DecimaisPreco) VALUES (''{v}'', ''Shop {v}'', ''Seller {v}'', 2)', '{db}')");
+            ExportJob(v, $"INSERT INTO PDA_Config (Vendedor, NomeEmpresa, VendedorDescricao, DecimaisPreco) VALUES ('{v}', 'Shop {v}', 'Seller {v}', 2)");
             if (viaTabJobs) Sql($"INSERT INTO TabJobs (Vendedor) VALUES ('{v}')");
         }
 
@@ -509,9 +403,9 @@ namespace AndroidImport.Tests.Jobs
         [Fact]
         public void SQLToDevice_CopiesTheSellerConfigAndCustomersAfterTheAgentJob()
         {
-            ExportJob("D1");
+            ConfigJob("D1");
             Sql("INSERT INTO PDA_Clientes (Vendedor, Codigo, Descricao, Localidade, Saldo) VALUES ('D1', 'CD1', 'Ana', 'Porto', 12.5), ('D9', 'CD9', 'Other', '', 0)");
-            string r = new Svc().SQLToDevice("", "D1", "", S, db, U, P);
+            string r = svc.SQLToDevice("", "D1", "", S, db, U, P);
             Assert.Equal("Shop D1|Seller D1", Lite64(r, "select NomeEmpresa || '|' || VendedorNome from Config").Rows[0][0]);
             DataTable t = Lite64(r, "select * from Clientes");
             Assert.Single(t.Rows);
@@ -522,9 +416,9 @@ namespace AndroidImport.Tests.Jobs
         [Fact]
         public void SQLToDeviceInv_CopiesTheInventoryListsAfterTheTabJobsSteps()
         {
-            ExportJob("N1", viaTabJobs: true);
+            ConfigJob("N1", viaTabJobs: true);
             Inventario("N1");
-            string r = new Svc().SQLToDeviceInv("", "N1", "", S, db, U, P);
+            string r = svc.SQLToDeviceInv("", "N1", "", S, db, U, P);
             Assert.Equal("Item N1|A1|L9", Lite64(r, "select ProdutoDescricao || '|' || Armazem || '|' || Lote from ProdutosInventario where Produto='PIN1'").Rows[0][0]);
             Assert.Equal("Blue", Lite64(r, "select Descricao from ProdutosInventarioTabelas where Codigo='AZ'").Rows[0][0]);
         }
@@ -532,9 +426,9 @@ namespace AndroidImport.Tests.Jobs
         [Fact]
         public void SQLToDeviceImg_CopiesTheProductImages()
         {
-            ExportJob("G1");
+            ConfigJob("G1");
             Imagem("G1");
-            DataTable t = Lite64(new Svc().SQLToDeviceImg("", "G1", "", S, db, U, P), "select * from ImagensProdutos");
+            DataTable t = Lite64(svc.SQLToDeviceImg("", "G1", "", S, db, U, P), "select * from ImagensProdutos");
             Assert.Single(t.Rows);
             Assert.Contains("IMGG1", t.Rows[0].ItemArray.Select(x => x.ToString()));
         }
@@ -542,9 +436,9 @@ namespace AndroidImport.Tests.Jobs
         [Fact]
         public void SQLToSQLite_WEncoMovelInv_BuildsTheInventoryFileInTheBackground()
         {
-            ExportJob("N2");
+            ConfigJob("N2");
             Inventario("N2");
-            string path = new Svc().SQLToSQLite_WEncoMovelInv("142536", "N2", "", S, db, U, P);
+            string path = svc.SQLToSQLite_WEncoMovelInv("142536", "N2", "", S, db, U, P);
             Assert.StartsWith(path.Substring(basePath.Length + 1) + "|", WaitExport(path));
             Assert.Equal("Item N2", Lite(path, "select ProdutoDescricao from ProdutosInventario where Produto='PIN2'").Rows[0][0]);
         }
@@ -552,22 +446,23 @@ namespace AndroidImport.Tests.Jobs
         [Fact]
         public void SQLToSQLite_WEncoMovelImg_BuildsTheImagesFileInTheBackground()
         {
-            ExportJob("G2");
+            ConfigJob("G2");
             Imagem("G2");
-            string path = new Svc().SQLToSQLite_WEncoMovelImg("142536", "G2", "", S, db, U, P);
+            string path = svc.SQLToSQLite_WEncoMovelImg("142536", "G2", "", S, db, U, P);
             Assert.StartsWith(path.Substring(basePath.Length + 1) + "|", WaitExport(path));
             Assert.Equal(1L, Lite(path, "select count(*) from ImagensProdutos").Rows[0][0]);
         }
-            [Fact]
+
+        [Fact]
         public void TemRecibosPorProcessar_CountsTheSellersReceiptsAndTheExchangeFiles()
         {
             Sql("INSERT INTO PDA_Recibos (Vendedor, Processado, enviadoECN) VALUES ('R1', '', ''), ('R1', NULL, 'N'), ('R1', 'S', ''), ('R1', '', 'S'), ('R2', '', '')");
-            Assert.Equal(2, new Svc().TemRecibosPorProcessar(S, U, P, db, "R1", "", ""));
+            Assert.Equal(2, svc.TemRecibosPorProcessar(S, U, P, db, "R1", "", ""));
             fx.CreateDatabase("elsifcomnet");
             fx.Execute("elsifcomnet", "CREATE TABLE FicheirosRecebe (NumRegisto int IDENTITY(1,1), Tipo varchar(10), Processada varchar(1), Emissor varchar(20), Receptor varchar(20)); " +
                 "INSERT INTO FicheirosRecebe (Tipo, Processada, Emissor, Receptor) VALUES ('5015', 'N', 'ECN-R1', 'ECN-F'), ('5015', 'S', 'ECN-R1', 'ECN-F'), ('5015', 'N', 'ECN-R9', 'ECN-F')");
             Sql($"INSERT INTO elsifcomnet_config (Servidor, Login, Password) VALUES ('{S}', '{U}', '{MainMod.EncryptData(P, MainMod.P)}')");
-            Assert.Equal(3, new Svc().TemRecibosPorProcessar(S, U, P, db, "R1", "ECN-R1", "ECN-F"));
+            Assert.Equal(3, svc.TemRecibosPorProcessar(S, U, P, db, "R1", "ECN-R1", "ECN-F"));
         }
 
         // ---------------------------------------------------------------- rules and error paths
@@ -579,16 +474,16 @@ namespace AndroidImport.Tests.Jobs
             {
                 held.Open();
                 Assert.True(MainMod.LockVendedor(held, db, "L1", false));
-                Assert.Equal("exp_Este Vendedor está a utilizar o serviço de transferência.\r\nNão pode Importar", new Svc().SQLToDeviceInv("", "L1", "", S, db, U, P));
+                Assert.Equal("exp_Este Vendedor está a utilizar o serviço de transferência.\r\nNão pode Importar", svc.SQLToDeviceInv("", "L1", "", S, db, U, P));
                 MainMod.LockVendedor(held, db, "L1", true);
             }
             // No export job for the seller: SQL Agent's answer comes back and the lock is released.
-            string r = new Svc().SQLToDeviceInv("", "L1", "", S, db, U, P);
+            string r = svc.SQLToDeviceInv("", "L1", "", S, db, U, P);
             Assert.StartsWith("exp_Ocorreu um erro!", r);
             Assert.Contains("does not exist", r);
-            ExportJob("L1");
+            ConfigJob("L1");
             Inventario("L1");
-            Assert.Equal("Item L1", Lite64(new Svc().SQLToDeviceInv("", "L1", "", S, db, U, P), "select ProdutoDescricao from ProdutosInventario").Rows[0][0]);
+            Assert.Equal("Item L1", Lite64(svc.SQLToDeviceInv("", "L1", "", S, db, U, P), "select ProdutoDescricao from ProdutosInventario").Rows[0][0]);
         }
     }
 
@@ -597,12 +492,12 @@ namespace AndroidImport.Tests.Jobs
     /// settings (MainMod.welranorservers), each a company database "AlreRo"/"EuroGest" + CodEmpresa.
     /// </summary>
     [Collection("Settings file")]
-    public class WEncoMovelVerbaTests : FirstRegionsBase, IClassFixture<SqlServerFixture>
+    public class WEncoMovelVerbaTests : JobTestBase
     {
         public WEncoMovelVerbaTests(SqlServerFixture fx) : base(fx, "AlreRo01")
         {
             lock (made)
-                if (made.Add(fx.Server))
+                if (made.Add(fx))
                 {
                     fx.CreateDatabase("EuroGest01");
                     Sql("INSERT INTO ParamGeral (NomeEmpresa, ContribuinteEmpresa) VALUES ('Supplier One', '501')");
@@ -613,7 +508,7 @@ namespace AndroidImport.Tests.Jobs
             };
         }
 
-        static readonly System.Collections.Generic.HashSet<string> made = new System.Collections.Generic.HashSet<string>();
+        static readonly System.Collections.Generic.HashSet<SqlServerFixture> made = new System.Collections.Generic.HashSet<SqlServerFixture>();
 
         public override void Dispose()
         {
@@ -624,15 +519,15 @@ namespace AndroidImport.Tests.Jobs
         [Fact]
         public void EmpresasWelraNorToVerba_ListsTheSuppliersCompanies()
         {
-            ListaEmpresas ok = Assert.Single(new Svc().EmpresasWelraNorToVerba());
+            ListaEmpresas ok = Assert.Single(svc.EmpresasWelraNorToVerba());
             Assert.Equal("SUP1|Supplier One|501", ok.ID + "|" + ok.NomeEmpresa + "|" + ok.Contribuinte);
         }
 
         [Fact]
         public void DadosEmpresaToVerba_GivesTaxNumberNameAndSeller()
         {
-            Assert.Equal("501<@>Supplier One<@>V7", new Svc().DadosEmpresaToVerba("", "", "SUP1"));
-            Assert.StartsWith("exp_O Fornecedor Indicado não se encontra disponível", new Svc().DadosEmpresaToVerba("", "", "NOPE"));
+            Assert.Equal("501<@>Supplier One<@>V7", svc.DadosEmpresaToVerba("", "", "SUP1"));
+            Assert.StartsWith("exp_O Fornecedor Indicado não se encontra disponível", svc.DadosEmpresaToVerba("", "", "NOPE"));
         }
 
         [Fact]
@@ -645,7 +540,7 @@ namespace AndroidImport.Tests.Jobs
                 "INSERT INTO TabSituacao (Codigo, Movimenta) VALUES ('A', '1'); INSERT INTO TabGrupoCli (Codigo, Descricao) VALUES ('G', 'Grp'); " +
                 "INSERT INTO TabFamCli (Codigo, Descricao) VALUES ('F', 'Fam'); INSERT INTO TabSubFamCli (Codigo, Descricao) VALUES ('S', 'Sub'); " +
                 "INSERT INTO Clientes (Codigo, Descricao, Contribuinte, Situacao, Grupo, Familia, SubFamilia, LimiteCredito) VALUES ('C1', 'Shop', '123', 'A', 'G', 'F', 'S', 0), ('C2', 'Other', '999', 'A', 'G', 'F', 'S', 0)");
-            string r = new Svc().SQLToVerba("", "123", "SUP1");
+            string r = svc.SQLToVerba("", "123", "SUP1");
             Assert.Equal("Supplier One|A1|Seller Seven|Line one", Lite64(r, "select NomeEmpresa || '|' || Armazem || '|' || VendedorNome || '|' || EmpresaCab1 from Config").Rows[0][0]);
             DataTable t = Lite64(r, "select Codigo, Descricao from Clientes");
             Assert.Single(t.Rows);
@@ -660,7 +555,7 @@ namespace AndroidImport.Tests.Jobs
     /// refuses here: their tests are in LicenceGateTests.
     /// </summary>
     [Collection("Settings file")]
-    public class AVVendedorTests : FirstRegionsBase, IClassFixture<SqlServerFixture>
+    public class AVVendedorTests : JobTestBase
     {
         public AVVendedorTests(SqlServerFixture fx) : base(fx, "avvendedor") { }
 
@@ -669,8 +564,8 @@ namespace AndroidImport.Tests.Jobs
         {
             Sql("INSERT INTO TabVendedor (Codigo, Descricao) VALUES ('A1', 'Ana'), ('A2', 'Rui'); " +
                 "INSERT INTO ConfiguraExportVendedores (Vendedor, ChaveEquipamento) VALUES ('A1', 'DEV-1'), ('A2', '')");
-            Assert.Equal("0", new Svc().AVVendedor_PodeImportar(S, db, U, P, "A1", "DEV-1"));
-            Assert.Equal("0", new Svc().AVVendedor_PodeImportar(S, db, U, P, "A2", "DEV-9"));
+            Assert.Equal("0", svc.AVVendedor_PodeImportar(S, db, U, P, "A1", "DEV-1"));
+            Assert.Equal("0", svc.AVVendedor_PodeImportar(S, db, U, P, "A2", "DEV-9"));
         }
 
         [Fact]
@@ -678,9 +573,9 @@ namespace AndroidImport.Tests.Jobs
         {
             Sql("INSERT INTO TabVendedor (Codigo, Descricao) VALUES ('B1', 'Eva'), ('B2', 'Sem config'); " +
                 "INSERT INTO ConfiguraExportVendedores (Vendedor, ChaveEquipamento) VALUES ('B1', 'DEV-1')");
-            Assert.StartsWith("ex1_", new Svc().AVVendedor_PodeImportar(S, db, U, P, "B1", "DEV-2"));
-            Assert.StartsWith("ex0_O vendedor configurado", new Svc().AVVendedor_PodeImportar(S, db, U, P, "ZZ", "DEV-1"));
-            Assert.Equal("ex0_O vendedor (B2) não está configurado na empresa para utilização deste aplicativo ! ", new Svc().AVVendedor_PodeImportar(S, db, U, P, "B2", "DEV-1"));
+            Assert.StartsWith("ex1_", svc.AVVendedor_PodeImportar(S, db, U, P, "B1", "DEV-2"));
+            Assert.StartsWith("ex0_O vendedor configurado", svc.AVVendedor_PodeImportar(S, db, U, P, "ZZ", "DEV-1"));
+            Assert.Equal("ex0_O vendedor (B2) não está configurado na empresa para utilização deste aplicativo ! ", svc.AVVendedor_PodeImportar(S, db, U, P, "B2", "DEV-1"));
         }
     }
 
@@ -693,21 +588,13 @@ namespace AndroidImport.Tests.Jobs
     /// poll hands over) and writes nothing.
     /// </summary>
     [Collection("Settings file")]
-    public class LicenceGateTests : FirstRegionsBase, IClassFixture<SqlServerFixture>
+    public class LicenceGateTests : JobTestBase
     {
-        public LicenceGateTests(SqlServerFixture fx) : base(fx, "gates")
+        public LicenceGateTests(SqlServerFixture fx)
+            : base(fx, "gates", "CREATE TABLE Licenca (Licenca text); INSERT INTO Licenca (Licenca) VALUES ('<Licenca><id>1</id><ver>3</ver><data>AAAA</data></Licenca>')")
         {
-            lock (made)
-                if (made.Add(fx.Server))
-                {
-                    const string lic = "CREATE TABLE Licenca (Licenca text); INSERT INTO Licenca (Licenca) VALUES ('<Licenca><id>1</id><ver>3</ver><data>AAAA</data></Licenca>')";
-                    fx.Execute("master", "CREATE DATABASE EuroUpdates");
-                    fx.Execute("EuroUpdates", lic);
-                    Sql(lic);
-                }
+            LicenceServer();
         }
-
-        static readonly System.Collections.Generic.HashSet<string> made = new System.Collections.Generic.HashSet<string>();
 
         private string Device(string name) => DeviceFile(name, "create table MovLeituras (NumRegisto integer, Identificador text, Cliente text, Data text, Leitura real); " +
             "insert into MovLeituras values (1, 'CNT1', 'C1', '2026-12-01', 10); create table produtosinventario (produto text, quantidade real)");
@@ -715,7 +602,6 @@ namespace AndroidImport.Tests.Jobs
         [Fact]
         public void LicenceRefusedJobsAnswerTheirErrorAndWriteNothing()
         {
-            var svc = new Svc();
             // ALUGUER SERVICOS (ALU123): the export's worker files the error for the device's poll.
             string alu = svc.AluSer_PrepareDB("451263", S, db, U, P, "T1", null, null, null);
             Assert.StartsWith("exp_", WaitExport(alu));
@@ -754,7 +640,6 @@ namespace AndroidImport.Tests.Jobs
         [Fact]
         public void WrongPassPhrasesAndEscapingNamesAreRefusedBeforeAnyWork()
         {
-            var svc = new Svc();
             Assert.Equal("exp_invalid", svc.SQLToSQLite_AVVendedor("451263", S, db, U, P, "A1", "DEV", 0, 0, 0, "", ""));
             Assert.Equal("exp_invalid", svc.SQLToSQLite_AVVendedor_Reforco("1", S, db, U, P, "A1", "DEV", "x.db3"));
             Assert.Equal("exp_Não Autorizado", svc.AVVendedor_DeviceToSQL(0, "", S, db, U, P, "x.db3", "A1", "DEV"));

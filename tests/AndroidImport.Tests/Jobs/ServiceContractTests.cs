@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.ServiceModel;
 using System.ServiceModel.Description;
 using System.Threading;
@@ -33,7 +31,7 @@ namespace AndroidImport.Tests.Jobs
         [Fact]
         public void OperationsAnswerThroughTheContractOnTheHostOf002()
         {
-            int port = FreePort();
+            int port = Support.StandIn.FreePort();
             ServiceHost host = new ServiceHost(typeof(AndroidImportService.AndroidImport), new Uri(string.Format("http://127.0.0.1:{0}/AndroidImportService", port)));
             ServiceMetadataBehavior smb = new ServiceMetadataBehavior();
             smb.HttpGetEnabled = true;
@@ -93,15 +91,6 @@ namespace AndroidImport.Tests.Jobs
             b.TransferMode = TransferMode.Buffered;
             b.CloseTimeout = TimeSpan.FromMinutes(30);
             return b;
-        }
-
-        private static int FreePort()
-        {
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
     }
 }

@@ -3,8 +3,6 @@ using System.Data.SqlClient;
 using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using AndroidImport.Tests.Support;
@@ -280,29 +278,26 @@ namespace AndroidImport.Tests.Jobs
         }
 
         [Fact]
-        public void VendedoresDeviceToSQL_KeepsTheDevicesNewerCommands()
+        public void VendedoresDeviceToSQL_KeepsTheNewerOfTheDevicesAndTheServersCommands()
         {
+            AndroidImportService.AndroidImport svc = new AndroidImportService.AndroidImport();
             m_srv.Sql.Execute(TordaRexServer.Erp, "DELETE FROM PDA_Servico; INSERT INTO PDA_Servico (Comando) VALUES ('20260101;old')");
-            Assert.Equal("0", new AndroidImportService.AndroidImport().VendedoresDeviceToSQL(451263, "V1", Server, TordaRexServer.Erp, "sa", "sa", "dev_v1.db3", DeviceDb("20260301;new;cmd")));
+            Assert.Equal("0", svc.VendedoresDeviceToSQL(451263, "V1", Server, TordaRexServer.Erp, "sa", "sa", "dev_v1.db3", DeviceDb("20260301;new;cmd")));
+            Assert.Equal("20260301;new;cmd", Comando());
+            Assert.False(File.Exists(Path.Combine(m_base, "dev_v1.db3")));
+            // An older device leaves the server's newer commands alone.
+            Assert.Equal("0", svc.VendedoresDeviceToSQL(451263, "V1", Server, TordaRexServer.Erp, "sa", "sa", "dev_v2.db3", DeviceDb("20260201;device")));
+            Assert.Equal("20260301;new;cmd", Comando());
+        }
 
+        /// <summary>The one PDA_Servico row's commands.</summary>
+        private string Comando()
+        {
             using (SqlConnection conn = new SqlConnection(m_srv.Sql.ConnectionString(TordaRexServer.Erp)))
             {
                 conn.Open();
                 Assert.Equal(1, Convert.ToInt32(new SqlCommand("select count(*) from PDA_Servico", conn).ExecuteScalar()));
-                Assert.Equal("20260301;new;cmd", new SqlCommand("select Comando from PDA_Servico", conn).ExecuteScalar());
-            }
-            Assert.False(File.Exists(Path.Combine(m_base, "dev_v1.db3")));
-        }
-
-        [Fact]
-        public void VendedoresDeviceToSQL_LeavesNewerServerCommandsAlone()
-        {
-            m_srv.Sql.Execute(TordaRexServer.Erp, "DELETE FROM PDA_Servico; INSERT INTO PDA_Servico (Comando) VALUES ('20260501;server')");
-            Assert.Equal("0", new AndroidImportService.AndroidImport().VendedoresDeviceToSQL(451263, "V1", Server, TordaRexServer.Erp, "sa", "sa", "dev_v2.db3", DeviceDb("20260301;device")));
-            using (SqlConnection conn = new SqlConnection(m_srv.Sql.ConnectionString(TordaRexServer.Erp)))
-            {
-                conn.Open();
-                Assert.Equal("20260501;server", new SqlCommand("select Comando from PDA_Servico", conn).ExecuteScalar());
+                return (string)new SqlCommand("select Comando from PDA_Servico", conn).ExecuteScalar();
             }
         }
 
@@ -400,20 +395,8 @@ namespace AndroidImport.Tests.Jobs
         /// <summary>Starts the update server stand-in (stubs/UpdateServer) and points the service's JalridorURL at it.</summary>
         private static Process StartUpdateServer(string dataDir)
         {
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            DirectoryInfo root = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(root.FullName, "AndroidImport.slnx"))) root = root.Parent;
-            string exe = Path.Combine(root.FullName, "stubs", "UpdateServer", "bin", "Debug", "net48", "UpdateServer.exe");
-            Process p = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" {1} \"{2}\" pda/Android/", exe, port, dataDir))
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            });
-            Assert.StartsWith("UpdateServer:", p.StandardOutput.ReadLine() ?? "(exited)");
-            MainMod.JalridorURL = string.Format("http://127.0.0.1:{0}/pda/Android/", port);
+            Process p = StandIn.UpdateServer(dataDir, out string url);
+            MainMod.JalridorURL = url;
             return p;
         }
 

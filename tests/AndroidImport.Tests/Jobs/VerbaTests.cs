@@ -1,128 +1,24 @@
 using System;
-using System.Data.SQLite;
 using System.IO;
-using System.Reflection;
 using AndroidImport.Tests.Support;
 using AndroidImportService;
 using Xunit;
-using Service = AndroidImportService.AndroidImport;
 
 namespace AndroidImport.Tests.Jobs
 {
-    /// <summary>Reads the SQLite packages the Verba jobs hand back (base64 or a file).</summary>
-    static class VerbaLite
+    /// <summary>Region "VAUtil Novo": the Verba ERP's online utilities (cVAUtil).</summary>
+    public class VerbaOnlineTests : JobTestBase
     {
-        public static string Save(string base64)
-        {
-            Assert.False(base64.StartsWith("exp_"), base64);
-            string path = Path.Combine(Path.GetTempPath(), "verba_" + Guid.NewGuid().ToString("N") + ".db3");
-            File.WriteAllBytes(path, Convert.FromBase64String(base64));
-            return path;
-        }
-
-        public static object Scalar(string db3, string sql)
-        {
-            using (var c = new SQLiteConnection("Data Source=" + db3))
-            {
-                c.Open();
-                return new SQLiteCommand(sql, c).ExecuteScalar();
-            }
-        }
-
-        /// <summary>A device database: a SQLite file made from the given statements, as bytes.</summary>
-        public static byte[] Device(string sql)
-        {
-            string path = Path.Combine(Path.GetTempPath(), "verbadev_" + Guid.NewGuid().ToString("N") + ".db3");
-            SQLiteConnection.CreateFile(path);
-            using (var c = new SQLiteConnection("Data Source=" + path))
-            {
-                c.Open();
-                new SQLiteCommand(sql, c).ExecuteNonQuery();
-            }
-            SQLiteConnection.ClearAllPools();
-            byte[] b = File.ReadAllBytes(path);
-            File.Delete(path);
-            return b;
-        }
-
-        /// <summary>Waits (up to 60 s) for a background export's own completion signal, CheckFile_New.</summary>
-        public static string Poll(string fullname)
-        {
-            var svc = new Service();
-            DateTime end = DateTime.Now.AddSeconds(60);
-            string r;
-            while ((r = svc.CheckFile_New(0, fullname)) == "0" && DateTime.Now < end) System.Threading.Thread.Sleep(200);
-            Assert.True(r.Contains("|"), r);
-            return r;
-        }
-
-        public static object SqlScalar(SqlServerFixture sql, string db, string text)
-        {
-            using (var c = new System.Data.SqlClient.SqlConnection(sql.ConnectionString(db)))
-            {
-                c.Open();
-                return new System.Data.SqlClient.SqlCommand(text, c).ExecuteScalar();
-            }
-        }
-
-        static readonly System.Collections.Generic.Dictionary<SqlServerFixture, string> dbs = new System.Collections.Generic.Dictionary<SqlServerFixture, string>();
-
-        /// <summary>The class's database (the stand-in attaches few databases: one per test class).</summary>
-        public static string Db(SqlServerFixture sql, string prefix, string rows = null)
-        {
-            lock (dbs)
-            {
-                if (!dbs.TryGetValue(sql, out string db))
-                {
-                    db = prefix + "_" + Guid.NewGuid().ToString("N").Substring(0, 8);
-                    sql.CreateDatabase(db);
-                    if (rows != null) sql.Execute(db, rows);
-                    dbs[sql] = db;
-                }
-                return db;
-            }
-        }
-
-        static readonly System.Collections.Generic.HashSet<SqlServerFixture> licenceDbs = new System.Collections.Generic.HashSet<SqlServerFixture>();
-
-        /// <summary>An empty licence database (EuroUpdates) on the fixture's server: it holds no licence, so every
-        /// licence check refuses at once (without it the connection to the missing database takes seconds to fail).</summary>
-        public static void NoLicence(SqlServerFixture sql)
-        {
-            lock (licenceDbs)
-            {
-                if (licenceDbs.Add(sql)) sql.Execute("master", "CREATE DATABASE EuroUpdates");
-            }
-        }
+        public VerbaOnlineTests(SqlServerFixture sql) : base(sql, "VerbaOL", "INSERT INTO ParamGeral (NomeEmpresa, CasaDec, CasaDecPreco, CasaDecQuant) VALUES ('Empresa X', 2, 2, 2)") { }
 
         /// <summary>Runs a cVAUtil method that stands behind the Verba licence check (that check always refuses here).</summary>
-        public static string Behind(string method, params object[] args)
-        {
-            MethodInfo m = typeof(cVAUtil).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance);
-            try { return (string)m.Invoke(new cVAUtil(), args); }
-            catch (TargetInvocationException e) { throw e.InnerException; }
-        }
-    }
-
-    /// <summary>Region "VAUtil Novo": the Verba ERP's online utilities (cVAUtil).</summary>
-    public class VerbaOnlineTests : IClassFixture<SqlServerFixture>
-    {
-        readonly SqlServerFixture sql;
-        readonly string db;
-        readonly Service svc = new Service();
-        string S => sql.Server;
-
-        public VerbaOnlineTests(SqlServerFixture sql)
-        {
-            this.sql = sql;
-            db = VerbaLite.Db(sql, "VerbaOL", "INSERT INTO ParamGeral (NomeEmpresa, CasaDec, CasaDecPreco, CasaDecQuant) VALUES ('Empresa X', 2, 2, 2)");
-        }
+        static string Behind(string method, params object[] args) => (string)Invoke(new cVAUtil(), method, args);
 
         [Fact]
         public void CheckClienteGivesTheSituationMovimentaFlag()
         {
-            sql.Execute(db, "INSERT INTO TabSituacao (Codigo, Movimenta) VALUES ('B', 'N');" +
-                            "INSERT INTO Clientes (Codigo, Situacao) VALUES ('CK1', 'B')");
+            Sql("INSERT INTO TabSituacao (Codigo, Movimenta) VALUES ('B', 'N');" +
+                "INSERT INTO Clientes (Codigo, Situacao) VALUES ('CK1', 'B')");
             Assert.Equal("N", svc.VAUTIL_CheckCliente(S, db, "sa", "sa", null, null, null, "CK1"));
             Assert.Equal("0", svc.VAUTIL_CheckCliente(S, db, "sa", "sa", null, null, null, "NOPE"));
         }
@@ -132,7 +28,10 @@ namespace AndroidImport.Tests.Jobs
         {
             Assert.Equal("", svc.VAUtil_OL_LockUser(S, db, "sa", "sa", "U1"));
             Assert.Equal("exp_Utilizador em Uso", svc.VAUtil_OL_LockUser(S, db, "sa", "sa", "U1"));
+            MainMod.VAUtil_UserLocks held = MainMod.m_lista_VAUtil_UserLocks.Find(x => x.utiliz == "U1");
+            held.lastCheckin = DateTime.Now.AddHours(-1);
             Assert.Equal("", svc.VAUtil_OL_UserCheckIn(S, db, "sa", "sa", "U1"));
+            Assert.True((DateTime.Now - held.lastCheckin).TotalMinutes < 1);
             Assert.Equal("", svc.VAUtil_OL_UnlockUser(S, db, "sa", "sa", "U1"));
             Assert.Equal("", svc.VAUtil_OL_LockUser(S, db, "sa", "sa", "U1"));
             Assert.Equal("", svc.VAUtil_OL_UnlockUser(S, db, "sa", "sa", "U1"));
@@ -141,100 +40,100 @@ namespace AndroidImport.Tests.Jobs
         [Fact]
         public void PesquisaInitListsTheFirstLettersOfTheMatchingDescriptions()
         {
-            sql.Execute(db, "INSERT INTO Fornece (Codigo, Descricao) VALUES ('F1', 'alfa'), ('F2', 'beta'), ('F3', 'gama')");
-            string f = VerbaLite.Save(svc.VAUtil_OL_PesquisaInit(S, db, "sa", "sa", "Fornece", "", "a", "", "", "", "", "U1"));
-            Assert.Equal(3L, VerbaLite.Scalar(f, "select count(*) from AZ"));
-            Assert.Equal("BE", VerbaLite.Scalar(f, "select Letra from AAZZ where Letra like 'B%'"));
-            Assert.Equal(3L, VerbaLite.Scalar(f, "select count(*) from AAAZZZ"));
+            Sql("INSERT INTO Fornece (Codigo, Descricao) VALUES ('F1', 'alfa'), ('F2', 'beta'), ('F3', 'gama')");
+            string f = Db3(svc.VAUtil_OL_PesquisaInit(S, db, "sa", "sa", "Fornece", "", "a", "", "", "", "", "U1"));
+            Assert.Equal(3L, One(f, "select count(*) from AZ"));
+            Assert.Equal("BE", One(f, "select Letra from AAZZ where Letra like 'B%'"));
+            Assert.Equal(3L, One(f, "select count(*) from AAAZZZ"));
         }
 
         [Fact]
         public void PesquisaFiltrosListsGroupsFamiliesAndLocations()
         {
-            sql.Execute(db, "INSERT INTO TabGrupoPro (Codigo, Descricao) VALUES ('G1', 'Grupo um');" +
-                            "INSERT INTO TabFamPro (Codigo, Descricao) VALUES ('F1', 'Familia um');" +
-                            "INSERT INTO Produtos (Codigo, Descricao, Grupo, Familia) VALUES ('PF1', 'Prod', 'G1', 'F1');" +
-                            "INSERT INTO Localizacao (Codigo, Descricao) VALUES ('LF', 'Loja F')");
-            string f = VerbaLite.Save(svc.VAUtil_OL_PesquisaFiltros(S, db, "sa", "sa", "Produtos"));
-            Assert.Equal("Grupo um", VerbaLite.Scalar(f, "select Descricao from Grupos where Codigo='G1'"));
-            Assert.Equal("Familia um", VerbaLite.Scalar(f, "select Descricao from Familias where Codigo='F1'"));
-            Assert.Equal("Loja F", VerbaLite.Scalar(f, "select Descricao from Localizacao where Codigo='LF'"));
+            Sql("INSERT INTO TabGrupoPro (Codigo, Descricao) VALUES ('G1', 'Grupo um');" +
+                "INSERT INTO TabFamPro (Codigo, Descricao) VALUES ('F1', 'Familia um');" +
+                "INSERT INTO Produtos (Codigo, Descricao, Grupo, Familia) VALUES ('PF1', 'Prod', 'G1', 'F1');" +
+                "INSERT INTO Localizacao (Codigo, Descricao) VALUES ('LF', 'Loja F')");
+            string f = Db3(svc.VAUtil_OL_PesquisaFiltros(S, db, "sa", "sa", "Produtos"));
+            Assert.Equal("Grupo um", One(f, "select Descricao from Grupos where Codigo='G1'"));
+            Assert.Equal("Familia um", One(f, "select Descricao from Familias where Codigo='F1'"));
+            Assert.Equal("Loja F", One(f, "select Descricao from Localizacao where Codigo='LF'"));
         }
 
         [Fact]
         public void PesquisaResultListsTheCustomersOfALetterWithTheirSituation()
         {
-            sql.Execute(db, "INSERT INTO TabSituacao (Codigo, Movimenta) VALUES ('A', '1');" +
-                            "INSERT INTO Clientes (Codigo, Descricao, Situacao, Contribuinte) VALUES ('PR1', 'Xavier', 'A', '500'), ('PR2', 'Xana', 'A', '501'), ('PR3', 'Rui', 'A', '502')");
-            string f = VerbaLite.Save(svc.VAUtil_OL_PesquisaResult(S, db, "sa", "sa", "Clientes", "X", "", "", "", "", "", "", "U1"));
-            Assert.Equal(2L, VerbaLite.Scalar(f, "select count(*) from TabelaResult"));
-            Assert.Equal("501", VerbaLite.Scalar(f, "select Contribuinte from TabelaResult where Codigo='PR2'"));
+            Sql("INSERT INTO TabSituacao (Codigo, Movimenta) VALUES ('A', '1');" +
+                "INSERT INTO Clientes (Codigo, Descricao, Situacao, Contribuinte) VALUES ('PR1', 'Xavier', 'A', '500'), ('PR2', 'Xana', 'A', '501'), ('PR3', 'Rui', 'A', '502')");
+            string f = Db3(svc.VAUtil_OL_PesquisaResult(S, db, "sa", "sa", "Clientes", "X", "", "", "", "", "", "", "U1"));
+            Assert.Equal(2L, One(f, "select count(*) from TabelaResult"));
+            Assert.Equal("501", One(f, "select Contribuinte from TabelaResult where Codigo='PR2'"));
         }
 
         [Fact]
         public void LocalizacoesCopiesTheLocations()
         {
-            sql.Execute(db, "INSERT INTO Localizacao (Codigo, Descricao) VALUES ('LL1', 'Loja'), ('LL2', 'Armazem L')");
-            string f = VerbaLite.Save(svc.VAUtil_OL_Localizacoes(S, db, "sa", "sa"));
-            Assert.Equal("Armazem L", VerbaLite.Scalar(f, "select Descricao from Localizacoes where Codigo='LL2'"));
+            Sql("INSERT INTO Localizacao (Codigo, Descricao) VALUES ('LL1', 'Loja'), ('LL2', 'Armazem L')");
+            string f = Db3(svc.VAUtil_OL_Localizacoes(S, db, "sa", "sa"));
+            Assert.Equal("Armazem L", One(f, "select Descricao from Localizacoes where Codigo='LL2'"));
         }
 
         [Fact]
         public void RecolhaDocCliListsSaleTypesAndTheUsersOpenDocuments()
         {
-            sql.Execute(db, "INSERT INTO TabSituacao (Codigo, Movimenta) VALUES ('A', '1');" +
-                            "INSERT INTO TabTipoMov (Codigo, Descricao, Modulo, CopiaDocumentoOriginal, Situacao) VALUES ('FAC', 'Factura', 'FC', '0', 'A');" +
-                            "INSERT INTO Clientes (Codigo, Descricao) VALUES ('CR1', 'Rita');" +
-                            "INSERT INTO MovProduto (Tipo, Terceiro, CliFor, Fechado, Numero, Utilizador, Codigo, QuantNormal, Preco) VALUES ('FAC', 'CR1', 'C', 'N', '', 'R1', 'PR', 2, 5)");
-            string f = VerbaLite.Save(svc.VAUtil_OL_RecolhaDocCli(S, db, "sa", "sa", "R1"));
-            Assert.Equal("Factura", VerbaLite.Scalar(f, "select Descricao from TabTipoMov where Codigo='FAC'"));
-            Assert.Equal("Rita", VerbaLite.Scalar(f, "select Descricao from DocAbertos where Cliente='CR1' and Tipo='FAC'"));
+            Sql("INSERT INTO TabSituacao (Codigo, Movimenta) VALUES ('A', '1');" +
+                "INSERT INTO TabTipoMov (Codigo, Descricao, Modulo, CopiaDocumentoOriginal, Situacao) VALUES ('FAC', 'Factura', 'FC', '0', 'A');" +
+                "INSERT INTO Clientes (Codigo, Descricao) VALUES ('CR1', 'Rita');" +
+                "INSERT INTO MovProduto (Tipo, Terceiro, CliFor, Fechado, Numero, Utilizador, Codigo, QuantNormal, Preco) VALUES ('FAC', 'CR1', 'C', 'N', '', 'R1', 'PR', 2, 5)");
+            string f = Db3(svc.VAUtil_OL_RecolhaDocCli(S, db, "sa", "sa", "R1"));
+            Assert.Equal("Factura", One(f, "select Descricao from TabTipoMov where Codigo='FAC'"));
+            Assert.Equal("Rita", One(f, "select Descricao from DocAbertos where Cliente='CR1' and Tipo='FAC'"));
         }
 
         [Fact]
         public void RecolhaDocCliIns0GivesTheSettingsForANewSale()
         {
-            sql.Execute(db, "INSERT INTO UtilConfGeral (Utilizador, QuantDef) VALUES ('I0', 1);" +
-                            "INSERT INTO Localizacao (Codigo, Descricao) VALUES ('LI0', 'Loja I')");
-            string f = VerbaLite.Save(svc.VAUtil_OL_RecolhaDocCli_Ins_0(S, db, "sa", "sa", "I0"));
-            Assert.Equal("Empresa X", VerbaLite.Scalar(f, "select NomeEmpresa from ParamGeral"));
-            Assert.Equal("Loja I", VerbaLite.Scalar(f, "select Descricao from Localizacoes where Codigo='LI0'"));
+            Sql("INSERT INTO UtilConfGeral (Utilizador, QuantDef) VALUES ('I0', 1);" +
+                "INSERT INTO Localizacao (Codigo, Descricao) VALUES ('LI0', 'Loja I')");
+            string f = Db3(svc.VAUtil_OL_RecolhaDocCli_Ins_0(S, db, "sa", "sa", "I0"));
+            Assert.Equal("Empresa X", One(f, "select NomeEmpresa from ParamGeral"));
+            Assert.Equal("Loja I", One(f, "select Descricao from Localizacoes where Codigo='LI0'"));
         }
 
         [Fact]
         public void RecolhaDocCliEditarGivesTheOpenLinesOfTheDocument()
         {
-            sql.Execute(db, "INSERT INTO Produtos (Codigo, Descricao, ControloRef) VALUES ('PE1', 'Prod um', '0');" +
-                            "INSERT INTO MovProduto (Tipo, Terceiro, CliFor, Fechado, Numero, Utilizador, Codigo, Descricao, Identifica, QuantNormal, Preco) " +
-                            "VALUES ('FAC', 'CE1', 'C', 'N', '', 'E1', 'PE1', 'Prod um', 'ID1', 2, 5), ('FAC', 'CE1', 'C', 'S', '', 'E1', 'PE1', 'Prod um', 'ID2', 1, 5)");
-            string f = VerbaLite.Save(svc.VAUtil_OL_RecolhaDocCli_Editar(S, db, "sa", "sa", "FAC", "CE1", "E1"));
-            Assert.Equal(1L, VerbaLite.Scalar(f, "select count(*) from Linhas"));
-            Assert.Equal(2.0, Convert.ToDouble(VerbaLite.Scalar(f, "select Quantidade from Linhas where Identifica='ID1'")));
+            Sql("INSERT INTO Produtos (Codigo, Descricao, ControloRef) VALUES ('PE1', 'Prod um', '0');" +
+                "INSERT INTO MovProduto (Tipo, Terceiro, CliFor, Fechado, Numero, Utilizador, Codigo, Descricao, Identifica, QuantNormal, Preco) " +
+                "VALUES ('FAC', 'CE1', 'C', 'N', '', 'E1', 'PE1', 'Prod um', 'ID1', 2, 5), ('FAC', 'CE1', 'C', 'S', '', 'E1', 'PE1', 'Prod um', 'ID2', 1, 5)");
+            string f = Db3(svc.VAUtil_OL_RecolhaDocCli_Editar(S, db, "sa", "sa", "FAC", "CE1", "E1"));
+            Assert.Equal(1L, One(f, "select count(*) from Linhas"));
+            Assert.Equal(2.0, Convert.ToDouble(One(f, "select Quantidade from Linhas where Identifica='ID1'")));
         }
 
         [Fact]
         public void RecolhaDocCliIns1GivesTheProductAsPricedForTheCustomer()
         {
-            sql.Execute(db, "INSERT INTO TabSituacao (Codigo, Movimenta) VALUES ('A', '1');" +
-                            "INSERT INTO TabIva (Codigo, Taxa, Incluido) VALUES ('N', 23, '0');" +
-                            "INSERT INTO TabTipoMov (Codigo, AfectaStk) VALUES ('FAC', 'S');" +
-                            "INSERT INTO Clientes (Codigo, Descricao) VALUES ('CI1', 'Maria');" +
-                            "INSERT INTO UtilConfGeral (Utilizador, Precario) VALUES ('I1', 1);" +
-                            "INSERT INTO Produtos (Codigo, Descricao, Situacao, IvaTabVenda, PrecoVenda1, UnidadeVenda, ControloRef) VALUES ('PI1', 'Prod I', 'A', 'N', 9.5, 'UN', '0')");
-            string f = VerbaLite.Save(svc.VAUtil_OL_RecolhaDocCli_Ins_1(S, db, "sa", "sa", "FAC", "CI1", "PI1", "L1", "I1", "V1", ""));
-            Assert.Equal("Prod I", VerbaLite.Scalar(f, "select Descricao from Produto where Codigo='PI1'"));
-            Assert.Equal(9.5, Convert.ToDouble(VerbaLite.Scalar(f, "select PrecoVenda1 from Produto where Codigo='PI1'")));
+            Sql("INSERT INTO TabSituacao (Codigo, Movimenta) VALUES ('A', '1');" +
+                "INSERT INTO TabIva (Codigo, Taxa, Incluido) VALUES ('N', 23, '0');" +
+                "INSERT INTO TabTipoMov (Codigo, AfectaStk) VALUES ('FAC', 'S');" +
+                "INSERT INTO Clientes (Codigo, Descricao) VALUES ('CI1', 'Maria');" +
+                "INSERT INTO UtilConfGeral (Utilizador, Precario) VALUES ('I1', 1);" +
+                "INSERT INTO Produtos (Codigo, Descricao, Situacao, IvaTabVenda, PrecoVenda1, UnidadeVenda, ControloRef) VALUES ('PI1', 'Prod I', 'A', 'N', 9.5, 'UN', '0')");
+            string f = Db3(svc.VAUtil_OL_RecolhaDocCli_Ins_1(S, db, "sa", "sa", "FAC", "CI1", "PI1", "L1", "I1", "V1", ""));
+            Assert.Equal("Prod I", One(f, "select Descricao from Produto where Codigo='PI1'"));
+            Assert.Equal(9.5, Convert.ToDouble(One(f, "select PrecoVenda1 from Produto where Codigo='PI1'")));
         }
 
         [Fact]
         public void RecolhaDocCliIns1ComposicaoGivesTheKitComponents()
         {
-            sql.Execute(db, "INSERT INTO Armazens (Codigo, Descricao) VALUES ('A1', 'Central');" +
-                            "INSERT INTO Produtos (Codigo, Descricao) VALUES ('K1', 'Kit'), ('KP2', 'Parte');" +
-                            "INSERT INTO Composicao (Produto, ProdutoComp, Quantidade, PrecoVigora_Comp, PrecoValor, DataInicial, DataFinal) VALUES ('K1', 'KP2', 2, 0, 3.5, '', '')");
-            string f = VerbaLite.Save(svc.VAUtil_OL_RecolhaDocCli_Ins_1_Composicao(S, db, "sa", "sa", "U1", "K1", 2, "A1", "C1", "FAC"));
-            Assert.Equal(4.0, Convert.ToDouble(VerbaLite.Scalar(f, "select Quantidade from Composicao where Codigo='KP2'")));
-            Assert.Equal(3.5, Convert.ToDouble(VerbaLite.Scalar(f, "select Preco from Composicao where Codigo='KP2'")));
+            Sql("INSERT INTO Armazens (Codigo, Descricao) VALUES ('A1', 'Central');" +
+                "INSERT INTO Produtos (Codigo, Descricao) VALUES ('K1', 'Kit'), ('KP2', 'Parte');" +
+                "INSERT INTO Composicao (Produto, ProdutoComp, Quantidade, PrecoVigora_Comp, PrecoValor, DataInicial, DataFinal) VALUES ('K1', 'KP2', 2, 0, 3.5, '', '')");
+            string f = Db3(svc.VAUtil_OL_RecolhaDocCli_Ins_1_Composicao(S, db, "sa", "sa", "U1", "K1", 2, "A1", "C1", "FAC"));
+            Assert.Equal(4.0, Convert.ToDouble(One(f, "select Quantidade from Composicao where Codigo='KP2'")));
+            Assert.Equal(3.5, Convert.ToDouble(One(f, "select Preco from Composicao where Codigo='KP2'")));
         }
 
         // No licence check here. The device's kit lines go in through FenraTroGest.GravaComposicaoProdutos, which posts
@@ -245,21 +144,21 @@ namespace AndroidImport.Tests.Jobs
         {
             Assert.Equal("", svc.VAUtil_OL_Composicao2Srv(1, S, db, "sa", "sa", "k.db3", new byte[0], "KC", "V1", "FAC", "CKC", 1, "A1", 0));
             Assert.Equal("exp_Nome de ficheiro inválido!", svc.VAUtil_OL_Composicao2Srv(451263, S, db, "sa", "sa", "../k.db3", new byte[0], "KC", "V1", "FAC", "CKC", 1, "A1", 0));
-            sql.Execute(db, "INSERT INTO Produtos (Codigo, Descricao, IvaTabVenda, UnidadeVenda) VALUES ('KCP', 'Componente', 'N', 'UN');" +
-                            "INSERT INTO TabTipoMov (Codigo, Descricao, AfectaStk, AfectaCli, Modulo) VALUES ('FKC', 'Factura kit', 'S-', 'D', 'FC')");
-            byte[] dev = VerbaLite.Device("Create Table Composicao (NumRegisto integer primary key autoincrement, NumRegistoMP integer, Codigo text, Descricao text, Quantidade real, Preco real, Localizacao text, Existencia real);" +
+            Sql("INSERT INTO Produtos (Codigo, Descricao, IvaTabVenda, UnidadeVenda) VALUES ('KCP', 'Componente', 'N', 'UN');" +
+                "INSERT INTO TabTipoMov (Codigo, Descricao, AfectaStk, AfectaCli, Modulo) VALUES ('FKC', 'Factura kit', 'S-', 'D', 'FC')");
+            byte[] dev = Device("Create Table Composicao (NumRegisto integer primary key autoincrement, NumRegistoMP integer, Codigo text, Descricao text, Quantidade real, Preco real, Localizacao text, Existencia real);" +
                 "Insert into Composicao (NumRegistoMP, Codigo, Descricao, Quantidade, Preco, Localizacao, Existencia) Values (1, 'KCP', 'Componente', 6, 1.5, 'L1', 0)");
             string name = "verba_" + Guid.NewGuid().ToString("N").Substring(0, 10) + ".db3";
             string r = svc.VAUtil_OL_Composicao2Srv(451263, S, db, "sa", "sa", name, dev, "KC", "V1", "FKC", "CKC", 3, "A01", 0);
             Assert.StartsWith("exp_Could not find stored procedure 'MeteNoMovPro'.", r);
-            Assert.True(File.Exists(Path.Combine(MainMod.GetServerBasePath(), name)));
-            Assert.Equal(0L, Convert.ToInt64(VerbaLite.SqlScalar(sql, db, "select count(*) from MovProduto where Terceiro='CKC'")));
+            Assert.True(File.Exists(Path.Combine(basePath, name)));
+            Assert.Equal(0L, Convert.ToInt64(Scalar("select count(*) from MovProduto where Terceiro='CKC'")));
         }
 
         [Fact]
         public void VerbaLicenceRefusesTheGatedOperationsBeforeTheyTouchAnything()
         {
-            sql.Execute(db, "INSERT INTO MovProduto (Tipo, Terceiro, CliFor, Fechado, Numero, Utilizador, Codigo, Identifica, QuantNormal) VALUES ('FAC', 'CG1', 'C', 'N', '', 'G1', 'PG1', 'IDG1', 1)");
+            Sql("INSERT INTO MovProduto (Tipo, Terceiro, CliFor, Fechado, Numero, Utilizador, Codigo, Identifica, QuantNormal) VALUES ('FAC', 'CG1', 'C', 'N', '', 'G1', 'PG1', 'IDG1', 1)");
             string[] answers =
             {
                 svc.VAUtil_OL_RecolhaDocCli_DelLin(451263, S, db, "sa", "sa", null, null, null, "G1", "IDG1"),
@@ -271,7 +170,7 @@ namespace AndroidImport.Tests.Jobs
                 svc.VAUtil_RecolhasInventario(451263, "G1", "V1", "", S, db, "sa", "sa", "gate.db3", new byte[0], null, null, null),
             };
             foreach (string a in answers) Assert.StartsWith("exp_", a);
-            Assert.Equal(1L, Convert.ToInt64(VerbaLite.SqlScalar(sql, db, "select count(*) from MovProduto where Identifica='IDG1'")));
+            Assert.Equal(1L, Convert.ToInt64(Scalar("select count(*) from MovProduto where Identifica='IDG1'")));
             Assert.Equal("", svc.VAUtil_OL_RecolhaDocCli_DelLin(1, S, db, "sa", "sa", null, null, null, "G1", "IDG1"));
         }
 
@@ -281,14 +180,14 @@ namespace AndroidImport.Tests.Jobs
         // comes back as exx_ and no line is left.
         public void GravaLinhaWritesAnOpenSaleLine()
         {
-            sql.Execute(db, "INSERT INTO TabTipoMov (Codigo, Descricao, AfectaStk, AfectaCli, Modulo) VALUES ('FGL', 'Factura', 'S', 'D', 'FC');" +
-                            "INSERT INTO Clientes (Codigo, Descricao) VALUES ('CGL', 'Ana');" +
-                            "INSERT INTO Produtos (Codigo, Descricao, IvaTabVenda, UnidadeVenda, ControloRef) VALUES ('PGL', 'Prod GL', 'N', 'UN', '0')");
-            string r = VerbaLite.Behind("VAUtil_OL_RecolhaDocCli_Ins_GravaLinha0", S, db, "sa", "sa", "", "FGL", "CGL", "PGL", 2m, 5m, 0m, 0m, 0m, "", "L1", "", "", "", "GL", "V1", "N", 23m, 0, "UN", 0, 0, 0, 0m, "", 0m, "", "", 0m, 0m, 0, 0m, "", false, false);
+            Sql("INSERT INTO TabTipoMov (Codigo, Descricao, AfectaStk, AfectaCli, Modulo) VALUES ('FGL', 'Factura', 'S', 'D', 'FC');" +
+                "INSERT INTO Clientes (Codigo, Descricao) VALUES ('CGL', 'Ana');" +
+                "INSERT INTO Produtos (Codigo, Descricao, IvaTabVenda, UnidadeVenda, ControloRef) VALUES ('PGL', 'Prod GL', 'N', 'UN', '0')");
+            string r = Behind("VAUtil_OL_RecolhaDocCli_Ins_GravaLinha0", S, db, "sa", "sa", "", "FGL", "CGL", "PGL", 2m, 5m, 0m, 0m, 0m, "", "L1", "", "", "", "GL", "V1", "N", 23m, 0, "UN", 0, 0, 0, 0m, "", 0m, "", "", 0m, 0m, 0, 0m, "", false, false);
             Assert.StartsWith("exx_Could not find stored procedure 'MeteNoMovPro'.", r);
-            Assert.Equal(0L, Convert.ToInt64(VerbaLite.SqlScalar(sql, db, "select count(*) from MovProduto where Tipo='FGL'")));
-            Assert.Equal("exp_A Quantidade nao pode ser igual ou inferior a zero!", VerbaLite.Behind("VAUtil_OL_RecolhaDocCli_Ins_GravaLinha0", S, db, "sa", "sa", "", "FGL", "CGL", "PGL", 0m, 5m, 0m, 0m, 0m, "", "L1", "", "", "", "GL", "V1", "N", 23m, 0, "UN", 0, 0, 0, 0m, "", 0m, "", "", 0m, 0m, 0, 0m, "", false, false));
-            Assert.Equal("exp_Não selecionou a localização!", VerbaLite.Behind("VAUtil_OL_RecolhaDocCli_Ins_GravaLinha0", S, db, "sa", "sa", "", "FGL", "CGL", "PGL", 1m, 5m, 0m, 0m, 0m, "", " ", "", "", "", "GL", "V1", "N", 23m, 0, "UN", 0, 0, 0, 0m, "", 0m, "", "", 0m, 0m, 0, 0m, "", false, false));
+            Assert.Equal(0L, Convert.ToInt64(Scalar("select count(*) from MovProduto where Tipo='FGL'")));
+            Assert.Equal("exp_A Quantidade nao pode ser igual ou inferior a zero!", Behind("VAUtil_OL_RecolhaDocCli_Ins_GravaLinha0", S, db, "sa", "sa", "", "FGL", "CGL", "PGL", 0m, 5m, 0m, 0m, 0m, "", "L1", "", "", "", "GL", "V1", "N", 23m, 0, "UN", 0, 0, 0, 0m, "", 0m, "", "", 0m, 0m, 0, 0m, "", false, false));
+            Assert.Equal("exp_Não selecionou a localização!", Behind("VAUtil_OL_RecolhaDocCli_Ins_GravaLinha0", S, db, "sa", "sa", "", "FGL", "CGL", "PGL", 1m, 5m, 0m, 0m, 0m, "", " ", "", "", "", "GL", "V1", "N", 23m, 0, "UN", 0, 0, 0, 0m, "", 0m, "", "", 0m, 0m, 0, 0m, "", false, false));
         }
 
         [Fact]
@@ -298,92 +197,85 @@ namespace AndroidImport.Tests.Jobs
         // back as exp_ and the line stays (its transaction never commits).
         public void DelLinDeletesTheUsersOpenLine()
         {
-            sql.Execute(db, "INSERT INTO MovProduto (Tipo, Terceiro, CliFor, Fechado, Numero, Utilizador, Codigo, Identifica, QuantNormal) VALUES ('FAC', 'CDL', 'C', 'N', '', 'DL', 'PDL', 'IDDL', 1)");
-            Assert.Contains("pertence a outro utilizador", VerbaLite.Behind("VAUtil_OL_RecolhaDocCli_DelLin0", S, db, "sa", "sa", "XX", "IDDL"));
-            Assert.StartsWith("exp_Could not find stored procedure 'MeteNoLogGeral'.", VerbaLite.Behind("VAUtil_OL_RecolhaDocCli_DelLin0", S, db, "sa", "sa", "DL", "IDDL"));
-            Assert.Equal(1L, Convert.ToInt64(VerbaLite.SqlScalar(sql, db, "select count(*) from MovProduto where Identifica='IDDL'")));
+            Sql("INSERT INTO MovProduto (Tipo, Terceiro, CliFor, Fechado, Numero, Utilizador, Codigo, Identifica, QuantNormal) VALUES ('FAC', 'CDL', 'C', 'N', '', 'DL', 'PDL', 'IDDL', 1)");
+            Assert.Contains("pertence a outro utilizador", Behind("VAUtil_OL_RecolhaDocCli_DelLin0", S, db, "sa", "sa", "XX", "IDDL"));
+            Assert.StartsWith("exp_Could not find stored procedure 'MeteNoLogGeral'.", Behind("VAUtil_OL_RecolhaDocCli_DelLin0", S, db, "sa", "sa", "DL", "IDDL"));
+            Assert.Equal(1L, Convert.ToInt64(Scalar("select count(*) from MovProduto where Identifica='IDDL'")));
         }
 
         [Fact]
         // As DelLin: each line goes through EliminaLinhaProdutoFactura and the ERP procedure MeteNoLogGeral (2812 here).
         public void DelDocDeletesEveryOpenLineOfTheDocument()
         {
-            sql.Execute(db, "INSERT INTO MovProduto (Tipo, Terceiro, CliFor, Fechado, Numero, Utilizador, Codigo, Identifica, QuantNormal) VALUES " +
-                            "('FAC', 'CDD', 'C', 'N', '', 'DD', 'P1', 'IDD1', 1), ('FAC', 'CDD', 'C', 'N', '', 'DD', 'P2', 'IDD2', 1), ('FAC', 'CDD', 'C', 'S', '1', 'DD', 'P2', 'IDD3', 1)");
-            Assert.Contains("pertence a outro utilizador", VerbaLite.Behind("VAUtil_OL_RecolhaDocCli_DelDoc0", S, db, "sa", "sa", "DD", "CDD", "FAT"));
-            Assert.StartsWith("exp_Could not find stored procedure 'MeteNoLogGeral'.", VerbaLite.Behind("VAUtil_OL_RecolhaDocCli_DelDoc0", S, db, "sa", "sa", "DD", "CDD", "FAC"));
-            Assert.Equal(3L, Convert.ToInt64(VerbaLite.SqlScalar(sql, db, "select count(*) from MovProduto where Terceiro='CDD'")));
+            Sql("INSERT INTO MovProduto (Tipo, Terceiro, CliFor, Fechado, Numero, Utilizador, Codigo, Identifica, QuantNormal) VALUES " +
+                "('FAC', 'CDD', 'C', 'N', '', 'DD', 'P1', 'IDD1', 1), ('FAC', 'CDD', 'C', 'N', '', 'DD', 'P2', 'IDD2', 1), ('FAC', 'CDD', 'C', 'S', '1', 'DD', 'P2', 'IDD3', 1)");
+            Assert.Contains("pertence a outro utilizador", Behind("VAUtil_OL_RecolhaDocCli_DelDoc0", S, db, "sa", "sa", "DD", "CDD", "FAT"));
+            Assert.StartsWith("exp_Could not find stored procedure 'MeteNoLogGeral'.", Behind("VAUtil_OL_RecolhaDocCli_DelDoc0", S, db, "sa", "sa", "DD", "CDD", "FAC"));
+            Assert.Equal(3L, Convert.ToInt64(Scalar("select count(*) from MovProduto where Terceiro='CDD'")));
         }
 
         [Fact]
         public void ListaProdutosGivesTheMatchingProductsWithTheirPrices()
         {
-            sql.Execute(db, "INSERT INTO Produtos (Codigo, Descricao, PrecoVenda1) VALUES ('LPA1', 'Lista A', 4.25), ('LPB1', 'Lista B', 1)");
-            string f = VerbaLite.Save(VerbaLite.Behind("GetVAUtilListaProdutos0", S, db, "sa", "sa", "LPA", "", "LU"));
-            Assert.Equal(1L, VerbaLite.Scalar(f, "select count(*) from Produtos"));
-            Assert.Equal(4.25, Convert.ToDouble(VerbaLite.Scalar(f, "select PrecoVenda1 from Produtos where Codigo='LPA1'")));
+            Sql("INSERT INTO Produtos (Codigo, Descricao, PrecoVenda1) VALUES ('LPA1', 'Lista A', 4.25), ('LPB1', 'Lista B', 1)");
+            string f = Db3(Behind("GetVAUtilListaProdutos0", S, db, "sa", "sa", "LPA", "", "LU"));
+            Assert.Equal(1L, One(f, "select count(*) from Produtos"));
+            Assert.Equal(4.25, Convert.ToDouble(One(f, "select PrecoVenda1 from Produtos where Codigo='LPA1'")));
         }
 
         [Fact]
         public void DadosProdutoGivesTheProductAndItsLocations()
         {
-            sql.Execute(db, "INSERT INTO Produtos (Codigo, Descricao, PrecoVenda1, ControloRef) VALUES ('DP1', 'Dados', 7, '0');" +
-                            "INSERT INTO Localizacao (Codigo, Descricao) VALUES ('LDP', 'Loja DP');" +
-                            "INSERT INTO MovProduto (Codigo, Localizacao, AfectaStk, QuantNormal, Sinal, Tipo) VALUES ('DP1', 'LDP', 'E', 3, 1, 'ENT')");
-            string f = VerbaLite.Save(VerbaLite.Behind("GetVAUtilDadosProduto0", S, db, "sa", "sa", "DP1"));
-            Assert.Equal("Dados", VerbaLite.Scalar(f, "select Descricao from Produto where Codigo='DP1'"));
-            Assert.Equal("LDP", VerbaLite.Scalar(f, "select Codigo from Localizacoes"));
+            Sql("INSERT INTO Produtos (Codigo, Descricao, PrecoVenda1, ControloRef) VALUES ('DP1', 'Dados', 7, '0');" +
+                "INSERT INTO Localizacao (Codigo, Descricao) VALUES ('LDP', 'Loja DP');" +
+                "INSERT INTO MovProduto (Codigo, Localizacao, AfectaStk, QuantNormal, Sinal, Tipo) VALUES ('DP1', 'LDP', 'E', 3, 1, 'ENT')");
+            string f = Db3(Behind("GetVAUtilDadosProduto0", S, db, "sa", "sa", "DP1"));
+            Assert.Equal("Dados", One(f, "select Descricao from Produto where Codigo='DP1'"));
+            Assert.Equal("LDP", One(f, "select Codigo from Localizacoes"));
         }
     }
 
     /// <summary>Region "VAUtil All": the Verba device uploads and the exports built for the device.</summary>
-    public class VerbaDeviceTests : IClassFixture<SqlServerFixture>
+    public class VerbaDeviceTests : JobTestBase
     {
-        readonly SqlServerFixture sql;
-        readonly string db;
-        readonly Service svc = new Service();
-        string S => sql.Server;
+        public VerbaDeviceTests(SqlServerFixture sql) : base(sql, "VerbaDv", "INSERT INTO ParamGeral (NomeEmpresa, CasaDec, CasaDecPreco, CasaDecQuant) VALUES ('Empresa V', 2, 2, 2)") { }
 
-        public VerbaDeviceTests(SqlServerFixture sql)
-        {
-            this.sql = sql;
-            db = VerbaLite.Db(sql, "VerbaDv", "INSERT INTO ParamGeral (NomeEmpresa, CasaDec, CasaDecPreco, CasaDecQuant) VALUES ('Empresa V', 2, 2, 2)");
-        }
+        static string Behind(string method, params object[] args) => (string)Invoke(new cVAUtil(), method, args);
 
         static string Name() => "verba_" + Guid.NewGuid().ToString("N").Substring(0, 10) + ".db3";
 
         [Fact]
         public void RecolhasDocCliStoresTheNewLinesAndKeepsTheProcessedOnes()
         {
-            sql.Execute(db, "INSERT INTO PDA_DocCli (Identifica, Processado, Quantidade) VALUES ('DC2', 'S', 9)");
-            byte[] dev = VerbaLite.Device("Create Table DocCli (NumRegisto integer primary key autoincrement, Utilizador text, Vendedor text, Cliente text, Tipo text, Localizacao text, Produto text, Descricao text, Quantidade real, Ref0C text, Ref1C text, RefDtValidade text, Identifica text, SAFT_SerialNumber text);" +
+            Sql("INSERT INTO PDA_DocCli (Identifica, Processado, Quantidade) VALUES ('DC2', 'S', 9)");
+            byte[] dev = Device("Create Table DocCli (NumRegisto integer primary key autoincrement, Utilizador text, Vendedor text, Cliente text, Tipo text, Localizacao text, Produto text, Descricao text, Quantidade real, Ref0C text, Ref1C text, RefDtValidade text, Identifica text, SAFT_SerialNumber text);" +
                 "Insert into DocCli (Utilizador, Vendedor, Cliente, Tipo, Localizacao, Produto, Descricao, Quantidade, Ref0C, Ref1C, RefDtValidade, Identifica, SAFT_SerialNumber) Values ('U1', 'V1', 'C1', 'ENC', 'L1', 'P1', 'Prod', 3, '', '', '', 'DC1', ''), ('U1', 'V1', 'C1', 'ENC', 'L1', 'P2', 'Prod 2', 4, '', '', '', 'DC2', '')");
-            Assert.Equal("0", VerbaLite.Behind("VAUtil_RecolhasDocCli0", "2026-01-01", "", S, db, "sa", "sa", Name(), dev));
-            Assert.Equal(3.0, Convert.ToDouble(VerbaLite.SqlScalar(sql, db, "select Quantidade from PDA_DocCli where Identifica='DC1' and Processado='N' and Cliente='C1'")));
-            Assert.Equal(9.0, Convert.ToDouble(VerbaLite.SqlScalar(sql, db, "select Quantidade from PDA_DocCli where Identifica='DC2'")));
+            Assert.Equal("0", Behind("VAUtil_RecolhasDocCli0", "2026-01-01", "", S, db, "sa", "sa", Name(), dev));
+            Assert.Equal(3.0, Convert.ToDouble(Scalar("select Quantidade from PDA_DocCli where Identifica='DC1' and Processado='N' and Cliente='C1'")));
+            Assert.Equal(9.0, Convert.ToDouble(Scalar("select Quantidade from PDA_DocCli where Identifica='DC2'")));
         }
 
         [Fact]
         public void RecolhasDocForStoresTheLinesAndCountsTheIgnoredOnes()
         {
-            sql.Execute(db, "INSERT INTO PDA_DocFor (Identifica, Processado, Quantidade) VALUES ('DF2', 'S', 9)");
-            byte[] dev = VerbaLite.Device("Create Table DocFor (NumRegisto integer primary key autoincrement, Utilizador text, Vendedor text, Fornecedor text, Tipo text, Localizacao text, Produto text, Descricao text, DescricaoAgeMar text, Quantidade real, Preco real, PrecoAlterado integer, Ref0C text, Ref1C text, RefDtValidade text, Identifica text, SAFT_SerialNumber text);" +
+            Sql("INSERT INTO PDA_DocFor (Identifica, Processado, Quantidade) VALUES ('DF2', 'S', 9)");
+            byte[] dev = Device("Create Table DocFor (NumRegisto integer primary key autoincrement, Utilizador text, Vendedor text, Fornecedor text, Tipo text, Localizacao text, Produto text, Descricao text, DescricaoAgeMar text, Quantidade real, Preco real, PrecoAlterado integer, Ref0C text, Ref1C text, RefDtValidade text, Identifica text, SAFT_SerialNumber text);" +
                 "Insert into DocFor (Utilizador, Vendedor, Fornecedor, Tipo, Localizacao, Produto, Descricao, DescricaoAgeMar, Quantidade, Preco, PrecoAlterado, Ref0C, Ref1C, RefDtValidade, Identifica, SAFT_SerialNumber) Values ('U1', 'V1', 'F1', 'ECF', 'L1', 'P1', 'Prod', '', 5, 1.5, 1, '', '', '', 'DF1', ''), ('U1', 'V1', 'F1', 'ECF', 'L1', 'P2', 'Prod 2', '', 4, 1, 0, '', '', '', 'DF2', '')");
-            string r = VerbaLite.Behind("VAUtil_RecolhasDocFor0", "2026-01-01", "", S, db, "sa", "sa", Name(), dev);
+            string r = Behind("VAUtil_RecolhasDocFor0", "2026-01-01", "", S, db, "sa", "sa", Name(), dev);
             Assert.StartsWith("inf_Existem 1 ", r);
-            Assert.Equal(5.0, Convert.ToDouble(VerbaLite.SqlScalar(sql, db, "select Quantidade from PDA_DocFor where Identifica='DF1' and Processado='N'")));
-            Assert.Equal(9.0, Convert.ToDouble(VerbaLite.SqlScalar(sql, db, "select Quantidade from PDA_DocFor where Identifica='DF2'")));
+            Assert.Equal(5.0, Convert.ToDouble(Scalar("select Quantidade from PDA_DocFor where Identifica='DF1' and Processado='N'")));
+            Assert.Equal(9.0, Convert.ToDouble(Scalar("select Quantidade from PDA_DocFor where Identifica='DF2'")));
         }
 
         [Fact]
         public void RecolhasInventarioInsertsNewCountsAndUpdatesOpenOnes()
         {
-            sql.Execute(db, "INSERT INTO PDA_ProdutosInventarioRecolha (Identifica, Processado, Quantidade, Produto) VALUES ('IN2', 'N', 1, 'P2')");
-            byte[] dev = VerbaLite.Device("Create Table ProdutosInventario (NumRegisto integer primary key autoincrement, Codigo text, Localizacao text, Ref0 text, Ref1 text, RefDtValidade text, Quantidade real, identifica text);" +
+            Sql("INSERT INTO PDA_ProdutosInventarioRecolha (Identifica, Processado, Quantidade, Produto) VALUES ('IN2', 'N', 1, 'P2')");
+            byte[] dev = Device("Create Table ProdutosInventario (NumRegisto integer primary key autoincrement, Codigo text, Localizacao text, Ref0 text, Ref1 text, RefDtValidade text, Quantidade real, identifica text);" +
                 "Insert into ProdutosInventario (Codigo, Localizacao, Ref0, Ref1, RefDtValidade, Quantidade, identifica) Values ('P1', 'L1', '', '', '', 7, 'IN1'), ('P2', 'L1', '', '', '', 8, 'IN2')");
-            Assert.Equal("0", VerbaLite.Behind("VAUtil_RecolhasInventario0", "U1", "V1", "", S, db, "sa", "sa", Name(), dev));
-            Assert.Equal(7.0, Convert.ToDouble(VerbaLite.SqlScalar(sql, db, "select Quantidade from PDA_ProdutosInventarioRecolha where Identifica='IN1' and Produto='P1' and Utilizador='U1'")));
-            Assert.Equal(8.0, Convert.ToDouble(VerbaLite.SqlScalar(sql, db, "select Quantidade from PDA_ProdutosInventarioRecolha where Identifica='IN2'")));
+            Assert.Equal("0", Behind("VAUtil_RecolhasInventario0", "U1", "V1", "", S, db, "sa", "sa", Name(), dev));
+            Assert.Equal(7.0, Convert.ToDouble(Scalar("select Quantidade from PDA_ProdutosInventarioRecolha where Identifica='IN1' and Produto='P1' and Utilizador='U1'")));
+            Assert.Equal(8.0, Convert.ToDouble(Scalar("select Quantidade from PDA_ProdutosInventarioRecolha where Identifica='IN2'")));
         }
 
         [Fact]
@@ -392,27 +284,27 @@ namespace AndroidImport.Tests.Jobs
         // procedure's error come back after "exp_<#@#>", and the pair's transaction leaves nothing behind.
         public void TransferenciasPostsEachOriginDestinationPair()
         {
-            sql.Execute(db, "INSERT INTO TabTipoMov (Codigo, AfectaStk, UltNumero) VALUES ('TL-', 'S+', '0'), ('TL+', 'E+', '0');" +
-                            "INSERT INTO Produtos (Codigo, Descricao, PrecoMedioCusto, ControloRef, OutUnidades) VALUES ('PT1', 'Transf', 2, '0', '0');" +
-                            "INSERT INTO MovProduto (Codigo, Localizacao, AfectaStk, QuantNormal, Tipo) VALUES ('PT1', 'LA', 'E+', 10, 'ENT')");
-            byte[] dev = VerbaLite.Device("Create Table TransferenciasLocalizacao (NumRegisto integer primary key autoincrement, LocalizacaoOri text, LocalizacaoDest text, Observacoes text, Produto text, Quantidade real, Ref0 text, Ref1 text, RefDtValidade text, Utilizador text, Vendedor text, IvaTabVenda text);" +
+            Sql("INSERT INTO TabTipoMov (Codigo, AfectaStk, UltNumero) VALUES ('TL-', 'S+', '0'), ('TL+', 'E+', '0');" +
+                "INSERT INTO Produtos (Codigo, Descricao, PrecoMedioCusto, ControloRef, OutUnidades) VALUES ('PT1', 'Transf', 2, '0', '0');" +
+                "INSERT INTO MovProduto (Codigo, Localizacao, AfectaStk, QuantNormal, Tipo) VALUES ('PT1', 'LA', 'E+', 10, 'ENT')");
+            byte[] dev = Device("Create Table TransferenciasLocalizacao (NumRegisto integer primary key autoincrement, LocalizacaoOri text, LocalizacaoDest text, Observacoes text, Produto text, Quantidade real, Ref0 text, Ref1 text, RefDtValidade text, Utilizador text, Vendedor text, IvaTabVenda text);" +
                 "Insert into TransferenciasLocalizacao (LocalizacaoOri, LocalizacaoDest, Observacoes, Produto, Quantidade, Ref0, Ref1, RefDtValidade, Utilizador, Vendedor, IvaTabVenda) Values ('LA', 'LB', '', 'PT1', 4, '', '', '', 'U1', 'V1', 'N')");
-            string r = VerbaLite.Behind("VAUtil_Transferencias0", "2026-01-01", "U1", "", S, db, "sa", "sa", Name(), dev);
+            string r = Behind("VAUtil_Transferencias0", "2026-01-01", "U1", "", S, db, "sa", "sa", Name(), dev);
             Assert.StartsWith("exp_<#@#>LALBCould not find stored procedure 'MeteNoMovPro'.", r);
             Assert.EndsWith("<#@#>", r);
-            Assert.Equal(0L, Convert.ToInt64(VerbaLite.SqlScalar(sql, db, "select count(*) from MovProduto where Tipo in ('TL+', 'TL-')")));
+            Assert.Equal(0L, Convert.ToInt64(Scalar("select count(*) from MovProduto where Tipo in ('TL+', 'TL-')")));
         }
 
         [Fact]
         public void UploadNamesThatLeaveTheBaseFolderAreRefused()
         {
-            byte[] dev = VerbaLite.Device("Create Table DocCli (NumRegisto integer primary key autoincrement, Identifica text)");
+            byte[] dev = Device("Create Table DocCli (NumRegisto integer primary key autoincrement, Identifica text)");
             string outside = "../verba_out_" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".db3";
-            Assert.Equal("exp_Nome de ficheiro inválido", VerbaLite.Behind("VAUtil_RecolhasDocCli0", "2026-01-01", "", S, db, "sa", "sa", outside, dev));
-            Assert.Equal("exp_Nome de ficheiro inválido", VerbaLite.Behind("VAUtil_RecolhasDocFor0", "2026-01-01", "", S, db, "sa", "sa", outside, dev));
-            Assert.Equal("exp_Nome de ficheiro inválido: " + outside, VerbaLite.Behind("VAUtil_RecolhasInventario0", "U1", "V1", "", S, db, "sa", "sa", outside, dev));
-            Assert.Equal("exp_Nome de ficheiro inválido: " + outside, VerbaLite.Behind("VAUtil_Transferencias0", "2026-01-01", "U1", "", S, db, "sa", "sa", outside, dev));
-            Assert.False(File.Exists(Path.Combine(MainMod.GetServerBasePath(), outside)));
+            Assert.Equal("exp_Nome de ficheiro inválido", Behind("VAUtil_RecolhasDocCli0", "2026-01-01", "", S, db, "sa", "sa", outside, dev));
+            Assert.Equal("exp_Nome de ficheiro inválido", Behind("VAUtil_RecolhasDocFor0", "2026-01-01", "", S, db, "sa", "sa", outside, dev));
+            Assert.Equal("exp_Nome de ficheiro inválido: " + outside, Behind("VAUtil_RecolhasInventario0", "U1", "V1", "", S, db, "sa", "sa", outside, dev));
+            Assert.Equal("exp_Nome de ficheiro inválido: " + outside, Behind("VAUtil_Transferencias0", "2026-01-01", "U1", "", S, db, "sa", "sa", outside, dev));
+            Assert.False(File.Exists(Path.Combine(basePath, outside)));
         }
 
         [Fact]
@@ -420,38 +312,35 @@ namespace AndroidImport.Tests.Jobs
         {
             Assert.Equal("exp_invalid", svc.SQLToSQLite_VAUtilTempTransf("1", S, db, "sa", "sa"));
             string r = svc.SQLToSQLite_VAUtilTempTransf("142536", S, db, "sa", "sa");
-            string f = Path.Combine(MainMod.GetServerBasePath(), r.Split('|')[0]);
+            string f = Path.Combine(basePath, r.Split('|')[0]);
             Assert.Equal(new FileInfo(f).Length.ToString(), r.Split('|')[1]);
-            Assert.Equal(0L, VerbaLite.Scalar(f, "select count(*) from TransferenciasLocalizacao"));
-            File.Delete(f);
+            Assert.Equal(0L, One(f, "select count(*) from TransferenciasLocalizacao"));
         }
 
         [Fact]
         public void EtiquetasOLBuildsTheLabelDatabase()
         {
-            sql.Execute(db, "INSERT INTO Etiq (Codigo, TabelaBase) VALUES ('E1', 'P');" +
-                            "INSERT INTO EtiqCampos (Codigo, PosX, PosY) VALUES ('E1', 1, 1);" +
-                            "INSERT INTO Produtos (Codigo, Descricao, PrecoVenda1, ControloRef, OutUnidades) VALUES ('PE1', 'Etiquetado', 3, '0', '0')");
+            Sql("INSERT INTO Etiq (Codigo, TabelaBase) VALUES ('E1', 'P');" +
+                "INSERT INTO EtiqCampos (Codigo, PosX, PosY) VALUES ('E1', 1, 1);" +
+                "INSERT INTO Produtos (Codigo, Descricao, PrecoVenda1, ControloRef, OutUnidades) VALUES ('PE1', 'Etiquetado', 3, '0', '0')");
             string r = svc.SQLToSQLite_VAUtil_Etiquetas_OL("142536", S, db, "sa", "sa", "", "", "", "", "PE1", "");
             Assert.DoesNotContain("exp_", r);
-            string f = Path.Combine(MainMod.GetServerBasePath(), r.Split('|')[0]);
-            Assert.Equal("P", VerbaLite.Scalar(f, "select TabelaBase from Etiq where Codigo='E1'"));
-            Assert.Equal(1L, VerbaLite.Scalar(f, "select count(*) from EtiqCampos"));
-            File.Delete(f);
+            string f = Path.Combine(basePath, r.Split('|')[0]);
+            Assert.Equal("P", One(f, "select TabelaBase from Etiq where Codigo='E1'"));
+            Assert.Equal(1L, One(f, "select count(*) from EtiqCampos"));
         }
 
         [Fact]
         public void SQLToSQLiteVAUtilBuildsTheOfflineDatabaseInTheBackground()
         {
-            sql.Execute(db, "INSERT INTO Produtos (Codigo, Descricao, PrecoVenda1, ControloRef, OutUnidades) VALUES ('POF', 'Offline', 6, '0', '0');" +
-                            "INSERT INTO TabSituacao (Codigo, Movimenta) VALUES ('O', '1');" +
-                            "INSERT INTO Clientes (Codigo, Descricao, Situacao) VALUES ('COF', 'Cliente off', 'O')");
+            Sql("INSERT INTO Produtos (Codigo, Descricao, PrecoVenda1, ControloRef, OutUnidades) VALUES ('POF', 'Offline', 6, '0', '0');" +
+                "INSERT INTO TabSituacao (Codigo, Movimenta) VALUES ('O', '1');" +
+                "INSERT INTO Clientes (Codigo, Descricao, Situacao) VALUES ('COF', 'Cliente off', 'O')");
             Assert.Equal("exp_invalid", svc.SQLToSQLite_VAUtil("0", S, db, "sa", "sa", 1, 1, 1, 1, 1, 1, 0, "", 0, "1", "10", null, null, null, "V1", "D1"));
             string fn = svc.SQLToSQLite_VAUtil("142536", S, db, "sa", "sa", 1, 1, 1, 1, 1, 1, 0, "", 0, "1", "10", null, null, null, "V1", "D1");
-            VerbaLite.Poll(fn);
-            Assert.Equal("Offline", VerbaLite.Scalar(fn, "select Descricao from Produtos where Codigo='POF'"));
-            Assert.Equal("Cliente off", VerbaLite.Scalar(fn, "select Descricao from Clientes where Codigo='COF'"));
-            File.Delete(fn);
+            Assert.Contains("|", WaitExport(fn));
+            Assert.Equal("Offline", One(fn, "select Descricao from Produtos where Codigo='POF'"));
+            Assert.Equal("Cliente off", One(fn, "select Descricao from Clientes where Codigo='COF'"));
         }
     }
 }

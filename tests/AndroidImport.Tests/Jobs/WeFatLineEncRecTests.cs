@@ -7,7 +7,7 @@ namespace AndroidImport.Tests.Jobs
 {
     /// <summary>Customer orders (EncCli1_*) and receipts (Recibos_*).</summary>
     [Collection("WeFatLine")]
-    public class WeFatLineEncRecTests : WeFatLineTestBase, IClassFixture<SqlServerFixture>
+    public class WeFatLineEncRecTests : WeFatLineTestBase
     {
         public WeFatLineEncRecTests(SqlServerFixture fx) : base(fx, "wfl_encrec") { }
 

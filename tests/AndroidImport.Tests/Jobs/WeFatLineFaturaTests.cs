@@ -11,7 +11,7 @@ namespace AndroidImport.Tests.Jobs
     /// document (lines of type FAC of customer C1 with no number) is its own.
     /// </summary>
     [Collection("WeFatLine")]
-    public class WeFatLineFaturaTests : WeFatLineTestBase, IClassFixture<SqlServerFixture>
+    public class WeFatLineFaturaTests : WeFatLineTestBase
     {
         public WeFatLineFaturaTests(SqlServerFixture fx) : base(fx, "wfl_fatura") { }
 

@@ -6,7 +6,7 @@ namespace AndroidImport.Tests.Jobs
 {
     /// <summary>Product lookups of the line screens, the till and the lot price; the stock procedures of the ERP are not in the repository, so stock reads 0.</summary>
     [Collection("WeFatLine")]
-    public class WeFatLineProdutosTests : WeFatLineTestBase, IClassFixture<SqlServerFixture>
+    public class WeFatLineProdutosTests : WeFatLineTestBase
     {
         public WeFatLineProdutosTests(SqlServerFixture fx) : base(fx, "wfl_prod") { }
 

@@ -1,7 +1,5 @@
 using System;
 using System.Data;
-using System.Data.SqlClient;
-using System.Data.SQLite;
 using System.IO;
 using System.Reflection;
 using AndroidImport.Tests.Support;
@@ -18,58 +16,40 @@ namespace AndroidImport.Tests.Jobs
     /// <summary>
     /// What the WeFatLine job tests share: a database of the stand-in with one company (user 01, warehouse A01,
     /// VAT tables 23 and 00, invoice type FAC, customers C1 and CD, product P1), the devices' key in
-    /// MainMod.assembly and the SQL password encrypted with it, as a device sends it.
+    /// MainMod.assembly (put back after each test) and the SQL password encrypted with it, as a device sends it.
     /// </summary>
-    public abstract class WeFatLineTestBase
+    public abstract class WeFatLineTestBase : JobTestBase
     {
         protected const string Key = "wefatline-test-key";
         protected const string PP = "142536";
         protected const int PPW = 451263;
-        protected const string U = SqlServerFixture.Login;
-        protected readonly SqlServerFixture fx;
-        protected readonly string db;
-        protected readonly string P;
-        protected readonly string basePath;
+        /// <summary>The SQL password as a device sends it.</summary>
+        protected new readonly string P;
+        readonly string savedKey = MainMod.assembly;
 
-        static readonly System.Collections.Generic.HashSet<string> created = new System.Collections.Generic.HashSet<string>();
-
-        protected WeFatLineTestBase(SqlServerFixture fx, string dbName)
+        protected WeFatLineTestBase(SqlServerFixture fx, string dbName) : base(fx, dbName,
+            "INSERT INTO ParamGeral (NomeEmpresa, CasaDec, CasaDecPreco, CasaDecQuant, CliDiversos, Ano) VALUES ('Loja WFL', 2, 4, 3, 'CD', '2026');" +
+            "INSERT INTO Utilizador (Codigo, Login, Password) VALUES ('01', 'ana', '');" +
+            "INSERT INTO UtilConfGeral (Utilizador, Armazem, Caixa) VALUES ('01', 'A01', 'CX');" +
+            "INSERT INTO Armazens (Codigo, Descricao) VALUES ('A01', 'Central');" +
+            "INSERT INTO TabIva (Codigo, Taxa, Incluido, MotivoIseIva, Descricao) VALUES ('23', 23, '0', '', 'Normal'), ('00', 0, '0', 'M07', 'Isento');" +
+            "INSERT INTO TabTipoMov (Codigo, Descricao, Modulo, TipoMovClassifica, AfectaCli, AfectaStk, UltNumero, Situacao) VALUES ('FAC', 'Fatura', 'FC', 'FT', 'D+', 'S-', '00000000', 'A');" +
+            "INSERT INTO Clientes (Codigo, Descricao, Contribuinte, Pais, Morada, Local, CodPost, CondPag, PagaComo) VALUES " +
+            "('C1', 'Cliente Um', '', 'PT', 'Rua 1', 'Lisboa', '1000-001', 30, 'N'), ('CD', 'Consumidor Final', '', 'PT', '', '', '', 0, 'N');" +
+            "UPDATE Clientes SET DecValor=2, DecDesc=2, DecIva=2, DecMerLin=2, DecDescLin=2, DecIvaLin=2, DecMerGeral=2, DecDescGeral=2, DecIvaGeral=2, DecTotalGeral=2;" +
+            "INSERT INTO Produtos (Codigo, Descricao, Grupo, Familia, SubFamilia, UnidadeVenda, IvaTabVenda, PrecoVenda1) VALUES ('P1', 'Parafuso', 'G1', 'F1', 'S1', 'UN', '23', 2.5);")
         {
-            this.fx = fx;
-            db = dbName;
             MainMod.assembly = Key;
             P = MainMod.BlowfishEncrypt(SqlServerFixture.Password, Key);
-            basePath = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "wefatline_" + dbName)).FullName;
-            lock (created)
-            {
-                if (!created.Add(fx.Server + "/" + db)) return;
-                fx.CreateDatabase(db);
-                Sql("INSERT INTO ParamGeral (NomeEmpresa, CasaDec, CasaDecPreco, CasaDecQuant, CliDiversos, Ano) VALUES ('Loja WFL', 2, 4, 3, 'CD', '2026');" +
-                    "INSERT INTO Utilizador (Codigo, Login, Password) VALUES ('01', 'ana', '');" +
-                    "INSERT INTO UtilConfGeral (Utilizador, Armazem, Caixa) VALUES ('01', 'A01', 'CX');" +
-                    "INSERT INTO Armazens (Codigo, Descricao) VALUES ('A01', 'Central');" +
-                    "INSERT INTO TabIva (Codigo, Taxa, Incluido, MotivoIseIva, Descricao) VALUES ('23', 23, '0', '', 'Normal'), ('00', 0, '0', 'M07', 'Isento');" +
-                    "INSERT INTO TabTipoMov (Codigo, Descricao, Modulo, TipoMovClassifica, AfectaCli, AfectaStk, UltNumero, Situacao) VALUES ('FAC', 'Fatura', 'FC', 'FT', 'D+', 'S-', '00000000', 'A');" +
-                    "INSERT INTO Clientes (Codigo, Descricao, Contribuinte, Pais, Morada, Local, CodPost, CondPag, PagaComo) VALUES " +
-                    "('C1', 'Cliente Um', '', 'PT', 'Rua 1', 'Lisboa', '1000-001', 30, 'N'), ('CD', 'Consumidor Final', '', 'PT', '', '', '', 0, 'N');" +
-                    "UPDATE Clientes SET DecValor=2, DecDesc=2, DecIva=2, DecMerLin=2, DecDescLin=2, DecIvaLin=2, DecMerGeral=2, DecDescGeral=2, DecIvaGeral=2, DecTotalGeral=2;" +
-                    "INSERT INTO Produtos (Codigo, Descricao, Grupo, Familia, SubFamilia, UnidadeVenda, IvaTabVenda, PrecoVenda1) VALUES ('P1', 'Parafuso', 'G1', 'F1', 'S1', 'UN', '23', 2.5);");
-            }
         }
 
-        protected string S => fx.Server;
-        protected static Svc Svc => new Svc();
-
-        protected void Sql(string sql) => fx.Execute(db, sql);
-
-        protected object Scalar(string sql)
+        public override void Dispose()
         {
-            using (var c = new SqlConnection(fx.ConnectionString(db)))
-            {
-                c.Open();
-                return new SqlCommand(sql, c).ExecuteScalar();
-            }
+            MainMod.assembly = savedKey;
+            base.Dispose();
         }
+
+        protected static Svc Svc => new Svc();
 
         /// <summary>
         /// Calls a method by name with the named arguments given; the others take "", 0 or false, and the
@@ -131,17 +111,6 @@ namespace AndroidImport.Tests.Jobs
             return j < 0 ? s.Substring(i) : s.Substring(i, j - i);
         }
 
-        /// <summary>Rows of a SQLite file for a query.</summary>
-        protected static DataTable Lite(string file, string sql)
-        {
-            using (var c = new SQLiteConnection("Data Source=" + file))
-            {
-                c.Open();
-                var t = new DataTable();
-                new SQLiteDataAdapter(sql, c).Fill(t);
-                return t;
-            }
-        }
     }
 
     /// <summary>
@@ -150,17 +119,9 @@ namespace AndroidImport.Tests.Jobs
     /// classes that touch the settings.
     /// </summary>
     [Collection("Settings file")]
-    public class WeFatLineSessaoTests : WeFatLineTestBase, IClassFixture<SqlServerFixture>, IDisposable
+    public class WeFatLineSessaoTests : WeFatLineTestBase
     {
-        public WeFatLineSessaoTests(SqlServerFixture fx) : base(fx, "wfl_sessao")
-        {
-            MainMod.FilePath = basePath;
-        }
-
-        public void Dispose()
-        {
-            MainMod.FilePath = null;
-        }
+        public WeFatLineSessaoTests(SqlServerFixture fx) : base(fx, "wfl_sessao") { }
 
         [Fact]
         public void Get_SQL_Data_XML_AnswersTheTablesOfTheBatch()
@@ -175,12 +136,8 @@ namespace AndroidImport.Tests.Jobs
         public void Get_SQL_Data_DB3_WritesTheResultIntoASQLiteFile()
         {
             string r = Svc.Get_SQL_Data_DB3(PP, S, db, U, P, "dev1", "Select Codigo, PrecoVenda1 from Produtos");
-            Assert.StartsWith(basePath, r);
-            DateTime limite = DateTime.Now.AddSeconds(60);
-            while (!File.Exists(r) && !MainMod.preparedb_erros.ContainsKey(r) && DateTime.Now < limite) System.Threading.Thread.Sleep(100);
-            Assert.True(File.Exists(r), MainMod.preparedb_erros.ContainsKey(r) ? MainMod.preparedb_erros[r] : "timeout");
-            DataTable t = Lite(r, "Select * from Tabela");
-            Eq("P1", t.Rows[0]["Codigo"]);
+            Assert.StartsWith(r.Substring(basePath.Length + 1) + "|", WaitExport(r));
+            Eq("P1", One(r, "Select Codigo from Tabela"));
         }
 
         [Fact]
@@ -190,9 +147,10 @@ namespace AndroidImport.Tests.Jobs
         }
 
         [Fact]
-        public void GetDecimalFieldValue_FormatsWithADot()
+        public void GetDecimalFieldValue_FormatsWithADotAndKeepsTheSign()
         {
             Eq("2.50", Svc.WeFatLine_GetDecimalFieldValue(PP, S, db, U, P, "Select PrecoVenda1 from Produtos Where Codigo='P1'", 2));
+            Eq("-1234.50", Svc.WeFatLine_GetDecimalFieldValue(PP, S, db, U, P, "Select -1234.5", 2));
         }
 
         [Fact]
@@ -278,15 +236,8 @@ namespace AndroidImport.Tests.Jobs
         [Fact]
         public void CriaCli_CreatesTheCustomerTheDeviceSent()
         {
-            string f = Path.Combine(basePath, "novo_cli.db3");
-            File.Delete(f);
-            using (var c = new SQLiteConnection("Data Source=" + f))
-            {
-                c.Open();
-                new SQLiteCommand("CREATE TABLE Clientes (Descricao TEXT, Contribuinte TEXT, Local TEXT, NaoExiste TEXT); " +
-                    "INSERT INTO Clientes VALUES ('Novo Cliente', '501964843', 'Porto', 'x')", c).ExecuteNonQuery();
-            }
-            SQLiteConnection.ClearAllPools();
+            DeviceFile("novo_cli.db3", "CREATE TABLE Clientes (Descricao TEXT, Contribuinte TEXT, Local TEXT, NaoExiste TEXT); " +
+                "INSERT INTO Clientes VALUES ('Novo Cliente', '501964843', 'Porto', 'x')");
             string cod = Job("WeFatLine_CriaCli", ("utilizador", "01"), ("filename", "novo_cli.db3"), ("codigo", "full"), ("modo", "BL"), ("cliTemplate", "C1"));
             Assert.False(cod.StartsWith("exp_"), cod);
             Eq("Novo Cliente|Porto|30", Scalar("Select Descricao + '|' + Local + '|' + Convert(varchar(5), CondPag) from Clientes Where Codigo='" + cod + "'"));
@@ -306,22 +257,14 @@ namespace AndroidImport.Tests.Jobs
             Sql("DELETE FROM Actualiza; INSERT INTO Actualiza (Versao) VALUES ('202600020003')");
             string data = Directory.CreateDirectory(Path.Combine(basePath, "upd", "packages")).Parent.FullName;
             File.WriteAllText(Path.Combine(data, "packages", "pt.wfl.app.txt"), "PackageVersion=2.0\nParent=WelraNor\nParentVersion=2026.1.1\nMinSrvVersion=1\n");
-            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            string exe = Path.Combine(Path.GetDirectoryName(typeof(SqlServerFixture).Assembly.Location), "..", "..", "..", "..", "..", "stubs", "UpdateServer", "bin", "Debug", "net48", "UpdateServer.exe");
-            using (var upd = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", string.Format("\"{0}\" {1} \"{2}\" pda/Android/", exe, port, data))
-                { UseShellExecute = false, RedirectStandardOutput = true }))
+            using (var upd = StandIn.UpdateServer(data, out string url))
             {
-                string saved = MainMod.JalridorURL;
                 try
                 {
-                    Assert.StartsWith("UpdateServer:", upd.StandardOutput.ReadLine() ?? "(exited)");
-                    MainMod.JalridorURL = string.Format("http://127.0.0.1:{0}/pda/Android/", port);
+                    MainMod.JalridorURL = url;
                     Assert.StartsWith("1<@>pt.wfl.app<@>2.0<@>WelraNor<@>2026.1.1<@>2026.2.3<@>1<@>", Svc.WeFatLine_GetListaActualizacoes(S, db, U, P, "PT.WFL.App", "1.0"));
                 }
-                finally { MainMod.JalridorURL = saved; upd.Kill(); }
+                finally { MainMod.JalridorURL = null; upd.Kill(); }
             }
         }
 
@@ -375,22 +318,12 @@ namespace AndroidImport.Tests.Jobs
         {
             string fora = Path.Combine(Path.GetTempPath(), "wfl_fora.db3");
             File.Delete(fora);
-            using (var c = new SQLiteConnection("Data Source=" + fora))
-            {
-                c.Open();
-                new SQLiteCommand("CREATE TABLE Clientes (Descricao TEXT); INSERT INTO Clientes VALUES ('Fora')", c).ExecuteNonQuery();
-            }
+            LiteExec(fora, "CREATE TABLE Clientes (Descricao TEXT); INSERT INTO Clientes VALUES ('Fora')");
             Eq("exp_Ficheiro inexistente!", Job("WeFatLine_CriaCli", ("utilizador", "01"), ("filename", "../wfl_fora.db3"), ("codigo", "full"), ("modo", "BP")));
+            File.Delete(fora);
             Eq("exp_Nome de ficheiro inválido!", Svc.Get_SQL_Data_DB3(PP, S, db, U, P, "../fora", "Select 1"));
             Sql("INSERT INTO Clientes (Codigo, Descricao, Contribuinte) VALUES ('NIF1', 'Já existe', '999999990')");
-            string f = Path.Combine(basePath, "dup_cli.db3");
-            File.Delete(f);
-            using (var c = new SQLiteConnection("Data Source=" + f))
-            {
-                c.Open();
-                new SQLiteCommand("CREATE TABLE Clientes (Descricao TEXT, Contribuinte TEXT); INSERT INTO Clientes VALUES ('Outro', '999999990')", c).ExecuteNonQuery();
-            }
-            SQLiteConnection.ClearAllPools();
+            DeviceFile("dup_cli.db3", "CREATE TABLE Clientes (Descricao TEXT, Contribuinte TEXT); INSERT INTO Clientes VALUES ('Outro', '999999990')");
             Eq("exp_Já existe o cliente NIF1 com o contribuinte 999999990!", Job("WeFatLine_CriaCli", ("utilizador", "01"), ("filename", "dup_cli.db3"), ("codigo", "full"), ("modo", "BL")));
             Assert.False(Job("WeFatLine_CriaCli", ("utilizador", "01"), ("filename", "dup_cli.db3"), ("codigo", "full"), ("modo", "BP")).StartsWith("exp_"));
         }
@@ -399,16 +332,8 @@ namespace AndroidImport.Tests.Jobs
         public void Get_SQL_Data_DB3_KeepsTheErrorOfAFailingBatch()
         {
             string r = Svc.Get_SQL_Data_DB3(PP, S, db, U, P, "dev2", "Select Nada from NaoExiste");
-            DateTime limite = DateTime.Now.AddSeconds(60);
-            while (!MainMod.preparedb_erros.ContainsKey(r) && DateTime.Now < limite) System.Threading.Thread.Sleep(100);
-            Assert.StartsWith("exp_Invalid object name 'NaoExiste'", MainMod.preparedb_erros[r]);
+            Assert.StartsWith("exp_Invalid object name 'NaoExiste'", WaitExport(r));
             Assert.False(File.Exists(r));
-        }
-
-        [Fact]
-        public void GetDecimalFieldValue_KeepsTheSign()
-        {
-            Eq("-1234.50", Svc.WeFatLine_GetDecimalFieldValue(PP, S, db, U, P, "Select -1234.5", 2));
         }
 
         [Fact]

@@ -8,7 +8,7 @@ namespace AndroidImport.Tests.Jobs
 {
     /// <summary>The touch till (FtTouch_*) and the print and report data.</summary>
     [Collection("WeFatLine")]
-    public class WeFatLineTouchPrintTests : WeFatLineTestBase, IClassFixture<SqlServerFixture>
+    public class WeFatLineTouchPrintTests : WeFatLineTestBase
     {
         public WeFatLineTouchPrintTests(SqlServerFixture fx) : base(fx, "wfl_touch") { }
 
@@ -108,6 +108,7 @@ namespace AndroidImport.Tests.Jobs
             DataSet ds = (DataSet)Call(new CWeFatLine(), "WeFatLine_FtTouch_GravaLinha_Licenciado", ("utilizador", "01"), ("tipomov", "FAC"), ("cliente", "T6"),
                 ("produto", "P1"), ("armazem", "A01"), ("quantidade", "1,5"), ("preco", "2"), ("tabiva", "23"), ("taxaiva", "23"));
             Assert.StartsWith("exp_Could not find stored procedure 'MeteNoMovPro'.", (string)ds.Tables["Erro"].Rows[0]["Msg"]);
+            Assert.Equal(0, Convert.ToInt32(Scalar("Select Count(*) from MovProduto Where Terceiro='T6'")));
         }
 
         // Behind the licence check: the customer's open document is closed through FaturaCli1_FechoDoc, whose

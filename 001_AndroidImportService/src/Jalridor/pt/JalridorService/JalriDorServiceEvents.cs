@@ -1,5 +1,6 @@
 namespace AndroidImportService.Jalridor.pt.JalridorService {
     // Event delegates and completed-event arguments of the JalridorService web reference (JalriDorService.cs).
+    // Nothing in this program handles the completed events, so their arguments keep no results.
     
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.9032.0")]
     public delegate void CheckATCertCompletedEventHandler(object sender, CheckATCertCompletedEventArgs e);
@@ -9,18 +10,8 @@ namespace AndroidImportService.Jalridor.pt.JalridorService {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class CheckATCertCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
         internal CheckATCertCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
-        }
-        
-        public string Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((string)(this.results[0]));
-            }
         }
     }
     
@@ -32,18 +23,8 @@ namespace AndroidImportService.Jalridor.pt.JalridorService {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class CheckSiteCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
         internal CheckSiteCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
-        }
-        
-        public string Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((string)(this.results[0]));
-            }
         }
     }
     
@@ -55,18 +36,8 @@ namespace AndroidImportService.Jalridor.pt.JalridorService {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class Msg_LidaCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
         internal Msg_LidaCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
-        }
-        
-        public string Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((string)(this.results[0]));
-            }
         }
     }
     
@@ -78,18 +49,8 @@ namespace AndroidImportService.Jalridor.pt.JalridorService {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class Msg_ExisteCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
         internal Msg_ExisteCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
-        }
-        
-        public string Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((string)(this.results[0]));
-            }
         }
     }
     
@@ -104,18 +65,8 @@ namespace AndroidImportService.Jalridor.pt.JalridorService {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class LicencaCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
         internal LicencaCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
-        }
-        
-        public string Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((string)(this.results[0]));
-            }
         }
     }
     
@@ -127,18 +78,8 @@ namespace AndroidImportService.Jalridor.pt.JalridorService {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class PedeConversaoCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
         internal PedeConversaoCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
-        }
-        
-        public string Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((string)(this.results[0]));
-            }
         }
     }
     
@@ -150,18 +91,8 @@ namespace AndroidImportService.Jalridor.pt.JalridorService {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class CheckMacacoCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
         internal CheckMacacoCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
-        }
-        
-        public string Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((string)(this.results[0]));
-            }
         }
     }
     
@@ -173,18 +104,8 @@ namespace AndroidImportService.Jalridor.pt.JalridorService {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class EditaPedidoCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
         internal EditaPedidoCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
-        }
-        
-        public string Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((string)(this.results[0]));
-            }
         }
     }
     
@@ -196,18 +117,8 @@ namespace AndroidImportService.Jalridor.pt.JalridorService {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class DuplicaPedidoCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
         internal DuplicaPedidoCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
-        }
-        
-        public string Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((string)(this.results[0]));
-            }
         }
     }
     
@@ -219,18 +130,8 @@ namespace AndroidImportService.Jalridor.pt.JalridorService {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class EliminaPedidoCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
         internal EliminaPedidoCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
-        }
-        
-        public string Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((string)(this.results[0]));
-            }
         }
     }
     
@@ -242,18 +143,8 @@ namespace AndroidImportService.Jalridor.pt.JalridorService {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class FechaPedidoCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
         internal FechaPedidoCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
-        }
-        
-        public string Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((string)(this.results[0]));
-            }
         }
     }
     
@@ -265,18 +156,8 @@ namespace AndroidImportService.Jalridor.pt.JalridorService {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class InicioAssistenciaCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
         internal InicioAssistenciaCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
-        }
-        
-        public string Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((string)(this.results[0]));
-            }
         }
     }
     
@@ -288,18 +169,8 @@ namespace AndroidImportService.Jalridor.pt.JalridorService {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class GetAssistenciasCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
         internal GetAssistenciasCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
-        }
-        
-        public string Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((string)(this.results[0]));
-            }
         }
     }
     
@@ -311,18 +182,8 @@ namespace AndroidImportService.Jalridor.pt.JalridorService {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class CheckRPCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
         internal CheckRPCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
-        }
-        
-        public string Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((string)(this.results[0]));
-            }
         }
     }
     
@@ -334,18 +195,8 @@ namespace AndroidImportService.Jalridor.pt.JalridorService {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class InsertRPCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
         internal InsertRPCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
-        }
-        
-        public string Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((string)(this.results[0]));
-            }
         }
     }
     
@@ -357,18 +208,8 @@ namespace AndroidImportService.Jalridor.pt.JalridorService {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class AppDownloads_GetAvailableFilesCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
         internal AppDownloads_GetAvailableFilesCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
-        }
-        
-        public System.Data.DataTable Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((System.Data.DataTable)(this.results[0]));
-            }
         }
     }
     
@@ -380,18 +221,8 @@ namespace AndroidImportService.Jalridor.pt.JalridorService {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class AppDownloads_DownloadFileCompleteCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
         internal AppDownloads_DownloadFileCompleteCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
-        }
-        
-        public byte[] Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((byte[])(this.results[0]));
-            }
         }
     }
     
@@ -403,18 +234,8 @@ namespace AndroidImportService.Jalridor.pt.JalridorService {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class AppDownloads_GetFileSizeInBytesCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
         internal AppDownloads_GetFileSizeInBytesCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
-        }
-        
-        public long Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((long)(this.results[0]));
-            }
         }
     }
     
@@ -426,18 +247,8 @@ namespace AndroidImportService.Jalridor.pt.JalridorService {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class AppDownloads_GetFileDateCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
         internal AppDownloads_GetFileDateCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
-        }
-        
-        public string Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((string)(this.results[0]));
-            }
         }
     }
     
@@ -449,18 +260,8 @@ namespace AndroidImportService.Jalridor.pt.JalridorService {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class AppDownloads_GetFileChunkCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
         internal AppDownloads_GetFileChunkCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
-        }
-        
-        public byte[] Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((byte[])(this.results[0]));
-            }
         }
     }
     
