@@ -235,7 +235,7 @@ namespace SqlServerStandIn
                     body(b);
                     if (rpc)
                     {
-                        w.U8(0x79); w.I32(0); // RETURNSTATUS, then the output parameters, then DONEPROC
+                        w.U8(0x79); w.I32(b.ReturnStatus); // RETURNSTATUS, then the output parameters, then DONEPROC
                         int ord = 0;
                         foreach (var p in ps ?? new List<Param>())
                         {

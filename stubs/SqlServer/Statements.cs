@@ -434,8 +434,8 @@ namespace SqlServerStandIn
         }
 
         // ---------------------------------------------------------------- procedures
-        /// <summary>A procedure call. The system procedures the client and the jobs call are here; the ERP's own
-        /// procedures are not in this repository, so a call to one fails as it would on a server without it.</summary>
+        /// <summary>A procedure call. The system procedures the client and the jobs call are here, the ERP's own
+        /// in ErpProcedures.cs; any other fails as it would on a server without it.</summary>
         public StmtResult Procedure(string db, string name, List<Param> args)
         {
             var r = new StmtResult { CurCmd = 0xE0, Count = -1, ReturnStatus = 0 };
@@ -484,6 +484,7 @@ namespace SqlServerStandIn
                     }
                 case "sp_reset_connection": S.Reset(); return r;
                 default:
+                    if (ErpProcedure(name, args)) return r;
                     throw new SqlError(2812, $"Could not find stored procedure '{name}'.", 16, 62);
             }
         }

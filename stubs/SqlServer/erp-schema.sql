@@ -1774,6 +1774,21 @@ CREATE TABLE [Log_MovProduto] (
   [TipoEncomenda] varchar(3) NULL,
   [RegiEncomenda] numeric(18, 0) NULL
 )
+CREATE TABLE [LogGeral] (
+  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
+  [Utilizador] varchar(2) NULL,
+  [Modulo] varchar(2) NULL,
+  [Accao] varchar(1) NULL,
+  [Observa] text NULL,
+  [Descricao] varchar(100) NULL,
+  [Valor] money NULL,
+  [Tipo] varchar(3) NULL,
+  [Numero] varchar(8) NULL,
+  [Ano] varchar(4) NULL,
+  [Produto] varchar(15) NULL,
+  [Terceiro] varchar(10) NULL,
+  [DataSys] varchar(50) NULL
+)
 CREATE TABLE [Modelos] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
   [Codigo] varchar(15) NULL,
