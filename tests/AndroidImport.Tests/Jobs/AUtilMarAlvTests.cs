@@ -157,7 +157,7 @@ namespace AndroidImport.Tests.Jobs
     public class AUtilOLDevGuiasForTests : AUtilMarJobBase
     {
         public AUtilOLDevGuiasForTests(SqlServerFixture sql)
-            : base(sql, "Fornece", "Armazens", "Localizacao", "TabSituacao", "Produtos", "TabTipoMov", "UtilConfGeral", "ParamGeral", "HistoricoGuias", "MovProduto", "MovProdutoOutrosDados")
+            : base(sql, "Fornece", "Armazens", "Localizacao", "TabSituacao", "Produtos", "TabTipoMov", "UtilConfGeral", "ParamGeral", "HistoricoGuias", "MovProduto", "MovProdutoOutrosDados", "LogGeral")
         {
             Exec("insert into Fornece (Codigo, Descricao) values ('F01', 'Fornecedor Um');" +
                  "insert into Armazens (Codigo, Descricao) values ('A1', 'Armazem 1');" +
@@ -196,6 +196,19 @@ namespace AndroidImport.Tests.Jobs
             Assert.Equal("E-", r["AfectaStk"]);
             Assert.Equal(4m, Convert.ToDecimal(r["QuantNormal"]));
             Assert.NotEqual("GUIA-LINE-1", r["Identifica"]);
+        }
+
+        [Fact]
+        public void GravaLinha_of_a_stock_controlled_product_refuses_more_than_the_stock_its_own_lines_leave()
+        {
+            Exec("update Produtos set CtrlExistencia=1;" +
+                 "insert into MovProduto (Tipo, Codigo, Armazem, Localizacao, Lote, AfectaStk, QuantNormal) values ('FAC', 'P1', 'A1', 'L1', '', 'S+', 3), ('FAC', 'P1', 'A2', 'L1', '', 'E+', 9)");
+            // The stock is the movements' sum at the warehouse and location (SaldoProduto_ProArmLoc): in 10, out 3, then
+            // the returned 4 out; the guia still has 6 to return.
+            Assert.Equal("", Grava(4));
+            Assert.Equal("exp_Não tem quantidade disponível para lançar este produto!", Grava(5));
+            Assert.Equal("", Grava(3));
+            Assert.Equal(2, Count("select count(*) from MovProduto where Tipo='DVF'"));
         }
 
         [Fact]
@@ -265,27 +278,27 @@ namespace AndroidImport.Tests.Jobs
         }
 
         // Deleting a line goes through FenraTroGest.EliminaLinhaMovPro, which logs the deletion with the ERP's stored
-        // procedure MeteNoLogGeral. Its body is not in this repository: the stand-in answers error 2812 and these two
-        // jobs return it as exp_, leaving the MovProduto line in place (by design here).
+        // procedure MeteNoLogGeral.
         [Fact]
-        public void AUtil_OL_DevGuiasFor_DelLin_refuses_a_line_of_another_user_and_returns_the_ERP_procedure_error()
+        public void AUtil_OL_DevGuiasFor_DelLin_refuses_a_line_of_another_user_and_deletes_and_logs_the_owners()
         {
             Assert.Equal("", Grava(3));
             string id = (string)Scalar("select Identifica from MovProduto where Tipo='DVF'");
             Assert.Equal("exp_A T E N Ç Ã O !\nEsta lançamento já não existe ou pertence a outro utilizador.",
                 Behind("AUtil_OL_DevGuiasFor_DelLin0", sql.Server, Db, "sa", "sa", "U2", id));
-            Assert.StartsWith("exp_Could not find stored procedure 'MeteNoLogGeral'.", Behind("AUtil_OL_DevGuiasFor_DelLin0", sql.Server, Db, "sa", "sa", "U1", id));
-            Assert.Equal(1, Count("select count(*) from MovProduto where Tipo='DVF'"));
+            Assert.Equal("", Behind("AUtil_OL_DevGuiasFor_DelLin0", sql.Server, Db, "sa", "sa", "U1", id));
+            Assert.Equal(0, Count("select count(*) from MovProduto where Tipo='DVF'"));
+            Assert.Equal(1, Count("select count(*) from LogGeral where Tipo='DVF' and Produto='P1' and Terceiro='F01' and Accao='E'"));
         }
 
         [Fact]
-        public void AUtil_OL_DevGuiasFor_DelDoc_refuses_a_missing_document_and_returns_the_ERP_procedure_error()
+        public void AUtil_OL_DevGuiasFor_DelDoc_refuses_a_missing_document_and_deletes_the_open_one()
         {
             Assert.Equal("exp_A T E N Ç Ã O !\nEsta lançamento já não existe ou pertence a outro utilizador.",
                 Behind("AUtil_OL_DevGuiasFor_DelDoc0", sql.Server, Db, "sa", "sa", "U1", "F01", "DVF"));
             Assert.Equal("", Grava(3));
-            Assert.StartsWith("exp_Could not find stored procedure 'MeteNoLogGeral'.", Behind("AUtil_OL_DevGuiasFor_DelDoc0", sql.Server, Db, "sa", "sa", "U1", "F01", "DVF"));
-            Assert.Equal(1, Count("select count(*) from MovProduto where Tipo='DVF'"));
+            Assert.Equal("", Behind("AUtil_OL_DevGuiasFor_DelDoc0", sql.Server, Db, "sa", "sa", "U1", "F01", "DVF"));
+            Assert.Equal(0, Count("select count(*) from MovProduto where Tipo='DVF'"));
         }
     }
 
@@ -397,14 +410,14 @@ namespace AndroidImport.Tests.Jobs
                  "update MovConferencia set Estado='U', UtilizadorAutil='U1'");
 
         // RegistaLinha posts both lines through FenraTroGest.LancaLinhaMovProComCalc, which inserts MovProduto with the
-        // ERP's stored procedure MeteNoMovPro. Its body is not in this repository: the stand-in answers error 2812, so
-        // here the job shows its own handling of that answer: it returns the error as exp_ and leaves no line behind.
+        // ERP's stored procedure MeteNoMovPro; it answers the Pos line's number and key.
         [Fact]
-        public void AUtil_ConfDocCli_RegistaLinha_returns_the_ERP_procedure_error_and_posts_nothing()
+        public void AUtil_ConfDocCli_RegistaLinha_posts_the_checked_line_and_its_counterpart()
         {
-            Assert.StartsWith("exp_Could not find stored procedure 'MeteNoMovPro'.", Regista(3));
-            Assert.Equal(0, Count("select count(*) from MovProduto where Tipo in ('SP', 'SN')"));
-            Assert.Equal("P", Scalar("select Estado from MovConferencia"));
+            string[] r = Regista(3).TrimEnd().Split(':');
+            Assert.Equal(r[1], Scalar("select Identifica from MovProduto where Tipo='SP' and NumRegisto=" + int.Parse(r[0]) + " and IdentificaRelacionado='PF-L1' and QuantNormal=3"));
+            Assert.Equal(3m, Scalar("select QuantNormal from MovProduto where Tipo='SN' and IdentificaRelacionado='" + r[1] + "'"));
+            Assert.Equal("U", Scalar("select Estado from MovConferencia"));
         }
 
         [Fact]
@@ -524,15 +537,14 @@ namespace AndroidImport.Tests.Jobs
 
         // When the return moves stock (ConfigTrocas.RecolhaAfectaSTK='S') its lines are posted by FenraTroGest.LancLinhasMovPro,
         // which reads the balance and inserts MovProduto with the ERP's stored procedures (SaldoProduto_ProArm, MeteNoMovPro).
-        // Their bodies are not in this repository (error 2812 here): the job answers exp_ and its transaction leaves nothing behind.
         [Fact]
-        public void AUtil_OL_DevolucoesFornecedores_Save_moving_stock_returns_the_ERP_procedure_error_and_saves_nothing()
+        public void AUtil_OL_DevolucoesFornecedores_Save_moving_stock_posts_the_return_out_of_the_warehouse()
         {
-            Exec("update ConfigTrocas set RecolhaAfectaSTK='S', TipoSTKDev='DVF'");
-            string r = Save("CC", 1, "");
-            Assert.Equal("exp_Não foi possível lançar a entrada do Produto! (P1)", r);
-            Assert.Equal(0, Count("select count(*) from MovTrocas"));
-            Assert.Equal(2, Count("select count(*) from MovProduto"));
+            Exec("update ConfigTrocas set RecolhaAfectaSTK='S', TipoSTKDev='DVF'; update Produtos set CtrlExistencia=1;" +
+                 "insert into MovProduto (Tipo, Codigo, Armazem, Lote, AfectaStk, QuantNormal) values ('VFA', 'P1', 'A01', 'L1', 'E+', 5)");
+            Assert.Equal("P1", Lite64(Save("CC", 1, ""), "select Codigo from MovTrocas").Rows[0][0]);
+            Assert.Equal(1, Count("select count(*) from MovTrocas"));
+            Assert.Equal(1, Count("select count(*) from MovProduto where Tipo='DVF' and AfectaStk='E-' and Armazem='A01' and Lote='L1' and QuantNormal=1"));
         }
 
         [Fact]
