@@ -3,7 +3,8 @@
 // MeteNoMovPro and MeteNoLogGeral insert the call's parameters into the same-named columns of MovProduto and
 // LogGeral and return the new row's NumRegisto; the SaldoProduto procedures set @Existencia to the product's
 // stock, the QuantNormal of its E+ and S- lines less that of its E- and S+ lines (as the code's own stock queries
-// read MovProduto), over the lines that match each other parameter they are given ('%' matches any).
+// read MovProduto), over the lines that match each other parameter they are given ('%' matches any); GetVendedor
+// answers the seller as the code's own FenraTroGest.GET_Vendedor_str picks it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -28,14 +29,25 @@ namespace SqlServerStandIn
                         var t = E.Table(S.Database, "MovProduto");
                         string where = string.Concat(args.Where(a => !a.Output && t.Find(a.Name.TrimStart('@')) != null)
                             .Select(a => $" AND IsNull([{a.Name.TrimStart('@')}], '') LIKE {a.Name}"));
-                        object stock = 0m;
-                        new Batch(E, S, args).Run("SELECT IsNull(Sum(CASE WHEN AfectaStk IN ('E+', 'S-') THEN QuantNormal WHEN AfectaStk IN ('E-', 'S+') "
-                            + "THEN -QuantNormal END), 0) FROM MovProduto WHERE Codigo = @Produto" + where, x => { if (x.Sets.Count > 0) stock = x.Sets[0].Rows[0][0]; });
-                        foreach (var a in args.Where(a => a.Output && string.Equals(a.Name, "@Existencia", StringComparison.OrdinalIgnoreCase))) a.Value = stock;
+                        Answer(args, "@Existencia", "SELECT IsNull(Sum(CASE WHEN AfectaStk IN ('E+', 'S-') THEN QuantNormal WHEN AfectaStk IN ('E-', 'S+') "
+                            + "THEN -QuantNormal END), 0) FROM MovProduto WHERE Codigo = @Produto" + where);
                         return true;
                     }
+                case "getvendedor": // the seller of the user's VendDef source (product, customer, user), else the customer's
+                    Answer(args, "@VendedorRet", "SELECT IsNull(NullIf(CASE (SELECT TOP 1 LTrim(RTrim(VendDef)) FROM UtilConfGeral WHERE Utilizador = @Utilizador) "
+                        + "WHEN 'P' THEN (SELECT TOP 1 VendedorHabitual FROM Produtos WHERE Codigo = @Produto) WHEN 'C' THEN (SELECT TOP 1 Vendedor FROM Clientes WHERE Codigo = @Cliente) "
+                        + "WHEN 'U' THEN (SELECT TOP 1 VendedorUtil FROM UtilConfGeral WHERE Utilizador = @Utilizador) END, ''), IsNull((SELECT TOP 1 Vendedor FROM Clientes WHERE Codigo = @Cliente), ''))");
+                    return true;
                 default: return false;
             }
+        }
+
+        /// <summary>Sets the OUTPUT parameter to the first value the query gives.</summary>
+        void Answer(List<Param> args, string output, string query)
+        {
+            object v = DBNull.Value;
+            new Batch(E, S, args).Run(query, x => { if (x.Sets.Count > 0 && x.Sets[0].Rows.Count > 0) v = x.Sets[0].Rows[0][0]; });
+            foreach (var a in args.Where(a => a.Output && string.Equals(a.Name, output, StringComparison.OrdinalIgnoreCase))) a.Value = v;
         }
 
         /// <summary>Inserts the call's parameters into the table's same-named columns; its NumRegisto is the RETURN value.</summary>

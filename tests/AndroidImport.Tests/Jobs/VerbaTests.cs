@@ -137,8 +137,8 @@ namespace AndroidImport.Tests.Jobs
         }
 
         // No licence check here. The device's kit lines go in through FenraTroGest.GravaComposicaoProdutos, which posts
-        // each component through the ERP procedure MeteNoMovPro (2812 here): the caller hands back its exp_ answer.
-        // A file name that leaves the base folder is refused before anything is written.
+        // each component through the ERP procedure MeteNoMovPro. A file name that leaves the base folder is refused
+        // before anything is written.
         [Fact]
         public void Composicao2SrvPostsTheKitComponentsOfTheDevice()
         {
@@ -150,9 +150,8 @@ namespace AndroidImport.Tests.Jobs
                 "Insert into Composicao (NumRegistoMP, Codigo, Descricao, Quantidade, Preco, Localizacao, Existencia) Values (1, 'KCP', 'Componente', 6, 1.5, 'L1', 0)");
             string name = "verba_" + Guid.NewGuid().ToString("N").Substring(0, 10) + ".db3";
             string r = svc.VAUtil_OL_Composicao2Srv(451263, S, db, "sa", "sa", name, dev, "KC", "V1", "FKC", "CKC", 3, "A01", 0);
-            Assert.StartsWith("exp_Could not find stored procedure 'MeteNoMovPro'.", r);
-            Assert.True(File.Exists(Path.Combine(basePath, name)));
-            Assert.Equal(0L, Convert.ToInt64(Scalar("select count(*) from MovProduto where Terceiro='CKC'")));
+            Assert.Equal("", r);
+            Assert.Equal("S- 6.00", Scalar("select AfectaStk + ' ' + convert(varchar, QuantNormal) from MovProduto where Terceiro='CKC' and Codigo='KCP' and Tipo='FKC'"));
         }
 
         [Fact]
@@ -175,43 +174,42 @@ namespace AndroidImport.Tests.Jobs
         }
 
         [Fact]
-        // CVerba.LancaLinhaFaturasAberto writes the line through the ERP procedure MeteNoMovPro (body not in this
-        // repository: 2812 here). The caller's handling: the field checks refuse first, then the procedure's error
-        // comes back as exx_ and no line is left.
+        // CVerba.LancaLinhaFaturasAberto writes the line through the ERP procedure MeteNoMovPro; a line sent without a
+        // seller takes the customer's, from the ERP procedure GetVendedor. The field checks refuse first.
         public void GravaLinhaWritesAnOpenSaleLine()
         {
             Sql("INSERT INTO TabTipoMov (Codigo, Descricao, AfectaStk, AfectaCli, Modulo) VALUES ('FGL', 'Factura', 'S', 'D', 'FC');" +
-                "INSERT INTO Clientes (Codigo, Descricao) VALUES ('CGL', 'Ana');" +
+                "INSERT INTO Clientes (Codigo, Descricao, Vendedor) VALUES ('CGL', 'Ana', 'VA');" +
                 "INSERT INTO Produtos (Codigo, Descricao, IvaTabVenda, UnidadeVenda, ControloRef) VALUES ('PGL', 'Prod GL', 'N', 'UN', '0')");
-            string r = Behind("VAUtil_OL_RecolhaDocCli_Ins_GravaLinha0", S, db, "sa", "sa", "", "FGL", "CGL", "PGL", 2m, 5m, 0m, 0m, 0m, "", "L1", "", "", "", "GL", "V1", "N", 23m, 0, "UN", 0, 0, 0, 0m, "", 0m, "", "", 0m, 0m, 0, 0m, "", false, false);
-            Assert.StartsWith("exx_Could not find stored procedure 'MeteNoMovPro'.", r);
-            Assert.Equal(0L, Convert.ToInt64(Scalar("select count(*) from MovProduto where Tipo='FGL'")));
+            string r = Behind("VAUtil_OL_RecolhaDocCli_Ins_GravaLinha0", S, db, "sa", "sa", "", "FGL", "CGL", "PGL", 2m, 5m, 0m, 0m, 0m, "", "L1", "", "", "", "GL", "", "N", 23m, 0, "UN", 0, 0, 0, 0m, "", 0m, "", "", 0m, 0m, 0, 0m, "", false, false);
+            Assert.Equal("", r);
+            Assert.Equal("VA", Scalar("select Vendedor from MovProduto where Tipo='FGL' and Terceiro='CGL' and Codigo='PGL' and Localizacao='L1' and Fechado='N' and Utilizador='GL' and QuantNormal=2"));
             Assert.Equal("exp_A Quantidade nao pode ser igual ou inferior a zero!", Behind("VAUtil_OL_RecolhaDocCli_Ins_GravaLinha0", S, db, "sa", "sa", "", "FGL", "CGL", "PGL", 0m, 5m, 0m, 0m, 0m, "", "L1", "", "", "", "GL", "V1", "N", 23m, 0, "UN", 0, 0, 0, 0m, "", 0m, "", "", 0m, 0m, 0, 0m, "", false, false));
             Assert.Equal("exp_Não selecionou a localização!", Behind("VAUtil_OL_RecolhaDocCli_Ins_GravaLinha0", S, db, "sa", "sa", "", "FGL", "CGL", "PGL", 1m, 5m, 0m, 0m, 0m, "", " ", "", "", "", "GL", "V1", "N", 23m, 0, "UN", 0, 0, 0, 0m, "", 0m, "", "", 0m, 0m, 0, 0m, "", false, false));
         }
 
         [Fact]
         // The line is deleted by CVerba.EliminaLinhaProdutoFactura, which first logs through the ERP procedure
-        // MeteNoLogGeral (its body is not in this repository: the stand-in answers 2812, as SQL Server does).
-        // The test shows the caller's handling: another user's line is refused; the procedure's error comes
-        // back as exp_ and the line stays (its transaction never commits).
+        // MeteNoLogGeral; another user's line is refused.
         public void DelLinDeletesTheUsersOpenLine()
         {
             Sql("INSERT INTO MovProduto (Tipo, Terceiro, CliFor, Fechado, Numero, Utilizador, Codigo, Identifica, QuantNormal) VALUES ('FAC', 'CDL', 'C', 'N', '', 'DL', 'PDL', 'IDDL', 1)");
             Assert.Contains("pertence a outro utilizador", Behind("VAUtil_OL_RecolhaDocCli_DelLin0", S, db, "sa", "sa", "XX", "IDDL"));
-            Assert.StartsWith("exp_Could not find stored procedure 'MeteNoLogGeral'.", Behind("VAUtil_OL_RecolhaDocCli_DelLin0", S, db, "sa", "sa", "DL", "IDDL"));
-            Assert.Equal(1L, Convert.ToInt64(Scalar("select count(*) from MovProduto where Identifica='IDDL'")));
+            Assert.Equal("", Behind("VAUtil_OL_RecolhaDocCli_DelLin0", S, db, "sa", "sa", "DL", "IDDL"));
+            Assert.Equal(0L, Convert.ToInt64(Scalar("select count(*) from MovProduto where Identifica='IDDL'")));
+            Assert.Equal(1L, Convert.ToInt64(Scalar("select count(*) from LogGeral where Produto='PDL' and Terceiro='CDL'")));
         }
 
         [Fact]
-        // As DelLin: each line goes through EliminaLinhaProdutoFactura and the ERP procedure MeteNoLogGeral (2812 here).
+        // As DelLin: each open line goes through EliminaLinhaProdutoFactura and the ERP procedure MeteNoLogGeral.
         public void DelDocDeletesEveryOpenLineOfTheDocument()
         {
             Sql("INSERT INTO MovProduto (Tipo, Terceiro, CliFor, Fechado, Numero, Utilizador, Codigo, Identifica, QuantNormal) VALUES " +
                 "('FAC', 'CDD', 'C', 'N', '', 'DD', 'P1', 'IDD1', 1), ('FAC', 'CDD', 'C', 'N', '', 'DD', 'P2', 'IDD2', 1), ('FAC', 'CDD', 'C', 'S', '1', 'DD', 'P2', 'IDD3', 1)");
             Assert.Contains("pertence a outro utilizador", Behind("VAUtil_OL_RecolhaDocCli_DelDoc0", S, db, "sa", "sa", "DD", "CDD", "FAT"));
-            Assert.StartsWith("exp_Could not find stored procedure 'MeteNoLogGeral'.", Behind("VAUtil_OL_RecolhaDocCli_DelDoc0", S, db, "sa", "sa", "DD", "CDD", "FAC"));
-            Assert.Equal(3L, Convert.ToInt64(Scalar("select count(*) from MovProduto where Terceiro='CDD'")));
+            Assert.Equal("", Behind("VAUtil_OL_RecolhaDocCli_DelDoc0", S, db, "sa", "sa", "DD", "CDD", "FAC"));
+            Assert.Equal("IDD3", Scalar("select Identifica from MovProduto where Terceiro='CDD'"));
+            Assert.Equal(2L, Convert.ToInt64(Scalar("select count(*) from LogGeral where Terceiro='CDD'")));
         }
 
         [Fact]
@@ -280,8 +278,7 @@ namespace AndroidImport.Tests.Jobs
 
         [Fact]
         // Each pair is posted by CVerba.ProcessaTransferenciasLocalizacao, whose lines go in through the ERP
-        // procedure MeteNoMovPro (body not in this repository: 2812 here). The caller's handling: the pair and the
-        // procedure's error come back after "exp_<#@#>", and the pair's transaction leaves nothing behind.
+        // procedure MeteNoMovPro: out of the origin location, into the destination.
         public void TransferenciasPostsEachOriginDestinationPair()
         {
             Sql("INSERT INTO TabTipoMov (Codigo, AfectaStk, UltNumero) VALUES ('TL-', 'S+', '0'), ('TL+', 'E+', '0');" +
@@ -290,9 +287,9 @@ namespace AndroidImport.Tests.Jobs
             byte[] dev = Device("Create Table TransferenciasLocalizacao (NumRegisto integer primary key autoincrement, LocalizacaoOri text, LocalizacaoDest text, Observacoes text, Produto text, Quantidade real, Ref0 text, Ref1 text, RefDtValidade text, Utilizador text, Vendedor text, IvaTabVenda text);" +
                 "Insert into TransferenciasLocalizacao (LocalizacaoOri, LocalizacaoDest, Observacoes, Produto, Quantidade, Ref0, Ref1, RefDtValidade, Utilizador, Vendedor, IvaTabVenda) Values ('LA', 'LB', '', 'PT1', 4, '', '', '', 'U1', 'V1', 'N')");
             string r = Behind("VAUtil_Transferencias0", "2026-01-01", "U1", "", S, db, "sa", "sa", Name(), dev);
-            Assert.StartsWith("exp_<#@#>LALBCould not find stored procedure 'MeteNoMovPro'.", r);
-            Assert.EndsWith("<#@#>", r);
-            Assert.Equal(0L, Convert.ToInt64(Scalar("select count(*) from MovProduto where Tipo in ('TL+', 'TL-')")));
+            Assert.Equal("0", r);
+            Assert.Equal("LA S+ 4.00", Scalar("select Localizacao + ' ' + AfectaStk + ' ' + convert(varchar, QuantNormal) from MovProduto where Tipo='TL-' and Codigo='PT1'"));
+            Assert.Equal("LB E+ 4.00", Scalar("select Localizacao + ' ' + AfectaStk + ' ' + convert(varchar, QuantNormal) from MovProduto where Tipo='TL+' and Codigo='PT1'"));
         }
 
         [Fact]
