@@ -64,20 +64,31 @@ namespace AndroidImport.Tests.Jobs
         {
             Sql("INSERT INTO UtilConfGeral (Utilizador, VendDef, ArmazemVendedor, Armazem) VALUES ('W3', 'U', 'A03', 'A03');" +
                 "INSERT INTO Clientes (Codigo, Descricao, Vendedor) VALUES ('CW3', 'Cliente AW', 'W3');" +
-                "INSERT INTO Produtos (Codigo, Descricao, ControloRef, OutUnidades, Medic) VALUES ('PW3', 'Produto AW', '0', '0', '0')");
+                "INSERT INTO Produtos (Codigo, Descricao, ControloRef, OutUnidades, Medic, Lote, Referencia) VALUES ('PW3', 'Produto AW', '0', '0', '0', 0, '0'), ('PW4', 'Outro AW', '0', '0', '0', 0, '0');" +
+                "INSERT INTO Armazens (Codigo, Descricao) VALUES ('A03', 'Carrinha'), ('A09', 'Central');" +
+                "INSERT INTO MovProduto (Codigo, Armazem, Localizacao, Lote, AfectaStk, QuantNormal) VALUES ('PW3', 'A03', 'L1', '', 'E+', 8), ('PW3', 'A03', 'L1', '', 'S+', 3), " +
+                "('PW3', 'A09', 'L1', '', 'E+', 4), ('PW4', 'A03', 'L1', '', 'E+', 2)");
             string fn = Behind(new cAwVendedor(), "SQLToSQLite0", "142536", S, db, "sa", "sa", "W3", "D1", null, null, null, 0, 0, 0, 0);
             Assert.Contains("|", WaitExport(fn));
             Assert.Equal("Produto AW", One(fn, "select Descricao from Produtos where Codigo='PW3'"));
+            // The van's stock is the movements' sum in its warehouse and location (SaldoProduto_ProArmLoc): in 8, out 3.
+            Assert.Equal(5.0, Convert.ToDouble(One(fn, "select QuantIni from ProdutosExistencias where Codigo='PW3' and Armazem='A03' and Localizacao='L1'")));
         }
 
         [Fact]
         public void ReforcoBuildsTheStockTopUpAndConsumesTheSalesDatabase()
         {
-            Sql("INSERT INTO UtilConfGeral (Utilizador, VendDef, ArmazemVendedor, Armazem) VALUES ('W4', 'U', 'A04', 'A04')");
+            Sql("INSERT INTO UtilConfGeral (Utilizador, VendDef, ArmazemVendedor, Armazem) VALUES ('W4', 'U', 'A04', 'A04');" +
+                "INSERT INTO Armazens (Codigo, Descricao) VALUES ('A04', 'Carrinha 4');" +
+                "INSERT INTO Produtos (Codigo, Descricao, ControloRef, OutUnidades, Medic, Lote, Referencia) VALUES ('PW5', 'Reforco AW', '0', '0', '0', 0, '0'), ('PW6', 'Outro', '0', '0', '0', 0, '0');" +
+                "INSERT INTO AndroidImport_ProdutosEquipamento (Vendedor, Produto, Lote) VALUES ('W4', 'PW5', ''), ('W4', 'PW6', '');" +
+                "INSERT INTO MovProduto (Codigo, Armazem, Localizacao, Lote, AfectaStk, QuantNormal) VALUES ('PW5', 'A04', 'L4', '', 'E+', 6), ('PW5', 'A04', 'L4', '', 'S+', 1), ('PW6', 'A04', 'L4', '', 'E+', 3)");
             string vendas = Device(new cAwVendedor(), "CriaDBAWVendedor", "");
             string fn = svc.SQLToSQLite_AWVendedor_Reforco("142536", S, db, "sa", "sa", "W4", "D1", vendas, null, null, null);
             Assert.Contains("|", WaitExport(fn));
             Assert.False(File.Exists(Path.Combine(basePath, vendas)));
+            // The topped-up stock is the movements' sum in the van's warehouse and location: in 6, out 1.
+            Assert.Equal(5.0, Convert.ToDouble(One(fn, "select QuantIni from ProdutosExistencias where Codigo='PW5' and Armazem='A04' and Localizacao='L4'")));
         }
 
         [Fact]
