@@ -2956,7 +2956,7 @@ CREATE TABLE [MovProduto] (
   [Sexo] varchar(1) NULL,
   [Tamanho] varchar(5) NULL,
   [UPCustoFicha] money NULL,
-  [NumEncomenda] varchar(8) NULL,
+  [NumEncomenda] varchar(10) NULL,
   [Chave] varchar(100) NULL,
   [ConfPassa] smallint NULL,
   [Ordem_EDI] smallint NULL,
