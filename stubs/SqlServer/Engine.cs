@@ -39,8 +39,10 @@ namespace SqlServerStandIn
     public class Param { public string Name; public SqlType Type; public object Value; public bool Output; }
 
     /// <summary>The storage: one SQLite connection for the whole server, each SQL Server database an attached file
-    /// (tempdb in memory). Statements run one at a time; a transaction keeps an undo log, so other connections
-    /// read its rows at once (as NOLOCK does) and a rollback puts the rows back.</summary>
+    /// (tempdb in memory). SQLite attaches at most ten at once: a user database is attached while a statement or an
+    /// open transaction names it and detached when room is needed for another. Statements run one at a time; a
+    /// transaction keeps an undo log, so other connections read its rows at once (as NOLOCK does) and a rollback puts
+    /// the rows back.</summary>
     public class Engine : IDisposable
     {
         public readonly string Folder;
@@ -68,7 +70,12 @@ namespace SqlServerStandIn
         public static readonly string[] SystemDbs = { "master", "tempdb", "model", "msdb" };
         [ThreadStatic] public static SqlError PendingError;
         public Session Current; bool replaying;
-        long txCounter, tempCounter;
+        long txCounter, tempCounter, useClock;
+        const int MaxAttached = 10; // SQLite's SQLITE_MAX_ATTACHED
+        readonly Dictionary<string, long> lastUse = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>The databases the running statement names, and those each open transaction has named: kept attached.</summary>
+        readonly HashSet<string> needed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        readonly Dictionary<Session, HashSet<string>> txDbs = new Dictionary<Session, HashSet<string>>();
 
         public Engine(string folder)
         {
@@ -82,8 +89,7 @@ namespace SqlServerStandIn
             Exec("CREATE TABLE \"tempdb\".\"__identity\" (tbl TEXT COLLATE NOCASE PRIMARY KEY, col TEXT, type TEXT)");
             Exec("CREATE TABLE \"tempdb\".\"__viewcols\" (vw TEXT COLLATE NOCASE, ord INT, col TEXT, type TEXT)");
             Attach("master"); Attach("msdb"); Attach("model");
-            // Every database is attached up front: SQLite cannot attach inside the savepoint a statement runs in.
-            foreach (var f in Directory.GetFiles(Folder, "*.mdf.sqlite")) { var n = DbNameOf(f); if (!attached.ContainsKey(n)) Attach(n); }
+            // User databases are attached before each statement (Need): SQLite cannot attach inside the savepoint it runs in.
             Exec("CREATE TABLE IF NOT EXISTS \"db_msdb\".\"sysjobs\" (\"job_id\" varchar(36) COLLATE SQLSRV, \"name\" nvarchar(128) COLLATE SQLSRV, \"enabled\" tinyint DEFAULT 1)");
             Exec("CREATE TABLE IF NOT EXISTS \"db_msdb\".\"sysjobsteps\" (\"job_id\" varchar(36) COLLATE SQLSRV, \"step_id\" int, \"step_name\" nvarchar(128), \"subsystem\" nvarchar(40) DEFAULT 'TSQL', \"command\" nvarchar(4000), \"database_name\" nvarchar(128))");
         }
@@ -102,7 +108,7 @@ namespace SqlServerStandIn
         /// <summary>The SQLite schema alias of a database, attaching its file on first use.</summary>
         public string Schema(string name)
         {
-            if (attached.TryGetValue(name, out var s)) return s;
+            if (attached.TryGetValue(name, out var s)) { lastUse[name] = ++useClock; return s; }
             if (!DatabaseExists(name))
                 throw new SqlError(911, $"Database '{name}' does not exist. Make sure that the name is entered correctly.");
             return Attach(Directory.GetFiles(Folder, "*.mdf.sqlite").Select(DbNameOf).FirstOrDefault(n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase)) ?? name);
@@ -110,12 +116,35 @@ namespace SqlServerStandIn
         string Attach(string name)
         {
             string alias = "db_" + name.ToLowerInvariant();
+            if (attached.Count >= MaxAttached)
+            {
+                // Room is made by detaching the user database used longest ago that nothing running needs.
+                var old = attached.Keys.Where(n => !SystemDbs.Contains(n, StringComparer.OrdinalIgnoreCase) && !needed.Contains(n) && !txDbs.Values.Any(h => h.Contains(n)))
+                    .OrderBy(n => lastUse.TryGetValue(n, out var u) ? u : 0).FirstOrDefault();
+                if (old != null) Detach(old);
+            }
             Exec($"ATTACH DATABASE {Lit(FileOf(name))} AS {TableInfo.Q(alias)}");
             Exec($"PRAGMA {TableInfo.Q(alias)}.journal_mode=MEMORY; PRAGMA {TableInfo.Q(alias)}.synchronous=OFF");
             Exec($"CREATE TABLE IF NOT EXISTS {TableInfo.Q(alias)}.\"__identity\" (tbl TEXT COLLATE NOCASE PRIMARY KEY, col TEXT, type TEXT)");
             Exec($"CREATE TABLE IF NOT EXISTS {TableInfo.Q(alias)}.\"__viewcols\" (vw TEXT COLLATE NOCASE, ord INT, col TEXT, type TEXT)");
-            attached[name] = alias;
+            attached[name] = alias; lastUse[name] = ++useClock;
             return alias;
+        }
+        void Detach(string name)
+        {
+            string prefix = TableInfo.Q(attached[name]) + ".";
+            foreach (var key in undoTables.Where(k => k.StartsWith(prefix)).ToList()) ForgetUndo(key);
+            Exec($"DETACH DATABASE {TableInfo.Q(attached[name])}");
+            attached.Remove(name); lastUse.Remove(name); Invalidate();
+        }
+        /// <summary>Before a statement, outside any savepoint: the databases it names and the session's own are attached,
+        /// and an open transaction keeps them attached until it ends.</summary>
+        public void Need(Session s, IEnumerable<string> names)
+        {
+            needed.Clear();
+            foreach (var n in names.Append(s.Database)) if (n != null && DatabaseExists(n)) needed.Add(n);
+            if (s.TxId != 0) { if (!txDbs.TryGetValue(s, out var h)) txDbs[s] = h = new HashSet<string>(StringComparer.OrdinalIgnoreCase); h.UnionWith(needed); }
+            foreach (var n in needed) Schema(n);
         }
         public void CreateDatabase(string name)
         {
@@ -366,7 +395,7 @@ namespace SqlServerStandIn
         }
         public void Commit(Session s)
         {
-            s.TranCount = 0; s.TxId = 0; s.Undo.Clear();
+            s.TranCount = 0; s.TxId = 0; s.Undo.Clear(); txDbs.Remove(s);
             foreach (var k in schemaLocks.Where(kv => kv.Value == s).Select(kv => kv.Key).ToList()) schemaLocks.Remove(k);
         }
         public void Rollback(Session s)
@@ -428,10 +457,11 @@ namespace SqlServerStandIn
             undoTables.Add(key); undoCols[key] = cols;
         }
         /// <summary>After a table's columns change its undo triggers are made again on next use.</summary>
-        public void ForgetUndo(TableInfo t)
+        public void ForgetUndo(TableInfo t) { if (t != null) ForgetUndo(t.Sql); }
+        void ForgetUndo(string key)
         {
-            if (t == null || !undoTables.Remove(t.Sql)) return;
-            string n = "undo_" + Math.Abs(t.Sql.GetHashCode()).ToString(CultureInfo.InvariantCulture) + "_";
+            if (!undoTables.Remove(key)) return;
+            string n = "undo_" + Math.Abs(key.GetHashCode()).ToString(CultureInfo.InvariantCulture) + "_";
             foreach (var tr in new[] { "i", "d", "u" }) { try { Exec($"DROP TRIGGER IF EXISTS temp.{TableInfo.Q(n + tr)}"); } catch { } }
         }
     }

@@ -25,12 +25,12 @@ namespace SqlServerStandIn
         public long TxId; public int TranCount; public readonly List<UndoEntry> Undo = new List<UndoEntry>();
         public object Identity; public long RowCount; public bool FmtOnly; public TableInfo BulkTarget;
 
-        /// <summary>What sp_reset_connection does for a pooled connection: open transaction rolled back, #tables
-        /// dropped, the login's database back.</summary>
+        /// <summary>What sp_reset_connection does for a pooled connection: open transaction rolled back, the session's
+        /// #tables and ##tables dropped, the login's database back.</summary>
         public void Reset()
         {
             if (TxId != 0) E.Rollback(this);
-            E.DropTempTables(this, false);
+            E.DropTempTables(this, true);
             Database = LoginDatabase; Identity = null; FmtOnly = false; BulkTarget = null;
         }
         public void Close()
@@ -351,6 +351,7 @@ namespace SqlServerStandIn
                 int n = r.U16(); var cols = new List<(string, SqlType)>();
                 for (int i = 0; i < n; i++) { r.I32(); r.U16(); var ty = r.TypeInfo(true); cols.Add((r.BVarChar(), ty)); }
                 var targets = cols.Select(c => t.Find(c.Item1) ?? throw new SqlError(207, $"Invalid column name '{c.Item1}'.")).ToList();
+                Engine.Need(s, new[] { t.Db });
                 if (s.TxId != 0) Engine.EnsureUndo(t);
                 string sql = $"INSERT INTO {t.Sql} ({string.Join(", ", targets.Select(c => TableInfo.Q(c.Name)))}) VALUES ({string.Join(", ", targets.Select((c, i) => "@b" + i))})";
                 long count = 0; int mark = s.Undo.Count;

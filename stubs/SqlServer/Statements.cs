@@ -34,6 +34,7 @@ namespace SqlServerStandIn
             int mark = S.Undo.Count;
             bool sp = !(st is SelectStatement) && !(st is IfStatement) && !(st is BeginEndBlockStatement) && !(st is ExecuteStatement)
                 && !(st is CreateDatabaseStatement) && !(st is UseStatement);
+            E.Need(S, NamedDatabases(st));
             if (sp) E.Exec("SAVEPOINT stmt");
             try
             {

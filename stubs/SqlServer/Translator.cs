@@ -547,6 +547,14 @@ namespace SqlServerStandIn
                     throw new SqlError(156, $"Incorrect syntax near the keyword '{(b.BinaryQueryExpressionType == BinaryQueryExpressionType.Union ? "UNION" : b.BinaryQueryExpressionType.ToString().ToUpperInvariant())}'.", 15, 1);
             }
         }
+        /// <summary>The databases a statement names (db.schema.object, USE db): attached before it runs.</summary>
+        static List<string> NamedDatabases(TSqlFragment f) { var v = new DatabaseNames(); f.Accept(v); return v.Names; }
+        class DatabaseNames : TSqlFragmentVisitor
+        {
+            public readonly List<string> Names = new List<string>();
+            public override void Visit(SchemaObjectName n) { if (n.DatabaseIdentifier != null) Names.Add(n.DatabaseIdentifier.Value); }
+            public override void Visit(UseStatement u) => Names.Add(u.DatabaseName.Value);
+        }
         class ColumnFinder : TSqlFragmentVisitor
         {
             public bool Found;

@@ -704,7 +704,9 @@ CREATE TABLE [ECU4_EPagamentos_Configura] (
   [MBKey_IFTP] varchar(50) NULL,
   [MBWAYKey_IFTP] varchar(50) NULL,
   [BACKOFFICEKey_IFTP] varchar(50) NULL,
-  [DevolucaoNaEliminacao] smallint NULL
+  [DevolucaoNaEliminacao] smallint NULL,
+  [Lista_PagaComo] text NULL,
+  [Lista_TipoMov] text NULL
 )
 CREATE TABLE [ECU4_EPagamentos_Transactions] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -3575,7 +3577,11 @@ CREATE TABLE [PDA_Clientes] (
   [ArreDescGeral] int NULL,
   [ArreIvaGeral] int NULL,
   [ArreTotalGeral] int NULL,
-  [FormulaIVA] varchar(50) NULL
+  [FormulaIVA] varchar(50) NULL,
+  [NumSercla] varchar(50) NULL,
+  [Diversos] int NULL,
+  [CodigoPostal_Codigo] varchar(50) NULL,
+  [CondPag] int NULL
 )
 CREATE TABLE [PDA_Concorrencia] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -3822,7 +3828,36 @@ CREATE TABLE [PDA_Produtos] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
   [Vendedor] varchar(2) NULL,
   [Codigo] varchar(15) NULL,
-  [Imagem] image NULL
+  [Imagem] image NULL,
+  [Descricao] varchar(50) NULL,
+  [Situacao] varchar(1) NULL,
+  [Unidade] varchar(3) NULL,
+  [IvaIncluido] varchar(1) NULL,
+  [Grupo] varchar(3) NULL,
+  [Familia] varchar(3) NULL,
+  [SubFamilia] varchar(3) NULL,
+  [TabIva] varchar(2) NULL,
+  [TaxaIva] money NULL,
+  [PrecoVenda1] money NULL,
+  [PrecoVenda2] money NULL,
+  [PrecoVenda3] money NULL,
+  [PrecoVenda4] money NULL,
+  [PrecoVenda5] money NULL,
+  [PrecoVenda6] money NULL,
+  [PrecoVenda7] money NULL,
+  [UltPrecoCusto] money NULL,
+  [UltPrecoCompra] money NULL,
+  [PrecoMedioCusto] money NULL,
+  [Desconto1] money NULL,
+  [Desconto2] money NULL,
+  [Desconto3] money NULL,
+  [Lote] varchar(20) NULL,
+  [Referencia] varchar(20) NULL,
+  [Existencia] money NULL,
+  [QtyConverteEtiquetas] money NULL,
+  [ValorImposto] money NULL,
+  [FormulaLote] int NULL,
+  [ControlaDataValidade_Fabrico] int NULL
 )
 CREATE TABLE [PDA_ProdutosInventario] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,

@@ -28,24 +28,53 @@ namespace AndroidImport.Tests.Jobs
             Assert.Equal(2, svc.MobVetTemDocumentosPorProcessar("T1", S, db, "sa", "sa"));
         }
 
+        /// <summary>A customer and a product of the seller, in the ERP's tables and the seller's PDA_ copies.</summary>
+        void Catalogue(string v)
+        {
+            Sql($"INSERT INTO Clientes (Codigo, Descricao, Situacao, RGPD) VALUES ('C{v}', 'Quinta {v}', 'A', 1); INSERT INTO Produtos (Codigo, Descricao, Situacao) VALUES ('P{v}', 'Racao', 'A'); " +
+                $"INSERT INTO PDA_Clientes (Vendedor, Codigo, Descricao, Localidade, NumSercla, Diversos, CodigoPostal_Codigo, CondPag) VALUES ('{v}', 'C{v}', 'Quinta {v}', 'Braga', 'S12', 0, '4700', 30); " +
+                $"INSERT INTO PDA_Produtos (Vendedor, Codigo, Descricao, Situacao, Unidade, IvaIncluido, TabIva, TaxaIva, PrecoVenda1, Existencia, Lote, Referencia, FormulaLote) " +
+                $"VALUES ('{v}', 'P{v}', 'Racao', 'A', 'KG', '0', '2', 6, 7.5, 100, 'L1', 'R1', 0)");
+        }
+
+        /// <summary>The customer and product rows of a device file: "description|serial|payment" and "description|price|VAT table".</summary>
+        static void AssertCatalogue(string f, string v)
+        {
+            Assert.Equal($"Quinta {v}|S12|30", One(f, "select Descricao || '|' || NumSercla || '|' || CondPag from Clientes"));
+            Assert.Equal("Racao|7.5|2", One(f, "select Descricao || '|' || PrecoVenda1 || '|' || TabIva from Produtos"));
+        }
+
         [Fact]
         public void SQLToDeviceRunsTheSellersJobAndHandsBackItsData()
         {
             ExportJob("V1", "INSERT INTO PDA_Config (Vendedor, Utilizador, NomeEmpresa, Armazem, DecimaisPreco, DecimaisQuantidade, DecimaisGeral) VALUES ('V1', 'U1', 'Clinica Vet', 'A1', 2, 2, 2)");
-            Task<string> run = Task.Run(() => svc.MobVetSQLToDevice("", "V1", "", S, db, "sa", "sa"));
-            Assert.True(run.Wait(60000), "the export waits for the job's pda_config rows");
-            string f = Db3(run.Result);
-            Assert.Equal("Clinica Vet", One(f, "select NomeEmpresa from Config"));
+            Catalogue("V1");
+            // Twice in a row: the first export's ##PDA table goes with its pooled connection's reset.
+            for (int i = 0; i < 2; i++)
+            {
+                Task<string> run = Task.Run(() => svc.MobVetSQLToDevice("", "V1", "", S, db, "sa", "sa"));
+                Assert.True(run.Wait(60000), "the export waits for the job's pda_config rows");
+                string f = Db3(run.Result);
+                Assert.Equal("Clinica Vet", One(f, "select NomeEmpresa from Config"));
+                AssertCatalogue(f, "V1");
+            }
         }
 
         [Fact]
         public void SQLToDeviceNewBuildsTheSellersDatabaseInTheBackground()
         {
             ExportJob("V2", "INSERT INTO PDA_Config (Vendedor, Utilizador, NomeEmpresa, Armazem, DecimaisPreco, DecimaisQuantidade, DecimaisGeral) VALUES ('V2', 'U2', 'Vet Norte', 'A1', 2, 2, 2)");
+            Catalogue("V2");
+            Sql("INSERT INTO ECU4_EPagamentos_Configura (Chave, Provider, Lista_PagaComo, Lista_TipoMov) VALUES ('K1', 1, 'MB', 'VD')");
             LicenceServer(empty: true);
-            string fn = svc.MobVetSQLToDevice_new("", "V2", "", S, db, "sa", "sa", "1", "10", S, "sa", "sa", "D1");
-            Assert.Contains("|", WaitExport(fn));
-            Assert.Equal("Vet Norte", One(fn, "select NomeEmpresa from Config"));
+            for (int i = 0; i < 2; i++)
+            {
+                string fn = svc.MobVetSQLToDevice_new("", "V2", "", S, db, "sa", "sa", "1", "10", S, "sa", "sa", "D1");
+                Assert.Contains("|", WaitExport(fn));
+                Assert.Equal("Vet Norte", One(fn, "select NomeEmpresa from Config"));
+                AssertCatalogue(fn, "V2");
+                Assert.Equal("MB|VD", One(fn, "select Lista_PagaComo || '|' || Lista_TipoMov from ECU4_EPagamentos_Configura"));
+            }
         }
 
         [Fact]
