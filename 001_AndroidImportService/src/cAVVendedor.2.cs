@@ -28,7 +28,6 @@ namespace AndroidImportService
         /// </summary>
         private string SQLToSQLite0(string i_pp, string i_ser, string i_db, string i_l, string i_p, string connstrLite, string db_filename, string vendedor, string deviceid, int importaImg, int fontSize, int imgSize, string appversion, string androidversion)
         {
-            CVerba vb = new CVerba();
             string contrato_validade = "";
             //Validar Equipamento
             string erro = "";
@@ -57,6 +56,15 @@ namespace AndroidImportService
                 // erro.
                 return "exp_" + p_x.Message + "\r\n" + erro;
             }
+            return SQLToSQLite0_AposLicenca(i_pp, i_ser, i_db, i_l, i_p, connstrLite, db_filename, vendedor, deviceid, importaImg, fontSize, imgSize, appversion, androidversion);
+        }
+
+        /// <summary>
+        /// The work of SQLToSQLite0 once the licence has passed.
+        /// </summary>
+        private string SQLToSQLite0_AposLicenca(string i_pp, string i_ser, string i_db, string i_l, string i_p, string connstrLite, string db_filename, string vendedor, string deviceid, int importaImg, int fontSize, int imgSize, string appversion, string androidversion)
+        {
+            CVerba vb = new CVerba();
             // A non-empty result from this call is stored as the last guide error further below.
             string pp = vb.AVVendedor_GeraGTR(i_ser, i_db, i_l, i_p, vendedor,null);
             // Zero falls back to defaults: font factor 1 and image side 120.
@@ -534,9 +542,9 @@ namespace AndroidImportService
                 strSQL.Append("Select * ");
                 strSQL.Append("From Produtos with (nolock) ");
                 strSQL.Append("Where NumRegisto>0 ");
-                // Photos are copied as blobs: the destination column's BLOB type sets the
-                // parameter type, and a NULL photo is written as NULL.
-                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "Produtos", "", "");
+                // The device's Produtos has no Foto column (CriaDB); with images asked for, the
+                // photo reaches it as the Img/ImgHi buttons further below.
+                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "Produtos", "", "", "foto;");
             }
             catch (Exception ex)
             {

@@ -14,7 +14,6 @@ namespace AndroidImportService
         /// </summary>
         public string DeviceToSQL(int pp, string assembly, string s, string db, string u, string p, string db_filename, string vendedor,string deviceid)
         {
-            string s1 = "ok";
             // pp=0 is refused outright. Only the two values tested further down run the import.
             // Any other nonzero value skips it and returns "ok".
             if (pp == 0)
@@ -52,7 +51,17 @@ namespace AndroidImportService
                     // LicInfo wrote into txt2.
                     return string.Format("exp_{0}\r\n{1}", ex.Message, txt2);
                 }
+                return DeviceToSQL_AposLicenca(pp, assembly, s, db, u, p, db_filename, vendedor, deviceid);
+            }
+        }
 
+        /// <summary>
+        /// The work of DeviceToSQL once the licence has passed.
+        /// </summary>
+        private string DeviceToSQL_AposLicenca(int pp, string assembly, string s, string db, string u, string p, string db_filename, string vendedor, string deviceid)
+        {
+            string s1 = "ok";
+            {
                 // The file name comes from the caller and is resolved under the server base
                 // folder. The result must stay inside that folder, otherwise the call is refused.
                 string db_name = string.Format(@"{0}\{1}", MainMod.GetServerBasePath(), db_filename);

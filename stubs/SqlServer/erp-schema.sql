@@ -586,7 +586,7 @@ CREATE TABLE [ConfiguraExportVendedores] (
   [CodPost] varchar(20) NULL,
   [CredCli] varchar(50) NULL,
   [CredCliB] varchar(50) NULL,
-  [DescPP] money NULL,
+  [DescPP] varchar(3) NULL,
   [DocConf] varchar(50) NULL,
   [DVendaCredito] varchar(50) NULL,
   [DVendaCreditoB] varchar(50) NULL,
@@ -1136,6 +1136,9 @@ CREATE TABLE [HistoricoGuias] (
 CREATE TABLE [HistoricoObs] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL
 )
+CREATE TABLE [HistoricoObsPro] (
+  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL
+)
 CREATE TABLE [HistReclamacao] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
   [ObraReclama] varchar(10) NULL,
@@ -1468,7 +1471,118 @@ CREATE TABLE [LOG_MovCliente] (
 )
 CREATE TABLE [Log_MovEnc] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
-  [ATCUD] text NULL
+  [Tipo] varchar(3) NULL,
+  [Numero] varchar(8) NULL,
+  [Ano] varchar(4) NULL,
+  [Registo] text NULL,
+  [Tecnico] varchar(5) NULL,
+  [Estado] varchar(1) NULL,
+  [Hash] text NULL,
+  [VersaoApp] varchar(50) NULL,
+  [ATCUD] text NULL,
+  [Data] varchar(10) NULL,
+  [Codigo] varchar(10) NULL,
+  [CliFor] varchar(1) NULL,
+  [Descricao] varchar(50) NULL,
+  [Morada] varchar(50) NULL,
+  [Local] varchar(50) NULL,
+  [CodPostal] varchar(10) NULL,
+  [Contribuinte] varchar(15) NULL,
+  [Pais] varchar(5) NULL,
+  [Utilizador] varchar(2) NULL,
+  [DataSys] datetime NULL,
+  [NotaCertificacao] varchar(100) NULL,
+  [Valor] money NULL,
+  [Iva] money NULL,
+  [Desconto] money NULL,
+  [TotalDoc] money NULL,
+  [PagaComo] varchar(1) NULL,
+  [Observa] text NULL,
+  [Cambio] varchar(1) NULL,
+  [ValCambio] money NULL,
+  [IncidIRS] money NULL,
+  [ValorIRS] money NULL,
+  [Valor1] money NULL,
+  [Valor2] money NULL,
+  [Valor3] money NULL,
+  [Valor4] money NULL,
+  [Valor5] money NULL,
+  [Valor6] money NULL,
+  [Desconto1] money NULL,
+  [Desconto2] money NULL,
+  [Desconto3] money NULL,
+  [Desconto4] money NULL,
+  [Desconto5] money NULL,
+  [Desconto6] money NULL,
+  [ValIva1] money NULL,
+  [ValIva2] money NULL,
+  [ValIva3] money NULL,
+  [ValIva4] money NULL,
+  [ValIva5] money NULL,
+  [ValIva6] money NULL,
+  [TaxIva1] money NULL,
+  [TaxIva2] money NULL,
+  [TaxIva3] money NULL,
+  [TaxIva4] money NULL,
+  [TaxIva5] money NULL,
+  [TaxIva6] money NULL,
+  [TabIva1] varchar(2) NULL,
+  [TabIva2] varchar(2) NULL,
+  [TabIva3] varchar(2) NULL,
+  [TabIva4] varchar(2) NULL,
+  [TabIva5] varchar(2) NULL,
+  [TabIva6] varchar(2) NULL,
+  [TabIva1MotivoIse] varchar(60) NULL,
+  [TabIva2MotivoIse] varchar(60) NULL,
+  [TabIva3MotivoIse] varchar(60) NULL,
+  [TabIva4MotivoIse] varchar(60) NULL,
+  [TabIva5MotivoIse] varchar(60) NULL,
+  [TabIva6MotivoIse] varchar(60) NULL,
+  [ATDocCodeID] text NULL,
+  [TipoRetencao] varchar(3) NULL,
+  [MotivoRetencao] varchar(60) NULL,
+  [NumDocAT] varchar(30) NULL,
+  [Estado_Motivo] varchar(50) NULL,
+  [IDEnc] varchar(50) NULL,
+  [Hash_Elsif] text NULL
+)
+CREATE TABLE [Log_MovEncLin] (
+  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
+  [FIdentifica] varchar(50) NULL,
+  [Tipo] varchar(3) NULL,
+  [Numero] varchar(8) NULL,
+  [Ano] varchar(4) NULL,
+  [Estado] varchar(1) NULL,
+  [Identifica] varchar(50) NULL,
+  [Sinal] smallint NULL,
+  [CliFor] varchar(1) NULL,
+  [Terceiro] varchar(10) NULL,
+  [Codigo] varchar(15) NULL,
+  [Descricao] varchar(50) NULL,
+  [Unidade] varchar(3) NULL,
+  [QuantNormal] money NULL,
+  [Preco] money NULL,
+  [PrecoAplicado] money NULL,
+  [ValorIliq] money NULL,
+  [DescontoPer1] money NULL,
+  [DescontoPer2] money NULL,
+  [DescontoPer3] money NULL,
+  [DescontoPerGeral] money NULL,
+  [ValDesconto1] money NULL,
+  [ValDesconto2] money NULL,
+  [ValDesconto3] money NULL,
+  [ValDescontoGeral] money NULL,
+  [TotalDesconto] money NULL,
+  [IvaTabela] varchar(2) NULL,
+  [IvaTaxa] money NULL,
+  [ValorIva] money NULL,
+  [ValorIRS] money NULL,
+  [TaxaIRS] money NULL,
+  [ObsLinha] text NULL,
+  [DataSys] datetime NULL,
+  [Estado_Motivo] varchar(50) NULL,
+  [IDEnc] varchar(50) NULL,
+  [Cancelada] smallint NULL
 )
 CREATE TABLE [Log_MovFornece] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -2089,7 +2203,11 @@ CREATE TABLE [MovCliente] (
   [Desconto3_3] money NULL,
   [Desconto4_1] money NULL,
   [Desconto4_2] money NULL,
-  [Desconto4_3] money NULL
+  [Desconto4_3] money NULL,
+  [Hash_Jalridor] text NULL,
+  [Exportou] int NULL,
+  [EnviouAT] int NULL,
+  [RetornoAT] int NULL
 )
 CREATE TABLE [MovClienteGuias] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -2147,7 +2265,72 @@ CREATE TABLE [MovEnc] (
   [Estado] varchar(1) NULL,
   [Hash] text NULL,
   [VersaoApp] varchar(50) NULL,
-  [ATCUD] text NULL
+  [ATCUD] text NULL,
+  [Data] varchar(10) NULL,
+  [Codigo] varchar(10) NULL,
+  [CliFor] varchar(1) NULL,
+  [Descricao] varchar(50) NULL,
+  [Morada] varchar(50) NULL,
+  [Local] varchar(50) NULL,
+  [CodPostal] varchar(10) NULL,
+  [Contribuinte] varchar(15) NULL,
+  [Pais] varchar(5) NULL,
+  [Utilizador] varchar(2) NULL,
+  [DataSys] datetime NULL,
+  [NotaCertificacao] varchar(100) NULL,
+  [Valor] money NULL,
+  [Iva] money NULL,
+  [Desconto] money NULL,
+  [TotalDoc] money NULL,
+  [PagaComo] varchar(1) NULL,
+  [Observa] text NULL,
+  [Cambio] varchar(1) NULL,
+  [ValCambio] money NULL,
+  [IncidIRS] money NULL,
+  [ValorIRS] money NULL,
+  [Valor1] money NULL,
+  [Valor2] money NULL,
+  [Valor3] money NULL,
+  [Valor4] money NULL,
+  [Valor5] money NULL,
+  [Valor6] money NULL,
+  [Desconto1] money NULL,
+  [Desconto2] money NULL,
+  [Desconto3] money NULL,
+  [Desconto4] money NULL,
+  [Desconto5] money NULL,
+  [Desconto6] money NULL,
+  [ValIva1] money NULL,
+  [ValIva2] money NULL,
+  [ValIva3] money NULL,
+  [ValIva4] money NULL,
+  [ValIva5] money NULL,
+  [ValIva6] money NULL,
+  [TaxIva1] money NULL,
+  [TaxIva2] money NULL,
+  [TaxIva3] money NULL,
+  [TaxIva4] money NULL,
+  [TaxIva5] money NULL,
+  [TaxIva6] money NULL,
+  [TabIva1] varchar(2) NULL,
+  [TabIva2] varchar(2) NULL,
+  [TabIva3] varchar(2) NULL,
+  [TabIva4] varchar(2) NULL,
+  [TabIva5] varchar(2) NULL,
+  [TabIva6] varchar(2) NULL,
+  [TabIva1MotivoIse] varchar(60) NULL,
+  [TabIva2MotivoIse] varchar(60) NULL,
+  [TabIva3MotivoIse] varchar(60) NULL,
+  [TabIva4MotivoIse] varchar(60) NULL,
+  [TabIva5MotivoIse] varchar(60) NULL,
+  [TabIva6MotivoIse] varchar(60) NULL,
+  [ATDocCodeID] text NULL,
+  [TipoRetencao] varchar(3) NULL,
+  [MotivoRetencao] varchar(60) NULL,
+  [NumDocAT] varchar(30) NULL,
+  [Estado_Motivo] varchar(50) NULL,
+  [IDEnc] varchar(50) NULL,
+  [Hash_Elsif] text NULL
 )
 CREATE TABLE [MovEncLin] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -2157,7 +2340,35 @@ CREATE TABLE [MovEncLin] (
   [Ano] varchar(4) NULL,
   [Estado] varchar(1) NULL,
   [Identifica] varchar(50) NULL,
-  [Sinal] smallint NULL
+  [Sinal] smallint NULL,
+  [CliFor] varchar(1) NULL,
+  [Terceiro] varchar(10) NULL,
+  [Codigo] varchar(15) NULL,
+  [Descricao] varchar(50) NULL,
+  [Unidade] varchar(3) NULL,
+  [QuantNormal] money NULL,
+  [Preco] money NULL,
+  [PrecoAplicado] money NULL,
+  [ValorIliq] money NULL,
+  [DescontoPer1] money NULL,
+  [DescontoPer2] money NULL,
+  [DescontoPer3] money NULL,
+  [DescontoPerGeral] money NULL,
+  [ValDesconto1] money NULL,
+  [ValDesconto2] money NULL,
+  [ValDesconto3] money NULL,
+  [ValDescontoGeral] money NULL,
+  [TotalDesconto] money NULL,
+  [IvaTabela] varchar(2) NULL,
+  [IvaTaxa] money NULL,
+  [ValorIva] money NULL,
+  [ValorIRS] money NULL,
+  [TaxaIRS] money NULL,
+  [ObsLinha] text NULL,
+  [DataSys] datetime NULL,
+  [Estado_Motivo] varchar(50) NULL,
+  [IDEnc] varchar(50) NULL,
+  [Cancelada] smallint NULL
 )
 CREATE TABLE [MovFornece] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -4158,6 +4369,9 @@ CREATE TABLE [ProdutosDia] (
 CREATE TABLE [ProdutosEquivalentes] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL
 )
+CREATE TABLE [ProdutosFav] (
+  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL
+)
 CREATE TABLE [ProdutosImpostos] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
   [Produto] varchar(15) NULL,
@@ -4250,7 +4464,9 @@ CREATE TABLE [Referencias] (
   [Descricao] varchar(50) NULL
 )
 CREATE TABLE [Rendeiros] (
-  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL
+  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
+  [Codigo] varchar(10) NULL,
+  [VerbaCod] varchar(10) NULL
 )
 CREATE TABLE [SubClientes] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -4979,7 +5195,7 @@ CREATE TABLE [UtilConfGeral] (
   [LimitaDescontos] varchar(50) NULL,
   [PermiteEliminarMovBancoReflectidos] varchar(50) NULL,
   [altCaixa] varchar(50) NULL,
-  [Descontos] money NULL,
+  [Descontos] varchar(1) NULL,
   [NaoPermiteLanRefExpirada] varchar(50) NULL,
   [AWvendedor_GTranspCliente] varchar(50) NULL,
   [Carga_DH_AddFuso] varchar(50) NULL,
@@ -5205,3 +5421,12 @@ CREATE TABLE [WebsAT_Log] (
   [Recebido] text NULL,
   [DataSys] datetime NULL
 )
+GO
+-- The stock of each product by location, as the device's copy of this view (cAVVendedor.6.cs) reckons it.
+CREATE VIEW [v_ProdutosLocExistencia] AS
+SELECT DISTINCT MovProduto.Codigo, MovProduto.Localizacao,
+  IsNull((SELECT Sum(MPro.QuantNormal * MPro.Sinal) FROM MovProduto AS MPro
+    WHERE MPro.Codigo = MovProduto.Codigo AND MPro.Localizacao = MovProduto.Localizacao AND MPro.EntradaSaida = 'E'), 0) -
+  IsNull((SELECT Sum(MPro.QuantNormal * MPro.Sinal) FROM MovProduto AS MPro
+    WHERE MPro.Codigo = MovProduto.Codigo AND MPro.Localizacao = MovProduto.Localizacao AND MPro.EntradaSaida = 'S'), 0) AS QuantExiste
+FROM MovProduto

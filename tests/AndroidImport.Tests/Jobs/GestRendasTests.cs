@@ -18,7 +18,6 @@ namespace AndroidImport.Tests.Jobs
             Sql.CreateDatabase(Db);
             Sql.CreateDatabase("GestRendasConfig");
             Sql.CreateDatabase("VerbaTR1");
-            Sql.Execute(Db, "ALTER TABLE Rendeiros ADD Codigo varchar(10) NULL, VerbaCod varchar(10) NULL");
             Sql.Execute(Db, "INSERT INTO Rendeiros (Codigo, VerbaCod) VALUES ('R1', 'C1'); INSERT INTO Rendeiros (Codigo, VerbaCod) VALUES ('R2', '');"
                 + "INSERT INTO Configura (VerbaEmpresa) VALUES ('TR1');"
                 + "INSERT INTO Contratos (ParcelaActiva) VALUES ('1'); INSERT INTO Contratos (ParcelaActiva) VALUES ('0');");
