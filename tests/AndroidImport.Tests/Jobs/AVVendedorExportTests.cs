@@ -50,7 +50,11 @@ namespace AndroidImport.Tests.Jobs
             LiteExec(Path.Combine(basePath, name), "Create Table ECU4_EPagamentos_Transactions (NumRegisto integer primary key autoincrement, TransactionID text, Tipo text, Numero text, Ano text)");
             File.Copy(Path.Combine(basePath, name), Path.Combine(basePath, order));
             Assert.StartsWith("exp_Licença inválida", svc.AVVendedor_DeviceToSQL(451263, "", S, db, U, P, name, "A1", "DEV"));
-            Assert.Equal("ok", Behind("DeviceToSQL_AposLicenca", 451263, "", S, db, U, P, name, "A1", "DEV"));
+
+            // A customer made on the device reaches the server under a code of the server's.
+            LiteExec(Path.Combine(basePath, name), "Insert into Clientes (Codigo, Descricao, Vendedor) Values ('N1', 'Novo', 'A1')");
+            Assert.StartsWith("clientes", Behind("DeviceToSQL_AposLicenca", 451263, "", S, db, U, P, name, "A1", "DEV"));
+            Assert.Equal(1, Convert.ToInt32(Scalar("select count(*) from Clientes where Descricao='Novo'")));
 
             // An order is copied to the server and signed; the signature's key parts are hidden by the maker's
             // component (the EncDec stand-in decodes none), so the import stops there and writes nothing.

@@ -1,0 +1,39 @@
+using System;
+using AndroidImport.Tests.Support;
+using Xunit;
+
+namespace AndroidImport.Tests.Jobs
+{
+    /// <summary>The Verba online utilities (cVAUtil) where they read the location stock view and the user's discount source.</summary>
+    public class VAUtilSchemaTests : JobTestBase
+    {
+        public VAUtilSchemaTests(SqlServerFixture sql) : base(sql, "VAUtilSch", "INSERT INTO ParamGeral (NomeEmpresa, CasaDec, CasaDecPreco, CasaDecQuant) VALUES ('Empresa V', 2, 2, 2)") { }
+
+        [Fact]
+        public void EtiquetasOLWithALocationTakesTheProductsMovedThere()
+        {
+            Sql("INSERT INTO Etiq (Codigo, TabelaBase) VALUES ('EL', 'P');" +
+                "INSERT INTO Produtos (Codigo, Descricao, PrecoVenda1, ControloRef, OutUnidades) VALUES ('PL1', 'Na loja', 3, '0', '0'), ('PL2', 'No armazem', 4, '0', '0');" +
+                "INSERT INTO MovProduto (Codigo, Localizacao, QuantNormal, Sinal, EntradaSaida) VALUES ('PL1', 'LJ', 5, 1, 'E'), ('PL2', 'AR', 7, 1, 'E')");
+            string r = svc.SQLToSQLite_VAUtil_Etiquetas_OL("142536", S, db, "sa", "sa", "LJ", "", "", "", "", "");
+            Assert.DoesNotContain("exp_", r);
+            string f = System.IO.Path.Combine(basePath, r.Split('|')[0]);
+            Assert.Equal("PL1", One(f, "select group_concat(Codigo) from EtiqProdutos"));
+        }
+
+        [Fact]
+        public void RecolhaDocCliIns1TakesTheDiscountsFromTheUsersSource()
+        {
+            Sql("INSERT INTO TabSituacao (Codigo, Movimenta) VALUES ('A', '1');" +
+                "INSERT INTO TabIva (Codigo, Taxa, Incluido) VALUES ('N', 23, '0');" +
+                "INSERT INTO TabTipoMov (Codigo, AfectaStk) VALUES ('FAC', 'S');" +
+                "INSERT INTO Clientes (Codigo, Descricao, Desconto1) VALUES ('CD1', 'Rui', 5);" +
+                "INSERT INTO UtilConfGeral (Utilizador, Precario, Descontos) VALUES ('D1', 'D', 'P'), ('D2', 'D', 'C');" +
+                "INSERT INTO Produtos (Codigo, Descricao, Situacao, IvaTabVenda, PrecoVenda1, DescontoVenda1, UnidadeVenda, ControloRef) VALUES ('PD1', 'Prod D', 'A', 'N', 9.5, 12, 'UN', '0')");
+            string byProduct = Db3(svc.VAUtil_OL_RecolhaDocCli_Ins_1(S, db, "sa", "sa", "FAC", "CD1", "PD1", "L1", "D1", "V1", ""));
+            Assert.Equal(12.0, Convert.ToDouble(One(byProduct, "select Desconto1 from Produto where Codigo='PD1'")));
+            string byCustomer = Db3(svc.VAUtil_OL_RecolhaDocCli_Ins_1(S, db, "sa", "sa", "FAC", "CD1", "PD1", "L1", "D2", "V1", ""));
+            Assert.Equal(5.0, Convert.ToDouble(One(byCustomer, "select Desconto1 from Produto where Codigo='PD1'")));
+        }
+    }
+}
