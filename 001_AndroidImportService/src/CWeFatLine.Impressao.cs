@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using System.Diagnostics;
 using System.Drawing.Printing;
+using System.IO;
 using System.Text;
 
 namespace AndroidImportService
@@ -10,7 +12,8 @@ namespace AndroidImportService
     /// <summary>
     /// Printing and reports: the pre-print checks of the business class, the print dialog data,
     /// the server's printers, and the data of the statement, daily journal, accountability and
-    /// product history reports ("iERRO>sERRO~cabecalho¿linhas").
+    /// product history reports ("iERRO>sERRO~cabecalho¿linhas"). Output (a PDF, a printer, direct
+    /// printing, mail) is made by the report program, LaunchPrintDocs.exe beside the service.
     /// </summary>
     public partial class CWeFatLine
     {
@@ -58,9 +61,10 @@ namespace AndroidImportService
         }
 
         /// <summary>
-        /// Print of a closed document: runs the pre-print checks (warnings accepted) and records
-        /// the print on the header (DataPrint, TotalDocPrint). The rendering itself belongs to the
-        /// report program, which is not in the tree, so no PDF is made here. Answers "" or "exp_".
+        /// Print of a closed document: runs the pre-print checks (warnings accepted), has the report
+        /// program print it (GARRITIX, for printername or directprinter) and mail it (WEGSENDMAIL to the
+        /// customer's Email, for sendmail), and records the print on the header (DataPrint,
+        /// TotalDocPrint). Answers "" or "exp_".
         /// </summary>
         public string WeFatLine_PrintPDFDoc(string pp, string s, string db, string u, string p, string utilizador, string tipo, string numero, string data, string cliente,
             string papel, string printername, bool directprinter, bool sendmail, string cambio)
@@ -69,6 +73,15 @@ namespace AndroidImportService
             {
                 string ano = AnoDe(data);
                 string r = VerificaImpressao(conn, tipo, numero, ano, papel, true);
+                if (r.Length == 0 && ((printername ?? "").Trim().Length > 0 || directprinter))
+                {
+                    r = LancaImpressao("GARRITIX", "", "pdf", cliente, tipo, data, data, "", papel, "", "", "", "", "", "", "", "", "", cambio, "");
+                }
+                if (r.Length == 0 && sendmail)
+                {
+                    string email = Convert.ToString(LeValor(conn, null, "Select Email from Clientes with (nolock) Where Codigo=@cliente", Par("@cliente", SqlDbType.VarChar, 10, cliente)));
+                    r = LancaImpressao("WEGSENDMAIL", "", "pdf", cliente, tipo, data, data, email, "", "", numero);
+                }
                 if (r.Length > 0)
                 {
                     return r;
@@ -101,15 +114,66 @@ namespace AndroidImportService
             return ParaJson(lista);
         }
 
-        /// <summary>Runs a report query and answers it as a list with its header.</summary>
-        private static string Relatorio(string pp, string s, string db, string u, string p, string utilizador, Func<SqlConnection, FenraTroGest, Dictionary<string, object>, DataTable> trabalho)
+        /// <summary>
+        /// Runs a report query and answers it as a list with its header, after the report program's
+        /// run with the fields of impressao (none when null); its error answers RespostaErro.
+        /// </summary>
+        private static string Relatorio(string pp, string s, string db, string u, string p, string utilizador, string[] impressao, Func<SqlConnection, FenraTroGest, Dictionary<string, object>, DataTable> trabalho)
         {
             return ExecutaLista(pp, s, db, u, p, utilizador, (conn, eg) =>
             {
                 Dictionary<string, object> cab = new Dictionary<string, object>();
                 DataTable linhas = trabalho(conn, eg, cab);
-                return RespostaLista(0, "", cab, linhas);
+                string erro = LancaImpressao(impressao);
+                return erro.Length > 0 ? RespostaErro(erro) : RespostaLista(0, "", cab, linhas);
             });
+        }
+
+        /// <summary>
+        /// The fields of a report's run when output is asked for (createpdf, printername or
+        /// directprinter), else null: the command, Sistema (empty), Extensao ("pdf" for createpdf)
+        /// and the report's own fields.
+        /// </summary>
+        private static string[] Impressao(bool createpdf, string printername, bool directprinter, string comando, params string[] campos)
+        {
+            if (!createpdf && !directprinter && (printername ?? "").Trim().Length == 0)
+            {
+                return null;
+            }
+            List<string> lista = new List<string> { comando, "", createpdf ? "pdf" : "" };
+            lista.AddRange(campos);
+            return lista.ToArray();
+        }
+
+        /// <summary>
+        /// Runs the report program (LaunchPrintDocs.exe beside the service) with the fields, the
+        /// first the command, as one Base64 argument of the fields joined by "&lt;@§£&gt;", and waits
+        /// for it. Answers "" (also for null fields), or "exp_" with what it wrote (it writes only
+        /// its error), its exit code, or the error starting it.
+        /// </summary>
+        private static string LancaImpressao(params string[] campos)
+        {
+            if (campos == null)
+            {
+                return "";
+            }
+            try
+            {
+                ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LaunchPrintDocs.exe"),
+                    Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Join("<@§£>", campos))))
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+                using (Process prc = Process.Start(psi))
+                {
+                    System.Threading.Tasks.Task<string> erros = prc.StandardError.ReadToEndAsync();
+                    string texto = (prc.StandardOutput.ReadToEnd() + erros.Result).Trim();
+                    prc.WaitForExit();
+                    return prc.ExitCode == 0 && texto.Length == 0 ? "" : string.Format("exp_{0}", texto.Length > 0 ? texto : "LaunchPrintDocs exit code " + prc.ExitCode);
+                }
+            }
+            catch (Exception ex)
+            {
+                return string.Format("exp_{0}", ex.Message);
+            }
         }
 
         /// <summary>
@@ -120,7 +184,7 @@ namespace AndroidImportService
         public string WeFatLine_GetDadosExtracto(string pp, string s, string db, string u, string p, string db3_prefix, string utilizador, bool createpdf, bool filltables,
             string cliente, string dataini, string datafim, bool impsaldoper, bool excvendapronto, string printername, bool directprinter)
         {
-            return Relatorio(pp, s, db, u, p, utilizador, (conn, eg, cab) =>
+            return Relatorio(pp, s, db, u, p, utilizador, Impressao(createpdf, printername, directprinter, "WEGEXTCLI", cliente, "", dataini, datafim, "", "", "", "", ""), (conn, eg, cab) =>
             {
                 string di = MainMod.PData(dataini);
                 string df = MainMod.PData(datafim);
@@ -166,7 +230,7 @@ namespace AndroidImportService
         public string WeFatLine_GetDadosDiario(string pp, string s, string db, string u, string p, string db3_prefix, string utilizador, bool createpdf, bool filltables,
             string tipo, string dataini, string datafim, bool somovsutil, string printername, bool directprinter)
         {
-            return Relatorio(pp, s, db, u, p, utilizador, (conn, eg, cab) =>
+            return Relatorio(pp, s, db, u, p, utilizador, Impressao(createpdf, printername, directprinter, "WEGDIAMOVCLI", "", tipo, dataini, datafim, "", "", "", ""), (conn, eg, cab) =>
             {
                 string sql = "Select Tipo, Numero, Ano, Data, Codigo, Descricao, PagaComo, Valor, Iva, TotalDoc, Utilizador from MovCliente with (nolock) " +
                     "Where Data>=@dataini and Data<=@datafim and Estado<>'A' " + ((tipo ?? "").Trim().Length > 0 ? "and Tipo=@tipo " : "") +
@@ -195,7 +259,7 @@ namespace AndroidImportService
         public string WeFatLine_GetDadosPrestaContas(string pp, string s, string db, string u, string p, string db3_prefix, string utilizador, bool createpdf, bool filltables,
             string grupo, string familia, string subfamilia, string dataini, string datafim, bool somovsutil, string printername, bool directprinter)
         {
-            return Relatorio(pp, s, db, u, p, utilizador, (conn, eg, cab) =>
+            return Relatorio(pp, s, db, u, p, utilizador, Impressao(createpdf, printername, directprinter, "WEGPRESTACONTAS", "", "", dataini, datafim, "", "", "", "", "", ""), (conn, eg, cab) =>
             {
                 StringBuilder sb = new StringBuilder();
                 sb.Append("Select MovProduto.Codigo, Max(MovProduto.Descricao) as Descricao, Sum(MovProduto.QuantNormal) as Quantidade, ");
@@ -230,7 +294,7 @@ namespace AndroidImportService
         public string WeFatLine_GetDadosHistMovProCli(string pp, string s, string db, string u, string p, string db3_prefix, string utilizador, bool createpdf, bool filltables,
             string cliente, string produto, string dataini, string datafim, bool somovsutilact, string printername, bool directprinter)
         {
-            return Relatorio(pp, s, db, u, p, utilizador, (conn, eg, cab) =>
+            return Relatorio(pp, s, db, u, p, utilizador, Impressao(createpdf, printername, directprinter, "WEGMOVPROCLI", cliente, "", dataini, datafim, "", "", "", "", ""), (conn, eg, cab) =>
             {
                 cab["Cliente"] = cliente;
                 cab["Produto"] = produto ?? "";

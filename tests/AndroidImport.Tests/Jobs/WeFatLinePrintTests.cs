@@ -1,0 +1,123 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using AndroidImport.Tests.Support;
+using Xunit;
+
+namespace AndroidImport.Tests.Jobs
+{
+    /// <summary>
+    /// Output of the print and report operations: the report program (003, LaunchPrintDocs.exe beside the service)
+    /// runs its print library's stand-in, which writes a file per job into PRINTDOCS_OUTDIR and mails through
+    /// PRINTDOCS_SMTPHOST/PORT (the program inherits this process's environment).
+    /// </summary>
+    [Collection("WeFatLine")]
+    public class WeFatLinePrintTests : WeFatLineTestBase
+    {
+        readonly string outDir;
+
+        public WeFatLinePrintTests(SqlServerFixture fx) : base(fx, "wfl_print")
+        {
+            outDir = Path.Combine(basePath, "printdocs");
+            Environment.SetEnvironmentVariable("PRINTDOCS_OUTDIR", outDir);
+            Environment.SetEnvironmentVariable("PRINTDOCS_SMTPHOST", "127.0.0.1");
+        }
+
+        public override void Dispose()
+        {
+            foreach (string v in new[] { "PRINTDOCS_OUTDIR", "PRINTDOCS_SMTPHOST", "PRINTDOCS_SMTPPORT" }) Environment.SetEnvironmentVariable(v, null);
+            base.Dispose();
+        }
+
+        /// <summary>A closed customer document, printable (the calculation year before the document's).</summary>
+        private void Documento(string tipo, string numero, string cliente, string data, decimal total)
+        {
+            Sql("UPDATE ParamGeral SET AnoCalculo='2009'");
+            Sql(FormattableString.Invariant($"INSERT INTO MovCliente (Codigo, Descricao, Tipo, Numero, Ano, Data, DataVenc, Valor, Iva, TotalDoc, SaldoDoc, Afecta, Estado, Utilizador, PagaComo, TabIva1, TaxIva1) VALUES ") +
+                FormattableString.Invariant($"('{cliente}', 'Cliente', '{tipo}', '{numero}', '{data.Substring(0, 4)}', '{data}', '{data}', {total}, 0, {total}, {total}, 'D+', 'N', '01', 'N', '23', 23)"));
+        }
+
+        /// <summary>The one file the print library wrote, for the method.</summary>
+        private string Saida(string method)
+        {
+            string[] files = Directory.GetFiles(outDir);
+            Assert.Single(files);
+            Assert.StartsWith(method + "_", Path.GetFileName(files[0]));
+            return File.ReadAllText(files[0]);
+        }
+
+        /// <summary>An SMTP server for one message on a free port (PRINTDOCS_SMTPPORT): the dialogue it read.</summary>
+        private static Task<string> Smtp()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Environment.SetEnvironmentVariable("PRINTDOCS_SMTPPORT", ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
+            return Task.Run(() =>
+            {
+                using (TcpClient c = listener.AcceptTcpClient())
+                {
+                    StreamReader r = new StreamReader(c.GetStream());
+                    StreamWriter w = new StreamWriter(c.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+                    StringBuilder all = new StringBuilder();
+                    w.WriteLine("220 sink");
+                    bool data = false;
+                    for (string line = r.ReadLine(); line != null; line = r.ReadLine())
+                    {
+                        all.AppendLine(line);
+                        if (data) { if (line == ".") { data = false; w.WriteLine("250 ok"); } }
+                        else if (line.StartsWith("DATA")) { data = true; w.WriteLine("354 go"); }
+                        else if (line.StartsWith("QUIT")) { w.WriteLine("221 bye"); break; }
+                        else w.WriteLine("250 ok");
+                    }
+                    listener.Stop();
+                    return all.ToString();
+                }
+            });
+        }
+
+        [Fact]
+        public void GetDadosExtracto_CreatePdf_PrintsTheStatement()
+        {
+            Documento("FAC", "00000071", "Y1", "2026-01-10", 100);
+            string r = Job("WeFatLine_GetDadosExtracto", ("utilizador", "01"), ("cliente", "Y1"), ("dataini", "2026-01-01"), ("datafim", "2026-12-31"), ("createpdf", true));
+            Has(r, "0>~", "\"SaldoFinal\":100");
+            Has(Saida("ImpExtracto"), "Extensao=pdf", "Parceiro=Y1", "DataIni=2026-01-01", "DataFim=2026-12-31");
+        }
+
+        [Fact]
+        public void PrintPDFDoc_Printer_PrintsTheDocument()
+        {
+            Documento("FAC", "00000072", "Y2", "2010-02-03", 12);
+            Eq("", Job("WeFatLine_PrintPDFDoc", ("utilizador", "01"), ("tipo", "FAC"), ("numero", "00000072"), ("data", "2010-02-03"), ("cliente", "Y2"),
+                ("papel", "A4"), ("printername", "Balcao"), ("cambio", "1.25")));
+            Has(Saida("ImpDoc"), "Parceiro=Y2", "Tipo=FAC", "DataIni=2010-02-03", "DataFim=2010-02-03", "PapelCartao=A4", "TaxaForcada=1.25");
+            Eq("12.00", Scalar("Select Convert(varchar(20), TotalDocPrint) from MovCliente Where Numero='00000072'"));
+        }
+
+        [Fact]
+        public async Task PrintPDFDoc_SendMail_MailsTheCustomer()
+        {
+            Sql("UPDATE Clientes SET Email='cliente.um@example.test' WHERE Codigo='C1'");
+            Documento("FAC", "00000073", "C1", "2010-02-04", 15);
+            Task<string> mail = Smtp();
+            Eq("", Job("WeFatLine_PrintPDFDoc", ("utilizador", "01"), ("tipo", "FAC"), ("numero", "00000073"), ("data", "2010-02-04"), ("cliente", "C1"), ("sendmail", true)));
+            Has(Saida("SendMail"), "Parceiro=C1", "Tipo=FAC", "DataIni=2010-02-04", "Para=cliente.um@example.test", "Texto=00000073");
+            Has(await mail, "RCPT TO:<cliente.um@example.test>", "00000073");
+        }
+
+        // The report program writes its error (here: no SMTP server) and ends with exit code 0: the operation answers it, unrecorded.
+        [Fact]
+        public void PrintPDFDoc_FailedRun_AnswersTheError()
+        {
+            Sql("UPDATE Clientes SET Email='cliente.um@example.test' WHERE Codigo='C1'");
+            Documento("FAC", "00000074", "C1", "2010-02-05", 15);
+            Environment.SetEnvironmentVariable("PRINTDOCS_SMTPPORT", StandIn.FreePort().ToString());
+            string r = Job("WeFatLine_PrintPDFDoc", ("utilizador", "01"), ("tipo", "FAC"), ("numero", "00000074"), ("data", "2010-02-05"), ("cliente", "C1"), ("sendmail", true));
+            Assert.StartsWith("exp_", r);
+            Assert.Equal(DBNull.Value, Scalar("Select TotalDocPrint from MovCliente Where Numero='00000074'"));
+        }
+    }
+}
