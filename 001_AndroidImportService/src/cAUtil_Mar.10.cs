@@ -499,7 +499,7 @@ namespace AndroidImportService
                                 throw new Exception(ressqlLocal);
                             }
                         }
-                        else { throw new Exception(ressqlLocal); }
+                        else if (ressqlLocal.Trim().Length > 0) { throw new Exception(ressqlLocal); }
                     }
                 }
 

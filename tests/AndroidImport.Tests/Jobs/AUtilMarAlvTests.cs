@@ -130,6 +130,15 @@ namespace AndroidImport.Tests.Jobs
         }
 
         [Fact]
+        public void GravaEvento_with_agenda_control_2_writes_a_free_event_and_refuses_an_overlap_as_an_error()
+        {
+            Exec("insert into ConfigEventos (ControloAgenda) values ('2')");
+            Assert.Equal("", Grava(0, "Visita", "10:00", "AB;", true));
+            Assert.StartsWith("exp_O evento \"Reuniao\" (10:30-11:30) coincide com o evento 0000000001 \"Visita\"", Grava(0, "Reuniao", "10:30", "AB;", true));
+            Assert.Equal(1, Count("select count(*) from TabEventos"));
+        }
+
+        [Fact]
         public void AUTIL_CheckEventos_returns_newest_pending_for_user()
         {
             Exec("insert into TabEventos (Codigo, Assunto, UtilizadorAviso, Executado, DataSys) values " +
