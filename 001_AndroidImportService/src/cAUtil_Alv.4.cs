@@ -57,10 +57,10 @@ namespace AndroidImportService
             connSQL.Close();
             connSQL.Dispose();
 
-            // The returned text is built from pvp, rounded to gintCasaDecPreco decimals. The
+            // The returned text is the price without VAT, rounded to gintCasaDecPreco decimals. The
             // decimal separator is then turned into a dot for the device, so a value shown as
             // 12,50 becomes 12.50.
-            result = MainMod.FDNum1(pvp, gest.gintCasaDecPreco);
+            result = MainMod.FDNum1(preco, gest.gintCasaDecPreco);
             result = MainMod.AlteraSepValorParaPonto(result);
 
             return result;

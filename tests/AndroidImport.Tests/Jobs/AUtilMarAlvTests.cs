@@ -483,9 +483,9 @@ namespace AndroidImport.Tests.Jobs
         }
 
         [Fact]
-        public void AUtil_OL_DevolucoesFornecedores_CalcularPreco_gives_the_price_with_a_dot()
+        public void AUtil_OL_DevolucoesFornecedores_CalcularPreco_gives_the_price_without_VAT_with_a_dot()
         {
-            Assert.Equal("12.50", svc.AUtil_OL_DevolucoesFornecedores_CalcularPreco(sql.Server, Db, "sa", "sa", "P1", "2", 12.5m, "U1"));
+            Assert.Equal("10.00", svc.AUtil_OL_DevolucoesFornecedores_CalcularPreco(sql.Server, Db, "sa", "sa", "P1", "1", 12.3m, "U1"));
         }
 
         // The last-movement query of this job puts ORDER BY inside a UNION's operands, which SQL Server rejects; the
