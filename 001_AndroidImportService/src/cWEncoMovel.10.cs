@@ -786,7 +786,7 @@ namespace AndroidImportService
             try
             {
                 string root = Path.GetFullPath(basePath + "\\");
-                if (!root.EndsWith("\\")) { root += "\\"; }
+                if (!root.EndsWith(Path.DirectorySeparatorChar.ToString())) { root += Path.DirectorySeparatorChar; }
                 string target = Path.GetFullPath(fullPath);
                 return target.Length > root.Length && target.StartsWith(root, StringComparison.OrdinalIgnoreCase);
             }

@@ -1328,8 +1328,8 @@ namespace AndroidImportService
 				// The trailing separator stops a sibling folder from matching. With a base of
 				// "C:\\data", the path "C:\\data2\\x.db" does not start with "C:\\data\\".
 				string basePath = System.IO.Path.GetFullPath(pasta + "\\");
-				if (!basePath.EndsWith("\\"))
-					basePath += "\\";
+				if (!basePath.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
+					basePath += System.IO.Path.DirectorySeparatorChar;
 				string fullPath = System.IO.Path.GetFullPath(ficheiro);
 				// The length check refuses the folder itself. "C:\\data\\" resolves to exactly the
 				// base and is rejected.
