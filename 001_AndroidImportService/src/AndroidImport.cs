@@ -530,7 +530,7 @@ namespace AndroidImportService
 		public string SQLToSQLite_AUtilTempTransf(
 			string i_pp, string i_ser, string i_db, string i_l, string i_p
 		)
-		{ return new cAUtil().SQLToSQLite_AUtilTempTransf(i_pp, i_ser, i_db, i_l, i_p, System.ServiceModel.OperationContext.Current.RequestContext.RequestMessage.ToString()); }
+		{ return new cAUtil().SQLToSQLite_AUtilTempTransf(i_pp, i_ser, i_db, i_l, i_p, System.ServiceModel.OperationContext.Current.RequestContext.RequestMessage.Headers.Action); }
 
 		/// <summary>
 		/// Gera uma base de dados no device a partir de dados no sql server remoto

@@ -13,12 +13,14 @@ namespace AndroidImport.Tests.Jobs
     /// (EAndroidTransf.OnStart), called through a channel built from IAndroidImport.
     /// </summary>
     [Collection("Settings file")]
-    public class ServiceContractTests : IDisposable
+    public class ServiceContractTests : IClassFixture<Support.SqlServerFixture>, IDisposable
     {
         private readonly string m_base = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tordarex_wcf_" + Guid.NewGuid().ToString("N"))).FullName;
+        private readonly Support.SqlServerFixture m_sql;
 
-        public ServiceContractTests()
+        public ServiceContractTests(Support.SqlServerFixture sql)
         {
+            m_sql = sql;
             MainMod.FilePath = m_base;
         }
 
@@ -61,6 +63,10 @@ namespace AndroidImport.Tests.Jobs
                 Assert.Equal("0", svc.SendFileChunk("wcf.db3", 0, 3, new byte[] { 1, 2, 3 }));
                 Assert.Equal("0", svc.SendFileChunk("wcf.db3", 3, 2, new byte[] { 4, 5 }));
                 Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, File.ReadAllBytes(Path.Combine(m_base, "wcf.db3")));
+
+                // The temporary transfer file (SQLToSQLite_AUtilTempTransf): its forwarder reads the request while serving it.
+                string[] part = svc.SQLToSQLite_AUtilTempTransf("142536", m_sql.Server, "master", "sa", "sa").Split('|');
+                Assert.Equal(new FileInfo(Path.Combine(m_base, part[0])).Length.ToString(), part[1]);
 
                 ((IClientChannel)svc).Close();
                 factory.Close();
