@@ -329,7 +329,7 @@ namespace AndroidImportService
 
                 SqlCommand cmd = new SqlCommand();
                 cmd.CommandText = cmdQT;
-                cmd.Parameters.Add("@prefixo", SqlDbType.NVarChar, 128).Value = "#WELIC" + m_AppID;
+                cmd.Parameters.Add("@prefixo", SqlDbType.NVarChar, 128).Value = "#WELIC" + m_AppID.PadRight(6, '_');
                 cmd.Connection = conn;
                 SqlDataReader dr = cmd.ExecuteReader();
                 if (dr.Read())
@@ -448,7 +448,7 @@ namespace AndroidImportService
             DateTime dataHora = System.DateTime.Now;
             string dataStrN = String.Format("{0}{1}{2}{3}{4}{5}", dataHora.Year, dataHora.Month.ToString().PadLeft(2, '0'), dataHora.Day.ToString().PadLeft(2, '0'), dataHora.Hour.ToString().PadLeft(2, '0'), dataHora.Minute.ToString().PadLeft(2, '0'), dataHora.Second.ToString().PadLeft(2, '0'));
 
-            string appRegistoDB = String.Format("WELIC{0}{1}{2}", m_AppID, dataStrN, HostName);
+            string appRegistoDB = String.Format("WELIC{0}{1}{2}", m_AppID.PadRight(6, '_'), dataStrN, HostName);
 
             m_nomeregistoapptempdb = appRegistoDB;
 

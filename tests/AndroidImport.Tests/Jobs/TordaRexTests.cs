@@ -152,6 +152,33 @@ namespace AndroidImport.Tests.Jobs
         }
 
         [Fact]
+        public void AVerbaSeatCountsAgainstTheLicencesSeats()
+        {
+            string s = ModTordaRexLic.m_SQLServer, l = ModTordaRexLic.m_SQLLogin, p = ModTordaRexLic.m_SQLPassword;
+            CVerbaLic held = new CVerbaLic();
+            FenraTroLic other = new FenraTroLic();
+            try
+            {
+                ModTordaRexLic.m_SQLServer = Server; // the licence server the seats are counted on
+                ModTordaRexLic.m_SQLLogin = "sa";
+                ModTordaRexLic.m_SQLPassword = "sa";
+                // A seat as VLIC_Init registers it (RegistaPosto, behind the licence check): application "0", login time, machine.
+                HoldSeat(held, "WELIC0_____20261213093000" + Environment.MachineName);
+                HoldSeat(other, "WELICGES12320261213093000TRVS1");
+                // The count RegistaPosto holds against the application's seats before it grants one.
+                Assert.Equal(1, typeof(FenraTroLic).GetMethod("ContaAppLogged", Members).Invoke(new CVerbaLic(), null));
+            }
+            finally
+            {
+                held.KillReg();
+                other.KillReg();
+                ModTordaRexLic.m_SQLServer = s;
+                ModTordaRexLic.m_SQLLogin = l;
+                ModTordaRexLic.m_SQLPassword = p;
+            }
+        }
+
+        [Fact]
         public void WELIC_Init_App_AnswersOkForATerminalThatAlreadyHoldsASeat()
         {
             MainMod.ListaLics seat = new MainMod.ListaLics(new FenraTroLic(), "TR-IA1");
