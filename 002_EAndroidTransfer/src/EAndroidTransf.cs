@@ -206,6 +206,8 @@ namespace EAndroidTransfer
             {
             }
 
+            OmitSchemasWithoutNamespace(host);
+
             // Under Mono, opening the host leaves an ambient transaction on the opening thread (the contract has
             // TransactionScopeRequired operations), which breaks the SQL of the update check that follows: open it on a
             // thread of its own.
@@ -214,7 +216,6 @@ namespace EAndroidTransfer
             opener.Start();
             opener.Join();
             if (openError != null) throw openError;
-            OmitSchemasWithoutNamespace(host);
 
             if (mJalridorUrl.Trim().Length > 0)
             {
@@ -663,11 +664,13 @@ namespace EAndroidTransfer
 
         /// <summary>
         /// Mono's ?wsdl page throws on a schema that has no target namespace, and its exporter puts the DataSet
-        /// element (referred to by no operation) in one: leave that schema, and the imports of it, out of the metadata.
+        /// element (referred to by no operation) in one: leave that schema, and the imports of it, out of the metadata,
+        /// before the host opens (the metadata behaviour then takes this extension).
         /// </summary>
         static void OmitSchemasWithoutNamespace(System.ServiceModel.ServiceHost host)
         {
-            ServiceMetadataExtension mex = host.Extensions.Find<ServiceMetadataExtension>();
+            ServiceMetadataExtension mex = new ServiceMetadataExtension();
+            host.Extensions.Add(mex);
             foreach (MetadataSection section in new System.Collections.Generic.List<MetadataSection>(mex.Metadata.MetadataSections))
             {
                 System.Xml.Schema.XmlSchema xs = section.Metadata as System.Xml.Schema.XmlSchema;

@@ -202,11 +202,24 @@ namespace AndroidImport.Tests
         {
             int port = StandIn.FreePort();
             WriteSettings(port, "", "SRV1");
+            string address = "http://127.0.0.1:" + port + "/AndroidImportService";
+            // A ?wsdl asked as soon as the host answers, while OnStart runs, is answered in full too.
+            string first = null;
+            Thread early = new Thread(() =>
+            {
+                for (DateTime end = DateTime.Now.AddSeconds(30); first == null && DateTime.Now < end; )
+                {
+                    try { first = new WebClient().DownloadString(address + "?wsdl"); }
+                    catch (WebException e) { if (e.Response != null) first = e.Message; }
+                }
+            });
+            early.Start();
             EAndroidTransf svc = new EAndroidTransf();
             Call(svc, "OnStart", new object[] { new string[0] });
             try
             {
-                string address = "http://127.0.0.1:" + port + "/AndroidImportService";
+                early.Join();
+                Assert.Contains("IAndroidImport_ServiceVersion_InputMessage", first);
                 string wsdl = new WebClient().DownloadString(address + "?wsdl");
                 Assert.Contains("IAndroidImport_ServiceVersion_InputMessage", wsdl);
                 ChannelFactory<IAndroidImport> cf = new ChannelFactory<IAndroidImport>(new BasicHttpBinding(), address);
