@@ -84,11 +84,11 @@ namespace AndroidImportService
 
         /// <summary>
         /// Runs one read operation: checks the pass-phrase, opens the connection and turns any
-        /// error into "exp_".
+        /// error into "exp_" (a message of the business class that already has it keeps one).
         /// </summary>
         private static string Executa(string pp, string s, string db, string u, string p, Func<SqlConnection, string> trabalho)
         {
-            return ExecutaCom(pp, s, db, u, p, trabalho, msg => msg, ex => string.Format("exp_{0}", ex.Message));
+            return ExecutaCom(pp, s, db, u, p, trabalho, msg => msg, ex => ex.Message.StartsWith("exp_") ? ex.Message : string.Format("exp_{0}", ex.Message));
         }
 
         /// <summary>Same as Executa for the operations that answer a DataSet.</summary>

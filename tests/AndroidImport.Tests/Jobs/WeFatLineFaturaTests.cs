@@ -268,14 +268,17 @@ namespace AndroidImport.Tests.Jobs
         }
 
         // Behind the licence check: the lines are numbered and closed and the header goes to MeteNoMovCli, which
-        // signs its registry hash with the maker's hidden keys (the encryption stand-in refuses them): the closing
-        // answers that refusal and rolls back, so the document stays open.
+        // refuses a number out of sequence (its message already has the exp_) and signs its registry hash with the
+        // maker's hidden keys (the encryption stand-in refuses them): the closing answers that refusal and rolls
+        // back, so the document stays open.
         [Fact]
         public void FaturaCli1_FechoDoc_ClosesTheDocument()
         {
             Sql("INSERT INTO TabTipoMov (Codigo, Descricao, Modulo, TipoMovClassifica, AfectaCli, AfectaStk, UltNumero) VALUES ('FT2', 'Fatura 2', 'FC', 'FT', 'D+', 'S-', '00000000')");
             Linha("c4", "P1", 2, 10m, tipo: "FT2");
             Assert.StartsWith("exp_Documento sem linhas", Behind("WeFatLine_FaturaCli1_FechoDoc", ("utilizador", "c4"), ("tipo", "FT2"), ("data", "2026-03-01"), ("cliente", "CD")));
+            Assert.StartsWith("exp_Foi detectada uma anomalia na numeração", Behind("WeFatLine_FaturaCli1_FechoDoc", ("utilizador", "c4"), ("tipo", "FT2"), ("data", "2026-03-01"),
+                ("cliente", "C1"), ("numero", "5")));
             string r = Behind("WeFatLine_FaturaCli1_FechoDoc", ("utilizador", "c4"), ("tipo", "FT2"), ("data", "2026-03-01"), ("cliente", "C1"), ("nome", "Cliente Um"),
                 ("morada", "Rua 1"), ("local", "Lisboa"), ("codpostal", "1000-001"), ("pais", "PT"), ("condpag", 30), ("pagacomo", "N"));
             Assert.StartsWith("exp_EncDec:", r);
