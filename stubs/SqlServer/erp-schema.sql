@@ -4212,7 +4212,8 @@ CREATE TABLE [ProdutosPacksHistorico] (
   [Numero] varchar(8) NULL,
   [Produto] varchar(15) NULL,
   [Terceiro] varchar(10) NULL,
-  [Tipo] varchar(3) NULL
+  [Tipo] varchar(3) NULL,
+  [Utilizador] varchar(2) NULL
 )
 CREATE TABLE [QualificaCultura] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL

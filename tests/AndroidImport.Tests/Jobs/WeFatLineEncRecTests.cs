@@ -43,31 +43,36 @@ namespace AndroidImport.Tests.Jobs
             Has(Job("WeFatLine_EncCli1_Fecho_Ini", ("utilizador", "01"), ("cliente", "C1"), ("data", "2026-03-01")), "\"TemMoradasAlt\":1", "\"EDI\":0");
         }
 
-        const string NoLog = "exp_Could not find stored procedure 'MeteNoLogGeral'.";
+        /// <summary>The general log's "Accao|Produto|Valor" of the order's entry with this text (MeteNoLogGeral).</summary>
+        private object LogEnc(string observa) =>
+            Scalar("Select Accao + '|' + Produto + '|' + Convert(varchar(20), Valor) from LogGeral Where Modulo='EC' and Convert(varchar(100), Observa)='" + observa + "'");
 
-        // Behind the licence check. InsertCliLinEnc logs the line through the ERP procedure MeteNoLogGeral (its body
-        // is not in this repository: 2812): the caller answers that error and the line rolls back.
+        // Behind the licence check. InsertCliLinEnc writes the line and logs it (MeteNoLogGeral); the answer is its
+        // NumRegisto.
         [Fact]
         public void EncCli1_Ins_GravaLinha_WritesTheOrderLine()
         {
             Eq("exp_Produto inexistente!", Behind("WeFatLine_EncCli1_Ins_GravaLinha", ("utilizador", "01"), ("numenc", "E30"), ("produto", "NOPE")));
             string r = Behind("WeFatLine_EncCli1_Ins_GravaLinha", ("utilizador", "01"), ("numenc", "E30"), ("dataenc", "2026-03-01"), ("dataentrega", "2026-03-05"),
                 ("cliente", "C1"), ("produto", "P1"), ("armazem", "A01"), ("quantidade", 4m), ("preco", 2.5m), ("tabiva", "23"), ("taxaiva", 23m), ("unidadevenda", "UN"));
-            Assert.StartsWith(NoLog, r);
-            Assert.Equal(0, Convert.ToInt32(Scalar("Select Count(*) from CliLinEnc Where NumEnc='E30'")));
+            Eq("P1|4.00|2.50|2026-03-05", Scalar("Select CodProduto + '|' + Convert(varchar(20), Quantidade) + '|' + Convert(varchar(20), PrecoVenda) + '|' + DataParaEntrega " +
+                "from CliLinEnc Where NumEnc='E30' and NumRegisto=" + r));
+            Eq("N|P1|4.00", LogEnc("Enc. Nº. E30"));
         }
 
-        // Behind the licence check: lines without quantity go and the header is written, then logged through
-        // MeteNoLogGeral (2812 here): the closing rolls back and answers the error (with the exp_ it always has).
+        // Behind the licence check: lines without quantity go, the header is written and logged (MeteNoLogGeral). As
+        // the operation documents, a saved order answers "exp_" alone.
         [Fact]
         public void EncCli1_FechoDoc_WritesTheHeader()
         {
             Encomenda("E40", "C1", 2, 0);
             Sql("DELETE FROM CliMovEnc WHERE NumEnc='E40'");
             Eq("exp_Encomenda sem linhas!", Behind("WeFatLine_EncCli1_FechoDoc", ("utilizador", "01"), ("numeroencomenda", "E41"), ("cliente", "C1")));
-            Assert.StartsWith(NoLog, Behind("WeFatLine_EncCli1_FechoDoc", ("utilizador", "01"), ("data", "2026-03-01"), ("numeroencomenda", "E40"), ("cliente", "C1"), ("nome", "Cliente Um")));
-            Assert.Equal(0, Convert.ToInt32(Scalar("Select Count(*) from CliMovEnc Where NumEnc='E40'")));
-            Assert.Equal(2, Convert.ToInt32(Scalar("Select Count(*) from CliLinEnc Where NumEnc='E40'")));
+            Eq("exp_", Behind("WeFatLine_EncCli1_FechoDoc", ("utilizador", "01"), ("data", "2026-03-01"), ("numeroencomenda", "E40"), ("cliente", "C1"), ("nome", "Cliente Um")));
+            Eq("C1|Cliente Um|2026-03-09", Scalar("Select CodCliente + '|' + Descricao + '|' + DataPrevista from CliMovEnc Where NumEnc='E40'"));
+            Eq("2.00", Scalar("Select Convert(varchar(20), Sum(Quantidade)) from CliLinEnc Where NumEnc='E40' and TipoMov='P'"));
+            Assert.Equal(1, Convert.ToInt32(Scalar("Select Count(*) from CliLinEnc Where NumEnc='E40'")));
+            Eq("N||0.00", LogEnc("Enc. Nº. E40 (Encerrou Enc.)"));
         }
 
         [Fact]

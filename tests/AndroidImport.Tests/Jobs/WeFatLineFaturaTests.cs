@@ -36,9 +36,10 @@ namespace AndroidImport.Tests.Jobs
             return Convert.ToInt32(Scalar("Select NumRegisto from MovProduto Where Identifica='" + id + "'"));
         }
 
-        const string NoLog = "exp_Could not find stored procedure 'MeteNoLogGeral'.", NoMovPro = "exp_Could not find stored procedure 'MeteNoMovPro'.";
-
         private int Abertas(string util) => Convert.ToInt32(Scalar("Select Count(*) from MovProduto Where Utilizador='" + util + "' and Fechado='N'"));
+
+        /// <summary>The stock of a product in warehouse A01 as the order screen reads it (SaldoProduto_ProArm).</summary>
+        private string Stock(string produto) => Job("WeFatLine_EncCli1_Ins_GetExistArmProduto", ("utilizador", "01"), ("pro", produto), ("arm", "A01"));
 
         [Fact]
         public void FaturaCli0_Ini_ProposesTheUsersOpenDocument()
@@ -99,36 +100,40 @@ namespace AndroidImport.Tests.Jobs
             Assert.StartsWith("exp_", Job("WeFatLine_FaturaCli1_Ins_AlteraProduto", ("utilizador", "zz"), ("numregisto", nr)));
         }
 
-        // The line is deleted by EliminaLinhaProdutoFactura_WeFatLine, which logs through the ERP procedure
-        // MeteNoLogGeral (its body is not in this repository: 2812). The caller answers exp_ and rolls back.
+        // The line is deleted by EliminaLinhaProdutoFactura_WeFatLine, which logs the deletion (MeteNoLogGeral).
         [Fact]
         public void FaturaCli1_Elimina_Prod_DeletesTheLine()
         {
             int nr = Linha("a8", "P1", 1, 2m);
             Linha("a8", "P1", 1, 3m);
             Assert.StartsWith("exp_A T E N", Job("WeFatLine_FaturaCli1_Elimina_Prod", ("utilizador", "zz"), ("identifica", nr.ToString())));
-            Assert.StartsWith(NoLog, Job("WeFatLine_FaturaCli1_Elimina_Prod", ("utilizador", "a8"), ("identifica", nr.ToString())));
-            Assert.Equal(2, Abertas("a8"));
+            Eq("", Job("WeFatLine_FaturaCli1_Elimina_Prod", ("utilizador", "a8"), ("identifica", nr.ToString())));
+            Assert.Equal(0, Convert.ToInt32(Scalar("Select Count(*) from MovProduto Where NumRegisto=" + nr)));
+            Assert.Equal(1, Abertas("a8"));
+            Eq("E|Linha P1;", Log("a8"));
         }
 
-        // As Elimina_Prod: each line goes through MeteNoLogGeral (2812 here), so the whole deletion rolls back.
+        // As Elimina_Prod, line by line in one transaction, each deletion logged.
         [Fact]
         public void FaturaCli1_Elimina_Doc_DeletesEveryLine()
         {
             Linha("a9", "P1", 1, 2m);
             Linha("a9", "P1", 1, 3m, extra: "TipoGuia='GT'");
             Assert.StartsWith("exp_O documento tem linhas de guias", Job("WeFatLine_FaturaCli1_Elimina_Doc", ("utilizador", "a9"), ("tipo", "FAC"), ("cliente", "C1")));
-            Assert.StartsWith(NoLog, Job("WeFatLine_FaturaCli1_Elimina_Doc", ("utilizador", "a9"), ("tipo", "FAC"), ("cliente", "C1"), ("ignoraavisos", true)));
             Assert.Equal(2, Abertas("a9"));
+            Eq("", Job("WeFatLine_FaturaCli1_Elimina_Doc", ("utilizador", "a9"), ("tipo", "FAC"), ("cliente", "C1"), ("ignoraavisos", true)));
+            Assert.Equal(0, Abertas("a9"));
+            Eq("E|Linha P1;E|Linha P1;", Log("a9"));
         }
 
-        // The change is logged through the ERP procedure MeteNoLogGeral (2812 here): the move rolls back.
+        // The lines go to the new customer and the change is logged (MeteNoLogGeral).
         [Fact]
         public void FaturaCli1_MudaCliente_Doc_MovesTheDocument()
         {
             Linha("b1", "P1", 1, 2m);
-            Assert.StartsWith(NoLog, Job("WeFatLine_FaturaCli1_MudaCliente_Doc", ("utilizador", "b1"), ("tipo", "FAC"), ("cliente", "C1"), ("newcliente", "CD"), ("ano", "2026")));
-            Eq("C1", Scalar("Select Terceiro from MovProduto Where Utilizador='b1'"));
+            Eq("", Job("WeFatLine_FaturaCli1_MudaCliente_Doc", ("utilizador", "b1"), ("tipo", "FAC"), ("cliente", "C1"), ("newcliente", "CD"), ("ano", "2026")));
+            Eq("CD", Scalar("Select Terceiro from MovProduto Where Utilizador='b1'"));
+            Eq("A|Mudança de cliente C1 -> CD;", Log("b1"));
         }
 
         [Fact]
@@ -139,12 +144,15 @@ namespace AndroidImport.Tests.Jobs
             Eq("10.00|2.00|4.14", Scalar("Select Convert(varchar(20), DescontoPer1) + '|' + Convert(varchar(20), TotalDesconto) + '|' + Convert(varchar(20), ValorIva) from MovProduto Where Utilizador='b2'"));
         }
 
+        // The reason given goes to the general log (MeteNoLogGeral).
         [Fact]
         public void FaturaCli1_LancaImportDocs_ChangesTheQuantities()
         {
             int nr = Linha("b3", "P1", 5, 2m);
-            Eq("SEMMSG", Job("WeFatLine_FaturaCli1_LancaImportDocs", ("utilizador", "b3"), ("tipo", "FAC"), ("cliente", "C1"), ("data", "2026-03-01"), ("listaQty", nr + "|3;")));
+            Eq("SEMMSG", Job("WeFatLine_FaturaCli1_LancaImportDocs", ("utilizador", "b3"), ("tipo", "FAC"), ("cliente", "C1"), ("data", "2026-03-01"), ("listaQty", nr + "|3;"),
+                ("motivo", "Entrega parcial")));
             Eq("3.00|6.00", Scalar("Select Convert(varchar(20), QuantNormal) + '|' + Convert(varchar(20), ValorIliq) from MovProduto Where Utilizador='b3'"));
+            Eq("A|Entrega parcial;", Log("b3"));
         }
 
         [Fact]
@@ -157,15 +165,15 @@ namespace AndroidImport.Tests.Jobs
             Has(r, "\"Produto\":\"P1\"", "\"QuantMov\":10", "\"Bonus\":2", "\"ProdutoBonus\":\"P1\"");
         }
 
-        // Lines are posted by the business class through the ERP procedure MeteNoMovPro (its body is not in this
-        // repository: 2812): the caller answers the error and posts nothing.
+        // Lines are posted by the business class through the ERP procedure MeteNoMovPro.
         [Fact]
         public void FaturaCli1_LancaBonus_PostsFreeLines()
         {
             Util("b5");
             Eq("exp_Produto NOPE inexistente!", Job("WeFatLine_FaturaCli1_LancaBonus", ("utilizador", "b5"), ("tipo", "FAC"), ("cliente", "C1"), ("listaBonus", "NOPE|2|A01;")));
-            Assert.StartsWith(NoMovPro, Job("WeFatLine_FaturaCli1_LancaBonus", ("utilizador", "b5"), ("tipo", "FAC"), ("cliente", "C1"), ("listaBonus", "P1|2|A01;")));
             Assert.Equal(0, Abertas("b5"));
+            Eq("", Job("WeFatLine_FaturaCli1_LancaBonus", ("utilizador", "b5"), ("tipo", "FAC"), ("cliente", "C1"), ("listaBonus", "P1|2|A01;")));
+            Eq("P1|2.00|0.00|A01|S+", Scalar("Select Codigo + '|' + Convert(varchar(20), QuantNormal) + '|' + Convert(varchar(20), Preco) + '|' + Armazem + '|' + AfectaStk from MovProduto Where Utilizador='b5' and Fechado='N'"));
         }
 
         [Fact]
@@ -256,15 +264,21 @@ namespace AndroidImport.Tests.Jobs
         }
 
         // Behind the licence check. The line is posted by the business class through the ERP procedure
-        // MeteNoMovPro (its body is not in this repository: 2812): the answer is that error and no line stays.
+        // MeteNoMovPro: the answer is its NumRegisto, and the sale takes its quantity from the stock the order
+        // screen reads next (the movements' sum).
         [Fact]
         public void FaturaCli1_Ins_GravaLinha_PostsTheLine()
         {
             Util("c3");
-            string r = Behind("WeFatLine_FaturaCli1_Ins_GravaLinha", ("utilizador", "c3"), ("tipomov", "FAC"), ("cliente", "C1"), ("produto", "P1"), ("armazem", "A01"),
+            Sql("INSERT INTO Produtos (Codigo, Descricao, UnidadeVenda, IvaTabVenda, PrecoVenda1) VALUES ('PS', 'Com stock', 'UN', '23', 2.5);" +
+                "INSERT INTO MovProduto (Codigo, Tipo, Numero, Ano, Data, Armazem, QuantNormal, AfectaStk, Fechado) VALUES ('PS', 'ENT', '00000001', '2026', '2026-02-01', 'A01', 10, 'E+', 'S')");
+            Eq("10.0000", Stock("PS"));
+            string r = Behind("WeFatLine_FaturaCli1_Ins_GravaLinha", ("utilizador", "c3"), ("tipomov", "FAC"), ("cliente", "C1"), ("produto", "PS"), ("armazem", "A01"),
                 ("quantidade", 2m), ("preco", 2.5m), ("tabiva", "23"), ("taxaiva", 23m), ("unidadevenda", "UN"));
-            Assert.StartsWith(NoMovPro, r);
-            Assert.Equal(0, Abertas("c3"));
+            Eq(r, Scalar("Select Convert(varchar(20), NumRegisto) from MovProduto Where Utilizador='c3' and Fechado='N'"));
+            Eq("PS|C1|2.00|2.50|5.00|23.00", Scalar("Select Codigo + '|' + Terceiro + '|' + Convert(varchar(20), QuantNormal) + '|' + Convert(varchar(20), Preco) + '|' + " +
+                "Convert(varchar(20), ValorIliq) + '|' + Convert(varchar(20), IvaTaxa) from MovProduto Where NumRegisto=" + r));
+            Eq("8.0000", Stock("PS"));
         }
 
         // Behind the licence check: the lines are numbered and closed and the header goes to MeteNoMovCli, which
@@ -306,15 +320,16 @@ namespace AndroidImport.Tests.Jobs
         }
 
         // Behind the licence check: act_precos_lote brings the product's prices to the active prices of the lot
-        // chosen, before the line is posted (the posting itself ends on MeteNoMovPro, 2812 here).
+        // chosen, before the line of that lot is posted.
         [Fact]
         public void FaturaCli1_Ins_GravaLinha_TakesTheLotPrices()
         {
             Util("d4");
             Sql("INSERT INTO Produtos (Codigo, Descricao, UnidadeVenda, IvaTabVenda, PrecoVenda1, PrecoVenda2) VALUES ('PL', 'Com lote', 'UN', '23', 1, 1);" +
                 "INSERT INTO TabProdutoLotePreco (Produto, Lote, Armazem, Act_Activa, Act_PVP1, Act_PVP2) VALUES ('PL', 'L7', '', 1, 3.5, 4)");
-            Assert.StartsWith(NoMovPro, Behind("WeFatLine_FaturaCli1_Ins_GravaLinha", ("utilizador", "d4"), ("tipomov", "FAC"), ("cliente", "C1"), ("produto", "PL"),
-                ("armazem", "A01"), ("quantidade", 1m), ("preco", 3.5m), ("tabiva", "23"), ("taxaiva", 23m), ("lote", "L7"), ("act_precos_lote", 1)));
+            string r = Behind("WeFatLine_FaturaCli1_Ins_GravaLinha", ("utilizador", "d4"), ("tipomov", "FAC"), ("cliente", "C1"), ("produto", "PL"),
+                ("armazem", "A01"), ("quantidade", 1m), ("preco", 3.5m), ("tabiva", "23"), ("taxaiva", 23m), ("lote", "L7"), ("act_precos_lote", 1));
+            Eq(r, Scalar("Select Convert(varchar(20), NumRegisto) from MovProduto Where Utilizador='d4' and Codigo='PL'"));
             Eq("3.50|4.00", Scalar("Select Convert(varchar(20), PrecoVenda1) + '|' + Convert(varchar(20), PrecoVenda2) from Produtos Where Codigo='PL'"));
         }
 

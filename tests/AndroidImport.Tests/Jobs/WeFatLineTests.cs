@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Data.SqlClient;
 using System.IO;
 using System.Reflection;
 using AndroidImport.Tests.Support;
@@ -15,7 +16,7 @@ namespace AndroidImport.Tests.Jobs
 
     /// <summary>
     /// What the WeFatLine job tests share: a database of the stand-in with one company (user 01, warehouse A01,
-    /// VAT tables 23 and 00, invoice type FAC, customers C1 and CD, product P1), the devices' key in
+    /// VAT tables 23 and 00, invoice type FAC (a sale: stock out), customers C1 and CD, product P1), the devices' key in
     /// MainMod.assembly (put back after each test) and the SQL password encrypted with it, as a device sends it.
     /// </summary>
     public abstract class WeFatLineTestBase : JobTestBase
@@ -33,7 +34,7 @@ namespace AndroidImport.Tests.Jobs
             "INSERT INTO UtilConfGeral (Utilizador, Armazem, Caixa) VALUES ('01', 'A01', 'CX');" +
             "INSERT INTO Armazens (Codigo, Descricao) VALUES ('A01', 'Central');" +
             "INSERT INTO TabIva (Codigo, Taxa, Incluido, MotivoIseIva, Descricao) VALUES ('23', 23, '0', '', 'Normal'), ('00', 0, '0', 'M07', 'Isento');" +
-            "INSERT INTO TabTipoMov (Codigo, Descricao, Modulo, TipoMovClassifica, AfectaCli, AfectaStk, UltNumero, Situacao) VALUES ('FAC', 'Fatura', 'FC', 'FT', 'D+', 'S-', '00000000', 'A');" +
+            "INSERT INTO TabTipoMov (Codigo, Descricao, Modulo, TipoMovClassifica, AfectaCli, AfectaStk, UltNumero, Situacao) VALUES ('FAC', 'Fatura', 'FC', 'FT', 'D+', 'S+', '00000000', 'A');" +
             "INSERT INTO Clientes (Codigo, Descricao, Contribuinte, Pais, Morada, Local, CodPost, CondPag, PagaComo) VALUES " +
             "('C1', 'Cliente Um', '', 'PT', 'Rua 1', 'Lisboa', '1000-001', 30, 'N'), ('CD', 'Consumidor Final', '', 'PT', '', '', '', 0, 'N');" +
             "UPDATE Clientes SET DecValor=2, DecDesc=2, DecIva=2, DecMerLin=2, DecDescLin=2, DecIvaLin=2, DecMerGeral=2, DecDescGeral=2, DecIvaGeral=2, DecTotalGeral=2;" +
@@ -93,6 +94,17 @@ namespace AndroidImport.Tests.Jobs
         protected static void Eq(string expected, object actual)
         {
             Assert.True(expected == Convert.ToString(actual), "expected: " + expected + "\n  actual: " + actual);
+        }
+
+        /// <summary>The user's rows of the general log (LogGeral, written by the ERP procedure MeteNoLogGeral): "Accao|Observa;" in order.</summary>
+        protected string Log(string util)
+        {
+            var t = new DataTable();
+            using (var c = new SqlConnection(fx.ConnectionString(db)))
+                new SqlDataAdapter("Select Accao + '|' + Convert(varchar(100), Observa) + ';' from LogGeral Where Utilizador='" + util + "' Order By NumRegisto", c).Fill(t);
+            string r = "";
+            foreach (DataRow row in t.Rows) r += row[0];
+            return r;
         }
 
         /// <summary>Asserts that the answer holds every part (the whole answer shows when one is missing).</summary>
@@ -196,6 +208,24 @@ namespace AndroidImport.Tests.Jobs
             // the key is free again
             Eq("", Svc.WeFatLine_Lock_Create(S, db, U, P, "WFL_LOCK_B", "01", "DEV-C"));
             Svc.WeFatLine_Lock_Delete("WFL_LOCK_B", "DEV-C");
+        }
+
+        // A licence seat (a "#" key, held with the licence from login on) is released by CLock.Lock_Delete, which first
+        // logs the device's exit (MeteNoLogGeral), then gives the seat back to the licence. The licence always refuses
+        // here, so the seat is made as login makes it, with a licence object that holds no seat: giving back a seat it
+        // never held stops at FenraTroLic.Disconnect, and the key stays registered.
+        [Fact]
+        public void Lock_Delete_LogsTheExitOfALicenceSeat()
+        {
+            var seat = new CLock(S, db, U, SqlServerFixture.Password, "01", S, U, SqlServerFixture.Password, "1", "DEV-S", "1.0", "13", "ana", "_sessao");
+            Assert.True(seat.Lock_Create("#WFLSEAT", true));
+            try
+            {
+                seat.LIC = new FenraTroLic();
+                Eq("", Svc.WeFatLine_Lock_Delete("#WFLSEAT", "DEV-S"));
+                Eq("01|M|Menu do WeFatLine (DEV-S)|Saida do WeFatLine", Scalar("Select Utilizador + '|' + Accao + '|' + Convert(varchar(100), Observa) + '|' + Descricao from LogGeral Where Modulo='MN'"));
+            }
+            finally { MainMod.dic_locks.Remove("#WFLSEAT"); seat.SQLConn?.Dispose(); }
         }
 
         [Fact]

@@ -12,8 +12,6 @@ namespace AndroidImport.Tests.Jobs
     {
         public WeFatLineTouchPrintTests(SqlServerFixture fx) : base(fx, "wfl_touch") { }
 
-        const string NoLog = "exp_Could not find stored procedure 'MeteNoLogGeral'.";
-
         /// <summary>An open till line of user 01 for the customer; returns its NumRegisto.</summary>
         private int Linha(string cliente, decimal q, decimal preco, string id, string tipo = "FAC")
         {
@@ -56,24 +54,38 @@ namespace AndroidImport.Tests.Jobs
             Assert.Equal(36.9m, ds.Tables["Totais"].Rows[0]["TotalDoc"]);
         }
 
-        // The line is deleted by EliminaLinhaProdutoFactura_WeFatLine, logged through the ERP procedure
-        // MeteNoLogGeral (2812 here): the till answers that error and the line stays.
+        /// <summary>The stock in A01 of the till's product buttons of a group (FtTouch_GetDadosProdutos, one product).</summary>
+        private string Existencia(string grupo) =>
+            Between(Job("WeFatLine_FtTouch_GetDadosProdutos", ("utilizador", "01"), ("cliente", "C1"), ("tabpatamar", "Grupo"), ("tabpatamarsel", grupo), ("armazem", "A01"), ("tipo", "FAC")), "\"Existencia\":", "}");
+
+        // The line is deleted by EliminaLinhaProdutoFactura_WeFatLine and the deletion logged (MeteNoLogGeral); the
+        // till answers the document without it.
         [Fact]
         public void FtTouch_EliminaLinha_DeletesTheLine()
         {
             Linha("T3", 1, 10m, "ID-T3");
+            Linha("T3", 2, 5m, "ID-T3B");
             DataSet ds = (DataSet)Call(Svc, "WeFatLine_FtTouch_EliminaLinha", ("utilizador", "01"), ("identifica", "ID-T3"));
-            Assert.StartsWith(NoLog, (string)ds.Tables["Erro"].Rows[0]["Msg"]);
-            Assert.Equal(1, Convert.ToInt32(Scalar("Select Count(*) from MovProduto Where Identifica='ID-T3'")));
+            Assert.Null(ds.Tables["Erro"]);
+            Eq("ID-T3B", ds.Tables["Linhas"].Rows[0]["Identifica"]);
+            Assert.Equal(12.3m, ds.Tables["Totais"].Rows[0]["TotalDoc"]);
+            Assert.Equal(0, Convert.ToInt32(Scalar("Select Count(*) from MovProduto Where Identifica='ID-T3'")));
+            Eq("E", Scalar("Select Accao from LogGeral Where Terceiro='T3'"));
         }
 
-        // As EliminaLinha (MeteNoLogGeral, 2812 here): the lines stay. The operation answers nothing.
+        // As EliminaLinha for every line of the document: the lines go and the stock they took comes back. The
+        // operation answers nothing.
         [Fact]
         public void DocAberto_RepoeQuant_GivesUpTheOpenDocument()
         {
-            Linha("T4", 1, 10m, "ID-T4");
+            Sql("INSERT INTO Produtos (Codigo, Descricao, Grupo, UnidadeVenda, IvaTabVenda) VALUES ('PR', 'Reposto', 'G4', 'UN', '23');" +
+                "INSERT INTO MovProduto (Codigo, Tipo, Numero, Ano, Data, Armazem, QuantNormal, AfectaStk, Fechado) VALUES ('PR', 'ENT', '00000001', '2026', '2026-01-15', 'A01', 5, 'E+', 'S')");
+            Linha("T4", 2, 10m, "ID-T4");
+            Sql("UPDATE MovProduto SET Codigo='PR', AfectaStk='S+' WHERE Identifica='ID-T4'");
+            Eq("3.0000", Existencia("G4"));
             Call(Svc, "WeFatLine_DocAberto_RepoeQuant", ("tipo", "FAC"), ("cliente", "T4"), ("utilizador", "01"));
-            Assert.Equal(1, Convert.ToInt32(Scalar("Select Count(*) from MovProduto Where Identifica='ID-T4'")));
+            Assert.Equal(0, Convert.ToInt32(Scalar("Select Count(*) from MovProduto Where Identifica='ID-T4'")));
+            Eq("5.0000", Existencia("G4"));
         }
 
         [Fact]
@@ -100,15 +112,21 @@ namespace AndroidImport.Tests.Jobs
             Has(Job("WeFatLine_GetDadosTouchBase", ("utilizador", "01")), "\"Armazem\":\"A01\"", "\"Caixa\":\"CX\"", "\"CliDiversos\":\"CD\"", "\"CasaDec\":2", "\"Grupos\":[\"G1\"]");
         }
 
-        // Behind the licence check. The line is posted through the ERP procedure MeteNoMovPro (2812 here):
-        // the till answers the error in its table "Erro".
+        // Behind the licence check. The line is posted through the ERP procedure MeteNoMovPro and the till answers the
+        // open document; the sale lowers the stock its product buttons show next.
         [Fact]
         public void FtTouch_GravaLinha_PostsAndAnswersTheDocument()
         {
+            Sql("INSERT INTO Produtos (Codigo, Descricao, Grupo, UnidadeVenda, IvaTabVenda) VALUES ('PG', 'Vendido', 'G6', 'UN', '23');" +
+                "INSERT INTO MovProduto (Codigo, Tipo, Numero, Ano, Data, Armazem, QuantNormal, AfectaStk, Fechado) VALUES ('PG', 'ENT', '00000002', '2026', '2026-01-15', 'A01', 10, 'E+', 'S')");
+            Eq("10.0000", Existencia("G6"));
             DataSet ds = (DataSet)Call(new CWeFatLine(), "WeFatLine_FtTouch_GravaLinha_Licenciado", ("utilizador", "01"), ("tipomov", "FAC"), ("cliente", "T6"),
-                ("produto", "P1"), ("armazem", "A01"), ("quantidade", "1,5"), ("preco", "2"), ("tabiva", "23"), ("taxaiva", "23"));
-            Assert.StartsWith("exp_Could not find stored procedure 'MeteNoMovPro'.", (string)ds.Tables["Erro"].Rows[0]["Msg"]);
-            Assert.Equal(0, Convert.ToInt32(Scalar("Select Count(*) from MovProduto Where Terceiro='T6'")));
+                ("produto", "PG"), ("armazem", "A01"), ("quantidade", "1,5"), ("preco", "2"), ("tabiva", "23"), ("taxaiva", "23"));
+            Assert.Null(ds.Tables["Erro"]);
+            Eq("PG", ds.Tables["Linhas"].Rows[0]["Codigo"]);
+            Assert.Equal(1.5m, ds.Tables["Linhas"].Rows[0]["QuantNormal"]);
+            Assert.Equal(3.69m, ds.Tables["Totais"].Rows[0]["TotalDoc"]);
+            Eq("8.5000", Existencia("G6"));
         }
 
         // Behind the licence check: the customer's open document is closed through FaturaCli1_FechoDoc, whose
