@@ -1,10 +1,9 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
+using AndroidImport.Tests.Support;
 using Xunit;
 
 namespace AndroidImport.Tests
@@ -64,39 +63,12 @@ namespace AndroidImport.Tests
         [Fact]
         public async Task SendMailHandsTheMessageToTheSmtpServer()
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Task<string> received = Task.Run(() =>
-            {
-                using (TcpClient c = listener.AcceptTcpClient())
-                {
-                    StreamReader r = new StreamReader(c.GetStream());
-                    StreamWriter w = new StreamWriter(c.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
-                    StringBuilder all = new StringBuilder();
-                    w.WriteLine("220 sink");
-                    bool data = false;
-                    for (string line = r.ReadLine(); line != null; line = r.ReadLine())
-                    {
-                        all.AppendLine(line);
-                        if (data) { if (line == ".") { data = false; w.WriteLine("250 ok"); } }
-                        else if (line.StartsWith("DATA")) { data = true; w.WriteLine("354 go"); }
-                        else if (line.StartsWith("QUIT")) { w.WriteLine("221 bye"); break; }
-                        else w.WriteLine("250 ok");
-                    }
-                    return all.ToString();
-                }
-            });
-            Environment.SetEnvironmentVariable("PRINTDOCS_SMTPHOST", "127.0.0.1");
-            Environment.SetEnvironmentVariable("PRINTDOCS_SMTPPORT", ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
-            try
-            {
-                string txt = RunOne("SendMail", "WEGSENDMAIL", "S", "pdf", "P1", "FT", "2026-01-01", "2026-01-31", "cliente@example.test", "", "Fatura FT 1", "Segue a fatura.");
-                Assert.Contains("Para=cliente@example.test", txt);
-                string mail = await received;
-                Assert.Contains("Subject: Fatura FT 1", mail);
-                Assert.Contains("Segue a fatura.", mail);
-            }
-            finally { listener.Stop(); }
+            Task<string> received = StandIn.Smtp();
+            string txt = RunOne("SendMail", "WEGSENDMAIL", "S", "pdf", "P1", "FT", "2026-01-01", "2026-01-31", "cliente@example.test", "", "Fatura FT 1", "Segue a fatura.");
+            Assert.Contains("Para=cliente@example.test", txt);
+            string mail = await received;
+            Assert.Contains("Subject: Fatura FT 1", mail);
+            Assert.Contains("Segue a fatura.", mail);
         }
 
         [Fact]

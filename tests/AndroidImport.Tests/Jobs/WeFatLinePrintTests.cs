@@ -1,8 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Threading.Tasks;
 using AndroidImport.Tests.Support;
 using Xunit;
@@ -49,35 +46,6 @@ namespace AndroidImport.Tests.Jobs
             return File.ReadAllText(files[0]);
         }
 
-        /// <summary>An SMTP server for one message on a free port (PRINTDOCS_SMTPPORT): the dialogue it read.</summary>
-        private static Task<string> Smtp()
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Environment.SetEnvironmentVariable("PRINTDOCS_SMTPPORT", ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
-            return Task.Run(() =>
-            {
-                using (TcpClient c = listener.AcceptTcpClient())
-                {
-                    StreamReader r = new StreamReader(c.GetStream());
-                    StreamWriter w = new StreamWriter(c.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
-                    StringBuilder all = new StringBuilder();
-                    w.WriteLine("220 sink");
-                    bool data = false;
-                    for (string line = r.ReadLine(); line != null; line = r.ReadLine())
-                    {
-                        all.AppendLine(line);
-                        if (data) { if (line == ".") { data = false; w.WriteLine("250 ok"); } }
-                        else if (line.StartsWith("DATA")) { data = true; w.WriteLine("354 go"); }
-                        else if (line.StartsWith("QUIT")) { w.WriteLine("221 bye"); break; }
-                        else w.WriteLine("250 ok");
-                    }
-                    listener.Stop();
-                    return all.ToString();
-                }
-            });
-        }
-
         [Fact]
         public void GetDadosExtracto_CreatePdf_PrintsTheStatement()
         {
@@ -102,7 +70,7 @@ namespace AndroidImport.Tests.Jobs
         {
             Sql("UPDATE Clientes SET Email='cliente.um@example.test' WHERE Codigo='C1'");
             Documento("FAC", "00000073", "C1", "2010-02-04", 15);
-            Task<string> mail = Smtp();
+            Task<string> mail = StandIn.Smtp();
             Eq("", Job("WeFatLine_PrintPDFDoc", ("utilizador", "01"), ("tipo", "FAC"), ("numero", "00000073"), ("data", "2010-02-04"), ("cliente", "C1"), ("sendmail", true)));
             Has(Saida("SendMail"), "Parceiro=C1", "Tipo=FAC", "DataIni=2010-02-04", "Para=cliente.um@example.test", "Texto=00000073");
             Has(await mail, "RCPT TO:<cliente.um@example.test>", "00000073");

@@ -8,6 +8,8 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
+using System.Threading.Tasks;
 using AndroidImportService;
 using Xunit;
 using Svc = AndroidImportService.AndroidImport;
@@ -186,6 +188,36 @@ namespace AndroidImport.Tests.Support
     /// <summary>The stand-ins of outside servers that run as processes (stubs/UpdateServer, stubs/PaymentGateway).</summary>
     public static class StandIn
     {
+        /// <summary>An SMTP server for one message on a free port (PRINTDOCS_SMTPHOST/PORT point the print library at it): the dialogue it read.</summary>
+        public static Task<string> Smtp()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Environment.SetEnvironmentVariable("PRINTDOCS_SMTPHOST", "127.0.0.1");
+            Environment.SetEnvironmentVariable("PRINTDOCS_SMTPPORT", ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
+            return Task.Run(() =>
+            {
+                using (TcpClient c = listener.AcceptTcpClient())
+                {
+                    StreamReader r = new StreamReader(c.GetStream());
+                    StreamWriter w = new StreamWriter(c.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+                    StringBuilder all = new StringBuilder();
+                    w.WriteLine("220 sink");
+                    bool data = false;
+                    for (string line = r.ReadLine(); line != null; line = r.ReadLine())
+                    {
+                        all.AppendLine(line);
+                        if (data) { if (line == ".") { data = false; w.WriteLine("250 ok"); } }
+                        else if (line.StartsWith("DATA")) { data = true; w.WriteLine("354 go"); }
+                        else if (line.StartsWith("QUIT")) { w.WriteLine("221 bye"); break; }
+                        else w.WriteLine("250 ok");
+                    }
+                    listener.Stop();
+                    return all.ToString();
+                }
+            });
+        }
+
         public static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
