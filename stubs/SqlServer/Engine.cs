@@ -33,7 +33,6 @@ namespace SqlServerStandIn
     {
         public List<ResultSet> Sets = new List<ResultSet>(); public long Count = -1; public int CurCmd = 0xC1;
         public List<(int, string)> Infos = new List<(int, string)>(); public string NewDatabase;
-        public int? ReturnStatus; public List<(string Name, SqlType Type, object Value)> OutParams = new List<(string, SqlType, object)>();
     }
 
     public class Param { public string Name; public SqlType Type; public object Value; public bool Output; }

@@ -439,7 +439,7 @@ namespace SqlServerStandIn
         /// in ErpProcedures.cs; any other fails as it would on a server without it.</summary>
         public StmtResult Procedure(string db, string name, List<Param> args)
         {
-            var r = new StmtResult { CurCmd = 0xE0, Count = -1, ReturnStatus = 0 };
+            var r = new StmtResult { CurCmd = 0xE0, Count = -1 };
             object Arg(string pname, int pos) => (args.FirstOrDefault(a => string.Equals(a.Name, pname, StringComparison.OrdinalIgnoreCase)) ?? (pos < args.Count && args[pos].Name == null ? args[pos] : null))?.Value;
             switch (name.ToLowerInvariant())
             {
