@@ -391,7 +391,7 @@ namespace AndroidImportService
             //===============================================================================================
             if (LancLinhasMovPro(conn2, cmd, "VAUTIL - Faturação de Clientes", produto, strDescricao,
                                                   tipomov, "", strData.Substring(0, 4), strData, CurPrecoTabela, quantidade, tabiva,
-                                                  taxaiva, curTotalDescontoU1, d1, d2, d3, curTotalDescontoU1, curTotalDescontoU2,
+                                                  taxaiva, curTotalIVA, d1, d2, d3, curTotalDescontoU1, curTotalDescontoU2,
                                                   curTotalDescontoU3, 0, curTotalDesconto, 0, 0,
                                                   strPvp, //precoaplicado
                                                   curPrecoVendaSDesconto, //pvpaplicado

@@ -812,9 +812,7 @@ namespace AndroidImportService
 
             if (loggeral)
             {
-                // Substring(0, 3) needs the line date to have at least three characters. A shorter
-                // value throws here, inside the caller's transaction.
-                LancLogGeral(conn,cmdTrans,"ST", "E", dtMovObra.Rows[0]["Tipo"].ToString(), dtMovObra.Rows[0]["Numero"].ToString(),dtMovObra.Rows[0]["Data"].ToString().Substring(0, 3),dtMovObra.Rows[0]["Produto"].ToString(),dtObra.Rows[0]["Cliente"].ToString(),string.Format("Obra nº{0}",dtObra.Rows[0]["NumObra"]),"AUTIL",MainMod.drdecimal(dtMovObra.Rows[0]["Preco"]), "");
+                LancLogGeral(conn,cmdTrans,"ST", "E", dtMovObra.Rows[0]["Tipo"].ToString(), dtMovObra.Rows[0]["Numero"].ToString(),dtMovObra.Rows[0]["Data"].ToString().Substring(0, 4),dtMovObra.Rows[0]["Produto"].ToString(),dtObra.Rows[0]["Cliente"].ToString(),string.Format("Obra nº{0}",dtObra.Rows[0]["NumObra"]),"AUTIL",MainMod.drdecimal(dtMovObra.Rows[0]["Preco"]), "");
             }
 
             return rtnRetorno;

@@ -13,7 +13,9 @@ namespace AndroidImportService
         #region Connection strings
 
         /// <summary>
-        /// SQL Server connection string for a server, database, login and password.
+        /// SQL Server connection string for a server, database, login and password. Pooling is off:
+        /// the code drops its ## tables and releases its seller locks by closing the connection
+        /// that made them, so a Close must end the session.
         /// </summary>
         public static string ConnStrManual(string server, string database, string uid, string pwd)
         {
@@ -23,6 +25,7 @@ namespace AndroidImportService
             sb.UserID = uid ?? "";
             sb.Password = pwd ?? "";
             sb.PersistSecurityInfo = false;
+            sb.Pooling = false;
             return sb.ConnectionString;
         }
 

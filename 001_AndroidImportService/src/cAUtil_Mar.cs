@@ -33,7 +33,7 @@ namespace AndroidImportService
                 // recorded so far is undone.
                 if (iret.StartsWith("exp_") || iret.StartsWith("exi_"))
                 {
-                    string[] separatingStrings = { "\r\n" };
+                    string[] separatingStrings = { "\r\n", "\n" };
                     string[] split_iret = _ret.ToString().Split(separatingStrings, System.StringSplitOptions.RemoveEmptyEntries);
                     for (int s = 0; s < split_iret.Length; s++)
                     {

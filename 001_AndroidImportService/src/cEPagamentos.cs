@@ -2491,7 +2491,7 @@ namespace AndroidImportService
                 {
                     id_orig_tipo = drt["TransactionTipo"].ToString();
                     transaction_id = drt["TransactionID"].ToString();
-                    id_orig_estado = drt["estadoelsif"].ToString();
+                    id_orig_estado = drt["EstadoJalridor"].ToString();
                     idatetimesv_orig = drt["STransactionTimeStamp"].ToString();
 
                 }
@@ -2711,7 +2711,7 @@ namespace AndroidImportService
                 {
                     id_orig_tipo = drt["TransactionTipo"].ToString();
                     transaction_id = drt["TransactionID"].ToString();
-                    id_orig_estado = drt["estadoelsif"].ToString();
+                    id_orig_estado = drt["EstadoJalridor"].ToString();
                     idatetimesv_orig = drt["STransactionTimeStamp"].ToString();
                 }
                 else

@@ -1258,6 +1258,10 @@ CREATE TABLE [ItinerarioLeituras] (
   [Identificador] varchar(20) NULL,
   [Ordem] bigint NULL
 )
+CREATE TABLE [Licenca] (
+  [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
+  [Licenca] text NULL
+)
 CREATE TABLE [LinRec] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
   [Tipo] varchar(3) NULL,
@@ -2224,7 +2228,8 @@ CREATE TABLE [MovCliente] (
   [Hash_Jalridor] text NULL,
   [Exportou] int NULL,
   [EnviouAT] int NULL,
-  [RetornoAT] int NULL
+  [RetornoAT] int NULL,
+  [SoParaAtrib] int NULL
 )
 CREATE TABLE [MovClienteGuias] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
@@ -3505,7 +3510,8 @@ CREATE TABLE [Obras] (
   [ObraTotalmenteExecutada] varchar(1) NULL,
   [CriadapeloRP] smallint NULL,
   [DataSys] datetime NULL,
-  [Extra] varchar(50) NULL
+  [Extra] varchar(50) NULL,
+  [Zona] varchar(3) NULL
 )
 CREATE TABLE [Obras_OutrosDados] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,

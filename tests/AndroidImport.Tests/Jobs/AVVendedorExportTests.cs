@@ -15,7 +15,7 @@ namespace AndroidImport.Tests.Jobs
     public class AVVendedorExportTests : JobTestBase
     {
         public AVVendedorExportTests(SqlServerFixture fx)
-            : base(fx, "AVVend", "CREATE TABLE Licenca (Licenca text); INSERT INTO Licenca (Licenca) VALUES ('<Licenca><id>1</id><ver>3</ver><data>AAAA</data></Licenca>');" +
+            : base(fx, "AVVend", "INSERT INTO Licenca (Licenca) VALUES ('<Licenca><id>1</id><ver>3</ver><data>AAAA</data></Licenca>');" +
                 "INSERT INTO ParamGeral (NomeEmpresa, AnoCalculo, CasaDec, CasaDecPreco, CasaDecQuant) VALUES ('Empresa AV', '2026', 2, 2, 2);" +
                 "INSERT INTO TabVendedor (Codigo, Descricao) VALUES ('A1', 'Ana');" +
                 "INSERT INTO ConfiguraExportVendedores (Vendedor, Encomenda, DescPP) VALUES ('A1', 'ENC', 'NCP');" +

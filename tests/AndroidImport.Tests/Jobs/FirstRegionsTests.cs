@@ -591,7 +591,7 @@ namespace AndroidImport.Tests.Jobs
     public class LicenceGateTests : JobTestBase
     {
         public LicenceGateTests(SqlServerFixture fx)
-            : base(fx, "gates", "CREATE TABLE Licenca (Licenca text); INSERT INTO Licenca (Licenca) VALUES ('<Licenca><id>1</id><ver>3</ver><data>AAAA</data></Licenca>')")
+            : base(fx, "gates", "INSERT INTO Licenca (Licenca) VALUES ('<Licenca><id>1</id><ver>3</ver><data>AAAA</data></Licenca>')")
         {
             LicenceServer();
         }
