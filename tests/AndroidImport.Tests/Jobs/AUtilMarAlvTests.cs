@@ -442,6 +442,15 @@ namespace AndroidImport.Tests.Jobs
                 "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", 0));
         }
 
+        // Batches of 2 out of 9 with 5 left: the third batch is refused, and the two recorded before it are undone
+        // by the keys in the results gathered so far (one per line, whatever the platform's new line).
+        [Fact]
+        public void AUtil_ConfDocCli_RegistaLinha_undoes_the_earlier_batches_when_one_is_refused()
+        {
+            Assert.Equal("exp_A quantidade recolhida excede a quantidade a conferir.\nTem " + 1.0000m + " unidades para recolher!", Regista(9, 2));
+            Assert.Equal(0, Count("select count(*) from MovProduto where Tipo in ('SP', 'SN')"));
+        }
+
         [Fact]
         public void AUtil_ConfDocCli_EliminaLinha_undoes_a_checked_line()
         {
