@@ -97,6 +97,21 @@ namespace AndroidImport.Tests.Jobs
         }
 
         [Fact]
+        public void SIBSRefundReturnsThePaidMBWAYPaymentAndLogsTheRefund()
+        {
+            Sql($"UPDATE ECU4_EPagamentos_Configura SET Provider=1, Endpoint_SIBS='{gw.Url}', WebHookEndpoint_SIBS='{gw.Url}', ClientID_SIBS='C1'");
+            cEPagamentos e;
+            try { e = Gateway(); } finally { Sql("UPDATE ECU4_EPagamentos_Configura SET Provider=2"); }
+            gw.Pay("914000000");
+            string id = "", refund = "";
+            Assert.Equal(1, e.Pagamento_MBWAY_WebS("D1", "914000000", 8, ref id));
+            Assert.Equal("", svc.Final_Pagamento_MBWAY("142536", S, db, "sa", "sa", null, null, null, "D1", "FSB", "6", "2026", id));
+            Assert.Equal(1, e.Devolucao_WebS(8, "FSB", "6", "2026", ref refund));
+            Assert.True(File.Exists(Path.Combine(gw.DataDir, "transactions", refund + ".txt")));
+            Assert.Equal(1, Convert.ToInt32(Scalar($"select count(*) from ECU4_EPagamentos_Transactions where TransactionID='{refund}' and TransactionID_Rel='{id}' and Devolucao=1 and Tipo='FSB'")));
+        }
+
+        [Fact]
         public void UnpaidMBWAYRequestEndsWhenItsTimeIsUpAndAnUnknownDocumentIsNotRefunded()
         {
             string id = "";
