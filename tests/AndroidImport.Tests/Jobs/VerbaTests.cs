@@ -168,7 +168,7 @@ namespace AndroidImport.Tests.Jobs
                 svc.VAUtil_RecolhasDocCli(451263, "2026-01-01", "", S, db, "sa", "sa", "gate.db3", new byte[0], null, null, null),
                 svc.VAUtil_RecolhasInventario(451263, "G1", "V1", "", S, db, "sa", "sa", "gate.db3", new byte[0], null, null, null),
             };
-            foreach (string a in answers) Assert.StartsWith("exp_", a);
+            foreach (string a in answers) Assert.StartsWith("exp_Licença inválida ou ilegível.", a);
             Assert.Equal(1L, Convert.ToInt64(Scalar("select count(*) from MovProduto where Identifica='IDG1'")));
             Assert.Equal("", svc.VAUtil_OL_RecolhaDocCli_DelLin(1, S, db, "sa", "sa", null, null, null, "G1", "IDG1"));
         }
@@ -179,11 +179,12 @@ namespace AndroidImport.Tests.Jobs
         public void GravaLinhaWritesAnOpenSaleLine()
         {
             Sql("INSERT INTO TabTipoMov (Codigo, Descricao, AfectaStk, AfectaCli, Modulo) VALUES ('FGL', 'Factura', 'S', 'D', 'FC');" +
-                "INSERT INTO Clientes (Codigo, Descricao, Vendedor) VALUES ('CGL', 'Ana', 'VA');" +
+                "INSERT INTO Clientes (Codigo, Descricao, Vendedor, DecIvaLin) VALUES ('CGL', 'Ana', 'VA', 2);" +
                 "INSERT INTO Produtos (Codigo, Descricao, IvaTabVenda, UnidadeVenda, ControloRef) VALUES ('PGL', 'Prod GL', 'N', 'UN', '0')");
-            string r = Behind("VAUtil_OL_RecolhaDocCli_Ins_GravaLinha0", S, db, "sa", "sa", "", "FGL", "CGL", "PGL", 2m, 5m, 0m, 0m, 0m, "", "L1", "", "", "", "GL", "", "N", 23m, 0, "UN", 0, 0, 0, 0m, "", 0m, "", "", 0m, 0m, 0, 0m, "", false, false);
+            string r = Behind("VAUtil_OL_RecolhaDocCli_Ins_GravaLinha0", S, db, "sa", "sa", "", "FGL", "CGL", "PGL", 2m, 5m, 10m, 0m, 0m, "", "L1", "", "", "", "GL", "", "N", 23m, 0, "UN", 0, 0, 0, 0m, "", 0m, "", "", 0m, 0m, 0, 0m, "", false, false);
             Assert.Equal("", r);
             Assert.Equal("VA", Scalar("select Vendedor from MovProduto where Tipo='FGL' and Terceiro='CGL' and Codigo='PGL' and Localizacao='L1' and Fechado='N' and Utilizador='GL' and QuantNormal=2"));
+            Assert.Equal(2.07m, Convert.ToDecimal(Scalar("select ValorIva from MovProduto where Tipo='FGL' and Terceiro='CGL'")));
             Assert.Equal("exp_A Quantidade nao pode ser igual ou inferior a zero!", Behind("VAUtil_OL_RecolhaDocCli_Ins_GravaLinha0", S, db, "sa", "sa", "", "FGL", "CGL", "PGL", 0m, 5m, 0m, 0m, 0m, "", "L1", "", "", "", "GL", "V1", "N", 23m, 0, "UN", 0, 0, 0, 0m, "", 0m, "", "", 0m, 0m, 0, 0m, "", false, false));
             Assert.Equal("exp_Não selecionou a localização!", Behind("VAUtil_OL_RecolhaDocCli_Ins_GravaLinha0", S, db, "sa", "sa", "", "FGL", "CGL", "PGL", 1m, 5m, 0m, 0m, 0m, "", " ", "", "", "", "GL", "V1", "N", 23m, 0, "UN", 0, 0, 0, 0m, "", 0m, "", "", 0m, 0m, 0, 0m, "", false, false));
         }
