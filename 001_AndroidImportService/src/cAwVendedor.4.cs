@@ -852,7 +852,7 @@ namespace AndroidImportService
             try
             {
                 Cnn.Open();
-                sql = CSQLSQLite.SQLTable_To_SQLiteCreateScript(Cnn, "MovCliente", ",RegistoServer integer null, SoParaAtrib integer null  ", "");
+                sql = CSQLSQLite.SQLTable_To_SQLiteCreateScript(Cnn, "MovCliente", ",RegistoServer integer null, SoParaAtrib integer null  ", "SoParaAtrib,");
                 Cnn.Close();
                 CmdSQLite.CommandText = sql;
                 CmdSQLite.ExecuteNonQuery();

@@ -186,11 +186,11 @@ namespace AndroidImportService
             try
             {
                 sqlconn.Open();
-                // Besides RegistoServer, MovCliente gets SoParaAtrib, a column that exists only in
-                // the local copy.
+                // Besides RegistoServer, MovCliente gets SoParaAtrib, the local copy's flag (the
+                // server's own column of that name is left out).
                 v_sql2 = new StringBuilder(CSQLSQLite.SQLTable_To_SQLiteCreateScript(sqlconn, "MovCliente", ",RegistoServer integer null" +
                                                                                                            ", SoParaAtrib integer null  " +
-                                                                    "", ""));
+                                                                    "", "SoParaAtrib,"));
                 sqlconn.Close();
                 sql_cmd.CommandText = v_sql2.ToString();
                 sql_cmd.ExecuteNonQuery();

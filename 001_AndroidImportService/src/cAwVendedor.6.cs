@@ -1141,7 +1141,7 @@ namespace AndroidImportService
             sb.AppendFormat(" Where MovCliente.Data >='{0}' and MovCliente.Tipo <> '{1}' ", lData, lLastGuiaTipo);
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "MovCliente", ", RegistoServer, SoParaAtrib", ", 1, 0");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "MovCliente", ", RegistoServer, SoParaAtrib", ", 1, 0", "SoParaAtrib;");
             }
             catch (Exception ex)
             {
@@ -1167,7 +1167,7 @@ namespace AndroidImportService
 
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "MovCliente", ", RegistoServer, SoParaAtrib", ", 1, 1");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "MovCliente", ", RegistoServer, SoParaAtrib", ", 1, 1", "SoParaAtrib;");
             }
             catch (Exception ex)
             {
@@ -3013,7 +3013,7 @@ namespace AndroidImportService
             sb.AppendFormat(" Where MovCliente.Tipo='{0}' and MovCliente.Numero='{1}' and MovCliente.Ano = '{2}'", lLastGuiaTipo, lLastGuiaNumero, lLastGuiaAno);
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "MovCliente", ", RegistoServer, SoParaAtrib", ", 1, 0");
+                CSQLSQLite.SQLiteBulkInsert(sqlcon, liteCon, sb.ToString(), "MovCliente", ", RegistoServer, SoParaAtrib", ", 1, 0", "SoParaAtrib;");
             }
             catch (Exception ex)
             {

@@ -592,7 +592,7 @@ namespace AndroidImportService
                     // The extra column lists append RegistoServer=1, and for MovCliente also
                     // SoParaAtrib=0, to every copied row. This marks the rows as having come from
                     // the server.
-                    CSQLSQLite.SQLiteBulkInsert(cnn, connLite, sb.ToString(), "MovCliente", ", RegistoServer, SoParaAtrib", ", 1, 0");
+                    CSQLSQLite.SQLiteBulkInsert(cnn, connLite, sb.ToString(), "MovCliente", ", RegistoServer, SoParaAtrib", ", 1, 0", "SoParaAtrib;");
                 }
                 catch (Exception exIns)
                 {

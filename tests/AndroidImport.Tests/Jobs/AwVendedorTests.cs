@@ -67,12 +67,18 @@ namespace AndroidImport.Tests.Jobs
                 "INSERT INTO Produtos (Codigo, Descricao, ControloRef, OutUnidades, Medic, Lote, Referencia) VALUES ('PW3', 'Produto AW', '0', '0', '0', 0, '0'), ('PW4', 'Outro AW', '0', '0', '0', 0, '0');" +
                 "INSERT INTO Armazens (Codigo, Descricao) VALUES ('A03', 'Carrinha'), ('A09', 'Central');" +
                 "INSERT INTO MovProduto (Codigo, Armazem, Localizacao, Lote, AfectaStk, QuantNormal) VALUES ('PW3', 'A03', 'L1', '', 'E+', 8), ('PW3', 'A03', 'L1', '', 'S+', 3), " +
-                "('PW3', 'A09', 'L1', '', 'E+', 4), ('PW4', 'A03', 'L1', '', 'E+', 2)");
+                "('PW3', 'A09', 'L1', '', 'E+', 4), ('PW4', 'A03', 'L1', '', 'E+', 2);" +
+                "INSERT INTO Obras (NumObra, Descricao, Cliente, DataInicio, DataFim, Vendedor, Zona) VALUES ('OW3', 'Obra aberta', 'CW3', '2026-01-01', '', 'W3', 'Z3');" +
+                "INSERT INTO MovCliente (Codigo, Tipo, Numero, Ano, Data, TotalDoc, SaldoDoc, Afecta, Estado) VALUES ('CW3', 'FAC', '00000001', '2020', '2020-01-10', 40, 40, 'D+', 'N')");
             string fn = Behind(new cAwVendedor(), "SQLToSQLite0", "142536", S, db, "sa", "sa", "W3", "D1", null, null, null, 0, 0, 0, 0);
             Assert.Contains("|", WaitExport(fn));
             Assert.Equal("Produto AW", One(fn, "select Descricao from Produtos where Codigo='PW3'"));
             // The van's stock is the movements' sum in its warehouse and location (SaldoProduto_ProArmLoc): in 8, out 3.
             Assert.Equal(5.0, Convert.ToDouble(One(fn, "select QuantIni from ProdutosExistencias where Codigo='PW3' and Armazem='A03' and Localizacao='L1'")));
+            // An unpaid document from before the window goes only for settlements (the device's SoParaAtrib, not the server's).
+            Assert.Equal(1L, Convert.ToInt64(One(fn, "select SoParaAtrib from MovCliente where Codigo='CW3' and Ano='2020'")));
+            // The open work order (empty DataFim) goes to the device with its zone.
+            Assert.Equal("Z3", One(fn, "select Zona from ObrasServicos where Codigo='OW3'"));
         }
 
         [Fact]

@@ -186,10 +186,13 @@ namespace AndroidImport.Tests.Jobs
             Documento("NC", "00000001", "X1", "2026-01-20", 30, "C+");
             string r = Job("WeFatLine_GetDadosExtracto", ("utilizador", "01"), ("cliente", "X1"), ("dataini", "2026-01-01"), ("datafim", "2026-12-31"));
             Has(r, "\"SaldoFinal\":70", "\"Debito\":100", "\"Credito\":30");
-            // The balance before the period (CalcSaldoAnt) reads MovCliente.SoParaAtrib, a column only the devices'
-            // copies have (the SQL Server stand-in keeps it out on purpose): the report answers that error.
-            Assert.StartsWith("1>Invalid column name 'SoParaAtrib'.", Job("WeFatLine_GetDadosExtracto", ("utilizador", "01"), ("cliente", "X1"), ("dataini", "2026-01-01"),
-                ("datafim", "2026-12-31"), ("impsaldoper", true)));
+            // The balance before the period (CalcSaldoAnt): last year's 50 as one opening amount plus this year's
+            // 100 before dataini; a document only for settlements (SoParaAtrib) counts for nothing.
+            Documento("FAC", "00000060", "X1", "2025-12-01", 50);
+            Documento("FAC", "00000059", "X1", "2026-01-05", 1000);
+            Sql("UPDATE MovCliente SET SoParaAtrib=1 WHERE Codigo='X1' and Numero='00000059'");
+            Has(Job("WeFatLine_GetDadosExtracto", ("utilizador", "01"), ("cliente", "X1"), ("dataini", "2026-01-15"), ("datafim", "2026-12-31"), ("impsaldoper", true)),
+                "\"SaldoAnt_Debito\":150", "\"SaldoAnt_Credito\":0", "\"SaldoAnt\":150", "\"SaldoFinal\":120");
         }
 
         [Fact]
