@@ -998,7 +998,7 @@ namespace AndroidImportService
             strSQL.AppendFormat(" and MovCliente.Tipo <> '{0}' ", SqlLiteral(LastGuiaTipo));
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "MovCliente", addfields_sql: ", RegistoServer, SoParaAtrib", addfieldsdefvalues_sql: ", 1, 0");
+                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "MovCliente", addfields_sql: ", RegistoServer, SoParaAtrib", addfieldsdefvalues_sql: ", 1, 0", listacolumnsskip: "SoParaAtrib;");
             }
             catch (Exception ex)
             {
@@ -1024,7 +1024,7 @@ namespace AndroidImportService
             strSQL.Append(" and Afecta <> 'NA' and Left(Afecta,1) <> 'S' ");
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "MovCliente", addfields_sql: ", RegistoServer, SoParaAtrib", addfieldsdefvalues_sql: ", 1, 1");
+                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "MovCliente", addfields_sql: ", RegistoServer, SoParaAtrib", addfieldsdefvalues_sql: ", 1, 1", listacolumnsskip: "SoParaAtrib;");
             }
             catch (Exception ex)
             {
@@ -2481,7 +2481,7 @@ namespace AndroidImportService
             strSQL.AppendFormat(" Where MovCliente.Tipo='{0}' and MovCliente.Numero='{1}' and MovCliente.Ano = '{2}'", SqlLiteral(LastGuiaTipo), SqlLiteral(LastGuiaNum), SqlLiteral(LastGuiaAno));
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "MovCliente", addfields_sql: ", RegistoServer, SoParaAtrib", addfieldsdefvalues_sql: ", 1, 0");
+                CSQLSQLite.SQLiteBulkInsert(cnss, cn, strSQL.ToString(), "MovCliente", addfields_sql: ", RegistoServer, SoParaAtrib", addfieldsdefvalues_sql: ", 1, 0", listacolumnsskip: "SoParaAtrib;");
             }
             catch (Exception ex)
             {

@@ -405,7 +405,7 @@ namespace AndroidImportService
                 {
                     // RegistoServer = 1 marks these rows as having come from the server.
                     // SoParaAtrib = 0 is written only on MovCliente.
-                    CSQLSQLite.SQLiteBulkInsert(conn, connLite, sql.ToString(), "MovCliente", ", RegistoServer, SoParaAtrib", ", 1, 0");
+                    CSQLSQLite.SQLiteBulkInsert(conn, connLite, sql.ToString(), "MovCliente", ", RegistoServer, SoParaAtrib", ", 1, 0", "SoParaAtrib;");
                 }
                 catch (Exception ex)
                 {

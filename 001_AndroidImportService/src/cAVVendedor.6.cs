@@ -896,7 +896,7 @@ namespace AndroidImportService
             {
                 cnBS.Open();
 
-                sql = CSQLSQLite.SQLTable_To_SQLiteCreateScript(cnBS, "MovCliente", @",RegistoServer integer null, SoParaAtrib integer null  ", "");
+                sql = CSQLSQLite.SQLTable_To_SQLiteCreateScript(cnBS, "MovCliente", @",RegistoServer integer null, SoParaAtrib integer null  ", "SoParaAtrib,");
                 cnBS.Close();
                 c.CommandText = sql;
                 c.ExecuteNonQuery();

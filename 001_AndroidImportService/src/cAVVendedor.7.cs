@@ -159,7 +159,7 @@ namespace AndroidImportService
             {
                 sqlserverconn.Open();
 
-                ss = CSQLSQLite.SQLTable_To_SQLiteCreateScript(sqlserverconn, "MovCliente", ",RegistoServer integer null, SoParaAtrib integer null  ", "");
+                ss = CSQLSQLite.SQLTable_To_SQLiteCreateScript(sqlserverconn, "MovCliente", ",RegistoServer integer null, SoParaAtrib integer null  ", "SoParaAtrib,");
                 sqlserverconn.Close();
                 cmd41.CommandText = ss;
                 cmd41.ExecuteNonQuery();
