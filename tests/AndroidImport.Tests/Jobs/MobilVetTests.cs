@@ -67,6 +67,8 @@ namespace AndroidImport.Tests.Jobs
             Catalogue("V2");
             Sql("INSERT INTO ECU4_EPagamentos_Configura (Chave, Provider, Lista_PagaComo, Lista_TipoMov) VALUES ('K1', 1, 'MB', 'VD')");
             LicenceServer(empty: true);
+            // The synchronous export first: its closed connections must take its ##PDA table and seller lock with them.
+            Assert.Equal("Vet Norte", One(Db3(svc.MobVetSQLToDevice("", "V2", "", S, db, "sa", "sa")), "select NomeEmpresa from Config"));
             for (int i = 0; i < 2; i++)
             {
                 string fn = svc.MobVetSQLToDevice_new("", "V2", "", S, db, "sa", "sa", "1", "10", S, "sa", "sa", "D1");
