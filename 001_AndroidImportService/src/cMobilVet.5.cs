@@ -991,6 +991,12 @@ namespace AndroidImportService
                     MainMod.WriteEventLog(e, "SQLToDevice", "DeleteFile", EventLogEntryType.Error);
                 }
             }
+            else
+            {
+                // A failed copy gives the seller back too.
+                MainMod.LockVendedor(cn, db, Vendedor, true);
+                cn.Close();
+            }
 
             DateTime dataHoraFim = DateTime.Now;
             TimeSpan Horaoperacao = dataHoraFim - dataHoraInicio;

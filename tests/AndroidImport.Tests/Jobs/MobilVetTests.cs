@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlClient;
 using System.IO;
 using System.Threading.Tasks;
 using AndroidImport.Tests.Support;
@@ -49,6 +50,14 @@ namespace AndroidImport.Tests.Jobs
         {
             ExportJob("V1", "INSERT INTO PDA_Config (Vendedor, Utilizador, NomeEmpresa, Armazem, DecimaisPreco, DecimaisQuantidade, DecimaisGeral) VALUES ('V1', 'U1', 'Clinica Vet', 'A1', 2, 2, 2)");
             Catalogue("V1");
+            // While another session holds the seller's ##PDA table the export fails; the failure must give the seller back.
+            using (var c = new SqlConnection(fx.ConnectionString(db)))
+            {
+                c.Open();
+                new SqlCommand("create table [##PDAV1MOBVET] (x int)", c).ExecuteNonQuery();
+                Assert.StartsWith("exp_", svc.MobVetSQLToDevice("", "V1", "", S, db, "sa", "sa"));
+                new SqlCommand("drop table [##PDAV1MOBVET]", c).ExecuteNonQuery();
+            }
             // Twice in a row: the first export's ##PDA table goes with its pooled connection's reset.
             for (int i = 0; i < 2; i++)
             {
