@@ -306,6 +306,7 @@ namespace AndroidImport.Tests.Jobs
         [Fact]
         public void LicenceGates_Refuse()
         {
+            LicenceServer(empty: true); // with no EuroUpdates every unpooled licence check waits out its connect timeout
             Assert.StartsWith("ex1_", Svc.WeFatLine_Lock_KeepAlive(S, U, P, db, S, U, P, "01", "DEV-NEW", "1.0", "13", "ana", "#WFLNEW"));
             Assert.DoesNotContain(MainMod.dic_locks.Values, l => l.Device_ID == "DEV-NEW");
             var lic = new (string, object)[] { ("lic_s", S), ("lic_u", U), ("lic_p", P), ("sl", S), ("ul", U), ("pl", P), ("ls", S), ("lu", U), ("lp", P) };
