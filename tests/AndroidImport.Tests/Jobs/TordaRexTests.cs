@@ -25,7 +25,7 @@ namespace AndroidImport.Tests.Jobs
                 + "INSERT INTO Licenca (Licenca) VALUES ('<Licenca><id>A1</id><ver>8</ver><data>c2VhbGVk</data></Licenca>')";
             Sql.Execute("master", "CREATE DATABASE EuroUpdates");
             Sql.Execute("EuroUpdates", licence);
-            Sql.Execute(Erp, licence);
+            Sql.Execute(Erp, "DROP TABLE Licenca " + licence);
         }
 
         public void Dispose()
