@@ -51,8 +51,8 @@ namespace AndroidImportService
         }
 
         /// <summary>
-        /// Moves an open connection to the master database, so that it goes back to the pool
-        /// holding no company database.
+        /// Moves an open connection to the master database, so that it holds no company database
+        /// when it is closed.
         /// </summary>
         public static void UseMaster(SqlConnection conn)
         {

@@ -58,7 +58,7 @@ namespace AndroidImport.Tests.Jobs
                 Assert.StartsWith("exp_", svc.MobVetSQLToDevice("", "V1", "", S, db, "sa", "sa"));
                 new SqlCommand("drop table [##PDAV1MOBVET]", c).ExecuteNonQuery();
             }
-            // Twice in a row: the first export's ##PDA table goes with its pooled connection's reset.
+            // Twice in a row: the first export's ##PDA table goes when its (unpooled) connection closes.
             for (int i = 0; i < 2; i++)
             {
                 Task<string> run = Task.Run(() => svc.MobVetSQLToDevice("", "V1", "", S, db, "sa", "sa"));

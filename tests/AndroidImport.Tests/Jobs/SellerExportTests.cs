@@ -22,7 +22,7 @@ namespace AndroidImport.Tests.Jobs
             Sql("INSERT INTO PDA_Clientes (Vendedor, Codigo, Descricao, Localidade, Saldo) VALUES ('E1', 'C1', 'Ana', 'Porto', 12.5); " +
                 "INSERT INTO PDA_Produtos (Vendedor, Codigo, Descricao, Situacao, Unidade, IvaIncluido, TaxaIva, PrecoVenda1, PrecoVenda2, Existencia, Lote) " +
                 "VALUES ('E1', 'P1', 'Cafe', 'A', 'UN', '1', 23, 12.3, 8, 40, 'L1')");
-            // Each export makes the seller's ##PDA table on a pooled connection: the pool's reset drops it again.
+            // Each export makes the seller's ##PDA table on its own connection: closing it (no pooling) drops it again.
             for (int i = 0; i < 2; i++)
             {
                 string r = svc.SQLToDevice("", "E1", "", S, db, U, P);
