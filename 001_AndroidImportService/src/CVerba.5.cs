@@ -263,8 +263,7 @@ namespace AndroidImportService
             decimal curPrecoVendaSDesconto = 0;
 
             // A discount given as a value replaces d1..d3. It is turned into a single percentage
-            // in d1, and the unit selling price before discount comes back by reference for the
-            // pvpaplicado field.
+            // in d1, and its amount comes back by reference as the first discount amount.
             if (descontopromocaovalor > 0)
             {
                 d1 = 0;
@@ -272,10 +271,7 @@ namespace AndroidImportService
                 d3 = 0;
                 //Vai passar o Desconto em VALOR para PERCENTAGEM (CALCULANDO SEMPRE EM PERCENTAGEM PARA D1)
                 decimal curTotalDescontoUaux = 0;
-                d1 = DescontoVALOR_to_PERC(conn, taxaiva, ivaincluido, cliente, descontopromocaovalor, quantidade, CurPrecoTabela, ref curPrecoVendaSDesconto);
-                // curTotalDescontoUaux is never assigned after it is set to 0, so in this branch
-                // the discount amounts and curTotalDesconto are always zero. Only the percentage
-                // in d1 carries the discount.
+                d1 = DescontoVALOR_to_PERC(conn, taxaiva, ivaincluido, cliente, descontopromocaovalor, quantidade, CurPrecoTabela, ref curTotalDescontoUaux);
                 curTotalDescontoU1 = curTotalDescontoUaux;
                 curTotalDescontoU2 = 0;
                 curTotalDescontoU3 = 0;
@@ -286,7 +282,7 @@ namespace AndroidImportService
 
             string strCaixa = ResultaCampo("Utilconfgeral", "Caixa", "Utilizador", m_gstrUtilizador, "", conn).ToString();
 
-            // The VAT in curTotalIVA was computed before a value discount zeroed the discount
+            // The VAT in curTotalIVA was computed before a value discount replaced the discount
             // amounts. It still reflects the d1..d3 discount.
             decimal curTotalT = curTotalIliquido - curTotalDesconto + curTotalIVA;
 

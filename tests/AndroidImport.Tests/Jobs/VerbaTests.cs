@@ -185,6 +185,9 @@ namespace AndroidImport.Tests.Jobs
             Assert.Equal("", r);
             Assert.Equal("VA", Scalar("select Vendedor from MovProduto where Tipo='FGL' and Terceiro='CGL' and Codigo='PGL' and Localizacao='L1' and Fechado='N' and Utilizador='GL' and QuantNormal=2"));
             Assert.Equal(2.07m, Convert.ToDecimal(Scalar("select ValorIva from MovProduto where Tipo='FGL' and Terceiro='CGL'")));
+            // 2 x 12.30 VAT included with 1.23 off each: the value discount is stored as its net amount, 2 x 1.00.
+            Assert.Equal("", Behind("VAUtil_OL_RecolhaDocCli_Ins_GravaLinha0", S, db, "sa", "sa", "", "FGL", "CGL", "PGL", 2m, 12.30m, 0m, 0m, 0m, "", "L1", "", "", "", "GV", "", "N", 23m, 1, "UN", 0, 0, 0, 0m, "", 0m, "", "", 0m, 0m, 0, 1.23m, "", false, false));
+            Assert.Equal(1L, Convert.ToInt64(Scalar("select count(*) from MovProduto where Utilizador='GV' and DescontoPer1=10 and ValDesconto1=2 and TotalDesconto=2 and PrecoAplicado=12.30")));
             Assert.Equal("exp_A Quantidade nao pode ser igual ou inferior a zero!", Behind("VAUtil_OL_RecolhaDocCli_Ins_GravaLinha0", S, db, "sa", "sa", "", "FGL", "CGL", "PGL", 0m, 5m, 0m, 0m, 0m, "", "L1", "", "", "", "GL", "V1", "N", 23m, 0, "UN", 0, 0, 0, 0m, "", 0m, "", "", 0m, 0m, 0, 0m, "", false, false));
             Assert.Equal("exp_Não selecionou a localização!", Behind("VAUtil_OL_RecolhaDocCli_Ins_GravaLinha0", S, db, "sa", "sa", "", "FGL", "CGL", "PGL", 1m, 5m, 0m, 0m, 0m, "", " ", "", "", "", "GL", "V1", "N", 23m, 0, "UN", 0, 0, 0, 0m, "", 0m, "", "", 0m, 0m, 0, 0m, "", false, false));
         }
