@@ -608,6 +608,7 @@ namespace AndroidImportService {
                     myTLinha.Modelo = dr2ux["Modelo"].ToString();
                     myTLinha.Cor = dr2ux["Cor"].ToString();
                     myTLinha.Tamanho = dr2ux["Tamanho"].ToString();
+                    myTLinha.Comprimento = dr2ux["Comprimento"].ToString();
                     myTLinha.Fornece = dr2ux["Fornece"].ToString();
                     // Chave is the plain concatenation of the eight variant attributes in this
                     // fixed order. It matches the stock key used for items with variants, whose
@@ -622,8 +623,7 @@ namespace AndroidImportService {
                         dr2ux["Comprimento"],
                         dr2ux["Fornece"]);
                     // This is the same eight attributes as an array, in the same order as Chave,
-                    // for LancLinhasMovPro. Comprimento is taken from myTLinha, which this method
-                    // never sets.
+                    // for LancLinhasMovPro.
                     string[] ww2 = new string[8];
                     ww2[0] = myTLinha.Estacao;
                     ww2[1] = myTLinha.Sexo;
