@@ -1648,12 +1648,12 @@ namespace AndroidImportService
                             sRGPD.Parameters["@Codigo"].Value = drRGPD["Codigo"].ToString();
                             sRGPD.Parameters["@RGPD"].Value = 0;
                             sRGPD.CommandText = "Select RGPD from Clientes Where Codigo=@Codigo and RGPD=0";
-                            // -100 stays in place when the lookup throws. In that case the server
-                            // row is not touched.
+                            // -100 stays in place when the lookup throws or finds no row. In that case
+                            // the server row is not touched.
                             int rgpdServidor = -100;
                             try
                             {
-                                rgpdServidor = MainMod.drint(sRGPD.ExecuteScalar());
+                                rgpdServidor = MainMod.drint(sRGPD.ExecuteScalar() ?? -100);
                             }
                             catch (Exception)
                             {

@@ -2282,13 +2282,13 @@ namespace AndroidImportService
 
                         sqlUpgCli.CommandText = "Select RGPD from Clientes Where Codigo=@Codigo and RGPD=0";
 
-                        // -100 stays when the query throws. The update only runs when the server
-                        // returns a row with RGPD 0.
+                        // -100 stays when the query throws or finds no row. The update only runs when
+                        // the server returns a row with RGPD 0.
                         int rgpd_val = -100;
 
                         try
                         {
-                            rgpd_val = MainMod.drint(sqlUpgCli.ExecuteScalar());
+                            rgpd_val = MainMod.drint(sqlUpgCli.ExecuteScalar() ?? -100);
                         }
                         catch (Exception ex)
                         {

@@ -154,11 +154,8 @@ namespace AndroidImportService
 
                 MainMod.ExecSQLiteStatement_NoError(cmdSQLite, "Update MovCliente Set TabIva5='' Where TabIva5 Is Null");
                 MainMod.ExecSQLiteStatement_NoError(cmdSQLite, "Update MovCliente Set TabIva6='' Where TabIva6 Is Null");
-                // The condition tests TabIva5/TabIva6, which the lines just above already set to
-                // '' where they were NULL. So at this point these two updates match no rows, and
-                // TaxaIva5/TaxaIva6 keep whatever they held.
-                MainMod.ExecSQLiteStatement_NoError(cmdSQLite, "Update MovCliente Set TaxaIva5=0 Where TabIva5 Is Null");
-                MainMod.ExecSQLiteStatement_NoError(cmdSQLite, "Update MovCliente Set TaxaIva6=0 Where TabIva6 Is Null");
+                MainMod.ExecSQLiteStatement_NoError(cmdSQLite, "Update MovCliente Set TaxaIva5=0 Where TaxaIva5 Is Null");
+                MainMod.ExecSQLiteStatement_NoError(cmdSQLite, "Update MovCliente Set TaxaIva6=0 Where TaxaIva6 Is Null");
                 MainMod.ExecSQLiteStatement_NoError(cmdSQLite, "Update MovCliente Set Iliquido5=0 Where Iliquido5 Is Null");
                 MainMod.ExecSQLiteStatement_NoError(cmdSQLite, "Update MovCliente Set Iliquido6=0 Where Iliquido6 Is Null");
                 MainMod.ExecSQLiteStatement_NoError(cmdSQLite, "Update MovCliente Set Desconto5=0 Where Desconto5 Is Null");
@@ -550,10 +547,10 @@ namespace AndroidImportService
                         Int32 RGPDVac123=-100;
                         try
                         {
-                            // A missing row makes ExecuteScalar return null. Any exception from
-                            // the query or from MainMod.drint is swallowed, so RGPDVac123 stays at
-                            // the sentinel and that client is skipped.
-                            RGPDVac123=MainMod.drint(cmSQLRFClientCT.ExecuteScalar());
+                            // A missing row makes ExecuteScalar return null, read as the sentinel. Any
+                            // exception from the query or from MainMod.drint is swallowed, so RGPDVac123
+                            // stays at the sentinel and that client is skipped.
+                            RGPDVac123=MainMod.drint(cmSQLRFClientCT.ExecuteScalar() ?? -100);
                         }
                         catch(Exception exx)
                         {

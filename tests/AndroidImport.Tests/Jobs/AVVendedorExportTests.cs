@@ -51,10 +51,13 @@ namespace AndroidImport.Tests.Jobs
             File.Copy(Path.Combine(basePath, name), Path.Combine(basePath, order));
             Assert.StartsWith("exp_Licença inválida", svc.AVVendedor_DeviceToSQL(451263, "", S, db, U, P, name, "A1", "DEV"));
 
-            // A customer made on the device reaches the server under a code of the server's.
-            LiteExec(Path.Combine(basePath, name), "Insert into Clientes (Codigo, Descricao, Vendedor) Values ('N1', 'Novo', 'A1')");
+            // A customer made on the device reaches the server under a code of the server's; a consent already set on the server stays.
+            Sql("INSERT INTO Clientes (Codigo, Descricao, RGPD) VALUES ('CRA1', 'Quinta R', 2)");
+            LiteExec(Path.Combine(basePath, name), "Insert into Clientes (Codigo, Descricao, Vendedor) Values ('N1', 'Novo', 'A1');" +
+                "Insert into Clientes (Codigo, Descricao, RGPD, RegistoServer) Values ('CRA1', 'Quinta R', 1, 1)");
             Assert.StartsWith("clientes", Behind("DeviceToSQL_AposLicenca", 451263, "", S, db, U, P, name, "A1", "DEV"));
             Assert.Equal(1, Convert.ToInt32(Scalar("select count(*) from Clientes where Descricao='Novo'")));
+            Assert.Equal(2, Convert.ToInt32(Scalar("select RGPD from Clientes where Codigo='CRA1'")));
 
             // An order is copied to the server and signed; the signature's key parts are hidden by the maker's
             // component (the EncDec stand-in decodes none), so the import stops there and writes nothing.

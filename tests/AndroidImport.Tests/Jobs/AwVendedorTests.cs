@@ -132,6 +132,12 @@ namespace AndroidImport.Tests.Jobs
             Assert.StartsWith("EncDec: mode toAscii cannot be decoded", Behind(new cAwVendedor(), "DeviceToSQL0", 784512, "", S, db, "sa", "sa", null, null, null, "D1", name, "W7", 0));
             Assert.Equal(0L, Convert.ToInt64(Scalar("select count(*) from MovCliente where Tipo='VDW'")));
             Assert.Equal("ok", Behind(new cAwVendedor(), "DeviceToSQL0", 1, "", S, db, "sa", "sa", null, null, null, "D1", unknown, "W7", 0));
+            // A consent already set on the server stays.
+            Sql("INSERT INTO Clientes (Codigo, Descricao, RGPD) VALUES ('CRW7', 'Quinta R', 2)");
+            string consent = Device(new cAwVendedor(), "CriaDBAWVendedor", "Create Table ECU4_EPagamentos_Transactions (NumRegisto integer primary key, TransactionID text, Tipo text, Numero text, Ano text);" +
+                "Insert into Clientes (Codigo, Descricao, RGPD, RegistoServer) Values ('CRW7', 'Quinta R', 1, 1)");
+            Assert.Equal("ok", Behind(new cAwVendedor(), "DeviceToSQL0", 451263, "", S, db, "sa", "sa", null, null, null, "D1", consent, "W7", 0));
+            Assert.Equal(2, Convert.ToInt32(Scalar("select RGPD from Clientes where Codigo='CRW7'")));
         }
 
         [Fact]

@@ -91,8 +91,10 @@ namespace AndroidImport.Tests.Jobs
         [Fact]
         public void DeviceToSQLStoresTheVetsDocuments()
         {
+            Sql("INSERT INTO Clientes (Codigo, Descricao, RGPD) VALUES ('CR3', 'Quinta R', 2)");
             string file = Device("V3",
                 "Insert into Config (Armazem, Comando) Values ('A1', '');" +
+                "Insert into Clientes (Codigo, Descricao, RGPD) Values ('CR3', 'Quinta R', 1);" +
                 "Insert into MovCliente (Tipo, Numero, Ano, Data, Cliente, Vendedor, Utilizador, TotalGeral, Hash, HashControl, CondPag, DataSys) Values ('VD', '7', '2026', '2026-01-02', 'C1', 'V3', 'U3', 12.5, 'H', 0, 0, '2026-01-02 10:00:00');" +
                 "Insert into MovProduto (Tipo, Numero, Ano, Produto, Quantidade, Preco, DataSys) Values ('VD', '7', '2026', 'P1', 2, 6.25, '2026-01-02 10:00:00')");
             byte[] dev = File.ReadAllBytes(file);
@@ -101,6 +103,9 @@ namespace AndroidImport.Tests.Jobs
             Assert.Equal("0", Invoke(new cMobilVet(), "DeviceToSQL0", 451263, "V3", S, db, "sa", "sa", name, dev));
             Assert.Equal(12.5, Convert.ToDouble(Scalar("select TotalGeral from Vet_movcliente where Tipo='VD' and Numero='7' and Integrado='N'")));
             Assert.Equal(1L, Convert.ToInt64(Scalar("select count(*) from Vet_movproduto where Tipo='VD' and Numero='7'")));
+            Assert.Equal(1L, Convert.ToInt64(Scalar("select count(*) from Vet_movcliente where Tipo='VD' and Numero='7' and TaxaIva5=0 and TaxaIva6=0")));
+            // A consent already set on the server stays.
+            Assert.Equal(2, Convert.ToInt32(Scalar("select RGPD from Clientes where Codigo='CR3'")));
         }
 
         [Fact]
