@@ -695,8 +695,7 @@ namespace AndroidImportService
                     cmdSQLite.Parameters["@ProdutoOutUni"].Value = intProdutosOutUni;
                     cmdSQLite.Parameters["@ProdutoServicos"].Value = intProdutosServicos;
                     cmdSQLite.Parameters["@ClienteIRS"].Value = intClienteIRS;
-                    // lngTaxaIRSCliente is never assigned in this method, so this is always 0.
-                    cmdSQLite.Parameters["@ClienteIRSTaxa"].Value = lngTaxaIRSCliente;
+                    cmdSQLite.Parameters["@ClienteIRSTaxa"].Value = lngTaxaIRSProduto;
                     cmdSQLite.Parameters["@OutUniDefault"].Value = strOutUniDefault;
                     cmdSQLite.Parameters["@PrecoCusto"].Value = lngPrecoCusto;
                     cmdSQLite.Parameters["@PrecoCompra"].Value = lngPrecoCompra;
