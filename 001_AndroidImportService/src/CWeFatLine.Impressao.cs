@@ -202,7 +202,7 @@ namespace AndroidImportService
                 cab["DataIni"] = di;
                 cab["DataFim"] = df;
                 DataTable dt = LeTabela(conn, null, "Select Tipo, Numero, Ano, Data, DataVenc, Afecta, TotalDoc, SaldoDoc, ObservaExt from MovCliente with (nolock) " +
-                    "Where Codigo=@cliente and Data>=@dataini and Data<=@datafim and Estado<>'A' " + semPronto + "Order By Data, NumRegisto",
+                    "Where Codigo=@cliente and Data>=@dataini and Data<=@datafim and Estado<>'A' and ISNull(SoParaAtrib,0)=0 " + semPronto + "Order By Data, NumRegisto",
                     Par("@cliente", SqlDbType.VarChar, 10, cliente), Par("@dataini", SqlDbType.VarChar, 10, di), Par("@datafim", SqlDbType.VarChar, 10, df));
                 dt.Columns.Add("Debito", typeof(decimal));
                 dt.Columns.Add("Credito", typeof(decimal));

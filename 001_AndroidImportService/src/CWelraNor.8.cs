@@ -381,8 +381,7 @@ namespace AndroidImportService
             //fim-- SaldoAnterior
 
             stbQuery = new StringBuilder();
-            // This second pass does not exclude Estado 'A', unlike the opening-balance query.
-            stbQuery.Append("Select Codigo,Data,TotalDoc,Afecta from MovCliente  with(nolock) where Data>=@datai  and Data<@dataf and Codigo=@cliente and ISNull(SoParaAtrib,0)=0 ");
+            stbQuery.Append("Select Codigo,Data,TotalDoc,Afecta from MovCliente  with(nolock) where Data>=@datai  and Data<@dataf and Codigo=@cliente and Estado <> 'A' and ISNull(SoParaAtrib,0)=0 ");
             stbQuery.Append(sqlVendasPronto);
             stbQuery.Append(" Order by Data");
 

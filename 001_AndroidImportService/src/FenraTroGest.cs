@@ -80,7 +80,7 @@ namespace AndroidImportService
 				strSQL1.Append(" AND (TabDescontosFinanceirosPatamares.SubFamiliaPro='' OR TabDescontosFinanceirosPatamares.SubFamiliaPro=Produtos.SubFamilia)) ");
 				strSQL1.Append(" WHERE MovProduto.Tipo=@tipo and MovProduto.Numero=@numero and MovProduto.Ano=@ano ");
 				// Only lines of this user's pending document with SelecFecha=1 take part in this
-				// mode. The per-product mode below does not filter on SelecFecha.
+				// mode, as in the per-product mode below.
 				strSQL1.Append(" and MovProduto.CliFor='C' and MovProduto.Terceiro=@cliente and MovProduto.Utilizador=@util and isnull(MovProduto.SelecFecha,0)=1 ");
 
 				cmd.Parameters.Clear();
@@ -136,7 +136,7 @@ namespace AndroidImportService
 				// with no rule add nothing.
 				strSQLDF.Append(" Inner Join TabDescontosFinanceiros With (NoLock) on (TabDescontosFinanceiros.Cliente=MovProduto.Terceiro and TabDescontosFinanceiros.Produto=MovProduto.Codigo)");
 				strSQLDF.Append(" Where MovProduto.Tipo=@tipo and MovProduto.Numero=@numero and MovProduto.Ano=@ano");
-				strSQLDF.Append(" and MovProduto.CliFor='C' and MovProduto.Terceiro=@cliente and MovProduto.Utilizador=@util ");
+				strSQLDF.Append(" and MovProduto.CliFor='C' and MovProduto.Terceiro=@cliente and MovProduto.Utilizador=@util and isnull(MovProduto.SelecFecha,0)=1 ");
 
 				cmd.Parameters.Clear();
 				cmd.CommandText = strSQLDF.ToString();

@@ -187,12 +187,16 @@ namespace AndroidImport.Tests.Jobs
             string r = Job("WeFatLine_GetDadosExtracto", ("utilizador", "01"), ("cliente", "X1"), ("dataini", "2026-01-01"), ("datafim", "2026-12-31"));
             Has(r, "\"SaldoFinal\":70", "\"Debito\":100", "\"Credito\":30");
             // The balance before the period (CalcSaldoAnt): last year's 50 as one opening amount plus this year's
-            // 100 before dataini; a document only for settlements (SoParaAtrib) counts for nothing.
+            // 100 before dataini; a document only for settlements (SoParaAtrib) or cancelled counts for nothing,
+            // so the final balance is the same from either start date.
             Documento("FAC", "00000060", "X1", "2025-12-01", 50);
             Documento("FAC", "00000059", "X1", "2026-01-05", 1000);
-            Sql("UPDATE MovCliente SET SoParaAtrib=1 WHERE Codigo='X1' and Numero='00000059'");
+            Documento("FAC", "00000058", "X1", "2026-01-12", 70);
+            Sql("UPDATE MovCliente SET SoParaAtrib=1 WHERE Codigo='X1' and Numero='00000059'; UPDATE MovCliente SET Estado='A' WHERE Codigo='X1' and Numero='00000058'");
             Has(Job("WeFatLine_GetDadosExtracto", ("utilizador", "01"), ("cliente", "X1"), ("dataini", "2026-01-15"), ("datafim", "2026-12-31"), ("impsaldoper", true)),
                 "\"SaldoAnt_Debito\":150", "\"SaldoAnt_Credito\":0", "\"SaldoAnt\":150", "\"SaldoFinal\":120");
+            Has(Job("WeFatLine_GetDadosExtracto", ("utilizador", "01"), ("cliente", "X1"), ("dataini", "2026-01-01"), ("datafim", "2026-12-31"), ("impsaldoper", true)),
+                "\"SaldoAnt\":50", "\"SaldoFinal\":120");
         }
 
         [Fact]
