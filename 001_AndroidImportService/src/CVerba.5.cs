@@ -259,9 +259,6 @@ namespace AndroidImportService
             curTotalIVA = (curTotalIliquido - curTotalDesconto) * (taxaiva / 100);
             curTotalIVA = Arredonda_Valores(conn, "C", cliente, curTotalIVA, TipoArredondamento.ValorProdutos_IVA);
 
-            //Para passar o preco de venda sem desconto, quando acontecer desconto em valor
-            decimal curPrecoVendaSDesconto = 0;
-
             // A discount given as a value replaces d1..d3. It is turned into a single percentage
             // in d1, and its amount comes back by reference as the first discount amount.
             if (descontopromocaovalor > 0)
@@ -390,7 +387,7 @@ namespace AndroidImportService
                                                   taxaiva, curTotalIVA, d1, d2, d3, curTotalDescontoU1, curTotalDescontoU2,
                                                   curTotalDescontoU3, 0, curTotalDesconto, 0, 0,
                                                   strPvp, //precoaplicado
-                                                  curPrecoVendaSDesconto, //pvpaplicado
+                                                  0, //pvpaplicado
                                                   0, cliente, "C", unidadevenda,
                                                   vendedor, curAfectaCli, "", curAfectaStk, strCaixa,
                                                   "FC", "", "", "", observacoes, "N", strProdutoDiversos, localizacao, m_gstrCambio, 1, ref vintAjudaMovPro,

@@ -66,7 +66,7 @@ namespace AndroidImportService
             StringBuilder SB = new StringBuilder();
             decimal lngPrecoVenda1 = 0, lngPrecoVenda2 = 0, lngPrecoVenda3 = 0, lngPrecoVenda4 = 0, lngPrecoVenda5 = 0,
                 lngPrecoVenda6 = 0, lngPrecoVenda7 = 0, lngDesconto1 = 0, lngDesconto2 = 0, lngDesconto3 = 0, lngDescontoCompra1 = 0, lngDescontoCompra2 = 0, lngDescontoCompra3 = 0;
-            decimal lngIvaTaxaVenda = 0, lngPrecoVenda = 0, lngPrecoCompra = 0, lngPrecoCusto = 0, lngTaxaIRSCliente = 0, lngTaxaIRSProduto = 0;
+            decimal lngIvaTaxaVenda = 0, lngPrecoVenda = 0, lngPrecoCompra = 0, lngPrecoCusto = 0, lngTaxaIRSProduto = 0;
             String strForneceExterno = "", strForneceExternoDescricao = "", strIvaTabCompra = "", strIvaTabCompraDescricao = "", strIvaTabVenda = "", strTipoProduto = "";
             int intProdutosDiversos = 0, intProdutosDiversos2 = 0, intProdutosOutUni = 0, intProdutosServicos = 0, intClienteIRS = 0, intMovimenta = 0, intClienteProdutosMovimenta = 0;
             String strUnidadeVenda = "", strVendedorHabitual = "", strVendedorCliente = "", strProdutoOutrasUnidades = "", strOutUniDefault = "";
