@@ -136,7 +136,9 @@ namespace AndroidImportService
             decimal merc = 0, desc = 0, iva = 0, total = 0;
             eg.TotaisDocumentosAbertos(conn, "C", cliente, tipo, utilizador, ref merc, ref desc, ref iva, ref total);
             decimal descFinPerc = 0, descFin = 0;
-            eg.Calcular_Desc_Financeiro(conn, cliente, tipo, "", "", ref descFinPerc, ref descFin, merc - desc);
+            // Open lines have no Numero but carry the year of their date.
+            string ano = Convert.ToString(LeValor(conn, null, "Select Max(Ano) from MovProduto with (nolock) Where " + WHERE_DOC_ABERTO, ParsDoc(tipo, cliente, utilizador)));
+            eg.Calcular_Desc_Financeiro(conn, cliente, tipo, "", ano, ref descFinPerc, ref descFin, merc - desc);
 
             DataTable dt = LeTabela(conn, null, "Select IvaTabela, Max(IvaTaxa) as IvaTaxa, Sum(ValorIliq) as Incid, Sum(TotalDesconto) as Descont, Sum(ValorIva) as ValIva, " +
                 "Sum(IsNull(ValorIRS,0)) as ValIRS, Sum(IsNull(IncidIRS,0)) as IncIRS, Max(IsNull(Portes,0)) as Portes from MovProduto with (nolock) Where " + WHERE_DOC_ABERTO +

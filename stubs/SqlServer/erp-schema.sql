@@ -3560,7 +3560,7 @@ CREATE TABLE [ParamGeral] (
   [NumRegisto] numeric(18, 0) IDENTITY (1, 1) NOT NULL,
   [ActivaHashAntes2011] varchar(50) NULL,
   [AnoCalculo] varchar(50) NULL,
-  [CambioDef] money NULL,
+  [CambioDef] varchar(1) NULL,
   [Carga_ArmazemDescricao] varchar(50) NULL,
   [Carga_Localizacao] varchar(30) NULL,
   [CasaDec] smallint NULL,

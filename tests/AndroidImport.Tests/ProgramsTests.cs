@@ -209,8 +209,12 @@ namespace AndroidImport.Tests
             {
                 for (DateTime end = DateTime.Now.AddSeconds(30); first == null && DateTime.Now < end; )
                 {
-                    try { first = new WebClient().DownloadString(address + "?wsdl"); }
+                    // Each try waits a few seconds only, so one that gets no answer is asked again.
+                    HttpWebRequest q = (HttpWebRequest)WebRequest.Create(address + "?wsdl");
+                    q.Timeout = q.ReadWriteTimeout = 5000;
+                    try { using (WebResponse a = q.GetResponse()) first = new StreamReader(a.GetResponseStream()).ReadToEnd(); }
                     catch (WebException e) { if (e.Response != null) first = e.Message; }
+                    catch (IOException) { } // the answer's body stopped coming
                 }
             });
             early.Start();

@@ -69,8 +69,8 @@ namespace AndroidImport.Tests.Jobs
         {
             // A 5 % financial discount of C1 on P1 (TabDescontosFinanceiros), taken on the open document's chosen lines only.
             Sql("INSERT INTO TabDescontosFinanceiros (Cliente, Produto, DescontoFinanceiro) VALUES ('C1', 'P1', 5)");
-            int n1 = Linha("a4", "P1", 2, 10m, extra: "Ano=''");
-            Linha("a4", "P1", 1, 5m, "00", extra: "Ano=''");
+            int n1 = Linha("a4", "P1", 2, 10m);
+            Linha("a4", "P1", 1, 5m, "00");
             string r = Job("WeFatLine_FaturaCli1_GetTotais", ("utilizador", "a4"), ("tipo", "FAC"), ("cliente", "C1"), ("lista_selfecha", n1 + ";"));
             Assert.StartsWith("[{\"TabIva\":\"23\",\"TaxaIva\":23", r);
             Has(r, "\"TOT_DescFin\":1,");
