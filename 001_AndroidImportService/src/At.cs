@@ -442,6 +442,15 @@ namespace AndroidImportService
                 {
                     throw new Exception(String.Format("Erro ao verificar certificados (Check_NewCert INST)\r\n{0}", ex.Message));
                 }
+                finally
+                {
+                    try
+                    {
+                        if (File.Exists(TempFile))
+                            File.Delete(TempFile);
+                    }
+                    catch (Exception) { }
+                }
             }
 
             return Exit;
