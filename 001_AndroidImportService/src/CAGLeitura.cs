@@ -515,6 +515,7 @@ namespace AndroidImportService
 
         public string DeviceTOSQL_AGLeitura(string pp, string s, string db, string u, string p, string db_filename, byte[] db_data, string utilizador, string i_ls, string i_lu, string i_lp)
         {
+            if (pp != "<SERVICE_ACCESS_CODE>") { return "exp_invalid"; }
             try
             {
                 var lic = new FenraTroLic();
