@@ -41,6 +41,7 @@ namespace AndroidImportService
                 if (res.StartsWith("exp_"))
                 {
                     if (res.ToLower() == "exp_exists") continue;
+                    return res;
                 }
                 break;
             }
@@ -841,7 +842,10 @@ namespace AndroidImportService
 
 
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                result = string.Format("exp_{0}", ex.Message);
+            }
             finally
             {
                 if (conConfig.State == System.Data.ConnectionState.Open)
@@ -885,7 +889,10 @@ namespace AndroidImportService
                 re.Dispose();
 
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                result = string.Format("exp_{0}", ex.Message);
+            }
             finally
             {
                 if (con.State == System.Data.ConnectionState.Open)

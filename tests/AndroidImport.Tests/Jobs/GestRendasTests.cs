@@ -105,6 +105,14 @@ namespace AndroidImport.Tests.Jobs
         }
 
         [Fact]
+        public void GestRendas_ChangePinAndGetPassword_ReportAFailedConnection()
+        {
+            AndroidImportService.AndroidImport svc = new AndroidImportService.AndroidImport();
+            Assert.StartsWith("exp_", svc.GestRendas_ChangePin("142536", m_srv.Sql.Server, "", "", "u2", "5555"));
+            Assert.StartsWith("exp_", svc.GestRendas_GetPassword("142536", m_srv.Sql.Server, "TR_NoSuchDb", "sa", "sa", "u1"));
+        }
+
+        [Fact]
         public void GestRendas_SQLToDevice_HandsAFailedBuildToTheDevicesPoll()
         {
             AndroidImportService.AndroidImport svc = new AndroidImportService.AndroidImport();
