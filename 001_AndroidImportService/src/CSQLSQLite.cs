@@ -16,8 +16,8 @@ namespace AndroidImportService
     public class CSQLSQLite
     {
         /// <summary>
-        /// Errors are only written to the console, so a failed conversion may leave a partly built
-        /// file and the caller is never told.
+        /// Errors are written to the console and rethrown, so a failed conversion may leave a
+        /// partly built file but the caller is told.
         /// </summary>
         public static void ConvertDataSetToSQLite(DataSet dataSet, string databasePath)
         {
@@ -42,6 +42,7 @@ namespace AndroidImportService
             {
 
                 Console.WriteLine("Error: " + ex.Message);
+                throw;
             }
         }
 
@@ -317,7 +318,7 @@ namespace AndroidImportService
             sqlofcolumns.Append("(Select top 1 sys.columns.is_identity from sys.columns with(nolock) where sys.columns.object_id=sysobjects.id and sys.columns.column_id=syscolumns.colid) as is_identity ");
             sqlofcolumns.Append("from sysobjects  with (nolock) ");
             sqlofcolumns.Append("inner join syscolumns  with (nolock) on syscolumns.id = sysobjects.id ");
-            sqlofcolumns.Append("left outer join systypes  with (nolock) on systypes.xtype = syscolumns.xtype ");
+            sqlofcolumns.Append("left outer join systypes  with (nolock) on systypes.xusertype = syscolumns.xtype ");
             sqlofcolumns.Append("where sysobjects.name = @nometabela ");
             sqlofcolumns.Append("order by sysobjects.name, syscolumns.colorder ");
 
@@ -340,9 +341,8 @@ namespace AndroidImportService
                 if (!excludelist.ToLower().Contains(column_name.ToLower() + ","))
                 {
 
-                    // numcols is also counted for types that match no branch, which then add only
-                    // the separator, so a column of an unlisted type leaves an empty entry in the
-                    // script.
+                    // numcols is counted for every kept column; a column of an unlisted type
+                    // falls back to text.
                     if (numcols > 0)
                         sb.Append(", ");
 
@@ -398,6 +398,10 @@ namespace AndroidImportService
                         else if (column_sqltypecol.ToLower().Equals("image"))
                         {
                             sb.AppendFormat("{0} BLOB null  ", column_name);
+                        }
+                        else
+                        {
+                            sb.AppendFormat("{0} text null  ", column_name);
                         }
                     }
                     numcols += 1;

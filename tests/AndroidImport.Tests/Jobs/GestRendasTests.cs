@@ -88,6 +88,24 @@ namespace AndroidImport.Tests.Jobs
         }
 
         [Fact]
+        public void GestRendas_SQLToDevice_CopiesAnNvarcharColumn()
+        {
+            m_srv.Sql.Execute("GestRendasConfig", "ALTER TABLE UserManagement ADD Apelido nvarchar(50) NULL");
+            AndroidImportService.AndroidImport svc = new AndroidImportService.AndroidImport();
+            string fn = svc.GestRendas_SQLToDevice("142536", m_srv.Sql.Server, GestRendasServer.Db, "sa", "sa");
+            string state = "0";
+            for (DateTime end = DateTime.Now.AddSeconds(60); state == "0" && DateTime.Now < end; Thread.Sleep(200))
+                state = svc.CheckFile_New(0, fn);
+            Assert.StartsWith(Path.GetFileName(fn) + "|", state);
+
+            using (SQLiteConnection c = new SQLiteConnection("Data Source=" + fn))
+            {
+                c.Open();
+                Assert.Equal(0L, Scalar(c, "select count(Apelido) from UserManagement"));
+            }
+        }
+
+        [Fact]
         public void GestRendas_ChangePin_SetsTheUsersPin()
         {
             AndroidImportService.AndroidImport svc = new AndroidImportService.AndroidImport();
