@@ -80,9 +80,9 @@ namespace AndroidImportService
                 byte[] mybytes = rsa.Decrypt(newy, false);
                 result = Encoding.UTF8.GetString(mybytes);
             }
-            catch (Exception E)
+            catch (Exception)
             {
-                result = E.Message;
+                throw;
             }
             return result;
         }
