@@ -45,7 +45,7 @@ namespace AndroidImportService
             strSqlGetDados.AppendLine("IsNull(ImpostosMovProduto.CodigoImposto,'') as CodigoImposto, ImpostosMovProduto.ValorUnitario, ImpostosMovProduto.Factor1, ");
             strSqlGetDados.AppendLine("ImpostosMovProduto.Factor2, ImpostosMovProduto.Factor3, ProdutosImpostos.Incid_Iliquido, ProdutosImpostos.Incid_Desconto, ");
             strSqlGetDados.AppendLine("ProdutosImpostos.ValorResulSujeitoIVA, ProdutosImpostos.CalculaPrecoZero, ");
-            strSqlGetDados.AppendLine("ImpostosMovProduto.Incidencia, ImpostosMovProduto.Imposto, ImpostosMovProduto.ValorIva, ImpostosMovProduto.TabIva as TabIvaImpostosMovPro ");
+            strSqlGetDados.AppendLine("ImpostosMovProduto.Incidencia, ImpostosMovProduto.Imposto, ImpostosMovProduto.ValorIva as ValorIvaImpostosMovPro, ImpostosMovProduto.TabIva as TabIvaImpostosMovPro ");
             strSqlGetDados.AppendLine("From MovProduto");
             strSqlGetDados.AppendLine("Inner Join TabIva on TabIva.Codigo = MovProduto.IvaTabela ");
             // The left joins keep lines that have no product tax. A line with several taxes yields
@@ -68,8 +68,8 @@ namespace AndroidImportService
             }
 
             SqlDataReader drDadosMovPro = cmdGetDados.ExecuteReader();
-            // Only the first row is read, so at most one tax entry is added to ImpostosMovProduto
-            // for the line.
+            // The first row fills the line values, and every row adds its tax entry to
+            // ImpostosMovProduto for the line.
             if (drDadosMovPro.Read())
             {
                 objValores.NumRegisto = MainMod.drint(drDadosMovPro["NumReg"]);
@@ -107,6 +107,8 @@ namespace AndroidImportService
 
                 // Fills the tax entry only when the line has a product tax code. Otherwise the tax
                 // columns from the left join are null.
+                do
+                {
                 if (drDadosMovPro["CodigoImposto"].ToString().Length > 0)
                 {
                     ProdutosImpostos objProdutosImposto = new ProdutosImpostos();
@@ -118,13 +120,14 @@ namespace AndroidImportService
                     objProdutosImposto.Incidencia = MainMod.drdecimal(drDadosMovPro["Incidencia"]);
                     objProdutosImposto.ValorImposto = MainMod.drdecimal(drDadosMovPro["Imposto"]);
                     objProdutosImposto.TabIva = drDadosMovPro["TabIvaImpostosMovPro"].ToString();
-                    objProdutosImposto.ValorIva = MainMod.drdecimal(drDadosMovPro["ValorIva"]);
+                    objProdutosImposto.ValorIva = MainMod.drdecimal(drDadosMovPro["ValorIvaImpostosMovPro"]);
                     objProdutosImposto.ValorResulSujeitoIva = MainMod.drint(drDadosMovPro["ValorResulSujeitoIVA"]);
                     objProdutosImposto.Incid_Iliqido = MainMod.drint(drDadosMovPro["Incid_Iliquido"]);
                     objProdutosImposto.Incid_Desconto = MainMod.drint(drDadosMovPro["Incid_Desconto"]);
                     objProdutosImposto.CalculaPrecoZero = MainMod.drint(drDadosMovPro["CalculaPrecoZero"]);
                     objValores.ImpostosMovProduto.Add(objProdutosImposto);
                 }
+                } while (drDadosMovPro.Read());
             }
 
             // The reader must be closed before another command runs on connTrans, because a
