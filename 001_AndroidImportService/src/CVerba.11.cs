@@ -49,6 +49,7 @@ namespace AndroidImportService
                 Carga_Localidade = rsAux["LocalidadeEmpresa"].ToString();
                 Carga_CodPostal = rsAux["CodPostEmpresa"].ToString();
                 Carga_Rua = rsAux["RuaEmpresa"].ToString();
+                Carga_Policia = rsAux["PoliciaEmpresa"].ToString();
                 Carga_Morada = rsAux["MoradaEmpresa"].ToString();
                 Carga_Distrito = rsAux["DistritoEmpresa"].ToString();
                 Carga_Pais = rsAux["PaisEmpresa"].ToString();
