@@ -134,7 +134,7 @@ namespace AndroidImportService
                 }
                 // This runs after the monthly block, but the two never both apply: bControloHash
                 // is only set where iIncrementaMes is forced to 0.
-                if (bControloHash)
+                if (bControloHash && strPData.Trim() != "")
                 {
                     sTabela = "";
                     if (sModulo == "CL" || sModulo == "FC")
