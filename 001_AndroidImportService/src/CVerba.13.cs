@@ -70,7 +70,7 @@ namespace AndroidImportService
             {
                 // A product tax is used only when its code appears inside the party's Impostos
                 // string.
-                if (CodigoTabelaImposto.IndexOf(sqlProdutosImpostos["Codigo"].ToString()) > 0)
+                if (CodigoTabelaImposto.IndexOf(sqlProdutosImpostos["Codigo"].ToString()) >= 0)
                 {
                     ProdutosImpostos prodImp = new ProdutosImpostos();
 
@@ -506,8 +506,8 @@ namespace AndroidImportService
             TipoArredondamento.ValorProdutos_Desconto, CasaDecGeral, false);
 
             //Calcula o Iva
-            valRes.ValorIliq = valRes.ValorIliq - valRes.TotalDesconto;
-            valRes.IvaValor = valRes.ValorIliq * (valRes.IvaTaxa / 100);
+            decimal valBaseIva = valRes.ValorIliq - valRes.TotalDesconto;
+            valRes.IvaValor = valBaseIva * (valRes.IvaTaxa / 100);
             valRes.IvaValor = Arredonda_Valores(conn, "C", valRes.Terceiro, valRes.IvaValor,
             TipoArredondamento.ValorProdutos_IVA, CasaDecGeral, false);
             // Only when there is no discount, the net is taken back from the VAT-inclusive total
