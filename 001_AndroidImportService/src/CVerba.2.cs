@@ -294,8 +294,13 @@ namespace AndroidImportService
                 }
             }                        
             
-            // From here on dtProd.Rows[0] is read without checking the row count; an unknown
-            // product code throws IndexOutOfRangeException instead of returning false.
+            // An unknown product code returns false; from here on dtProd.Rows[0] is read.
+            if (dtProd.Rows.Count == 0)
+            {
+                conn.Close();
+                conn.Dispose();
+                return false;
+            }
             if (AfStk.Substring(0, 1) == "S")
             {
                 // Outgoing lines carry the product's current average, last purchase and last cost
@@ -660,7 +665,7 @@ namespace AndroidImportService
                                 {
                                     cmdBase.Parameters.Add("@Codigo", System.Data.SqlDbType.VarChar, 15).Value = Pro;
                                     cmdBase.Parameters.Add("@ultprecoCompra", System.Data.SqlDbType.Money).Value = UPCompra;
-                                    cmdBase.Parameters.Add("@ultprecoCusto", System.Data.SqlDbType.Money).Value = PrecoCusto;
+                                    cmdBase.Parameters.Add("@ultprecoCusto", System.Data.SqlDbType.Money).Value = UPCusto;
                                     cmdBase.Parameters.Add("@DataUltCompra", System.Data.SqlDbType.VarChar, 10).Value = PData;
                                 }
                             }
@@ -668,17 +673,19 @@ namespace AndroidImportService
                             {
                                 cmdBase.Parameters.Add("@Codigo", System.Data.SqlDbType.VarChar, 15).Value = Pro;
                                 cmdBase.Parameters.Add("@ultprecoCompra", System.Data.SqlDbType.Money).Value = UPCompra;
-                                cmdBase.Parameters.Add("@ultprecoCusto", System.Data.SqlDbType.Money).Value = PrecoCusto;
+                                cmdBase.Parameters.Add("@ultprecoCusto", System.Data.SqlDbType.Money).Value = UPCusto;
                                 cmdBase.Parameters.Add("@DataUltCompra", System.Data.SqlDbType.VarChar, 10).Value = PData;
                             }
-                            // ultprecoCompraCIva is added after the date check, so when
-                            // m_gintActualizaUPC is 1 and the stored date is later, the update
-                            // below runs without @Codigo and the other parameters and the command
-                            // fails with a SqlException.
+                            // ultprecoCompraCIva is added after the date check; when
+                            // m_gintActualizaUPC is 1 and the stored date is later, no
+                            // @Codigo was added and the update below is skipped.
                             cmdBase.Parameters.Add("@ultprecoCompraCIva", System.Data.SqlDbType.Money).Value = PrecoAplic;
                             strSQLUpdate = "Update Produtos set ultprecoCompra=@ultprecoCompra,ultprecoCusto=@ultprecoCusto, DataUltCompra=@DataUltCompra,ultprecoCompraCIva=@ultprecoCompraCIva   Where Codigo=@Codigo";
                             cmdBase.CommandText = strSQLUpdate;
-                            cmdBase.ExecuteNonQuery();
+                            if (cmdBase.Parameters.Contains("@Codigo"))
+                            {
+                                cmdBase.ExecuteNonQuery();
+                            }
                         }
                     }
                 }
