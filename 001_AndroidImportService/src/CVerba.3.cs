@@ -31,6 +31,9 @@ namespace AndroidImportService
             retPrecario = string.Empty;
             retDescontoValor = 0;
             string data_intervalo = "";
+            SqlDataReader Reader = null;
+            SqlConnection objConnection = null;
+            SqlConnection objConnection2 = null;
             try
             {
                 int iRegistos = 0;
@@ -92,7 +95,7 @@ namespace AndroidImportService
 
                 int l = 0;
 
-                SqlDataReader Reader = sqlComando.ExecuteReader();
+                Reader = sqlComando.ExecuteReader();
 
                 while (Reader.Read())
                 {
@@ -219,7 +222,7 @@ namespace AndroidImportService
                     }
 
                     //Era necessario a execução do comando Ver Produtos, se não fosse preciso o desconto da ficha de cliente
-                    SqlConnection objConnection = new SqlConnection(MainMod.ConnStrManual(m_sqlServer, m_sqlDatabase, m_sqlUid, m_sqlPassword));
+                    objConnection = new SqlConnection(MainMod.ConnStrManual(m_sqlServer, m_sqlDatabase, m_sqlUid, m_sqlPassword));
                     objConnection.Open();
    
                     SqlCommand CmdComVerClientes = new SqlCommand();
@@ -228,8 +231,9 @@ namespace AndroidImportService
                     CmdComVerClientes.CommandText = "select codigo,desconto1,desconto2,desconto3 from clientes  with (nolock) where codigo=@Cliente";
 
                     SqlDataReader ReadVerClientes = CmdComVerClientes.ExecuteReader();
+                    ReadVerClientes.Read();
 
-                    SqlConnection objConnection2 = new SqlConnection(MainMod.ConnStrManual(m_sqlServer, m_sqlDatabase, m_sqlUid, m_sqlPassword));
+                    objConnection2 = new SqlConnection(MainMod.ConnStrManual(m_sqlServer, m_sqlDatabase, m_sqlUid, m_sqlPassword));
                     objConnection2.Open();
    
                     SqlCommand CmdComVerProdutos = new SqlCommand();
@@ -416,6 +420,12 @@ namespace AndroidImportService
             {
                 // Rethrowing with `throw ex` resets the stack trace to this line.
                 throw ex;
+            }
+            finally
+            {
+                if (Reader != null) Reader.Dispose();
+                if (objConnection != null) objConnection.Dispose();
+                if (objConnection2 != null) objConnection2.Dispose();
             }
             //Escrever a data em que foi encontrado
             retEncontrou = retEncontrou + data_intervalo;
@@ -821,15 +831,15 @@ namespace AndroidImportService
 
 
             // Withholding tax is recalculated only for entities flagged 1 with a non-zero rate.
-            // Otherwise the rate and both amounts are reset to 0. This update always targets
-            // MovProduto, whatever strTabela is.
+            // Otherwise the rate and both amounts are reset to 0. This update targets the same
+            // table as the line update above.
             if (intClienteIRS == 1 && MainMod.drdecimal(rstMov.Rows[0]["TaxaIRS"]) != 0)
             {
                 decimal curIncidirs = curImporOri - curTotalDescontoLin;
                 decimal curValoirs = curIncidirs * MainMod.drdecimal(rstMov.Rows[0]["TaxaIRS"]) / 100;
 
                 cmdTrans.Parameters.Clear();
-                cmdTrans.CommandText = "Update MovProduto Set IncidIRS=@incidirs, ValorIRS=@valorirs WHERE NumRegisto=@numregisto ";
+                cmdTrans.CommandText = "Update " + strTabelaSql + " Set IncidIRS=@incidirs, ValorIRS=@valorirs WHERE NumRegisto=@numregisto ";
                 cmdTrans.Parameters.Add("@incidirs", SqlDbType.Money).Value = curIncidirs;
                 cmdTrans.Parameters.Add("@valorirs", SqlDbType.Money).Value = curValoirs;
                 cmdTrans.Parameters.Add("@numregisto", SqlDbType.Int).Value = lngNumRegisto;
@@ -837,7 +847,7 @@ namespace AndroidImportService
             else
             {
                 cmdTrans.Parameters.Clear();
-                cmdTrans.CommandText = "Update MovProduto Set IncidIRS=0, ValorIRS=0, TaxaIRS=0 WHERE NumRegisto=@numregisto ";
+                cmdTrans.CommandText = "Update " + strTabelaSql + " Set IncidIRS=0, ValorIRS=0, TaxaIRS=0 WHERE NumRegisto=@numregisto ";
                 cmdTrans.Parameters.Add("@numregisto", SqlDbType.Int).Value = lngNumRegisto;
             }
             cmdTrans.ExecuteNonQuery();
