@@ -62,9 +62,9 @@ namespace AndroidImportService
 
                         SqlCommand cmdGuia = new SqlCommand();
                         cmdGuia.Connection = connection;
-                        // cmdGuia has no transaction assigned while connection holds an open one.
-                        // SqlClient requires a command on that connection to be enlisted, so this
-                        // relies on how the command is actually run against the open transaction.
+                        // cmdGuia is enlisted in the open transaction, as SqlClient requires for
+                        // any command on that connection.
+                        cmdGuia.Transaction = objTrans;
                         cmdGuia.CommandText = "select Terceiro from HistoricoGuias with(nolock) where tipo=@tipo and numero=@numero and data=@data and codigo=@codigo and NumOrdemGuias=@numordemguias ";
                         cmdGuia.Parameters.Add("@tipo", SqlDbType.VarChar, 3).Value = rowMovProd["tipoguia"];
                         cmdGuia.Parameters.Add("@numero", SqlDbType.VarChar, 8).Value = rowMovProd["numguia"];
@@ -246,7 +246,14 @@ namespace AndroidImportService
             }
             catch (Exception)
             {
+                try { objTrans.Rollback(); } catch (Exception) { }
                 throw;
+            }
+            finally
+            {
+                objTrans.Dispose();
+                connection2.Dispose();
+                connection.Dispose();
             }
           
             return pstrMostrarMsgConsoleReealizarCabecalhosLog;

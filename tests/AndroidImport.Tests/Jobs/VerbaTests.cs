@@ -205,6 +205,15 @@ namespace AndroidImport.Tests.Jobs
         }
 
         [Fact]
+        // A line taken from a delivery note whose note line is gone is turned back into that note's line.
+        public void DelLinTurnsALineFromADeliveryNoteBackIntoTheNoteLine()
+        {
+            Sql("INSERT INTO MovProduto (Tipo, Terceiro, CliFor, Fechado, Numero, Utilizador, Codigo, Identifica, QuantNormal, TipoGuia, NumGuia, DataGuia, NumOrdemGuias) VALUES ('FAC', 'CDG', 'C', 'N', '', 'DG', 'PDG', 'IDDG', 1, 'GT', '00000001', '2024-01-05', '1')");
+            Assert.Equal("", Behind("VAUtil_OL_RecolhaDocCli_DelLin0", S, db, "sa", "sa", "DG", "IDDG"));
+            Assert.Equal(1L, Convert.ToInt64(Scalar("select count(*) from MovProduto where Identifica='IDDG' and Tipo='GT' and Numero='00000001' and Ano='2024' and Fechado='S' and TipoGuia=''")));
+        }
+
+        [Fact]
         // As DelLin: each open line goes through EliminaLinhaProdutoFactura and the ERP procedure MeteNoLogGeral.
         public void DelDocDeletesEveryOpenLineOfTheDocument()
         {
