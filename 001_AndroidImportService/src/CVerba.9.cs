@@ -345,8 +345,9 @@ namespace AndroidImportService
                 }
                 else
                 {
-                    // An unknown client returns ret, which is still empty here, so the caller
-                    // receives the success value.
+                    // An unknown client returns an error message in ret, so the caller does not
+                    // receive the success value.
+                    ret = string.Format("{0}", "exp_Cliente para Emissão de Guias de Transporte não existe.");
                     reader.Close();
                     connVerbaQuery.Close();
                     connVerbaQuery.Dispose();
@@ -1007,7 +1008,7 @@ stbQuery3.AppendLine("Inner Join MovProduto on MovProduto.Tipo = MovCliente.Tipo
                             {
                                 try
                                 {
-                                    TranspRetObj = TranspAPI.RegistaDocTransp2023(Transp_EnvioErpDesactivado_testAux, Transp_APIErpWebCertificado, Transp_APIErpChaveCifraPublica, ParamG_WebSubUtilizador, ParamG_WebPassword, ParamG_Contribuinte, ParamG_Nome, ParamG_Morada, ParamG_Localidade, ParamG_CodPost, ParamG_Pais, NumDocEnvioAT, ServerDate, null, "N", "GT", "C", Cliente_Contribuinte, Cliente_Descricao, Cliente_Morada, Cliente_Local, Cliente_CodPost, Cliente_Pais, Carga_Morada, Carga_Local, Carga_CodPostal, Carga_Pais, Descarga_Morada, Descarga_Local, Descarga_CodPostal, Descarga_Pais, Transporte_Data_Inicio, Transporte_Data_Final, "", NumDocEnvioAT2);
+                                    TranspRetObj = TranspAPI.RegistaDocTransp2023(Transp_EnvioErpDesactivado_testAux, Transp_APIErpWebCertificado, Transp_APIErpChaveCifraPublica, ParamG_WebSubUtilizador, ParamG_WebPassword, ParamG_Contribuinte, ParamG_Nome, ParamG_Morada, ParamG_Localidade, ParamG_CodPost, ParamG_Pais, NumDocEnvioAT, ServerDate, null, "N", Transp_TipoMovModo, "C", Cliente_Contribuinte, Cliente_Descricao, Cliente_Morada, Cliente_Local, Cliente_CodPost, Cliente_Pais, Carga_Morada, Carga_Local, Carga_CodPostal, Carga_Pais, Descarga_Morada, Descarga_Local, Descarga_CodPostal, Descarga_Pais, Transporte_Data_Inicio, Transporte_Data_Final, "", NumDocEnvioAT2);
                                 }
                                 catch (Exception err)
                                 {
