@@ -849,7 +849,7 @@ namespace AndroidImportService
 
         /// <summary>
         /// Returns the existing dynamic barcode for the product, references and expiry date
-        /// combination. When there is none, it issues a new one after the highest barcode in
+        /// combination. When there is none, it issues a new one after the highest dynamic barcode in
         /// MovProduto. It returns an empty string when dynamic barcodes are turned off in the
         /// settings.
         /// </summary>
@@ -892,7 +892,7 @@ namespace AndroidImportService
             {
                 // This query ignores the parameters that are still attached, so the search runs
                 // across all products.
-                cmd.CommandText = "Select Max(CodigoBarras) as Ultimo from MovProduto With (NoLock)  ";
+                cmd.CommandText = "Select Max(CodigoBarras) as Ultimo from MovProduto With (NoLock) where CodigoBarras like '654321%' ";
                 dr = cmd.ExecuteReader();
                 if (dr.Read())
                 {
