@@ -729,9 +729,9 @@ namespace AndroidImportService
                         element1 = doc.CreateElement("NetUnitPrice");
                         // Net unit price is the net line value after discount divided by the
                         // normal quantity. For example, ValorIliq 100.00 less TotalDesconto 10.00
-                        // over QuantNormal 4 gives 22.500 at three decimals. A zero quantity makes
-                        // this decimal division throw and stops the whole file.
-                        TotalLiquido = (MainMod.drdecimal(rsMovProduto_row["ValorIliq"]) - MainMod.drdecimal(rsMovProduto_row["TotalDesconto"])) / (MainMod.drdecimal(rsMovProduto_row["QuantNormal"]));
+                        // over QuantNormal 4 gives 22.500 at three decimals. A zero quantity gives
+                        // a net unit price of 0.
+                        TotalLiquido = MainMod.drdecimal(rsMovProduto_row["QuantNormal"]) == 0 ? 0 : (MainMod.drdecimal(rsMovProduto_row["ValorIliq"]) - MainMod.drdecimal(rsMovProduto_row["TotalDesconto"])) / (MainMod.drdecimal(rsMovProduto_row["QuantNormal"]));
                         element1.InnerText = ValorToXML(TotalLiquido, 3);
                         element.AppendChild(element1);
 
