@@ -175,10 +175,9 @@ namespace AndroidImportService
                 SqlDataReader readerProd = cmd.ExecuteReader();
                 while (readerProd.Read())
                 {
-                    // IndexOf must be greater than zero, so a tax code found at position 0 of the
-                    // Impostos string is skipped; only codes that appear after the first character
-                    // are applied.
-                    if (impostos.IndexOf(readerProd["Codigo"].ToString()) > 0)
+                    // IndexOf must be zero or greater, so a tax code found at any position of the
+                    // Impostos string, including the first character, is applied.
+                    if (impostos.IndexOf(readerProd["Codigo"].ToString()) >= 0)
                     {
 
                         ProdutosImpostos p = new ProdutosImpostos();
@@ -239,6 +238,7 @@ namespace AndroidImportService
                                 }
 
                                 //3- Calcula Factor 1
+                                total = valor;
                                 if (prodi.Factor1 > 0)
                                 {
                                     // Factors here are percentages applied in sequence: gross 200,
