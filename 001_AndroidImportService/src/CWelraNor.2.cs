@@ -411,6 +411,10 @@ namespace AndroidImportService
                 Despval = Desperc1 + Desperc2 + Desperc3;
 
                 Despval = Arredonda_Valores(cmdBD, "C", cliente, Despval, TipoArredondamento.ValorProdutos_Desconto);
+
+                curIVA = (valorIliq - Despval) * (taxaiva / 100);
+
+                curIVA = Arredonda_Valores(cmdBD, "C", cliente, curIVA, TipoArredondamento.ValorProdutos_IVA);
             }
 
             if (ivaincluido == 1)
