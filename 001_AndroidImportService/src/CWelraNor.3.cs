@@ -187,7 +187,7 @@ namespace AndroidImportService
                 decimal curIncidIRS = curTotalILQ - curTotalDesconto;
                 decimal curValorIRS = (curIncidIRS * MainMod.drdecimal(tbMovProduto.Rows[0]["TaxaIRS"])) / 100;
                 cmdTrans.Parameters.Clear();
-                cmdTrans.CommandText = "Update MovProduto Set IncidIRS=@incidirs, ValorIRS=@valorirs WHERE NumRegisto=@numregisto ";
+                cmdTrans.CommandText = string.Format("Update {0} Set IncidIRS=@incidirs, ValorIRS=@valorirs WHERE NumRegisto=@numregisto ", strTabela);
                 cmdTrans.Parameters.Add("@incidirs", SqlDbType.Money).Value = curIncidIRS;
                 cmdTrans.Parameters.Add("@valorirs", SqlDbType.Money).Value = curValorIRS;
                 cmdTrans.Parameters.Add("@numregisto", SqlDbType.Int).Value = lngNumRegisto; 
@@ -197,7 +197,7 @@ namespace AndroidImportService
                 cmdTrans.Parameters.Clear();
                 // TaxaIRS is also reset here. A later recalculation of this line therefore finds
                 // rate 0 and takes this branch again.
-                cmdTrans.CommandText = "Update MovProduto Set IncidIRS=0, ValorIRS=0, TaxaIRS=0 WHERE NumRegisto=@numregisto ";
+                cmdTrans.CommandText = string.Format("Update {0} Set IncidIRS=0, ValorIRS=0, TaxaIRS=0 WHERE NumRegisto=@numregisto ", strTabela);
                 cmdTrans.Parameters.Add("@numregisto", SqlDbType.Int).Value = lngNumRegisto;
             }
             // Runs whichever of the two IRS updates was prepared above.
