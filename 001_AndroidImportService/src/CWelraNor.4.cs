@@ -14,8 +14,9 @@ namespace AndroidImportService
         /// Writes through connDelete run inside trans. Reads and helpers given connRead run on a
         /// second connection outside trans, so they do not see the transaction's uncommitted work.
         /// Returns an empty string on every path. When the line came from a delivery note and
-        /// Guias_UpdateOri is true, the row is turned back into that note's line instead of being
-        /// deleted.
+        /// Guias_UpdateOri is true, the quantity goes back to the note's remaining line, or, when
+        /// the note has no line left, the row is turned back into that note's line instead of
+        /// being deleted.
         /// </summary>
         public string EliminaLinhaMovPro(SqlConnection connDelete, SqlTransaction trans, SqlConnection connRead, int numRegisto, string formCaption, bool Guias_UpdateOri, bool daAlteracao)
         {
@@ -62,8 +63,9 @@ namespace AndroidImportService
                     // delete below.
                     if (rw["TipoGuia"].ToString().Trim().Length > 0 && MainMod.drint(rw["BONUS"]) != 1 && rw["AfectaStk"].ToString().Equals("S+"))
                     { /*tem Guia*/
-                        // In this branch the line is never deleted. It is rewritten as the note's
-                        // own line, and the method returns early.
+                        // When the note still has the line, its quantity is restored and the
+                        // invoice line is deleted below. Otherwise the invoice line is rewritten as
+                        // the note's own line, and the method returns early.
                         if (Guias_UpdateOri == true)
                         {
                             
@@ -198,6 +200,10 @@ namespace AndroidImportService
                                 }
 
                             }
+                            // The quantity went back to a remaining note line, so the invoice line
+                            // goes through the normal delete below.
+                            if (dt.Rows.Count == 0)
+                            {
                             //Vai actualizar LogGeral para FC (Facturacao de Cliente)
                             string StrDescricao = string.Format("{0} (Ref. {1} / {2})", formCaption, rw["tipoGuia"], rw["numGuia"]);
                             // The log entry is written before the row is re-typed, so Tipo still
@@ -222,6 +228,7 @@ namespace AndroidImportService
                             CommRead.ExecuteNonQuery();
 
                             return v_ret;
+                            }
                         }
                     }
 
@@ -668,10 +675,10 @@ namespace AndroidImportService
                         blnEhDiverso = true;
                     }
 
-                    // Sundry, service and shipping products are controlled only if the matching
-                    // general setting is on. A product that is both service and shipping is
-                    // controlled if either setting is on.
-                    if (intControlaExist == 0)
+                    // With ControlaQuant on, other products are controlled; sundry, service and
+                    // shipping products only if the matching general setting is on. A product that
+                    // is both service and shipping is controlled if either setting is on.
+                    if (intControlaExist == 0 && MainMod.drint(DR["PG_ControlaQuant"]) == 1)
                     {
                         if (blnEhDiverso == true)
                         {//Servico diverso 1 e 2
@@ -682,6 +689,10 @@ namespace AndroidImportService
                         }
                         else
                         {//Servicos e Portes
+                            if (MainMod.drint(DR["Servico"]) != 1 && MainMod.drint(DR["Portes"]) != 1)
+                            {
+                                intControlaExist = 1;
+                            }
                             if (MainMod.drint(DR["Servico"]) == 1)
                             {
                                 if (MainMod.drint(DR["PG_ControlaQuantSrv"]) == 1)
