@@ -569,9 +569,9 @@ namespace AndroidImportService
                 }
                 else
                 {
-                    // Without extra taxes, both branches divide by the price as given. IVA is not
-                    // added even when the price excludes it.
-                    curSoma = curPrecoComIva;
+                    // Without extra taxes, a price that excludes IVA has the IVA added before
+                    // dividing.
+                    curSoma = curPrecoComIva * (1 + TaxaIva / 100);
                     if (curSoma != 0) rt = curValorTotalDigitado / curSoma;
                 }
             }
