@@ -380,7 +380,7 @@ namespace AndroidImportService
                             {
                                 curQuantidadeProposta = MainMod.drdecimal(MainMod.GetFieldValue(conn, string.Format(
                                @"Select Quantidade from MovObra with (nolock) where NumObra='{0}' and Produto ='{1}' and NumRegisto={2} ", TextoSql(strNumObra), TextoSql(strProduto), lngNumRegistoAlterado)));
-                                curQuantObra = curQuantObra - curQuantidadeProposta - curQuantidade_Lanc;
+                                curQuantObra = curQuantObra + curQuantidadeProposta - curQuantidade_Lanc;
                             }
                         }
 
@@ -527,10 +527,10 @@ namespace AndroidImportService
             }
 
 
-            // Only slots 0 to 3 go into the document totals.
-            refcurTotalMerc = curvettotIvaIliq[0] + curvettotIvaIliq[1] + curvettotIvaIliq[2] + curvettotIvaIliq[3];
-            refcurTotalDesc = curvettotIvaDesc[0] + curvettotIvaDesc[1] + curvettotIvaDesc[2] + curvettotIvaDesc[3];
-            refcurTotalIVA = curvettotIvaIvaLin[0] + curvettotIvaIvaLin[1] + curvettotIvaIvaLin[2] + curvettotIvaIvaLin[3];
+            // Slots 0 to 5 go into the document totals.
+            refcurTotalMerc = curvettotIvaIliq[0] + curvettotIvaIliq[1] + curvettotIvaIliq[2] + curvettotIvaIliq[3] + curvettotIvaIliq[4] + curvettotIvaIliq[5];
+            refcurTotalDesc = curvettotIvaDesc[0] + curvettotIvaDesc[1] + curvettotIvaDesc[2] + curvettotIvaDesc[3] + curvettotIvaDesc[4] + curvettotIvaDesc[5];
+            refcurTotalIVA = curvettotIvaIvaLin[0] + curvettotIvaIvaLin[1] + curvettotIvaIvaLin[2] + curvettotIvaIvaLin[3] + curvettotIvaIvaLin[4] + curvettotIvaIvaLin[5];
             // Document total = goods - discount + VAT. IRS is then subtracted and retained tax
             // added, before the final rounding.
             refcurTotalDoc = refcurTotalMerc - refcurTotalDesc + refcurTotalIVA;
@@ -787,7 +787,7 @@ namespace AndroidImportService
 
             //ELIMINAR AQUI MOVPRODUTO CASO EXISTA !!! 22/09/2016
 
-            cmd.Parameters.Clear();
+            cmdTrans.Parameters.Clear();
             // Stock movement and its taxes are deleted first, and ActPMC_FichaProduto runs only
             // after those rows are gone within the same transaction.
             cmdTrans.CommandText = "Delete from MovProduto Where identifica=@identifica";
