@@ -480,9 +480,10 @@ namespace AndroidImportService
 
                             cmdVerifica = new SqlCommand();
                             cmdVerifica.Connection = connRead;
-                            // The highest code is taken across all of MovProduto with no product
-                            // filter. So new codes come from one sequence shared by every product.
-                            cmdVerifica.CommandText = string.Format("select UltimoCodBarritas=max(CodigoBarras) from MovProduto with (NoLock) where CodigoBarras<>''");
+                            // The highest generated code (prefix 654321) is taken across all of
+                            // MovProduto with no product filter. So new codes come from one
+                            // sequence shared by every product.
+                            cmdVerifica.CommandText = string.Format("select UltimoCodBarritas=max(CodigoBarras) from MovProduto with (NoLock) where CodigoBarras like '654321%'");
                             SqlDataReader drUltimoCodigo = cmdVerifica.ExecuteReader();
                             object objUltCodBarras;
                             if (drUltimoCodigo.Read())
@@ -496,12 +497,12 @@ namespace AndroidImportService
                             drUltimoCodigo.Close();
                             drUltimoCodigo.Dispose();
 
-                            // The new code is the current maximum, as read by MainMod.drint, plus
-                            // one. For example, a maximum read as 41 gives 42, which is written
+                            // The new code is the last nine digits of the current maximum, as read
+                            // by MainMod.drint, plus one. For example, a maximum read as 41 gives 42, which is written
                             // after the prefix 654321 as formatted by MainMod.Zerar to width 9.
                             // When the table has no code yet, strCodigoBarras is still empty and
                             // the count starts from that value.
-                            int intNovoCodigo = MainMod.drint(strCodigoBarras) + 1;
+                            int intNovoCodigo = MainMod.drint(strCodigoBarras.Length > 9 ? strCodigoBarras.Substring(strCodigoBarras.Length - 9) : strCodigoBarras) + 1;
                             if (intNovoCodigo.ToString().Length < 15)
                             {
                                 strCodigoBarras = string.Format("654321{0}", MainMod.Zerar(intNovoCodigo.ToString(), 9, "0"));
