@@ -136,7 +136,7 @@ namespace AndroidImportService
             { }
             #endregion
 
-            LancLogGeral(conn, cmdTrans, "TB", "E", "", "", "", "", ds.Rows[0]["Cliente"].ToString(), string.Format("Eliminação da obra nº{0} do cliente {1}", numobra, ds.Rows[0]["DesCliente"]), "AUTIL", 0, "");
+            LancLogGeral(conn, cmdTrans, "TB", "E", "", "", "", "", ds.Rows.Count > 0 ? ds.Rows[0]["Cliente"].ToString() : "", string.Format("Eliminação da obra nº{0} do cliente {1}", numobra, ds.Rows.Count > 0 ? ds.Rows[0]["DesCliente"] : ""), "AUTIL", 0, "");
 
             return strRetMsg;
         }
