@@ -871,14 +871,14 @@ namespace AndroidImportService {
                         comm.Parameters.Add("@Tipo", SqlDbType.VarChar, 3).Value = WAWVendGTransp_Tipo;
                         comm.Parameters.Add("@Numero", SqlDbType.VarChar, 8).Value = WNumber;
                         comm.Parameters.Add("@Ano", SqlDbType.VarChar, 4).Value = WAno;
-                        comm.Parameters.Add("@ListaNumReg", SqlDbType.VarChar, 8000).Value = cmdStrFechar.ToString();
-                        comm.Parameters.Add("@ListaIdentifica", SqlDbType.VarChar, 8000).Value = cmdStrGerIDs.ToString();
+                        comm.Parameters.Add("@ListaNumReg", SqlDbType.VarChar, -1).Value = cmdStrFechar.ToString();
+                        comm.Parameters.Add("@ListaIdentifica", SqlDbType.VarChar, -1).Value = cmdStrGerIDs.ToString();
 
                         sql = new StringBuilder();
                         // The lines were inserted with an empty Numero. They are matched here
                         // through the "N:id;" list built in the loop, and the trailing semicolon
-                        // keeps id 12 from matching inside id 123. The list parameter holds at
-                        // most 8000 characters.
+                        // keeps id 12 from matching inside id 123. The list parameter has no
+                        // fixed length limit.
                         sql.AppendLine("Update MovProduto Set Fechado='S', Numero=@Numero, Tipo=@Tipo Where Charindex('N:' +  Convert(varchar (15), NumRegisto) + ';', @ListaNumReg) > 0");
                         comm.CommandText = sql.ToString();
                         comm.ExecuteNonQuery();
