@@ -148,8 +148,10 @@ namespace AndroidImportService
                                 if (controla == 1)                                
                                     mov_OK = true;
 
+                                int controlaLinha = controla;
                                 foreach (System.Data.DataRow drC in dtC.Rows)
                                 {
+                                    controla = controlaLinha;
                                     // Only records still at 0 are written, so calling this again
                                     // leaves records that were already flagged or answered as they
                                     // are.
@@ -162,8 +164,8 @@ namespace AndroidImportService
                                             {
                                                 if (dRow["Aplic"].ToString().Equals("FC") && !dRow["AfectaSTK"].ToString().Equals("S-"))
                                                 {
-                                                    // Once controla becomes 5, it stays 5 for the
-                                                    // remaining records of the same line.
+                                                    // controla becomes 5 for this record only; the
+                                                    // next record starts again from the line's value.
                                                     controla = 5;
                                                 }
 
