@@ -271,7 +271,7 @@ namespace AndroidImportService
                             {
                                 if (perguntacontinuar)
                                 {
-                                    msg = "exi_Não é possível imprimir este documento por o mesmo não ter classificação para SAF-T PT.\r\nContinuar com o processo de encerramento do documento?";
+                                    msg = "exp_Não é possível imprimir este documento por o mesmo não ter classificação para SAF-T PT.\r\nContinuar com o processo de encerramento do documento?";
                                 }
                                 else
                                 {
@@ -819,6 +819,7 @@ namespace AndroidImportService
                     {
                         tipoPerg = "p";
                         msg = "Não pode imprimir este documento porque não foi gerado o QR-Code!";
+                        throw new Exception(msg);
                         
                     }
                 }

@@ -30,6 +30,7 @@ namespace AndroidImport.Tests.Jobs
 
         protected WeFatLineTestBase(SqlServerFixture fx, string dbName) : base(fx, dbName,
             "INSERT INTO ParamGeral (NomeEmpresa, CasaDec, CasaDecPreco, CasaDecQuant, CliDiversos, Ano) VALUES ('Loja WFL', 2, 4, 3, 'CD', '2026');" +
+            "INSERT INTO ParamGeral_OutrosDados (QRCode_AnoIniQRCode) VALUES ('2021');" +
             "INSERT INTO Utilizador (Codigo, Login, Password) VALUES ('01', 'ana', '');" +
             "INSERT INTO UtilConfGeral (Utilizador, Armazem, Caixa) VALUES ('01', 'A01', 'CX');" +
             "INSERT INTO Armazens (Codigo, Descricao) VALUES ('A01', 'Central');" +

@@ -169,6 +169,11 @@ namespace AndroidImport.Tests.Jobs
             Documento("FAC", "00000053", "P8", "2010-02-03", 12);
             Eq("", Job("WeFatLine_PrintPDFDoc", ("utilizador", "01"), ("tipo", "FAC"), ("numero", "00000053"), ("data", "2010-02-03"), ("cliente", "P8")));
             Eq("12.00", Scalar("Select Convert(varchar(20), TotalDocPrint) from MovCliente Where Numero='00000053'"));
+            // From the QR code's start year on, a document whose series has no validation code gets no QR code and is not printed.
+            Sql("UPDATE ParamGeral_OutrosDados SET QRCode_AnoIniQRCode='2010'");
+            Documento("FAC", "00000055", "P8", "2010-02-03", 12);
+            Assert.StartsWith("exp_Não pode imprimir este documento porque não foi gerado o QR-Code", Job("WeFatLine_PrintPDFDoc", ("utilizador", "01"), ("tipo", "FAC"), ("numero", "00000055"), ("data", "2010-02-03"), ("cliente", "P8")));
+            Assert.Equal(DBNull.Value, Scalar("Select TotalDocPrint from MovCliente Where Numero='00000055'"));
         }
 
         [Fact]
