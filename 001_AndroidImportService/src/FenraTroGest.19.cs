@@ -197,6 +197,10 @@ namespace AndroidImportService
 
                 StringBuilder MySQL = new StringBuilder();
                 MySQL.AppendLine("Select Mov.QrCode, Mov.Estado, ");
+                if (MySQLI.Length == 0)
+                {
+                    MySQLI.AppendLine("'' as EntidadeMB, '' as ReferenciaMB, 0 as TotalDoc, '' as ECU4_Entidade_MB, '' as ECU4_Referencia_MB, 0 as ECU4_Valor ");
+                }
                 MySQL.AppendLine(MySQLI.ToString());
                 MySQL.AppendFormat("from {0} as Mov With (NoLock) \r\n", Tabela);
                 MySQL.AppendLine(MySQLT.ToString());
