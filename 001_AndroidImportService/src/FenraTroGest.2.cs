@@ -684,7 +684,7 @@ namespace AndroidImportService
 											//*** Actualiza UPC/UPCusto se for validado
 											cmdBase.Parameters.Add("@Codigo", SqlDbType.VarChar, 15).Value = Pro;
 											cmdBase.Parameters.Add("@ultprecoCompra", SqlDbType.Money).Value = LocCuUltC;
-											cmdBase.Parameters.Add("@ultprecoCusto", SqlDbType.Money).Value = LocCuPMedC;
+											cmdBase.Parameters.Add("@ultprecoCusto", SqlDbType.Money).Value = LocCuUltCusto;
 											cmdBase.Parameters.Add("@DataUltCompra", SqlDbType.VarChar, 10).Value = PData;
 										}
 									}
@@ -693,7 +693,7 @@ namespace AndroidImportService
 										//*** Não valida UPC/UPCusto nem DataUCompra (actualiza correntemente)
 										cmdBase.Parameters.Add("@Codigo", SqlDbType.VarChar, 15).Value = Pro;
 										cmdBase.Parameters.Add("@ultprecoCompra", SqlDbType.Money).Value = LocCuUltC;
-										cmdBase.Parameters.Add("@ultprecoCusto", SqlDbType.Money).Value = LocCuPMedC;
+										cmdBase.Parameters.Add("@ultprecoCusto", SqlDbType.Money).Value = LocCuUltCusto;
 										cmdBase.Parameters.Add("@DataUltCompra", SqlDbType.VarChar, 10).Value = PData;
 									}
 									//--Neste campo guardamos o PUC Custo inicial do documento
@@ -704,7 +704,8 @@ namespace AndroidImportService
 										"DataUltCompra=@DataUltCompra,ultprecoCompraCIva=@ultprecoCompraCIva " +
 										"  Where Codigo=@Codigo";
 
-									cmdBase.ExecuteNonQuery();
+									if (cmdBase.Parameters.Contains("@Codigo"))
+										cmdBase.ExecuteNonQuery();
 								}
 							}
 						}
