@@ -367,7 +367,10 @@ namespace AndroidImportService
                                             if (temp_Saft_Region.Equals(Saft_TaxCountryRegion))
                                                 break;
                                             else if (temp_Saft_Region.Trim().Length == 0)
+                                            {
+                                                ArrValoresQRCode[QrCodeIndiceImpostoIsencaoOuNaoTributavel[QrCodeIndexOrdemAnotarImpostoIsencaoOuNaoTributavel]] = Saft_TaxCountryRegion;
                                                 break;
+                                            }
                                         }
                                         if (QrCodeIndexOrdemAnotarImpostoIsencaoOuNaoTributavel < QrCodeIndiceImpostoIsencaoOuNaoTributavel.Length)
                                             ArrValoresQRCode[(QrCodeIndiceImpostoIsencaoOuNaoTributavel[QrCodeIndexOrdemAnotarImpostoIsencaoOuNaoTributavel] + 1)] = MainMod.drdecimal(ArrValoresQRCode[(QrCodeIndiceImpostoIsencaoOuNaoTributavel[QrCodeIndexOrdemAnotarImpostoIsencaoOuNaoTributavel] + 1)]) + Incidencia_Imposto;
@@ -424,6 +427,8 @@ namespace AndroidImportService
                             ImpostosCabecalhoVazios = true;
                         }
                     }
+                    else
+                        ResultadosZero = true;
                     DataReaderTemp.Close();
 
                     if(ImpostosCabecalhoVazios)
