@@ -592,7 +592,7 @@ namespace AndroidImportService
                 strSQL.AppendLine("From Atribui With (NoLock) ");
                 // In the reverse direction, outer joins keep a link even when the linking document
                 // or its type row is missing. The classification and flags then come back null.
-                strSQL.AppendLine("Left Outer Join TabTipoMov With (NoLock)  on TabTipoMov.Codigo = Atribui.Tipo1");
+                strSQL.AppendLine("Left Outer Join TabTipoMov With (NoLock)  on TabTipoMov.Codigo = Atribui.Tipo0");
                 strSQL.AppendLine("Left Outer Join MovCliente With (NoLock)  on MovCliente.Tipo = Atribui.Tipo0 and MovCliente.Numero = Atribui.Num0 and MovCliente.Ano = Atribui.Ano0");
                 strSQL.AppendLine("Where Atribui.Tipo1=@Tipo and Atribui.Num1=@Numero and Atribui.Ano1=@Ano");
                 // Ordering by NumRegisto keeps the references in the order the links were
@@ -684,8 +684,8 @@ namespace AndroidImportService
             else
             {
                 // From 2022 on, the classification prefix appears only when the classification is
-                // empty or "@@@". Otherwise the plain form is used.
-                if (!TipoMovClassifica.Equals("") && !TipoMovClassifica.Equals("@@@"))
+                // neither empty nor "@@@". Otherwise the plain form is used.
+                if (TipoMovClassifica.Equals("") || TipoMovClassifica.Equals("@@@"))
                 {
                     Result = String.Format("{0} {1}/{2}", Tipo, Numero, Ano);
                 }

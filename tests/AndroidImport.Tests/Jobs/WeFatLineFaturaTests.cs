@@ -263,7 +263,7 @@ namespace AndroidImport.Tests.Jobs
         public void eInvoice_Ini_EnablesTheFieldsOfTheDocumentClass()
         {
             Has(Job("WeFatLine_eInvoice_Ini", ("utilizador", "01"), ("tipo", "FAC"), ("numero", "00000005"), ("data", "2026-03-01"), ("cliente", "C1")),
-                "\"txtObsFixaFAC_Enabled\":1", "\"txtObsFixaNC_Enabled\":0", "\"TipoMovClassifica\":\"FT\"", "\"txtRef_Fatura_Text\":\"FAC 00000005/2026\"");
+                "\"txtObsFixaFAC_Enabled\":1", "\"txtObsFixaNC_Enabled\":0", "\"TipoMovClassifica\":\"FT\"", "\"txtRef_Fatura_Text\":\"FT FAC00000005/2026\"");
         }
 
         // Behind the licence check. The line is posted by the business class through the ERP procedure
