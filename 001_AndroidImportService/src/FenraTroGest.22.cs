@@ -115,8 +115,8 @@ namespace AndroidImportService
                 {
                     if (tAcssArmazemTRA.Trim().Length > 0)
                     {
-                        ret = true;
-                        if(tAcssArmazemTRA.Contains(strArmazem)==false)
+                        ret = tAcssArmazemTRA.Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries).Contains(strArmazem);
+                        if(ret==false)
                         {
                             msgret.Add(new FaturaCli0_Ini_Msg(string.Format("Não pode utilizar o Armazém {0}", strArmazem)));
                         }
@@ -454,12 +454,9 @@ namespace AndroidImportService
                     }
                     if (MainMod.drint(dr1["DocVencBloqueiaObras"]) == 1 && strTipoMov.Trim() == "OBRAS")
                     {
-                        if (blnMostraMensagens == true)
-                        {
-                            strMMSG = "Não pode Movimentar Obras para este Cliente";
-                            passwordpd = true;
-                            goto sair;
-                        }
+                        strMMSG = "Não pode Movimentar Obras para este Cliente";
+                        passwordpd = true;
+                        goto sair;
                     }
 
                     //Caso Bloqueie Movimentos 
