@@ -263,9 +263,10 @@ namespace AndroidImportService
             catch (System.Exception e)
             {
             }
-            // If ExecuteReader throws, dr_Exp is still null here and this call throws
-            // NullReferenceException.
-            dr_Exp.Dispose();
+            // If ExecuteReader throws, dr_Exp is still null here, so it is disposed only when
+            // it was opened.
+            if (dr_Exp != null)
+                dr_Exp.Dispose();
 
 
             #region Data e hora
