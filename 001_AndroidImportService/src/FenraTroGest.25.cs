@@ -540,11 +540,13 @@ namespace AndroidImportService
                 return valRet;
 
             // Only the customer and supplier modules map to a table. For any other non-empty
-            // module, strTabela stays empty and the SQL built below names no table.
+            // module, strTabela stays empty and the check passes.
             if (strModulo.Equals("CL") || strModulo.Equals("FC"))
                 strTabela = "MovCliente";
             if (strModulo.Equals("FO") || strModulo.Equals("FF"))
                 strTabela = "MovFornece";
+            if (strTabela.Length == 0)
+                return valRet;
             string strServerData = GetServerData(conn, false);
             StringBuilder sbSelect = new StringBuilder();
             sbSelect.AppendFormat("Select top 1 isnull(DataSys,'') from {0} With (NoLock) Order by DataSys DESC",
