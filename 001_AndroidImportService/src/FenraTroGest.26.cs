@@ -158,6 +158,7 @@ namespace AndroidImportService
                 var strsql2 = new System.Text.StringBuilder();
                 strsql2.AppendLine(" UPDATE Clientes ");
                 strsql2.AppendLine(" SET ");
+                strsql2.AppendLine(" Codigo = @Codigo, ");
                 strsql2.AppendLine(" Descricao = @Descricao, ");
                 strsql2.AppendLine(" DescricaoOutra = @DescricaoOutra,");
                 strsql2.AppendLine(" Morada = @Morada,");
@@ -246,6 +247,8 @@ namespace AndroidImportService
                     // before the commit. A logging failure therefore undoes the new customer.
                     LancLogGeral(connRead, cmd, "TB", "N", "", "", "", "", "", strLancLog, "Ficha de Clientes", new decimal(0), "");
                     strans.Commit();
+                    resgr.blnRet = true;
+                    resgr.strRet = strCodigo;
                 }
                 catch (System.Exception)
                 {
