@@ -66,11 +66,11 @@ namespace AndroidImportService
                     }
 
                     // Source table for the lines. It switches to HistoricoGuias when MovProduto
-                    // has no row for this document with a non-empty NumEncomenda. The line query
+                    // has no row for this document. The line query
                     // at 250 uses whichever table is chosen here.
                     tabela = "MovProduto";
                     SQLCmd.Parameters.Clear();
-                    SQLCmd.CommandText = string.Format("Select Top 1 NumEncomenda from {0} With (NoLock) where tipo=@tipo and Numero=@numero and Ano=@ano and isnull(NumEncomenda,'')<>''", tabela);
+                    SQLCmd.CommandText = string.Format("Select Top 1 isnull(NumEncomenda,'') as NumEncomenda from {0} With (NoLock) where tipo=@tipo and Numero=@numero and Ano=@ano order by case when isnull(NumEncomenda,'')<>'' then 0 else 1 end", tabela);
                     SQLCmd.Parameters.Add("@tipo", SqlDbType.VarChar, 3).Value = tipo;
                     SQLCmd.Parameters.Add("@numero", SqlDbType.VarChar, 8).Value = numero;
                     SQLCmd.Parameters.Add("@ano", SqlDbType.VarChar, 4).Value = ano;
@@ -363,7 +363,7 @@ namespace AndroidImportService
                                 {
                                     //Só Ir buscar 1 vez quando é o código do produto repetido
                                     SQLCmd.Parameters.Clear();
-                                    SQLCmd.CommandText = @"Select QuantNormal from Movproduto With (NoLock) where Bonus=1  and Codigo=@produto and Tipo=@tipo and Numero=@numero and ano=@ano ";
+                                    SQLCmd.CommandText = string.Format(@"Select QuantNormal from {0} With (NoLock) where Bonus=1  and Codigo=@produto and Tipo=@tipo and Numero=@numero and ano=@ano ", tabela);
                                     SQLCmd.Parameters.Add("@produto", SqlDbType.VarChar).Value = r["codigo"];
                                     SQLCmd.Parameters.Add("@tipo", SqlDbType.VarChar).Value = tipo;
                                     SQLCmd.Parameters.Add("@numero", SqlDbType.VarChar).Value = numero;
