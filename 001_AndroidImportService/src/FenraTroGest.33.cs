@@ -513,7 +513,8 @@ namespace AndroidImportService
                             sqlCAnoAnt.Parameters.Add("@Numero", SqlDbType.VarChar, 8).Value = dr1["Num1"].ToString();
                             sqlCAnoAnt.Parameters.Add("@Ano", SqlDbType.VarChar, 4).Value = dr1["Ano1"].ToString();
                             SqlDataReader drAnoAnt = sqlCAnoAnt.ExecuteReader();
-                            if (drAnoAnt.Read())
+                            bool ExisteAnoAnt = drAnoAnt.Read();
+                            if (ExisteAnoAnt)
                             {
                                 sqlC2.Parameters["@TotalDoc"].Value = drAnoAnt["TotalDoc"];
                                 sqlC2.Parameters["@SaldoDoc"].Value = drAnoAnt["SaldoDoc"];
@@ -524,10 +525,10 @@ namespace AndroidImportService
                             }
                             drAnoAnt.Close();
                             drAnoAnt.Dispose();
+                            if (!ExisteAnoAnt) continue;
                         }
-                        // In the Atribui branches the insert runs even when the previous-year
-                        // lookup finds nothing. In that case TotalDoc, SaldoDoc, NumDocAT and
-                        // ATCUD keep whatever values the previous row left in the parameters.
+                        // In the Atribui branches the insert runs only when the document was
+                        // found, in this year's table or in the previous year's database.
                         sqlC2.ExecuteNonQuery();
                     }
                     dr1.Close();
@@ -591,7 +592,8 @@ namespace AndroidImportService
                             sqlCAnoAnt.Parameters.Add("@Numero", SqlDbType.VarChar, 8).Value = dr1["Num0"].ToString();
                             sqlCAnoAnt.Parameters.Add("@Ano", SqlDbType.VarChar, 4).Value = dr1["Ano0"].ToString();
                             SqlDataReader drAnoAnt = sqlCAnoAnt.ExecuteReader();
-                            if (drAnoAnt.Read())
+                            bool ExisteAnoAnt = drAnoAnt.Read();
+                            if (ExisteAnoAnt)
                             {
                                 sqlC2.Parameters["@TotalDoc"].Value = drAnoAnt["TotalDoc"];
                                 sqlC2.Parameters["@SaldoDoc"].Value = drAnoAnt["SaldoDoc"];
@@ -602,6 +604,7 @@ namespace AndroidImportService
                             }
                             drAnoAnt.Close();
                             drAnoAnt.Dispose();
+                            if (!ExisteAnoAnt) continue;
                         }
                         sqlC2.ExecuteNonQuery();
                     }
@@ -609,8 +612,9 @@ namespace AndroidImportService
                     dr1.Dispose();
                 }
             }
-            catch
+            catch (System.Exception)
             {
+                throw;
             }
             finally
             {
