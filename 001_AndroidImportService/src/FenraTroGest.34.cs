@@ -56,7 +56,7 @@ namespace AndroidImportService
                     // read.
                     TipMovimento = Convert.ToString(cmdAux.ExecuteScalar());
                 }
-                if (TipMovimento.Equals("CL") || TipMovimento.Equals("FO"))
+                if (TipMovimento.Equals("CL"))
                 {
                     CliFor = "C";
                     tabela = "MovCliente";
