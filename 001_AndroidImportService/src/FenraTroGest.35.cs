@@ -360,6 +360,21 @@ namespace AndroidImportService
             cmdSave.Parameters.Add("@Tipo", System.Data.SqlDbType.VarChar, 3).Value = tipo;
             cmdSave.Parameters.Add("@Numero", System.Data.SqlDbType.VarChar, 8).Value = numero;
             cmdSave.Parameters.Add("@Ano", System.Data.SqlDbType.VarChar, 4).Value = ano;
+            cmdSave.CommandText = "Select TipoMovClassifica, Modulo from TabTipoMov With (NoLock) Where Codigo=@Tipo";
+            var tipoMovClassifica = "";
+            var tipoModulo = "";
+            var rTipoMov = cmdSave.ExecuteReader();
+            if (rTipoMov.Read())
+            {
+                tipoMovClassifica = rTipoMov["TipoMovClassifica"].ToString();
+                tipoModulo = rTipoMov["Modulo"].ToString();
+            }
+            rTipoMov.Close();
+            if (tipoModulo.Equals(""))
+            {
+                var _tmpTipoMovClassifMig = "";
+                TabTipoMovClassifica_Outros(tipo, ref tipoMovClassifica, ref _tmpTipoMovClassifMig);
+            }
             cmdSave.CommandText = sSQL.ToString();
             var at_loadplace = "";
             var at_loadlocality = "";
@@ -441,7 +456,7 @@ namespace AndroidImportService
             try
             {
                 oRetRes = oAt.RegistaDocTransp2023(isTestContrib, elsCertsn, atCertsn, at_webutil, at_webpwd, at_contribempresa, at_nomeempresa, at_moradaempresa,
-                    at_localidadeempresa, at_codpostempresa, at_paisempresa, at_atdoccodeid, dDate, null, "N", "GT", "C", at_clientcontrib, at_clientname, at_clientaddress, at_clientlocality,
+                    at_localidadeempresa, at_codpostempresa, at_paisempresa, at_atdoccodeid, dDate, null, "N", tipoMovClassifica, "C", at_clientcontrib, at_clientname, at_clientaddress, at_clientlocality,
                     at_clientzipcode, at_clientcountry, at_loadplace, at_loadlocality, at_loadzip, at_loadcountry, at_deliveryplace, at_deliverylocality, at_deliveryzip, at_deliverycountry,
                     at_datetimein, at_datetimeout, "", at_atcud);
             }
