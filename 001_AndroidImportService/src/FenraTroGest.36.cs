@@ -29,7 +29,7 @@ namespace AndroidImportService
         private int WebS_MudaEstadoDoc(string licServer, string licUid, string licPwd, SqlCommand cmdSave, SqlCommand cmdRead, string tipo, string numero, string ano, string novoEstado, string novoEstadoDataSys, ref string ret_msg, ref int ret_retorno_cod, bool eliminaDocConferencia)
         {
             // Returns 0 when the document was accepted, not sent or skipped, and -1 when the
-            // service rejected it or gave no reply. Errors inside the outer try are swallowed and
+            // service rejected it, gave no reply or the annulment failed. Errors inside the outer try are swallowed and
             // also end in the current value of ret.
             int ret = 0;
 
@@ -277,12 +277,11 @@ namespace AndroidImportService
                     {
                         ret_WS_AT_Call = ws_E01.ChangeDoc_2022(UsoDiferido_IVA_Madeira, UtiPwUser_Header, UtiCodFatura_Header, "365", nt2_NifAdquirente, SAFT_UtiCodFatura, SAFT_UtiPwUser, mvstrApp_LastSaftVersao, estabelecimentoEmpresa, nt2_NumDocAT, nt2_ATCUD, nt2_DataEmissao, nt2_TipoDoc, go_AutoFacturacao, go_ClienteNIF_Empresa, pais_ClienteNIF_Empresa, nt2_Estado, nt2_EstadoDataSys, nt2_Hash, go_IVACaixa);
                     }
-                    cmdSave.Parameters["@Code"].Value = ret_WS_AT_Call.Code;
-                    // Apostrophes in the reply text are swapped for ´ before it is stored.
-                    cmdSave.Parameters["@Description"].Value = ret_WS_AT_Call.Description.Replace("'", "´");
-
                     if (ret_WS_AT_Call != null)
                     {
+                        cmdSave.Parameters["@Code"].Value = ret_WS_AT_Call.Code;
+                        // Apostrophes in the reply text are swapped for ´ before it is stored.
+                        cmdSave.Parameters["@Description"].Value = ret_WS_AT_Call.Description.Replace("'", "´");
                         if (ret_WS_AT_Call.Code != 0)
                         {
                             // A nonzero code marks the document as not sent (Saft_Envio=0) and
@@ -429,18 +428,21 @@ namespace AndroidImportService
                                 cmdSave.CommandText = "Update Log_MovProduto Set Estado=@Estado, Estado_DataSys=@Estado_DataSys Where Tipo=@Tipo and Numero=@Numero and Ano=@Ano";
                                 cmdSave.ExecuteNonQuery();
                                 //---------------
-                                GeraHashElsif(cmdSave.Connection, pTrans, MainMod.assembly, go_Modulo, tipo, numero, ano, true, go_GuiaTransp, nt2_VersaoApp, false);
-                                GeraHashElsif(cmdSave.Connection, pTrans, MainMod.assembly, go_Modulo, tipo, numero, ano, true, go_GuiaTransp, nt2_VersaoApp, true);
+                                GeraHashElsif(cmdSave.Connection, cmdSave.Transaction, MainMod.assembly, go_Modulo, tipo, numero, ano, true, go_GuiaTransp, nt2_VersaoApp, false);
+                                GeraHashElsif(cmdSave.Connection, cmdSave.Transaction, MainMod.assembly, go_Modulo, tipo, numero, ano, true, go_GuiaTransp, nt2_VersaoApp, true);
                                 //===========================================================================
                                 // FIM DA TRANSACÇÃO
-                                pTrans.Commit();
-                                pTrans.Dispose();
+                                if (pTransInitialized)
+                                {
+                                    pTrans.Commit();
+                                    pTrans.Dispose();
+                                }
                                 // pTrans is set to null after the commit so the finally block does
                                 // not roll back work that is already committed.
                                 pTrans = null;
                                 string ret_msg2 = "";
                                 int ret_retorno_cod2 = 0;
-                                // Once the annulment is committed, the new state "A" is reported
+                                // Once the annulment is done (and committed here when this method owns the transaction), the new state "A" is reported
                                 // by calling this method again with elimination off. That call's
                                 // result and message are discarded.
                                 WebS_MudaEstadoDoc(licServer, licUid, licPwd, cmdSave, cmdRead, tipo, numero, ano, "A", novoEstadoDataSys, ref ret_msg2, ref ret_retorno_cod2, false);
@@ -450,6 +452,8 @@ namespace AndroidImportService
                     catch (Exception ex)
                     {
                         string msgErro = ex.Message;
+                        ret = -1;
+                        ret_msg = msgErro;
                     }
                     finally
                     {
