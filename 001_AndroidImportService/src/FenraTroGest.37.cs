@@ -369,7 +369,7 @@ namespace AndroidImportService
                                     // applied.
                                     if (curDescTOTDOC > 0)
                                     {
-                                        curDescVal = curDescVal + curValorPorEstadeDesconto;
+                                        curDescVal = curDescTotDocAlterar + curValorPorEstadeDesconto;
                                     }
                                 }
                             }
