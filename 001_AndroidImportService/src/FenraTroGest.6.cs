@@ -265,6 +265,9 @@ namespace AndroidImportService
                 strCodP = " and Codigo=@CodigoPromo ";
             }
 
+            SqlDataReader rsDesc = null;
+            SqlConnection connRead2 = null;
+            SqlConnection connRead3 = null;
             try
             {
                 int Contagem = 0;
@@ -345,7 +348,7 @@ namespace AndroidImportService
                 sqlCom.CommandText = strSql.ToString();
 
                 int aux = 0;
-                SqlDataReader rsDesc = sqlCom.ExecuteReader();
+                rsDesc = sqlCom.ExecuteReader();
                 while (rsDesc.Read())
                 {
                     // The rule is inside its date range. The span is stored only when the hour
@@ -454,15 +457,16 @@ namespace AndroidImportService
                     // Separate connections are opened because connRead still has the rsDesc reader
                     // open. A SqlConnection allows only one open reader unless multiple active
                     // result sets are enabled.
-                    SqlConnection connRead2 = new SqlConnection(MainMod.ConnStrManual(m_sqlServer, m_sqlDatabase, m_sqlUid, m_sqlPassword));
+                    connRead2 = new SqlConnection(MainMod.ConnStrManual(m_sqlServer, m_sqlDatabase, m_sqlUid, m_sqlPassword));
                     connRead2.Open();
                     SqlCommand sqlCom2 = new SqlCommand();
                     sqlCom2.Connection = connRead2;
                     sqlCom2.Parameters.Add("@Cliente", SqlDbType.VarChar, 10).Value = Cliente;
                     sqlCom2.CommandText = "select codigo,desconto1,desconto2,desconto3 from clientes  with (nolock) where codigo=@Cliente";
                     SqlDataReader rsDesc2 = sqlCom2.ExecuteReader();
+                    rsDesc2.Read();
 
-                    SqlConnection connRead3 = new SqlConnection(MainMod.ConnStrManual(m_sqlServer, m_sqlDatabase, m_sqlUid, m_sqlPassword));
+                    connRead3 = new SqlConnection(MainMod.ConnStrManual(m_sqlServer, m_sqlDatabase, m_sqlUid, m_sqlPassword));
                     connRead3.Open();
                     SqlCommand sqlCom3 = new SqlCommand();
                     sqlCom3.Connection = connRead3;
@@ -677,6 +681,9 @@ namespace AndroidImportService
             }
             catch (Exception ex)
             {
+                if (rsDesc != null && !rsDesc.IsClosed) rsDesc.Close();
+                if (connRead2 != null) connRead2.Dispose();
+                if (connRead3 != null) connRead3.Dispose();
                 throw ex;
             }
 
