@@ -709,6 +709,7 @@ namespace AndroidImportService
             if (tipo.Trim().Length > 3)
             {
                 //não faz nada
+                return eval_bool;
             }
             else
             {
