@@ -338,7 +338,7 @@ namespace AndroidImportService
                         strSaftSerial = lote;
                     }
 
-                    LancLinhasMovProOutrosDados(connRead, cmd, strTipoMov, strNumero, data.Substring(0, 4), rsAjuda.Identifica, strSaftSerial, "");
+                    LancLinhasMovProOutrosDados(connRead, cmInsertL, strTipoMov, strNumero, data.Substring(0, 4), rsAjuda.Identifica, strSaftSerial, "");
 
                     StringBuilder strInsert = new StringBuilder();
                     strInsert.Append("INSERT INTO movObra (");
