@@ -451,8 +451,8 @@ namespace AndroidImportService
 		}
 
 		/// <summary>
-		/// Refuses to close a document whose type is exactly one of the configured consignment
-		/// delivery or return types. Otherwise it returns true.
+		/// Refuses to close a document whose type is an entry of the configured consignment
+		/// delivery or return type lists. Otherwise it returns true.
 		/// </summary>
 		public Val_Msg_RET Consignacao_VerTipos(SqlConnection conn, string strTipo)
 		{
@@ -469,9 +469,9 @@ namespace AndroidImportService
 			if (rsC.Rows.Count > 0)
 			{
 
-				// This is an exact string comparison against the whole setting, not a search
-				// within a ';'-separated list.
-				if (strTipo.Equals(rsC.Rows[0]["Consigna_Tipos"].ToString()) || strTipo.Equals(rsC.Rows[0]["Consigna_TiposDev"].ToString()))
+				// The type is searched as an entry within each ';'-separated list setting.
+				// Example: ";CA;CS;" matches type CA.
+				if (rsC.Rows[0]["Consigna_Tipos"].ToString().Contains(string.Format(";{0};", strTipo)) || rsC.Rows[0]["Consigna_TiposDev"].ToString().Contains(string.Format(";{0};", strTipo)))
 				{
 					vmRET.blnRet = false;
 					vmRET.Msg = "CONTROLO DE CONSIGNAÇÕES\r\n\r\nNão pode encerrar este documento nesta opção!\r\nUtilize o WelraNor para o efeito.";
