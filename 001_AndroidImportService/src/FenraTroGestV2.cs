@@ -771,7 +771,7 @@ namespace AndroidImportService
                                         setElementValue(name, ValorToXML(rsEmp["QuantidadePorEmbalagem"], 3));
                                         name = xDoc.CreateElement("unitOfMeasure");
                                         nextLevel.AppendChild(name);
-                                        setElementValue(name, ValorToXML(rsEmp["TipoEmbalagem"], 3));
+                                        setElementValue(name, rsEmp["TipoEmbalagem"]);
 
                                     }
                                     rsEmp.Close();
