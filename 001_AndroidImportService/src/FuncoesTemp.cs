@@ -290,12 +290,12 @@ namespace AndroidImportService
                     }
 
 
-                    if (srvversionupdOut.CompareTo(parentversionOUT) >= 0)
+                    if (CompareVersao(srvversionupdOut, parentversionOUT) >= 0)
                     {
                         updateOut = 1;
                     }
 
-                    if(srvversion.CompareTo(minsrvversionOUT) < 0)
+                    if(CompareVersao(srvversion, minsrvversionOUT) < 0)
                     {
                         updateOut = 0;
                     
@@ -327,6 +327,16 @@ namespace AndroidImportService
 
 
             return resultado;
+        }
+
+        private static int CompareVersao(string a, string b)
+        {
+            Version va, vb;
+            if (Version.TryParse(a, out va) && Version.TryParse(b, out vb))
+            {
+                return va.CompareTo(vb);
+            }
+            return a.CompareTo(b);
         }
     }
 
@@ -806,6 +816,15 @@ namespace AndroidImportService
                         }
                         catch (Exception ex)
                         {
+                            if (SQLTrans != null)
+                            {
+                                try { SQLTrans.Rollback(); }
+                                catch { }
+                            }
+                            SQLConn.Close();
+                            SQLConn.Dispose();
+                            SQLConn = null;
+                            SQLTrans = null;
                             res = false;
                             return res;
                         }
