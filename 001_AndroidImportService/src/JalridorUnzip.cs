@@ -240,7 +240,7 @@ namespace AndroidImportService
                 {
                     if (!Ionic.Zip.ZipFile.CheckZipPassword(mZipFile, mDecryptCode))
                     {
-                        mErrorCode = -41;
+                        mErrorCode = 41;
                         throw new System.Exception(getErrorDescription(mErrorCode));
                     }
                 }
@@ -250,7 +250,7 @@ namespace AndroidImportService
                     // asks DotNetZip to test-extract the entries as well.
                     if (!Ionic.Zip.ZipFile.IsZipFile(mZipFile, true))
                     {
-                        mErrorCode = -3;
+                        mErrorCode = 3;
                         throw new System.Exception(getErrorDescription(mErrorCode));
                     }
                 }
@@ -364,7 +364,7 @@ namespace AndroidImportService
                         }
                         else
                         {
-                            e.Extract(mDestination, ExtractExistingFileAction.OverwriteSilently);
+                            e.Extract(mDestination, ovf);
                         }
                     }
                     catch (Exception ff)

@@ -21,5 +21,20 @@ namespace AndroidImport.Tests
             new JalridorUnzip { ZipFile = path, Destination = outDir, FileSpec = "*", OverwriteFlag = true, ActionDZ = JalridorUnzip.def_DZ_UNZIP };
             Assert.Equal("Zoe", One(Assert.Single(Directory.GetFiles(outDir, "*", SearchOption.AllDirectories)), "Select Descricao from Clientes where Codigo='Z1'"));
         }
+
+        [Fact]
+        public void UnzipWithoutOverwriteKeepsAnExistingFile()
+        {
+            string zip = Path.Combine(basePath, "a.zip");
+            using (Ionic.Zip.ZipFile z = new Ionic.Zip.ZipFile(zip))
+            {
+                z.AddEntry("a.txt", "new");
+                z.Save();
+            }
+            string outDir = Directory.CreateDirectory(Path.Combine(basePath, "out")).FullName;
+            File.WriteAllText(Path.Combine(outDir, "a.txt"), "old");
+            Assert.ThrowsAny<System.Exception>(() => new JalridorUnzip { ZipFile = zip, Destination = outDir, FileSpec = "*", OverwriteFlag = false, ActionDZ = JalridorUnzip.def_DZ_UNZIP });
+            Assert.Equal("old", File.ReadAllText(Path.Combine(outDir, "a.txt")));
+        }
     }
 }
