@@ -300,7 +300,7 @@ namespace AndroidImportService
             int firstp = mItemList.IndexOf("\" \"");
             int start = 0;
             // A list with no separator, including an empty list, is kept as one item. Its quotes
-            // are removed later, but only on the path without a wildcard.
+            // are removed here.
             if (firstp > 0)
             {
 
@@ -346,7 +346,7 @@ namespace AndroidImportService
             }
             else
             {
-                incllist.Add(mItemList);
+                incllist.Add(mItemList.Replace("\"", ""));
             }
 
             string[] pl = incllist.ToArray();
