@@ -90,11 +90,10 @@ namespace AndroidImportService
                     signer.SignDetached(signature, certificatelist.ToArray(), null, null, null, 0, PdfSigner.CryptoStandard.CMS, signaturePolicy);
                 }
                 // The reader holds the original file open, so it is closed before that file is
-                // deleted and replaced by the "_sig" copy. The net effect is that the signed
+                // overwritten by the "_sig" copy. The net effect is that the signed
                 // content keeps the original name.
                 pdfReader.Close();
-                File.Delete(filename_ori);
-                File.Copy(filename_dest, filename_ori);
+                File.Copy(filename_dest, filename_ori, true);
                 File.Delete(filename_dest);
             }
             catch (Exception ex)
