@@ -303,6 +303,19 @@ namespace AndroidImportService
                     // Tokens are stored encrypted with ssl_pwd, so the next run starts from the
                     // renewed pair. The returned message is not checked here.
                     UpdateDBTokens(sqlServer, sqlDatabase, sqlLogin, sqlPWD, new_accesstoken, new_refreshtoken, ssl_pwd);
+
+                    if (credentialID.Trim().Length == 0)
+                    {
+                        errordesc = GetCredentialList(endpoint, token, username, password, clientname, ref updateTokens, ref error);
+                        if (error.Trim().Length > 0)
+                        {
+                            throw new Exception(error);
+                        }
+                        if (errordesc.Trim().Length > 0 && UpdateDBCredentialID(sqlServer, sqlDatabase, sqlLogin, sqlPWD, errordesc).Trim().Length == 0)
+                        {
+                            credentialID = errordesc;
+                        }
+                    }
                 }
             }
             else
@@ -547,6 +560,7 @@ namespace AndroidImportService
                 // file is removed.
                 r.Close();
                 File.Delete(filename_ori);
+                fs_signed = null;
                 File.Copy(filename_dest, filename_ori);
                 File.Delete(filename_dest);
             }
