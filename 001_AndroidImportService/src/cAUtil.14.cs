@@ -81,19 +81,6 @@ namespace AndroidImportService
               }
               drDSclien.Close(); drDSclien.Dispose();
 
-              // The client check applies only when the job has a client. A job with no client, or
-              // an unknown job number, skips it.
-              if (vCli.Trim().Length > 0)
-              {
-                  bool result2;
-                  result2 = MainMod.MovimentaProdutoCliente(cn, vCli, produto);
-                  if (result2 == false)
-                  {
-                      cmd2.Dispose(); cn2.Close(); cn2.Dispose(); cmd.Dispose(); cn.Close(); cn.Dispose();
-                      return "exp_Não pode movimentar este produto para este cliente";
-                  }
-              }
-
 
 
               //Incluir Em MovProduto
@@ -147,6 +134,21 @@ namespace AndroidImportService
               }
 
 
+              // The client check applies only when the job has a client. A job with no client, or
+              // an unknown job number, skips it.
+              if (vCli.Trim().Length > 0)
+              {
+                  bool result2;
+                  result2 = MainMod.MovimentaProdutoCliente(cn, vCli, produto);
+                  if (result2 == false)
+                  {
+                      if (Tran != null) Tran.Rollback();
+                      cn3.Close(); cn3.Dispose();
+                      cmd2.Dispose(); cn2.Close(); cn2.Dispose(); cmd.Dispose(); cn.Close(); cn.Dispose();
+                      return "exp_Não pode movimentar este produto para este cliente";
+                  }
+              }
+
               StringBuilder Strsel;
               StringBuilder Strsel2;
               Strsel = new StringBuilder();
@@ -163,17 +165,20 @@ namespace AndroidImportService
               if (ArrayArmazens.Length > 0)
               {
                   vLstContArmazens.Append(" and (");
+                  int vNumArmazens = 0;
                   for (int wc = 0; wc < ArrayArmazens.Length; wc++)
                   {
                       if (ArrayArmazens[wc].Trim().Length > 0)
                       {
-                          if (wc > 0) vLstContArmazens.Append(" or ");
+                          if (vNumArmazens > 0) vLstContArmazens.Append(" or ");
+                          vNumArmazens++;
                           // The parameter suffix is the array index, not a running count, so the
                           // parameters added later with the same index must match it.
                           vLstContArmazens.AppendFormat(" MovProduto.Armazem=@armazem{0}", wc);
                       }
                   }
                   vLstContArmazens.Append(" ) ");
+                  if (vNumArmazens == 0) vLstContArmazens.Length = 0;
               }
 
 
