@@ -40,19 +40,18 @@ namespace AndroidImportService
             string[] armzsplit = armzsql.Split(splitter1);
             if (armzsplit.Length > 0)
             {
-                armzsb.Append(" and (");
                 for (int armz = 0; armz < armzsplit.Length; armz++)
                 {
                     if (armzsplit[armz].Trim().Length > 0)
                     {
-                        if (armz > 0)
-                        {
-                            armzsb.Append(" or ");
-                        }
+                        armzsb.Append(armzsb.Length > 0 ? " or " : " and (");
                         armzsb.AppendFormat(" MovProduto.Armazem=@armz{0}", armz);
                     }
                 }
-                armzsb.Append(" ) ");
+                if (armzsb.Length > 0)
+                {
+                    armzsb.Append(" ) ");
+                }
             }
 
             // There are three branches, one per product kind. Plain products (Lote=0,
