@@ -196,15 +196,16 @@ namespace AndroidImportService
                 byte[] BytesFile = (byte[])(db_data);
                 try
                 {
-                    // FileMode.Create overwrites a file of the same name. A write failure is only
-                    // recorded in erro, and processing continues against whatever is on disk.
+                    // FileMode.Create overwrites a file of the same name. A write failure is
+                    // returned as an "exp_" error before any processing.
                     System.IO.FileStream newFile = new System.IO.FileStream(dbFile, System.IO.FileMode.Create);
                     newFile.Write(BytesFile, 0, BytesFile.Length);
                     newFile.Close();
                 }
                 catch (System.Exception ex)
                 {
-                    erro = ex.Message;
+                    erro = "exp_" + ex.Message;
+                    return erro;
                 }
                 //Elimina Plicas dos valores da SQLite
                 MainMod.LimpaPlicasInSQLiteDB(dbFile, "", "");
