@@ -153,9 +153,9 @@ namespace AndroidImportService
             sb.Append("(");
             // Stock is signed by movement type: E+ and S- rows add, E- and S+ rows subtract.
             // Example: 10 in as E+, 3 out as S+ and 1 as E- gives 10 - 3 - 1 = 6.
-            sb.AppendFormat("IsNull((Select Sum(MP.QuantNormal) from MovProduto as MP With (NoLock) where MP.Codigo=Produtos.Codigo and (MP.AfectaStk='E+' or MP.AfectaSTK='S-') and (CHARINDEX(MP.Armazem+';',@lstarm)>0)),0)");
+            sb.AppendFormat("IsNull((Select Sum(MP.QuantNormal) from MovProduto as MP With (NoLock) where MP.Codigo=Produtos.Codigo and (MP.AfectaStk='E+' or MP.AfectaSTK='S-') and (CHARINDEX(';'+MP.Armazem+';',';'+@lstarm)>0)),0)");
             sb.Append("-");
-            sb.AppendFormat("IsNull((Select Sum(MP.QuantNormal) from MovProduto as MP With (NoLock) where MP.Codigo=Produtos.Codigo and (MP.AfectaStk='E-' or MP.AfectaSTK='S+') and (CHARINDEX(MP.Armazem+';',@lstarm)>0)),0)");
+            sb.AppendFormat("IsNull((Select Sum(MP.QuantNormal) from MovProduto as MP With (NoLock) where MP.Codigo=Produtos.Codigo and (MP.AfectaStk='E-' or MP.AfectaSTK='S+') and (CHARINDEX(';'+MP.Armazem+';',';'+@lstarm)>0)),0)");
             sb.Append(")");
             sb.Append(" From Produtos with (nolock)  Left outer join TabIva on TabIva.Codigo=Produtos.IvaTabVenda  where 1=1 ");
 
