@@ -108,15 +108,14 @@ namespace AndroidImportService
                 try
                 {
                     // FileMode.Create overwrites any earlier upload with the same name. On a write
-                    // error only the message is kept and processing continues with whatever file
-                    // is at that path.
+                    // error the import stops and the message is returned as an "exp_" error.
                     FileStream r = new FileStream(localfilename, FileMode.Create);
                     r.Write(data, 0, data.Length);
                     r.Close();
                 }
                 catch (Exception e)
                 {
-                    res = e.Message;
+                    return "exp_" + e.Message;
                 }
 
                 // Runs over the saved file before it is opened here, so every later read sees the
@@ -436,9 +435,24 @@ namespace AndroidImportService
                 catch (Exception e)
                 {
                     res = "exp_" + e.Message;
-                    sqltr.Rollback();
-                    // Rethrowing skips the connection closing below, and the outer catch becomes
-                    // the only place that sets the final message.
+                    try
+                    {
+                        sqltr.Rollback();
+                    }
+                    finally
+                    {
+                        cn2.Close();
+                        cn2.Dispose();
+
+                        cn.Close();
+                        cn.Dispose();
+
+                        locdb0.Close();
+                        locdb0.Dispose();
+                    }
+                    // Rethrowing skips the connection closing below, so the connections are
+                    // closed here, and the outer catch becomes the only place that sets the final
+                    // message.
                     throw;
                 }
 
@@ -525,7 +539,7 @@ namespace AndroidImportService
                 }
                 catch (Exception e)
                 {
-                    res = e.Message;
+                    return "exp_" + e.Message;
                 }
 
                 MainMod.LimpaPlicasInSQLiteDB(localfilename, "", "");
@@ -721,7 +735,21 @@ namespace AndroidImportService
                 catch (Exception e)
                 {
                     res = "exp_" + e.Message;
-                    sqltr.Rollback();
+                    try
+                    {
+                        sqltr.Rollback();
+                    }
+                    finally
+                    {
+                        cn2.Close();
+                        cn2.Dispose();
+
+                        cn.Close();
+                        cn.Dispose();
+
+                        locdb0.Close();
+                        locdb0.Dispose();
+                    }
                     throw;
                 }
                 // The summaries replace "0" only when rows were skipped. For example, n2 = 3 and
