@@ -208,6 +208,7 @@ namespace AndroidImportService
                     **  Letra2
                     */
                     cmdSQLi.CommandText = "Insert into AAZZ (Letra) Values (@Letra)";
+                    cmdSQLi.Parameters.Clear();
                     cmdSQLi.Parameters.Add("@Letra", System.Data.DbType.String);
 
                     // The SQL Server parameter collection is cleared before each query, because
@@ -219,7 +220,7 @@ namespace AndroidImportService
                     strSQLOL.AppendFormat("Select Distinct Upper(substring(descricao,1,2)) as Letra from {0} Where 1=1 ", tabela);
                     if (cod.Trim().Length > 0)
                     {
-                        strSQLOL.Append(" and Codigo Like @Codigo ");
+                        strSQLOL.Append(tabela.ToLower().Trim().Equals("obras") ? " and NumObra Like @Codigo " : " and Codigo Like @Codigo ");
                         cmdSQLOLcon.Parameters.Add("@Codigo", SqlDbType.VarChar).Value = string.Format("%{0}%", cod);
                     }
                     if (desc.Trim().Length > 0)
@@ -277,6 +278,7 @@ namespace AndroidImportService
                     **  Letra3
                     */
                     cmdSQLi.CommandText = "Insert into AAAZZZ (Letra) Values (@Letra)";
+                    cmdSQLi.Parameters.Clear();
                     cmdSQLi.Parameters.Add("@Letra", System.Data.DbType.String);
 
                     cmdSQLOLcon.Parameters.Clear();
@@ -286,7 +288,7 @@ namespace AndroidImportService
                     strSQLOL.AppendFormat("Select Distinct Upper(substring(descricao,1,3)) as Letra from {0} Where 1=1 ", tabela);
                     if (cod.Trim().Length > 0)
                     {
-                        strSQLOL.Append(" and Codigo Like @Codigo ");
+                        strSQLOL.Append(tabela.ToLower().Trim().Equals("obras") ? " and NumObra Like @Codigo " : " and Codigo Like @Codigo ");
                         cmdSQLOLcon.Parameters.Add("@Codigo", SqlDbType.VarChar).Value = string.Format("%{0}%", cod);
                     }
                     if (desc.Trim().Length > 0)
@@ -321,6 +323,11 @@ namespace AndroidImportService
                     {
                         strSQLOL.Append(" and Contribuinte Like @Contribuinte ");
                         cmdSQLOLcon.Parameters.Add("@Contribuinte", SqlDbType.VarChar).Value = string.Format("%{0}%", contrib);
+                    }
+                    if (obrascli.Trim().Length > 0)
+                    {
+                        strSQLOL.Append(" and Cliente = @Cliente ");
+                        cmdSQLOLcon.Parameters.Add("@Cliente", SqlDbType.VarChar, 10).Value = string.Format("{0}", obrascli);
                     }
                     strSQLOL.Append(FenraTroGest.sqlSituacoesPesquisa(cliSQLO, utilizador, "Situacao"));
                     strSQLOL.Append(" Order By Upper(substring(descricao,1,3))");
@@ -495,6 +502,7 @@ namespace AndroidImportService
 
                         //Familias
                         cmdSQLi.CommandText = "Insert into Familias (Codigo,Descricao) Values (@Codigo,@Descricao)";
+                        cmdSQLi.Parameters.Clear();
                         cmdSQLi.Parameters.Add("@Codigo", System.Data.DbType.String);
                         cmdSQLi.Parameters.Add("@Descricao", System.Data.DbType.String);
                         if (tabela.ToLower().Equals("clientes"))
@@ -526,6 +534,7 @@ namespace AndroidImportService
 
                         //SubFamilias
                         cmdSQLi.CommandText = "Insert into SubFamilias (Codigo,Descricao) Values (@Codigo,@Descricao)";
+                        cmdSQLi.Parameters.Clear();
                         cmdSQLi.Parameters.Add("@Codigo", System.Data.DbType.String);
                         cmdSQLi.Parameters.Add("@Descricao", System.Data.DbType.String);
                         if (tabela.ToLower().Equals("clientes"))
@@ -561,6 +570,7 @@ namespace AndroidImportService
                     if (tabela.ToLower().Equals("produtos"))
                     {
                         cmdSQLi.CommandText = "Insert into Armazens (Codigo,Descricao) Values (@Codigo,@Descricao)";
+                        cmdSQLi.Parameters.Clear();
                         cmdSQLi.Parameters.Add("@Codigo", System.Data.DbType.String);
                         cmdSQLi.Parameters.Add("@Descricao", System.Data.DbType.String);
                         // No nolock hint is used here, unlike the group, family and subfamily
@@ -576,6 +586,7 @@ namespace AndroidImportService
                         gruSQLREader.Close();
 
                         cmdSQLi.CommandText = "Insert into Localizacao (Codigo,Descricao) Values (@Codigo,@Descricao)";
+                        cmdSQLi.Parameters.Clear();
                         cmdSQLi.Parameters.Add("@Codigo", System.Data.DbType.String);
                         cmdSQLi.Parameters.Add("@Descricao", System.Data.DbType.String);
                         cmdSQLOLcon.CommandText = "select Codigo, Descricao from Localizacao Order by Codigo";
