@@ -885,6 +885,7 @@ namespace AndroidImportService
                     {
 
                         bool FoundSomeMovProduto = false;
+                        bool AgravamentoAplicado = false;
                         dr2 = cmd.ExecuteReader();
                         while (dr2.Read())
                         {
@@ -898,7 +899,7 @@ namespace AndroidImportService
                             // seven table prices and the chosen price only when neither price nor
                             // discounts come from a promotion. Promotional values are sent as they
                             // are.
-                            if (PrecoEmPromocao == "N" && DescontoEmPromocao == "N")
+                            if (PrecoEmPromocao == "N" && DescontoEmPromocao == "N" && !AgravamentoAplicado)
                             {
                                 PrecoVenda1 = objEG.TaxaAgravamento_cur(cnn, cliente, PrecoVenda1);
                                 PrecoVenda2 = objEG.TaxaAgravamento_cur(cnn, cliente, PrecoVenda2);
@@ -908,6 +909,7 @@ namespace AndroidImportService
                                 PrecoVenda6 = objEG.TaxaAgravamento_cur(cnn, cliente, PrecoVenda6);
                                 PrecoVenda7 = objEG.TaxaAgravamento_cur(cnn, cliente, PrecoVenda7);
                                 Strprecol = objEG.TaxaAgravamento_cur(cnn, cliente, Strprecol);
+                                AgravamentoAplicado = true;
                             }
 
                             string dataFabrico2 = "";
