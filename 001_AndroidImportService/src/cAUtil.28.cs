@@ -78,6 +78,10 @@ namespace AndroidImportService
                     if (produtoempromocao.Equals(""))
                         gest.SetClienteProdutoValores(utilizador, cliente, produto, cliproval_fixapreco, cliproval_fixadesc, preco, d1, d2, d3);
                 }
+                else
+                {
+                    RetVal = string.Format("exp_{0}", "Não foi possível inicializar a ligação à base de dados!");
+                }
             }
             catch (Exception e)
             {
