@@ -36,6 +36,9 @@ namespace AndroidImportService
         {
             string ret = "";
             string db_file = string.Format("{0}\\{1}", MainMod.GetServerBasePath(), db_filename);
+            SQLiteConnection objSQLites = null;
+            System.Data.SqlClient.SqlConnection conn = null;
+            System.Data.SqlClient.SqlConnection connt = null;
 
             try
             {
@@ -49,15 +52,15 @@ namespace AndroidImportService
             //Copy temp sqlite local db file
             System.IO.FileStream objfilestream;
             byte[] newdb = db_data;
-            // A failed write only stores the message in ret and does not stop processing; ret is
-            // overwritten later, so this message never reaches the caller unless nothing else sets
-            // it.
+            // A failed write stores the message in ret and is rethrown, so processing stops and the
+            // outer catch returns the message with the "exp_" prefix.
             try {
                 objfilestream = new System.IO.FileStream(db_file, System.IO.FileMode.Create);
                 objfilestream.Write(newdb, 0, newdb.Length);
                 objfilestream.Close();
             } catch (Exception e) {
                 ret = e.Message;
+                throw;
             }
             // Runs on the file after it is written and before it is opened below, so the cleaned
             // content is what gets read.
@@ -66,7 +69,7 @@ namespace AndroidImportService
             FenraTroGest objgest = new FenraTroGest { };
             objgest.Init(s, db, u, p, utilizador, "");
 
-            SQLiteConnection objSQLites = new SQLiteConnection(MainMod.ConnStrDB(db_file));
+            objSQLites = new SQLiteConnection(MainMod.ConnStrDB(db_file));
             objSQLites.Open();
             SQLiteCommand objcmds = new SQLiteCommand(objSQLites);
             objcmds.CommandText = "Select * from Obras ";
@@ -77,7 +80,7 @@ namespace AndroidImportService
             DateTime datactrl = DateTime.Now;
 
             //Obras
-            System.Data.SqlClient.SqlConnection conn = new System.Data.SqlClient.SqlConnection();
+            conn = new System.Data.SqlClient.SqlConnection();
             conn.ConnectionString = MainMod.ConnStrManual(s, db, u, p);
             conn.Open();
 
@@ -86,7 +89,7 @@ namespace AndroidImportService
             MainMod.CriaAndroidImportIDCtrl_Table(conn);
 
             //Run insert queries
-            System.Data.SqlClient.SqlConnection connt = new System.Data.SqlClient.SqlConnection();
+            connt = new System.Data.SqlClient.SqlConnection();
             connt.ConnectionString = MainMod.ConnStrManual(s, db, u, p);
             connt.Open();
             System.Data.SqlClient.SqlCommand cmdt = new System.Data.SqlClient.SqlCommand();
@@ -397,8 +400,8 @@ namespace AndroidImportService
             foreach (DataRow row in tableAX.Rows)
             {
                 // Each job row sent back gets a fresh GUID as its tablet id, and its movements
-                // reuse the same id. The refill adds rows without first removing the uploaded
-                // ones.
+                // reuse the same id. The uploaded copy of the job, its sent movements and its
+                // quote items are removed before the server rows are added.
                 string id = System.Guid.NewGuid().ToString();
                 string m_Obra = row["numobra"].ToString();
                 string NumeroDocOrcamento = row["NumeroDocOrcamento"].ToString();
@@ -425,6 +428,19 @@ namespace AndroidImportService
                 // One local transaction per job covers the job, its quote items and its movements,
                 // so a job is written to the tablet either whole or not at all.
                 transaction = objSQLites.BeginTransaction();
+
+                objcmds.Transaction = transaction;
+                objcmds.Parameters.Clear();
+                objcmds.CommandText = "Delete from MovObras where Enviado=1 and (Obra=@Codigo or (Obra='' and id in (Select id from Obras where Codigo=@Codigo)))";
+                objcmds.Parameters.Add("@Codigo", DbType.String).Value = m_Obra;
+                objcmds.ExecuteNonQuery();
+                objcmds.CommandText = "Delete from Obras where Codigo=@Codigo";
+                objcmds.ExecuteNonQuery();
+                objcmds.Parameters.Clear();
+                objcmds.CommandText = "Delete from MovOrcamentoProdutos where NumeroDoc=@NumeroDoc and AnoDoc=@AnoDoc";
+                objcmds.Parameters.Add("@NumeroDoc", DbType.String).Value = NumeroDocOrcamento;
+                objcmds.Parameters.Add("@AnoDoc", DbType.String).Value = AnoDocOrcamento;
+                objcmds.ExecuteNonQuery();
 
                 sb.Append("Insert into Obras ");
                 sb.Append(" (id,Codigo,NumeroDoc,AnoDoc,Descricao,Cliente,DesCliente,DataInicio, HoraInicio, DataPrevista, HoraPrevista, Vendedor,TipoObra,Maquina,MaquinaAno,Observacoes,AguardarRequisicao,NumRequisicao,SyncStatus, Extra, Responsavel)");
@@ -580,6 +596,9 @@ namespace AndroidImportService
             }
             catch (Exception e)
             {
+                if (connt != null) connt.Dispose();
+                if (conn != null) conn.Dispose();
+                if (objSQLites != null) objSQLites.Dispose();
                 ret = string.Format("exp_{0}", e.Message);
                 return ret;
             }
