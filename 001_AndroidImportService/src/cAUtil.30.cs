@@ -149,6 +149,7 @@ namespace AndroidImportService
                             if (retorno.Trim().Length != 0) { break; }
 
                             retorno = ProdutosInventario_InsertRegistos(connSQL, connSQLite, eGest, armazem, localizacao, grupo, familia, subfamilia, produto);
+                            if (retorno.Trim().Length != 0) { break; }
                             comSQLite.CommandText = "PRAGMA synchronous = 0";
                             comSQLite.ExecuteNonQuery();
                         }
@@ -212,7 +213,7 @@ namespace AndroidImportService
             SQLiteConnection connSQLite = new SQLiteConnection(cs);
             connSQLite.Open();
             string r = Etiquetas_CriaEstruturas(ref connSql, ref connSQLite, true, true);
-            r = ProdutosInventario_CriaEstruturas(ref connSQLite);
+            if (r.Trim().Length == 0) { r = ProdutosInventario_CriaEstruturas(ref connSQLite); }
             connSQLite.Close();
             connSQLite.Dispose();
             if (r.Trim().Length == 0)
