@@ -373,6 +373,7 @@ namespace AndroidImportService
                                     MainMod.AddPrepDbError(paraDirecterio, strRes);
 
                                     bolhouerro = true;
+                                    bolSQLiteOK = false;
                                 }
                             
 
