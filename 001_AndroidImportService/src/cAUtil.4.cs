@@ -36,11 +36,11 @@ namespace AndroidImportService
                     {
                         if (armazens_array[i].Trim().Length > 0)
                         {
-                            if (i > 0) { sbwhere.Append(" or "); }
+                            if (!sbwhere.ToString().EndsWith("(")) { sbwhere.Append(" or "); }
                             sbwhere.AppendFormat(" MovProduto.Armazem=@armazem{0}", i);
                         }
                     }
-                    if (sbwhere.Length > 0) sbwhere.Append(" ) ");
+                    if (sbwhere.ToString().EndsWith("(")) { sbwhere.Length = 0; } else { sbwhere.Append(" ) "); }
                 }
             }
 
@@ -109,10 +109,7 @@ namespace AndroidImportService
                 sb.AppendLine("'' as Estacao, '' as Sexo, '' as Referencia, '' as Modelo,  '' as Cor, '' as Tamanho,  ");
                 sb.AppendLine("'' as Comprimento, '' as Fornece  ");
                 sb.AppendLine("from MovProduto With (NoLock) ");
-                // The join against Produtos only gates each branch on whether any product with
-                // that Lote/Referencia combination exists. Union then removes the duplicate rows
-                // this produces.
-                sb.AppendLine("Inner Join Produtos With (NoLock) on Produtos.Lote=0 and Produtos.Referencia='0' ");
+                sb.AppendLine("Inner Join Produtos With (NoLock) on Produtos.Codigo=MovProduto.Codigo and Produtos.Lote=0 and Produtos.Referencia='0' ");
                 sb.AppendLine("Where MovProduto.CodigoBarras <> '' ");
                 sb.AppendLine("Union ");
                 sb.AppendLine("Select distinct MovProduto.Codigo, MovProduto.CodigoBarras,  ");
@@ -120,7 +117,7 @@ namespace AndroidImportService
                 sb.AppendLine("'' as Estacao, '' as Sexo, '' as Referencia, '' as Modelo,  '' as Cor, '' as Tamanho, ");
                 sb.AppendLine("'' as Comprimento, '' as Fornece ");
                 sb.AppendLine("from MovProduto With (NoLock) ");
-                sb.AppendLine("Inner Join Produtos With (NoLock) on Produtos.Lote=1 and Produtos.Referencia='0' ");
+                sb.AppendLine("Inner Join Produtos With (NoLock) on Produtos.Codigo=MovProduto.Codigo and Produtos.Lote=1 and Produtos.Referencia='0' ");
                 sb.AppendLine("Where MovProduto.CodigoBarras <> '' ");
                 sb.AppendLine("Union ");
                 sb.AppendLine("Select distinct MovProduto.Codigo, MovProduto.CodigoBarras,  ");
@@ -128,7 +125,7 @@ namespace AndroidImportService
                 sb.AppendLine("MovProduto.Estacao, MovProduto.Sexo, MovProduto.Referencia, MovProduto.Modelo,  MovProduto.Cor, MovProduto.Tamanho, ");
                 sb.AppendLine("MovProduto.Comprimento, MovProduto.Fornece ");
                 sb.AppendLine("from MovProduto With (NoLock) ");
-                sb.AppendLine("Inner Join Produtos With (NoLock) on Produtos.Lote=0 and Produtos.Referencia='1' ");
+                sb.AppendLine("Inner Join Produtos With (NoLock) on Produtos.Codigo=MovProduto.Codigo and Produtos.Lote=0 and Produtos.Referencia='1' ");
                 sb.AppendLine("Where MovProduto.CodigoBarras <> '' ");
                 SQLcmd.CommandText = sb.ToString();
                 SQLcmd.ExecuteNonQuery();
@@ -177,6 +174,7 @@ namespace AndroidImportService
                 if (familia.Trim().Length > 0) { sb.Append(" and PRDT.Familia=@familia "); }
                 if (subfamilia.Trim().Length > 0) { sb.Append(" and PRDT.SubFamilia=@subfamilia "); }
             }
+            if (localizacao.Trim().Length > 0) { sb.Append(" and MovProduto.Localizacao=@localizacao "); }
             sb.AppendLine("union all ");
             sb.AppendLine("Select distinct Arm.IgnoraCtrlExistencia ,PRDT.OutUnidades, PRDT.ctrlexistencia ,PRDT.servico,PRDT.portes,PRDT.Lote as prdt_lote,PRDT.Codigo,PRDT.Descricao,PRDT.IvaTabVenda,PRDT.IvaTabCompra,PRDT.Grupo,PRDT.Familia,PRDT.SubFamilia,'L' as TipoProduto,MovProduto.Armazem,MovProduto.Localizacao,MovProduto.Lote,'' as Estacao,'' as Sexo,'' as Referencia,'' as Modelo,'' as Cor,'' as Tamanho,'' as Comprimento,'' as Fornecedor  ");
             sb.AppendLine(",MCodigoBarras=IsNull(v_CodigosBarras.CodigoBarras,''), PRDT.DispositivoMedic, PRDT.DispositivoMedicRepeteSerie ");
@@ -209,6 +207,7 @@ namespace AndroidImportService
                 if (familia.Trim().Length > 0) { sb.Append(" and PRDT.Familia=@familia "); }
                 if (subfamilia.Trim().Length > 0) { sb.Append(" and PRDT.SubFamilia=@subfamilia "); }
             }
+            if (localizacao.Trim().Length > 0) { sb.Append(" and MovProduto.Localizacao=@localizacao "); }
             sb.AppendLine("union all ");
             sb.AppendLine("Select distinct Arm.IgnoraCtrlExistencia ,PRDT.OutUnidades, PRDT.ctrlexistencia ,PRDT.servico,PRDT.portes,PRDT.Lote as prdt_lote,PRDT.Codigo,PRDT.Descricao,PRDT.IvaTabVenda,PRDT.IvaTabCompra,PRDT.Grupo,PRDT.Familia,PRDT.SubFamilia,'R' as TipoProduto,MovProduto.Armazem,MovProduto.Localizacao,'',MovProduto.Estacao,MovProduto.Sexo,MovProduto.Referencia,MovProduto.Modelo,MovProduto.Cor,MovProduto.Tamanho,MovProduto.Comprimento,MovProduto.Fornece  ");
             sb.AppendLine(",MCodigoBarras=IsNull(v_CodigosBarras.CodigoBarras,''), PRDT.DispositivoMedic, PRDT.DispositivoMedicRepeteSerie ");
