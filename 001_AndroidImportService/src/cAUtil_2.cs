@@ -265,6 +265,9 @@ namespace AndroidImportService {
           ix--;
         }
 
+        conn.Close();
+        conn.Dispose();
+
       } catch (Exception ex) {
         ret = "exp_" + ex.Message;
       }
@@ -516,6 +519,7 @@ namespace AndroidImportService {
         reader.Dispose();
       } catch (Exception ex) {
         string err = ex.Message;
+        ret = "exp_" + err;
       }
 
       connlite.Close();
@@ -526,7 +530,9 @@ namespace AndroidImportService {
       conn.Close();
       conn.Dispose();
 
-      System.IO.File.Move(db_filename, db_filename.Substring(0, db_filename.Length-3));
+      if (ret == "") {
+        System.IO.File.Move(db_filename, db_filename.Substring(0, db_filename.Length-3));
+      }
 
       return ret;
     }
@@ -686,10 +692,12 @@ namespace AndroidImportService {
         conn_LoteTempTransf.Dispose();
         conn.Dispose();
 
-        try {
-          System.IO.File.Delete(str);
-        } catch {
+        if (ret == "ok") {
+          try {
+            System.IO.File.Delete(str);
+          } catch {
 
+          }
         }
 
       }
