@@ -339,11 +339,12 @@ namespace AndroidImportService
             if (dr.Read())
             {
                 lngIvaTaxaVenda = MainMod.drdecimal(dr["Taxa"]);
-                // Adds VAT to the sale price here, whatever Incluido says. For example, 10.00 at a
+                // Adds VAT to the sale price here unless Incluido says it is already included. For example, 10.00 at a
                 // rate of 23 becomes 1.23 × 10.00 = 12.30. When no TabIva row matches, the price
                 // stays as read and the rate stays 0.
-                lngPrecoVenda = (1 + (lngIvaTaxaVenda / 100)) * lngPrecoVenda;
                 Iva = dr["incluido"].ToString();
+                if (MainMod.drint(Iva) != 1)
+                    lngPrecoVenda = (1 + (lngIvaTaxaVenda / 100)) * lngPrecoVenda;
             }
             dr.Close();
 
@@ -539,7 +540,7 @@ namespace AndroidImportService
             cmdSQLite.Parameters.Add("@PrecoCompra", DbType.Decimal);
             cmdSQLite.Parameters.Add("@DescontoPromocaoValor", DbType.Decimal);
             cmdSQLite.Parameters.Add("@ProdutoComposicao", DbType.Int32);
-            cmdSQLite.Parameters.Add("@ProdutoPreco", DbType.Int32);
+            cmdSQLite.Parameters.Add("@ProdutoPreco", DbType.Decimal);
             cmdSQLite.Parameters.Add("@InibirMensagemAviso", DbType.Int32);
             cmdSQLite.Parameters.Add("@FormulaLote", DbType.Int32);
             cmdSQLite.Parameters.Add("@ControlaDataValidade_Fabrico", DbType.Int32);
@@ -626,7 +627,7 @@ namespace AndroidImportService
 
                     cmdSQLite.Parameters["@IvaTabVenda"].Value = strIvaTabVenda;
                     cmdSQLite.Parameters["@IvaTaxaVenda"].Value = lngIvaTaxaVenda;
-                    cmdSQLite.Parameters["@IvaIncluido"].Value = Iva;
+                    cmdSQLite.Parameters["@IvaIncluido"].Value = MainMod.drint(Iva);
 
                     String tipoProduto = "";
                     // When a product is flagged both "Lote" and "Referencia", "R" wins because it
@@ -665,10 +666,10 @@ namespace AndroidImportService
                     cmdSQLite.Parameters["@PrecoVenda7"].Value = lngPrecoVenda7;
                     cmdSQLite.Parameters["@PrecoVenda"].Value = lngPrecoVenda;
 
-                    // The VAT-free price is derived only when VAT is included in the price and the
-                    // rate is non-zero. For example, 12.30 at 23% with 2 decimals gives 12.30 /
+                    // The VAT-free price is derived whenever the rate is non-zero, since the sale
+                    // price includes VAT at this point. For example, 12.30 at 23% with 2 decimals gives 12.30 /
                     // 1.23 = 10.00. In every other case the sale price is stored unchanged.
-                    if (lngIvaTaxaVenda != 0 && Iva == "S")
+                    if (lngIvaTaxaVenda != 0)
                     {
                         cmdSQLite.Parameters["@PrecoVendaSemIva"].Value = MainMod.ArredondaVal(lngPrecoVenda / (1 + (lngIvaTaxaVenda / 100)), CasaDecPreco, 1);
                     }

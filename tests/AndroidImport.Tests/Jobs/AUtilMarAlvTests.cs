@@ -523,6 +523,25 @@ namespace AndroidImport.Tests.Jobs
             Assert.Equal(25.0, One(Directory.GetFiles(basePath, Db + "_*.db3")[0], "select ClienteIRSTaxa from Produtos where Codigo='P1'"));
         }
 
+        // A VAT table whose prices already hold VAT (TabIva.Incluido=1) keeps the sale price as read, and says so.
+        [Fact]
+        public void AUtil_OL_DevolucoesFornecedores_1_adds_no_VAT_to_a_price_that_includes_it()
+        {
+            // The user's price list 'D' takes the sale price from PrecoVenda1 (10).
+            Exec("update TabIva set Incluido=1 where Codigo='2'; delete from UtilConfGeral where Utilizador='U1'; insert into UtilConfGeral (Utilizador, Precario) values ('U1', 'D')");
+            try
+            {
+                svc.AUtil_OL_DevolucoesFornecedores_1(sql.Server, Db, "sa", "sa", "C1", "P1", "A01", "U1", "PDA1");
+            }
+            finally
+            {
+                Exec("delete from UtilConfGeral where Utilizador='U1'");
+            }
+            string file = Directory.GetFiles(basePath, Db + "_*.db3")[0];
+            Assert.Equal(10m, Convert.ToDecimal(One(file, "select PVP from Produtos where Codigo='P1'")));
+            Assert.Equal(1, Convert.ToInt32(One(file, "select IvaIncluido from Produtos where Codigo='P1'")));
+        }
+
         // With MVO pre-verification on and no MVO service configured (MVO_Config.ServidorPedidos), the job queues the
         // pack in MVO_Movimentos and reports that the service can't be reached; with it off, nothing needs checking.
         [Fact]
