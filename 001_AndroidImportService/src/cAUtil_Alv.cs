@@ -68,11 +68,10 @@ namespace AndroidImportService
             catch (Exception ex)
             {
                 dt.Dispose();
-                // This first failure rolls back the transaction even when it was passed in by the
-                // caller. The later failures roll back only an owned transaction.
-                trans.Rollback();
+                // Like the later failures, this one rolls back only an owned transaction.
                 if (saberSeFechouLigacao)
                 {
+                    trans.Rollback();
                     conn2.Close();
                     conn2.Dispose();
                 }
@@ -669,7 +668,7 @@ namespace AndroidImportService
                     Origem_Tipo = "FF";
                 }
                 identificagrupo = string.Format("v{0}", identificagrupo);
-                cw.MVO_LancaMVOMovimentos(conn2, null, identificagrupo, produto, "G110", codbarras_tipo, codbarras_produto,
+                cw.MVO_LancaMVOMovimentos(conn2, null, identificagrupo, produto, criavalor.Trim().Length > 0 ? criavalor : "G110", codbarras_tipo, codbarras_produto,
                     codbarras_numserie, lote, codbarras_datavalidade, codbarras_numeronacional, utilizador, "NA", "", "", "",
                         Origem_Tipo, true, "", 0);
                 SqlCommand cmd3 = new SqlCommand();
