@@ -34,8 +34,8 @@ namespace AndroidImportService
                 sql.AppendLine("Select top 1 DataSys ");
                 sql.AppendLine("from TabEventos With (NoLock) ");
                 // An empty UtilizadorAviso matches every user; otherwise the list is searched for
-                // the user code followed by ';'.
-                sql.Append(" Where (UtilizadorAviso='' or charindex(@utilaviso, UtilizadorAviso) > 0) and Executado='N' ");
+                // the user code followed by ';' and preceded by ';' or the start of the list.
+                sql.Append(" Where (UtilizadorAviso='' or charindex(';' + @utilaviso, ';' + UtilizadorAviso) > 0) and Executado='N' ");
                 // The trailing ';' keeps one code from matching a longer one that starts with it,
                 // e.g. "AB;" does not match inside "ABC;".
                 cmd.Parameters.Add("@utilaviso", SqlDbType.VarChar).Value = string.Format("{0};", utilaviso);
