@@ -639,7 +639,17 @@ namespace AndroidImportService
 
                 foreach (ContagensProdutos cont2 in produtosConferidos.Values)
                 {
-                    // Each group is checked on its own. For example, with QuantConferir 10,
+                    string chaveRecolha = string.Format("K{0}", cont2.Produto);
+                    if (conf_pre_controla_lote != 1 && conf_pre_controla_ref == 1)
+                    {
+                        chaveRecolha += ";" + estacao + ";" + sexo + ";" + referencia + ";" + modelo +
+                            ";" + cor + ";" + tamanho + ";" + comprimento + ";" + fornece;
+                    }
+                    if (!chaveRecolha.Equals(cont2.ChaveLoteRef))
+                    {
+                        continue;
+                    }
+                    // Only the group of the scanned key is checked. For example, with QuantConferir 10,
                     // QuantConferida 7 and a scan of 4, the result is 10-11=-1, so the scan is
                     // rejected with "Tem 3 unidades".
                     if ((cont2.QuantConferir - (cont2.QuantConferida + quantrecolher)) < 0)
