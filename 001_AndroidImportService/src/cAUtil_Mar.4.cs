@@ -331,6 +331,8 @@ namespace AndroidImportService
                                     }
 
                                     obj.quant_pos += lineQuant;
+                                    if (lineDiferenca == 0)
+                                        break;
                                 }
 
                                 // When a line overflows, the scan restarts from index 0 with the
@@ -385,7 +387,7 @@ namespace AndroidImportService
 
 
                 // This loop runs once on the error path and at most once through the transaction;
-                // every branch returns or breaks.
+                // a failure in the transaction comes back once through the error path, which returns.
                 while (true)
                 {
                     // Lines posted to the Neg document are not part of any transaction, so on
@@ -415,9 +417,9 @@ namespace AndroidImportService
                     }
                     else
                     {
-                        // With Ok false, an exception in the transaction below breaks out of the
-                        // loop instead of retrying.
-                        Ok = false;
+                        // With Ok true, an exception in the transaction below goes back to the
+                        // top of the loop, where the Neg lines are removed before returning.
+                        Ok = true;
 
                         Conn1.Open();
 
@@ -638,10 +640,11 @@ namespace AndroidImportService
                                     cmd1.ExecuteNonQuery();
 
                                     cmd1.Parameters.Clear();
-                                    cmd.Parameters.Add("@Pos_Tipo", SqlDbType.VarChar, 3).Value = posTipo;
-                                    cmd.Parameters.Add("@Pos_Numero", SqlDbType.VarChar, 8).Value = posNumero;
-                                    cmd.Parameters.Add("@Pos_Ano", SqlDbType.VarChar, 4).Value = posAno;
-                                    cmd1.CommandText = "Update MovProduto Set IdentificaRelacionado='' Where Tipo=@PosTipo and Numero=@Pos_Numero and Ano=@PosAno ";
+                                    cmd1.Parameters.Add("@Pos_Tipo", SqlDbType.VarChar, 3).Value = posTipo;
+                                    cmd1.Parameters.Add("@Pos_Numero", SqlDbType.VarChar, 8).Value = posNumero;
+                                    cmd1.Parameters.Add("@Pos_Ano", SqlDbType.VarChar, 4).Value = posAno;
+                                    cmd1.CommandText = "Update MovProduto Set IdentificaRelacionado='' Where Tipo=@Pos_Tipo and Numero=@Pos_Numero and Ano=@Pos_Ano ";
+                                    cmd1.ExecuteNonQuery();
                                 }
                                 else
                                 {
@@ -665,7 +668,14 @@ namespace AndroidImportService
                             // prefix, and finally rolls the transaction back.
                             MStr = string.Format("exp_{0}", exTrans.Message);
                             if (Ok)
+                            {
+                                // The transaction is undone first, so its locks do not block the
+                                // removal of the Neg lines at the top of the loop.
+                                ThisTrans.Rollback();
+                                ThisTrans.Dispose();
+                                ThisTrans = null;
                                 continue;
+                            }
                             break;
                         }
                     }

@@ -475,6 +475,15 @@ namespace AndroidImport.Tests.Jobs
             Assert.Equal("", svc.AUtil_ConfDocCli_FechaProcesso("ACCESS_CODE_PLACEHOLDER", sql.Server, Db, "sa", "sa", "U1", "PF", "1", "2026", "F"));
             Assert.Equal("F", Scalar("select Estado from MovConferencia where PreFac_Numero='1'"));
         }
+
+        [Fact]
+        public void AUtil_ConfDocCli_FechaProcesso_closing_the_zone_clears_the_checked_lines_relations()
+        {
+            Checked("ID-1", 5);
+            Exec("update MovConferencia set ZonaSeparacao='Z1'");
+            Assert.Equal("", svc.AUtil_ConfDocCli_FechaProcesso("ACCESS_CODE_PLACEHOLDER", sql.Server, Db, "sa", "sa", "U1", "PF", "1", "2026", "F"));
+            Assert.Equal(0, Count("select count(*) from MovProduto where Tipo='SP' and IdentificaRelacionado<>''"));
+        }
     }
 
     /// <summary>Region "AUtil Alv New": returns to suppliers and exchanges (pharmacy).</summary>
