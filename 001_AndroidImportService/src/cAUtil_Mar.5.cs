@@ -38,12 +38,15 @@ namespace AndroidImportService
                     connSQL.ConnectionString = MainMod.ConnStrManual(sqlServer, "TempDB", uid, pwd);
                     connSQL.Open();
 
+                    // The count and the creation below run under one lock, so two calls cannot both
+                    // see a count of zero and both take the process.
+                    lock (MainMod.m_lista_AUtil_LocksProcessos)
                     {
                         string abbrevdb = dbName.Substring(dbName.Length - 4, 4);
                         string tablename = String.Format("#WELRANOR_{0}_{1}_{2}", abbrevdb, opcao, chaveProcesso);
 
                         SqlCommand sqlcmd = new SqlCommand();
-                        sqlcmd.CommandText = "Select MConta=IsNull(count(*),0) from SysObjects With (NoLock) Where name like @NomeTabela + '%'";
+                        sqlcmd.CommandText = "Select MConta=IsNull(count(*),0) from SysObjects With (NoLock) Where name like @NomeTabela + '[_]%'";
                         sqlcmd.Parameters.AddWithValue("@NomeTabela", tablename);
                         sqlcmd.Connection = connSQL;
                         SqlDataReader sdr = sqlcmd.ExecuteReader();
