@@ -219,6 +219,8 @@ namespace AndroidImportService
                         if ((quantGuia - quantFact) <= 0)
                         {
                             cn2.Dispose();
+                            cn3.Close();
+                            cn3.Dispose();
                             cmdSQlite1.Dispose();
                             cn1.Close();
                             cn1.Dispose();
@@ -558,7 +560,7 @@ namespace AndroidImportService
                 strSql1.AppendLine("    and MProGuia.Modelo = MovProduto.Modelo ");
                 strSql1.AppendLine("    and MProGuia.Cor = MovProduto.Cor ");
                 strSql1.AppendLine("    and MProGuia.Tamanho = MovProduto.Tamanho ");
-                strSql1.AppendLine("    and MProGuia.Tamanho = MovProduto.Comprimento ");
+                strSql1.AppendLine("    and MProGuia.Comprimento = MovProduto.Comprimento ");
                 strSql1.AppendLine("    and MProGuia.Fornece = MovProduto.Fornece ");
                 strSql1.AppendLine("    and TabTipoMov.Modulo='FF' and TabTipoMov.GuiaTransp = 1 and MProGuia.Tipo = MovProduto.Tipo and MProGuia.Numero = MovProduto.Numero and MProGuia.Ano = MovProduto.Ano ");
                 strSql1.AppendLine("),0) -   ");
@@ -573,7 +575,7 @@ namespace AndroidImportService
                 strSql1.AppendLine("    and MProGuia.Modelo = MovProduto.Modelo ");
                 strSql1.AppendLine("    and MProGuia.Cor = MovProduto.Cor ");
                 strSql1.AppendLine("    and MProGuia.Tamanho = MovProduto.Tamanho ");
-                strSql1.AppendLine("    and MProGuia.Tamanho = MovProduto.Comprimento ");
+                strSql1.AppendLine("    and MProGuia.Comprimento = MovProduto.Comprimento ");
                 strSql1.AppendLine("    and MProGuia.Fornece = MovProduto.Fornece ");
                 strSql1.AppendLine("    and TabTipoMov.Modulo='FF' and TabTipoMov.GuiaTransp = 0 ");
                 strSql1.AppendLine("    and MProGuia.TipoGuia = MovProduto.Tipo and MProGuia.NumGuia = MovProduto.Numero and MProGuia.DataGuia = MovProduto.Data ");
@@ -589,7 +591,7 @@ namespace AndroidImportService
                 strSql1.AppendLine("    and MProGuia.Modelo = MovProduto.Modelo ");
                 strSql1.AppendLine("    and MProGuia.Cor = MovProduto.Cor ");
                 strSql1.AppendLine("    and MProGuia.Tamanho = MovProduto.Tamanho ");
-                strSql1.AppendLine("    and MProGuia.Tamanho = MovProduto.Comprimento ");
+                strSql1.AppendLine("    and MProGuia.Comprimento = MovProduto.Comprimento ");
                 strSql1.AppendLine("    and MProGuia.Fornece = MovProduto.Fornece ");
                 strSql1.AppendLine("    and TabTipoMov.Modulo='FF' and TabTipoMov.GuiaTransp = 0 ");
                 strSql1.AppendLine("    and MProGuia.TipoGuia = MovProduto.Tipo and MProGuia.NumGuia = MovProduto.Numero and MProGuia.DataGuia = MovProduto.Data ");
