@@ -324,8 +324,9 @@ namespace AndroidImportService {
                     SqlDataAdapter sqlDA = new SqlDataAdapter(sqlcmd);
                     sqlDA.Fill(dsTable);
 
-                    //Gera um novo guid
-                    String guidLin = Guid.NewGuid().ToString();
+                    //Usa o identifica recebido na primeira linha ou gera um novo guid
+                    String guidLin = (identifica.Trim().Length > 0) ? identifica : Guid.NewGuid().ToString();
+                    identifica = "";
 
 
                     StringBuilder cmdIns = new StringBuilder();

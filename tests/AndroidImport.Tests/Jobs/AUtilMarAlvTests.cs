@@ -239,6 +239,15 @@ namespace AndroidImport.Tests.Jobs
         }
 
         [Fact]
+        public void GravaLinha_sent_again_with_its_identifier_replaces_the_line()
+        {
+            Assert.Equal("", Grava(4, "DEV-1"));
+            Assert.Equal("", Grava(3, "DEV-1"));
+            Assert.Equal(3m, Convert.ToDecimal(Scalar("select QuantNormal from MovProduto where Tipo='DVF' and Identifica='DEV-1'")));
+            Assert.Equal(1, Count("select count(*) from MovProduto where Tipo='DVF'"));
+        }
+
+        [Fact]
         public void AUtil_OL_RecolhaDevGuiasFor_0_lists_the_open_return_documents()
         {
             Assert.Equal("", Grava(4));
