@@ -303,11 +303,11 @@ namespace AndroidImportService
             strSQL.AppendFormat("Insert into {0} (Codigo) ", querySmall);
             // Only rows with NumRegisto above 0 are included.
             strSQL.Append("(Select Codigo from Clientes Where Clientes.NumRegisto > 0 ");
-            // Each list is ';'-terminated text. A customer matches when its code followed by ';'
-            // occurs in the list: group "A" matches "A;B;". An empty list applies no filter.
-            if (ListaGrupoCli.Trim().Length > 0) strSQL.AppendFormat(" and CharIndex(Clientes.Grupo + ';', '{0}') > 0 ", SqlLiteral(ListaGrupoCli));
-            if (ListaFamCli.Trim().Length > 0) strSQL.AppendFormat(" and CharIndex(Clientes.Familia + ';', '{0}') > 0 ", SqlLiteral(ListaFamCli));
-            if (ListaSubFamCli.Trim().Length > 0) strSQL.AppendFormat(" and CharIndex(Clientes.SubFamilia + ';', '{0}') > 0 ", SqlLiteral(ListaSubFamCli));
+            // Each list is ';'-terminated text. A customer matches when its code enclosed in ';'
+            // occurs in the list prefixed by ';': group "A" matches "A;B;". An empty list applies no filter.
+            if (ListaGrupoCli.Trim().Length > 0) strSQL.AppendFormat(" and CharIndex(';' + Clientes.Grupo + ';', ';' + '{0}') > 0 ", SqlLiteral(ListaGrupoCli));
+            if (ListaFamCli.Trim().Length > 0) strSQL.AppendFormat(" and CharIndex(';' + Clientes.Familia + ';', ';' + '{0}') > 0 ", SqlLiteral(ListaFamCli));
+            if (ListaSubFamCli.Trim().Length > 0) strSQL.AppendFormat(" and CharIndex(';' + Clientes.SubFamilia + ';', ';' + '{0}') > 0 ", SqlLiteral(ListaSubFamCli));
             // Restricting to the seller's own customers happens only when FiltraCliVendedor is
             // exactly 1.
             if (ListaFiltraCliVendedor == 1) strSQL.AppendFormat(" and Clientes.Vendedor='{0}'", SqlLiteral(vendedor));
