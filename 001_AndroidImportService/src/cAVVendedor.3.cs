@@ -50,6 +50,8 @@ namespace AndroidImportService
                     continue;  //Problemas de concorrencia, para ja "fujao"!!!
                 break;
             }
+            if (connstrLite.StartsWith("exp_"))
+                return connstrLite;
 
             bgwArgs_AVVendedor_CriaDB arg = new bgwArgs_AVVendedor_CriaDB();
             arg.connstrLite = connstrLite;
@@ -634,6 +636,9 @@ namespace AndroidImportService
                 vzero = string.Format("ex0_O vendedor ({0}) não está configurado na empresa para utilização deste aplicativo ! ",vendedor);
             }
             rdrSQL.Close();
+            cmd.Dispose();
+            conn.Close();
+            conn.Dispose();
             return vzero;
 
         }
