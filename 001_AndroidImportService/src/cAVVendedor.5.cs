@@ -487,7 +487,7 @@ namespace AndroidImportService
                                         if (i < letras.Length)
                                         {
                                             string letraN = proxC + letras.Substring(i, 1);
-                                            string proxA = MainMod.GetFieldValue(sql1, string.Format("Select Max(Codigo) from Clientes Where Substring(Codigo,1,{0})='{1}'", letraN.Length.ToString(), letraN)).ToString();
+                                            string proxA = MainMod.GetFieldValue(sql1, string.Format("Select Max(Codigo) from Clientes with (nolock) Where Substring(Codigo,1,{0})='{1}'", letraN.Length.ToString(), letraN)).ToString();
                                             int proxNumero = 0;
                                             if (proxA.Length > 0)
                                             {
@@ -503,6 +503,7 @@ namespace AndroidImportService
                                             // and number 42 give "A" followed by 9 digits,
                                             // "A000000042".
                                             proxCodigo = letraN + MainMod.Zerar(proxNumero.ToString(), 10 - letraN.Length, "0");
+                                            i++;
                                             continue;
                                         }
 
@@ -1963,6 +1964,7 @@ namespace AndroidImportService
                         }
                         catch (System.Exception ex2)
                         {
+                            sbAtrib.AppendFormat("{0};", ex2.Message);
                             if (sql2 != null)
                             {
                                 if (sql2.State == System.Data.ConnectionState.Open)
@@ -1990,11 +1992,12 @@ namespace AndroidImportService
                         try
                         {
                             str.Rollback();
+                            sbCA.Length = 0;
                         }
                         catch
                         { }
                         // The failure message is returned without the "exp_" prefix. It is
-                        // replaced below if any customers were renumbered.
+                        // replaced below only if renumbered customers were already committed.
                         s1 = ex2.Message;
                     }
 
