@@ -48,6 +48,9 @@ namespace AndroidImportService
                 if (trans.Length > 0)
                 {
                     filecreated = trans;
+                    conn.Close();
+                    conn.Dispose();
+                    return false;
                 }
                 conn.Close();
                 conn.Dispose();
@@ -1132,6 +1135,21 @@ namespace AndroidImportService
             cmdSqlite.Dispose();
             
             string rr = InsertTablesMovimentos(connSQL, connSQLite, tec, idequip, true, 0, u);
+            if (rr.StartsWith("exp_"))
+            {
+                connSQLite.Close();
+                connSQLite.Dispose();
+                connSQL.Close();
+                connSQL.Dispose();
+                try
+                {
+                    File.Delete(filedb);
+                }
+                catch
+                {
+                }
+                return rr;
+            }
             if (!rr.Equals("0"))
             {
                 got = true;
