@@ -565,9 +565,9 @@ namespace AndroidImportService
                             int contagemAnt = 0;
 
                             // Loops until a code is found that no server customer uses. The
-                            // uniqueness check runs through conn1, outside the main transaction,
-                            // so customers inserted earlier in this run through conn are not seen
-                            // by it.
+                            // uniqueness check runs through conn1 with nolock, outside the main
+                            // transaction, so it also sees customers inserted earlier in this run
+                            // through conn.
                             while (true)
                             {
 
@@ -594,7 +594,7 @@ namespace AndroidImportService
                                 for (int i = contagem1Char; i < abc.Length; i++)
                                 {
                                     string passo1Abc = codigoAnt + abc.Substring(i, 1);
-                                    string tstabcMax = MainMod.GetFieldValue(conn1, string.Format("Select Max(Codigo) from Clientes Where Substring(Codigo,1,{0})='{1}'", passo1Abc.Length.ToString(), passo1Abc)).ToString();
+                                    string tstabcMax = MainMod.GetFieldValue(conn1, string.Format("Select Max(Codigo) from Clientes with (nolock) Where Substring(Codigo,1,{0})='{1}'", passo1Abc.Length.ToString(), passo1Abc)).ToString();
                                     int NumRegCod = 0;
                                     if (tstabcMax.Length > 0)
                                     {
@@ -606,6 +606,7 @@ namespace AndroidImportService
 
                                     NumRegCod = NumRegCod + 1;
                                     newcodigo = passo1Abc + MainMod.Zerar(NumRegCod.ToString(), 10 - passo1Abc.Length, "0");
+                                    contagem1Char = i + 1;
                                     codigoGerado = true;
                                     break;
 
@@ -2561,7 +2562,9 @@ namespace AndroidImportService
                                         {
 
                                             e = ex;
-                                            transSQLAtribuicao.Rollback();
+                                            csAtribuicoesParaVerificar.AppendFormat("Erro ao atribuir recibo {0} {1}/{2} ao documento {3} {4}/{5}: {6};", vTipo0, vAno0, vNum0, loctipo, locano, locnum, ex.Message);
+                                            temErroAttribLock = true;
+                                            break;
 
 
                                         }
@@ -2664,9 +2667,9 @@ namespace AndroidImportService
 
                         connSQLAtribuicao.Close();
                     }
-                    catch
+                    catch (Exception exAtrib)
                     {
-
+                        csAtribuicoesParaVerificar.AppendFormat("Erro ao processar atribuições: {0};", exAtrib.Message);
                     }
 
                 }
@@ -2687,6 +2690,7 @@ namespace AndroidImportService
                     try
                     {
                         transSQL.Rollback();
+                        csClientesParaVerificar.Clear();
                     }
                     catch
                     {
