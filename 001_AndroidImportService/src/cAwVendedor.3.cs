@@ -214,8 +214,10 @@ namespace AndroidImportService
                     MainMod.preparedb_erros[filename] = msg;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                string filename2 = margs.db_filename.Substring(0, margs.db_filename.Length - 3);  // sem extensão
+                MainMod.preparedb_erros[filename2] = String.Format("exp_{0}", ex.Message);
             }
 
         }
