@@ -134,9 +134,17 @@ namespace AndroidImportService
             {
                 strErr = o_clsEurogest.AWVendedor_VerificaProdutosReforco(cmd, utilizador);
                 // A non-empty product check result is returned as it stands. The connections are
-                // left open on this path.
+                // closed before returning.
                 if (strErr.Trim().Length > 0)
                 {
+                    cmdLite.Dispose();
+                    connLite.Close();
+                    connLite.Dispose();
+                    cmd.Dispose();
+                    cnn.Close();
+                    cnn.Dispose();
+                    connLiteVendas.Close();
+                    connLiteVendas.Dispose();
                     return strErr;
                 }
 
@@ -407,7 +415,7 @@ namespace AndroidImportService
                 sb.AppendLine("'' as Estacao, '' as Sexo, '' as Referencia, '' as Modelo,  '' as Cor, '' as Tamanho,  ");
                 sb.AppendLine("'' as Comprimento, '' as Fornece  ");
                 sb.AppendLine("from MovProduto With (NoLock) ");
-                sb.AppendLine("Inner Join Produtos With (NoLock) on Produtos.Lote=0 and Produtos.Referencia='0' ");
+                sb.AppendLine("Inner Join Produtos With (NoLock) on Produtos.Codigo=MovProduto.Codigo and Produtos.Lote=0 and Produtos.Referencia='0' ");
                 sb.AppendLine("Where MovProduto.CodigoBarras <> '' ");
                 sb.AppendLine("Union ");
                 sb.AppendLine("Select distinct MovProduto.Codigo, MovProduto.CodigoBarras,  ");
@@ -415,7 +423,7 @@ namespace AndroidImportService
                 sb.AppendLine("'' as Estacao, '' as Sexo, '' as Referencia, '' as Modelo,  '' as Cor, '' as Tamanho, ");
                 sb.AppendLine("'' as Comprimento, '' as Fornece ");
                 sb.AppendLine("from MovProduto With (NoLock) ");
-                sb.AppendLine("Inner Join Produtos With (NoLock) on Produtos.Lote=1 and Produtos.Referencia='0' ");
+                sb.AppendLine("Inner Join Produtos With (NoLock) on Produtos.Codigo=MovProduto.Codigo and Produtos.Lote=1 and Produtos.Referencia='0' ");
                 sb.AppendLine("Where MovProduto.CodigoBarras <> '' ");
                 sb.AppendLine("Union ");
                 sb.AppendLine("Select distinct MovProduto.Codigo, MovProduto.CodigoBarras,  ");
@@ -423,7 +431,7 @@ namespace AndroidImportService
                 sb.AppendLine("MovProduto.Estacao, MovProduto.Sexo, MovProduto.Referencia, MovProduto.Modelo,  MovProduto.Cor, MovProduto.Tamanho, ");
                 sb.AppendLine("MovProduto.Comprimento, MovProduto.Fornece ");
                 sb.AppendLine("from MovProduto With (NoLock) ");
-                sb.AppendLine("Inner Join Produtos With (NoLock) on Produtos.Lote=0 and Produtos.Referencia='1' ");
+                sb.AppendLine("Inner Join Produtos With (NoLock) on Produtos.Codigo=MovProduto.Codigo and Produtos.Lote=0 and Produtos.Referencia='1' ");
                 sb.AppendLine("Where MovProduto.CodigoBarras <> '' ");
                 cmd.CommandText = sb.ToString();
                 cmd.ExecuteNonQuery();
