@@ -852,9 +852,8 @@ namespace AndroidImportService
 
 
 
-                            // The results of these two postings are not checked here. vRetorno
-                            // keeps the last one, and it becomes the method's return value unless
-                            // a later step replaces it.
+                            // Any text returned by these two postings aborts the import through
+                            // the outer catch, which rolls back the transaction.
                             if (v_KMIntegraObra == 1)
                             {
                                 // A kilometre posting uses the distance as quantity. An hour
@@ -863,6 +862,7 @@ namespace AndroidImportService
                                      v_kmproduto, "", "", "", "", "", "", "", "", "", v_KMTotal, "0000",
                                     "0000", v_KmSeccao, "",
                                     gs.gstrUtilizador, vVendedor, "", 0, 0, 0, 0, 0, 0, 0, v_IdOricajKM, "", "", "", v_numnota, "", "", "", 0);
+                                if (vRetorno.Trim().Length > 0) throw new Exception(vRetorno);
                             
                             }
                             if (v_HoraIntregaObra == 1)
@@ -872,6 +872,7 @@ namespace AndroidImportService
                                     "0000", v_HoraSeccao
                                     , "",
                                     gs.gstrUtilizador, vVendedor, "", 0, 0, 0, 0, 0, 0, 0, v_IdOricajHora, "", "", "", v_numnota, "", "", "", 0);
+                                if (vRetorno.Trim().Length > 0) throw new Exception(vRetorno);
                             }
 
                         }
@@ -900,9 +901,8 @@ namespace AndroidImportService
                         string v_numero = x["Numero"].ToString();
                         string v_data = x["data"].ToString();
                         // The year is the first four characters of the note date. A date shorter
-                        // than four characters makes Substring throw, and the whole import rolls
-                        // back. This applies even to notes that carry no document.
-                        string v_ano = v_data.Substring(0, 4);
+                        // than four characters gives an empty year.
+                        string v_ano = v_data.Length >= 4 ? v_data.Substring(0, 4) : "";
 
                         decimal v_totaldoc = MainMod.drdecimal(x["TotalDoc"]);
                         string v_notacertificacao = x["NotaCertificacao"].ToString();
