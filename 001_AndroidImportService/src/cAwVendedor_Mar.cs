@@ -101,7 +101,7 @@ namespace AndroidImportService
             sb.AppendLine("Select  TabEventos.*, TabEventos.NumRegisto as NumRegOri, 0 as Avisou ");
             sb.AppendLine("from TabEventos ");
             sb.AppendLine("Where TabEventos.NumRegisto = TabEventos.NumRegisto ");
-            sb.AppendFormat("and (TabEventos.UtilizadorAviso='' or Charindex('{0}', TabEventos.UtilizadorAviso +';') > 0) ", (utilizador ?? "").Replace("'", "''"));
+            sb.AppendFormat("and (TabEventos.UtilizadorAviso='' or Charindex(';{0};', ';' + TabEventos.UtilizadorAviso + ';') > 0) ", (utilizador ?? "").Replace("'", "''"));
             try
             {
                 CSQLSQLite.SQLiteBulkInsert(sqlConn, sqliteConn, sb.ToString(), "TabEventos", "", "");
@@ -873,7 +873,7 @@ namespace AndroidImportService
                     if (connstrLite.ToLower() == "exp_exists")
                         continue;
                     else
-                        break;
+                        return connstrLite;
                 }
                 else
                 {
@@ -1248,6 +1248,7 @@ namespace AndroidImportService
                     sqlConn.Dispose();
                 }
 
+                if (xRes == "ok")
                 try
                 {
                     System.IO.File.Delete(fileName);
