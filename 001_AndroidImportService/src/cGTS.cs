@@ -162,7 +162,7 @@ namespace AndroidImportService
                 wr.KeepAlive = true;
                 wr.Headers.Add("Authorization", string.Format("Bearer {0}", token));
                 wr.Headers.Add("App-Authorization", string.Format("Basic {0}", autorizacao));
-                wr.Headers.Add("Accept-Encoding", "gzip, deflate, br");
+                wr.Headers.Add("Accept-Encoding", "gzip, deflate");
 
                 //Begin Multipart form data
                 string boundary = CreateFormDataBoundary();
@@ -183,13 +183,8 @@ namespace AndroidImportService
             
                 HttpWebResponse response = (HttpWebResponse)wr.GetResponse();
                   
-                // The source file is deleted only after the service has answered. The sealed
-                // content returned by the service is then written under the same path. If writing
-                // the response fails after this point, the original document is gone.
-                if (File.Exists(file_to_sign))
-                {
-                    File.Delete(file_to_sign);
-                }
+                // The sealed content returned by the service is first written to a temporary file
+                // beside the source. The source is replaced only after that write completes.
                 
                 Stream responseStream = null;
 
@@ -208,6 +203,10 @@ namespace AndroidImportService
                         encoding = Encoding.GetEncoding(charSet);
                     responseStream = new GZipStream(response.GetResponseStream(),CompressionMode.Decompress);
                 }
+                else if (response.ContentEncoding.ToLower().Contains("deflate"))
+                {
+                    responseStream = new DeflateStream(response.GetResponseStream(), CompressionMode.Decompress);
+                }
                 else
                     responseStream = response.GetResponseStream();
 
@@ -222,15 +221,14 @@ namespace AndroidImportService
                      
                         StreamReader reader = new StreamReader(responseStream, Encoding.UTF8);
                         string data = reader.ReadToEnd();
-                        File.WriteAllText(file_to_sign, data,Encoding.UTF8);
+                        File.WriteAllText(file_to_sign + ".tmp", data,Encoding.UTF8);
                         reader.Close();
                         reader.Dispose();
                     }
                     else
                     {
-                        // OpenWrite does not truncate. The source path was deleted just above, so
-                        // the file is always new here.
-                        using (var fileStream = File.OpenWrite(file_to_sign))
+                        // File.Create truncates any leftover temporary file.
+                        using (var fileStream = File.Create(file_to_sign + ".tmp"))
                         using (responseStream)
                         {
                             responseStream.CopyTo(fileStream);
@@ -239,6 +237,11 @@ namespace AndroidImportService
                     responseStream.Close();
                     responseStream.Dispose();
                     reqStrm.Dispose();
+                    if (File.Exists(file_to_sign))
+                    {
+                        File.Delete(file_to_sign);
+                    }
+                    File.Move(file_to_sign + ".tmp", file_to_sign);
 
                 success = true;
                 }
@@ -326,6 +329,7 @@ namespace AndroidImportService
                 // With Manual mode, only certificates added to handler.ClientCertificates are
                 // offered for TLS.
                 handler.ClientCertificateOptions = ClientCertificateOption.Manual;
+                handler.ClientCertificates.Add(certificate);
                 var client = new HttpClient(handler);              
               
 
@@ -333,9 +337,9 @@ namespace AndroidImportService
                 content.Add(new StringContent(Convert.ToBase64String(FileContent), Encoding.UTF8, fileType), "file");
                 content.Add(new StringContent(Convert.ToBase64String(File.ReadAllBytes(@"e:\gts\certificate.crt"))), "public_certificate");                
                 content.Add(new StringContent(cert_stringid), "certificate_info");
-                // Replacing the content type this way drops the boundary parameter that
+                // Setting only the media type keeps the boundary parameter that
                 // MultipartFormDataContent generated.
-                content.Headers.ContentType = new MediaTypeHeaderValue("multipart/form-data");
+                content.Headers.ContentType.MediaType = "multipart/form-data";
 
                 var requestMessage = new HttpRequestMessage
                 {
@@ -351,7 +355,9 @@ namespace AndroidImportService
                 // Result blocks the calling thread until the response arrives.
                 using (var result = client.SendAsync(requestMessage))
                 {
-                    var asjson = result.Result.Content.ReadAsStringAsync();
+                    var asjson = result.Result.Content.ReadAsStringAsync().Result;
+                    success = result.Result.IsSuccessStatusCode;
+                    if (!success) errors = asjson;
                 }
             }
                 catch (Exception ex)
@@ -364,8 +370,8 @@ namespace AndroidImportService
         }
 
         /// <summary>
-        /// This variant configures an HttpWebRequest and also posts the same content through
-        /// HttpClient.
+        /// This variant configures an HttpWebRequest and posts the multipart content through
+        /// it.
         /// </summary>
         public bool SignDocument1(string endpoint, string username, string password, string token, string cert_stringid, byte[] pfxdata, string pfxpass, string file_to_sign, ref string errors)
         {
@@ -415,7 +421,7 @@ namespace AndroidImportService
                 content.Add(new StringContent(Convert.ToBase64String(FileContent), Encoding.UTF8, fileType), "file");
                 content.Add(new StringContent(Convert.ToBase64String(File.ReadAllBytes(@"e:\gts\certificate.crt"))), "public_certificate");
                 content.Add(new StringContent(cert_stringid), "certificate_info");
-                content.Headers.ContentType = new MediaTypeHeaderValue("multipart/form-data");
+                content.Headers.ContentType.MediaType = "multipart/form-data";
 
               
                 var request = (HttpWebRequest)WebRequest.Create(string.Format("{0}", endpoint));
@@ -438,7 +444,14 @@ namespace AndroidImportService
 
                 Task<byte[]> t=content.ReadAsByteArrayAsync();
 
-                var result = client.PostAsync(new Uri(string.Format("{0}", endpoint)), content);
+                using (Stream reqStrm = request.GetRequestStream())
+                {
+                    reqStrm.Write(t.Result, 0, t.Result.Length);
+                }
+                using (var result = (HttpWebResponse)request.GetResponse())
+                {
+                    success = true;
+                }
                 
             }
                 catch (Exception ex)
