@@ -137,6 +137,8 @@ namespace AndroidImportService
             {
                 MessageBox.Show("Tem que introduzir um número de telemóvel válido com MB WAY Configurado!",
                                 "Atenção", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                m_iniciou_pagamento = false;
+                m_cancelou = false;
                 txtTelemovel.Focus();
             }
             else
@@ -186,6 +188,7 @@ namespace AndroidImportService
                         m_retorno = 0;
                         m_iniciou_pagamento = false;
                         DialogResult = System.Windows.Forms.DialogResult.OK;
+                        return;
                     }
 
 
