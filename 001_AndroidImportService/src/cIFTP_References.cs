@@ -117,7 +117,7 @@ namespace AndroidImportService {
                 var gen = new IFTPTransaction_MBREF();
                 gen.mbKey = m_epagamentos.MBKey_IFTP;
                 gen.orderId = iftp_ordernumber;
-                gen.amount = m_valor.ToString();
+                gen.amount = m_valor.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 // The expiry sent to the gateway counts whole days from the document date to the
                 // validity date. For example, a validity date ten days after the document date
                 // gives 10.
