@@ -54,17 +54,31 @@ namespace AndroidImportService
             SQLiteConnection sqlite_conn = new SQLiteConnection(args.connstrLite);
             // opens a connection with the file 
             DateTime datastart = DateTime.Now;
-            sqlite_conn.Open();
             SQLiteCommand sqlite_cmd = new SQLiteCommand(sqlite_conn);
+            try
+            {
+                sqlite_conn.Open();
 
-            // Journaling is turned off and synchronous writes are set to 0 to speed up the bulk
-            // inserts. The local file has no rollback journal while this runs. A crash part-way
-            // through can leave it inconsistent, and the rename at the end is what marks it
-            // finished.
-            sqlite_cmd.CommandText = "PRAGMA journal_mode = OFF";
-            sqlite_cmd.ExecuteNonQuery();
-            sqlite_cmd.CommandText = "PRAGMA synchronous = 0";
-            sqlite_cmd.ExecuteNonQuery();
+                // Journaling is turned off and synchronous writes are set to 0 to speed up the bulk
+                // inserts. The local file has no rollback journal while this runs. A crash part-way
+                // through can leave it inconsistent, and the rename at the end is what marks it
+                // finished.
+                sqlite_cmd.CommandText = "PRAGMA journal_mode = OFF";
+                sqlite_cmd.ExecuteNonQuery();
+                sqlite_cmd.CommandText = "PRAGMA synchronous = 0";
+                sqlite_cmd.ExecuteNonQuery();
+            }
+            catch (Exception exp)
+            {
+                MainMod.LockVendedor(conn, args.db, args.vendedor, true);
+                MainMod.AddPrepDbError(args.db_filename.Substring(0, args.db_filename.Length - 3), "exp_Ocorreu um erro!\n" + exp.Message);
+                sqlite_cmd.Dispose();
+                conn.Close();
+                sqlite_conn.Close();
+                conn.Dispose();
+                sqlite_conn.Dispose();
+                return;
+            }
 
             try
             {
