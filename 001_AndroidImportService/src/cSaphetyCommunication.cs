@@ -158,13 +158,15 @@ namespace AndroidImportService
 		    try
 		    {
 
-			FileStream fout = File.Open(FilenameXML, FileMode.Open);
+			using (FileStream fout = File.Open(FilenameXML, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+			{
 			bytesXML = new byte[fout.Length];
 			// A single Read call is trusted to fill the buffer; the cast limits files to int
 			// range.
 			fout.Read(bytesXML, 0, (int)fout.Length);
 			fout.Close();
 			fout.Dispose();
+			}
 		    }
 		    catch (Exception ex_read)
 		    {
