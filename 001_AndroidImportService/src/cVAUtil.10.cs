@@ -416,6 +416,10 @@ namespace AndroidImportService
                             return str2;
                         }
                         str2 = this.ProdutosInventario_InsertRegistos(connSql, connLite, verba, localizacao, grupo, familia, subfamilia, produto);
+                        if (str2.Trim().Length > 0)
+                        {
+                            return str2;
+                        }
                         command2.CommandText = "PRAGMA synchronous = 0";
                         command2.ExecuteNonQuery();
                     }
@@ -444,7 +448,10 @@ namespace AndroidImportService
             string str = "";
             try
             {
-                new SqlConnection { ConnectionString = MainMod.ConnStrManual(sqlServer, dbName, uid, pwd) }.Open();
+                SqlConnection testConn = new SqlConnection { ConnectionString = MainMod.ConnStrManual(sqlServer, dbName, uid, pwd) };
+                testConn.Open();
+                testConn.Close();
+                testConn.Dispose();
                 for (int i = MainMod.m_lista_VAUtil_UserLocks.Count - 1; i >= 0; i--)
                 {
                     MainMod.VAUtil_UserLocks item = null;
@@ -542,7 +549,7 @@ namespace AndroidImportService
                 string tablename = string.Format("#VERBA_{0}_{1}", str2, utilizador);
                 string safeTableName = tablename.Replace("]", "]]");
                 command = new SqlCommand();
-                command.CommandText = string.Format("Select MConta=IsNull(count(*),0) from SysObjects With (NoLock)  Where name like '{0}%'", tablename.Replace("'", "''"));
+                command.CommandText = string.Format("Select MConta=IsNull(count(*),0) from SysObjects With (NoLock)  Where name like '{0}%' and name not like '{0}%[^_]%[_]%'", tablename.Replace("'", "''"));
                 command.Connection = conn;
                 reader = command.ExecuteReader();
                 if (reader.Read() && (MainMod.drint(reader["MConta"]) > 0))
