@@ -193,6 +193,7 @@ namespace AndroidImportService
                     //Obter 2as Letras e inserir
                     //
                     sqlCmdSQLite.CommandText = "Insert into AAZZ (Letra) Values (@Letra)";
+                    sqlCmdSQLite.Parameters.Clear();
                     sqlCmdSQLite.Parameters.Add("@Letra", System.Data.DbType.String);
                     //
                     //
@@ -242,6 +243,7 @@ namespace AndroidImportService
                     //Obter 3as Letras e inserir
                     //
                     sqlCmdSQLite.CommandText = "Insert into AAAZZZ (Letra) Values (@Letra)";
+                    sqlCmdSQLite.Parameters.Clear();
                     sqlCmdSQLite.Parameters.Add("@Letra", System.Data.DbType.String);
                     //
                     //
@@ -447,6 +449,7 @@ namespace AndroidImportService
                     // Famiilias
                     //
                     sqlCmdSQLite.CommandText = "Insert into Familias (Codigo,Descricao) Values (@Codigo,@Descricao)";
+                    sqlCmdSQLite.Parameters.Clear();
                     sqlCmdSQLite.Parameters.Add("@Codigo", System.Data.DbType.String);
                     sqlCmdSQLite.Parameters.Add("@Descricao", System.Data.DbType.String);
                     if (tabela.ToLower().Equals("clientes"))
@@ -474,6 +477,7 @@ namespace AndroidImportService
                     // Sub Familias
                     //
                     sqlCmdSQLite.CommandText = "Insert into SubFamilias (Codigo,Descricao) Values (@Codigo,@Descricao)";
+                    sqlCmdSQLite.Parameters.Clear();
                     sqlCmdSQLite.Parameters.Add("@Codigo", System.Data.DbType.String);
                     sqlCmdSQLite.Parameters.Add("@Descricao", System.Data.DbType.String);
                     if (tabela.ToLower().Equals("clientes"))
@@ -503,6 +507,7 @@ namespace AndroidImportService
                     if (tabela.ToLower().Equals("produtos"))
                     {
                         sqlCmdSQLite.CommandText = "Insert into Localizacao (Codigo,Descricao) Values (@Codigo,@Descricao)";
+                        sqlCmdSQLite.Parameters.Clear();
                         sqlCmdSQLite.Parameters.Add("@Codigo", System.Data.DbType.String);
                         sqlCmdSQLite.Parameters.Add("@Descricao", System.Data.DbType.String);
 
