@@ -844,18 +844,20 @@ namespace AndroidImportService
             {
                 bool hasrow;
                 hasrow = false;
+                bool agravado;
+                agravado = false;
 
                 sqldr00 = sqldonlycmd.ExecuteReader();
                 while (sqldr00.Read())
                 {
                     hasrow = true;
                     sqlconn1.Open();
-                    if (productoemoferta == "N" && descoffer == "N")
+                    if (productoemoferta == "N" && descoffer == "N" && !agravado)
                     {
-                        // The client surcharge is applied each time a row is read, and the
-                        // previous result is fed back in. When there is more than one location or
-                        // reference row, the prices are surcharged again on every row. The
+                        // The client surcharge is applied once, on the first row read, and later
+                        // location or reference rows reuse the surcharged prices. The
                         // surcharge is skipped while a price or discount promotion is active.
+                        agravado = true;
                         pvp1 = verbacls.TaxaAgravamento_cur(sqlconn1, cliente, pvp1);
                         pvp2 = verbacls.TaxaAgravamento_cur(sqlconn1, cliente, pvp2);
                         pvp3 = verbacls.TaxaAgravamento_cur(sqlconn1, cliente, pvp3);

@@ -22,6 +22,20 @@ namespace AndroidImport.Tests.Jobs
         }
 
         [Fact]
+        public void RecolhaDocCliIns1SurchargesAProductInTwoLocationsOnce()
+        {
+            Sql("INSERT INTO TabSituacao (Codigo, Movimenta) VALUES ('B', '1');" +
+                "INSERT INTO TabIva (Codigo, Taxa, Incluido) VALUES ('S', 23, '0');" +
+                "INSERT INTO TabTipoMov (Codigo, AfectaStk) VALUES ('FAS', 'S');" +
+                "INSERT INTO Clientes (Codigo, Descricao, TaxaAgravamento) VALUES ('CS1', 'Ana', 10);" +
+                "INSERT INTO UtilConfGeral (Utilizador, Precario, Descontos) VALUES ('S1', 'D', 'P');" +
+                "INSERT INTO Produtos (Codigo, Descricao, Situacao, IvaTabVenda, PrecoVenda1, UnidadeVenda, ControloRef) VALUES ('PS1', 'Prod S', 'B', 'S', 10, 'UN', '0');" +
+                "INSERT INTO MovProduto (Codigo, Localizacao, QuantNormal, Sinal, EntradaSaida, AfectaStk) VALUES ('PS1', 'L1', 5, 1, 'E', 'S'), ('PS1', 'L2', 5, 1, 'E', 'S')");
+            string f = Db3(svc.VAUtil_OL_RecolhaDocCli_Ins_1(S, db, "sa", "sa", "FAS", "CS1", "PS1", "L1", "S1", "V1", ""));
+            Assert.Equal(2, Convert.ToInt32(One(f, "select count(*) from Produto where Codigo='PS1' and PrecoVenda1=11")));
+        }
+
+        [Fact]
         public void RecolhaDocCliIns1TakesTheDiscountsFromTheUsersSource()
         {
             Sql("INSERT INTO TabSituacao (Codigo, Movimenta) VALUES ('A', '1');" +
