@@ -45,10 +45,9 @@ namespace AndroidImportService
             dbConnVAutil.Open();
             // cria estruturas --------------------------
             string res = this.Etiquetas_CriaEstruturas(ref connSql, ref dbConnVAutil, true);
-            // res is overwritten here, so an error text from Etiquetas_CriaEstruturas is lost
-            // unless ProdutosInventario_CriaEstruturas also fails. Only the result of this second
-            // step decides what is returned.
-            res = this.ProdutosInventario_CriaEstruturas(ref dbConnVAutil);
+            // The second step runs only when Etiquetas_CriaEstruturas returned no error text, so
+            // its error is kept. The result of the last step that ran decides what is returned.
+            if (res.Trim().Length == 0) res = this.ProdutosInventario_CriaEstruturas(ref dbConnVAutil);
 
             dbConnVAutil.Close();
             dbConnVAutil.Dispose();
