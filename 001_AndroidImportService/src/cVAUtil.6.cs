@@ -228,8 +228,7 @@ namespace AndroidImportService
                 try
                 {
                     // FileMode.Create replaces any earlier upload with the same name. A write
-                    // failure is kept in ret, but the import still goes on with whatever file
-                    // exists.
+                    // failure ends the import with an "exp_" reply.
                     FileStream fs = new FileStream(sDBlite, System.IO.FileMode.Create);
                     fs.Write(binHeader, 0, binHeader.Length);
                     fs.Close();
@@ -237,7 +236,7 @@ namespace AndroidImportService
                 }
                 catch (Exception exc)
                 {
-                    ret = exc.Message;
+                    return String.Format("exp_{0}", exc.Message);
                 }
 
 
@@ -599,7 +598,7 @@ namespace AndroidImportService
                 }
                 catch (Exception exc)
                 {
-                    ret = exc.Message;
+                    return String.Format("exp_{0}", exc.Message);
                 }
 
                 MainMod.LimpaPlicasInSQLiteDB(sDBlite);
@@ -770,7 +769,14 @@ namespace AndroidImportService
                     ret = String.Format("exp_{0}", exc.Message);
                     trans.Rollback();
                     // Rethrowing sends control to the outer catch, which sets the returned "exp_"
-                    // message. The connection closes below are not reached on this path.
+                    // message. The connection closes below are not reached on this path, so the
+                    // connections are closed here first.
+                    insVerba_Trans_conn.Close();
+                    insVerba_Trans_conn.Dispose();
+                    Verba_Trans_conn.Close();
+                    Verba_Trans_conn.Dispose();
+                    SQLconn.Close();
+                    SQLconn.Dispose();
                     throw;
                 }
 
