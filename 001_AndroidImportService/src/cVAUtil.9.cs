@@ -42,10 +42,9 @@ namespace AndroidImportService
                     {
                         if (sb2.Length == 0)
                             sb2.Append(" and (");
-                        // The " or " depends on the index, not on whether a term was already
-                        // written, so a leading blank entry (";A1") yields " and ( or ...", which
-                        // is invalid SQL.
-                        if (i > 0)
+                        // The " or " is written only when a term was already written, so blank
+                        // entries are skipped without leaving a dangling " or ".
+                        else
                             sb2.Append(" or ");
 
                         // An entry prefixed with "<@>" has those three characters stripped before
@@ -99,15 +98,15 @@ namespace AndroidImportService
                 vSQL.AppendLine("Select distinct MovProduto.Codigo, MovProduto.CodigoBarras,  ");
                 vSQL.AppendLine("'' as Ref0, '' as Ref1, '' as RefDtValidade ");
                 vSQL.AppendLine("from MovProduto With (NoLock) ");
-                // The join condition tests only ControloRef and never links Produtos to
-                // MovProduto.Codigo; DISTINCT then collapses the repeated rows.
-                vSQL.AppendLine("Inner Join Produtos With (NoLock) on Produtos.ControloRef=0 ");
+                // The join links Produtos to MovProduto.Codigo and keeps products by ControloRef;
+                // DISTINCT then collapses the repeated rows.
+                vSQL.AppendLine("Inner Join Produtos With (NoLock) on Produtos.Codigo=MovProduto.Codigo and Produtos.ControloRef=0 ");
                 vSQL.AppendLine("Where MovProduto.CodigoBarras <> '' ");
                 vSQL.AppendLine("Union ");
                 vSQL.AppendLine("Select distinct MovProduto.Codigo, MovProduto.CodigoBarras,  ");
                 vSQL.AppendLine("MovProduto.Ref0, MovProduto.Ref1, MovProduto.RefDtValidade ");
                 vSQL.AppendLine("from MovProduto With (NoLock) ");
-                vSQL.AppendLine("Inner Join Produtos With (NoLock) on Produtos.ControloRef=1 ");
+                vSQL.AppendLine("Inner Join Produtos With (NoLock) on Produtos.Codigo=MovProduto.Codigo and Produtos.ControloRef=1 ");
                 vSQL.AppendLine("Where MovProduto.CodigoBarras <> '' ");
                 cmdSQL.CommandText = vSQL.ToString();
                 cmdSQL.ExecuteNonQuery();

@@ -22,6 +22,17 @@ namespace AndroidImport.Tests.Jobs
         }
 
         [Fact]
+        public void EtiquetasOLReadsALocationListThatStartsWithABlankEntry()
+        {
+            Sql("INSERT INTO Produtos (Codigo, Descricao, PrecoVenda1, ControloRef, OutUnidades) VALUES ('PB1', 'Na montra', 2, '0', '0');" +
+                "INSERT INTO MovProduto (Codigo, Localizacao, QuantNormal, Sinal, EntradaSaida, AfectaStk) VALUES ('PB1', 'MT', 3, 1, 'E', 'S')");
+            string r = svc.SQLToSQLite_VAUtil_Etiquetas_OL("142536", S, db, "sa", "sa", ";MT", "", "", "", "", "");
+            Assert.DoesNotContain("exp_", r);
+            string f = System.IO.Path.Combine(basePath, r.Split('|')[0]);
+            Assert.Equal("PB1", One(f, "select group_concat(Codigo) from ProdutosInventario"));
+        }
+
+        [Fact]
         public void RecolhaDocCliIns1SurchargesAProductInTwoLocationsOnce()
         {
             Sql("INSERT INTO TabSituacao (Codigo, Movimenta) VALUES ('B', '1');" +
