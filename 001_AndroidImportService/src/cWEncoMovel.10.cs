@@ -290,11 +290,12 @@ namespace AndroidImportService
                 catch (Exception exc)
                 {
                     trans.Rollback();
+                    ret = string.Format("exp_{0}", exc.Message);
                 }
 
                 try
                 {
-                    File.Delete(strPathNewDB);
+                    if (ret == "0") { File.Delete(strPathNewDB); }
                 }
                 catch { ;}
 
@@ -371,6 +372,7 @@ namespace AndroidImportService
             catch (Exception exc)
             {
                 ret = exc.Message;
+                return ret;
             }
 
             SqlConnection SQLConn = new SqlConnection(MainMod.ConnStrManual(s, db, u, p));
@@ -458,6 +460,7 @@ namespace AndroidImportService
                 catch (Exception exc)
                 {
                     trans.Rollback();
+                    ret = string.Format("exp_{0}", exc.Message);
                 }
                 trans.Dispose();
                 SQLConn.Dispose();
@@ -487,6 +490,7 @@ namespace AndroidImportService
                         {
                             continue;
                         }
+                        return connstrLite;
                     }
                     break;
                 }
@@ -532,8 +536,9 @@ namespace AndroidImportService
                     MainMod.preparedb_erros[dbname] = (string)ret;
                 }
             }
-            catch (Exception)
+            catch (Exception exc)
             {
+                MainMod.preparedb_erros[bgwArgs.db_filename.Substring(0, bgwArgs.db_filename.Length - 3)] = string.Format("exp_{0}", exc.Message);
             }
         }
 
@@ -553,17 +558,17 @@ namespace AndroidImportService
             }
 
             SqlConnection SQLConn2 = new SqlConnection(MainMod.ConnStrManual(i_ser, i_db, i_l, i_p));
-            try { SQLConn2.Open(); }catch (Exception exc){return string.Format("exp_{0}", exc.Message);}
+            try { SQLConn2.Open(); }catch (Exception exc){MainMod.LockVendedor(SQLConn, i_db, Vendedor, true); SQLConn.Close(); SQLConn.Dispose(); SQLConn2.Dispose(); return string.Format("exp_{0}", exc.Message);}
 
             SqlConnection SQLConn3 = new SqlConnection(MainMod.ConnStrManual(i_ser, i_db, i_l, i_p));
-            try{ SQLConn3.Open();SQLConn3.Close(); }catch (Exception exc){return string.Format("exp_{0}",exc.Message); }
+            try{ SQLConn3.Open();SQLConn3.Close(); }catch (Exception exc){MainMod.LockVendedor(SQLConn, i_db, Vendedor, true); SQLConn.Close(); SQLConn.Dispose(); SQLConn2.Close(); SQLConn2.Dispose(); SQLConn3.Dispose(); return string.Format("exp_{0}",exc.Message); }
             
             SqlCommand cmd = new SqlCommand();
             cmd.Connection = SQLConn2;
             cmd.CommandTimeout = MainMod.cmdTimeout;
 
             SQLiteConnection connLite = new SQLiteConnection(connstrLite);
-            try{connLite.Open();}catch (Exception exc){return string.Format("exp_{0}", exc.Message);}
+            try{connLite.Open();}catch (Exception exc){MainMod.LockVendedor(SQLConn, i_db, Vendedor, true); SQLConn.Close(); SQLConn.Dispose(); cmd.Dispose(); SQLConn2.Close(); SQLConn2.Dispose(); connLite.Dispose(); return string.Format("exp_{0}", exc.Message);}
 
             SQLiteCommand SQLiteCmdSync = new SQLiteCommand();
             SQLiteCmdSync.Connection = connLite;
