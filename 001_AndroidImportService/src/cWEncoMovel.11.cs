@@ -25,6 +25,8 @@ namespace AndroidImportService {
                 db_filename = "";
                 connstrLite = CriaDatabase(Vendedor, i_ser, i_db, ref db_filename, i_l, i_p);
             } while (connstrLite.StartsWith("exp_") && connstrLite.ToLower() == "exp_exists");
+            if (connstrLite.StartsWith("exp_"))
+                return connstrLite;
 
             bgwArgs_WEncoMovel_CriaDB argsbgw = new bgwArgs_WEncoMovel_CriaDB();
             argsbgw.connstrLite = connstrLite;
@@ -78,7 +80,9 @@ namespace AndroidImportService {
                     string db_filename = arg.db_filename.Substring(0, arg.db_filename.Length - 3);
                     MainMod.preparedb_erros[db_filename] = ret;
                 }
-            } catch (Exception) {
+            } catch (Exception ex) {
+                e.Result = false;
+                MainMod.preparedb_erros[arg.db_filename.Substring(0, arg.db_filename.Length - 3)] = string.Format("exp_{0}", ex.Message);
             }
         }
     }
