@@ -63,16 +63,16 @@ namespace AndroidImportService
             }
 
             //Abre um canal SQL
-            SqlConnection n_constrW = new SqlConnection(MainMod.ConnStrManual(i_ser, i_db, i_l, i_p)); try { n_constrW.Open(); } catch (Exception ex) { return string.Format("exp_{0}", ex.Message); }
+            SqlConnection n_constrW = new SqlConnection(MainMod.ConnStrManual(i_ser, i_db, i_l, i_p)); try { n_constrW.Open(); } catch (Exception ex) { MainMod.LockVendedor(LockServer, i_db, Vendedor, true); LockServer.Close(); LockServer.Dispose(); return string.Format("exp_{0}", ex.Message); }
             //Abre outro canal SQL
-            SqlConnection n_constrWD = new SqlConnection(MainMod.ConnStrManual(i_ser, i_db, i_l, i_p)); try { n_constrWD.Open(); n_constrWD.Close(); } catch (Exception ex) { return string.Format("exp_{0}", ex.Message); }
+            SqlConnection n_constrWD = new SqlConnection(MainMod.ConnStrManual(i_ser, i_db, i_l, i_p)); try { n_constrWD.Open(); n_constrWD.Close(); } catch (Exception ex) { n_constrW.Close(); n_constrW.Dispose(); MainMod.LockVendedor(LockServer, i_db, Vendedor, true); LockServer.Close(); LockServer.Dispose(); return string.Format("exp_{0}", ex.Message); }
             //Cria o comando executor
             SqlCommand n_cmdW = new SqlCommand();
             n_cmdW.Connection = n_constrW;
             n_cmdW.CommandTimeout = MainMod.cmdTimeout;
 
             //Abre a ligação ao SQLite
-            SQLiteConnection dbconnec = new SQLiteConnection(connstrLite); try { dbconnec.Open(); } catch (Exception ex) { return string.Format("exp_{0}", ex.Message); }
+            SQLiteConnection dbconnec = new SQLiteConnection(connstrLite); try { dbconnec.Open(); } catch (Exception ex) { n_cmdW.Dispose(); n_constrW.Close(); n_constrW.Dispose(); MainMod.LockVendedor(LockServer, i_db, Vendedor, true); LockServer.Close(); LockServer.Dispose(); return string.Format("exp_{0}", ex.Message); }
             //Cria o comando de SQLite
             SQLiteCommand dbcomand = new SQLiteCommand();
             dbcomand.Connection = dbconnec;
@@ -96,6 +96,9 @@ namespace AndroidImportService
                 n_cmdW.Dispose();
                 n_constrW.Close();
                 n_constrW.Dispose();
+                MainMod.LockVendedor(LockServer, i_db, Vendedor, true);
+                LockServer.Close();
+                LockServer.Dispose();
                 return string.Format("exp_{0}", pException.Message);
             }
 
@@ -1265,6 +1268,9 @@ namespace AndroidImportService
                 n_cmdW.Dispose();
                 n_constrW.Close();
                 n_constrW.Dispose();
+                MainMod.LockVendedor(LockServer, i_db, Vendedor, true);
+                LockServer.Close();
+                LockServer.Dispose();
                 return string.Format("exp_{0} {1}", "Actualiza", pException.Message);
             }
 
@@ -1288,6 +1294,9 @@ namespace AndroidImportService
                 n_cmdW.Dispose();
                 n_constrW.Close();
                 n_constrW.Dispose();
+                MainMod.LockVendedor(LockServer, i_db, Vendedor, true);
+                LockServer.Close();
+                LockServer.Dispose();
                 return string.Format("exp_{0} {1}", "ParamGeral", pException.Message);
             }
 
@@ -1310,6 +1319,9 @@ namespace AndroidImportService
                 n_cmdW.Dispose();
                 n_constrW.Close();
                 n_constrW.Dispose();
+                MainMod.LockVendedor(LockServer, i_db, Vendedor, true);
+                LockServer.Close();
+                LockServer.Dispose();
                 return string.Format("exp_{0} {1}", "ProdutosImpostos", pException.Message);
             }
 
@@ -1487,6 +1499,9 @@ namespace AndroidImportService
                 n_cmdW.Dispose();
                 n_constrW.Close();
                 n_constrW.Dispose();
+                MainMod.LockVendedor(LockServer, i_db, Vendedor, true);
+                LockServer.Close();
+                LockServer.Dispose();
                 return string.Format("exp_{0} {1}", "TabTipoMov", pException.Message);
             }
 
@@ -1513,6 +1528,9 @@ namespace AndroidImportService
                 n_cmdW.Dispose();
                 n_constrW.Close();
                 n_constrW.Dispose();
+                MainMod.LockVendedor(LockServer, i_db, Vendedor, true);
+                LockServer.Close();
+                LockServer.Dispose();
                 return string.Format("exp_{0} {1}", "TabIva", pException.Message);
             }
 
@@ -1538,6 +1556,9 @@ namespace AndroidImportService
                 n_cmdW.Dispose();
                 n_constrW.Close();
                 n_constrW.Dispose();
+                MainMod.LockVendedor(LockServer, i_db, Vendedor, true);
+                LockServer.Close();
+                LockServer.Dispose();
                 return string.Format("exp_{0} {1}", "UtilConfGeral", pException.Message);
             }
 
@@ -1560,6 +1581,9 @@ namespace AndroidImportService
                 n_cmdW.Dispose();
                 n_constrW.Close();
                 n_constrW.Dispose();
+                MainMod.LockVendedor(LockServer, i_db, Vendedor, true);
+                LockServer.Close();
+                LockServer.Dispose();
                 return string.Format("exp_{0} {1}", "TabMotivosIseIva", pException.Message);
             }
 
@@ -1626,6 +1650,9 @@ namespace AndroidImportService
                         n_cmdW.Dispose();
                         n_constrW.Close();
                         n_constrW.Dispose();
+                        MainMod.LockVendedor(LockServer, i_db, Vendedor, true);
+                        LockServer.Close();
+                        LockServer.Dispose();
                         return string.Format("exp_{0} {1}", "TipoMovHash", pException.Message);
                     }
                 }
@@ -1641,6 +1668,9 @@ namespace AndroidImportService
                 n_cmdW.Dispose();
                 n_constrW.Close();
                 n_constrW.Dispose();
+                MainMod.LockVendedor(LockServer, i_db, Vendedor, true);
+                LockServer.Close();
+                LockServer.Dispose();
                 return string.Format("exp_{0} {1}", "TipoMovHash", pException.Message);
             }
 
@@ -1663,6 +1693,9 @@ namespace AndroidImportService
                 n_cmdW.Dispose();
                 n_constrW.Close();
                 n_constrW.Dispose();
+                MainMod.LockVendedor(LockServer, i_db, Vendedor, true);
+                LockServer.Close();
+                LockServer.Dispose();
                 return string.Format("exp_{0} {1}", "ImpostosConfig", pException.Message);
             }
 
@@ -1740,6 +1773,9 @@ namespace AndroidImportService
                 n_cmdW.Dispose();
                 n_constrW.Close();
                 n_constrW.Dispose();
+                MainMod.LockVendedor(LockServer, i_db, Vendedor, true);
+                LockServer.Close();
+                LockServer.Dispose();
                 return string.Format("exp_{0} {1}", "Armazens", pException.Message);
             }
 
@@ -1774,6 +1810,9 @@ namespace AndroidImportService
                 n_cmdW.Dispose();
                 n_constrW.Close();
                 n_constrW.Dispose();
+                MainMod.LockVendedor(LockServer, i_db, Vendedor, true);
+                LockServer.Close();
+                LockServer.Dispose();
                 return string.Format("exp_{0} {1}", "TipoMovSeriesAT", pException.Message);
             }
 
@@ -1794,6 +1833,9 @@ namespace AndroidImportService
                 n_cmdW.Dispose();
                 n_constrW.Close();
                 n_constrW.Dispose();
+                MainMod.LockVendedor(LockServer, i_db, Vendedor, true);
+                LockServer.Close();
+                LockServer.Dispose();
                 return string.Format("exp_{0} {1}", "TabCAE", pException.Message);
             }
 
@@ -1815,6 +1857,9 @@ namespace AndroidImportService
                 n_cmdW.Dispose();
                 n_constrW.Close();
                 n_constrW.Dispose();
+                MainMod.LockVendedor(LockServer, i_db, Vendedor, true);
+                LockServer.Close();
+                LockServer.Dispose();
                 return string.Format("exp_{0} {1}", "TabDescProQuant", pException.Message);
             }
 
