@@ -48,6 +48,8 @@ namespace AndroidImportService
             }
             DateTime Inicio = DateTime.Now;
             string databasefich = "";
+            try
+            {
 
                // CriaDatabase returns the connection string for the local SQLite file and puts the
                // file's path into databasefich. That path is read and deleted at the end.
@@ -1144,7 +1146,7 @@ namespace AndroidImportService
 
                      qtd = 0;
                     mySqlcmd = new SqlCommand();
-                    mySqlcmd.CommandText = "Select * from PDA_ClienteProdutos where vendedor=@Vendedor order by Cliente";
+                    mySqlcmd.CommandText = "Select * from PDA_ProdutosInventarioTabelas where vendedor=@Vendedor order by Tabela,Codigo";
                     mySqlcmd.Parameters.AddWithValue("@Vendedor", Vendedor);
 
                     mySqlcmd.Connection = conn;
@@ -1252,6 +1254,14 @@ namespace AndroidImportService
                 TimeSpan duracao = Fim - Inicio;
                 
                 return r_erro;
+            }
+            catch (Exception ex)
+            {
+                MainMod.LockVendedor(oConn, db, Vendedor, true);
+                oConn.Close();
+                oConn.Dispose();
+                return string.Format("exp_{0}", ex.Message);
+            }
             }
         }
     }
