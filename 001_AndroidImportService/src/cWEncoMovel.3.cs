@@ -454,9 +454,10 @@ namespace AndroidImportService
             fs.Read(byteData, 0, (int)fs.Length);
             fs.Close();
 
-            // This assignment replaces any "exp_" text set by the import loops above, so the
-            // caller receives the database built up to the failing row.
-            base64 = Convert.ToBase64String(byteData);
+            // Any "exp_" text set by the import loops above is kept, so the caller receives the
+            // error instead of a partial database.
+            if (!base64.StartsWith("exp_", StringComparison.Ordinal))
+                base64 = Convert.ToBase64String(byteData);
 
             // The representative is unlocked only after the file has been read, so a second
             // transfer for the same representative cannot start while this one is still producing
@@ -766,7 +767,8 @@ namespace AndroidImportService
             fs.Read(byteData, 0, (int)fs.Length);
             fs.Close();
 
-            base64 = Convert.ToBase64String(byteData);
+            if (!base64.StartsWith("exp_", StringComparison.Ordinal))
+                base64 = Convert.ToBase64String(byteData);
 
             MainMod.LockVendedor(connMaster2000, db, Vendedor, true);
             connMaster2000.Close();
