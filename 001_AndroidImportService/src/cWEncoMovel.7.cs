@@ -106,12 +106,12 @@ namespace AndroidImportService
             try
             {
                 // FileMode.Create overwrites an existing file of the same name. A failure here is
-                // kept in resposta, but the import still goes on against the file at that path.
+                // returned as the reply and the import does not run.
                 FileStream fs = new FileStream(tmpDBfile, FileMode.Create);
                 fs.Write(dbData, 0, dbData.Length);
                 fs.Close();
             }
-            catch (Exception ex) { resposta = ex.Message; }
+            catch (Exception ex) { resposta = ex.Message; return resposta; }
 
 
             SqlConnection sqlCn = new SqlConnection(MainMod.ConnStrManual(s, db, u, p));
@@ -451,20 +451,20 @@ namespace AndroidImportService
                             cmdIns.Parameters.Add("@preco", SqlDbType.Money).Value = row["preco"];
                             cmdIns.Parameters.Add("@observa", SqlDbType.VarChar, 50).Value = row["observa"].ToString().Trim();
                             cmdIns.Parameters.Add("@guid", SqlDbType.VarChar, 40).Value = row["guid"].ToString().Trim();
-                            // An insert error is swallowed, so the loop continues with the next
-                            // row.
+                            // An insert error is passed on, so the whole import rolls back.
                             try
                             {
                                 cmdIns.ExecuteNonQuery();
                             }
                             catch
                             {
+                                throw;
 
                             }
                         }
                     }
                     // The local table is emptied after the loop, including rows whose insert was
-                    // skipped or failed.
+                    // skipped.
                     cm.CommandText = "Delete from concorrencia";
                     cm.ExecuteNonQuery();
 
@@ -515,11 +515,12 @@ namespace AndroidImportService
                             }
                             catch
                             {
+                                throw;
 
                             }
                         }
                     }
-                    // Local visits are emptied after the loop, including rows whose insert failed.
+                    // Local visits are emptied after the loop, including rows already on the server.
                     cm.CommandText = "Delete from visitas";
                     cm.ExecuteNonQuery();
 
@@ -707,7 +708,7 @@ namespace AndroidImportService
                             cmdIns.Parameters.Add("@Desconto1", SqlDbType.Money).Value = MainMod.drdecimal(row["Desconto1"]);
                             cmdIns.Parameters.Add("@Desconto2", SqlDbType.Money).Value = MainMod.drdecimal(row["Desconto2"]);
                             cmdIns.Parameters.Add("@Desconto3", SqlDbType.Money).Value = MainMod.drdecimal(row["Desconto3"]);
-                            cmdIns.Parameters.Add("@Lote", SqlDbType.VarChar, 1).Value = MainMod.drdecimal(row["Lote"]);
+                            cmdIns.Parameters.Add("@Lote", SqlDbType.VarChar, 1).Value = row["Lote"].ToString().Trim();
                             cmdIns.Parameters.Add("@QtyConverteEtiquetas", SqlDbType.Money).Value = MainMod.drdecimal(row["QtyConverteEtiquetas"]);
                             cmdIns.Parameters.Add("@Existencia", SqlDbType.Money).Value = MainMod.drdecimal(row["Existencia"]);
                             cmdIns.Parameters.Add("@ValorImposto", SqlDbType.Money).Value = MainMod.drdecimal(row["ValorImposto"]);
@@ -719,13 +720,14 @@ namespace AndroidImportService
                             }
                             catch
                             {
+                                throw;
 
                             }
                         }
 
                     }
-                    // Products marked for creation are removed locally after the loop, whether or
-                    // not their insert succeeded.
+                    // Products marked for creation are removed locally after the loop, including
+                    // those already staged on the server.
                     cm.CommandText = "Delete from Produtos Where ParaCriar=1";
                     cm.ExecuteNonQuery();
                     #endregion	
