@@ -13,7 +13,7 @@ namespace AndroidImportService
 		/// <summary>
 		/// Moves one device's SQLite file into the SQL Server company database. Returns "0" on
 		/// success, or "exp_" followed by a message on any rejection or error. The device file is
-		/// deleted only if the run gets past the products and orders phase.
+		/// deleted only if the whole run succeeds.
 		/// </summary>
 		public string WEncoMovel_DeviceToSQL(int pp, string Vendedor, string s, string db, string u, string p,
 			int DiasHistObjectivos, string db_filename, string licSrv, string licUid, string licPwd, string assembly)
@@ -1020,6 +1020,7 @@ namespace AndroidImportService
 					transSQL.Dispose();
 					conSQL.Close();
 					conSQLite.Close();
+					conSQLAux.Close();
 					return "exp_" + ex1.Message;
 
 					#endregion
@@ -1286,8 +1287,8 @@ namespace AndroidImportService
 			}
 			catch (Exception ex)
 			{
-				// A failure in this phase rolls back both sides but does not return. Cleanup and
-				// the file deletion still run, and the error text is returned at the end.
+				// A failure in this phase rolls back both sides but does not return. Cleanup still
+				// runs, the device file is kept, and the error text is returned at the end.
 				transSQLite.Rollback();
 				transSQL.Rollback();
 				resposta = "exp_" + ex.Message;
@@ -1301,13 +1302,16 @@ namespace AndroidImportService
 			daSQLiteGeraChaves.Dispose();
 			conSQLite.Dispose();
 			conSQL.Dispose();
+			conSQLAux.Close();
+			conSQLAux.Dispose();
 
 			// ELIMINAR
 			try
 			{
-				// The device file is removed whenever this point is reached, even after a failure
-				// in the second phase. A failed delete is ignored.
-				System.IO.File.Delete(db_file);
+				// The device file is removed only when the whole run succeeded, so a rolled back
+				// file can be sent again. A failed delete is ignored.
+				if (resposta == "0")
+					System.IO.File.Delete(db_file);
 			}
 			catch { }
 			}
