@@ -36,7 +36,7 @@ namespace AndroidImportService
                 {
                     if (connstrLite.ToLower() == "exp_exists")
                         continue;
-                    break;
+                    return connstrLite;
                 }
 
                 break;
@@ -91,8 +91,9 @@ namespace AndroidImportService
                 }
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MainMod.preparedb_erros[args.db_filename.Substring(0, args.db_filename.Length - 3)] = string.Format("exp_{0}", ex.Message);
             }
         }
 
@@ -135,6 +136,9 @@ namespace AndroidImportService
             }
             catch (Exception ex)
             {
+                MainMod.LockVendedor(cnLock, i_db, Vendedor, true);
+                cnLock.Close();
+                cnLock.Dispose();
                 return string.Format("exp_{0}", ex.Message);
             }
 
@@ -148,6 +152,11 @@ namespace AndroidImportService
             }
             catch (Exception ex)
             {
+                MainMod.LockVendedor(cnLock, i_db, Vendedor, true);
+                cnLock.Close();
+                cnLock.Dispose();
+                cnCopy.Close();
+                cnCopy.Dispose();
                 return string.Format("exp_{0}", ex.Message);
             }
 
@@ -164,6 +173,11 @@ namespace AndroidImportService
             }
             catch (Exception ex)
             {
+                MainMod.LockVendedor(cnLock, i_db, Vendedor, true);
+                cnLock.Close();
+                cnLock.Dispose();
+                cnCopy.Close();
+                cnCopy.Dispose();
                 return string.Format("exp_{0}", ex.Message);
 
             }
@@ -191,6 +205,9 @@ namespace AndroidImportService
                 cmd.Dispose();
                 cnCopy.Close();
                 cnCopy.Dispose();
+                MainMod.LockVendedor(cnLock, i_db, Vendedor, true);
+                cnLock.Close();
+                cnLock.Dispose();
 
                 return string.Format("exp_{0}", ex.Message);
 
@@ -307,6 +324,8 @@ namespace AndroidImportService
             SqlCommand cmd17 = new SqlCommand();
             cmd17.Connection = cnCopy;
             // a partir de agora cria a tabela ##PDA{vendedor}{database} sempre que faz uma importação
+            try
+            {
 
             while (true)
             {
@@ -326,6 +345,20 @@ namespace AndroidImportService
             // give [##PDAABLOJA].
             cmd17.CommandText = string.Format(" create table [##PDA{0}{1}] ( NumRegisto numeric(18,0) identity (1,1) not null,Datasys DateTime null CONSTRAINT [DF_{0}_datasys]  DEFAULT (getdate()) )", Vendedor.ToUpper().Replace("]", "]]"), i_db.ToUpper().Replace("]", "]]"));
             cmd17.ExecuteNonQuery();
+            }
+            catch (Exception ex)
+            {
+                MainMod.LockVendedor(cnLock, i_db, Vendedor, true);
+                cnLock.Close();
+                cnLock.Dispose();
+                commandOtimizarSQLite.Dispose();
+                cmd2.Dispose();
+                cn2.Close();
+                cn2.Dispose();
+                cnCopy.Close();
+                cnCopy.Dispose();
+                return string.Format("exp_{0}", ex.Message);
+            }
 
             cmd = new SqlCommand();
             SQLiteCommand cmd5 = new SQLiteCommand();
