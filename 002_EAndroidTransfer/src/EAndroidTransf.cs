@@ -278,7 +278,7 @@ namespace EAndroidTransfer
             AndroidImportService.AndroidImport ai = new AndroidImportService.AndroidImport();
             System.String aiVr = ai.ServiceVersion();
 
-            if(aiVr.CompareTo(dtLocal)>=0)
+            if(CompareVersions(aiVr, dtLocal)>=0)
             {                
                 tmrUpdate.Start();
                 return;
@@ -368,21 +368,21 @@ namespace EAndroidTransfer
 
                         if (pack.ToLower().Contains("welranor"))
                         {
-                            if(ver.CompareTo(updWEGVersion)>0)
+                            if(CompareVersions(ver, updWEGVersion)>0)
                             {
                                 updWEGVersion = ver;
                             }
                         }
                         else if (pack.ToLower().Contains("verba"))
                         {
-                            if (ver.CompareTo(updVRBVersion) > 0)
+                            if (CompareVersions(ver, updVRBVersion) > 0)
                             {
                                 updVRBVersion = ver;
                             }
                         }
                         else if (pack.ToLower().Contains("weuropoc"))
                         {
-                            if (ver.CompareTo(updPOCVersion) > 0)
+                            if (CompareVersions(ver, updPOCVersion) > 0)
                             {
                                 updPOCVersion = ver;
                             }
@@ -470,7 +470,7 @@ namespace EAndroidTransfer
                                                         }
                                                         else
                                                         {
-                                                            if (actVersao.CompareTo(minGesVersion) < 0)
+                                                            if (CompareVersions(actVersao, minGesVersion) < 0)
                                                             {
                                                                 minGesVersion = actVersao;
                                                             }
@@ -484,7 +484,7 @@ namespace EAndroidTransfer
                                                         }
                                                         else
                                                         {
-                                                            if (actVersao.CompareTo(minPocVersion) < 0)
+                                                            if (CompareVersions(actVersao, minPocVersion) < 0)
                                                             {
                                                                 minPocVersion = actVersao;
                                                             }
@@ -498,7 +498,7 @@ namespace EAndroidTransfer
                                                         }
                                                         else
                                                         {
-                                                            if (actVersao.CompareTo(minVrbVersion) < 0)
+                                                            if (CompareVersions(actVersao, minVrbVersion) < 0)
                                                             {
                                                                 minVrbVersion = actVersao;
                                                             }
@@ -557,7 +557,7 @@ namespace EAndroidTransfer
 
                     if (enablePoc)
                     {
-                        CanUpdatePOC = minPocVersion.CompareTo(updPOCVersion) >= 0;
+                        CanUpdatePOC = CompareVersions(minPocVersion, updPOCVersion) >= 0;
                     }
                     else
                     {
@@ -566,7 +566,7 @@ namespace EAndroidTransfer
 
                     if (enableGes)
                     {
-                        CanUpdateGES = minGesVersion.CompareTo(updWEGVersion) >= 0;
+                        CanUpdateGES = CompareVersions(minGesVersion, updWEGVersion) >= 0;
                     }
                     else
                     {
@@ -575,7 +575,7 @@ namespace EAndroidTransfer
 
                     if (enableVrb)
                     {
-                        CanUpdateVRB = minVrbVersion.CompareTo(updVRBVersion) >= 0;
+                        CanUpdateVRB = CompareVersions(minVrbVersion, updVRBVersion) >= 0;
                     }
                     else
                     {
@@ -694,6 +694,22 @@ namespace EAndroidTransfer
                     }
                 }
             }
+        }
+
+        private static int CompareVersions(string a, string b)
+        {
+            string[] pa = (a ?? "").Split('.');
+            string[] pb = (b ?? "").Split('.');
+            int n = Math.Max(pa.Length, pb.Length);
+            for (int i = 0; i < n; i++)
+            {
+                string sa = i < pa.Length ? pa[i].Trim() : "0";
+                string sb = i < pb.Length ? pb[i].Trim() : "0";
+                long na, nb;
+                int c = (long.TryParse(sa, out na) && long.TryParse(sb, out nb)) ? na.CompareTo(nb) : String.CompareOrdinal(sa, sb);
+                if (c != 0) return c;
+            }
+            return 0;
         }
 
         void host_Faulted(object sender, EventArgs e)
