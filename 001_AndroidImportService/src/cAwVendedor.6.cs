@@ -216,8 +216,8 @@ namespace AndroidImportService
                     lVendedor = rsVend["VendedorUtil"].ToString();
                     lArmazem = rsVend["Armazem"].ToString();
                     lFiltrarGrupoCli = rsVend["AWvendedor_FiltrarGruposClientes"].ToString();
-                    // Each filter list is forced to end with ";" so that CharIndex(code + ';',
-                    // list) also matches the last entry. For example, "A;B" becomes "A;B;", and
+                    // Each filter list is forced to end with ";" so that CharIndex(';' + code + ';',
+                    // ';' + list) also matches the last entry. For example, "A;B" becomes "A;B;", and
                     // Grupo "B" then matches.
                     if (!lFiltrarGrupoCli.EndsWith(";")) lFiltrarGrupoCli = lFiltrarGrupoCli + ";";
                     lFiltrarFamCli = rsVend["AWvendedor_FiltrarFamClientes"].ToString();
@@ -382,17 +382,17 @@ namespace AndroidImportService
             // single ";" means no filter.
             if (lFiltrarGrupoCli.Trim().Length > 1)
             {
-                sb.Append(" and CharIndex(Clientes.Grupo + ';', @FiltroGrupo) > 0 ");
+                sb.Append(" and CharIndex(';' + Clientes.Grupo + ';', ';' + @FiltroGrupo) > 0 ");
                 sqlComm.Parameters.AddWithValue("@FiltroGrupo", lFiltrarGrupoCli);
             }
             if (lFiltrarFamCli.Trim().Length > 1)
             {
-                sb.Append(" and CharIndex(Clientes.Familia + ';', @FiltroFamilia) > 0 ");
+                sb.Append(" and CharIndex(';' + Clientes.Familia + ';', ';' + @FiltroFamilia) > 0 ");
                 sqlComm.Parameters.AddWithValue("@FiltroFamilia", lFiltrarFamCli);
             }
             if (lFiltrarSubFamCli.Trim().Length > 1)
             {
-                sb.Append(" and CharIndex(Clientes.SubFamilia + ';', @FiltroSubFamilia) > 0 ");
+                sb.Append(" and CharIndex(';' + Clientes.SubFamilia + ';', ';' + @FiltroSubFamilia) > 0 ");
                 sqlComm.Parameters.AddWithValue("@FiltroSubFamilia", lFiltrarSubFamCli);
             }
             // Only when the flag is exactly 1 are customers limited to those whose Vendedor is
@@ -2124,7 +2124,7 @@ namespace AndroidImportService
             // The three branches split products by Lote and Referencia flags: plain, lot-tracked
             // and reference-tracked. Each branch keeps only the barcode attributes that kind of
             // product uses.
-            sb.AppendLine("Inner Join Produtos With (NoLock) on Produtos.Lote=0 and Produtos.Referencia='0' ");
+            sb.AppendLine("Inner Join Produtos With (NoLock) on Produtos.Codigo=MovProduto.Codigo and Produtos.Lote=0 and Produtos.Referencia='0' ");
             sb.AppendLine("Where MovProduto.CodigoBarras <> '' ");
             sb.AppendLine("Union ");
             sb.AppendLine("Select distinct MovProduto.Armazem,MovProduto.Codigo, MovProduto.CodigoBarras,  ");
@@ -2132,7 +2132,7 @@ namespace AndroidImportService
             sb.AppendLine("'' as Estacao, '' as Sexo, '' as Referencia, '' as Modelo,  '' as Cor, '' as Tamanho, ");
             sb.AppendLine("'' as Comprimento, '' as Fornece ");
             sb.AppendLine("from MovProduto With (NoLock) ");
-            sb.AppendLine("Inner Join Produtos With (NoLock) on Produtos.Lote=1 and Produtos.Referencia='0' ");
+            sb.AppendLine("Inner Join Produtos With (NoLock) on Produtos.Codigo=MovProduto.Codigo and Produtos.Lote=1 and Produtos.Referencia='0' ");
             sb.AppendLine("Where MovProduto.CodigoBarras <> '' ");
             sb.AppendLine("Union ");
             sb.AppendLine("Select distinct MovProduto.Armazem,MovProduto.Codigo, MovProduto.CodigoBarras,  ");
@@ -2140,7 +2140,7 @@ namespace AndroidImportService
             sb.AppendLine("MovProduto.Estacao, MovProduto.Sexo, MovProduto.Referencia, MovProduto.Modelo,  MovProduto.Cor, MovProduto.Tamanho, ");
             sb.AppendLine("MovProduto.Comprimento, MovProduto.Fornece ");
             sb.AppendLine("from MovProduto With (NoLock) ");
-            sb.AppendLine("Inner Join Produtos With (NoLock) on Produtos.Lote=0 and Produtos.Referencia='1' ");
+            sb.AppendLine("Inner Join Produtos With (NoLock) on Produtos.Codigo=MovProduto.Codigo and Produtos.Lote=0 and Produtos.Referencia='1' ");
             sb.AppendLine("Where MovProduto.CodigoBarras <> '' ");
 
             sqlComm.CommandText= sb.ToString();
