@@ -444,7 +444,7 @@ namespace AndroidImportService
                     var client = new HttpClient(handler);
 
                     IFTP_Transaction_Refund iftr = new IFTP_Transaction_Refund();
-                    iftr.amount = MainMod.FDNum1(MainMod.drdouble(m_valor), 2);
+                    iftr.amount = MainMod.FDNum1(MainMod.drdouble(m_valor), 2).Replace(",", ".");
                     iftr.backofficekey = m_epagamentos.MBackOfficeKey_IFTP;
                     iftr.requestId = transid_docori;
                     JavaScriptSerializer jse = new JavaScriptSerializer();
