@@ -974,9 +974,7 @@ namespace AndroidImportService
                 IFTPTransaction_MBREF t = new IFTPTransaction_MBREF();
                 t.mbKey = MBKey_IFTP;
                 t.orderId = orderid;
-                // Uses the current culture's decimal separator. Under a comma-decimal culture,
-                // 12.5 is sent as "12,5".
-                t.amount = Valor.ToString();
+                t.amount = Valor.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 // The expiry is the whole-day difference between validity and document date. For
                 // example, a document dated three days before its validity date gives expiryDays
                 // 3. Dates that fail to parse fall to whatever drDateTime returns for bad input.
