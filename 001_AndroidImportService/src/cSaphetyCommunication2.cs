@@ -177,7 +177,7 @@ namespace AndroidImportService
             {
                 // FileMode.Open throws when the file does not exist. That case, and any read
                 // failure, returns false with the exception message and no HTTP call.
-                using (System.IO.FileStream s = System.IO.File.Open(FilenameXML, System.IO.FileMode.Open))
+                using (System.IO.FileStream s = System.IO.File.Open(FilenameXML, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
                 {
                     fileData = new byte[s.Length];
                     s.Read(fileData, 0, (int)s.Length);
