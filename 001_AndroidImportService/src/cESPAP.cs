@@ -294,7 +294,7 @@ namespace AndroidImportService
             {
                 // The whole file is read into memory and sent byte for byte, with no change to its
                 // encoding.
-                FileStream stream = File.Open(FilenameXML, FileMode.Open);
+                FileStream stream = File.Open(FilenameXML, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 buffer = new byte[stream.Length];
                 stream.Read(buffer, 0, (int)stream.Length);
                 stream.Close();
