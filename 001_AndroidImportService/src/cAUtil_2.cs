@@ -186,7 +186,7 @@ namespace AndroidImportService {
         tablename = "#" + "WELRANOR" + nomedbsemcomcompany + "_WelraNor_" + utilizador;
 
         cmd = new SqlCommand();
-        cmd.CommandText = "Select MConta=IsNull(count(*),0) from SysObjects With (NoLock) Where name like @tablename";
+        cmd.CommandText = "Select MConta=IsNull(count(*),0) from SysObjects With (NoLock) Where name like @tablename and name not like @tablename + '[^_]%[_]%'";
         cmd.Parameters.AddWithValue("@tablename", tablename + "%");
         cmd.Connection = conn;
 
