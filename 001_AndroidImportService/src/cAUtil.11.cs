@@ -680,6 +680,10 @@ namespace AndroidImportService
                             maquinaano, observacoes, aguardarrequisicao, numrequisicao, estadoobra, responsavel);
                     }                        
                 }
+                else
+                {
+                    st = string.Format("exp_{0}", "Não foi possível inicializar a ligação à base de dados!");
+                }
 
 
             }
