@@ -155,6 +155,10 @@ namespace AndroidImportService
 						lib_doc.SetClienteProdutoValores(utilizador, cliente, produto, cliproval_fixapreco, cliproval_fixadesc, preco, d1, d2, d3);
 					}
 				}
+				else
+				{
+					resultado = string.Format("exp_{0}", "Não foi possível inicializar a ligação à base de dados!");
+				}
 			}
 			catch (System.Exception excep)
 			{
