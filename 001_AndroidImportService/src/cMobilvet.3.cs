@@ -53,6 +53,8 @@ namespace AndroidImportService
 
             string db_filename = "";
             string connstrLite = CriaDatabaseMobilVet(Vendedor, s, db, ref db_filename);
+            if (connstrLite.StartsWith("exp_"))
+                return connstrLite;
 
             // The shared error dictionary is created only once, on first use, and reused by every
             // later call.
