@@ -37,10 +37,10 @@ namespace AndroidImportService
                 rsa.ImportParameters(RSAKeyInfo);
 
                 // Convert string to byte array for encryption
-                byte[] newy = Encoding.UTF8.GetBytes(sCrypt);
+                byte[] inputBytes = Encoding.UTF8.GetBytes(sCrypt);
                 // Encrypt the parameter using the public key.
-                byte[] mybytes = rsa.Encrypt(newy, false);
-                result = Convert.ToBase64String(mybytes);
+                byte[] outputBytes = rsa.Encrypt(inputBytes, false);
+                result = Convert.ToBase64String(outputBytes);
             }
             catch (Exception E)
             {
@@ -75,10 +75,10 @@ namespace AndroidImportService
                 rsa.ImportParameters(RSAKeyInfo);
 
                 // Convert Base64 string to byte array for decryption
-                byte[] newy = Convert.FromBase64String(sDecrypt);
+                byte[] inputBytes = Convert.FromBase64String(sDecrypt);
                 // Decrypt the parameter using the private key.
-                byte[] mybytes = rsa.Decrypt(newy, false);
-                result = Encoding.UTF8.GetString(mybytes);
+                byte[] outputBytes = rsa.Decrypt(inputBytes, false);
+                result = Encoding.UTF8.GetString(outputBytes);
             }
             catch (Exception)
             {
@@ -88,8 +88,8 @@ namespace AndroidImportService
         }
         public string Assina_Nova(string sToHash, string Modulus, string Exponent, string P, string Q, string DP, string DQ, string InverseQ, string D)
         {
-            string ASK = "";
-            return Assina_Nova(sToHash, Modulus, Exponent, P, Q, DP, DQ, InverseQ, D, ref ASK);
+            string ignoredError = "";
+            return Assina_Nova(sToHash, Modulus, Exponent, P, Q, DP, DQ, InverseQ, D, ref ignoredError);
         }
         public string Assina_Nova(string sToHash, string Modulus, string Exponent, string P, string Q, string DP, string DQ, string InverseQ, string D, ref string exp)
         {
