@@ -7,8 +7,7 @@ namespace AndroidImportService
         /// </summary>
         private string getDescricaoLinhaDocSemIva_Impselo(string tipo, string numero, string ano)
         {
-            string variable = "";
-            return variable;
+            return "";
         }
     }
 }
