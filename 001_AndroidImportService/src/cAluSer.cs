@@ -634,26 +634,26 @@ namespace AndroidImportService
                         SegDt = SegDt.AddHours(Hh);
                         SegDt = SegDt.AddMinutes(Min);
 
-                        int tul = MainMod.drint(reader["TempoMaxIntervencao"]);
+                        int tempoMaxIntervencao = MainMod.drint(reader["TempoMaxIntervencao"]);
                         if (reader["TipoTempoIntervencao"].ToString().ToUpper() == "MINUTOS")
                         {
-                            SegDt = SegDt.AddMinutes(tul);
+                            SegDt = SegDt.AddMinutes(tempoMaxIntervencao);
                         }
                         else if (reader["TipoTempoIntervencao"].ToString().ToUpper() == "HORAS")
                         {
-                            SegDt = SegDt.AddHours(tul);
+                            SegDt = SegDt.AddHours(tempoMaxIntervencao);
                         }
                         else if (reader["TipoTempoIntervencao"].ToString().ToUpper() == "DIAS")
                         {
-                            SegDt = SegDt.AddDays(tul);
+                            SegDt = SegDt.AddDays(tempoMaxIntervencao);
                         }
                         else if (reader["TipoTempoIntervencao"].ToString().ToUpper() == "SEMANAS")
                         {
-                            SegDt = SegDt.AddDays(tul * 7);
+                            SegDt = SegDt.AddDays(tempoMaxIntervencao * 7);
                         }
                         else if (reader["TipoTempoIntervencao"].ToString().ToUpper() == "MÊS")
                         {
-                            SegDt = SegDt.AddMonths(tul);
+                            SegDt = SegDt.AddMonths(tempoMaxIntervencao);
                         }
                         cmdSqlite.Parameters["@DtLimIntervencao"].Value = SegDt.ToString("yyyy-MM-ddTHH:mm:ss");
 
