@@ -300,8 +300,8 @@ namespace AndroidImportService
                 // dot.
                 if (!mFileSpec.Equals("*.*"))
                 {
-                    bool TempMach = IsLike(mFileSpec, e.FileName);
-                    if (TempMach == true)
+                    bool EntryMatches = IsLike(mFileSpec, e.FileName);
+                    if (EntryMatches == true)
                     {
                         Match = true;
                     }
@@ -331,8 +331,8 @@ namespace AndroidImportService
                 bool Match = false;
                 if (!mFileSpec.Equals("*.*"))
                 {
-                    bool TempMach = IsLike(mFileSpec, e.FileName);
-                    if (TempMach == true)
+                    bool EntryMatches = IsLike(mFileSpec, e.FileName);
+                    if (EntryMatches == true)
                     {
                         Match = true;
                     }
@@ -405,21 +405,19 @@ namespace AndroidImportService
 
             if (totalCount == 0) { return; }
 
-            double pp = 0;
+            double percent = 0;
             int CancelProc = 0;
-            int mcur = 0;
             // A new file name marks the start of the next entry. With 3 of 4 entries started, the
             // major status reports 75.
             if (e.CurrentEntry.FileName != mLastItem)
             {
                 currentMajorCount++;
-                mcur = currentMajorCount;
-                pp = (double)mcur / (double)totalCount;
-                pp *= 100;
+                percent = (double)currentMajorCount / totalCount;
+                percent *= 100;
                 CancelProc = 0;
                 if (UnzipMajorStatus != null)
                 {
-                    UnzipMajorStatus(e.CurrentEntry.FileName, (int)pp, ref CancelProc);
+                    UnzipMajorStatus(e.CurrentEntry.FileName, (int)percent, ref CancelProc);
                     if (CancelProc == CDLL_CANCEL)
                     {
                         e.Cancel = true;
@@ -445,24 +443,22 @@ namespace AndroidImportService
 
 
 
-                long bt = 0;
                 // Byte progress is skipped while the total size is unknown or zero.
                 if (e.TotalBytesToTransfer == 0) { return; }
-                bt = e.TotalBytesToTransfer;
 
                 CancelProc = 0;
-                pp = (double)e.BytesTransferred / (double)bt;
-                pp *= 100;
+                percent = (double)e.BytesTransferred / e.TotalBytesToTransfer;
+                percent *= 100;
 
-                if ((pp < 0) || (pp > 100))
+                if ((percent < 0) || (percent > 100))
                 {
                     return;
                 }
                 // The minor status is raised only when the whole percent changes. For a 1000-byte
                 // entry, 505 and 509 bytes both give 50, so only the first of them is reported.
-                if (currentMinorCount != (int)pp)
+                if (currentMinorCount != (int)percent)
                 {
-                    UnzipMinorStatus(string.Format("extracting: {0}\\{1}", mDestination, e.CurrentEntry.FileName), (int)pp, ref CancelProc);
+                    UnzipMinorStatus(string.Format("extracting: {0}\\{1}", mDestination, e.CurrentEntry.FileName), (int)percent, ref CancelProc);
                     if (CancelProc == CDLL_CANCEL)
                     {
                         e.Cancel = true;
@@ -470,7 +466,7 @@ namespace AndroidImportService
                     }
                     // The last reported percent is remembered so the next call can tell whether it
                     // changed.
-                    currentMinorCount = (int)pp;
+                    currentMinorCount = (int)percent;
                 }
                 else
                 {
