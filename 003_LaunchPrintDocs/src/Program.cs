@@ -25,9 +25,8 @@ namespace LaunchPrintDocs
 
             // The single argument is Base64 of UTF-8 text, which lets fields containing spaces or
             // non-ASCII characters pass through the command line as one token.
-            byte[] b = System.Convert.FromBase64String(pData);
-            string decodedString = System.Text.Encoding.UTF8.GetString(b);
-            string pData1 = decodedString;
+            byte[] decodedBytes = System.Convert.FromBase64String(pData);
+            string decodedString = System.Text.Encoding.UTF8.GetString(decodedBytes);
 
             string[] lADados;
             string lSystem, lExtensao, lParceiro, lTipo, lDataIni, lDataFim, lRepasse, lURLHomo, lURLProd;
@@ -43,7 +42,7 @@ namespace LaunchPrintDocs
 
             // StringSplitOptions.None keeps empty fields, so every parameter keeps its position
             // even when blank; the separator must not appear inside any value.
-            lADados = pData1.Split(new string[] { mSepConsola }, StringSplitOptions.None);
+            lADados = decodedString.Split(new string[] { mSepConsola }, StringSplitOptions.None);
             // Every field starts empty so that variables a given job does not read still hold a
             // defined value.
             lSystem = ""; lExtensao = ""; lParceiro = ""; lTipo = ""; lDataIni = ""; lDataFim = "";
