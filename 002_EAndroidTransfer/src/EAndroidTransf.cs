@@ -257,7 +257,7 @@ namespace EAndroidTransfer
             
             string filePath = String.Format("{0}\\{1}", updDir, UpdatedProductFile);
             string dtOnline = "";
-            string dtLocal = "";
+            string onlineServiceVersion = "";
             System.Data.DataTable dt = null;
 
             try
@@ -265,7 +265,7 @@ namespace EAndroidTransfer
                 dt = wsJalridorActualizacao.GetServiceVersions(142536, "AndroidImportService");
                 if (dt.Rows.Count > 0)
                 {
-                    dtLocal = dt.Rows[0]["ServiceVersion"].ToString();                    
+                    onlineServiceVersion = dt.Rows[0]["ServiceVersion"].ToString();                    
                 }
             }
             catch (Exception ex)
@@ -276,9 +276,9 @@ namespace EAndroidTransfer
             }              
 
             AndroidImportService.AndroidImport ai = new AndroidImportService.AndroidImport();
-            System.String aiVr = ai.ServiceVersion();
+            System.String serviceVersion = ai.ServiceVersion();
 
-            if(CompareVersions(aiVr, dtLocal)>=0)
+            if(CompareVersions(serviceVersion, onlineServiceVersion)>=0)
             {                
                 tmrUpdate.Start();
                 return;
