@@ -506,16 +506,16 @@ namespace AndroidImportService
                     { }
                 }
 
-                string lm = checkmapping(dt, destTable, connSQL, transSQL);
-                if (lm.Trim().Length > 0)
+                string missingColumns = checkmapping(dt, destTable, connSQL, transSQL);
+                if (missingColumns.Trim().Length > 0)
                 {
-                    throw new Exception(string.Format("Falta de Colunas no destino({0})\n{1}", destTable, lm));
+                    throw new Exception(string.Format("Falta de Colunas no destino({0})\n{1}", destTable, missingColumns));
                 }
 
                 foreach (object o in dt.Columns)
                 {
-                    string ocorig = o.ToString();
-                    bulk.ColumnMappings.Add(ocorig, ocorig);
+                    string columnName = o.ToString();
+                    bulk.ColumnMappings.Add(columnName, columnName);
                 }
 
                 bulk.DestinationTableName = destTable;
@@ -532,8 +532,8 @@ namespace AndroidImportService
                 {
                     // The first run of digits in the message is taken as the 1-based column
                     // position, so "colid 3" becomes index 2.
-                    string malformed_string = "\\d+";
-                    Match matches = Regex.Match(e.Message.ToString(), malformed_string);
+                    string digitsPattern = "\\d+";
+                    Match matches = Regex.Match(e.Message, digitsPattern);
                     string column_number = matches.Value;
                     int ix = Convert.ToInt32(column_number) - 1;
 
@@ -676,16 +676,16 @@ namespace AndroidImportService
                     { }
                 }
 
-                string lm = checkmapping(dt, destTable, connSQL, transSQL);
-                if (lm.Trim().Length > 0)
+                string missingColumns = checkmapping(dt, destTable, connSQL, transSQL);
+                if (missingColumns.Trim().Length > 0)
                 {
-                    throw new Exception("Falta de Colunas no destino(" + destTable + ")\n" + lm);
+                    throw new Exception("Falta de Colunas no destino(" + destTable + ")\n" + missingColumns);
                 }
 
                 foreach (object o in dt.Columns)
                 {
-                    string ocorig = o.ToString();
-                    bulk.ColumnMappings.Add(ocorig, ocorig);
+                    string columnName = o.ToString();
+                    bulk.ColumnMappings.Add(columnName, columnName);
                 }
 
                 bulk.DestinationTableName = destTable;
@@ -700,8 +700,8 @@ namespace AndroidImportService
                 // mapped back to a column name and length through private SqlBulkCopy fields.
                 if (e.Message.Contains("Received an invalid column length from the bcp client for colid"))
                 {
-                    string malformed_string = "\\d+";
-                    Match matches = Regex.Match(e.Message.ToString(), malformed_string);
+                    string digitsPattern = "\\d+";
+                    Match matches = Regex.Match(e.Message, digitsPattern);
                     string column_number = matches.Value;
                     int ix = Convert.ToInt32(column_number) - 1;
 
