@@ -18,8 +18,8 @@ namespace AndroidImportService
         #region CriaDBAGLeitura
         private string CriaDBAGLeitura(SqlConnection connSQL, string db, string uid, ref string filecreated)
         {
-            string pserver = MainMod.GetServerBasePath();
-            string fileName = string.Format("{0}\\{1}_{2}_{3}.db3___", pserver, db, uid, DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss"));
+            string basePath = MainMod.GetServerBasePath();
+            string fileName = string.Format("{0}\\{1}_{2}_{3}.db3___", basePath, db, uid, DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss"));
             if (System.IO.File.Exists(fileName))
             {
                 MainMod.Espera(1000);
@@ -541,9 +541,9 @@ namespace AndroidImportService
 
             string retval = "";
 
-            string pserver = MainMod.GetServerBasePath();
-            string connFile = string.Format("{0}\\{1}", pserver, db_filename);
-            if (!FicheiroDentroDaPasta(pserver, connFile))
+            string basePath = MainMod.GetServerBasePath();
+            string connFile = string.Format("{0}\\{1}", basePath, db_filename);
+            if (!FicheiroDentroDaPasta(basePath, connFile))
             {
                 return "exp_Ficheiro inválido!";
             }
@@ -559,11 +559,10 @@ namespace AndroidImportService
             try
             {
                 //grava ficheiro para disco
-                byte[] db_dataR = db_data;
                 try
                 {
                     FileStream objfilestream = new FileStream(connFile, FileMode.Create);
-                    objfilestream.Write(db_dataR, 0, db_dataR.Length);
+                    objfilestream.Write(db_data, 0, db_data.Length);
                     objfilestream.Close();
                 }
                 catch (Exception exf) { retval = exf.Message; }
