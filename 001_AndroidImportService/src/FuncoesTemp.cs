@@ -72,10 +72,10 @@ namespace AndroidImportService
                 {
 
 
-                    string path1 = string.Format("{0}/{1}.apk", elsifurl, appName);
-                    string path2 = string.Format(string.Format("{0}\\{1}", dirinfodown.FullName, newfilename), new object[0]);
-                    client.DownloadFile(path1, path2);
-                    fisTemp = new FileInfo(path2);
+                    string apkUrl = string.Format("{0}/{1}.apk", elsifurl, appName);
+                    string apkFile = string.Format(string.Format("{0}\\{1}", dirinfodown.FullName, newfilename), new object[0]);
+                    client.DownloadFile(apkUrl, apkFile);
+                    fisTemp = new FileInfo(apkFile);
 
                 }
                 catch (Exception ex)
@@ -162,10 +162,10 @@ namespace AndroidImportService
                 {
 
 
-                    string path1 = string.Format("{0}/{1}.apk", elsifurl, appName);
-                    string path2 = string.Format(string.Format("{0}\\{1}", dirinfodown.FullName, newfilename), new object[0]);
-                    client.DownloadFile(path1, path2);
-                    fisTemp = new FileInfo(path2);
+                    string apkUrl = string.Format("{0}/{1}.apk", elsifurl, appName);
+                    string apkFile = string.Format(string.Format("{0}\\{1}", dirinfodown.FullName, newfilename), new object[0]);
+                    client.DownloadFile(apkUrl, apkFile);
+                    fisTemp = new FileInfo(apkFile);
 
                 }
                 catch (Exception ex)
