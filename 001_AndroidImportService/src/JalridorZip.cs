@@ -368,11 +368,10 @@ namespace AndroidImportService
                     FileInfo[] fis = di.GetFiles(strdir[strdir.Length - 1]);
                     for (int j = 0; j < fis.Length; j++)
                     {
-                        FileInfo zei = new FileInfo(fis[j].FullName);
                         ZipEntries ze = new ZipEntries();
                         ze.ItemName = fis[j].Name;
                         ze.ItemFullName = fis[j].FullName;
-                        ze.ItemSize = zei.Length;
+                        ze.ItemSize = fis[j].Length;
                         // Entries are keyed by bare file name because all of them go to the
                         // archive root. Two files with the same name from different folders make
                         // Dictionary.Add throw an ArgumentException.
