@@ -83,7 +83,7 @@ namespace AndroidImportService
         void bgwLoadDB_DoWork(object sender, DoWorkEventArgs e)
         {
             bgwArgs_CriaDB bgw_args = (bgwArgs_CriaDB)e.Argument;
-            string db_guidname = bgw_args.db_filename.Substring(0, bgw_args.db_filename.Length - 3);
+            string db_finalname = bgw_args.db_filename.Substring(0, bgw_args.db_filename.Length - 3);
 
             SqlConnection con = new SqlConnection();
             SQLiteConnection conLite = new SQLiteConnection();
@@ -274,7 +274,7 @@ namespace AndroidImportService
             }
             catch (Exception ex)
             {
-                MainMod.preparedb_erros[db_guidname] = string.Format("exp_{0}", ex.Message);
+                MainMod.preparedb_erros[db_finalname] = string.Format("exp_{0}", ex.Message);
             }
             finally
             {
@@ -296,7 +296,7 @@ namespace AndroidImportService
                     con.Dispose();
                 }
             }
-            System.IO.File.Move(bgw_args.db_filename, db_guidname);
+            System.IO.File.Move(bgw_args.db_filename, db_finalname);
 
         }
 
