@@ -1134,8 +1134,8 @@ namespace AndroidImportService
             }
             cmdSqlite.Dispose();
             
-            string rr = InsertTablesMovimentos(connSQL, connSQLite, tec, idequip, true, 0, u);
-            if (rr.StartsWith("exp_"))
+            string insertResult = InsertTablesMovimentos(connSQL, connSQLite, tec, idequip, true, 0, u);
+            if (insertResult.StartsWith("exp_"))
             {
                 connSQLite.Close();
                 connSQLite.Dispose();
@@ -1148,9 +1148,9 @@ namespace AndroidImportService
                 catch
                 {
                 }
-                return rr;
+                return insertResult;
             }
-            if (!rr.Equals("0"))
+            if (!insertResult.Equals("0"))
             {
                 got = true;
             }
