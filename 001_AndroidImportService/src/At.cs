@@ -233,8 +233,6 @@ namespace AndroidImportService
         private bool Check_NewCert(SqlConnection conn, string chave, StoreName storename, ref string certsn, string certpw, string lcid, CertStore elsifcertstore)
         {
 
-            bool Exit = false;
-
             SqlCommand cmd = new SqlCommand();
  
             byte[] CertificadoTemp = null;
@@ -453,7 +451,7 @@ namespace AndroidImportService
                 }
             }
 
-            return Exit;
+            return false;
         }
 
         public bool InstallCertificate(string CertPath, string CertPwd, Boolean Exportable, CertStore storeType, ref string CertificateFriendlyName, ref string CertificateSN, ref string IssuedTo)
