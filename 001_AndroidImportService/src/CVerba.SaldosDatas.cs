@@ -46,7 +46,7 @@ namespace AndroidImportService
         string m_gstrDescRef1 = "";
         string m_versaoAPP = "";
 
-        // The Verba side's own RSA key parts (read by CVerba.8.cs and AndroidImport.VRB_getPars) are
+        // The Verba side's own RSA key parts (read by CVerba.Assinatura.cs and AndroidImport.VRB_getPars) are
         // not in the source; they stay without a value, so their users fail on them.
         public static string modulus;
         public static string exponent;
@@ -176,7 +176,7 @@ namespace AndroidImportService
 
         /// <summary>
         /// FenraTroGest.TMovPro with the MovProduto columns of the Verba side that MeteNoMovPro
-        /// (CVerba.2.cs) sends besides.
+        /// (CVerba.MovProduto.cs) sends besides.
         /// </summary>
         public class TMovPro : FenraTroGest.TMovPro
         {
