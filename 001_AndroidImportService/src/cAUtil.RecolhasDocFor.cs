@@ -668,7 +668,7 @@ namespace AndroidImportService
             return ret;
         }
 
-        // Repeat: the built FicheiroDentroDaPasta is the one in cAUtil.28.cs (it also takes a base path without a trailing separator).
+        // Repeat: the built FicheiroDentroDaPasta is the one in cAUtil.RecolhaDocCliGrava.cs (it also takes a base path without a trailing separator).
 #if ORIGINAL_DUPLICATE
         private static bool FicheiroDentroDaPasta(string pasta, string ficheiro)
         {

@@ -321,7 +321,7 @@ namespace AndroidImportService
             return System.IO.Path.GetFileName(fn) + "|" + MainMod.GetFileLength(fn);
         }
 
-        // Repeat: the built IsInsideFolder is the one in cAUtil.21.cs (same test, also catches unresolvable paths).
+        // Repeat: the built IsInsideFolder is the one in cAUtil.Transferencias.cs (same test, also catches unresolvable paths).
 #if ORIGINAL_DUPLICATE
         /// <summary>
         /// True only when path resolves strictly below folder. The comparison ignores case, and the
