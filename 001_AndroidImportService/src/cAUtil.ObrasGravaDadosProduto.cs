@@ -193,7 +193,7 @@ namespace AndroidImportService
                 {
                     return "exp_Nome de ficheiro inválido: " + db_filename;
                 }
-                byte[] BytesFile = (byte[])(db_data);
+                byte[] BytesFile = db_data;
                 try
                 {
                     // FileMode.Create overwrites a file of the same name. A write failure is
@@ -259,26 +259,26 @@ namespace AndroidImportService
                         string Fornecedor = Row["Fornecedor"].ToString();
                         // The numeric and flag columns go through drdecimal or drint, which
                         // convert the database value to a number.
-                        decimal Quantidade = (decimal)MainMod.drdecimal(Row["Quantidade"]);                             
+                        decimal Quantidade = MainMod.drdecimal(Row["Quantidade"]);                             
                         string Fase = Row["Fase"].ToString();                    
                         string Auto = Row["Auto"].ToString();                    
                         string Seccao = Row["Seccao"].ToString();                    
                         string Observacoes = Row["Observacoes"].ToString();                    
-                        int AutoFechado = (int)MainMod.drint(Row["AutoFechado"]);                    
+                        int AutoFechado = MainMod.drint(Row["AutoFechado"]);                    
                         string Utilizador = Row["Utilizador"].ToString();                    
                         string Vendedor = Row["Vendedor"].ToString();
-                        int RComposicao = (int)MainMod.drint(Row["Rcomposicao"]);                        
+                        int RComposicao = MainMod.drint(Row["Rcomposicao"]);                        
                         string TipoPrecoAplicar = Row["TipoPrecoAplicar"].ToString();
-                        decimal Preco = (decimal)MainMod.drdecimal(Row["preco"]);
+                        decimal Preco = MainMod.drdecimal(Row["preco"]);
                         string OutUniCod = Row["OutUniCod"].ToString();                    
-                        decimal OutUniQuant = (decimal)MainMod.drdecimal(Row["OutUniQuant"]);                    
-                        decimal UPCompra = (decimal)MainMod.drdecimal(Row["UPCompra"]);                    
-                        decimal UPCusto = (decimal)MainMod.drdecimal(Row["UPCusto"]);                    
-                        decimal PVendaDiv = (decimal)MainMod.drdecimal(Row["PVendaDiv"]);                    
-                        int ActualizaCustosDiversos = (int)MainMod.drint(Row["ActualizaCustosDiversos"]);                    
-                        int PDiversos = (int)MainMod.drint(Row["PDiversos"]);                    
-                        int PRequisitado = (int)MainMod.drint(Row["PRequisitado"]);                    
-                        int POutUni = (int)MainMod.drint(Row["POutUni"]);                    
+                        decimal OutUniQuant = MainMod.drdecimal(Row["OutUniQuant"]);                    
+                        decimal UPCompra = MainMod.drdecimal(Row["UPCompra"]);                    
+                        decimal UPCusto = MainMod.drdecimal(Row["UPCusto"]);                    
+                        decimal PVendaDiv = MainMod.drdecimal(Row["PVendaDiv"]);                    
+                        int ActualizaCustosDiversos = MainMod.drint(Row["ActualizaCustosDiversos"]);                    
+                        int PDiversos = MainMod.drint(Row["PDiversos"]);                    
+                        int PRequisitado = MainMod.drint(Row["PRequisitado"]);                    
+                        int POutUni = MainMod.drint(Row["POutUni"]);                    
                         string SAFT_SerialNumber = Row["SAFT_SerialNumber"].ToString();
                         string Extra = Row["Extra"].ToString();
 
