@@ -194,7 +194,7 @@ namespace AndroidImportService
                     decimal DescVend3 = 0;
                     string Ivatabela = "";
                     string UnidadeVend = "";
-                    string IxsaRixVendedor = "";
+                    string prodVendedor = "";
                     string VendProd = "";
                     int CtrlExist = 0;
                     int prodDiversos = 0;
@@ -217,37 +217,37 @@ namespace AndroidImportService
                     int TaxaModo = 0;
                     string ProdutoDescricao = "";
                     decimal ivataxa = 0;
-                    int IxsaRixAfectaStk = 1;
+                    int prodAfectaStk = 1;
                     int CasaDecPrecoVenda = 2;
 
-                    string IxsaRixOutUnidades = "";
+                    string prodOutUnidades = "";
 
-                    int IxsaRixInibirMensagemAviso = 0;
+                    int prodInibirMensagemAviso = 0;
 
-                    int IxsaRixProdutoReferencias = 0;
+                    int prodProdutoReferencias = 0;
 
-                    string IxsaRixProduto_SAFT_SerialNumber = "";
-                    string IxsaRixProduto_SAFT_SerialNumberT = "";
+                    string prodProduto_SAFT_SerialNumber = "";
+                    string prodProduto_SAFT_SerialNumberT = "";
 
-                    int IxsaRixFormulaLote = 3;
+                    int prodFormulaLote = 3;
 
-                    int IxsaRixControlaDataValidade_Fabrico = 1;
-                    int IxsaRixMedic = 0;
-                    int IxsaRixDispositivoMedic = 0;
-                    int IxsaRixDispositivoMedicRepeteSerie = 0;
+                    int prodControlaDataValidade_Fabrico = 1;
+                    int prodMedic = 0;
+                    int prodDispositivoMedic = 0;
+                    int prodDispositivoMedicRepeteSerie = 0;
 
-                    int IxsaRixMedic_AplicaMC = 0;
-                    int IxsaRixMedic_AplicaMCF = 0;
-                    int IxsaRixMedic_Guarda_MCF = 0;
+                    int prodMedic_AplicaMC = 0;
+                    int prodMedic_AplicaMCF = 0;
+                    int prodMedic_Guarda_MCF = 0;
 
 
 
-                    decimal IxsaRixPrecoVendaArm = 0;
-                    decimal IxsaRixPrecoVendaArmPVP = 0;
-                    decimal IxsaRixPrecoVendaArmPVPMax = 0;
-                    string IxsaRixMedicComparticipado = "";
-                    decimal IxsaRixIvaTaxaCompra = 0;
-                    decimal IxsaRixMultiplosUnidade = 0;
+                    decimal prodPrecoVendaArm = 0;
+                    decimal prodPrecoVendaArmPVP = 0;
+                    decimal prodPrecoVendaArmPVPMax = 0;
+                    string prodMedicComparticipado = "";
+                    decimal prodIvaTaxaCompra = 0;
+                    decimal prodMultiplosUnidade = 0;
 
                     cmd.Parameters.Clear();
                     // The unit used by the most recent movement of this product in this warehouse
@@ -259,7 +259,7 @@ namespace AndroidImportService
                     SqlDataReader drOutuOrigem = cmd.ExecuteReader();
                     if (drOutuOrigem.Read())
                     {
-                        IxsaRixOutUnidades = drOutuOrigem["OutuniCod"].ToString();
+                        prodOutUnidades = drOutuOrigem["OutuniCod"].ToString();
                     }
                     drOutuOrigem.Close();
                     cmd.Parameters.Clear();
@@ -283,7 +283,7 @@ namespace AndroidImportService
                     if (drComboListas.Read())
                     {
                         ComboProduto_Medio = 1;
-                        IxsaRixInibirMensagemAviso = MainMod.drint(drComboListas["InibirMensagemAviso"]);
+                        prodInibirMensagemAviso = MainMod.drint(drComboListas["InibirMensagemAviso"]);
                         PrecoVigora = MainMod.drint(drComboListas["precovigora"]);
                         PrecoIVA = MainMod.drdecimal(drComboListas["valorfinal"]);
                     }
@@ -327,26 +327,26 @@ namespace AndroidImportService
                         prodServ = MainMod.drint(drArtigos["Servico"]);
                         ClientIrsTaxa = MainMod.drdecimal(drArtigos["TaxaIRS"]);
                         ProdutoDescricao = drArtigos["Descricao"].ToString();
-                        IxsaRixAfectaStk = MainMod.drint(drArtigos["Movimenta"]);
-                        IxsaRixFormulaLote = MainMod.drint(drArtigos["FormulaLote"]);
-                        IxsaRixControlaDataValidade_Fabrico = MainMod.drint(drArtigos["ControlaDataValidade_Fabrico"]);
-                        IxsaRixProduto_SAFT_SerialNumber = drArtigos["SAFT_SerialNumber"].ToString();
-                        IxsaRixProduto_SAFT_SerialNumberT = drArtigos["SAFT_SerialNumberT"].ToString();
-                        IxsaRixMedic = MainMod.drint(drArtigos["Medic"]);
-                        IxsaRixDispositivoMedic = MainMod.drint(drArtigos["DispositivoMedic"]);
-                        IxsaRixDispositivoMedicRepeteSerie = MainMod.drint(drArtigos["DispositivoMedicRepeteSerie"]);
+                        prodAfectaStk = MainMod.drint(drArtigos["Movimenta"]);
+                        prodFormulaLote = MainMod.drint(drArtigos["FormulaLote"]);
+                        prodControlaDataValidade_Fabrico = MainMod.drint(drArtigos["ControlaDataValidade_Fabrico"]);
+                        prodProduto_SAFT_SerialNumber = drArtigos["SAFT_SerialNumber"].ToString();
+                        prodProduto_SAFT_SerialNumberT = drArtigos["SAFT_SerialNumberT"].ToString();
+                        prodMedic = MainMod.drint(drArtigos["Medic"]);
+                        prodDispositivoMedic = MainMod.drint(drArtigos["DispositivoMedic"]);
+                        prodDispositivoMedicRepeteSerie = MainMod.drint(drArtigos["DispositivoMedicRepeteSerie"]);
 
-                        IxsaRixMedic_AplicaMC = MainMod.drint(drArtigos["Medic_AplicaMC"]);
-                        IxsaRixMedic_AplicaMCF = MainMod.drint(drArtigos["Medic_AplicaMCF"]);
-                        IxsaRixMedic_Guarda_MCF = MainMod.drint(drArtigos["Medic_Guarda_MCF"]);
-                        IxsaRixPrecoVendaArm = MainMod.drdecimal(drArtigos["PrecoVendaArm"]);
-                        IxsaRixPrecoVendaArmPVP = MainMod.drdecimal(drArtigos["PrecoVendaArmPVP"]);
-                        IxsaRixPrecoVendaArmPVPMax = MainMod.drdecimal(drArtigos["PrecoVendaArmPVPMax"]);
-                        IxsaRixMedicComparticipado = drArtigos["MedicComparticipado"].ToString();
-                        IxsaRixIvaTaxaCompra = MainMod.drdecimal(drArtigos["IvaTaxaCompra"]);
+                        prodMedic_AplicaMC = MainMod.drint(drArtigos["Medic_AplicaMC"]);
+                        prodMedic_AplicaMCF = MainMod.drint(drArtigos["Medic_AplicaMCF"]);
+                        prodMedic_Guarda_MCF = MainMod.drint(drArtigos["Medic_Guarda_MCF"]);
+                        prodPrecoVendaArm = MainMod.drdecimal(drArtigos["PrecoVendaArm"]);
+                        prodPrecoVendaArmPVP = MainMod.drdecimal(drArtigos["PrecoVendaArmPVP"]);
+                        prodPrecoVendaArmPVPMax = MainMod.drdecimal(drArtigos["PrecoVendaArmPVPMax"]);
+                        prodMedicComparticipado = drArtigos["MedicComparticipado"].ToString();
+                        prodIvaTaxaCompra = MainMod.drdecimal(drArtigos["IvaTaxaCompra"]);
 
-                        IxsaRixProdutoReferencias = MainMod.drint(drArtigos["ProdutoReferencias"]);
-                        IxsaRixMultiplosUnidade = MainMod.drdecimal(drArtigos["MultiplosUnidade"]);
+                        prodProdutoReferencias = MainMod.drint(drArtigos["ProdutoReferencias"]);
+                        prodMultiplosUnidade = MainMod.drdecimal(drArtigos["MultiplosUnidade"]);
 
                     }
                     drArtigos.Close();
@@ -421,14 +421,14 @@ namespace AndroidImportService
                     }
 
                     //PRODUTOS DIVERSOS
-                    decimal IxsaRixPrecoCompra = 0;
-                    decimal IxsaRixPrecoCusto = 0;
+                    decimal prodPrecoCompra = 0;
+                    decimal prodPrecoCusto = 0;
                     // Last purchase and cost prices are fetched only for miscellaneous items. For
                     // all other products both are sent as 0.
                     if (prodDiversos == 1)
                     {
-                        IxsaRixPrecoCompra = objEG.GetPrecoProduto(ConnStrSQLite, FenraTroGest.proLocalPreco.proMOVPRO, FenraTroGest.proPrecos.proUltPCOMPRA, produto, "", "", "", false);
-                        IxsaRixPrecoCusto = objEG.GetPrecoProduto(ConnStrSQLite, FenraTroGest.proLocalPreco.proMOVPRO, FenraTroGest.proPrecos.proUltPCUSTO, produto, "", "", "", false);
+                        prodPrecoCompra = objEG.GetPrecoProduto(ConnStrSQLite, FenraTroGest.proLocalPreco.proMOVPRO, FenraTroGest.proPrecos.proUltPCOMPRA, produto, "", "", "", false);
+                        prodPrecoCusto = objEG.GetPrecoProduto(ConnStrSQLite, FenraTroGest.proLocalPreco.proMOVPRO, FenraTroGest.proPrecos.proUltPCUSTO, produto, "", "", "", false);
                     }
 
                     //EXISTENCIAS
@@ -490,15 +490,15 @@ namespace AndroidImportService
                         //vendedor
                         if (dr1["VendDef"].ToString().Equals("C"))
                         {
-                            IxsaRixVendedor = ClientVend;
+                            prodVendedor = ClientVend;
                         }
                         if (dr1["VendDef"].ToString().Equals("P"))
                         {
-                            IxsaRixVendedor = VendProd;
+                            prodVendedor = VendProd;
                         }
                         if (dr1["VendDef"].ToString().Equals("U"))
                         {
-                            IxsaRixVendedor = dr1["VendedorUtil"].ToString();
+                            prodVendedor = dr1["VendedorUtil"].ToString();
                         }
 
                         // A salesperson sent by the device overrides the configured one. This
@@ -506,7 +506,7 @@ namespace AndroidImportService
                         // sits inside it.
                         if (vendedor_pda.Trim().Length > 0)
                         {
-                            IxsaRixVendedor = vendedor_pda;
+                            prodVendedor = vendedor_pda;
                         }
                     }
                     dr1.Close();
@@ -514,45 +514,45 @@ namespace AndroidImportService
                     // TabStkNeg "1" to "7" picks the matching PrecoVenda column and records its
                     // number. Any other value, including empty, leaves the price at 0 and the
                     // table number at 0.
-                    int IxsaRixTabVenda = 0;
+                    int prodTabVenda = 0;
                     if (TabStkNeg == "1")
                     {
-                        IxsaRixTabVenda = 1;
+                        prodTabVenda = 1;
                         Strprecol = PrecoVenda1;
                     }
                     else if (TabStkNeg == "2")
                     {
-                        IxsaRixTabVenda = 2;
+                        prodTabVenda = 2;
                         Strprecol = PrecoVenda2;
 
                     }
                     else if (TabStkNeg == "3")
                     {
-                        IxsaRixTabVenda = 3;
+                        prodTabVenda = 3;
                         Strprecol = PrecoVenda3;
 
                     }
                     else if (TabStkNeg == "4")
                     {
-                        IxsaRixTabVenda = 4;
+                        prodTabVenda = 4;
                         Strprecol = PrecoVenda4;
 
                     }
                     else if (TabStkNeg == "5")
                     {
-                        IxsaRixTabVenda = 5;
+                        prodTabVenda = 5;
                         Strprecol = PrecoVenda5;
 
                     }
                     else if (TabStkNeg == "6")
                     {
-                        IxsaRixTabVenda = 6;
+                        prodTabVenda = 6;
                         Strprecol = PrecoVenda6;
 
                     }
                     else if (TabStkNeg == "7")
                     {
-                        IxsaRixTabVenda = 7;
+                        prodTabVenda = 7;
                         Strprecol = PrecoVenda7;
                     }
                     // For a composition whose PrecoVigora is 0, the composition's final value
@@ -846,22 +846,22 @@ namespace AndroidImportService
                     cmd2.Parameters.Add("@CodBarras_ActivaQuant", System.Data.DbType.Int32).Value = dbCodBarras_ActivaQuant;
                     cmd2.Parameters.Add("@CodBarras_Quant", System.Data.DbType.Decimal).Value = dbCodBarras_Quant;
 
-                    cmd2.Parameters.Add("@Medic", System.Data.DbType.Int32).Value = IxsaRixMedic;
-                    cmd2.Parameters.Add("@DispositivoMedic", System.Data.DbType.Int32).Value = IxsaRixDispositivoMedic;
-                    cmd2.Parameters.Add("@DispositivoMedicRepeteSerie", System.Data.DbType.Int32).Value = IxsaRixDispositivoMedicRepeteSerie;
-                    cmd2.Parameters.Add("@Medic_AplicaMC", System.Data.DbType.Int32).Value = IxsaRixMedic_AplicaMC;
-                    cmd2.Parameters.Add("@Medic_AplicaMCF", System.Data.DbType.Int32).Value = IxsaRixMedic_AplicaMCF;
-                    cmd2.Parameters.Add("@Medic_Guarda_MCF", System.Data.DbType.Int32).Value = IxsaRixMedic_Guarda_MCF;
-                    cmd2.Parameters.Add("@PrecoVendaArm", System.Data.DbType.Decimal).Value = IxsaRixPrecoVendaArm;
-                    cmd2.Parameters.Add("@PrecoVendaArmPVP", System.Data.DbType.Decimal).Value = IxsaRixPrecoVendaArmPVP;
-                    cmd2.Parameters.Add("@PrecoVendaArmPVPMax", System.Data.DbType.Decimal).Value = IxsaRixPrecoVendaArmPVPMax;
-                    cmd2.Parameters.Add("@PrecoVendaArmPVPMax", System.Data.DbType.Decimal).Value = IxsaRixPrecoVendaArmPVPMax;
+                    cmd2.Parameters.Add("@Medic", System.Data.DbType.Int32).Value = prodMedic;
+                    cmd2.Parameters.Add("@DispositivoMedic", System.Data.DbType.Int32).Value = prodDispositivoMedic;
+                    cmd2.Parameters.Add("@DispositivoMedicRepeteSerie", System.Data.DbType.Int32).Value = prodDispositivoMedicRepeteSerie;
+                    cmd2.Parameters.Add("@Medic_AplicaMC", System.Data.DbType.Int32).Value = prodMedic_AplicaMC;
+                    cmd2.Parameters.Add("@Medic_AplicaMCF", System.Data.DbType.Int32).Value = prodMedic_AplicaMCF;
+                    cmd2.Parameters.Add("@Medic_Guarda_MCF", System.Data.DbType.Int32).Value = prodMedic_Guarda_MCF;
+                    cmd2.Parameters.Add("@PrecoVendaArm", System.Data.DbType.Decimal).Value = prodPrecoVendaArm;
+                    cmd2.Parameters.Add("@PrecoVendaArmPVP", System.Data.DbType.Decimal).Value = prodPrecoVendaArmPVP;
+                    cmd2.Parameters.Add("@PrecoVendaArmPVPMax", System.Data.DbType.Decimal).Value = prodPrecoVendaArmPVPMax;
+                    cmd2.Parameters.Add("@PrecoVendaArmPVPMax", System.Data.DbType.Decimal).Value = prodPrecoVendaArmPVPMax;
 
-                    cmd2.Parameters.Add("@MedicComparticipado", System.Data.DbType.String).Value = IxsaRixMedicComparticipado;
-                    cmd2.Parameters.Add("@IvaTaxaCompra", System.Data.DbType.Decimal).Value = IxsaRixIvaTaxaCompra;
+                    cmd2.Parameters.Add("@MedicComparticipado", System.Data.DbType.String).Value = prodMedicComparticipado;
+                    cmd2.Parameters.Add("@IvaTaxaCompra", System.Data.DbType.Decimal).Value = prodIvaTaxaCompra;
 
-                    cmd2.Parameters.Add("@ProdutoReferencias", System.Data.DbType.Int32).Value = IxsaRixProdutoReferencias;
-                    cmd2.Parameters.Add("@MultiplosUnidade", System.Data.DbType.Decimal).Value = IxsaRixMultiplosUnidade;
+                    cmd2.Parameters.Add("@ProdutoReferencias", System.Data.DbType.Int32).Value = prodProdutoReferencias;
+                    cmd2.Parameters.Add("@MultiplosUnidade", System.Data.DbType.Decimal).Value = prodMultiplosUnidade;
 
                     sqlinsert.Append("Insert Into Produto (");
                     sqlinsert.Append(" Movimenta_ClienteProdutos, Movimenta, FormulaLote, ControlaDataValidade_Fabrico, InibirMensagemAviso, ProdutoPreco, ProdutoComposicao,PrecoVendaSemIva, ");
@@ -952,7 +952,7 @@ namespace AndroidImportService
                             // Stock is computed for the exact combination of warehouse, location,
                             // batch and variant of the current row. Each output row therefore
                             // carries its own balance.
-                            decimal IxsaRixExistencia = objEG.SaldoProduto_STR_PRC(dr2["Codigo"].ToString(), dr2["Armazem"].ToString(), dr2["Localizacao"].ToString(), dr2["Lote"].ToString(), dr2["Estacao"].ToString(), dr2["Sexo"].ToString(), dr2["Referencia"].ToString(), dr2["Modelo"].ToString(), dr2["Cor"].ToString(), dr2["Tamanho"].ToString(), dr2["Comprimento"].ToString(), dr2["Fornecedor"].ToString(), "", "", true);
+                            decimal prodExistencia = objEG.SaldoProduto_STR_PRC(dr2["Codigo"].ToString(), dr2["Armazem"].ToString(), dr2["Localizacao"].ToString(), dr2["Lote"].ToString(), dr2["Estacao"].ToString(), dr2["Sexo"].ToString(), dr2["Referencia"].ToString(), dr2["Modelo"].ToString(), dr2["Cor"].ToString(), dr2["Tamanho"].ToString(), dr2["Comprimento"].ToString(), dr2["Fornecedor"].ToString(), "", "", true);
 
                             if (identifica.Trim().Length > 0)
                             {
@@ -964,7 +964,7 @@ namespace AndroidImportService
                                     // balance of 2 with 5 on the edited line shows 7. The match is
                                     // on Lote only, so for products without batches both sides are
                                     // empty and the quantity is added to that row.
-                                    IxsaRixExistencia += quantEditar;
+                                    prodExistencia += quantEditar;
                                 }
                             }
                             // With stock control on, rows whose stock is zero or negative are left
@@ -974,7 +974,7 @@ namespace AndroidImportService
                             {
                                 if (!AfectaSTOK.Equals("S-"))
                                 {
-                                    if (IxsaRixExistencia <= 0)
+                                    if (prodExistencia <= 0)
                                     {
                                         continue;
                                     }
@@ -986,11 +986,11 @@ namespace AndroidImportService
                             else
                                 cmd2.Parameters["@Movimenta_ClienteProdutos"].Value = 0;
 
-                            cmd2.Parameters["@Movimenta"].Value = IxsaRixAfectaStk;
+                            cmd2.Parameters["@Movimenta"].Value = prodAfectaStk;
 
-                            cmd2.Parameters["@SAFT_SerialNumber"].Value = IxsaRixProduto_SAFT_SerialNumber;
+                            cmd2.Parameters["@SAFT_SerialNumber"].Value = prodProduto_SAFT_SerialNumber;
 
-                            cmd2.Parameters["@SAFT_SerialNumberT"].Value = IxsaRixProduto_SAFT_SerialNumberT;
+                            cmd2.Parameters["@SAFT_SerialNumberT"].Value = prodProduto_SAFT_SerialNumberT;
 
                             cmd2.Parameters["@IvaTabVenda"].Value = Ivatabela;
                             cmd2.Parameters["@IvaTaxaVenda"].Value = ivataxa;
@@ -1009,7 +1009,7 @@ namespace AndroidImportService
                             cmd2.Parameters["@Tamanho"].Value = dr2["Tamanho"].ToString();
                             cmd2.Parameters["@Comprimento"].Value = dr2["Comprimento"].ToString();
                             cmd2.Parameters["@Fornecedor"].Value = dr2["Fornecedor"].ToString();
-                            cmd2.Parameters["@Existencia"].Value = IxsaRixExistencia;
+                            cmd2.Parameters["@Existencia"].Value = prodExistencia;
                             cmd2.Parameters["@PrecoVenda1"].Value = PrecoVenda1;
                             cmd2.Parameters["@PrecoVenda2"].Value = PrecoVenda2;
                             cmd2.Parameters["@PrecoVenda3"].Value = PrecoVenda3;
@@ -1041,7 +1041,7 @@ namespace AndroidImportService
                             cmd2.Parameters["@MaxDesconto2"].Value = utilVd2;
                             cmd2.Parameters["@MaxDesconto3"].Value = utilVd3;
                             cmd2.Parameters["@UnidadeVenda"].Value = UnidadeVend;
-                            cmd2.Parameters["@Vendedor"].Value = IxsaRixVendedor;
+                            cmd2.Parameters["@Vendedor"].Value = prodVendedor;
                             cmd2.Parameters["@CtrlExistencia"].Value = CtrlExist;
                             //lote
                             cmd2.Parameters["@LoteDataFabrico"].Value = dataFabrico2;
@@ -1051,18 +1051,18 @@ namespace AndroidImportService
                             cmd2.Parameters["@ProdutoServicos"].Value = prodServ;
                             cmd2.Parameters["@ClienteIRS"].Value = ClientIrs;
                             cmd2.Parameters["@ClienteIRSTaxa"].Value = ClientIrsTaxa;
-                            cmd2.Parameters["@OutUniDefault"].Value = IxsaRixOutUnidades;
-                            cmd2.Parameters["@PrecoCusto"].Value = IxsaRixPrecoCusto;
-                            cmd2.Parameters["@PrecoCompra"].Value = IxsaRixPrecoCompra;
+                            cmd2.Parameters["@OutUniDefault"].Value = prodOutUnidades;
+                            cmd2.Parameters["@PrecoCusto"].Value = prodPrecoCusto;
+                            cmd2.Parameters["@PrecoCompra"].Value = prodPrecoCompra;
                             cmd2.Parameters["@DescontoPromocaoValor"].Value = DescValorPromocaoReal;
                             cmd2.Parameters["@ProdutoComposicao"].Value = ComboProduto_Medio;
-                            cmd2.Parameters["@ProdutoPreco"].Value = IxsaRixTabVenda;
+                            cmd2.Parameters["@ProdutoPreco"].Value = prodTabVenda;
 
-                            cmd2.Parameters["@InibirMensagemAviso"].Value = IxsaRixInibirMensagemAviso;
+                            cmd2.Parameters["@InibirMensagemAviso"].Value = prodInibirMensagemAviso;
 
-                            cmd2.Parameters["@FormulaLote"].Value = IxsaRixFormulaLote;
+                            cmd2.Parameters["@FormulaLote"].Value = prodFormulaLote;
 
-                            cmd2.Parameters["@ControlaDataValidade_Fabrico"].Value = IxsaRixControlaDataValidade_Fabrico;
+                            cmd2.Parameters["@ControlaDataValidade_Fabrico"].Value = prodControlaDataValidade_Fabrico;
 
                             cmd2.ExecuteNonQuery();
 
@@ -1098,16 +1098,16 @@ namespace AndroidImportService
                                     string dataFabrico2 = "";
                                     string dataValidade2 = "";
                                     cnn.Close();
-                                    decimal IxsaRixExistencia = 0;
+                                    decimal prodExistencia = 0;
                                     if (MovimentaProdutoCliente)
                                         cmd2.Parameters["@Movimenta_ClienteProdutos"].Value = 1;
                                     else
                                         cmd2.Parameters["@Movimenta_ClienteProdutos"].Value = 0;
-                                    cmd2.Parameters["@Movimenta"].Value = IxsaRixAfectaStk;
+                                    cmd2.Parameters["@Movimenta"].Value = prodAfectaStk;
 
-                                    cmd2.Parameters["@SAFT_SerialNumber"].Value = IxsaRixProduto_SAFT_SerialNumber;
+                                    cmd2.Parameters["@SAFT_SerialNumber"].Value = prodProduto_SAFT_SerialNumber;
 
-                                    cmd2.Parameters["@SAFT_SerialNumberT"].Value = IxsaRixProduto_SAFT_SerialNumberT;
+                                    cmd2.Parameters["@SAFT_SerialNumberT"].Value = prodProduto_SAFT_SerialNumberT;
 
                                     cmd2.Parameters["@IvaTabVenda"].Value = Ivatabela;
                                     cmd2.Parameters["@IvaTaxaVenda"].Value = ivataxa;
@@ -1126,7 +1126,7 @@ namespace AndroidImportService
                                     cmd2.Parameters["@Tamanho"].Value = "";
                                     cmd2.Parameters["@Comprimento"].Value = "";
                                     cmd2.Parameters["@Fornecedor"].Value = "";
-                                    cmd2.Parameters["@Existencia"].Value = IxsaRixExistencia;
+                                    cmd2.Parameters["@Existencia"].Value = prodExistencia;
                                     cmd2.Parameters["@PrecoVenda1"].Value = PrecoVenda1;
                                     cmd2.Parameters["@PrecoVenda2"].Value = PrecoVenda2;
                                     cmd2.Parameters["@PrecoVenda3"].Value = PrecoVenda3;
@@ -1155,7 +1155,7 @@ namespace AndroidImportService
                                     cmd2.Parameters["@MaxDesconto2"].Value = utilVd2;
                                     cmd2.Parameters["@MaxDesconto3"].Value = utilVd3;
                                     cmd2.Parameters["@UnidadeVenda"].Value = UnidadeVend;
-                                    cmd2.Parameters["@Vendedor"].Value = IxsaRixVendedor;
+                                    cmd2.Parameters["@Vendedor"].Value = prodVendedor;
                                     cmd2.Parameters["@CtrlExistencia"].Value = CtrlExist;
                                     //lote
                                     cmd2.Parameters["@LoteDataFabrico"].Value = dataFabrico2;
@@ -1165,18 +1165,18 @@ namespace AndroidImportService
                                     cmd2.Parameters["@ProdutoServicos"].Value = prodServ;
                                     cmd2.Parameters["@ClienteIRS"].Value = ClientIrs;
                                     cmd2.Parameters["@ClienteIRSTaxa"].Value = ClientIrsTaxa;
-                                    cmd2.Parameters["@OutUniDefault"].Value = IxsaRixOutUnidades;
-                                    cmd2.Parameters["@PrecoCusto"].Value = IxsaRixPrecoCusto;
-                                    cmd2.Parameters["@PrecoCompra"].Value = IxsaRixPrecoCompra;
+                                    cmd2.Parameters["@OutUniDefault"].Value = prodOutUnidades;
+                                    cmd2.Parameters["@PrecoCusto"].Value = prodPrecoCusto;
+                                    cmd2.Parameters["@PrecoCompra"].Value = prodPrecoCompra;
                                     cmd2.Parameters["@DescontoPromocaoValor"].Value = DescValorPromocaoReal;
                                     cmd2.Parameters["@ProdutoComposicao"].Value = ComboProduto_Medio;
-                                    cmd2.Parameters["@ProdutoPreco"].Value = IxsaRixTabVenda;
+                                    cmd2.Parameters["@ProdutoPreco"].Value = prodTabVenda;
                                     
-                                    cmd2.Parameters["@InibirMensagemAviso"].Value = IxsaRixInibirMensagemAviso;
+                                    cmd2.Parameters["@InibirMensagemAviso"].Value = prodInibirMensagemAviso;
 
-                                    cmd2.Parameters["@FormulaLote"].Value = IxsaRixFormulaLote;
+                                    cmd2.Parameters["@FormulaLote"].Value = prodFormulaLote;
 
-                                    cmd2.Parameters["@ControlaDataValidade_Fabrico"].Value = IxsaRixControlaDataValidade_Fabrico;
+                                    cmd2.Parameters["@ControlaDataValidade_Fabrico"].Value = prodControlaDataValidade_Fabrico;
                                     
                                     cmd2.ExecuteNonQuery();
                                 }
@@ -1278,7 +1278,7 @@ namespace AndroidImportService
 
                     // Supplier-product links and entity margin tables are copied whole, and only
                     // for products marked Medic.
-                    if (IxsaRixMedic == 1)
+                    if (prodMedic == 1)
                     {
                         sqlselect = new StringBuilder();
                         sqlinsert = new StringBuilder();
