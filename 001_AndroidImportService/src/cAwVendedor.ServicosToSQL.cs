@@ -1285,7 +1285,7 @@ namespace AndroidImportService
             return vRetorno;
         }
 
-        // Repeat: the built FicheiroDentroDaPasta is the one in cAwVendedor.2.cs.
+        // Repeat: the built FicheiroDentroDaPasta is the one in cAwVendedor.DeviceToSQL.cs.
 #if ORIGINAL_DUPLICATE
         /// <summary>
         /// Tells whether filePath resolves to a file strictly inside basePath. Both paths go
