@@ -153,10 +153,10 @@ namespace AndroidImportService
                 }
               
             }
-            catch(SqlException saved)
+            catch(SqlException ex)
             {
                 MainMod.LockVendedor(oConn, db, Vendedor, true);
-                r_erro =string.Format("exp_Ocorreu um erro!\n{0}", saved.Message);
+                r_erro =string.Format("exp_Ocorreu um erro!\n{0}", ex.Message);
 
                 conn.Close();
                 sqLiteconn.Close();
@@ -243,7 +243,6 @@ namespace AndroidImportService
                     mySqlitecmd.ExecuteNonQuery();
 
                     SqlDataReader objReadercategorias = mySqlcmd.ExecuteReader();
-                    string paraexcel = "";
                     while (objReadercategorias.Read())
                     {
                         try
@@ -1188,7 +1187,7 @@ namespace AndroidImportService
                     conn.Close();
                     Resultado = true;
                 }
-                catch (Exception saved)
+                catch (Exception ex)
                 {
                     if (conn.State == ConnectionState.Open)
                     {
@@ -1198,7 +1197,7 @@ namespace AndroidImportService
                     {
                         sqLiteconn.Close();
                     }
-                    r_erro = string.Format("exp_Não foi possível importar a informação porque ocorreu um erro.\n{0}",saved.Message);
+                    r_erro = string.Format("exp_Não foi possível importar a informação porque ocorreu um erro.\n{0}",ex.Message);
 
                 }
                 if (conn.State == ConnectionState.Open)
