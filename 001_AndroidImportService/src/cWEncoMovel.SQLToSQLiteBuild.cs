@@ -155,22 +155,22 @@ namespace AndroidImportService
                     // The Agent job name is built from the database and the salesperson. For
                     // example, i_db "GEST" and Vendedor "01" give "GEST - Export to PDA -
                     // (Vendedor 01)". A job must exist under exactly that name in msdb.
-                    string inp_sql_db = string.Format("{0} - Export to PDA - (Vendedor {1})", i_db, Vendedor);
+                    string jobName = string.Format("{0} - Export to PDA - (Vendedor {1})", i_db, Vendedor);
 
-                    using (SqlConnection inp_con1a = new SqlConnection(MainMod.ConnStrManual(i_ser, "msdb", i_l, i_p)))
+                    using (SqlConnection connJob = new SqlConnection(MainMod.ConnStrManual(i_ser, "msdb", i_l, i_p)))
                     {
-                        inp_con1a.Open();
-                        using (SqlCommand inp_cmd1b = new SqlCommand())
+                        connJob.Open();
+                        using (SqlCommand cmdJob = new SqlCommand())
                         {
-                            inp_cmd1b.Connection = inp_con1a;
+                            cmdJob.Connection = connJob;
                             // sp_start_job returns once the job has been started, not when it
                             // finishes. That is why the code below polls pda_config before reading
                             // any export table.
-                            inp_cmd1b.CommandText = "exec sp_start_job @job_name = @jobname";
-                            inp_cmd1b.Parameters.Add("@jobname", SqlDbType.NVarChar).Value = inp_sql_db;
-                            inp_cmd1b.ExecuteNonQuery();
+                            cmdJob.CommandText = "exec sp_start_job @job_name = @jobname";
+                            cmdJob.Parameters.Add("@jobname", SqlDbType.NVarChar).Value = jobName;
+                            cmdJob.ExecuteNonQuery();
                         }
-                        inp_con1a.Close();
+                        connJob.Close();
                     }
                 }
                 else
@@ -221,8 +221,8 @@ namespace AndroidImportService
                 waitCmd.CommandText = "Select count(*) from pda_config with (nolock) where vendedor=@vendedor";
                 waitCmd.Parameters.Add("@vendedor", SqlDbType.VarChar).Value = Vendedor;
                 // SQL Server returns count(*) as int, so the direct cast holds.
-                int jj = (int)waitCmd.ExecuteScalar(); waitCmd.Dispose();
-                if (jj != 0) break;
+                int exist = (int)waitCmd.ExecuteScalar(); waitCmd.Dispose();
+                if (exist != 0) break;
                 MainMod.Espera(2000);
             }
 
@@ -1248,14 +1248,14 @@ namespace AndroidImportService
 
 
             //ACTUALIZA -> SQLite
-            StringBuilder stringBuilder111 = new StringBuilder();
-            stringBuilder111.Append("Select * ");
-            stringBuilder111.Append(" From Actualiza with (nolock) ");
+            StringBuilder sqlSelect = new StringBuilder();
+            sqlSelect.Append("Select * ");
+            sqlSelect.Append(" From Actualiza with (nolock) ");
             // From here on, each bulk copy that fails returns at once with "exp_" followed by the
             // table name and the message.
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(n_constrW, dbconnec, stringBuilder111.ToString(), "Actualiza", "", "");
+                CSQLSQLite.SQLiteBulkInsert(n_constrW, dbconnec, sqlSelect.ToString(), "Actualiza", "", "");
             }
             catch (Exception pException)
             {
