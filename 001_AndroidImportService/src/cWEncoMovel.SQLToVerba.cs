@@ -100,11 +100,11 @@ namespace AndroidImportService
             // CriaDatabase fills base64file with the path of the new SQLite file. Despite its name
             // it holds a path. The file is read, encoded and deleted at the end.
             string myConnxstr = CriaDatabase(Vendedor, myBranch.Server, "EuroGest" + myBranch.CodEmpresa, ref base64file, myBranch.Login, MainMod.DecryptData(myBranch.Pwd, MainMod.P.ToString()));
-            SQLiteConnection myConnxuent = new SQLiteConnection(myConnxstr);
+            SQLiteConnection sqliteConn = new SQLiteConnection(myConnxstr);
 
             try
             {
-                myConnxuent.Open();
+                sqliteConn.Open();
             }
             catch (Exception ex)
             {
@@ -116,7 +116,7 @@ namespace AndroidImportService
             // Turning journaling off and setting synchronous to 0 removes the rollback journal and
             // the disk sync after every autocommitted insert. Those costs would otherwise dominate
             // this row-by-row copy. While it is being filled, the file has no crash protection.
-            SQLiteCommand cmdFast = new SQLiteCommand(myConnxuent);
+            SQLiteCommand cmdFast = new SQLiteCommand(sqliteConn);
             cmdFast.CommandText = "PRAGMA journal_mode = OFF";
             cmdFast.ExecuteNonQuery();
             cmdFast.CommandText = "PRAGMA synchronous = 0";
@@ -179,7 +179,7 @@ namespace AndroidImportService
                     strInsert.Append("Insert into Config (NomeEmpresa,Armazem,VendedorNome,TabDescontosMandaDataVazia,TipoPreco,Preco,TipoDesconto,Desconto1,Desconto2,Desconto3,DecimaisPreco,DecimaisQuantidade,DecimaisGeral,Fornecedor_Contribuinte,Fornecedor_CodigoECN,AlteraPrecos,AlteraDescontos,TipoRec,UltNumeroRec,TipoRec1,UltNumeroRec1,MovimentaClientesBloqueados,EmpresaCab1,EmpresaCab2,EmpresaCab3,EmpresaCab4,EmpresaCab5,EmpresaCab6,EmpresaCab7,EliminaRecibos,AlteraNumerosRecibos,UltimaImportacao,UltimaExportacao, Comando)");
                     strInsert.Append(" Values (@NomeEmpresa,@Armazem,@VendedorNome,@TabDescontosMandaDataVazia,@TipoPreco,@Preco,@TipoDesconto,@Desconto1,@Desconto2,@Desconto3,@DecimaisPreco,@DecimaisQuantidade,@DecimaisGeral,@Fornecedor_Contribuinte,@Fornecedor_CodigoECN,@AlteraPrecos,@AlteraDescontos,@TipoRec,@UltNumeroRec,@TipoRec1,@UltNumeroRec1,@MovimentaClientesBloqueados,@EmpresaCab1,@EmpresaCab2,@EmpresaCab3,@EmpresaCab4,@EmpresaCab5,@EmpresaCab6,@EmpresaCab7,@EliminaRecibos,@AlteraNumerosRecibos,@UltimaImportacao,@UltimaExportacao, @Comando)");
                     SQLiteCommand cmdinsert = new SQLiteCommand();
-                    cmdinsert.Connection = myConnxuent;
+                    cmdinsert.Connection = sqliteConn;
                     cmdinsert.CommandText = strInsert.ToString();
                     cmdinsert.Parameters.Add("@NomeEmpresa", DbType.String).Value = dr["NomeEmpresa"].ToString();
                     cmdinsert.Parameters.Add("@Armazem", DbType.String).Value = dr["Armazem"].ToString();
@@ -240,8 +240,8 @@ namespace AndroidImportService
                     myConn.Close();
                     myConn.Dispose();
 
-                    myConnxuent.Close();
-                    myConnxuent.Dispose();
+                    sqliteConn.Close();
+                    sqliteConn.Dispose();
                     try
                     {
                         File.Delete(base64file);
@@ -414,7 +414,7 @@ namespace AndroidImportService
                 SQLiteCommand cmdinsert = new SQLiteCommand();
                 // Parameters are created once and only their values change per row, so one command
                 // serves every customer.
-                cmdinsert.Connection = myConnxuent;
+                cmdinsert.Connection = sqliteConn;
                 cmdinsert.Parameters.Add("@Codigo", DbType.String);
                 cmdinsert.Parameters.Add("@Descricao", DbType.String);
                 cmdinsert.Parameters.Add("@Deferencia", DbType.String);
@@ -619,7 +619,7 @@ namespace AndroidImportService
 
                 //Insert SQLite
                 SQLiteCommand cmdinsert = new SQLiteCommand();
-                cmdinsert.Connection = myConnxuent;
+                cmdinsert.Connection = sqliteConn;
                 cmdinsert.Parameters.Add("@Codigo", DbType.String);
                 cmdinsert.Parameters.Add("@Descricao", DbType.String);
                 cmdinsert.Parameters.Add("@Situacao", DbType.String);
@@ -836,7 +836,7 @@ namespace AndroidImportService
 
                 //Insert SQLite
                 SQLiteCommand cmdinsert = new SQLiteCommand();
-                cmdinsert.Connection = myConnxuent;
+                cmdinsert.Connection = sqliteConn;
                 cmdinsert.Parameters.Add("@Cliente", DbType.String);
                 cmdinsert.Parameters.Add("@Produto", DbType.String);
                 cmdinsert.Parameters.Add("@Armazem", DbType.String);
@@ -918,7 +918,7 @@ namespace AndroidImportService
                 
                 //Insert SQLite
                 SQLiteCommand cmdinsert = new SQLiteCommand();
-                cmdinsert.Connection = myConnxuent;
+                cmdinsert.Connection = sqliteConn;
                 cmdinsert.Parameters.Add("@Codigo", DbType.String);
                 cmdinsert.Parameters.Add("@Cliente", DbType.String);
                 cmdinsert.Parameters.Add("@Produto", DbType.String);
@@ -981,7 +981,7 @@ namespace AndroidImportService
                     cmd.CommandText = strEXTRACT.ToString();
                     //Insert SQLite
                     SQLiteCommand cmdinsert = new SQLiteCommand();
-                    cmdinsert.Connection = myConnxuent;
+                    cmdinsert.Connection = sqliteConn;
                     cmdinsert.Parameters.Add("@Codigo", DbType.String);
                     cmdinsert.Parameters.Add("@LimiteMinimo", DbType.Currency);
                     cmdinsert.Parameters.Add("@LimiteMaximo", DbType.Currency);
@@ -1018,8 +1018,8 @@ namespace AndroidImportService
 
             // Closed before reading so that the file handle is released and the read sees the
             // finished file.
-            myConnxuent.Close();
-            myConnxuent.Dispose();
+            sqliteConn.Close();
+            sqliteConn.Dispose();
 
             FileStream myOutFile = File.Open(base64file, FileMode.Open);
             // The whole file is loaded into memory, and the int cast limits it to 2 GB.
