@@ -544,19 +544,19 @@ namespace AndroidImportService
                         cmSQLRFClientCT.CommandText = "Select RGPD from Clientes Where Codigo=@Codigo and RGPD=0";
                         // -100 is a sentinel meaning "no row matched or the query failed".
                         // Anything other than 0 skips the update.
-                        Int32 RGPDVac123=-100;
+                        Int32 rgpdServidor=-100;
                         try
                         {
                             // A missing row makes ExecuteScalar return null, read as the sentinel. Any
-                            // exception from the query or from MainMod.drint is swallowed, so RGPDVac123
+                            // exception from the query or from MainMod.drint is swallowed, so rgpdServidor
                             // stays at the sentinel and that client is skipped.
-                            RGPDVac123=MainMod.drint(cmSQLRFClientCT.ExecuteScalar() ?? -100);
+                            rgpdServidor=MainMod.drint(cmSQLRFClientCT.ExecuteScalar() ?? -100);
                         }
                         catch(Exception exx)
                         {
                             string errx=exx.Message;
                         }
-                        if(RGPDVac123 == 0)
+                        if(rgpdServidor == 0)
                         {
                             cmSQLRFClientCT.Parameters["@RGPD"].Value = MainMod.drint(rdrSQLiteCTClientes["RGPD"]);
                             cmSQLRFClientCT.CommandText = "Update Clientes Set RGPD=@RGPD Where Codigo=@Codigo";
