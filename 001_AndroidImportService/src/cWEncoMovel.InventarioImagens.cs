@@ -533,7 +533,7 @@ namespace AndroidImportService
                 if (!(bool)e.Result)
                 {
                     string dbname = bgwArgs.db_filename.Substring(0, bgwArgs.db_filename.Length - 3);
-                    MainMod.preparedb_erros[dbname] = (string)ret;
+                    MainMod.preparedb_erros[dbname] = ret;
                 }
             }
             catch (Exception exc)

@@ -52,7 +52,7 @@ namespace AndroidImportService {
             bgwLoadDB.DoWork += new System.ComponentModel.DoWorkEventHandler(this.bgwLoadDB_DoWork_WEncoMovel);
             // The fill runs in the background, so the file name is returned before the data is
             // loaded.
-            bgwLoadDB.RunWorkerAsync((object)argsbgw);
+            bgwLoadDB.RunWorkerAsync(argsbgw);
 
             if (MainMod.preparedb_erros == null) {
                 MainMod.preparedb_erros = new Dictionary<string, string>();
