@@ -91,8 +91,6 @@ namespace AndroidImportService
             }
             SqlConnection sqlConnection = new SqlConnection(MainMod.ConnStrManual(s, db, u, p));
             var sqlClient = new SQLiteConnection(MainMod.ConnStrDB(fich));
-            // This value is computed here and is not read again in the code shown.
-            DateTime dataIntegValeTudo = Convert.ToDateTime(DateTime.Now);
             // The whole import, including the file deletion at the end, runs only for this pp
             // value. For any other value the uploaded file stays on disk and "0" is returned.
             if (pp == 451263)
