@@ -141,11 +141,11 @@ namespace AndroidImportService
                 SqlCommand command = new SqlCommand();
                 command.Connection = connSQL;
                 command.CommandText = builder4.ToString();
-                string str2 = "";
-                StringBuilder builder5 = new StringBuilder();
-                double num = 0.0;
-                double num2 = 0.0;
-                double num3 = 0.0;
+                string produtoAtual = "";
+                StringBuilder descricaoImpostos = new StringBuilder();
+                double valOutrosImp = 0.0;
+                double valOutrosImpSemIva = 0.0;
+                double valOutrosImpValorIva = 0.0;
                 SQLiteCommand command2 = new SQLiteCommand();
                 command2.Connection = connSQLite;
                 command2.Parameters.Add("@Produto", DbType.String);
@@ -166,85 +166,85 @@ namespace AndroidImportService
                 {
                     do
                     {
-                        if (!reader["Produto"].ToString().Equals(str2))
+                        if (!reader["Produto"].ToString().Equals(produtoAtual))
                         {
-                            if (str2.Trim().Length > 0)
+                            if (produtoAtual.Trim().Length > 0)
                             {
-                                command2.Parameters["@Produto"].Value = str2;
-                                command2.Parameters["@ValOutrosImp"].Value = num;
-                                command2.Parameters["@ValOutrosImp_SemIva"].Value = num2;
-                                command2.Parameters["@ValOutrosImp_ValorIva"].Value = num3;
-                                command2.Parameters["@DescricaoOutrosImpostos"].Value = builder5.ToString();
+                                command2.Parameters["@Produto"].Value = produtoAtual;
+                                command2.Parameters["@ValOutrosImp"].Value = valOutrosImp;
+                                command2.Parameters["@ValOutrosImp_SemIva"].Value = valOutrosImpSemIva;
+                                command2.Parameters["@ValOutrosImp_ValorIva"].Value = valOutrosImpValorIva;
+                                command2.Parameters["@DescricaoOutrosImpostos"].Value = descricaoImpostos.ToString();
                                 command2.ExecuteNonQuery();
                             }
-                            str2 = reader["Produto"].ToString();
-                            num = 0.0;
-                            num2 = 0.0;
-                            num3 = 0.0;
-                            builder5 = new StringBuilder();
+                            produtoAtual = reader["Produto"].ToString();
+                            valOutrosImp = 0.0;
+                            valOutrosImpSemIva = 0.0;
+                            valOutrosImpValorIva = 0.0;
+                            descricaoImpostos = new StringBuilder();
                         }
-                        double num4 = MainMod._drdouble(reader["ValorUnitario"]);
-                        double d = 0.0;
-                        if (num4 > 0.0)
+                        double valorUnitario = MainMod._drdouble(reader["ValorUnitario"]);
+                        double valorImposto = 0.0;
+                        if (valorUnitario > 0.0)
                         {
-                            d = num4;
+                            valorImposto = valorUnitario;
                         }
                         else
                         {
-                            double num6 = MainMod._drdouble(reader["Factor1"]);
-                            double num7 = MainMod._drdouble(reader["Factor2"]);
-                            double num8 = MainMod._drdouble(reader["Factor3"]);
-                            if (((num6 != 0.0) || (num7 != 0.0)) || (num8 != 0.0))
+                            double factor1 = MainMod._drdouble(reader["Factor1"]);
+                            double factor2 = MainMod._drdouble(reader["Factor2"]);
+                            double factor3 = MainMod._drdouble(reader["Factor3"]);
+                            if (((factor1 != 0.0) || (factor2 != 0.0)) || (factor3 != 0.0))
                             {
-                                if (num6 == 0.0)
+                                if (factor1 == 0.0)
                                 {
-                                    num6 = 1.0;
+                                    factor1 = 1.0;
                                 }
-                                if (num7 == 0.0)
+                                if (factor2 == 0.0)
                                 {
-                                    num7 = 1.0;
+                                    factor2 = 1.0;
                                 }
-                                if (num8 == 0.0)
+                                if (factor3 == 0.0)
                                 {
-                                    num8 = 1.0;
+                                    factor3 = 1.0;
                                 }
-                                d = num6;
-                                d *= num7;
-                                d *= num8;
-                                d = (double) MainMod.ArredondaVal((decimal) d, 4);
+                                valorImposto = factor1;
+                                valorImposto *= factor2;
+                                valorImposto *= factor3;
+                                valorImposto = (double) MainMod.ArredondaVal((decimal) valorImposto, 4);
                             }
                         }
-                        if (d != 0.0)
+                        if (valorImposto != 0.0)
                         {
                             if (MainMod.drint(reader["ValorResulSujeitoIVA"]) == 1)
                             {
-                                num += d;
-                                double num9 = 0.0;
-                                num9 = d * (MainMod._drdouble(reader["IvaTaxaVenda"]) / 100.0);
-                                num9 = (double) MainMod.ArredondaVal((decimal) num9, 4);
-                                num3 += num9;
+                                valOutrosImp += valorImposto;
+                                double valorIva = 0.0;
+                                valorIva = valorImposto * (MainMod._drdouble(reader["IvaTaxaVenda"]) / 100.0);
+                                valorIva = (double) MainMod.ArredondaVal((decimal) valorIva, 4);
+                                valOutrosImpValorIva += valorIva;
                             }
                             else
                             {
-                                num2 += d;
+                                valOutrosImpSemIva += valorImposto;
                             }
-                            if (builder5.Length > 0)
+                            if (descricaoImpostos.Length > 0)
                             {
-                                builder5.Append("/");
+                                descricaoImpostos.Append("/");
                             }
-                            builder5.Append(reader["Codigo"].ToString());
+                            descricaoImpostos.Append(reader["Codigo"].ToString());
                         }
                     }
                     while (reader.Read());
                 }
                 reader.Close();
-                if (str2.Trim().Length > 0)
+                if (produtoAtual.Trim().Length > 0)
                 {
-                    command2.Parameters["@Produto"].Value = str2;
-                    command2.Parameters["@ValOutrosImp"].Value = num;
-                    command2.Parameters["@ValOutrosImp_SemIva"].Value = num2;
-                    command2.Parameters["@ValOutrosImp_ValorIva"].Value = num3;
-                    command2.Parameters["@DescricaoOutrosImpostos"].Value = builder5.ToString();
+                    command2.Parameters["@Produto"].Value = produtoAtual;
+                    command2.Parameters["@ValOutrosImp"].Value = valOutrosImp;
+                    command2.Parameters["@ValOutrosImp_SemIva"].Value = valOutrosImpSemIva;
+                    command2.Parameters["@ValOutrosImp_ValorIva"].Value = valOutrosImpValorIva;
+                    command2.Parameters["@DescricaoOutrosImpostos"].Value = descricaoImpostos.ToString();
                     command2.ExecuteNonQuery();
                 }
                 reader.Dispose();
