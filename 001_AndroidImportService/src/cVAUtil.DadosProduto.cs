@@ -70,27 +70,27 @@ namespace AndroidImportService
             //            
             while (true)
             {
-                string sqlcodbaru = "";
-                // On success this returns the SQLite connection string and sets sqlcodbaru to the
+                string dbFilename = "";
+                // On success this returns the SQLite connection string and sets dbFilename to the
                 // path of the file. On failure it returns an "exp_" message.
-                string isusql = CriaDBVAUtilTransf(dbName, uid, ref sqlcodbaru);
-                if (isusql.StartsWith("exp_") == true)
+                string strConnSQLite = CriaDBVAUtilTransf(dbName, uid, ref dbFilename);
+                if (strConnSQLite.StartsWith("exp_") == true)
                 {
                     // "exp_exists" is the one error that is retried. The loop calls
                     // CriaDBVAUtilTransf again for a new file, and every other "exp_" result ends
                     // the request.
-                    if (isusql.ToLower() == "exp_exists") continue;
+                    if (strConnSQLite.ToLower() == "exp_exists") continue;
                     //
                     cnnSQL.Close();
                     cnnSQL.Dispose();
-                    return isusql;
+                    return strConnSQLite;
                 }
                 //              
                 SqlCommand cmdSQL = new SqlCommand();
                 cmdSQL.Connection = cnnSQL;
                 //
                 //
-                SQLiteConnection cnnSQLite = new SQLiteConnection(isusql);
+                SQLiteConnection cnnSQLite = new SQLiteConnection(strConnSQLite);
                 // The SQLite file was created just before this, so a failure here ends the request
                 // with an "exp_" message.
                 try { cnnSQLite.Open(); }
@@ -272,7 +272,7 @@ namespace AndroidImportService
                 string valueb64 = "";
                 // The whole file is read into memory and encoded in one piece. Base64 makes the
                 // text about 4/3 of the file size, so a 3,000-byte file becomes 4,000 characters.
-                System.IO.FileStream fs = System.IO.File.Open(sqlcodbaru, System.IO.FileMode.Open);
+                System.IO.FileStream fs = System.IO.File.Open(dbFilename, System.IO.FileMode.Open);
                 byte[] bt = new byte[fs.Length];
                 fs.Read(bt, 0, (int)fs.Length);
                 valueb64 = Convert.ToBase64String(bt);
@@ -282,7 +282,7 @@ namespace AndroidImportService
                 try
                 {
                     // A failed delete is ignored, and the encoded file is still returned.
-                    System.IO.File.Delete(sqlcodbaru);
+                    System.IO.File.Delete(dbFilename);
                 }
                 catch (Exception ex)
                 { }
@@ -332,22 +332,22 @@ namespace AndroidImportService
             //
             while (true)
             {
-                string sqlcodbaru = "";
-                string isusql = CriaDBVAUtilTransf(dbName, uid, ref sqlcodbaru);
-                if (isusql.StartsWith("exp_") == true)
+                string dbFilename = "";
+                string strConnSQLite = CriaDBVAUtilTransf(dbName, uid, ref dbFilename);
+                if (strConnSQLite.StartsWith("exp_") == true)
                 {
-                    if (isusql.ToLower() == "exp_exists") continue;
+                    if (strConnSQLite.ToLower() == "exp_exists") continue;
                     //
                     cnnSQL.Close();
                     cnnSQL.Dispose();
-                    return isusql;
+                    return strConnSQLite;
                 }
                 //              
                 SqlCommand cmdSQL = new SqlCommand();
                 cmdSQL.Connection = cnnSQL;
                 //
                 //
-                SQLiteConnection cnnSQLite = new SQLiteConnection(isusql);
+                SQLiteConnection cnnSQLite = new SQLiteConnection(strConnSQLite);
                 try { cnnSQLite.Open(); }
                 catch (Exception ex)
                 {
@@ -492,7 +492,7 @@ namespace AndroidImportService
                 //
                 //
                 string valueb64 = "";
-                System.IO.FileStream fs = System.IO.File.Open(sqlcodbaru, System.IO.FileMode.Open);
+                System.IO.FileStream fs = System.IO.File.Open(dbFilename, System.IO.FileMode.Open);
                 byte[] bt = new byte[fs.Length];
                 fs.Read(bt, 0, (int)fs.Length);
                 valueb64 = Convert.ToBase64String(bt);
@@ -502,7 +502,7 @@ namespace AndroidImportService
                 try
                 {
                     // As above, the result is returned even if the file cannot be deleted.
-                    System.IO.File.Delete(sqlcodbaru);
+                    System.IO.File.Delete(dbFilename);
                 }
                 catch (Exception ex)
                 {
