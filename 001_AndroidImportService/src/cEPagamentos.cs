@@ -1684,7 +1684,7 @@ namespace AndroidImportService
             string numero = "";
             string ano = "";
             string transaction_id = "";
-            string transaction_SIginature = "";
+            string transaction_signature = "";
 
             m_WebS_Exceptions = new List<Exception>();
             string idempotencykey = Shrink_Guid();
@@ -1769,7 +1769,7 @@ namespace AndroidImportService
                             MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(content.Result));
                             SIBSCheckout_payment_result objResponse = (SIBSCheckout_payment_result)js.ReadObject(ms);
                             transaction_id = objResponse.transactionID;
-                            transaction_SIginature = objResponse.transactionSignature;
+                            transaction_signature = objResponse.transactionSignature;
 
                             SIBSCheckout_payment_mbway c2 = new SIBSCheckout_payment_mbway();
                             c2.customerPhone = telemovelth;
@@ -1784,7 +1784,7 @@ namespace AndroidImportService
                                 RequestUri = new Uri($"{Endpoint_SIBS}/api/v2/payments/{transaction_id}/mbway-id/purchase"),
                                 Headers =
                                 {
-                                    {"Authorization", $"Digest {transaction_SIginature}" },
+                                    {"Authorization", $"Digest {transaction_signature}" },
                                 },
                                 Content = new StringContent(jsonview)
                                 {
