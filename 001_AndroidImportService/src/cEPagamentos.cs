@@ -1021,11 +1021,11 @@ namespace AndroidImportService
 
                     // Blocking on .Result turns the async call into a synchronous one. Any network
                     // error surfaces as an AggregateException caught by the catch below.
-                    Task<HttpResponseMessage> i = client.SendAsync(request);
+                    Task<HttpResponseMessage> responseTask = client.SendAsync(request);
                     try
                     {
-                        Task<string> content = i.Result.Content.ReadAsStringAsync();
-                        if (i.Result.StatusCode == HttpStatusCode.OK)
+                        Task<string> content = responseTask.Result.Content.ReadAsStringAsync();
+                        if (responseTask.Result.StatusCode == HttpStatusCode.OK)
                         {
                             DataContractJsonSerializer js = new DataContractJsonSerializer(typeof(IFTPTransaction_MBREF_Result));
                             MemoryStream msi = new MemoryStream(Encoding.UTF8.GetBytes(content.Result));
@@ -1050,13 +1050,13 @@ namespace AndroidImportService
                                 SaveLog_Transactions("0", "MBREF", ServerDateTime, "", Tipo, Numero, ano, Valor, "", "", "", "", idatetimesv,
                                                         0, "", orderid, DataDoc_AMD, DataValidade_AMD);
                             }
-                            MainMod.WriteEventLog(new Exception(i.Result.ReasonPhrase), "IFTP_References", "Create_MB_Reference", "", System.Diagnostics.EventLogEntryType.Error);
+                            MainMod.WriteEventLog(new Exception(responseTask.Result.ReasonPhrase), "IFTP_References", "Create_MB_Reference", "", System.Diagnostics.EventLogEntryType.Error);
                             retorno = 0;
                         }
                     }
                     finally
                     {
-                        if (i != null) ((IDisposable)i).Dispose();
+                        if (responseTask != null) ((IDisposable)responseTask).Dispose();
                     }
                 }
                 catch (Exception ex)
