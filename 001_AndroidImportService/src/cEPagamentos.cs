@@ -1056,7 +1056,7 @@ namespace AndroidImportService
                     }
                     finally
                     {
-                        if (responseTask != null) ((IDisposable)responseTask).Dispose();
+                        if (responseTask != null) responseTask.Dispose();
                     }
                 }
                 catch (Exception ex)
@@ -1269,7 +1269,7 @@ namespace AndroidImportService
                             }
                             finally
                             {
-                                if (res2Task != null) ((IDisposable)res2Task).Dispose();
+                                if (res2Task != null) res2Task.Dispose();
                             }
                         }
                         else
@@ -1286,7 +1286,7 @@ namespace AndroidImportService
                     }
                     finally
                     {
-                        if (responseTask != null) ((IDisposable)responseTask).Dispose();
+                        if (responseTask != null) responseTask.Dispose();
                     }
 
                 }
@@ -1634,7 +1634,7 @@ namespace AndroidImportService
                             }
                             finally
                             {
-                                if (response1 != null) ((IDisposable)response1).Dispose();
+                                if (response1 != null) response1.Dispose();
                             }
                         }
                         else
@@ -1646,7 +1646,7 @@ namespace AndroidImportService
                     }
                     finally
                     {
-                        if (response != null) ((IDisposable)response).Dispose();
+                        if (response != null) response.Dispose();
                     }
                 }
                 catch (Exception ex)
@@ -1885,7 +1885,7 @@ namespace AndroidImportService
                             }
                             finally
                             {
-                                if (response1 != null) ((IDisposable)response1).Dispose();
+                                if (response1 != null) response1.Dispose();
                             }
                         }
                         else
@@ -1897,7 +1897,7 @@ namespace AndroidImportService
                     }
                     finally
                     {
-                        if (response != null) ((IDisposable)response).Dispose();
+                        if (response != null) response.Dispose();
                     }
                 }
                 catch (Exception ex)
@@ -1974,7 +1974,7 @@ namespace AndroidImportService
                 }
                 finally
                 {
-                    if (wr != null) ((IDisposable)wr).Dispose();
+                    if (wr != null) wr.Dispose();
                 }
                         
                 id = retorno_pagarcomo.IdPedido;
@@ -2430,7 +2430,7 @@ namespace AndroidImportService
                     }
                     finally
                     {
-                        if (response != null) ((IDisposable)response).Dispose();
+                        if (response != null) response.Dispose();
                     }
                 }
                 catch (Exception ex)
@@ -2644,7 +2644,7 @@ namespace AndroidImportService
                     }
                     finally
                     {
-                        if (response != null) ((IDisposable)response).Dispose();
+                        if (response != null) response.Dispose();
                     }
 
                 }
@@ -2853,7 +2853,7 @@ namespace AndroidImportService
                     }
                     finally
                     {
-                        if (response != null) ((IDisposable)response).Dispose();
+                        if (response != null) response.Dispose();
                     }
 
                 }
@@ -3010,7 +3010,7 @@ namespace AndroidImportService
                 }
                 finally
                 {
-                    if (responseC != null) ((IDisposable)responseC).Dispose();
+                    if (responseC != null) responseC.Dispose();
                 }
             }
             catch (Exception ex)
@@ -3438,7 +3438,7 @@ namespace AndroidImportService
                 }
                 finally
                 {
-                    if (response != null) ((IDisposable)response).Dispose();
+                    if (response != null) response.Dispose();
                 }
             }
             catch (Exception ex)
@@ -3544,7 +3544,7 @@ namespace AndroidImportService
                 }
                 finally
                 {
-                    if (response != null) ((IDisposable)response).Dispose();
+                    if (response != null) response.Dispose();
                 }
 
             }
@@ -3639,7 +3639,7 @@ namespace AndroidImportService
                 }
                 finally
                 {
-                    if (response != null) ((IDisposable)response).Dispose();
+                    if (response != null) response.Dispose();
                 }
             }
             catch (Exception ex)
