@@ -326,7 +326,7 @@ namespace AndroidImportService
                             }
                             finally
                             {
-                                if (response_2 != null) { ((System.IDisposable)response_2).Dispose(); }
+                                if (response_2 != null) { response_2.Dispose(); }
                             }
                         }
                         else
@@ -344,7 +344,7 @@ namespace AndroidImportService
                     }
                     finally
                     {
-                        if (response != null) { ((System.IDisposable)response).Dispose(); }
+                        if (response != null) { response.Dispose(); }
                     }
                 }
                 catch (Exception ex)
