@@ -225,12 +225,6 @@ namespace AndroidImportService
                     // Non-2xx HTTP statuses reach here as WebException, so errmsg gets the
                     // transport message, not the body returned by the service.
                     errmsg = ex1.Message;
-                    try
-                    {
-                        WebException wex = (WebException)ex1;
-                        string barasta = wex.Message;
-                    }
-                    catch { }
 
                 }
 
