@@ -67,8 +67,8 @@ namespace AndroidImportService {
             this.Name = "cIFTP_References";
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "IfThenPay Referências MB";
-            this.Load += new System.EventHandler(this.cSIBSGateway_References_Load);
-            this.Shown += new System.EventHandler(this.cSIBSGateway_References_Shown);
+            this.Load += new System.EventHandler(this.cIFTP_References_Load);
+            this.Shown += new System.EventHandler(this.cIFTP_References_Shown);
             this.ResumeLayout(false);
             this.PerformLayout();
         }

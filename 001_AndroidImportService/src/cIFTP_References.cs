@@ -65,7 +65,7 @@ namespace AndroidImportService {
             m_datavalidade = DataValidade_AMD;
         }
 
-        private void cSIBSGateway_References_Load(object sender, EventArgs e) {
+        private void cIFTP_References_Load(object sender, EventArgs e) {
             lblValor.Text = string.Format("Valor:  {0}", m_valor.ToString(MainMod.FormatValoresDecimais(2)));
             Application.DoEvents();
         }
@@ -219,7 +219,7 @@ namespace AndroidImportService {
         /// The work runs on Shown rather than Load, so the dialog is already painted before the
         /// blocking request starts.
         /// </summary>
-        private void cSIBSGateway_References_Shown(object sender, EventArgs e) {
+        private void cIFTP_References_Shown(object sender, EventArgs e) {
             Application.DoEvents();
             m_retorno = Create_MB_Reference();
         }
