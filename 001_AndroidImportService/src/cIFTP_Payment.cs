@@ -39,7 +39,7 @@ namespace AndroidImportService
         string m_numero_ori = "";
         string m_ano_ori = "";
         double m_valor = 0;
-        int m_payment_expiricy_min = 0;
+        int m_payment_expiry_min = 0;
         int m_payment_timeout_sec = 0;
         bool m_devolucao = false;
 

@@ -62,7 +62,7 @@ namespace AndroidImportService
         private string m_ano_ori = "";
         private double m_valor = 0;
 
-        private int m_payment_expiricy_min = 0;
+        private int m_payment_expiry_min = 0;
         /// <summary>
         /// The upper bound, in seconds, for polling the payment status before the final gateway
         /// check.
