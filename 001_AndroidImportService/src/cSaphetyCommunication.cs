@@ -164,8 +164,6 @@ namespace AndroidImportService
 			// A single Read call is trusted to fill the buffer; the cast limits files to int
 			// range.
 			fout.Read(bytesXML, 0, (int)fout.Length);
-			fout.Close();
-			fout.Dispose();
 			}
 		    }
 		    catch (Exception ex_read)
