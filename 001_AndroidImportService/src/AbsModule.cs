@@ -7,7 +7,7 @@ namespace AndroidImportService
     {
         public enum TipoArredondamento
         {
-            // Always round: the mode CWelraNor passes as 1 in the same price computation (CWelraNor.2.cs).
+            // Always round: the mode CWelraNor passes as 1 in the same price computation (CWelraNor.LancaLinha.cs).
             SEMPRE_ARRED = 1
         }
     }

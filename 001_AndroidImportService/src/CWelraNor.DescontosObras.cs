@@ -399,7 +399,7 @@ namespace AndroidImportService
             return blnVerProduto;
         }
 
-        // Repeat of TextoSql: the copy in FenraTroGest.10.cs is built.
+        // Repeat of TextoSql: the copy in FenraTroGest.ObrasMaquinas.cs is built.
 #if ORIGINAL_DUPLICATE
         /// <summary>
         /// Escapa um valor de texto para ser incluído entre plicas numa instrução SQL

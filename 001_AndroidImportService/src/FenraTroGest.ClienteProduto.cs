@@ -388,7 +388,7 @@ namespace AndroidImportService
             return retorno;
         }
 
-        // Repeat of the RSA part p: the copy in CWelraNor.11.cs is built.
+        // Repeat of the RSA part p: the copy in CWelraNor.CalculoLinha.cs is built.
 #if ORIGINAL_DUPLICATE
         public static string p;
 #endif

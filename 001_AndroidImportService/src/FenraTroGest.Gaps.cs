@@ -7,8 +7,8 @@ namespace AndroidImportService
 {
     /// <summary>
     /// Members that the pieces of FenraTroGest call but that no piece declared. The settings
-    /// below are the names the callers read; Init (FenraTroGest.38.cs) loads the values into the
-    /// m_g* fields of CWelraNor.11.cs, so each name reads its m_g* field.
+    /// below are the names the callers read; Init (FenraTroGest.CliMovEnc.cs) loads the values into the
+    /// m_g* fields of CWelraNor.CalculoLinha.cs, so each name reads its m_g* field.
     /// </summary>
     public partial class FenraTroGest
     {
@@ -35,7 +35,7 @@ namespace AndroidImportService
         #endregion
 
         /// <summary>
-        /// Backing field of LastNumRegistoLancado (FenraTroGest.7.cs): NumRegisto of the last
+        /// Backing field of LastNumRegistoLancado (FenraTroGest.LinhasFaturasAberto.cs): NumRegisto of the last
         /// MovProduto line posted, or -1 when the last posting wrote no line.
         /// </summary>
         private int mLastNumRegistoLancado = 0;
@@ -75,7 +75,7 @@ namespace AndroidImportService
         }
 
         /// <summary>
-        /// Applies the client's surcharge rate (TaxaAgravamento, CWelraNor.7.cs) to a price and
+        /// Applies the client's surcharge rate (TaxaAgravamento, CWelraNor.PrecosImpostos.cs) to a price and
         /// rounds the result to the price decimals. A rate of 0 leaves the price as it is (still
         /// rounded).
         /// </summary>
@@ -119,7 +119,7 @@ namespace AndroidImportService
         /// Turns a promotion discount given as a value per unit into the matching percentage of
         /// the line, rounding as the client's document does. evalDesc receives the discount
         /// value of the line, corrected so that the line total matches price × quantity less the
-        /// promotion value to the cent. CVerba.4.cs holds the same steps for the Verba side; each
+        /// promotion value to the cent. CVerba.EliminaLinha.cs holds the same steps for the Verba side; each
         /// class keeps its own, as each rounds with its own Arredonda_Valores and CasaDecPreco.
         /// </summary>
         private decimal DescontoVALOR_to_PERC(SqlConnection conn, decimal taxaiva, int ivaincluido, string cliente, decimal descontopromocaovalor, decimal curQuantidade, decimal curPrecoAplicado, ref decimal evalDesc)

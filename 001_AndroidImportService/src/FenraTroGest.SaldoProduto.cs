@@ -15,7 +15,7 @@ namespace AndroidImportService
     /// </summary>
     public partial class FenraTroGest
     {
-        // Repeat of m_connstrDB: the copy in CWelraNor.11.cs is built.
+        // Repeat of m_connstrDB: the copy in CWelraNor.CalculoLinha.cs is built.
 #if ORIGINAL_DUPLICATE
         /// <summary>
         /// Used only by SaldoProduto_STR_PRC, and only when it is given no connection.

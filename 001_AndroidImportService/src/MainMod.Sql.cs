@@ -401,7 +401,7 @@ namespace AndroidImportService
 
         /// <summary>
         /// Counter-key of a customer document that the device import has just signed (its Hash,
-        /// Hash_Elsif and Registo are written by the callers, cAVVendedor.5.cs and cAwVendedor.2.cs,
+        /// Hash_Elsif and Registo are written by the callers, cAVVendedor.DeviceToSQL.cs and cAwVendedor.DeviceToSQL.cs,
         /// in the same transaction before this call). The first commit names no table or column
         /// that keeps or reads such a key, so there is nothing to store: the call does nothing and
         /// the callers' signing loop goes on.

@@ -1,5 +1,5 @@
 // Stand-in for the maker's client library of the Portuguese tax authority's web services (ElsifWsClientLib:
-// CAT_Sr, cDadosTransp_Ret, CAtReturn_Sr), written from its callers (CVerba.9.cs, FenraTroGest.12/.35/.36.cs).
+// CAT_Sr, cDadosTransp_Ret, CAtReturn_Sr), written from its callers (CVerba.GuiaVendedor.cs, FenraTroGest.AWVendedorGeraGTR.cs, FenraTroGest.WebServicesAT.cs, FenraTroGest.MudaEstadoDoc.cs).
 // The authority's services can't be had here, so it opens no connection: it takes the document as the client
 // does and answers as the client answers when the service is not reachable (a failure code and message, no
 // document id, empty envelopes), so the callers' own handling of an unsent document runs.

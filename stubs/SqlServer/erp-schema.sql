@@ -5479,7 +5479,7 @@ CREATE TABLE [WebsAT_Log] (
   [DataSys] datetime NULL
 )
 GO
--- The stock of each product by location, as the device's copy of this view (cAVVendedor.6.cs) reckons it.
+-- The stock of each product by location, as the device's copy of this view (cAVVendedor.CriaDB.cs) reckons it.
 CREATE VIEW [v_ProdutosLocExistencia] AS
 SELECT DISTINCT MovProduto.Codigo, MovProduto.Localizacao,
   IsNull((SELECT Sum(MPro.QuantNormal * MPro.Sinal) FROM MovProduto AS MPro

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace AndroidImport.Tests
 {
-    /// <summary>An export the device asks zipped (GetTabelasLista's zip, cAUtil.32) leaves the service as the zip of its database.</summary>
+    /// <summary>An export the device asks zipped (GetTabelasLista's zip, cAUtil.TabelasListaDevolucoes.cs) leaves the service as the zip of its database.</summary>
     [Collection("AUtil")]
     public class ZipTests : JobTestBase
     {
