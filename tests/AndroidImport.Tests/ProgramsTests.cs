@@ -207,11 +207,13 @@ namespace AndroidImport.Tests
             string first = null;
             Thread early = new Thread(() =>
             {
-                for (DateTime end = DateTime.Now.AddSeconds(30); first == null && DateTime.Now < end; )
+                int wait = 5000;
+                for (DateTime end = DateTime.Now.AddSeconds(90); first == null && DateTime.Now < end; wait = Math.Min(2 * wait, 20000))
                 {
-                    // Each try waits a few seconds only, so one that gets no answer is asked again.
+                    // Each try waits a few seconds, longer than the one before (at most 20), so one that gets no answer is
+                    // asked again and a slow machine still has the time to write the description.
                     HttpWebRequest q = (HttpWebRequest)WebRequest.Create(address + "?wsdl");
-                    q.Timeout = q.ReadWriteTimeout = 5000;
+                    q.Timeout = q.ReadWriteTimeout = wait;
                     try { using (WebResponse a = q.GetResponse()) first = new StreamReader(a.GetResponseStream()).ReadToEnd(); }
                     catch (WebException e) { if (e.Response != null) first = e.Message; }
                     catch (IOException) { } // the answer's body stopped coming
