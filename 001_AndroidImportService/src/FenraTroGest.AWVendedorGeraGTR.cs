@@ -227,20 +227,20 @@ namespace AndroidImportService {
                 cmd1.Parameters.Clear();
                 cmd1.CommandText = sql.ToString();
 
-                SqlDataReader alxqrtm = cmd1.ExecuteReader();
-                if (alxqrtm.Read()) {
-                    WCasaDecPreco = MainMod.drint(alxqrtm["CasaDecPreco"]);
-                    WCasaDec = MainMod.drint(alxqrtm["CasaDec"]);
-                    WProdDiversos = alxqrtm["ProdDiversos"].ToString();
-                    WProdDiversos2 = alxqrtm["ProdDiversos2"].ToString();
-                    WIvaIseRegiao = alxqrtm["Saft_IvaIseRegiao"].ToString();
+                SqlDataReader drParamGeral = cmd1.ExecuteReader();
+                if (drParamGeral.Read()) {
+                    WCasaDecPreco = MainMod.drint(drParamGeral["CasaDecPreco"]);
+                    WCasaDec = MainMod.drint(drParamGeral["CasaDec"]);
+                    WProdDiversos = drParamGeral["ProdDiversos"].ToString();
+                    WProdDiversos2 = drParamGeral["ProdDiversos2"].ToString();
+                    WIvaIseRegiao = drParamGeral["Saft_IvaIseRegiao"].ToString();
 
-                    modoReporte = MainMod.drint(alxqrtm["Transp_ModoReporte"]);
-                    ContribuinteEmpresa = alxqrtm["ContribuinteEmpresa"].ToString();
-                    subUtilizador = alxqrtm["Transp_WebSubUtilizador"].ToString();
-                    password = alxqrtm["Transp_WebPassword"].ToString();
-                    transp_desativaTR = MainMod.drint(alxqrtm["Transp_DesactivaEnvioTempoReal"]);
-                    cmdTimeOut = MainMod.drint(alxqrtm["Transp_WebTimeout"]);
+                    modoReporte = MainMod.drint(drParamGeral["Transp_ModoReporte"]);
+                    ContribuinteEmpresa = drParamGeral["ContribuinteEmpresa"].ToString();
+                    subUtilizador = drParamGeral["Transp_WebSubUtilizador"].ToString();
+                    password = drParamGeral["Transp_WebPassword"].ToString();
+                    transp_desativaTR = MainMod.drint(drParamGeral["Transp_DesactivaEnvioTempoReal"]);
+                    cmdTimeOut = MainMod.drint(drParamGeral["Transp_WebTimeout"]);
 
                     EncDec.clsEncripta myEnc = new EncDec.clsEncriptaClass();
                     if (password.Trim().Length  > 0) {
@@ -248,16 +248,16 @@ namespace AndroidImportService {
                         password = myEnc.Desencripta(EncDec.TipoEnc.STRING, "ENCRYPTION_KEY_PLACEHOLDER", password, 475869);
                     }
 
-                    NomeEmp = alxqrtm["NomeEmpresa"].ToString();
-                    MoradaEmp = alxqrtm["MoradaEmpresa"].ToString();
-                    LocalidadeEmp = alxqrtm["LocalidadeEmpresa"].ToString();
-                    CodPostEmp = alxqrtm["CodPostEmpresa"].ToString();
-                    PaisEmp = alxqrtm["PaisEmpresa"].ToString();
+                    NomeEmp = drParamGeral["NomeEmpresa"].ToString();
+                    MoradaEmp = drParamGeral["MoradaEmpresa"].ToString();
+                    LocalidadeEmp = drParamGeral["LocalidadeEmpresa"].ToString();
+                    CodPostEmp = drParamGeral["CodPostEmpresa"].ToString();
+                    PaisEmp = drParamGeral["PaisEmpresa"].ToString();
 
-                    WCambioDef = alxqrtm["CambioDef"].ToString();
+                    WCambioDef = drParamGeral["CambioDef"].ToString();
                 }
-                alxqrtm.Close();
-                alxqrtm.Dispose();
+                drParamGeral.Close();
+                drParamGeral.Dispose();
                                 
                 sql = new StringBuilder();
                 sql.AppendLine("select Caixa ");
@@ -266,12 +266,12 @@ namespace AndroidImportService {
                 cmd1.Parameters.Clear();
                 cmd1.CommandText = sql.ToString();
                 cmd1.Parameters.Add("@Utilizador", SqlDbType.VarChar, 2).Value = WUtilizador;
-                SqlDataReader aodrt6PPP = cmd1.ExecuteReader();
-                if (aodrt6PPP.Read()) {
-                    WAWEuro = aodrt6PPP["Caixa"].ToString();
+                SqlDataReader drUtilConfGeral = cmd1.ExecuteReader();
+                if (drUtilConfGeral.Read()) {
+                    WAWEuro = drUtilConfGeral["Caixa"].ToString();
                 }
-                aodrt6PPP.Close();
-                aodrt6PPP.Dispose();
+                drUtilConfGeral.Close();
+                drUtilConfGeral.Dispose();
 
                 string thisVersion = MainMod.GetFieldValue(conn, "Select Versao from Actualiza  with(nolock) ").ToString();
 
@@ -279,41 +279,41 @@ namespace AndroidImportService {
                 sql = new StringBuilder();
                 sql.AppendLine("Select ClienteIRS, TipoRetencao, MotivoRetencao, Impostos, FormulaIva, Morada, Local, CodPost, Descricao, Deferencia, PagaComo, Contribuinte, Pais ");
                 sql.AppendLine("from Clientes With (NoLock) Where Codigo=@Cliente");
-                SqlCommand cmdGetArtigo = new SqlCommand();
-                cmdGetArtigo.Connection = conn;
-                cmdGetArtigo.CommandTimeout = MainMod.cmdTimeout;
+                SqlCommand cmdGetCliente = new SqlCommand();
+                cmdGetCliente.Connection = conn;
+                cmdGetCliente.CommandTimeout = MainMod.cmdTimeout;
 
-                cmdGetArtigo.Parameters.Add("@Cliente", SqlDbType.VarChar, 10).Value = WAWVendGTransp_Cliente;
-                cmdGetArtigo.CommandText = sql.ToString();
-                SqlDataReader aldr6 = cmdGetArtigo.ExecuteReader();
+                cmdGetCliente.Parameters.Add("@Cliente", SqlDbType.VarChar, 10).Value = WAWVendGTransp_Cliente;
+                cmdGetCliente.CommandText = sql.ToString();
+                SqlDataReader drCliente = cmdGetCliente.ExecuteReader();
                 // If the configured client does not exist, the method returns the still-empty res
                 // before any transaction is opened. This is the same result a successful run
                 // gives.
-                if (aldr6.Read()) {
-                    WClienteIRS = MainMod.drint(aldr6["ClienteIRS"]);
-                    WFormulaIva = MainMod.drint(aldr6["FormulaIva"]);
-                    WNome = aldr6["Descricao"].ToString();
-                    WMorada = aldr6["Morada"].ToString();
-                    WLocalidade = aldr6["Local"].ToString();
-                    WCodPostal = aldr6["CodPost"].ToString();
-                    WDeferencia = aldr6["Deferencia"].ToString();
-                    WPagaComo = aldr6["PagaComo"].ToString();
-                    WContribuinte = aldr6["Contribuinte"].ToString();
-                    WPais = aldr6["Pais"].ToString();
-                    WTipoRetencao = aldr6["TipoRetencao"].ToString();
-                    WMotivoRetencao = aldr6["MotivoRetencao"].ToString();
-                    if (aldr6["Impostos"].ToString().Trim().Length > 0) {
+                if (drCliente.Read()) {
+                    WClienteIRS = MainMod.drint(drCliente["ClienteIRS"]);
+                    WFormulaIva = MainMod.drint(drCliente["FormulaIva"]);
+                    WNome = drCliente["Descricao"].ToString();
+                    WMorada = drCliente["Morada"].ToString();
+                    WLocalidade = drCliente["Local"].ToString();
+                    WCodPostal = drCliente["CodPost"].ToString();
+                    WDeferencia = drCliente["Deferencia"].ToString();
+                    WPagaComo = drCliente["PagaComo"].ToString();
+                    WContribuinte = drCliente["Contribuinte"].ToString();
+                    WPais = drCliente["Pais"].ToString();
+                    WTipoRetencao = drCliente["TipoRetencao"].ToString();
+                    WMotivoRetencao = drCliente["MotivoRetencao"].ToString();
+                    if (drCliente["Impostos"].ToString().Trim().Length > 0) {
                         WImpostos = true;
                     }
                 } else {
-                    aldr6.Close();
+                    drCliente.Close();
                     conn.Close();
                     conn.Dispose();
 
                     return res;
                 }
-                aldr6.Close();
-                aldr6.Dispose();
+                drCliente.Close();
+                drCliente.Dispose();
 
                 List<TotaisIva> mTotaisIva = new List<TotaisIva>();
 
@@ -432,39 +432,39 @@ namespace AndroidImportService {
                 sql.AppendLine("order by PRDT.Codigo,PRDT.Descricao,TipoProduto  ");
 
 
-                SqlCommand sql1 = new SqlCommand();
-                sql1.Connection = conn;
-                sql1.CommandTimeout = MainMod.cmdTimeout;
-                sql1.CommandText = sql.ToString();
+                SqlCommand cmdLinhas = new SqlCommand();
+                cmdLinhas.Connection = conn;
+                cmdLinhas.CommandTimeout = MainMod.cmdTimeout;
+                cmdLinhas.CommandText = sql.ToString();
 
-                sql1.Parameters.Add("@Cliente", SqlDbType.VarChar, 10).Value = WAWVendGTransp_Cliente;
-                sql1.Parameters.Add("@Armazem", SqlDbType.VarChar, 3).Value = WArmaz;
+                cmdLinhas.Parameters.Add("@Cliente", SqlDbType.VarChar, 10).Value = WAWVendGTransp_Cliente;
+                cmdLinhas.Parameters.Add("@Armazem", SqlDbType.VarChar, 3).Value = WArmaz;
                 decimal WPdTotal = 0;
                 decimal WCTotal = 0;
                 decimal ValorTotalAImportado = 0;
                 bool vemLinhas = false;
-                SqlDataReader dr2ux = sql1.ExecuteReader();
-                while (dr2ux.Read()) {
+                SqlDataReader drLinhas = cmdLinhas.ExecuteReader();
+                while (drLinhas.Read()) {
                     decimal WSaldoLinha = 0;
                     decimal WPrecoAplicado = 0;
                     int WPvpAplicado = 0;
                     string pvpaplicado = "";
 
-                    string idPDA_or = dr2ux["Codigo"].ToString();
+                    string idPDA_or = drLinhas["Codigo"].ToString();
 
                     // When requested, service and carriage items are left out, because they hold
                     // no physical stock to transport.
                     if (excSrvPortes) {
-                        if (MainMod.drint(dr2ux["Servico"]) != 0) {  //Servico
+                        if (MainMod.drint(drLinhas["Servico"]) != 0) {  //Servico
                             continue;
                         }
-                        if (MainMod.drint(dr2ux["Portes"]) != 0) { //portes
+                        if (MainMod.drint(drLinhas["Portes"]) != 0) { //portes
                             continue;
                         }
                     }
                     // The stock for the line is the server balance for the exact combination of
                     // lot, location and variant attributes.
-                    WSaldoLinha = SaldoProduto_STR_PRC(idPDA_or, dr2ux["Armazem"].ToString(), dr2ux["Localizacao"].ToString(), dr2ux["Lote"].ToString(), dr2ux["Estacao"].ToString(), dr2ux["Sexo"].ToString(), dr2ux["Referencia"].ToString(), dr2ux["Modelo"].ToString(), dr2ux["Cor"].ToString(), dr2ux["Tamanho"].ToString(), dr2ux["Comprimento"].ToString(), dr2ux["Fornece"].ToString(), "", "", true);
+                    WSaldoLinha = SaldoProduto_STR_PRC(idPDA_or, drLinhas["Armazem"].ToString(), drLinhas["Localizacao"].ToString(), drLinhas["Lote"].ToString(), drLinhas["Estacao"].ToString(), drLinhas["Sexo"].ToString(), drLinhas["Referencia"].ToString(), drLinhas["Modelo"].ToString(), drLinhas["Cor"].ToString(), drLinhas["Tamanho"].ToString(), drLinhas["Comprimento"].ToString(), drLinhas["Fornece"].ToString(), "", "", true);
 
                     if (connDBVendas != null) {
                         StringBuilder sqlLocal = new StringBuilder();
@@ -484,17 +484,17 @@ namespace AndroidImportService {
                         sqliteCmdVendas.CommandText = sqlLocal.ToString();
                         sqliteCmdVendas.Parameters.Clear();
                         sqliteCmdVendas.Parameters.Add("@Codigo", System.Data.DbType.String).Value = idPDA_or;
-                        sqliteCmdVendas.Parameters.Add("@Armazem", System.Data.DbType.String).Value = dr2ux["Armazem"].ToString();
-                        sqliteCmdVendas.Parameters.Add("@Localizacao", System.Data.DbType.String).Value = dr2ux["Localizacao"].ToString();
-                        sqliteCmdVendas.Parameters.Add("@Lote", System.Data.DbType.String).Value = dr2ux["Lote"].ToString();
-                        sqliteCmdVendas.Parameters.Add("@Estacao", System.Data.DbType.String).Value = dr2ux["Estacao"].ToString();
-                        sqliteCmdVendas.Parameters.Add("@Sexo", System.Data.DbType.String).Value = dr2ux["Sexo"].ToString();
-                        sqliteCmdVendas.Parameters.Add("@Referencia", System.Data.DbType.String).Value = dr2ux["Referencia"].ToString();
-                        sqliteCmdVendas.Parameters.Add("@Modelo", System.Data.DbType.String).Value = dr2ux["Modelo"].ToString();
-                        sqliteCmdVendas.Parameters.Add("@Cor", System.Data.DbType.String).Value = dr2ux["Cor"].ToString();
-                        sqliteCmdVendas.Parameters.Add("@Tamanho", System.Data.DbType.String).Value = dr2ux["Tamanho"].ToString();
-                        sqliteCmdVendas.Parameters.Add("@Comprimento", System.Data.DbType.String).Value = dr2ux["Comprimento"].ToString();
-                        sqliteCmdVendas.Parameters.Add("@Fornece", System.Data.DbType.String).Value = dr2ux["Fornece"].ToString();
+                        sqliteCmdVendas.Parameters.Add("@Armazem", System.Data.DbType.String).Value = drLinhas["Armazem"].ToString();
+                        sqliteCmdVendas.Parameters.Add("@Localizacao", System.Data.DbType.String).Value = drLinhas["Localizacao"].ToString();
+                        sqliteCmdVendas.Parameters.Add("@Lote", System.Data.DbType.String).Value = drLinhas["Lote"].ToString();
+                        sqliteCmdVendas.Parameters.Add("@Estacao", System.Data.DbType.String).Value = drLinhas["Estacao"].ToString();
+                        sqliteCmdVendas.Parameters.Add("@Sexo", System.Data.DbType.String).Value = drLinhas["Sexo"].ToString();
+                        sqliteCmdVendas.Parameters.Add("@Referencia", System.Data.DbType.String).Value = drLinhas["Referencia"].ToString();
+                        sqliteCmdVendas.Parameters.Add("@Modelo", System.Data.DbType.String).Value = drLinhas["Modelo"].ToString();
+                        sqliteCmdVendas.Parameters.Add("@Cor", System.Data.DbType.String).Value = drLinhas["Cor"].ToString();
+                        sqliteCmdVendas.Parameters.Add("@Tamanho", System.Data.DbType.String).Value = drLinhas["Tamanho"].ToString();
+                        sqliteCmdVendas.Parameters.Add("@Comprimento", System.Data.DbType.String).Value = drLinhas["Comprimento"].ToString();
+                        sqliteCmdVendas.Parameters.Add("@Fornece", System.Data.DbType.String).Value = drLinhas["Fornece"].ToString();
                         // Quantities already sold on the device but not yet imported are
                         // subtracted, matched on the same twelve keys. If no local row exists the
                         // scalar is treated as zero, and the server balance is used unchanged.
@@ -531,15 +531,15 @@ namespace AndroidImportService {
                     myVLinha.DescontoPer1 = 0;
                     myVLinha.DescontoPer2 = 0;
                     myVLinha.DescontoPer3 = 0;
-                    myVLinha.IvaTaxa = MainMod.drdecimal(dr2ux["IvaTaxa"]);
-                    myVLinha.IvaIncluido = MainMod.drint(dr2ux["IvaIncluido"]);
+                    myVLinha.IvaTaxa = MainMod.drdecimal(drLinhas["IvaTaxa"]);
+                    myVLinha.IvaIncluido = MainMod.drint(drLinhas["IvaIncluido"]);
                     myVLinha.Terceiro = WAWVendGTransp_Cliente;
 
                     myVLinha.PrecoAplicado = WPrecoAplicado;
 
                     myVLinha.QuantNormal = WSaldoLinha;
 
-                    myVLinha.IvaTabela = dr2ux["IvaTab"].ToString();
+                    myVLinha.IvaTabela = drLinhas["IvaTab"].ToString();
                     // The discounts are forced to zero, so the line values depend only on the
                     // client's price, quantity and VAT table, rounded to the configured decimal
                     // places.
@@ -548,7 +548,7 @@ namespace AndroidImportService {
                     string identificaMP = System.Guid.NewGuid().ToString();
                     TMovPro myTLinha = new TMovPro();
                     myTLinha.Codigo = idPDA_or;
-                    myTLinha.Descricao = dr2ux["Descricao"].ToString();
+                    myTLinha.Descricao = drLinhas["Descricao"].ToString();
                     myTLinha.Tipo = WAWVendGTransp_Tipo;
                     myTLinha.Numero = "";
                     myTLinha.Ano = WAno;
@@ -578,7 +578,7 @@ namespace AndroidImportService {
                     myTLinha.Portes = 0;
                     myTLinha.Terceiro = WAWVendGTransp_Cliente;
                     myTLinha.CliFor = "C";
-                    myTLinha.Unidade = dr2ux["UnidadeVenda"].ToString();
+                    myTLinha.Unidade = drLinhas["UnidadeVenda"].ToString();
                     myTLinha.Vendedor = WVendedor;
                     myTLinha.AfectaCli = "NA";
                     myTLinha.AfectaFor = "";
@@ -602,41 +602,41 @@ namespace AndroidImportService {
                     myTLinha.strPromocao = "N";
                     myTLinha.curIvaCustos_Taxa = 0;
                     myTLinha.curIvaCustos_Valor = 0;
-                    myTLinha.Estacao = dr2ux["Estacao"].ToString();
-                    myTLinha.Referencia = dr2ux["Referencia"].ToString();
-                    myTLinha.Sexo = dr2ux["Sexo"].ToString();
-                    myTLinha.Modelo = dr2ux["Modelo"].ToString();
-                    myTLinha.Cor = dr2ux["Cor"].ToString();
-                    myTLinha.Tamanho = dr2ux["Tamanho"].ToString();
-                    myTLinha.Comprimento = dr2ux["Comprimento"].ToString();
-                    myTLinha.Fornece = dr2ux["Fornece"].ToString();
+                    myTLinha.Estacao = drLinhas["Estacao"].ToString();
+                    myTLinha.Referencia = drLinhas["Referencia"].ToString();
+                    myTLinha.Sexo = drLinhas["Sexo"].ToString();
+                    myTLinha.Modelo = drLinhas["Modelo"].ToString();
+                    myTLinha.Cor = drLinhas["Cor"].ToString();
+                    myTLinha.Tamanho = drLinhas["Tamanho"].ToString();
+                    myTLinha.Comprimento = drLinhas["Comprimento"].ToString();
+                    myTLinha.Fornece = drLinhas["Fornece"].ToString();
                     // Chave is the plain concatenation of the eight variant attributes in this
                     // fixed order. It matches the stock key used for items with variants, whose
                     // rows require a non-empty Chave.
                     myTLinha.Chave = string.Format("{0}{1}{2}{3}{4}{5}{6}{7}",
-                        dr2ux["Estacao"],
-                        dr2ux["Sexo"],
-                        dr2ux["Referencia"],
-                        dr2ux["Modelo"],
-                        dr2ux["Cor"],
-                        dr2ux["Tamanho"],
-                        dr2ux["Comprimento"],
-                        dr2ux["Fornece"]);
+                        drLinhas["Estacao"],
+                        drLinhas["Sexo"],
+                        drLinhas["Referencia"],
+                        drLinhas["Modelo"],
+                        drLinhas["Cor"],
+                        drLinhas["Tamanho"],
+                        drLinhas["Comprimento"],
+                        drLinhas["Fornece"]);
                     // This is the same eight attributes as an array, in the same order as Chave,
                     // for LancLinhasMovPro.
-                    string[] ww2 = new string[8];
-                    ww2[0] = myTLinha.Estacao;
-                    ww2[1] = myTLinha.Sexo;
-                    ww2[2] = myTLinha.Referencia;
-                    ww2[3] = myTLinha.Modelo;
-                    ww2[4] = myTLinha.Cor;
-                    ww2[5] = myTLinha.Tamanho;
-                    ww2[6] = myTLinha.Comprimento;
-                    ww2[7] = myTLinha.Fornece;
+                    string[] caracteristicas = new string[8];
+                    caracteristicas[0] = myTLinha.Estacao;
+                    caracteristicas[1] = myTLinha.Sexo;
+                    caracteristicas[2] = myTLinha.Referencia;
+                    caracteristicas[3] = myTLinha.Modelo;
+                    caracteristicas[4] = myTLinha.Cor;
+                    caracteristicas[5] = myTLinha.Tamanho;
+                    caracteristicas[6] = myTLinha.Comprimento;
+                    caracteristicas[7] = myTLinha.Fornece;
                     
                     // This overrides the "0" set earlier, so the line keeps the source row's
                     // location.
-                    myTLinha.Localizacao = dr2ux["Localizacao"].ToString();
+                    myTLinha.Localizacao = drLinhas["Localizacao"].ToString();
 
                     TAjudaMovPro myAJ = new TAjudaMovPro();
                     myAJ.curTaxaIRS = outVLinha.IrsTaxa;
@@ -646,9 +646,9 @@ namespace AndroidImportService {
                     myAJ.curPecas = 0;
                     myAJ.curValorIliq = outVLinha.ValorIliq;
                     myAJ.Identifica = identificaMP;
-                    myAJ.strLote = dr2ux["Lote"].ToString();
-                    myAJ.strPDataFabrico = dr2ux["DataFabrico"].ToString();
-                    myAJ.strPDataValidade = dr2ux["DataValidade"].ToString();
+                    myAJ.strLote = drLinhas["Lote"].ToString();
+                    myAJ.strPDataFabrico = drLinhas["DataFabrico"].ToString();
+                    myAJ.strPDataValidade = drLinhas["DataValidade"].ToString();
                     myAJ.strUtilizador = WUtilizador;
 
                     decimal imp_Valor = 0;
@@ -668,7 +668,7 @@ namespace AndroidImportService {
                         myTLinha.AfectaCli, myTLinha.AfectaFor, myTLinha.AfectaStk,
                         myTLinha.Caixa, myTLinha.Aplic, "",
                         "", 0, myTLinha.TipoGuia, myTLinha.NumGuia, myTLinha.DataGuia,
-                        ww2, myTLinha.ObsLinha, myTLinha.Chave, myTLinha.Fechado, myTLinha.ProdDiversos,
+                        caracteristicas, myTLinha.ObsLinha, myTLinha.Chave, myTLinha.Fechado, myTLinha.ProdDiversos,
                         myTLinha.Localizacao, myTLinha.OutUniCod, myTLinha.OutUniQuant, myTLinha.ImpTrans,
                         myTLinha.Cambio, myTLinha.ValCambio, myTLinha.VendedorFixo,
                         ref myAJ,
@@ -695,16 +695,16 @@ namespace AndroidImportService {
                     // The SAF-T serial number comes from the product setting: a fixed text, the
                     // reference, the model, the colour or the lot. Any other setting gives an
                     // empty value and no extra-data row.
-                    if (dr2ux["SAFT_SerialNumber"].ToString().ToUpper().Equals("FIXO")) {
-                        saft_serialnumber = dr2ux["SAFT_SerialNumberT"].ToString();
-                    } else if (dr2ux["SAFT_SerialNumber"].ToString().ToUpper().Equals("REFERENCIA")) {
+                    if (drLinhas["SAFT_SerialNumber"].ToString().ToUpper().Equals("FIXO")) {
+                        saft_serialnumber = drLinhas["SAFT_SerialNumberT"].ToString();
+                    } else if (drLinhas["SAFT_SerialNumber"].ToString().ToUpper().Equals("REFERENCIA")) {
                         saft_serialnumber = myTLinha.Referencia;
-                    } else if (dr2ux["SAFT_SerialNumber"].ToString().ToUpper().Equals("MODELO")) {
+                    } else if (drLinhas["SAFT_SerialNumber"].ToString().ToUpper().Equals("MODELO")) {
                         saft_serialnumber = myTLinha.Modelo;
-                    } else if (dr2ux["SAFT_SerialNumber"].ToString().ToUpper().Equals("COR")) {
+                    } else if (drLinhas["SAFT_SerialNumber"].ToString().ToUpper().Equals("COR")) {
                         saft_serialnumber = myTLinha.Cor;
-                    } else if (dr2ux["SAFT_SerialNumber"].ToString().ToUpper().Equals("LOTE")) {
-                        saft_serialnumber = dr2ux["Lote"].ToString();
+                    } else if (drLinhas["SAFT_SerialNumber"].ToString().ToUpper().Equals("LOTE")) {
+                        saft_serialnumber = drLinhas["Lote"].ToString();
                     }
 
 
@@ -750,7 +750,7 @@ namespace AndroidImportService {
                         vTotaisIva.Tabela = outVLinha.IvaTabela;
                         vTotaisIva.Taxa = outVLinha.IvaTaxa;
                         vTotaisIva.Incluido = outVLinha.IvaIncluido;
-                        vTotaisIva.MotivoIse = dr2ux["MotivoIseIva"].ToString();
+                        vTotaisIva.MotivoIse = drLinhas["MotivoIseIva"].ToString();
                         vTotaisIva.Incidencia = outVLinha.ValorIliq;
                         vTotaisIva.Incidencia += imp_Generica;
                         vTotaisIva.Desconto = outVLinha.TotalDesconto;
@@ -764,8 +764,8 @@ namespace AndroidImportService {
                     WCTotal += outVLinha.IrsIncide;
 
                 }
-                dr2ux.Close();
-                dr2ux.Dispose();
+                drLinhas.Close();
+                drLinhas.Dispose();
                 sqliteCmdVendas.Dispose();
                 // Incidence, discount, VAT, rate, table and exemption reason are passed to
                 // MeteNoMovCli as exactly six positional slots. With fewer than six tables the
@@ -792,10 +792,10 @@ namespace AndroidImportService {
                 if (WFormulaIva == 1) {
                     for (int p = 0; p < mTotaisIva.Count; p++) {
                         if (mTotaisIva[p].Desconto == 0 && mTotaisIva[p].Incluido == 1) {
-                            decimal zzTotalCIva = mTotaisIva[p].Incidencia + mTotaisIva[p].Valor;
-                            mTotaisIva[p].Incidencia = zzTotalCIva / (1 + (mTotaisIva[p].Taxa / 100));
+                            decimal totalComIva = mTotaisIva[p].Incidencia + mTotaisIva[p].Valor;
+                            mTotaisIva[p].Incidencia = totalComIva / (1 + (mTotaisIva[p].Taxa / 100));
                             mTotaisIva[p].Incidencia = Arredonda_Valores(conn1, "C", WAWVendGTransp_Cliente, mTotaisIva[p].Incidencia, TipoArredondamento.Valor_Iliquido);
-                            mTotaisIva[p].Valor = zzTotalCIva - mTotaisIva[p].Incidencia;
+                            mTotaisIva[p].Valor = totalComIva - mTotaisIva[p].Incidencia;
                             mTotaisIva[p].Valor = Arredonda_Valores(conn1, "C", WAWVendGTransp_Cliente, mTotaisIva[p].Valor, TipoArredondamento.Valor_IVA);
                         } else {
                             mTotaisIva[p].Valor = (mTotaisIva[p].Incidencia - mTotaisIva[p].Desconto) * (mTotaisIva[p].Taxa / 100);
