@@ -344,17 +344,17 @@ namespace AndroidImportService
         /// </summary>
         private string ValorToXML(object v, int casasdec)
         {
-            double vv = MainMod.drdouble(v);
+            double valor = MainMod.drdouble(v);
             // -1 means the number of decimals is taken from the value itself. The fractional part
             // is turned into text and the leading "0." is not counted. For example, 12.25 gives
             // 0.25, so "0.25" has length 4 and yields 2 decimals. A whole number gives "0", which
             // is length 1, so -1 is clamped to 0 below.
             if (casasdec == -1)
             {
-                int vvv = (int)Math.Abs(vv);
-                double vvvv = Math.Abs(vv);
-                double vvvvv = Math.Abs(vvvv - vvv);
-                string strVal = vvvvv.ToString();
+                int parteInteira = (int)Math.Abs(valor);
+                double valorAbs = Math.Abs(valor);
+                double parteDecimal = Math.Abs(valorAbs - parteInteira);
+                string strVal = parteDecimal.ToString();
                 casasdec = strVal.Length - 2;
 
             }
@@ -374,7 +374,7 @@ namespace AndroidImportService
             // For example, 3.456 with casasdec 2 gives "3.46".
             string zeros = new String('0', casasdec);
             string numformat = String.Format("##################0.{0}", zeros);
-            res = vv.ToString(numformat, nfi);
+            res = valor.ToString(numformat, nfi);
             return res;
         }
 
