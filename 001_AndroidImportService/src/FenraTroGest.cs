@@ -195,8 +195,8 @@ namespace AndroidImportService
 		/// </summary>
 		public string ProximoNumTabTipoMov(SqlConnection conn, SqlTransaction trans, string strTipo, string strPData)
 		{
-			string _gstrRetNove = "";
-			int strIncMes = 0;
+			string strProximoNumero = "";
+			int intIncMes = 0;
 			string strAnoMes = "";
 			string strNumModulo = "";
 			bool _DocOrigNaoAltNum = false;
@@ -217,38 +217,38 @@ namespace AndroidImportService
 
 				cmdU.CommandText = "Select UltNumero,MIncrementaMes=IsNull(IncrementaMes,0),ControloHash,Modulo,CopiaDocumentoOriginal,CopiaDocumentoOriginal_Manual,CopiaDocumentoOriginal_Integrado from TabTipoMov With (NoLock) where Codigo=@Tipo";
 				cmdU.Parameters.Add("@Tipo", SqlDbType.VarChar, 3).Value = strTipo;
-				SqlDataReader rsU = cmdU.ExecuteReader();
-				if (rsU.Read())
+				SqlDataReader rsTipoMov = cmdU.ExecuteReader();
+				if (rsTipoMov.Read())
 				{
-					_gstrRetNove = (MainMod.drint(rsU["UltNumero"]) + 1).ToString();
-					_gstrRetNove = _gstrRetNove.Trim();
-					if ((_gstrRetNove).Length > 8)
+					strProximoNumero = (MainMod.drint(rsTipoMov["UltNumero"]) + 1).ToString();
+					strProximoNumero = strProximoNumero.Trim();
+					if ((strProximoNumero).Length > 8)
 					{
 						// A counter longer than 8 digits wraps by keeping its last 8 digits.
 						// Example: 100000000 becomes 00000000.
-						_gstrRetNove = _gstrRetNove.Substring(_gstrRetNove.Length - 8, 8);
+						strProximoNumero = strProximoNumero.Substring(strProximoNumero.Length - 8, 8);
 					}
-					_gstrRetNove = MainMod.Zerar(_gstrRetNove, 8, "0");
+					strProximoNumero = MainMod.Zerar(strProximoNumero, 8, "0");
 
-					strNumModulo = rsU["Modulo"].ToString();
-					strIncMes = MainMod.drint(rsU["MIncrementaMes"]);
-					if (MainMod.drint(rsU["ControloHash"]) == 1)
+					strNumModulo = rsTipoMov["Modulo"].ToString();
+					intIncMes = MainMod.drint(rsTipoMov["MIncrementaMes"]);
+					if (MainMod.drint(rsTipoMov["ControloHash"]) == 1)
 					{
 						// Hashed series never use monthly numbering, even if IncrementaMes is set.
-						strIncMes = 0;
+						intIncMes = 0;
 					}
-					if (MainMod.drint(rsU["ControloHash"]) == 1 || MainMod.drint(rsU["CopiaDocumentoOriginal"]) == 1)
+					if (MainMod.drint(rsTipoMov["ControloHash"]) == 1 || MainMod.drint(rsTipoMov["CopiaDocumentoOriginal"]) == 1)
 					{
 						if (lngDOrigNaoAltNum == 1)
 						{
-							strIncMes = 0;
+							intIncMes = 0;
 							_DocOrigNaoAltNum = true;
 						}
 					}
 				}
-				rsU.Close();
+				rsTipoMov.Close();
 
-				if (strIncMes == 1)
+				if (intIncMes == 1)
 				{
 					//se foi selecionada a data, toma esta
 					if ((strPData).Trim() != "")
@@ -275,7 +275,7 @@ namespace AndroidImportService
 						}
 						if ((strAnoMes).Trim() != "")
 						{
-							_gstrRetNove = "00000000";
+							strProximoNumero = "00000000";
 							cmdU = new SqlCommand();
 							if (trans != null) { cmdU.Transaction = trans; }
 							cmdU.Connection = conn;
@@ -284,16 +284,16 @@ namespace AndroidImportService
 							cmdU.CommandText = string.Format("Select Top 1 Numero From {0} with (NoLock) Where Tipo=@Tipo and substring(Data,1,7)=@data Order by Numero Desc ", strAnoMes);
 							cmdU.Parameters.Add("@Tipo", SqlDbType.VarChar, 3).Value = strTipo;
 							cmdU.Parameters.Add("@data", SqlDbType.VarChar, 7).Value = (strPData).Substring(0, 7);
-							SqlDataReader rstd = cmdU.ExecuteReader();
-							if (rstd.Read())
+							SqlDataReader rsUltimoMov = cmdU.ExecuteReader();
+							if (rsUltimoMov.Read())
 							{
-								_gstrRetNove = (MainMod.drint(rstd["Numero"]) + 1).ToString();
-								_gstrRetNove = _gstrRetNove.Trim();
-								if ((_gstrRetNove).Length > 8)
+								strProximoNumero = (MainMod.drint(rsUltimoMov["Numero"]) + 1).ToString();
+								strProximoNumero = strProximoNumero.Trim();
+								if ((strProximoNumero).Length > 8)
 								{
-									_gstrRetNove = _gstrRetNove.Substring(_gstrRetNove.Length - 8, 8);
+									strProximoNumero = strProximoNumero.Substring(strProximoNumero.Length - 8, 8);
 								}
-								_gstrRetNove = MainMod.Zerar(_gstrRetNove, 8, "0");
+								strProximoNumero = MainMod.Zerar(strProximoNumero, 8, "0");
 
 							}
 							else
@@ -302,10 +302,10 @@ namespace AndroidImportService
 								// 000001. Example: a date of 2023-04-15 gives 04000001.
 								strAnoMes = (strPData).Substring(5, 2);
 								strAnoMes = MainMod.Zerar(strAnoMes, 2, "0");
-								_gstrRetNove = string.Format("{0}{1}", strAnoMes, MainMod.Zerar("1", 6, "0"));
+								strProximoNumero = string.Format("{0}{1}", strAnoMes, MainMod.Zerar("1", 6, "0"));
 							}
-							rstd.Close();
-							rstd.Dispose();
+							rsUltimoMov.Close();
+							rsUltimoMov.Dispose();
 
 						}
 					}
@@ -336,7 +336,7 @@ namespace AndroidImportService
 					}
 					// This is the default when the year has no movement yet, or when the module
 					// maps to no table.
-					_gstrRetNove = "00000001";
+					strProximoNumero = "00000001";
 					if ((strAnoMes).Trim() != "")
 					{
 						cmdU = new SqlCommand();
@@ -347,20 +347,20 @@ namespace AndroidImportService
 						// The year is taken from the first 4 characters of strPData. An empty or
 						// shorter date throws here.
 						cmdU.Parameters.Add("@Ano", SqlDbType.VarChar, 4).Value = (strPData).Substring(0, 4);
-						SqlDataReader rstd = cmdU.ExecuteReader();
-						if (rstd.Read())
+						SqlDataReader rsUltimoMov = cmdU.ExecuteReader();
+						if (rsUltimoMov.Read())
 						{
-							_gstrRetNove = (MainMod.drint(rstd["Numero"]) + 1).ToString();
+							strProximoNumero = (MainMod.drint(rsUltimoMov["Numero"]) + 1).ToString();
 
 						}
-						rstd.Close();
-						rstd.Dispose();
-						_gstrRetNove = _gstrRetNove.Trim();
-						if ((_gstrRetNove).Length > 8)
+						rsUltimoMov.Close();
+						rsUltimoMov.Dispose();
+						strProximoNumero = strProximoNumero.Trim();
+						if ((strProximoNumero).Length > 8)
 						{
-							_gstrRetNove = _gstrRetNove.Substring(_gstrRetNove.Length - 8, 8);
+							strProximoNumero = strProximoNumero.Substring(strProximoNumero.Length - 8, 8);
 						}
-						_gstrRetNove = MainMod.Zerar(_gstrRetNove, 8, "0");
+						strProximoNumero = MainMod.Zerar(strProximoNumero, 8, "0");
 					}
 
 				}
@@ -373,7 +373,7 @@ namespace AndroidImportService
 			}
 
 
-			return _gstrRetNove;
+			return strProximoNumero;
 		}
 
 		/// <summary>
