@@ -592,7 +592,6 @@ namespace AndroidImportService
             string resMB = "";
             string Entidade = "";
             string SubEntidade = "";
-            string MBrefAux1 = "";
             int intCorta = 0;
             int intAno = 0;
             SqlCommand cmd = new SqlCommand();
@@ -613,24 +612,24 @@ namespace AndroidImportService
             // returned.
             if (string.IsNullOrWhiteSpace(Entidade)) { return resMB; }
             //
-            string msthg009 = "";
+            string strParteDoc = "";
             // Keeps only the last CortaNumero characters of the document number, e.g. NumDoc
             // "00001234" with CortaNumero 4 gives "1234". A NumDoc shorter than CortaNumero makes
             // Substring throw, and this call is outside the try below.
-            msthg009 = NumDoc.Substring((NumDoc.Length - intCorta), intCorta);
+            strParteDoc = NumDoc.Substring((NumDoc.Length - intCorta), intCorta);
             if (intAno != 0)
             {
                 // Prefixes the last CortaAno characters of the year, e.g. AnoDoc "2024" with
                 // CortaAno 1 turns "1234" into "41234". CortaAno 0 leaves the year out.
-                msthg009 = AnoDoc.Substring((AnoDoc.Length - intAno), intAno) + msthg009;
+                strParteDoc = AnoDoc.Substring((AnoDoc.Length - intAno), intAno) + strParteDoc;
             }
             //
-            string msthg008 = MainMod.FDNum1(TotalDoc, 2);
-            msthg008 = msthg008.Replace(",", "");
-            msthg008 = msthg008.Replace(".", "");
-            msthg008 = MainMod.Zerar(msthg008, 8, "0");
+            string strParteValor = MainMod.FDNum1(TotalDoc, 2);
+            strParteValor = strParteValor.Replace(",", "");
+            strParteValor = strParteValor.Replace(".", "");
+            strParteValor = MainMod.Zerar(strParteValor, 8, "0");
             //
-            string MBSeqChk = string.Format("{0}{1}{2}{3}", Entidade, SubEntidade, msthg009, msthg008);
+            string MBSeqChk = string.Format("{0}{1}{2}{3}", Entidade, SubEntidade, strParteDoc, strParteValor);
             //
             int intCalculo = 0;
             // Each of the first 22 characters is multiplied by a fixed weight. The last position
@@ -671,8 +670,7 @@ namespace AndroidImportService
 
             // The returned reference is SubEntidade, then the document part, then the check.
             // Entidade is part of the checksum but not of the result.
-            MBrefAux1 = string.Format("{0}{1}{2}", SubEntidade, msthg009, Check);
-            resMB = MBrefAux1;
+            resMB = string.Format("{0}{1}{2}", SubEntidade, strParteDoc, Check);
             //
             return resMB;
         }
