@@ -311,12 +311,12 @@ namespace AndroidImportService
                     sqlCom.Dispose();
                     return ret;
                 }
-                List<TabDescontosArray> array = new List<TabDescontosArray>();
+                List<TabDescontosArray> periodos = new List<TabDescontosArray>();
                 // One slot per counted row, plus one. The second query must use the same filters
                 // so its rows fit in these slots.
                 for (int y = 0; y <= Contagem; y++)
                 {
-                    array.Add(new TabDescontosArray());
+                    periodos.Add(new TabDescontosArray());
                 }
 
                 sqlCom.Parameters.Clear();
@@ -333,8 +333,7 @@ namespace AndroidImportService
                 }
                 if (Armazem.Trim().Length > 0)
                 {
-                    string SarmLin = String.Format("%{0};%", Armazem);
-                    sqlCom.Parameters.Add("@arm", SqlDbType.VarChar).Value = SarmLin;
+                    sqlCom.Parameters.Add("@arm", SqlDbType.VarChar).Value = String.Format("%{0};%", Armazem);
                     strSql.Append(" and (Armazem Like @arm)");
                 }
                 if (strCodP.Length > 0)
@@ -347,7 +346,7 @@ namespace AndroidImportService
                 strSql.Append("Order By datainicial Desc");
                 sqlCom.CommandText = strSql.ToString();
 
-                int aux = 0;
+                int linha = 0;
                 rsDesc = sqlCom.ExecuteReader();
                 while (rsDesc.Read())
                 {
@@ -358,25 +357,25 @@ namespace AndroidImportService
                         if (Hora.CompareTo(rsDesc["HoraIni"].ToString()) >= 0 && Hora.CompareTo(rsDesc["HoraFim"].ToString()) <= 0)
                         {
                             //v.36.0 - Verifica Datas e Horas
-                            DateTime d1 = Convert.ToDateTime(string.Format("{0} {1}", rsDesc["DataInicial"].ToString(),
+                            DateTime dataIni = Convert.ToDateTime(string.Format("{0} {1}", rsDesc["DataInicial"].ToString(),
                                 rsDesc["HoraIni"].ToString()));
-                            DateTime d2 = Convert.ToDateTime(string.Format("{0} {1}", rsDesc["DataFinal"].ToString(), rsDesc["HoraFim"].ToString()));
+                            DateTime dataFim = Convert.ToDateTime(string.Format("{0} {1}", rsDesc["DataFinal"].ToString(), rsDesc["HoraFim"].ToString()));
                             // Example: from 00:00 on one day to 23:59 nine days later, TotalDays
                             // is about 9.999 and TotalHours about 239.98. Both are rounded to
                             // whole numbers, and the shortest span wins later.
-                            TimeSpan t1 = d2 - d1;
-                            array[aux].zero = MainMod.drint(MainMod.ArredondaVal((decimal)t1.TotalDays, 0, 3));
-                            array[aux].dois = MainMod.drint(MainMod.ArredondaVal((decimal)t1.TotalHours, 0, 3));
-                            array[aux].um = MainMod.drint(rsDesc["NumRegisto"]);
+                            TimeSpan duracao = dataFim - dataIni;
+                            periodos[linha].zero = MainMod.drint(MainMod.ArredondaVal((decimal)duracao.TotalDays, 0, 3));
+                            periodos[linha].dois = MainMod.drint(MainMod.ArredondaVal((decimal)duracao.TotalHours, 0, 3));
+                            periodos[linha].um = MainMod.drint(rsDesc["NumRegisto"]);
                         }
                         if (rsDesc["HoraIni"].ToString() == "00:00" && rsDesc["HoraFim"].ToString() == "00:00")
                         {
-                            DateTime d1 = Convert.ToDateTime(string.Format("{0} {1}", rsDesc["DataInicial"].ToString(), "00:00"));
-                            DateTime d2 = Convert.ToDateTime(string.Format("{0} {1}", rsDesc["DataFinal"].ToString(), "23:59"));
-                            TimeSpan t1 = d2 - d1;
-                            array[aux].zero = MainMod.drint(MainMod.ArredondaVal((decimal)t1.TotalDays, 0, 3));
-                            array[aux].dois = MainMod.drint(MainMod.ArredondaVal((decimal)t1.TotalHours, 0, 3));
-                            array[aux].um = MainMod.drint(rsDesc["NumRegisto"]);
+                            DateTime dataIni = Convert.ToDateTime(string.Format("{0} {1}", rsDesc["DataInicial"].ToString(), "00:00"));
+                            DateTime dataFim = Convert.ToDateTime(string.Format("{0} {1}", rsDesc["DataFinal"].ToString(), "23:59"));
+                            TimeSpan duracao = dataFim - dataIni;
+                            periodos[linha].zero = MainMod.drint(MainMod.ArredondaVal((decimal)duracao.TotalDays, 0, 3));
+                            periodos[linha].dois = MainMod.drint(MainMod.ArredondaVal((decimal)duracao.TotalHours, 0, 3));
+                            periodos[linha].um = MainMod.drint(rsDesc["NumRegisto"]);
                         }
                     }
                     // A rule with no dates and hours "00:00" is treated as always valid. Its span
@@ -385,49 +384,49 @@ namespace AndroidImportService
                     {
                         if (rsDesc["HoraIni"].ToString() == "00:00" && rsDesc["HoraFim"].ToString() == "00:00")
                         {
-                            DateTime d1 = Convert.ToDateTime(string.Format("{0} {1}", rsDesc["DataInicial"].ToString(), "00:00"));
-                            DateTime d2 = Convert.ToDateTime(string.Format("{0} {1}", rsDesc["DataFinal"].ToString(), "23:59"));
-                            TimeSpan t1 = d2 - d1;
-                            array[aux].zero = MainMod.drint(MainMod.ArredondaVal((decimal)t1.TotalDays, 0, 3));
-                            array[aux].dois = MainMod.drint(MainMod.ArredondaVal((decimal)t1.TotalHours, 0, 3));
-                            array[aux].um = MainMod.drint(rsDesc["NumRegisto"]);
+                            DateTime dataIni = Convert.ToDateTime(string.Format("{0} {1}", rsDesc["DataInicial"].ToString(), "00:00"));
+                            DateTime dataFim = Convert.ToDateTime(string.Format("{0} {1}", rsDesc["DataFinal"].ToString(), "23:59"));
+                            TimeSpan duracao = dataFim - dataIni;
+                            periodos[linha].zero = MainMod.drint(MainMod.ArredondaVal((decimal)duracao.TotalDays, 0, 3));
+                            periodos[linha].dois = MainMod.drint(MainMod.ArredondaVal((decimal)duracao.TotalHours, 0, 3));
+                            periodos[linha].um = MainMod.drint(rsDesc["NumRegisto"]);
                         }   
                     }
                     // Quantity-controlled rules are forced out of selection. zero = 0 fails the ">
                     // 0" test below, and dois = MaxValue never beats the current best.
                     if (MainMod.drdecimal(rsDesc["controloquant"]) > 0)
                     {
-                        array[aux].zero = 0;
-                        array[aux].um = 0;
-                        array[aux].dois = Int32.MaxValue;
+                        periodos[linha].zero = 0;
+                        periodos[linha].um = 0;
+                        periodos[linha].dois = Int32.MaxValue;
                     }
                     
-                    aux += 1;
+                    linha += 1;
                 }
                 rsDesc.Close();
                 rsDesc.Dispose();
                 //Verificar a lista para ver se existe algum registo sem datas ou se o valor dias passado a 0 dá preferencia ao que está a 0 senão verifica se ha alguma data sem tempo se não obtem o valor mais baixo na lista
-                int id = Int32.MaxValue;
-                int dia = Int32.MaxValue;
+                int menosDias = Int32.MaxValue;
+                int menosHoras = Int32.MaxValue;
                 int regExiste = 0;
                 // Picks the row with the fewest days, accepted only if its hour count also beats
                 // the best so far. A row marked -1 days is used only when nothing has been chosen
                 // before it. If no row qualifies, regExiste stays 0 and the final lookup is made
                 // with 0.
-                for (int y = 0; y < array.Count; y++)
+                for (int y = 0; y < periodos.Count; y++)
                 {
-                    if (array[y].zero != -1 && array[y].zero > 0 && array[y].zero < id)
+                    if (periodos[y].zero != -1 && periodos[y].zero > 0 && periodos[y].zero < menosDias)
                     {
-                        if (array[y].dois < dia)
+                        if (periodos[y].dois < menosHoras)
                         {
-                            id = array[y].zero;
-                            dia = array[y].dois;
-                            regExiste = array[y].um;
+                            menosDias = periodos[y].zero;
+                            menosHoras = periodos[y].dois;
+                            regExiste = periodos[y].um;
                         }
                     }
-                    if (array[y].zero == -1 && regExiste == 0)
+                    if (periodos[y].zero == -1 && regExiste == 0)
                     {
-                        regExiste = array[y].um;
+                        regExiste = periodos[y].um;
                     }
                 }
 
