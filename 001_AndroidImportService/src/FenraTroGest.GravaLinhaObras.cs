@@ -173,7 +173,7 @@ namespace AndroidImportService
 
             // The assembly price from TabPrecoMonta is replaced by the work's provision row for
             // the same product when one exists. The later query wins.
-            decimal monta = 0;
+            decimal precoMonta = 0;
             command.Parameters.Clear();
             command.CommandText = " Select PrecoMonta from TabPrecoMonta With (NoLock) where Produto=@produto";
             command.Parameters.Add("@produto", SqlDbType.VarChar, 15).Value = produto;
@@ -181,7 +181,7 @@ namespace AndroidImportService
             dataReader = command.ExecuteReader();
             if (dataReader.Read())
             {
-                monta = MainMod.drdecimal((dataReader["PrecoMonta"]));
+                precoMonta = MainMod.drdecimal((dataReader["PrecoMonta"]));
             }
             dataReader.Close();
 
@@ -193,7 +193,7 @@ namespace AndroidImportService
             dataReader = command.ExecuteReader();
             if (dataReader.Read())
             {
-                monta = MainMod.drdecimal((dataReader["PrecoMonta"]));
+                precoMonta = MainMod.drdecimal((dataReader["PrecoMonta"]));
             }
             dataReader.Close();
 
@@ -388,13 +388,13 @@ namespace AndroidImportService
             decimal IvaTaxa = MainMod.drdecimal(dataTable.Rows[0]["IvaTaxaVenda"]);
             int EhIncluido = MainMod.drint(ObterValorTabIva(connRead, "Select incluido from tabiva With (NoLock) where codigo=@codigo", IvaTab));
 
-            string codiTaEven = "";
-            codiTaEven = ClientesTabIva(connRead, cliente, IvaTab, armazem);
-            if (codiTaEven.Trim().Length > 0)
+            string tabIvaEquivalente = "";
+            tabIvaEquivalente = ClientesTabIva(connRead, cliente, IvaTab, armazem);
+            if (tabIvaEquivalente.Trim().Length > 0)
             {
-                IvaTaxa = MainMod.drdecimal(ObterValorTabIva(connRead, "Select taxa from tabiva With (NoLock) where codigo=@codigo", codiTaEven));
-                tabIva = codiTaEven;
-                EhIncluido = MainMod.drint(ObterValorTabIva(connRead, "Select incluido from tabiva With (NoLock) where codigo=@codigo", codiTaEven));
+                IvaTaxa = MainMod.drdecimal(ObterValorTabIva(connRead, "Select taxa from tabiva With (NoLock) where codigo=@codigo", tabIvaEquivalente));
+                tabIva = tabIvaEquivalente;
+                EhIncluido = MainMod.drint(ObterValorTabIva(connRead, "Select incluido from tabiva With (NoLock) where codigo=@codigo", tabIvaEquivalente));
             }
 
 
@@ -589,13 +589,13 @@ namespace AndroidImportService
             // Quantities are always stored as positive. The direction of the movement is carried
             // by Sinal and by the movement type.
             quantidade = Math.Abs(quantidade);
-            monta = Math.Abs(monta);
+            precoMonta = Math.Abs(precoMonta);
 
             valIva = 0;
             sTotal = 0;
             // controVal is the line value before discounts: quantidade times the unit price with
             // the assembly price added, e.g. 3 x (10.00 + 2.00) = 36.00.
-            controVal = quantidade * (PrecoLiquido + monta);	// 1 - Valor Inicial
+            controVal = quantidade * (PrecoLiquido + precoMonta);	// 1 - Valor Inicial
 
             // Arredondamento Nivel 1
             sTotal = Arredonda_Valores(connRead, "C", cliente, controVal, TipoArredondamento.ValorProdutos_Iliquido);
@@ -622,7 +622,7 @@ namespace AndroidImportService
             // gives sTotal 10.00 and VAT 2.30.
             if (EhIncluido == 1 && TotLiquido == 0)
             {
-                decimal TotNovo = quantidade * (UPTab + monta);
+                decimal TotNovo = quantidade * (UPTab + precoMonta);
                 sTotal = TotNovo / (1 + (IvaTaxa / 100));
                 sTotal = Arredonda_Valores(connRead, "C", cliente, sTotal, TipoArredondamento.ValorProdutos_Iliquido);
 
@@ -630,8 +630,8 @@ namespace AndroidImportService
                 valIva = Arredonda_Valores(connRead, "C", cliente, valIva, TipoArredondamento.ValorProdutos_IVA);
             }
 
-            // auxi is the gross line value: the value after discounts plus VAT.
-            decimal auxi = sTotal - TotLiquido + valIva;
+            // valorBrutoLinha is the gross line value: the value after discounts plus VAT.
+            decimal valorBrutoLinha = sTotal - TotLiquido + valIva;
 
             if (ControlaValExecucao == 1)
             {
@@ -644,7 +644,7 @@ namespace AndroidImportService
                     if (tipolancamento.Equals("S"))
                     {
                         //Orcamento
-                        if ((Total + auxi) > Original)
+                        if ((Total + valorBrutoLinha) > Original)
                         {
                             if (sqlTransaction != null) sqlTransaction.Rollback();
 
@@ -661,7 +661,7 @@ namespace AndroidImportService
                     if (tipolancamento.Equals("S"))
                     {
                         //Orcamento
-                        if (Total + (auxi - valIva) > Original)
+                        if (Total + (valorBrutoLinha - valIva) > Original)
                         {
                             if (sqlTransaction != null) sqlTransaction.Rollback();
 
@@ -751,9 +751,9 @@ namespace AndroidImportService
 
             // The assembly price is added to the stored unit price only after all value
             // calculations, which already included it through controVal.
-            if (monta > 0)
+            if (precoMonta > 0)
             {
-                PrecoLiquido = PrecoLiquido + monta;
+                PrecoLiquido = PrecoLiquido + precoMonta;
             }
 
             string Dataf = "", Validade = "";
@@ -971,7 +971,7 @@ namespace AndroidImportService
                 sqlCommand.Parameters.Add("@ValorIRS", SqlDbType.Money).Value = UTiliMovStock.curValorIRS;
                 sqlCommand.Parameters.Add("@Fase", SqlDbType.VarChar, 4).Value = fase;
                 sqlCommand.Parameters.Add("@Auto", SqlDbType.VarChar, 4).Value = auto;
-                sqlCommand.Parameters.Add("@PrecoMonta", SqlDbType.Money).Value = monta;
+                sqlCommand.Parameters.Add("@PrecoMonta", SqlDbType.Money).Value = precoMonta;
                 sqlCommand.Parameters.Add("@AutoFechado", SqlDbType.SmallInt).Value = 0;
                 sqlCommand.Parameters.Add("@Vendedor", SqlDbType.VarChar, 2).Value = vendedor;
                 sqlCommand.Parameters.Add("@Identifica", SqlDbType.VarChar, 50).Value = UTiliMovStock.Identifica;
