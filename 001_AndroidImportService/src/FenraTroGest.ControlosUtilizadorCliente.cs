@@ -37,24 +37,24 @@ namespace AndroidImportService
                 sb.AppendLine("  group by codigoDoc ");
                 cmd.CommandText = sb.ToString();
                 cmd.Parameters.Add("@CodigoDoc", SqlDbType.VarChar, 2).Value = papel;
-                StringBuilder strret = new StringBuilder();
+                StringBuilder sbImagem = new StringBuilder();
                 SqlDataReader dr = cmd.ExecuteReader();
                 if (dr.Read())
                 {
-                    strret.Append(dr["CodigoDoc"].ToString());
-                    strret.Append(MainMod.drint(dr["M_FieldID"]));
-                    strret.Append(MainMod.drint(dr["M_Command"]));
-                    strret.Append(MainMod.drint(dr["M_FName"]));
-                    strret.Append(MainMod.drint(dr["M_FSize"]));
-                    strret.Append(MainMod.drint(dr["M_X"]));
-                    strret.Append(MainMod.drint(dr["M_Y"]));
-                    strret.Append(MainMod.drint(dr["M_X1"]));
-                    strret.Append(MainMod.drint(dr["M_Y1"]));
-                    strret.Append(MainMod.drint(dr["M_X2"]));
-                    strret.Append(MainMod.drint(dr["M_Y2"]));
-                    strret.Append(MainMod.drint(dr["M_Comprimento"]));
-                    strret.Append(MainMod.drint(dr["M_Enabled"]));
-                    strret.Append(MainMod.drint(dr["M_Decimais"]));
+                    sbImagem.Append(dr["CodigoDoc"].ToString());
+                    sbImagem.Append(MainMod.drint(dr["M_FieldID"]));
+                    sbImagem.Append(MainMod.drint(dr["M_Command"]));
+                    sbImagem.Append(MainMod.drint(dr["M_FName"]));
+                    sbImagem.Append(MainMod.drint(dr["M_FSize"]));
+                    sbImagem.Append(MainMod.drint(dr["M_X"]));
+                    sbImagem.Append(MainMod.drint(dr["M_Y"]));
+                    sbImagem.Append(MainMod.drint(dr["M_X1"]));
+                    sbImagem.Append(MainMod.drint(dr["M_Y1"]));
+                    sbImagem.Append(MainMod.drint(dr["M_X2"]));
+                    sbImagem.Append(MainMod.drint(dr["M_Y2"]));
+                    sbImagem.Append(MainMod.drint(dr["M_Comprimento"]));
+                    sbImagem.Append(MainMod.drint(dr["M_Enabled"]));
+                    sbImagem.Append(MainMod.drint(dr["M_Decimais"]));
                 }
                 dr.Close();
 
@@ -70,7 +70,7 @@ namespace AndroidImportService
                 dr1.Close();
                 if (apenasverifica == true)
                 {
-                    if (strret.ToString().Equals(m_Imagem))
+                    if (sbImagem.ToString().Equals(m_Imagem))
                     {
                         ret = true;
                     }
@@ -79,7 +79,7 @@ namespace AndroidImportService
                 {
                     ret = true;
                     cmd.CommandText = "Update PDocumentos Set Imagem=@Imagem Where Codigo=@CodigoDoc";
-                    cmd.Parameters.Add("@Imagem", SqlDbType.Text).Value = strret.ToString();
+                    cmd.Parameters.Add("@Imagem", SqlDbType.Text).Value = sbImagem.ToString();
                     cmd.ExecuteNonQuery();
                 }
             }
@@ -153,12 +153,12 @@ namespace AndroidImportService
             {
                 return ret;
             }
-            string[] saa = tAcssArmazem.Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
-            foreach (string sa in saa)
+            string[] armazensAcesso = tAcssArmazem.Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
+            foreach (string armazemAcesso in armazensAcesso)
             {
-                if (sa.Trim().Length > 0)
+                if (armazemAcesso.Trim().Length > 0)
                 {
-                    if (strArmazem.Equals(sa))
+                    if (strArmazem.Equals(armazemAcesso))
                     {
                         ret = true;
                         break;
@@ -385,12 +385,12 @@ namespace AndroidImportService
             string m_UtilCouDocVenc = "";
             string m_Password = "";
             StringBuilder strCli = new StringBuilder();
-            string Cli0 = "";
-            bool passwordpd = false;
+            string strLoginDesbloqueio = "";
+            bool blnPedePassword = false;
             int m_GT = 0;
 
             strCli.AppendFormat(" Codigo='{0}'", (strCliente ?? "").Replace("'", "''"));
-            string ntcliente = "";
+            string strClientePrincipal = "";
 
             DataTable dt = new DataTable();
             SqlCommand cmd = new SqlCommand();
@@ -401,18 +401,18 @@ namespace AndroidImportService
             da.Fill(dt);
             if (dt.Rows.Count > 0)
             {
-                ntcliente = dt.Rows[0]["Cliente"].ToString();
+                strClientePrincipal = dt.Rows[0]["Cliente"].ToString();
             }
             cmd.CommandText = "Select SubCliente,CtrlDocVenc from SubClientes With (NoLock) where Cliente=@cli and CtrlDocVenc='CP' ";
-            cmd.Parameters["@cli"].Value = ntcliente;
+            cmd.Parameters["@cli"].Value = strClientePrincipal;
             dt = new DataTable();
             da = new SqlDataAdapter(cmd);
             da.Fill(dt);
             if (dt.Rows.Count > 0)
             {
                 strCli = new StringBuilder();
-                strCliente = ntcliente;
-                strCli.AppendFormat(" (Codigo='{0}'", ntcliente.Replace("'", "''"));
+                strCliente = strClientePrincipal;
+                strCli.AppendFormat(" (Codigo='{0}'", strClientePrincipal.Replace("'", "''"));
                 foreach (DataRow dr in dt.Rows)
                 {
                     strCli.AppendFormat(" or Codigo='{0}'", dr["SubCliente"].ToString().Replace("'", "''"));
@@ -455,7 +455,7 @@ namespace AndroidImportService
                     if (MainMod.drint(dr1["DocVencBloqueiaObras"]) == 1 && strTipoMov.Trim() == "OBRAS")
                     {
                         strMMSG = "Não pode Movimentar Obras para este Cliente";
-                        passwordpd = true;
+                        blnPedePassword = true;
                         goto sair;
                     }
 
@@ -473,7 +473,7 @@ namespace AndroidImportService
                             if (dr2["AfectaCli"].Equals("D+"))
                             {
                                 strMMSG = "Não pode efectuar movimentos a Débito para este Cliente";
-                                passwordpd = true;
+                                blnPedePassword = true;
                                 goto sair;
                             }
                         }
@@ -487,14 +487,14 @@ namespace AndroidImportService
                                     if (m_GT >= MainMod.drint(dr1["DocVencNumMaxGuias"]))
                                     {
                                         strMMSG = string.Format("Não pode efectuar mais Guias de Remessa para este Cliente ( Limite -> {0} )", dr1["DocVencNumMaxGuias"]);
-                                        passwordpd = true;
+                                        blnPedePassword = true;
                                         goto sair;
                                     }
                                 }
                                 else
                                 {
                                     strMMSG = "Não pode efectuar movimentos considerados Guia de Remessa para este Cliente";
-                                    passwordpd = true;
+                                    blnPedePassword = true;
                                     goto sair;
                                 }
                             }
@@ -504,7 +504,7 @@ namespace AndroidImportService
                             if (dr2["AfectaCli"].Equals("D-") || dr2["AfectaCli"].Equals("S-"))
                             {
                                 strMMSG = "Não pode efectuar Devoluções para este Cliente";
-                                passwordpd = true;
+                                blnPedePassword = true;
                                 goto sair;
                             }
                         }
@@ -513,7 +513,7 @@ namespace AndroidImportService
                             if (dr2["AfectaCli"].Equals("S+"))
                             {
                                 strMMSG = "Não pode efectuar movimentos com afectação Simultâneo (S+) para este Cliente";
-                                passwordpd = true;
+                                blnPedePassword = true;
                                 goto sair;
                             }
                         }
@@ -522,14 +522,14 @@ namespace AndroidImportService
                             if (dr2["AfectaCli"].Equals("NA"))
                             {
                                 strMMSG = "Não pode efectuar movimentos sem afectação (NA) para este Cliente";
-                                passwordpd = true;
+                                blnPedePassword = true;
                                 goto sair;
                             }
                         }
                         if (MainMod.drint(dr1["DocVencRecebimentos"]) == 1 && dr2["AfectaCli"].Equals("C+"))
                         {
                             strMMSG = "Não pode efectuar movimentos a Crédito (C+) para este Cliente";
-                            passwordpd = true;
+                            blnPedePassword = true;
                         }
                     }
                 }
@@ -545,11 +545,11 @@ namespace AndroidImportService
             {
                 retmsg = "";
             }
-            if (passwordpd == true)
+            if (blnPedePassword == true)
             {
                 if (m_UtilCouDocVenc.Trim().Length > 0)
                 {
-                    Cli0 = "";
+                    strLoginDesbloqueio = "";
                     cmd.Parameters.Clear();
                     cmd.CommandText = "Select Login, Password from Utilizador with(nolock)  Where Codigo=@Codigo";
                     cmd.Parameters.Add("@Codigo", SqlDbType.VarChar, 2).Value = m_UtilCouDocVenc;
@@ -557,7 +557,7 @@ namespace AndroidImportService
                     if (dr.Read())
                     {
                         m_Password = dr["Password"].ToString();
-                        Cli0 = dr["Login"].ToString();
+                        strLoginDesbloqueio = dr["Login"].ToString();
                     }
                     dr.Close();
                     dr.Dispose();
@@ -565,7 +565,7 @@ namespace AndroidImportService
                     pass = m_Password.Trim().Length == 0 ? "" : c.Decrypt(m_Password, MainMod.assembly);
                     if (retmsg.Trim().Length > 0)
                     {
-                        retmsg = string.Format("{0}\r\nUtilizador de Desbloqueio: {1}-{2}.", retmsg, m_UtilCouDocVenc, Cli0);
+                        retmsg = string.Format("{0}\r\nUtilizador de Desbloqueio: {1}-{2}.", retmsg, m_UtilCouDocVenc, strLoginDesbloqueio);
                     }
                 }
             }
