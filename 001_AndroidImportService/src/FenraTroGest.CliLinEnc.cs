@@ -337,8 +337,8 @@ namespace AndroidImportService
         public decimal EncomendaPendentesClientes_cur(SqlConnection conn, string produto, string[] aRef, string cliente
                                                  , string sqlAdicional, string armazem_CliLinEnc, string encomendaIgnora)
         {
-            SqlCommand commandY = new SqlCommand();
-            commandY.Connection = conn;
+            SqlCommand cmdEncomendas = new SqlCommand();
+            cmdEncomendas.Connection = conn;
             StringBuilder sbCommand = new StringBuilder();
             // The join yields one row per order line, and Distinct collapses these to one row per
             // order. Without it, the per-order sums would be counted once for each matching line.
@@ -364,42 +364,42 @@ namespace AndroidImportService
             // not null. A blank slot means that field is not filtered.
             if (aRef[1].Trim().Length > 0)
             {
-                commandY.Parameters.Add("@Estacao", SqlDbType.VarChar, 1).Value = aRef[1];
+                cmdEncomendas.Parameters.Add("@Estacao", SqlDbType.VarChar, 1).Value = aRef[1];
                 sbCommand.AppendLine(" and CliLinEnc.Estacao=@Estacao");
             }
             if (aRef[2].Trim().Length > 0)
             {
-                commandY.Parameters.Add("@Sexo", SqlDbType.VarChar, 1).Value = aRef[2];
+                cmdEncomendas.Parameters.Add("@Sexo", SqlDbType.VarChar, 1).Value = aRef[2];
                 sbCommand.AppendLine(" and CliLinEnc.Sexo=@Sexo");
             }
             if (aRef[3].Trim().Length > 0)
             {
-                commandY.Parameters.Add("@Referencia", SqlDbType.VarChar, 20).Value = aRef[3];
+                cmdEncomendas.Parameters.Add("@Referencia", SqlDbType.VarChar, 20).Value = aRef[3];
                 sbCommand.AppendLine(" and CliLinEnc.Referencia=@Referencia");
             }
             if (aRef[4].Trim().Length > 0)
             {
-                commandY.Parameters.Add("@Modelo", SqlDbType.VarChar, 10).Value = aRef[4];
+                cmdEncomendas.Parameters.Add("@Modelo", SqlDbType.VarChar, 10).Value = aRef[4];
                 sbCommand.AppendLine(" and CliLinEnc.Modelo=@Modelo");
             }
             if (aRef[5].Trim().Length > 0)
             {
-                commandY.Parameters.Add("@Cor", SqlDbType.VarChar, 10).Value = aRef[5];
+                cmdEncomendas.Parameters.Add("@Cor", SqlDbType.VarChar, 10).Value = aRef[5];
                 sbCommand.AppendLine(" and CliLinEnc.Cor=@Cor");
             }
             if (aRef[6].Trim().Length > 0)
             {
-                commandY.Parameters.Add("@Tamanho", SqlDbType.VarChar, 5).Value = aRef[6];
+                cmdEncomendas.Parameters.Add("@Tamanho", SqlDbType.VarChar, 5).Value = aRef[6];
                 sbCommand.AppendLine(" and CliLinEnc.Tamanho=@Tamanho");
             }
             if (aRef[7].Trim().Length > 0)
             {
-                commandY.Parameters.Add("@Comprimento", SqlDbType.VarChar, 5).Value = aRef[7];
+                cmdEncomendas.Parameters.Add("@Comprimento", SqlDbType.VarChar, 5).Value = aRef[7];
                 sbCommand.AppendLine(" and CliLinEnc.Comprimento=@Comprimento");
             }
             if (aRef[8].Trim().Length > 0)
             {
-                commandY.Parameters.Add("@Fornece", SqlDbType.VarChar, 10).Value = aRef[8];
+                cmdEncomendas.Parameters.Add("@Fornece", SqlDbType.VarChar, 10).Value = aRef[8];
                 sbCommand.AppendLine(" and CliLinEnc.Fornece=@Fornece");
             }
             #endregion
@@ -408,42 +408,42 @@ namespace AndroidImportService
             // its outstanding total. A blank value excludes nothing.
             if (encomendaIgnora.Trim().Length > 0)
             {
-                commandY.Parameters.Add("@EncIgnora", SqlDbType.VarChar, 10).Value = encomendaIgnora;
+                cmdEncomendas.Parameters.Add("@EncIgnora", SqlDbType.VarChar, 10).Value = encomendaIgnora;
                 sbCommand.AppendLine(" and CliMovEnc.NumEnc <> @EncIgnora");
             }
             // A blank client counts orders from all clients.
             if (cliente.Trim().Length > 0)
             {
-                commandY.Parameters.Add("@Cliente", SqlDbType.VarChar, 10).Value = cliente;
+                cmdEncomendas.Parameters.Add("@Cliente", SqlDbType.VarChar, 10).Value = cliente;
                 sbCommand.AppendLine(" and CliMovEnc.CodCliente = @Cliente ");
             }
 
-            commandY.Parameters.Add("@Produto", SqlDbType.VarChar, 15).Value = produto;
+            cmdEncomendas.Parameters.Add("@Produto", SqlDbType.VarChar, 15).Value = produto;
             sbCommand.AppendLine(" and CliLinEnc.CodProduto = @Produto ");
             // Only orders with at least one pending 'P' line for the product are considered. An
             // order with only 'S' lines never contributes.
             sbCommand.AppendLine(" and CliLinEnc.TipoMov='P' ");
 
-            commandY.CommandText = sbCommand.ToString();
+            cmdEncomendas.CommandText = sbCommand.ToString();
             // conn must already be open. While this reader is open, the connection cannot run
             // other commands unless it allows multiple active result sets.
-            SqlDataReader readerY = commandY.ExecuteReader();
+            SqlDataReader drEncomendas = cmdEncomendas.ExecuteReader();
             decimal totalRetorno = 0;
-            while (readerY.Read())
+            while (drEncomendas.Read())
             {
-                decimal total = (MainMod.drdecimal(readerY["MPed"]) - MainMod.drdecimal(readerY["MSat"]));
+                decimal saldoEncomenda = (MainMod.drdecimal(drEncomendas["MPed"]) - MainMod.drdecimal(drEncomendas["MSat"]));
                 // A negative balance, where more was satisfied than placed, does not reduce the
                 // total from other orders.
-                if (total > 0)
+                if (saldoEncomenda > 0)
                 {
-                    totalRetorno = totalRetorno + total;
+                    totalRetorno = totalRetorno + saldoEncomenda;
                 }
             }
             // The reader is closed here so the connection can be used again. This step only runs
             // when no exception was thrown while reading.
-            readerY.Close();
-            readerY.Dispose();
-            commandY.Dispose();
+            drEncomendas.Close();
+            drEncomendas.Dispose();
+            cmdEncomendas.Dispose();
             return totalRetorno;
         }
 
