@@ -52,10 +52,10 @@ namespace AndroidImportService
                     // The existence count decides between INSERT and UPDATE. It uses nolock, so
                     // this check and the write that follows are not atomic with respect to other
                     // sessions.
-                    int xRec = (Int32)cmd.ExecuteScalar();
+                    int intNumRegistos = (Int32)cmd.ExecuteScalar();
                     cmd.Parameters.Clear();
                     StringBuilder strSQL = new StringBuilder();
-                    if (xRec == 0)
+                    if (intNumRegistos == 0)
                     {
                         // An insert stores the price and all three discounts as passed, whatever
                         // the flags say. Only an update zeroes the fields whose flag is not set.
@@ -135,7 +135,7 @@ namespace AndroidImportService
         public string Lote_AvisoValidade(SqlConnection conn, string strLote, int intMesesControlo, string strPDataActual, string strPDataValidade)
         {
             string strAviso = "";
-            int x = 0;
+            int intMesesAteValidade = 0;
 
             if (!(intMesesControlo > 0))
                 return strAviso;
@@ -156,11 +156,11 @@ namespace AndroidImportService
                 // warning.
                 if (strPDataValidade.CompareTo(strPDataActual) > 0)
                 {
-                    x = DateDiffInMonths(MainMod.drDateTime(strPDataActual), MainMod.drDateTime(strPDataValidade));
+                    intMesesAteValidade = DateDiffInMonths(MainMod.drDateTime(strPDataActual), MainMod.drDateTime(strPDataValidade));
                     // Expiry exactly intMesesControlo months away still warns, because only more
                     // months than the control suppresses it. The message quotes the control
                     // period, not the months actually remaining.
-                    if (!(x > intMesesControlo))
+                    if (!(intMesesAteValidade > intMesesControlo))
                     {
                         strAviso = string.Format("A data de validade do lote [{0}] expira dentro de {1} meses!", strLote, intMesesControlo);
                     }
