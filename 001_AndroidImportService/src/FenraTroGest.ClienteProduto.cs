@@ -294,10 +294,10 @@ namespace AndroidImportService
         {
             // The outputs are zeroed first, so callers see 0 for any price or discount the
             // condition does not supply, even when false is returned.
-            curRET_Preco = (decimal)0;
-            retD1 = (decimal)0;
-            retD2 = (decimal)0;
-            retD3 = (decimal)0;
+            curRET_Preco = 0;
+            retD1 = 0;
+            retD2 = 0;
+            retD3 = 0;
             bool retorno = false;
 
             SqlCommand cmdp = new SqlCommand();
