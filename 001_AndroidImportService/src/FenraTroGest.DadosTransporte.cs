@@ -339,8 +339,8 @@ namespace AndroidImportService
                     oData = MainMod.drDateTime(String.Format("{0} {1}", rec.Data_Inicio, rec.Hora_Inicio));
                     if (!blnCarga_DH_DataImportacao)
                     {
-                        oData = oData.AddMinutes((double)intCarga_DH_AddMin);
-                        oData = oData.AddHours((double)(-1 * MainMod.drint(dr_P["Carga_DH_AddFuso"])));
+                        oData = oData.AddMinutes(intCarga_DH_AddMin);
+                        oData = oData.AddHours(-1 * MainMod.drint(dr_P["Carga_DH_AddFuso"]));
                     }
                     rec.Data_Inicio = oData.ToString("yyyy-MM-dd");
                     rec.Hora_Inicio = oData.ToString("HH:mm");
@@ -357,7 +357,7 @@ namespace AndroidImportService
                 if (!(rec.Hora_Fim.Equals("")) && intCarga_HA_AdicionarHoras > 0)
                 {
                     oData = MainMod.drDateTime(String.Format("{0} {1}", rec.Data_Inicio, rec.Hora_Inicio));
-                    oData = oData.AddHours((double)intCarga_HA_AdicionarHoras);
+                    oData = oData.AddHours(intCarga_HA_AdicionarHoras);
                     rec.Data_Fim = oData.ToString("yyyy-MM-dd");
                     rec.Hora_Fim = oData.ToString("HH:mm");
                 }
