@@ -437,7 +437,7 @@ namespace AndroidImportService
         {
             string strResult = "DESCONHECIDO";
 
-            string strCodEDI = ResultaCampo("TabTipoMov", "CodigoEDI", "Codigo", strTipo, "", conn).ToString().Trim().Trim();
+            string strCodEDI = ResultaCampo("TabTipoMov", "CodigoEDI", "Codigo", strTipo, "", conn).ToString().Trim();
             strCodEDI = strCodEDI.Substring(0, Math.Min(3, strCodEDI.Length));
 
             //FA
