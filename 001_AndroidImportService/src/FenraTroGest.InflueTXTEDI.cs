@@ -34,32 +34,32 @@ namespace AndroidImportService
             string PaisEmpresa = "";
             string RegistoComercial = "";
             string CapitalSocial = "";
-            string str2;
+            string nomeFicheiro;
             string referencia;
             string ato;
             int totlinhas;
-            string ctipodoc;
+            string colTabIva;
             string strConst;
             decimal residuo;
             string strCambio;
             int iExportaNumeroComposto;
-            string str8;
+            string pastaEnvioXML;
             // Fields are stored at indices 1..100 and index 0 is never used. A record is the plain
             // concatenation of these fields in index order, so each field's padded width sets its
             // position in the line. An empty slot adds nothing, so only the fields set for a
             // record type appear in it.
             string[] eDI_Linha = new string[101];
-            // Stays "C", so the customer branches guarded by string0 always run, and every EDI
+            // Stays "C", so the customer branches guarded by cliFor always run, and every EDI
             // lookup uses CliFor "C".
-            string string0 = "C";
+            string cliFor = "C";
             out_txtfilename = "";
             out_txtfile_string = "";
             decimal num = new decimal(0);
             SqlDataReader sqlDataReader = null;
-            DataTable dataTable = new DataTable();
-            DataTable dataTable2 = new DataTable();
-            DataTable dataTable3 = new DataTable();
-            DataTable dataTable4 = new DataTable();
+            DataTable dtConfig = new DataTable();
+            DataTable dtParamGeral = new DataTable();
+            DataTable dtMovCliente = new DataTable();
+            DataTable dtEdiCliente = new DataTable();
             SqlCommand sqlCommand = new SqlCommand();
             SqlConnection sqlConnection = (SqlConnection)((ICloneable)conn).Clone();
             StringBuilder strucF = new StringBuilder();
@@ -71,43 +71,43 @@ namespace AndroidImportService
                 sqlCommand.Connection = conn;
                 sqlCommand.CommandText = " Select CodigoEAN, PastaEnvioXML, ExportaNumeroComposto, CriarProduto from EDI_Config With (NoLock) ";
                 SqlDataAdapter selectCommand = new SqlDataAdapter(sqlCommand);
-                selectCommand.Fill(dataTable);
+                selectCommand.Fill(dtConfig);
                 // An empty EDI_Config leaves the output folder and sender EAN blank and turns off
                 // composed numbering.
-                if (dataTable.Rows.Count > 0)
+                if (dtConfig.Rows.Count > 0)
                 {
-                    DataRow dataRow = dataTable.Rows[0];
-                    str8 = dataRow["PastaEnvioXML"].ToString();
-                    EAN = dataRow["CodigoEAN"].ToString();
-                    iExportaNumeroComposto = MainMod.drint(dataRow["ExportaNumeroComposto"]);
+                    DataRow rowConfig = dtConfig.Rows[0];
+                    pastaEnvioXML = rowConfig["PastaEnvioXML"].ToString();
+                    EAN = rowConfig["CodigoEAN"].ToString();
+                    iExportaNumeroComposto = MainMod.drint(rowConfig["ExportaNumeroComposto"]);
                 }
                 else
                 {
-                    str8 = "";
+                    pastaEnvioXML = "";
                     EAN = "";
                     iExportaNumeroComposto = 0;
                 }
                 sqlCommand.CommandText = " Select NomeEmpresa,ContribuinteEmpresa,MoradaEmpresa,LocalidadeEmpresa,CodPostEmpresa,PaisEmpresa,RegistoComercial,CapitalSocial from ParamGeral With (NoLock) ";
                 selectCommand = new SqlDataAdapter(sqlCommand);
-                selectCommand.Fill(dataTable2);
-                if (dataTable2.Rows.Count > 0)
+                selectCommand.Fill(dtParamGeral);
+                if (dtParamGeral.Rows.Count > 0)
                 {
-                    DataRow dataRow2 = dataTable2.Rows[0];
-                    NomeEmpresa = dataRow2["NomeEmpresa"].ToString();
-                    Contribuinte = dataRow2["ContribuinteEmpresa"].ToString();
-                    MoradaEmpresa = dataRow2["MoradaEmpresa"].ToString();
-                    LocalidadeEmpresa = dataRow2["LocalidadeEmpresa"].ToString();
-                    CodPostEmpresa = dataRow2["CodPostEmpresa"].ToString();
-                    PaisEmpresa = dataRow2["PaisEmpresa"].ToString();
-                    RegistoComercial = dataRow2["RegistoComercial"].ToString();
+                    DataRow rowParamGeral = dtParamGeral.Rows[0];
+                    NomeEmpresa = rowParamGeral["NomeEmpresa"].ToString();
+                    Contribuinte = rowParamGeral["ContribuinteEmpresa"].ToString();
+                    MoradaEmpresa = rowParamGeral["MoradaEmpresa"].ToString();
+                    LocalidadeEmpresa = rowParamGeral["LocalidadeEmpresa"].ToString();
+                    CodPostEmpresa = rowParamGeral["CodPostEmpresa"].ToString();
+                    PaisEmpresa = rowParamGeral["PaisEmpresa"].ToString();
+                    RegistoComercial = rowParamGeral["RegistoComercial"].ToString();
                     // The share capital is formatted with 2 decimals, using "." as the decimal
                     // separator and no thousands separator.
-                    CapitalSocial = MainMod.FDNum(MainMod.drdecimal(dataRow2["CapitalSocial"]), 2, ".", "");
+                    CapitalSocial = MainMod.FDNum(MainMod.drdecimal(rowParamGeral["CapitalSocial"]), 2, ".", "");
                 }
                 // Only the first three characters of the EDI code are compared. Any code beginning
                 // "GRM" is handed to the guide routine instead of being built as an invoice here.
-                string str = ResultaCampo("TabTipoMov", "CodigoEDI", "Codigo", tipo, "", conn).ToString();
-                if (str.Substring(0, Math.Min(3, str.Length)).Equals("GRM"))
+                string codigoEDI = ResultaCampo("TabTipoMov", "CodigoEDI", "Codigo", tipo, "", conn).ToString();
+                if (codigoEDI.Substring(0, Math.Min(3, codigoEDI.Length)).Equals("GRM"))
                 {
                     strucF.Append(GerarFicheiro_Influe_GUIA_TXT(conn,tipo, numero, ano));
                     out_txtfilename = "";
@@ -117,18 +117,18 @@ namespace AndroidImportService
                 }
                 else
                 {
-                    str2 = $"Fatura_{ano}{tipo}{numero}";
-                    dataTable3 = new DataTable();
+                    nomeFicheiro = $"Fatura_{ano}{tipo}{numero}";
+                    dtMovCliente = new DataTable();
                     sqlCommand.Parameters.Clear();
                     sqlCommand.CommandText = "Select * from MovCliente with (nolock) Where Tipo=@tipo and Numero=@numero and Ano=@ano ";
                     sqlCommand.Parameters.Add("@tipo", SqlDbType.VarChar).Value = tipo;
                     sqlCommand.Parameters.Add("@numero", SqlDbType.VarChar).Value = numero;
                     sqlCommand.Parameters.Add("@ano", SqlDbType.VarChar).Value = ano;
                     selectCommand = new SqlDataAdapter(sqlCommand);
-                    selectCommand.Fill(dataTable3);
-                    if (dataTable3.Rows.Count > 0)
+                    selectCommand.Fill(dtMovCliente);
+                    if (dtMovCliente.Rows.Count > 0)
                     {
-                        DataRow dataRow3 = dataTable3.Rows[0];
+                        DataRow rowDoc = dtMovCliente.Rows[0];
                         // Clears every slot before the header is built, so nothing left over from
                         // an earlier use appears in CAB.
                         for (int i = 1; i < eDI_Linha.Length; i++)
@@ -142,28 +142,28 @@ namespace AndroidImportService
                         // the plain Numero.
                         if (iExportaNumeroComposto == 1)
                         {
-                            if (MainMod.drint(dataRow3["Ano"]) >= 2020)
+                            if (MainMod.drint(rowDoc["Ano"]) >= 2020)
                             {
-                                eDI_Linha[2] = MainMod.ZerarD(dataRow3["NumDocAT"].ToString(), 35, " ");
+                                eDI_Linha[2] = MainMod.ZerarD(rowDoc["NumDocAT"].ToString(), 35, " ");
                             }
                             else
                             {
-                                eDI_Linha[2] = MainMod.ZerarD(dataRow3["Numero"].ToString(), 35, " ");
+                                eDI_Linha[2] = MainMod.ZerarD(rowDoc["Numero"].ToString(), 35, " ");
                             }
                         }
                         else
                         {
-                            eDI_Linha[2] = MainMod.ZerarD(dataRow3["Numero"].ToString(), 35, " ");
+                            eDI_Linha[2] = MainMod.ZerarD(rowDoc["Numero"].ToString(), 35, " ");
                         }
-                        strConst = ResultaCampo("TabTipoMov", "CodigoEDI", "Codigo", dataRow3["Tipo"].ToString(), "", conn).ToString();
+                        strConst = ResultaCampo("TabTipoMov", "CodigoEDI", "Codigo", rowDoc["Tipo"].ToString(), "", conn).ToString();
                         // The movement type's EDI code is cut to 3 characters. If it is blank, the
                         // method throws instead of writing a header with no document type.
                         eDI_Linha[3] = MainMod.ZerarD(strConst.Substring(0, Math.Min(3, strConst.Length)), 3, " ");
                         if (eDI_Linha[3].Trim().Length == 0)
                         {
-                            throw new Exception($"Tipo de movimento não configurado [{dataRow3["Tipo"]}]");
+                            throw new Exception($"Tipo de movimento não configurado [{rowDoc["Tipo"]}]");
                         }
-                        DateTime d = MainMod.drDateTime(dataRow3["Data"]);
+                        DateTime d = MainMod.drDateTime(rowDoc["Data"]);
                         // Dates are written as yyyyMMdd. For example, 5 March 2021 becomes
                         // "20210305".
                         eDI_Linha[4] = MainMod.ZerarD(d.ToString("yyyyMMdd"), 8, " ");
@@ -176,7 +176,7 @@ namespace AndroidImportService
                         eDI_Linha[8] = MainMod.ZerarD(EAN, 20, " ");
                         eDI_Linha[9] = MainMod.ZerarD("", 20, " ");
                         eDI_Linha[10] = MainMod.ZerarD("", 20, " ");
-                        eDI_Linha[11] = MainMod.ZerarD(dataRow3["Contribuinte"].ToString().Trim(), 20, " ");
+                        eDI_Linha[11] = MainMod.ZerarD(rowDoc["Contribuinte"].ToString().Trim(), 20, " ");
                         eDI_Linha[12] = MainMod.ZerarD("", 20, " ");
                         eDI_Linha[13] = MainMod.ZerarD(Contribuinte, 20, " ");
                         // Text values are cut to the field width before padding, so a long name
@@ -194,30 +194,30 @@ namespace AndroidImportService
                         eDI_Linha[24] = MainMod.ZerarD("", 9, " ");
                         // Customer fields 20-24 come from the document itself: tax number, name,
                         // address, town and postal code.
-                        if (string0.Equals("C"))
+                        if (cliFor.Equals("C"))
                         {
-                            eDI_Linha[20] = MainMod.ZerarD(dataRow3["Contribuinte"].ToString().Trim(), 20, " ");
-                            eDI_Linha[21] = MainMod.ZerarD(dataRow3["Descricao"].ToString().Trim().Substring(0, Math.Min(35, dataRow3["Descricao"].ToString().Trim().Length)), 35, " ");
-                            eDI_Linha[22] = MainMod.ZerarD(dataRow3["Morada"].ToString().Trim(), 70, " ");
-                            eDI_Linha[23] = MainMod.ZerarD(dataRow3["Local"].ToString().Trim(), 35, " ");
-                            eDI_Linha[24] = MainMod.ZerarD(dataRow3["CodPostal"].ToString().Trim().Substring(0, Math.Min(9, dataRow3["CodPostal"].ToString().Trim().Length)), 9, " ");
+                            eDI_Linha[20] = MainMod.ZerarD(rowDoc["Contribuinte"].ToString().Trim(), 20, " ");
+                            eDI_Linha[21] = MainMod.ZerarD(rowDoc["Descricao"].ToString().Trim().Substring(0, Math.Min(35, rowDoc["Descricao"].ToString().Trim().Length)), 35, " ");
+                            eDI_Linha[22] = MainMod.ZerarD(rowDoc["Morada"].ToString().Trim(), 70, " ");
+                            eDI_Linha[23] = MainMod.ZerarD(rowDoc["Local"].ToString().Trim(), 35, " ");
+                            eDI_Linha[24] = MainMod.ZerarD(rowDoc["CodPostal"].ToString().Trim().Substring(0, Math.Min(9, rowDoc["CodPostal"].ToString().Trim().Length)), 9, " ");
                         }
                         eDI_Linha[25] = MainMod.ZerarD("", 3, " ");
                         eDI_Linha[26] = MainMod.ZerarD("", 20, " ");
                         eDI_Linha[27] = MainMod.ZerarD("", 3, " ");
                         // The payment condition is padded with "0" rather than spaces.
-                        eDI_Linha[28] = MainMod.Zerar(dataRow3["CondPag"].ToString().Trim(), 3, "0");
-                        d = MainMod.drDateTime(dataRow3["DataVenc"]);
+                        eDI_Linha[28] = MainMod.Zerar(rowDoc["CondPag"].ToString().Trim(), 3, "0");
+                        d = MainMod.drDateTime(rowDoc["DataVenc"]);
                         eDI_Linha[29] = MainMod.ZerarD(d.ToString("yyyyMMdd"), 8, " ");
-                        strCambio = dataRow3["Cambio"].ToString();
-                        string text = ResultaCampo("Cambios", "Abreviatura", "Codigo", strCambio, "", conn).ToString();
+                        strCambio = rowDoc["Cambio"].ToString();
+                        string abrevCambio = ResultaCampo("Cambios", "Abreviatura", "Codigo", strCambio, "", conn).ToString();
                         // If the document's currency has no abbreviation, the abbreviation for
                         // gstrCambio is used instead.
-                        if (string.IsNullOrWhiteSpace(text))
+                        if (string.IsNullOrWhiteSpace(abrevCambio))
                         {
-                            text = ResultaCampo("Cambios", "Abreviatura", "Codigo", gstrCambio, "", conn).ToString();
+                            abrevCambio = ResultaCampo("Cambios", "Abreviatura", "Codigo", gstrCambio, "", conn).ToString();
                         }
-                        eDI_Linha[30] = MainMod.ZerarD(text.Trim().Substring(0, Math.Min(3, text.Trim().Length)), 3, " ");
+                        eDI_Linha[30] = MainMod.ZerarD(abrevCambio.Trim().Substring(0, Math.Min(3, abrevCambio.Trim().Length)), 3, " ");
                         eDI_Linha[31] = MainMod.ZerarD("", 35, " ");
                         eDI_Linha[32] = MainMod.ZerarD("", 35, " ");
                         eDI_Linha[33] = MainMod.ZerarD("", 35, " ");
@@ -236,60 +236,60 @@ namespace AndroidImportService
                         eDI_Linha[46] = MainMod.ZerarD("", 8, " ");
                         eDI_Linha[47] = MainMod.ZerarD("", 8, " ");
                         eDI_Linha[48] = MainMod.ZerarD("", 35, " ");
-                        eDI_Linha[49] = MainMod.ZerarD(dataRow3["ATCUD"].ToString().Trim(), 50, " ");
+                        eDI_Linha[49] = MainMod.ZerarD(rowDoc["ATCUD"].ToString().Trim(), 50, " ");
                         // The customer must have an EDI_Clientes row. Without one, the method
                         // throws "Entidade não configurada" and no text is returned.
-                        dataTable4 = new DataTable();
+                        dtEdiCliente = new DataTable();
                         sqlCommand.Parameters.Clear();
                         sqlCommand.CommandText = "Select * from EDI_Clientes With (NoLock) Where Cliente=@terceiro ";
-                        sqlCommand.Parameters.Add("@terceiro", SqlDbType.VarChar).Value = dataRow3["Codigo"];
+                        sqlCommand.Parameters.Add("@terceiro", SqlDbType.VarChar).Value = rowDoc["Codigo"];
                         selectCommand = new SqlDataAdapter(sqlCommand);
-                        selectCommand.Fill(dataTable4);
-                        if (dataTable4.Rows.Count > 0)
+                        selectCommand.Fill(dtEdiCliente);
+                        if (dtEdiCliente.Rows.Count > 0)
                         {
-                            DataRow dataRow4 = dataTable4.Rows[0];
-                            eDI_Linha[5] = MainMod.ZerarD(dataRow4["RefNumeroEncomenda"].ToString().Trim(), 35, " ");
-                            eDI_Linha[6] = MainMod.ZerarD(dataRow4["RefNumeroFactura"].ToString().Trim(), 35, " ");
-                            eDI_Linha[7] = MainMod.ZerarD(dataRow4["NumeroAvisoExpedicao"].ToString().Trim(), 35, " ");
-                            eDI_Linha[9] = MainMod.ZerarD(dataRow4["Cliente_EAN"].ToString().Trim(), 20, " ");
-                            eDI_Linha[10] = MainMod.ZerarD(dataRow4["Cliente_EAN"].ToString().Trim(), 20, " ");
+                            DataRow rowEdiCliente = dtEdiCliente.Rows[0];
+                            eDI_Linha[5] = MainMod.ZerarD(rowEdiCliente["RefNumeroEncomenda"].ToString().Trim(), 35, " ");
+                            eDI_Linha[6] = MainMod.ZerarD(rowEdiCliente["RefNumeroFactura"].ToString().Trim(), 35, " ");
+                            eDI_Linha[7] = MainMod.ZerarD(rowEdiCliente["NumeroAvisoExpedicao"].ToString().Trim(), 35, " ");
+                            eDI_Linha[9] = MainMod.ZerarD(rowEdiCliente["Cliente_EAN"].ToString().Trim(), 20, " ");
+                            eDI_Linha[10] = MainMod.ZerarD(rowEdiCliente["Cliente_EAN"].ToString().Trim(), 20, " ");
                             // A non-empty billing EAN (Cliente_EAN_Faturacao) replaces Cliente_EAN
                             // in fields 9, 10 and 19.
-                            if (!string.IsNullOrEmpty(dataRow4["Cliente_EAN_Faturacao"].ToString().Trim()))
+                            if (!string.IsNullOrEmpty(rowEdiCliente["Cliente_EAN_Faturacao"].ToString().Trim()))
                             {
-                                eDI_Linha[9] = MainMod.ZerarD(dataRow4["Cliente_EAN_Faturacao"].ToString().Trim(), 20, " ");
-                                eDI_Linha[10] = MainMod.ZerarD(dataRow4["Cliente_EAN_Faturacao"].ToString().Trim(), 20, " ");
+                                eDI_Linha[9] = MainMod.ZerarD(rowEdiCliente["Cliente_EAN_Faturacao"].ToString().Trim(), 20, " ");
+                                eDI_Linha[10] = MainMod.ZerarD(rowEdiCliente["Cliente_EAN_Faturacao"].ToString().Trim(), 20, " ");
                             }
-                            if (string0.Equals("C"))
+                            if (cliFor.Equals("C"))
                             {
-                                eDI_Linha[19] = MainMod.ZerarD(dataRow4["Cliente_EAN"].ToString().Trim(), 20, " ");
-                                if (dataRow4["Cliente_EAN_Faturacao"].ToString().Trim().Length > 0)
+                                eDI_Linha[19] = MainMod.ZerarD(rowEdiCliente["Cliente_EAN"].ToString().Trim(), 20, " ");
+                                if (rowEdiCliente["Cliente_EAN_Faturacao"].ToString().Trim().Length > 0)
                                 {
-                                    eDI_Linha[19] = MainMod.ZerarD(dataRow4["Cliente_EAN_Faturacao"].ToString().Trim(), 20, " ");
+                                    eDI_Linha[19] = MainMod.ZerarD(rowEdiCliente["Cliente_EAN_Faturacao"].ToString().Trim(), 20, " ");
                                 }
-                                eDI_Linha[25] = MainMod.ZerarD(dataRow4["CodigoPais"].ToString().Trim(), 3, " ");
+                                eDI_Linha[25] = MainMod.ZerarD(rowEdiCliente["CodigoPais"].ToString().Trim(), 3, " ");
                             }
-                            eDI_Linha[26] = MainMod.ZerarD(dataRow4["CodigoLocalEntrega"].ToString().Trim(), 20, " ");
-                            eDI_Linha[27] = MainMod.ZerarD(dataRow4["FormaPagamento"].ToString().Trim(), 3, " ");
-                            eDI_Linha[31] = MainMod.ZerarD(dataRow4["Referencia1"].ToString().Trim(), 35, " ");
-                            eDI_Linha[32] = MainMod.ZerarD(dataRow4["Referencia2"].ToString().Trim(), 35, " ");
-                            eDI_Linha[33] = MainMod.ZerarD(dataRow4["Referencia3"].ToString().Trim(), 35, " ");
-                            eDI_Linha[34] = MainMod.ZerarD(dataRow4["Referencia4"].ToString().Trim(), 35, " ");
-                            eDI_Linha[35] = MainMod.ZerarD(dataRow4["Referencia5"].ToString().Trim(), 35, " ");
-                            string text2 = dataRow4["TextoLivre1"].ToString().Trim();
-                            eDI_Linha[36] = MainMod.ZerarD(text2.Substring(0, Math.Min(70, text2.Length)), 70, " ");
-                            string text3 = dataRow4["TextoLivre2"].ToString().Trim();
-                            eDI_Linha[37] = MainMod.ZerarD(text3.Substring(0, Math.Min(70, text3.Length)), 70, " ");
-                            string text4 = dataRow4["TextoLivre3"].ToString().Trim();
-                            eDI_Linha[38] = MainMod.ZerarD(text4.Substring(0, Math.Min(70, text4.Length)), 70, " ");
-                            string text5 = dataRow4["TextoLivre4"].ToString().Trim();
-                            eDI_Linha[39] = MainMod.ZerarD(text5.Substring(0, Math.Min(70, text5.Length)), 70, " ");
-                            string text6 = dataRow4["TextoLivre5"].ToString().Trim();
-                            eDI_Linha[40] = MainMod.ZerarD(text6.Substring(0, Math.Min(70, text6.Length)), 70, " ");
-                            eDI_Linha[41] = MainMod.ZerarD(dataRow4["CapitalSocial"].ToString().Trim(), 35, " ");
-                            eDI_Linha[42] = MainMod.ZerarD(dataRow4["RegistoComercial"].ToString().Trim(), 35, " ");
-                            eDI_Linha[43] = MainMod.ZerarD(dataRow4["CargaLocal"].ToString().Trim(), 35, " ");
-                            strConst = dataRow4["CargaData"].ToString().Trim();
+                            eDI_Linha[26] = MainMod.ZerarD(rowEdiCliente["CodigoLocalEntrega"].ToString().Trim(), 20, " ");
+                            eDI_Linha[27] = MainMod.ZerarD(rowEdiCliente["FormaPagamento"].ToString().Trim(), 3, " ");
+                            eDI_Linha[31] = MainMod.ZerarD(rowEdiCliente["Referencia1"].ToString().Trim(), 35, " ");
+                            eDI_Linha[32] = MainMod.ZerarD(rowEdiCliente["Referencia2"].ToString().Trim(), 35, " ");
+                            eDI_Linha[33] = MainMod.ZerarD(rowEdiCliente["Referencia3"].ToString().Trim(), 35, " ");
+                            eDI_Linha[34] = MainMod.ZerarD(rowEdiCliente["Referencia4"].ToString().Trim(), 35, " ");
+                            eDI_Linha[35] = MainMod.ZerarD(rowEdiCliente["Referencia5"].ToString().Trim(), 35, " ");
+                            string textoLivre1 = rowEdiCliente["TextoLivre1"].ToString().Trim();
+                            eDI_Linha[36] = MainMod.ZerarD(textoLivre1.Substring(0, Math.Min(70, textoLivre1.Length)), 70, " ");
+                            string textoLivre2 = rowEdiCliente["TextoLivre2"].ToString().Trim();
+                            eDI_Linha[37] = MainMod.ZerarD(textoLivre2.Substring(0, Math.Min(70, textoLivre2.Length)), 70, " ");
+                            string textoLivre3 = rowEdiCliente["TextoLivre3"].ToString().Trim();
+                            eDI_Linha[38] = MainMod.ZerarD(textoLivre3.Substring(0, Math.Min(70, textoLivre3.Length)), 70, " ");
+                            string textoLivre4 = rowEdiCliente["TextoLivre4"].ToString().Trim();
+                            eDI_Linha[39] = MainMod.ZerarD(textoLivre4.Substring(0, Math.Min(70, textoLivre4.Length)), 70, " ");
+                            string textoLivre5 = rowEdiCliente["TextoLivre5"].ToString().Trim();
+                            eDI_Linha[40] = MainMod.ZerarD(textoLivre5.Substring(0, Math.Min(70, textoLivre5.Length)), 70, " ");
+                            eDI_Linha[41] = MainMod.ZerarD(rowEdiCliente["CapitalSocial"].ToString().Trim(), 35, " ");
+                            eDI_Linha[42] = MainMod.ZerarD(rowEdiCliente["RegistoComercial"].ToString().Trim(), 35, " ");
+                            eDI_Linha[43] = MainMod.ZerarD(rowEdiCliente["CargaLocal"].ToString().Trim(), 35, " ");
+                            strConst = rowEdiCliente["CargaData"].ToString().Trim();
                             // A stored value of "--" means there is no date, so field 44 keeps its
                             // blank 8-character value. The same applies to the unload date in
                             // field 46.
@@ -297,8 +297,8 @@ namespace AndroidImportService
                             {
                                 eDI_Linha[44] = MainMod.ZerarD(strConst, 8, " ");
                             }
-                            eDI_Linha[45] = MainMod.ZerarD(dataRow4["DescargaLocal"].ToString().Trim(), 35, " ");
-                            strConst = dataRow4["DescargaData"].ToString().Trim();
+                            eDI_Linha[45] = MainMod.ZerarD(rowEdiCliente["DescargaLocal"].ToString().Trim(), 35, " ");
+                            strConst = rowEdiCliente["DescargaData"].ToString().Trim();
                             if (strConst != "--")
                             {
                                 eDI_Linha[46] = MainMod.ZerarD(strConst, 8, " ");
@@ -306,66 +306,66 @@ namespace AndroidImportService
                         }
                         else
                         {
-                            throw new Exception($"Entidade não configurada [{dataRow3["Codigo"]} - {dataRow3["descricao"]}]");
+                            throw new Exception($"Entidade não configurada [{rowDoc["Codigo"]} - {rowDoc["descricao"]}]");
                         }
                         // A per-document EDI_MovTerceiro row, when present, overrides the customer
                         // defaults in fields 5-7, 25-27, 31-40, 43-46 and 19. It also adds fields
                         // 12 and 48.
-                        DataTable dataTable5 = new DataTable();
+                        DataTable dtEdiMovTerceiro = new DataTable();
                         sqlCommand.Parameters.Clear();
                         sqlCommand.CommandText = "Select * from EDI_MovTerceiro with (nolock) Where Tipo=@tipo and Numero=@numero and Ano=@ano ";
                         sqlCommand.Parameters.Add("@tipo", SqlDbType.VarChar).Value = tipo;
                         sqlCommand.Parameters.Add("@numero", SqlDbType.VarChar).Value = numero;
                         sqlCommand.Parameters.Add("@ano", SqlDbType.VarChar).Value = ano;
                         selectCommand = new SqlDataAdapter(sqlCommand);
-                        selectCommand.Fill(dataTable5);
+                        selectCommand.Fill(dtEdiMovTerceiro);
                         // The CAB and DSC records are emitted only inside this block. A document
                         // with no EDI_MovTerceiro row therefore gets DET, TOT and IMP records but
                         // no header.
-                        if (dataTable5.Rows.Count > 0)
+                        if (dtEdiMovTerceiro.Rows.Count > 0)
                         {
-                            DataRow dataRow5 = dataTable5.Rows[0];
-                            eDI_Linha[5] = MainMod.ZerarD(dataRow5["RefNumeroEncomenda"].ToString().Trim(), 35, " ");
-                            eDI_Linha[6] = MainMod.ZerarD(dataRow5["RefNumeroFactura"].ToString().Trim(), 35, " ");
-                            eDI_Linha[7] = MainMod.ZerarD(dataRow5["NumeroAvisoExpedicao"].ToString().Trim(), 35, " ");
-                            referencia = dataRow5["EAN_Facturar_EDI"].ToString().Trim();
+                            DataRow rowEdiMovTerceiro = dtEdiMovTerceiro.Rows[0];
+                            eDI_Linha[5] = MainMod.ZerarD(rowEdiMovTerceiro["RefNumeroEncomenda"].ToString().Trim(), 35, " ");
+                            eDI_Linha[6] = MainMod.ZerarD(rowEdiMovTerceiro["RefNumeroFactura"].ToString().Trim(), 35, " ");
+                            eDI_Linha[7] = MainMod.ZerarD(rowEdiMovTerceiro["NumeroAvisoExpedicao"].ToString().Trim(), 35, " ");
+                            referencia = rowEdiMovTerceiro["EAN_Facturar_EDI"].ToString().Trim();
                             // Field 19 keeps the customer EAN set earlier unless this document
                             // names its own billing EAN.
                             if (referencia != "")
                             {
                                 eDI_Linha[19] = MainMod.ZerarD(referencia, 20, " ");
                             }
-                            eDI_Linha[25] = MainMod.ZerarD(dataRow5["CodigoPais"].ToString().Trim(), 3, " ");
-                            eDI_Linha[26] = MainMod.ZerarD(dataRow5["CodigoLocalEntrega"].ToString().Trim(), 20, " ");
-                            eDI_Linha[27] = MainMod.ZerarD(dataRow5["FormaPagamento"].ToString().Trim(), 3, " ");
-                            eDI_Linha[31] = MainMod.ZerarD(dataRow5["Referencia1"].ToString().Trim(), 35, " ");
-                            eDI_Linha[32] = MainMod.ZerarD(dataRow5["Referencia2"].ToString().Trim(), 35, " ");
-                            eDI_Linha[33] = MainMod.ZerarD(dataRow5["Referencia3"].ToString().Trim(), 35, " ");
-                            eDI_Linha[34] = MainMod.ZerarD(dataRow5["Referencia4"].ToString().Trim(), 35, " ");
-                            eDI_Linha[35] = MainMod.ZerarD(dataRow5["Referencia5"].ToString().Trim(), 35, " ");
-                            string text2 = dataRow5["TextoLivre1"].ToString().Trim();
-                            eDI_Linha[36] = MainMod.ZerarD(text2.Substring(0, Math.Min(70, text2.Length)), 70, " ");
-                            string text3 = dataRow5["TextoLivre2"].ToString().Trim();
-                            eDI_Linha[37] = MainMod.ZerarD(text3.Substring(0, Math.Min(70, text3.Length)), 70, " ");
-                            string text4 = dataRow5["TextoLivre3"].ToString().Trim();
-                            eDI_Linha[38] = MainMod.ZerarD(text4.Substring(0, Math.Min(70, text4.Length)), 70, " ");
-                            string text5 = dataRow5["TextoLivre4"].ToString().Trim();
-                            eDI_Linha[39] = MainMod.ZerarD(text5.Substring(0, Math.Min(70, text5.Length)), 70, " ");
-                            string text6 = dataRow5["TextoLivre5"].ToString().Trim();
-                            eDI_Linha[40] = MainMod.ZerarD(text6.Substring(0, Math.Min(70, text6.Length)), 70, " ");
-                            eDI_Linha[43] = MainMod.ZerarD(dataRow5["CargaLocal"].ToString().Trim(), 35, " ");
-                            string text7 = dataRow5["CargaData"].ToString().Trim();
+                            eDI_Linha[25] = MainMod.ZerarD(rowEdiMovTerceiro["CodigoPais"].ToString().Trim(), 3, " ");
+                            eDI_Linha[26] = MainMod.ZerarD(rowEdiMovTerceiro["CodigoLocalEntrega"].ToString().Trim(), 20, " ");
+                            eDI_Linha[27] = MainMod.ZerarD(rowEdiMovTerceiro["FormaPagamento"].ToString().Trim(), 3, " ");
+                            eDI_Linha[31] = MainMod.ZerarD(rowEdiMovTerceiro["Referencia1"].ToString().Trim(), 35, " ");
+                            eDI_Linha[32] = MainMod.ZerarD(rowEdiMovTerceiro["Referencia2"].ToString().Trim(), 35, " ");
+                            eDI_Linha[33] = MainMod.ZerarD(rowEdiMovTerceiro["Referencia3"].ToString().Trim(), 35, " ");
+                            eDI_Linha[34] = MainMod.ZerarD(rowEdiMovTerceiro["Referencia4"].ToString().Trim(), 35, " ");
+                            eDI_Linha[35] = MainMod.ZerarD(rowEdiMovTerceiro["Referencia5"].ToString().Trim(), 35, " ");
+                            string textoLivre1 = rowEdiMovTerceiro["TextoLivre1"].ToString().Trim();
+                            eDI_Linha[36] = MainMod.ZerarD(textoLivre1.Substring(0, Math.Min(70, textoLivre1.Length)), 70, " ");
+                            string textoLivre2 = rowEdiMovTerceiro["TextoLivre2"].ToString().Trim();
+                            eDI_Linha[37] = MainMod.ZerarD(textoLivre2.Substring(0, Math.Min(70, textoLivre2.Length)), 70, " ");
+                            string textoLivre3 = rowEdiMovTerceiro["TextoLivre3"].ToString().Trim();
+                            eDI_Linha[38] = MainMod.ZerarD(textoLivre3.Substring(0, Math.Min(70, textoLivre3.Length)), 70, " ");
+                            string textoLivre4 = rowEdiMovTerceiro["TextoLivre4"].ToString().Trim();
+                            eDI_Linha[39] = MainMod.ZerarD(textoLivre4.Substring(0, Math.Min(70, textoLivre4.Length)), 70, " ");
+                            string textoLivre5 = rowEdiMovTerceiro["TextoLivre5"].ToString().Trim();
+                            eDI_Linha[40] = MainMod.ZerarD(textoLivre5.Substring(0, Math.Min(70, textoLivre5.Length)), 70, " ");
+                            eDI_Linha[43] = MainMod.ZerarD(rowEdiMovTerceiro["CargaLocal"].ToString().Trim(), 35, " ");
+                            string cargaData = rowEdiMovTerceiro["CargaData"].ToString().Trim();
                             string stLin = "";
                             // The stored load date is read as ddMMyyyy and rewritten as yyyyMMdd.
                             // For example, "31122023" becomes "20231231". A value shorter than 8
                             // characters leaves the field blank.
-                            if (text7.Length >= 8)
+                            if (cargaData.Length >= 8)
                             {
-                                stLin = text7.Substring(4, 4) + text7.Substring(2, 2) + text7.Substring(0, 2);
+                                stLin = cargaData.Substring(4, 4) + cargaData.Substring(2, 2) + cargaData.Substring(0, 2);
                             }
                             eDI_Linha[44] = MainMod.ZerarD(stLin, 8, " ");
-                            eDI_Linha[45] = MainMod.ZerarD(dataRow5["DescargaLocal"].ToString().Trim(), 35, " ");
-                            strConst = dataRow5["DescargaData"].ToString().Trim();
+                            eDI_Linha[45] = MainMod.ZerarD(rowEdiMovTerceiro["DescargaLocal"].ToString().Trim(), 35, " ");
+                            strConst = rowEdiMovTerceiro["DescargaData"].ToString().Trim();
                             string stData = "";
                             // The unload date uses the same ddMMyyyy to yyyyMMdd reordering as the
                             // load date.
@@ -374,36 +374,36 @@ namespace AndroidImportService
                                 stData = strConst.Substring(4, 4) + strConst.Substring(2, 2) + strConst.Substring(0, 2);
                             }
                             eDI_Linha[46] = MainMod.ZerarD(stData, 8, " ");
-                            eDI_Linha[12] = MainMod.ZerarD(dataRow5["CodigoFornecedorEncCli"].ToString().Trim(), 20, " ");
-                            eDI_Linha[48] = MainMod.ZerarD(dataRow5["Departamento"].ToString().Trim(), 35, " ");
-                            if (string0.Equals("C"))
+                            eDI_Linha[12] = MainMod.ZerarD(rowEdiMovTerceiro["CodigoFornecedorEncCli"].ToString().Trim(), 20, " ");
+                            eDI_Linha[48] = MainMod.ZerarD(rowEdiMovTerceiro["Departamento"].ToString().Trim(), 35, " ");
+                            if (cliFor.Equals("C"))
                             {
                                 sqlCommand.Parameters.Clear();
                                 sqlCommand.Parameters.Add("@tipo", SqlDbType.VarChar).Value = tipo;
                                 sqlCommand.Parameters.Add("@numero", SqlDbType.VarChar).Value = numero;
                                 sqlCommand.Parameters.Add("@ano", SqlDbType.VarChar).Value = ano;
-                                // Takes the first non-bonus line with a guide reference. text8 is
+                                // Takes the first non-bonus line with a guide reference. refGuia is
                                 // passed by ref to each of the five reference fields in turn.
                                 sqlCommand.CommandText = "Select top 1 GuiaRef from MovProduto With (NoLock) where Bonus<>1 and Tipo=@tipo and Numero=@numero and Ano=@ano and IsNull(GuiaRef,'')<>'' ";
                                 sqlDataReader = sqlCommand.ExecuteReader();
-                                string text8 = "";
+                                string refGuia = "";
                                 if (sqlDataReader.Read())
                                 {
-                                    text8 = $"Referente à Guia {sqlDataReader["GuiaRef"]}";
+                                    refGuia = $"Referente à Guia {sqlDataReader["GuiaRef"]}";
                                 }
                                 sqlDataReader.Close();
-                                eDI_Linha[31] = PreencheReferenciaConGuiaRef(eDI_Linha[31], ref text8);
-                                eDI_Linha[32] = PreencheReferenciaConGuiaRef(eDI_Linha[32], ref text8);
-                                eDI_Linha[33] = PreencheReferenciaConGuiaRef(eDI_Linha[33], ref text8);
-                                eDI_Linha[34] = PreencheReferenciaConGuiaRef(eDI_Linha[34], ref text8);
-                                eDI_Linha[35] = PreencheReferenciaConGuiaRef(eDI_Linha[35], ref text8);
+                                eDI_Linha[31] = PreencheReferenciaConGuiaRef(eDI_Linha[31], ref refGuia);
+                                eDI_Linha[32] = PreencheReferenciaConGuiaRef(eDI_Linha[32], ref refGuia);
+                                eDI_Linha[33] = PreencheReferenciaConGuiaRef(eDI_Linha[33], ref refGuia);
+                                eDI_Linha[34] = PreencheReferenciaConGuiaRef(eDI_Linha[34], ref refGuia);
+                                eDI_Linha[35] = PreencheReferenciaConGuiaRef(eDI_Linha[35], ref refGuia);
                             }
                             ato = "";
                             // The certification note always replaces free text 5 (field 40), even
                             // when the note is empty.
-                            if (dataRow3["NotaCertificacao"].ToString().Length > 0)
+                            if (rowDoc["NotaCertificacao"].ToString().Length > 0)
                             {
-                                ato = dataRow3["NotaCertificacao"].ToString().Trim();
+                                ato = rowDoc["NotaCertificacao"].ToString().Trim();
                             }
                             
                             eDI_Linha[40] = MainMod.ZerarD(ato, 70, " ");
@@ -424,18 +424,18 @@ namespace AndroidImportService
                             // A DSC record is written only when the financial discount percentage
                             // is above zero. The percentage uses 2 decimals in 6 characters and
                             // the amount uses 3 decimals in 15.
-                            if (MainMod.drdecimal(dataRow3["DescFinPer"]) > new decimal(0))
+                            if (MainMod.drdecimal(rowDoc["DescFinPer"]) > new decimal(0))
                             {
                                 eDI_Linha[1] = "DSC";
                                 eDI_Linha[2] = "1";
                                 eDI_Linha[3] = MainMod.ZerarD("", 3, " ");
-                                eDI_Linha[4] = MainMod.Zerar(ValorToXML(dataRow3["DescFinPer"], 2), 6, "0");
+                                eDI_Linha[4] = MainMod.Zerar(ValorToXML(rowDoc["DescFinPer"], 2), 6, "0");
                                 eDI_Linha[5] = MainMod.ZerarD("", 3, " ");
-                                eDI_Linha[6] = MainMod.Zerar(ValorToXML(dataRow3["DescFinVal"], 3), 15, "0");
-                                if (dataTable4.Rows.Count > 0)
+                                eDI_Linha[6] = MainMod.Zerar(ValorToXML(rowDoc["DescFinVal"], 3), 15, "0");
+                                if (dtEdiCliente.Rows.Count > 0)
                                 {
-                                    eDI_Linha[3] = MainMod.ZerarD(dataTable4.Rows[0]["TipoDesconto"].ToString(), 3, " ");
-                                    eDI_Linha[5] = MainMod.ZerarD(dataTable4.Rows[0]["TipoPercentagem"].ToString(), 3, " ");
+                                    eDI_Linha[3] = MainMod.ZerarD(dtEdiCliente.Rows[0]["TipoDesconto"].ToString(), 3, " ");
+                                    eDI_Linha[5] = MainMod.ZerarD(dtEdiCliente.Rows[0]["TipoPercentagem"].ToString(), 3, " ");
                                 }
                             }
                             if (eDI_Linha[1].Trim().Length > 0)
@@ -454,10 +454,10 @@ namespace AndroidImportService
                         // Holds the product codes already seen, so the bonus quantity for a code
                         // is added to the first DET of that code only. Later lines with the same
                         // code report zero bonus.
-                        List<string> list = new List<string>();
+                        List<string> codigosVistos = new List<string>();
                         totlinhas = 0;
                         residuo = 0;
-                        DataTable dataTable6 = new DataTable();
+                        DataTable dtLinhas = new DataTable();
                         sqlCommand.Parameters.Clear();
                         // Bonus lines (Bonus=1) get no DET record of their own. Their quantity is
                         // reported in field 8 of the matching product's first line. Lines are
@@ -467,10 +467,10 @@ namespace AndroidImportService
                         sqlCommand.Parameters.Add("@numero", SqlDbType.VarChar).Value = numero;
                         sqlCommand.Parameters.Add("@ano", SqlDbType.VarChar).Value = ano;
                         selectCommand = new SqlDataAdapter(sqlCommand);
-                        selectCommand.Fill(dataTable6);
-                        if (dataTable6.Rows.Count > 0)
+                        selectCommand.Fill(dtLinhas);
+                        if (dtLinhas.Rows.Count > 0)
                         {
-                            foreach (DataRow datarw in dataTable6.Rows)
+                            foreach (DataRow datarw in dtLinhas.Rows)
                             {
                                 sqlCommand.Parameters.Clear();
                                 sqlCommand.CommandText = "Select Produto from EDI_Produtos Where Produto=@pro ";
@@ -481,7 +481,7 @@ namespace AndroidImportService
                                 // EDI_Config.CriarProduto is 1. This reads row 0 of the config
                                 // table, so EDI_Config must have a row whenever the document has
                                 // product lines.
-                                if (!sqlDataReader.Read() && MainMod.drint(dataTable.Rows[0]["CriarProduto"]) == 1)
+                                if (!sqlDataReader.Read() && MainMod.drint(dtConfig.Rows[0]["CriarProduto"]) == 1)
                                 {
                                     insereProd = true;
                                 }
@@ -494,7 +494,7 @@ namespace AndroidImportService
                                 // also the line count in TOT.
                                 totlinhas++;
                                 vIguais = false;
-                                foreach (string item in list)
+                                foreach (string item in codigosVistos)
                                 {
                                     if (item.Equals(datarw["Codigo"].ToString()))
                                     {
@@ -502,7 +502,7 @@ namespace AndroidImportService
                                         break;
                                     }
                                 }
-                                list.Add(datarw["Codigo"].ToString());
+                                codigosVistos.Add(datarw["Codigo"].ToString());
                                 decimal carBonus = new decimal(0);
                                 if (!vIguais)
                                 {
@@ -558,8 +558,8 @@ namespace AndroidImportService
                                 // field, which leaves 4 trailing spaces.
                                 if (datarw["DataValidade"].ToString().Length > 0)
                                 {
-                                    DateTime d2 = MainMod.drDateTime(datarw["DataValidade"]);
-                                    eDI_Linha[21] = MainMod.ZerarD(d2.ToString("yyyyMMdd"), 12, " ");
+                                    DateTime dataValidade = MainMod.drDateTime(datarw["DataValidade"]);
+                                    eDI_Linha[21] = MainMod.ZerarD(dataValidade.ToString("yyyyMMdd"), 12, " ");
                                 }
                                 else
                                 {
@@ -635,21 +635,21 @@ namespace AndroidImportService
                                     }
                                     strucF.Append("¶\r\n");
                                 }
-                                for (int num2 = 1; num2 < eDI_Linha.Length; num2++)
+                                for (int i = 1; i < eDI_Linha.Length; i++)
                                 {
-                                    eDI_Linha[num2] = "";
+                                    eDI_Linha[i] = "";
                                 }
                                 // Steps 1-3 emit discounts 1-3 from DescontoPer/ValDesconto. Step
                                 // 4 emits the general discount. Only percentages above zero
                                 // produce a DSL record, and each record is numbered by its step.
-                                for (int d3 = 1; d3 <= 4; d3++)
+                                for (int nDesconto = 1; nDesconto <= 4; nDesconto++)
                                 {
-                                    string descStr = $"DescontoPer{d3}";
-                                    string descValStr = $"ValDesconto{d3}";
-                                    if (d3 <= 3 && MainMod.drdecimal(datarw[descStr]) > new decimal(0))
+                                    string descStr = $"DescontoPer{nDesconto}";
+                                    string descValStr = $"ValDesconto{nDesconto}";
+                                    if (nDesconto <= 3 && MainMod.drdecimal(datarw[descStr]) > new decimal(0))
                                     { 
                                             eDI_Linha[1] = "DSL";
-                                            eDI_Linha[2] = d3.ToString();
+                                            eDI_Linha[2] = nDesconto.ToString();
                                             eDI_Linha[3] = MainMod.ZerarD("", 3, " ");
                                             eDI_Linha[4] = MainMod.Zerar(ValorToXML(datarw[descStr], 2), 6, "0");
                                             eDI_Linha[5] = MainMod.ZerarD("", 3, " ");
@@ -686,22 +686,22 @@ namespace AndroidImportService
                                             sqlDataReader.Close();
                                             if (eDI_Linha[1].Trim().Length > 0)
                                             {
-                                                for (int num3 = 1; num3 < eDI_Linha.Length; num3++)
+                                                for (int i = 1; i < eDI_Linha.Length; i++)
                                                 {
-                                                    strucF.Append(eDI_Linha[num3]);
+                                                    strucF.Append(eDI_Linha[i]);
                                                 }
                                                 strucF.Append("¶\r\n");
                                             }
-                                            for (int num4 = 1; num4 < eDI_Linha.Length; num4++)
+                                            for (int i = 1; i < eDI_Linha.Length; i++)
                                             {
-                                                eDI_Linha[num4] = "";
+                                                eDI_Linha[i] = "";
                                             }
                                         
                                     }
-                                    if (d3 == 4 && MainMod.drdecimal(datarw["DescontoPerGeral"]) > new decimal(0))
+                                    if (nDesconto == 4 && MainMod.drdecimal(datarw["DescontoPerGeral"]) > new decimal(0))
                                     {
                                             eDI_Linha[1] = "DSL";
-                                            eDI_Linha[2] = d3.ToString();
+                                            eDI_Linha[2] = nDesconto.ToString();
                                             eDI_Linha[3] = MainMod.ZerarD("", 3, " ");
                                             eDI_Linha[4] = MainMod.Zerar(ValorToXML(datarw["DescontoPerGeral"], 2), 6, "0");
                                             eDI_Linha[5] = MainMod.ZerarD("", 3, " ");
@@ -734,15 +734,15 @@ namespace AndroidImportService
                                             sqlDataReader.Close();
                                             if (eDI_Linha[1].Trim().Length > 0)
                                             {
-                                                for (int num5 = 1; num5 < eDI_Linha.Length; num5++)
+                                                for (int i = 1; i < eDI_Linha.Length; i++)
                                                 {
-                                                    strucF.Append(eDI_Linha[num5]);
+                                                    strucF.Append(eDI_Linha[i]);
                                                 }
                                                 strucF.Append("¶\r\n");
                                             }
-                                            for (int num6 = 1; num6 < eDI_Linha.Length; num6++)
+                                            for (int i = 1; i < eDI_Linha.Length; i++)
                                             {
-                                                eDI_Linha[num6] = "";
+                                                eDI_Linha[i] = "";
                                             }
                                         
                                     }
@@ -753,70 +753,70 @@ namespace AndroidImportService
                         // case the line count is "000000".
                         eDI_Linha[1] = "TOT";
                         eDI_Linha[2] = MainMod.Zerar(totlinhas.ToString(), 6, "0");
-                        decimal num7 = MainMod.drdecimal(dataRow3["Valor"]);
-                        eDI_Linha[3] = MainMod.Zerar(ValorToXML(num7, 3), 15, "0");
-                        decimal d4 = MainMod.drdecimal(dataRow3["Desconto"]);
+                        decimal valor = MainMod.drdecimal(rowDoc["Valor"]);
+                        eDI_Linha[3] = MainMod.Zerar(ValorToXML(valor, 3), 15, "0");
+                        decimal desconto = MainMod.drdecimal(rowDoc["Desconto"]);
                         // Net value = Valor - Desconto. For example, 100.00 - 5.00 = 95.00.
-                        decimal d5 = num7 - d4;
-                        eDI_Linha[4] = MainMod.Zerar(ValorToXML(d5, 3), 15, "0");
-                        decimal num8 = MainMod.drdecimal(dataRow3["IVA"]);
-                        eDI_Linha[5] = MainMod.Zerar(ValorToXML(num8, 3), 15, "0");
-                        eDI_Linha[6] = MainMod.Zerar(ValorToXML(d4, 3), 15, "0");
+                        decimal valorLiquido = valor - desconto;
+                        eDI_Linha[4] = MainMod.Zerar(ValorToXML(valorLiquido, 3), 15, "0");
+                        decimal valorIva = MainMod.drdecimal(rowDoc["IVA"]);
+                        eDI_Linha[5] = MainMod.Zerar(ValorToXML(valorIva, 3), 15, "0");
+                        eDI_Linha[6] = MainMod.Zerar(ValorToXML(desconto, 3), 15, "0");
                         eDI_Linha[7] = MainMod.Zerar(ValorToXML(0, 3), 15, "0");
-                        decimal d6 = MainMod.drdecimal(dataRow3["TotalDoc"]);
-                        eDI_Linha[8] = MainMod.Zerar(ValorToXML(d6, 3), 15, "0");
+                        decimal totalDoc = MainMod.drdecimal(rowDoc["TotalDoc"]);
+                        eDI_Linha[8] = MainMod.Zerar(ValorToXML(totalDoc, 3), 15, "0");
                         // Field 9 holds the document-level tax total from the other-taxes table.
-                        num = Get_Imposto_ImpostosMovTerceiro(conn, "C", dataRow3["Codigo"].ToString(), tipo, numero, ano, "", 0, "");
+                        num = Get_Imposto_ImpostosMovTerceiro(conn, "C", rowDoc["Codigo"].ToString(), tipo, numero, ano, "", 0, "");
                         eDI_Linha[9] = MainMod.Zerar(ValorToXML(num, 3), 15, "0");
                         if (eDI_Linha[1].Trim().Length > 0)
                         {
-                            for (int num9 = 1; num9 < eDI_Linha.Length; num9++)
+                            for (int i = 1; i < eDI_Linha.Length; i++)
                             {
-                                strucF.Append(eDI_Linha[num9]);
+                                strucF.Append(eDI_Linha[i]);
                             }
                             strucF.Append("¶\r\n");
                         }
-                        for (int num10 = 1; num10 < eDI_Linha.Length; num10++)
+                        for (int i = 1; i < eDI_Linha.Length; i++)
                         {
-                            eDI_Linha[num10] = "";
+                            eDI_Linha[i] = "";
                         }
                         // Tax slots 1-6 are checked in order. A slot produces an IMP record only
                         // when its TabIva code is non-empty.
-                        for (int num11 = 1; num11 <= 6; num11++)
+                        for (int nIva = 1; nIva <= 6; nIva++)
                         {
-                            string text9 = $"TaxIva{num11}";
-                            string text10 = $"Valor{num11}";
-                            string text11 = $"Desconto{num11}";
-                            string text12 = $"ValIva{num11}";
-                            ctipodoc = $"TabIva{num11}";
-                            string str12 = $"TabIva{num11}MotivoIse";
-                            if (dataRow3[ctipodoc].ToString().Length > 0)
+                            string colTaxIva = $"TaxIva{nIva}";
+                            string colValor = $"Valor{nIva}";
+                            string colDesconto = $"Desconto{nIva}";
+                            string colValIva = $"ValIva{nIva}";
+                            colTabIva = $"TabIva{nIva}";
+                            string colMotivoIse = $"TabIva{nIva}MotivoIse";
+                            if (rowDoc[colTabIva].ToString().Length > 0)
                             {
                                 eDI_Linha[1] = "IMP";
-                                num = MainMod.drdecimal(dataRow3[text9]);
+                                num = MainMod.drdecimal(rowDoc[colTaxIva]);
                                 eDI_Linha[2] = MainMod.Zerar(ValorToXML(num, 2), 6, "0");
                                 // The taxable base is the slot's value minus its discount. For
                                 // example, Valor1 200 - Desconto1 20 = 180.
-                                num = MainMod.drdecimal(dataRow3[text10]) - MainMod.drdecimal(dataRow3[text11]);
+                                num = MainMod.drdecimal(rowDoc[colValor]) - MainMod.drdecimal(rowDoc[colDesconto]);
                                 eDI_Linha[3] = MainMod.Zerar(ValorToXML(num, 3), 15, "0");
-                                num = MainMod.drdecimal(dataRow3[text12]);
+                                num = MainMod.drdecimal(rowDoc[colValIva]);
                                 eDI_Linha[4] = MainMod.Zerar(ValorToXML(num, 3), 15, "0");
-                                eDI_Linha[5] = MainMod.ZerarD(dataRow3[ctipodoc].ToString(), 2, " ");
+                                eDI_Linha[5] = MainMod.ZerarD(rowDoc[colTabIva].ToString(), 2, " ");
                                 // The exemption reason code is looked up from the slot's MotivoIse
                                 // column and padded to 3 characters.
-                                eDI_Linha[6] = MainMod.ZerarD(Get_MotivoIsencaoIVA(conn, dataRow3[str12].ToString()), 3, " ");
+                                eDI_Linha[6] = MainMod.ZerarD(Get_MotivoIsencaoIVA(conn, rowDoc[colMotivoIse].ToString()), 3, " ");
                             }
                             if (eDI_Linha[1].Trim().Length > 0)
                             {
-                                for (int num12 = 1; num12 < eDI_Linha.Length; num12++)
+                                for (int i = 1; i < eDI_Linha.Length; i++)
                                 {
-                                    strucF.Append(eDI_Linha[num12]);
+                                    strucF.Append(eDI_Linha[i]);
                                 }
                                 strucF.Append("¶\r\n");
                             }
-                            for (int num13 = 1; num13 < eDI_Linha.Length; num13++)
+                            for (int i = 1; i < eDI_Linha.Length; i++)
                             {
-                                eDI_Linha[num13] = "";
+                                eDI_Linha[i] = "";
                             }
                         }
                         out_txtfilename = "";
