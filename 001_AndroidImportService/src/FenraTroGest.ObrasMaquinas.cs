@@ -587,32 +587,32 @@ namespace AndroidImportService
         /// </summary>
         public string GetProximoNumeroPROC(SqlConnection conn, string strTipo, string strAno, SqlTransaction trans)
         {
-            string srtNovoProcesso = "0";
-            SqlCommand r;
-            r = new SqlCommand();
-            r.Connection = conn;
+            string strNovoProcesso = "0";
+            SqlCommand cmdMax;
+            cmdMax = new SqlCommand();
+            cmdMax.Connection = conn;
             // Passing the transaction lets the read run on a connection that has an open
             // transaction.
             if (trans != null)
             {
-                r.Transaction = trans;
+                cmdMax.Transaction = trans;
             }
 
-            r.CommandText = string.Format("select Top 1 MReturn=IsNull( Max(convert(numeric,Numero)),0) from MovProcessos With (NoLock) where Tipo=@tipo and isnumeric(Numero)=1 and ano=@ano");
-            r.Parameters.Add("@tipo", SqlDbType.VarChar).Value = strTipo;
-            r.Parameters.Add("@ano", SqlDbType.VarChar).Value = strAno;
+            cmdMax.CommandText = string.Format("select Top 1 MReturn=IsNull( Max(convert(numeric,Numero)),0) from MovProcessos With (NoLock) where Tipo=@tipo and isnumeric(Numero)=1 and ano=@ano");
+            cmdMax.Parameters.Add("@tipo", SqlDbType.VarChar).Value = strTipo;
+            cmdMax.Parameters.Add("@ano", SqlDbType.VarChar).Value = strAno;
 
             SqlDataReader lrdr_A;
-            lrdr_A = r.ExecuteReader();
+            lrdr_A = cmdMax.ExecuteReader();
             if (lrdr_A.Read())
             {
-                srtNovoProcesso = MainMod.drlong(lrdr_A["MReturn"]).ToString();
+                strNovoProcesso = MainMod.drlong(lrdr_A["MReturn"]).ToString();
             }
             lrdr_A.Close();
-            r.Dispose();
+            cmdMax.Dispose();
 
-            srtNovoProcesso = (MainMod.drlong(srtNovoProcesso) + 1).ToString();
-            return MainMod.Zerar(srtNovoProcesso, 10, "0");
+            strNovoProcesso = (MainMod.drlong(strNovoProcesso) + 1).ToString();
+            return MainMod.Zerar(strNovoProcesso, 10, "0");
         }
         /// <summary>
         /// Outros Documentos em que necessite um numerador
@@ -630,24 +630,24 @@ namespace AndroidImportService
         /// </summary>
         public string GetProximoCodigo(SqlConnection Conn, string strTabela, string strCampo, string srtSqlAdicional, SqlTransaction trans)
         {
-            string srtNovoProcesso = "0";
-            SqlCommand r;
-            r = new SqlCommand();
-            r.Connection = Conn;
+            string strNovoCodigo = "0";
+            SqlCommand cmdMax;
+            cmdMax = new SqlCommand();
+            cmdMax.Connection = Conn;
             if (trans != null)
             {
-                r.Transaction = trans;
+                cmdMax.Transaction = trans;
             }
-            r.CommandText = string.Format("select MReturn=IsNull( Max(convert(numeric,{0})),0) from {1} With (NoLock) where isnumeric({2})=1 {3}", strCampo, strTabela, strCampo, srtSqlAdicional);
+            cmdMax.CommandText = string.Format("select MReturn=IsNull( Max(convert(numeric,{0})),0) from {1} With (NoLock) where isnumeric({2})=1 {3}", strCampo, strTabela, strCampo, srtSqlAdicional);
             SqlDataReader lrdr_A;
-            lrdr_A = r.ExecuteReader();
+            lrdr_A = cmdMax.ExecuteReader();
             if (lrdr_A.Read())
             {
-                srtNovoProcesso = MainMod.drlong(lrdr_A["MReturn"]).ToString();
+                strNovoCodigo = MainMod.drlong(lrdr_A["MReturn"]).ToString();
             }
             lrdr_A.Close();
-            srtNovoProcesso = (MainMod.drlong(srtNovoProcesso) + 1).ToString();
-            return srtNovoProcesso;
+            strNovoCodigo = (MainMod.drlong(strNovoCodigo) + 1).ToString();
+            return strNovoCodigo;
         }
         #endregion
 
