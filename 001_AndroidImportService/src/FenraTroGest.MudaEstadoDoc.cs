@@ -43,13 +43,13 @@ namespace AndroidImportService
 
             try
             {
-                StringBuilder sb6 = new StringBuilder();
+                StringBuilder sbParamGeral = new StringBuilder();
 
-                sb6.AppendLine("Select IsNull(DesactivaEnvioTempoReal,0) as DesactivaEnvioTempoReal, ");
-                sb6.AppendLine("IsNull(Saft_WebPassword,'') as Saft_WebPassword, IsNull(Saft_WebSubUtilizador,'') as Saft_WebSubUtilizador, ");
-                sb6.AppendLine("IsNull(Saft_WebTimeout,5) as Saft_WebTimeout, IsNull(ParamGeral.EstabelecimentoEmpresa,'') as EstabelecimentoEmpresa, ContribuinteEmpresa, PaisEmpresa ");
-                sb6.AppendLine("from ParamGeral");
-                cmdRead.CommandText = sb6.ToString();
+                sbParamGeral.AppendLine("Select IsNull(DesactivaEnvioTempoReal,0) as DesactivaEnvioTempoReal, ");
+                sbParamGeral.AppendLine("IsNull(Saft_WebPassword,'') as Saft_WebPassword, IsNull(Saft_WebSubUtilizador,'') as Saft_WebSubUtilizador, ");
+                sbParamGeral.AppendLine("IsNull(Saft_WebTimeout,5) as Saft_WebTimeout, IsNull(ParamGeral.EstabelecimentoEmpresa,'') as EstabelecimentoEmpresa, ContribuinteEmpresa, PaisEmpresa ");
+                sbParamGeral.AppendLine("from ParamGeral");
+                cmdRead.CommandText = sbParamGeral.ToString();
                 SqlDataReader dr_ParamGeral = cmdRead.ExecuteReader();
                 // With no ParamGeral row nothing is sent and 0 is returned. The reader is closed
                 // on both paths because cmdRead is reused for the next query.
@@ -138,28 +138,28 @@ namespace AndroidImportService
                 dr_TabTipoMov.Close();
                 dr_TabTipoMov.Dispose();
                 //===========================================================================
-                StringBuilder sb5 = new StringBuilder();
+                StringBuilder sbDoc = new StringBuilder();
                 // Modules FC and CL keep their documents in MovCliente, with per-customer web
                 // credentials. Every other module reads MovProcessos and gets blank credential
                 // columns, so both selects return the same column names.
                 if (go_Modulo.Equals("FC") | go_Modulo.Equals("CL"))
                 {
-                    sb5.AppendLine("Select MovCliente.NumDocAT, MovCliente.ATCUD, MovCliente.Data, MovCliente.TipoMovClassifica, MovCliente.Contribuinte, MovCliente.Pais, MovCliente.Estado, MovCliente.Estado_DataSys, MovCliente.DataSys, MovCliente.Hash");
-                    sb5.AppendLine(",Clientes.WebSSubUtilizador, Clientes.WebSPassword, TabTipoMov.AutoFacturacaoCliente, MovCliente.Codigo as Cliente, MovCliente.VersaoApp ");
-                    sb5.AppendLine("From MovCliente With (NoLock) ");
-                    sb5.AppendLine("Inner Join Clientes With (NoLock) on Clientes.Codigo = MovCliente.Codigo");
-                    sb5.AppendLine("Inner Join TabTipoMov With (NoLock) on TabTipoMov.Codigo = MovCliente.Tipo");
-                    sb5.AppendLine("Where Tipo = @Tipo and Numero = @Numero and Ano = @Ano ");
+                    sbDoc.AppendLine("Select MovCliente.NumDocAT, MovCliente.ATCUD, MovCliente.Data, MovCliente.TipoMovClassifica, MovCliente.Contribuinte, MovCliente.Pais, MovCliente.Estado, MovCliente.Estado_DataSys, MovCliente.DataSys, MovCliente.Hash");
+                    sbDoc.AppendLine(",Clientes.WebSSubUtilizador, Clientes.WebSPassword, TabTipoMov.AutoFacturacaoCliente, MovCliente.Codigo as Cliente, MovCliente.VersaoApp ");
+                    sbDoc.AppendLine("From MovCliente With (NoLock) ");
+                    sbDoc.AppendLine("Inner Join Clientes With (NoLock) on Clientes.Codigo = MovCliente.Codigo");
+                    sbDoc.AppendLine("Inner Join TabTipoMov With (NoLock) on TabTipoMov.Codigo = MovCliente.Tipo");
+                    sbDoc.AppendLine("Where Tipo = @Tipo and Numero = @Numero and Ano = @Ano ");
                 }
                 else
                 {
-                    sb5.AppendLine("Select NumDocAT, ATCUD, Data, TipoMovClassifica, Contribuinte, Pais, Estado, Estado_DataSys, DataSys, Hash");
-                    sb5.AppendLine(",'' as WebSSubUtilizador, '' as WebSPassword, '' as AutoFacturacaoCliente, Entidade as Cliente, VersaoApp ");
-                    sb5.AppendLine("From MovProcessos With (NoLock) ");
-                    sb5.AppendLine("Where Tipo = @Tipo and Numero = @Numero and Ano = @Ano ");
+                    sbDoc.AppendLine("Select NumDocAT, ATCUD, Data, TipoMovClassifica, Contribuinte, Pais, Estado, Estado_DataSys, DataSys, Hash");
+                    sbDoc.AppendLine(",'' as WebSSubUtilizador, '' as WebSPassword, '' as AutoFacturacaoCliente, Entidade as Cliente, VersaoApp ");
+                    sbDoc.AppendLine("From MovProcessos With (NoLock) ");
+                    sbDoc.AppendLine("Where Tipo = @Tipo and Numero = @Numero and Ano = @Ano ");
                 }
 
-                cmdRead.CommandText = sb5.ToString();
+                cmdRead.CommandText = sbDoc.ToString();
                 cmdRead.Parameters.Clear();
                 cmdRead.Parameters.Add("@Tipo", SqlDbType.VarChar, 10).Value = tipo;
                 cmdRead.Parameters.Add("@Numero", SqlDbType.VarChar, 10).Value = numero;
@@ -490,23 +490,23 @@ namespace AndroidImportService
         {
             bool ret = true;
 
-            SqlCommand cm0 = new SqlCommand();
+            SqlCommand cmdConf = new SqlCommand();
             try
             {
-                cm0.Connection = connRead2;
+                cmdConf.Connection = connRead2;
                 // Quotes in tipo are doubled because the value is placed inside the SQL text. A
                 // null tipo becomes an empty literal.
                 string modulo_doc = MainMod.GetFieldValue(connRead2, $"Select Modulo from TabTipoMov Where Codigo='{tipo?.Replace("'", "''")}'").ToString();
 
-                cm0.CommandText = "Select PermiteEliminarMovBancoReflectidos,PermiteEliminarMovCaixaReflectidos from UtilConfGeral with (NoLock) where Utilizador=@Utilizador";
-                cm0.Parameters.Add("@Utilizador", SqlDbType.VarChar, 2).Value = utilizador;
-                SqlDataReader dr_i = cm0.ExecuteReader();
-                if (dr_i.Read())
+                cmdConf.CommandText = "Select PermiteEliminarMovBancoReflectidos,PermiteEliminarMovCaixaReflectidos from UtilConfGeral with (NoLock) where Utilizador=@Utilizador";
+                cmdConf.Parameters.Add("@Utilizador", SqlDbType.VarChar, 2).Value = utilizador;
+                SqlDataReader drConf = cmdConf.ExecuteReader();
+                if (drConf.Read())
                 {
                     // A user without the cash permission is only blocked when the document comes
                     // from a module other than CA. Entries native to the cash module can always be
                     // deleted here.
-                    if (modulo_CA_BA.Equals("CA") && MainMod.drint(dr_i["PermiteEliminarMovCaixaReflectidos"]) == 0)
+                    if (modulo_CA_BA.Equals("CA") && MainMod.drint(drConf["PermiteEliminarMovCaixaReflectidos"]) == 0)
                     {
                         if (!modulo_doc.Equals("CA"))
                         {
@@ -514,7 +514,7 @@ namespace AndroidImportService
                             ret = false;
                         }
                     }
-                    if (modulo_CA_BA.Equals("BA") && MainMod.drint(dr_i["PermiteEliminarMovBancoReflectidos"]) == 0)
+                    if (modulo_CA_BA.Equals("BA") && MainMod.drint(drConf["PermiteEliminarMovBancoReflectidos"]) == 0)
                     {
                         if (!modulo_doc.Equals("BA"))
                         {
@@ -523,7 +523,7 @@ namespace AndroidImportService
                         }
                     }
                 }
-                dr_i.Close();
+                drConf.Close();
             }
             catch (Exception ex)
             {
@@ -531,7 +531,7 @@ namespace AndroidImportService
             }
             finally
             {
-                cm0.Dispose();
+                cmdConf.Dispose();
             }
 
             return ret;
@@ -552,14 +552,14 @@ namespace AndroidImportService
 
             // The mode is compared in upper case, so "caixa" and "Caixa" both work.
             caixa_banco_conta = caixa_banco_conta.ToUpper();
-            SqlCommand cm0 = new SqlCommand();
+            SqlCommand cmdConf = new SqlCommand();
             try
             {
-                cm0.Connection = connRead2;
-                cm0.CommandText = "Select Caixa,altCaixa,Bancos from UtilConfGeral  with (nolock) where utilizador=@Utilizador";
-                cm0.Parameters.Add("@Utilizador", SqlDbType.VarChar, 2).Value = utilizador;
-                SqlDataReader dr_i = cm0.ExecuteReader();
-                if (dr_i.Read())
+                cmdConf.Connection = connRead2;
+                cmdConf.CommandText = "Select Caixa,altCaixa,Bancos from UtilConfGeral  with (nolock) where utilizador=@Utilizador";
+                cmdConf.Parameters.Add("@Utilizador", SqlDbType.VarChar, 2).Value = utilizador;
+                SqlDataReader drConf = cmdConf.ExecuteReader();
+                if (drConf.Read())
                 {
                     if (caixa_banco_conta.Equals("CAIXA"))
                     {
@@ -568,7 +568,7 @@ namespace AndroidImportService
                         // AltCaixa=1.
                         if (!caixa.Equals(gstrUtilizCaixa))
                         {
-                            if(!(MainMod.drint(dr_i["AltCaixa"])==1))
+                            if(!(MainMod.drint(drConf["AltCaixa"])==1))
                             {
                                 ret = "";
                                 ret_msg = $"Não pode Movimentar/Eliminar o Caixa ({caixa}) !";
@@ -578,7 +578,7 @@ namespace AndroidImportService
                     if (caixa_banco_conta.Equals("BANCO"))
                     {
                         ret = banco;
-                        string contas = dr_i["Bancos"].ToString();
+                        string contas = drConf["Bancos"].ToString();
                         // Bancos holds blocked accounts as "|" followed by bank and account joined
                         // together. For example, bank "01" with account "123" is blocked when the
                         // list contains "|01123".
@@ -589,8 +589,8 @@ namespace AndroidImportService
                         }
                     }
                 }
-                dr_i.Close();
-                dr_i.Dispose();
+                drConf.Close();
+                drConf.Dispose();
             }
             catch (Exception ex)
             {
@@ -598,7 +598,7 @@ namespace AndroidImportService
             }
             finally
             {
-                cm0.Dispose();
+                cmdConf.Dispose();
             }
             return ret;
         }
@@ -697,16 +697,16 @@ namespace AndroidImportService
             // reusing the command.
             cmdSave.Parameters.Clear();
 
-            StringBuilder sb7 = new StringBuilder();
+            StringBuilder sbLog = new StringBuilder();
 
-            sb7.AppendLine("Insert Into WebsAT_Log (");
-            sb7.AppendLine("DataSys, Tipo, Numero, Ano, Enviado, Recebido");
-            sb7.AppendLine(") values (");
+            sbLog.AppendLine("Insert Into WebsAT_Log (");
+            sbLog.AppendLine("DataSys, Tipo, Numero, Ano, Enviado, Recebido");
+            sbLog.AppendLine(") values (");
             // DataSys comes from the database server's clock, not from the send timestamp used for
             // the document row.
-            sb7.AppendLine("getDate(), @Tipo, @Numero, @Ano, @EnvelopeSent, @EnvelopeReceived");
-            sb7.AppendLine(")");
-            cmdSave.CommandText = sb7.ToString();
+            sbLog.AppendLine("getDate(), @Tipo, @Numero, @Ano, @EnvelopeSent, @EnvelopeReceived");
+            sbLog.AppendLine(")");
+            cmdSave.CommandText = sbLog.ToString();
 
             cmdSave.Parameters.Add("@Tipo", SqlDbType.VarChar, 10).Value = tipo;
             cmdSave.Parameters.Add("@Numero", SqlDbType.VarChar, 10).Value = numero;
@@ -723,28 +723,28 @@ namespace AndroidImportService
             //==========================================================
             // Tipos de Doc - Faturas
             //.............................. FT ...............
-            StringBuilder msg01 = new StringBuilder();
-            msg01.Append("FT:FT - Fatura;");
+            StringBuilder sbTipos = new StringBuilder();
+            sbTipos.Append("FT:FT - Fatura;");
             //.............................. FS ...............
-            msg01.Append("FS:FS - Fatura Simplificada;");
+            sbTipos.Append("FS:FS - Fatura Simplificada;");
             //.............................. FR ...............
-            msg01.Append("FR:FR - Fatura-Recibo;");
+            sbTipos.Append("FR:FR - Fatura-Recibo;");
             //.............................. ND ...............
-            msg01.Append("ND:ND - Nota de Débito;");
+            sbTipos.Append("ND:ND - Nota de Débito;");
             //.............................. NC ...............
-            msg01.Append("NC:NC - Nota de Crédito;");
+            sbTipos.Append("NC:NC - Nota de Crédito;");
             //.............................. AA ...............
-            msg01.Append("AA:AA - Alienação de Ativos;");
+            sbTipos.Append("AA:AA - Alienação de Ativos;");
             //.............................. DA ...............
-            msg01.Append("DA:DA - Devolução de Ativos;");
+            sbTipos.Append("DA:DA - Devolução de Ativos;");
             //.............................. VD ...............
-            msg01.Append("VD:VD - Venda a Dinheiro e Fatura/Recibo;");
+            sbTipos.Append("VD:VD - Venda a Dinheiro e Fatura/Recibo;");
             //.............................. TV ...............
-            msg01.Append("TV:TV - Talão de Venda;");
+            sbTipos.Append("TV:TV - Talão de Venda;");
             //.............................. TD ...............
-            msg01.Append("TD:TD - Talão de Devolução;");
+            sbTipos.Append("TD:TD - Talão de Devolução;");
             //==========================================================
-            return msg01.ToString();
+            return sbTipos.ToString();
         }
 
         /// <summary>
@@ -756,26 +756,26 @@ namespace AndroidImportService
             //==========================================================
             // Tipos de Doc - Outros
             //.............................. CM ...............
-            StringBuilder msg02 = new StringBuilder();
-            msg02.Append("CM:CM - Consultas de Mesa;");
+            StringBuilder sbTipos = new StringBuilder();
+            sbTipos.Append("CM:CM - Consultas de Mesa;");
             //.............................. FC ...............
-            msg02.Append("FC:FC - Fatura de Consignação;");
+            sbTipos.Append("FC:FC - Fatura de Consignação;");
             //.............................. CC ...............
-            msg02.Append("CC:CC - Crédito de Consignação;");
+            sbTipos.Append("CC:CC - Crédito de Consignação;");
             //.............................. FO ...............
-            msg02.Append("FO:FO - Folha de Obra;");
+            sbTipos.Append("FO:FO - Folha de Obra;");
             //.............................. NE ...............
-            msg02.Append("NE:NE - Nota de Encomenda;");
+            sbTipos.Append("NE:NE - Nota de Encomenda;");
             //.............................. OU ...............
-            msg02.Append("OU:OU - Outros Documentos de Conferência;");
+            sbTipos.Append("OU:OU - Outros Documentos de Conferência;");
             //.............................. OR ...............
-            msg02.Append("OR:OR - Orçamentos;");
+            sbTipos.Append("OR:OR - Orçamentos;");
             //.............................. PF ...............
-            msg02.Append("PF:PF - Pró-forma;");
+            sbTipos.Append("PF:PF - Pró-forma;");
             //.............................. DC ...............
-            msg02.Append("DC:DC - Documento de Conferência;");
+            sbTipos.Append("DC:DC - Documento de Conferência;");
             //==========================================================
-            return msg02.ToString();
+            return sbTipos.ToString();
         }
 
         /// <summary>
