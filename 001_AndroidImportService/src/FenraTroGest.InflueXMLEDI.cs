@@ -109,7 +109,7 @@ namespace AndroidImportService
                 connAux.Open();
 
                 SqlDataReader Tab = null;
-                DataTable TmpDt_X = new DataTable();
+                DataTable TmpDtConfig = new DataTable();
                 DataTable TmpDt = new DataTable();
                 SqlCommand com = new SqlCommand();
                 SqlCommand com_x = new SqlCommand();
@@ -122,11 +122,11 @@ namespace AndroidImportService
 
                 com.CommandText = " Select RegistoComercial_Local,RegistoComercial_Numero,CodigoEAN, PastaEnvioXML, ExportaNumeroComposto, CriarProduto from EDI_Config With (NoLock) ";
                 SqlDataAdapter da = new SqlDataAdapter(com);
-                da.Fill(TmpDt_X);
+                da.Fill(TmpDtConfig);
                 DataRow rr;
-                if (TmpDt_X.Rows.Count > 0)
+                if (TmpDtConfig.Rows.Count > 0)
                 {
-                    rr = TmpDt_X.Rows[0];
+                    rr = TmpDtConfig.Rows[0];
                     PastaEnvioXML = rr["PastaEnvioXML"].ToString();
 
                     CodigoEAN = rr["CodigoEAN"].ToString();
@@ -236,30 +236,30 @@ namespace AndroidImportService
                     }
                     Tab.Close();
                     //
-                    DataTable TmpDt2 = new DataTable();
-                    DataRow rr2;
+                    DataTable TmpDtMov = new DataTable();
+                    DataRow rrEdiMov;
                     com.Parameters.Clear();
                     com.CommandText = "Select * from MovCliente with (nolock) Where Tipo=@tipo and Numero=@numero and Ano=@ano ";
                     com.Parameters.Add("@tipo", SqlDbType.VarChar).Value = tipo;
                     com.Parameters.Add("@numero", SqlDbType.VarChar).Value = numero;
                     com.Parameters.Add("@ano", SqlDbType.VarChar).Value = ano;
                     SqlDataAdapter da2 = new SqlDataAdapter(com);
-                    da2.Fill(TmpDt2);
+                    da2.Fill(TmpDtMov);
                     // A delivery note is built only when the header, EDI third-party and transport
                     // rows all exist. Missing any of them leaves the document without a root
                     // element.
-                    if (TmpDt2.Rows.Count > 0)
+                    if (TmpDtMov.Rows.Count > 0)
                     {
-                        rr = TmpDt2.Rows[0];
+                        rr = TmpDtMov.Rows[0];
                         //
-                        DataTable TmpDt_2 = new DataTable();
+                        DataTable TmpDtEdiMov = new DataTable();
                         //
                         com.CommandText = "Select * from EDI_MovTerceiro with (nolock) Where Tipo=@tipo and Numero=@numero and Ano=@ano ";
                         SqlDataAdapter da9 = new SqlDataAdapter(com);
-                        da9.Fill(TmpDt_2);
-                        if (TmpDt_2.Rows.Count > 0)
+                        da9.Fill(TmpDtEdiMov);
+                        if (TmpDtEdiMov.Rows.Count > 0)
                         {
-                            rr2 = TmpDt_2.Rows[0];
+                            rrEdiMov = TmpDtEdiMov.Rows[0];
                             // Transporte
                             DataTable TmpDtTrans = new DataTable();
                             //
@@ -272,7 +272,7 @@ namespace AndroidImportService
                             da3.Fill(TmpDtTrans);
                             if (TmpDtTrans.Rows.Count > 0)
                             {
-                                DataRow rr3 = TmpDtTrans.Rows[0];
+                                DataRow rrTrans = TmpDtTrans.Rows[0];
                                 EncomendaDataPedido = "";
                                 //
                                 FactxInterno = String.Format("{0}_{1}{0}{2}", tipo, ano, numero);
@@ -313,7 +313,7 @@ namespace AndroidImportService
                                 }
                                 else
                                 {
-                                    Auxiliar = rr2["RefNumeroEncomenda"].ToString().Trim();
+                                    Auxiliar = rrEdiMov["RefNumeroEncomenda"].ToString().Trim();
                                     if (!Auxiliar.Equals(""))
                                     {
                                         addElementWithValue(DocumentoXML, "BuyersOrderNumber", Auxiliar, nodeDeliveryNoteReferences);
@@ -354,7 +354,7 @@ namespace AndroidImportService
                                 addElementWithValue(DocumentoXML, "PostalCode", rr["CodPostal"], nodeBuyerAddress);
                                 addElementWithValue(DocumentoXML, "CountryCode", rr["Pais"], nodeBuyerAddress);
                                 // Departamento
-                                Auxiliar = rr2["Departamento"].ToString().Trim();
+                                Auxiliar = rrEdiMov["Departamento"].ToString().Trim();
                                 if (!Auxiliar.Equals(""))
                                 {
                                     XmlElement nodeBuyerDepartment = addElementWithValue(DocumentoXML, "Party", null, nodeBuyer);
@@ -367,9 +367,9 @@ namespace AndroidImportService
                                 XmlElement nodeDeliveryPartyNode = addElementWithValue(DocumentoXML, "Party", null, nodeDeliveryParty);
 
                                 // LocalEntregaCodigo
-                                if (!rr2["CodigoLocalEntrega"].ToString().Length.Equals(0))
+                                if (!rrEdiMov["CodigoLocalEntrega"].ToString().Length.Equals(0))
                                 {
-                                    addElementWithValue(DocumentoXML, "Identifier", rr2["CodigoLocalEntrega"], nodeDeliveryPartyNode);
+                                    addElementWithValue(DocumentoXML, "Identifier", rrEdiMov["CodigoLocalEntrega"], nodeDeliveryPartyNode);
                                 }
                                 else
                                 {
@@ -387,23 +387,23 @@ namespace AndroidImportService
                                     }
                                     Tab.Close();
                                 }
-                                Auxiliar = rr3["Descarga_Localizacao"].ToString().Trim();
+                                Auxiliar = rrTrans["Descarga_Localizacao"].ToString().Trim();
                                 if (!Auxiliar.Equals(""))
                                 {
                                     addElementWithValue(DocumentoXML, "Name", Auxiliar, nodeDeliveryPartyNode);
                                 }
                                 XmlElement nodeDeliveryPartyAddress = addElementWithValue(DocumentoXML, "Address", null, nodeDeliveryPartyNode);
-                                addElementWithValue(DocumentoXML, "Street", rr3["Descarga_Morada"], nodeDeliveryPartyAddress);
-                                addElementWithValue(DocumentoXML, "City", rr3["Descarga_Localidade"], nodeDeliveryPartyAddress);
-                                addElementWithValue(DocumentoXML, "PostalCode", rr3["Descarga_CodPostal"], nodeDeliveryPartyAddress);
-                                addElementWithValue(DocumentoXML, "CountryCode", rr3["Descarga_Pais"], nodeDeliveryPartyAddress);
+                                addElementWithValue(DocumentoXML, "Street", rrTrans["Descarga_Morada"], nodeDeliveryPartyAddress);
+                                addElementWithValue(DocumentoXML, "City", rrTrans["Descarga_Localidade"], nodeDeliveryPartyAddress);
+                                addElementWithValue(DocumentoXML, "PostalCode", rrTrans["Descarga_CodPostal"], nodeDeliveryPartyAddress);
+                                addElementWithValue(DocumentoXML, "CountryCode", rrTrans["Descarga_Pais"], nodeDeliveryPartyAddress);
                                 //
                                 addElementWithValue(DocumentoXML, "TaxNumber", rr["Contribuinte"], nodeDeliveryParty);
 
                                 // The date and time columns are joined as text, so their stored
                                 // format decides the output. For example, date D and time H give
                                 // "DTH:00".
-                                addElementWithValue(DocumentoXML, "DeliveryDate", String.Format("{0}T{1}:00", rr3["Data_Fim"], rr3["Hora_Fim"]), nodeDelivery);
+                                addElementWithValue(DocumentoXML, "DeliveryDate", String.Format("{0}T{1}:00", rrTrans["Data_Fim"], rrTrans["Hora_Fim"]), nodeDelivery);
                                 // InvoiceTo
                                 XmlElement nodeInvoiceTo = addElementWithValue(DocumentoXML, "InvoiceTo", null, nodeDeliveryNoteHeader);
                                 XmlElement nodeInvoiceToParty = addElementWithValue(DocumentoXML, "Party", null, nodeInvoiceTo);
@@ -416,15 +416,15 @@ namespace AndroidImportService
                                 addElementWithValue(DocumentoXML, "CountryCode", rr["Pais"], nodeInvoiceToPartyAddress);
                                 // Free Text
                                 StringBuilder sb = new StringBuilder();
-                                sb.Append(rr2["TextoLivre1"]);
+                                sb.Append(rrEdiMov["TextoLivre1"]);
                                 sb.Append(" ");
-                                sb.Append(rr2["TextoLivre2"]);
+                                sb.Append(rrEdiMov["TextoLivre2"]);
                                 sb.Append(" ");
-                                sb.Append(rr2["TextoLivre3"]);
+                                sb.Append(rrEdiMov["TextoLivre3"]);
                                 sb.Append(" ");
-                                sb.Append(rr2["TextoLivre4"]);
+                                sb.Append(rrEdiMov["TextoLivre4"]);
                                 sb.Append(" ");
-                                sb.Append(rr2["TextoLivre5"]);
+                                sb.Append(rrEdiMov["TextoLivre5"]);
                                 // The five free texts are joined with spaces. Observa goes on a
                                 // new line only when the joined text is not blank, and nothing is
                                 // written when everything trims to empty.
@@ -465,14 +465,14 @@ namespace AndroidImportService
                                 da6.Fill(TmpDt_Linhas);
                                 if (TmpDt_Linhas.Rows.Count > 0)
                                 {
-                                    DataRow rr4;
-                                    foreach (DataRow rr_4 in TmpDt_Linhas.Rows)
+                                    DataRow rrLinha;
+                                    foreach (DataRow linha in TmpDt_Linhas.Rows)
                                     {
-                                        rr4 = rr_4;
+                                        rrLinha = linha;
                                         DataTable TmpDt_Prod = new DataTable();
                                         com.Parameters.Clear();
                                         com.CommandText = "Select * from EDI_Produtos Where Produto=@pro ";
-                                        com.Parameters.Add("@pro", SqlDbType.VarChar).Value = rr4["Codigo"].ToString();
+                                        com.Parameters.Add("@pro", SqlDbType.VarChar).Value = rrLinha["Codigo"].ToString();
                                         SqlDataAdapter da7 = new SqlDataAdapter(com);
                                         da7.Fill(TmpDt_Prod);
                                         Boolean CriarProduto = false;
@@ -481,12 +481,12 @@ namespace AndroidImportService
                                             // Assumes EDI_Config returned at least one row. With
                                             // an empty configuration this indexing throws as soon
                                             // as a line's product is missing from EDI_Produtos.
-                                            if (MainMod.drint(TmpDt_X.Rows[0]["CriarProduto"]) == 1) CriarProduto = true;
+                                            if (MainMod.drint(TmpDtConfig.Rows[0]["CriarProduto"]) == 1) CriarProduto = true;
                                         }
                                         if (CriarProduto)
                                         {
                                             // The product's own code is passed for both arguments.
-                                            Insert_EDI_Produtos(conn, rr4["Codigo"].ToString(), rr4["Codigo"].ToString());
+                                            Insert_EDI_Produtos(conn, rrLinha["Codigo"].ToString(), rrLinha["Codigo"].ToString());
                                         }
                                         //
                                         contaLinhasDoc++;
@@ -497,20 +497,20 @@ namespace AndroidImportService
                                         da7.Fill(TmpDt_Prod);
                                         if (TmpDt_Prod.Rows.Count > 0)
                                         {
-                                            DataRow rr5;
-                                            rr5 = TmpDt_Prod.Rows[0];
+                                            DataRow rrProd;
+                                            rrProd = TmpDt_Prod.Rows[0];
                                             // invoiceLine
                                             XmlElement nodeDeliveryNoteLine = addElementWithValue(DocumentoXML, "DeliveryNoteLine", null, nodeDeliveryNotePackingSequence);
                                             addElementWithValue(DocumentoXML, "LineNumber", contaLinhasDoc, nodeDeliveryNoteLine);
                                             XmlElement nodeProduct = addElementWithValue(DocumentoXML, "Product", null, nodeDeliveryNoteLine);
-                                            addElementWithValue(DocumentoXML, "StandardProductCode", rr5["Produto_EAN"], nodeProduct);
+                                            addElementWithValue(DocumentoXML, "StandardProductCode", rrProd["Produto_EAN"], nodeProduct);
                                             com_x.Parameters.Clear();
                                             com_x.CommandText = "Select * from EDI_ProdutosCliFor With (NoLock) where Produto=@produto and CliFor=@clifor and Terceiro=@terceiro ";
-                                            com_x.Parameters.Add("@produto", SqlDbType.VarChar).Value = rr4["Codigo"];
+                                            com_x.Parameters.Add("@produto", SqlDbType.VarChar).Value = rrLinha["Codigo"];
                                             com_x.Parameters.Add("@clifor", SqlDbType.VarChar).Value = "C";
                                             // Customer-side equivalents only. A buyer code is
                                             // written only when a non-blank one exists.
-                                            com_x.Parameters.Add("@terceiro", SqlDbType.VarChar).Value = rr4["Terceiro"];
+                                            com_x.Parameters.Add("@terceiro", SqlDbType.VarChar).Value = rrLinha["Terceiro"];
                                             SqlDataReader Reader_X = com_x.ExecuteReader();
                                             if (Reader_X.Read())
                                             {
@@ -521,14 +521,14 @@ namespace AndroidImportService
                                                 }
                                             }
                                             Reader_X.Close();
-                                            addElementWithValue(DocumentoXML, "SuppliersProductCode", rr4["Codigo"], nodeProduct);
-                                            addElementWithValue(DocumentoXML, "ProductDescription", rr4["Descricao"], nodeProduct);
+                                            addElementWithValue(DocumentoXML, "SuppliersProductCode", rrLinha["Codigo"], nodeProduct);
+                                            addElementWithValue(DocumentoXML, "ProductDescription", rrLinha["Descricao"], nodeProduct);
                                             XmlElement nodeDeliveryQuantity = addElementWithValue(DocumentoXML, "DeliveryQuantity", null, nodeDeliveryNoteLine);
                                             XmlElement nodeQuantity = addElementWithValue(DocumentoXML, "Quantity", null, nodeDeliveryQuantity);
-                                            addElementWithValue(DocumentoXML, "QuantityValue", rr4["QuantNormal"], nodeQuantity);
+                                            addElementWithValue(DocumentoXML, "QuantityValue", rrLinha["QuantNormal"], nodeQuantity);
                                             XmlElement nodeQuantityValue = addElementWithValue(DocumentoXML, "UnitOfMeasure", null, nodeQuantity);
 
-                                            String Unidade = rr4["Unidade"].ToString().Trim();
+                                            String Unidade = rrLinha["Unidade"].ToString().Trim();
                                             // Semicolons wrap both the list and the unit, so only
                                             // whole codes match. For example, "PC" does not match
                                             // inside ";PCE;". The check is case-sensitive, so
@@ -544,7 +544,7 @@ namespace AndroidImportService
                                             }
 
                                             // Batch
-                                            Auxiliar = rr4["Lote"].ToString().Trim();
+                                            Auxiliar = rrLinha["Lote"].ToString().Trim();
                                             if (!Auxiliar.Equals(""))
                                             {
                                                 XmlElement nodeBatch = addElementWithValue(DocumentoXML, "Batch", null, nodeDeliveryNoteLine);
@@ -552,10 +552,10 @@ namespace AndroidImportService
                                                 // The batch block appears only with a batch number,
                                                 // and the expiry date is formatted from text as
                                                 // given.
-                                                addElementWithValue(DocumentoXML, "BatchExpiryDate", String.Format("{0}T00:00:00", rr4["DataValidade"]), nodeBatch);
+                                                addElementWithValue(DocumentoXML, "BatchExpiryDate", String.Format("{0}T00:00:00", rrLinha["DataValidade"]), nodeBatch);
                                             }
                                             // Free Text
-                                            Auxiliar = rr4["ObsLinha"].ToString().Trim();
+                                            Auxiliar = rrLinha["ObsLinha"].ToString().Trim();
                                             if (!Auxiliar.Equals(""))
                                             {
                                                 addElementWithValue(DocumentoXML, "FreeText", Auxiliar, nodeDeliveryNoteLine);
@@ -644,28 +644,28 @@ namespace AndroidImportService
                     }
                     Tab.Close();
                     //
-                    DataTable TmpDt2 = new DataTable();
-                    DataRow rr2;
+                    DataTable TmpDtMov = new DataTable();
+                    DataRow rrEdiMov;
                     com.Parameters.Clear();
                     com.CommandText = "Select * from MovCliente with (nolock) Where Tipo=@tipo and Numero=@numero and Ano=@ano ";
                     com.Parameters.Add("@tipo", SqlDbType.VarChar).Value = tipo;
                     com.Parameters.Add("@numero", SqlDbType.VarChar).Value = numero;
                     com.Parameters.Add("@ano", SqlDbType.VarChar).Value = ano;
                     SqlDataAdapter da2 = new SqlDataAdapter(com);
-                    da2.Fill(TmpDt2);
+                    da2.Fill(TmpDtMov);
                     // An invoice likewise needs the header, EDI third-party and transport rows.
-                    if (TmpDt2.Rows.Count > 0)
+                    if (TmpDtMov.Rows.Count > 0)
                     {
-                        rr = TmpDt2.Rows[0];
+                        rr = TmpDtMov.Rows[0];
                         //
-                        DataTable TmpDt_2 = new DataTable();
+                        DataTable TmpDtEdiMov = new DataTable();
                         //
                         com.CommandText = "Select * from EDI_MovTerceiro with (nolock) Where Tipo=@tipo and Numero=@numero and Ano=@ano ";
                         SqlDataAdapter da9 = new SqlDataAdapter(com);
-                        da9.Fill(TmpDt_2);
-                        if (TmpDt_2.Rows.Count > 0)
+                        da9.Fill(TmpDtEdiMov);
+                        if (TmpDtEdiMov.Rows.Count > 0)
                         {
-                            rr2 = TmpDt_2.Rows[0];
+                            rrEdiMov = TmpDtEdiMov.Rows[0];
                             // Transporte
                             DataTable TmpDtTrans = new DataTable();
                             //
@@ -678,7 +678,7 @@ namespace AndroidImportService
                             da3.Fill(TmpDtTrans);
                             if (TmpDtTrans.Rows.Count > 0)
                             {
-                                DataRow rr3 = TmpDtTrans.Rows[0];
+                                DataRow rrTrans = TmpDtTrans.Rows[0];
                                 EncomendaDataPedido = "";
                                 //
                                 FactxInterno = String.Format("{0}_{1}{0}{2}", tipo, ano, numero);
@@ -788,7 +788,7 @@ namespace AndroidImportService
                                 }
                                 else
                                 {
-                                    Auxiliar = rr2["RefNumeroEncomenda"].ToString().Trim();
+                                    Auxiliar = rrEdiMov["RefNumeroEncomenda"].ToString().Trim();
                                     if (!String.IsNullOrWhiteSpace(Auxiliar))
                                     {
                                         addElementWithValue(DocumentoXML, "BuyersOrderNumber", Auxiliar, nodeInvoiceReferences);
@@ -825,7 +825,7 @@ namespace AndroidImportService
                                 addElementWithValue(DocumentoXML, "CountryCode", rr["Pais"], nodeBuyerAddress);
                                 addElementWithValue(DocumentoXML, "TaxNumber", rr["Contribuinte"], nodeBuyer);
                                 // Departamento
-                                Auxiliar = rr2["Departamento"].ToString().Trim();
+                                Auxiliar = rrEdiMov["Departamento"].ToString().Trim();
                                 if (!String.IsNullOrWhiteSpace(Auxiliar))
                                 {
                                     XmlElement nodeBuyerDepartment = addElementWithValue(DocumentoXML, "Department", null, nodeBuyer);
@@ -881,7 +881,7 @@ namespace AndroidImportService
                                 XmlElement nodeDeliverTo = addElementWithValue(DocumentoXML, "DeliverTo", null, nodeDelivery);
                                 XmlElement nodeDeliveryParty = addElementWithValue(DocumentoXML, "Party", null, nodeDeliverTo);
                                 //
-                                Auxiliar = rr2["CodigoLocalEntrega"].ToString().Trim();
+                                Auxiliar = rrEdiMov["CodigoLocalEntrega"].ToString().Trim();
                                 if (!String.IsNullOrWhiteSpace(Auxiliar))
                                 {
                                     addElementWithValue(DocumentoXML, "Identifier", Auxiliar, nodeDeliveryParty);
@@ -903,26 +903,26 @@ namespace AndroidImportService
                                     Tab_X.Close();
                                 }
 
-                                Auxiliar = rr3["Descarga_ArmazemDescricao"].ToString().Trim();
+                                Auxiliar = rrTrans["Descarga_ArmazemDescricao"].ToString().Trim();
                                 if (!String.IsNullOrWhiteSpace(Auxiliar)) addElementWithValue(DocumentoXML, "Name", Auxiliar, nodeDeliveryParty);
 
                                 XmlElement nodeDeliveryPartyAddress = addElementWithValue(DocumentoXML, "Address", null, nodeDeliveryParty);
-                                addElementWithValue(DocumentoXML, "Street", rr3["Descarga_Morada"], nodeDeliveryPartyAddress);
-                                addElementWithValue(DocumentoXML, "City", rr3["Descarga_Localidade"], nodeDeliveryPartyAddress);
-                                addElementWithValue(DocumentoXML, "PostalCode", rr3["Descarga_CodPostal"], nodeDeliveryPartyAddress);
-                                addElementWithValue(DocumentoXML, "CountryCode", rr3["Descarga_Pais"], nodeDeliveryPartyAddress);
+                                addElementWithValue(DocumentoXML, "Street", rrTrans["Descarga_Morada"], nodeDeliveryPartyAddress);
+                                addElementWithValue(DocumentoXML, "City", rrTrans["Descarga_Localidade"], nodeDeliveryPartyAddress);
+                                addElementWithValue(DocumentoXML, "PostalCode", rrTrans["Descarga_CodPostal"], nodeDeliveryPartyAddress);
+                                addElementWithValue(DocumentoXML, "CountryCode", rrTrans["Descarga_Pais"], nodeDeliveryPartyAddress);
 
-                                Auxiliar = rr3["Carga_Localizacao"].ToString().Trim();
+                                Auxiliar = rrTrans["Carga_Localizacao"].ToString().Trim();
                                 if (!String.IsNullOrWhiteSpace(Auxiliar)) addElementWithValue(DocumentoXML, "LoadingLocation", Auxiliar, nodeDelivery);
 
                                 // Text concatenation of date and time. A missing time still yields
                                 // "DT:00".
-                                addElementWithValue(DocumentoXML, "LoadingDate", rr3["Data_Inicio"] + "T" + rr3["Hora_Inicio"] + ":00", nodeDelivery);
+                                addElementWithValue(DocumentoXML, "LoadingDate", rrTrans["Data_Inicio"] + "T" + rrTrans["Hora_Inicio"] + ":00", nodeDelivery);
 
-                                Auxiliar = rr3["Descarga_Localizacao"].ToString().Trim();
-                                if (!String.IsNullOrWhiteSpace(Auxiliar)) addElementWithValue(DocumentoXML, "DeliveryLocation", rr3["Descarga_Localizacao"], nodeDelivery);
+                                Auxiliar = rrTrans["Descarga_Localizacao"].ToString().Trim();
+                                if (!String.IsNullOrWhiteSpace(Auxiliar)) addElementWithValue(DocumentoXML, "DeliveryLocation", rrTrans["Descarga_Localizacao"], nodeDelivery);
 
-                                addElementWithValue(DocumentoXML, "DeliveryDate", rr3["Data_Fim"] + "T" + rr3["Hora_Fim"] + ":00", nodeDelivery);
+                                addElementWithValue(DocumentoXML, "DeliveryDate", rrTrans["Data_Fim"] + "T" + rrTrans["Hora_Fim"] + ":00", nodeDelivery);
 
                                 Auxiliar = rr["Matricula"].ToString().Trim();
                                 if (!String.IsNullOrWhiteSpace(Auxiliar)) addElementWithValue(DocumentoXML, "TransportID", Auxiliar, nodeDelivery);
@@ -933,7 +933,7 @@ namespace AndroidImportService
                                 if (DescontoAux > 0)
                                 {
                                     XmlElement nodeDiscount2 = addElementWithValue(DocumentoXML, "Discount", null, nodeHeader);
-                                    Auxiliar = rr2["TipoDesconto"].ToString().Trim();
+                                    Auxiliar = rrEdiMov["TipoDesconto"].ToString().Trim();
                                     if (!String.IsNullOrWhiteSpace(Auxiliar)) addElementWithValue(DocumentoXML, "DiscountType", Auxiliar, nodeDiscount2);
                                     nodeMonetaryAmount2 = addElementWithValue(DocumentoXML, "MonetaryAmount", null, nodeDiscount2);
                                     addElementWithValue(DocumentoXML, "AmountValue", DescontoAux, nodeMonetaryAmount2);
@@ -945,15 +945,15 @@ namespace AndroidImportService
 
                                 // FreeText 
                                 StringBuilder sb = new StringBuilder();
-                                sb.Append(rr2["TextoLivre1"]);
+                                sb.Append(rrEdiMov["TextoLivre1"]);
                                 sb.Append(" ");
-                                sb.Append(rr2["TextoLivre2"]);
+                                sb.Append(rrEdiMov["TextoLivre2"]);
                                 sb.Append(" ");
-                                sb.Append(rr2["TextoLivre3"]);
+                                sb.Append(rrEdiMov["TextoLivre3"]);
                                 sb.Append(" ");
-                                sb.Append(rr2["TextoLivre4"]);
+                                sb.Append(rrEdiMov["TextoLivre4"]);
                                 sb.Append(" ");
-                                sb.Append(rr2["TextoLivre5"]);
+                                sb.Append(rrEdiMov["TextoLivre5"]);
                                 // The four joining spaces alone trim to empty, so an invoice
                                 // without free text or Observa gets no FreeText block.
                                 Auxiliar = rr["Observa"].ToString().Trim();
@@ -983,7 +983,7 @@ namespace AndroidImportService
                                 decimal PriceValueAux = 0;
                                 decimal DiscountValueAux = 0;
                                 DataTable TmpDt_Linhas = new DataTable();
-                                DataRow rr4;
+                                DataRow rrLinha;
                                 com.Parameters.Clear();
                                 // Same line selection as the delivery note: type, number and
                                 // header date.
@@ -995,24 +995,24 @@ namespace AndroidImportService
                                 da6.Fill(TmpDt_Linhas);
                                 if (TmpDt_Linhas.Rows.Count > 0)
                                 {
-                                    foreach (DataRow rr_4 in TmpDt_Linhas.Rows)
+                                    foreach (DataRow linha in TmpDt_Linhas.Rows)
                                     {
-                                        rr4 = rr_4;
+                                        rrLinha = linha;
                                         DataTable TmpDt_Prod = new DataTable();
                                         com.Parameters.Clear();
                                         com.CommandText = "Select * from EDI_Produtos Where Produto=@pro ";
-                                        com.Parameters.Add("@pro", SqlDbType.VarChar).Value = rr4["Codigo"].ToString();
+                                        com.Parameters.Add("@pro", SqlDbType.VarChar).Value = rrLinha["Codigo"].ToString();
                                         SqlDataAdapter da7 = new SqlDataAdapter(com);
                                         da7.Fill(TmpDt_Prod);
                                         //
                                         Boolean CriarProduto = false;
                                         if (TmpDt_Prod.Rows.Count == 0)
                                         {
-                                            if (MainMod.drint(TmpDt_X.Rows[0]["CriarProduto"]) == 1) CriarProduto = true;
+                                            if (MainMod.drint(TmpDtConfig.Rows[0]["CriarProduto"]) == 1) CriarProduto = true;
                                         }
                                         if (CriarProduto)
                                         {
-                                            Insert_EDI_Produtos(conn, rr4["Codigo"].ToString(), rr4["Codigo"].ToString());
+                                            Insert_EDI_Produtos(conn, rrLinha["Codigo"].ToString(), rrLinha["Codigo"].ToString());
                                         }
                                         //
                                         contaLinhasDoc++;
@@ -1022,18 +1022,18 @@ namespace AndroidImportService
                                         da7.Fill(TmpDt_Prod);
                                         if (TmpDt_Prod.Rows.Count > 0)
                                         {
-                                            DataRow rr5;
-                                            rr5 = TmpDt_Prod.Rows[0];
+                                            DataRow rrProd;
+                                            rrProd = TmpDt_Prod.Rows[0];
                                             // invoiceLine
                                             XmlElement nodeInvoiceLine = addElementWithValue(DocumentoXML, "InvoiceLine", null, mainNode);
                                             addElementWithValue(DocumentoXML, "LineNumber", contaLinhasDoc, nodeInvoiceLine);
                                             XmlElement nodeProduct = addElementWithValue(DocumentoXML, "Product", null, nodeInvoiceLine);
-                                            addElementWithValue(DocumentoXML, "StandardProductCode", rr5["Produto_EAN"], nodeProduct);
+                                            addElementWithValue(DocumentoXML, "StandardProductCode", rrProd["Produto_EAN"], nodeProduct);
                                             com_x.Parameters.Clear();
                                             com_x.CommandText = "Select * from EDI_ProdutosCliFor With (NoLock) where Produto=@produto and CliFor=@clifor and Terceiro=@terceiro ";
-                                            com_x.Parameters.Add("@produto", SqlDbType.VarChar).Value = rr4["Codigo"];
+                                            com_x.Parameters.Add("@produto", SqlDbType.VarChar).Value = rrLinha["Codigo"];
                                             com_x.Parameters.Add("@clifor", SqlDbType.VarChar).Value = "C";
-                                            com_x.Parameters.Add("@terceiro", SqlDbType.VarChar).Value = rr4["Terceiro"];
+                                            com_x.Parameters.Add("@terceiro", SqlDbType.VarChar).Value = rrLinha["Terceiro"];
                                             SqlDataReader Reader_X = com_x.ExecuteReader();
                                             if (Reader_X.Read())
                                             {
@@ -1045,14 +1045,14 @@ namespace AndroidImportService
                                             }
                                             Reader_X.Close();
                                             //
-                                            addElementWithValue(DocumentoXML, "SuppliersProductCode", rr4["Codigo"], nodeProduct);
-                                            addElementWithValue(DocumentoXML, "ProductDescription", rr4["Descricao"], nodeProduct);
+                                            addElementWithValue(DocumentoXML, "SuppliersProductCode", rrLinha["Codigo"], nodeProduct);
+                                            addElementWithValue(DocumentoXML, "ProductDescription", rrLinha["Descricao"], nodeProduct);
                                             XmlElement nodeInvoicedQuantity = addElementWithValue(DocumentoXML, "InvoicedQuantity", null, nodeInvoiceLine);
                                             XmlElement nodeQuantity = addElementWithValue(DocumentoXML, "Quantity", null, nodeInvoicedQuantity);
-                                            addElementWithValue(DocumentoXML, "QuantityValue", rr4["QuantNormal"], nodeQuantity);
+                                            addElementWithValue(DocumentoXML, "QuantityValue", rrLinha["QuantNormal"], nodeQuantity);
                                             XmlElement nodeQuantityValue = addElementWithValue(DocumentoXML, "UnitOfMeasure", null, nodeQuantity);
 
-                                            String Unidade = rr4["Unidade"].ToString().Trim();
+                                            String Unidade = rrLinha["Unidade"].ToString().Trim();
                                             // Whole-code, case-sensitive match against the list of
                                             // coded units. Any other unit is sent as Other with
                                             // its own text.
@@ -1069,9 +1069,9 @@ namespace AndroidImportService
                                             XmlElement nodeBaseQuantity = addElementWithValue(DocumentoXML, "BaseQuantity", null, nodeInvoicedQuantity);
                                             addElementWithValue(DocumentoXML, "QuantityValue", "1", nodeBaseQuantity);
                                             //
-                                            String TipoEmbalagem = rr5["TipoEmbalagem"].ToString().Trim();
-                                            decimal QuantidadePorEmbalagem = MainMod.drdecimal(rr5["QuantidadePorEmbalagem"]);
-                                            decimal QuantidadeComprada = MainMod.drdecimal(rr4["QuantNormal"]);
+                                            String TipoEmbalagem = rrProd["TipoEmbalagem"].ToString().Trim();
+                                            decimal QuantidadePorEmbalagem = MainMod.drdecimal(rrProd["QuantidadePorEmbalagem"]);
+                                            decimal QuantidadeComprada = MainMod.drdecimal(rrLinha["QuantNormal"]);
                                             // A pack is written only with both a type and a
                                             // positive size. Its quantity is size times the line
                                             // quantity, so 6 per pack and 10 bought give 60.
@@ -1088,15 +1088,15 @@ namespace AndroidImportService
                                             // Preco Bruto
                                             XmlElement nodeGrossUnitPrice = addElementWithValue(DocumentoXML, "GrossUnitPrice", null, nodeInvoiceLine);
                                             XmlElement nodeGrossUnitPricePrice = addElementWithValue(DocumentoXML, "Price", null, nodeGrossUnitPrice);
-                                            addElementWithValue(DocumentoXML, "PriceValue", rr4["Preco"], nodeGrossUnitPricePrice);
+                                            addElementWithValue(DocumentoXML, "PriceValue", rrLinha["Preco"], nodeGrossUnitPricePrice);
                                             XmlElement nodeGrossUnitPricePriceCurrency = addElementWithValue(DocumentoXML, "Currency", null, nodeGrossUnitPricePrice);
                                             addElementWithValue(DocumentoXML, "CurrencyCoded", "EUR", nodeGrossUnitPricePriceCurrency);
 
                                             // Preco Liquido
                                             XmlElement nodeNetUnitPrice = addElementWithValue(DocumentoXML, "NetUnitPrice", null, nodeInvoiceLine);
                                             XmlElement nodeNetUnitPricePrice = addElementWithValue(DocumentoXML, "Price", null, nodeNetUnitPrice);
-                                            PriceValueAux = MainMod.drdecimal(rr4["ValorIliq"]);
-                                            DiscountValueAux = MainMod.drdecimal(rr4["TotalDesconto"]);
+                                            PriceValueAux = MainMod.drdecimal(rrLinha["ValorIliq"]);
+                                            DiscountValueAux = MainMod.drdecimal(rrLinha["TotalDesconto"]);
                                             decimal PriceValueLiquidoAux = 0;
                                             // Net unit price is the line's net value over its
                                             // quantity. For example, ValorIliq 100, TotalDesconto
@@ -1109,11 +1109,11 @@ namespace AndroidImportService
 
                                             // Desconto
                                             decimal TotalDescontoAuxiliar = 0;
-                                            TotalDescontoAuxiliar = MainMod.drdecimal(rr4["TotalDesconto"]);
+                                            TotalDescontoAuxiliar = MainMod.drdecimal(rrLinha["TotalDesconto"]);
                                             if (TotalDescontoAuxiliar > 0)
                                             {
                                                 XmlElement nodeLineDiscount = addElementWithValue(DocumentoXML, "Discount", null, nodeInvoiceLine);
-                                                Auxiliar = rr5["TipoDesconto"].ToString().Trim();
+                                                Auxiliar = rrProd["TipoDesconto"].ToString().Trim();
                                                 if (!String.IsNullOrWhiteSpace(Auxiliar)) addElementWithValue(DocumentoXML, "DiscountType", Auxiliar, nodeLineDiscount);
                                                 XmlElement nodeDiscountLineMonetaryAmount = addElementWithValue(DocumentoXML, "MonetaryAmount", null, nodeLineDiscount);
                                                 addElementWithValue(DocumentoXML, "AmountValue", TotalDescontoAuxiliar, nodeDiscountLineMonetaryAmount);
@@ -1134,7 +1134,7 @@ namespace AndroidImportService
                                             // LineTax is written only when the line has a VAT
                                             // table code. A line without one gets no tax block at
                                             // all.
-                                            if (rr4["IvaTabela"].ToString().Length > 0)
+                                            if (rrLinha["IvaTabela"].ToString().Length > 0)
                                             {
                                                 // Row 1 holds the line's own VAT. Extra taxes from
                                                 // ImpostosMovProduto follow from row 2 on, in reader
@@ -1142,12 +1142,12 @@ namespace AndroidImportService
                                                 // minus TotalDesconto.
                                                 j = 1;
                                                 impostos[j, 1] = "ValueAddedTax";
-                                                impostos[j, 2] = rr4["IvaTaxa"];
-                                                impostos[j, 3] = MainMod.drdecimal(rr4["ValorIliq"]) - MainMod.drdecimal(rr4["TotalDesconto"]);
-                                                impostos[j, 4] = rr4["ValorIva"];
+                                                impostos[j, 2] = rrLinha["IvaTaxa"];
+                                                impostos[j, 3] = MainMod.drdecimal(rrLinha["ValorIliq"]) - MainMod.drdecimal(rrLinha["TotalDesconto"]);
+                                                impostos[j, 4] = rrLinha["ValorIva"];
                                                 impostos[j, 5] = "";
                                                 impostos[j, 6] = "";
-                                                impostos[j, 7] = rr4["IvaTabela"];
+                                                impostos[j, 7] = rrLinha["IvaTabela"];
                                                 // Impostos
                                                 StringBuilder Sql_ImpostosMovProduto = new StringBuilder();
                                                 Sql_ImpostosMovProduto.Append("Select ImpostosMovProduto.* ");
@@ -1160,12 +1160,12 @@ namespace AndroidImportService
                                                 Sql_ImpostosMovProduto.Append("  and ImpostosMovProduto.Identifica=@identifica ");
                                                 com_x.Parameters.Clear();
                                                 com_x.CommandText = Sql_ImpostosMovProduto.ToString();
-                                                com_x.Parameters.Add("@tipo", SqlDbType.VarChar).Value = rr4["Tipo"];
-                                                com_x.Parameters.Add("@numero", SqlDbType.VarChar).Value = rr4["Numero"];
-                                                com_x.Parameters.Add("@ano", SqlDbType.VarChar).Value = rr4["Ano"];
+                                                com_x.Parameters.Add("@tipo", SqlDbType.VarChar).Value = rrLinha["Tipo"];
+                                                com_x.Parameters.Add("@numero", SqlDbType.VarChar).Value = rrLinha["Numero"];
+                                                com_x.Parameters.Add("@ano", SqlDbType.VarChar).Value = rrLinha["Ano"];
                                                 // Taxes are tied to the line by its Identifica value
                                                 // within the same document.
-                                                com_x.Parameters.Add("@identifica", SqlDbType.VarChar).Value = rr4["Identifica"];
+                                                com_x.Parameters.Add("@identifica", SqlDbType.VarChar).Value = rrLinha["Identifica"];
                                                 SqlDataReader TAB = com_x.ExecuteReader();
                                                 while (TAB.Read())
                                                 {
@@ -1241,8 +1241,8 @@ namespace AndroidImportService
                                             // line Amount
                                             XmlElement nodeLineTotalNetAmount = addElementWithValue(DocumentoXML, "LineTotalNetAmount", null, nodeInvoiceLine);
                                             XmlElement nodeLineTotalNetAmountMonetaryAmount = addElementWithValue(DocumentoXML, "MonetaryAmount", null, nodeLineTotalNetAmount);
-                                            PriceValueAux = MainMod.drdecimal(rr4["ValorIliq"]);
-                                            DiscountValueAux = MainMod.drdecimal(rr4["TotalDesconto"]);
+                                            PriceValueAux = MainMod.drdecimal(rrLinha["ValorIliq"]);
+                                            DiscountValueAux = MainMod.drdecimal(rrLinha["TotalDesconto"]);
                                             addElementWithValue(DocumentoXML, "AmountValue", PriceValueAux - DiscountValueAux, nodeLineTotalNetAmountMonetaryAmount);
                                             XmlElement nodeLineTotalNetAmountAmountValueCurrency = addElementWithValue(DocumentoXML, "Currency", null, nodeLineTotalNetAmountMonetaryAmount);
                                             addElementWithValue(DocumentoXML, "CurrencyCoded", "EUR", nodeLineTotalNetAmountAmountValueCurrency);
@@ -1254,17 +1254,17 @@ namespace AndroidImportService
                                             addElementWithValue(DocumentoXML, "CurrencyCoded", "EUR", nodeLineTotalGrossAmountAmountValueCurrency);
 
                                             // Batch
-                                            Auxiliar = rr4["Lote"].ToString().Trim();
+                                            Auxiliar = rrLinha["Lote"].ToString().Trim();
                                             if (!Auxiliar.Equals(""))
                                             {
                                                 XmlElement nodeBatch = addElementWithValue(DocumentoXML, "Batch", null, nodeInvoiceLine);
                                                 addElementWithValue(DocumentoXML, "BatchNumber", Auxiliar, nodeBatch);
                                                 // The expiry date is appended as text. An empty
                                                 // DataValidade yields just "T00:00:00".
-                                                addElementWithValue(DocumentoXML, "BatchExpiryDate", rr4["DataValidade"] + "T00:00:00", nodeBatch);
+                                                addElementWithValue(DocumentoXML, "BatchExpiryDate", rrLinha["DataValidade"] + "T00:00:00", nodeBatch);
                                             }
                                             // Free Text
-                                            Auxiliar = rr4["ObsLinha"].ToString().Trim();
+                                            Auxiliar = rrLinha["ObsLinha"].ToString().Trim();
                                             if (!Auxiliar.Equals(""))
                                             {
                                                 XmlElement nodeFreeText = addElementWithValue(DocumentoXML, "FreeText", null, nodeInvoiceLine);
