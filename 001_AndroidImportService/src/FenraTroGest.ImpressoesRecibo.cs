@@ -21,7 +21,7 @@ namespace AndroidImportService
                 string Deferencia = "";
                 string NomeTerceiro = "";
                 string Morada = "";
-                string LocalXX = "";
+                string Localidade = "";
                 string CodigoPostal = "";
                 string Data = "";
                 string Armazem = "";
@@ -107,18 +107,18 @@ namespace AndroidImportService
                 cmd.Parameters.Add("@Ano", SqlDbType.VarChar, 4).Value = Ano;
                 cmd.CommandText = SbAux.ToString();
 
-                // enc records whether a header row exists. For suppliers, a missing header
+                // existeCab records whether a header row exists. For suppliers, a missing header
                 // switches to rebuilding the data from LinRec.
-                bool enc = false;
+                bool existeCab = false;
                 SqlDataReader rs = cmd.ExecuteReader();
                 if (rs.Read())
                 {
-                    enc = true;
+                    existeCab = true;
                     Deferencia = rs["Deferencia"].ToString();
                     terceiro = rs["Codigo"].ToString();
                     NomeTerceiro = rs["Descricao"].ToString();
                     Morada = rs["Morada"].ToString();
-                    LocalXX = rs["Local"].ToString();
+                    Localidade = rs["Local"].ToString();
                     CodigoPostal = rs["CodPostal"].ToString();
                     Pais = rs["Pais"].ToString();
                     // GData turns the stored date into the text form used in the 10-character
@@ -154,7 +154,7 @@ namespace AndroidImportService
 
                 // Se for de fornecedores como não existe essa informação no cabeçalho vamos buscar os dados pela
                 // Linha.. Aproveita-se e busca-se os dados do fornecedor para a Tabela Recibo
-                if (!enc && CliFor.Equals("F"))
+                if (!existeCab && CliFor.Equals("F"))
                 {
                     // Net total = lines with D+ or C- minus lines with D- or C+. For example, 100
                     // minus 30 gives 70.
@@ -207,7 +207,7 @@ namespace AndroidImportService
                         Deferencia = rs2["Deferencia"].ToString();
                         NomeTerceiro = rs2["Descricao"].ToString();
                         Morada = rs2["Morada"].ToString();
-                        LocalXX = rs2["Local"].ToString();
+                        Localidade = rs2["Local"].ToString();
                         CodigoPostal = rs2["CodPost"].ToString();
                         Contribuinte = rs2["Contribuinte"].ToString();
                         Pais = rs2["Pais"].ToString();
@@ -226,7 +226,7 @@ namespace AndroidImportService
                             Deferencia = rr["Deferencia"].ToString();
                             NomeTerceiro = rr["NomeTerceiro"].ToString();
                             Morada = rr["Morada"].ToString();
-                            LocalXX = rr["Local"].ToString();
+                            Localidade = rr["Local"].ToString();
                             CodigoPostal = rr["CodPostal"].ToString();
                             Contribuinte = rr["Contribuinte"].ToString();
                             Pais = rr["Pais"].ToString();
@@ -251,7 +251,7 @@ namespace AndroidImportService
                 cmd.Parameters.Add("@Deferencia", SqlDbType.VarChar, 50).Value = Deferencia;
                 cmd.Parameters.Add("@NomeTerceiro", SqlDbType.VarChar, 50).Value = NomeTerceiro;
                 cmd.Parameters.Add("@Morada", SqlDbType.VarChar, 50).Value = Morada;
-                cmd.Parameters.Add("@Local", SqlDbType.VarChar, 50).Value = LocalXX;
+                cmd.Parameters.Add("@Local", SqlDbType.VarChar, 50).Value = Localidade;
                 cmd.Parameters.Add("@CodigoPostal", SqlDbType.VarChar, 50).Value = CodigoPostal;
                 cmd.Parameters.Add("@CliFor", SqlDbType.VarChar, 1).Value = CliFor;
                 cmd.Parameters.Add("@Data", SqlDbType.VarChar, 10).Value = Data;
@@ -670,23 +670,23 @@ namespace AndroidImportService
             System.Data.DataTable dt = new System.Data.DataTable(table_ori);
             da.Fill(dt);
 
-            StringBuilder sb = new StringBuilder();
-            StringBuilder sb1 = new StringBuilder();
+            StringBuilder sbColunas = new StringBuilder();
+            StringBuilder sbValores = new StringBuilder();
 
             // When no row has NumRegisto = nrDuplicar, nothing is inserted and 0 is returned.
             if (dt.Rows.Count > 0)
             {
                 cmd.Parameters.Clear();
                 string ColName = "";
-                foreach (System.Data.DataColumn itx in dt.Columns)
+                foreach (System.Data.DataColumn coluna in dt.Columns)
                 {
-                    ColName = itx.ColumnName;
+                    ColName = coluna.ColumnName;
                     if (colsignorar.Contains(string.Format("{0};", ColName.ToLower())))
                         continue;
-                    if (sb.Length > 0)
+                    if (sbColunas.Length > 0)
                     {
-                        sb.Append(", ");
-                        sb1.Append(", ");
+                        sbColunas.Append(", ");
+                        sbValores.Append(", ");
                     }
 
                     // Se tiver a unique key value a ser enviada por parametros 
@@ -695,18 +695,18 @@ namespace AndroidImportService
                         if (ColName.ToLower().Equals(uniquekeyname.ToLower()))
                             cmd.Parameters.AddWithValue(string.Format("@{0}", ColName), uniquekeyvalue);
                         else
-                            cmd.Parameters.AddWithValue(string.Format("@{0}", ColName), dt.Rows[0][itx.ColumnName]);
+                            cmd.Parameters.AddWithValue(string.Format("@{0}", ColName), dt.Rows[0][coluna.ColumnName]);
                     }
                     else
-                        cmd.Parameters.AddWithValue(string.Format("@{0}", ColName), dt.Rows[0][itx.ColumnName]);
+                        cmd.Parameters.AddWithValue(string.Format("@{0}", ColName), dt.Rows[0][coluna.ColumnName]);
 
-                    sb.Append(ColName);
-                    sb1.AppendFormat("@{0}", ColName);
+                    sbColunas.Append(ColName);
+                    sbValores.AppendFormat("@{0}", ColName);
                 }
                 // Only the columns kept above are inserted. table_des must have columns with the
                 // same names. Select @@Identity returns the new NumRegisto, which drint turns into
                 // the return value.
-                cmd.CommandText = string.Format("Insert Into {0} ({1}) values ({2})\r\n Select @@Identity ", table_des, sb.ToString(), sb1.ToString());
+                cmd.CommandText = string.Format("Insert Into {0} ({1}) values ({2})\r\n Select @@Identity ", table_des, sbColunas.ToString(), sbValores.ToString());
                 NumRegistoGerado = MainMod.drint(cmd.ExecuteScalar());
             }
             da.Dispose();
