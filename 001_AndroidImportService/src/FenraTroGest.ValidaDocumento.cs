@@ -95,8 +95,8 @@ namespace AndroidImportService
 
             DataTable dttable;
             SqlDataAdapter dtadapter;
-            StringBuilder sbAux = new StringBuilder();
-            StringBuilder sbAw2 = new StringBuilder();
+            StringBuilder sbFiltroIva = new StringBuilder();
+            StringBuilder sbFiltroProd = new StringBuilder();
             // When no rate table codes are passed, the codes are read from the document's own
             // lines in MovProduto. When some are passed, only those codes filter the change
             // tables.
@@ -146,76 +146,76 @@ namespace AndroidImportService
                 foreach (DataRow dr in dttable.Rows)
                 {
                     string strIvaTabela = dr["IvaTabela"].ToString().Replace("'", "''");
-                    if (sbAux.Length == 0)
+                    if (sbFiltroIva.Length == 0)
                     {
-                        sbAux.AppendFormat(" And (CodigoIva='{0}'", strIvaTabela);
-                        sbAw2.AppendFormat(" And ({0}='{1}'", strCodFldIvaMovPrd, strIvaTabela);
+                        sbFiltroIva.AppendFormat(" And (CodigoIva='{0}'", strIvaTabela);
+                        sbFiltroProd.AppendFormat(" And ({0}='{1}'", strCodFldIvaMovPrd, strIvaTabela);
                     }
                     else
                     {
-                        sbAux.AppendFormat(" or CodigoIva='{0}' ", strIvaTabela);
-                        sbAw2.AppendFormat(" or {0}='{1}'", strCodFldIvaMovPrd, strIvaTabela);
+                        sbFiltroIva.AppendFormat(" or CodigoIva='{0}' ", strIvaTabela);
+                        sbFiltroProd.AppendFormat(" or {0}='{1}'", strCodFldIvaMovPrd, strIvaTabela);
 
                     }
                 }
-                if (sbAux.Length > 0)
+                if (sbFiltroIva.Length > 0)
                 {
-                    sbAux.Append(") ");
+                    sbFiltroIva.Append(") ");
                 }
-                if (sbAw2.Length > 0)
+                if (sbFiltroProd.Length > 0)
                 {
-                    sbAw2.Append(") ");
+                    sbFiltroProd.Append(") ");
                 }
             }
             else
             {
                 if (strTabIva1.Trim().Length > 0)
                 {
-                    sbAux.AppendFormat(" or CodigoIva='{0}' ", strTabIva1.Replace("'", "''"));
-                    sbAw2.AppendFormat(" or {0}='{1}' ", strCodFldIvaMovPrd, strTabIva1.Replace("'", "''"));
+                    sbFiltroIva.AppendFormat(" or CodigoIva='{0}' ", strTabIva1.Replace("'", "''"));
+                    sbFiltroProd.AppendFormat(" or {0}='{1}' ", strCodFldIvaMovPrd, strTabIva1.Replace("'", "''"));
                 }
                 if (strTabIva2.Trim().Length > 0)
                 {
-                    sbAux.AppendFormat(" or CodigoIva='{0}' ", strTabIva2.Replace("'", "''"));
-                    sbAw2.AppendFormat(" or {0}='{1}' ", strCodFldIvaMovPrd, strTabIva2.Replace("'", "''"));
+                    sbFiltroIva.AppendFormat(" or CodigoIva='{0}' ", strTabIva2.Replace("'", "''"));
+                    sbFiltroProd.AppendFormat(" or {0}='{1}' ", strCodFldIvaMovPrd, strTabIva2.Replace("'", "''"));
                 }
                 if (strTabIva3.Trim().Length > 0)
                 {
-                    sbAux.AppendFormat(" or CodigoIva='{0}' ", strTabIva3.Replace("'", "''"));
-                    sbAw2.AppendFormat(" or {0}='{1}' ", strCodFldIvaMovPrd, strTabIva3.Replace("'", "''"));
+                    sbFiltroIva.AppendFormat(" or CodigoIva='{0}' ", strTabIva3.Replace("'", "''"));
+                    sbFiltroProd.AppendFormat(" or {0}='{1}' ", strCodFldIvaMovPrd, strTabIva3.Replace("'", "''"));
                 }
                 if (strTabIva4.Trim().Length > 0)
                 {
-                    sbAux.AppendFormat(" or CodigoIva='{0}' ", strTabIva4.Replace("'", "''"));
-                    sbAw2.AppendFormat(" or {0}='{1}' ", strCodFldIvaMovPrd, strTabIva4.Replace("'", "''"));
+                    sbFiltroIva.AppendFormat(" or CodigoIva='{0}' ", strTabIva4.Replace("'", "''"));
+                    sbFiltroProd.AppendFormat(" or {0}='{1}' ", strCodFldIvaMovPrd, strTabIva4.Replace("'", "''"));
                 }
                 if (strTabIva5.Trim().Length > 0)
                 {
-                    sbAux.AppendFormat(" or CodigoIva='{0}' ", strTabIva5.Replace("'", "''"));
-                    sbAw2.AppendFormat(" or {0}='{1}' ", strCodFldIvaMovPrd, strTabIva5.Replace("'", "''"));
+                    sbFiltroIva.AppendFormat(" or CodigoIva='{0}' ", strTabIva5.Replace("'", "''"));
+                    sbFiltroProd.AppendFormat(" or {0}='{1}' ", strCodFldIvaMovPrd, strTabIva5.Replace("'", "''"));
                 }
                 if (strTabIva6.Trim().Length > 0)
                 {
-                    sbAux.AppendFormat(" or CodigoIva='{0}' ", strTabIva6.Replace("'", "''"));
-                    sbAw2.AppendFormat(" or {0}='{1}' ", strCodFldIvaMovPrd, strTabIva6.Replace("'", "''"));
+                    sbFiltroIva.AppendFormat(" or CodigoIva='{0}' ", strTabIva6.Replace("'", "''"));
+                    sbFiltroProd.AppendFormat(" or {0}='{1}' ", strCodFldIvaMovPrd, strTabIva6.Replace("'", "''"));
                 }
-                if (sbAux.Length > 0)
+                if (sbFiltroIva.Length > 0)
                 {
-                    String auxStringIvaCli = sbAux.ToString();
-                    // sbAux was built as a chain of " or ..." pieces; Substring(3) drops the
+                    String auxStringIvaCli = sbFiltroIva.ToString();
+                    // sbFiltroIva was built as a chain of " or ..." pieces; Substring(3) drops the
                     // leading " or" so the list becomes " and ( CodigoIva='x' or CodigoIva='y' )".
-                    // The same cut on sbAw2 works because every piece there also starts with "
+                    // The same cut on sbFiltroProd works because every piece there also starts with "
                     // or".
                     String auxStringIvaCliCompare = string.Format(" and ({0})", auxStringIvaCli.Substring(3));
-                    sbAux.Clear();
-                    sbAux.Append(auxStringIvaCliCompare);
+                    sbFiltroIva.Clear();
+                    sbFiltroIva.Append(auxStringIvaCliCompare);
                 }
-                if (sbAw2.Length > 0)
+                if (sbFiltroProd.Length > 0)
                 {
-                    String auxStringProdData = sbAw2.ToString();
+                    String auxStringProdData = sbFiltroProd.ToString();
                     String auxStringProdCompare = string.Format(" and ({0})", auxStringProdData.Substring(3));
-                    sbAw2.Clear();
-                    sbAw2.Append(auxStringProdCompare);
+                    sbFiltroProd.Clear();
+                    sbFiltroProd.Append(auxStringProdCompare);
                 }
             }
 
@@ -224,7 +224,7 @@ namespace AndroidImportService
             // Those extra parameters are sent but not referenced.
             cmdSql.Parameters.Add("@dataref", SqlDbType.VarChar).Value = strPDataRef;
             cmdSql.CommandText = string.Format("Select * from TabIva_Alteracoes With (NoLock) " +
-                "where DataExecucao<>'' and DataExecucao<=@dataref {0}", sbAux.ToString());
+                "where DataExecucao<>'' and DataExecucao<=@dataref {0}", sbFiltroIva.ToString());
             
             // Any matching row in TabIva_Alteracoes marks the operation as blocked. The product
             // change query below can set the same message again, so the result fails if either
@@ -241,7 +241,7 @@ namespace AndroidImportService
             // The reader must be closed before ExecuteReader runs again on the same connection,
             // unless the connection allows multiple active result sets.
             cmdSql.CommandText = string.Format("Select * from TabIva_AlteracoesProdutos With (NoLock) " +
-                "where DataExecucao<>'' and DataExecucao<=@dataref {0}", sbAw2.ToString());
+                "where DataExecucao<>'' and DataExecucao<=@dataref {0}", sbFiltroProd.ToString());
             dr2 = cmdSql.ExecuteReader();
             if (dr2.Read())
             {
