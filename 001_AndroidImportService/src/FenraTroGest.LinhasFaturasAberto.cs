@@ -236,7 +236,7 @@ namespace AndroidImportService
 
         public bool ControlaUnidades(SqlConnection Conn, string strUnidade, decimal curQuantidade, string strProduto, string strCompraVenda, string strAfectaStk, bool blnMostraMSG)
         {
-            bool eval_bool = true;
+            bool blnValido = true;
             string strnovaUnidade = "";
 
             strnovaUnidade = strUnidade;
@@ -273,10 +273,10 @@ namespace AndroidImportService
                 // quantities.
                 if (curQuantidade - Math.Truncate(curQuantidade) != 0)
                 {
-                    eval_bool = false;
+                    blnValido = false;
                 }
             }
-            return eval_bool;
+            return blnValido;
         }
 
 
