@@ -88,20 +88,20 @@ namespace AndroidImportService
                 // Envio_Acao gets the same action code as Acao.
                 Cmd_Ins.Parameters.Add("@Envio_Acao", SqlDbType.Text).Value = strAccao;
                 
-                StringBuilder iniCmdPRC = new StringBuilder();
-                iniCmdPRC.Append("INSERT INTO MVO_Movimentos (");
-                iniCmdPRC.Append("Identifica, IdentificaRelacionado, IdentificaGrupo, Acao, Web_Estado, TipoCodigo, ProdutoWelraNor, Produto, NumeroSerie, Lote, DataValidade, NumeroNacional, ");
-                iniCmdPRC.Append("Utilizador, DataSys, Ret_Estado, Ret_EstadoRazao, Ret_Identifica, Afecta, Identifica_Delete, Tipo, Numero, Ano, Modulo, Ret_BodyEstado,");
-                iniCmdPRC.Append("Ret_BodyRazao,Envio_Acao, PodeDevolver ");
-                iniCmdPRC.Append(") values (");
-                iniCmdPRC.Append("@Identifica, @IdentificaRelacionado, @IdentificaGrupo, @Acao, @Web_Estado, @TipoCodigo, @ProdutoWelraNor, @Produto, @NumeroSerie, @Lote, @DataValidade, @NumeroNacional, ");
+                StringBuilder sbInsert = new StringBuilder();
+                sbInsert.Append("INSERT INTO MVO_Movimentos (");
+                sbInsert.Append("Identifica, IdentificaRelacionado, IdentificaGrupo, Acao, Web_Estado, TipoCodigo, ProdutoWelraNor, Produto, NumeroSerie, Lote, DataValidade, NumeroNacional, ");
+                sbInsert.Append("Utilizador, DataSys, Ret_Estado, Ret_EstadoRazao, Ret_Identifica, Afecta, Identifica_Delete, Tipo, Numero, Ano, Modulo, Ret_BodyEstado,");
+                sbInsert.Append("Ret_BodyRazao,Envio_Acao, PodeDevolver ");
+                sbInsert.Append(") values (");
+                sbInsert.Append("@Identifica, @IdentificaRelacionado, @IdentificaGrupo, @Acao, @Web_Estado, @TipoCodigo, @ProdutoWelraNor, @Produto, @NumeroSerie, @Lote, @DataValidade, @NumeroNacional, ");
                 // DataSys takes the server clock from getDate(), not the client's.
-                iniCmdPRC.Append("@Utilizador, getDate(), @Ret_Estado, @Ret_EstadoRazao, @Ret_Identifica, @Afecta, @Identifica_Delete, @Tipo, @Numero, @Ano, @Modulo, @Ret_BodyEstado,");
+                sbInsert.Append("@Utilizador, getDate(), @Ret_Estado, @Ret_EstadoRazao, @Ret_Identifica, @Afecta, @Identifica_Delete, @Tipo, @Numero, @Ano, @Modulo, @Ret_BodyEstado,");
                 // PodeDevolver is always inserted as 1.
-                iniCmdPRC.Append("@Ret_BodyRazao, @Envio_Acao, 1 ");
-                iniCmdPRC.Append(") ");
+                sbInsert.Append("@Ret_BodyRazao, @Envio_Acao, 1 ");
+                sbInsert.Append(") ");
 
-                Cmd_Ins.CommandText = iniCmdPRC.ToString();
+                Cmd_Ins.CommandText = sbInsert.ToString();
                 Cmd_Ins.ExecuteNonQuery();
            
             Cmd_Ins.Dispose();
