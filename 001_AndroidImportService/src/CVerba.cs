@@ -59,14 +59,14 @@ namespace AndroidImportService
                 {
                     // drint turns the column value into an int. The flags below are compared
                     // against 1 elsewhere, so only the value 1 switches a feature on.
-                    m_gintUsaCodBarrasDinamico = (int)MainMod.drint(drTemp["CodBarrasDinamico"]);
-                    m_gintCasaDec = (int)MainMod.drint(drTemp["CasaDec"]);
-                    m_gintCasaDecQuant = (int)MainMod.drint(drTemp["CasaDecQuant"]);
-                    m_gintCasaDecPreco = (int)MainMod.drint(drTemp["CasaDecPreco"]);
-                    m_gintControlaQuant = (int)MainMod.drint(drTemp["ControlaQuant"]);
-                    m_gintControlaQuant_Div = (int)MainMod.drint(drTemp["ControlaQuant_Div"]);
-                    m_gintControlaQuant_Srv = (int)MainMod.drint(drTemp["ControlaQuant_Srv"]);
-                    m_gintControlaQuant_Por = (int)MainMod.drint(drTemp["ControlaQuant_Por"]);
+                    m_gintUsaCodBarrasDinamico = MainMod.drint(drTemp["CodBarrasDinamico"]);
+                    m_gintCasaDec = MainMod.drint(drTemp["CasaDec"]);
+                    m_gintCasaDecQuant = MainMod.drint(drTemp["CasaDecQuant"]);
+                    m_gintCasaDecPreco = MainMod.drint(drTemp["CasaDecPreco"]);
+                    m_gintControlaQuant = MainMod.drint(drTemp["ControlaQuant"]);
+                    m_gintControlaQuant_Div = MainMod.drint(drTemp["ControlaQuant_Div"]);
+                    m_gintControlaQuant_Srv = MainMod.drint(drTemp["ControlaQuant_Srv"]);
+                    m_gintControlaQuant_Por = MainMod.drint(drTemp["ControlaQuant_Por"]);
                     m_gstrAno = drTemp["Ano"].ToString();
                     m_gstrMes = drTemp["Mes"].ToString();
                     m_gstrCambio = drTemp["CambioDef"].ToString();
