@@ -19,7 +19,7 @@ namespace AndroidImportService
             decimal CalculoValObra = 0;
             DataTable rstSQL = new DataTable();
             DataTable rstLin = new DataTable();
-            int intt1 = 0;
+            int intIva = 0;
             string[] strIva = new string[16];
             decimal[] curIvas = new decimal[16];
             decimal[] curValorIvas = new decimal[16];
@@ -30,20 +30,20 @@ namespace AndroidImportService
             decimal[] curIvaOutrosImpostos = new decimal[16];
             decimal[] curOutrosImpostos_Iva = new decimal[16];
 
-            StringBuilder sSQLw1 = new StringBuilder();
+            StringBuilder sSQLFiltro = new StringBuilder();
             Dictionary<string, object> parametrosFiltro = new Dictionary<string, object>();
-            int intCodTerceiro = 0;
+            int intFormulaIVA = 0;
             string strCliente = "";
 
-            for (intt1 = 1; intt1 <= 15; intt1++)
+            for (intIva = 1; intIva <= 15; intIva++)
             {
-                curValoresLiquidos[intt1] = 0;
-                curDevolutyIvas[intt1] = 0;
-                strIva[intt1] = "";
-                curIvas[intt1] = 0;
-                curOutrosImpostosS_Iva[intt1] = 0;
-                curIvaOutrosImpostos[intt1] = 0;
-                curOutrosImpostos_Iva[intt1] = 0;
+                curValoresLiquidos[intIva] = 0;
+                curDevolutyIvas[intIva] = 0;
+                strIva[intIva] = "";
+                curIvas[intIva] = 0;
+                curOutrosImpostosS_Iva[intIva] = 0;
+                curIvaOutrosImpostos[intIva] = 0;
+                curOutrosImpostos_Iva[intIva] = 0;
             }
             // These two parameters are passed by value, so everything accumulated into them stays
             // inside this method; the caller never sees it. The same holds for curQuant, curDesc,
@@ -60,68 +60,68 @@ namespace AndroidImportService
 
             //vai ver o cliente para procurar dados
             strCliente = "";
-            intCodTerceiro = 0;
+            intFormulaIVA = 0;
 
 
             SqlCommand cmd = new SqlCommand();
             cmd.Connection = conn;
             cmd.CommandText = "Select Cliente from Obras With (NoLock) Where NumObra=@obra";
             cmd.Parameters.Add("@obra", SqlDbType.VarChar, 10).Value = strObra;
-            SqlDataReader myreader8 = cmd.ExecuteReader();
-            if (myreader8.Read() == true)
+            SqlDataReader readerObra = cmd.ExecuteReader();
+            if (readerObra.Read() == true)
             {
-                strCliente = myreader8["Cliente"].ToString();
+                strCliente = readerObra["Cliente"].ToString();
             }
-            myreader8.Close();
+            readerObra.Close();
 
 
 
             if (strCliente.Trim().Length > 0)
             {
-                intCodTerceiro = MainMod.drint(ResultaCampo("Clientes", "FormulaIVA", "Codigo", strCliente, "",conn ));
+                intFormulaIVA = MainMod.drint(ResultaCampo("Clientes", "FormulaIVA", "Codigo", strCliente, "",conn ));
             }
 
             // When ConfigObras.TipoControlo is 2, the per-row VAT path is never used, whatever the
             // client's FormulaIVA says.
             if (MainMod.drint(ResultaCampo("ConfigObras", "TipoControlo", "", "", "", conn)) == 2)
             {
-                intCodTerceiro = 0;
+                intFormulaIVA = 0;
 
             }
 
             if (strObra.Trim().Length > 0)
             {
-                sSQLw1.Append(" and MovObra.numobra=@w_numobra");
+                sSQLFiltro.Append(" and MovObra.numobra=@w_numobra");
                 parametrosFiltro.Add("@w_numobra", strObra);
             }
 
             if (strProduto.Trim().Length > 0)
             {
-                sSQLw1.Append(" and MovObra.produto=@w_produto");
+                sSQLFiltro.Append(" and MovObra.produto=@w_produto");
                 parametrosFiltro.Add("@w_produto", strProduto);
             }
 
             if (strGDataIni.Trim().Length > 0)
             {
-                sSQLw1.Append(" and MovObra.data>=@w_dataini");
+                sSQLFiltro.Append(" and MovObra.data>=@w_dataini");
                 parametrosFiltro.Add("@w_dataini", MainMod.PData(strGDataIni));
             }
 
             if (strGDataFim.Trim().Length > 0)
             {
-                sSQLw1.Append(" and MovObra.data<=@w_datafim");
+                sSQLFiltro.Append(" and MovObra.data<=@w_datafim");
                 parametrosFiltro.Add("@w_datafim", MainMod.PData(strGDataFim));
             }
 
             if (strVendedor.Trim().Length > 0)
             {
-                sSQLw1.Append(" and MovObra.Vendedor=@w_vendedor");
+                sSQLFiltro.Append(" and MovObra.Vendedor=@w_vendedor");
                 parametrosFiltro.Add("@w_vendedor", strVendedor);
             }
 
             if (strAuto.Trim().Length > 0)
             {
-                sSQLw1.Append(" and MovObra.Auto=@w_auto");
+                sSQLFiltro.Append(" and MovObra.Auto=@w_auto");
                 parametrosFiltro.Add("@w_auto", strAuto);
             }
 
@@ -137,7 +137,7 @@ namespace AndroidImportService
             // Code 0 totals the job with four aggregate queries, while code 1 reads row by row and
             // splits values by VAT table. Any other FormulaIVA value skips both branches and the
             // method returns 0.
-            if (intCodTerceiro == 0)
+            if (intFormulaIVA == 0)
             {
                 cmd = new SqlCommand();
                 cmd.Connection = conn;
@@ -152,7 +152,7 @@ namespace AndroidImportService
                 // The same filter text and parameter values are reused by all four aggregate
                 // queries, so each command gets its own copy of the parameters from the
                 // dictionary; a SqlParameter cannot belong to two commands.
-                sb.Append(sSQLw1);
+                sb.Append(sSQLFiltro);
                 cmd.CommandText = sb.ToString();
                 AdicionaParametros(cmd, parametrosFiltro);
                 SqlDataReader myreader = cmd.ExecuteReader();
@@ -179,7 +179,7 @@ namespace AndroidImportService
                 // matched against the first four characters of MovObra.Data; this relies on that
                 // column keeping the year in its leading characters.
                 sb.Append("select Imposto_=sum(ImpostosMovProduto.Imposto),IVA_=sum(ImpostosMovProduto.ValorIVA) from ImpostosMovProduto With (NoLock) full outer join MovObra With (NoLock) on (MovObra.Tipo=ImpostosMovProduto.Tipo and MovObra.Numero=ImpostosMovProduto.numero and substring(MovObra.Data,1,4)=ImpostosMovProduto.ano)  where MovObra.Sinal = 1");
-                sb.Append(sSQLw1);
+                sb.Append(sSQLFiltro);
                 cmd.CommandText = sb.ToString();
                 AdicionaParametros(cmd, parametrosFiltro);
                 myreader = cmd.ExecuteReader();
@@ -200,7 +200,7 @@ namespace AndroidImportService
                 sb.Append("),Iva=sum(MovObra.valoriva),Desco=sum(MovObra.valordesc1+MovObra.valordesc2+MovObra.valordesc3),Q=sum(MovObra.quantidade) from movobra With (NoLock) ");
                 sb.Append(sSQLinnerprod_Empr);
                 sb.Append(" where MovObra.Sinal = -1");
-                sb.Append(sSQLw1);
+                sb.Append(sSQLFiltro);
                 cmd.CommandText = sb.ToString();
                 AdicionaParametros(cmd, parametrosFiltro);
                 myreader = cmd.ExecuteReader();
@@ -225,7 +225,7 @@ namespace AndroidImportService
 
                 sb = new StringBuilder();
                 sb.Append("select Imposto_=sum(ImpostosMovProduto.Imposto),IVA_=sum(ImpostosMovProduto.ValorIVA) from ImpostosMovProduto With (NoLock) full outer join MovObra With (NoLock) on (MovObra.Tipo=ImpostosMovProduto.Tipo and MovObra.Numero=ImpostosMovProduto.numero and substring(MovObra.Data,1,4)=ImpostosMovProduto.ano)   where MovObra.Sinal = -1 ");
-                sb.Append(sSQLw1);
+                sb.Append(sSQLFiltro);
                 cmd.CommandText = sb.ToString();
                 AdicionaParametros(cmd, parametrosFiltro);
                 myreader = cmd.ExecuteReader();
@@ -239,7 +239,7 @@ namespace AndroidImportService
             }
 
 
-            if (intCodTerceiro == 1)
+            if (intFormulaIVA == 1)
             {
 
                 cmd = new SqlCommand();
@@ -255,7 +255,7 @@ namespace AndroidImportService
                 sb.Append("-(MovObra.valordesc1+MovObra.valordesc2+MovObra.valordesc3)) from movobra With (NoLock) ");
                 sb.Append(sSQLinnerprod_Empr);
                 sb.Append(" where  (MovObra.Sinal = 1 or MovObra.Sinal = -1) ");
-                sb.Append(sSQLw1);
+                sb.Append(sSQLFiltro);
                 // Rows with Sinal 1 come before returns, so each VAT table's slot is claimed first
                 // by an outgoing movement where both kinds exist.
                 sb.Append(" order by MovObra.Sinal DESC ");
@@ -269,18 +269,18 @@ namespace AndroidImportService
                 {
                     foreach (DataRow dr in rstSQL.Rows)
                     {
-                        intt1 = 0;
+                        intIva = 0;
                         while (true)
                         {
-                            intt1 = intt1 + 1;
+                            intIva = intIva + 1;
                             // Finds the slot for this row's VAT table: the first slot holding the
                             // same code, or the first empty one. Slots start at 1, and a sixteenth
                             // distinct code would run past the 15 usable slots and throw
                             // IndexOutOfRangeException.
-                            if (strIva[intt1] == dr["IvaTab"].ToString() || strIva[intt1] == "")
+                            if (strIva[intIva] == dr["IvaTab"].ToString() || strIva[intIva] == "")
                             {
-                                strIva[intt1] = dr["IvaTab"].ToString();
-                                curIvas[intt1] = MainMod.drdecimal(dr["IvaTaxa"]);
+                                strIva[intIva] = dr["IvaTab"].ToString();
+                                curIvas[intIva] = MainMod.drdecimal(dr["IvaTaxa"]);
                                 break;
                             }
                         }
@@ -289,16 +289,16 @@ namespace AndroidImportService
                             curQuant = curQuant + MainMod.drdecimal(dr["quantidade"]);
                             curDesc = curDesc + MainMod.drdecimal(dr["Desconty"]);
                             curCusto = curCusto + MainMod.drdecimal(dr["Custos"]);
-                            curValoresLiquidos[intt1] = curValoresLiquidos[intt1] + MainMod.drdecimal(dr["ValSai"]);
-                            curValorIvas[intt1] = curValorIvas[intt1] + MainMod.drdecimal(dr["ValorIva"]);
+                            curValoresLiquidos[intIva] = curValoresLiquidos[intIva] + MainMod.drdecimal(dr["ValSai"]);
+                            curValorIvas[intIva] = curValorIvas[intIva] + MainMod.drdecimal(dr["ValorIva"]);
                             if (!(dr["identifica"] is System.DBNull))
                             {
                                 // The third call is the same lookup with blnComIVA false: 272 sums
                                 // the other taxes that have a VAT table and 274 those without one,
                                 // so the two do not overlap.
-                                curOutrosImpostosS_Iva[intt1] = curOutrosImpostosS_Iva[intt1] + Get_Imposto_ImpostosMovProduto(conn, dr["Produto"].ToString(), dr["identifica"].ToString(), "C", strCliente, dr["Tipo"].ToString(), dr["Numero"].ToString(), dr["data"].ToString().Substring(0, 4), true, "", false);
-                                curIvaOutrosImpostos[intt1] = curIvaOutrosImpostos[intt1] + Get_IVA_ImpostosMovProduto(conn, dr["Produto"].ToString(), dr["identifica"].ToString(), "C", strCliente, dr["Tipo"].ToString(), dr["Numero"].ToString(), dr["data"].ToString().Substring(0, 4), false);
-                                curOutrosImpostos_Iva[intt1] = curOutrosImpostos_Iva[intt1] + Get_Imposto_ImpostosMovProduto(conn, dr["Produto"].ToString(), dr["identifica"].ToString(), "C", strCliente, dr["Tipo"].ToString(), dr["Numero"].ToString(), dr["data"].ToString().Substring(0, 4), false, "", false);
+                                curOutrosImpostosS_Iva[intIva] = curOutrosImpostosS_Iva[intIva] + Get_Imposto_ImpostosMovProduto(conn, dr["Produto"].ToString(), dr["identifica"].ToString(), "C", strCliente, dr["Tipo"].ToString(), dr["Numero"].ToString(), dr["data"].ToString().Substring(0, 4), true, "", false);
+                                curIvaOutrosImpostos[intIva] = curIvaOutrosImpostos[intIva] + Get_IVA_ImpostosMovProduto(conn, dr["Produto"].ToString(), dr["identifica"].ToString(), "C", strCliente, dr["Tipo"].ToString(), dr["Numero"].ToString(), dr["data"].ToString().Substring(0, 4), false);
+                                curOutrosImpostos_Iva[intIva] = curOutrosImpostos_Iva[intIva] + Get_Imposto_ImpostosMovProduto(conn, dr["Produto"].ToString(), dr["identifica"].ToString(), "C", strCliente, dr["Tipo"].ToString(), dr["Numero"].ToString(), dr["data"].ToString().Substring(0, 4), false, "", false);
                             }
 
                         }
@@ -308,16 +308,16 @@ namespace AndroidImportService
                             curQuant = curQuant - MainMod.drdecimal(dr["quantidade"]);
                             curDesc = curDesc - MainMod.drdecimal(dr["Desconty"]);
                             curCusto = curCusto - MainMod.drdecimal(dr["Custos"]);
-                            curValoresLiquidos[intt1] = curValoresLiquidos[intt1] - MainMod.drdecimal(dr["ValSai"]);
-                            curValorIvas[intt1] = curValorIvas[intt1] - MainMod.drdecimal(dr["ValorIva"]);
+                            curValoresLiquidos[intIva] = curValoresLiquidos[intIva] - MainMod.drdecimal(dr["ValSai"]);
+                            curValorIvas[intIva] = curValorIvas[intIva] - MainMod.drdecimal(dr["ValorIva"]);
 
-                            curDevolutyIvas[intt1] = curDevolutyIvas[intt1] + MainMod.drdecimal(dr["Devoluty"]);
-                            curDevolutyIvasIVA[intt1] = curDevolutyIvasIVA[intt1] + MainMod.drdecimal(dr["ValorIva"]);
+                            curDevolutyIvas[intIva] = curDevolutyIvas[intIva] + MainMod.drdecimal(dr["Devoluty"]);
+                            curDevolutyIvasIVA[intIva] = curDevolutyIvasIVA[intIva] + MainMod.drdecimal(dr["ValorIva"]);
                             if (!(dr["identifica"] is System.DBNull))
                             {
-                                curOutrosImpostosS_Iva[intt1] = curOutrosImpostosS_Iva[intt1] - Get_Imposto_ImpostosMovProduto(conn, dr["Produto"].ToString(), dr["identifica"].ToString(), "C", strCliente, dr["Tipo"].ToString(), dr["Numero"].ToString(), dr["data"].ToString().Substring(0, 4), true, "", false);
-                                curIvaOutrosImpostos[intt1] = curIvaOutrosImpostos[intt1] - Get_IVA_ImpostosMovProduto(conn, dr["Produto"].ToString(), dr["identifica"].ToString(), "C", strCliente, dr["Tipo"].ToString(), dr["Numero"].ToString(), dr["data"].ToString().Substring(0, 4), false);
-                                curOutrosImpostos_Iva[intt1] = curOutrosImpostos_Iva[intt1] - Get_Imposto_ImpostosMovProduto(conn, dr["Produto"].ToString(), dr["identifica"].ToString(), "C", strCliente, dr["Tipo"].ToString(), dr["Numero"].ToString(), dr["data"].ToString().Substring(0, 4), false, "", false);
+                                curOutrosImpostosS_Iva[intIva] = curOutrosImpostosS_Iva[intIva] - Get_Imposto_ImpostosMovProduto(conn, dr["Produto"].ToString(), dr["identifica"].ToString(), "C", strCliente, dr["Tipo"].ToString(), dr["Numero"].ToString(), dr["data"].ToString().Substring(0, 4), true, "", false);
+                                curIvaOutrosImpostos[intIva] = curIvaOutrosImpostos[intIva] - Get_IVA_ImpostosMovProduto(conn, dr["Produto"].ToString(), dr["identifica"].ToString(), "C", strCliente, dr["Tipo"].ToString(), dr["Numero"].ToString(), dr["data"].ToString().Substring(0, 4), false);
+                                curOutrosImpostos_Iva[intIva] = curOutrosImpostos_Iva[intIva] - Get_Imposto_ImpostosMovProduto(conn, dr["Produto"].ToString(), dr["identifica"].ToString(), "C", strCliente, dr["Tipo"].ToString(), dr["Numero"].ToString(), dr["data"].ToString().Substring(0, 4), false, "", false);
                             }
                         }
                     }
@@ -326,29 +326,29 @@ namespace AndroidImportService
                 // value times rate; for example 200 net at rate 23 gives 46. Only slots with a
                 // rate contribute, since empty slots hold 0 in both arrays.
                 curIva = 0;
-                for (intt1 = 1; intt1 <= 15; intt1++)
+                for (intIva = 1; intIva <= 15; intIva++)
                 {
-                    curValorIvas[intt1] = curValoresLiquidos[intt1] * (curIvas[intt1] / 100);
-                    curIva = curIva + curValorIvas[intt1];
+                    curValorIvas[intIva] = curValoresLiquidos[intIva] * (curIvas[intIva] / 100);
+                    curIva = curIva + curValorIvas[intIva];
                 }
 
                 //soma os peços os o iva
                 if (MainMod.drint(ResultaCampo("ConfigObras", "TipoControlo", "", "", "", conn)) <= 1)
                 {
                     CalculoValObra = 0;
-                    for (intt1 = 1; intt1 <= 15; intt1++)
+                    for (intIva = 1; intIva <= 15; intIva++)
                     {
-                        CalculoValObra = CalculoValObra + curOutrosImpostosS_Iva[intt1] + curIvaOutrosImpostos[intt1] + curOutrosImpostos_Iva[intt1];
-                        CalculoValObra = CalculoValObra + curValoresLiquidos[intt1] + curValorIvas[intt1];
+                        CalculoValObra = CalculoValObra + curOutrosImpostosS_Iva[intIva] + curIvaOutrosImpostos[intIva] + curOutrosImpostos_Iva[intIva];
+                        CalculoValObra = CalculoValObra + curValoresLiquidos[intIva] + curValorIvas[intIva];
                     }
-                    // In this branch intCodTerceiro is always 1, so this subtraction of returned
+                    // In this branch intFormulaIVA is always 1, so this subtraction of returned
                     // value and returned VAT never runs here; returns are already netted into
                     // curValoresLiquidos by the Sinal -1 rows.
-                    if (intCodTerceiro == 0)
+                    if (intFormulaIVA == 0)
                     {
-                        for (intt1 = 1; intt1 <= 15; intt1++)
+                        for (intIva = 1; intIva <= 15; intIva++)
                         {
-                            CalculoValObra = CalculoValObra - (curDevolutyIvas[intt1] + curDevolutyIvasIVA[intt1]);
+                            CalculoValObra = CalculoValObra - (curDevolutyIvas[intIva] + curDevolutyIvasIVA[intIva]);
                         }
                     }
 
@@ -356,14 +356,14 @@ namespace AndroidImportService
                 if (MainMod.drint(ResultaCampo("ConfigObras", "TipoControlo", "", "", "", conn)) == 2)
                 {
                     CalculoValObra = 0;
-                    for (intt1 = 1; intt1 <= 15; intt1++)
+                    for (intIva = 1; intIva <= 15; intIva++)
                     {
-                        CalculoValObra = CalculoValObra + curValoresLiquidos[intt1];
+                        CalculoValObra = CalculoValObra + curValoresLiquidos[intIva];
                     }
                     CalculoValObra = CalculoValObra + curImpostosSemIVA;
-                    for (intt1 = 1; intt1 <= 15; intt1++)
+                    for (intIva = 1; intIva <= 15; intIva++)
                     {
-                        CalculoValObra = CalculoValObra - curDevolutyIvas[intt1];
+                        CalculoValObra = CalculoValObra - curDevolutyIvas[intIva];
                     }
 
 
