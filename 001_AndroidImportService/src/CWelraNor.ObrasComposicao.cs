@@ -302,14 +302,14 @@ namespace AndroidImportService
 
                 Dados.Identifica = recid;
                 Dados.strUtilizador = m_gstrUtilizador;
-                SqlCommand SQLc2 = new SqlCommand();
-                SQLc2.Connection = conn;
-                SQLc2.Transaction = trans;
+                SqlCommand SQLcTrans = new SqlCommand();
+                SQLcTrans.Connection = conn;
+                SQLcTrans.Transaction = trans;
 
                 decimal nrec = 0, nDec_Ptu_Artigo = 0, nDec_Ptu_Valor = 0;
                 // The stock movement is posted first, in the transaction. If it fails, the whole
                 // transaction is rolled back, so movObra is never written without its stock line.
-                if (!LancLinhasMovPro(connRead, SQLc2 , "Obras", produto, dtGeral.Rows[0]["Descricao"].ToString(),
+                if (!LancLinhasMovPro(connRead, SQLcTrans , "Obras", produto, dtGeral.Rows[0]["Descricao"].ToString(),
                     strTipoMov, strNumero, data.Substring(0, 4), data, curPreco, quantidade, 0, 0, 0, 0,
                                      0, strTipoIVA, curTaxaIVA,
                         curIvaValor, curDesc1, curDesc2, curDesc3, curValorDesconto,
@@ -376,83 +376,83 @@ namespace AndroidImportService
                 sqlInsGeral.Append(" @GarantiaFornecedorOK, @Armazem_PMCusto, @Armazem_UPCompra, @Armazem_UPCusto, @GuiaRef, @ObservaFC, @NumNotaServico");
                 sqlInsGeral.Append(")");
 
-                SQLc2.CommandType = CommandType.Text;
-                SQLc2.CommandText = sqlInsGeral.ToString();
+                SQLcTrans.CommandType = CommandType.Text;
+                SQLcTrans.CommandText = sqlInsGeral.ToString();
 
-                SQLc2.Parameters.Clear();
-                SQLc2.Parameters.Add("@NumObra", SqlDbType.VarChar, 10).Value = obra;
-                SQLc2.Parameters.Add("@Produto", SqlDbType.VarChar, 15).Value = produto;
-                SQLc2.Parameters.Add("@DescProduto", SqlDbType.VarChar, 50).Value = dtGeral.Rows[0]["Descricao"];
-                SQLc2.Parameters.Add("@Armazem", SqlDbType.VarChar, 3).Value = armazem;
-                SQLc2.Parameters.Add("@Data", SqlDbType.VarChar, 10).Value = data;
-                SQLc2.Parameters.Add("@Tipo", SqlDbType.VarChar, 3).Value = strTipoMov;
-                SQLc2.Parameters.Add("@Numero", SqlDbType.VarChar, 8).Value = strNumero;
-                SQLc2.Parameters.Add("@Quantidade", SqlDbType.Money).Value = quantidade;
-                SQLc2.Parameters.Add("@Preco", SqlDbType.Money).Value = curPreco;
-                SQLc2.Parameters.Add("@Desc1", SqlDbType.Money).Value = curDesc1;
-                SQLc2.Parameters.Add("@ValorDesc1", SqlDbType.Money).Value = curValorDesconto;
-                SQLc2.Parameters.Add("@Desc2", SqlDbType.Money).Value = curDesc2;
-                SQLc2.Parameters.Add("@ValorDesc2", SqlDbType.Money).Value = curValorDesconto1;
-                SQLc2.Parameters.Add("@Desc3", SqlDbType.Money).Value = curDesc3;
-                SQLc2.Parameters.Add("@ValorDesc3", SqlDbType.Money).Value = curValorDesconto2;
-                SQLc2.Parameters.Add("@IvaTab", SqlDbType.VarChar, 2).Value = strTipoIVA;
-                SQLc2.Parameters.Add("@IvaTaxa", SqlDbType.Money).Value = curTaxaIVA;
-                SQLc2.Parameters.Add("@ValorIva", SqlDbType.Money).Value = curIvaValor;
-                SQLc2.Parameters.Add("@Observa", SqlDbType.Text).Value = observacoes;
-                SQLc2.Parameters.Add("@Imprimir", SqlDbType.SmallInt).Value = 1;
-                SQLc2.Parameters.Add("@ProdutoServico", SqlDbType.SmallInt).Value = 0;
-                SQLc2.Parameters.Add("@ProdutoReq", SqlDbType.SmallInt).Value = 0;
-                SQLc2.Parameters.Add("@ObsReq", SqlDbType.VarChar, 50).Value = "";
-                SQLc2.Parameters.Add("@Estacao", SqlDbType.VarChar, 1).Value = estacao;
-                SQLc2.Parameters.Add("@Sexo", SqlDbType.VarChar, 1).Value = sexo;
-                SQLc2.Parameters.Add("@Referencia", SqlDbType.VarChar, 20).Value = referencia;
-                SQLc2.Parameters.Add("@Modelo", SqlDbType.VarChar, 10).Value = modelo;
-                SQLc2.Parameters.Add("@Cor", SqlDbType.VarChar, 10).Value = cor;
-                SQLc2.Parameters.Add("@Tamanho", SqlDbType.VarChar, 5).Value = tamanho;
-                SQLc2.Parameters.Add("@Comprimento", SqlDbType.VarChar, 5).Value = comprimento;
-                SQLc2.Parameters.Add("@Fornecedor", SqlDbType.VarChar, 10).Value = strCaracteristicas[7];
-                SQLc2.Parameters.Add("@PrecoMCusto", SqlDbType.Money).Value = dtGeral.Rows[0]["PrecoMedioCusto"];
-                SQLc2.Parameters.Add("@UltPrecoCusto", SqlDbType.Money).Value = dtGeral.Rows[0]["UltPrecoCusto"];
-                SQLc2.Parameters.Add("@Utilizador", SqlDbType.VarChar, 2).Value = m_gstrUtilizador;
-                SQLc2.Parameters.Add("@HorarioEmp", SqlDbType.VarChar, 11).Value = "";
-                SQLc2.Parameters.Add("@TaxaIRS", SqlDbType.Money).Value = Dados.curTaxaIRS;
-                SQLc2.Parameters.Add("@IncidIRS", SqlDbType.Money).Value = Dados.curIncidIRS;
-                SQLc2.Parameters.Add("@ValorIRS", SqlDbType.Money).Value = Dados.curValorIRS;
-                SQLc2.Parameters.Add("@Fase", SqlDbType.VarChar, 4).Value = fase;
-                SQLc2.Parameters.Add("@Auto", SqlDbType.VarChar, 4).Value = auto;
-                SQLc2.Parameters.Add("@PrecoMonta", SqlDbType.Money).Value = 0;
-                SQLc2.Parameters.Add("@AutoFechado", SqlDbType.SmallInt).Value = 0;
-                SQLc2.Parameters.Add("@Vendedor", SqlDbType.VarChar, 2).Value = vendedor;
-                SQLc2.Parameters.Add("@Identifica", SqlDbType.VarChar, 50).Value = Dados.Identifica;
-                SQLc2.Parameters.Add("@Lote", SqlDbType.VarChar, 20).Value = lote;
-                SQLc2.Parameters.Add("@DataValidade", SqlDbType.VarChar, 10).Value = lote_datavalidade;
-                SQLc2.Parameters.Add("@DataFabrico", SqlDbType.VarChar, 10).Value = lote_dataproducao;
-                SQLc2.Parameters.Add("@NumGuiaTransp", SqlDbType.VarChar, 10).Value = "";
-                SQLc2.Parameters.Add("@Seccao", SqlDbType.VarChar, 4).Value = seccao;
-                SQLc2.Parameters.Add("@TrabalhoRealizar", SqlDbType.VarChar, 10).Value = "";
+                SQLcTrans.Parameters.Clear();
+                SQLcTrans.Parameters.Add("@NumObra", SqlDbType.VarChar, 10).Value = obra;
+                SQLcTrans.Parameters.Add("@Produto", SqlDbType.VarChar, 15).Value = produto;
+                SQLcTrans.Parameters.Add("@DescProduto", SqlDbType.VarChar, 50).Value = dtGeral.Rows[0]["Descricao"];
+                SQLcTrans.Parameters.Add("@Armazem", SqlDbType.VarChar, 3).Value = armazem;
+                SQLcTrans.Parameters.Add("@Data", SqlDbType.VarChar, 10).Value = data;
+                SQLcTrans.Parameters.Add("@Tipo", SqlDbType.VarChar, 3).Value = strTipoMov;
+                SQLcTrans.Parameters.Add("@Numero", SqlDbType.VarChar, 8).Value = strNumero;
+                SQLcTrans.Parameters.Add("@Quantidade", SqlDbType.Money).Value = quantidade;
+                SQLcTrans.Parameters.Add("@Preco", SqlDbType.Money).Value = curPreco;
+                SQLcTrans.Parameters.Add("@Desc1", SqlDbType.Money).Value = curDesc1;
+                SQLcTrans.Parameters.Add("@ValorDesc1", SqlDbType.Money).Value = curValorDesconto;
+                SQLcTrans.Parameters.Add("@Desc2", SqlDbType.Money).Value = curDesc2;
+                SQLcTrans.Parameters.Add("@ValorDesc2", SqlDbType.Money).Value = curValorDesconto1;
+                SQLcTrans.Parameters.Add("@Desc3", SqlDbType.Money).Value = curDesc3;
+                SQLcTrans.Parameters.Add("@ValorDesc3", SqlDbType.Money).Value = curValorDesconto2;
+                SQLcTrans.Parameters.Add("@IvaTab", SqlDbType.VarChar, 2).Value = strTipoIVA;
+                SQLcTrans.Parameters.Add("@IvaTaxa", SqlDbType.Money).Value = curTaxaIVA;
+                SQLcTrans.Parameters.Add("@ValorIva", SqlDbType.Money).Value = curIvaValor;
+                SQLcTrans.Parameters.Add("@Observa", SqlDbType.Text).Value = observacoes;
+                SQLcTrans.Parameters.Add("@Imprimir", SqlDbType.SmallInt).Value = 1;
+                SQLcTrans.Parameters.Add("@ProdutoServico", SqlDbType.SmallInt).Value = 0;
+                SQLcTrans.Parameters.Add("@ProdutoReq", SqlDbType.SmallInt).Value = 0;
+                SQLcTrans.Parameters.Add("@ObsReq", SqlDbType.VarChar, 50).Value = "";
+                SQLcTrans.Parameters.Add("@Estacao", SqlDbType.VarChar, 1).Value = estacao;
+                SQLcTrans.Parameters.Add("@Sexo", SqlDbType.VarChar, 1).Value = sexo;
+                SQLcTrans.Parameters.Add("@Referencia", SqlDbType.VarChar, 20).Value = referencia;
+                SQLcTrans.Parameters.Add("@Modelo", SqlDbType.VarChar, 10).Value = modelo;
+                SQLcTrans.Parameters.Add("@Cor", SqlDbType.VarChar, 10).Value = cor;
+                SQLcTrans.Parameters.Add("@Tamanho", SqlDbType.VarChar, 5).Value = tamanho;
+                SQLcTrans.Parameters.Add("@Comprimento", SqlDbType.VarChar, 5).Value = comprimento;
+                SQLcTrans.Parameters.Add("@Fornecedor", SqlDbType.VarChar, 10).Value = strCaracteristicas[7];
+                SQLcTrans.Parameters.Add("@PrecoMCusto", SqlDbType.Money).Value = dtGeral.Rows[0]["PrecoMedioCusto"];
+                SQLcTrans.Parameters.Add("@UltPrecoCusto", SqlDbType.Money).Value = dtGeral.Rows[0]["UltPrecoCusto"];
+                SQLcTrans.Parameters.Add("@Utilizador", SqlDbType.VarChar, 2).Value = m_gstrUtilizador;
+                SQLcTrans.Parameters.Add("@HorarioEmp", SqlDbType.VarChar, 11).Value = "";
+                SQLcTrans.Parameters.Add("@TaxaIRS", SqlDbType.Money).Value = Dados.curTaxaIRS;
+                SQLcTrans.Parameters.Add("@IncidIRS", SqlDbType.Money).Value = Dados.curIncidIRS;
+                SQLcTrans.Parameters.Add("@ValorIRS", SqlDbType.Money).Value = Dados.curValorIRS;
+                SQLcTrans.Parameters.Add("@Fase", SqlDbType.VarChar, 4).Value = fase;
+                SQLcTrans.Parameters.Add("@Auto", SqlDbType.VarChar, 4).Value = auto;
+                SQLcTrans.Parameters.Add("@PrecoMonta", SqlDbType.Money).Value = 0;
+                SQLcTrans.Parameters.Add("@AutoFechado", SqlDbType.SmallInt).Value = 0;
+                SQLcTrans.Parameters.Add("@Vendedor", SqlDbType.VarChar, 2).Value = vendedor;
+                SQLcTrans.Parameters.Add("@Identifica", SqlDbType.VarChar, 50).Value = Dados.Identifica;
+                SQLcTrans.Parameters.Add("@Lote", SqlDbType.VarChar, 20).Value = lote;
+                SQLcTrans.Parameters.Add("@DataValidade", SqlDbType.VarChar, 10).Value = lote_datavalidade;
+                SQLcTrans.Parameters.Add("@DataFabrico", SqlDbType.VarChar, 10).Value = lote_dataproducao;
+                SQLcTrans.Parameters.Add("@NumGuiaTransp", SqlDbType.VarChar, 10).Value = "";
+                SQLcTrans.Parameters.Add("@Seccao", SqlDbType.VarChar, 4).Value = seccao;
+                SQLcTrans.Parameters.Add("@TrabalhoRealizar", SqlDbType.VarChar, 10).Value = "";
                 // Any tipolancamento other than "S" records the line with sign -1.
                 if (tipolancamento.Equals("S"))
                 {
-                    SQLc2.Parameters.Add("@Sinal", SqlDbType.SmallInt).Value = 1;
+                    SQLcTrans.Parameters.Add("@Sinal", SqlDbType.SmallInt).Value = 1;
                 }
                 else
                 {
-                    SQLc2.Parameters.Add("@Sinal", SqlDbType.SmallInt).Value = -1;
+                    SQLcTrans.Parameters.Add("@Sinal", SqlDbType.SmallInt).Value = -1;
                 }
-                SQLc2.Parameters.Add("@WUsados", SqlDbType.VarChar, 1).Value = 0;
-                SQLc2.Parameters.Add("@GarantiaFornecedorOK", SqlDbType.SmallInt).Value = 0;
+                SQLcTrans.Parameters.Add("@WUsados", SqlDbType.VarChar, 1).Value = 0;
+                SQLcTrans.Parameters.Add("@GarantiaFornecedorOK", SqlDbType.SmallInt).Value = 0;
                 // The three per-warehouse cost figures are read on connRead at insert time, so
                 // they reflect stock state outside the open transaction.
-                SQLc2.Parameters.Add("@Armazem_UPCompra", SqlDbType.Money).Value = UltimoPrecoPorArmazem_cur(connRead, produto, armazem, "", true, false, false, false);
-                SQLc2.Parameters.Add("@Armazem_UPCusto", SqlDbType.Money).Value = UltimoPrecoPorArmazem_cur(connRead, produto, armazem, "", false, true, false, false);
-                SQLc2.Parameters.Add("@Armazem_PMCusto", SqlDbType.Money).Value = UltimoPrecoPorArmazem_cur(connRead, produto, armazem, "", false, false, true, false);
-                SQLc2.Parameters.Add("@GuiaRef", SqlDbType.VarChar, 20).Value = "";
-                SQLc2.Parameters.Add("@ObservaFC", SqlDbType.Text).Value = "";
-                SQLc2.Parameters.Add("@NumNotaServico", SqlDbType.VarChar, 10).Value = "";
+                SQLcTrans.Parameters.Add("@Armazem_UPCompra", SqlDbType.Money).Value = UltimoPrecoPorArmazem_cur(connRead, produto, armazem, "", true, false, false, false);
+                SQLcTrans.Parameters.Add("@Armazem_UPCusto", SqlDbType.Money).Value = UltimoPrecoPorArmazem_cur(connRead, produto, armazem, "", false, true, false, false);
+                SQLcTrans.Parameters.Add("@Armazem_PMCusto", SqlDbType.Money).Value = UltimoPrecoPorArmazem_cur(connRead, produto, armazem, "", false, false, true, false);
+                SQLcTrans.Parameters.Add("@GuiaRef", SqlDbType.VarChar, 20).Value = "";
+                SQLcTrans.Parameters.Add("@ObservaFC", SqlDbType.Text).Value = "";
+                SQLcTrans.Parameters.Add("@NumNotaServico", SqlDbType.VarChar, 10).Value = "";
 
                 // The job line is inserted with the same Identifica (recid) as the stock movement.
                 // This links the two rows.
-                SQLc2.ExecuteNonQuery();
+                SQLcTrans.ExecuteNonQuery();
             }
             catch (SqlException Err)
             {
