@@ -29,7 +29,7 @@ namespace AndroidImportService
         {
             String ret = "";
             SqlConnection connVerbaQuery = new SqlConnection(MainMod.ConnStrManual(server, db, uid, pwd));
-            SqlConnection connVerbaQuery2 = new SqlConnection(MainMod.ConnStrManual(server, db, uid, pwd));
+            SqlConnection connVerbaCalculos = new SqlConnection(MainMod.ConnStrManual(server, db, uid, pwd));
             SqlConnection connVerbaTrans = new SqlConnection(MainMod.ConnStrManual(server, db, uid, pwd));
             SQLiteCommand myCSc = new SQLiteCommand();
             if (connDBVendas != null)
@@ -101,7 +101,7 @@ namespace AndroidImportService
 
                 // The server clock, not the local one, supplies the document date, year and time.
                 connVerbaQuery.Open();
-                connVerbaQuery2.Open();
+                connVerbaCalculos.Open();
                 connVerbaTrans.Open();
 
                 string DadosServidor = GetServerData(connVerbaQuery, true);
@@ -164,8 +164,8 @@ namespace AndroidImportService
                     {
                         connVerbaQuery.Close();
                         connVerbaQuery.Dispose();
-                        connVerbaQuery2.Close();
-                        connVerbaQuery2.Dispose();
+                        connVerbaCalculos.Close();
+                        connVerbaCalculos.Dispose();
                         connVerbaTrans.Close();
                         connVerbaTrans.Dispose();
 
@@ -199,8 +199,8 @@ namespace AndroidImportService
                 {
                     connVerbaQuery.Close();
                     connVerbaQuery.Dispose();
-                    connVerbaQuery2.Close();
-                    connVerbaQuery2.Dispose();
+                    connVerbaCalculos.Close();
+                    connVerbaCalculos.Dispose();
                     connVerbaTrans.Close();
                     connVerbaTrans.Dispose();
 
@@ -213,8 +213,8 @@ namespace AndroidImportService
                 {
                     connVerbaQuery.Close();
                     connVerbaQuery.Dispose();
-                    connVerbaQuery2.Close();
-                    connVerbaQuery2.Dispose();
+                    connVerbaCalculos.Close();
+                    connVerbaCalculos.Dispose();
                     connVerbaTrans.Close();
                     connVerbaTrans.Dispose();
 
@@ -366,9 +366,9 @@ namespace AndroidImportService
                 WasTransactionInitialized = true;
 
 
-                SqlCommand mySQLCommandAux1 = new SqlCommand();
-                mySQLCommandAux1.Transaction = myTrans;
-                mySQLCommandAux1.Connection = connVerbaTrans;
+                SqlCommand mySQLCommandMovPro = new SqlCommand();
+                mySQLCommandMovPro.Transaction = myTrans;
+                mySQLCommandMovPro.Connection = connVerbaTrans;
 
                 StringBuilder stbListaRegPros = new StringBuilder();
                 StringBuilder stbListaIdentificaPros = new StringBuilder();
@@ -489,7 +489,7 @@ namespace AndroidImportService
                         // without values use price 0 and mark the line with "D".
                         if (Vendedor_GuiaSemVal == 0)
                         {
-                            PrecoProduto = GetPrecosProdutos(connVerbaQuery2, Vendedor_UtilAssoc, "C", Vendedor_Cliente, ProdCodigo, out ProdPrecos_Escalao);
+                            PrecoProduto = GetPrecosProdutos(connVerbaCalculos, Vendedor_UtilAssoc, "C", Vendedor_Cliente, ProdCodigo, out ProdPrecos_Escalao);
                             ProdPrecos_Auxiliar = ProdPrecos_Escalao.ToString();
 
                         }
@@ -517,15 +517,15 @@ namespace AndroidImportService
                         if (connDBVendas != null)
                         {
 						
-					        StringBuilder stbQuery2 = new StringBuilder();
-				            stbQuery2.AppendLine("Select QuantVendida from ProdutosVendas ");
-                            stbQuery2.AppendLine("Where Codigo=@Codigo ");
-                            stbQuery2.AppendLine("and Localizacao=@Localizacao ");
-                            stbQuery2.AppendLine("and Ref0=@Ref0 ");
-                            stbQuery2.AppendLine("and Ref1=@Ref1 ");
-                            stbQuery2.AppendLine("and RefDtValidade=@RefDtValidade ");
+					        StringBuilder stbQueryQuantVendida = new StringBuilder();
+				            stbQueryQuantVendida.AppendLine("Select QuantVendida from ProdutosVendas ");
+                            stbQueryQuantVendida.AppendLine("Where Codigo=@Codigo ");
+                            stbQueryQuantVendida.AppendLine("and Localizacao=@Localizacao ");
+                            stbQueryQuantVendida.AppendLine("and Ref0=@Ref0 ");
+                            stbQueryQuantVendida.AppendLine("and Ref1=@Ref1 ");
+                            stbQueryQuantVendida.AppendLine("and RefDtValidade=@RefDtValidade ");
 
-                            myCSc.CommandText=stbQuery2.ToString();
+                            myCSc.CommandText=stbQueryQuantVendida.ToString();
                             
                             myCSc.Parameters.Clear();
                             myCSc.Parameters.Add("@Codigo", DbType.String).Value= ProdCodigo;
@@ -546,7 +546,7 @@ namespace AndroidImportService
 
                       
 
-                        ValoresDaLinha ValoresFinaisDaLinha = CalculaValoresLinha(connVerbaQuery2, myVLinha, ParamG_CasaDecimalPreco, ParamG_CasaDecimalTotais);
+                        ValoresDaLinha ValoresFinaisDaLinha = CalculaValoresLinha(connVerbaCalculos, myVLinha, ParamG_CasaDecimalPreco, ParamG_CasaDecimalTotais);
 
        
                         // A fresh GUID identifies the line's tax rows so they can be matched and
@@ -586,7 +586,7 @@ namespace AndroidImportService
                         decimal InRegTotalDesconto2 = 0;
                         decimal InRegTotalDesconto3 = 0;
 
-                         int vartreg = MeteNoMovPro(mySQLCommandAux1, ProdCodigo, readerProds["DescProduto"].ToString(), Vendedor_TipoGuia, "", ServerDateAno, ServerDate, ValoresFinaisDaLinha.Preco, ValoresFinaisDaLinha.QuantNormal, ValoresFinaisDaLinha.IvaTabela, ValoresFinaisDaLinha.IvaTaxa, ValoresFinaisDaLinha.IvaValor, ValoresFinaisDaLinha.DescontoPer1, ValoresFinaisDaLinha.DescontoPer2, ValoresFinaisDaLinha.DescontoPer3, 0, 0, ValoresFinaisDaLinha.ValDesconto1, ValoresFinaisDaLinha.ValDesconto2, ValoresFinaisDaLinha.ValDesconto3, ValoresFinaisDaLinha.TotalDesconto, 0, 0, ProdPrecos_Auxiliar.ToString(), ValoresFinaisDaLinha.PrecoAplicado, MainMod.drdecimal(readerProds["PrecoMedioCusto"]), MainMod.drdecimal(readerProds["UltPrecoCompra"]), MainMod.drdecimal(readerProds["UltPrecoCusto"]), 0, Vendedor_Cliente, "C", readerProds["UnidadeVenda"].ToString(), vendedor, "NA", "", "NA", "NA", "FC", "", "", "", "", "N", ProdServico, Vendedor_Loc, ParamG_CambioDef, 1, 0, Vendedor_UtilAssoc, DadosServidor, "", ValoresFinaisDaLinha.QuantNormal, ValoresFinaisDaLinha.ValorIliq, ValoresFinaisDaLinha.IrsTaxa, ValoresFinaisDaLinha.IrsIncide, ValoresFinaisDaLinha.IrsValor, 1, ProdTmp_Id_Aux, 0, "N", 0, 0, "", ServerTimeSeg, 0, "", readerProds["Ref0"].ToString(), readerProds["Ref1"].ToString(), readerProds["RefDtValidade"].ToString(), ReportAT, ATSerieChar, ATSerieNum, out InRegTotalDesconto1, out InRegTotalDesconto2, out InRegTotalDesconto3);
+                         int vartreg = MeteNoMovPro(mySQLCommandMovPro, ProdCodigo, readerProds["DescProduto"].ToString(), Vendedor_TipoGuia, "", ServerDateAno, ServerDate, ValoresFinaisDaLinha.Preco, ValoresFinaisDaLinha.QuantNormal, ValoresFinaisDaLinha.IvaTabela, ValoresFinaisDaLinha.IvaTaxa, ValoresFinaisDaLinha.IvaValor, ValoresFinaisDaLinha.DescontoPer1, ValoresFinaisDaLinha.DescontoPer2, ValoresFinaisDaLinha.DescontoPer3, 0, 0, ValoresFinaisDaLinha.ValDesconto1, ValoresFinaisDaLinha.ValDesconto2, ValoresFinaisDaLinha.ValDesconto3, ValoresFinaisDaLinha.TotalDesconto, 0, 0, ProdPrecos_Auxiliar.ToString(), ValoresFinaisDaLinha.PrecoAplicado, MainMod.drdecimal(readerProds["PrecoMedioCusto"]), MainMod.drdecimal(readerProds["UltPrecoCompra"]), MainMod.drdecimal(readerProds["UltPrecoCusto"]), 0, Vendedor_Cliente, "C", readerProds["UnidadeVenda"].ToString(), vendedor, "NA", "", "NA", "NA", "FC", "", "", "", "", "N", ProdServico, Vendedor_Loc, ParamG_CambioDef, 1, 0, Vendedor_UtilAssoc, DadosServidor, "", ValoresFinaisDaLinha.QuantNormal, ValoresFinaisDaLinha.ValorIliq, ValoresFinaisDaLinha.IrsTaxa, ValoresFinaisDaLinha.IrsIncide, ValoresFinaisDaLinha.IrsValor, 1, ProdTmp_Id_Aux, 0, "N", 0, 0, "", ServerTimeSeg, 0, "", readerProds["Ref0"].ToString(), readerProds["Ref1"].ToString(), readerProds["RefDtValidade"].ToString(), ReportAT, ATSerieChar, ATSerieNum, out InRegTotalDesconto1, out InRegTotalDesconto2, out InRegTotalDesconto3);
 
 
                         TotalTaxasIRS += ValoresFinaisDaLinha.IrsValor;
@@ -667,9 +667,9 @@ namespace AndroidImportService
                     {
                         // Each rate's base, discount and VAT is rounded before the document totals
                         // are summed, so the totals are sums of already rounded values.
-                        TotaisIvaAT[x].Incidencia = Arredonda_Valores(connVerbaQuery2, "C", Vendedor_Cliente, TotaisIvaAT[x].Incidencia, TipoArredondamento.Valor_Iliquido, ParamG_CasaDecimalTotais, false);
-                        TotaisIvaAT[x].Desconto = Arredonda_Valores(connVerbaQuery2, "C", Vendedor_Cliente, TotaisIvaAT[x].Desconto, TipoArredondamento.Valor_Desconto, ParamG_CasaDecimalTotais, false);
-                        TotaisIvaAT[x].Valor = Arredonda_Valores(connVerbaQuery2, "C", Vendedor_Cliente, TotaisIvaAT[x].Valor, TipoArredondamento.Valor_IVA, ParamG_CasaDecimalTotais, false);
+                        TotaisIvaAT[x].Incidencia = Arredonda_Valores(connVerbaCalculos, "C", Vendedor_Cliente, TotaisIvaAT[x].Incidencia, TipoArredondamento.Valor_Iliquido, ParamG_CasaDecimalTotais, false);
+                        TotaisIvaAT[x].Desconto = Arredonda_Valores(connVerbaCalculos, "C", Vendedor_Cliente, TotaisIvaAT[x].Desconto, TipoArredondamento.Valor_Desconto, ParamG_CasaDecimalTotais, false);
+                        TotaisIvaAT[x].Valor = Arredonda_Valores(connVerbaCalculos, "C", Vendedor_Cliente, TotaisIvaAT[x].Valor, TipoArredondamento.Valor_IVA, ParamG_CasaDecimalTotais, false);
                     }
 
                     if (Cliente_Iva == 1)
@@ -684,10 +684,10 @@ namespace AndroidImportService
                             {
                                 decimal TotalTax = TotaisIvaAT[x].Incidencia + TotaisIvaAT[x].Valor;
                                 TotaisIvaAT[x].Incidencia = TotalTax / (1 + (TotaisIvaAT[x].Taxa / 100));
-                                TotaisIvaAT[x].Incidencia = Arredonda_Valores(connVerbaQuery2, "C", Vendedor_Cliente, TotaisIvaAT[x].Incidencia, TipoArredondamento.Valor_Iliquido, ParamG_CasaDecimalTotais, true);
+                                TotaisIvaAT[x].Incidencia = Arredonda_Valores(connVerbaCalculos, "C", Vendedor_Cliente, TotaisIvaAT[x].Incidencia, TipoArredondamento.Valor_Iliquido, ParamG_CasaDecimalTotais, true);
 
                                 TotaisIvaAT[x].Valor = TotalTax - TotaisIvaAT[x].Incidencia;
-                                TotaisIvaAT[x].Valor = Arredonda_Valores(connVerbaQuery2, "C", Vendedor_Cliente, TotaisIvaAT[x].Valor, TipoArredondamento.Valor_IVA, ParamG_CasaDecimalTotais, true);
+                                TotaisIvaAT[x].Valor = Arredonda_Valores(connVerbaCalculos, "C", Vendedor_Cliente, TotaisIvaAT[x].Valor, TipoArredondamento.Valor_IVA, ParamG_CasaDecimalTotais, true);
                             }
                             else
                             {
@@ -695,7 +695,7 @@ namespace AndroidImportService
                                 // Otherwise VAT is recomputed on the base net of discount. For
                                 // example, (100 - 10) * 23/100 = 20.70.
                                 TotaisIvaAT[x].Valor = (TotaisIvaAT[x].Incidencia - TotaisIvaAT[x].Desconto) * (TotaisIvaAT[x].Taxa / 100);
-                                TotaisIvaAT[x].Valor = Arredonda_Valores(connVerbaQuery2, "C", Vendedor_Cliente, TotaisIvaAT[x].Valor, TipoArredondamento.Valor_IVA, ParamG_CasaDecimalTotais, false);
+                                TotaisIvaAT[x].Valor = Arredonda_Valores(connVerbaCalculos, "C", Vendedor_Cliente, TotaisIvaAT[x].Valor, TipoArredondamento.Valor_IVA, ParamG_CasaDecimalTotais, false);
                             }
                         }
                     }
@@ -827,14 +827,14 @@ namespace AndroidImportService
 
                         ElsifWsClientLib.cDadosTransp_Ret TranspRetObj = new ElsifWsClientLib.cDadosTransp_Ret();
 
-                        SqlCommand mySQLCommandAux2 = new SqlCommand();
-                        mySQLCommandAux2.Connection = connVerbaTrans;
-                        mySQLCommandAux2.Transaction = myTrans;
+                        SqlCommand mySQLCommandGuiaAT = new SqlCommand();
+                        mySQLCommandGuiaAT.Connection = connVerbaTrans;
+                        mySQLCommandGuiaAT.Transaction = myTrans;
 
 
-                        mySQLCommandAux2.Parameters.Add("@Tipo", SqlDbType.VarChar, 3).Value = Doc_Tipo;
-                        mySQLCommandAux2.Parameters.Add("@Numero", SqlDbType.VarChar, 8).Value = Doc_Numero;
-                        mySQLCommandAux2.Parameters.Add("@Ano", SqlDbType.VarChar, 4).Value = Doc_Ano;
+                        mySQLCommandGuiaAT.Parameters.Add("@Tipo", SqlDbType.VarChar, 3).Value = Doc_Tipo;
+                        mySQLCommandGuiaAT.Parameters.Add("@Numero", SqlDbType.VarChar, 8).Value = Doc_Numero;
+                        mySQLCommandGuiaAT.Parameters.Add("@Ano", SqlDbType.VarChar, 4).Value = Doc_Ano;
 
                         // Mode 2 reports the guide to the tax authority's web service.
                         if (ParamG_ModoReporte == 2)
@@ -913,27 +913,27 @@ namespace AndroidImportService
                                     Transp_APIErpWebCertificado = ret_aux3;
                                 }
 
-                            StringBuilder stbQuery3 = new StringBuilder();
+                            StringBuilder stbQueryGuiaAT = new StringBuilder();
                                
-                            stbQuery3.AppendLine("Select isnull(MovCliente.NumDocAT,'') as NumDocAT, MovCliente.NumRegisto as NumRegMov, MovCliente.Contribuinte, MovCliente.Descricao, MovCliente.DataSys, MovCliente.Matricula, MovCliente.Data, MovCliente.ATDocCodeID, MovCliente.VersaoApp, ");
-                            stbQuery3.AppendLine("MovCliente.Morada as Terc_Morada, MovCliente.Local as Terc_Local, MovCliente.CodPostal as Terc_CodPost, ");
-                            stbQuery3.AppendLine("MovCliente.Pais as Terc_Pais, ");
-                            stbQuery3.AppendLine("DadosTransporte.Data_Inicio, DadosTransporte.Hora_Inicio, ");
-                            stbQuery3.AppendLine("DadosTransporte.Data_Fim, DadosTransporte.Hora_Fim, ");
-                            stbQuery3.AppendLine("IsNull(DadosTransporte.Carga_Morada,'') as Carga_Morada, IsNull(DadosTransporte.Carga_Localidade,'') as Carga_Localidade, ");
-                            stbQuery3.AppendLine("IsNull(DadosTransporte.Carga_CodPostal,'') as Carga_CodPostal, IsNull(DadosTransporte.Carga_Pais,'') as Carga_Pais, ");
-                            stbQuery3.AppendLine("IsNull(DadosTransporte.Descarga_Morada,'') as Descarga_Morada, IsNull(DadosTransporte.Descarga_Localidade,'') as Descarga_Localidade, ");
-                            stbQuery3.AppendLine("IsNull(DadosTransporte.Descarga_CodPostal,'') as Descarga_CodPostal, IsNull(DadosTransporte.Descarga_Pais,'') as Descarga_Pais, ");
-                            stbQuery3.AppendLine("MovProduto.Descricao as Pro_Desc, MovProduto.QuantNormal as Pro_Quant, MovProduto.Unidade as Pro_Uni, MovProduto.Preco as Pro_Preco, MovProduto.GuiaRef as Pro_GuiaRef,  ");
-                            stbQuery3.AppendLine("IsNull(MovCliente.ATCUD,'') as ATCUD ");
-                            stbQuery3.AppendLine("from MovCliente With (NoLock) ");
-                            stbQuery3.AppendLine("Inner Join Clientes on Clientes.Codigo = MovCliente.Codigo ");
-                            stbQuery3.AppendLine("Inner Join DadosTransporte on DadosTransporte.Tipo = MovCliente.Tipo and DadosTransporte.Numero = MovCliente.Numero and DadosTransporte.Ano = MovCliente.Ano ");
-stbQuery3.AppendLine("Inner Join MovProduto on MovProduto.Tipo = MovCliente.Tipo and MovProduto.Numero = MovCliente.Numero and MovProduto.Ano = MovCliente.Ano ");
-                            stbQuery3.AppendLine("and MovCliente.Tipo=@Tipo and MovCliente.Numero=@Numero and MovCliente.Ano= @Ano  ");
-                            stbQuery3.AppendLine("Order By MovProduto.NumRegisto ");
+                            stbQueryGuiaAT.AppendLine("Select isnull(MovCliente.NumDocAT,'') as NumDocAT, MovCliente.NumRegisto as NumRegMov, MovCliente.Contribuinte, MovCliente.Descricao, MovCliente.DataSys, MovCliente.Matricula, MovCliente.Data, MovCliente.ATDocCodeID, MovCliente.VersaoApp, ");
+                            stbQueryGuiaAT.AppendLine("MovCliente.Morada as Terc_Morada, MovCliente.Local as Terc_Local, MovCliente.CodPostal as Terc_CodPost, ");
+                            stbQueryGuiaAT.AppendLine("MovCliente.Pais as Terc_Pais, ");
+                            stbQueryGuiaAT.AppendLine("DadosTransporte.Data_Inicio, DadosTransporte.Hora_Inicio, ");
+                            stbQueryGuiaAT.AppendLine("DadosTransporte.Data_Fim, DadosTransporte.Hora_Fim, ");
+                            stbQueryGuiaAT.AppendLine("IsNull(DadosTransporte.Carga_Morada,'') as Carga_Morada, IsNull(DadosTransporte.Carga_Localidade,'') as Carga_Localidade, ");
+                            stbQueryGuiaAT.AppendLine("IsNull(DadosTransporte.Carga_CodPostal,'') as Carga_CodPostal, IsNull(DadosTransporte.Carga_Pais,'') as Carga_Pais, ");
+                            stbQueryGuiaAT.AppendLine("IsNull(DadosTransporte.Descarga_Morada,'') as Descarga_Morada, IsNull(DadosTransporte.Descarga_Localidade,'') as Descarga_Localidade, ");
+                            stbQueryGuiaAT.AppendLine("IsNull(DadosTransporte.Descarga_CodPostal,'') as Descarga_CodPostal, IsNull(DadosTransporte.Descarga_Pais,'') as Descarga_Pais, ");
+                            stbQueryGuiaAT.AppendLine("MovProduto.Descricao as Pro_Desc, MovProduto.QuantNormal as Pro_Quant, MovProduto.Unidade as Pro_Uni, MovProduto.Preco as Pro_Preco, MovProduto.GuiaRef as Pro_GuiaRef,  ");
+                            stbQueryGuiaAT.AppendLine("IsNull(MovCliente.ATCUD,'') as ATCUD ");
+                            stbQueryGuiaAT.AppendLine("from MovCliente With (NoLock) ");
+                            stbQueryGuiaAT.AppendLine("Inner Join Clientes on Clientes.Codigo = MovCliente.Codigo ");
+                            stbQueryGuiaAT.AppendLine("Inner Join DadosTransporte on DadosTransporte.Tipo = MovCliente.Tipo and DadosTransporte.Numero = MovCliente.Numero and DadosTransporte.Ano = MovCliente.Ano ");
+stbQueryGuiaAT.AppendLine("Inner Join MovProduto on MovProduto.Tipo = MovCliente.Tipo and MovProduto.Numero = MovCliente.Numero and MovProduto.Ano = MovCliente.Ano ");
+                            stbQueryGuiaAT.AppendLine("and MovCliente.Tipo=@Tipo and MovCliente.Numero=@Numero and MovCliente.Ano= @Ano  ");
+                            stbQueryGuiaAT.AppendLine("Order By MovProduto.NumRegisto ");
 
-                            mySQLCommandAux2.CommandText = stbQuery3.ToString();
+                            mySQLCommandGuiaAT.CommandText = stbQueryGuiaAT.ToString();
 
                             string Carga_Morada = "";
                             string Carga_Local = "";
@@ -951,7 +951,7 @@ stbQuery3.AppendLine("Inner Join MovProduto on MovProduto.Tipo = MovCliente.Tipo
 
                            
 
-                            SqlDataReader ReaderGuiaLin = mySQLCommandAux2.ExecuteReader();
+                            SqlDataReader ReaderGuiaLin = mySQLCommandGuiaAT.ExecuteReader();
                             // Header, load and unload values are the same on every row, so the
                             // values from the last row are used. Each row adds one product line to
                             // the request.
@@ -1039,40 +1039,40 @@ stbQuery3.AppendLine("Inner Join MovProduto on MovProduto.Tipo = MovCliente.Tipo
                                     AT_Enviou = -1;
                                 }
 
-                                stbQuery3=new StringBuilder();
-                                stbQuery3.AppendLine("Update MovCliente Set AT_Enviou=@Envio, ");
-                                stbQuery3.AppendLine("AT_RetError=@AtRetCode, ");
-                                stbQuery3.AppendLine("AT_RetMsg=@AtRetDesc, ");
-                                stbQuery3.AppendLine("ATDocCodeID=@AtDocCodeID ");
-                                stbQuery3.AppendLine("Where Tipo=@Tipo and Numero=@Numero and Ano=@Ano ");
-                                 mySQLCommandAux2.Parameters.Clear();
-                                 mySQLCommandAux2.Parameters.Add("@Envio", System.Data.SqlDbType.Int).Value = AT_Enviou;
-                                 mySQLCommandAux2.Parameters.Add("@AtRetCode", System.Data.SqlDbType.Int).Value = TranspRetObj.ReturnCode;
-                                 mySQLCommandAux2.Parameters.Add("@AtRetDesc", System.Data.SqlDbType.Text).Value = TranspRetObj.ReturnMessage;
-                                 mySQLCommandAux2.Parameters.Add("@ATDocCodeID", System.Data.SqlDbType.Text).Value = TranspRetObj.AtDocCodeID;
-                                 mySQLCommandAux2.Parameters.Add("@Tipo", System.Data.SqlDbType.VarChar,3).Value = Doc_Tipo;
-                                 mySQLCommandAux2.Parameters.Add("@Numero", System.Data.SqlDbType.VarChar, 8).Value = Doc_Numero;
-                                 mySQLCommandAux2.Parameters.Add("@Ano", System.Data.SqlDbType.VarChar, 4).Value = Doc_Ano;
-                         mySQLCommandAux2.CommandText = stbQuery3.ToString();
-                      mySQLCommandAux2.ExecuteNonQuery();
+                                stbQueryGuiaAT=new StringBuilder();
+                                stbQueryGuiaAT.AppendLine("Update MovCliente Set AT_Enviou=@Envio, ");
+                                stbQueryGuiaAT.AppendLine("AT_RetError=@AtRetCode, ");
+                                stbQueryGuiaAT.AppendLine("AT_RetMsg=@AtRetDesc, ");
+                                stbQueryGuiaAT.AppendLine("ATDocCodeID=@AtDocCodeID ");
+                                stbQueryGuiaAT.AppendLine("Where Tipo=@Tipo and Numero=@Numero and Ano=@Ano ");
+                                 mySQLCommandGuiaAT.Parameters.Clear();
+                                 mySQLCommandGuiaAT.Parameters.Add("@Envio", System.Data.SqlDbType.Int).Value = AT_Enviou;
+                                 mySQLCommandGuiaAT.Parameters.Add("@AtRetCode", System.Data.SqlDbType.Int).Value = TranspRetObj.ReturnCode;
+                                 mySQLCommandGuiaAT.Parameters.Add("@AtRetDesc", System.Data.SqlDbType.Text).Value = TranspRetObj.ReturnMessage;
+                                 mySQLCommandGuiaAT.Parameters.Add("@ATDocCodeID", System.Data.SqlDbType.Text).Value = TranspRetObj.AtDocCodeID;
+                                 mySQLCommandGuiaAT.Parameters.Add("@Tipo", System.Data.SqlDbType.VarChar,3).Value = Doc_Tipo;
+                                 mySQLCommandGuiaAT.Parameters.Add("@Numero", System.Data.SqlDbType.VarChar, 8).Value = Doc_Numero;
+                                 mySQLCommandGuiaAT.Parameters.Add("@Ano", System.Data.SqlDbType.VarChar, 4).Value = Doc_Ano;
+                         mySQLCommandGuiaAT.CommandText = stbQueryGuiaAT.ToString();
+                      mySQLCommandGuiaAT.ExecuteNonQuery();
 
                         }
 
-                        mySQLCommandAux2.Parameters.Clear();
+                        mySQLCommandGuiaAT.Parameters.Clear();
 
-                        mySQLCommandAux2.Parameters.Add("@Tipo", SqlDbType.VarChar, 3).Value = Doc_Tipo;
-                        mySQLCommandAux2.Parameters.Add("@Numero", SqlDbType.VarChar, 8).Value = Doc_Numero;
-                        mySQLCommandAux2.Parameters.Add("@Ano", SqlDbType.VarChar, 4).Value = Doc_Ano;
-                        mySQLCommandAux2.Parameters.Add("@Vendedor", SqlDbType.VarChar, 2).Value = vendedor;
+                        mySQLCommandGuiaAT.Parameters.Add("@Tipo", SqlDbType.VarChar, 3).Value = Doc_Tipo;
+                        mySQLCommandGuiaAT.Parameters.Add("@Numero", SqlDbType.VarChar, 8).Value = Doc_Numero;
+                        mySQLCommandGuiaAT.Parameters.Add("@Ano", SqlDbType.VarChar, 4).Value = Doc_Ano;
+                        mySQLCommandGuiaAT.Parameters.Add("@Vendedor", SqlDbType.VarChar, 2).Value = vendedor;
                         // The last-guide record holds the authority's document code only on code
                         // 0. Otherwise it holds the failure text.
                         if (TranspRetObj.ReturnCode == 0)
                         {
-                            mySQLCommandAux2.Parameters.Add("@ATDocCodeID", SqlDbType.Text).Value = TranspRetObj.AtDocCodeID;
+                            mySQLCommandGuiaAT.Parameters.Add("@ATDocCodeID", SqlDbType.Text).Value = TranspRetObj.AtDocCodeID;
                         }
                         else
                         {
-                            mySQLCommandAux2.Parameters.Add("@ATDocCodeID", SqlDbType.Text).Value = String.Format("Documento não comunicado:\r\n{0}",TranspRetObj.ReturnMessage);
+                            mySQLCommandGuiaAT.Parameters.Add("@ATDocCodeID", SqlDbType.Text).Value = String.Format("Documento não comunicado:\r\n{0}",TranspRetObj.ReturnMessage);
                         }
 
                         StringBuilder stbQueryGT3 = new StringBuilder();
@@ -1083,8 +1083,8 @@ stbQuery3.AppendLine("Inner Join MovProduto on MovProduto.Tipo = MovCliente.Tipo
                         stbQueryGT3.AppendLine("LastGuiaATDocCodeID=@ATDocCodeID ");
                         stbQueryGT3.AppendLine("Where Vendedor=@Vendedor ");
       
-                        mySQLCommandAux2.CommandText=stbQueryGT3.ToString();
-                        mySQLCommandAux2.ExecuteNonQuery();
+                        mySQLCommandGuiaAT.CommandText=stbQueryGT3.ToString();
+                        mySQLCommandGuiaAT.ExecuteNonQuery();
 
 
                      
@@ -1149,9 +1149,9 @@ stbQuery3.AppendLine("Inner Join MovProduto on MovProduto.Tipo = MovCliente.Tipo
                     {
                     connVerbaQuery.Close();
                     }
-                    if (connVerbaQuery2.State == ConnectionState.Open)
+                    if (connVerbaCalculos.State == ConnectionState.Open)
                     {
-                    connVerbaQuery2.Close();
+                    connVerbaCalculos.Close();
                     }
                      if (connVerbaTrans.State == ConnectionState.Open)
                     {
