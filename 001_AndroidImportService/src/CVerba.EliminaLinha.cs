@@ -22,8 +22,8 @@ namespace AndroidImportService
             //Connection
             SqlConnection connection = new SqlConnection(MainMod.ConnStrManual(m_sqlServer, m_sqlDatabase, m_sqlUid, m_sqlPassword));
             connection.Open();
-            SqlConnection connection2 = new SqlConnection(MainMod.ConnStrManual(m_sqlServer, m_sqlDatabase, m_sqlUid, m_sqlPassword));
-            connection2.Open();
+            SqlConnection connectionRead = new SqlConnection(MainMod.ConnStrManual(m_sqlServer, m_sqlDatabase, m_sqlUid, m_sqlPassword));
+            connectionRead.Open();
             SqlTransaction objTrans = connection.BeginTransaction();
             SqlCommand cmdTrans = new SqlCommand();
             cmdTrans.Transaction = objTrans;
@@ -43,7 +43,7 @@ namespace AndroidImportService
                     DataRow rowMovProd = dtbMovProd.Rows[0];
                     // Tax rows are removed first, while the MovProduto row they hang off still
                     // exists.
-                    Delete_Produto_ImpostosMovProduto(connection2, cmdTrans, NumRegisto);
+                    Delete_Produto_ImpostosMovProduto(connectionRead, cmdTrans, NumRegisto);
 
                     cmdTrans.Parameters.Clear();
                     cmdTrans.Parameters.Add("@tipo", SqlDbType.VarChar, 3).Value = rowMovProd["Tipo"];
@@ -177,7 +177,7 @@ namespace AndroidImportService
                             // removal can be traced back to it.
                             string strTexto = String.Format("{0} (Ref. {1} / {2})", strUtilizador, rowMovProd["tipoGuia"], rowMovProd["numGuia"]);
                             //Passar Linha para FC - Financeira Cativada
-                            LancLogGeral(connection2, cmdTrans, "FC", "E", rowMovProd["Tipo"].ToString(), "", "", rowMovProd["Codigo"].ToString(), rowMovProd["Terceiro"].ToString(), rowMovProd["descricao"].ToString(), strTexto, MainMod.drdecimal(rowMovProd["Preco"]), "");
+                            LancLogGeral(connectionRead, cmdTrans, "FC", "E", rowMovProd["Tipo"].ToString(), "", "", rowMovProd["Codigo"].ToString(), rowMovProd["Terceiro"].ToString(), rowMovProd["descricao"].ToString(), strTexto, MainMod.drdecimal(rowMovProd["Preco"]), "");
 
                             //Preenche linha de Movproduto
                             cmdTrans.Parameters.Clear();
@@ -199,8 +199,8 @@ namespace AndroidImportService
 
                             //FINALIZAR
                             objTrans.Commit();
-                            connection2.Close();
-                            connection2.Dispose();
+                            connectionRead.Close();
+                            connectionRead.Dispose();
                             connection.Close();
                             connection.Dispose();
 
@@ -209,13 +209,13 @@ namespace AndroidImportService
                     }
 
                     //Passar Linha para FC - Financeira Cativada
-                    LancLogGeral(connection2, cmdTrans, "FC", "E", rowMovProd["Tipo"].ToString(), "", "", rowMovProd["codigo"].ToString(), rowMovProd["Terceiro"].ToString(), rowMovProd["descricao"].ToString(), strUtilizador, MainMod.drdecimal(rowMovProd["Preco"]),"");
+                    LancLogGeral(connectionRead, cmdTrans, "FC", "E", rowMovProd["Tipo"].ToString(), "", "", rowMovProd["codigo"].ToString(), rowMovProd["Terceiro"].ToString(), rowMovProd["descricao"].ToString(), strUtilizador, MainMod.drdecimal(rowMovProd["Preco"]),"");
                     cmdTrans.CommandType = CommandType.Text;
 
-                    // Looks up Identifica through connection2, outside the transaction. The
+                    // Looks up Identifica through connectionRead, outside the transaction. The
                     // MovProduto row must still exist at that point, so this call has to come
                     // before the MovProduto delete below.
-                    Eliminar_ProducaoFAC(MainMod.drint(rowMovProd["NumRegisto"]), connection2, cmdTrans); //elimina produção (caso exista)
+                    Eliminar_ProducaoFAC(MainMod.drint(rowMovProd["NumRegisto"]), connectionRead, cmdTrans); //elimina produção (caso exista)
                     cmdTrans.Parameters.Clear();
                     // Only the Sinal = -1 order lines tied to this invoice line are removed. Other
                     // order rows with the same FIdentifica stay in place.
@@ -236,11 +236,11 @@ namespace AndroidImportService
                     // Refreshes the average cost only after the line is gone, so the removed
                     // quantity is not counted. The 'true' argument makes the refresh conditional
                     // on the configured formula.
-                    ActPMC_FichaProduto(strProduto, true, connection2, cmdTrans);
+                    ActPMC_FichaProduto(strProduto, true, connectionRead, cmdTrans);
                 }
                 objTrans.Commit();
-                connection2.Close();
-                connection2.Dispose();
+                connectionRead.Close();
+                connectionRead.Dispose();
                 connection.Close();
                 connection.Dispose();
             }
@@ -252,7 +252,7 @@ namespace AndroidImportService
             finally
             {
                 objTrans.Dispose();
-                connection2.Dispose();
+                connectionRead.Dispose();
                 connection.Dispose();
             }
           
