@@ -50,12 +50,12 @@ namespace AndroidImportService
                 cmd.Parameters.Add("@identifica", SqlDbType.VarChar, 50).Value = identifica;
                 cmd.Parameters.Add("@utilizador", SqlDbType.VarChar, 2).Value = utilizador;
 
-                SqlDataReader drp = cmd.ExecuteReader();
-                if (drp.Read())
+                SqlDataReader drMovProduto = cmd.ExecuteReader();
+                if (drMovProduto.Read())
                 {
                     pegop = true;
                 }
-                drp.Close();
+                drMovProduto.Close();
                 #endregion
             }
 
@@ -109,15 +109,15 @@ namespace AndroidImportService
             cmd.CommandText = "Select afectacli,afectafor,afectastk,afectacaixa from tabtipomov where codigo=@codigo";
             cmd.Parameters.Add("@codigo", SqlDbType.VarChar, 3).Value = tipomov;
 
-            SqlDataReader drm = cmd.ExecuteReader();
-            if (drm.Read())
+            SqlDataReader drTipoMov = cmd.ExecuteReader();
+            if (drTipoMov.Read())
             {
-                afectacli = drm["afectacli"].ToString();
-                afectafor = drm["afectafor"].ToString();
-                afectastk = drm["afectastk"].ToString();
-                afectacaixa = drm["afectacaixa"].ToString();
+                afectacli = drTipoMov["afectacli"].ToString();
+                afectafor = drTipoMov["afectafor"].ToString();
+                afectastk = drTipoMov["afectastk"].ToString();
+                afectacaixa = drTipoMov["afectacaixa"].ToString();
             }
-            drm.Close();
+            drTipoMov.Close();
 
             // Stock is checked only when afectastk is neither "NA" nor "S-". Stock movements of
             // type "S-" and movements that do not touch stock are never blocked for lack of stock.
@@ -552,9 +552,9 @@ namespace AndroidImportService
                 dridc.Close();
             }
 
-            decimal t1 = 0;
-            decimal t2 = 0;
-            decimal t3 = 0;
+            decimal outImpSomaIncIva = 0;
+            decimal outImpSomaValIva = 0;
+            decimal outImpValSomaSemIva = 0;
 
             string add = "N";
             // A non-empty document number marks the line as added to an existing document ("S").
@@ -625,9 +625,9 @@ namespace AndroidImportService
                 1,
                 "",
                 ref ajudaMov,
-                out t1,
-                out t2,
-                out t3,
+                out outImpSomaIncIva,
+                out outImpSomaValIva,
+                out outImpValSomaSemIva,
                 ForceCalculaOutrosImpostos, 
                 udi,
                 saft_serialnumber,
@@ -799,17 +799,17 @@ namespace AndroidImportService
                 cmdRead.Parameters.Add("@PrecoEnquadra", SqlDbType.Money).Value = curPrecoEnquadra;
                 cmdRead.Parameters.Add("@CliFor", SqlDbType.VarChar, 1).Value = strCliFor;
 
-                SqlDataReader drRead1 = cmdRead.ExecuteReader();
-                if (drRead1.Read())
+                SqlDataReader drMargem = cmdRead.ExecuteReader();
+                if (drMargem.Read())
                 {
-                    curArm_Perc = MainMod.drdecimal(drRead1["Arm_Perc"]);
-                    curArm_Valor = MainMod.drdecimal(drRead1["Arm_Valor"]);
-                    curFarm_Perc = MainMod.drdecimal(drRead1["Farm_Perc"]);
-                    curFarm_Valor = MainMod.drdecimal(drRead1["Farm_Valor"]);
-                    curFarm_Fee = MainMod.drdecimal(drRead1["Farm_Fee"]);
-                    curFarm_INF = MainMod.drdecimal(drRead1["Farm_INF"]);
-                    curPort1041 = MainMod.drdecimal(drRead1["Port1041"]);
-                    strEscalao = drRead1["Escalao"].ToString();
+                    curArm_Perc = MainMod.drdecimal(drMargem["Arm_Perc"]);
+                    curArm_Valor = MainMod.drdecimal(drMargem["Arm_Valor"]);
+                    curFarm_Perc = MainMod.drdecimal(drMargem["Farm_Perc"]);
+                    curFarm_Valor = MainMod.drdecimal(drMargem["Farm_Valor"]);
+                    curFarm_Fee = MainMod.drdecimal(drMargem["Farm_Fee"]);
+                    curFarm_INF = MainMod.drdecimal(drMargem["Farm_INF"]);
+                    curPort1041 = MainMod.drdecimal(drMargem["Port1041"]);
+                    strEscalao = drMargem["Escalao"].ToString();
 
                     // Port1041 is kept only for products marked as comparticipated.
                     if (intMedicComparticipado == 0)
@@ -824,8 +824,8 @@ namespace AndroidImportService
                         curPrecoBase = curPrecoLancado;
                     }
                 }
-                drRead1.Close();
-                drRead1.Dispose();
+                drMargem.Close();
+                drMargem.Dispose();
                 cmdRead.Dispose();
             }
         }
@@ -942,9 +942,9 @@ namespace AndroidImportService
             cmd.Parameters.Add("@ano", SqlDbType.VarChar).Value = strAno;
             cmd.Parameters.Add("@identificaMP", SqlDbType.VarChar).Value = strIdentificaMP;
 
-            SqlDataReader drm = cmd.ExecuteReader();
-            bool existe = drm.Read();
-            drm.Close();
+            SqlDataReader drOutrosDados = cmd.ExecuteReader();
+            bool existe = drOutrosDados.Read();
+            drOutrosDados.Close();
            
             cmdTrans.CommandType = CommandType.Text;
 
