@@ -39,15 +39,15 @@ namespace AndroidImportService
 
             try
             {
-                SqlDataReader sqlReader1 = cmd.ExecuteReader();
-                if (sqlReader1.Read())
+                SqlDataReader sqlReaderTerceiro = cmd.ExecuteReader();
+                if (sqlReaderTerceiro.Read())
                 {
-                    CodigoTabelaImposto = sqlReader1["Impostos"].ToString();
-                    Config_DecArreIvaLin = MainMod.drint(sqlReader1["ArreIvaLin"]); ;
-                    Config_DecimaisIvaLin = MainMod.drint(sqlReader1["DecIvaLin"]); ;
+                    CodigoTabelaImposto = sqlReaderTerceiro["Impostos"].ToString();
+                    Config_DecArreIvaLin = MainMod.drint(sqlReaderTerceiro["ArreIvaLin"]); ;
+                    Config_DecimaisIvaLin = MainMod.drint(sqlReaderTerceiro["DecIvaLin"]); ;
                 }
-                sqlReader1.Close();
-                sqlReader1.Dispose();
+                sqlReaderTerceiro.Close();
+                sqlReaderTerceiro.Dispose();
             }
             catch (Exception)
             {
@@ -301,14 +301,14 @@ namespace AndroidImportService
 
                         cmd.Parameters.Add("@Utilizador", SqlDbType.VarChar, 2).Value = Utilizador;
                         string Precario = "";
-                        SqlDataReader sqlReader2 = cmd.ExecuteReader();
-                        if (sqlReader2.Read())
+                        SqlDataReader sqlReaderUtilConf = cmd.ExecuteReader();
+                        if (sqlReaderUtilConf.Read())
                         {
-                            Precario = sqlReader2["Precario"].ToString();
-                            RetPrecario = MainMod.drint(sqlReader2["PVP"]);
+                            Precario = sqlReaderUtilConf["Precario"].ToString();
+                            RetPrecario = MainMod.drint(sqlReaderUtilConf["PVP"]);
                         }
-                        sqlReader2.Close();
-                        sqlReader2.Dispose();
+                        sqlReaderUtilConf.Close();
+                        sqlReaderUtilConf.Dispose();
 
                         //Preco livre logo retorna 0
                         if (Precario == "D")
@@ -339,13 +339,13 @@ namespace AndroidImportService
                                 s.Append("Select PrecoStock from Clientes Where Codigo=@Cliente");
                                 cmd.CommandText = s.ToString();
 
-                                SqlDataReader sqlReader3 = cmd.ExecuteReader();
-                                if (sqlReader3.Read())
+                                SqlDataReader sqlReaderPrecoStock = cmd.ExecuteReader();
+                                if (sqlReaderPrecoStock.Read())
                                 {
-                                    RetPrecario = MainMod.drint(sqlReader3["PrecoStock"]);
+                                    RetPrecario = MainMod.drint(sqlReaderPrecoStock["PrecoStock"]);
                                 }
-                                sqlReader3.Close();
-                                sqlReader3.Dispose();
+                                sqlReaderPrecoStock.Close();
+                                sqlReaderPrecoStock.Dispose();
 
                                 Preco = GetPrecoPro(conn, Produto, RetPrecario);
                             }
@@ -364,13 +364,13 @@ namespace AndroidImportService
                     cmd.Parameters.Add("@Produto", SqlDbType.VarChar, 15).Value = Produto;
                     s.Append("Select UltPrecoCompra from Produtos Where Codigo=@Produto");
                     cmd.CommandText = s.ToString();
-                    SqlDataReader sqlReader4 = cmd.ExecuteReader();
-                    if (sqlReader4.Read())
+                    SqlDataReader sqlReaderUltPrecoCompra = cmd.ExecuteReader();
+                    if (sqlReaderUltPrecoCompra.Read())
                     {
-                        Preco = MainMod.drdecimal(sqlReader4["UltPrecoCompra"]);
+                        Preco = MainMod.drdecimal(sqlReaderUltPrecoCompra["UltPrecoCompra"]);
                     }
-                    sqlReader4.Close();
-                    sqlReader4.Dispose();
+                    sqlReaderUltPrecoCompra.Close();
+                    sqlReaderUltPrecoCompra.Dispose();
                 }
             }
             catch (Exception ex)
@@ -397,13 +397,13 @@ namespace AndroidImportService
             cmd.Parameters.Add("@Produto", SqlDbType.VarChar, 15).Value = Produto;
             s.AppendFormat("Select PrecoVenda{0} as Preco from Produtos Where Codigo=@Produto", RetPrecario.ToString());
             cmd.CommandText = s.ToString();
-            SqlDataReader sqlReader5 = cmd.ExecuteReader();
-            if (sqlReader5.Read())
+            SqlDataReader sqlReaderPreco = cmd.ExecuteReader();
+            if (sqlReaderPreco.Read())
             {
-                Preco = MainMod.drdecimal(sqlReader5["Preco"]);
+                Preco = MainMod.drdecimal(sqlReaderPreco["Preco"]);
             }
-            sqlReader5.Close();
-            sqlReader5.Dispose();
+            sqlReaderPreco.Close();
+            sqlReaderPreco.Dispose();
 
             return Preco;
         }
@@ -419,13 +419,13 @@ namespace AndroidImportService
                 cmd.Parameters.Add("@Cliente", SqlDbType.VarChar, 15).Value = Cliente;
                 decimal taxaAgravamento = 0;
                 cmd.CommandText = "Select IsNull(TaxaAgravamento,0) as Taxa from Clientes With (NoLock) Where Codigo=@Cliente";
-                SqlDataReader sqlReader6 = cmd.ExecuteReader();
-                if (sqlReader6.Read())
+                SqlDataReader sqlReaderAgravamento = cmd.ExecuteReader();
+                if (sqlReaderAgravamento.Read())
                 {
-                    taxaAgravamento = MainMod.drdecimal(sqlReader6["Taxa"]);
+                    taxaAgravamento = MainMod.drdecimal(sqlReaderAgravamento["Taxa"]);
                 }
-                sqlReader6.Close();
-                sqlReader6.Dispose();
+                sqlReaderAgravamento.Close();
+                sqlReaderAgravamento.Dispose();
 
                 cmd.Dispose();
                 if (taxaAgravamento != 0)
@@ -762,12 +762,12 @@ namespace AndroidImportService
                 SqlCommand cmd = new SqlCommand();
                 cmd.Connection = conn;
                 cmd.CommandText = "Select GetDate() as Now";
-                SqlDataReader sqlReader7 = cmd.ExecuteReader();
-                if (sqlReader7.Read())
+                SqlDataReader sqlReaderData = cmd.ExecuteReader();
+                if (sqlReaderData.Read())
                 {
                     // The value is converted to text and parsed back, so both steps depend on the
                     // current culture.
-                    DateTime d = DateTime.Parse(sqlReader7["Now"].ToString());
+                    DateTime d = DateTime.Parse(sqlReaderData["Now"].ToString());
                     if (ComHora)
                     {
                         retStr = d.ToString("yyyy-MM-dd HH:mm:ss");
@@ -777,8 +777,8 @@ namespace AndroidImportService
                         retStr = d.ToString("yyyy-MM-dd");
                     }
                 }
-                sqlReader7.Close();
-                sqlReader7.Dispose();
+                sqlReaderData.Close();
+                sqlReaderData.Dispose();
                 cmd.Dispose();
             }
             catch (Exception ex)
