@@ -262,17 +262,17 @@ namespace AndroidImportService
                         cmd.Connection = conn;
                         cmd.Parameters.Add("@tipo", SqlDbType.VarChar).Value = strTipo;
                         cmd.Parameters.Add("@ano", SqlDbType.VarChar, 4).Value = strAno;
-                        SqlDataReader dr2 = cmd.ExecuteReader();
-                        if (dr2.Read())
+                        SqlDataReader drContagem = cmd.ExecuteReader();
+                        if (drContagem.Read())
                         {
-                            if (MainMod.drint(dr2["contagem"]) > 0)
+                            if (MainMod.drint(drContagem["contagem"]) > 0)
                             {
                                 ret.blnRet = false;
                                 ret.Msg = "A série foi utilizada antes da atualização obrigatória do programa que deveria ter acontecido até 31/12/2021.\r\n";
                                 ret.Msg = ret.Msg + "Não é possível utiliza-la neste ano!";
                             }
                         }
-                        dr2.Close();
+                        drContagem.Close();
                     }
                 }
                 if (!ret.blnRet)
@@ -539,40 +539,40 @@ namespace AndroidImportService
                     // The customer may appear as a parent or as a sub-customer. Only the first
                     // matching row is used.
                     cmd.CommandText = "Select Top 1 Cliente,CtrlLimiteCredito,LimiteCredito from SubClientes With (NoLock) Where (Cliente=@cliente or SubCliente=@cliente) ";
-                    SqlDataReader dr2 = cmd.ExecuteReader();
-                    if (dr2.Read())
+                    SqlDataReader drSubCliente = cmd.ExecuteReader();
+                    if (drSubCliente.Read())
                     {
                         // For a sub-customer under a "CP" rule, balance and limit are taken from
                         // the parent customer instead.
-                        if (!dr2["Cliente"].ToString().Equals(cliente))
+                        if (!drSubCliente["Cliente"].ToString().Equals(cliente))
                         {
-                            if (dr2["CtrlLimiteCredito"].ToString().Equals("CP"))
+                            if (drSubCliente["CtrlLimiteCredito"].ToString().Equals("CP"))
                             {
-                                cliente = dr2["Cliente"].ToString();
+                                cliente = drSubCliente["Cliente"].ToString();
                             }
                         }
                         // Under "TB" the limit comes from the SubClientes row and overrides
                         // Clientes.LimiteCredito.
-                        if (dr2["CtrlLimiteCredito"].ToString().Equals("TB"))
+                        if (drSubCliente["CtrlLimiteCredito"].ToString().Equals("TB"))
                         {
-                            strControlaLimiteCredito = dr2["CtrlLimiteCredito"].ToString();
-                            curLimite = MainMod.drdecimal(dr2["LimiteCredito"]);
+                            strControlaLimiteCredito = drSubCliente["CtrlLimiteCredito"].ToString();
+                            curLimite = MainMod.drdecimal(drSubCliente["LimiteCredito"]);
                         }
                     }
-                    dr2.Close();
+                    drSubCliente.Close();
                     
                     decimal xSaldo = 0;
                     decimal xLimite = 0;
                     int GuiasPendentes = 0;
-                    DataTable dt2 = new DataTable();
+                    DataTable dtCliente = new DataTable();
                     cmd.Parameters.Clear();
                     cmd.Parameters.Add("@cliente", SqlDbType.VarChar, 10).Value = cliente;
                     cmd.CommandText = "Select LimiteCredito,LimiteCredito_PermiteGuias,LimiteCredito_NumMaxGuias  from Clientes With (NoLock) where codigo=@cliente";
                     da = new SqlDataAdapter(cmd);
-                    da.Fill(dt2);
-                    if (dt2.Rows.Count > 0)
+                    da.Fill(dtCliente);
+                    if (dtCliente.Rows.Count > 0)
                     {
-                        DataRow dr2ok = dt2.Rows[0];
+                        DataRow drCliente = dtCliente.Rows[0];
                         xSaldo = CalcSaldoClientes(conn, cliente, "");
                         if (strControlaLimiteCredito.Equals("TB"))
                         {
@@ -580,7 +580,7 @@ namespace AndroidImportService
                         }
                         else
                         {
-                            xLimite = MainMod.drdecimal(dt2.Rows[0]["LimiteCredito"]);
+                            xLimite = MainMod.drdecimal(dtCliente.Rows[0]["LimiteCredito"]);
                         }
                         // The check is on the balance after this movement. Example: balance 900,
                         // movement 150 and limit 1000 give 1050 > 1000, so the limit is exceeded.
@@ -591,50 +591,50 @@ namespace AndroidImportService
                             // authorisation can be asked.
                             if (tipo.Trim().Length > 0)
                             {
-                                DataTable dt3 = new DataTable();
+                                DataTable dtTipoMov = new DataTable();
                                 da = new SqlDataAdapter(cmd);
 
                                 // The @cliente parameter from the previous query stays on the
                                 // command, and @tipo is added alongside it.
                                 cmd.CommandText = "Select AfectaCli,GuiaTransp,Autorizacao from TabTipoMov With (NoLock) where codigo=@tipo";
                                 cmd.Parameters.Add("@tipo", SqlDbType.VarChar, 3).Value = tipo;
-                                da.Fill(dt3);
-                                if (dt3.Rows.Count > 0)
+                                da.Fill(dtTipoMov);
+                                if (dtTipoMov.Rows.Count > 0)
                                 {
-                                    DataRow dr3 = dt3.Rows[0];
+                                    DataRow drTipoMov = dtTipoMov.Rows[0];
                                     // Only debit-increasing types (D+) are blocked by the amount
                                     // limit itself. Pergunta = 1 lets the caller request
                                     // authorisation when the type allows it.
-                                    if (dr3["AfectaCli"].ToString().Equals("D+"))
+                                    if (drTipoMov["AfectaCli"].ToString().Equals("D+"))
                                     {
                                         ret.blnRet = false;
                                         ret.Msg = "Cliente já ultrapassou o seu Limite de Crédito.\r\nNão pode Movimentar.";
-                                        if (MainMod.drint(dr3["Autorizacao"]) == 1) { ret.Pergunta = 1; }
+                                        if (MainMod.drint(drTipoMov["Autorizacao"]) == 1) { ret.Pergunta = 1; }
                                     }
 
                                     // For guide types, the refusal depends on the pending-guide
                                     // count when the customer allows guides under limit. Otherwise
                                     // it is refused directly. This can overwrite a D+ message set
                                     // just above.
-                                    if (MainMod.drint(dr3["GuiaTransp"]) == 1)
+                                    if (MainMod.drint(drTipoMov["GuiaTransp"]) == 1)
                                     {
                                         //existe controlo por nr guias
-                                        if (MainMod.drint(dr2ok["LimiteCredito_PermiteGuias"]) == 1)
+                                        if (MainMod.drint(drCliente["LimiteCredito_PermiteGuias"]) == 1)
                                         {
                                             GuiasPendentes = Guia_NumGuiasPendentes(conn, "C", cliente);
                                             // Refused once the pending guides reach the maximum.
                                             // Example: with a maximum of 3, the third pending
                                             // guide already blocks.
-                                            if (GuiasPendentes >= MainMod.drint(dr2ok["LimiteCredito_NumMaxGuias"]))
+                                            if (GuiasPendentes >= MainMod.drint(drCliente["LimiteCredito_NumMaxGuias"]))
                                             {
                                                 ret.blnRet = false;
-                                                ret.Msg = string.Format("Cliente já ultrapassou o seu Limite de Crédito.\r\nNão pode Movimentar\r\n( Limite de Guias Pendentes -> {0})", dr2ok["LimiteCredito_NumMaxGuias"]);
-                                                if (MainMod.drint(dr3["Autorizacao"]) == 1) { ret.Pergunta = 1; }
+                                                ret.Msg = string.Format("Cliente já ultrapassou o seu Limite de Crédito.\r\nNão pode Movimentar\r\n( Limite de Guias Pendentes -> {0})", drCliente["LimiteCredito_NumMaxGuias"]);
+                                                if (MainMod.drint(drTipoMov["Autorizacao"]) == 1) { ret.Pergunta = 1; }
                                             }
                                         }
                                         else
                                         {
-                                            if (MainMod.drint(dr3["Autorizacao"]) == 1) { ret.Pergunta = 1; }
+                                            if (MainMod.drint(drTipoMov["Autorizacao"]) == 1) { ret.Pergunta = 1; }
                                             ret.blnRet = false;
                                             ret.Msg = "Cliente já ultrapassou o seu Limite de Crédito.\r\nNão pode Movimentar";
                                         }
@@ -784,17 +784,17 @@ namespace AndroidImportService
             if (strCliFor.ToUpper().Equals("F")) tabelaBase = "Fornece";
             if (tabelaBase.Trim().Length == 0) throw new Exception("Sem tipo de entidade definido!");
 
-            DataTable dt3 = new DataTable();
+            DataTable dtEntidade = new DataTable();
             cmd.Parameters.Clear();
             cmd.Parameters.Add("@cod", SqlDbType.VarChar, 10).Value = strEntidade;
             cmd.CommandText = string.Format("Select FormulaIva FROM {0} with(nolock)  WHERE Codigo=@cod ", tabelaBase);
             da = new SqlDataAdapter(cmd);
-            da.Fill(dt3);
+            da.Fill(dtEntidade);
 
             curVal_Iliq = Arredonda_Valores(conn, strCliFor, strEntidade, curVal_Iliq, TipoArredondamento.Valor_Iliquido);
             curVal_Desc = Arredonda_Valores(conn, strCliFor, strEntidade, curVal_Desc, TipoArredondamento.Valor_Desconto);
             curVal_IVA = Arredonda_Valores(conn, strCliFor, strEntidade, curVal_IVA, TipoArredondamento.Valor_IVA);
-            if (MainMod.drint(dt3.Rows[0]["FormulaIVA"]) == 1)
+            if (MainMod.drint(dtEntidade.Rows[0]["FormulaIVA"]) == 1)
             {
                 // For a VAT-inclusive rate with no discount, the gross amount is split back into
                 // net and VAT. Example at 23% with two-decimal rounding: net 10 and VAT 0 give 10
@@ -802,10 +802,10 @@ namespace AndroidImportService
                 // add up to the gross.
                 if (intIncluido == 1 && curVal_Desc == 0)
                 {
-                    decimal cc = curVal_Iliq + curVal_IVA;
-                    curVal_Iliq = cc / (1 + (curTaxa / 100));
+                    decimal curTotal = curVal_Iliq + curVal_IVA;
+                    curVal_Iliq = curTotal / (1 + (curTaxa / 100));
                     curVal_Iliq = Arredonda_Valores(conn, strCliFor, strEntidade, curVal_Iliq, TipoArredondamento.Valor_Iliquido);
-                    curVal_IVA = cc - curVal_Iliq;
+                    curVal_IVA = curTotal - curVal_Iliq;
                     curVal_IVA = Arredonda_Valores(conn, strCliFor, strEntidade, curVal_IVA, TipoArredondamento.Valor_IVA);
                 }
                 else
