@@ -790,36 +790,36 @@ namespace AndroidImportService
             SqlCommand cmd = new SqlCommand();
             cmd.Connection = conn;
 
-            string doc1 = "";
-            string doc2 = "";
+            string sqlFiltroData = "";
+            string sqlFiltroAfectaStk = "";
 
             // Date filters: with no end date there is no filter; with only an end date, data<=end;
             // with both dates, a range. A start date alone is ignored.
             if (strPDataFim.Trim().Length == 0)
             {
-                doc1 = "";
+                sqlFiltroData = "";
             }
             else if ((strPDataFim.Trim().Length != 0) && (strPDataIni.Trim().Length == 0))
             {
-                doc1 = " and data<=@datafim ";
+                sqlFiltroData = " and data<=@datafim ";
                 cmd.Parameters.Add("@datafim", SqlDbType.VarChar, 10).Value = strPDataFim;
 
 
             }
             else if ((strPDataFim.Trim().Length != 0) && (strPDataIni.Trim().Length != 0))
             {
-                doc1 = " and data>=@dataini and data<=@datafim ";
+                sqlFiltroData = " and data>=@dataini and data<=@datafim ";
                 cmd.Parameters.Add("@dataini", SqlDbType.VarChar, 10).Value = strPDataIni;
                 cmd.Parameters.Add("@datafim", SqlDbType.VarChar, 10).Value = strPDataFim;
             }
             else
             {
-                doc1 = "";
+                sqlFiltroData = "";
             }
 
             if (blnApenasAfecta_Entradas)
             {
-                doc2 = " and MovProduto.AfectaStk='E+' ";
+                sqlFiltroAfectaStk = " and MovProduto.AfectaStk='E+' ";
             }
 
 
@@ -878,12 +878,12 @@ namespace AndroidImportService
                 dr.Close();
 
                 // Here the query reuses the command that already holds @codigo and the date
-                // parameters. doc2 is not applied on this path.
+                // parameters. sqlFiltroAfectaStk is not applied on this path.
                 if (intTipoPreco == proPrecos.proUltPFACTURA)
                 {
                     sb = new StringBuilder();
                     sb.Append("Select Top 1 Preco from movproduto With (NoLock) where codigo=@codigo and AfectaStk='S+' ");
-                    sb.Append(doc1);
+                    sb.Append(sqlFiltroData);
                     sb.Append(" ");
                     // SQLRef is added to the SQL text as it is. It must be empty or a condition
                     // that starts with "and".
@@ -905,9 +905,9 @@ namespace AndroidImportService
                 StringBuilder sb = new StringBuilder();
                 sb.Append("select pvpaplicado,precoaplicado,pmcusto,upcompra,upcusto from movproduto With (NoLock) ");
                 sb.Append(" where codigo=@codigo ");
-                sb.Append(doc1);
+                sb.Append(sqlFiltroData);
                 sb.Append(SQLRef);
-                sb.Append(doc2);
+                sb.Append(sqlFiltroAfectaStk);
                 sb.Append(" order by Data desc,NumRegisto desc");
 
                 cmd.CommandText = sb.ToString();
