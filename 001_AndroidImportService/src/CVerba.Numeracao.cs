@@ -106,10 +106,10 @@ namespace AndroidImportService
                             cmd.CommandText = String.Format("Select Top 1 Numero From {0} with (NoLock) Where Tipo=@Tipo and substring(Data,1,7)=@data Order by Numero Desc ", sTabela);
                             cmd.Parameters.Add("@Tipo", System.Data.SqlDbType.VarChar, 3).Value = strTipo;
                             cmd.Parameters.Add("@data", System.Data.SqlDbType.VarChar, 7).Value = strPData.Substring(0, 7);
-                            SqlDataReader dr1 = cmd.ExecuteReader();
-                            if (dr1.Read())
+                            SqlDataReader drUltimo = cmd.ExecuteReader();
+                            if (drUltimo.Read())
                             {
-                                sProxNumero = Convert.ToString(MainMod.drint(dr1["Numero"]) + 1);
+                                sProxNumero = Convert.ToString(MainMod.drint(drUltimo["Numero"]) + 1);
                                 sProxNumero = sProxNumero.Trim();
                                 if (sProxNumero.Length > 8) // Se nao couber em 8, ciclar diretamente sem incrementar mes
                                 {
@@ -127,8 +127,8 @@ namespace AndroidImportService
                                 mes = MainMod.Zerar(mes, 2, "0");
                                 sProxNumero = String.Format("{0}{1}", mes, MainMod.Zerar("1", 6, "0"));
                             }
-                            dr1.Close();
-                            dr1.Dispose();
+                            drUltimo.Close();
+                            drUltimo.Dispose();
                         }
                     }
                 }
@@ -159,13 +159,13 @@ namespace AndroidImportService
                         cmd.CommandText = String.Format("Select Top 1 Numero From {0} with (NoLock) Where Tipo=@Tipo and Ano=@Ano Order by Numero Desc ", sTabela);
                         cmd.Parameters.Add("@Tipo", System.Data.SqlDbType.VarChar, 3).Value = strTipo;
                         cmd.Parameters.Add("@Ano", System.Data.SqlDbType.VarChar, 4).Value = strPData.Substring(0, 4);
-                        SqlDataReader dr1 = cmd.ExecuteReader();
-                        if (dr1.Read())
+                        SqlDataReader drUltimo = cmd.ExecuteReader();
+                        if (drUltimo.Read())
                         {
-                            sProxNumero = Convert.ToString(MainMod.drint(dr1["Numero"]) + 1);
+                            sProxNumero = Convert.ToString(MainMod.drint(drUltimo["Numero"]) + 1);
                         }
-                        dr1.Close();
-                        dr1.Dispose();
+                        drUltimo.Close();
+                        drUltimo.Dispose();
                         sProxNumero = sProxNumero.Trim();
                         if (sProxNumero.Length > 8) // Se nao couber em 8, ciclar diretamente sem incrementar mes
                         {
@@ -200,12 +200,12 @@ namespace AndroidImportService
                 cmd.CommandText = "Select UltNumero from TabTipoMov Where Codigo=@TipoMov";
                 cmd.Parameters.Add("@TipoMov", System.Data.SqlDbType.VarChar, 10).Value = Tipo;
                 String sNumero = "";
-                SqlDataReader idr = cmd.ExecuteReader();
-                if (idr.Read())
+                SqlDataReader drTipoMov = cmd.ExecuteReader();
+                if (drTipoMov.Read())
                 {
-                    sNumero = idr["UltNumero"].ToString();
+                    sNumero = drTipoMov["UltNumero"].ToString();
                 }
-                idr.Close();
+                drTipoMov.Close();
                 // Ordinal string comparison, not numeric. It orders correctly only because both
                 // values are zero-padded to 8 characters; "9" would rank above "00000010". A
                 // missing type leaves sNumero empty, so any Numero wins, but the update then
