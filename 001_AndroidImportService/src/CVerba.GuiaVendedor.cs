@@ -586,14 +586,14 @@ namespace AndroidImportService
                         decimal InRegTotalDesconto2 = 0;
                         decimal InRegTotalDesconto3 = 0;
 
-                         int vartreg = MeteNoMovPro(mySQLCommandMovPro, ProdCodigo, readerProds["DescProduto"].ToString(), Vendedor_TipoGuia, "", ServerDateAno, ServerDate, ValoresFinaisDaLinha.Preco, ValoresFinaisDaLinha.QuantNormal, ValoresFinaisDaLinha.IvaTabela, ValoresFinaisDaLinha.IvaTaxa, ValoresFinaisDaLinha.IvaValor, ValoresFinaisDaLinha.DescontoPer1, ValoresFinaisDaLinha.DescontoPer2, ValoresFinaisDaLinha.DescontoPer3, 0, 0, ValoresFinaisDaLinha.ValDesconto1, ValoresFinaisDaLinha.ValDesconto2, ValoresFinaisDaLinha.ValDesconto3, ValoresFinaisDaLinha.TotalDesconto, 0, 0, ProdPrecos_Auxiliar.ToString(), ValoresFinaisDaLinha.PrecoAplicado, MainMod.drdecimal(readerProds["PrecoMedioCusto"]), MainMod.drdecimal(readerProds["UltPrecoCompra"]), MainMod.drdecimal(readerProds["UltPrecoCusto"]), 0, Vendedor_Cliente, "C", readerProds["UnidadeVenda"].ToString(), vendedor, "NA", "", "NA", "NA", "FC", "", "", "", "", "N", ProdServico, Vendedor_Loc, ParamG_CambioDef, 1, 0, Vendedor_UtilAssoc, DadosServidor, "", ValoresFinaisDaLinha.QuantNormal, ValoresFinaisDaLinha.ValorIliq, ValoresFinaisDaLinha.IrsTaxa, ValoresFinaisDaLinha.IrsIncide, ValoresFinaisDaLinha.IrsValor, 1, ProdTmp_Id_Aux, 0, "N", 0, 0, "", ServerTimeSeg, 0, "", readerProds["Ref0"].ToString(), readerProds["Ref1"].ToString(), readerProds["RefDtValidade"].ToString(), ReportAT, ATSerieChar, ATSerieNum, out InRegTotalDesconto1, out InRegTotalDesconto2, out InRegTotalDesconto3);
+                         int numRegMovPro = MeteNoMovPro(mySQLCommandMovPro, ProdCodigo, readerProds["DescProduto"].ToString(), Vendedor_TipoGuia, "", ServerDateAno, ServerDate, ValoresFinaisDaLinha.Preco, ValoresFinaisDaLinha.QuantNormal, ValoresFinaisDaLinha.IvaTabela, ValoresFinaisDaLinha.IvaTaxa, ValoresFinaisDaLinha.IvaValor, ValoresFinaisDaLinha.DescontoPer1, ValoresFinaisDaLinha.DescontoPer2, ValoresFinaisDaLinha.DescontoPer3, 0, 0, ValoresFinaisDaLinha.ValDesconto1, ValoresFinaisDaLinha.ValDesconto2, ValoresFinaisDaLinha.ValDesconto3, ValoresFinaisDaLinha.TotalDesconto, 0, 0, ProdPrecos_Auxiliar.ToString(), ValoresFinaisDaLinha.PrecoAplicado, MainMod.drdecimal(readerProds["PrecoMedioCusto"]), MainMod.drdecimal(readerProds["UltPrecoCompra"]), MainMod.drdecimal(readerProds["UltPrecoCusto"]), 0, Vendedor_Cliente, "C", readerProds["UnidadeVenda"].ToString(), vendedor, "NA", "", "NA", "NA", "FC", "", "", "", "", "N", ProdServico, Vendedor_Loc, ParamG_CambioDef, 1, 0, Vendedor_UtilAssoc, DadosServidor, "", ValoresFinaisDaLinha.QuantNormal, ValoresFinaisDaLinha.ValorIliq, ValoresFinaisDaLinha.IrsTaxa, ValoresFinaisDaLinha.IrsIncide, ValoresFinaisDaLinha.IrsValor, 1, ProdTmp_Id_Aux, 0, "N", 0, 0, "", ServerTimeSeg, 0, "", readerProds["Ref0"].ToString(), readerProds["Ref1"].ToString(), readerProds["RefDtValidade"].ToString(), ReportAT, ATSerieChar, ATSerieNum, out InRegTotalDesconto1, out InRegTotalDesconto2, out InRegTotalDesconto3);
 
 
                         TotalTaxasIRS += ValoresFinaisDaLinha.IrsValor;
                         TotalDescontosParaIRS += ValoresFinaisDaLinha.IrsIncide;
                         TotaisDescontosDocs += InRegTotalDesconto3;
 
-                        stbListaRegPros.AppendFormat("N:{0};",vartreg.ToString());
+                        stbListaRegPros.AppendFormat("N:{0};",numRegMovPro.ToString());
                         stbListaIdentificaPros.AppendFormat("I:{0};", ProdTmp_Id_Aux.ToString());
 
 
@@ -755,8 +755,7 @@ namespace AndroidImportService
                     Doc_Tipo = Vendedor_TipoGuia;
                     // The document number is only taken once the lines are known to be valid, so a
                     // rejected guide uses up no number.
-                    string NewNum8 = ProximoNumTabTipoMov(connVerbaQuery, null, Doc_Tipo, ServerDate);
-                    Doc_Numero = NewNum8;
+                    Doc_Numero = ProximoNumTabTipoMov(connVerbaQuery, null, Doc_Tipo, ServerDate);
 
 
                     string GenText = "";
@@ -886,8 +885,7 @@ namespace AndroidImportService
                                 // an empty client certificate are kept.
                                 try
                                 {
-                                    String ret_aux2 = utilsAt.Update_Certificado(ref x509Store, "ChaveCifraPublicaAT", "", "Verba", db, server, uid, pwd, true, myGUID);
-                                    Transp_APIErpChaveCifraPublica = ret_aux2;
+                                    Transp_APIErpChaveCifraPublica = utilsAt.Update_Certificado(ref x509Store, "ChaveCifraPublicaAT", "", "Verba", db, server, uid, pwd, true, myGUID);
                                 }
                                 catch
                                 {
@@ -899,8 +897,7 @@ namespace AndroidImportService
 
                                 try
                                 {
-                                    String ret_aux2 = utilsAt.Update_Certificado(ref x509Store, "ElsifWS_AT", MainMod.td.Decrypt(MainMod.at_cert_p), "Verba", db, server, uid, pwd, true, myGUID);
-                                    Transp_APIErpWebCertificado = ret_aux2;
+                                    Transp_APIErpWebCertificado = utilsAt.Update_Certificado(ref x509Store, "ElsifWS_AT", MainMod.td.Decrypt(MainMod.at_cert_p), "Verba", db, server, uid, pwd, true, myGUID);
                                 }
                                 catch
                                 {
@@ -909,8 +906,7 @@ namespace AndroidImportService
 
                                 if (Transp_EnvioErpDesactivado_testAux)
                                 {
-                                    String ret_aux3 = utilsAt.Update_Certificado(ref x509Store, "TesteWebservice", "TESTEwebservice", "Verba", db, server, uid, pwd, true, myGUID);
-                                    Transp_APIErpWebCertificado = ret_aux3;
+                                    Transp_APIErpWebCertificado = utilsAt.Update_Certificado(ref x509Store, "TesteWebservice", "TESTEwebservice", "Verba", db, server, uid, pwd, true, myGUID);
                                 }
 
                             StringBuilder stbQueryGuiaAT = new StringBuilder();
