@@ -299,8 +299,8 @@ namespace AndroidImportService
                 object DataAlteraPMC = null;
 
                 SqlCommand cmdAux = new SqlCommand();             
-                SqlCommand cmdtemp = new SqlCommand();
-                cmdtemp.Connection = conn;
+                SqlCommand cmdAlteraPMC = new SqlCommand();
+                cmdAlteraPMC.Connection = conn;
                 cmdAux.Connection = conn;
 
                 cmdAux.CommandText = "Select FormulaPrecoMedioCusto from ParamGeral";
@@ -346,11 +346,11 @@ namespace AndroidImportService
 				{
                     DataTable dtAlteraPMC = new DataTable();
 
-                    cmdtemp.Parameters.Add("@produto", SqlDbType.VarChar, 15).Value = Produto;                    
-                    if (Data.Trim().Length != 0) cmdtemp.Parameters.Add("@data", SqlDbType.VarChar).Value = Data;
-                    cmdtemp.CommandText = string.Format("Select top 1 * from MovProdutoAlteraPmc with (nolock) Where Produto=@produto {0} Order by data desc", strSqlAux.ToString());
+                    cmdAlteraPMC.Parameters.Add("@produto", SqlDbType.VarChar, 15).Value = Produto;                    
+                    if (Data.Trim().Length != 0) cmdAlteraPMC.Parameters.Add("@data", SqlDbType.VarChar).Value = Data;
+                    cmdAlteraPMC.CommandText = string.Format("Select top 1 * from MovProdutoAlteraPmc with (nolock) Where Produto=@produto {0} Order by data desc", strSqlAux.ToString());
 
-                    SqlDataAdapter adpAux = new SqlDataAdapter(cmdtemp);
+                    SqlDataAdapter adpAux = new SqlDataAdapter(cmdAlteraPMC);
                     adpAux.Fill(dtAlteraPMC);
                     // The latest manual average cost change on or before Data sets the starting
                     // point. Only movements from its date and register number onward are summed.
