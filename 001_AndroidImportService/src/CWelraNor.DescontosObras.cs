@@ -628,16 +628,16 @@ namespace AndroidImportService
             string tipoPrevisto = "";
             //No ficheiro das Obras é obrigatorio do tipo de documento a emitir
             tipoPrevisto = "";
-            object ob = ResultaCampo("TabTipoObra", "TipoPrevisto", "Codigo", tipoobra, "", conn);
+            object objTipoPrevisto = ResultaCampo("TabTipoObra", "TipoPrevisto", "Codigo", tipoobra, "", conn);
             // The work-order type's planned document type comes first. When it is missing or
             // blank, the ConfigObras default is used.
-            if (ob == null)
+            if (objTipoPrevisto == null)
             {
                 tipoPrevisto = "";
             }
             else
             {
-                tipoPrevisto = ob.ToString();
+                tipoPrevisto = objTipoPrevisto.ToString();
             }
             if (tipoPrevisto.Trim().Length == 0)
             {
