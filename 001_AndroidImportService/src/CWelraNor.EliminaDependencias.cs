@@ -442,49 +442,49 @@ namespace AndroidImportService
         //Nota efectua a associação pelo Produto Base e Ano/Num/Tipo. 
         public void Eliminar_HistoricoPacks(System.Data.SqlClient.SqlConnection conn, System.Data.SqlClient.SqlCommand cmdTrans, string strTabelaOrigemProdutos, string strTipo, string strNumero, string strPData, string strAno, string strCliFor, string strTerceiro, string strNumEnc, string strProduto, string strSQLAdicional)
         {
-            StringBuilder strSQL_1 = new StringBuilder();
-            StringBuilder strSQL_2 = new StringBuilder();
+            StringBuilder strSQLFiltroHistorico = new StringBuilder();
+            StringBuilder strSQLFiltroOrigem = new StringBuilder();
 
             bool blnTratamento = true;
             if (strTipo.Trim().Length > 0)
             {
-                strSQL_1.Append(" and Tipo=@tipo ");
+                strSQLFiltroHistorico.Append(" and Tipo=@tipo ");
             }
             if (strNumero.Trim().Length > 0)
             {
-                strSQL_1.Append(" and Numero=@numero ");
+                strSQLFiltroHistorico.Append(" and Numero=@numero ");
             }
             if (strAno.Trim().Length > 0)
             {
-                strSQL_1.Append(" and Ano=@ano ");
+                strSQLFiltroHistorico.Append(" and Ano=@ano ");
             }
             if (strPData.Trim().Length > 0)
             {
                 if (strAno.Trim().Length == 0)
                 {
-                    strSQL_1.Append(" and Data=@data ");
+                    strSQLFiltroHistorico.Append(" and Data=@data ");
                 }
             }
             if (strCliFor.Trim().Length > 0)
             {
-                strSQL_1.Append(" and CliFor=@clifor ");
+                strSQLFiltroHistorico.Append(" and CliFor=@clifor ");
             }
             if (strTerceiro.Trim().Length > 0)
             {
-                strSQL_1.Append(" and Terceiro=@terceiro ");
+                strSQLFiltroHistorico.Append(" and Terceiro=@terceiro ");
             }
             if (strNumEnc.Trim().Length > 0)
             {
-                strSQL_1.Append(" and NumEnc=@numenc ");
+                strSQLFiltroHistorico.Append(" and NumEnc=@numenc ");
             }
             if (strProduto.Trim().Length > 0)
             {
-                strSQL_1.Append(" and Produto=@produto ");
+                strSQLFiltroHistorico.Append(" and Produto=@produto ");
             }
 
             // Tested before strSQLAdicional is added. With no filter from the parameters the
             // method returns without deleting anything, so it never clears the whole table.
-            if (strSQL_1.ToString().Trim().Length == 0) return;
+            if (strSQLFiltroHistorico.ToString().Trim().Length == 0) return;
 
             //Caso seja passado o produto de origem no parametro do strProduto, en vão efecturar uma das verificações
             //A ideia é, verificar se existe apenas um registo de origem.
@@ -492,36 +492,36 @@ namespace AndroidImportService
             {
                 if (strTipo.Trim().Length > 0)
                 {
-                    strSQL_2.Append(" and Tipo=@tipo ");
+                    strSQLFiltroOrigem.Append(" and Tipo=@tipo ");
                 }
                 if (strNumero.Trim().Length > 0)
                 {
-                    strSQL_2.Append(" and Numero=@numero ");
+                    strSQLFiltroOrigem.Append(" and Numero=@numero ");
                 }
                 if (strAno.Trim().Length > 0)
                 {
-                    strSQL_2.Append(" and Ano=@ano ");
+                    strSQLFiltroOrigem.Append(" and Ano=@ano ");
                 }
                 if (strPData.Trim().Length > 0)
                 {
                     if (strAno.Trim().Length == 0)
                     {
-                        strSQL_2.Append(" and Data=@data ");
+                        strSQLFiltroOrigem.Append(" and Data=@data ");
                     }
                 }
                 if (strCliFor.Trim().Length > 0)
                 {
-                    strSQL_2.Append(" and CliFor=@clifor ");
+                    strSQLFiltroOrigem.Append(" and CliFor=@clifor ");
                 }
                 if (strTerceiro.Trim().Length > 0)
                 {
-                    strSQL_2.Append(" and Terceiro=@terceiro ");
+                    strSQLFiltroOrigem.Append(" and Terceiro=@terceiro ");
                 }
                 if (strProduto.Trim().Length > 0)
                 {
-                    strSQL_2.Append(" and Codigo=@produto ");
+                    strSQLFiltroOrigem.Append(" and Codigo=@produto ");
                 }
-                strSQL_2.Append(strSQLAdicional);
+                strSQLFiltroOrigem.Append(strSQLAdicional);
                 
                 blnTratamento = false;
                 SqlCommand cmdSQL = new SqlCommand();
@@ -530,7 +530,7 @@ namespace AndroidImportService
                 strSQLCommandText.Append("Select MValor=isnull(count(*),0) from ");
                 strSQLCommandText.Append(strTabelaOrigemProdutos);
                 strSQLCommandText.Append(" with (nolock) where NumRegisto>0 ");
-                strSQLCommandText.Append(strSQL_2);
+                strSQLCommandText.Append(strSQLFiltroOrigem);
                 cmdSQL.CommandText = strSQLCommandText.ToString();
                 // All eight parameters are always added, including those with no condition in the
                 // text. The server ignores parameters the statement does not reference.
@@ -547,12 +547,12 @@ namespace AndroidImportService
                 reader.Close();
             }
 
-            strSQL_1.Append(strSQLAdicional);
+            strSQLFiltroHistorico.Append(strSQLAdicional);
             if (blnTratamento)
             {
                 StringBuilder strSQLCommandText = new StringBuilder();
                 strSQLCommandText.Append("Delete from ProdutosPacksHistorico Where NumRegisto>0 ");
-                strSQLCommandText.Append(strSQL_1);
+                strSQLCommandText.Append(strSQLFiltroHistorico);
                 strSQLCommandText.Append(strSQLAdicional);
                 cmdTrans.Parameters.Clear();
                 cmdTrans.CommandText = strSQLCommandText.ToString();
