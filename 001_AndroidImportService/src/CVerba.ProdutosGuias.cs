@@ -166,7 +166,7 @@ namespace AndroidImportService
             tpguiatransporte = Dt.Rows[0]["TipoGuia"].ToString();
             localizacao = Dt.Rows[0]["Localizacao"].ToString();
 
-            DataTable Dt1 = new DataTable();
+            DataTable DtUltimaGuia = new DataTable();
             // The adapter only holds a reference to cmdSQL, so the text and parameters set after
             // this line are what Fill runs.
             dap = new SqlDataAdapter(cmdSQL);
@@ -175,13 +175,13 @@ namespace AndroidImportService
             cmdSQL.CommandText = "Select Top 1 NumRegisto,Data from MovProduto Where localizacao=@localizacao and Tipo=@tipo order by NumRegisto desc ";
             cmdSQL.Parameters.Add("@localizacao", System.Data.SqlDbType.VarChar, 5).Value = localizacao;
             cmdSQL.Parameters.Add("@Tipo", System.Data.SqlDbType.VarChar, 3).Value = tpguiatransporte;
-            dap.Fill(Dt1);
-            if (Dt1.Rows.Count > 0)
+            dap.Fill(DtUltimaGuia);
+            if (DtUltimaGuia.Rows.Count > 0)
             {
-                int tempnumreg = MainMod.drint(Dt1.Rows[0]["NumRegisto"]);
-                string data = Dt1.Rows[0]["Data"].ToString();
+                int numRegGuia = MainMod.drint(DtUltimaGuia.Rows[0]["NumRegisto"]);
+                string data = DtUltimaGuia.Rows[0]["Data"].ToString();
 
-                DataTable Dt2 = new DataTable();
+                DataTable DtCargaTL = new DataTable();
                 dap = new SqlDataAdapter(cmdSQL);
                 cmdSQL.Parameters.Clear();
                 // A TL+ movement with a higher register number, on or after the guide's date,
@@ -190,10 +190,10 @@ namespace AndroidImportService
                 cmdSQL.CommandText = "Select Top 1 NumRegisto from MovProduto Where NumRegisto>@tempnumreg and Tipo='TL+' and Data>=@data and localizacao=@localizacao ";
                 cmdSQL.Parameters.Add("@localizacao", System.Data.SqlDbType.VarChar, 5).Value = localizacao;
                 cmdSQL.Parameters.Add("@data", System.Data.SqlDbType.VarChar, 10).Value = data;
-                cmdSQL.Parameters.Add("@tempnumreg", System.Data.SqlDbType.Int).Value = tempnumreg;
-                dap.Fill(Dt2);
+                cmdSQL.Parameters.Add("@tempnumreg", System.Data.SqlDbType.Int).Value = numRegGuia;
+                dap.Fill(DtCargaTL);
 
-                if (Dt2.Rows.Count > 0)
+                if (DtCargaTL.Rows.Count > 0)
                 {
                     envguia = true;
                 }
