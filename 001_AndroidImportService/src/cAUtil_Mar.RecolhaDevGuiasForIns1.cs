@@ -142,16 +142,16 @@ namespace AndroidImportService
                 cn2.Close();
 
                 //Converter codigo de baras caso seja preenchido no produto para codigo interno
-                string II1 = "";
-                string JJ1 = "";
-                string KK1 = "";
-                string MM1 = "";
-                string NN1 = "";
-                string OO1 = "";
-                string PP1 = "";
-                string QQ1 = "";
-                string RR1 = "";
-                bool TT1 = false;
+                string cbLote = "";
+                string cbEstacao = "";
+                string cbSexo = "";
+                string cbReferencia = "";
+                string cbModelo = "";
+                string cbTamanho = "";
+                string cbComprimento = "";
+                string cbCor = "";
+                string cbFornece = "";
+                bool cbEncontrado = false;
                 int CodBarras_ActivaQuant = 0;
                 decimal CodBarras_Quant = 0;
 
@@ -161,8 +161,8 @@ namespace AndroidImportService
                 // defaults.
                 if (produto.Trim().Length > 0)
                 {
-                    produto = FenraTroGest.ConverteCodigoProduto654321(sqlServer, dbName, uid, pwd, produto, ref II1, ref JJ1, ref KK1, ref MM1,
-                        ref NN1, ref OO1, ref PP1, ref QQ1, ref RR1, ref TT1, ref CodBarras_ActivaQuant, ref CodBarras_Quant);
+                    produto = FenraTroGest.ConverteCodigoProduto654321(sqlServer, dbName, uid, pwd, produto, ref cbLote, ref cbEstacao, ref cbSexo, ref cbReferencia,
+                        ref cbModelo, ref cbTamanho, ref cbComprimento, ref cbCor, ref cbFornece, ref cbEncontrado, ref CodBarras_ActivaQuant, ref CodBarras_Quant);
                 }
 
                 StringBuilder strSql1 = new StringBuilder();
