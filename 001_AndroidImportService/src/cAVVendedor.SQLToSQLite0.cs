@@ -235,12 +235,12 @@ namespace AndroidImportService
                 if (dlr.Read())
                 {
                     NomeMesa = dlr["Localizacao"].ToString();
-                    NumDiasMovCli = (int)MainMod.drint(dlr["NumDiasMovCli"]);
+                    NumDiasMovCli = MainMod.drint(dlr["NumDiasMovCli"]);
                     UtilAssoc = dlr["UtilAssoc"].ToString();
                     ListaGrupoCli = dlr["ListaGrupoCli"].ToString();
                     ListaFamCli = dlr["ListaFamCli"].ToString();
                     ListaSubFamCli = dlr["ListaSubFamCli"].ToString();
-                    ListaFiltraCliVendedor = (int)MainMod.drint(dlr["FiltraCliVendedor"]);
+                    ListaFiltraCliVendedor = MainMod.drint(dlr["FiltraCliVendedor"]);
                     EmpresaRua = dlr["Rua"].ToString();
                     EmpresaPolicia = dlr["Policia"].ToString();
                     EmpresaMorada = dlr["Morada"].ToString();
