@@ -351,10 +351,10 @@ namespace AndroidImportService
                 return "exp_" + "Actualiza" + " " + ex.Message;
             }
 
-            string s1 = "";
-            string s2 = "";
-            string s3 = "";
-            string s4 = "";
+            string tipoSiCliC = "";
+            string tipoSiCliD = "";
+            string anoCalculo = "";
+            string cambioDef = "";
             try
             {
                 CSQLSQLite.SQLiteBulkInsert(cnss, cn, string.Format("Select * from ParamGeral with (nolock) ", querySmall), "ParamGeral", "", "");
@@ -365,10 +365,10 @@ namespace AndroidImportService
                 SQLiteDataReader dlr = cmdLite.ExecuteReader();
                 if (dlr.Read())
                 {
-                    s1 = dlr["TipoSiCliC"].ToString();
-                    s2 = dlr["TipoSiCliD"].ToString();
-                    s3 = dlr["AnoCalculo"].ToString();
-                    s4 = dlr["CambioDef"].ToString();
+                    tipoSiCliC = dlr["TipoSiCliC"].ToString();
+                    tipoSiCliD = dlr["TipoSiCliD"].ToString();
+                    anoCalculo = dlr["AnoCalculo"].ToString();
+                    cambioDef = dlr["CambioDef"].ToString();
                 }
                 dlr.Close();
                 dlr.Dispose();
@@ -1201,25 +1201,25 @@ namespace AndroidImportService
                 // The date is compared as text in yyyy-MM-dd form, so its ordering matches date
                 // ordering.
                 cmd.Parameters.Add("@DataSaldo", SqlDbType.VarChar, 10).Value = dtXiPor;
-                cmd.Parameters.Add("@AnoCalculo", SqlDbType.VarChar, 4).Value = s3;
+                cmd.Parameters.Add("@AnoCalculo", SqlDbType.VarChar, 4).Value = anoCalculo;
                 dr = cmd.ExecuteReader();
                 while (dr.Read())
                 {
                     // ValDeb adds the D+ and C- totals, and ValCred adds the C+ and D- totals, up
                     // to dtXiPor and from AnoCalculo onward. For example, D+ 500, C- 0, C+ 200 and
                     // D- 50 give 500 - 250 = 250. A positive result becomes a D+ document of type
-                    // s2; a negative one becomes C+ of type s1.
+                    // tipoSiCliD; a negative one becomes C+ of type tipoSiCliC.
                     decimal saldo = MainMod.drdecimal(dr["ValDeb"]) - MainMod.drdecimal(dr["ValCred"]);
                     string tp_gtr = "";
                     string afecta = "";
                     if (saldo > 0)
                     {
-                        tp_gtr = s2;
+                        tp_gtr = tipoSiCliD;
                         afecta = "D+";
                     }
                     else if (saldo < 0)
                     {
-                        tp_gtr = s1;
+                        tp_gtr = tipoSiCliC;
                         afecta = "C+";
                     }
                     // The sign has already been turned into afecta and the document type, so the
@@ -1291,7 +1291,7 @@ namespace AndroidImportService
                         cmdLite.Parameters["@Tabiva6"].Value = "";
                         cmdLite.Parameters["@ObservaExt"].Value = "Saldo até à data indicada";
                         cmdLite.Parameters["@Observa"].Value = "";
-                        cmdLite.Parameters["@Cambio"].Value = s4;
+                        cmdLite.Parameters["@Cambio"].Value = cambioDef;
                         cmdLite.Parameters["@ValCambio"].Value = 1;
                         cmdLite.Parameters["@Utilizador"].Value = UtilAssoc;
                         cmdLite.Parameters["@DataSys"].Value = DateTime.Now;
