@@ -60,7 +60,7 @@ namespace AndroidImportService
         /// </summary>
         private string DeviceToSQL_AposLicenca(int pp, string assembly, string s, string db, string u, string p, string db_filename, string vendedor, string deviceid)
         {
-            string s1 = "ok";
+            string resultado = "ok";
             {
                 // The file name comes from the caller and is resolved under the server base
                 // folder. The result must stay inside that folder, otherwise the call is refused.
@@ -1998,7 +1998,7 @@ namespace AndroidImportService
                         { }
                         // The failure message is returned without the "exp_" prefix. It is
                         // replaced below only if renumbered customers were already committed.
-                        s1 = ex2.Message;
+                        resultado = ex2.Message;
                     }
 
                     cnn.Close();
@@ -2024,18 +2024,18 @@ namespace AndroidImportService
                 {
                     // Result format: "clientes" followed by the Base64 of the "old,new;" list,
                     // encoded with the system default code page.
-                    s1 = String.Format("clientes{0}", Convert.ToBase64String(Encoding.Default.GetBytes(sbCA.ToString())));
+                    resultado = String.Format("clientes{0}", Convert.ToBase64String(Encoding.Default.GetBytes(sbCA.ToString())));
                 }
                 if (sbAtrib.Length > 0)
                 {
                     // With allocation failures but no renamed customers, the default "ok" is
                     // dropped. The result then starts directly with "atribuic" and its Base64
                     // text. With both, the result is "clientes...atribuic...".
-                    if (sbCA.Length == 0) s1 = "";
-                    s1 = String.Format("{0}atribuic{1}", s1, Convert.ToBase64String(Encoding.Default.GetBytes(sbAtrib.ToString())));
+                    if (sbCA.Length == 0) resultado = "";
+                    resultado = String.Format("{0}atribuic{1}", resultado, Convert.ToBase64String(Encoding.Default.GetBytes(sbAtrib.ToString())));
                 }
             }
-            return s1;
+            return resultado;
         }
 
         /// <summary>
