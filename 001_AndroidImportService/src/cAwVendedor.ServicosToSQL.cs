@@ -122,7 +122,7 @@ namespace AndroidImportService
                 {
                     sc.CommandText = "Select * from ObrasServicos ORDER BY NumRegisto";
                     SQLiteDataAdapter da = new SQLiteDataAdapter(sc);
-                    DataTable ds = new DataTable();
+                    DataTable dtObrasServicos = new DataTable();
 
                     // The control table is created on cnCtrl, outside oT, so its creation is not
                     // undone by a rollback.
@@ -137,14 +137,14 @@ namespace AndroidImportService
                     // server code lets CriaObra and the Obras update below use server machine
                     // numbers instead of device codes.
                     sc.CommandText = "Select * from TabMaquinas ORDER BY NumRegisto ";
-                    DataTable ds0 = new DataTable();
+                    DataTable dtMaquinas = new DataTable();
                     // The adapter was built on sc while it held the ObrasServicos query, but Fill
                     // runs whatever sc.CommandText holds now. This fill therefore reads
                     // TabMaquinas.
-                    da.Fill(ds0);
-                    if (ds0.Rows.Count > 0)
+                    da.Fill(dtMaquinas);
+                    if (dtMaquinas.Rows.Count > 0)
                     {
-                        foreach (DataRow x in ds0.Rows)
+                        foreach (DataRow x in dtMaquinas.Rows)
                         {
 
                             String v_Codigo = x["Codigo"].ToString();
@@ -222,12 +222,12 @@ namespace AndroidImportService
                     sc.Parameters.Clear();
                     sc.CommandText = "Select * from ObrasServicos ORDER BY NumRegisto";
                     da = new SQLiteDataAdapter(sc);
-                    da.Fill(ds);
+                    da.Fill(dtObrasServicos);
 
 
-                    if (ds.Rows.Count > 0)
+                    if (dtObrasServicos.Rows.Count > 0)
                     {
-                        foreach (DataRow x in ds.Rows)
+                        foreach (DataRow x in dtObrasServicos.Rows)
                         {
                             Int32 v_numregisto = MainMod.drint(x["numregisto"]);
                             // Device ids are upper-cased here and in every later loop, so the
@@ -436,13 +436,13 @@ namespace AndroidImportService
                     }
                     //////FOTOS
                     sc.CommandText = "Select * from MovObrasFotos ORDER BY NumRegisto ";
-                    DataTable ds1 = new DataTable();
+                    DataTable dtObrasFotos = new DataTable();
                     // As above, da still wraps sc, so this fill reads MovObrasFotos, the text just
                     // set on sc, and not the adapter's original query.
-                    da.Fill(ds1);
-                    if (ds1.Rows.Count > 0)
+                    da.Fill(dtObrasFotos);
+                    if (dtObrasFotos.Rows.Count > 0)
                     {
-                        foreach (DataRow x in ds1.Rows)
+                        foreach (DataRow x in dtObrasFotos.Rows)
                         {
                             String v_id = x["id"].ToString().ToUpper();          //Nº da obra
                             String v_id_foto = x["id_foto"].ToString().ToUpper();  //Nº da Foto
@@ -483,20 +483,20 @@ namespace AndroidImportService
 
                     //////Move bOBRAS
 
-                    StringBuilder relat = new StringBuilder();
+                    StringBuilder sqlMovObras = new StringBuilder();
                     // The inner join sends only MovObras lines whose note exists in MovNotas.
                     // Lines without a note are never read.
-                    relat.Append("Select MovObras.*, MovNotas.Tipo,MovNotas.Data, MovNotas.Numero ");
-                    relat.Append(" from MovObras ");
-                    relat.Append(" Inner Join MovNotas on MovNotas.NumNota=MovObras.NumNota ");
-                    relat.Append(" Order By MovObras.NumRegisto");
-                    sc.CommandText = relat.ToString();
+                    sqlMovObras.Append("Select MovObras.*, MovNotas.Tipo,MovNotas.Data, MovNotas.Numero ");
+                    sqlMovObras.Append(" from MovObras ");
+                    sqlMovObras.Append(" Inner Join MovNotas on MovNotas.NumNota=MovObras.NumNota ");
+                    sqlMovObras.Append(" Order By MovObras.NumRegisto");
+                    sc.CommandText = sqlMovObras.ToString();
                     da = new SQLiteDataAdapter(sc);
-                    DataTable ds2 = new DataTable();
-                    da.Fill(ds2);
-                    if (ds2.Rows.Count > 0)
+                    DataTable dtMovObras = new DataTable();
+                    da.Fill(dtMovObras);
+                    if (dtMovObras.Rows.Count > 0)
                     {
-                        foreach (DataRow x in ds2.Rows)
+                        foreach (DataRow x in dtMovObras.Rows)
                         {
 
                             Int32 v_numregisto = MainMod.drint(x["NumRegisto"]);
@@ -720,8 +720,8 @@ namespace AndroidImportService
                     sbecra.Append(" ORDER BY TabAcoes.NumRegisto ");
                     sc.CommandText = sbecra.ToString();
                     da = new SQLiteDataAdapter(sc);
-                    DataTable ds3 = new DataTable();
-                    da.Fill(ds3);
+                    DataTable dtMovAcoes = new DataTable();
+                    da.Fill(dtMovAcoes);
 
                     // These per-user settings are read once per import from cnCtrl and reused for
                     // every action and document below.
@@ -753,9 +753,9 @@ namespace AndroidImportService
 
                     String vVwSaftVStamp = MainMod.GetFieldValue(cnCtrl, "Select Versao from Actualiza with (nolock) ").ToString();
 
-                    if (ds3.Rows.Count > 0)
+                    if (dtMovAcoes.Rows.Count > 0)
                     {
-                        foreach (DataRow x in ds3.Rows)
+                        foreach (DataRow x in dtMovAcoes.Rows)
                         {
 
                             Int32 v_numregisto = MainMod.drint(x["NumRegisto"]);
@@ -883,17 +883,17 @@ namespace AndroidImportService
                     sc = new SQLiteCommand(cnSqlite);
 
                     
-                    StringBuilder relat4 = new StringBuilder();
-                    relat4.Append(" Select MovNotas.* ");
-                    relat4.Append(" from MovNotas ");
-                    relat4.Append(" ORDER BY MovNotas.NumRegisto ");
+                    StringBuilder sqlMovNotas = new StringBuilder();
+                    sqlMovNotas.Append(" Select MovNotas.* ");
+                    sqlMovNotas.Append(" from MovNotas ");
+                    sqlMovNotas.Append(" ORDER BY MovNotas.NumRegisto ");
                     sc.Parameters.Clear();
-                    sc.CommandText = relat4.ToString();
+                    sc.CommandText = sqlMovNotas.ToString();
                     da = new SQLiteDataAdapter(sc);
-                    DataTable ds5 = new DataTable();
-                    da.Fill(ds5);
+                    DataTable dtMovNotas = new DataTable();
+                    da.Fill(dtMovNotas);
 
-                    foreach (DataRow x in ds5.Rows)
+                    foreach (DataRow x in dtMovNotas.Rows)
                     {
 
                         String v_numnota = x["NumNota"].ToString();  //Nota de obras
