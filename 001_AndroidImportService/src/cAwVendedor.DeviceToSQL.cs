@@ -129,7 +129,6 @@ namespace AndroidImportService
             // generation outside that transaction.
             SQLiteConnection conn3 = new SQLiteConnection(MainMod.ConnStrDB(servidfilename));
 
-            DateTime dt1 = DateTime.Now;
             Exception e;
 
 
@@ -416,30 +415,30 @@ namespace AndroidImportService
                 try
                 {
                     List<string> clientesPendentesSend = new List<string>();
-                    SQLiteCommand cmdSQLite7 = new SQLiteCommand(conn3);
-                    cmdSQLite7.Transaction = transSqlLite;
+                    SQLiteCommand cmdCodigos = new SQLiteCommand(conn3);
+                    cmdCodigos.Transaction = transSqlLite;
 
 
                     //Controlar Codigos de clientes renumerados, para associar antes a info adicional e imagens como ocorria  antes
-                    StringBuilder misqsl6 = new StringBuilder();
+                    StringBuilder sqlCodigos = new StringBuilder();
                     // Customers referenced by unsent documents, whether invoices or orders. UNION
                     // removes duplicates across the two document tables, and the list is ordered
                     // by local record number.
-                    misqsl6.AppendLine(" Select Distinct Clientes.NumRegisto as NumRegisto,MovCliente.Codigo as Codigo, IfNull(Clientes.RegistoServer,0) as RegistoServer ");
-                    misqsl6.AppendLine(" from MovCliente ");
-                    misqsl6.AppendLine(" Inner Join Clientes on Clientes.Codigo=MovCliente.Codigo ");
-                    misqsl6.AppendLine(" Where ifnull(MovCliente.RegistoServer,0)=0 ");
-                    misqsl6.AppendLine(" UNION ");
-                    misqsl6.AppendLine(" Select Distinct Clientes.NumRegisto as NumRegisto,MovEnc.Codigo as Codigo, IfNull(Clientes.RegistoServer,0) as RegistoServer  ");
-                    misqsl6.AppendLine(" from MovEnc ");
-                    misqsl6.AppendLine(" Inner Join Clientes on Clientes.Codigo=MovEnc.Codigo ");
-                    misqsl6.AppendLine(" Where ifnull(MovEnc.RegistoServer,0)=0 ");
-                    misqsl6.AppendLine(" Order By Clientes.NumRegisto");
+                    sqlCodigos.AppendLine(" Select Distinct Clientes.NumRegisto as NumRegisto,MovCliente.Codigo as Codigo, IfNull(Clientes.RegistoServer,0) as RegistoServer ");
+                    sqlCodigos.AppendLine(" from MovCliente ");
+                    sqlCodigos.AppendLine(" Inner Join Clientes on Clientes.Codigo=MovCliente.Codigo ");
+                    sqlCodigos.AppendLine(" Where ifnull(MovCliente.RegistoServer,0)=0 ");
+                    sqlCodigos.AppendLine(" UNION ");
+                    sqlCodigos.AppendLine(" Select Distinct Clientes.NumRegisto as NumRegisto,MovEnc.Codigo as Codigo, IfNull(Clientes.RegistoServer,0) as RegistoServer  ");
+                    sqlCodigos.AppendLine(" from MovEnc ");
+                    sqlCodigos.AppendLine(" Inner Join Clientes on Clientes.Codigo=MovEnc.Codigo ");
+                    sqlCodigos.AppendLine(" Where ifnull(MovEnc.RegistoServer,0)=0 ");
+                    sqlCodigos.AppendLine(" Order By Clientes.NumRegisto");
 
-                    cmdSQLite7.CommandText = misqsl6.ToString();
-                    SQLiteDataAdapter dasqlcodigos7 = new SQLiteDataAdapter(cmdSQLite7);
+                    cmdCodigos.CommandText = sqlCodigos.ToString();
+                    SQLiteDataAdapter daCodigos = new SQLiteDataAdapter(cmdCodigos);
                     DataTable ctCodigos = new DataTable();
-                    dasqlcodigos7.Fill(ctCodigos);
+                    daCodigos.Fill(ctCodigos);
 
                     if (ctCodigos.Rows.Count > 0)
                     {
@@ -488,18 +487,18 @@ namespace AndroidImportService
                     }
 
                     //Para Enviar a tabela clientes essencial para poder depois mudar o codigo, para restantes tabelas
-                    cmdSQLite7.Dispose();
-                    dasqlcodigos7.Dispose();
+                    cmdCodigos.Dispose();
+                    daCodigos.Dispose();
 
 
-                    cmdSQLite7 = new SQLiteCommand(conn3);
-                    cmdSQLite7.Transaction = transSqlLite;
+                    cmdCodigos = new SQLiteCommand(conn3);
+                    cmdCodigos.Transaction = transSqlLite;
                     // Every customer not yet sent is copied, including the ones just reset above.
-                    cmdSQLite7.CommandText = "Select * from Clientes Where IFNull(RegistoServer,0)=0 ";
-                    dasqlcodigos7 = new SQLiteDataAdapter(cmdSQLite7);
+                    cmdCodigos.CommandText = "Select * from Clientes Where IFNull(RegistoServer,0)=0 ";
+                    daCodigos = new SQLiteDataAdapter(cmdCodigos);
 
                     ctCodigos = new DataTable();
-                    dasqlcodigos7.Fill(ctCodigos);
+                    daCodigos.Fill(ctCodigos);
 
                     try
                     {
@@ -727,8 +726,8 @@ namespace AndroidImportService
                     }
 
 
-                    cmdSQLite7.Dispose();
-                    dasqlcodigos7.Dispose();
+                    cmdCodigos.Dispose();
+                    daCodigos.Dispose();
 
                     //Exportar Clientes
 
@@ -1067,15 +1066,15 @@ namespace AndroidImportService
                     // CHAVES AWVENDEDORES
 
                     DataTable dtDocumentos = new DataTable();
-                    SQLiteCommand cmdSQLite4 = new SQLiteCommand(conn3);
-                    StringBuilder mySbSQL = new StringBuilder();
-                    mySbSQL.Append("select Codigo,Tipo,Numero,Ano, Modulo from MovCliente Where ifnull(RegistoServer,0)=0");
-                    mySbSQL.Append(" union ");
-                    mySbSQL.Append("select Codigo,Tipo,Numero,Ano,'EC' as Modulo from MovEnc Where ifnull(RegistoServer,0)=0");
+                    SQLiteCommand cmdDocumentos = new SQLiteCommand(conn3);
+                    StringBuilder sqlDocumentos = new StringBuilder();
+                    sqlDocumentos.Append("select Codigo,Tipo,Numero,Ano, Modulo from MovCliente Where ifnull(RegistoServer,0)=0");
+                    sqlDocumentos.Append(" union ");
+                    sqlDocumentos.Append("select Codigo,Tipo,Numero,Ano,'EC' as Modulo from MovEnc Where ifnull(RegistoServer,0)=0");
 
-                    cmdSQLite4.CommandText = mySbSQL.ToString();
-                    SQLiteDataAdapter da4 = new SQLiteDataAdapter(cmdSQLite4);
-                    da4.Fill(dtDocumentos);
+                    cmdDocumentos.CommandText = sqlDocumentos.ToString();
+                    SQLiteDataAdapter daDocumentos = new SQLiteDataAdapter(cmdDocumentos);
+                    daDocumentos.Fill(dtDocumentos);
 
                     SqlCommand cmdChavesSql = new SqlCommand();
                     cmdChavesSql.Connection = conn;
@@ -1098,15 +1097,15 @@ namespace AndroidImportService
                         cmdChavesSql.ExecuteNonQuery();
                     }
 
-                    da4.Dispose();
+                    daDocumentos.Dispose();
 
                     // Before the copy, unsent local documents get SaldoDoc equal to TotalDoc, so
                     // the server starts with the full open balance. S+ and S- documents keep their
                     // own balance. Allocations processed after commit then subtract from it.
-                    cmdSQLite4.CommandText = "Update MovCliente Set SaldoDoc=TotalDoc Where ifnull(RegistoServer,0)=0  and Afecta<>'S+' and Afecta<>'S-' ";
-                    cmdSQLite4.Transaction = transSqlLite;
-                    cmdSQLite4.ExecuteNonQuery();
-                    cmdSQLite4.Dispose();
+                    cmdDocumentos.CommandText = "Update MovCliente Set SaldoDoc=TotalDoc Where ifnull(RegistoServer,0)=0  and Afecta<>'S+' and Afecta<>'S-' ";
+                    cmdDocumentos.Transaction = transSqlLite;
+                    cmdDocumentos.ExecuteNonQuery();
+                    cmdDocumentos.Dispose();
 
 
                     //Exportar Tabela Postal
