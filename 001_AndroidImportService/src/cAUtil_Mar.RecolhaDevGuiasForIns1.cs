@@ -30,8 +30,6 @@ namespace AndroidImportService
             string tipomov, string fornece, string produto, string armazem, string localizacao, string utilizador, string identifica)
         {
 
-            string sret = "";
-
             SqlConnection cn = new SqlConnection(MainMod.ConnStrManual(sqlServer, dbName, uid, pwd));
 
             try
@@ -262,7 +260,6 @@ namespace AndroidImportService
                 int ClienteIRS = 0;
                 decimal TaxaIRS = 0;
                 string DataSistema = "";
-                string SAFT_SerialNumber = "";
                 string OutUniDefault = "";
                 string Produto_SAFT_SerialNumber = "";
                 string Produto_SAFT_SerialNumberT = "";
@@ -281,7 +278,6 @@ namespace AndroidImportService
                 decimal PrecoCusto = 0;
                 int NumDecimaisPreco = 2;
                 int InibirMensagemAviso = 0;
-                decimal QuantAdiantada = 0;
                 string Descricao = "";
                 int FormulaLote = 3;
                 int ControlaDataValidade_Fabrico = 1;
@@ -468,18 +464,8 @@ namespace AndroidImportService
 
                 // The base selling price is always price level 1.
                 PrecoVenda = PrecoVenda1;
-                string PVPAplicado = "N";
 
-                decimal PercDescontoTaxaIncluida = 0;
-                decimal DesconTaxaIncluida = 0;
-                decimal Total = 0;
-                decimal TotalComDesconto = 0;
                 decimal DescontPrecoVenda = 0;
-                string MotivoDesconto = "";
-                string sMotTecnico = "";
-
-                //Fornecedor do produto utilizado
-                int identificaftstk = 0;
 
                 StringBuilder strSqlS = new StringBuilder();
                 strSqlS.Append("Select * ");
@@ -744,7 +730,6 @@ namespace AndroidImportService
 
                         string VendedorReg = drSQL["lote"].ToString();
 
-                        string VendedorRegTemp = "";
                         string LoteDataValidadeReg = "";
 
                         // The lot-expiry skip only applies to rows that carry a lot, and only when
