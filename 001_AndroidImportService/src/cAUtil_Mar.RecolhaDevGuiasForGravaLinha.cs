@@ -35,8 +35,6 @@ namespace AndroidImportService {
             if (pp != 451263)
                 return "";
 
-            bool modCtrlExperimental = true;
-
             decimal cancelaQuantidadeContinua = quantidade;
             decimal thisQuantidade = 0;
 
