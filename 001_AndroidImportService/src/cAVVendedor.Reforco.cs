@@ -115,7 +115,6 @@ namespace AndroidImportService
 
 
             //Abrir todas as ligações e preparar os comandos....
-            string erroAbrirLigacoesBD = "";
             SqlConnection conn = new SqlConnection(MainMod.ConnStrManual(i_ser, i_db, i_l, i_p));
             try
             {
