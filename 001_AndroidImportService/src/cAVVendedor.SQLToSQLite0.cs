@@ -70,7 +70,6 @@ namespace AndroidImportService
             // Zero falls back to defaults: font factor 1 and image side 120.
             if (fontSize == 0) fontSize = 1;
             if (imgSize == 0) imgSize = 120;
-            string nomeMesa = "";
             SqlConnection cnss = new SqlConnection(MainMod.ConnStrManual(i_ser, i_db, i_l, i_p));
             try
             {
@@ -128,9 +127,8 @@ namespace AndroidImportService
                 return "exp_" + ex.Message;
             }
             string querySmall;
-            StringBuilder strSQL, strRetSQL;
+            StringBuilder strSQL;
             SqlDataReader dr;
-            string ZonaVendedor = "";
             string NomeMesa = "";
             bool ExisteVend = false;
             int NumDiasMovCli = 0;
@@ -139,8 +137,6 @@ namespace AndroidImportService
             string ListaFamCli = "";
             string ListaSubFamCli = "";
             int ListaFiltraCliVendedor = 0;
-            string Pro_FiltroPesqProduto = "0;15;3;9;5";
-            string Pro_FiltroPesqClientes = "0;46;30;41;1;2";
             string EmpresaRua = "";
             string EmpresaPolicia = "";
             string EmpresaMorada = "";
