@@ -172,18 +172,14 @@ namespace AndroidImportService
             StringBuilder sb, sb1;
             SqlDataReader dr;
             string codVendedor = "";
-            string Utilizador = "";
             string Armazem = "";
             bool ok = false;
             int NumDiasMovCli = 0;
 
             string UtilAssoc = "";
             string VendaPronto = "";
-            string VendaProntoB = "";
             string VendaCredito = "";
-            string VendaCreditoB = "";
             string DVendaPronto = "";
-            string DVendaProntoB = "";
             string DVendaCredito = "";
             string DVendaCreditoB = "";
             string Encomenda = "";
@@ -191,9 +187,7 @@ namespace AndroidImportService
             string GRemessa = "";
             string Quebras = "";
             string Recibos = "";
-            string CredCli = "";
             string CredCliB = "";
-            string NumVias = "";
 
             string lastGuiaTipo = "";
             string lastGuiaNum = "";
@@ -205,20 +199,12 @@ namespace AndroidImportService
             string FiltrarSubFamClientes = "";
             int AWvendedor_FiltrarClientesDoVendedor = 0;
 
-            int BloqMovDepoisTransf = 0;
-
             string DataAltIva = "";
-
-            string TabPrecos = "##TABPRECOS";
-            string TabProdutos = "##Produtos";
-            string TabPrecosPromo = "##TABPRECOSPROMO";
-            string TabProdutosAssoc = "##PRODUTOSASSOC";
 
             // codVendedor is still empty at this point, so both names format to the bare prefix,
             // for example "##Entidades_".
             string TabEntidades = string.Format("##Entidades_{0}", codVendedor);
             string TabClientes = string.Format("##AWClientes_{0}", codVendedor);
-            string TabClientesFiltrar = "";
 
             string Versao = "";
 
