@@ -15,17 +15,17 @@ namespace AndroidImportService
         {
             StringBuilder _ret = new StringBuilder();
 
-            Decimal extension = quantrecolher;
+            Decimal quantPorRegistar = quantrecolher;
             // A zero or negative quantity records nothing and returns an empty string.
-            while (extension > 0)
+            while (quantPorRegistar > 0)
             {
                 Decimal quantserie = quantMult;
                 // A non-positive batch size or a remainder smaller than the batch records the
                 // whole remainder at once, so the loop always ends. For example, 10 with batch
                 // size 4 records 4, 4, then 2.
-                if (quantserie <= 0 || extension - quantserie < 0)
+                if (quantserie <= 0 || quantPorRegistar - quantserie < 0)
                 {
-                    quantserie = extension;
+                    quantserie = quantPorRegistar;
                 }
                 
                 string iret = AUtil_ConfDocCli_RegistaLinha_int(i_pp, i_ser, i_db, i_l, i_p, util, prefac_tipo, prefac_numero, prefac_ano, pro_arm, pro_loc, produto, quantserie, lote, estacao, sexo, referencia, modelo, cor, tamanho, comprimento, fornece, saft_serialnumber, udi, codbarras_tipo, codbarras_produto, codbarras_numserie, codbarras_datavalidade, codbarras_numeronacional);
@@ -52,7 +52,7 @@ namespace AndroidImportService
                     break;
                 }
                 _ret.AppendLine(iret);
-                extension -= quantserie;
+                quantPorRegistar -= quantserie;
             }
 
             return _ret.ToString();
