@@ -103,8 +103,8 @@ namespace AndroidImportService {
                 myTrans.Commit();
                 myTrans = null;
             }
-            catch (Exception excThreadWorking) {
-                result = String.Format("exp_{0}", excThreadWorking.Message);
+            catch (Exception ex) {
+                result = String.Format("exp_{0}", ex.Message);
                 return result;
             }
             finally {
