@@ -497,9 +497,6 @@ namespace AndroidImportService {
         public string AUtil_OL_DevGuiasFor_DelLin(int pp, string sqlServer, string dbName, string uid, string pwd, string sl, string ul, string pl, 
                                                         string utilizador, string identifica) {
 
-            String msgRetorno = "";
-            Int32 numReg = 0;
-
             //Valida chave de acesso
             if (pp != 451263) {
                 return "";
