@@ -908,7 +908,6 @@ namespace AndroidImportService
         public string DeviceToSQL_Ev(int pp, string assembly, string s, string db, string u, string p, string ls, string lu, string lp, string did, string db_filename
             , bool ShowMsgContinua, Boolean Importa)
         {
-            string xRes = "ok";
             if (pp == 0)
                 return "exp_Não Autorizado";
             try
