@@ -216,8 +216,6 @@ namespace AndroidImportService
         }
         public String AUtil_OL_DevGuiasFor_DelDoc(int pp, String sqlServer, String dbName, String uid, String pwd, String sl, String ul, String pl, String utilizador, String fornece, String tipo)
         {
-            String res = "";
-
             int win7 = 0;
             if (pp != 451263) { win7 = 1; }
             if (win7 == 1) { return ""; }
