@@ -418,7 +418,6 @@ namespace AndroidImportService
         public string AUtil_ConfTransfArm_FechaProcesso(string i_pp, string i_ser, string i_db, string i_l, string i_p, string sl, string ul, string pl
             , string util, string agrup, string armori, string db_filename, byte[] db_data)
         {
-            string semerro = "";
             if (!i_pp.Equals("142536"))
             {
                 return "exp_Aplicação não suportada";
