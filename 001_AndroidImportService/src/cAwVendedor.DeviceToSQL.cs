@@ -52,9 +52,6 @@ namespace AndroidImportService
         public string DeviceToSQL(int pp, string assembly, string s, string db, string u, string p, string ls, string lu, string lp, string did, string db_filename, string utilizador, int transferepda2sql)
         {
 
-
-            string ret = "ok";
-
             // pp of zero is rejected before any licence lookup or file access.
             if (pp == 0)
             {
