@@ -26,10 +26,6 @@ namespace AndroidImportService
                                     string did, string db_filename, string utilizador,
                                     string  ultnumobra)
         {
-            StringBuilder sb = new StringBuilder();
-            StringBuilder sbecra = new StringBuilder();
-
-            String vRetorno = "ok";
             // A zero pp is refused before the licence is even read.
             if (pp == 0)
             {
