@@ -1510,12 +1510,12 @@ namespace AndroidImportService
 
 
             //TabIva -> SQLite
-            StringBuilder stringBuilder11 = new StringBuilder();
-            stringBuilder11.Append("Select * ");
-            stringBuilder11.Append(" From TabIva with (nolock) ");
+            StringBuilder sqlTabela = new StringBuilder();
+            sqlTabela.Append("Select * ");
+            sqlTabela.Append(" From TabIva with (nolock) ");
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(n_constrW, dbconnec, stringBuilder11.ToString(), "TabIva", "", "");
+                CSQLSQLite.SQLiteBulkInsert(n_constrW, dbconnec, sqlTabela.ToString(), "TabIva", "", "");
             }
             catch (Exception pException)
             {
@@ -1535,15 +1535,15 @@ namespace AndroidImportService
             }
 
             //UtilConfGeral -> SQLite
-            stringBuilder11 = new StringBuilder();
-            stringBuilder11.Append("Select * ");
-            stringBuilder11.Append(" From UtilConfGeral with (nolock) ");
+            sqlTabela = new StringBuilder();
+            sqlTabela.Append("Select * ");
+            sqlTabela.Append(" From UtilConfGeral with (nolock) ");
             // Only the rows for the user named in the Config row are copied, with that name
             // spliced in and its quotes doubled.
-            stringBuilder11.AppendFormat(" Where Utilizador='{0}'", cnfg_Utilizador.Replace("'", "''"));
+            sqlTabela.AppendFormat(" Where Utilizador='{0}'", cnfg_Utilizador.Replace("'", "''"));
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(n_constrW, dbconnec, stringBuilder11.ToString(), "UtilConfGeral", "", "");
+                CSQLSQLite.SQLiteBulkInsert(n_constrW, dbconnec, sqlTabela.ToString(), "UtilConfGeral", "", "");
             }
             catch (Exception pException)
             {
@@ -1563,12 +1563,12 @@ namespace AndroidImportService
             }
 
             //TabMotivosIseIva -> SQLite
-            stringBuilder11 = new StringBuilder();
-            stringBuilder11.Append("Select * ");
-            stringBuilder11.Append(" From TabMotivosIseIva with (nolock) ");
+            sqlTabela = new StringBuilder();
+            sqlTabela.Append("Select * ");
+            sqlTabela.Append(" From TabMotivosIseIva with (nolock) ");
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(n_constrW, dbconnec, stringBuilder11.ToString(), "TabMotivosIseIva", "", "");
+                CSQLSQLite.SQLiteBulkInsert(n_constrW, dbconnec, sqlTabela.ToString(), "TabMotivosIseIva", "", "");
             }
             catch (Exception pException)
             {
@@ -1590,22 +1590,22 @@ namespace AndroidImportService
             //TipoMovHash -> SQLite
             try
             {
-                stringBuilder11 = new StringBuilder();
+                sqlTabela = new StringBuilder();
                 StringBuilder sbi = new StringBuilder();
                 // For the order type, this builds one row per year from ParamGeral.AnoCalculo on.
                 // Each row holds the hash, date and number of that year's document with the
                 // highest Numero, and the hash is cut to its first 4000 characters. Every
                 // ParamGeral row with NumRegisto>0 joins each movement, and Distinct folds the
                 // resulting repeats, since the selected columns do not depend on ParamGeral.
-                stringBuilder11.Append(" Select Distinct MovProcessos.Tipo as Tipo ,MovProcessos.Ano as Ano, ");
-                stringBuilder11.Append(" (Select top 1 substring(Hash,1,4000) from MovProcessos as mc with (nolock) Where mc.Tipo=MovProcessos.Tipo and mc.Ano=MovProcessos.Ano Order By Numero Desc) as UltHash,");
-                stringBuilder11.Append(" (Select top 1 Data from MovProcessos as mc with (nolock) Where mc.Tipo=MovProcessos.Tipo and mc.Ano=MovProcessos.Ano Order By Numero Desc) as UltData,");
-                stringBuilder11.Append(" (Select top 1 Numero from MovProcessos as mc with (nolock) Where mc.Tipo=MovProcessos.Tipo and mc.Ano=MovProcessos.Ano Order By Numero Desc) as UltNum");
-                stringBuilder11.Append(" from MovProcessos with (nolock)");
-                stringBuilder11.Append(" Inner Join ParamGeral with (nolock) on ParamGeral.NumRegisto>0");
-                stringBuilder11.Append(" Where MovProcessos.Ano>=ParamGeral.AnoCalculo and MovProcessos.Tipo=@tipoenc");
-                stringBuilder11.Append(" Order by Tipo,Ano");
-                n_cmdW.CommandText = stringBuilder11.ToString();
+                sqlTabela.Append(" Select Distinct MovProcessos.Tipo as Tipo ,MovProcessos.Ano as Ano, ");
+                sqlTabela.Append(" (Select top 1 substring(Hash,1,4000) from MovProcessos as mc with (nolock) Where mc.Tipo=MovProcessos.Tipo and mc.Ano=MovProcessos.Ano Order By Numero Desc) as UltHash,");
+                sqlTabela.Append(" (Select top 1 Data from MovProcessos as mc with (nolock) Where mc.Tipo=MovProcessos.Tipo and mc.Ano=MovProcessos.Ano Order By Numero Desc) as UltData,");
+                sqlTabela.Append(" (Select top 1 Numero from MovProcessos as mc with (nolock) Where mc.Tipo=MovProcessos.Tipo and mc.Ano=MovProcessos.Ano Order By Numero Desc) as UltNum");
+                sqlTabela.Append(" from MovProcessos with (nolock)");
+                sqlTabela.Append(" Inner Join ParamGeral with (nolock) on ParamGeral.NumRegisto>0");
+                sqlTabela.Append(" Where MovProcessos.Ano>=ParamGeral.AnoCalculo and MovProcessos.Tipo=@tipoenc");
+                sqlTabela.Append(" Order by Tipo,Ano");
+                n_cmdW.CommandText = sqlTabela.ToString();
                 // Of the commands reading export data, only this one sets MainMod.cmdTimeout. The
                 // commands created with new SqlCommand() above keep the SqlClient default of 30
                 // seconds.
@@ -1675,12 +1675,12 @@ namespace AndroidImportService
             }
 
 
-            stringBuilder11 = new StringBuilder();
-            stringBuilder11.Append("Select * ");
-            stringBuilder11.Append(" From ImpostosConfig with (nolock) ");
+            sqlTabela = new StringBuilder();
+            sqlTabela.Append("Select * ");
+            sqlTabela.Append(" From ImpostosConfig with (nolock) ");
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(n_constrW, dbconnec, stringBuilder11.ToString(), "ImpostosConfig", "", "");
+                CSQLSQLite.SQLiteBulkInsert(n_constrW, dbconnec, sqlTabela.ToString(), "ImpostosConfig", "", "");
             }
             catch (Exception pException)
             {
@@ -1753,14 +1753,14 @@ namespace AndroidImportService
             n_cmdWL.Dispose();
 
             //Armazens -> SQLite
-            stringBuilder11 = new StringBuilder();
-            stringBuilder11.Append("Select * ");
+            sqlTabela = new StringBuilder();
+            sqlTabela.Append("Select * ");
             // Only the warehouse named in the Config row is copied. When Config received no row,
             // this asks for Codigo=''.
-            stringBuilder11.AppendFormat(" From Armazens with (nolock) Where Codigo='{0}'", cnfg_Armazem.Replace("'", "''"));
+            sqlTabela.AppendFormat(" From Armazens with (nolock) Where Codigo='{0}'", cnfg_Armazem.Replace("'", "''"));
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(n_constrW, dbconnec, stringBuilder11.ToString(), "Armazens", "", "");
+                CSQLSQLite.SQLiteBulkInsert(n_constrW, dbconnec, sqlTabela.ToString(), "Armazens", "", "");
             }
             catch (Exception pException)
             {
@@ -1780,24 +1780,24 @@ namespace AndroidImportService
             }
 
             //TabTipoMovSeriesAT -> SQLite
-            stringBuilder11 = new StringBuilder();
-            stringBuilder11.Append("Select * from TabTipoMovSeriesAT ");
+            sqlTabela = new StringBuilder();
+            sqlTabela.Append("Select * from TabTipoMovSeriesAT ");
             // Series are copied for the order type and for each receipt type that is set. For
             // example, Vendedor "01" and TipoRec "RC" with a blank TipoRec1 give Where
             // (Tipo='ENCOMOV01'  or Tipo='RC').
-            stringBuilder11.AppendFormat("Where (Tipo='{0}' ", string.Format("ENCOMOV{0}", Vendedor).Replace("'", "''"));
+            sqlTabela.AppendFormat("Where (Tipo='{0}' ", string.Format("ENCOMOV{0}", Vendedor).Replace("'", "''"));
             if (cnfg_TipoRec.Trim().Length > 0)
             {
-                stringBuilder11.AppendFormat(" or Tipo='{0}'", cnfg_TipoRec.Replace("'", "''"));
+                sqlTabela.AppendFormat(" or Tipo='{0}'", cnfg_TipoRec.Replace("'", "''"));
             }
             if (cnfg_TipoRec1.Trim().Length > 0)
             {
-                stringBuilder11.AppendFormat(" or Tipo='{0}'", cnfg_TipoRec1.Replace("'", "''"));
+                sqlTabela.AppendFormat(" or Tipo='{0}'", cnfg_TipoRec1.Replace("'", "''"));
             }
-            stringBuilder11.Append(")");
+            sqlTabela.Append(")");
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(n_constrW, dbconnec, stringBuilder11.ToString(), "TabTipoMovSeriesAT", "", "");
+                CSQLSQLite.SQLiteBulkInsert(n_constrW, dbconnec, sqlTabela.ToString(), "TabTipoMovSeriesAT", "", "");
             }
             catch (Exception pException)
             {
@@ -1816,11 +1816,11 @@ namespace AndroidImportService
                 return string.Format("exp_{0} {1}", "TipoMovSeriesAT", pException.Message);
             }
 
-            stringBuilder11 = new StringBuilder();
-            stringBuilder11.Append("Select * from TabCAE ");
+            sqlTabela = new StringBuilder();
+            sqlTabela.Append("Select * from TabCAE ");
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(n_constrW, dbconnec, stringBuilder11.ToString(), "TabCAE", "", "");
+                CSQLSQLite.SQLiteBulkInsert(n_constrW, dbconnec, sqlTabela.ToString(), "TabCAE", "", "");
             }
             catch (Exception pException)
             {
@@ -1840,12 +1840,12 @@ namespace AndroidImportService
             }
 
 
-            stringBuilder11 = new StringBuilder();
-            stringBuilder11.Append("Select * ");
-            stringBuilder11.Append(" From TabDescProQuant with (nolock) ");
+            sqlTabela = new StringBuilder();
+            sqlTabela.Append("Select * ");
+            sqlTabela.Append(" From TabDescProQuant with (nolock) ");
             try
             {
-                CSQLSQLite.SQLiteBulkInsert(n_constrW, dbconnec, stringBuilder11.ToString(), "TabDescProQuant", "", "");
+                CSQLSQLite.SQLiteBulkInsert(n_constrW, dbconnec, sqlTabela.ToString(), "TabDescProQuant", "", "");
             }
             catch (Exception pException)
             {
