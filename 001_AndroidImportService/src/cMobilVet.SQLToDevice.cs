@@ -70,27 +70,27 @@ namespace AndroidImportService
             {
                 try
                 {
-                    SqlCommand cmp = new SqlCommand();
-                    cmp.Connection = cn2;
+                    SqlCommand cmdJobs = new SqlCommand();
+                    cmdJobs.Connection = cn2;
                     // This seller's PDA_Config rows are cleared before the export is started so
                     // the wait loop below cannot be ended by rows from an earlier run. A row it
                     // finds can only have been written after this delete.
-                    cmp.CommandText = "Delete from pda_config where vendedor=@v";
-                    cmp.Parameters.Add("@v", SqlDbType.NChar, 2).Value = Vendedor;
-                    cmp.ExecuteNonQuery();
+                    cmdJobs.CommandText = "Delete from pda_config where vendedor=@v";
+                    cmdJobs.Parameters.Add("@v", SqlDbType.NChar, 2).Value = Vendedor;
+                    cmdJobs.ExecuteNonQuery();
                     // verifica se o job que trata das importações do MobilVet está criado
-                    cmp.CommandText = "Select COUNT(Name) from SysObjects With (NoLock) Where xtype='u' and name='tabjobs'";
+                    cmdJobs.CommandText = "Select COUNT(Name) from SysObjects With (NoLock) Where xtype='u' and name='tabjobs'";
                     int conta = 0;
                     //Verifica primeiro se a Tabela de JOBS existe
                     try
                     {
-                        conta = MainMod.drint(cmp.ExecuteScalar());
+                        conta = MainMod.drint(cmdJobs.ExecuteScalar());
                         if (conta != 0)
                         {
-                            cmp.CommandText = "Select Count(NumRegisto) from TabJobs Where Vendedor=@Vendedor";
-                            cmp.Parameters.Add("@Vendedor", SqlDbType.VarChar, 2).Value = Vendedor;
+                            cmdJobs.CommandText = "Select Count(NumRegisto) from TabJobs Where Vendedor=@Vendedor";
+                            cmdJobs.Parameters.Add("@Vendedor", SqlDbType.VarChar, 2).Value = Vendedor;
                             // se nao tiver nenhum Vendedor é porque a tabela de jobs está vazia!
-                            conta = MainMod.drint(cmp.ExecuteScalar());
+                            conta = MainMod.drint(cmdJobs.ExecuteScalar());
                         }
                     }
                     catch (Exception e)
@@ -102,7 +102,7 @@ namespace AndroidImportService
                         ex = e; // Continua com o 0
                     }
 
-                    cmp.Dispose();
+                    cmdJobs.Dispose();
 
                     // conta is 0 when there is no TabJobs table, no TabJobs row for this seller,
                     // or the existence check failed. In all those cases the export is run as the
@@ -113,10 +113,10 @@ namespace AndroidImportService
                         string nomeJob = string.Format("{0} - Export to PDA - (Vendedor {1})", db, Vendedor);
                         // sp_start_job lives in msdb, so a separate connection to that database is
                         // opened just for this call.
-                        SqlConnection cnms = new SqlConnection(MainMod.ConnStrManual(s, "MSDB", u, p));
-                        cnms.Open();
+                        SqlConnection cnMsdb = new SqlConnection(MainMod.ConnStrManual(s, "MSDB", u, p));
+                        cnMsdb.Open();
                         SqlCommand cmdjob = new SqlCommand();
-                        cmdjob.Connection = cnms;
+                        cmdjob.Connection = cnMsdb;
                         // sp_start_job only starts the job and returns without waiting for it to
                         // finish. That is why the copy cannot begin here and must wait in the
                         // polling loop below until the job has written this seller's PDA_Config
@@ -126,8 +126,8 @@ namespace AndroidImportService
                         cmdjob.Parameters.Add("@nomeJob", SqlDbType.NVarChar, 128).Value = nomeJob;
                         cmdjob.ExecuteNonQuery();
                         cmdjob.Dispose();
-                        cnms.Close();
-                        cnms.Dispose();
+                        cnMsdb.Close();
+                        cnMsdb.Dispose();
                     }
                     else
                     {
@@ -160,19 +160,19 @@ namespace AndroidImportService
                     return nf;
                 }
 
-                SqlCommand cmk;
+                SqlCommand cmdPda;
                 // Checks every 2 seconds for at least one PDA_Config row for this seller. Nothing
                 // but such a row ends the loop, so the wait lasts as long as the job takes to
                 // write it, and the seller lock stays taken meanwhile.
                 while (true)
                 {
-                    cmk = new SqlCommand();
-                    cmk.Connection = cn2;
-                    cmk.CommandText = "Select count(*) from pda_config with (nolock) where vendedor=@Vendedor";
-                    cmk.Parameters.Add("@Vendedor", SqlDbType.VarChar).Value = Vendedor;
+                    cmdPda = new SqlCommand();
+                    cmdPda.Connection = cn2;
+                    cmdPda.CommandText = "Select count(*) from pda_config with (nolock) where vendedor=@Vendedor";
+                    cmdPda.Parameters.Add("@Vendedor", SqlDbType.VarChar).Value = Vendedor;
                     // count(*) returns int, so casting the scalar straight to Int32 holds.
-                    int contador = (Int32)cmk.ExecuteScalar();
-                    cmk.Dispose();
+                    int contador = (Int32)cmdPda.ExecuteScalar();
+                    cmdPda.Dispose();
 
                     if (contador > 0)
                     {
@@ -192,8 +192,8 @@ namespace AndroidImportService
                 // database VET the table is [##PDA01VET]. While another session still holds a
                 // table of that name, this create fails, and the outer catch turns that into an
                 // exp_ message.
-                cmk.CommandText = string.Format(" create table [##PDA{0}{1}] ( NumRegisto numeric(18,0) identity (1,1) not null,Datasys DateTime null CONSTRAINT [DF_{0}_datasys]  DEFAULT (getdate()) )", Vendedor.ToUpper().Replace("]", "]]"), db.ToUpper().Replace("]", "]]"));
-                cmk.ExecuteNonQuery();
+                cmdPda.CommandText = string.Format(" create table [##PDA{0}{1}] ( NumRegisto numeric(18,0) identity (1,1) not null,Datasys DateTime null CONSTRAINT [DF_{0}_datasys]  DEFAULT (getdate()) )", Vendedor.ToUpper().Replace("]", "]]"), db.ToUpper().Replace("]", "]]"));
+                cmdPda.ExecuteNonQuery();
 
                 SqlCommand cmd = new SqlCommand();
                 SQLiteCommand cmd1 = new SQLiteCommand();
