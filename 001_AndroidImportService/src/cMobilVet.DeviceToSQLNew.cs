@@ -92,12 +92,12 @@ namespace AndroidImportService
             Command_A.Connection = connPDA;
 
             Command_A.CommandText = "Select Tipo,Numero,Ano,Hash from MovCliente ";
-            SQLiteDataAdapter Sda_A = new SQLiteDataAdapter(Command_A);
-            DataTable Dt_A = new DataTable();
-            Sda_A.Fill(Dt_A);
+            SQLiteDataAdapter daMovCliente = new SQLiteDataAdapter(Command_A);
+            DataTable dtMovCliente = new DataTable();
+            daMovCliente.Fill(dtMovCliente);
             // Every document in the device database is checked one at a time, with one query
             // against the central database for each.
-            foreach (DataRow drA in Dt_A.Rows)
+            foreach (DataRow drA in dtMovCliente.Rows)
             {
                 String _Tipo = drA["Tipo"].ToString();
                 String _Numero = drA["Numero"].ToString();
@@ -148,7 +148,7 @@ namespace AndroidImportService
                 // The reader must be closed before Command_V runs again on the same connection.
                 Dr_V.Close(); 
             }
-            Sda_A.Dispose();
+            daMovCliente.Dispose();
             SqlCommand.Dispose();
             Command_A.Dispose();
         }
