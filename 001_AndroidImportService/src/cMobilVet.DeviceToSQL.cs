@@ -550,9 +550,8 @@ namespace AndroidImportService
                             // stays at the sentinel and that client is skipped.
                             rgpdServidor=MainMod.drint(cmSQLRFClientCT.ExecuteScalar() ?? -100);
                         }
-                        catch(Exception exx)
+                        catch(Exception)
                         {
-                            string errx=exx.Message;
                         }
                         if(rgpdServidor == 0)
                         {
