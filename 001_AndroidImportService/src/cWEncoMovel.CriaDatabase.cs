@@ -1113,7 +1113,6 @@ namespace AndroidImportService
             // whether on the server or in SQLite, ends the build with "exp_" and the message, and
             // the tables created so far stay in the file.
             string res;
-            Exception exx;
             try
             {
                 connSQL.Open();
@@ -1126,11 +1125,10 @@ namespace AndroidImportService
             }
             catch (Exception ex)
             {
-                exx = ex;
                 cmdsqlite.Dispose();
                 sqlite.Close();
                 sqlite.Dispose();
-                return string.Format("exp_{0}", exx.Message);
+                return string.Format("exp_{0}", ex.Message);
             }
             try
             {
@@ -1142,11 +1140,10 @@ namespace AndroidImportService
             }
             catch (Exception ex)
             {
-                exx = ex;
                 cmdsqlite.Dispose();
                 sqlite.Close();
                 sqlite.Dispose();
-                return string.Format("exp_{0}", exx.Message);
+                return string.Format("exp_{0}", ex.Message);
             }
 
             try
@@ -1159,11 +1156,10 @@ namespace AndroidImportService
             }
             catch (Exception ex)
             {
-                exx = ex;
                 cmdsqlite.Dispose();
                 sqlite.Close();
                 sqlite.Dispose();
-                return string.Format("exp_{0}", exx.Message);
+                return string.Format("exp_{0}", ex.Message);
             }
 
             
@@ -1177,11 +1173,10 @@ namespace AndroidImportService
             }
             catch (Exception ex)
             {
-                exx = ex;
                 cmdsqlite.Dispose();
                 sqlite.Close();
                 sqlite.Dispose();
-                return string.Format("exp_{0}", exx.Message);
+                return string.Format("exp_{0}", ex.Message);
             }
 
 
@@ -1195,11 +1190,10 @@ namespace AndroidImportService
             }
             catch (Exception ex)
             {
-                exx = ex;
                 cmdsqlite.Dispose();
                 sqlite.Close();
                 sqlite.Dispose();
-                return string.Format("exp_{0}", exx.Message);
+                return string.Format("exp_{0}", ex.Message);
             }
 
 
@@ -1214,11 +1208,10 @@ namespace AndroidImportService
             }
             catch (Exception ex)
             {
-                exx = ex;
                 cmdsqlite.Dispose();
                 sqlite.Close();
                 sqlite.Dispose();
-                return string.Format("exp_{0}", exx.Message);
+                return string.Format("exp_{0}", ex.Message);
             }
 
             try
@@ -1231,11 +1224,10 @@ namespace AndroidImportService
             }
             catch (Exception ex)
             {
-                exx = ex;
                 cmdsqlite.Dispose();
                 sqlite.Close();
                 sqlite.Dispose();
-                return string.Format("exp_{0}", exx.Message);
+                return string.Format("exp_{0}", ex.Message);
             }
 
             try
@@ -1248,11 +1240,10 @@ namespace AndroidImportService
             }
             catch (Exception ex)
             {
-                exx = ex;
                 cmdsqlite.Dispose();
                 sqlite.Close();
                 sqlite.Dispose();
-                return string.Format("exp_{0}", exx.Message);
+                return string.Format("exp_{0}", ex.Message);
             }
 
 
@@ -1269,11 +1260,10 @@ namespace AndroidImportService
             }
             catch (Exception ex)
             {
-                exx = ex;
                 cmdsqlite.Dispose();
                 sqlite.Close();
                 sqlite.Dispose();
-                return string.Format("exp_{0}", exx.Message);
+                return string.Format("exp_{0}", ex.Message);
             }
 
 
@@ -1290,11 +1280,10 @@ namespace AndroidImportService
             }
             catch (Exception ex)
             {
-                exx = ex;
                 cmdsqlite.Dispose();
                 sqlite.Close();
                 sqlite.Dispose();
-                return string.Format("exp_{0}", exx.Message);
+                return string.Format("exp_{0}", ex.Message);
             }
 
 
@@ -1309,11 +1298,10 @@ namespace AndroidImportService
             }
             catch (Exception ex)
             {
-                exx = ex;
                 cmdsqlite.Dispose();
                 sqlite.Close();
                 sqlite.Dispose();
-                return string.Format("exp_{0}", exx.Message);
+                return string.Format("exp_{0}", ex.Message);
             }
 
             str = new StringBuilder();
@@ -1363,11 +1351,10 @@ namespace AndroidImportService
             }
             catch (Exception ex)
             {
-                exx = ex;
                 cmdsqlite.Dispose();
                 sqlite.Close();
                 sqlite.Dispose();
-                return string.Format("exp_{0}", exx.Message);
+                return string.Format("exp_{0}", ex.Message);
             }
 
 
@@ -1381,11 +1368,10 @@ namespace AndroidImportService
             }
             catch (Exception ex)
             {
-                exx = ex;
                 cmdsqlite.Dispose();
                 sqlite.Close();
                 sqlite.Dispose();
-                return string.Format("exp_{0}", exx.Message);
+                return string.Format("exp_{0}", ex.Message);
             }
 
             try
@@ -1398,11 +1384,10 @@ namespace AndroidImportService
             }
             catch (Exception ex)
             {
-                exx = ex;
                 cmdsqlite.Dispose();
                 sqlite.Close();
                 sqlite.Dispose();
-                return string.Format("exp_{0}", exx.Message);
+                return string.Format("exp_{0}", ex.Message);
             }
 
 
@@ -1416,11 +1401,10 @@ namespace AndroidImportService
             }
             catch (Exception ex)
             {
-                exx = ex;
                 cmdsqlite.Dispose();
                 sqlite.Close();
                 sqlite.Dispose();
-                return string.Format("exp_{0}", exx.Message);
+                return string.Format("exp_{0}", ex.Message);
             }
 
 
