@@ -137,8 +137,8 @@ namespace AndroidImportService
 
                     // Date and time come from the server clock, not from the device. The date is
                     // formatted for the text comparisons in the composition and promotion lookups.
-                    string Baktimes_data = DataSist.ToString("yyyy-MM-dd");
-                    string Backtimes_hora = DataSist.ToString("HH:mm");
+                    string dataServidor = DataSist.ToString("yyyy-MM-dd");
+                    string horaServidor = DataSist.ToString("HH:mm");
 
                     Boolean MovimentaProdutoCliente = MainMod.MovimentaProdutoCliente(cnn, cliente, produto);
 
@@ -272,7 +272,7 @@ namespace AndroidImportService
                     cmd.Parameters.Add("@produto", System.Data.SqlDbType.VarChar, 15).Value = produto;
                     // The date is passed as text in yyyy-MM-dd form. With that form, string order
                     // is the same as date order, so the range comparison works on text columns.
-                    cmd.Parameters.Add("@data", System.Data.SqlDbType.VarChar, 10).Value = Baktimes_data;
+                    cmd.Parameters.Add("@data", System.Data.SqlDbType.VarChar, 10).Value = dataServidor;
                     // ArmazensConsiderar holds warehouse codes each followed by ';'. The pattern
                     // "%code;%" finds the code anywhere in the list, and the ';' stops a short
                     // code from matching a longer one. An empty list means every warehouse.
@@ -637,7 +637,7 @@ namespace AndroidImportService
                         break;
                     }
 
-                    objEG.VerTabDescontos(ConnStrSQLite, cliente, produto, armazem, Baktimes_data, out Promocao, out PrecoPromocao, out DescPromocao1, out DescPromocao2, out DescPromocao3, out TipoPromocao, out ObsLnh, tipomov, Backtimes_hora, out tipodescontos, "");
+                    objEG.VerTabDescontos(ConnStrSQLite, cliente, produto, armazem, dataServidor, out Promocao, out PrecoPromocao, out DescPromocao1, out DescPromocao2, out DescPromocao3, out TipoPromocao, out ObsLnh, tipomov, horaServidor, out tipodescontos, "");
                     string PrecoEmPromocao = "N";
                     string DescontoEmPromocao = "N";
                     // A promotion only takes effect when Promocao starts with "S". Type P replaces
