@@ -193,13 +193,12 @@ namespace AndroidImportService
                 {
                     return "exp_Nome de ficheiro inválido: " + db_filename;
                 }
-                byte[] BytesFile = db_data;
                 try
                 {
                     // FileMode.Create overwrites a file of the same name. A write failure is
                     // returned as an "exp_" error before any processing.
                     System.IO.FileStream newFile = new System.IO.FileStream(dbFile, System.IO.FileMode.Create);
-                    newFile.Write(BytesFile, 0, BytesFile.Length);
+                    newFile.Write(db_data, 0, db_data.Length);
                     newFile.Close();
                 }
                 catch (System.Exception ex)
