@@ -532,8 +532,8 @@ namespace AndroidImportService
             {
                 // Codigo is read before the try so that the error message can name the client
                 // whose insert failed.
-                string n_Var1 = drsql_Cli["codigo"].ToString();
-                string n_Var2 = drsql_Cli["descricao"].ToString();
+                string codigo = drsql_Cli["codigo"].ToString();
+                string descricao = drsql_Cli["descricao"].ToString();
                 try
                 {
                     StringBuilder stringBuilder = new StringBuilder();
@@ -552,8 +552,8 @@ namespace AndroidImportService
                     stringBuilder.Append("@ArreMerLin, @ArreDescLin, @ArreIvaLin, @ArreMerGeral, @ArreDescGeral, @ArreIvaGeral, ");
                     stringBuilder.Append("@ArreTotalGeral, @FormulaIVA,@Local,@Pais,@TipoRetencao,@MotivoRetencao,@ClienteIRS,@SujeitoPassivo, @CodPost,@Impostos,@Distrito,@Rua,@Policia, @DocVencRecebeAviso, @DocVencDiasControlo)");
                     n_cmdWL.CommandText = stringBuilder.ToString();
-                    n_cmdWL.Parameters["@Codigo"].Value = n_Var1;
-                    n_cmdWL.Parameters["@Descricao"].Value = n_Var2;
+                    n_cmdWL.Parameters["@Codigo"].Value = codigo;
+                    n_cmdWL.Parameters["@Descricao"].Value = descricao;
                     n_cmdWL.Parameters["@Deferencia"].Value = drsql_Cli["Deferencia"];
                     n_cmdWL.Parameters["@Morada"].Value = drsql_Cli["Morada"];
                     n_cmdWL.Parameters["@Localidade"].Value = drsql_Cli["Localidade"];
@@ -614,7 +614,7 @@ namespace AndroidImportService
                 }
                 catch (Exception pException)
                 {
-                    vRes = string.Format("exp_Ocorreu um erro.\nTabela de Clientes({0})\n{1}", n_Var1, pException.Message);
+                    vRes = string.Format("exp_Ocorreu um erro.\nTabela de Clientes({0})\n{1}", codigo, pException.Message);
                     break;
                 }
             }
@@ -679,8 +679,8 @@ namespace AndroidImportService
             drsql_Cli = n_cmdW.ExecuteReader();
             while (drsql_Cli.Read())
             {
-                string n_Var1 = drsql_Cli["codigo"].ToString();
-                string n_Var2 = drsql_Cli["descricao"].ToString();
+                string codigo = drsql_Cli["codigo"].ToString();
+                string descricao = drsql_Cli["descricao"].ToString();
                 try
                 {
                     StringBuilder stringBuilder = new StringBuilder();
@@ -701,8 +701,8 @@ namespace AndroidImportService
                     decimal n_VarDouble9 = MainMod.drdecimal(drsql_Cli["PrecoVenda7"]);
                     string n_VarText8 = drsql_Cli["IvaIncluido"].ToString();
                     n_cmdWL.CommandText = stringBuilder.ToString();
-                    n_cmdWL.Parameters["@Codigo"].Value = n_Var1;
-                    n_cmdWL.Parameters["@Descricao"].Value = n_Var2;
+                    n_cmdWL.Parameters["@Codigo"].Value = codigo;
+                    n_cmdWL.Parameters["@Descricao"].Value = descricao;
                     n_cmdWL.Parameters["@Situacao"].Value = drsql_Cli["Situacao"];
                     n_cmdWL.Parameters["@Unidade"].Value = drsql_Cli["Unidade"];
                     n_cmdWL.Parameters["@IvaIncluido"].Value = drsql_Cli["IvaIncluido"];
@@ -744,7 +744,7 @@ namespace AndroidImportService
                 }
                 catch (Exception pException)
                 {
-                    vRes = string.Format("exp_Ocorreu um erro.\nTabela de Produtos({0})\n{1}", n_Var1, pException.Message);
+                    vRes = string.Format("exp_Ocorreu um erro.\nTabela de Produtos({0})\n{1}", codigo, pException.Message);
                     break;
                 }
             }
@@ -814,8 +814,8 @@ namespace AndroidImportService
             drsql_Cli = n_cmdW.ExecuteReader();
             while (drsql_Cli.Read())
             {
-                string n_Var1 = drsql_Cli["produto"].ToString();
-                string n_Var2 = drsql_Cli["Armazem"].ToString();
+                string produto = drsql_Cli["produto"].ToString();
+                string armazem = drsql_Cli["Armazem"].ToString();
                 try
                 {
                     n_cmdWL.Parameters.Clear();
@@ -823,8 +823,8 @@ namespace AndroidImportService
                     stringBuilder.Append("Insert into ArmazensExistencia (Produto,Armazem,Existencia,lote,localizacao,datafabrico,datavalidade)"); ;
                     stringBuilder.Append(" Values (@Produto,@Armazem,@Existencia,@lote,@localizacao,@datafabrico,@datavalidade)");
                     n_cmdWL.CommandText = stringBuilder.ToString();
-                    n_cmdWL.Parameters.Add("@Produto", DbType.String).Value = n_Var1;
-                    n_cmdWL.Parameters.Add("@Armazem", DbType.String).Value = n_Var2;
+                    n_cmdWL.Parameters.Add("@Produto", DbType.String).Value = produto;
+                    n_cmdWL.Parameters.Add("@Armazem", DbType.String).Value = armazem;
                     n_cmdWL.Parameters.Add("@Lote", DbType.String).Value = drsql_Cli["lote"];
                     n_cmdWL.Parameters.Add("@Localizacao", DbType.String).Value = drsql_Cli["localizacao"];
                     n_cmdWL.Parameters.Add("@DataFabrico", DbType.String).Value = drsql_Cli["datafabrico"];
@@ -835,7 +835,7 @@ namespace AndroidImportService
                 }
                 catch (Exception pException)
                 {
-                    vRes = string.Format("exp_Ocorreu um erro.\nTabela de Armazens({0})\n{1}", n_Var1, pException.Message);
+                    vRes = string.Format("exp_Ocorreu um erro.\nTabela de Armazens({0})\n{1}", produto, pException.Message);
                     break;
                 }
             }
@@ -870,16 +870,16 @@ namespace AndroidImportService
             drsql_Cli = n_cmdW.ExecuteReader();
             while (drsql_Cli.Read())
             {
-                string n_Var1 = drsql_Cli["Cliente"].ToString();
-                string n_Var2 = drsql_Cli["data"].ToString();
+                string cliente = drsql_Cli["Cliente"].ToString();
+                string data = drsql_Cli["data"].ToString();
                 try
                 {
                     StringBuilder stringBuilder = new StringBuilder();
                     stringBuilder.Append("Insert into MovCliente (Cliente,Data,DataVenc,Tipo,Numero,Afecta,TotalDoc,SaldoDoc, NumDocAT, QRCode, ATCUD)");
                     stringBuilder.Append(" Values (@Cliente,@Data,@DataVenc,@Tipo,@Numero,@Afecta,@TotalDoc,@SaldoDoc, @NumDocAT, @QRCode, @ATCUD)");
                     n_cmdWL.CommandText = stringBuilder.ToString();
-                    n_cmdWL.Parameters["@Cliente"].Value = n_Var1;
-                    n_cmdWL.Parameters["@Data"].Value = n_Var2;
+                    n_cmdWL.Parameters["@Cliente"].Value = cliente;
+                    n_cmdWL.Parameters["@Data"].Value = data;
                     n_cmdWL.Parameters["@DataVenc"].Value = drsql_Cli["datavenc"];
                     n_cmdWL.Parameters["@Tipo"].Value = drsql_Cli["tipo"];
                     n_cmdWL.Parameters["@Numero"].Value = drsql_Cli["numero"];
@@ -894,7 +894,7 @@ namespace AndroidImportService
                 }
                 catch (Exception pException)
                 {
-                    vRes = string.Format("exp_Ocorreu um erro.\nTabela de Movimentos Clientes({0})\n{1}", n_Var1, pException.Message); ;
+                    vRes = string.Format("exp_Ocorreu um erro.\nTabela de Movimentos Clientes({0})\n{1}", cliente, pException.Message); ;
                     break;
                 }
             }
@@ -926,16 +926,16 @@ namespace AndroidImportService
             n_cmdWL.Parameters.Add("@Bonus", DbType.String);
             while (drsql_Cli.Read())
             {
-                string n_Var1 = drsql_Cli["Cliente"].ToString();
-                string n_Var2 = drsql_Cli["produto"].ToString();
+                string cliente = drsql_Cli["Cliente"].ToString();
+                string produto = drsql_Cli["produto"].ToString();
                 try
                 {
                     StringBuilder stringBuilder1 = new StringBuilder();
                     stringBuilder1.Append("Insert into MovProduto (Cliente,Produto,Data,Tipo,Numero,AfectaStk,AfectaCli,Quantidade,Preco,Desconto1,Desconto2,Desconto3,Bonus)");
                     stringBuilder1.Append(" Values (@Cliente,@Produto,@Data,@Tipo,@Numero,@AfectaStk,@AfectaCli,@Quantidade,@Preco,@Desconto1,@Desconto2,@Desconto3,@Bonus)");
                     n_cmdWL.CommandText = stringBuilder1.ToString();
-                    n_cmdWL.Parameters["@Cliente"].Value = n_Var1;
-                    n_cmdWL.Parameters["@Produto"].Value = n_Var2;
+                    n_cmdWL.Parameters["@Cliente"].Value = cliente;
+                    n_cmdWL.Parameters["@Produto"].Value = produto;
                     n_cmdWL.Parameters["@Data"].Value = drsql_Cli["data"];
                     n_cmdWL.Parameters["@Tipo"].Value = drsql_Cli["tipo"];
                     n_cmdWL.Parameters["@Numero"].Value = drsql_Cli["numero"];
@@ -952,7 +952,7 @@ namespace AndroidImportService
                 }
                 catch (Exception pException)
                 {
-                    vRes = string.Format("exp_Ocorreu um erro. Movimento Produtos({0},{1})\n{2}", n_Var1, n_Var2, pException.Message); ;
+                    vRes = string.Format("exp_Ocorreu um erro. Movimento Produtos({0},{1})\n{2}", cliente, produto, pException.Message); ;
                     break;
                 }
             }
@@ -991,8 +991,8 @@ namespace AndroidImportService
                         // only that row is lost and the rest of its page comes back in the next
                         // query.
                         n_VarLinha2 = MainMod.drint(drsql_Cli["numregisto"]);
-                        string n_Var1 = drsql_Cli["Cliente"].ToString();
-                        string n_Var2 = drsql_Cli["produto"].ToString();
+                        string cliente = drsql_Cli["Cliente"].ToString();
+                        string produto = drsql_Cli["produto"].ToString();
                         try
                         {
                             SQLiteCommand cmd = new SQLiteCommand();
@@ -1001,8 +1001,8 @@ namespace AndroidImportService
                             stringBuilder1.Append("Insert into TabDescontos (Cliente,Produto,Armazem,DataInicial,DataFinal,PrecoDesc,PrecoDigit,Desc1Digit,Desc2Digit,Desc3Digit,DescCli,DescPro,PrecoPro)");
                             stringBuilder1.Append(" Values (@Cliente,@Produto,@Armazem,@DataInicial,@DataFinal,@PrecoDesc,@PrecoDigit,@Desc1Digit,@Desc2Digit,@Desc3Digit,@DescCli,@DescPro,@PrecoPro)");
                             cmd.CommandText = stringBuilder1.ToString();
-                            cmd.Parameters.Add("@Cliente", DbType.String).Value = n_Var1;
-                            cmd.Parameters.Add("@Produto", DbType.String).Value = n_Var2;
+                            cmd.Parameters.Add("@Cliente", DbType.String).Value = cliente;
+                            cmd.Parameters.Add("@Produto", DbType.String).Value = produto;
                             cmd.Parameters.Add("@Armazem", DbType.String).Value = drsql_Cli["armazem"];
                             cmd.Parameters.Add("@DataInicial", DbType.String).Value = drsql_Cli["datainicial"];
                             cmd.Parameters.Add("@DataFinal", DbType.String).Value = drsql_Cli["datafinal"];
@@ -1022,7 +1022,7 @@ namespace AndroidImportService
                         }
                         catch (Exception pException)
                         {
-                            vRes = string.Format("exp_Ocorreu um erro.\nTabela de Descontos({0},{1})\n{2}", n_Var1, n_Var2, pException.Message);
+                            vRes = string.Format("exp_Ocorreu um erro.\nTabela de Descontos({0},{1})\n{2}", cliente, produto, pException.Message);
                             break;
                         }
                     }
@@ -1061,8 +1061,8 @@ namespace AndroidImportService
             drsql_Cli = n_cmdW.ExecuteReader();
             while (drsql_Cli.Read())
             {
-                string n_Var1 = drsql_Cli["Cliente"].ToString();
-                string n_Var2 = drsql_Cli["produto"].ToString();
+                string cliente = drsql_Cli["Cliente"].ToString();
+                string produto = drsql_Cli["produto"].ToString();
                 try
                 {
                     StringBuilder stringBuilder1 = new StringBuilder();
@@ -1070,8 +1070,8 @@ namespace AndroidImportService
                     stringBuilder1.Append(" Values (@Codigo,@Cliente,@Produto,@Armazem,@DataInicial,@DataFinal,@FormulaAcumulativa,@FormulaPatamar)");
                     n_cmdWL.CommandText = stringBuilder1.ToString();
                     n_cmdWL.Parameters["@Codigo"].Value = drsql_Cli["codigo"];
-                    n_cmdWL.Parameters["@Cliente"].Value = n_Var1;
-                    n_cmdWL.Parameters["@Produto"].Value = n_Var2;
+                    n_cmdWL.Parameters["@Cliente"].Value = cliente;
+                    n_cmdWL.Parameters["@Produto"].Value = produto;
                     n_cmdWL.Parameters["@Armazem"].Value = drsql_Cli["armazem"];
                     n_cmdWL.Parameters["@DataInicial"].Value = drsql_Cli["datainicial"];
                     n_cmdWL.Parameters["@DataFinal"].Value = drsql_Cli["datafinal"];
@@ -1082,7 +1082,7 @@ namespace AndroidImportService
                 }
                 catch (Exception pException)
                 {
-                    vRes = string.Format("exp_Ocorreu um erro.\nTabela de Bónus({0},{1})\n{2}", n_Var1, n_Var2, pException.Message);
+                    vRes = string.Format("exp_Ocorreu um erro.\nTabela de Bónus({0},{1})\n{2}", cliente, produto, pException.Message);
                     break;
                 }
             }
@@ -1114,7 +1114,7 @@ namespace AndroidImportService
             drsql_Cli = n_cmdW.ExecuteReader();
             while (drsql_Cli.Read())
             {
-                string n_Var1 = drsql_Cli["Codigo"].ToString();
+                string codigo = drsql_Cli["Codigo"].ToString();
                 try
                 {
                     StringBuilder stringBuilder1 = new StringBuilder();
@@ -1130,7 +1130,7 @@ namespace AndroidImportService
                 }
                 catch (Exception pException)
                 {
-                    vRes = string.Format("exp_Ocorreu um erro.\nTabela de Bónus Patamares({0})\n{1}", n_Var1, pException.Message);
+                    vRes = string.Format("exp_Ocorreu um erro.\nTabela de Bónus Patamares({0})\n{1}", codigo, pException.Message);
                     break;
                 }
             }
@@ -1150,7 +1150,7 @@ namespace AndroidImportService
             drsql_Cli = n_cmdW.ExecuteReader();
             while (drsql_Cli.Read())
             {
-                string n_Var1 = drsql_Cli["produto"].ToString();
+                string produto = drsql_Cli["produto"].ToString();
                 try
                 {
                     n_cmdWL.Parameters.Clear();
@@ -1167,7 +1167,7 @@ namespace AndroidImportService
                 }
                 catch (Exception pException)
                 {
-                    vRes = string.Format("exp_Ocorreu um erro.\nTabela de Objectivos({0})\n{1}", n_Var1, pException.Message);
+                    vRes = string.Format("exp_Ocorreu um erro.\nTabela de Objectivos({0})\n{1}", produto, pException.Message);
                     break;
                 }
             }
