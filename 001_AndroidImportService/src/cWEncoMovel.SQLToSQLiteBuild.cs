@@ -285,7 +285,7 @@ namespace AndroidImportService
             n_cmdW = new SqlCommand();
             FenraTroGest mData = new FenraTroGest();
             n_cmdW.Connection = n_constrW;
-            string n_Vartext31 = mData.GetDataAltIva(n_cmdW);
+            string dataAltIva = mData.GetDataAltIva(n_cmdW);
 
             n_cmdW.CommandText = "Select PDA_Config.*, isnull(PDA_Config.AcessoFichaCliente,'S') as AcessoFichaCliente from PDA_Config where vendedor=@vendedor ";
             n_cmdW.Parameters.Add("@vendedor", SqlDbType.VarChar).Value = Vendedor;
@@ -334,7 +334,7 @@ namespace AndroidImportService
                     n_cmdWL.Parameters.Add("@Fornecedor_Contribuinte", DbType.String).Value = drsql_config["fornecedor_contribuinte"];
                     n_cmdWL.Parameters.Add("@Fornecedor_CodigoECN", DbType.String).Value = drsql_config["fornecedor_codigoecn"];
                     n_cmdWL.Parameters.Add("@AlteraPrecos", DbType.String).Value = drsql_config["AlteraPrecos"];
-                    n_cmdWL.Parameters.Add("@DataAltIva", DbType.String).Value = n_Vartext31;
+                    n_cmdWL.Parameters.Add("@DataAltIva", DbType.String).Value = dataAltIva;
                     n_cmdWL.Parameters.Add("@AlteraDescontos", DbType.String).Value = drsql_config["AlteraDescontos"];
                     cnfg_AcessoFichaCliente = drsql_config["AcessoFichaCliente"].ToString();
                     // Only the exact value "N" gives 0. A null reaches this point as an empty
@@ -691,15 +691,15 @@ namespace AndroidImportService
                     stringBuilder.Append("@Codigo,@Descricao,@Situacao,@Unidade,@IvaIncluido,@TabIva, @TaxaIva,@Grupo,@Familia,@Subfamilia,@PrecoVenda1,");
                     stringBuilder.Append("@PrecoVenda2,@PrecoVenda3,@PrecoVenda4,@PrecoVenda5,@PrecoVenda6,@PrecoVenda7,@Desconto1,@Desconto2,@Desconto3,");
                     stringBuilder.Append("@Lote,@Existencia,@QtyConverteEtiquetas,@UltPrecoCusto,@UltPrecoCompra,@PrecoMedioCusto,@ValorImposto, @Servico, @TaxaIRS, @IvaTabCompra, @IvaTaxaCompra, @OutUnidades, @ParaCriar, @Template, @TemplateDescricao)");
-                    decimal n_VarDouble3 = MainMod.drdecimal(drsql_Cli["TaxaIva"]);
-                    decimal n_VarDouble2 = MainMod.drdecimal(drsql_Cli["PrecoVenda1"]);
-                    decimal n_VarDouble4 = MainMod.drdecimal(drsql_Cli["PrecoVenda2"]);
-                    decimal n_VarDouble5 = MainMod.drdecimal(drsql_Cli["PrecoVenda3"]);
-                    decimal n_VarDouble6 = MainMod.drdecimal(drsql_Cli["PrecoVenda4"]);
-                    decimal n_VarDouble7 = MainMod.drdecimal(drsql_Cli["PrecoVenda5"]);
-                    decimal n_VarDouble8 = MainMod.drdecimal(drsql_Cli["PrecoVenda6"]);
-                    decimal n_VarDouble9 = MainMod.drdecimal(drsql_Cli["PrecoVenda7"]);
-                    string n_VarText8 = drsql_Cli["IvaIncluido"].ToString();
+                    decimal taxaIva = MainMod.drdecimal(drsql_Cli["TaxaIva"]);
+                    decimal precoVenda1 = MainMod.drdecimal(drsql_Cli["PrecoVenda1"]);
+                    decimal precoVenda2 = MainMod.drdecimal(drsql_Cli["PrecoVenda2"]);
+                    decimal precoVenda3 = MainMod.drdecimal(drsql_Cli["PrecoVenda3"]);
+                    decimal precoVenda4 = MainMod.drdecimal(drsql_Cli["PrecoVenda4"]);
+                    decimal precoVenda5 = MainMod.drdecimal(drsql_Cli["PrecoVenda5"]);
+                    decimal precoVenda6 = MainMod.drdecimal(drsql_Cli["PrecoVenda6"]);
+                    decimal precoVenda7 = MainMod.drdecimal(drsql_Cli["PrecoVenda7"]);
+                    string ivaIncluido = drsql_Cli["IvaIncluido"].ToString();
                     n_cmdWL.CommandText = stringBuilder.ToString();
                     n_cmdWL.Parameters["@Codigo"].Value = codigo;
                     n_cmdWL.Parameters["@Descricao"].Value = descricao;
@@ -713,13 +713,13 @@ namespace AndroidImportService
                     n_cmdWL.Parameters["@TaxaIva"].Value = drsql_Cli["TaxaIva"];
                     // Prices are rounded with the decimals taken from the Config row above.
                     // TaxaIva and the three cost prices are not rounded this way.
-                    n_cmdWL.Parameters["@PrecoVenda1"].Value = MainMod.ArredondaVal(n_VarDouble2, MainMod.Config_DecimaisPreco, 1);
-                    n_cmdWL.Parameters["@PrecoVenda2"].Value = MainMod.ArredondaVal(n_VarDouble4, MainMod.Config_DecimaisPreco, 1);
-                    n_cmdWL.Parameters["@PrecoVenda3"].Value = MainMod.ArredondaVal(n_VarDouble5, MainMod.Config_DecimaisPreco, 1);
-                    n_cmdWL.Parameters["@PrecoVenda4"].Value = MainMod.ArredondaVal(n_VarDouble6, MainMod.Config_DecimaisPreco, 1);
-                    n_cmdWL.Parameters["@PrecoVenda5"].Value = MainMod.ArredondaVal(n_VarDouble7, MainMod.Config_DecimaisPreco, 1);
-                    n_cmdWL.Parameters["@PrecoVenda6"].Value = MainMod.ArredondaVal(n_VarDouble8, MainMod.Config_DecimaisPreco, 1);
-                    n_cmdWL.Parameters["@PrecoVenda7"].Value = MainMod.ArredondaVal(n_VarDouble9, MainMod.Config_DecimaisPreco, 1);
+                    n_cmdWL.Parameters["@PrecoVenda1"].Value = MainMod.ArredondaVal(precoVenda1, MainMod.Config_DecimaisPreco, 1);
+                    n_cmdWL.Parameters["@PrecoVenda2"].Value = MainMod.ArredondaVal(precoVenda2, MainMod.Config_DecimaisPreco, 1);
+                    n_cmdWL.Parameters["@PrecoVenda3"].Value = MainMod.ArredondaVal(precoVenda3, MainMod.Config_DecimaisPreco, 1);
+                    n_cmdWL.Parameters["@PrecoVenda4"].Value = MainMod.ArredondaVal(precoVenda4, MainMod.Config_DecimaisPreco, 1);
+                    n_cmdWL.Parameters["@PrecoVenda5"].Value = MainMod.ArredondaVal(precoVenda5, MainMod.Config_DecimaisPreco, 1);
+                    n_cmdWL.Parameters["@PrecoVenda6"].Value = MainMod.ArredondaVal(precoVenda6, MainMod.Config_DecimaisPreco, 1);
+                    n_cmdWL.Parameters["@PrecoVenda7"].Value = MainMod.ArredondaVal(precoVenda7, MainMod.Config_DecimaisPreco, 1);
                     n_cmdWL.Parameters["@UltPrecoCusto"].Value = MainMod.drdecimal(drsql_Cli["UltPrecoCusto"]);
                     n_cmdWL.Parameters["@UltPrecoCompra"].Value = MainMod.drdecimal(drsql_Cli["UltPrecoCompra"]);
                     n_cmdWL.Parameters["@PrecoMedioCusto"].Value = MainMod.drdecimal(drsql_Cli["PrecoMedioCusto"]);
@@ -969,7 +969,7 @@ namespace AndroidImportService
                 n_cmdWL.Connection = dbconnec;
                 n_cmdWL.CommandText = "Delete from TabDescontos";
                 n_cmdWL.ExecuteNonQuery();
-                int n_VarLinha2 = 0;
+                int ultNumRegisto = 0;
                 while (true)
                 {
                     bool n_linhas0 = false;
@@ -979,7 +979,7 @@ namespace AndroidImportService
                     // the next one asks for numregisto>1500. The loop stops when a page returns
                     // nothing. Rows with numregisto 0 or below are never read, because the first
                     // page asks for numregisto>0.
-                    n_cmdW.CommandText = string.Format("Select top 1000 * from PDA_TabDescontos where vendedor=@vendedor and numregisto>{0} order by numregisto ", n_VarLinha2);
+                    n_cmdW.CommandText = string.Format("Select top 1000 * from PDA_TabDescontos where vendedor=@vendedor and numregisto>{0} order by numregisto ", ultNumRegisto);
                     n_cmdW.Parameters.Add("@vendedor", SqlDbType.VarChar).Value = Vendedor;
                     n_cmdW.Connection = n_constrW;
                     drsql_Cli = n_cmdW.ExecuteReader();
@@ -990,7 +990,7 @@ namespace AndroidImportService
                         // inner loop breaks, the next page starts just after the failed row, so
                         // only that row is lost and the rest of its page comes back in the next
                         // query.
-                        n_VarLinha2 = MainMod.drint(drsql_Cli["numregisto"]);
+                        ultNumRegisto = MainMod.drint(drsql_Cli["numregisto"]);
                         string cliente = drsql_Cli["Cliente"].ToString();
                         string produto = drsql_Cli["produto"].ToString();
                         try
