@@ -536,22 +536,22 @@ namespace AndroidImportService
                 string descricao = drsql_Cli["descricao"].ToString();
                 try
                 {
-                    StringBuilder stringBuilder = new StringBuilder();
-                    stringBuilder.Append("Insert into Clientes (Codigo,Descricao,Deferencia,Morada,Localidade,CodigoPostal,Grupo,Familia,SubFamilia,");
-                    stringBuilder.Append("Contribuinte,Situacao,Telefone,Telemovel,Fax,Email,");
-                    stringBuilder.Append("LimiteCredito,Desconto1,Desconto2,Desconto3,Precario,Saldo, ");
-                    stringBuilder.Append("DecValor, DecDesc, DecIva, DecMerLin, DecDescLin, DecIvaLin, DecMerGeral, ");
-                    stringBuilder.Append("DecDescGeral, DecIvaGeral, DecTotalGeral, ArreValor, ArreDesc, ArreIva, ");
-                    stringBuilder.Append("ArreMerLin, ArreDescLin, ArreIvaLin, ArreMerGeral, ArreDescGeral, ArreIvaGeral, ");
-                    stringBuilder.Append("ArreTotalGeral, FormulaIVA,Local,Pais,TipoRetencao,MotivoRetencao,ClienteIRS,SujeitoPassivo,CodPost,Impostos,Distrito,Rua,Policia, DocVencRecebeAviso, DocVencDiasControlo)");
-                    stringBuilder.Append("Values (@Codigo,@Descricao,@Deferencia,@Morada,@Localidade,@CodigoPostal,@Grupo,@Familia,@SubFamilia,");
-                    stringBuilder.Append("@Contribuinte,@Situacao,@Telefone,@Telemovel,@Fax,@Email,");
-                    stringBuilder.Append("@LimiteCredito,@Desconto1,@Desconto2,@Desconto3,@Precario,@Saldo, ");
-                    stringBuilder.Append("@DecValor, @DecDesc, @DecIva, @DecMerLin, @DecDescLin, @DecIvaLin, @DecMerGeral, ");
-                    stringBuilder.Append("@DecDescGeral, @DecIvaGeral, @DecTotalGeral, @ArreValor, @ArreDesc, @ArreIva, ");
-                    stringBuilder.Append("@ArreMerLin, @ArreDescLin, @ArreIvaLin, @ArreMerGeral, @ArreDescGeral, @ArreIvaGeral, ");
-                    stringBuilder.Append("@ArreTotalGeral, @FormulaIVA,@Local,@Pais,@TipoRetencao,@MotivoRetencao,@ClienteIRS,@SujeitoPassivo, @CodPost,@Impostos,@Distrito,@Rua,@Policia, @DocVencRecebeAviso, @DocVencDiasControlo)");
-                    n_cmdWL.CommandText = stringBuilder.ToString();
+                    StringBuilder sqlInsert = new StringBuilder();
+                    sqlInsert.Append("Insert into Clientes (Codigo,Descricao,Deferencia,Morada,Localidade,CodigoPostal,Grupo,Familia,SubFamilia,");
+                    sqlInsert.Append("Contribuinte,Situacao,Telefone,Telemovel,Fax,Email,");
+                    sqlInsert.Append("LimiteCredito,Desconto1,Desconto2,Desconto3,Precario,Saldo, ");
+                    sqlInsert.Append("DecValor, DecDesc, DecIva, DecMerLin, DecDescLin, DecIvaLin, DecMerGeral, ");
+                    sqlInsert.Append("DecDescGeral, DecIvaGeral, DecTotalGeral, ArreValor, ArreDesc, ArreIva, ");
+                    sqlInsert.Append("ArreMerLin, ArreDescLin, ArreIvaLin, ArreMerGeral, ArreDescGeral, ArreIvaGeral, ");
+                    sqlInsert.Append("ArreTotalGeral, FormulaIVA,Local,Pais,TipoRetencao,MotivoRetencao,ClienteIRS,SujeitoPassivo,CodPost,Impostos,Distrito,Rua,Policia, DocVencRecebeAviso, DocVencDiasControlo)");
+                    sqlInsert.Append("Values (@Codigo,@Descricao,@Deferencia,@Morada,@Localidade,@CodigoPostal,@Grupo,@Familia,@SubFamilia,");
+                    sqlInsert.Append("@Contribuinte,@Situacao,@Telefone,@Telemovel,@Fax,@Email,");
+                    sqlInsert.Append("@LimiteCredito,@Desconto1,@Desconto2,@Desconto3,@Precario,@Saldo, ");
+                    sqlInsert.Append("@DecValor, @DecDesc, @DecIva, @DecMerLin, @DecDescLin, @DecIvaLin, @DecMerGeral, ");
+                    sqlInsert.Append("@DecDescGeral, @DecIvaGeral, @DecTotalGeral, @ArreValor, @ArreDesc, @ArreIva, ");
+                    sqlInsert.Append("@ArreMerLin, @ArreDescLin, @ArreIvaLin, @ArreMerGeral, @ArreDescGeral, @ArreIvaGeral, ");
+                    sqlInsert.Append("@ArreTotalGeral, @FormulaIVA,@Local,@Pais,@TipoRetencao,@MotivoRetencao,@ClienteIRS,@SujeitoPassivo, @CodPost,@Impostos,@Distrito,@Rua,@Policia, @DocVencRecebeAviso, @DocVencDiasControlo)");
+                    n_cmdWL.CommandText = sqlInsert.ToString();
                     n_cmdWL.Parameters["@Codigo"].Value = codigo;
                     n_cmdWL.Parameters["@Descricao"].Value = descricao;
                     n_cmdWL.Parameters["@Deferencia"].Value = drsql_Cli["Deferencia"];
@@ -683,14 +683,14 @@ namespace AndroidImportService
                 string descricao = drsql_Cli["descricao"].ToString();
                 try
                 {
-                    StringBuilder stringBuilder = new StringBuilder();
-                    stringBuilder.Append("Insert into Produtos (Codigo,Descricao,Situacao,Unidade,IvaIncluido,TabIva, TaxaIva,Grupo,Familia,Subfamilia,");
-                    stringBuilder.Append("PrecoVenda1,PrecoVenda2,PrecoVenda3,PrecoVenda4,PrecoVenda5,PrecoVenda6,PrecoVenda7,Desconto1,Desconto2,Desconto3,");
-                    stringBuilder.Append("Lote,Existencia,QtyConverteEtiquetas,UltPrecoCusto,UltPrecoCompra,PrecoMedioCusto,ValorImposto, Servico, TaxaIRS, IvaTabCompra, IvaTaxaCompra, OutUnidades, ParaCriar, Template, TemplateDescricao)");
-                    stringBuilder.Append(" Values (");
-                    stringBuilder.Append("@Codigo,@Descricao,@Situacao,@Unidade,@IvaIncluido,@TabIva, @TaxaIva,@Grupo,@Familia,@Subfamilia,@PrecoVenda1,");
-                    stringBuilder.Append("@PrecoVenda2,@PrecoVenda3,@PrecoVenda4,@PrecoVenda5,@PrecoVenda6,@PrecoVenda7,@Desconto1,@Desconto2,@Desconto3,");
-                    stringBuilder.Append("@Lote,@Existencia,@QtyConverteEtiquetas,@UltPrecoCusto,@UltPrecoCompra,@PrecoMedioCusto,@ValorImposto, @Servico, @TaxaIRS, @IvaTabCompra, @IvaTaxaCompra, @OutUnidades, @ParaCriar, @Template, @TemplateDescricao)");
+                    StringBuilder sqlInsert = new StringBuilder();
+                    sqlInsert.Append("Insert into Produtos (Codigo,Descricao,Situacao,Unidade,IvaIncluido,TabIva, TaxaIva,Grupo,Familia,Subfamilia,");
+                    sqlInsert.Append("PrecoVenda1,PrecoVenda2,PrecoVenda3,PrecoVenda4,PrecoVenda5,PrecoVenda6,PrecoVenda7,Desconto1,Desconto2,Desconto3,");
+                    sqlInsert.Append("Lote,Existencia,QtyConverteEtiquetas,UltPrecoCusto,UltPrecoCompra,PrecoMedioCusto,ValorImposto, Servico, TaxaIRS, IvaTabCompra, IvaTaxaCompra, OutUnidades, ParaCriar, Template, TemplateDescricao)");
+                    sqlInsert.Append(" Values (");
+                    sqlInsert.Append("@Codigo,@Descricao,@Situacao,@Unidade,@IvaIncluido,@TabIva, @TaxaIva,@Grupo,@Familia,@Subfamilia,@PrecoVenda1,");
+                    sqlInsert.Append("@PrecoVenda2,@PrecoVenda3,@PrecoVenda4,@PrecoVenda5,@PrecoVenda6,@PrecoVenda7,@Desconto1,@Desconto2,@Desconto3,");
+                    sqlInsert.Append("@Lote,@Existencia,@QtyConverteEtiquetas,@UltPrecoCusto,@UltPrecoCompra,@PrecoMedioCusto,@ValorImposto, @Servico, @TaxaIRS, @IvaTabCompra, @IvaTaxaCompra, @OutUnidades, @ParaCriar, @Template, @TemplateDescricao)");
                     decimal taxaIva = MainMod.drdecimal(drsql_Cli["TaxaIva"]);
                     decimal precoVenda1 = MainMod.drdecimal(drsql_Cli["PrecoVenda1"]);
                     decimal precoVenda2 = MainMod.drdecimal(drsql_Cli["PrecoVenda2"]);
@@ -700,7 +700,7 @@ namespace AndroidImportService
                     decimal precoVenda6 = MainMod.drdecimal(drsql_Cli["PrecoVenda6"]);
                     decimal precoVenda7 = MainMod.drdecimal(drsql_Cli["PrecoVenda7"]);
                     string ivaIncluido = drsql_Cli["IvaIncluido"].ToString();
-                    n_cmdWL.CommandText = stringBuilder.ToString();
+                    n_cmdWL.CommandText = sqlInsert.ToString();
                     n_cmdWL.Parameters["@Codigo"].Value = codigo;
                     n_cmdWL.Parameters["@Descricao"].Value = descricao;
                     n_cmdWL.Parameters["@Situacao"].Value = drsql_Cli["Situacao"];
@@ -819,10 +819,10 @@ namespace AndroidImportService
                 try
                 {
                     n_cmdWL.Parameters.Clear();
-                    StringBuilder stringBuilder = new StringBuilder();
-                    stringBuilder.Append("Insert into ArmazensExistencia (Produto,Armazem,Existencia,lote,localizacao,datafabrico,datavalidade)"); ;
-                    stringBuilder.Append(" Values (@Produto,@Armazem,@Existencia,@lote,@localizacao,@datafabrico,@datavalidade)");
-                    n_cmdWL.CommandText = stringBuilder.ToString();
+                    StringBuilder sqlInsert = new StringBuilder();
+                    sqlInsert.Append("Insert into ArmazensExistencia (Produto,Armazem,Existencia,lote,localizacao,datafabrico,datavalidade)"); ;
+                    sqlInsert.Append(" Values (@Produto,@Armazem,@Existencia,@lote,@localizacao,@datafabrico,@datavalidade)");
+                    n_cmdWL.CommandText = sqlInsert.ToString();
                     n_cmdWL.Parameters.Add("@Produto", DbType.String).Value = produto;
                     n_cmdWL.Parameters.Add("@Armazem", DbType.String).Value = armazem;
                     n_cmdWL.Parameters.Add("@Lote", DbType.String).Value = drsql_Cli["lote"];
@@ -874,10 +874,10 @@ namespace AndroidImportService
                 string data = drsql_Cli["data"].ToString();
                 try
                 {
-                    StringBuilder stringBuilder = new StringBuilder();
-                    stringBuilder.Append("Insert into MovCliente (Cliente,Data,DataVenc,Tipo,Numero,Afecta,TotalDoc,SaldoDoc, NumDocAT, QRCode, ATCUD)");
-                    stringBuilder.Append(" Values (@Cliente,@Data,@DataVenc,@Tipo,@Numero,@Afecta,@TotalDoc,@SaldoDoc, @NumDocAT, @QRCode, @ATCUD)");
-                    n_cmdWL.CommandText = stringBuilder.ToString();
+                    StringBuilder sqlInsert = new StringBuilder();
+                    sqlInsert.Append("Insert into MovCliente (Cliente,Data,DataVenc,Tipo,Numero,Afecta,TotalDoc,SaldoDoc, NumDocAT, QRCode, ATCUD)");
+                    sqlInsert.Append(" Values (@Cliente,@Data,@DataVenc,@Tipo,@Numero,@Afecta,@TotalDoc,@SaldoDoc, @NumDocAT, @QRCode, @ATCUD)");
+                    n_cmdWL.CommandText = sqlInsert.ToString();
                     n_cmdWL.Parameters["@Cliente"].Value = cliente;
                     n_cmdWL.Parameters["@Data"].Value = data;
                     n_cmdWL.Parameters["@DataVenc"].Value = drsql_Cli["datavenc"];
@@ -930,10 +930,10 @@ namespace AndroidImportService
                 string produto = drsql_Cli["produto"].ToString();
                 try
                 {
-                    StringBuilder stringBuilder1 = new StringBuilder();
-                    stringBuilder1.Append("Insert into MovProduto (Cliente,Produto,Data,Tipo,Numero,AfectaStk,AfectaCli,Quantidade,Preco,Desconto1,Desconto2,Desconto3,Bonus)");
-                    stringBuilder1.Append(" Values (@Cliente,@Produto,@Data,@Tipo,@Numero,@AfectaStk,@AfectaCli,@Quantidade,@Preco,@Desconto1,@Desconto2,@Desconto3,@Bonus)");
-                    n_cmdWL.CommandText = stringBuilder1.ToString();
+                    StringBuilder sqlInsert = new StringBuilder();
+                    sqlInsert.Append("Insert into MovProduto (Cliente,Produto,Data,Tipo,Numero,AfectaStk,AfectaCli,Quantidade,Preco,Desconto1,Desconto2,Desconto3,Bonus)");
+                    sqlInsert.Append(" Values (@Cliente,@Produto,@Data,@Tipo,@Numero,@AfectaStk,@AfectaCli,@Quantidade,@Preco,@Desconto1,@Desconto2,@Desconto3,@Bonus)");
+                    n_cmdWL.CommandText = sqlInsert.ToString();
                     n_cmdWL.Parameters["@Cliente"].Value = cliente;
                     n_cmdWL.Parameters["@Produto"].Value = produto;
                     n_cmdWL.Parameters["@Data"].Value = drsql_Cli["data"];
@@ -997,10 +997,10 @@ namespace AndroidImportService
                         {
                             SQLiteCommand cmd = new SQLiteCommand();
                             cmd.Connection = dbconnec;
-                            StringBuilder stringBuilder1 = new StringBuilder();
-                            stringBuilder1.Append("Insert into TabDescontos (Cliente,Produto,Armazem,DataInicial,DataFinal,PrecoDesc,PrecoDigit,Desc1Digit,Desc2Digit,Desc3Digit,DescCli,DescPro,PrecoPro)");
-                            stringBuilder1.Append(" Values (@Cliente,@Produto,@Armazem,@DataInicial,@DataFinal,@PrecoDesc,@PrecoDigit,@Desc1Digit,@Desc2Digit,@Desc3Digit,@DescCli,@DescPro,@PrecoPro)");
-                            cmd.CommandText = stringBuilder1.ToString();
+                            StringBuilder sqlInsert = new StringBuilder();
+                            sqlInsert.Append("Insert into TabDescontos (Cliente,Produto,Armazem,DataInicial,DataFinal,PrecoDesc,PrecoDigit,Desc1Digit,Desc2Digit,Desc3Digit,DescCli,DescPro,PrecoPro)");
+                            sqlInsert.Append(" Values (@Cliente,@Produto,@Armazem,@DataInicial,@DataFinal,@PrecoDesc,@PrecoDigit,@Desc1Digit,@Desc2Digit,@Desc3Digit,@DescCli,@DescPro,@PrecoPro)");
+                            cmd.CommandText = sqlInsert.ToString();
                             cmd.Parameters.Add("@Cliente", DbType.String).Value = cliente;
                             cmd.Parameters.Add("@Produto", DbType.String).Value = produto;
                             cmd.Parameters.Add("@Armazem", DbType.String).Value = drsql_Cli["armazem"];
@@ -1017,7 +1017,7 @@ namespace AndroidImportService
                             cmd.ExecuteNonQuery();
                             cmd.Dispose();
                             cmd = null;
-                            stringBuilder1 = null;
+                            sqlInsert = null;
                             n_linhas1 = n_linhas1 + 1L;
                         }
                         catch (Exception pException)
@@ -1065,10 +1065,10 @@ namespace AndroidImportService
                 string produto = drsql_Cli["produto"].ToString();
                 try
                 {
-                    StringBuilder stringBuilder1 = new StringBuilder();
-                    stringBuilder1.Append("Insert into Bonus (Codigo,Cliente,Produto,Armazem,DataInicial,DataFinal,FormulaAcumulativa,FormulaPatamar)");
-                    stringBuilder1.Append(" Values (@Codigo,@Cliente,@Produto,@Armazem,@DataInicial,@DataFinal,@FormulaAcumulativa,@FormulaPatamar)");
-                    n_cmdWL.CommandText = stringBuilder1.ToString();
+                    StringBuilder sqlInsert = new StringBuilder();
+                    sqlInsert.Append("Insert into Bonus (Codigo,Cliente,Produto,Armazem,DataInicial,DataFinal,FormulaAcumulativa,FormulaPatamar)");
+                    sqlInsert.Append(" Values (@Codigo,@Cliente,@Produto,@Armazem,@DataInicial,@DataFinal,@FormulaAcumulativa,@FormulaPatamar)");
+                    n_cmdWL.CommandText = sqlInsert.ToString();
                     n_cmdWL.Parameters["@Codigo"].Value = drsql_Cli["codigo"];
                     n_cmdWL.Parameters["@Cliente"].Value = cliente;
                     n_cmdWL.Parameters["@Produto"].Value = produto;
@@ -1117,10 +1117,10 @@ namespace AndroidImportService
                 string codigo = drsql_Cli["Codigo"].ToString();
                 try
                 {
-                    StringBuilder stringBuilder1 = new StringBuilder();
-                    stringBuilder1.Append("Insert into BonusPatamares (Codigo,LimiteMinimo,LimiteMaximo,BonusQuantidade)");
-                    stringBuilder1.Append(" Values (@Codigo,@LimiteMinimo,@LimiteMaximo,@BonusQuantidade)");
-                    n_cmdWL.CommandText = stringBuilder1.ToString();
+                    StringBuilder sqlInsert = new StringBuilder();
+                    sqlInsert.Append("Insert into BonusPatamares (Codigo,LimiteMinimo,LimiteMaximo,BonusQuantidade)");
+                    sqlInsert.Append(" Values (@Codigo,@LimiteMinimo,@LimiteMaximo,@BonusQuantidade)");
+                    n_cmdWL.CommandText = sqlInsert.ToString();
                     n_cmdWL.Parameters["@Codigo"].Value = drsql_Cli["codigo"];
                     n_cmdWL.Parameters["@LimiteMinimo"].Value = drsql_Cli["limiteminimo"];
                     n_cmdWL.Parameters["@LimiteMaximo"].Value = drsql_Cli["limitemaximo"];
@@ -1154,10 +1154,10 @@ namespace AndroidImportService
                 try
                 {
                     n_cmdWL.Parameters.Clear();
-                    StringBuilder stringBuilder1 = new StringBuilder();
-                    stringBuilder1.Append("Insert into TabObjectivos (DataInicial,DataFinal,Produto,Quantidade)");
-                    stringBuilder1.Append(" Values (@DataInicial,@DataFinal,@Produto,@Quantidade)");
-                    n_cmdWL.CommandText = stringBuilder1.ToString();
+                    StringBuilder sqlInsert = new StringBuilder();
+                    sqlInsert.Append("Insert into TabObjectivos (DataInicial,DataFinal,Produto,Quantidade)");
+                    sqlInsert.Append(" Values (@DataInicial,@DataFinal,@Produto,@Quantidade)");
+                    n_cmdWL.CommandText = sqlInsert.ToString();
                     n_cmdWL.Parameters.Add("@DataInicial", DbType.String).Value = drsql_Cli["DataInicial"];
                     n_cmdWL.Parameters.Add("@DataFinal", DbType.String).Value = drsql_Cli["DataFinal"];
                     n_cmdWL.Parameters.Add("@Produto", DbType.String).Value = drsql_Cli["Produto"];
@@ -1188,10 +1188,10 @@ namespace AndroidImportService
                 try
                 {
                     n_cmdWL.Parameters.Clear();
-                    StringBuilder stringBuilder1 = new StringBuilder();
-                    stringBuilder1.Append("Insert into PagaComo (Codigo,Descricao)");
-                    stringBuilder1.Append(" Values (@codigo,@descricao)");
-                    n_cmdWL.CommandText = stringBuilder1.ToString();
+                    StringBuilder sqlInsert = new StringBuilder();
+                    sqlInsert.Append("Insert into PagaComo (Codigo,Descricao)");
+                    sqlInsert.Append(" Values (@codigo,@descricao)");
+                    n_cmdWL.CommandText = sqlInsert.ToString();
                     n_cmdWL.Parameters.Add("@codigo", DbType.String).Value = drsql_Cli["codigo"];
                     n_cmdWL.Parameters.Add("@descricao", DbType.String).Value = drsql_Cli["descricao"];
                     n_cmdWL.ExecuteNonQuery();
@@ -1220,10 +1220,10 @@ namespace AndroidImportService
                 try
                 {
                     n_cmdWL.Parameters.Clear();
-                    StringBuilder stringBuilder1 = new StringBuilder();
-                    stringBuilder1.Append("Insert into CLienteProdutos (Cliente,Produto)");
-                    stringBuilder1.Append(" Values (@cliente,@produto)");
-                    n_cmdWL.CommandText = stringBuilder1.ToString();
+                    StringBuilder sqlInsert = new StringBuilder();
+                    sqlInsert.Append("Insert into CLienteProdutos (Cliente,Produto)");
+                    sqlInsert.Append(" Values (@cliente,@produto)");
+                    n_cmdWL.CommandText = sqlInsert.ToString();
                     n_cmdWL.Parameters.Add("@cliente", DbType.String).Value = drsql_Cli["cliente"];
                     n_cmdWL.Parameters.Add("@produto", DbType.String).Value = drsql_Cli["produto"];
                     n_cmdWL.ExecuteNonQuery();
@@ -1337,12 +1337,12 @@ namespace AndroidImportService
 
                 SQLiteCommand cmdIS = new SQLiteCommand();
                 cmdIS.Connection = dbconnec;
-                StringBuilder stringBuilder = new StringBuilder();
-                stringBuilder.Append("INSERT INTO TabTipoMov ");
-                stringBuilder.Append("(Codigo, Descricao, Modulo, AfectaIva, Devolucao, Proforma, GuiaTransp, AfectaCli, AfectaFor, AfectaBan, AfectaCaixa, AfectaStk, Observa, Situacao, Utilizador, DataSys, UltNumero, ImpDoc, AbreCaixa, ConfPassa, Vias, AfectaLOJAS, TipoTransit, CodigoEDI, PermiteLancarStkZero, EfectuaReconciliacao, ValorParaImpressao, CopiaDocumentoOriginal, ControloHash, TipoMovClassifica, Autorizacao, RecebePorEMailPDF, IncrementaMes, CopiaDocumentoOriginal_Manual, AutoFacturacao, Adiantamento, MotivoIseIVA, TipoSubstitui, JaExistiaAntesEquivalencias, AutoFacturacaoAtribNA, CopiaDocumentoOriginal_ConfirmaEnvioWebS, PedeDadosTransp, DocTranspEnviaAT, PedeRefGuia, DocContaTerc, GtTipoCriar, CopiaDocumentoOriginal_Integrado, IvaCaixa, IvaCaixaTipoCriar, SNG_PedeDepartamento, SNG_ObrigDepartamento, SNG_PedePrograma, SNG_ObrigPrograma, SNG_PedeMeio, SNG_ObrigMeio, SNG_InibirQuandoCompleto, SNG_PrecoEntMov, ImpDoc2Via, TipoDesconto, Recibo, ReciboEquiv)");
-                stringBuilder.Append(" VALUES ");
-                stringBuilder.Append("(@Codigo, @Descricao, @Modulo, @AfectaIva, @Devolucao, @Proforma, @GuiaTransp, @AfectaCli, @AfectaFor, @AfectaBan, @AfectaCaixa, @AfectaStk, @Observa, @Situacao, @Utilizador, @DataSys, @UltNumero, @ImpDoc, @AbreCaixa, @ConfPassa, @Vias, @AfectaLOJAS, @TipoTransit, @CodigoEDI, @PermiteLancarStkZero, @EfectuaReconciliacao, @ValorParaImpressao, @CopiaDocumentoOriginal, @ControloHash, @TipoMovClassifica, @Autorizacao, @RecebePorEMailPDF, @IncrementaMes, @CopiaDocumentoOriginal_Manual, @AutoFacturacao, @Adiantamento, @MotivoIseIVA, @TipoSubstitui, @JaExistiaAntesEquivalencias, @AutoFacturacaoAtribNA, @CopiaDocumentoOriginal_ConfirmaEnvioWebS, @PedeDadosTransp, @DocTranspEnviaAT, @PedeRefGuia, @DocContaTerc, @GtTipoCriar, @CopiaDocumentoOriginal_Integrado, @IvaCaixa, @IvaCaixaTipoCriar, @SNG_PedeDepartamento, @SNG_ObrigDepartamento, @SNG_PedePrograma, @SNG_ObrigPrograma, @SNG_PedeMeio, @SNG_ObrigMeio, @SNG_InibirQuandoCompleto, @SNG_PrecoEntMov, @ImpDoc2Via, @TipoDesconto, @Recibo, @ReciboEquiv)");
-                cmdIS.CommandText = stringBuilder.ToString();
+                StringBuilder sqlInsert = new StringBuilder();
+                sqlInsert.Append("INSERT INTO TabTipoMov ");
+                sqlInsert.Append("(Codigo, Descricao, Modulo, AfectaIva, Devolucao, Proforma, GuiaTransp, AfectaCli, AfectaFor, AfectaBan, AfectaCaixa, AfectaStk, Observa, Situacao, Utilizador, DataSys, UltNumero, ImpDoc, AbreCaixa, ConfPassa, Vias, AfectaLOJAS, TipoTransit, CodigoEDI, PermiteLancarStkZero, EfectuaReconciliacao, ValorParaImpressao, CopiaDocumentoOriginal, ControloHash, TipoMovClassifica, Autorizacao, RecebePorEMailPDF, IncrementaMes, CopiaDocumentoOriginal_Manual, AutoFacturacao, Adiantamento, MotivoIseIVA, TipoSubstitui, JaExistiaAntesEquivalencias, AutoFacturacaoAtribNA, CopiaDocumentoOriginal_ConfirmaEnvioWebS, PedeDadosTransp, DocTranspEnviaAT, PedeRefGuia, DocContaTerc, GtTipoCriar, CopiaDocumentoOriginal_Integrado, IvaCaixa, IvaCaixaTipoCriar, SNG_PedeDepartamento, SNG_ObrigDepartamento, SNG_PedePrograma, SNG_ObrigPrograma, SNG_PedeMeio, SNG_ObrigMeio, SNG_InibirQuandoCompleto, SNG_PrecoEntMov, ImpDoc2Via, TipoDesconto, Recibo, ReciboEquiv)");
+                sqlInsert.Append(" VALUES ");
+                sqlInsert.Append("(@Codigo, @Descricao, @Modulo, @AfectaIva, @Devolucao, @Proforma, @GuiaTransp, @AfectaCli, @AfectaFor, @AfectaBan, @AfectaCaixa, @AfectaStk, @Observa, @Situacao, @Utilizador, @DataSys, @UltNumero, @ImpDoc, @AbreCaixa, @ConfPassa, @Vias, @AfectaLOJAS, @TipoTransit, @CodigoEDI, @PermiteLancarStkZero, @EfectuaReconciliacao, @ValorParaImpressao, @CopiaDocumentoOriginal, @ControloHash, @TipoMovClassifica, @Autorizacao, @RecebePorEMailPDF, @IncrementaMes, @CopiaDocumentoOriginal_Manual, @AutoFacturacao, @Adiantamento, @MotivoIseIVA, @TipoSubstitui, @JaExistiaAntesEquivalencias, @AutoFacturacaoAtribNA, @CopiaDocumentoOriginal_ConfirmaEnvioWebS, @PedeDadosTransp, @DocTranspEnviaAT, @PedeRefGuia, @DocContaTerc, @GtTipoCriar, @CopiaDocumentoOriginal_Integrado, @IvaCaixa, @IvaCaixaTipoCriar, @SNG_PedeDepartamento, @SNG_ObrigDepartamento, @SNG_PedePrograma, @SNG_ObrigPrograma, @SNG_PedeMeio, @SNG_ObrigMeio, @SNG_InibirQuandoCompleto, @SNG_PrecoEntMov, @ImpDoc2Via, @TipoDesconto, @Recibo, @ReciboEquiv)");
+                cmdIS.CommandText = sqlInsert.ToString();
                 // The order type is not read from the server. It is written with fixed values,
                 // including ControloHash 1 and UltNumero "00000000".
                 cmdIS.Parameters.Add("@Codigo", DbType.String).Value = "ENCOMOV" + Vendedor;
@@ -1731,10 +1731,10 @@ namespace AndroidImportService
             {
                 try
                 {
-                    StringBuilder stringBuilder1 = new StringBuilder();
-                    stringBuilder1.Append("Insert into ProdutosCliente (Cliente,Produto,Grupo,Familia,SubFamilia)");
-                    stringBuilder1.Append("Values (@Cliente,@Produto,@Grupo,@Familia,@SubFamilia)");
-                    n_cmdWL.CommandText = stringBuilder1.ToString();
+                    StringBuilder sqlInsert = new StringBuilder();
+                    sqlInsert.Append("Insert into ProdutosCliente (Cliente,Produto,Grupo,Familia,SubFamilia)");
+                    sqlInsert.Append("Values (@Cliente,@Produto,@Grupo,@Familia,@SubFamilia)");
+                    n_cmdWL.CommandText = sqlInsert.ToString();
                     n_cmdWL.Parameters["@Cliente"].Value = drsql_Cli["Cliente"];
                     n_cmdWL.Parameters["@Produto"].Value = drsql_Cli["Produto"];
                     n_cmdWL.Parameters["@Grupo"].Value = drsql_Cli["Grupo"];
