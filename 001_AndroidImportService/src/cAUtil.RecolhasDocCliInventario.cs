@@ -134,7 +134,7 @@ namespace AndroidImportService
                 DateTime datasys = DateTime.Now;
 
                 // cn serves only the lookups of existing rows. cn2 carries the transaction for all
-                // writes. A second connection lets cmd5 run without being enlisted in sqltr.
+                // writes. A second connection lets cmdProcessado run without being enlisted in sqltr.
                 SqlConnection cn = new SqlConnection();
                 cn.ConnectionString = MainMod.ConnStrManual(s, db, u, p);
                 cn.Open();
@@ -165,22 +165,22 @@ namespace AndroidImportService
                 string s3 = "";
                 string s4 = "";
 
-                SQLiteCommand mycmd8 = new SQLiteCommand();
-                mycmd8.CommandText = "Select Comando from Configura";
-                mycmd8.Connection = locdb0;
-                SQLiteDataReader dreader3 = mycmd8.ExecuteReader();
+                SQLiteCommand cmdComando = new SQLiteCommand();
+                cmdComando.CommandText = "Select Comando from Configura";
+                cmdComando.Connection = locdb0;
+                SQLiteDataReader drComando = cmdComando.ExecuteReader();
                 // Only the first Configura row is read. s1 is the text before the first ';' and s2
                 // is the whole command text.
-                if (dreader3.Read())
+                if (drComando.Read())
                 {
-                    s2 = dreader3["Comando"].ToString();
+                    s2 = drComando["Comando"].ToString();
                     if (s2.Trim().Length > 0)
                     {
                         string[] descricao = s2.Split(';');
                         s1 = descricao[0];
                     }
                 }
-                dreader3.Close();
+                drComando.Close();
                 SqlCommand cmd2 = new SqlCommand();
                 cmd2.Connection = cn2;
                 cmd2.CommandText = "Select Comando from PDA_Servico";
@@ -229,13 +229,13 @@ namespace AndroidImportService
                     // later stamp.
                     string dataagrupamento = DateTime.Now.ToString("yyyyMMddHHmmss");
 
-                    SqlCommand cmd5 = new SqlCommand();
-                    cmd5.Connection = cn;
+                    SqlCommand cmdProcessado = new SqlCommand();
+                    cmdProcessado.Connection = cn;
                     // with (nolock) reads from another connection without waiting on locks. Rows
                     // this transaction has just deleted or inserted on cn2 may therefore be
                     // visible here.
-                    cmd5.CommandText = "Select NumRegisto,Processado from PDA_DocCli with (nolock) Where identifica=@identifica";
-                    cmd5.Parameters.Add("@identifica", SqlDbType.VarChar, 50);
+                    cmdProcessado.CommandText = "Select NumRegisto,Processado from PDA_DocCli with (nolock) Where identifica=@identifica";
+                    cmdProcessado.Parameters.Add("@identifica", SqlDbType.VarChar, 50);
 
                     foreach (DataRow dr in tb0.Rows)
                     {
@@ -271,24 +271,24 @@ namespace AndroidImportService
                         string Saft_SerialNumber = dr["SAFT_SerialNumber"].ToString();
                         string UDI = dr["UDI"].ToString();
 
-                        cmd5.Parameters["@identifica"].Value = Identifica;
+                        cmdProcessado.Parameters["@identifica"].Value = Identifica;
                         lst0.Add(Identifica);
 
                         string processado = "";
-                        SqlDataReader dr9 = cmd5.ExecuteReader();
+                        SqlDataReader drProcessado = cmdProcessado.ExecuteReader();
 
                         // Status mapping: no existing row gives "N" (insert). An existing row with
                         // Processado "N" gives "A" (delete, then insert again). Any other existing
                         // status leaves processado empty, so the row is skipped.
-                        if (dr9.Read())
+                        if (drProcessado.Read())
                         {
-                            if (dr9["Processado"].ToString().Equals("N")) { processado = "A"; }
+                            if (drProcessado["Processado"].ToString().Equals("N")) { processado = "A"; }
                         }
                         else
                         {
                             processado = "N";
                         }
-                        dr9.Close();
+                        drProcessado.Close();
 
 
                         // Replacing the whole row, rather than updating it, refreshes every
@@ -568,20 +568,20 @@ namespace AndroidImportService
                 string s2 = "";
                 string s3 = "";
                 string s4 = "";
-                SQLiteCommand mycmd8 = new SQLiteCommand();
-                mycmd8.CommandText = "Select Comando from Configura";
-                mycmd8.Connection = locdb0;
-                SQLiteDataReader dreader3 = mycmd8.ExecuteReader();
-                if (dreader3.Read())
+                SQLiteCommand cmdComando = new SQLiteCommand();
+                cmdComando.CommandText = "Select Comando from Configura";
+                cmdComando.Connection = locdb0;
+                SQLiteDataReader drComando = cmdComando.ExecuteReader();
+                if (drComando.Read())
                 {
-                    s2 = dreader3["Comando"].ToString();
+                    s2 = drComando["Comando"].ToString();
                     if (s2.Trim().Length > 0)
                     {
                         string[] descricao = s2.Split(';');
                         s1 = descricao[0];
                     }
                 }
-                dreader3.Close();
+                drComando.Close();
                 SqlCommand cmd2 = new SqlCommand();
                 cmd2.Connection = cn2;
                 cmd2.CommandText = "Select Comando from PDA_Servico";
@@ -623,10 +623,10 @@ namespace AndroidImportService
 
                 try
                 {
-                    SqlCommand cmd5 = new SqlCommand();
-                    cmd5.Connection = cn;
-                    cmd5.CommandText = "Select Processado from PDA_ProdutosInventarioRecolha with (nolock) Where identifica=@identifica";
-                    cmd5.Parameters.Add("@identifica", SqlDbType.VarChar, 50);
+                    SqlCommand cmdProcessado = new SqlCommand();
+                    cmdProcessado.Connection = cn;
+                    cmdProcessado.CommandText = "Select Processado from PDA_ProdutosInventarioRecolha with (nolock) Where identifica=@identifica";
+                    cmdProcessado.Parameters.Add("@identifica", SqlDbType.VarChar, 50);
 
                     foreach (DataRow dr in tb0.Rows)
                     {
@@ -646,18 +646,18 @@ namespace AndroidImportService
                         string Identifica = dr["identifica"].ToString();
                         string SAFT_SerialNumber = dr["SAFT_SerialNumber"].ToString();
                         string UDI = dr["UDI"].ToString();
-                        cmd5.Parameters["@identifica"].Value = Identifica;
+                        cmdProcessado.Parameters["@identifica"].Value = Identifica;
 
                         string processado = "";
-                        SqlDataReader dr9 = cmd5.ExecuteReader();
+                        SqlDataReader drProcessado = cmdProcessado.ExecuteReader();
 
-                        if (dr9.Read())
+                        if (drProcessado.Read())
                         {
                             // Unlike the document import, an existing "N" row is updated in place
                             // here. Its Vendedor and other descriptive columns keep their stored
                             // values.
-                            if (dr9["Processado"].ToString().Equals("N")) { processado = "A"; }
-                            else if (dr9["Processado"].ToString().Equals("S"))
+                            if (drProcessado["Processado"].ToString().Equals("N")) { processado = "A"; }
+                            else if (drProcessado["Processado"].ToString().Equals("S"))
                             {
                                 n2++;
                             }
@@ -666,7 +666,7 @@ namespace AndroidImportService
                         {
                             processado = "N";
                         }
-                        dr9.Close();
+                        drProcessado.Close();
 
                         StringBuilder sqlcmd = new StringBuilder();
                         if (processado.Equals("N"))
