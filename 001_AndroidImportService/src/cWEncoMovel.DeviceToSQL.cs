@@ -343,21 +343,21 @@ namespace AndroidImportService
                         // space.
                         obs = string.Format("{0} {1}", unidade.Trim(), obs.Trim());
 
-                        SqlCommand cmdserv2 = new SqlCommand();
-                        cmdserv2.Connection = sqlCn2;
+                        SqlCommand cmdContagem = new SqlCommand();
+                        cmdContagem.Connection = sqlCn2;
                         // The count runs on sqlCn2 with NoLock so it does not wait on rows locked
                         // by the open transaction on sqlCn. Reading uncommitted data also lets it
                         // see lines inserted earlier in this same run. The key is seller, client,
                         // product, date and time, so two lines for the same product at the same
                         // time keep only the first, and resending the same file adds nothing.
-                        cmdserv2.CommandText = "Select IsNull(Count(NumRegisto),0) as Contagem from PDA_Encomendas With (NoLock) Where Vendedor=@Vendedor and Cliente=@Cliente and Produto=@Produto and Data=@Data and HoraPedido=@Hora";
-                        cmdserv2.Parameters.Add("@Vendedor", SqlDbType.VarChar, 2).Value = Vendedor;
-                        cmdserv2.Parameters.Add("@Cliente", SqlDbType.VarChar, 10).Value = cliente;
-                        cmdserv2.Parameters.Add("@Produto", SqlDbType.VarChar, 15).Value = produto;
-                        cmdserv2.Parameters.Add("@Data", SqlDbType.VarChar, 10).Value = data;
-                        cmdserv2.Parameters.Add("@Hora", SqlDbType.VarChar, 8).Value = hora;
-                        Int32 econt = MainMod.drint(cmdserv2.ExecuteScalar());
-                        cmdserv2.Dispose();
+                        cmdContagem.CommandText = "Select IsNull(Count(NumRegisto),0) as Contagem from PDA_Encomendas With (NoLock) Where Vendedor=@Vendedor and Cliente=@Cliente and Produto=@Produto and Data=@Data and HoraPedido=@Hora";
+                        cmdContagem.Parameters.Add("@Vendedor", SqlDbType.VarChar, 2).Value = Vendedor;
+                        cmdContagem.Parameters.Add("@Cliente", SqlDbType.VarChar, 10).Value = cliente;
+                        cmdContagem.Parameters.Add("@Produto", SqlDbType.VarChar, 15).Value = produto;
+                        cmdContagem.Parameters.Add("@Data", SqlDbType.VarChar, 10).Value = data;
+                        cmdContagem.Parameters.Add("@Hora", SqlDbType.VarChar, 8).Value = hora;
+                        Int32 econt = MainMod.drint(cmdContagem.ExecuteScalar());
+                        cmdContagem.Dispose();
                         if (econt == 0)
                         {
                             // Obter bonus "calculado"
@@ -371,11 +371,11 @@ namespace AndroidImportService
                             SqlCommand cmdIns = new SqlCommand();
                             cmdIns.Connection = sqlCn;
                             cmdIns.Transaction = trsql;
-                            StringBuilder SqlStr3 = new StringBuilder();
-                            SqlStr3.Append("INSERT INTO PDA_Encomendas ");
-                            SqlStr3.Append("(enviadoecn,vendedor,data,horapedido,cliente,produto,produtodescricao,quantidade,preco,desconto1,desconto2,desconto3,quantidadebonus,obslinha,obsgeral,dataparaentrega,promocao)");
-                            SqlStr3.Append("VALUES (@enviadoecn,@vendedor,@data,@hora,@cliente,@produto,@produtodescricao,@quantidade,@preco,@desconto1,@desconto2,@desconto3,@quantidadebonus,@obslinha,@obsgeral,@dataparaentrega,@promocao)");
-                            cmdIns.CommandText = SqlStr3.ToString();
+                            StringBuilder sqlInsert = new StringBuilder();
+                            sqlInsert.Append("INSERT INTO PDA_Encomendas ");
+                            sqlInsert.Append("(enviadoecn,vendedor,data,horapedido,cliente,produto,produtodescricao,quantidade,preco,desconto1,desconto2,desconto3,quantidadebonus,obslinha,obsgeral,dataparaentrega,promocao)");
+                            sqlInsert.Append("VALUES (@enviadoecn,@vendedor,@data,@hora,@cliente,@produto,@produtodescricao,@quantidade,@preco,@desconto1,@desconto2,@desconto3,@quantidadebonus,@obslinha,@obsgeral,@dataparaentrega,@promocao)");
+                            cmdIns.CommandText = sqlInsert.ToString();
                             cmdIns.Parameters.Clear();
                             cmdIns.Parameters.Add("@enviadoecn", SqlDbType.VarChar, 1).Value = numregisto;
                             cmdIns.Parameters.Add("@vendedor", SqlDbType.VarChar, 2).Value = Vendedor;
@@ -415,34 +415,34 @@ namespace AndroidImportService
                     TableAdp.Fill(dtmov);
                     foreach (DataRow row in dtmov.Rows)
                     {
-                        SqlCommand cmdserv2 = new SqlCommand();
-                        cmdserv2.Connection = sqlCn2;
-                        cmdserv2.Parameters.Add("@Vendedor", SqlDbType.VarChar, 2).Value = Vendedor;
+                        SqlCommand cmdContagem = new SqlCommand();
+                        cmdContagem.Connection = sqlCn2;
+                        cmdContagem.Parameters.Add("@Vendedor", SqlDbType.VarChar, 2).Value = Vendedor;
                         // Competitor prices are matched on seller, date, product and guid.
-                        cmdserv2.Parameters.Add("@Data", SqlDbType.VarChar, 10).Value = row["data"].ToString().Trim();
-                        cmdserv2.Parameters.Add("@Produto", SqlDbType.VarChar, 15).Value = row["produto"].ToString().Trim();
-                        cmdserv2.Parameters.Add("@guid", SqlDbType.VarChar, 40).Value = row["guid"].ToString().Trim();
+                        cmdContagem.Parameters.Add("@Data", SqlDbType.VarChar, 10).Value = row["data"].ToString().Trim();
+                        cmdContagem.Parameters.Add("@Produto", SqlDbType.VarChar, 15).Value = row["produto"].ToString().Trim();
+                        cmdContagem.Parameters.Add("@guid", SqlDbType.VarChar, 40).Value = row["guid"].ToString().Trim();
                         StringBuilder fsql = new StringBuilder();
                         fsql.Append("Select IsNull(Count(NumRegisto),0) as Contagem from PDA_Concorrencia With (NoLock) ");
                         fsql.Append("Where Vendedor=@Vendedor ");
                         fsql.Append("And Data=@Data ");
                         fsql.Append("And Produto=@Produto ");
                         fsql.Append("And Guid=@guid");
-                        cmdserv2.CommandText = fsql.ToString();
-                        Int32 econt = MainMod.drint(cmdserv2.ExecuteScalar());
-                        cmdserv2.Dispose();
+                        cmdContagem.CommandText = fsql.ToString();
+                        Int32 econt = MainMod.drint(cmdContagem.ExecuteScalar());
+                        cmdContagem.Dispose();
                         if (econt == 0)
                         {
                             SqlCommand cmdIns = new SqlCommand();
                             cmdIns.Connection = sqlCn;
                             cmdIns.Transaction = trsql;
-                            StringBuilder SqlStr3 = new StringBuilder();
-                            SqlStr3.Append("INSERT INTO PDA_concorrencia ");
-                            SqlStr3.Append("(vendedor,data,produto,concorrente,preco,observa,guid,utilizador,datasys)");
+                            StringBuilder sqlInsert = new StringBuilder();
+                            sqlInsert.Append("INSERT INTO PDA_concorrencia ");
+                            sqlInsert.Append("(vendedor,data,produto,concorrente,preco,observa,guid,utilizador,datasys)");
                             // Rows are stamped with user '00' and the server's time rather than
                             // with values from the device.
-                            SqlStr3.Append("VALUES (@vendedor,@data,@produto,@concorrente,@preco,@observa,@guid,'00',getdate())");
-                            cmdIns.CommandText = SqlStr3.ToString();
+                            sqlInsert.Append("VALUES (@vendedor,@data,@produto,@concorrente,@preco,@observa,@guid,'00',getdate())");
+                            cmdIns.CommandText = sqlInsert.ToString();
                             cmdIns.Parameters.Clear();
                             cmdIns.Parameters.Add("@vendedor", SqlDbType.VarChar, 2).Value = Vendedor;
                             cmdIns.Parameters.Add("@data", SqlDbType.VarChar, 10).Value = row["data"].ToString().Trim();
@@ -478,12 +478,12 @@ namespace AndroidImportService
                     TableAdp.Fill(dtmov);
                     foreach (DataRow row in dtmov.Rows)
                     {
-                        SqlCommand cmdserv2 = new SqlCommand();
-                        cmdserv2.Connection = sqlCn2;
-                        cmdserv2.Parameters.Add("@Vendedor", SqlDbType.VarChar, 2).Value = Vendedor;
-                        cmdserv2.Parameters.Add("@Cliente", SqlDbType.VarChar, 10).Value = row["Cliente"].ToString().Trim();
-                        cmdserv2.Parameters.Add("@Data", SqlDbType.VarChar, 10).Value = row["data"].ToString().Trim();
-                        cmdserv2.Parameters.Add("@Hora", SqlDbType.VarChar, 10).Value = row["Hora"].ToString().Trim();
+                        SqlCommand cmdContagem = new SqlCommand();
+                        cmdContagem.Connection = sqlCn2;
+                        cmdContagem.Parameters.Add("@Vendedor", SqlDbType.VarChar, 2).Value = Vendedor;
+                        cmdContagem.Parameters.Add("@Cliente", SqlDbType.VarChar, 10).Value = row["Cliente"].ToString().Trim();
+                        cmdContagem.Parameters.Add("@Data", SqlDbType.VarChar, 10).Value = row["data"].ToString().Trim();
+                        cmdContagem.Parameters.Add("@Hora", SqlDbType.VarChar, 10).Value = row["Hora"].ToString().Trim();
                         StringBuilder fsql = new StringBuilder();
                         fsql.Append("Select IsNull(Count(NumRegisto),0) as Contagem from PDA_Visitas With (NoLock) ");
                         fsql.Append("Where Vendedor=@Vendedor ");
@@ -491,19 +491,19 @@ namespace AndroidImportService
                         fsql.Append("And Data=@Data ");
                         // Visits are matched on seller, client, date and time.
                         fsql.Append("And Hora=@Hora ");
-                        cmdserv2.CommandText = fsql.ToString();
-                        Int32 econt = MainMod.drint(cmdserv2.ExecuteScalar());
-                        cmdserv2.Dispose();
+                        cmdContagem.CommandText = fsql.ToString();
+                        Int32 econt = MainMod.drint(cmdContagem.ExecuteScalar());
+                        cmdContagem.Dispose();
                         if (econt == 0)
                         {
                             SqlCommand cmdIns = new SqlCommand();
                             cmdIns.Connection = sqlCn;
                             cmdIns.Transaction = trsql;
-                            StringBuilder SqlStr3 = new StringBuilder();
-                            SqlStr3.Append("INSERT INTO PDA_visitas ");
-                            SqlStr3.Append("(vendedor,cliente,data,hora,utilizador,datasys)");
-                            SqlStr3.Append("VALUES (@vendedor,@cliente,@data,@hora,'00',getdate()) ");
-                            cmdIns.CommandText = SqlStr3.ToString();
+                            StringBuilder sqlInsert = new StringBuilder();
+                            sqlInsert.Append("INSERT INTO PDA_visitas ");
+                            sqlInsert.Append("(vendedor,cliente,data,hora,utilizador,datasys)");
+                            sqlInsert.Append("VALUES (@vendedor,@cliente,@data,@hora,'00',getdate()) ");
+                            cmdIns.CommandText = sqlInsert.ToString();
                             cmdIns.Parameters.Clear();
                             cmdIns.Parameters.Add("@vendedor", SqlDbType.VarChar, 2).Value = Vendedor;
                             cmdIns.Parameters.Add("@cliente", SqlDbType.VarChar, 10).Value = row["cliente"].ToString().Trim();
@@ -597,11 +597,11 @@ namespace AndroidImportService
                             SqlCommand cmdIns = new SqlCommand();
                             cmdIns.Connection = sqlCn;
                             cmdIns.Transaction = trsql;
-                            StringBuilder SqlStr3 = new StringBuilder();
-                            SqlStr3.Append("INSERT INTO PDA_Recibos ");
-                            SqlStr3.Append("(enviadoecn,vendedor,cliente,rectipo,recnumero,recdata,doctipo,docnumero,docdata,docvalor,pagacomo,creditotipo,creditonumero,creditodata, NumDocAT, QRCode, ATCUD)");
-                            SqlStr3.Append("VALUES (@enviadoecn,@vendedor,@cliente,@rectipo,@recnumero,@recdata,@doctipo,@docnumero,@docdata,@docvalor,@pagacomo,@creditotipo,@creditonumero,@creditodata, @NumDocAT, @QRCode, @ATCUD)");
-                            cmdIns.CommandText = SqlStr3.ToString();
+                            StringBuilder sqlInsert = new StringBuilder();
+                            sqlInsert.Append("INSERT INTO PDA_Recibos ");
+                            sqlInsert.Append("(enviadoecn,vendedor,cliente,rectipo,recnumero,recdata,doctipo,docnumero,docdata,docvalor,pagacomo,creditotipo,creditonumero,creditodata, NumDocAT, QRCode, ATCUD)");
+                            sqlInsert.Append("VALUES (@enviadoecn,@vendedor,@cliente,@rectipo,@recnumero,@recdata,@doctipo,@docnumero,@docdata,@docvalor,@pagacomo,@creditotipo,@creditonumero,@creditodata, @NumDocAT, @QRCode, @ATCUD)");
+                            cmdIns.CommandText = sqlInsert.ToString();
                             cmdIns.Parameters.Clear();
                             cmdIns.Parameters.Add("@enviadoecn", SqlDbType.VarChar, 1).Value = enviadoecn;
                             cmdIns.Parameters.Add("@vendedor", SqlDbType.VarChar, 2).Value = Vendedor;
@@ -636,7 +636,7 @@ namespace AndroidImportService
                             cmdrec2.ExecuteNonQuery();
                             cmdrec2.Dispose();
 
-                            SqlStr3 = null;
+                            sqlInsert = null;
                         }
                     }
 
@@ -672,19 +672,19 @@ namespace AndroidImportService
                         if (econt == 0)
                         {
 
-                            StringBuilder SqlStr3 = new StringBuilder();
-                            SqlStr3.Append("INSERT INTO PDA_ProdutosEnviar ");
-                            SqlStr3.Append("(Codigo, Descricao, Situacao, Grupo, Familia, SubFamilia, Unidade, IvaIncluido, TaxaIva, PrecoVenda1, ");
-                            SqlStr3.Append("PrecoVenda2, PrecoVenda3, PrecoVenda4, PrecoVenda5, PrecoVenda6, PrecoVenda7, UltPrecoCompra, UltPrecoCusto, ");
-                            SqlStr3.Append("PrecoMedioCusto, Desconto1, Desconto2, Desconto3, Lote, QtyConverteEtiquetas, Existencia, ValorImposto, ");
-                            SqlStr3.Append("ParaCriar, DataSys, Utilizador, Vendedor) ");
-                            SqlStr3.Append("VALUES ");
-                            SqlStr3.Append("(@Codigo, @Descricao, @Situacao, @Grupo, @Familia, @SubFamilia, @Unidade, @IvaIncluido, @TaxaIva, @PrecoVenda1, ");
-                            SqlStr3.Append("@PrecoVenda2, @PrecoVenda3, @PrecoVenda4, @PrecoVenda5, @PrecoVenda6, @PrecoVenda7, @UltPrecoCompra, @UltPrecoCusto, ");
-                            SqlStr3.Append("@PrecoMedioCusto, @Desconto1, @Desconto2, @Desconto3, @Lote, @QtyConverteEtiquetas, @Existencia, @ValorImposto, ");
+                            StringBuilder sqlInsert = new StringBuilder();
+                            sqlInsert.Append("INSERT INTO PDA_ProdutosEnviar ");
+                            sqlInsert.Append("(Codigo, Descricao, Situacao, Grupo, Familia, SubFamilia, Unidade, IvaIncluido, TaxaIva, PrecoVenda1, ");
+                            sqlInsert.Append("PrecoVenda2, PrecoVenda3, PrecoVenda4, PrecoVenda5, PrecoVenda6, PrecoVenda7, UltPrecoCompra, UltPrecoCusto, ");
+                            sqlInsert.Append("PrecoMedioCusto, Desconto1, Desconto2, Desconto3, Lote, QtyConverteEtiquetas, Existencia, ValorImposto, ");
+                            sqlInsert.Append("ParaCriar, DataSys, Utilizador, Vendedor) ");
+                            sqlInsert.Append("VALUES ");
+                            sqlInsert.Append("(@Codigo, @Descricao, @Situacao, @Grupo, @Familia, @SubFamilia, @Unidade, @IvaIncluido, @TaxaIva, @PrecoVenda1, ");
+                            sqlInsert.Append("@PrecoVenda2, @PrecoVenda3, @PrecoVenda4, @PrecoVenda5, @PrecoVenda6, @PrecoVenda7, @UltPrecoCompra, @UltPrecoCusto, ");
+                            sqlInsert.Append("@PrecoMedioCusto, @Desconto1, @Desconto2, @Desconto3, @Lote, @QtyConverteEtiquetas, @Existencia, @ValorImposto, ");
                             // Utilizador is stored empty and DataSys takes the server time.
-                            SqlStr3.Append("@ParaCriar, getDate(), '', @Vendedor) ");
-                            cmdIns.CommandText = SqlStr3.ToString();
+                            sqlInsert.Append("@ParaCriar, getDate(), '', @Vendedor) ");
+                            cmdIns.CommandText = sqlInsert.ToString();
                             cmdIns.Parameters.Clear();
                             cmdIns.Parameters.Add("@Codigo", SqlDbType.VarChar, 15).Value = row["Codigo"].ToString().Trim();
                             cmdIns.Parameters.Add("@Descricao", SqlDbType.VarChar, 50).Value = row["Descricao"].ToString().Trim();
