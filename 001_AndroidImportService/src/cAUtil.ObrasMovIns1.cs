@@ -433,7 +433,7 @@ namespace AndroidImportService
 
                   foreach (DataRow drw2x in dtc2x.Rows)
                   {
-                      string vQual2x = "";
+                      string outUniCod = "";
                       SqlCommand CMDD2x = new SqlCommand();
                       CMDD2x.Connection = cn;
                       CMDD2x.Parameters.Clear();
@@ -443,11 +443,11 @@ namespace AndroidImportService
                       SqlDataReader drDD2x = CMDD2x.ExecuteReader();
                       if (drDD2x.Read())
                       {
-                          vQual2x = drDD2x["OutUniCod"].ToString();
+                          outUniCod = drDD2x["OutUniCod"].ToString();
                       }
                       drDD2x.Close();
 
-                      if (vQual2x.Trim().Length > 0)
+                      if (outUniCod.Trim().Length > 0)
                       {
                           cmd2x.Parameters.Clear();
                           // The update hits every inventory line of that code and warehouse,
@@ -455,7 +455,7 @@ namespace AndroidImportService
                           cmd2x.CommandText = "Update ProdutosInventario set OutUniCod=@outunicod where Codigo=@codigo and Armazem=@armazem";
                           cmd2x.Parameters.Add("@codigo", DbType.String).Value = drw2x["Codigo"];
                           cmd2x.Parameters.Add("@armazem", DbType.String).Value = drw2x["Armazem"];
-                          cmd2x.Parameters.Add("@outunicod", DbType.String).Value = vQual2x;
+                          cmd2x.Parameters.Add("@outunicod", DbType.String).Value = outUniCod;
                           cmd2x.ExecuteNonQuery();
                       }
                   }
