@@ -160,54 +160,54 @@ namespace AndroidImportService
                 {
                 }
 
-                string s1 = "";
-                string s2 = "";
-                string s3 = "";
-                string s4 = "";
+                string prefixoPDA = "";
+                string comandoPDA = "";
+                string prefixoServidor = "";
+                string comandoServidor = "";
 
                 SQLiteCommand cmdComando = new SQLiteCommand();
                 cmdComando.CommandText = "Select Comando from Configura";
                 cmdComando.Connection = locdb0;
                 SQLiteDataReader drComando = cmdComando.ExecuteReader();
-                // Only the first Configura row is read. s1 is the text before the first ';' and s2
+                // Only the first Configura row is read. prefixoPDA is the text before the first ';' and comandoPDA
                 // is the whole command text.
                 if (drComando.Read())
                 {
-                    s2 = drComando["Comando"].ToString();
-                    if (s2.Trim().Length > 0)
+                    comandoPDA = drComando["Comando"].ToString();
+                    if (comandoPDA.Trim().Length > 0)
                     {
-                        string[] descricao = s2.Split(';');
-                        s1 = descricao[0];
+                        string[] descricao = comandoPDA.Split(';');
+                        prefixoPDA = descricao[0];
                     }
                 }
                 drComando.Close();
                 SqlCommand cmd2 = new SqlCommand();
                 cmd2.Connection = cn2;
                 cmd2.CommandText = "Select Comando from PDA_Servico";
-                SqlDataReader dreader2 = cmd2.ExecuteReader();
-                if (dreader2.Read())
+                SqlDataReader drServico = cmd2.ExecuteReader();
+                if (drServico.Read())
                 {
-                    s4 = dreader2["Comando"].ToString();
-                    if (s4.Trim().Length > 0)
+                    comandoServidor = drServico["Comando"].ToString();
+                    if (comandoServidor.Trim().Length > 0)
                     {
-                        string[] descricao = s4.Split(';');
-                        s3 = descricao[0];
+                        string[] descricao = comandoServidor.Split(';');
+                        prefixoServidor = descricao[0];
                     }
                 }
-                dreader2.Close();
-                dreader2.Dispose();
+                drServico.Close();
+                drServico.Dispose();
                 // PDA_Servico is replaced only when the first ';' field from the device sorts
                 // after the stored one, and only if the device sent non-empty text. For example,
                 // "5;..." replaces "4;...". These writes happen outside the import transaction.
-                if (s1.CompareTo(s3) > 0)
+                if (prefixoPDA.CompareTo(prefixoServidor) > 0)
                 {
-                    if (s2.Trim().Length > 0)
+                    if (comandoPDA.Trim().Length > 0)
                     {
                         cmd2.CommandText = "Delete from PDA_Servico";
                         cmd2.ExecuteNonQuery();
                         // The parameter is added only in this branch, and cmd2 is disposed right
                         // after, so the parameter never leaks into another statement.
-                        cmd2.Parameters.Add("@Comando", SqlDbType.Text).Value = s2;
+                        cmd2.Parameters.Add("@Comando", SqlDbType.Text).Value = comandoPDA;
                         cmd2.CommandText = "Insert Into PDA_Servico (Comando) Values (@Comando)";
                         cmd2.ExecuteNonQuery();
                     }
@@ -564,46 +564,46 @@ namespace AndroidImportService
                 cn2.ConnectionString = MainMod.ConnStrManual(s, db, u, p);
                 cn2.Open();
 
-                string s1 = "";
-                string s2 = "";
-                string s3 = "";
-                string s4 = "";
+                string prefixoPDA = "";
+                string comandoPDA = "";
+                string prefixoServidor = "";
+                string comandoServidor = "";
                 SQLiteCommand cmdComando = new SQLiteCommand();
                 cmdComando.CommandText = "Select Comando from Configura";
                 cmdComando.Connection = locdb0;
                 SQLiteDataReader drComando = cmdComando.ExecuteReader();
                 if (drComando.Read())
                 {
-                    s2 = drComando["Comando"].ToString();
-                    if (s2.Trim().Length > 0)
+                    comandoPDA = drComando["Comando"].ToString();
+                    if (comandoPDA.Trim().Length > 0)
                     {
-                        string[] descricao = s2.Split(';');
-                        s1 = descricao[0];
+                        string[] descricao = comandoPDA.Split(';');
+                        prefixoPDA = descricao[0];
                     }
                 }
                 drComando.Close();
                 SqlCommand cmd2 = new SqlCommand();
                 cmd2.Connection = cn2;
                 cmd2.CommandText = "Select Comando from PDA_Servico";
-                SqlDataReader dreader2 = cmd2.ExecuteReader();
-                if (dreader2.Read())
+                SqlDataReader drServico = cmd2.ExecuteReader();
+                if (drServico.Read())
                 {
-                    s4 = dreader2["Comando"].ToString();
-                    if (s4.Trim().Length > 0)
+                    comandoServidor = drServico["Comando"].ToString();
+                    if (comandoServidor.Trim().Length > 0)
                     {
-                        string[] descricao = s4.Split(';');
-                        s3 = descricao[0];
+                        string[] descricao = comandoServidor.Split(';');
+                        prefixoServidor = descricao[0];
                     }
                 }
-                dreader2.Close();
-                dreader2.Dispose();
-                if (s1.CompareTo(s3) > 0)
+                drServico.Close();
+                drServico.Dispose();
+                if (prefixoPDA.CompareTo(prefixoServidor) > 0)
                 {
-                    if (s2.Trim().Length > 0)
+                    if (comandoPDA.Trim().Length > 0)
                     {
                         cmd2.CommandText = "Delete from PDA_Servico";
                         cmd2.ExecuteNonQuery();
-                        cmd2.Parameters.Add("@Comando", SqlDbType.Text).Value = s2;
+                        cmd2.Parameters.Add("@Comando", SqlDbType.Text).Value = comandoPDA;
                         cmd2.CommandText = "Insert Into PDA_Servico (Comando) Values (@Comando)";
                         cmd2.ExecuteNonQuery();
                     }
