@@ -832,9 +832,8 @@ namespace AndroidImportService
 						{
 							daSQLCliInfo.Fill(dtCliInfo);
 						}
-						catch (Exception exd)
+						catch (Exception)
 						{
-							string s1 = exd.Message;
 						}
 
 						// TipoMovClassifica is fixed to 'NE' for every header written here.
