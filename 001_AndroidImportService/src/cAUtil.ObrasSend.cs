@@ -315,14 +315,14 @@ namespace AndroidImportService
                         }
                         catch (Exception e )
                         {
-                            string ex1 = e.Message;
-                            if (ex1.StartsWith("exp_") == true) ex1 = ex1.Substring(4);
+                            string msgErro = e.Message;
+                            if (msgErro.StartsWith("exp_") == true) msgErro = msgErro.Substring(4);
 
                             //update local db for resync
                             objcmds.CommandText = "Update MovObras Set SyncStatus=@syncstatus where numregisto=@numregisto";
                             objcmds.Parameters.Clear();
                             objcmds.Parameters.Add("@numregisto", DbType.Int32).Value = numregisto;
-                            objcmds.Parameters.Add("@syncstatus", DbType.String).Value = ex1;
+                            objcmds.Parameters.Add("@syncstatus", DbType.String).Value = msgErro;
                             objcmds.ExecuteNonQuery();
                         }
                     }
@@ -363,14 +363,14 @@ namespace AndroidImportService
                         }
                         catch (Exception e)
                         {
-                            string ex1 = e.Message;
-                            if (ex1.StartsWith("exp_") == true) ex1 = ex1.Substring(4);
+                            string msgErro = e.Message;
+                            if (msgErro.StartsWith("exp_") == true) msgErro = msgErro.Substring(4);
 
                             //update local db for resync
                             objcmds.CommandText = "Update MovObras Set SyncStatus=@syncstatus where numregisto=@numregisto";
                             objcmds.Parameters.Clear();
                             objcmds.Parameters.Add("@numregisto", DbType.Int32).Value = numregisto;
-                            objcmds.Parameters.Add("@syncstatus", DbType.String).Value = ex1;
+                            objcmds.Parameters.Add("@syncstatus", DbType.String).Value = msgErro;
                             objcmds.ExecuteNonQuery();
                         }
                     }
