@@ -291,8 +291,7 @@ namespace AndroidImportService {
             AUtil_OL_KillLockUser(lockUser);
             MainMod.m_lista_AUtil_UserLocks.RemoveAt(ix);
           }
-        } catch (Exception ex) {
-          string err = ex.Message;
+        } catch (Exception) {
         }
         ix--;
       }
@@ -518,8 +517,7 @@ namespace AndroidImportService {
         reader.Close();
         reader.Dispose();
       } catch (Exception ex) {
-        string err = ex.Message;
-        ret = "exp_" + err;
+        ret = "exp_" + ex.Message;
       }
 
       connlite.Close();
