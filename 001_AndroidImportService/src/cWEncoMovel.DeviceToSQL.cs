@@ -134,16 +134,16 @@ namespace AndroidImportService
 
                 // Definições da BD das PDA
                 string sComando = "";
-                string sComando0 = "";
+                string prefixoPDA = "";
                 string lComando = "";
-                string sExp = "";
+                string prefixoServidor = "";
                 string[] wsptr;
 
                 SQLiteCommand cmd = new SQLiteCommand();
                 cmd.CommandText = "Select * from Config";
                 cmd.Connection = cn;
                 SQLiteDataReader dr = cmd.ExecuteReader();
-                // Only the first Config row is read. With no row, armazem and sComando0 stay "",
+                // Only the first Config row is read. With no row, armazem and prefixoPDA stay "",
                 // and the server command is never replaced.
                 if (dr.Read())
                 {
@@ -152,7 +152,7 @@ namespace AndroidImportService
                     if (lComando.Trim().Length != 0)
                     {
                         wsptr = lComando.Split(';');
-                        sComando0 = wsptr[0];
+                        prefixoPDA = wsptr[0];
                     }
                 }
                 dr.Close();
@@ -264,7 +264,7 @@ namespace AndroidImportService
                     if (sComando.Trim().Length != 0)
                     {
                         wsptr = sComando.Split(';');
-                        sExp = wsptr[0];
+                        prefixoServidor = wsptr[0];
                     }
                 }
                 readerserv.Close();
@@ -273,9 +273,9 @@ namespace AndroidImportService
                 // This is a culture-aware string comparison, not a numeric one. The device's
                 // command list replaces the server's only when its first ';' field sorts after the
                 // server's, e.g. "0012" after "0011", but also "9" after "10". With no server row
-                // sExp is "", so any non-empty device field wins, and an empty device field never
+                // prefixoServidor is "", so any non-empty device field wins, and an empty device field never
                 // does.
-                if (sComando0.CompareTo(sExp) > 0)
+                if (prefixoPDA.CompareTo(prefixoServidor) > 0)
                 {
                     if (lComando.Trim().Length != 0)
                     {
@@ -565,17 +565,17 @@ namespace AndroidImportService
                         string ATCUD = row["ATCUD"].ToString();
 
 
-                        SqlCommand cm0 = new SqlCommand();
-                        cm0.Connection = sqlCn2;
-                        cm0.Parameters.Add("@Tipo", SqlDbType.VarChar, 3).Value = tipo;
-                        cm0.Parameters.Add("@Numero", SqlDbType.VarChar, 8).Value = numero;
-                        cm0.Parameters.Add("@Data", SqlDbType.VarChar, 10).Value = data;
-                        cm0.Parameters.Add("@DocTipo", SqlDbType.VarChar, 3).Value = doctipo;
-                        cm0.Parameters.Add("@DocNumero", SqlDbType.VarChar, 8).Value = docnumero;
-                        cm0.Parameters.Add("@DocData", SqlDbType.VarChar, 10).Value = docdata;
-                        cm0.Parameters.Add("@CreditoTipo", SqlDbType.VarChar, 3).Value = credotipo;
-                        cm0.Parameters.Add("@CreditoNumero", SqlDbType.VarChar, 8).Value = credonum;
-                        cm0.Parameters.Add("@CreditoData", SqlDbType.VarChar, 10).Value = credodata;
+                        SqlCommand cmdContagem = new SqlCommand();
+                        cmdContagem.Connection = sqlCn2;
+                        cmdContagem.Parameters.Add("@Tipo", SqlDbType.VarChar, 3).Value = tipo;
+                        cmdContagem.Parameters.Add("@Numero", SqlDbType.VarChar, 8).Value = numero;
+                        cmdContagem.Parameters.Add("@Data", SqlDbType.VarChar, 10).Value = data;
+                        cmdContagem.Parameters.Add("@DocTipo", SqlDbType.VarChar, 3).Value = doctipo;
+                        cmdContagem.Parameters.Add("@DocNumero", SqlDbType.VarChar, 8).Value = docnumero;
+                        cmdContagem.Parameters.Add("@DocData", SqlDbType.VarChar, 10).Value = docdata;
+                        cmdContagem.Parameters.Add("@CreditoTipo", SqlDbType.VarChar, 3).Value = credotipo;
+                        cmdContagem.Parameters.Add("@CreditoNumero", SqlDbType.VarChar, 8).Value = credonum;
+                        cmdContagem.Parameters.Add("@CreditoData", SqlDbType.VarChar, 10).Value = credodata;
                         StringBuilder fsql = new StringBuilder();
                         fsql.Append("Select IsNull(Count(NumRegisto),0) as Contagem from PDA_Recibos With (NoLock) ");
                         fsql.Append("Where RecTipo=@Tipo ");
@@ -587,11 +587,11 @@ namespace AndroidImportService
                         fsql.Append("and CreditoTipo=@CreditoTipo ");
                         fsql.Append("and CreditoNumero=@CreditoNumero ");
                         fsql.Append("and CreditoData=@CreditoData ");
-                        cm0.CommandText = fsql.ToString();
+                        cmdContagem.CommandText = fsql.ToString();
                         // The key covers the receipt, the settled document and the credit
                         // document, so each line of a receipt is checked on its own.
-                        Int32 econt = MainMod.drint(cm0.ExecuteScalar());
-                        cm0.Dispose();
+                        Int32 econt = MainMod.drint(cmdContagem.ExecuteScalar());
+                        cmdContagem.Dispose();
                         if (econt == 0)
                         {
                             SqlCommand cmdIns = new SqlCommand();
@@ -660,15 +660,15 @@ namespace AndroidImportService
                         cmdIns.Connection = sqlCn;
                         cmdIns.Transaction = trsql;
 
-                        SqlCommand cm0 = new SqlCommand();
-                        cm0.Connection = sqlCn2;
-                        cm0.Parameters.Add("@Vendedor", SqlDbType.VarChar, 2).Value = Vendedor;
-                        cm0.Parameters.Add("@Codigo", SqlDbType.VarChar, 15).Value = row["Codigo"].ToString().Trim();
+                        SqlCommand cmdContagem = new SqlCommand();
+                        cmdContagem.Connection = sqlCn2;
+                        cmdContagem.Parameters.Add("@Vendedor", SqlDbType.VarChar, 2).Value = Vendedor;
+                        cmdContagem.Parameters.Add("@Codigo", SqlDbType.VarChar, 15).Value = row["Codigo"].ToString().Trim();
                         // Products are matched per seller and code among rows still marked
                         // ParaCriar=1.
-                        cm0.CommandText = "Select IsNull(Count(NumRegisto),0) as Contagem from PDA_ProdutosEnviar with (NoLock) Where Vendedor=@Vendedor and Codigo=@Codigo and ParaCriar=1";
-                        Int32 econt = MainMod.drint(cm0.ExecuteScalar());
-                        cm0.Dispose();
+                        cmdContagem.CommandText = "Select IsNull(Count(NumRegisto),0) as Contagem from PDA_ProdutosEnviar with (NoLock) Where Vendedor=@Vendedor and Codigo=@Codigo and ParaCriar=1";
+                        Int32 econt = MainMod.drint(cmdContagem.ExecuteScalar());
+                        cmdContagem.Dispose();
                         if (econt == 0)
                         {
 
