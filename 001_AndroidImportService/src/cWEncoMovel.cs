@@ -321,20 +321,20 @@ namespace AndroidImportService
             //---------------------------------------------
             // espera que o job já tenha criado a configuração do vendedor para prosseguir
             //---------------------------------------------
-            SqlCommand cmd17 = new SqlCommand();
-            cmd17.Connection = cnCopy;
+            SqlCommand cmdPda = new SqlCommand();
+            cmdPda.Connection = cnCopy;
             // a partir de agora cria a tabela ##PDA{vendedor}{database} sempre que faz uma importação
             try
             {
 
             while (true)
             {
-                cmd17 = new SqlCommand();
-                cmd17.Connection = cnCopy;
-                cmd17.CommandText = "Select count(*) from pda_config with (nolock) where vendedor=@vendedor";
-                cmd17.Parameters.AddWithValue("@vendedor", Vendedor);
-                int exist = (int)cmd17.ExecuteScalar();
-                cmd17.Dispose();
+                cmdPda = new SqlCommand();
+                cmdPda.Connection = cnCopy;
+                cmdPda.CommandText = "Select count(*) from pda_config with (nolock) where vendedor=@vendedor";
+                cmdPda.Parameters.AddWithValue("@vendedor", Vendedor);
+                int exist = (int)cmdPda.ExecuteScalar();
+                cmdPda.Dispose();
                 if (exist != 0)
                     break;
                 // esperar 2 segundos
@@ -343,8 +343,8 @@ namespace AndroidImportService
             // Creates a global temporary table named after the salesperson and the database, both
             // in upper case, with any ] doubled. For example, salesperson "ab" and database "loja"
             // give [##PDAABLOJA].
-            cmd17.CommandText = string.Format(" create table [##PDA{0}{1}] ( NumRegisto numeric(18,0) identity (1,1) not null,Datasys DateTime null CONSTRAINT [DF_{0}_datasys]  DEFAULT (getdate()) )", Vendedor.ToUpper().Replace("]", "]]"), i_db.ToUpper().Replace("]", "]]"));
-            cmd17.ExecuteNonQuery();
+            cmdPda.CommandText = string.Format(" create table [##PDA{0}{1}] ( NumRegisto numeric(18,0) identity (1,1) not null,Datasys DateTime null CONSTRAINT [DF_{0}_datasys]  DEFAULT (getdate()) )", Vendedor.ToUpper().Replace("]", "]]"), i_db.ToUpper().Replace("]", "]]"));
+            cmdPda.ExecuteNonQuery();
             }
             catch (Exception ex)
             {
