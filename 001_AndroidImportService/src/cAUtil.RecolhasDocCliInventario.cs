@@ -128,8 +128,8 @@ namespace AndroidImportService
                 SQLiteCommand cmd0 = new SQLiteCommand(locdb0);
                 cmd0.CommandText = "Select * from DocCli Order by Tipo,Cliente, NumRegisto";
                 SQLiteDataAdapter da = new SQLiteDataAdapter(cmd0);
-                DataTable tb0 = new DataTable();
-                da.Fill(tb0);
+                DataTable dtDocCli = new DataTable();
+                da.Fill(dtDocCli);
 
                 DateTime datasys = DateTime.Now;
 
@@ -237,7 +237,7 @@ namespace AndroidImportService
                     cmdProcessado.CommandText = "Select NumRegisto,Processado from PDA_DocCli with (nolock) Where identifica=@identifica";
                     cmdProcessado.Parameters.Add("@identifica", SqlDbType.VarChar, 50);
 
-                    foreach (DataRow dr in tb0.Rows)
+                    foreach (DataRow dr in dtDocCli.Rows)
                     {
                         string Utilizador = dr["Utilizador"].ToString();
                         string Vendedor = dr["Vendedor"].ToString();
@@ -551,8 +551,8 @@ namespace AndroidImportService
                 // Ordering is not used for any grouping below; each row is handled on its own.
                 cmd0.CommandText = "Select * from ProdutosInventario Order by Armazem, Localizacao, Lote";
                 SQLiteDataAdapter da = new SQLiteDataAdapter(cmd0);
-                DataTable tb0 = new DataTable();
-                da.Fill(tb0);
+                DataTable dtInventario = new DataTable();
+                da.Fill(dtInventario);
 
                 DateTime datasys = DateTime.Now;
 
@@ -628,7 +628,7 @@ namespace AndroidImportService
                     cmdProcessado.CommandText = "Select Processado from PDA_ProdutosInventarioRecolha with (nolock) Where identifica=@identifica";
                     cmdProcessado.Parameters.Add("@identifica", SqlDbType.VarChar, 50);
 
-                    foreach (DataRow dr in tb0.Rows)
+                    foreach (DataRow dr in dtInventario.Rows)
                     {
                         string Armazem = dr["Armazem"].ToString();
                         string Codigo = dr["Codigo"].ToString();
