@@ -56,6 +56,11 @@ namespace AndroidImportService
             {
                 sDecrypt = "";
             }
+            // A blank stored password has nothing to decrypt.
+            if (sDecrypt.Trim().Length == 0)
+            {
+                return "";
+            }
             
             string result = "";
             try

@@ -562,7 +562,7 @@ namespace AndroidImportService
                     dr.Close();
                     dr.Dispose();
                     CSSL c = new CSSL();
-                    pass = m_Password.Trim().Length == 0 ? "" : c.Decrypt(m_Password, MainMod.assembly);
+                    pass = c.Decrypt(m_Password, MainMod.assembly);
                     if (retmsg.Trim().Length > 0)
                     {
                         retmsg = string.Format("{0}\r\nUtilizador de Desbloqueio: {1}-{2}.", retmsg, m_UtilCouDocVenc, strLoginDesbloqueio);

@@ -220,7 +220,7 @@ namespace AndroidImportService
                     AnoAntEmpresa = dr["AnoAntEmpresa"].ToString();
                     AnoAntUID = dr["AnoAntUID"].ToString();
                     // The stored password is decrypted with the assembly key before use.
-                    AnoAntPass = dr["AnoAntPass"].ToString().Trim().Length == 0 ? "" : sslDecript.Decrypt(dr["AnoAntPass"].ToString(), MainMod.assembly);
+                    AnoAntPass = sslDecript.Decrypt(dr["AnoAntPass"].ToString(), MainMod.assembly);
                 }
                 dr.Close();
                 dr.Dispose();

@@ -294,7 +294,7 @@ namespace AndroidImportService
             if (drSql.Read())
             {
                 CSSL ocssl = new CSSL();
-                encriptedpass = drSql["MargemControlo_Password"].ToString().Trim().Length == 0 ? "" : ocssl.Decrypt(drSql["MargemControlo_Password"].ToString(), MainMod.assembly);
+                encriptedpass = ocssl.Decrypt(drSql["MargemControlo_Password"].ToString(), MainMod.assembly);
             }
 
             drSql.Close();
