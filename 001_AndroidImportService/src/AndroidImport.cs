@@ -2249,6 +2249,10 @@ namespace AndroidImportService
 				{
 					db_filename = CaminhoServidor(db_filename);
 				}
+				else
+				{
+					db_filename = CaminhoActualizacao(db_filename);
+				}
 
 				FileStream fs = File.Open(db_filename, FileMode.Open);
 
@@ -2285,7 +2289,7 @@ namespace AndroidImportService
 			// fica dentro do try, abre e fecha em cada transfere chunck.
 			try
 			{
-				FileStream fs = File.Open(filename, FileMode.Open);
+				FileStream fs = File.Open(CaminhoActualizacao(filename), FileMode.Open);
 
 				// vai buscar os chuncks diretamente ao ficheiro
 				byte[] data = new byte[Length];
@@ -2322,6 +2326,15 @@ namespace AndroidImportService
 			if (completo.Length <= raiz.Length || !completo.StartsWith(raiz, StringComparison.OrdinalIgnoreCase))
 				throw new UnauthorizedAccessException(string.Format("Caminho inválido: {0}", nome));
 			return caminho;
+		}
+
+		// Os pacotes de actualização ficam em <settingsdir>\TempApk (RequestDownload_New).
+		private static string CaminhoActualizacao(string nome)
+		{
+			string raiz = Path.GetFullPath(string.Format("{0}\\TempApk\\", MainMod.settingsdir));
+			if (!Path.GetFullPath(nome).StartsWith(raiz, StringComparison.OrdinalIgnoreCase))
+				throw new UnauthorizedAccessException(string.Format("Caminho inválido: {0}", nome));
+			return nome;
 		}
 
 		public string CheckPassword(String sqlServer, String dbName, String uid, String pwd)

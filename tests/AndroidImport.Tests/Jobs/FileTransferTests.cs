@@ -19,11 +19,13 @@ namespace AndroidImport.Tests.Jobs
         public FileTransferTests()
         {
             MainMod.FilePath = m_base;
+            MainMod.settingsdir = m_base;
         }
 
         public void Dispose()
         {
             MainMod.FilePath = null;
+            MainMod.settingsdir = null;
             try { Directory.Delete(m_base, true); } catch (IOException) { }
         }
 
@@ -92,8 +94,9 @@ namespace AndroidImport.Tests.Jobs
         [Fact]
         public void CheckUpdateFile_And_GetUpdateChunk_WorkOnTheFullPathOfADownload()
         {
-            // RequestDownload_New answers "OK_<full path>" of the package kept in the settings folder.
-            string apk = Put("app_1.0.apk", "PK-apk-bytes");
+            // RequestDownload_New answers "OK_<full path>" of the package kept in the settings folder's TempApk.
+            Directory.CreateDirectory(Path.Combine(m_base, "TempApk"));
+            string apk = Put(Path.Combine("TempApk", "app_1.0.apk"), "PK-apk-bytes");
             AndroidImportService.AndroidImport svc = new AndroidImportService.AndroidImport();
             Assert.Equal(apk + "|12", svc.CheckUpdateFile(0, apk));
             Assert.Equal(Convert.ToBase64String(Encoding.ASCII.GetBytes("apk")), svc.GetUpdateChunk(apk, 3, 3));
@@ -106,6 +109,8 @@ namespace AndroidImport.Tests.Jobs
         {
             string outside = Path.Combine(Path.GetDirectoryName(m_base), Path.GetFileName(m_base) + "_out.db3");
             File.WriteAllText(outside, "keep");
+            string outsideApk = Path.ChangeExtension(outside, ".apk");
+            File.WriteAllText(outsideApk, "keep");
             try
             {
                 string escape = "..\\" + Path.GetFileName(outside);
@@ -113,6 +118,8 @@ namespace AndroidImport.Tests.Jobs
 
                 Assert.StartsWith("exp_", svc.SendFileChunk(escape, 0, 1, new byte[] { 65 }));
                 Assert.StartsWith("exp_", svc.GetFileChunk_New(escape, 0, 4));
+                Assert.StartsWith("exp_", svc.GetFileChunk_New(outsideApk, 0, 4));
+                Assert.StartsWith("exp_", svc.GetUpdateChunk(outsideApk, 0, 4));
                 Assert.Throws<UnauthorizedAccessException>(() => svc.KillFile(escape));
                 Assert.Throws<UnauthorizedAccessException>(() => svc.GetFileChunk(escape, 0, 4));
                 string r = svc.DeviceDBToSRV(451263, "", "", "", "", escape, new byte[] { 65 });
@@ -122,6 +129,7 @@ namespace AndroidImport.Tests.Jobs
             finally
             {
                 File.Delete(outside);
+                File.Delete(outsideApk);
             }
         }
 
