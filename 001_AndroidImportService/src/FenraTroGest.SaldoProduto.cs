@@ -229,7 +229,7 @@ namespace AndroidImportService
                             string strModelo, string strCor, string strTamanho, string strComprimento, string strFornece, string strPDataFabrico, string strPDataValidade, bool blnPreencherTodasReferencias, SqlConnection conn)
         {
             return SaldoProduto_STR_PRC(strProduto, strArmazem, strLocalizacao, strLote, strEstacao, strSexo, strReferencia,
-                            strModelo, strCor, strTamanho, strComprimento, strFornece, strPDataFabrico, strPDataValidade, blnPreencherTodasReferencias, null, null);
+                            strModelo, strCor, strTamanho, strComprimento, strFornece, strPDataFabrico, strPDataValidade, blnPreencherTodasReferencias, conn, null);
         }
         public decimal SaldoProduto_STR_PRC(string strProduto, string strArmazem, string strLocalizacao, string strLote, string strEstacao, string strSexo, string strReferencia,
                                             string strModelo, string strCor, string strTamanho, string strComprimento, string strFornece, string strPDataFabrico, string strPDataValidade, bool blnPreencherTodasReferencias, SqlConnection conn, SqlTransaction trans)
