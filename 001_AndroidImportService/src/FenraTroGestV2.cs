@@ -1240,7 +1240,7 @@ namespace AndroidImportService
                     }
                     if (docmessagetype.ToLower().Equals("debitnote"))
                     {
-                        rawInvoiceStringNS = "<msg:message xsi:schemaLocation=" + '"' + "urn:netdocs:schemas:document http://www-qa.netdocs.com.pt/schemas/NetdocsXmlApi-1.0/xsd/maindoc/ND-creditNote-1.0.xsd" + '"' + " creationDateTime=" + '"' + DateTime.Now.ToString("yyyy-MM-dd") + "T" + DateTime.Now.ToString("HH:mm:ss") + '"' + " id=" + '"' + nomeficheirofatura.Replace("_", "") + '"' + " xmlns:xsi=" + '"' + "http://www.w3.org/2001/XMLSchema-instance" + '"' + " xmlns:msg=" + '"' + "urn:netdocs:schemas:message" + '"' + ">";
+                        rawInvoiceStringNS = "<msg:message xsi:schemaLocation=" + '"' + "urn:netdocs:schemas:document http://www-qa.netdocs.com.pt/schemas/NetdocsXmlApi-1.0/xsd/maindoc/ND-debitNote-1.0.xsd" + '"' + " creationDateTime=" + '"' + DateTime.Now.ToString("yyyy-MM-dd") + "T" + DateTime.Now.ToString("HH:mm:ss") + '"' + " id=" + '"' + nomeficheirofatura.Replace("_", "") + '"' + " xmlns:xsi=" + '"' + "http://www.w3.org/2001/XMLSchema-instance" + '"' + " xmlns:msg=" + '"' + "urn:netdocs:schemas:message" + '"' + ">";
                     }
                     // The tree is built with plain "msg" and "xdoc" names and renamed here as
                     // text. So "<msg>" must have no attributes, and "<xdoc" must be the only
