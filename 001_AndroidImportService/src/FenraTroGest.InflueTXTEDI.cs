@@ -319,9 +319,6 @@ namespace AndroidImportService
                         sqlCommand.Parameters.Add("@ano", SqlDbType.VarChar).Value = ano;
                         selectCommand = new SqlDataAdapter(sqlCommand);
                         selectCommand.Fill(dtEdiMovTerceiro);
-                        // The CAB and DSC records are emitted only inside this block. A document
-                        // with no EDI_MovTerceiro row therefore gets DET, TOT and IMP records but
-                        // no header.
                         if (dtEdiMovTerceiro.Rows.Count > 0)
                         {
                             DataRow rowEdiMovTerceiro = dtEdiMovTerceiro.Rows[0];
@@ -376,80 +373,80 @@ namespace AndroidImportService
                             eDI_Linha[46] = MainMod.ZerarD(stData, 8, " ");
                             eDI_Linha[12] = MainMod.ZerarD(rowEdiMovTerceiro["CodigoFornecedorEncCli"].ToString().Trim(), 20, " ");
                             eDI_Linha[48] = MainMod.ZerarD(rowEdiMovTerceiro["Departamento"].ToString().Trim(), 35, " ");
-                            if (cliFor.Equals("C"))
+                        }
+                        if (cliFor.Equals("C"))
+                        {
+                            sqlCommand.Parameters.Clear();
+                            sqlCommand.Parameters.Add("@tipo", SqlDbType.VarChar).Value = tipo;
+                            sqlCommand.Parameters.Add("@numero", SqlDbType.VarChar).Value = numero;
+                            sqlCommand.Parameters.Add("@ano", SqlDbType.VarChar).Value = ano;
+                            // Takes the first non-bonus line with a guide reference. refGuia is
+                            // passed by ref to each of the five reference fields in turn.
+                            sqlCommand.CommandText = "Select top 1 GuiaRef from MovProduto With (NoLock) where Bonus<>1 and Tipo=@tipo and Numero=@numero and Ano=@ano and IsNull(GuiaRef,'')<>'' ";
+                            sqlDataReader = sqlCommand.ExecuteReader();
+                            string refGuia = "";
+                            if (sqlDataReader.Read())
                             {
-                                sqlCommand.Parameters.Clear();
-                                sqlCommand.Parameters.Add("@tipo", SqlDbType.VarChar).Value = tipo;
-                                sqlCommand.Parameters.Add("@numero", SqlDbType.VarChar).Value = numero;
-                                sqlCommand.Parameters.Add("@ano", SqlDbType.VarChar).Value = ano;
-                                // Takes the first non-bonus line with a guide reference. refGuia is
-                                // passed by ref to each of the five reference fields in turn.
-                                sqlCommand.CommandText = "Select top 1 GuiaRef from MovProduto With (NoLock) where Bonus<>1 and Tipo=@tipo and Numero=@numero and Ano=@ano and IsNull(GuiaRef,'')<>'' ";
-                                sqlDataReader = sqlCommand.ExecuteReader();
-                                string refGuia = "";
-                                if (sqlDataReader.Read())
-                                {
-                                    refGuia = $"Referente à Guia {sqlDataReader["GuiaRef"]}";
-                                }
-                                sqlDataReader.Close();
-                                eDI_Linha[31] = PreencheReferenciaConGuiaRef(eDI_Linha[31], ref refGuia);
-                                eDI_Linha[32] = PreencheReferenciaConGuiaRef(eDI_Linha[32], ref refGuia);
-                                eDI_Linha[33] = PreencheReferenciaConGuiaRef(eDI_Linha[33], ref refGuia);
-                                eDI_Linha[34] = PreencheReferenciaConGuiaRef(eDI_Linha[34], ref refGuia);
-                                eDI_Linha[35] = PreencheReferenciaConGuiaRef(eDI_Linha[35], ref refGuia);
+                                refGuia = $"Referente à Guia {sqlDataReader["GuiaRef"]}";
                             }
-                            ato = "";
-                            // The certification note always replaces free text 5 (field 40), even
-                            // when the note is empty.
-                            if (rowDoc["NotaCertificacao"].ToString().Length > 0)
-                            {
-                                ato = rowDoc["NotaCertificacao"].ToString().Trim();
-                            }
+                            sqlDataReader.Close();
+                            eDI_Linha[31] = PreencheReferenciaConGuiaRef(eDI_Linha[31], ref refGuia);
+                            eDI_Linha[32] = PreencheReferenciaConGuiaRef(eDI_Linha[32], ref refGuia);
+                            eDI_Linha[33] = PreencheReferenciaConGuiaRef(eDI_Linha[33], ref refGuia);
+                            eDI_Linha[34] = PreencheReferenciaConGuiaRef(eDI_Linha[34], ref refGuia);
+                            eDI_Linha[35] = PreencheReferenciaConGuiaRef(eDI_Linha[35], ref refGuia);
+                        }
+                        ato = "";
+                        // The certification note always replaces free text 5 (field 40), even
+                        // when the note is empty.
+                        if (rowDoc["NotaCertificacao"].ToString().Length > 0)
+                        {
+                            ato = rowDoc["NotaCertificacao"].ToString().Trim();
+                        }
                             
-                            eDI_Linha[40] = MainMod.ZerarD(ato, 70, " ");
-                            if (eDI_Linha[1].Trim().Length > 0)
+                        eDI_Linha[40] = MainMod.ZerarD(ato, 70, " ");
+                        if (eDI_Linha[1].Trim().Length > 0)
+                        {
+                            for (int j = 1; j < eDI_Linha.Length; j++)
                             {
-                                for (int j = 1; j < eDI_Linha.Length; j++)
-                                {
-                                    strucF.Append(eDI_Linha[j]);
-                                }
-                                strucF.Append("¶\r\n");
+                                strucF.Append(eDI_Linha[j]);
                             }
-                            // The array must be cleared after each record is written; otherwise
-                            // fields from the previous record would leak into the next one.
-                            for (int k = 1; k < eDI_Linha.Length; k++)
+                            strucF.Append("¶\r\n");
+                        }
+                        // The array must be cleared after each record is written; otherwise
+                        // fields from the previous record would leak into the next one.
+                        for (int k = 1; k < eDI_Linha.Length; k++)
+                        {
+                            eDI_Linha[k] = "";
+                        }
+                        // A DSC record is written only when the financial discount percentage
+                        // is above zero. The percentage uses 2 decimals in 6 characters and
+                        // the amount uses 3 decimals in 15.
+                        if (MainMod.drdecimal(rowDoc["DescFinPer"]) > new decimal(0))
+                        {
+                            eDI_Linha[1] = "DSC";
+                            eDI_Linha[2] = "1";
+                            eDI_Linha[3] = MainMod.ZerarD("", 3, " ");
+                            eDI_Linha[4] = MainMod.Zerar(ValorToXML(rowDoc["DescFinPer"], 2), 6, "0");
+                            eDI_Linha[5] = MainMod.ZerarD("", 3, " ");
+                            eDI_Linha[6] = MainMod.Zerar(ValorToXML(rowDoc["DescFinVal"], 3), 15, "0");
+                            if (dtEdiCliente.Rows.Count > 0)
                             {
-                                eDI_Linha[k] = "";
+                                eDI_Linha[3] = MainMod.ZerarD(dtEdiCliente.Rows[0]["TipoDesconto"].ToString(), 3, " ");
+                                eDI_Linha[5] = MainMod.ZerarD(dtEdiCliente.Rows[0]["TipoPercentagem"].ToString(), 3, " ");
                             }
-                            // A DSC record is written only when the financial discount percentage
-                            // is above zero. The percentage uses 2 decimals in 6 characters and
-                            // the amount uses 3 decimals in 15.
-                            if (MainMod.drdecimal(rowDoc["DescFinPer"]) > new decimal(0))
+                        }
+                        if (eDI_Linha[1].Trim().Length > 0)
+                        {
+                            for (int l = 1; l < eDI_Linha.Length; l++)
                             {
-                                eDI_Linha[1] = "DSC";
-                                eDI_Linha[2] = "1";
-                                eDI_Linha[3] = MainMod.ZerarD("", 3, " ");
-                                eDI_Linha[4] = MainMod.Zerar(ValorToXML(rowDoc["DescFinPer"], 2), 6, "0");
-                                eDI_Linha[5] = MainMod.ZerarD("", 3, " ");
-                                eDI_Linha[6] = MainMod.Zerar(ValorToXML(rowDoc["DescFinVal"], 3), 15, "0");
-                                if (dtEdiCliente.Rows.Count > 0)
-                                {
-                                    eDI_Linha[3] = MainMod.ZerarD(dtEdiCliente.Rows[0]["TipoDesconto"].ToString(), 3, " ");
-                                    eDI_Linha[5] = MainMod.ZerarD(dtEdiCliente.Rows[0]["TipoPercentagem"].ToString(), 3, " ");
-                                }
+                                strucF.Append(eDI_Linha[l]);
                             }
-                            if (eDI_Linha[1].Trim().Length > 0)
-                            {
-                                for (int l = 1; l < eDI_Linha.Length; l++)
-                                {
-                                    strucF.Append(eDI_Linha[l]);
-                                }
-                                strucF.Append("¶\r\n");
-                            }
-                            for (int m = 1; m < eDI_Linha.Length; m++)
-                            {
-                                eDI_Linha[m] = "";
-                            }
+                            strucF.Append("¶\r\n");
+                        }
+                        for (int m = 1; m < eDI_Linha.Length; m++)
+                        {
+                            eDI_Linha[m] = "";
                         }
                         // Holds the product codes already seen, so the bonus quantity for a code
                         // is added to the first DET of that code only. Later lines with the same
