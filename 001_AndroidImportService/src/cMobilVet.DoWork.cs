@@ -80,6 +80,7 @@ namespace AndroidImportService
                 return;
             }
 
+            int njobs = 0;
             try
             {
                 try
@@ -99,7 +100,6 @@ namespace AndroidImportService
                     // when it does not, and that decides whether it is safe to query TabJobs
                     // below.
                     sqlCmd.CommandText = "Select COUNT(Name) from SysObjects With (NoLock) Where xtype='u' and name='tabjobs'";
-                    int njobs = 0;
                     // Errors here are swallowed on purpose. A database without TabJobs, or one
                     // where the count fails, still goes on with the value njobs already holds.
                     try
@@ -182,8 +182,8 @@ namespace AndroidImportService
                 SqlCommand sqlcmd1;
                 // Waits for the export to finish. The pda_config row for this salesperson was
                 // deleted before the job started, so the row coming back is the only sign of
-                // completion. The loop has no exit other than that row appearing, and it checks
-                // again every two seconds.
+                // completion. It checks again every two seconds; the steps run directly have all
+                // finished before the loop, so there a missing row ends the import with an error.
                 while (true)
                 {
                     sqlcmd1 = new SqlCommand();
@@ -197,6 +197,8 @@ namespace AndroidImportService
                     {
                         break;
                     }
+                    if (njobs != 0)
+                        throw new Exception("A exportação para o PDA não criou a configuração do vendedor (PDA_Config).");
                     MainMod.Espera(2000);
                 }
 

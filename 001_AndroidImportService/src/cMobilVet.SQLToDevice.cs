@@ -66,6 +66,7 @@ namespace AndroidImportService
             cmd2.CommandText = "PRAGMA synchronous = 0";
             cmd2.ExecuteNonQuery();
 
+            int conta = 0;
             try
             {
                 try
@@ -80,7 +81,6 @@ namespace AndroidImportService
                     cmdJobs.ExecuteNonQuery();
                     // verifica se o job que trata das importações do MobilVet está criado
                     cmdJobs.CommandText = "Select COUNT(Name) from SysObjects With (NoLock) Where xtype='u' and name='tabjobs'";
-                    int conta = 0;
                     //Verifica primeiro se a Tabela de JOBS existe
                     try
                     {
@@ -161,9 +161,10 @@ namespace AndroidImportService
                 }
 
                 SqlCommand cmdPda;
-                // Checks every 2 seconds for at least one PDA_Config row for this seller. Nothing
-                // but such a row ends the loop, so the wait lasts as long as the job takes to
-                // write it, and the seller lock stays taken meanwhile.
+                // Checks every 2 seconds for at least one PDA_Config row for this seller, so the
+                // wait lasts as long as the job takes to write it, and the seller lock stays taken
+                // meanwhile. Steps run by ExecuteJobSteps have all finished before the loop, so
+                // there a missing row ends the call with an error.
                 while (true)
                 {
                     cmdPda = new SqlCommand();
@@ -177,6 +178,10 @@ namespace AndroidImportService
                     if (contador > 0)
                     {
                         break;
+                    }
+                    else if (conta != 0)
+                    {
+                        throw new Exception("A exportação para o PDA não criou a configuração do vendedor (PDA_Config).");
                     }
                     else
                     {

@@ -89,6 +89,20 @@ namespace AndroidImport.Tests.Jobs
         }
 
         [Fact]
+        public void ExportsWhoseDirectJobStepsWriteNoConfigEndWithAnError()
+        {
+            // TabJobs names the seller, so the job's steps run directly; they write no PDA_Config row.
+            Sql("INSERT INTO TabJobs (Vendedor) VALUES ('V5')");
+            ExportJob("V5", "DELETE FROM PDA_Config WHERE Vendedor='V5'");
+            LicenceServer(empty: true);
+            Task<string> run = Task.Run(() => svc.MobVetSQLToDevice("", "V5", "", S, db, "sa", "sa"));
+            Assert.True(run.Wait(30000), "the export ends once the steps have run");
+            Assert.Contains("PDA_Config", run.Result);
+            // The background export too, and it is not refused: the first gave the seller back.
+            Assert.Contains("PDA_Config", WaitExport(svc.MobVetSQLToDevice_new("", "V5", "", S, db, "sa", "sa", "1", "10", S, "sa", "sa", "D1"), 30));
+        }
+
+        [Fact]
         public void DeviceToSQLStoresTheVetsDocuments()
         {
             Sql("INSERT INTO Clientes (Codigo, Descricao, RGPD) VALUES ('CR3', 'Quinta R', 2)");
