@@ -499,6 +499,14 @@ namespace AndroidImportService
             if (attstr.Trim().Length != 0)
             {
                 tstr = attstr;
+                cmdlite.Dispose();
+                connlite.Close();
+                connlite.Dispose();
+                oldcmd.Dispose();
+                connsql.Close();
+                connsql.Dispose();
+                if (connsql2.State == ConnectionState.Open) connsql2.Close();
+                connsql2.Dispose();
                 return tstr;
             }
 
