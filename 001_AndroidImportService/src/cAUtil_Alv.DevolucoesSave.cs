@@ -409,12 +409,12 @@ namespace AndroidImportService
                     if (!dr["Numero"].ToString().Trim().Equals(""))
                     {
                         strNumeroTocasFornecedor = dr["Numero"].ToString();
+                    }
 
-                        // se existir numeo de identificação no cliente, aplica este que foi enviado pelo cliente PDA.
-                        if (!dr["Cli_Numero"].ToString().Trim().Equals(""))
-                        {
-                            strNumeroTocasFornecedor = dr["Cli_Numero"].ToString();
-                        }
+                    // se existir numeo de identificação no cliente, aplica este que foi enviado pelo cliente PDA.
+                    if (!dr["Cli_Numero"].ToString().Trim().Equals(""))
+                    {
+                        strNumeroTocasFornecedor = dr["Cli_Numero"].ToString();
                     }
                 }
                 else

@@ -606,6 +606,18 @@ namespace AndroidImport.Tests.Jobs
             Assert.Equal(1, Count("select count(*) from MovProduto where Tipo='DVF' and AfectaStk='E-' and Armazem='A01' and Lote='L1' and QuantNormal=1"));
         }
 
+        // An open process of the supplier whose number the device gave (Cli_Numero) but whose Numero is still empty
+        // lends its number to the next line.
+        [Fact]
+        public void AUtil_OL_DevolucoesFornecedores_Save_takes_the_number_of_an_open_process_with_only_a_device_number()
+        {
+            Exec("update ConfigTrocas set RecolhaAfectaSTK='S', TipoSTKDev='DVF'; update Produtos set CtrlExistencia=1;" +
+                 "insert into MovProduto (Tipo, Codigo, Armazem, Lote, AfectaStk, QuantNormal) values ('VFA', 'P1', 'A01', 'L1', 'E+', 5);" +
+                 "insert into MovTrocas (Codigo, Fornece, Processo, Numero, Cli_Numero, Fechado) values ('P1', 'F01', 1, '', '00000077', 'N')");
+            Save("CC", 1, "");
+            Assert.Equal(1, Count("select count(*) from MovProduto where Tipo='DVF' and Numero='00000077'"));
+        }
+
         [Fact]
         public void AUtil_OL_DevolucoesFornecedores_Save_refuses_a_serial_already_open_and_a_product_without_stock()
         {
