@@ -690,7 +690,7 @@ namespace AndroidImportService
                 }
 
 
-                SQLCmd3.CommandText = string.Format(" create table ##PDA{0}{1} ( NumRegisto numeric(18,0) identity (1,1) not null,Datasys DateTime null CONSTRAINT [DF_{0}_datasys]  DEFAULT (getdate()) )", Vendedor.ToUpper(), i_db.ToUpper());
+                SQLCmd3.CommandText = string.Format(" create table {0} ( NumRegisto numeric(18,0) identity (1,1) not null,Datasys DateTime null CONSTRAINT {1}  DEFAULT (getdate()) )", QuoteIdentifier("##PDA" + Vendedor.ToUpper() + i_db.ToUpper()), QuoteIdentifier("DF_" + Vendedor.ToUpper() + "_datasys"));
                 SQLCmd3.ExecuteNonQuery();
 
                 cmd = new SqlCommand();
