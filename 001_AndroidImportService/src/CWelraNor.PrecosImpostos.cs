@@ -331,6 +331,7 @@ namespace AndroidImportService
                     curValorIvas[intIva] = curValoresLiquidos[intIva] * (curIvas[intIva] / 100);
                     curIva = curIva + curValorIvas[intIva];
                 }
+            }
 
                 //soma os peços os o iva
                 if (MainMod.drint(ResultaCampo("ConfigObras", "TipoControlo", "", "", "", conn)) <= 1)
@@ -341,9 +342,9 @@ namespace AndroidImportService
                         CalculoValObra = CalculoValObra + curOutrosImpostosS_Iva[intIva] + curIvaOutrosImpostos[intIva] + curOutrosImpostos_Iva[intIva];
                         CalculoValObra = CalculoValObra + curValoresLiquidos[intIva] + curValorIvas[intIva];
                     }
-                    // In this branch intFormulaIVA is always 1, so this subtraction of returned
-                    // value and returned VAT never runs here; returns are already netted into
-                    // curValoresLiquidos by the Sinal -1 rows.
+                    // With code 1 returns are already netted into curValoresLiquidos by the Sinal -1
+                    // rows; code 0 holds only outgoing totals in slot 1, so returned value and VAT
+                    // are subtracted here.
                     if (intFormulaIVA == 0)
                     {
                         for (intIva = 1; intIva <= 15; intIva++)
@@ -368,8 +369,6 @@ namespace AndroidImportService
 
 
                 }
-
-            }
 
             return CalculoValObra;
 
