@@ -663,7 +663,6 @@ namespace AndroidImportService
         /// </summary>
         public void Init(string Chave, string SQLServer, string SQLDatabase, string SQLLogin, string SQLPwd, string SSLPwd, bool NOForms)
         {
-            Chave = "";
             m_NOForms = NOForms;
             m_chave = Chave;
             m_sqlserver = SQLServer;

@@ -112,6 +112,15 @@ namespace AndroidImport.Tests.Jobs
         }
 
         [Fact]
+        public void InitLoadsTheConfigurationRowOfTheKeyItIsGiven()
+        {
+            Sql("INSERT INTO ECU4_EPagamentos_Configura (Chave, Provider) VALUES ('LOJA2', 1)");
+            var e = new cEPagamentos();
+            e.Init("LOJA2", S, db, "sa", "sa", MainMod.assembly, true);
+            Assert.Equal("LOJA2|1", e.Chave + "|" + e.Provider);
+        }
+
+        [Fact]
         public void UnpaidMBWAYRequestEndsWhenItsTimeIsUpAndAnUnknownDocumentIsNotRefunded()
         {
             string id = "";
