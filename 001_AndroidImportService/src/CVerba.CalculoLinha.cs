@@ -609,13 +609,14 @@ namespace AndroidImportService
                     prod.ValorIva = 0;
                 }
 
-                // A tax flagged not to apply at zero price is cleared when the line price is zero.
-                // This happens after the VAT on it has already been worked out.
+                // A tax flagged not to apply at zero price is cleared when the line price is zero,
+                // together with the VAT already worked out on it.
                 if (prod.CalculaPrecoZero == 0)
                 {
                     if (valRes.Preco == 0)
                     {
                         prod.ValorImposto = 0;
+                        prod.ValorIva = 0;
                     }
                 }
                 prod.ValorImposto = Arredonda_Valores(conn, "C", valRes.Terceiro, prod.ValorImposto,
