@@ -29,4 +29,19 @@ namespace AndroidImport.Tests.Jobs
             Assert.False(Check(check, folder, folder + "\\"));
         }
     }
+
+    /// <summary>The images export (cWEncoMovel.SQLToSQLite_WEncoMovelImg) on a company database whose name holds a hyphen.</summary>
+    [Collection("Settings file")]
+    public class WEncoMovelImgDatabaseNameTests : JobTestBase
+    {
+        public WEncoMovelImgDatabaseNameTests(SqlServerFixture fx) : base(fx, "Loja-2") { }
+
+        [Fact]
+        public void SQLToSQLite_WEncoMovelImg_BuildsTheFileForADatabaseNameWithAHyphen()
+        {
+            ExportJob("G3", "INSERT INTO PDA_Config (Vendedor, NomeEmpresa, VendedorDescricao, DecimaisPreco) VALUES ('G3', 'Shop G3', 'Seller G3', 2)");
+            string path = svc.SQLToSQLite_WEncoMovelImg("142536", "G3", "", S, db, U, P);
+            Assert.StartsWith(path.Substring(basePath.Length + 1) + "|", WaitExport(path));
+        }
+    }
 }
