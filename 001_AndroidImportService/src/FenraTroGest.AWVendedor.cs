@@ -371,6 +371,7 @@ namespace AndroidImportService
                     if (retVal.Preco == 0)
                     {
                         linimp.ValorImposto = 0;
+                        linimp.ValorIva = 0;
                     }
                 }
 

@@ -24,21 +24,23 @@ namespace AndroidImport.Tests.Jobs
         }
 
         [Fact]
-        // CVerba.CalculaValoresLinha: a 0.50-a-unit tax subject to VAT and flagged not to apply at zero price, on an
-        // offered line (price 0).
+        // CVerba.CalculaValoresLinha and its FenraTroGest twin: a 0.50-a-unit tax subject to VAT and flagged not to
+        // apply at zero price, on an offered line (price 0).
         public void AZeroPriceLineDropsTheTaxThatDoesNotApplyAndItsVAT()
         {
-            var tax = new FenraTroGest.ProdutosImpostos { ValorUnitario = 0.5m, ValorResulSujeitoIva = 1, CalculaPrecoZero = 0 };
-            var line = new FenraTroGest.ValoresDaLinha { Terceiro = "CZ0", QuantNormal = 2, IvaTaxa = 23 };
-            line.ImpostosMovProduto.Add(tax);
-            using (var conn = new System.Data.SqlClient.SqlConnection(fx.ConnectionString(db)))
+            foreach (object calc in new object[] { Activator.CreateInstance(typeof(cVAUtil).Assembly.GetType("AndroidImportService.CVerba"), true), new FenraTroGest() })
             {
-                conn.Open();
-                object verba = Activator.CreateInstance(typeof(cVAUtil).Assembly.GetType("AndroidImportService.CVerba"), true);
-                verba.GetType().GetMethod("CalculaValoresLinha").Invoke(verba, new object[] { conn, line, 2, 2 });
+                var tax = new FenraTroGest.ProdutosImpostos { ValorUnitario = 0.5m, ValorResulSujeitoIva = 1, CalculaPrecoZero = 0 };
+                var line = new FenraTroGest.ValoresDaLinha { Terceiro = "CZ0", QuantNormal = 2, IvaTaxa = 23 };
+                line.ImpostosMovProduto.Add(tax);
+                using (var conn = new System.Data.SqlClient.SqlConnection(fx.ConnectionString(db)))
+                {
+                    conn.Open();
+                    calc.GetType().GetMethod("CalculaValoresLinha").Invoke(calc, new object[] { conn, line, 2, 2 });
+                }
+                Assert.Equal(0m, tax.ValorImposto);
+                Assert.Equal(0m, tax.ValorIva);
             }
-            Assert.Equal(0m, tax.ValorImposto);
-            Assert.Equal(0m, tax.ValorIva);
         }
 
         [Fact]
