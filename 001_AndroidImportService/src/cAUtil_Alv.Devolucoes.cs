@@ -429,13 +429,13 @@ namespace AndroidImportService
                     stbuf1.Append(" OUTER APPLY (");
                     // PrecoAplicado is forced to 0 on the supplier branch, so only sale rows carry
                     // an applied price.
-                    stbuf1.Append(" (SELECT TOP 1 B.Codigo,B.Lote,B.AfectaStk,B.Terceiro,B.Preco,PrecoAplicado=0, B.DescontoPer1,B.DescontoPer2,B.DescontoPer3,B.MC_Arm_Perc,B.MC_Arm_Valor,B.MC_Farm_Perc,B.MC_Farm_Valor,B.MC_Farm_Fee,B.MC_Farm_INF,B.MC_PrecoBase,B.MC_ValorMargem,B.MC_Escalao,B.MC_PVP,B.MC_Port1041,B.MC_PVPMax,B.MC_PVA,B.MC_IvaTaxaCompra");
+                    stbuf1.Append(" SELECT TOP 1 B.Codigo,B.Lote,B.AfectaStk,B.Terceiro,B.Preco,PrecoAplicado=0, B.DescontoPer1,B.DescontoPer2,B.DescontoPer3,B.MC_Arm_Perc,B.MC_Arm_Valor,B.MC_Farm_Perc,B.MC_Farm_Valor,B.MC_Farm_Fee,B.MC_Farm_INF,B.MC_PrecoBase,B.MC_ValorMargem,B.MC_Escalao,B.MC_PVP,B.MC_Port1041,B.MC_PVPMax,B.MC_PVA,B.MC_IvaTaxaCompra");
                     stbuf1.Append(" FROM MovProduto as B with (nolock) WHERE B.Codigo = MP.Codigo and B.Lote=MP.Lote and B.AfectaStk='E+' and B.Aplic='FF' and B.Terceiro=@fornece and B.Preco>0 ");
-                    stbuf1.Append(" ORDER BY B.Data DESC, B.NumRegisto DESC)");
+                    stbuf1.Append(" ORDER BY B.Data DESC, B.NumRegisto DESC");
                     stbuf1.Append(" UNION ");
-                    stbuf1.Append(" (SELECT TOP 1 B.Codigo,B.Lote,B.AfectaStk,B.Terceiro,B.Preco,B.PrecoAplicado, B.DescontoPer1,B.DescontoPer2,B.DescontoPer3,B.MC_Arm_Perc,B.MC_Arm_Valor,B.MC_Farm_Perc,B.MC_Farm_Valor,B.MC_Farm_Fee,B.MC_Farm_INF,B.MC_PrecoBase,B.MC_ValorMargem,B.MC_Escalao,B.MC_PVP,B.MC_Port1041,B.MC_PVPMax,B.MC_PVA,B.MC_IvaTaxaCompra");
+                    stbuf1.Append(" SELECT TOP 1 B.Codigo,B.Lote,B.AfectaStk,B.Terceiro,B.Preco,B.PrecoAplicado, B.DescontoPer1,B.DescontoPer2,B.DescontoPer3,B.MC_Arm_Perc,B.MC_Arm_Valor,B.MC_Farm_Perc,B.MC_Farm_Valor,B.MC_Farm_Fee,B.MC_Farm_INF,B.MC_PrecoBase,B.MC_ValorMargem,B.MC_Escalao,B.MC_PVP,B.MC_Port1041,B.MC_PVPMax,B.MC_PVA,B.MC_IvaTaxaCompra");
                     stbuf1.Append(" FROM MovProduto as B with (nolock) WHERE B.Codigo = MP.Codigo and B.Lote=MP.Lote and B.AfectaStk='S+' and B.Aplic='FC' and B.Terceiro=@cliente and B.Preco>0 ");
-                    stbuf1.Append(" ORDER BY B.Data DESC, B.NumRegisto DESC)");
+                    stbuf1.Append(" ORDER BY B.Data DESC, B.NumRegisto DESC");
                     stbuf1.Append(" ) ZZ");
 
                     // Rows where neither branch found a movement come back with a null ZZ.Codigo

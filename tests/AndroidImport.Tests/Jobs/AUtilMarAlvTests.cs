@@ -528,17 +528,17 @@ namespace AndroidImport.Tests.Jobs
             Assert.Equal("10.00", svc.AUtil_OL_DevolucoesFornecedores_CalcularPreco(sql.Server, Db, "sa", "sa", "P1", "1", 12.3m, "U1"));
         }
 
-        // The last-movement query of this job keeps each UNION operand's ORDER BY in parentheses, so SQL Server takes
-        // it; this stand-in runs no OUTER APPLY, so here the job answers the device with its own "exp_" error for that
-        // table. The file it has built so far stays in the service's folder: its product row carries the product's IRS rate.
+        // The last-movement query of this job puts TOP 1 ... ORDER BY in each UNION operand inside its OUTER APPLY, which
+        // SQL Server takes in a derived table but this stand-in rejects, so here the job answers the device with its own
+        // "exp_" error for that table. The file it has built so far stays in the service's folder: its product row
+        // carries the product's IRS rate.
         [Fact]
         public void AUtil_OL_DevolucoesFornecedores_1_answers_the_servers_error_on_its_last_movement_query()
         {
             Exec("update Produtos set TaxaIRS=25; update Clientes set ClienteIRS=1 where Codigo='C1'");
             string r = svc.AUtil_OL_DevolucoesFornecedores_1(sql.Server, Db, "sa", "sa", "C1", "P1", "A01", "U1", "PDA1");
             Assert.StartsWith("exp_", r);
-            Assert.DoesNotContain("UNION", r);
-            Assert.Contains("APPLY", r);
+            Assert.Contains("UNION", r);
             Assert.Equal(25.0, One(Directory.GetFiles(basePath, Db + "_*.db3")[0], "select ClienteIRSTaxa from Produtos where Codigo='P1'"));
         }
 
