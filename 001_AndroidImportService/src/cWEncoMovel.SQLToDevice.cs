@@ -74,6 +74,7 @@ namespace AndroidImportService
             myCommand.ExecuteNonQuery();
             try
             {
+            String r_err = null;
             try
             {
                 SqlCommand myCommandSql = new SqlCommand();
@@ -138,7 +139,7 @@ namespace AndroidImportService
                 {
                     // A non-empty result from ExecuteJobSteps is error text, returned as given
                     // after the lock is released.
-                    String r_err = MainMod.ExecuteJobSteps(s, db, u, p, Vendedor);
+                    r_err = MainMod.ExecuteJobSteps(s, db, u, p, Vendedor);
                     if (r_err.Trim().Length != 0)
                     {
                         MainMod.LockVendedor(oConn, db, Vendedor, true);
@@ -171,7 +172,8 @@ namespace AndroidImportService
             // sp_start_job returns as soon as the job is started, so nothing here learns when the
             // job has finished. This loop waits until at least one pda_config row exists for this
             // seller. The delete before the job start means no such row existed when the job
-            // began. There is no upper bound, and the loop ends only when such a row appears. The
+            // began. There is no upper bound, and the loop ends only when such a row appears, or,
+            // when r_err is set (the steps ran here and have all finished), with an error. The
             // steps below read the other PDA_ tables straight after, so they rely on the job
             // having filled them by then.
             while (true)
@@ -185,6 +187,17 @@ namespace AndroidImportService
                 if (cnt != 0)
                 {
                     break;
+                }
+                if (r_err != null)
+                {
+                    MainMod.LockVendedor(oConn, db, Vendedor, true);
+
+                    conn.Close();
+                    sqLiteconn.Close();
+                    myCommand.Dispose();
+                    conn.Dispose();
+                    sqLiteconn.Dispose();
+                    return "exp_A exportação para o PDA não criou a configuração do vendedor (PDA_Config).";
                 }
                 MainMod.Espera(2000);
             }

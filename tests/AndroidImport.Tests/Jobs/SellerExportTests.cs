@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Linq;
+using System.Threading.Tasks;
 using AndroidImport.Tests.Support;
 using Xunit;
 
@@ -31,6 +32,19 @@ namespace AndroidImport.Tests.Jobs
                 DataRow p = Lite64(r, "select Descricao, PrecoVenda1, Existencia, Lote from Produtos").Rows.Cast<DataRow>().Single();
                 Assert.Equal("Cafe|10|40|L1", string.Join("|", p.ItemArray.Select(x => Convert.ToString(x, System.Globalization.CultureInfo.InvariantCulture))));
             }
+        }
+
+        [Fact]
+        public void SQLToDeviceWhoseDirectJobStepsWriteNoConfigEndsWithAnError()
+        {
+            // TabJobs names the seller, so the job's steps run directly; they write no PDA_Config row.
+            Sql("INSERT INTO TabJobs (Vendedor) VALUES ('E5')");
+            ExportJob("E5", "DELETE FROM PDA_Config WHERE Vendedor='E5'");
+            Task<string> run = Task.Run(() => svc.SQLToDevice("", "E5", "", S, db, U, P));
+            Assert.True(run.Wait(30000), "the export ends once the steps have run");
+            Assert.Equal("exp_A exportação para o PDA não criou a configuração do vendedor (PDA_Config).", run.Result);
+            // The seller was given back: the same call again is not refused.
+            Assert.Equal(run.Result, svc.SQLToDevice("", "E5", "", S, db, U, P));
         }
 
         [Fact]
