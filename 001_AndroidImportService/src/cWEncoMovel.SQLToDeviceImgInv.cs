@@ -221,6 +221,7 @@ namespace AndroidImportService
             try
             {
                 SqlCommand cmdMaster;
+                string erOut = null;
                 try
                 {
                     cmdMaster = new SqlCommand();
@@ -281,7 +282,7 @@ namespace AndroidImportService
                         // Here the job steps run through MainMod.ExecuteJobSteps. Any non-blank
                         // text it returns counts as an error, so the lock is released and that
                         // text is returned to the caller unchanged.
-                        string erOut = MainMod.ExecuteJobSteps(s, db, u, p, Vendedor);
+                        erOut = MainMod.ExecuteJobSteps(s, db, u, p, Vendedor);
                         if (erOut.Trim().Length != 0)
                         {
                             MainMod.LockVendedor(connMaster2000, db, Vendedor, true);
@@ -318,7 +319,9 @@ namespace AndroidImportService
                 SqlCommand cmdMaster1;
                 // This polls every two seconds until at least one pda_config row exists for the
                 // representative, with no limit on attempts. The rows were deleted just above, so
-                // the loop waits for the started job or its steps to write them again.
+                // the loop waits for the started job or its steps to write them again. erOut is set
+                // only when the steps ran here; they have all finished, so a missing row ends the
+                // call with an error.
                 while(true)
                 {
                     cmdMaster1 = new SqlCommand();
@@ -330,6 +333,7 @@ namespace AndroidImportService
                     int count = (int)cmdMaster1.ExecuteScalar();
                     cmdMaster1.Dispose();
                     if(count != 0) break;
+                    if(erOut != null) throw new Exception("A exportação para o PDA não criou a configuração do vendedor (PDA_Config).");
                         MainMod.Espera(2000);
                 }
 
@@ -526,6 +530,7 @@ namespace AndroidImportService
             try
             {
                 SqlCommand cmdMaster;
+                string erOut = null;
                 try
                 {
                     cmdMaster = new SqlCommand();
@@ -574,7 +579,7 @@ namespace AndroidImportService
                     }
                     else
                     {
-                        string erOut = MainMod.ExecuteJobSteps(s, db, u, p, Vendedor);
+                        erOut = MainMod.ExecuteJobSteps(s, db, u, p, Vendedor);
                         if (erOut.Trim().Length != 0)
                         {
                             MainMod.LockVendedor(connMaster2000, db, Vendedor, true);
@@ -618,6 +623,7 @@ namespace AndroidImportService
                     int count = (int)cmdMaster1.ExecuteScalar();
                     cmdMaster1.Dispose();
                     if (count != 0) break;
+                    if (erOut != null) throw new Exception("A exportação para o PDA não criou a configuração do vendedor (PDA_Config).");
                     MainMod.Espera(2000);
                 }
 
