@@ -112,6 +112,7 @@ namespace AndroidImportService
 
 
 
+            int i_numexist = 0;
             try
             {
             try //SQL Server i_ser
@@ -130,7 +131,6 @@ namespace AndroidImportService
                 // this salesperson, the steps run through MainMod.ExecuteJobSteps. Otherwise the
                 // SQL Server Agent job is started.
                 n_cmdJob.CommandText = "Select COUNT(Name) from SysObjects With (NoLock)  Where xtype='u' and name='tabjobs'";
-                int i_numexist = 0;
                 // The empty catch keeps whatever count was reached. If the existence query fails,
                 // the count stays 0 and the Agent job is started. If only the TabJobs count fails,
                 // the non-zero table count remains and ExecuteJobSteps is used.
@@ -210,10 +210,12 @@ namespace AndroidImportService
 
 
             SqlCommand waitCmd;
-            // The only way out of this loop is a pda_config row for this salesperson existing
+            // The usual way out of this loop is a pda_config row for this salesperson existing
             // again. Because that row was deleted before the export was started, its return is the
             // sign that the server export has produced fresh data. MainMod.Espera(2000) separates
-            // the polls, and there is no count or time limit on them.
+            // the polls, and there is no count or time limit on them. Steps run by ExecuteJobSteps
+            // have all finished before the loop, so there a missing row ends the import with an
+            // error.
             while (true)
             {
                 waitCmd = new SqlCommand();
@@ -223,6 +225,8 @@ namespace AndroidImportService
                 // SQL Server returns count(*) as int, so the direct cast holds.
                 int exist = (int)waitCmd.ExecuteScalar(); waitCmd.Dispose();
                 if (exist != 0) break;
+                if (i_numexist != 0)
+                    throw new Exception("A exportação para o PDA não criou a configuração do vendedor (PDA_Config).");
                 MainMod.Espera(2000);
             }
 
