@@ -225,6 +225,7 @@ namespace AndroidImportService
             commandOtimizarSQLite.ExecuteNonQuery();
             commandOtimizarSQLite.CommandText = "PRAGMA synchronous = 0";
             commandOtimizarSQLite.ExecuteNonQuery();
+            int exists = 0;
             try
             {
                 //limpar produtos/clientes PDA por importar
@@ -232,14 +233,14 @@ namespace AndroidImportService
                 SqlCommand cmdPrep = new SqlCommand();
                 cmdPrep.Connection = cnCopy;
                 // Old pda_config rows for this salesperson are deleted first. That way the wait
-                // loop further down only ends once this run's job has written a new row.
+                // loop further down only ends once this run's job has written a new row, or, when
+                // the steps ran here and wrote none, with an error.
                 cmdPrep.CommandText = "Delete from pda_config where vendedor=@v";
                 // The salesperson code is sent as a parameter, at most 2 characters.
                 cmdPrep.Parameters.Add("@v", System.Data.SqlDbType.NChar, 2).Value = Vendedor;
                 cmdPrep.ExecuteNonQuery();
                 // verificar se existe a tabela TabJobs (objectos externos)
                 cmdPrep.CommandText = "Select COUNT(Name) from SysObjects With (NoLock)  Where xtype='u' and name='tabjobs'";
-                int exists = 0;
                 // If either query fails, exists keeps the last value it got. A failed TabJobs
                 // count after the table was found leaves it non-zero.
                 try
@@ -337,6 +338,8 @@ namespace AndroidImportService
                 cmdPda.Dispose();
                 if (exist != 0)
                     break;
+                if (exists != 0)
+                    throw new Exception("A exportação para o PDA não criou a configuração do vendedor (PDA_Config).");
                 // esperar 2 segundos
                 MainMod.Espera(2 * 1000);
             }
