@@ -599,6 +599,7 @@ namespace AndroidImportService
             cmdSync.ExecuteNonQuery();
 
             
+            int ntabjobs = 0;
             try
             {
                 try
@@ -611,7 +612,6 @@ namespace AndroidImportService
                     SQLCmd2.ExecuteNonQuery();
 
                     SQLCmd2.CommandText = "Select COUNT(Name) from SysObjects With (NoLock)  Where xtype='u' and name='tabjobs'";
-                    int ntabjobs = 0;
                     try
                     {
                         ntabjobs = MainMod.drint(SQLCmd2.ExecuteScalar());
@@ -683,6 +683,7 @@ namespace AndroidImportService
                     ntabs = (int) SQLCmd3.ExecuteScalar();
                     SQLCmd3.Dispose();
                     if (ntabs != 0){break;}
+                    else if (ntabjobs != 0){throw new Exception("A exportação para o PDA não criou a configuração do vendedor (PDA_Config).");}
                     else{
                         MainMod.Espera(2000);
                     }
