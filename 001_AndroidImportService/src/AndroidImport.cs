@@ -2320,21 +2320,22 @@ namespace AndroidImportService
 		private static string CaminhoServidor(string nome)
 		{
 			string basePath = MainMod.GetServerBasePath();
-			string caminho = string.Format("{0}\\{1}", basePath, nome);
-			string raiz = Path.GetFullPath(string.Format("{0}\\", basePath));
-			string completo = Path.GetFullPath(caminho);
-			if (completo.Length <= raiz.Length || !completo.StartsWith(raiz, StringComparison.OrdinalIgnoreCase))
-				throw new UnauthorizedAccessException(string.Format("Caminho inválido: {0}", nome));
-			return caminho;
+			return CaminhoDentro(basePath, string.Format("{0}\\{1}", basePath, nome), nome);
 		}
 
 		// Os pacotes de actualização ficam em <settingsdir>\TempApk (RequestDownload_New).
 		private static string CaminhoActualizacao(string nome)
 		{
-			string raiz = Path.GetFullPath(string.Format("{0}\\TempApk\\", MainMod.settingsdir));
-			if (!Path.GetFullPath(nome).StartsWith(raiz, StringComparison.OrdinalIgnoreCase))
+			return CaminhoDentro(string.Format("{0}\\TempApk", MainMod.settingsdir), nome, nome);
+		}
+
+		private static string CaminhoDentro(string pasta, string caminho, string nome)
+		{
+			string raiz = Path.GetFullPath(string.Format("{0}\\", pasta));
+			string completo = Path.GetFullPath(caminho);
+			if (completo.Length <= raiz.Length || !completo.StartsWith(raiz, StringComparison.OrdinalIgnoreCase))
 				throw new UnauthorizedAccessException(string.Format("Caminho inválido: {0}", nome));
-			return nome;
+			return caminho;
 		}
 
 		public string CheckPassword(String sqlServer, String dbName, String uid, String pwd)
