@@ -27,6 +27,12 @@ namespace AndroidImportService
         public const string SCMExitFileName = "AndroidImportService.SCMExit";
 
         /// <summary>
+        /// Error of a device export whose job steps, run directly (TabJobs), wrote no PDA_Config row
+        /// for the seller.
+        /// </summary>
+        public const string ErroExportacaoSemPDAConfig = "A exportação para o PDA não criou a configuração do vendedor (PDA_Config).";
+
+        /// <summary>
         /// Command timeout, in seconds, of the long reads and writes that export or import a
         /// device's data.
         /// </summary>

@@ -198,7 +198,7 @@ namespace AndroidImportService
                         break;
                     }
                     if (njobs != 0)
-                        throw new Exception("A exportação para o PDA não criou a configuração do vendedor (PDA_Config).");
+                        throw new Exception(MainMod.ErroExportacaoSemPDAConfig);
                     MainMod.Espera(2000);
                 }
 

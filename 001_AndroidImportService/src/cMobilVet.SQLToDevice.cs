@@ -181,7 +181,7 @@ namespace AndroidImportService
                     }
                     else if (conta != 0)
                     {
-                        throw new Exception("A exportação para o PDA não criou a configuração do vendedor (PDA_Config).");
+                        throw new Exception(MainMod.ErroExportacaoSemPDAConfig);
                     }
                     else
                     {

@@ -683,7 +683,7 @@ namespace AndroidImportService
                     ntabs = (int) SQLCmd3.ExecuteScalar();
                     SQLCmd3.Dispose();
                     if (ntabs != 0){break;}
-                    else if (ntabjobs != 0){throw new Exception("A exportação para o PDA não criou a configuração do vendedor (PDA_Config).");}
+                    else if (ntabjobs != 0){throw new Exception(MainMod.ErroExportacaoSemPDAConfig);}
                     else{
                         MainMod.Espera(2000);
                     }

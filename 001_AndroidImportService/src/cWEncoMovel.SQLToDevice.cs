@@ -197,7 +197,7 @@ namespace AndroidImportService
                     myCommand.Dispose();
                     conn.Dispose();
                     sqLiteconn.Dispose();
-                    return "exp_A exportação para o PDA não criou a configuração do vendedor (PDA_Config).";
+                    return "exp_" + MainMod.ErroExportacaoSemPDAConfig;
                 }
                 MainMod.Espera(2000);
             }

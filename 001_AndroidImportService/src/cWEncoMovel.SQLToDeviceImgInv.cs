@@ -333,7 +333,7 @@ namespace AndroidImportService
                     int count = (int)cmdMaster1.ExecuteScalar();
                     cmdMaster1.Dispose();
                     if(count != 0) break;
-                    if(erOut != null) throw new Exception("A exportação para o PDA não criou a configuração do vendedor (PDA_Config).");
+                    if(erOut != null) throw new Exception(MainMod.ErroExportacaoSemPDAConfig);
                         MainMod.Espera(2000);
                 }
 
@@ -623,7 +623,7 @@ namespace AndroidImportService
                     int count = (int)cmdMaster1.ExecuteScalar();
                     cmdMaster1.Dispose();
                     if (count != 0) break;
-                    if (erOut != null) throw new Exception("A exportação para o PDA não criou a configuração do vendedor (PDA_Config).");
+                    if (erOut != null) throw new Exception(MainMod.ErroExportacaoSemPDAConfig);
                     MainMod.Espera(2000);
                 }
 

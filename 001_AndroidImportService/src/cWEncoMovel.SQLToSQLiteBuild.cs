@@ -226,7 +226,7 @@ namespace AndroidImportService
                 int exist = (int)waitCmd.ExecuteScalar(); waitCmd.Dispose();
                 if (exist != 0) break;
                 if (i_numexist != 0)
-                    throw new Exception("A exportação para o PDA não criou a configuração do vendedor (PDA_Config).");
+                    throw new Exception(MainMod.ErroExportacaoSemPDAConfig);
                 MainMod.Espera(2000);
             }
 

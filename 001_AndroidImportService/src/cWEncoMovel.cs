@@ -339,7 +339,7 @@ namespace AndroidImportService
                 if (exist != 0)
                     break;
                 if (exists != 0)
-                    throw new Exception("A exportação para o PDA não criou a configuração do vendedor (PDA_Config).");
+                    throw new Exception(MainMod.ErroExportacaoSemPDAConfig);
                 // esperar 2 segundos
                 MainMod.Espera(2 * 1000);
             }
