@@ -1966,6 +1966,12 @@ namespace AndroidImportService
 				System.Data.SQLite.SQLiteConnection oConnSQLite = new System.Data.SQLite.SQLiteConnection(ConnSQLite);
 
 				DateTime dte = DateTime.Now;
+
+				oConnSrv.Dispose();
+				oConnSQLite.Dispose();
+				MainMod.LockVendedor(oConnSQLSrv, db, Vendedor, true);
+				oConnSQLSrv.Close();
+				oConnSQLSrv.Dispose();
 			}
 			return result;
 		}

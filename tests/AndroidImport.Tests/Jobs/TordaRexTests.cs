@@ -300,8 +300,16 @@ namespace AndroidImport.Tests.Jobs
             AndroidImportService.AndroidImport svc = new AndroidImportService.AndroidImport();
             Assert.Equal("", svc.VendedoresSQLToDevice("", "V7", "", Server, TordaRexServer.Erp, "sa", "sa"));
             Assert.Single(Directory.GetFiles(m_base, "*_" + TordaRexServer.Erp + "_V7.db3"));
-            // The lock stays taken: the seller cannot start another transfer.
-            Assert.StartsWith("exp_Este Vendedor está a utilizar", svc.VendedoresSQLToDevice("", "V7", "", Server, TordaRexServer.Erp, "sa", "sa"));
+            // The lock is given back when the call ends: the seller can start another transfer.
+            Assert.Equal("", svc.VendedoresSQLToDevice("", "V7", "", Server, TordaRexServer.Erp, "sa", "sa"));
+            // While another transfer holds it, the seller is refused.
+            using (SqlConnection held = new SqlConnection(m_srv.Sql.ConnectionString(TordaRexServer.Erp)))
+            {
+                held.Open();
+                Assert.True(MainMod.LockVendedor(held, TordaRexServer.Erp, "V7", false));
+                Assert.StartsWith("exp_Este Vendedor está a utilizar", svc.VendedoresSQLToDevice("", "V7", "", Server, TordaRexServer.Erp, "sa", "sa"));
+                MainMod.LockVendedor(held, TordaRexServer.Erp, "V7", true);
+            }
         }
 
         [Fact]
