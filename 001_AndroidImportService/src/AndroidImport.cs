@@ -1125,8 +1125,9 @@ namespace AndroidImportService
 
 					cmd.ExecuteNonQuery();
 				}
-				catch (Exception)
+				catch (Exception ex)
 				{
+					result = string.Format("exp_{0}", ex.Message);
 				}
 				finally
 				{

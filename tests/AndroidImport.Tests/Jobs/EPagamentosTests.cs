@@ -59,6 +59,8 @@ namespace AndroidImport.Tests.Jobs
             Assert.Equal("exp_invalid", svc.Final_Pagamento_MBWAY("1", S, db, "sa", "sa", null, null, null, "D1", "FAC", "12", "2026", "TFINAL"));
             Assert.Equal("", svc.Final_Pagamento_MBWAY("142536", S, db, "sa", "sa", null, null, null, "D1", "FAC", "12", "2026", "TFINAL"));
             Assert.Equal("FAC|12|2026", Scalar("select Tipo + '|' + Numero + '|' + Ano from ECU4_EPagamentos_Transactions where TransactionID='TFINAL'"));
+            // A company database that cannot be opened: nothing is linked, and the device is told so.
+            Assert.StartsWith("exp_", svc.Final_Pagamento_MBWAY("142536", S, db + "_Missing", "sa", "sa", null, null, null, "D1", "FAC", "13", "2026", "TFINAL"));
         }
 
         [Fact]
