@@ -2123,6 +2123,10 @@ namespace AndroidImportService
 
 				object ob = cmd.ExecuteScalar();
 
+				cmd.Dispose();
+				oConnSQLSrv.Close();
+				oConnSQLSrv.Dispose();
+
 				byte[] foto_byte = ob as byte[];
 
 				if (foto_byte != null)

@@ -295,6 +295,27 @@ namespace AndroidImport.Tests.Jobs
         }
 
         [Fact]
+        public void SQLToDevice1Img_ClosesItsConnection()
+        {
+            m_srv.Sql.Execute(TordaRexServer.Erp, "INSERT INTO Produtos (Codigo, Foto) VALUES ('TRIMG2', 0x0102)");
+            AndroidImportService.AndroidImport svc = new AndroidImportService.AndroidImport();
+            int before = OpenConnections();
+            Assert.Equal("AQI=", svc.SQLToDevice1Img(451263, "TRIMG2", Server, TordaRexServer.Erp, "sa", "sa"));
+            Assert.Equal("", svc.SQLToDevice1Img(451263, "TRIMG-NONE", Server, TordaRexServer.Erp, "sa", "sa"));
+            Assert.Equal(before, OpenConnections());
+        }
+
+        /// <summary>The connections open to this class's SQL Server stand-in (the client ends, whose far end is its port).</summary>
+        private int OpenConnections()
+        {
+            int port = int.Parse(Server.Substring(Server.IndexOf(',') + 1));
+            int n = 0;
+            foreach (System.Net.NetworkInformation.TcpConnectionInformation c in System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections())
+                if (c.RemoteEndPoint.Port == port && c.State == System.Net.NetworkInformation.TcpState.Established) n++;
+            return n;
+        }
+
+        [Fact]
         public void VendedoresSQLToDevice_TakesTheSellersLockAndCreatesItsDatabase()
         {
             AndroidImportService.AndroidImport svc = new AndroidImportService.AndroidImport();
