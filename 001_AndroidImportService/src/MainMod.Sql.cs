@@ -365,6 +365,22 @@ namespace AndroidImportService
         }
 
         /// <summary>
+        /// Whether SQL Server Agent has finished (successfully or not) a run of the salesperson's export
+        /// job (the one ExecuteJobSteps reads) requested at or after desde, the server's time read before
+        /// sp_start_job, as msdb.dbo.sysjobactivity records it. The exports' wait loops ask it before
+        /// they look for the pda_config row, so a run that ended without writing the row ends the wait.
+        /// </summary>
+        public static bool JobTerminou(SqlConnection conn, string db, string vendedor, DateTime desde)
+        {
+            using (SqlCommand cmd = new SqlCommand("Select count(*) from msdb.dbo.sysjobactivity a Inner Join msdb.dbo.sysjobs j on j.job_id=a.job_id Where j.name=@job and a.run_requested_date>=@desde and a.stop_execution_date is not null", conn))
+            {
+                cmd.Parameters.Add("@job", SqlDbType.NVarChar, 128).Value = string.Format("{0} - Export to PDA - (Vendedor {1})", db, vendedor);
+                cmd.Parameters.Add("@desde", SqlDbType.DateTime).Value = desde;
+                return (int)cmd.ExecuteScalar() != 0;
+            }
+        }
+
+        /// <summary>
         /// Returns the salesperson's description (TabVendedor) and the company code, which is the
         /// last four characters of the database name, for the access log of the licence. Any
         /// failure leaves the description empty.

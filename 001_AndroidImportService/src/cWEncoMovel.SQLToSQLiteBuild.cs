@@ -113,6 +113,7 @@ namespace AndroidImportService
 
 
             int i_numexist = 0;
+            DateTime desde = DateTime.MinValue;
             try
             {
             try //SQL Server i_ser
@@ -163,6 +164,10 @@ namespace AndroidImportService
                         using (SqlCommand cmdJob = new SqlCommand())
                         {
                             cmdJob.Connection = connJob;
+                            // The server's time before the start; the loop below asks msdb whether
+                            // a run of the job requested since then has finished.
+                            cmdJob.CommandText = "Select GetDate()";
+                            desde = (DateTime)cmdJob.ExecuteScalar();
                             // sp_start_job returns once the job has been started, not when it
                             // finishes. That is why the code below polls pda_config before reading
                             // any export table.
@@ -213,11 +218,13 @@ namespace AndroidImportService
             // The usual way out of this loop is a pda_config row for this salesperson existing
             // again. Because that row was deleted before the export was started, its return is the
             // sign that the server export has produced fresh data. MainMod.Espera(2000) separates
-            // the polls, and there is no count or time limit on them. Steps run by ExecuteJobSteps
-            // have all finished before the loop, so there a missing row ends the import with an
-            // error.
+            // the polls. Once the export has finished, a missing row ends the import with an
+            // error: steps run by ExecuteJobSteps have all finished before the loop, and for the
+            // Agent job msdb tells whether its run has ended. That is asked before the count, so a
+            // row written just before the run ends is still found.
             while (true)
             {
+                bool terminou = i_numexist != 0 || MainMod.JobTerminou(n_constrW, i_db, Vendedor, desde);
                 waitCmd = new SqlCommand();
                 waitCmd.Connection = n_constrW;
                 waitCmd.CommandText = "Select count(*) from pda_config with (nolock) where vendedor=@vendedor";
@@ -225,7 +232,7 @@ namespace AndroidImportService
                 // SQL Server returns count(*) as int, so the direct cast holds.
                 int exist = (int)waitCmd.ExecuteScalar(); waitCmd.Dispose();
                 if (exist != 0) break;
-                if (i_numexist != 0)
+                if (terminou)
                     throw new Exception(MainMod.ErroExportacaoSemPDAConfig);
                 MainMod.Espera(2000);
             }

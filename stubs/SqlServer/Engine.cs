@@ -91,6 +91,7 @@ namespace SqlServerStandIn
             // User databases are attached before each statement (Need): SQLite cannot attach inside the savepoint it runs in.
             Exec("CREATE TABLE IF NOT EXISTS \"db_msdb\".\"sysjobs\" (\"job_id\" varchar(36) COLLATE SQLSRV, \"name\" nvarchar(128) COLLATE SQLSRV, \"enabled\" tinyint DEFAULT 1)");
             Exec("CREATE TABLE IF NOT EXISTS \"db_msdb\".\"sysjobsteps\" (\"job_id\" varchar(36) COLLATE SQLSRV, \"step_id\" int, \"step_name\" nvarchar(128), \"subsystem\" nvarchar(40) DEFAULT 'TSQL', \"command\" nvarchar(4000), \"database_name\" nvarchar(128))");
+            Exec("CREATE TABLE IF NOT EXISTS \"db_msdb\".\"sysjobactivity\" (\"job_id\" varchar(36) COLLATE SQLSRV, \"run_requested_date\" datetime, \"start_execution_date\" datetime, \"stop_execution_date\" datetime)");
         }
 
         public void Dispose() { lock (Lock) db.Dispose(); }

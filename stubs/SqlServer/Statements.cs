@@ -469,6 +469,13 @@ namespace SqlServerStandIn
                         if (rows.Count == 0) throw new SqlError(14262, $"The specified @job_name ('{job}') does not exist.", 16, 1);
                         var steps = E.Query("SELECT command, ifnull(database_name, 'master') FROM \"db_msdb\".\"sysjobsteps\" WHERE job_id = @j AND ifnull(subsystem,'TSQL') = 'TSQL' ORDER BY step_id",
                             new[] { new SQLiteParameter("@j", rows[0][0]) }, out _);
+                        // The run goes into sysjobactivity as the Agent records it: requested and started now, stopped when
+                        // its steps end (also on a failed step). The times keep datetime's 1/300 s, as GETDATE() reaches a
+                        // client, so a run started after a client read GETDATE() is never dated before it.
+                        string Now() { var d = DateTime.Now; return d.Date.AddMilliseconds(Math.Round(Math.Round(d.TimeOfDay.Ticks / 10000.0 * 0.3) * 10 / 3.0)).ToString(Values.DateFormat, CultureInfo.InvariantCulture); }
+                        E.Exec("INSERT INTO \"db_msdb\".\"sysjobactivity\" (job_id, run_requested_date, start_execution_date) VALUES (@j, @d, @d)",
+                            new[] { new SQLiteParameter("@j", rows[0][0]), new SQLiteParameter("@d", Now()) });
+                        long run = E.LastRowId;
                         // As SQL Server Agent does, the steps run on their own connection after the call returns.
                         Task.Run(() =>
                         {
@@ -479,6 +486,8 @@ namespace SqlServerStandIn
                                 catch (Exception) { break; }
                                 finally { js.Close(); }
                             }
+                            lock (E.Lock) E.Exec("UPDATE \"db_msdb\".\"sysjobactivity\" SET stop_execution_date = @d WHERE rowid = @r",
+                                new[] { new SQLiteParameter("@d", Now()), new SQLiteParameter("@r", run) });
                         });
                         r.Infos.Add((22022, $"Job '{job}' started successfully."));
                         return r;
