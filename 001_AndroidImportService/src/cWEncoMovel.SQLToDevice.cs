@@ -75,6 +75,7 @@ namespace AndroidImportService
             try
             {
             String r_err = null;
+            DateTime desde = DateTime.MinValue;
             try
             {
                 SqlCommand myCommandSql = new SqlCommand();
@@ -125,6 +126,10 @@ namespace AndroidImportService
                     connJob.Open();
                     SqlCommand myCommandJob = new SqlCommand();
                     myCommandJob.Connection = connJob;
+                    // The server's time before the start; the loop below asks msdb whether a run
+                    // of the job requested since then has finished.
+                    myCommandJob.CommandText = "Select GetDate()";
+                    desde = (DateTime)myCommandJob.ExecuteScalar();
                     // With CommandType left as Text, a procedure name at the start of a batch runs
                     // without EXEC. The name resolves in msdb because that is this connection's
                     // database.
@@ -169,15 +174,18 @@ namespace AndroidImportService
 
           
 
-            // sp_start_job returns as soon as the job is started, so nothing here learns when the
-            // job has finished. This loop waits until at least one pda_config row exists for this
+            // sp_start_job returns as soon as the job is started, without waiting for it to
+            // finish. This loop waits until at least one pda_config row exists for this
             // seller. The delete before the job start means no such row existed when the job
-            // began. There is no upper bound, and the loop ends only when such a row appears, or,
-            // when r_err is set (the steps ran here and have all finished), with an error. The
-            // steps below read the other PDA_ tables straight after, so they rely on the job
-            // having filled them by then.
+            // began. The loop ends when such a row appears, or with an error once the export has
+            // finished without one: when r_err is set the steps ran here and have all finished,
+            // otherwise msdb tells whether the Agent's run has ended. That is asked before the
+            // count, so a row written just before the run ends is still found. The steps below
+            // read the other PDA_ tables straight after, so they rely on the job having filled
+            // them by then.
             while (true)
             {
+                bool terminou = r_err != null || MainMod.JobTerminou(conn, db, Vendedor, desde);
                 SqlCommand mySqlCmdBefore = new SqlCommand();
                 mySqlCmdBefore.Connection = conn;
                 mySqlCmdBefore.CommandText = "Select count(*) from pda_config with (nolock) where vendedor=@Vendedor";
@@ -188,7 +196,7 @@ namespace AndroidImportService
                 {
                     break;
                 }
-                if (r_err != null)
+                if (terminou)
                 {
                     MainMod.LockVendedor(oConn, db, Vendedor, true);
 
