@@ -222,6 +222,7 @@ namespace AndroidImportService
             {
                 SqlCommand cmdMaster;
                 string erOut = null;
+                DateTime desde = DateTime.MinValue;
                 try
                 {
                     cmdMaster = new SqlCommand();
@@ -268,6 +269,10 @@ namespace AndroidImportService
 
                         SqlCommand cmdMaster2 = new SqlCommand();
                         cmdMaster2.Connection = connMaster2;
+                        // The server's time before the start; the loop below asks msdb whether a
+                        // run of the job requested since then has finished.
+                        cmdMaster2.CommandText = "Select GetDate()";
+                        desde = (DateTime)cmdMaster2.ExecuteScalar();
                         cmdMaster2.CommandText = "exec sp_start_job @job_name = @job_name";
                         cmdMaster2.Parameters.AddWithValue("@job_name", sJobName);
                         cmdMaster2.ExecuteNonQuery();
@@ -318,12 +323,15 @@ namespace AndroidImportService
 
                 SqlCommand cmdMaster1;
                 // This polls every two seconds until at least one pda_config row exists for the
-                // representative, with no limit on attempts. The rows were deleted just above, so
-                // the loop waits for the started job or its steps to write them again. erOut is set
-                // only when the steps ran here; they have all finished, so a missing row ends the
-                // call with an error.
+                // representative. The rows were deleted just above, so the loop waits for the
+                // started job or its steps to write them again. Once the export has finished, a
+                // missing row ends the call with an error: erOut is set only when the steps ran
+                // here, and they have all finished; for the Agent job msdb tells whether its run
+                // has ended. That is asked before the count, so a row written just before the run
+                // ends is still found.
                 while(true)
                 {
+                    bool terminou = erOut != null || MainMod.JobTerminou(connMaster, db, Vendedor, desde);
                     cmdMaster1 = new SqlCommand();
                     cmdMaster1.Connection = connMaster;
                     cmdMaster1.CommandText = "Select count(*) from pda_config with (nolock) where vendedor=@Vendedor";
@@ -333,7 +341,7 @@ namespace AndroidImportService
                     int count = (int)cmdMaster1.ExecuteScalar();
                     cmdMaster1.Dispose();
                     if(count != 0) break;
-                    if(erOut != null) throw new Exception(MainMod.ErroExportacaoSemPDAConfig);
+                    if(terminou) throw new Exception(MainMod.ErroExportacaoSemPDAConfig);
                         MainMod.Espera(2000);
                 }
 
