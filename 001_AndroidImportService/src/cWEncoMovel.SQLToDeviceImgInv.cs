@@ -539,6 +539,7 @@ namespace AndroidImportService
             {
                 SqlCommand cmdMaster;
                 string erOut = null;
+                DateTime desde = DateTime.MinValue;
                 try
                 {
                     cmdMaster = new SqlCommand();
@@ -576,6 +577,8 @@ namespace AndroidImportService
 
                         SqlCommand cmdMaster2 = new SqlCommand();
                         cmdMaster2.Connection = connMaster2;
+                        cmdMaster2.CommandText = "Select GetDate()";
+                        desde = (DateTime)cmdMaster2.ExecuteScalar();
                         cmdMaster2.CommandText = "exec sp_start_job @job_name = @job_name";
                         cmdMaster2.Parameters.AddWithValue("@job_name", sJobName);
                         cmdMaster2.ExecuteNonQuery();
@@ -624,6 +627,7 @@ namespace AndroidImportService
                 SqlCommand cmdMaster1;
                 while (true)
                 {
+                    bool terminou = erOut != null || MainMod.JobTerminou(connMaster, db, Vendedor, desde);
                     cmdMaster1 = new SqlCommand();
                     cmdMaster1.Connection = connMaster;
                     cmdMaster1.CommandText = "Select count(*) from pda_config with (nolock) where vendedor=@Vendedor";
@@ -631,7 +635,7 @@ namespace AndroidImportService
                     int count = (int)cmdMaster1.ExecuteScalar();
                     cmdMaster1.Dispose();
                     if (count != 0) break;
-                    if (erOut != null) throw new Exception(MainMod.ErroExportacaoSemPDAConfig);
+                    if (terminou) throw new Exception(MainMod.ErroExportacaoSemPDAConfig);
                     MainMod.Espera(2000);
                 }
 
