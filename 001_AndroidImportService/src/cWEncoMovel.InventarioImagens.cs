@@ -600,6 +600,7 @@ namespace AndroidImportService
 
             
             int ntabjobs = 0;
+            DateTime desde = DateTime.MinValue;
             try
             {
                 try
@@ -633,6 +634,10 @@ namespace AndroidImportService
                         SQLConn4.Open();
                         SqlCommand cmdJobs = new SqlCommand();
                         cmdJobs.Connection = SQLConn4;
+                        // The server's time before the start; the loop below asks msdb whether a
+                        // run of the job requested since then has finished.
+                        cmdJobs.CommandText = "Select GetDate()";
+                        desde = (DateTime)cmdJobs.ExecuteScalar();
                         cmdJobs.CommandText = "sp_start_job @job_name = @job_name";
                         cmdJobs.Parameters.Add("@job_name", System.Data.SqlDbType.NVarChar, 128).Value = cmd_pda_agentmtn;
                         cmdJobs.ExecuteNonQuery();                		
@@ -676,6 +681,7 @@ namespace AndroidImportService
 
                 while (true)
                 {
+                    bool terminou = ntabjobs != 0 || MainMod.JobTerminou(SQLConn2, i_db, Vendedor, desde);
                     SQLCmd3 = new SqlCommand();
                     SQLCmd3.Connection = SQLConn2;
                     SQLCmd3.CommandText = "Select count(*) from pda_config with (nolock) where vendedor=@v";
@@ -683,7 +689,7 @@ namespace AndroidImportService
                     ntabs = (int) SQLCmd3.ExecuteScalar();
                     SQLCmd3.Dispose();
                     if (ntabs != 0){break;}
-                    else if (ntabjobs != 0){throw new Exception(MainMod.ErroExportacaoSemPDAConfig);}
+                    else if (terminou){throw new Exception(MainMod.ErroExportacaoSemPDAConfig);}
                     else{
                         MainMod.Espera(2000);
                     }
