@@ -226,6 +226,7 @@ namespace AndroidImportService
             commandOtimizarSQLite.CommandText = "PRAGMA synchronous = 0";
             commandOtimizarSQLite.ExecuteNonQuery();
             int exists = 0;
+            DateTime desde = DateTime.MinValue;
             try
             {
                 //limpar produtos/clientes PDA por importar
@@ -234,7 +235,7 @@ namespace AndroidImportService
                 cmdPrep.Connection = cnCopy;
                 // Old pda_config rows for this salesperson are deleted first. That way the wait
                 // loop further down only ends once this run's job has written a new row, or, when
-                // the steps ran here and wrote none, with an error.
+                // the job or the steps run here have finished without writing one, with an error.
                 cmdPrep.CommandText = "Delete from pda_config where vendedor=@v";
                 // The salesperson code is sent as a parameter, at most 2 characters.
                 cmdPrep.Parameters.Add("@v", System.Data.SqlDbType.NChar, 2).Value = Vendedor;
@@ -272,6 +273,10 @@ namespace AndroidImportService
 
                     cmdPrep = new SqlCommand();
                     cmdPrep.Connection = cnStartJob;
+                    // The server's time before the start; the loop below asks msdb whether a run
+                    // of the job requested since then has finished.
+                    cmdPrep.CommandText = "Select GetDate()";
+                    desde = (DateTime)cmdPrep.ExecuteScalar();
                     // sp_start_job only starts the job and returns. The job finishes later, which
                     // is why the loop below polls pda_config.
                     cmdPrep.CommandText = "sp_start_job @job_name = @jobName";
@@ -330,6 +335,8 @@ namespace AndroidImportService
 
             while (true)
             {
+                // Asked before the count, so a row written just before the run ends is still found.
+                bool terminou = exists != 0 || MainMod.JobTerminou(cnCopy, i_db, Vendedor, desde);
                 cmdPda = new SqlCommand();
                 cmdPda.Connection = cnCopy;
                 cmdPda.CommandText = "Select count(*) from pda_config with (nolock) where vendedor=@vendedor";
@@ -338,7 +345,7 @@ namespace AndroidImportService
                 cmdPda.Dispose();
                 if (exist != 0)
                     break;
-                if (exists != 0)
+                if (terminou)
                     throw new Exception(MainMod.ErroExportacaoSemPDAConfig);
                 // esperar 2 segundos
                 MainMod.Espera(2 * 1000);

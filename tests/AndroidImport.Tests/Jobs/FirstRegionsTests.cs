@@ -485,6 +485,34 @@ namespace AndroidImport.Tests.Jobs
             Inventario("L1");
             Assert.Equal("Item L1", Lite64(svc.SQLToDeviceInv("", "L1", "", S, db, U, P), "select ProdutoDescricao from ProdutosInventario").Rows[0][0]);
         }
+
+        [Fact]
+        public void TheExportsEndWithAnErrorWhenTheAgentJobWritesNoConfig()
+        {
+            // No TabJobs row: SQL Agent runs the seller's job, whose step writes no pda_config row.
+            ExportJob("J1", "DELETE FROM PDA_Config WHERE Vendedor='J1'");
+            Func<string>[] exports =
+            {
+                () => svc.SQLToDevice("", "J1", "", S, db, U, P),
+                () => svc.SQLToDeviceImg("", "J1", "", S, db, U, P),
+                () => svc.SQLToDeviceInv("", "J1", "", S, db, U, P),
+                () => WaitExport(svc.SQLToSQLite_WEncoMovelInv("142536", "J1", "", S, db, U, P), 30),
+                () => WaitExport(svc.SQLToSQLite_WEncoMovelImg("142536", "J1", "", S, db, U, P), 30),
+            };
+            // Each one in turn: a seller still locked by the one before would be refused instead.
+            foreach (Func<string> export in exports)
+            {
+                var run = System.Threading.Tasks.Task.Run(export);
+                Assert.True(run.Wait(40000), "the export ends once the job has run");
+                Assert.StartsWith("exp_", run.Result);
+                Assert.Contains(MainMod.ErroExportacaoSemPDAConfig, run.Result);
+            }
+            using (var c = new SqlConnection(fx.ConnectionString(db)))
+            {
+                c.Open();
+                Assert.True(MainMod.LockVendedor(c, db, "J1", false));
+            }
+        }
     }
 
     /// <summary>
