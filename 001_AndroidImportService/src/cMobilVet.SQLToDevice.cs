@@ -69,6 +69,7 @@ namespace AndroidImportService
             int conta = 0;
             try
             {
+                DateTime desde = DateTime.MinValue;
                 try
                 {
                     SqlCommand cmdJobs = new SqlCommand();
@@ -117,6 +118,10 @@ namespace AndroidImportService
                         cnMsdb.Open();
                         SqlCommand cmdjob = new SqlCommand();
                         cmdjob.Connection = cnMsdb;
+                        // The server's time before the start; the loop below asks msdb whether a
+                        // run of the job requested since then has finished.
+                        cmdjob.CommandText = "Select GetDate()";
+                        desde = (DateTime)cmdjob.ExecuteScalar();
                         // sp_start_job only starts the job and returns without waiting for it to
                         // finish. That is why the copy cannot begin here and must wait in the
                         // polling loop below until the job has written this seller's PDA_Config
@@ -163,10 +168,13 @@ namespace AndroidImportService
                 SqlCommand cmdPda;
                 // Checks every 2 seconds for at least one PDA_Config row for this seller, so the
                 // wait lasts as long as the job takes to write it, and the seller lock stays taken
-                // meanwhile. Steps run by ExecuteJobSteps have all finished before the loop, so
-                // there a missing row ends the call with an error.
+                // meanwhile. Once the export has finished, a missing row ends the call with an
+                // error: steps run by ExecuteJobSteps have all finished before the loop, and for
+                // the Agent job msdb tells whether its run has ended. That is asked before the
+                // count, so a row written just before the run ends is still found.
                 while (true)
                 {
+                    bool terminou = conta != 0 || MainMod.JobTerminou(cn2, db, Vendedor, desde);
                     cmdPda = new SqlCommand();
                     cmdPda.Connection = cn2;
                     cmdPda.CommandText = "Select count(*) from pda_config with (nolock) where vendedor=@Vendedor";
@@ -179,7 +187,7 @@ namespace AndroidImportService
                     {
                         break;
                     }
-                    else if (conta != 0)
+                    else if (terminou)
                     {
                         throw new Exception(MainMod.ErroExportacaoSemPDAConfig);
                     }
