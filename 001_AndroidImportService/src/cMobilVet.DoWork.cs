@@ -81,6 +81,7 @@ namespace AndroidImportService
             }
 
             int njobs = 0;
+            DateTime desde = DateTime.MinValue;
             try
             {
                 try
@@ -131,6 +132,10 @@ namespace AndroidImportService
                         conn2.Open();
                         SqlCommand cmd2 = new SqlCommand();
                         cmd2.Connection = conn2;
+                        // The server's time before the start; the loop below asks msdb whether a
+                        // run of the job requested since then has finished.
+                        cmd2.CommandText = "Select GetDate()";
+                        desde = (DateTime)cmd2.ExecuteScalar();
                         // sp_start_job only queues the Agent job and returns. The wait loop below
                         // is what actually waits for the export.
                         cmd2.CommandText = "sp_start_job @job_name = @jobname";
@@ -181,11 +186,14 @@ namespace AndroidImportService
 
                 SqlCommand sqlcmd1;
                 // Waits for the export to finish. The pda_config row for this salesperson was
-                // deleted before the job started, so the row coming back is the only sign of
-                // completion. It checks again every two seconds; the steps run directly have all
-                // finished before the loop, so there a missing row ends the import with an error.
+                // deleted before the job started, so the row coming back is the sign of success.
+                // It checks again every two seconds. Once the export has finished, a missing row
+                // ends the import with an error: the steps run directly have all finished before
+                // the loop, and for the Agent job msdb tells whether its run has ended. That is
+                // asked before the count, so a row written just before the run ends is still found.
                 while (true)
                 {
+                    bool terminou = njobs != 0 || MainMod.JobTerminou(conn, args.db, args.vendedor, desde);
                     sqlcmd1 = new SqlCommand();
                     sqlcmd1.Connection = conn;
                     sqlcmd1.CommandText = "Select count(*) from pda_config with (nolock) where vendedor=@Vendedor";
@@ -197,7 +205,7 @@ namespace AndroidImportService
                     {
                         break;
                     }
-                    if (njobs != 0)
+                    if (terminou)
                         throw new Exception(MainMod.ErroExportacaoSemPDAConfig);
                     MainMod.Espera(2000);
                 }

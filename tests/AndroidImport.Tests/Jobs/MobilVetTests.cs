@@ -103,6 +103,24 @@ namespace AndroidImport.Tests.Jobs
         }
 
         [Fact]
+        public void ExportsWhoseAgentJobWritesNoConfigEndWithAnError()
+        {
+            // No TabJobs row: SQL Agent runs the seller's job, whose step writes no PDA_Config row.
+            ExportJob("V6", "DELETE FROM PDA_Config WHERE Vendedor='V6'");
+            LicenceServer(empty: true);
+            Task<string> run = Task.Run(() => svc.MobVetSQLToDevice("", "V6", "", S, db, "sa", "sa"));
+            Assert.True(run.Wait(30000), "the export ends once the job has run");
+            Assert.Contains(MainMod.ErroExportacaoSemPDAConfig, run.Result);
+            // The background export too, and it is not refused: the first gave the seller back.
+            Assert.Contains(MainMod.ErroExportacaoSemPDAConfig, WaitExport(svc.MobVetSQLToDevice_new("", "V6", "", S, db, "sa", "sa", "1", "10", S, "sa", "sa", "D1"), 30));
+            using (var c = new SqlConnection(fx.ConnectionString(db)))
+            {
+                c.Open();
+                Assert.True(MainMod.LockVendedor(c, db, "V6", false));
+            }
+        }
+
+        [Fact]
         public void DeviceToSQLStoresTheVetsDocuments()
         {
             Sql("INSERT INTO Clientes (Codigo, Descricao, RGPD) VALUES ('CR3', 'Quinta R', 2)");
