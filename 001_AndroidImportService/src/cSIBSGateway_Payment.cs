@@ -502,7 +502,7 @@ namespace AndroidImportService
                 }
                 else
                 {
-                    cmd.CommandText = "SELECT EstadoElsif, TransactionID, TransactionTipo, STransactionTimeStamp from ECU4_EPagamentos_Transactions Where Tipo=@tipo and Numero=@numero and Ano=@ano";
+                    cmd.CommandText = "SELECT EstadoJalridor, TransactionID, TransactionTipo, STransactionTimeStamp from ECU4_EPagamentos_Transactions Where Tipo=@tipo and Numero=@numero and Ano=@ano";
                     cmd.Parameters.Add("@tipo", System.Data.SqlDbType.VarChar, 3).Value = m_tipo_ori;
                     cmd.Parameters.Add("@numero", System.Data.SqlDbType.VarChar, 8).Value = m_numero_ori;
                     cmd.Parameters.Add("@ano", System.Data.SqlDbType.VarChar, 4).Value = m_ano_ori;
@@ -513,7 +513,7 @@ namespace AndroidImportService
                     {
                         tipo_tran = reader["TransactionTipo"].ToString();
                         transaction_id = reader["TransactionID"].ToString();
-                        estado = reader["estadoelsif"].ToString();
+                        estado = reader["EstadoJalridor"].ToString();
                         hist_trans_timestamp = reader["STransactionTimeStamp"].ToString();
                     }
                     else
