@@ -532,7 +532,7 @@ namespace AndroidImportService
             string strSel = produtodiversos == 1 ? "S" : "N";
 
             // When editing, the old line is deleted by its record number before the new one is
-            // written.
+            // written, inside trans, so a new line that fails rolls the delete back with it.
             if (identifica.Trim().Length > 0)
             {
                 int nreg = 0;
@@ -543,10 +543,12 @@ namespace AndroidImportService
                 if (dridc.Read())
                 {
                     nreg = MainMod.drint(dridc["numregisto"]);
+                    // The delete runs on cmdBD, which this reader still holds.
+                    dridc.Close();
 
                     if (nreg != 0)
                     {
-                        EliminaLinhaProdutoFactura(nreg);
+                        EliminaLinhaMovPro(cmdBD, cmd.Transaction, cmdBD1, nreg, "AUTIL - Faturação de Clientes", true, false);
                     }
                 }
                 dridc.Close();

@@ -284,6 +284,24 @@ namespace AndroidImport.Tests.Jobs
             Eq("8.0000", Stock("PS"));
         }
 
+        // Behind the licence check: a changed line replaces the old one in one transaction, so a new line the business
+        // class refuses (a lot product sent without its lot's dates) leaves the old line as it was.
+        [Fact]
+        public void FaturaCli1_Ins_GravaLinha_KeepsTheLineWhenItsChangeIsRefused()
+        {
+            Sql("INSERT INTO Produtos (Codigo, Descricao, UnidadeVenda, IvaTabVenda, PrecoVenda1, Lote, CtrlExistencia) VALUES ('PLT', 'Com lote', 'UN', '23', 2.5, 1, 1);" +
+                "INSERT INTO MovProduto (Codigo, Tipo, Numero, Ano, Data, Armazem, Lote, QuantNormal, AfectaStk, Fechado) VALUES ('PLT', 'ENT', '00000001', '2026', '2026-02-01', 'A01', 'L1', 10, 'E+', 'S')");
+            int nr = Linha("e1", "PLT", 2, 2.5m, extra: "Lote='L1'");
+            Eq("exp_Falha ao registar linha do produto!", Behind("WeFatLine_FaturaCli1_Ins_GravaLinha", ("utilizador", "e1"), ("numregisto", nr), ("tipomov", "FAC"),
+                ("cliente", "C1"), ("produto", "PLT"), ("armazem", "A01"), ("quantidade", 3m), ("preco", 2.5m), ("tabiva", "23"), ("taxaiva", 23m), ("unidadevenda", "UN"), ("lote", "L1")));
+            Eq("PLT|L1|2.00", Scalar("Select Codigo + '|' + Lote + '|' + Convert(varchar(20), QuantNormal) from MovProduto Where NumRegisto=" + nr));
+            // With the lot's dates the change goes through: the old line gives way to the new one.
+            string r = Behind("WeFatLine_FaturaCli1_Ins_GravaLinha", ("utilizador", "e1"), ("numregisto", nr), ("tipomov", "FAC"), ("cliente", "C1"), ("produto", "PLT"),
+                ("armazem", "A01"), ("quantidade", 3m), ("preco", 2.5m), ("tabiva", "23"), ("taxaiva", 23m), ("unidadevenda", "UN"), ("lote", "L1"),
+                ("loteDataValidade", "2027-01-31"), ("loteDataFabrico", "2026-01-01"));
+            Eq(r + "|PLT|L1|3.00", Scalar("Select Convert(varchar(20), NumRegisto) + '|' + Codigo + '|' + Lote + '|' + Convert(varchar(20), QuantNormal) from MovProduto Where Utilizador='e1'"));
+        }
+
         // Behind the licence check: the lines are numbered and closed and the header goes to MeteNoMovCli, which
         // refuses a number out of sequence (its message already has the exp_) and signs its registry hash with the
         // maker's hidden keys (the encryption stand-in refuses them): the closing answers that refusal and rolls
