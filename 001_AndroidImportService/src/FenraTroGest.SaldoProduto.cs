@@ -553,7 +553,14 @@ namespace AndroidImportService
             }
             catch (Exception)
             {
-                Decim_Qtd = 0;
+                // A failed procedure is no balance: its error goes to the caller, after a
+                // connection opened here is closed.
+                if (BDesligaBD)
+                {
+                    cnn1.Close();
+                    cnn1.Dispose();
+                }
+                throw;
             }
 
 

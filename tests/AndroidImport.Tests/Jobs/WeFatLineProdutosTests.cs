@@ -110,4 +110,24 @@ namespace AndroidImport.Tests.Jobs
                 ("tabiva", "23"), ("preco", 1m), ("totaldigitado", 5m)));
         }
     }
+
+    /// <summary>A company whose stock procedures fail (its MovProduto table is missing).</summary>
+    [Collection("WeFatLine")]
+    public class WeFatLineProdutosStockErrorTests : WeFatLineTestBase
+    {
+        public WeFatLineProdutosStockErrorTests(SqlServerFixture fx) : base(fx, "wfl_prod_stkerr")
+        {
+            lock (seeded)
+                if (seeded.Add(fx))
+                    Sql("DROP TABLE MovProduto");
+        }
+
+        static readonly System.Collections.Generic.HashSet<SqlServerFixture> seeded = new System.Collections.Generic.HashSet<SqlServerFixture>();
+
+        [Fact]
+        public void EncCli1_Ins_GetExistArmProduto_AnswersTheProceduresErrorNotAZeroStock()
+        {
+            Assert.StartsWith("exp_", Job("WeFatLine_EncCli1_Ins_GetExistArmProduto", ("utilizador", "01"), ("pro", "P1"), ("arm", "A01")));
+        }
+    }
 }
