@@ -921,10 +921,9 @@ namespace AndroidImportService
                             // set on every pass.
                             if (objEG.ProdutoLotePreco(cnn, armazem, produto, vlote, ref prLote))
                             {
-                                // The batch price gets the client surcharge only when both
-                                // promotion flags are set. From the promotion handling above, that
-                                // means promotion type T.
-                                if (PrecoEmPromocao != "N" && DescontoEmPromocao != "N")
+                                // The batch price gets the client surcharge as the other prices
+                                // do: only when neither price nor discounts come from a promotion.
+                                if (PrecoEmPromocao == "N" && DescontoEmPromocao == "N")
                                 {
                                     prLote = objEG.TaxaAgravamento_cur(cnn, cliente, prLote);
                                 }
