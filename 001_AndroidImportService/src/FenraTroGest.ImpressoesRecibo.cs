@@ -52,8 +52,8 @@ namespace AndroidImportService
                 {
                     cmdAux.Parameters.AddWithValue("@Tipo", Tipo);
                     // Convert.ToString turns a missing row (null) into "". An unknown movement
-                    // type then leaves CliFor empty, and the method returns before any header is
-                    // read.
+                    // type then leaves CliFor and tabela empty, so the Estado query below fails
+                    // and its error reaches the caller.
                     TipMovimento = Convert.ToString(cmdAux.ExecuteScalar());
                 }
                 if (TipMovimento.Equals("CL"))
@@ -82,8 +82,8 @@ namespace AndroidImportService
                     tabela = string.Format("Log_{0}", tabela);
                 }
 
-                // No recognised module means there is nothing to print. Recibos was already
-                // emptied above, so it stays empty.
+                // No recognised module means there is nothing to print. With such a module the
+                // Estado query above has already failed on the empty table name.
                 if (CliFor.Equals(""))
                     return;
 
@@ -286,7 +286,11 @@ namespace AndroidImportService
                 cmd.CommandText = SbRecibo.ToString();
                 cmd.ExecuteNonQuery();
             }
-            catch { }
+            catch (Exception)
+            {
+                // Recibos may already be emptied: the caller must learn that nothing was prepared.
+                throw;
+            }
             finally
             {
                 cmd.Dispose();

@@ -87,5 +87,22 @@ namespace AndroidImport.Tests.Jobs
             Assert.StartsWith("exp_", r);
             Assert.Equal(DBNull.Value, Scalar("Select TotalDocPrint from MovCliente Where Numero='00000074'"));
         }
+
+        // The receipt's print table (FenraTroGest.Impressoes_PreparaRecibo, which no operation calls yet): Recibos holds
+        // the one receipt asked for, and an error on the way (here a movement type that is not a receipt's) reaches
+        // the caller instead of leaving Recibos empty as if there were nothing to print.
+        [Fact]
+        public void Impressoes_PreparaRecibo_FillsRecibosOrAnswersTheError()
+        {
+            Sql("INSERT INTO TabTipoMov (Codigo, Descricao, Modulo) VALUES ('RCB', 'Recibo', 'CL');" +
+                "INSERT INTO MovCliente (Codigo, Descricao, Tipo, Numero, Ano, Data, TotalDoc, Estado, Utilizador) VALUES ('Y3', 'Cliente', 'RCB', '00000001', '2026', '2026-03-01', 12.5, 'N', '01')");
+            using (var c = new System.Data.SqlClient.SqlConnection(fx.ConnectionString(db)))
+            {
+                c.Open();
+                AndroidImportService.FenraTroGest.Impressoes_PreparaRecibo(c, "RCB", "00000001", "2026", "01");
+                Eq("Y3|RCB|12.50", Scalar("Select Terceiro + '|' + Tipo + '|' + Convert(varchar(20), TotalGeral) from Recibos"));
+                Assert.ThrowsAny<System.Data.SqlClient.SqlException>(() => AndroidImportService.FenraTroGest.Impressoes_PreparaRecibo(c, "ZZ", "00000001", "2026", "01"));
+            }
+        }
     }
 }
