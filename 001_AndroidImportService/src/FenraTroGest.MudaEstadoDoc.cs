@@ -29,8 +29,8 @@ namespace AndroidImportService
         private int WebS_MudaEstadoDoc(string licServer, string licUid, string licPwd, SqlCommand cmdSave, SqlCommand cmdRead, string tipo, string numero, string ano, string novoEstado, string novoEstadoDataSys, ref string ret_msg, ref int ret_retorno_cod, bool eliminaDocConferencia)
         {
             // Returns 0 when the document was accepted, not sent or skipped, and -1 when the
-            // service rejected it, gave no reply or the annulment failed. Errors inside the outer try are swallowed and
-            // also end in the current value of ret.
+            // service rejected it, gave no reply, the annulment failed or any other error
+            // occurred; ret_msg then says why.
             int ret = 0;
 
             int NaoEnviarTempoReal = 0;
@@ -472,8 +472,10 @@ namespace AndroidImportService
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ret = -1;
+                ret_msg = ex.Message;
             }
             finally
             {

@@ -302,6 +302,27 @@ namespace AndroidImport.Tests.Jobs
             Eq(r + "|PLT|L1|3.00", Scalar("Select Convert(varchar(20), NumRegisto) + '|' + Codigo + '|' + Lote + '|' + Convert(varchar(20), QuantNormal) from MovProduto Where Utilizador='e1'"));
         }
 
+        // The document's state change sent to the tax authority (FenraTroGest.WebS_MudaEstadoDoc, which no operation
+        // calls yet): an error on the way (here the company's web password, which the encryption stand-in cannot
+        // decrypt) answers -1 and its message, as a rejection does, not the 0 of an accepted document.
+        [Fact]
+        public void WebS_MudaEstadoDoc_AnswersAnErrorAsNotSent()
+        {
+            Sql("UPDATE ParamGeral SET Saft_WebPassword='sealed'");
+            try
+            {
+                using (var c = new System.Data.SqlClient.SqlConnection(fx.ConnectionString(db)))
+                {
+                    c.Open();
+                    object[] args = { "", "", "", new System.Data.SqlClient.SqlCommand("", c), new System.Data.SqlClient.SqlCommand("", c), "FAC", "00000001", "2026", "A",
+                        "2026-03-01 10:00:00", "", 0, false };
+                    Assert.Equal(-1, (int)Invoke(new FenraTroGest(), "WebS_MudaEstadoDoc", args));
+                    Assert.StartsWith("EncDec:", (string)args[10]);
+                }
+            }
+            finally { Sql("UPDATE ParamGeral SET Saft_WebPassword=NULL"); }
+        }
+
         // Behind the licence check: the lines are numbered and closed and the header goes to MeteNoMovCli, which
         // refuses a number out of sequence (its message already has the exp_) and signs its registry hash with the
         // maker's hidden keys (the encryption stand-in refuses them): the closing answers that refusal and rolls
