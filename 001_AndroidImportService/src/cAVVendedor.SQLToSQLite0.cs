@@ -2793,8 +2793,9 @@ namespace AndroidImportService
             cnss.Dispose();
 
             // The file is renamed only after every step has succeeded and both connections are
-            // closed. The last three characters are cut off the name, so "dados.dbx" becomes
-            // "dados.db". If any step returned early, the file keeps its working name.
+            // closed. The last three characters are cut off the name, so CriaDB's "x.db3___" becomes
+            // "x.db3", the name SQLToSQLite returned. If any step returned early, the file keeps its
+            // working name.
             File.Move(db_filename, db_filename.Substring(0, db_filename.Length - 3));
 
             return "";
