@@ -140,6 +140,7 @@ namespace AndroidImportService
         public string RegistaRecolha_QRecPoc(string i_ser, string i_l, string i_p, string i_posto, string qr_data)
         {
             string retVal = "";
+            SqlConnection Conn = null;
             try
             {
                 //converter QR Code para string
@@ -150,7 +151,7 @@ namespace AndroidImportService
                 string tb_posto = String.Format("[##WEP{0}]", (i_posto ?? "").Replace("]", "]]"));
 
                 //Gravar para a tabela de recolha
-                SqlConnection Conn = new SqlConnection();
+                Conn = new SqlConnection();
                 Conn.ConnectionString = MainMod.ConnStrManual(i_ser, "TempDB", i_l, i_p);
                 Conn.Open();
                 // A code already waiting in the table is neither joined nor replaced.
@@ -168,9 +169,6 @@ namespace AndroidImportService
                     MyCommand.Connection = Conn;
                     MyCommand.ExecuteNonQuery();
                 } 
-                
-                Conn.Close();
-                Conn.Dispose();
             }
             catch (Exception exp)
             {
@@ -183,6 +181,15 @@ namespace AndroidImportService
                 else
                 {
                     retVal = string.Format("exp_{0}", exp.Message);
+                }
+            }
+            finally
+            {
+                // Closed on success and on failure alike (a missing workstation table or a failed insert).
+                if (Conn != null)
+                {
+                    Conn.Close();
+                    Conn.Dispose();
                 }
             }
             return retVal;

@@ -4,13 +4,40 @@ using System.Data.SqlClient;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
+using System.Threading;
 using AndroidImport.Tests.Support;
 using AndroidImportService;
 using Xunit;
 
 namespace AndroidImport.Tests.Jobs
 {
+    /// <summary>
+    /// The client connections the fixture's SQL Server stand-in holds. The jobs' connections are not pooled, so one that a
+    /// job closes leaves the stand-in at once, and one that it leaves open stays counted.
+    /// </summary>
+    internal static class StandInSessions
+    {
+        public static int Count(SqlServerFixture fx)
+        {
+            const BindingFlags f = BindingFlags.NonPublic | BindingFlags.Instance;
+            object server = typeof(SqlServerFixture).GetField("server", f).GetValue(fx);
+            var clients = (System.Collections.ICollection)server.GetType().GetField("clients", f).GetValue(server);
+            lock (clients) return clients.Count;
+        }
+
+        /// <summary>The count once the pooled test connections are let go and the closed ones have left (up to 5 s for it to fall to atMost).</summary>
+        public static int Settled(SqlServerFixture fx, int atMost = 0)
+        {
+            SqlConnection.ClearAllPools();
+            DateTime end = DateTime.Now.AddSeconds(5);
+            int n;
+            while ((n = Count(fx)) > atMost && DateTime.Now < end) Thread.Sleep(50);
+            return n;
+        }
+    }
+
     // ==================================================================== AUTIL - REAPRO CONTOLADA (CQRecPoc)
 
     /// <summary>QR collection to a workstation: a desktop session holds the global temp table ##WEP&lt;posto&gt;.</summary>
@@ -76,6 +103,16 @@ namespace AndroidImport.Tests.Jobs
                 Assert.Single(t.Rows);
                 Assert.Equal("A:1*B:2*€", t.Rows[0][0]);
             }
+        }
+
+        [Fact]
+        public void RegistaRecolha_QRecPoc_LeavesNoConnectionOpenWhenItFails()
+        {
+            // Workstation 09 is not logged in (no ##WEP09 table): each call fails on the table, and its connection must close.
+            int before = StandInSessions.Settled(fx);
+            for (int i = 0; i < 3; i++)
+                Assert.StartsWith("exp_", svc.RegistaRecolha_QRecPoc(S, U, P, "09", B64("code " + i)));
+            Assert.Equal(before, StandInSessions.Settled(fx, before));
         }
 
         [Fact]
