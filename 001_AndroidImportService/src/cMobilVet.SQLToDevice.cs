@@ -49,22 +49,41 @@ namespace AndroidImportService
             string file3;
 
             file3 = "";
-            String cs = CriaDatabaseMobilVet(Vendedor, s, db, ref file3);
+            String cs = "";
             SqlConnection cn2 = new SqlConnection(MainMod.ConnStrManual(s, db, u, p));
-            SQLiteConnection cs2 = new SQLiteConnection(cs);
+            SQLiteConnection cs2 = null;
+            SQLiteCommand cmd2 = null;
             DateTime t1 = DateTime.Now;
+            try
+            {
+                cs = CriaDatabaseMobilVet(Vendedor, s, db, ref file3);
+                cs2 = new SQLiteConnection(cs);
 
-            cn2.Open();
-            cs2.Open();
-            SQLiteCommand cmd2 = new SQLiteCommand(cs2);
-            // Turning the journal off and setting synchronous to 0 skips the rollback journal and
-            // disk syncs, which makes the many single-row inserts much faster. As a result,
-            // nothing is rolled back if a table fails halfway, and a crash mid-copy can leave the
-            // file damaged.
-            cmd2.CommandText = "PRAGMA journal_mode = OFF";
-            cmd2.ExecuteNonQuery();
-            cmd2.CommandText = "PRAGMA synchronous = 0";
-            cmd2.ExecuteNonQuery();
+                cn2.Open();
+                cs2.Open();
+                cmd2 = new SQLiteCommand(cs2);
+                // Turning the journal off and setting synchronous to 0 skips the rollback journal and
+                // disk syncs, which makes the many single-row inserts much faster. As a result,
+                // nothing is rolled back if a table fails halfway, and a crash mid-copy can leave the
+                // file damaged.
+                cmd2.CommandText = "PRAGMA journal_mode = OFF";
+                cmd2.ExecuteNonQuery();
+                cmd2.CommandText = "PRAGMA synchronous = 0";
+                cmd2.ExecuteNonQuery();
+            }
+            catch (Exception e)
+            {
+                // The file can't be made or opened (or the second connection fails): the seller is
+                // given back and every connection closed, as after a failed copy. An "exp_" text
+                // from CriaDatabaseMobilVet is returned as it is.
+                ex = e;
+                MainMod.LockVendedor(cn, db, Vendedor, true);
+                cn.Close();
+                cn.Dispose();
+                cn2.Dispose();
+                if (cs2 != null) cs2.Dispose();
+                return cs.StartsWith("exp_") ? cs : "exp_" + ex.Message;
+            }
 
             int conta = 0;
             try

@@ -70,6 +70,26 @@ namespace AndroidImport.Tests.Jobs
         }
 
         [Fact]
+        public void SQLToDeviceWhoseFileCannotBeMadeGivesTheSellerBack()
+        {
+            // The service's folder is unusable (a file stands at its path): the device file can't be made once the seller is locked.
+            string notAFolder = Path.Combine(basePath, "files");
+            File.WriteAllText(notAFolder, "");
+            MainMod.FilePath = notAFolder;
+            try
+            {
+                Assert.StartsWith("exp_", svc.MobVetSQLToDevice("", "V7", "", S, db, "sa", "sa"));
+            }
+            finally { MainMod.FilePath = basePath; }
+            using (var c = new SqlConnection(fx.ConnectionString(db)))
+            {
+                c.Open();
+                Assert.True(MainMod.LockVendedor(c, db, "V7", false), "the seller is free again");
+                MainMod.LockVendedor(c, db, "V7", true);
+            }
+        }
+
+        [Fact]
         public void SQLToDeviceNewBuildsTheSellersDatabaseInTheBackground()
         {
             ExportJob("V2", "INSERT INTO PDA_Config (Vendedor, Utilizador, NomeEmpresa, Armazem, DecimaisPreco, DecimaisQuantidade, DecimaisGeral) VALUES ('V2', 'U2', 'Vet Norte', 'A1', 2, 2, 2)");
