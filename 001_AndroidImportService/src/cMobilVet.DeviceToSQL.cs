@@ -73,13 +73,14 @@ namespace AndroidImportService
                 return "exp_Nome de ficheiro inválido!";
             }
             MainMod.LimpaPlicasInSQLiteDB(fich, "", "");
+            FileStream stream = null;
             try
             {
                 // WRITE THE FILE TO THE FILE SYSTEM INSTEAD OF THE DATABASE.
-                var stream = new FileStream(fich, System.IO.FileMode.Create);
+                stream = new FileStream(fich, System.IO.FileMode.Create);
                 // FileMode.Create truncates any file already at this name, so a second upload with
-                // the same name replaces the first. If the write fails, DocCriados holds the error
-                // text, but processing still goes on and opens whatever file is at that path.
+                // the same name replaces the first. If the write fails, the call ends with the
+                // "exp_" error and nothing is imported from whatever file is at that path.
                 stream.Write(dbStream, 0, dbStream.Length);
                 stream.Close();
                 stream.Dispose();
@@ -87,7 +88,9 @@ namespace AndroidImportService
             catch (Exception err)
             {
                 // cant update the file now.
-                DocCriados=err.Message;
+                if (stream != null) stream.Dispose();
+                DocCriados = string.Format("exp_{0}", err.Message);
+                return DocCriados;
             }
             SqlConnection sqlConnection = new SqlConnection(MainMod.ConnStrManual(s, db, u, p));
             var sqlClient = new SQLiteConnection(MainMod.ConnStrDB(fich));
@@ -598,7 +601,7 @@ namespace AndroidImportService
                 }
             }
             // On success this is still "0", since no count is kept. Otherwise it holds the
-            // file-write error or the "exp_" import error.
+            // "exp_" import error.
             return DocCriados;
         }
 

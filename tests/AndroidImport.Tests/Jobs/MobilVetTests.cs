@@ -161,6 +161,25 @@ namespace AndroidImport.Tests.Jobs
         }
 
         [Fact]
+        public void DeviceToSQLStopsWhenTheUploadCannotBeWritten()
+        {
+            // An earlier upload of the same name, with document VD 8, is still held open (locked) in the service's folder.
+            string name = "mobvet_" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".db3";
+            string stale = Device("V6", "Insert into Config (Armazem, Comando) Values ('A1', '');" +
+                "Insert into MovCliente (Tipo, Numero, Ano, Data, Cliente, Vendedor, Utilizador, TotalGeral, Hash, HashControl, CondPag, DataSys) Values ('VD', '8', '2026', '2026-01-03', 'C1', 'V6', 'U6', 3, 'H', 0, 0, '2026-01-03 10:00:00')");
+            File.Move(stale, Path.Combine(basePath, name));
+            string file = Device("V6", "Insert into Config (Armazem, Comando) Values ('A1', '')");
+            byte[] dev = File.ReadAllBytes(file);
+            File.Delete(file);
+            using (new FileStream(Path.Combine(basePath, name), FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                // The new upload can't be written: the job stops with that error and imports nothing.
+                Assert.StartsWith("exp_", (string)Invoke(new cMobilVet(), "DeviceToSQL0", 451263, "V6", S, db, "sa", "sa", name, dev));
+            }
+            Assert.Equal(0L, Convert.ToInt64(Scalar("select count(*) from Vet_movcliente where Tipo='VD' and Numero='8'")));
+        }
+
+        [Fact]
         public void LicenceRefusesTheImportsAndTheUploadedFileIsConsumed()
         {
             LicenceServer(empty: true);
