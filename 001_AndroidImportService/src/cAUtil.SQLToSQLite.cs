@@ -104,15 +104,30 @@ namespace AndroidImportService
             SqlCommand cmd = new SqlCommand();
             cmd.Connection = connsql;
             cmd.CommandText = "Select Comando from PDA_Servico";
-            SqlDataReader dr0 = cmd.ExecuteReader();
-            // Only the first PDA_Servico row is used. With no row, Comando is stored as "".
-            if (dr0.Read())
+            SqlDataReader dr0;
+            try
             {
-                scomando = dr0["Comando"].ToString();
+                dr0 = cmd.ExecuteReader();
+                // Only the first PDA_Servico row is used. With no row, Comando is stored as "".
+                if (dr0.Read())
+                {
+                    scomando = dr0["Comando"].ToString();
+                }
+                dr0.Close();
+                dr0.Dispose();
+                cmd.Dispose();
             }
-            dr0.Close();
-            dr0.Dispose();
-            cmd.Dispose();
+            catch (Exception exp)
+            {
+                cmd.Dispose();
+                cmdlite.Dispose();
+                connlite.Close();
+                connlite.Dispose();
+                oldcmd.Dispose();
+                connsql.Close();
+                connsql.Dispose();
+                return String.Format("exp_{0} {1}", "PDA_Servico", exp.Message);
+            }
             #endregion
 
             //ConfigObras
@@ -128,23 +143,37 @@ namespace AndroidImportService
             cmd = new SqlCommand();
             cmd.Connection = connsql;
             cmd.CommandText = "Select * from ConfigObras ";
-            dr0 = cmd.ExecuteReader();
-            // The job settings are read before ParamGeral because they are stored in the same
-            // ParamGeral row. If ConfigObras has no row, the zeros and empty strings above are
-            // what gets written.
-            if (dr0.Read())
+            try
             {
-                prod1 = dr0["produto1"].ToString();
-                prod2 = dr0["produto2"].ToString();
-                maqobra = MainMod.drint( dr0["MaquinaObrigatorio"]);
-                secobra = MainMod.drint(dr0["SeccaoObrigatoria"]);
-                ctrldevol = MainMod.drint(dr0["ControlaDevol"]);
-                verobscliente = MainMod.drint(dr0["VerObservaCliente"]);
-                mostratipocli = MainMod.drint(dr0["MostraTipoCli"]);
+                dr0 = cmd.ExecuteReader();
+                // The job settings are read before ParamGeral because they are stored in the same
+                // ParamGeral row. If ConfigObras has no row, the zeros and empty strings above are
+                // what gets written.
+                if (dr0.Read())
+                {
+                    prod1 = dr0["produto1"].ToString();
+                    prod2 = dr0["produto2"].ToString();
+                    maqobra = MainMod.drint( dr0["MaquinaObrigatorio"]);
+                    secobra = MainMod.drint(dr0["SeccaoObrigatoria"]);
+                    ctrldevol = MainMod.drint(dr0["ControlaDevol"]);
+                    verobscliente = MainMod.drint(dr0["VerObservaCliente"]);
+                    mostratipocli = MainMod.drint(dr0["MostraTipoCli"]);
+                }
+                dr0.Close();
+                dr0.Dispose();
+                cmd.Dispose();
             }
-            dr0.Close();
-            dr0.Dispose();
-            cmd.Dispose();
+            catch (Exception exp)
+            {
+                cmd.Dispose();
+                cmdlite.Dispose();
+                connlite.Close();
+                connlite.Dispose();
+                oldcmd.Dispose();
+                connsql.Close();
+                connsql.Dispose();
+                return String.Format("exp_{0} {1}", "ConfigObras", exp.Message);
+            }
 
             #endregion
 
