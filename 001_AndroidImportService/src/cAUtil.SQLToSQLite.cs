@@ -1855,6 +1855,14 @@ namespace AndroidImportService
                 if (result.Trim().Length != 0)
                 {
                     tstr = result;
+                    cmdlite.Dispose();
+                    connlite.Close();
+                    connlite.Dispose();
+                    oldcmd.Dispose();
+                    connsql.Close();
+                    connsql.Dispose();
+                    if (connsql2.State == ConnectionState.Open) connsql2.Close();
+                    connsql2.Dispose();
                     return tstr;
                 }
             }
