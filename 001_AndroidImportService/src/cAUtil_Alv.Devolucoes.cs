@@ -277,6 +277,7 @@ namespace AndroidImportService
                         connSQL.Dispose();
                         connSQLProd.Close();
                         connSQLProd.Dispose();
+                        connSQLCmd2.Dispose();
                         result = "exp_" + "Cliente Casa" + " " + ex.Message;
                         break;
                     }
@@ -303,6 +304,7 @@ namespace AndroidImportService
                         connSQL.Dispose();
                         connSQLProd.Close();
                         connSQLProd.Dispose();
+                        connSQLCmd2.Dispose();
                         result = "exp_" + "Clientes" + " " + ex.Message;
                         break;
                     }
@@ -325,6 +327,7 @@ namespace AndroidImportService
                         connSQL.Dispose();
                         connSQLProd.Close();
                         connSQLProd.Dispose();
+                        connSQLCmd2.Dispose();
                         result = "exp_" + "Fornecedores" + " " + ex.Message;
                         break;
                     }
@@ -390,6 +393,7 @@ namespace AndroidImportService
                                 connSQL.Dispose();
                                 connSQLProd.Close();
                                 connSQLProd.Dispose();
+                                connSQLCmd2.Dispose();
 
                                 result = "exp_" + "TabLotes" + " " + ex.Message;
                                 // goto is needed here because break would only leave the reader
@@ -410,6 +414,7 @@ namespace AndroidImportService
                         connSQL.Dispose();
                         connSQLProd.Close();
                         connSQLProd.Dispose();
+                        connSQLCmd2.Dispose();
                         result = "exp_" + "TabLotes" + " " + ex.Message;
                         break;
                     }
@@ -547,6 +552,7 @@ namespace AndroidImportService
                                 connSQL.Dispose();
                                 connSQLProd.Close();
                                 connSQLProd.Dispose();
+                                connSQLCmd2.Dispose();
 
                                 result = "exp_" + "MovProduto" + " " + ex.Message;
                                 goto siga;
@@ -564,6 +570,7 @@ namespace AndroidImportService
                         connSQL.Dispose();
                         connSQLProd.Close();
                         connSQLProd.Dispose();
+                        connSQLCmd2.Dispose();
                         result = "exp_" + "TabLotes" + " " + ex.Message;
                         break;
                     }

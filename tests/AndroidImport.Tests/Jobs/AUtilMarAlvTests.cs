@@ -542,6 +542,15 @@ namespace AndroidImport.Tests.Jobs
             Assert.Equal(25.0, One(Directory.GetFiles(basePath, Db + "_*.db3")[0], "select ClienteIRSTaxa from Produtos where Codigo='P1'"));
         }
 
+        // Here the job ends on that same error path (see above): the connections it opened must all be closed.
+        [Fact]
+        public void AUtil_OL_DevolucoesFornecedores_1_leaves_no_connection_open_when_it_fails()
+        {
+            int before = StandInSessions.Settled(sql);
+            Assert.StartsWith("exp_", svc.AUtil_OL_DevolucoesFornecedores_1(sql.Server, Db, "sa", "sa", "C1", "P1", "A01", "U1", "PDA1"));
+            Assert.Equal(before, StandInSessions.Settled(sql, before));
+        }
+
         // A VAT table whose prices already hold VAT (TabIva.Incluido=1) keeps the sale price as read, and says so.
         [Fact]
         public void AUtil_OL_DevolucoesFornecedores_1_adds_no_VAT_to_a_price_that_includes_it()
