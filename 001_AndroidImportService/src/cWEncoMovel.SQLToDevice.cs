@@ -148,6 +148,8 @@ namespace AndroidImportService
                     if (r_err.Trim().Length != 0)
                     {
                         MainMod.LockVendedor(oConn, db, Vendedor, true);
+                        oConn.Close();
+                        oConn.Dispose();
 
                         conn.Close();
                         sqLiteconn.Close();
@@ -162,6 +164,8 @@ namespace AndroidImportService
             catch(SqlException ex)
             {
                 MainMod.LockVendedor(oConn, db, Vendedor, true);
+                oConn.Close();
+                oConn.Dispose();
                 r_erro =string.Format("exp_Ocorreu um erro!\n{0}", ex.Message);
 
                 conn.Close();
@@ -199,6 +203,8 @@ namespace AndroidImportService
                 if (terminou)
                 {
                     MainMod.LockVendedor(oConn, db, Vendedor, true);
+                    oConn.Close();
+                    oConn.Dispose();
 
                     conn.Close();
                     sqLiteconn.Close();
