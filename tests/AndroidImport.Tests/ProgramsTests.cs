@@ -208,14 +208,15 @@ namespace AndroidImport.Tests
             Thread early = new Thread(() =>
             {
                 int wait = 5000;
-                for (DateTime end = DateTime.Now.AddSeconds(90); first == null && DateTime.Now < end; wait = Math.Min(2 * wait, 20000))
+                for (DateTime end = DateTime.Now.AddSeconds(240); first == null && DateTime.Now < end; wait = Math.Min(2 * wait, 20000))
                 {
                     // Each try waits a few seconds, longer than the one before (at most 20), so one that gets no answer is
-                    // asked again and a slow machine still has the time to write the description.
+                    // asked again and a slow machine still has the time to open the host and write the description. A refused
+                    // connection is asked again after a pause: thousands of refused tries in a row starve the host opening in this process.
                     HttpWebRequest q = (HttpWebRequest)WebRequest.Create(address + "?wsdl");
                     q.Timeout = q.ReadWriteTimeout = wait;
                     try { using (WebResponse a = q.GetResponse()) first = new StreamReader(a.GetResponseStream()).ReadToEnd(); }
-                    catch (WebException e) { if (e.Response != null) first = e.Message; }
+                    catch (WebException e) { if (e.Response != null) first = e.Message; else if (e.Status == WebExceptionStatus.ConnectFailure) Thread.Sleep(100); }
                     catch (IOException) { } // the answer's body stopped coming
                 }
             });
